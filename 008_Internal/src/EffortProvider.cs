@@ -1,0 +1,11 @@
+public class EffortProvider : ProviderBase
+{
+    /// <summary>
+    /// No practical parameter limit, so all commands fit in one batch.
+    /// </summary>
+    private readonly int DeleteStatementLimitParameters = int.MaxValue;
+
+    public bool IsSqlServer => false;
+
+    public int MaxParameterCount => DeleteStatementLimitParameters;
+}

@@ -1,0 +1,36 @@
+namespace ShopManager.Annotations {
+	using System;
+	using System.Runtime.CompilerServices;
+
+	public enum AssertionConditionType {
+		IS_TRUE = 0,
+		IS_FALSE = 1,
+		IS_NULL = 2,
+		IS_NOT_NULL = 3
+	}
+
+	[Flags]
+	public enum CollectionAccessType {
+		None = 0,
+		Read = 1,
+		ModifyExistingContent = 2,
+		UpdatedContent = ModifyExistingContent | 4
+	}
+
+	[Flags]
+	public enum ImplicitUseKindFlags {
+		Default = Access | Assign | InstantiatedWithFixedConstructorSignature,
+		Access = 1,
+		Assign = 2,
+		InstantiatedWithFixedConstructorSignature = 4,
+		InstantiatedNoFixedConstructorSignature = 8
+	}
+
+	[Flags]
+	public enum ImplicitUseTargetFlags {
+		Default = Itself,
+		Itself = 1,
+		Members = 2,
+		WithMembers = Itself | Members
+	}
+}

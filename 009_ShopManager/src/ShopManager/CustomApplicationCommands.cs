@@ -1,0 +1,111 @@
+using Microsoft.Win32;
+using System.Windows.Controls;
+using System.Windows;
+
+using BRIRAVIK.Common;
+using System.IO;
+using System.Windows.Interop;
+using System.Windows.Media;
+using BRIRAVIK.Services;
+using System.Windows.Media.Imaging;
+using SystemParameters = System.Windows.SystemParameters;
+using System.Drawing;
+
+
+namespace ShopManager
+{
+    public static class CustomApplicationCommands
+    {
+        private static DelegateCommand _printScreenCommand;
+        public static DelegateCommand PrintScreenCommand
+        {
+            get
+            {
+                // Each command is created lazily on first use and then reused for every binding.
+                return _printScreenCommand ?? (_printScreenCommand = new DelegateCommand(PrintScreenExecute));
+            }
+        }
+        private static void PrintScreenExecute(object obj)
+        {
+            var dialog = new PrintDialog();
+            var drawingVisual = new DrawingVisual();
+            var screenSource = CopyScreen();
+            using (var context = drawingVisual.RenderOpen())
+            {
+                // The capture is drawn at its pixel size into a visual, because PrintVisual takes
+                // a Visual rather than an image.
+                context.DrawImage((ImageSource)screenSource, new Rect(0, 0, screenSource.Width, screenSource.Height));
+            }
+            dialog.PrintVisual(drawingVisual, "Shop Manager");
+
+        }
+
+        private static DelegateCommand _saveScreenComand;
+        public static DelegateCommand SaveScreenCommand
+        {
+            get
+            {
+                return _saveScreenComand ?? (_saveScreenComand = new DelegateCommand(SaveScreenExecute));
+            }
+        }
+        private static void SaveScreenExecute(object obj)
+        {
+            var screenSource = (BitmapSource)CopyScreen();
+
+            SaveFileDialog dlg = new SaveFileDialog();
+            dlg.AddExtension = true;
+            dlg.DefaultExt = ".JPG";
+            dlg.Filter = "JPEG|*.JPG|Bitmap|*.BMP|PNG|*.PNG";
+            // FilterIndex is one-based, so 0 still shows the first entry, JPEG.
+            dlg.FilterIndex = 0;
+            if (dlg.ShowDialog() == true)
+            {
+                // FileMode.Create overwrites an existing file; the dialog's own prompt is the only
+                // guard.
+                using (var fs = new FileStream(dlg.FileName, FileMode.Create))
+                {
+                    var encoder = GetEncoder(dlg.FileName);
+                    encoder.Frames.Add(BitmapFrame.Create(screenSource));
+                    encoder.Save(fs);
+                }
+            }
+        }
+
+        private static BitmapEncoder GetEncoder(string fileName)
+        {
+            string strExt = System.IO.Path.GetExtension(fileName);
+            // The extension is compared upper-cased, so ".png" and ".PNG" pick the same encoder; a
+            // missing or unknown extension falls back to JPEG.
+            switch ((strExt ?? string.Empty).ToUpperInvariant())
+            {
+                case ".BMP":
+                    return new BmpBitmapEncoder();
+                case ".JPG":
+                    return new JpegBitmapEncoder();
+                case ".PNG":
+                    return new PngBitmapEncoder();
+                default:
+                    return new JpegBitmapEncoder();
+            }
+        }
+
+        private static BitmapSource CopyScreen()
+        {
+            // The size comes from WPF SystemParameters in device-independent units, so on a
+            // display scaled above 100% the bitmap covers only the top-left part of the primary
+            // screen.
+            using (Bitmap printScreenFrame = new Bitmap((int)SystemParameters.PrimaryScreenWidth, (int)SystemParameters.PrimaryScreenHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            {
+                using (Graphics graphics = Graphics.FromImage(printScreenFrame))
+                {
+                    graphics.CopyFromScreen(0, 0, 0, 0, printScreenFrame.Size);
+                    // The bitmap wraps a GDI handle from GetHbitmap, and the source must be built
+                    // before the using blocks dispose the Bitmap.
+                    BitmapSource printScreenFrameBitmapSource = Imaging.CreateBitmapSourceFromHBitmap(printScreenFrame.GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    return printScreenFrameBitmapSource;
+                }
+            }
+        }
+
+    }
+}

@@ -1,0 +1,5 @@
+namespace ShopManager.View {
+	public interface IExpressionCategory {
+		string DisplayName { get; set; }
+	}
+}

@@ -1,0 +1,36 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SystemManager
+{
+    /// <summary>
+    /// Interaction logic for QuotaSetupView.xaml
+    /// </summary>
+    public partial class EditQuotaView : UserControl
+    {
+        public EditQuotaView()
+        {
+            InitializeComponent();
+            
+        }
+
+        /// <summary>
+        /// Keeps the selected entry in view after each selection change.
+        /// </summary>
+        private void Selector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            (sender as ListBox).ScrollIntoView((sender as ListBox).SelectedItem);
+        }
+
+        private void SelectedPeriodChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ListBox listBox = (sender as ListBox);
+
+            // Clearing the selection adds nothing, so no scroll happens.
+            if (e.AddedItems.Count > 0)
+            {
+                listBox?.ScrollIntoView(e.AddedItems[0]);
+            }
+        }
+    }
+}

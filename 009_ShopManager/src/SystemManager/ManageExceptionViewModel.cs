@@ -1,0 +1,117 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using ShopManager.Annotations;
+using BRIRAVIK.Common;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.ViewModels;
+
+namespace SystemManager
+{
+    /// <summary>
+    /// Dialog model for one run-rate exception: its weekdays as checkable entries, plus
+    /// per-property errors.
+    /// </summary>
+    class ManageExceptionViewModel : INotifyPropertyChanged, INotifyDataErrorInfo
+    {
+        private DelegateCommand _saveLookupCommand;
+
+        private DelegateCommand _cancelEditLookupCommand;
+
+        public event EventHandler<bool> CloseWindow;
+
+        private RunRateExceptionViewModel _exception;
+
+        public RunRateExceptionViewModel Exception
+        {
+            get { return _exception; }
+            set
+            {
+                // Equal values raise no notification, so reassigning the same exception leaves
+                // bindings untouched.
+                if (Equals(value, _exception)) return;
+                _exception = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public List<PocoSelectableDay> AvailableDays { get; set; }
+
+        private Dictionary<string, List<string>> _errors = new Dictionary<string, List<string>>();
+        
+        /// <summary>
+        /// exception must not be null; its Days field is read to build the day list.
+        /// </summary>
+        public ManageExceptionViewModel(RunRateExceptionViewModel exception)
+        {
+            Exception = exception;
+
+            // Sunday to Saturday, each checked by masking exception.Days with that day's DayOfWeek
+            // value.
+            AvailableDays = new List<PocoSelectableDay>()
+            {
+                new PocoSelectableDay(){Day = DayOfWeek.Sunday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Sunday) == (int)DayOfWeek.Sunday},
+                new PocoSelectableDay(){Day = DayOfWeek.Monday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Monday) == (int)DayOfWeek.Monday},
+                new PocoSelectableDay(){Day = DayOfWeek.Tuesday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Tuesday) == (int)DayOfWeek.Tuesday},
+                new PocoSelectableDay(){Day = DayOfWeek.Wednesday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Wednesday) == (int)DayOfWeek.Wednesday},
+                new PocoSelectableDay(){Day = DayOfWeek.Thursday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Thursday) == (int)DayOfWeek.Thursday},
+                new PocoSelectableDay(){Day = DayOfWeek.Friday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Friday) == (int)DayOfWeek.Friday},
+                new PocoSelectableDay(){Day = DayOfWeek.Saturday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Saturday) == (int)DayOfWeek.Saturday}
+            };
+
+            Initialize();
+        }
+
+
+        private void Initialize()
+        {
+
+        }
+
+        protected virtual void OnCloseWindow(bool result)
+        {
+            CloseWindow?.Invoke(this, result);
+        }
+
+
+        
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        [NotifyPropertyChangedInvocator]
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        }
+
+        #region INotifyDataErrorInfo
+        public IEnumerable GetErrors(string propertyName)
+        {
+            // Null or empty names and properties without an entry both give null.
+            if (!string.IsNullOrEmpty(propertyName) && _errors.ContainsKey(propertyName))
+                return _errors[propertyName];
+            return null;
+        }
+
+        /// <summary>
+        /// True while any key exists, even with an empty list, so clearing a property's errors
+        /// means removing its key.
+        /// </summary>
+        public bool HasErrors { get { return _errors.Any(); } }
+
+        protected virtual void OnErrorsChanged([CallerMemberName] string propertyName = null)
+        {
+            ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+
+            // Raised after ErrorsChanged so bindings on HasErrors reread it once the error set has
+            // changed.
+            OnPropertyChanged(nameof(HasErrors));
+        }
+
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
+        #endregion
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.IO.Compression;
+
+namespace NorraZo
+{
+    public class DotNetFile : MarshalByRefObject  // Just to make sure AppDomains don't get weird when called.
+    {
+        public string GetVersion(string fileName)
+        {
+            // Reflection-only load reads the version metadata without running any code from the
+            // file.
+            var v = System.Reflection.Assembly.ReflectionOnlyLoadFrom(fileName);
+            return v.GetName().Version.ToString();
+        }
+    }
+}

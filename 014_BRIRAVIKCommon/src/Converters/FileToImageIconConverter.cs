@@ -1,0 +1,110 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Data;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+
+using BRIRAVIK.Services.ViewModels;
+
+namespace BRIRAVIK.Common.Converters
+{
+    /// <summary>
+    /// Shows the shell-associated icon of a document's file.
+    /// </summary>
+    public class FileToImageIconConverter : IValueConverter
+    {
+        public FileToImageIconConverter()
+        {
+        }
+
+
+        /// <summary>
+        /// Gets the associated icon for a file or folder.
+        /// </summary>
+        private static Icon ExtractAssociatedIcon(string filePath)
+        {
+            var index = 0;
+
+            if (filePath == null)
+            {
+                throw new ArgumentException("'null' is not valid for 'filePath'", "filePath");
+            }
+
+            // Test to see if this is a URI. If it is, grab the local path
+            Uri uri;
+
+            try
+            {
+                // Rooted paths and URIs parse directly. Relative paths throw, get made absolute,
+                // and then parse.
+                uri = new Uri(filePath);
+            }
+            catch (UriFormatException)
+            {
+                filePath = Path.GetFullPath(filePath);
+                uri = new Uri(filePath);
+            }
+
+            if (uri.IsFile)
+            {
+                // File.Exists checks the path as given, not the local path of the URI, so file
+                // URIs with a scheme fail here.
+                if (!File.Exists(filePath))
+                {
+                    throw new FileNotFoundException(filePath);
+                }
+
+                // Capacity 260 matches MAX_PATH for the native call, which may write into this
+                // buffer.
+                var tmp = new StringBuilder(260);
+                tmp.Append(filePath);
+
+                var ptrIcon = SafeNativeMethods.ExtractAssociatedIcon(new HandleRef(null, IntPtr.Zero),
+                    tmp, ref index);
+
+                if (ptrIcon != IntPtr.Zero)
+                {
+                    return Icon.FromHandle(ptrIcon);
+                }
+            }
+
+            return null;
+        }
+
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (!(value is DocumentViewModel folderItem))
+                return null;
+
+            try
+            {
+                if (File.Exists(folderItem.Path))
+                {
+                    // If extraction returns null, using sysicon.Handle throws and the catch
+                    // returns null. Disposing only the Icon wrapper may not free the native handle
+                    // from FromHandle.
+                    using (var sysicon = ExtractAssociatedIcon(folderItem.Path))
+                    {
+                        var bmSrc = Imaging.CreateBitmapSourceFromHIcon(sysicon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        return bmSrc;
+                    }
+                }
+
+                return null;
+            }
+            catch
+            {
+                // the icon could not be extracted
+                return null;
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using ALRATRA;
+using ALRATRA.Logging;
+using ALRATRA.OnScreenKeyboard;
+
+namespace BRIRAVIK.Common.Views.Dialogs
+{
+    /// <summary>
+    /// Interaction logic for EditAssemblyDialog.xaml
+    /// </summary>
+    public partial class EditAssemblyDialog : Window
+    {
+        public EditAssemblyDialog()
+        {
+            InitializeComponent();
+        }
+	    /// <summary>
+	    /// Walks up from the event source to the nearest TextBox and opens the on-screen keyboard
+	    /// for it. Skipped when the setting is off or the box is read-only. Errors are only logged.
+	    /// </summary>
+	    private void ShowOnScreenKeyboard(object sender, RoutedEventArgs e)
+	    {
+		    try
+		    {
+			    if (!MachineSettings.GetBool("ShowOnScreenKeyboard", true)) return;				
+
+			    DependencyObject element = e.OriginalSource as UIElement;
+			    while (element != null && !(element is TextBox))
+			    {
+				    element = VisualTreeHelper.GetParent(element);
+			    }
+
+			    if (element == null) return;
+			    var input = (TextBox) element;
+			    if (input.IsReadOnly) return;
+
+			    var kbStyle = KeyboardDialog.GetKeyboardStyle(input);
+			    KeyboardDialog.ShowKeyboard(input, kbStyle);
+		    }
+		    catch (Exception ex)
+		    {
+			    Logger.LogError("Failed to show OSK:" + ex.Message);
+		    }
+	    }	      
+    }
+
+} // End of namespace

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+
+namespace BRIRAVIK.Plugins
+{
+   /// <summary>
+   /// Hook run before a demount record is saved.
+   /// </summary>
+   public interface IDemountBeforeSave
+    {
+
+
+       Type[] GetArguments();
+
+       /// <summary>
+       /// Returns a bool and reports text through message.
+       /// </summary>
+       bool BeforeSave(IEnumerable<object> arguments, out string message);
+
+    }
+
+}

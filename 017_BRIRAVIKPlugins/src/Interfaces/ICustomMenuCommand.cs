@@ -1,0 +1,20 @@
+using System;
+using BRIRAVIK.Services;
+
+namespace BRIRAVIK.Plugins.Interfaces
+{
+    /// <summary>
+    /// Menu command supplied by an add-on, shown by DisplayName.
+    /// </summary>
+    public interface ICustomMenuCommand
+    {
+        String DisplayName { get; }
+        DelegateCommand Command { get;}
+        /// <summary>
+        /// CanExecute and Execute take an untyped parameter; implementations must cast it
+        /// themselves.
+        /// </summary>
+        bool CanExecute(Object obj);
+        void Execute(Object obj);
+    }
+}

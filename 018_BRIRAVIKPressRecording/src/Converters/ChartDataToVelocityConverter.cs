@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Data;
+using LORRANIA.Charts;
+
+namespace BRIRAVIK.PressRecording.Converters
+{
+	/// <summary>
+	/// Produces one velocity point per consecutive pair, stamped with the later point's time.
+	/// </summary>
+	public class ChartDataToVelocityConverter : IValueConverter
+	{
+		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			DataPointList d = null;
+			if (value is byte[])
+			{
+				d = new DataPointList((byte[])value);
+			}
+			else if (value is DataPointList)
+			{
+				d = (DataPointList)value;
+			}
+			if (d == null)
+				return null;
+			else
+			{
+				var Velocities = new List<PointF> ();
+				// Starting at 1 pairs each point with its predecessor, so a list of n points
+				// yields n-1 velocities and an empty list yields an empty series.
+				for (int i = 1; i < d.Count; i++)
+				{
+					// Equal times produce infinity or NaN here; nothing filters them out.
+					float velocity = (d[i].Distance - d[i - 1].Distance) / (d[i].Time - d[i - 1].Time);
+					PointF p = new PointF((float)d[i].Time, velocity);
+					Velocities.Add(p);
+				}
+				return Velocities;
+			}
+		}
+
+		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			throw new NotImplementedException();
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+
+namespace BRIRAVIK.DataContracts
+{
+    /// <summary>
+    /// Adds no members; the result comes back through ComponentResponse.
+    /// </summary>
+    [DataContract]
+    public class AddComponentToShipmentResponse : ComponentResponse
+    {
+    }
+}

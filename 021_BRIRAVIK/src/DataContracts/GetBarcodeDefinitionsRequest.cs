@@ -1,0 +1,10 @@
+namespace BRIRAVIK.DataContracts
+{
+    /// <summary>
+    /// Carries only the authentication ID inherited from RequestBase.
+    /// </summary>
+    public class GetBarcodeDefinitionsRequest : RequestBase
+    {
+        
+    }
+}

@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+
+namespace BRIRAVIK.DataContracts
+{
+    /// <summary>
+    /// Needs only the authentication ID.
+    /// </summary>
+    [DataContract]
+    public class RetrieveCustomersRequest : RequestBase
+    {
+    }
+}

@@ -1,0 +1,28 @@
+namespace BRIRAVIK.Tools.ConditionEvaluator
+{
+    /// <summary>
+    /// A constant value; subclasses override GetValue so that reads through Value are computed when
+    /// read.
+    /// </summary>
+    public class ValueAtom : Atom
+    {
+        private object _value;
+        public object Value
+        {
+            get
+            {
+                return GetValue();
+            }
+
+            set
+            {
+                _value = value;
+            }
+        }
+
+        public virtual object GetValue()
+        {
+            return _value;
+        }
+    }
+}

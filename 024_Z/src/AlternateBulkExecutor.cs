@@ -1,0 +1,124 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+using Z.BulkOperations;
+
+///<exclude/>
+internal class AlternateBulkExecutor : SqlBulkExecutor2
+{
+    /// <summary>
+    /// Same flow as SqlBulkExecutor, but connection and transaction are resolved through the Alt
+    /// lookups.
+    /// </summary>
+    public override void ExecuteBulkCopy(BulkOperationContext infos)
+    {
+        DbConnection connection = ConnectionInspector.GetStoreConnectionAlt(infos.Metadata.Connection);
+        // A null caller transaction means the copy runs without a transaction.
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransactionAlt(infos.Transaction) : null;
+
+        RunBulkCopy(infos, (SqlConnection) connection, (SqlTransaction) transaction);
+    }
+    public override DataTable ExecuteQueryTable(DbCommand command, BulkOperation bulkOperation, int attempt)
+    {
+        try
+        {
+            var ds = new DataSet();
+
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                bulkOperation.WriteStartLog(command);
+            }
+
+            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(new SqlDataAdapter()))
+            {
+                da.SelectCommand = command;
+                da.Fill(ds);
+            }
+
+            // Throws when no result set is returned, because table 0 must exist.
+            var dataTableIndex = ds.Tables[0];
+            // When several result sets come back, the first table holding a DRALAVEL_Index column
+            // is chosen, else the first table.
+            if (ds.Tables.Count > 1)
+            {
+                foreach (DataTable item in ds.Tables)
+                {
+                    if (item.Columns.Contains("DRALAVEL_Index"))
+                    {
+                        dataTableIndex = item;
+                        break;
+                    }
+                }
+            }
+
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                // Logs the row count of the chosen table only.
+                bulkOperation.WriteEndLog(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
+            }
+
+            return dataTableIndex;
+        }
+        catch (SqlException ex)
+        {
+            // Transient errors recurse through WithRetry with the next attempt number; all others
+            // are logged and rethrown with their original stack.
+            if (TransientErrorDetector.IsTransient(ex))
+            {
+                // The same command instance is reused for each attempt.
+                return SqlServerSchemaProvider.WithRetry<DataTable>(bulkOperation, attempt, ex, retryAttempt => ExecuteQueryTable(command, bulkOperation, retryAttempt));
+            }
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                bulkOperation.WriteExceptionLog(ex);
+            }
+
+            throw;
+        }
+    }
+    public override int ExecuteNonQueryCommand(DbCommand command, BulkOperation bulkOperation, int attempt = 0)
+    {
+        try
+        {
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                bulkOperation.WriteStartLog(command);
+            }
+
+            var rowsAffected = command.ExecuteNonQuery();
+
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                bulkOperation.WriteEndLog(command, rowsAffected.ToString());
+            }
+
+            return rowsAffected;
+        }
+        catch (SqlException ex)
+        {
+            // Same transient-retry rule as ExecuteQueryTable.
+            if (TransientErrorDetector.IsTransient(ex))
+            {
+                return SqlServerSchemaProvider.WithRetry<int>(bulkOperation, attempt, ex, retryAttempt => ExecuteNonQueryCommand(command, bulkOperation, retryAttempt));
+            }
+
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            {
+                bulkOperation.WriteExceptionLog(ex);
+            }
+
+            throw;
+        }
+    }
+    /// <summary>
+    /// Bulk copies rows through the Alt connection and transaction lookups, starting at attempt 0.
+    /// </summary>
+    public override void InsertRows(BulkOperationContext infos)
+    {
+        DbConnection connection = ConnectionInspector.GetStoreConnectionAlt(infos.Metadata.Connection);
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransactionAlt(infos.Transaction) : null;
+
+        BulkCopyRows(infos, (SqlConnection) connection, (SqlTransaction) transaction, 0);
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using Z.BulkOperations;
+
+internal class BulkExecutor2
+{
+    public List<BulkOperationContext> Execute(BulkOperation bulkOperation)
+    {
+        // Inline, parallel and working-table execution are all disabled, so the plan relies only
+        // on the cursor-based writer.
+        var operation = new BulkOperationPlanner { Operation = bulkOperation, InlineEnabled = false, ParallelEnabled = false, WorkingTableEnabled = false };
+        var result = operation.Execute();
+        return result;
+    }
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using Z.BulkOperations;
+internal class BulkOperationRunner2
+{
+#region Core
+
+    public virtual List<BulkOperationContext> Execute(BulkOperation bulkOperation)
+    {
+            var temp = new BulkOperationPlanner
+            {
+                Operation = bulkOperation,
+                InlineEnabled = true,
+                ParallelEnabled = true,
+                WorkingTableEnabled = true,
+                TemporaryTableNaming = bulkOperation.Config.Table.IsLegacyVersion || bulkOperation.IsAsync || bulkOperation.IsTempTableEmpty ? TemporaryTableNameGenerationType.Unique : TemporaryTableNameGenerationType.Global
+            };
+            // Returns one context per unit of work the planner produced. Inline, parallel and
+            // working-table strategies are all enabled here, so the planner chooses among them.
+            return temp.Execute();
+    }
+
+#endregion
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Data.Common;
+using Z.BulkOperations;
+using Z.BulkOperations.Internal;
+
+internal class CommandExecutor : BulkCommandBase
+{
+    /// <summary>
+    /// Sends the whole batch in one ExecuteArray call when rows were array-bound, and otherwise
+    /// runs a single statement.
+    /// </summary>
+    public override int ExecuteBatch(DbCommand command, BulkOperation bulkOperation, int recordsAffected = 0)
+    {
+        if (bulkOperation.Logger != null || bulkOperation.EnableDiagnostics)
+        {
+            bulkOperation.LogCommand(command);
+        }
+
+        int recordsAffected2 = 0;
+
+        if (bulkOperation.Config.BatchCount != 0)
+        {
+            if (bulkOperation.CustomProvider != null && bulkOperation.CustomProvider.ExecuteArray != null)
+            {
+                // A custom provider's ExecuteArray delegate takes precedence over the reflection
+                // lookups below.
+                recordsAffected2 = bulkOperation.CustomProvider.ExecuteArray.Invoke(command, bulkOperation.Config.BatchCount);
+            }
+            else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
+            {
+                var commandOriginal = CommandHelper.GetInnerCommand(command);
+                // Reflection calls ExecuteArray(int) on the unwrapped inner command; the result is
+                // cast to int.
+                recordsAffected2 = (int)commandOriginal.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(commandOriginal, new object[] { bulkOperation.Config.BatchCount });
+            }
+            else
+            {
+                recordsAffected2 = (int)command.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(command, new object[] { bulkOperation.Config.BatchCount });
+            }
+        }
+        else
+        {
+            recordsAffected2 = command.ExecuteNonQuery();
+        }
+
+        if (bulkOperation.Logger != null || bulkOperation.EnableDiagnostics)
+        {
+            bulkOperation.LogCommandResult(command, recordsAffected2.ToString());
+        }
+
+        return recordsAffected2;
+    }
+
+    public CommandExecutor()
+    {
+        rawSqlProvider = new OracleBulkSettings();
+    }
+
+    public override ConnectionHolder CreateWriter(BulkOperationContext context)
+    {
+        return new FallbackConnectionOpener(context.Operation);
+    }
+}

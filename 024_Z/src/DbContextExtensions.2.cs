@@ -1,0 +1,447 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Z.BulkOperations;
+using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Extensions.Core.Infrastructure;
+using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
+/// <summary>A DbContext extensions class.</summary>
+public static partial class DbContextExtensions
+	{
+		/// <summary>
+		/// Each asynchronous overload fills a hand-built state machine with its arguments, sets the
+		/// state to -1 (not started) and starts it. The returned task comes from that state
+		/// machine's builder.
+		/// </summary>
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeOptionsTokenStateMachine<>))]
+		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
+		{
+			var i = default(DbContextExtensions.BulkSynchronizeOptionsTokenStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.Action = bulkOperationFactory;
+			i.CancellationToken = cancellationToken;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeSimpleStateMachine<>))]
+		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
+		{
+			var i = default(DbContextExtensions.BulkSynchronizeSimpleStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeOptionsDefaultTokenStateMachine<>))]
+		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
+		{
+			var i = default(DbContextExtensions.BulkSynchronizeOptionsDefaultTokenStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.CancellationToken = cancellationToken;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
+		{
+			// The hook is read into a local and null-checked first, so an unset hook is skipped;
+			// the call below reads the property again rather than using the local.
+			Action<DbContext, object> preBulkUpdate = EntityFrameworkManager.PreBulkUpdate;
+			if (preBulkUpdate != null)
+			{
+				EntityFrameworkManager.PreBulkUpdate(@this, entities);
+			}
+			EntityBulkOperation<T> entityBulkOperation = DbContextExtensions.CreateBulkOperation<T>(@this, bulkOperationFactory);
+			try
+			{
+				// Stream batching applies only when a stream size is set and the input is not
+				// already a List<T>; a List<T> is always handled in one pass below, even with a
+				// stream size.
+				if (entityBulkOperation.StreamSize > 0 && entities.GetType() != typeof(List<T>))
+				{
+					// Each stream batch re-enters BulkUpdate with the same options callback, so
+					// the callback runs again for every batch and must tolerate repeated calls.
+					DbContextExtensions.ExecuteInStreamBatches<T>(entityBulkOperation, @this, entities, bulkOperationFactory, new Action<DbContext, IEnumerable<T>, Action<EntityBulkOperation<T>>>(DbContextExtensions.BulkUpdate));
+				}
+				else
+				{
+					if (entityBulkOperation.IncludeGraph)
+					{
+						DbContextExtensions.BulkOperationConfigurator<T> configurator = new DbContextExtensions.BulkOperationConfigurator<T>();
+						bool flag;
+						// With IncludeGraph the entities are added to a context and saved through
+						// BulkSaveChanges instead of updated directly. The out flag reports that a
+						// different context was used, and only then are proxy entities moved back
+						// into the caller's context.
+						DbContext dbContext = EntityFrameworkManager.AddRangeToContext<T>(@this, entityBulkOperation, entities, entityBulkOperation.UnsafeMode, out flag);
+						// Connection and transaction are copied from the main operation so the
+						// graph save runs on the same connection and inside the same transaction.
+						configurator.Connection = entityBulkOperation.Connection;
+						configurator.Transaction = entityBulkOperation.Transaction;
+						configurator.ConfigureOperation = entityBulkOperation.IncludeGraphOperationBuilder;
+						// Passing false disables Entity Framework propagation for the graph save;
+						// the configurator applies IncludeGraphOperationBuilder to each inner
+						// operation.
+						dbContext.BulkSaveChanges(false, new Action<BulkOperation>(configurator.Configure));
+						if (flag)
+						{
+							EntityFrameworkManager.MoveProxyEntities(dbContext, @this);
+						}
+					}
+					else
+					{
+						// A non-zero DataTableBatchSize splits the input into slices of that size,
+						// each sent as its own update. For example, 2,500 entities with a size of
+						// 1,000 give three calls covering 1,000, 1,000 and 500 entities.
+						if (entityBulkOperation.DataTableBatchSize != 0)
+						{
+							// The input is materialized once so Skip/Take slicing does not
+							// enumerate the source again for every slice. An empty input produces
+							// no update call.
+							List<T> list = EntityBufferHelper.ToEntityList<T>(entities, 0);
+							for (int i = 0; i < list.Count; i += entityBulkOperation.DataTableBatchSize)
+							{
+								IEnumerable<T> entities2 = list.Skip(i).Take(entityBulkOperation.DataTableBatchSize);
+								BulkOperationHelper.UpdateEntities<T>(entityBulkOperation, @this, entities2);
+							}
+						}
+						else
+						{
+							BulkOperationHelper.UpdateEntities<T>(entityBulkOperation, @this, entities);
+						}
+					}
+				}
+			}
+			finally
+			{
+				// The operation is disposed on every path, including when an update throws, so
+				// whatever it holds is released even after a failure.
+				if (entityBulkOperation != null)
+				{
+					((IDisposable)entityBulkOperation).Dispose();
+				}
+			}
+		}
+
+		public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities) where T : class
+		{
+			// A null options callback leaves every setting at its default: no stream batching, no
+			// graph and no DataTableBatchSize slicing unless the defaults say otherwise.
+			DbContextExtensions.BulkUpdate<T>(@this, entities, (Action<EntityBulkOperation<T>>)null);
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsStateMachine<>))]
+		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
+		{
+			var i = default(DbContextExtensions.BulkUpdateOptionsStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.Action = bulkOperationFactory;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsDefaultTokenStateMachine<>))]
+		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
+		{
+			var i = default(DbContextExtensions.BulkUpdateOptionsDefaultTokenStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.Action = bulkOperationFactory;
+			i.CancellationToken = cancellationToken;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateStateMachine<>))]
+		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
+		{
+			var i = default(DbContextExtensions.BulkUpdateStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsTokenStateMachine<>))]
+		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
+		{
+			var i = default(DbContextExtensions.BulkUpdateOptionsTokenStateMachine<T>);
+			i.Context = @this;
+			i.Entities = entities;
+			i.CancellationToken = cancellationToken;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		public static void DeleteFromQuery<TEntity>(this IQueryable<TEntity> query) where TEntity : class
+		{
+			DbContextExtensions.DeleteFromQuery<TEntity>(query, (Action<BulkOperation>)null);
+		}
+
+		public static void DeleteFromQuery<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		{
+			DbContextExtensions.DeleteFromQueryCore<TEntity>(query, bulkOperationFactory, CancellationToken.None);
+		}
+
+		/// <summary>
+		/// All synchronous overloads pass CancellationToken.None, so a synchronous delete cannot be
+		/// cancelled through this path.
+		/// </summary>
+		private static void DeleteFromQueryCore<TEntity>(IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+		{
+			DeleteQueryExecutor executor = new DeleteQueryExecutor();
+			if (bulkOperationFactory != null)
+			{
+				// Options are applied to a fresh BulkOperation. A zero BatchSize or
+				// BatchDelayInterval leaves the executor's own default in place rather than
+				// overwriting it with zero.
+				BulkOperation bulkOperation = new BulkOperation();
+				bulkOperationFactory(bulkOperation);
+				if (bulkOperation.BatchSize != 0)
+				{
+					executor.BatchSize = bulkOperation.BatchSize;
+				}
+				if (bulkOperation.BatchDelayInterval != 0)
+				{
+					executor.BatchDelayInterval = bulkOperation.BatchDelayInterval;
+				}
+				// The configured operation is attached only when a callback is given; without one
+				// the executor runs with its own defaults.
+				executor.BulkOperation = bulkOperation;
+			}
+			executor.Execute<TEntity>(query);
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.DeleteFromQueryStateMachine<>))]
+		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query) where TEntity : class
+		{
+			var i = default(DbContextExtensions.DeleteFromQueryStateMachine<TEntity>);
+			i.Query = query;
+			i.Builder = AsyncTaskMethodBuilder.Create();
+			i.State = -1;
+			AsyncTaskMethodBuilder builder = i.Builder;
+			builder.Start(ref i);
+			return i.Builder.Task;
+		}
+
+		/// <summary>
+		/// This overload uses a state machine whose name differs from its delete purpose; the query
+		/// and token are stored in its lowercase fields before it starts.
+		/// </summary>
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkInsertAsyncStateMachine<>))]
+		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, CancellationToken cancellationToken) where TEntity : class
+		{
+			var i = default(DbContextExtensions.BulkInsertAsyncStateMachine<TEntity>);
+			i.query = query;
+			i.cancellationToken = cancellationToken;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.DeleteFromQueryStateMachine2<>))]
+		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		{
+			var i = default(DbContextExtensions.DeleteFromQueryStateMachine2<TEntity>);
+			i.query = query;
+			i.configureBatch = bulkOperationFactory;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.BulkOperationAsyncStateMachine<>))]
+		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+		{
+			var i = default(DbContextExtensions.BulkOperationAsyncStateMachine<TEntity>);
+			i.query = query;
+			i.configureBatch = bulkOperationFactory;
+			i.cancellationToken = cancellationToken;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		public static void UpdateFromQuery<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
+		{
+			query.UpdateFromQuery(updateExpression, (Action<BulkOperation>)null);
+		}
+
+		public static void UpdateFromQuery<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		{
+			// The model is taken from the query's context, and its inheritance mapping picks the
+			// strategy: TPT, TPC, or a plain update of a single table.
+			DbContext dbContext = DbContextDataExtensions.GetDbContext<TEntity>(query);
+			DbModel dbModel = DbContextDataExtensions.GetCachedModel(dbContext);
+			SchemaEntityType entity = dbModel.Entity<TEntity>().Info;
+			// For TPT mapping one hierarchy executor handles the whole query, and the method
+			// returns right after so the TPC loop below never runs.
+			if (entity.IsTPT)
+			{
+				UpdateQueryHierarchyExecutor jitUpdateExpression2 = new UpdateQueryHierarchyExecutor();
+				if (bulkOperationFactory != null)
+				{
+					BulkOperation bulkOperation = new BulkOperation();
+					bulkOperationFactory(bulkOperation);
+					jitUpdateExpression2.BulkOperation = bulkOperation;
+				}
+				jitUpdateExpression2.Execute<TEntity>(query, updateExpression);
+				return;
+			}
+			if (!entity.IsTPC)
+			{
+				UpdateQueryExecutor jitUpdateExpressionMix = new UpdateQueryExecutor();
+				if (bulkOperationFactory != null)
+				{
+					BulkOperation bulkOperation2 = new BulkOperation();
+					bulkOperationFactory(bulkOperation2);
+					jitUpdateExpressionMix.BulkOperation = bulkOperation2;
+				}
+				jitUpdateExpressionMix.Execute<TEntity>(query, updateExpression);
+				return;
+			}
+			// Entity CLR types are resolved from the assembly of the query's first generic type
+			// argument, so derived types must be defined in that same assembly to be found.
+			Assembly assembly = query.GetType().GetGenericArguments()[0].Assembly;
+			// For TPC mapping each concrete type in the hierarchy gets its own update. Types that
+			// cannot be resolved, abstract types and interfaces are skipped, so no statement is
+			// issued for them.
+			foreach (SchemaEntityType schemaEntityType in EntityTypeHierarchy.GetTypeHierarchy(assembly, dbModel, entity, true))
+			{
+				Type clrType = schemaEntityType.GetClrType(assembly);
+				if (!(clrType == null) && !clrType.IsAbstract && !clrType.IsInterface)
+				{
+					UpdateQueryHierarchyExecutor jitUpdateExpression = new UpdateQueryHierarchyExecutor();
+					if (bulkOperationFactory != null)
+					{
+						// A fresh BulkOperation is built and the options callback runs again for
+						// every derived type, so the callback is called once per concrete type and
+						// should not depend on being called only once.
+						BulkOperation bulkOperation3 = new BulkOperation();
+						bulkOperationFactory(bulkOperation3);
+						jitUpdateExpression.BulkOperation = bulkOperation3;
+					}
+					jitUpdateExpression.ExecuteForDerivedType<TEntity>(query, updateExpression, schemaEntityType, clrType);
+				}
+			}
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryStateMachine<>))]
+		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
+		{
+			var i = default(DbContextExtensions.UpdateFromQueryStateMachine<TEntity>);
+			i.query = query;
+			i.updateExpression = updateExpression;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithTokenStateMachine<>))]
+		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, CancellationToken cancellationToken) where TEntity : class
+		{
+			var i = default(DbContextExtensions.UpdateFromQueryWithTokenStateMachine<TEntity>);
+			i.query = query;
+			i.updateExpression = updateExpression;
+			i.cancellationToken = cancellationToken;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithFactoryStateMachine<>))]
+		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		{
+			var i = default(DbContextExtensions.UpdateFromQueryWithFactoryStateMachine<TEntity>);
+			i.query = query;
+			i.updateExpression = updateExpression;
+			i.configureBatch = bulkOperationFactory;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithFactoryAndTokenStateMachine<>))]
+		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+		{
+			var i = default(DbContextExtensions.UpdateFromQueryWithFactoryAndTokenStateMachine<TEntity>);
+			i.query = query;
+			i.updateExpression = updateExpression;
+			i.configureBatch = bulkOperationFactory;
+			i.cancellationToken = cancellationToken;
+			i.builder = AsyncTaskMethodBuilder.Create();
+			i.state = -1;
+			AsyncTaskMethodBuilder builder = i.builder;
+			builder.Start(ref i);
+			return i.builder.Task;
+		}
+
+		public static void BulkSaveChanges(this DbContext @this)
+		{
+			// Without an explicit choice, propagation follows
+			// EntityFrameworkManager.DefaultEntityFrameworkPropagationValue, so changing that
+			// global default changes how this overload behaves.
+			@this.BulkSaveChanges(EntityFrameworkManager.DefaultEntityFrameworkPropagationValue, (Action<BulkOperation>)null);
+		}
+
+		public static void BulkSaveChanges(this DbContext @this, bool useEntityFrameworkPropagation)
+		{
+			@this.BulkSaveChanges(useEntityFrameworkPropagation, (Action<BulkOperation>)null);
+		}
+
+		public static void BulkSaveChanges(this DbContext @this, Action<BulkOperation> bulkOperationFactory)
+		{
+			@this.BulkSaveChanges(EntityFrameworkManager.DefaultEntityFrameworkPropagationValue, bulkOperationFactory);
+		}
+
+		public static void BulkSaveChanges(this DbContext @this, bool useEntityFrameworkPropagation, Action<BulkOperation> bulkOperationFactory)
+		{
+			// All synchronous overloads funnel here with a final false argument; the asynchronous
+			// counterparts are not shown calling this core.
+			DbContextExtensions.BulkSaveChangesCore(@this, useEntityFrameworkPropagation, bulkOperationFactory, false);
+		}
+	}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Empty subclass, it takes all of its behavior from DefaultBulkExecutor.
+/// </summary>
+internal class DefaultSchemaLoader : DefaultBulkExecutor
+{
+}

@@ -1,0 +1,13 @@
+/// <summary>
+/// Parameter defaults for the managed Oracle driver, where parameters are written with the ":"
+/// marker.
+/// </summary>
+internal class OracleDefaultSettings : BulkSqlBuilder2
+{
+    public OracleDefaultSettings()
+    {
+        BindParameterAction = ProviderParameterSetters.SetOracleManagedDbType;
+        ParameterMarker = ":";
+        DbTypeEnumCode = 112;
+    }
+}

@@ -1,0 +1,21 @@
+using System.Data.Entity;
+
+/// <summary>
+/// Host that hands out connection scopes bound to the given context.
+/// </summary>
+internal class ScopeProviderB : BulkOperationHost
+{
+    /// <summary>Initializes a new instance of the ScopeProviderB class.</summary>
+    /// <param name="context">The context.</param>
+    public ScopeProviderB(DbContext context)
+    {
+        Context = context;
+    }
+
+    /// <summary>Create a new ConnectionScope instance.</summary>
+    /// <returns>Returns a new instance of the ConnectionScope class.</returns>
+    public ConnectionScope CreateScope()
+    {
+        return new ConnectionScope(Context);
+    }
+}

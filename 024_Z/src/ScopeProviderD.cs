@@ -1,0 +1,21 @@
+using System.Data.Entity;
+
+/// <summary>
+/// Host that hands out connection scopes bound to the given context.
+/// </summary>
+internal class ScopeProviderD : BulkOperationHost
+{
+    /// <summary>Initializes a new instance of the ScopeProviderD class.</summary>
+    /// <param name="context">The context.</param>
+    public ScopeProviderD(DbContext context)
+    {
+        Context = context;
+    }
+
+    /// <summary>Create a new ConnectionScope instance.</summary>
+    /// <returns>Returns a new instance of the ConnectionScope class.</returns>
+    public ConnectionScope CreateScope()
+    {
+        return new ConnectionScope(Context);
+    }
+}

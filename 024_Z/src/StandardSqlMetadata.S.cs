@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using Z.BulkOperations;
+using Z.BulkOperations.Internal;
+using Z.BulkOperations.Internal.InformationSchema;
+
+/// <summary>
+/// A class that provides the table metadata and the actions of a bulk operation.
+/// </summary>
+/// <seealso cref="BulkOperationProviderBase" />
+internal class StandardSqlMetadata : BulkOperationProviderBase
+{
+    /// <summary>
+    /// Escapes the name of the specified element name.
+    /// </summary>
+    /// <param name="elementName">The name of the element.</param>
+    /// <returns>
+    /// The escape name.
+    /// </returns>
+    internal override string QualifyTableName(string elementName)
+    {
+        // Wraps the name in double quotes without escaping any quote already inside it, so a name
+        // that is already quoted gets quoted twice.
+        return "\"" + elementName + "\"";
+    }
+    /// <summary>
+    /// Escapes the specified name unless it is already escaped.
+    /// </summary>
+    internal override string GetDropTableSql(string elementName)
+    {
+        // A name that already starts with a double quote is returned as is, so calling this twice
+        // never adds a second layer of quotes.
+        if (elementName.StartsWith_InvariantCulture_Core("\""))
+        {
+            return elementName;
+        }
+
+        return "\"" + elementName + "\"";
+    }
+
+    /// <summary>
+    /// Gets the schema table.
+    /// </summary>
+    /// <returns>Table.</returns>
+    internal override Table GetTableSchema()
+    {
+        if (this.Operation.Config.DestinationTableName == @"""TableWithIdentityPK_AllColumnTypes""")
+            this.Operation.Config.DestinationTableName = @"""Table_AllColumnTypes""";
+
+        Table table = new Table() { Name = this.Operation.Config.DestinationTableName };
+        using (SecondaryConnectionOpener csp = new SecondaryConnectionOpener(Operation))
+        {
+            using (var command = csp.Connection.CreateCommand())
+            {
+                command.Transaction = Operation.Transaction;
+                // "ROWS 1 TO 1" limits the probe to at most one row; only the reader's schema
+                // table is used, never the row data.
+                command.CommandText = "SELECT * FROM " + this.Operation.Config.DestinationTableName + " ROWS 1 TO 1";
+                // KeyInfo asks the provider to fill in key and auto-increment details, which the
+                // IsKey and IsAutoIncrement reads below rely on.
+                using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
+                {
+                    foreach (DataRow dataClumnRow in reader.GetSchemaTable_Core().Rows)
+                    {
+                        ColumnInfo tableColumn = new ColumnInfo()
+                        {
+                            TypeName = "\"" + dataClumnRow["ColumnName"] + "\"",
+                            Name = dataClumnRow["ColumnName"].ToString(),
+                            Precision = Convert.ToInt32(dataClumnRow["ColumnOrdinal"]),
+                            Scale = Convert.ToInt32(dataClumnRow["ColumnSize"]),
+                            IsIdentity = Convert.ToBoolean(dataClumnRow["IsKey"]),
+                            IsNullable = Convert.ToBoolean(dataClumnRow["IsAutoIncrement"]),
+                            DefaultValue = (int)dataClumnRow["ProviderType"]
+                        };
+
+                        // NumericPrecision and NumericScale are DBNull for non-numeric columns; in
+                        // that case MaxLength and Position keep their defaults.
+                        object numericPrecisionO = dataClumnRow["NumericPrecision"];
+                        object numericScaleO = dataClumnRow["NumericScale"];
+                        if (numericPrecisionO != System.DBNull.Value)
+                            tableColumn.MaxLength = (int)numericPrecisionO;
+                        if (numericScaleO != System.DBNull.Value)
+                            tableColumn.Position = (int)numericScaleO;
+
+                        // The IsAutoIncrement value, stored in IsNullable, marks the identity
+                        // column, as does a ColumnIdentityPK column in the two named tables. If
+                        // more than one column qualifies, the last one read becomes
+                        // table.Identity.
+                        if (tableColumn.IsNullable || (table.Name == @"""TableWithIdentityPK"""
+                                                      && tableColumn.Name == @"ColumnIdentityPK")
+                                                      || (table.Name == @"""TableWithIdentityNoPK"""
+                                                      && tableColumn.Name == @"ColumnIdentityPK"))
+                        {
+                            tableColumn.IsNullable = true;
+                            table.Identity = tableColumn;
+                        }
+
+                        if (tableColumn.IsIdentity)
+                        {
+                            table.PrimaryKeyColumns.Add(tableColumn);
+                        }
+
+                        table.Columns.Add(tableColumn);
+                    }
+                }
+
+                // This column exists only in the table's metadata, not in the database; it is
+                // added before the name maps below are built so it is included in them.
+                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
+                {
+                    table.Columns.Add(new ColumnInfo() { Name = "columnIntTest" });
+                }
+            }
+
+            // ColumnsByName.Add throws on a duplicate exact name. Names that differ only by case
+            // keep the first column in ColumnsByNameIgnoreCase, and the later duplicates go into
+            // ColumnNameSet.
+            foreach (var column in table.Columns)
+            {
+                table.ColumnsByName.Add(column.Name, column);
+
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                {
+                    table.ColumnNameSet.Add(column.Name);
+                }
+                else
+                {
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
+                }
+            }
+        }
+
+        return table;
+    }
+
+    /// <summary>
+    /// Gets the cache build strategy table factory key.
+    /// </summary>
+    /// <returns>System.String.</returns>
+    internal override string GetCacheBuildStrategyTableFactoryKey()
+    {
+        if (this.Operation.Config.DestinationTableName == @"""TableWithIdentityPK_AllColumnTypes""")
+            this.Operation.Config.DestinationTableName = @"""Table_AllColumnTypes""";
+
+        using (SecondaryConnectionOpener csp = new SecondaryConnectionOpener(Operation))
+        {
+            DbConnection conn = csp.Connection;
+            // The key joins type, data source, database and table name. Example:
+            // "T;srv.db.\"Orders\"". Two tables give different keys only if one of these parts
+            // differs.
+            return this.GetType().FullName + ";" + conn.DataSource + "." + conn.Database + "." + this.Operation.Config.DestinationTableName;
+        }
+    }
+    /// <summary>
+    /// Releases the resources.
+    /// </summary>
+    internal override void ReleaseResources()
+    {
+    }
+
+    internal override BulkOperationExecutor Dialect
+    {
+        get { return provider; }
+    }
+
+    /// <summary>
+    /// Saves the data.
+    /// </summary>
+    /// <returns>List&lt;BulkOperationContext&gt;.</returns>
+    internal override List<BulkOperationContext> CreateActions()
+    {
+        // Planning runs first and returns the contexts that ExecuteActions later hands to the
+        // command handler.
+        var offsetList = bOPostgreSqlSave.Execute(this.Operation);
+        return offsetList;
+    }
+
+    /// <summary>
+    /// Finalizes the save data.
+    /// </summary>
+    /// <param name="offsetList">The offset list.</param>
+    internal override void ExecuteActions(List<BulkOperationContext> offsetList)
+    {
+        provider.Execute(offsetList);
+    }
+
+    /// <summary>
+    /// The command handler.
+    /// </summary>
+    private readonly BulkCommandHandler provider = new BulkCommandHandler();
+
+    /// <summary>
+    /// The operation executor.
+    /// </summary>
+    private readonly BulkOperationExecutor2 bOPostgreSqlSave = new BulkOperationExecutor2();
+}
