@@ -61,9 +61,7 @@ namespace LORRANIA.Charts
             {
                 // Invoke blocks the calling thread until the handlers have run on the UI thread,
                 // so a worker thread adding points waits for the chart to update.
-                Application.Current.Dispatcher.Invoke(
-                    () => RaiseCollectionChanged(e)
-                );
+                InvokeOnUiThread(() => RaiseCollectionChanged(e));
             }
             // Thrown when application is closing
             catch 
@@ -83,9 +81,7 @@ namespace LORRANIA.Charts
         {
             try
             {
-                Application.Current.Dispatcher.Invoke(
-                    () => RaisePropertyChanged(e)
-                );
+                InvokeOnUiThread(() => RaisePropertyChanged(e));
             }
             catch (Exception)
             {
@@ -97,6 +93,15 @@ namespace LORRANIA.Charts
         private void RaisePropertyChanged(Object param)
         {
             base.OnPropertyChanged((PropertyChangedEventArgs)param);
+        }
+
+        /// <summary>
+        /// A method of its own, so that where WPF can't be loaded at all the failure is thrown
+        /// inside the callers' try blocks and they fall back to the calling thread.
+        /// </summary>
+        private static void InvokeOnUiThread(Action action)
+        {
+            Application.Current.Dispatcher.Invoke(action);
         }
 
         /// <summary>

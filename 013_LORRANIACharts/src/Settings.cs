@@ -18,6 +18,16 @@ namespace LORRANIA.Charts
             if (handler != null) handler(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        /// <summary>
+        /// Stores the value and raises PropertyChanged, only when it differs from the field.
+        /// </summary>
+        protected void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (Equals(value, field)) return;
+            field = value;
+            OnPropertyChanged(propertyName);
+        }
+
         protected Settings()
         {
         }
