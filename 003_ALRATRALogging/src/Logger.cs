@@ -185,7 +185,7 @@ namespace ALRATRA.Logging
                 if (_Logger.IsErrorEnabled)
                 {
                     string msgStatic = string.Format("[{0}] [{1}-{2}:{3}]", DateTime.Now, Path.GetFileName(sourceFilePath), memberName, sourceLineNumber);
-                    _Logger.Info("<EXCEPTION> " + msgStatic + message + Environment.NewLine +
+                    _Logger.Error("<EXCEPTION> " + msgStatic + message + Environment.NewLine +
                                  "[STACK TRACE = " + exception.StackTrace + "]" + Environment.NewLine + "    [MESSAGE = " + exception.Message + "]");
                     Exception ex = exception;
                     // This walks the whole InnerException chain, outermost first, and logs each
@@ -193,7 +193,7 @@ namespace ALRATRA.Logging
                     while (ex.InnerException != null)
                     {
                         ex = ex.InnerException;
-                        _Logger.Info("    <INNER EXCEPTION> [MESSAGE = " + ex.Message + "]" + Environment.NewLine + "    [STACK TRACE = " + ex.StackTrace + "]");
+                        _Logger.Error("    <INNER EXCEPTION> [MESSAGE = " + ex.Message + "]" + Environment.NewLine + "    [STACK TRACE = " + ex.StackTrace + "]");
                     }
 
                     // Loader exceptions are listed only when the outermost exception is a
@@ -206,7 +206,7 @@ namespace ALRATRA.Logging
                             FileLoadException fileLoadException = item as FileLoadException;
                             // FusionLog is added only for FileLoadException. For other types the
                             // null concatenates as an empty string.
-                            _Logger.Info("    <LOADER EXCEPTIONS> " + item.Message + fileLoadException?.FusionLog);
+                            _Logger.Error("    <LOADER EXCEPTIONS> " + item.Message + fileLoadException?.FusionLog);
                         }
                     }
                 }

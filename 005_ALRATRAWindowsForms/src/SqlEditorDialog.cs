@@ -239,7 +239,7 @@ namespace ALRATRA.Windows.Forms
             splitContainer1.Dock = DockStyle.Fill;
             splitContainer1.Location = new Point(0, 0);
             splitContainer1.Name = "splitContainer1";
-            splitContainer1.Orientation = Orientation.Horizontal;
+            splitContainer1.Orientation = System.Windows.Forms.Orientation.Horizontal;
             splitContainer1.Panel1.Controls.Add(textBox_SqlCommand);
             splitContainer1.Panel1.Controls.Add(panel1);
             splitContainer1.Panel2.Controls.Add(tabControl1);

@@ -7,7 +7,10 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
     public class ValueAtom : Atom
     {
         private object _value;
-        public object Value
+        /// <summary>
+        /// Dynamic, so the interpreter's operators bind to the operands' run-time types.
+        /// </summary>
+        public dynamic Value
         {
             get
             {

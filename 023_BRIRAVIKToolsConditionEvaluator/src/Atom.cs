@@ -1,0 +1,9 @@
+namespace BRIRAVIK.Tools.ConditionEvaluator
+{
+    /// <summary>
+    /// An item of the interpreter's queue: a value or an operator.
+    /// </summary>
+    public abstract class Atom
+    {
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace ALRATRA.Logging.Tests
+{
+    public class LoggerTests
+    {
+        public LoggerTests()
+        {
+            Logger.LogFolder = Path.Combine(Path.GetTempPath(), "ALRATRA.Logging.Tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Logger.LogFolder);
+            Logger.ChangeLevel(Logger.ALRATRALevel.Info);
+        }
+
+        private static string ReadLog()
+        {
+            if (!File.Exists(Logger.CurrentLogFileName)) return "";
+            using (var stream = new FileStream(Logger.CurrentLogFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void A_line_logged_reaches_the_days_log_file()
+        {
+            Assert.Equal(0, Logger.LogInfo("first line"));
+
+            Assert.EndsWith(DateTime.Now.ToString("yyyy-MM-dd") + ".log", Logger.CurrentLogFileName);
+            string log = ReadLog();
+            Assert.Contains("<INFO>", log);
+            Assert.Contains("A_line_logged_reaches_the_days_log_file", log);
+            Assert.Contains("first line", log);
+        }
+
+        [Fact]
+        public void A_changed_level_filters_lower_lines_and_keeps_exceptions()
+        {
+            Logger.ChangeLevel(Logger.ALRATRALevel.Warn);
+            Logger.LogInfo("info line");
+            Logger.LogWarn("warn line");
+            Logger.ChangeLevel(Logger.ALRATRALevel.Error);
+            Logger.LogWarn("second warn line");
+            Logger.LogException(new InvalidOperationException("broken", new Exception("inner cause")), "while testing");
+
+            string log = ReadLog();
+            Assert.DoesNotContain("info line", log);
+            Assert.Contains("<WARN>", log);
+            Assert.Contains("warn line", log);
+            Assert.DoesNotContain("second warn line", log);
+            Assert.Contains("<EXCEPTION>", log);
+            Assert.Contains("[MESSAGE = broken]", log);
+            Assert.Contains("<INNER EXCEPTION> [MESSAGE = inner cause]", log);
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using ALRATRA.Logging;
+using Xunit;
+
+namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
+{
+    public class ConditionTests
+    {
+        /// <summary>
+        /// A component as the services hand it in: elements by id, named through a map, wheels as
+        /// sub-components, and a plain property.
+        /// </summary>
+        private class Component : IConditionContext, INotifyPropertyChanged
+        {
+            public Dictionary<string, object> Values = new Dictionary<string, object>();
+            public Dictionary<string, string> Ids = new Dictionary<string, string>();
+            public List<Component> Wheels = new List<Component>();
+            private string _shop;
+
+            public string Shop
+            {
+                get { return _shop; }
+                set { _shop = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Shop))); }
+            }
+
+            public void SetValue(string id, object value)
+            {
+                Values[id] = value;
+                ElementValueChanged?.Invoke(this, new ElementValueChangedEventArgs { ElementID = id });
+            }
+
+            public object GetElementValue(string elementId) => Values.TryGetValue(elementId, out var v) ? v : null;
+            public string GetElementID(string propertyName) => Ids.TryGetValue(propertyName, out var id) ? id : null;
+            public IConditionContext GetSubComponent(string componentType, int position) =>
+                componentType == "Wheel" && position <= Wheels.Count ? Wheels[position - 1] : null;
+            public event EventHandler<ElementValueChangedEventArgs> ElementValueChanged;
+            public event PropertyChangedEventHandler PropertyChanged;
+        }
+
+        private static object Evaluate(string expression) => ConditionParser.Parse(null, expression).Value;
+
+        [Fact]
+        public void Operators_functions_and_conversions_evaluate()
+        {
+            Assert.Equal(true, Evaluate("1 + 2 * 3 == 7 && !false"));
+            Assert.Equal(5, Evaluate("(8 - 3) % 6"));
+            Assert.Equal(2.5, Evaluate("5.0 / 2"));
+            Assert.Equal(true, Evaluate("2 < 2.5 || 1 > 2"));
+            Assert.Equal(true, Evaluate("\"B\" != \"A\" && null == null"));
+            Assert.Equal(10.0, Evaluate("Pow(2, 3) + Abs(-2)"));
+            Assert.Equal("W-12", Evaluate("Format(\"{0}-{1}\", \"W\", 12)"));
+            Assert.Equal(true, Evaluate("Contains(\"A, B, C\", \"B\") && !Contains(\"A, BC\", \"B\")"));
+            Assert.Equal(43, Evaluate("Int32(\"42\") + 1"));
+            Assert.Equal(new DateTime(2020, 3, 4), Evaluate("DateTime(\"2020-03-04\")"));
+        }
+
+        [Fact]
+        public void Element_values_are_read_from_the_context_and_changes_notify()
+        {
+            var component = new Component { Shop = "ABC" };
+            component.Ids["Diameter"] = "E-100";
+            component.Values["E-100"] = 36.6;
+            component.Wheels.Add(new Component());
+            component.Wheels.Add(new Component());
+            component.Wheels[1].Values["Grade"] = "B";
+
+            Condition condition = ConditionParser.Parse(component, "$Diameter >= 36.5 && $Wheel[2].Grade == \"B\" && Shop == \"ABC\"");
+            Assert.Equal(true, condition.Value);
+
+            var changes = new List<string>();
+            condition.RefreshDependancies();
+            condition.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
+            component.SetValue("E-999", 1);
+            Assert.Empty(changes);
+            component.SetValue("E-100", 36.4);
+            Assert.Equal(new[] { "Value" }, changes);
+            Assert.Equal(false, condition.Value);
+
+            component.SetValue("E-100", 37);
+            component.Shop = "XYZ";
+            Assert.Equal(3, changes.Count);
+            Assert.Equal(false, condition.Value);
+        }
+
+        [Fact]
+        public void A_malformed_expression_is_reported()
+        {
+            var error = Assert.Throws<InvalidOperationException>(() => ConditionParser.Parse(null, "1 # 2"));
+            Assert.Equal("Unknown token '#' at position 2.", error.Message);
+
+            Logger.LogFolder = Path.Combine(Path.GetTempPath(), "BRIRAVIK.Tools.ConditionEvaluator.Tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Logger.LogFolder);
+            Logger.ChangeLevel(Logger.ALRATRALevel.Info);
+            Assert.Null(Evaluate("(1 + 2"));
+            Assert.Contains("Condition '(1 + 2' failed", File.ReadAllText(Logger.CurrentLogFileName));
+        }
+    }
+}
