@@ -5,7 +5,7 @@ public class EffortProvider : ProviderBase
     /// </summary>
     private readonly int DeleteStatementLimitParameters = int.MaxValue;
 
-    public bool IsSqlServer => false;
+    public override bool IsSqlServer => false;
 
-    public int MaxParameterCount => DeleteStatementLimitParameters;
+    public override int MaxParameterCount => DeleteStatementLimitParameters;
 }

@@ -4,10 +4,10 @@ public class SqlCeProvider : ProviderBase
 {
     private readonly int DeleteStatementLimitParameters = 2098;
 
-    public bool IsSqlServer => false;
+    public override bool IsSqlServer => false;
 
     /// <summary>
     /// Uses the same 2098 limit as SQL Server.
     /// </summary>
-    public int MaxParameterCount => DeleteStatementLimitParameters;
+    public override int MaxParameterCount => DeleteStatementLimitParameters;
 }

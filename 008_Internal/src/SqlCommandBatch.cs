@@ -138,7 +138,7 @@ public class SqlCommandBatch
                 var sqlCommand = command.Item1;
                 // A command joins the current batch only if all its parameters fit under the
                 // provider limit; otherwise it is skipped or, with StopWhenFull, ends the batch.
-                if (nextCommand.Parameters.Count + sqlCommand.Parameters.Count <= Provider.ParameterLimit)
+                if (nextCommand.Parameters.Count + sqlCommand.Parameters.Count <= Provider.MaxParameterCount)
                 {
                     var sql = sqlCommand.CommandText;
 
@@ -158,7 +158,7 @@ public class SqlCommandBatch
                         // Definition statements must be alone in a batch, so each is run through
                         // EXEC with its text passed as one extra parameter; that needs no own
                         // parameters and room for one more.
-                        if (WrapDefinitionsInExec && sqlCommand.Parameters.Count == 0 && nextCommand.Parameters.Count + 1 <= Provider.ParameterLimit)
+                        if (WrapDefinitionsInExec && sqlCommand.Parameters.Count == 0 && nextCommand.Parameters.Count + 1 <= Provider.MaxParameterCount)
                         {
                             // Solution when begin and end is missing
                             // https://stackoverflow.com/questions/15683094/syntax-for-create-view-must-be-the-only-statement-in-the-batch
@@ -232,7 +232,7 @@ public class SqlCommandBatch
 
                     // The batch is full once the count reaches the limit exactly, so later
                     // commands are not scanned.
-                    if (nextCommand.Parameters.Count == Provider.ParameterLimit) break;
+                    if (nextCommand.Parameters.Count == Provider.MaxParameterCount) break;
                     if (isUnsupportedCommand) break;
                     continue;
                 }
@@ -245,8 +245,8 @@ public class SqlCommandBatch
             if (unionCommandText.Length == 0)
             {
                 if (nextCommand.Parameters.Count > 0) throw new Exception("CommandText is missing for one of your commands.");
-                if (Commands[0].Item1.Parameters.Count > Provider.ParameterLimit)
-                    throw new Exception($"A command is limited to {Provider.ParameterLimit} parameters, one of your command contains {Commands[0].Item1.Parameters.Count} parameters");
+                if (Commands[0].Item1.Parameters.Count > Provider.MaxParameterCount)
+                    throw new Exception($"A command is limited to {Provider.MaxParameterCount} parameters, one of your command contains {Commands[0].Item1.Parameters.Count} parameters");
                 throw new Exception("A general error occured. Please report information to help us to debug this error at: support@vendor.example");
             }
 

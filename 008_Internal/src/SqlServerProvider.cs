@@ -5,12 +5,12 @@ public class SqlServerProvider : ProviderBase
 {
     private readonly int DeleteStatementLimitParameters = 2098;
 
-    public bool IsSqlServer => true;
+    public override bool IsSqlServer => true;
 
     /// <summary>
     /// Limit of 2098 parameters per batched command on this provider.
     /// </summary>
-    public int MaxParameterCount => DeleteStatementLimitParameters;
+    public override int MaxParameterCount => DeleteStatementLimitParameters;
 
     /// <summary>
     /// Copies every setting of the parameter through the non-public CopyTo method, then gives the

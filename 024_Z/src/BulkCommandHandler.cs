@@ -569,7 +569,7 @@ ON @(Model.PrimaryKeyStagingJoin)
         ExecuteUpdateOrMerge(context, command);
     }
 
-    public override void SynchronizeBefore(BulkOperationContext context)
+    public override void PrepareSynchronize(BulkOperationContext context)
     {
         DataTable reference = new DataTable();
         context.LockHandle = reference;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Linq.Expressions;
 using Z.BulkOperations;
-using Z.BulkOperations.Internal.Data.SqlClient;
 
 internal class BulkOperationExecutor
 {

@@ -524,7 +524,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 		}
 	}
 
-	public override void SynchronizeBefore(BulkOperationContext ext)
+	public override void PrepareSynchronize(BulkOperationContext ext)
 	{
 		var table = new DataTable();
 		var dataSource = ext;

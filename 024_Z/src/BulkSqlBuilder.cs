@@ -1,4 +1,5 @@
 using System;
+using System.Data.Linq;
 using System.CodeDom;
 using System.Collections.Generic;
 using System.Data;

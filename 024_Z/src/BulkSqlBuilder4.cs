@@ -1,4 +1,5 @@
 using System;
+using System.Data.Linq;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -423,7 +424,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public string BuildStagingSource(BulkOperationContext context, DbCommand command, string query)
     {
-        if (context.Kind == ActionKind.Values)
+        if (context.Kind == ActionKind.Bulk)
         {
             query = BuildStagingUnionSql(context, command, query);
         }
@@ -708,7 +709,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public void BindParameters(BulkOperationContext context, DbCommand command)
     {
-        if (context.Kind == ActionKind.Values)
+        if (context.Kind == ActionKind.Bulk)
         {
             BindEntityValues(context, command);
             return;

@@ -412,7 +412,7 @@ ORDER BY data_type
         batchWriter.Execute(data);
     }
 
-    internal override string GetTableCacheKey()
+    internal override string GetWorkingTableName()
     {
         return BuildCacheKey(Operation.Config.TableName);
     }

@@ -53,10 +53,10 @@ internal class CommandExecutor : BulkCommandBase
 
     public CommandExecutor()
     {
-        rawSqlProvider = new OracleBulkSettings();
+        Settings = new OracleBulkSettings();
     }
 
-    public override ConnectionHolder CreateWriter(BulkOperationContext context)
+    public override ConnectionHolder CreateExecutionScope(BulkOperationContext context)
     {
         return new FallbackConnectionOpener(context.Operation);
     }

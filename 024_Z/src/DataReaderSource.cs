@@ -58,7 +58,7 @@ internal class DataReaderSource : ListDataSource
 
     public override object GetValue(ColumnDbType accessor)
     {
-        if (accessor.IsSpecial)
+        if (accessor.IsReadOnly)
         {
             if (accessor is DefaultAccessor)
             {

@@ -39,7 +39,7 @@ internal class DataRowSource : GenericDataSource<DataRow>
     /// </summary>
     public override object GetValue(ColumnDbType accessor)
     {
-        if (accessor.IsSpecial)
+        if (accessor.IsReadOnly)
         {
             if (accessor is DefaultAccessor)
             {

@@ -60,7 +60,7 @@ internal class DataTableSource : GenericDataSource<DataRow>
 
     public override object GetValue(ColumnDbType accessor)
     {
-        if (accessor.IsSpecial)
+        if (accessor.IsReadOnly)
         {
             if (accessor is DefaultAccessor)
             {

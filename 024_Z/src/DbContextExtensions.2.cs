@@ -15,50 +15,22 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 public static partial class DbContextExtensions
 	{
 		/// <summary>
-		/// Each asynchronous overload fills a hand-built state machine with its arguments, sets the
-		/// state to -1 (not started) and starts it. The returned task comes from that state
-		/// machine's builder.
+		/// Each asynchronous overload runs its synchronous counterpart on a thread-pool thread. A
+		/// token only keeps the task from starting once it is cancelled.
 		/// </summary>
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeOptionsTokenStateMachine<>))]
-		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
+		public static async Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
 		{
-			var i = default(DbContextExtensions.BulkSynchronizeOptionsTokenStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.Action = bulkOperationFactory;
-			i.CancellationToken = cancellationToken;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkSynchronize(entities, bulkOperationFactory), cancellationToken).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeSimpleStateMachine<>))]
-		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
+		public static async Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
 		{
-			var i = default(DbContextExtensions.BulkSynchronizeSimpleStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkSynchronize(entities)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkSynchronizeOptionsDefaultTokenStateMachine<>))]
-		public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
+		public static async Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
 		{
-			var i = default(DbContextExtensions.BulkSynchronizeOptionsDefaultTokenStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.CancellationToken = cancellationToken;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkSynchronize(entities), cancellationToken).ConfigureAwait(false);
 		}
 
 		public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
@@ -149,60 +121,24 @@ public static partial class DbContextExtensions
 			DbContextExtensions.BulkUpdate<T>(@this, entities, (Action<EntityBulkOperation<T>>)null);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsStateMachine<>))]
-		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
+		public static async Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
 		{
-			var i = default(DbContextExtensions.BulkUpdateOptionsStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.Action = bulkOperationFactory;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkUpdate(entities, bulkOperationFactory)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsDefaultTokenStateMachine<>))]
-		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
+		public static async Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
 		{
-			var i = default(DbContextExtensions.BulkUpdateOptionsDefaultTokenStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.Action = bulkOperationFactory;
-			i.CancellationToken = cancellationToken;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkUpdate(entities, bulkOperationFactory), cancellationToken).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateStateMachine<>))]
-		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
+		public static async Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class
 		{
-			var i = default(DbContextExtensions.BulkUpdateStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkUpdate(entities)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkUpdateOptionsTokenStateMachine<>))]
-		public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
+		public static async Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
 		{
-			var i = default(DbContextExtensions.BulkUpdateOptionsTokenStateMachine<T>);
-			i.Context = @this;
-			i.Entities = entities;
-			i.CancellationToken = cancellationToken;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => @this.BulkUpdate(entities), cancellationToken).ConfigureAwait(false);
 		}
 
 		public static void DeleteFromQuery<TEntity>(this IQueryable<TEntity> query) where TEntity : class
@@ -244,60 +180,24 @@ public static partial class DbContextExtensions
 			executor.Execute<TEntity>(query);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.DeleteFromQueryStateMachine<>))]
-		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query) where TEntity : class
+		public static async Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query) where TEntity : class
 		{
-			var i = default(DbContextExtensions.DeleteFromQueryStateMachine<TEntity>);
-			i.Query = query;
-			i.Builder = AsyncTaskMethodBuilder.Create();
-			i.State = -1;
-			AsyncTaskMethodBuilder builder = i.Builder;
-			builder.Start(ref i);
-			return i.Builder.Task;
+			await Task.Run(() => DeleteFromQueryCore<TEntity>(query, (Action<BulkOperation>)null, CancellationToken.None)).ConfigureAwait(false);
 		}
 
-		/// <summary>
-		/// This overload uses a state machine whose name differs from its delete purpose; the query
-		/// and token are stored in its lowercase fields before it starts.
-		/// </summary>
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkInsertAsyncStateMachine<>))]
-		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, CancellationToken cancellationToken) where TEntity : class
+		public static async Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, CancellationToken cancellationToken) where TEntity : class
 		{
-			var i = default(DbContextExtensions.BulkInsertAsyncStateMachine<TEntity>);
-			i.query = query;
-			i.cancellationToken = cancellationToken;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => DeleteFromQueryCore<TEntity>(query, (Action<BulkOperation>)null, cancellationToken), cancellationToken).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.DeleteFromQueryStateMachine2<>))]
-		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		public static async Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
 		{
-			var i = default(DbContextExtensions.DeleteFromQueryStateMachine2<TEntity>);
-			i.query = query;
-			i.configureBatch = bulkOperationFactory;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => DeleteFromQueryCore<TEntity>(query, bulkOperationFactory, CancellationToken.None)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.BulkOperationAsyncStateMachine<>))]
-		public static Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+		public static async Task DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
 		{
-			var i = default(DbContextExtensions.BulkOperationAsyncStateMachine<TEntity>);
-			i.query = query;
-			i.configureBatch = bulkOperationFactory;
-			i.cancellationToken = cancellationToken;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => DeleteFromQueryCore<TEntity>(query, bulkOperationFactory, cancellationToken), cancellationToken).ConfigureAwait(false);
 		}
 
 		public static void UpdateFromQuery<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
@@ -364,60 +264,24 @@ public static partial class DbContextExtensions
 			}
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryStateMachine<>))]
-		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
+		public static async Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
 		{
-			var i = default(DbContextExtensions.UpdateFromQueryStateMachine<TEntity>);
-			i.query = query;
-			i.updateExpression = updateExpression;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => query.UpdateFromQuery(updateExpression, (Action<BulkOperation>)null)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithTokenStateMachine<>))]
-		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, CancellationToken cancellationToken) where TEntity : class
+		public static async Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, CancellationToken cancellationToken) where TEntity : class
 		{
-			var i = default(DbContextExtensions.UpdateFromQueryWithTokenStateMachine<TEntity>);
-			i.query = query;
-			i.updateExpression = updateExpression;
-			i.cancellationToken = cancellationToken;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => query.UpdateFromQuery(updateExpression, (Action<BulkOperation>)null), cancellationToken).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithFactoryStateMachine<>))]
-		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class
+		public static async Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class
 		{
-			var i = default(DbContextExtensions.UpdateFromQueryWithFactoryStateMachine<TEntity>);
-			i.query = query;
-			i.updateExpression = updateExpression;
-			i.configureBatch = bulkOperationFactory;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => query.UpdateFromQuery(updateExpression, bulkOperationFactory)).ConfigureAwait(false);
 		}
 
-		[AsyncStateMachine(typeof(DbContextExtensions.UpdateFromQueryWithFactoryAndTokenStateMachine<>))]
-		public static Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+		public static async Task UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
 		{
-			var i = default(DbContextExtensions.UpdateFromQueryWithFactoryAndTokenStateMachine<TEntity>);
-			i.query = query;
-			i.updateExpression = updateExpression;
-			i.configureBatch = bulkOperationFactory;
-			i.cancellationToken = cancellationToken;
-			i.builder = AsyncTaskMethodBuilder.Create();
-			i.state = -1;
-			AsyncTaskMethodBuilder builder = i.builder;
-			builder.Start(ref i);
-			return i.builder.Task;
+			await Task.Run(() => query.UpdateFromQuery(updateExpression, bulkOperationFactory), cancellationToken).ConfigureAwait(false);
 		}
 
 		public static void BulkSaveChanges(this DbContext @this)

@@ -105,7 +105,7 @@ internal class ListDataSource : EntityBatch, IDisposable
     /// </summary>
     public virtual object GetValue(ColumnDbType accessor)
     {
-        if (accessor.IsSpecial)
+        if (accessor.IsReadOnly)
         {
             if (accessor is DefaultAccessor)
             {
@@ -122,7 +122,7 @@ internal class ListDataSource : EntityBatch, IDisposable
         // Truncation applies only when MaxLength is positive, and it converts the value to a
         // string. For example, "abcdef" with MaxLength 3 becomes "abc". Null and DBNull pass
         // through unchanged.
-        if (accessor.TruncateValue)
+        if (accessor.TrimString)
         {
             var value = accessor.GetValue(CurrentItem);
             if (value == null || value == DBNull.Value)
@@ -141,7 +141,7 @@ internal class ListDataSource : EntityBatch, IDisposable
 
     public virtual Type GetValueType(ColumnDbType accessor)
     {
-        if (accessor.IsSpecial)
+        if (accessor.IsReadOnly)
         {
             if (accessor is DefaultAccessor)
             {

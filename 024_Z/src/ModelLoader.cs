@@ -835,14 +835,14 @@ internal class ModelLoader
     public static DbModel ParseModel(XDocument xmlDoc)
     {
         DbModel model = new DbModel();
-        var modelXML = xmlDoc.Root.Google_SupportForTypedExpressionsWithNamespaceAxis();
+        var modelXML = xmlDoc.Root.StripNamespaces();
         var conceptualModelStr = modelXML.Element("Runtime").Element("ConceptualModels").Elements().ElementAt(0).ToString();
         var storageModelStr = modelXML.Element("Runtime").Element("StorageModels").Elements().ElementAt(0).ToString();
         var storageMappingStr = modelXML.Element("Runtime").Element("Mappings").Elements().ElementAt(0).ToString();
 
-        model.ConceptualModel = conceptualModelStr.ParseXML<Schema>();
-        model.StoreModel = storageModelStr.ParseXML<Schema>();
-        model.MappingModel = storageMappingStr.ParseXML<SchemaMapping>();
+        model.ConceptualModel = conceptualModelStr.DeserializeXml<Schema>();
+        model.StoreModel = storageModelStr.DeserializeXml<Schema>();
+        model.MappingModel = storageMappingStr.DeserializeXml<SchemaMapping>();
 
         // Only the first container of each kind is used in single-document parsing, unlike the
         // multi-model path.
@@ -905,17 +905,17 @@ internal class ModelLoader
                 xmlCSSM.Root.Add(XDocument.Parse(xml.Trim()).Root.Elements());
         }
 
-        var modelCSDL = xmlCSDL.Root.Google_SupportForTypedExpressionsWithNamespaceAxis();
-        var modelSSDL = xmlSSDL.Root.Google_SupportForTypedExpressionsWithNamespaceAxis();
-        var modelCSSM = xmlCSSM.Root.Google_SupportForTypedExpressionsWithNamespaceAxis();
+        var modelCSDL = xmlCSDL.Root.StripNamespaces();
+        var modelSSDL = xmlSSDL.Root.StripNamespaces();
+        var modelCSSM = xmlCSSM.Root.StripNamespaces();
 
         var conceptualModelNew = modelCSDL.ToString();
         var storageModelNew = modelSSDL.ToString();
         var storageMappingNew = modelCSSM.ToString();
 
-        model.ConceptualModel = conceptualModelNew.ParseXML<Schema>();
-        model.StoreModel = storageModelNew.ParseXML<Schema>();
-        model.MappingModel = storageMappingNew.ParseXML<SchemaMapping>();
+        model.ConceptualModel = conceptualModelNew.DeserializeXml<Schema>();
+        model.StoreModel = storageModelNew.DeserializeXml<Schema>();
+        model.MappingModel = storageMappingNew.DeserializeXml<SchemaMapping>();
 
         model.ConceptualModel.EntityContainer = model.ConceptualModel.EntityContainers[0];
         model.StoreModel.EntityContainer = model.StoreModel.EntityContainers[0];
@@ -959,24 +959,24 @@ internal class ModelLoader
         }
         catch
         {
-            CSDL.AssociationsByName = CSDL.Associations.IndexByUnique(e => e.Name, "Index_Associations_Name");
-            CSDL.ComplexTypesByName = CSDL.ComplexTypes.IndexByUnique(e => e.Name, "Index_ComplexTypes_Name");
+            CSDL.AssociationsByName = CSDL.Associations.ToDictionaryUnique(e => e.Name, "Index_Associations_Name");
+            CSDL.ComplexTypesByName = CSDL.ComplexTypes.ToDictionaryUnique(e => e.Name, "Index_ComplexTypes_Name");
 
-            CSDL.EnumTypesByName = CSDL.EnumTypes.IndexByUnique(e => e.Name, "Index_EnumTypes_Name");
-            CSDL.EntityTypesByName = CSDL.EntityTypes.IndexByUnique(e => e.Name, "Index_EntityTypes_Name");
-            CSDL.EntityContainer.AssociationSetsByName = CSDL.EntityContainer.AssociationSets.IndexByUnique(e => e.Name, "Index_AssociationSets_Name");
-            CSDL.EntityContainer.AssociationTypesByName = CSDL.EntityContainer.AssociationSets.IndexByUnique(e => e.AssociationName, "Index_AssociationSets_AssociationName");
-            CSDL.EntityContainer.EntitySetsByName = CSDL.EntityContainer.EntitySets.IndexByUnique(e => e.Name, "Index_EntitySets_Name");
+            CSDL.EnumTypesByName = CSDL.EnumTypes.ToDictionaryUnique(e => e.Name, "Index_EnumTypes_Name");
+            CSDL.EntityTypesByName = CSDL.EntityTypes.ToDictionaryUnique(e => e.Name, "Index_EntityTypes_Name");
+            CSDL.EntityContainer.AssociationSetsByName = CSDL.EntityContainer.AssociationSets.ToDictionaryUnique(e => e.Name, "Index_AssociationSets_Name");
+            CSDL.EntityContainer.AssociationTypesByName = CSDL.EntityContainer.AssociationSets.ToDictionaryUnique(e => e.AssociationName, "Index_AssociationSets_AssociationName");
+            CSDL.EntityContainer.EntitySetsByName = CSDL.EntityContainer.EntitySets.ToDictionaryUnique(e => e.Name, "Index_EntitySets_Name");
 
             CSDL.ComplexTypes.ForEach(t =>
             {
-                t.PropertiesByName = t.Properties.IndexByUnique(e => e.Name, "ComplexTypes_Index_Properties_Name");
-                t.NavigationPropertiesByName = t.NavigationProperties.IndexByUnique(e => e.Name, "ComplexTypes_Index_NavigationProperties_Name");
+                t.PropertiesByName = t.Properties.ToDictionaryUnique(e => e.Name, "ComplexTypes_Index_Properties_Name");
+                t.NavigationPropertiesByName = t.NavigationProperties.ToDictionaryUnique(e => e.Name, "ComplexTypes_Index_NavigationProperties_Name");
             });
             CSDL.EntityTypes.ForEach(t =>
             {
-                t.PropertiesByName = t.Properties.IndexByUnique(e => e.Name, "EntityTypes_Index_Properties_Name");
-                t.NavigationPropertiesByName = t.NavigationProperties.IndexByUnique(e => e.Name, "EntityTypes_Index_NavigationProperties_Name");
+                t.PropertiesByName = t.Properties.ToDictionaryUnique(e => e.Name, "EntityTypes_Index_Properties_Name");
+                t.NavigationPropertiesByName = t.NavigationProperties.ToDictionaryUnique(e => e.Name, "EntityTypes_Index_NavigationProperties_Name");
             });
         }
     }

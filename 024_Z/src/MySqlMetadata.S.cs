@@ -88,7 +88,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// Gets the cache build strategy table factory key.
     /// </summary>
     /// <returns>System.String.</returns>
-    internal override string GetCacheBuildStrategyTableFactoryKey()
+    internal override string GetWorkingTableName()
     {
         using (ConnectionStringOpener csp = new ConnectionStringOpener(Operation))
         {
@@ -102,7 +102,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <summary>
     /// The executor of the commands.
     /// </summary>
-    internal override BulkOperationExecutor Writer
+    internal override BulkOperationExecutor Dialect
     {
         get { return provider; }
     }
@@ -111,7 +111,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// Saves the data.
     /// </summary>
     /// <returns>List&lt;BulkOperationContext&gt;.</returns>
-    internal override List<BulkOperationContext> ReadRecords()
+    internal override List<BulkOperationContext> CreateActions()
     {
         var offsetList = bOPostgreSqlSave.Execute(this.Operation);
         return offsetList;
@@ -121,7 +121,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// Finalizes the save data.
     /// </summary>
     /// <param name="offsetList">The offset list.</param>
-    internal override void WriteRecords(List<BulkOperationContext> offsetList)
+    internal override void ExecuteActions(List<BulkOperationContext> offsetList)
     {
         provider.Execute(offsetList);
     }

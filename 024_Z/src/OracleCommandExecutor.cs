@@ -7,7 +7,7 @@ using Z.BulkOperations.Internal;
 /// </summary>
 internal class OracleCommandExecutor : BulkCommandBase
 {
-    public override int ExecuteBatchNonQuery(DbCommand dbCommand, BulkOperation bulkOperation, int numberOfRetries = 0)
+    public override int ExecuteBatch(DbCommand dbCommand, BulkOperation bulkOperation, int numberOfRetries = 0)
     {
         var entityCount = bulkOperation.Config.EntityCount;
         // With zero entities ArrayBindCount keeps its current value and the command runs as a
@@ -52,13 +52,13 @@ internal class OracleCommandExecutor : BulkCommandBase
 
     public OracleCommandExecutor()
     {
-        _sqlQueryGenerator = new OracleDefaultSettings();
+        Settings = new OracleDefaultSettings();
     }
 
     /// <summary>
     /// Connections for this executor always come from TypedConnectionOpener.
     /// </summary>
-    public override ConnectionHolder CreateHelper(BulkOperationContext contextObject)
+    public override ConnectionHolder CreateExecutionScope(BulkOperationContext contextObject)
     {
         return new TypedConnectionOpener(contextObject.Operation);
     }

@@ -365,7 +365,7 @@ where o.object_name = :tableName
     {
     }
 
-    internal override System.String GetCacheKey()
+    internal override System.String GetWorkingTableName()
     {
         return GetCacheKey(Operation.Config.DestinationTableName);
     }

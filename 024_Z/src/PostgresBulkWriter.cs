@@ -598,7 +598,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         }
     }
 
-    public override void ExecuteBatchDelete(BulkOperationContext context)
+    public override void ExecuteDeleteFromQuery(BulkOperationContext context)
     {
         using (System.Data.Common.DbCommand command = context.Metadata.Connection.CreateCommand())
         {
@@ -680,7 +680,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         }
     }
 
-    public override void ExecuteBinaryCopy(BulkOperationContext context)
+    public override void ExecuteQueryStep(BulkOperationContext context)
     {
         ExecuteBinaryCopyDefault(context);
     }

@@ -202,7 +202,7 @@ internal class ProcessorBase : BulkOperationProviderBase
         Inserter.Execute(datas);
     }
 
-    internal override string GetCacheKey()
+    internal override string GetWorkingTableName()
     {
         return BuildCacheKey(Operation.Config.SourceTable);
     }

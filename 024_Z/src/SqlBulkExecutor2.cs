@@ -763,7 +763,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     /// With audit on and separate output, the rows that will be removed are first read once for the
     /// audit. After that the delete runs in TOP-limited passes until none are left.
     /// </summary>
-    public override void ExecuteSynchronizeDelete(BulkOperationContext context)
+    public override void SynchronizeAfter(BulkOperationContext context)
     {
         if (context.Operation.CollectAudit && context.Operation.Config.UseSeparateOutput)
         {
@@ -876,7 +876,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
         }
     }
 
-    public override void ExecuteInsert(BulkOperationContext context)
+    public override void ExecuteQueryStep(BulkOperationContext context)
     {
         InsertRows(context);
     }

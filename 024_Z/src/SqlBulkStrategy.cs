@@ -499,7 +499,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
         return true;
     }
 
-    public override void InsertStagingRows(BulkOperationContext context)
+    public override void ExecuteQueryStep(BulkOperationContext context)
     {
         InsertRowsNow(context);
     }
@@ -526,7 +526,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
         }
     }
 
-    public override void ExecuteBulkSynchronize(BulkOperationContext context)
+    public override void PrepareSynchronize(BulkOperationContext context)
     {
         throw new Exception("BulkSynchronize is not yet supported for Oracle.");
     }

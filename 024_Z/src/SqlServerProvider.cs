@@ -213,7 +213,7 @@ internal class SqlServerProvider : BulkOperationProviderBase
         _writer.Execute(contexts);
     }
 
-    internal override string GetCacheKey()
+    internal override string GetWorkingTableName()
     {
         using (var cnn = new ConfiguredConnectionOpener(Operation))
         {

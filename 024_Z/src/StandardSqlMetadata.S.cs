@@ -139,7 +139,7 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
     /// Gets the cache build strategy table factory key.
     /// </summary>
     /// <returns>System.String.</returns>
-    internal override string GetCacheBuildStrategyTableFactoryKey()
+    internal override string GetWorkingTableName()
     {
         if (this.Operation.Config.DestinationTableName == @"""TableWithIdentityPK_AllColumnTypes""")
             this.Operation.Config.DestinationTableName = @"""Table_AllColumnTypes""";

@@ -69,7 +69,7 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
     /// table name. The same table reached through another server, database or loader gets its own
     /// cache entry.
     /// </summary>
-    internal override string GetKeyBulkTable(string tableName)
+    internal override string GetInformationSchemaKey(string tableName)
     {
         using (var dbProviderContext = new FallbackConnectionOpener(Operation))
         {
@@ -137,7 +137,7 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
                 }
             }
 
-            var keyTable = GetKeyBulkTable(tableRef.Name);
+            var keyTable = GetInformationSchemaKey(tableRef.Name);
             // AddOrUpdate replaces any older cached schema for the same key with the newly loaded
             // one.
             InformationSchemaManager.DbInformationSchemaList.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
@@ -347,7 +347,7 @@ end;
     /// </summary>
     private bool IsRelevantTableName(string tableName)
     {
-        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetKeyBulkTable(tableName));
+        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetInformationSchemaKey(tableName));
     }
 
     #endregion

@@ -56,7 +56,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
     /// The cache key combines the loader type, the data source, the database and the normalized
     /// table name, so different servers or loaders never share an entry.
     /// </summary>
-    internal override string GetKeyBulkTable(string tableName)
+    internal override string GetCacheKey(string tableName)
     {
         using (var dbProviderContext = new TypedConnectionOpener(Operation))
         {
@@ -121,7 +121,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
                 }
             }
 
-            var keyTable = GetKeyBulkTable(tableRef.Name);
+            var keyTable = GetCacheKey(tableRef.Name);
             // The new schema replaces any cached schema stored under the same key.
             InformationSchemaManager.DbInformationSchemaList.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
         }
@@ -371,7 +371,7 @@ where o.object_name = :tableName
     /// </summary>
     private bool IsRelevantTableName(string tableName)
     {
-        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetKeyBulkTable(tableName));
+        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetCacheKey(tableName));
     }
 
     #endregion

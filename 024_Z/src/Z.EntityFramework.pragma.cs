@@ -1,6 +1,7 @@
 using System.Data;
 using System.Linq;
 using System.Text;
+using Z.BulkOperations;
 using Z.BulkOperations.Internal;
 
 internal class SqlServerSchemaProvider : BulkOperationProviderBase
@@ -835,7 +836,7 @@ ORDER BY DestinationName ,
             RowWriter.Execute(contexts);
         }
     }
-    internal override string GetCacheKey()
+    internal override string GetWorkingTableName()
     {
         return BuildCacheKey(Operation.Config.DestinationTableName);
     }

@@ -216,7 +216,7 @@ internal class BulkCommandBuilder {
     public string ResolveStagingSource(BulkOperationContext context, DbCommand command, string sql) {
         // Parameter mode inlines each row as parameters; any other kind reads an index range of
         // the temporary table.
-        return context.Kind == ActionKind.Parameters ? BuildMultiRowSource(context, command, sql) : BuildIndexRangeSource(context, command, sql);
+        return context.Kind == ActionKind.Bulk ? BuildMultiRowSource(context, command, sql) : BuildIndexRangeSource(context, command, sql);
     }
 
     public virtual string BuildMultiRowSource(BulkOperationContext context, DbCommand command, string sql) {
@@ -355,7 +355,7 @@ internal class BulkCommandBuilder {
     }
 
     public void BindParameters(BulkOperationContext context, DbCommand command) {
-        if (context.Kind == ActionKind.Parameters) {
+        if (context.Kind == ActionKind.Bulk) {
             BindRowParameters(context, command);
             return;
         }

@@ -390,7 +390,7 @@ end;
         WriteStep.Execute(mappings);
     }
 
-    internal override string GetInformationSchemaKey()
+    internal override string GetWorkingTableName()
     {
         return GetInformationSchemaKey(Operation.Config.DestinationTableName);
     }

@@ -119,7 +119,7 @@ namespace Z.BulkOperations {
                 return true;
 
             if (Config.gmg is DataRowSource)
-                return !Config.gmg.hpp;
+                return !Config.gmg.IsStreaming;
 
             return false;
         }
@@ -166,7 +166,7 @@ namespace Z.BulkOperations {
             try {
                 foreach (var item in Config.gnc) {
                     var expr = ExpressionHelper2.zq(item.glc.SourceLambda);
-                    item.glo = Config.gmg.__n8b9794607bbcacfe485db95b(expr);
+                    item.glo = Config.gmg.CreateAccessor(expr);
                 }
 
                 isValid = true;
@@ -220,9 +220,9 @@ namespace Z.BulkOperations {
 
                     if (validColumnNames.Count == 0) {
                         if (item.glm)
-                            item.glo = Config.gmg.__n8b9794607bbcacfe485db95b(column);
+                            item.glo = Config.gmg.CreateAccessor(column);
                         else
-                            item.glo = Config.gmg.__n8b9794607bbcacfe485db95b("(?i:)" + column);
+                            item.glo = Config.gmg.CreateAccessor("(?i:)" + column);
 
                         continue;
                     }
@@ -232,7 +232,7 @@ namespace Z.BulkOperations {
                             if (insensitiveAmbigeousNames.Contains(column))
                                 throw new Exception("Duplicate Name");
 
-                            item.glo = Config.gmg.__n8b9794607bbcacfe485db95b(column);
+                            item.glo = Config.gmg.CreateAccessor(column);
                         }
                         else
                             throw new Exception("Column not found");
@@ -242,7 +242,7 @@ namespace Z.BulkOperations {
                             if (ambiguousSourceNames.Contains(column))
                                 throw new Exception("Duplicate Name");
 
-                            item.glo = Config.gmg.__n8b9794607bbcacfe485db95b(sourceNames[column]);
+                            item.glo = Config.gmg.CreateAccessor(sourceNames[column]);
                         }
                         else
                             throw new Exception("Column not found.");
@@ -650,16 +650,16 @@ namespace Z.BulkOperations {
                         case SqlDbType.Char:
                         case SqlDbType.VarChar:
                         {
-                            item.glo.hpw = true;
-                            item.glo.hpx = item.glf.Scale;
+                            item.glo.TrimString = true;
+                            item.glo.MaxLength = item.glf.Scale;
                             break;
                             
                         }
                         case SqlDbType.NChar:
                         case SqlDbType.NVarChar:
                         {
-                            item.glo.hpw = true;
-                            item.glo.hpx = item.glf.Scale / 2;
+                            item.glo.TrimString = true;
+                            item.glo.MaxLength = item.glf.Scale / 2;
                             break;
                         }
                     }
@@ -695,7 +695,7 @@ namespace Z.BulkOperations {
                     if (hmz != null && hmz.ContainsKey(columnName))
                         columnName = hmz[columnName];
 
-                    var expr = Config.gmg.__n8b9794607bbcacfe485db95b(item);
+                    var expr = Config.gmg.CreateAccessor(item);
                     var column = ResolveColumn(columnName, Config.gno, AllowFallback, false);
 
                     var found = false;

@@ -486,7 +486,7 @@ namespace Z.BulkOperations
             {
                 Executor = new SqlServerSchemaProvider
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -494,7 +494,7 @@ namespace Z.BulkOperations
             {
                 Executor = new SqlServerProvider
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -502,7 +502,7 @@ namespace Z.BulkOperations
             {
                 Executor = new BulkSettingsBase
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -510,7 +510,7 @@ namespace Z.BulkOperations
             {
                 Executor = new MySqlMetadata
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -518,7 +518,7 @@ namespace Z.BulkOperations
             {
                 Executor = new ProcessorBase
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -526,7 +526,7 @@ namespace Z.BulkOperations
             {
                 Executor = new SQLiteMicrosoftProvider
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -534,7 +534,7 @@ namespace Z.BulkOperations
             {
                 Executor = new SqlBulkContext
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -542,7 +542,7 @@ namespace Z.BulkOperations
             {
                 Executor = new SqlBulkContextAlt
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -552,7 +552,7 @@ namespace Z.BulkOperations
                 // this executor type.
                 Executor = new BulkSettingsDefault
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -560,7 +560,7 @@ namespace Z.BulkOperations
             {
                 Executor = new BulkSettingsSecondary
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -568,7 +568,7 @@ namespace Z.BulkOperations
             {
                 Executor = new BulkSettingsDefault
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -576,7 +576,7 @@ namespace Z.BulkOperations
             {
                 Executor = new BulkTableProvider
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -584,7 +584,7 @@ namespace Z.BulkOperations
             {
                 Executor = new PostgresSchemaReader
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -592,7 +592,7 @@ namespace Z.BulkOperations
             {
                 Executor = new StandardSqlMetadata
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -605,14 +605,14 @@ namespace Z.BulkOperations
                 {
                     Executor = new OracleSchemaReader
                     {
-                        BulkOperation = this
+                        Operation = this
                     };
                 }
                 else
                 {
                     Executor = new OracleSchemaLoader
                     {
-                        BulkOperation = this
+                        Operation = this
                     };
                 }
                 flag = true;
@@ -621,7 +621,7 @@ namespace Z.BulkOperations
             {
                 Executor = new TableSchemaLoaderAlt
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }
@@ -631,14 +631,14 @@ namespace Z.BulkOperations
                 {
                     Executor = new TableSchemaLoader
                     {
-                        BulkOperation = this
+                        Operation = this
                     };
                 }
                 else
                 {
                     Executor = new TableSchemaLoader2
                     {
-                        BulkOperation = this
+                        Operation = this
                     };
                 }
                 flag = true;
@@ -647,7 +647,7 @@ namespace Z.BulkOperations
             {
                 Executor = new EffortProvider
                 {
-                    BulkOperation = this
+                    Operation = this
                 };
                 flag = true;
             }

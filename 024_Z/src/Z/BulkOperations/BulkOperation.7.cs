@@ -1,4 +1,5 @@
 using System;
+using System.Data.Linq;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;

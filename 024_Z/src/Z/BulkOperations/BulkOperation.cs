@@ -25,9 +25,9 @@ namespace Z.BulkOperations
         private CancellationToken OperationCancellationToken;
 
         /// <summary>Gets or sets the audit entries.</summary>
-        internal List<AuditEntry> AuditEntries;
+        internal List<AuditEntry> _auditEntries;
 
-        internal AuditModeType AuditMode;
+        internal AuditModeType _auditMode;
 
         internal bool CollectAudit;
 
@@ -91,7 +91,7 @@ namespace Z.BulkOperations
 
         internal List<BasicColumnMapping> ColumnMappings2;
 
-        internal IEnumerable<MappedEntity> MappedItems;
+        internal IEnumerable<ColumnMapping> MappedItems;
 
         internal IEnumerable<object> DataItems;
 
@@ -165,7 +165,6 @@ namespace Z.BulkOperations
 
         public int _StreamSize;
 
-        private Type EntityType;
 
         public object _postConfiguration;
 
@@ -254,7 +253,6 @@ namespace Z.BulkOperations
         internal InternalTransactionType TransactionMode;
 
         /// <summary>The transaction instance</summary>
-        internal DbTransaction Transaction;
 
         internal int ExecutionCount;
 

@@ -145,7 +145,7 @@ namespace Z.BulkOperations
 
                          }
 
-                         var queryParameterBatch = new BulkOperationContext { gen = ActionKind.Parameterized, ChildContexts = queryList, ColumnIndex = this.Operation.Config.gmg, BatchSize = bestLineCount };
+                         var queryParameterBatch = new BulkOperationContext { Kind = ActionKind.Grouped, ChildContexts = queryList, ColumnIndex = this.Operation.Config.gmg, BatchSize = bestLineCount };
 
                          // Assigned anew rather than appended, so with several groups only the
                          // last group's parameterized wrapper survives before the batch contexts
@@ -161,7 +161,7 @@ namespace Z.BulkOperations
                          continue;
                     }
 
-                    var query = new BulkOperationContext { gen = ActionKind.Batch, ChildContexts = queryList };
+                    var query = new BulkOperationContext { Kind = ActionKind.Parallel, ChildContexts = queryList };
                     OutputQueryList.Add(query);
                }
 
@@ -177,7 +177,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                }
 
                return queryList;
@@ -227,7 +227,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -252,15 +252,15 @@ namespace Z.BulkOperations
                     // emitted for it.
                     if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.CreateTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.BulkCopyTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.TemporaryTableStatement, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                     // Persisting tables skip the drop so the staging data stays available after
                     // the operation.
                     if (!this.Operation.TemporaryTablePersist)
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.DropTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                }
 
@@ -340,7 +340,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Inline, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                }
 
                return queryList;
@@ -354,7 +354,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -374,13 +374,13 @@ namespace Z.BulkOperations
 
                     if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.CreateTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.BulkCopyTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.TemporaryTableStatement, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.DropTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                }
 
@@ -419,7 +419,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -439,13 +439,13 @@ namespace Z.BulkOperations
 
                     if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.CreateTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.BulkCopyTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.TemporaryTableStatement, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.DropTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                }
 
@@ -524,7 +524,7 @@ namespace Z.BulkOperations
                               //-------------------------
                               // split into multiple queries
 
-                              while (itemList.hpr < itemList.Count - 1)
+                              while (itemList.Position < itemList.Count - 1)
                               {
                                    secondPartListInList.Add(new List<EntityBatch> { itemList.__n5aa1a393b2c00210e8d853e8(bestLineCount) });
                               }
@@ -554,19 +554,19 @@ namespace Z.BulkOperations
                     {
                          case ProviderType.MySql:
                          case ProviderType.MySqlDevArt:
-                              queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
                               break;
                          default:
                               if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
                               {
-                                   queryList.Add(new BulkOperationContext { gen = ActionKind.CreateTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                                   queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                               }
-                              queryList.Add(new BulkOperationContext { gen = ActionKind.BulkCopyTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                              queryList.Add(new BulkOperationContext { gen = ActionKind.TemporaryTableStatement, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
 
                               if (!this.Operation.TemporaryTablePersist)
                               {
-                                   queryList.Add(new BulkOperationContext { gen = ActionKind.DropTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                                   queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
                               }
                               break;
                     }
@@ -665,7 +665,7 @@ namespace Z.BulkOperations
                               //-------------------------
                               // split into multiple queries
 
-                              while (itemList.hpr < itemList.Count - 1)
+                              while (itemList.Position < itemList.Count - 1)
                               {
                                    x.Add(itemList.__n5aa1a393b2c00210e8d853e8(bestLineCount));
                               }
@@ -687,7 +687,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                }
 
                return queryList;
@@ -730,7 +730,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.Statement, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -750,13 +750,13 @@ namespace Z.BulkOperations
 
                     if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.CreateTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.BulkCopyTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { gen = ActionKind.TemporaryTableStatement, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
-                         queryList.Add(new BulkOperationContext { gen = ActionKind.DropTemporaryTable, Operation = this.Operation, BaseTableName = temporaryTableName });
+                         queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                }
 

@@ -22,7 +22,7 @@ namespace Z.BulkOperations
         /// ZZZ_Index of each operation that succeeded, and every index in that range that is absent
         /// there is reported as failed.
         /// </summary>
-        internal DbBulkOperationConcurrencyException(DataTable dataTable, DataSource2 source, int firstOperationIndex, int lastOperationIndex) 
+        internal DbBulkOperationConcurrencyException(DataTable dataTable, EntityBatch source, int firstOperationIndex, int lastOperationIndex) 
             : base("A concurrency exception has occured. Entities may have been modified or deleted since entities were loaded.")
         {
             // When source.Count is -1, the scan is skipped, so Entries and InnerError stay null.
@@ -50,7 +50,7 @@ namespace Z.BulkOperations
 
                 // The failed indexes are mapped back to the caller's items, keeping the order of
                 // the range.
-                List<object> dataRows = configEFE5.Select<int, object>(source.GetItem).ToList();
+                List<object> dataRows = configEFE5.Select<int, object>(source.GetItemAt).ToList();
 
                 // The first item decides the shape of the whole list, so all items are expected to
                 // share one type.
