@@ -652,9 +652,9 @@ namespace NorraZo
 
                 // Prepare mail message
                 var mail = new MailMessage();
-                var smtp = new SmtpClient("smtp.office365.com", 587)
+                var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
                 {
-                    EnableSsl = true,
+                    EnableSsl = UpdateSettings.SmtpEnableSsl,
                     Credentials = new NetworkCredential("techsupport@helpdesk.example", "<SMTP_PASSWORD>")
                 };
                 mail.From = new MailAddress("techsupport@helpdesk.example");
@@ -801,13 +801,13 @@ namespace NorraZo
 
                 // Prepare mail message
                 var mail = new MailMessage();
-                var smtp = new SmtpClient("smtp.office365.com", 587)
+                var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
                 {
                     UseDefaultCredentials = false,
-                    Port = 587,
-                    Host = "smtp.office365.com",
+                    Port = UpdateSettings.SmtpPort,
+                    Host = UpdateSettings.SmtpServer,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
-                    EnableSsl = true,
+                    EnableSsl = UpdateSettings.SmtpEnableSsl,
                     Credentials = new NetworkCredential("techsupport@helpdesk.example", "<SMTP_PASSWORD>")
                 };
                 smtp.Credentials = new NetworkCredential("techsupport@helpdesk.example", "<SMTP_PASSWORD>");

@@ -150,6 +150,14 @@ namespace NorraZo
         public const string NotificationAlratraFromServer = "smtp.office365.com";
         public const int NotificationAlratraFromPort = 587;
 
+        /// <summary>
+        /// The mail host of support and feature requests; SmtpServer, SmtpPort and SmtpEnableSsl in
+        /// appSettings point them at another host.
+        /// </summary>
+        public static string SmtpServer => ConfigurationManager.AppSettings["SmtpServer"] ?? NotificationAlratraFromServer;
+        public static int SmtpPort => int.TryParse(ConfigurationManager.AppSettings["SmtpPort"], out var port) ? port : NotificationAlratraFromPort;
+        public static bool SmtpEnableSsl => ConfigurationManager.AppSettings["SmtpEnableSsl"] != "false";
+
         #endregion
         #region Shop and Credentials Settings
 
