@@ -149,4 +149,142 @@ namespace ALRATRA.Barcoding
 
     }
     #endregion BarcodeType and TypeList
+
+    #region BarcodeScanner
+
+    /// <summary>
+    /// Base of every scanner kind. A scanner reads its device, sets Symbology and Data and calls
+    /// BarcodeScanned: the plug-ins may modify the data (each change is logged), OnBarcodeScanned
+    /// is raised, then OnRegularExpressionDetected for the first barcode of LabelList.Items that
+    /// matches, or OnUnknownBarcodeScanned when none does. Events are raised through the
+    /// SynchronizationContext given to the constructor, or on the reading thread when it is null.
+    /// </summary>
+    [Serializable]
+    public abstract class BarcodeScanner : BindableObject, IDisposable
+    {
+        /// <summary>
+        /// Plug-ins handed in by the caller; every scanner of the process calls them in order.
+        /// </summary>
+        public static List<IBarcodingBarcodeScanned> Plugins { get; } = new List<IBarcodingBarcodeScanned>();
+
+        [NonSerialized]
+        private SynchronizationContext _synchronizingObject;
+        private string _name;
+        private string _data = "";
+        private Symbology _symbology = Symbology.Unknown;
+        private bool _connected;
+
+        protected BarcodeScanner(SynchronizationContext synchronizingObject, InterfaceType interfaceType)
+        {
+            _synchronizingObject = synchronizingObject;
+            InterfaceType = interfaceType;
+            ID = Guid.NewGuid();
+        }
+
+        [field: NonSerialized]
+        public event EventHandler<BarcodeScannedEventArgs> OnBarcodeScanned;
+        [field: NonSerialized]
+        public event EventHandler<BarcodeScannedEventArgs> OnUnknownBarcodeScanned;
+        [field: NonSerialized]
+        public event EventHandler<RegularExpressionScannedEventArgs> OnRegularExpressionDetected;
+
+        public Delegate[] OnBarcodeScannedInvocationList { get { return OnBarcodeScanned?.GetInvocationList(); } }
+        public Delegate[] OnUnknownBarcodeScannedInvocationList { get { return OnUnknownBarcodeScanned?.GetInvocationList(); } }
+        public Delegate[] OnRegularExpressionDetectedInvocationList { get { return OnRegularExpressionDetected?.GetInvocationList(); } }
+
+        public InterfaceType InterfaceType { get; private set; }
+        public Guid ID { get; private set; }
+
+        public string Name { get { return _name; } set { Set(ref _name, value, "Name"); } }
+
+        /// <summary>
+        /// The last scan, without its symbology prefix.
+        /// </summary>
+        public string Data { get { return _data; } set { Set(ref _data, value, "Data"); } }
+
+        public Symbology Symbology { get { return _symbology; } set { Set(ref _symbology, value, "Symbology"); } }
+
+        public bool Connected { get { return _connected; } set { Set(ref _connected, value, "Connected"); } }
+
+        /// <summary>
+        /// The connection settings string of this scanner kind.
+        /// </summary>
+        public abstract string Parameters { get; set; }
+
+        public abstract void Connect();
+        public abstract void Disconnect();
+        public abstract bool AutoDetect();
+
+        public virtual void Dispose()
+        {
+        }
+
+        protected void ScannerConnected()
+        {
+            Logger.LogInfo("Barcode scanner " + Name + " connected (" + InterfaceType + ": " + Parameters + ").");
+        }
+
+        protected void ScannerDisconnected()
+        {
+            Logger.LogInfo("Barcode scanner " + Name + " disconnected.");
+        }
+
+        /// <summary>
+        /// Handles data as if it had been scanned; returns the matching barcode, or null.
+        /// </summary>
+        protected Barcode GetBarcode(Symbology symbology, string data)
+        {
+            Symbology = symbology;
+            Data = data;
+            return BarcodeScanned();
+        }
+
+        /// <summary>
+        /// Handles the scan held in Symbology and Data; returns the barcode definition it matched,
+        /// or null.
+        /// </summary>
+        protected Barcode BarcodeScanned()
+        {
+            string data = Data;
+            foreach (IBarcodingBarcodeScanned plugin in Plugins.ToArray())
+            {
+                string original = data;
+                if (plugin.BarcodeScanned(Name, Symbology.ToString(), ref data))
+                    BarcodeLogger.BarcodeModified(plugin.GetType().Name, Name, Symbology.ToString(), original, data);
+                else
+                    data = original;
+            }
+            Data = data;
+
+            Raise(OnBarcodeScanned, new BarcodeScannedEventArgs(Symbology, data));
+            foreach (BarcodeLabel label in LabelList.Items)
+            {
+                foreach (Barcode barcode in label.Barcodes)
+                {
+                    if (barcode.IsMatch(Symbology, data))
+                    {
+                        Raise(OnRegularExpressionDetected, new RegularExpressionScannedEventArgs(barcode.Type, data, barcode.Parse(data)));
+                        return barcode;
+                    }
+                }
+            }
+            Raise(OnUnknownBarcodeScanned, new BarcodeScannedEventArgs(Symbology, data));
+            return null;
+        }
+
+        private void Raise<T>(EventHandler<T> handler, T args) where T : EventArgs
+        {
+            if (handler == null)
+                return;
+            if (_synchronizingObject == null)
+                handler(this, args);
+            else
+                _synchronizingObject.Send(state => handler(this, args), null);
+        }
+    }
+
+    public class BarcodeScannerList : List<BarcodeScanner>
+    {
+    }
+    #endregion BarcodeScanner
 }
