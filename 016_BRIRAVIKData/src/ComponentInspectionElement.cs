@@ -14,5 +14,6 @@ namespace BRIRAVIK.Data
         public virtual InspectionElementDescription ElementDescription { get; set; }
         public virtual ComponentInspection ComponentInspection { get; set; }
         public virtual Shop Shop { get; set; }
+        public virtual ElementLookup Lookup { get; set; }
     }
 }

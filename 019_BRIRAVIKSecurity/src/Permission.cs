@@ -167,6 +167,51 @@ namespace BRIRAVIK.Security
         ApproveInspections = 8388608,
 
 
+        /// <summary>
+        /// Flags 2^44 to 2^63, used by the program, the dashboard and the services
+        /// </summary>
+        [PermissionDescription(Description = "Edit component data and inspections", Group = "Components")]
+        SE_WRITE = 17592186044416,
+        [PermissionDescription(Description = "Delete components from search results", Group = "Components")]
+        SE_DELETE = 35184372088832,
+        [PermissionDescription(Description = "Add/edit assembly inspection history", Group = "Components")]
+        AddInspectionHistory = 70368744177664,
+        [PermissionDescription(Description = "Edit inspections of machines", Group = "Components")]
+        _inspection_edit = 140737488355328,
+        [PermissionDescription(Description = "Review inspections of machines", Group = "Components")]
+        _inspection_review = 281474976710656,
+        [PermissionDescription(Description = "Register components", Group = "Registration/Association")]
+        COMPONENT_REGISTRATION = 562949953421312,
+        [PermissionDescription(Description = "Nullify component registrations", Group = "Registration/Association")]
+        COMPONENT_NULLIFY = 1125899906842624,
+        [PermissionDescription(Description = "Add/edit work orders from the dashboard", Group = "Work Orders")]
+        AssembliesEdit = 2251799813685248,
+        [PermissionDescription(Description = "Edit work orders from search results", Group = "Work Orders")]
+        EditWorkOrder = 4503599627370496,
+        [PermissionDescription(Description = "Add shipments from assembly search", Group = "Shipments")]
+        CanManageShipments = 9007199254740992,
+        [PermissionDescription(Description = "Consolidate shipments", Group = "Shipments")]
+        ConsolidateShipments = 18014398509481984,
+        [PermissionDescription(Description = "Add/edit/remove shipping carriers", Group = "Shipments")]
+        CanManageConfiguration = 36028797018963968,
+        [PermissionDescription(Description = "Edit the inventory of a shipment", Group = "Inventory")]
+        AccessInventory = 72057594037927936,
+        [PermissionDescription(Description = "Review the inventory of a shipment", Group = "Inventory")]
+        MaintainInventory = 144115188075855872,
+        [PermissionDescription(Description = "Add/edit/remove dashboards", Group = "Dashboard")]
+        EditDashboards = 288230376151711744,
+        [PermissionDescription(Description = "Add/edit/remove custom views", Group = "Settings")]
+        ManageCustomViews = 576460752303423488,
+        [PermissionDescription(Description = "Add/edit/remove run rates of machines", Group = "Settings")]
+        ModifyViewCreateElements = 1152921504606846976,
+        [PermissionDescription(Description = "Create/edit OEE run rates", Group = "Settings")]
+        ModifyViewCreateOEERunRates = 2305843009213693952,
+        [PermissionDescription(Description = "Add/edit/remove queues", Group = "Settings")]
+        QAT201 = 4611686018427387904,
+        [PermissionDescription(Description = "Change station and chart settings", Group = "Settings")]
+        StationSetup = 9223372036854775808,
+
+
         [PermissionDescription(Description = "All permissions", Group = "General")]
         All = 18446744073709551615
     }

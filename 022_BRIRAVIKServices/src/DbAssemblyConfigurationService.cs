@@ -6,12 +6,10 @@ using System.Data;
 using System.Data.Entity;
 using System.Linq;
 using System.Windows;
-using BRIRAVIK.Common.Interfaces;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.ServiceContracts;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
 using Machine = BRIRAVIK.Services.ViewModels.Machine;
@@ -1126,6 +1124,15 @@ namespace BRIRAVIK.Services
                     return components.ToArray();
                 }
             }
+        }
+
+        /// <summary>
+        /// The field name under which the audit trail records a change of an assembly's
+        /// configuration (the configuration's id).
+        /// </summary>
+        public string GetAssemblyConfigurationType()
+        {
+            return "AssemblyConfiguration";
         }
 
     }

@@ -13,8 +13,8 @@ using BRIRAVIK.Services;
 using BRIRAVIK.Services.Services;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
-using BRIRAVIK.Services.Security;
+using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
+using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
 
 namespace BRIRAVIK.Services
 {
@@ -432,7 +432,7 @@ namespace BRIRAVIK.Services
                     wsVM.WorkOrderDescription = ws.workorder?.Description;
                     wsVM.WorkOrderSequenceNumber = ws.workorder?.Sequence;
 
-                    var ShipmentIn = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.In );
+                    var ShipmentIn = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.Inbound);
                     if (ShipmentIn != null)
                     {
                         wsVM.OutboundShipmentDetails = new ComponentShipmentDetails(ShipmentIn.ShipmentID,
@@ -448,7 +448,7 @@ namespace BRIRAVIK.Services
                                                            LocationName = ShipmentIn.LocationName
                                                        };
                     }
-                    var ShipmentOut = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.Out);
+                    var ShipmentOut = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.Outbound);
                     if (ShipmentOut != null)
                     {
                         wsVM.InboundShipmentDetails = new ComponentShipmentDetails(ShipmentOut.ShipmentID,

@@ -6,18 +6,16 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Dtos;
-using BRIRAVIK.Services.ServiceContracts;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Tools;
 using BRIRAVIK.Services.ViewModels;
+using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
+using MountData = BRIRAVIK.Services.ViewModels.MountData;
+using DemountData = BRIRAVIK.Services.ViewModels.DemountData;
 
 namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-        private static short _machineNumber;
-
         /// <summary>
         /// Fills result.SubComponents from the lists already read from the database, so no query
         /// runs here apart from the configuration lookup for nested assemblies. Rows are matched by

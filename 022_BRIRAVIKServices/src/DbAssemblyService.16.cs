@@ -1,21 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 using BRIRAVIK.Common.Extensions;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.Extensions;
-using BRIRAVIK.Services.ObjectGraph;
 using BRIRAVIK.Services.Services;
-using BRIRAVIK.Services.Util;
 using BRIRAVIK.Services.ViewModels;
-using CustomAssembles = BRIRAVIK.Services.SearchFields.CustomAssemblies;
 using Enumerable = System.Linq.Enumerable;
-using BRIRAVIK.Services.RuleEngine.Services;
-using BRIRAVIK.Tools.Threading;
-using Assemblies = BRIRAVIK.Services.SearchFields.Assemblies;
+using MountData = BRIRAVIK.Services.ViewModels.MountData;
 
 namespace BRIRAVIK.Services
 {

@@ -6,7 +6,6 @@ using System.Data.Entity.Core;
 using System.Linq;
 using System.Linq.Expressions;
 using ALRATRA.Logging;
-using BRIRAVIK.Common.Tools;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.Services.Interfaces;

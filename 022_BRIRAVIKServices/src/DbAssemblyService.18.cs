@@ -10,17 +10,15 @@ using BRIRAVIK.Common;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
-using BRIRAVIK.Services.CommonServices.Models;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
-using BRIRAVIK.Tools.Extensions;
+using Assembly = BRIRAVIK.Data.Assembly;
+using MountData = BRIRAVIK.Data.MountData;
 
 namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-		private static short _machineNumber;
 		private Component SaveSubComponent(AssemblyInspectionViewModel inspectionVm, LORRANIA6Entities db, ComponentViewModel subcomponent, AssemblyInspection dbInspection, Assembly dbAssembly)
 		{
 			Log.Timer.Start(MethodBase.GetCurrentMethod());

@@ -4,7 +4,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using BRIRAVIK.Data;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using RENBEVIA.Reports;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
@@ -13,8 +13,6 @@ namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-        private static string _shopCode;
-
         /// <summary>
         /// Removes an assembly, every record linked to it and, when asked, its subcomponents. All
         /// removals are staged on one context and saved together at the end, so a throw before the

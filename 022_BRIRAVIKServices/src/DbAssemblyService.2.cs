@@ -9,23 +9,17 @@ using System.Windows;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.Common;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Xml;
-using BRIRAVIK.Tools;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Services;
-using BRIRAVIK.Services.CommandServices;
+using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
 
 namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-        private Dictionary<string, List<FieldDefinitionGroup>> _availableFields { get; set; }
-        static private string _shopCode = null;
-
         private void SetAvailableFields()
         {
             // Keys are compared case-insensitively, so lookups by assembly type name do not depend

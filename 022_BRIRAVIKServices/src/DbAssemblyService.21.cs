@@ -12,16 +12,12 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels;
 using Database = BRIRAVIK.Data.Database;
-using DataActionTypes = BRIRAVIK.Data.DataActionType;
-using DataConformityAssessmentStatus = BRIRAVIK.Data.ConformityAssessmentStatus;
 using DataInspectionLineItemStatus = BRIRAVIK.Data.AssociationStatus;
 
 namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-        private List<AssociationPosition> _associationPositions;
-
         #region IAssemblyService Members
         public bool DeleteAssociation(AssociationViewModel association)
         {

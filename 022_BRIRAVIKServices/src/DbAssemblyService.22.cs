@@ -11,7 +11,7 @@ using ALRATRA.Logging;
 
 namespace BRIRAVIK.Services
 {
-    public class DbAssemblyService : IAssemblyService, ISearchService
+    public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
         /// <summary>
         /// Returns the ids that were queued for registration, in input order. If ids is empty,

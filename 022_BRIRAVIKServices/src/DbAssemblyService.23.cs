@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using BRIRAVIK.Data;
-using BRIRAVIK.ServiceContracts;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 
 namespace BRIRAVIK.Services
 {

@@ -6,11 +6,8 @@ using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Windows;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Dto;
-using BRIRAVIK.Services.ServiceContracts;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
-using BRIRAVIK.Tools.Json;
 using RENBEVIA.Reports;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Security;
@@ -19,13 +16,6 @@ namespace BRIRAVIK.Services
 {
         public partial class DbAssemblyService :  IAssemblyService, ISearchService
    {
-        #region Shop Settings
-
-        private static string _shopCode;
-        private static short _machineNumber;
-
-        #endregion Shop Settings
-
         #region Gets
 
         /// <summary>

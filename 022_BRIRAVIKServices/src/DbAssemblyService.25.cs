@@ -2,25 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.ServiceContracts;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using Z.EntityFramework.Plus;
-using static BRIRAVIK.Categorize.Categorization;
 using System.Data.Entity;
-using System.Linq.Dynamic;
-using static BRIRAVIK.Data.Managers.Reporting;
+using System.Linq.Dynamic.Core;
 using System.ServiceModel.Channels;
 using System.Linq.Expressions;
 using System.Xml.Serialization;
-using BRIRAVIK.Services.ViewModels.Reporting;
-using BRIRAVIK.Services.ViewModels.PoundsShiftedMachine;
 using BRIRAVIK.Common;
 using System.Windows;
-using ALRATRA.MachineSettings;
-using BRIRAVIK.Data.Managers;
+using ALRATRA;
 using System.Diagnostics.PerformanceData;
 using System.Collections;
+using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
+using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
 
 namespace BRIRAVIK.Services
 {

@@ -2,16 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.Trends;
-using BRIRAVIK.Services.Interfaces;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Services.ViewModels.Trends;
-using BRIRAVIK.Common.Exceptions;
 using System.Runtime.CompilerServices;
 using System.Data.Entity;
 using BRIRAVIK.Common;
-using BRIRAVIK.Tools;
 
 namespace BRIRAVIK.Services
 {

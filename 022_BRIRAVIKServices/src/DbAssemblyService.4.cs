@@ -1,30 +1,20 @@
 using ALRATRA.Logging;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Data.Model;
 using BRIRAVIK.Services.ViewModels;
 using System.Data;
 using System.Data.Entity;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using BRIRAVIK.Services.DataAccess;
-using BRIRAVIK.Data.Model.Impl;
 using BRIRAVIK.Services.Services;
 using System.Xml.Schema;
 using RENBEVIA.Reports;
-using BRIRAVIK.Services.Services.Impl;
 using System.Data.SqlClient;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using System.Windows.Controls;
-using Z.EntityFramework.Classic;
-using Attachment = BRIRAVIK.Data.Model.Attachment;
-using Option = BRIRAVIK.Data.Model.Option;
-using TblTire = BRIRAVIK.Data.Model.TblTire;
-using SearchResultString = BRIRAVIK.Services.Search.SearchResultString;
-using Z.EntityFramework.Classic.Extensions;
 
 namespace BRIRAVIK.Services
 {

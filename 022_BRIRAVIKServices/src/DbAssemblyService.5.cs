@@ -2,30 +2,12 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
-using BRIRAVIK.Common.Common.Enums;
-using BRIRAVIK.Common.Common.ViewModels;
-using BRIRAVIK.Common.Entities;
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.Errors;
-using BRIRAVIK.Objects.Models;
-using BRIRAVIK.ServiceContracts.Collections;
-using BRIRAVIK.ServiceContracts.Requests;
-using BRIRAVIK.ServiceContracts.Requests.Assemblies;
-using BRIRAVIK.ServiceContracts.Requests.Cards;
-using BRIRAVIK.Services.CommonServices.Attributes;
-using BRIRAVIK.Services.Enums;
-using BRIRAVIK.Services.Errors;
-using BRIRAVIK.Services.Interfaces;
-using BRIRAVIK.Services.Interfaces.Account;
-using BRIRAVIK.Services.Interfaces.Location;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Validation;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools.Data;
 using Z.EntityFramework.Extensions;
-using ComponentType = BRIRAVIK.Common.Entities.Masters.ComponentType;
 
 namespace BRIRAVIK.Services
 {

@@ -2,29 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Interfaces;
-using BRIRAVIK.Services.Models.Security;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Common.Logging;
 
 namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService 
     {
-        #region Fields and Properties
-        Dictionary<string, List<FieldDefinitionGroup>> _availableFields { get; set; }
-        
-        /// <summary>
-        /// This is static, so every instance shares it. Null means results are not limited to any
-        /// shop.
-        /// </summary>
-        static string _shopCode = null;
-        #endregion
-
         #region IDataElementService Member
         /// <summary>
         /// Get the field definitions that indicate date values

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Data.Entity;
 using BRIRAVIK.Common;
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.DataModels;
 using BRIRAVIK.Security;
-using BRIRAVIK.ServiceContracts;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Tools;
 
 namespace BRIRAVIK.Services
 {

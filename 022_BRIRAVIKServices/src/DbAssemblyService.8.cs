@@ -7,20 +7,15 @@ using System.Data.Common;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.ServiceModel;
 using ALRATRA.Logging;
-using ALRATRA.MachineSettings;
-using ALRATRA.MachineSettings.MachineSettingsTypes;
-using ALRATRA.MachineSettings.MachineSettingsTypes.Caching;
+using ALRATRA;
 using Microsoft.CSharp.RuntimeBinder;
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.Entities;
-using BRIRAVIK.Services.Activities;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Tools.ExtensionMethods;
 // ReSharper disable AssignNullToNotNullAttribute
 // ReSharper disable HeuristicUnreachableCode
 // ReSharper disable PossibleInvalidOperationException
@@ -31,8 +26,6 @@ namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
-        private static string _shopCode;
-
         private List<QueryResultViewModel> GetQueryResults(string componentType, IQueryable whereClause, int startIndex, FieldDefinitionList resultFields, string searchText = null)
         {
             try

@@ -8,7 +8,7 @@ using BRIRAVIK.Data;
 namespace BRIRAVIK.Services {
     
     
-    public partial class DbAssemblyService : BRIRAVIK.Services.Services.Interfaces.ISearchService, BRIRAVIK.Services.Services.Interfaces.IAssemblyService {
+    public partial class DbAssemblyService : BRIRAVIK.Services.Services.Interfaces.ISearchService, IAssemblyService {
         
         /// <summary>
         /// Builds one export record per assembly whose ComponentID is in ids. Ids with no matching

@@ -1,5 +1,3 @@
-using ALRATRA.IO;
-using ALRATRA.IO.FileSystem;
 using ALRATRA.Logging;
 using System;
 using System.Collections.Generic;
@@ -7,27 +5,12 @@ using System.Data.Entity;
 using System.Dynamic;
 using System.Windows;
 using RENBEVIA.Reports;
-using RENBEVIA.Reports.ReportsRepository;
 using BRIRAVIK.Common;
 using BRIRAVIK.Data;
-using BRIRAVIK.ServiceContracts;
-using BRIRAVIK.ServiceContracts.DataContracts;
-using BRIRAVIK.Tools.Collections;
-using BRIRAVIK.Tools.Database.Common.Validation;
-using BRIRAVIK.Tools.Database.Validation.CrossCompatibility;
-using BRIRAVIK.Tools.Entities;
-using BRIRAVIK.Tools.Expressions;
-using BRIRAVIK.Tools.InfoBars;
-using RENBEVIA.Reports.RcDlls;
-using c = BRIRAVIK.Common.Constants;
-using Constants = BRIRAVIK.ServiceContracts.DataContracts.Constants;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using BRIRAVIK.Services.ViewModels;
-using ALRATRA.Common.DbVersion;
-using BRIRAVIK.Services.Reports;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Tools.ValueObjects;
 
 namespace BRIRAVIK.Services
 {
@@ -43,6 +26,14 @@ namespace BRIRAVIK.Services
         private IAssemblyService _assemblyServiceImplementation;
         private Dictionary<string, List<FieldDefinitionGroup>> _availableFields { get; set; }
         private List<AssociationPosition> _associationPositions;
+
+        /// <summary>
+        /// The service of this machine (its configured machine number) for a shop.
+        /// </summary>
+        public DbAssemblyService(string shopCode)
+            : this(shopCode, MachineSettings.MachineNumber)
+        {
+        }
 
         public DbAssemblyService(string shopCode, short machineNumber)
         {

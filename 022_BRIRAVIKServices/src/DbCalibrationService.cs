@@ -4,7 +4,6 @@ using System.Linq;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 using Calibration = BRIRAVIK.Services.ViewModels.Calibration;
 using CalibrationInstruction = BRIRAVIK.Services.ViewModels.CalibrationInstruction;
 

@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Windows;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using BRIRAVIK.Data;
 using BRIRAVIK.DataContracts;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 using Field = BRIRAVIK.Services.Search.Field;
 
 namespace BRIRAVIK.Services

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Z.EntityFramework.Extensions;
 using BRIRAVIK.Data;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
-using BRIRAVIK.ServiceContracts;
 using BRIRAVIK.Common;
 using System.Windows;
 using System.IO;
@@ -15,26 +14,18 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Windows.Input;
 using System.Xaml;
-using BRIRAVIK.Data.PLCPlus;
-using BRIRAVIK.Common.Business_Rules;
-using BRIRAVIK.Data.Rules;
-using BRIRAVIK.Data.Historic;
 using System.Data.SqlClient;
 using Microsoft.Reporting.WinForms;
-using BRIRAVIK.Services.Dialogs;
 using System.Windows.Threading;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using System.Windows.Media.Imaging;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Services.Listeners;
 using System.Xml.XPath;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
-using BRIRAVIK.Services.Exceptions;
-using BRIRAVIK.Security.Common;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Services.Extensions;
 using BRIRAVIK.Services.Services.Interfaces;
+using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
 
 namespace BRIRAVIK.Services
 {

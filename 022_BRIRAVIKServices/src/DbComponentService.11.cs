@@ -8,13 +8,10 @@ using BRIRAVIK.Data;
 using System.Diagnostics;
 using ALRATRA.Logging;
 using System.Data.SqlClient;
-using Complex = BRIRAVIK.Services.ViewModels.Complex;
-using BRIRAVIK.Services.Services.Utilities;
+using ComponentDisposition = BRIRAVIK.Data.ComponentDisposition;
 using Z.EntityFramework.Extensions;
-using BRIRAVIK.Tools.Debugger;
 using System.Data.Entity;
 using RENBEVIA.Reports;
-using BRIRAVIK.Tools;
 
 namespace BRIRAVIK.Services
 {

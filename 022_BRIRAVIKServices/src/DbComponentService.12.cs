@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -12,23 +12,10 @@ using System.Windows.Forms;
 using ALRATRA.Logging;
 using Microsoft.Reporting.WinForms;
 using RENBEVIA.Reports;
-using RENBEVIA.WSMService.ClientConsole;
-using BRIRAVIK.CustomTest;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.Client.Message;
-using BRIRAVIK.Services.Formatters;
-using BRIRAVIK.Services.GenericQueryHelper;
-using BRIRAVIK.Services.Message;
-using BRIRAVIK.Services.Reporting;
-using BRIRAVIK.Services.Reporting.Enums;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Services.StandardOutput;
-using BRIRAVIK.Services.Test;
-using BRIRAVIK.Services.Util;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Services.WSMServer;
-using BRIRAVIK.Tools.MachineBoundaries;
 
 
 namespace BRIRAVIK.Services

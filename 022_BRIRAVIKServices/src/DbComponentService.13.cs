@@ -5,23 +5,16 @@ using System.Data;
 using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Net.Configuration;
 using System.ServiceModel;
 using System.Xml.Serialization;
 using ALRATRA.Logging;
-using ALRATRA.MachineSettings;
-using CollectionExtensionsLibrary;
-using BRIRAVIK.Common.Helpers;
+using ALRATRA;
 using BRIRAVIK.Data;
-using BRIRAVIK.ServiceContracts.ComponentContractService;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Services.Services.Contracts;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Services.ViewModels.Parameters;
-using BRIRAVIK.Tools;
-using BRIRAVIK.Tools.Helpers;
 using Z.EntityFramework.Extensions;
 using MachineSettings = BRIRAVIK.Common.Helpers.MachineSettings;
 using MountData = BRIRAVIK.Services.ViewModels.MountData;
@@ -29,7 +22,6 @@ using MountData_table = BRIRAVIK.Data.MountData;
 using TruckShipment = BRIRAVIK.Services.ViewModels.TruckShipment;
 using TruckShipment_table = BRIRAVIK.Data.TruckShipment;
 using ComponentDisposition = BRIRAVIK.Services.ViewModels.ComponentDisposition;
-using BRIRAVIK.Services.ComponentContractService;
 
 namespace BRIRAVIK.Services
 {
@@ -1759,18 +1751,5 @@ namespace BRIRAVIK.Services
         }
 
         #endregion
-    }
-
-    internal class pocoRecall
-    {
-        public int Id { get; set; }
-        public string AddedBy { get; set; }
-        public string ComponentType { get; set; }
-        public string Criteria { get; set; }
-        public DateTime DateAdded { get; set; }
-        public DateTime? ExpirationDate { get; set; }
-        public string Reference { get; set; }
-        public string Description { get; set; }
-
     }
 }

@@ -6,6 +6,7 @@ using System.Data.Entity;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
 
 namespace BRIRAVIK.Services
 {

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Constants;
-using BRIRAVIK.Services.Extensions;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Validation;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services

@@ -1,5 +1,3 @@
-using AirInventory.Models;
-using AirInventory.Services;
 using ALRATRA.Logging;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
@@ -9,12 +7,12 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Enums;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
 

@@ -5,13 +5,11 @@ using System.Linq;
 using System.Linq.Expressions;
 using BRIRAVIK.Common;
 using BRIRAVIK.Data;
-using BRIRAVIK.ServiceContracts;
-using BRIRAVIK.ServiceContracts.Managers;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 using BRIRAVIK.Security;
 using System.Collections;
+using MountData = BRIRAVIK.Services.ViewModels.MountData;
 
 namespace BRIRAVIK.Services
 {

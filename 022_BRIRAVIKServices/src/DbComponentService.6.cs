@@ -11,7 +11,7 @@ using BRIRAVIK.Security;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 
 

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.Inspections;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Tools;
 using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
@@ -382,6 +382,14 @@ namespace BRIRAVIK.Services
         }
 
         public string KeySelector { get; protected set; } = "ID";
+
+        /// <summary>
+        /// The service of this machine (its configured machine number) for a shop.
+        /// </summary>
+        public DbComponentService(string shopCode)
+            : this(shopCode, MachineSettings.MachineNumber)
+        {
+        }
 
         public DbComponentService(string shopCode, short machineNumber)
         {

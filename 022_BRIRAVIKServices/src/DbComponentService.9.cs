@@ -8,11 +8,10 @@ using System.Xml.Serialization;
 using System.ServiceModel.Syndication;
 
 using System.Data.Entity;
-using Z.EntityFramework.Plus;
 using System.Data.Entity.SqlServer;
 using System.Linq.Expressions;
 using Microsoft.Win32;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
 using BRIRAVIK.Common;
@@ -21,19 +20,13 @@ using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Services;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.AppModel;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Services.Service_Contracts.v1.LORRANIA4;
-using BRIRAVIK.Services.WipTxnDescriptions;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using RENBEVIA.Reports;
 using D = System.Collections.Generic.KeyValuePair<Microsoft.Reporting.WinForms.ReportParameter[], System.Collections.Generic.KeyValuePair<string, System.Data.DataTable>[]>;
 using ALRATRA.Logging;
 using System.Windows.Controls;
-using BRIRAVIK.ServiceContracts.Reports;
-using BRIRAVIK.ServiceContracts;
-using BRIRAVIK.ServiceContracts.Extensions;
 
 
 

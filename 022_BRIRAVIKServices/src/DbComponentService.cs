@@ -1,13 +1,8 @@
 using ALRATRA.Logging;
-using ALRATRA.MachineSettings;
-using StatusBarMessage;
-using Visitor = BRIRAVIK.Services.ComponentVisitor;
+using ALRATRA;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.EventBus;
-using BRIRAVIK.Services.Extensions;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Tools;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using System;
 using System.Collections.Generic;
@@ -17,10 +12,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Forms;
-using BRIRAVIK.Data.ServerOperations;
 using System.Data.SqlClient;
 using System.Data.Entity.Core;
-using Wsma.Reports.ViewModels;
+using ComponentDisposition = BRIRAVIK.Data.ComponentDisposition;
 
 namespace BRIRAVIK.Services
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Data.Entity.Core;
 using BRIRAVIK.Data;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using Image = BRIRAVIK.Data.Image;

@@ -14,6 +14,7 @@ using RENBEVIA.Reports;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels.Reports;
+using Report = BRIRAVIK.Data.Report;
 
 namespace BRIRAVIK.Services
 {

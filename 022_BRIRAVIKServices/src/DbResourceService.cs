@@ -8,7 +8,6 @@ namespace BRIRAVIK.Services
     using BRIRAVIK.Common.Annotations;
     using BRIRAVIK.Data;
     using BRIRAVIK.Security;
-    using BRIRAVIK.Services.ResourceStrings;
 
     /// <summary>
     ///     Resource service to update or retrieve multiple language resource strings

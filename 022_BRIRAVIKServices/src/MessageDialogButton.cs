@@ -1,4 +1,5 @@
 using System;
+using BRIRAVIK.Common;
 
 namespace BRIRAVIK.Services
 {

@@ -7,9 +7,9 @@ using BRIRAVIK.Data;
 using DataQuery = BRIRAVIK.Data.Query;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.Query;
-using BRIRAVIK.Services.Query.Interfaces;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using ShipmentStatus = BRIRAVIK.Data.ShipmentStatus;
 
 
 namespace BRIRAVIK.Services

@@ -11,7 +11,6 @@ using System.ServiceModel.Channels;
 using System.Xml;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.Enums;
 using BRIRAVIK.Services.CommonServices.SSRS;
 using BRIRAVIK.Services.ViewModels.Reports;
 using SsrsExecution = BRIRAVIK.Services.CommonServices.SSRS.Execution;

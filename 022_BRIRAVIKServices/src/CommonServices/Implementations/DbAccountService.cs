@@ -6,10 +6,7 @@ using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Services.Interfaces;
 using System.Linq.Expressions;
-using BRIRAVIK.Services.ViewModels.Interfaces;
-using BRIRAVIK.Services.ViewModels.Common;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.CommonServices.Helpers;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

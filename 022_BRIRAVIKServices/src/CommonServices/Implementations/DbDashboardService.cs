@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Xml.Serialization;
 using RENBEVIA.Reports;
-using BRIRAVIK.Common.Interfaces;
 using BRIRAVIK.Data;
-using BRIRAVIK.Messaging;
-using BRIRAVIK.Messaging.DataContracts;
-using BRIRAVIK.Messaging.MessageHandlers;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.ServiceContracts;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 

@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Runtime.InteropServices.ComTypes;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
-using BRIRAVIK.Tools.Extensions;
+using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Interfaces;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 

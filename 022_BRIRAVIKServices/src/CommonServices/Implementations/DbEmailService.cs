@@ -11,8 +11,9 @@ using BRIRAVIK.Services.ViewModels;
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
     /// <summary>
-    /// Sends mail through a fixed online server and writes license lists into a temporary file so
-    /// they can be attached.
+    /// Sends mail through the shop's mail server (the Email\SmtpHost, Email\SmtpPort and
+    /// Email\EnableSsl settings; an online server by default) and writes license lists into a
+    /// temporary file so they can be attached.
     /// </summary>
     public class DbEmailService : IEmailService
     {
@@ -25,13 +26,15 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
             try
             {
-                var service = new SmtpClient("smtp.office365.com", 587)
+                var host = Settings.GetString("Email\\SmtpHost", "smtp.office365.com");
+                var port = Settings.GetInt("Email\\SmtpPort", 587);
+                var service = new SmtpClient(host, port)
                 {
                     UseDefaultCredentials = false,
-                    Port = 587,
-                    Host = "smtp.office365.com",
+                    Port = port,
+                    Host = host,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
-                    EnableSsl = true,
+                    EnableSsl = Settings.GetBool("Email\\EnableSsl", true),
                     Credentials = credentials
                 };
                 Logger.LogInfo($"Sending email: {mail.Subject} from {mail.From}");

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Interfaces;
+using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations

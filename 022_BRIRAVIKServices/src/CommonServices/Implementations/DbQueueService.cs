@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using BRIRAVIK.Services.Search;
 using System.Threading.Tasks;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Diagnostics;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.ServiceContracts;
 using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations

@@ -3,22 +3,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Windows.Forms;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
-using BRIRAVIK.Services.Common.Constants;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.ServiceContracts;
-using BRIRAVIK.Services.Services.Objects;
-using BRIRAVIK.Services.Services.Concrete;
-using BRIRAVIK.Services.CommonServices.Extensions;
-using BRIRAVIK.Tools.Extensions;
 using Z.EntityFramework.Extensions;
 using Component = BRIRAVIK.Data.Component;
-using Part = BRIRAVIK.Data.Part;
-using ScrapReason = BRIRAVIK.Data.ScrapReason;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

@@ -4,23 +4,18 @@ using System.Data.Entity;
 using System.Data.Entity.Core;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Data.SqlTypes;
 using System.Linq;
 using System.Collections.Generic;
 using ALRATRA.Logging;
-using BRIRAVIK.Common.WinForms.MessageHelpers;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Common.Interfaces;
-using BRIRAVIK.Services.CommonServices.Interfaces;
-using BRIRAVIK.Services.Implementations;
-using BRIRAVIK.Services.ServiceContracts.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.ViewModels.InventoryItems;
-using BRIRAVIK.Services.CommonServices;
 using BRIRAVIK.Services.Search;
+using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
+using ShipmentStatus = BRIRAVIK.Services.ViewModels.ShipmentStatus;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

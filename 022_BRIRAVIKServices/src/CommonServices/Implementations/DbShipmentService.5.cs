@@ -4,20 +4,13 @@ using System.Data.Entity;
 using System.Data.Entity.Core;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using BRIRAVIK.Data;
-using BRIRAVIK.Services.Environment;
-using BRIRAVIK.Services.Models.Reporting;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Security.Service;
-using BRIRAVIK.Contracts;
-using BRIRAVIK.Tools;
 using BRIRAVIK.Services.Services.Interfaces;
-using BRIRAVIK.Services.Services.Data;
-using BRIRAVIK.Services.Services.Data.Implementations;
 using System.Reflection;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations

@@ -5,12 +5,11 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
     using System.Data.Entity;
     using System.Data.Entity.Core;
     using System.Linq;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
     using ALRATRA.Logging;
-    using ALRATRA.MachineSettings;
+    using ALRATRA;
     using BRIRAVIK.Data;
     using BRIRAVIK.Services.Services.Interfaces;
-    using BRIRAVIK.Tools;
     using BRIRAVIK.Tools.ConditionEvaluator;
     using BRIRAVIK.Services.Search;
     using BRIRAVIK.Services.ViewModels;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BRIRAVIK.Common.Exceptions;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using BRIRAVIK.Data;
-using BRIRAVIK.ServiceContracts;
-using BRIRAVIK.ViewModels;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels;
 

@@ -1,0 +1,15 @@
+using System;
+
+namespace BRIRAVIK.Services
+{
+    /// <summary>
+    /// A day of the week with a check box, for picking the days a run rate, quota or exception
+    /// applies to.
+    /// </summary>
+    public class PocoSelectableDay
+    {
+        public DayOfWeek Day { get; set; }
+
+        public bool IsChecked { get; set; }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Linq.Dynamic.Core;
+using System.Linq.Dynamic.Core.Exceptions;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+using BRIRAVIK.Data;
+using BRIRAVIK.Services.Query;
+using BRIRAVIK.Services.Search;
+using Xunit;
+using Component = BRIRAVIK.Data.Component;
+using Field = BRIRAVIK.Services.Search.Field;
+using QueryType = BRIRAVIK.Services.Query.QueryType;
+using WorkOrder = BRIRAVIK.Data.WorkOrder;
+
+namespace BRIRAVIK.Services.Tests.Search
+{
+    /// <summary>
+    /// Searches over in-memory entities, through the services' own field definitions and search
+    /// contexts; the services' database reads sit behind the data licence.
+    /// </summary>
+    public class SearchTests
+    {
+        private static readonly DateTime Day = new DateTime(2024, 3, 12);
+
+        private readonly WorkOrderSearchService _workOrders = new WorkOrderSearchService();
+
+        private static WorkOrder Order(string description, WorkOrderStatus status, int total, DateTime? due) => new WorkOrder
+        {
+            Description = description,
+            Status = status,
+            DesiredTotal = total,
+            DueDate = due.HasValue ? new DateTimeOffset(due.Value) : (DateTimeOffset?)null,
+            Account = new Account { Name = description + " account" }
+        };
+
+        private static IQueryable<WorkOrder> Orders() => new List<WorkOrder>
+        {
+            Order("before", WorkOrderStatus.Active, 5, Day.AddMinutes(-1)),
+            Order("first", WorkOrderStatus.Active, 20, Day),
+            Order("last", WorkOrderStatus.Complete, 10, Day.AddDays(1).AddHours(18)),
+            Order("after", WorkOrderStatus.Active, 30, Day.AddDays(2)),
+            Order("none", WorkOrderStatus.New, 40, null),
+        }.AsQueryable();
+
+        private static string[] Names(IQueryable<WorkOrder> orders) => orders.Select(o => o.Description).ToArray();
+
+        [Fact]
+        public void A_date_search_finds_the_rows_from_the_start_day_through_the_end_day()
+        {
+            var context = new DateSearchContext(_workOrders.GetDateFields(null).ToList(), "dueDate") { SearchStartDate = Day, SearchEndDate = Day.AddDays(1) };
+            Assert.Equal(new[] { "first", "last" }, Names(_workOrders.ParseSearch(Orders(), context)));
+
+            context.DateSearchShortcut = "All";
+            Assert.Equal(5, _workOrders.ParseSearch(Orders(), context).Count());
+            context.DateSearchShortcut = "Today";
+            Assert.Equal(DateTime.Today, context.SearchStartDateOffset);
+            Assert.Equal(DateTime.Today.AddDays(1), context.SearchEndDateOffset);
+        }
+
+        [Fact]
+        public void A_cid_or_wip_id_search_finds_the_components_holding_the_text()
+        {
+            var service = (DbComponentService)FormatterServices.GetUninitializedObject(typeof(DbComponentService));
+            Component Part(string cid, string wipId)
+            {
+                var component = new Component { CID = cid };
+                component.WipIds.Add(new ComponentWipId { WipId = wipId });
+                return component;
+            }
+            var components = new List<Component> { Part("AB1234", "W-100"), Part("CD5678", "W-200"), Part("AB9999", "X-300") }.AsQueryable();
+
+            Assert.Equal(new[] { "AB1234", "AB9999" }, service.ParseSearch(null, components, new CidSearchContext { Cid = " AB " }).Select(c => c.CID));
+            Assert.Equal(new[] { "AB1234", "CD5678" }, service.ParseSearch(null, components, new WipIdSearchContext { WipId = "W-" }).Select(c => c.CID));
+            Assert.Equal(3, service.ParseSearch(null, components, new WipIdSearchContext { WipId = "" }).Count());
+        }
+
+        [Fact]
+        public void An_advanced_search_keeps_the_rows_meeting_every_condition()
+        {
+            var context = new AdvancedSearchContext(_workOrders);
+            context.AddConditionCommand.Execute(null);
+            context.SearchConditions[0].Field = _workOrders.GetField("status");
+            context.SearchConditions[0].Value = "Active";
+            context.SearchConditions.Add(new PocoSearchCondition { Field = _workOrders.GetField("desiredTotal"), RelationalOperator = ">=", Value = "20" });
+
+            Assert.Equal(new[] { "first", "after" }, Names(_workOrders.ParseSearch(Orders(), context)));
+            context.SearchConditions[1].Value = "null";
+            Assert.Empty(_workOrders.ParseSearch(Orders(), context));
+        }
+
+        [Fact]
+        public void Rows_group_and_order_by_the_service_fields()
+        {
+            var counts = Orders().GroupBy(_workOrders.GetFieldSelector("status"), "it").Select("new (Key as myLabel, Count() as myCount)")
+                .Cast<object>().ToDictionary(g => g.GetType().GetProperty("myLabel").GetValue(g).ToString(), g => (int)g.GetType().GetProperty("myCount").GetValue(g));
+            Assert.Equal(new Dictionary<string, int> { { "Active", 3 }, { "Complete", 1 }, { "New", 1 } }, counts);
+
+            Assert.Equal(new[] { "none", "after", "first", "last", "before" }, Names(Orders().OrderBy(_workOrders.GetFieldSelector("desiredTotal") + " DESC")));
+        }
+
+        [Fact]
+        public void A_result_style_matches_the_rows_its_condition_holds_for()
+        {
+            var active = new StyleCondition { Field = _workOrders.GetField("status"), RelationalOperator = "==", Value = "Active", JoinType = JoinType.And };
+            var ended = new StyleCondition { Field = _workOrders.GetField("endDate"), RelationalOperator = "!=", Value = "null" };
+            QueryResultViewModel Row(WorkOrderStatus status, DateTimeOffset? end) =>
+                new QueryResultViewModel(Guid.NewGuid(), new List<Field> { new Field("status", status, null), new Field("endDate", end, "g") });
+
+            Assert.True(active.Evaluate(Row(WorkOrderStatus.Active, null).Fields.AsQueryable()));
+            Assert.False(active.Evaluate(Row(WorkOrderStatus.Closed, null).Fields.AsQueryable()));
+            Assert.False(ended.Evaluate(Row(WorkOrderStatus.Active, null).Fields.AsQueryable()));
+            Assert.True(ended.Evaluate(Row(WorkOrderStatus.Active, DateTimeOffset.Now).Fields.AsQueryable()));
+            Assert.False(new StyleCondition { Field = null, Value = true }.Evaluate(Row(WorkOrderStatus.Active, null).Fields.AsQueryable()));
+        }
+
+        [Fact]
+        public void A_saved_query_keeps_its_kind_and_narrows_its_parent()
+        {
+            // QueryService stores the kind as text and reads it back upper-cased, with the older
+            // WHEELSET read as ASSEMBLY.
+            foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
+            {
+                Assert.True(Enum.TryParse(type.ToString().ToUpper().Replace("WHEELSET", "ASSEMBLY"), true, out QueryType read));
+                Assert.Equal(type, read);
+            }
+
+            var parent = new Query.Query(QueryType.WorkOrder, _workOrders, "Status == \"Active\"", null);
+            var child = new Query.Query(QueryType.WorkOrder, _workOrders, "DesiredTotal < 25", null) { Parent = parent };
+            var found = child.GetPredicates().Aggregate(Orders(), (q, p) => q.Where(p.Query, p.GetParameters().ToDictionary(x => x.Name, x => x.Value)));
+            Assert.Equal(new[] { "before", "first" }, Names(found));
+        }
+
+        [Fact]
+        public void A_dashboard_saves_its_date_search_with_either_serializer()
+        {
+            var context = new DateSearchContext(_workOrders.GetDateFields(null).ToList(), "dueDate", "This Month") { Name = "Date" };
+
+            var contract = new DataContractSerializer(typeof(DateSearchContext));
+            var stream = new MemoryStream();
+            contract.WriteObject(stream, context);
+            stream.Position = 0;
+            var read = (DateSearchContext)contract.ReadObject(stream);
+            Assert.Equal(new object[] { "Date", "dueDate", "This Month", context.SearchStartDateOffset, context.SearchEndDateOffset, 3 },
+                new object[] { read.Name, read.DateFieldId, read.DateSearchShortcut, read.SearchStartDateOffset, read.SearchEndDateOffset, read.AvailableDateFields.Count });
+
+            var xml = new XmlSerializer(typeof(DateSearchContext));
+            var writer = new StringWriter();
+            xml.Serialize(writer, context);
+            read = (DateSearchContext)xml.Deserialize(new StringReader(writer.ToString()));
+            Assert.Equal(context.SearchEndDateOffset, read.SearchEndDateOffset);
+            Assert.Equal("dueDate", read.AvailableDateFields.First().Id);
+        }
+
+        [Fact]
+        public void An_unknown_field_is_null_and_a_selector_that_names_no_member_fails_the_search()
+        {
+            Assert.Null(_workOrders.GetField("nosuchfield"));
+            Assert.Null(_workOrders.GetFieldSelector("nosuchfield"));
+            Assert.Equal("DueDate", _workOrders.GetFieldSelector("DUEDATE"));
+
+            var context = new AdvancedSearchContext(_workOrders);
+            context.SearchConditions.Add(new PocoSearchCondition { Field = new FieldDefinition("x", "X", "X", "NoSuchMember", typeof(string)), Value = "x" });
+            Assert.Throws<ParseException>(() => _workOrders.ParseSearch(Orders(), context).ToList());
+        }
+    }
+}

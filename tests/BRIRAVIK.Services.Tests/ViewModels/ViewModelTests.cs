@@ -1,0 +1,104 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reflection;
+using BRIRAVIK.Data;
+using BRIRAVIK.Services.ViewModels;
+using BRIRAVIK.Tools.ConditionEvaluator;
+using Xunit;
+using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
+
+namespace BRIRAVIK.Services.Tests.ViewModels
+{
+    /// <summary>
+    /// The rules of the component, assembly and inspection view models; the services are not
+    /// registered, so the view models work on what the test gives them.
+    /// </summary>
+    public class ViewModelTests
+    {
+        // Port 1 of the loopback has no server: the context builds its model and opens nothing.
+        private const string NoServer = "Data Source=127.0.0.1,1;Initial Catalog=LORRANIA6;User ID=u;Password=p;Connect Timeout=2";
+
+        private static ElementViewModel Element(string id, string value = null) => new ElementViewModel { ElementId = id, DisplayName = id, Value = value };
+
+        [Fact]
+        public void A_component_saved_back_keeps_its_values()
+        {
+            System.Data.Entity.Database.SetInitializer<LORRANIA6Entities>(null);
+            var component = new ComponentViewModel
+            {
+                AarShopCode = "ABCD", ComponentType = "WHEEL", Cid = "ABCD12345678", Disposition = -1,
+                ComponentScrapValue = 7, ScrapComment = "Flat spot", NewWipId = "W2",
+                WipIds = new ObservableCollection<string> { "W1" },
+                Elements = new ObservableCollection<ElementViewModel> { Element("C111", "S-1"), Element("C112", "") },
+                Notes = new ObservableCollection<NoteViewModel> { new NoteViewModel { Note = "Checked", Username = "op", Timestamp = DateTimeOffset.Now } }
+            };
+
+            using (var db = new LORRANIA6Entities(NoServer))
+            {
+                // Behind the database's licence check: the service's own mapping into the context.
+                var service = new DbComponentService("ABCD");
+                var saved = (Component)Invoke(service, "SaveComponent", component, db);
+                Invoke(service, "SaveComponentScrap", component, saved);
+
+                Assert.Equal("ABCD12345678", saved.CID);
+                Assert.Equal("WHEEL", saved.ComponentTypeName);
+                Assert.Equal(new[] { "W1", "W2" }, saved.WipIds.Select(w => w.WipId).OrderBy(w => w));
+                Assert.Equal("S-1", saved.ComponentElements.Single().Value);
+                Assert.Equal("Checked", saved.Notes.Single().Note);
+                Assert.Equal(7, saved.Scrap.Single().ReasonCode);
+                Assert.Equal(-1, saved.DispositionId);
+            }
+        }
+
+        [Fact]
+        public void An_assembly_lays_out_its_positions_and_its_rules_read_them()
+        {
+            var configuration = new AssemblyConfiguration { ComponentType = "WHEELSET" };
+            configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "AXLE", Index = 1 });
+            configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 1, IsMountable = true });
+            configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 2, IsMountable = true });
+            var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", configuration);
+
+            var wheel = assembly.SubComponents.GetComponent("WHEEL", 2);
+            Assert.IsType<MountedComponentViewModel>(wheel);
+            Assert.Same(assembly, wheel.ParentAssembly);
+            Assert.Equal(2, assembly.MountedComponents.Count());
+            Assert.IsType<ComponentViewModel>(assembly.SubComponents.GetComponent("AXLE", 1));
+
+            // A rule of the assembly reads a value of its second wheel.
+            wheel.Elements.Add(Element("Diameter", "37"));
+            assembly.BusinessRules.Add(new BusinessRule { ErrorMessage = "Wheel too small", ErrorCondition = ConditionParser.Parse(assembly, "Int32($WHEEL[2].Diameter) < 36") });
+            assembly.RefreshBusinessRuleDependancies();
+            Assert.False(assembly.HasErrors);
+            wheel.Elements.Single().Value = "35";
+            Assert.Equal(new[] { "Wheel too small" }, assembly.Errors);
+        }
+
+        [Fact]
+        public void A_required_element_without_a_value_keeps_the_component_from_saving()
+        {
+            var component = new ComponentViewModel { Elements = new ObservableCollection<ElementViewModel> { Element("C111"), Element("C112") } };
+            component.Elements[0].Requirement = ConditionParser.Parse(component, "$C112 != \"N/A\"");
+            component.RefreshBusinessRuleDependancies();
+
+            Assert.Equal(new[] { "C111 is required" }, component.Errors);
+            component.Elements[1].Value = "N/A";
+            Assert.False(component.HasErrors);
+
+            // A hidden element is not asked for, and a value must keep to its validation.
+            component.Elements[1].Value = null;
+            component.Elements[0].Hidden = ConditionParser.Parse(component, "true");
+            Assert.False(component.HasErrors);
+            component.Elements[1].Validations = new ElementValidationViewModel { MaxLength = 3 };
+            component.Elements[1].Value = "ABCD";
+            Assert.True(component.HasErrors);
+        }
+
+        private static object Invoke(object target, string method, params object[] arguments)
+        {
+            var types = arguments.Select(a => a.GetType()).ToArray();
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, types, null).Invoke(target, arguments);
+        }
+    }
+}
