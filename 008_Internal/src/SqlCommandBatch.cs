@@ -22,7 +22,8 @@ public class SqlCommandBatch
     public SqlConnection Connection;
     public ProviderBase Provider;
 
-    internal InterceptableDbCommand CommandInterception;
+    /// <summary>An EntityFramework InterceptableDbCommand (a type it keeps internal) whose interception the batches share.</summary>
+    internal DbCommand CommandInterception;
     public List<Tuple<SqlCommand, Action<DbDataReader>>> Commands = new List<Tuple<SqlCommand, Action<DbDataReader>>>();
     public bool StopWhenFull = true;
     public bool WrapDefinitionsInExec = true;
@@ -42,7 +43,7 @@ public class SqlCommandBatch
 
             if (CommandTimeout.HasValue) command.CommandTimeout = CommandTimeout.Value;
 
-            var sqlCommand = new InterceptableDbCommand(command, CommandInterception.InterceptionContext, CommandInterception.Dispatchers);
+            var sqlCommand = CreateInterceptableCommand(command);
 
             // Batches with callbacks are read through a reader; others run as non-queries.
             if (tuple.Item2.Count > 0)
@@ -58,7 +59,7 @@ public class SqlCommandBatch
 
                     // The remaining results are drained so errors from later statements in the
                     // batch still surface.
-                    CommandHelper.ConsumeReader(reader);
+                    CommandHelperMethod("ConsumeReader").Invoke(null, new object[] { reader });
                 }
             else
                 sqlCommand.ExecuteNonQuery();
@@ -80,7 +81,7 @@ public class SqlCommandBatch
 
             if (CommandTimeout.HasValue) command.CommandTimeout = CommandTimeout.Value;
 
-            DbCommand sqlCommand = new InterceptableDbCommand(command, CommandInterception.InterceptionContext, CommandInterception.Dispatchers);
+            DbCommand sqlCommand = CreateInterceptableCommand(command);
 
             if (tuple.Item2.Count > 0)
                 using (var reader = await sqlCommand.ExecuteReaderAsync(cancellationToken))
@@ -93,11 +94,31 @@ public class SqlCommandBatch
                         if (i != tuple.Item2.Count - 1) await reader.NextResultAsync(cancellationToken);
                     }
 
-                    await CommandHelper.ConsumeReaderAsync(reader, cancellationToken);
+                    await (Task)CommandHelperMethod("ConsumeReaderAsync").Invoke(null, new object[] { reader, cancellationToken });
                 }
             else
                 await sqlCommand.ExecuteNonQueryAsync(cancellationToken);
         }
+    }
+
+    private static readonly Type InterceptableDbCommandType = typeof(System.Data.Entity.DbContext).Assembly.GetType("System.Data.Entity.Internal.InterceptableDbCommand", true);
+
+    /// <summary>
+    /// Wraps a batch in an InterceptableDbCommand with the interception context and dispatchers of
+    /// CommandInterception, so the registered interceptors see it run.
+    /// </summary>
+    private DbCommand CreateInterceptableCommand(DbCommand command)
+    {
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        var interceptionContext = InterceptableDbCommandType.GetField("_interceptionContext", flags).GetValue(CommandInterception);
+        var dispatchers = InterceptableDbCommandType.GetField("_dispatchers", flags).GetValue(CommandInterception);
+        return (DbCommand)Activator.CreateInstance(InterceptableDbCommandType, flags, null, new[] { command, interceptionContext, dispatchers }, null);
+    }
+
+    /// <summary>A method of EntityFramework's internal CommandHelper, which drains a reader's remaining results.</summary>
+    private static MethodInfo CommandHelperMethod(string name)
+    {
+        return typeof(System.Data.Entity.DbContext).Assembly.GetType("System.Data.Entity.Core.Common.Utils.CommandHelper", true).GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
     }
 
     /// <summary>Adds a command.</summary>
@@ -298,10 +319,10 @@ public class SqlCommandBatch
         var cmd = command as SqlCommand;
         if (cmd == null)
         {
-            var interceptableDbCommand = command as InterceptableDbCommand;
             // Interceptable wrappers are peeled recursively until a SqlCommand or a _baseCommand
             // field is found.
-            if (interceptableDbCommand != null) return UnwrapSqlCommand(interceptableDbCommand.Command);
+            if (command.GetType() == InterceptableDbCommandType)
+                return UnwrapSqlCommand((DbCommand)InterceptableDbCommandType.GetField("_command", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(command));
 
             var fieldInfo = command.GetType().GetField("_baseCommand", BindingFlags.Instance | BindingFlags.NonPublic);
             if (fieldInfo != null)

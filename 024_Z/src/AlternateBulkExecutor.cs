@@ -13,9 +13,9 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
     /// </summary>
     public override void ExecuteBulkCopy(BulkOperationContext infos)
     {
-        DbConnection connection = ConnectionInspector.GetStoreConnectionAlt(infos.Metadata.Connection);
+        DbConnection connection = ConnectionInspector.GetProfilerInnerConnection(infos.Metadata.Connection);
         // A null caller transaction means the copy runs without a transaction.
-        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransactionAlt(infos.Transaction) : null;
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.UnwrapProfiler(infos.Transaction) : null;
 
         RunBulkCopy(infos, (SqlConnection) connection, (SqlTransaction) transaction);
     }
@@ -27,10 +27,10 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteStartLog(command);
+                bulkOperation.LogCommandStart(command);
             }
 
-            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(new SqlDataAdapter()))
+            using (DbDataAdapter da = new SqlDataAdapter())
             {
                 da.SelectCommand = command;
                 da.Fill(ds);
@@ -55,7 +55,7 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
                 // Logs the row count of the chosen table only.
-                bulkOperation.WriteEndLog(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
+                bulkOperation.LogCommandCompleted(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
             }
 
             return dataTableIndex;
@@ -71,7 +71,7 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
             }
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteExceptionLog(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -83,14 +83,14 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
         {
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteStartLog(command);
+                bulkOperation.LogCommandStart(command);
             }
 
             var rowsAffected = command.ExecuteNonQuery();
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteEndLog(command, rowsAffected.ToString());
+                bulkOperation.LogCommandCompleted(command, rowsAffected.ToString());
             }
 
             return rowsAffected;
@@ -105,7 +105,7 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteExceptionLog(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -116,8 +116,8 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
     /// </summary>
     public override void InsertRows(BulkOperationContext infos)
     {
-        DbConnection connection = ConnectionInspector.GetStoreConnectionAlt(infos.Metadata.Connection);
-        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransactionAlt(infos.Transaction) : null;
+        DbConnection connection = ConnectionInspector.GetProfilerInnerConnection(infos.Metadata.Connection);
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.UnwrapProfiler(infos.Transaction) : null;
 
         BulkCopyRows(infos, (SqlConnection) connection, (SqlTransaction) transaction, 0);
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Linq;
 using System.Linq;
+using DynamicQueryable = System.Linq.Dynamic.Core.DynamicQueryableExtensions;
 using System.Data;
 using System.Data.Common;
 using Z.BulkOperations;
@@ -18,11 +20,11 @@ internal class BulkCommandHandler : BulkOperationExecutor
             AuditEntry auditEntry = new AuditEntry();
             auditEntry.Values = new List<AuditEntryItem>();
 
-            foreach (ColumnMapping2 column in bulkOperation.Config.AuditColumns)
+            foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
             {
                 string paramName = "@out_" + column.DestinationName;
                 object paramValue = command.Parameters[paramName].Value;
-                auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, NewValue = paramValue });
+                auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = paramValue });
             }
 
             bulkOperation.AuditBag.Add(auditEntry);
@@ -45,7 +47,7 @@ internal class BulkCommandHandler : BulkOperationExecutor
         AuditEntry auditEntry = new AuditEntry();
         auditEntry.Values = new List<AuditEntryItem>();
 
-        foreach (ColumnMapping2 column in bulkOperation.Config.AuditColumns)
+        foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
         {
             string paramName = "@out_" + column.DestinationName;
             object newValue = command.Parameters[paramName].Value;
@@ -53,10 +55,10 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
             if (oldRow != null)
             {
-                oldValue = oldRow[column.DestinationColumnName];
+                oldValue = oldRow[column.ColumnName];
             }
 
-            auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, NewValue = newValue, OldValue = oldValue });
+            auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = newValue, OldValue = oldValue });
         }
 
         bulkOperation.AuditBag.Add(auditEntry);
@@ -75,10 +77,10 @@ internal class BulkCommandHandler : BulkOperationExecutor
         AuditEntry auditEntry = new AuditEntry();
         auditEntry.Values = new List<AuditEntryItem>();
 
-        foreach (ColumnMapping2 column in bulkOperation.Config.AuditColumns)
+        foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
         {
-            object oldValue = oldRow[column.DestinationColumnName];
-            auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, OldValue = oldValue });
+            object oldValue = oldRow[column.ColumnName];
+            auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue });
         }
 
         bulkOperation.AuditBag.Add(auditEntry);
@@ -92,11 +94,11 @@ internal class BulkCommandHandler : BulkOperationExecutor
         List<RowPair<DataRow, DataRow>> pairs = new List<RowPair<DataRow, DataRow>>();
         Dictionary<int, List<RowPair<DataRow, DataRow>>> pairsByIndex = new Dictionary<int, List<RowPair<DataRow, DataRow>>>();
 
-        // Source rows are grouped by ZZZ_Index, so several rows with the same index share one
+        // Source rows are grouped by DRALAVEL_Index, so several rows with the same index share one
         // target row.
         foreach (DataRow row in sourceTable.Rows)
         {
-            int index = Convert.ToInt32(row["ZZZ_Index"]);
+            int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
             if (pairsByIndex.ContainsKey(index))
             {
@@ -115,10 +117,10 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
         if (targetTable != null)
         {
-            // Target rows whose ZZZ_Index matches no source row are ignored.
+            // Target rows whose DRALAVEL_Index matches no source row are ignored.
             foreach (DataRow row in targetTable.Rows)
             {
-                int index = Convert.ToInt32(row["ZZZ_Index"]);
+                int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
                 if (pairsByIndex.ContainsKey(index))
                 {
@@ -140,35 +142,35 @@ internal class BulkCommandHandler : BulkOperationExecutor
             {
                 auditEntry = new AuditEntry() { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Config.AuditColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
                 {
                     // Inserts record only the audit columns, while updates and deletes below
                     // record every mapped column.
-                    object value = source[column.DestinationColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, NewValue = value });
+                    object value = source[column.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = value });
                 }
             }
             else if (source["$action"].ToString() == "UPDATE")
             {
                 auditEntry = new AuditEntry() { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Config.AllColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.AllMappings)
                 {
-                    object oldValue = source[column.DestinationColumnName + "_zzzdeleted"];
+                    object oldValue = source[column.ColumnName + "_zzzdeleted"];
                     // An UPDATE row needs a matching target row; without one, target is null and
                     // this lookup throws.
-                    object value = target[column.DestinationColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, OldValue = oldValue, NewValue = value });
+                    object value = target[column.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = value });
                 }
             }
             else if (source["$action"].ToString() == "DELETE")
             {
                 auditEntry = new AuditEntry() { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Config.AllColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.AllMappings)
                 {
-                    object oldValue = source[column.DestinationColumnName + "_zzzdeleted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationColumnName, OldValue = oldValue });
+                    object oldValue = source[column.ColumnName + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue });
                 }
             }
 
@@ -187,10 +189,10 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommand(command);
+            bulkOperation.LogCommandStart(command);
         }
 
-        using (DbDataAdapter adapter = DataAdapterFactory.CreateDataAdapter())
+        using (DbDataAdapter adapter = DataAdapterFactory.Create())
         {
             adapter.SelectCommand = command;
             adapter.Fill(dataSet);
@@ -212,7 +214,7 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommandResult(command, dataSet.Tables.Count + " tables");
+            bulkOperation.LogCommandCompleted(command, dataSet.Tables.Count + " tables");
         }
 
         return dataSet;
@@ -224,10 +226,10 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommand(command);
+            bulkOperation.LogCommandStart(command);
         }
 
-        using (DbDataAdapter adapter = DataAdapterFactory.CreateDataAdapter())
+        using (DbDataAdapter adapter = DataAdapterFactory.Create())
         {
             adapter.SelectCommand = command;
             adapter.Fill(dataTable);
@@ -235,7 +237,7 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommandResult(command, dataTable.Rows.Count + " rows");
+            bulkOperation.LogCommandCompleted(command, dataTable.Rows.Count + " rows");
         }
 
         return dataTable;
@@ -245,14 +247,14 @@ internal class BulkCommandHandler : BulkOperationExecutor
     {
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommand(command);
+            bulkOperation.LogCommandStart(command);
         }
 
         int result = command.ExecuteNonQuery();
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommandResult(command, result.ToString());
+            bulkOperation.LogCommandCompleted(command, result.ToString());
         }
 
         return result;
@@ -271,7 +273,7 @@ internal class BulkCommandHandler : BulkOperationExecutor
             string paramName = "@out_" + item.DestinationName;
             object paramValue = command.Parameters[paramName].Value;
 
-            context.ColumnIndex.SetValue(context.EndOrdinal, item.SourceMember, paramValue);
+            context.ColumnIndex.SetValue(context.EndOrdinal, item.Source, paramValue);
         }
     }
 
@@ -315,16 +317,16 @@ internal class BulkCommandHandler : BulkOperationExecutor
                     {
                         BulkOperation callback = context.Operation;
 
-                        int iColumn = Convert.ToInt32(row["ZZZ_Index"]);
+                        int iColumn = Convert.ToInt32(row["DRALAVEL_Index"]);
 
-                        // An updated row names its own ordinal through ZZZ_Index, so that ordinal
+                        // An updated row names its own ordinal through DRALAVEL_Index, so that ordinal
                         // is no longer free for an inserted row.
                         skipIndex.Remove(iColumn);
 
                         foreach (ColumnMapping2 expressionMap in callback.Config.OutputColumns)
                         {
-                            object insertedValue = row[expressionMap.DestinationColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(iColumn, expressionMap.SourceMember, insertedValue);
+                            object insertedValue = row[expressionMap.ColumnName + "_zzzinserted"];
+                            context.ColumnIndex.SetValue(iColumn, expressionMap.Source, insertedValue);
                         }
                     }
                 }
@@ -346,8 +348,8 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
                     foreach (ColumnMapping2 columnMap in context.Operation.Config.OutputColumns)
                     {
-                        object insertedValue = row[columnMap.DestinationColumnName + "_zzzinserted"];
-                        context.ColumnIndex.SetValue(entryID, columnMap.SourceMember, insertedValue);
+                        object insertedValue = row[columnMap.ColumnName + "_zzzinserted"];
+                        context.ColumnIndex.SetValue(entryID, columnMap.Source, insertedValue);
                     }
                 }
 
@@ -361,27 +363,27 @@ internal class BulkCommandHandler : BulkOperationExecutor
                     if (row["$action"].ToString() == "INSERT")
                     {
                         BulkOperation callback = context.Operation;
-                        // Without a ZZZ_Index, an inserted row's ordinal is taken from its
+                        // Without a DRALAVEL_Index, an inserted row's ordinal is taken from its
                         // position in the whole result table, update rows included. For example,
                         // EndOrdinal 20 and row 3 give ordinal 23.
                         int iColumn = context.EndOrdinal + row2;
 
                         foreach (ColumnMapping2 expressionMap in callback.Config.OutputColumns)
                         {
-                            object insertedValue = row[expressionMap.DestinationColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(iColumn, expressionMap.SourceMember, insertedValue);
+                            object insertedValue = row[expressionMap.ColumnName + "_zzzinserted"];
+                            context.ColumnIndex.SetValue(iColumn, expressionMap.Source, insertedValue);
                         }
                     }
                     else if (row["$action"].ToString() == "UPDATE")
                     {
                         BulkOperation callback = context.Operation;
 
-                        int indexFormRow = Convert.ToInt32(row["ZZZ_Index"]);
+                        int indexFormRow = Convert.ToInt32(row["DRALAVEL_Index"]);
 
                         foreach (ColumnMapping2 columnMap in callback.Config.OutputColumns)
                         {
-                            object insertedValue = row[columnMap.DestinationColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(indexFormRow, columnMap.SourceMember, insertedValue);
+                            object insertedValue = row[columnMap.ColumnName + "_zzzinserted"];
+                            context.ColumnIndex.SetValue(indexFormRow, columnMap.Source, insertedValue);
                         }
                     }
                 }
@@ -455,7 +457,7 @@ ON @(Model.PrimaryKeyStagingJoin)
         // Init Model
         DataContext dataContext = helper.GetDataContext(context);
         IQueryable sourceQuery = bulkOperation.BuildSourceQuery(dataContext);
-        List<string> keyNames = bulkOperation.Config.PrimaryKeyColumns.Select(x => x.SourceMember.ToString()).ToList();
+        List<string> keyNames = bulkOperation.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
         string selectKeys = string.Join(",", keyNames);
         sourceQuery = DynamicQueryable.Select(sourceQuery, "new (" + selectKeys + ")", new object[0]);
         // Staging and destination columns are joined by the same source member names, so this
@@ -574,7 +576,7 @@ ON @(Model.PrimaryKeyStagingJoin)
         DataTable reference = new DataTable();
         context.LockHandle = reference;
 
-        foreach (ColumnMapping2 item in context.Operation.Config.PrimaryKeyColumns)
+        foreach (ColumnMapping2 item in context.Operation.Config.PrimaryKeys)
         {
             reference.Columns.Add(item.DestinationName);
         }
@@ -582,7 +584,7 @@ ON @(Model.PrimaryKeyStagingJoin)
         // Takes a snapshot of every distinct destination key before the merge; SynchronizeAfter
         // deletes the snapshot keys that are missing from the reference table.
         string query = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
-        string selectPrimaryKeys = string.Join(", ", context.Operation.Config.PrimaryKeyColumns.Select(x => x.DestinationName));
+        string selectPrimaryKeys = string.Join(", ", context.Operation.Config.PrimaryKeys.Select(x => x.DestinationName));
         query = query.Replace("@(Model.PrimaryKeys)", selectPrimaryKeys).Replace("@(Model.DestinationTable)", context.Operation.Config.DestinationTableName);
 
         DbCommand command = context.Metadata.Connection.CreateCommand();

@@ -41,16 +41,16 @@ internal class BulkExecutor : BulkOperationProvider
         DataSet ds = new DataSet();
         // Logging is on when a Logger is set or LogTo is true. The statement is recorded before it
         // runs and the result after, so a command that throws is logged without a result.
-        if (bulkOperation.Logger != null || bulkOperation.LogTo)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.AddPreviewMessage(dbCommand);
+            bulkOperation.LogCommandStart(dbCommand);
             using (DbDataAdapter dataAdapter = DataAdapterFactory.Create())
             {
                 dataAdapter.SelectCommand = dbCommand;
                 dataAdapter.Fill(ds);
             }
             // Only the number of tables filled is logged, not their contents.
-            bulkOperation.AddPreviewResult(dbCommand, ds.Tables.Count + " tables");
+            bulkOperation.LogCommandCompleted(dbCommand, ds.Tables.Count + " tables");
         }
         else
         {
@@ -73,16 +73,16 @@ internal class BulkExecutor : BulkOperationProvider
     public override DataTable ReadDataTable(DbCommand dbCommand, BulkOperation bulkOperation)
     {
         DataTable dt = new DataTable();
-        if (bulkOperation.Logger != null || bulkOperation.LogTo)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.AddPreviewMessage(dbCommand);
+            bulkOperation.LogCommandStart(dbCommand);
             using (DbDataAdapter dataAdapter = DataAdapterFactory.Create())
             {
                 dataAdapter.SelectCommand = dbCommand;
                 dataAdapter.Fill(dt);
             }
             // Only the number of rows filled is logged, not their contents.
-            bulkOperation.AddPreviewResult(dbCommand, dt.Rows.Count + " rows");
+            bulkOperation.LogCommandCompleted(dbCommand, dt.Rows.Count + " rows");
         }
         else
         {
@@ -104,13 +104,13 @@ internal class BulkExecutor : BulkOperationProvider
     /// <returns>System.Int32.</returns>
     public override int ExecuteCommand(DbCommand dbCommand, BulkOperation bulkOperation)
     {
-        if (bulkOperation.Logger != null || bulkOperation.LogTo)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.AddPreviewMessage(dbCommand);
+            bulkOperation.LogCommandStart(dbCommand);
             var result = dbCommand.ExecuteNonQuery();
             // Logs the value returned by ExecuteNonQuery, which the provider may report as -1 for
             // statements that affect no rows.
-            bulkOperation.AddPreviewResult(dbCommand, result.ToString());
+            bulkOperation.LogCommandCompleted(dbCommand, result.ToString());
             return result;
         }
         else

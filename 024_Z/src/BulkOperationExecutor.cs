@@ -360,7 +360,7 @@ internal class BulkOperationExecutor
             bool hasParameter = false;
             // An assignment counts as row-dependent when any parameter inside it has the element
             // type. Such values must stay expressions for the SQL side.
-            ExpressionHelper.VisitNodes<ParameterExpression>(valueExpression, param =>
+            ExpressionHelper.Visit<ParameterExpression>(valueExpression, param =>
             {
                 if (param.Type == elementType)
                 {
@@ -451,7 +451,7 @@ internal class BulkOperationExecutor
                         bool hasMore = true;
                         using (DbCommand command = scope.Connection.CreateCommand())
                         {
-                            command.CommandTimeout = context.Operation.Config.BatchTimeout;
+                            command.CommandTimeout = context.Operation.Config.CommandTimeout;
                             command.Transaction = context.Transaction;
                             PrepareCommand(context);
                             if (context.Kind == ActionKind.BulkRows)
@@ -722,7 +722,7 @@ internal class BulkOperationExecutor
 
                 if (first.Operation != null || first.Operation.UseLogDump)
                 {
-                    first.Operation.LogSqlException(sqlException);
+                    first.Operation.LogSqlError(sqlException);
                 }
 
                 throw;
@@ -779,7 +779,7 @@ internal class BulkOperationExecutor
         // default settings.
         if (contexts.Count > 0)
         {
-            commandSet.CommandTimeout = contexts[0].Operation.Config.BatchTimeout;
+            commandSet.CommandTimeout = contexts[0].Operation.Config.CommandTimeout;
             if (contexts[0].Operation.Logger != null || contexts[0].Operation.UseLogDump)
             {
                 commandSet.LogBulkOperation = contexts[0].Operation;
@@ -798,7 +798,7 @@ internal class BulkOperationExecutor
         outputCommandSet.Transaction = (System.Data.SqlClient.SqlTransaction)transaction;
         if (contexts.Count > 0)
         {
-            outputCommandSet.CommandTimeout = contexts[0].Operation.Config.BatchTimeout;
+            outputCommandSet.CommandTimeout = contexts[0].Operation.Config.CommandTimeout;
             if (contexts[0].Operation.Logger != null || contexts[0].Operation.UseLogDump)
             {
                 outputCommandSet.LogBulkOperation = contexts[0].Operation;
@@ -826,7 +826,7 @@ internal class BulkOperationExecutor
         commandSet.Transaction = (System.Data.SqlClient.SqlTransaction)transaction;
         if (contexts.Count > 0)
         {
-            commandSet.CommandTimeout = contexts[0].Operation.Config.BatchTimeout;
+            commandSet.CommandTimeout = contexts[0].Operation.Config.CommandTimeout;
             if (contexts[0].Operation.Logger != null || contexts[0].Operation.UseLogDump)
             {
                 commandSet.LogBulkOperation = contexts[0].Operation;
@@ -894,7 +894,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildInsertBody(context, command);
                     // Within the Insert, Merge and Update branches, the ActionType test is always
                     // true. Only CollectAudit or a non-empty OutputMappings decides.
-                    if (operation.CollectAudit || operation.Config.OutputMappings.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+                    if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table => OnInsertResult(context, table);
                     }
@@ -903,7 +903,7 @@ internal class BulkOperationExecutor
                 {
                     operation.Executor.Dialect.BuildMergeHeader(context, command);
                     operation.Executor.Dialect.BuildMergeBody(context, command);
-                    if (operation.CollectAudit || operation.Config.OutputMappings.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+                    if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table => OnMergeResult(context, table);
                     }
@@ -912,7 +912,7 @@ internal class BulkOperationExecutor
                 {
                     operation.Executor.Dialect.BuildUpdateHeader(context, command);
                     operation.Executor.Dialect.BuildUpdateBody(context, command);
-                    if (operation.CollectAudit || operation.Config.OutputMappings.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+                    if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table => OnUpdateResult(context, table);
                     }

@@ -78,7 +78,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
         // Each key column wraps the previous expression in another Where. For keys Id = 5 and
         // TenantId = 2 the result is Where(Where(table, x => x.Id == 5), x => x.TenantId == 2).
-        foreach (ColumnMapping2 primaryKeySetting in bulkOperation.Config.PrimaryKeyColumns)
+        foreach (ColumnMapping2 primaryKeySetting in bulkOperation.Config.PrimaryKeys)
         {
             object value = action.RowIndex.GetValue(primaryKeySetting.Source);
 
@@ -136,14 +136,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Config.TableName,
+                    TableName = bulkOperation.Config.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
 
                 // Only the new value exists for an insert.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.InsertAuditColumns)
+                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.InsertedColumns)
                 {
                     var value = row[firstPrimaryKeySetting.DestinationName + "_zzzinserted"];
 
@@ -158,14 +158,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Config.TableName,
+                    TableName = bulkOperation.Config.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
                 };
 
                 // An update records both the old and the new value of each audit column.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.AuditColumns)
+                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.DeletedColumns)
                 {
                     var oldValue = row[firstPrimaryKeySetting.DestinationName + "_zzzdeleted"];
                     var newValue = row[firstPrimaryKeySetting.DestinationName + "_zzzinserted"];
@@ -182,14 +182,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Config.TableName,
+                    TableName = bulkOperation.Config.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>(),
                 };
 
                 // Only the old value exists for a delete.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.AuditColumns)
+                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.DeletedColumns)
                 {
                     var value = row[firstPrimaryKeySetting.DestinationName + "_zzzdeleted"];
 
@@ -283,14 +283,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     {
                         var auditEntry = new AuditEntry
                         {
-                            TableName = bulkOperation.Config.TableName,
+                            TableName = bulkOperation.Config.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Delete,
                             Values = new List<AuditEntryItem>(),
                         };
                         bulkOperation.AuditBag.Add(auditEntry);
 
-                        foreach (ColumnMapping2 setting in bulkOperation.Config.AuditColumns)
+                        foreach (ColumnMapping2 setting in bulkOperation.Config.DeletedColumns)
                         {
                             var value = item.GetType().GetProperty(setting.DestinationName).GetValue(item, null);
 
@@ -360,7 +360,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                 // SingleOrDefault throws if two mappings target the same destination column. A
                 // column with no mapping falls through to the nullable default below.
-                var mapping = bulkOperation.Config.ColumnMappings.SingleOrDefault(x => x.DestinationName == column.Name);
+                var mapping = bulkOperation.Config.AllMappings.SingleOrDefault(x => x.DestinationName == column.Name);
 
                 if (mapping != null)
                 {
@@ -419,14 +419,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
             {
                 var auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Config.TableName,
+                    TableName = bulkOperation.Config.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>(),
                 };
                 bulkOperation.AuditBag.Add(auditEntry);
 
-                foreach (ColumnMapping2 setting in bulkOperation.Config.AuditColumns)
+                foreach (ColumnMapping2 setting in bulkOperation.Config.DeletedColumns)
                 {
                     var value = entity.GetType().GetProperty(setting.DestinationName).GetValue(entity, null);
 
@@ -445,7 +445,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                 {
                     var property = entity.GetType().GetProperty(setting.DestinationName);
-                    var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.DestinationColumn.ClrType);
+                    var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.Column.ClrType);
 
                     action.ColumnIndex.SetValue(setting.Source, convertedValue);
                 }
@@ -513,7 +513,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     {
                         auditEntry = new AuditEntry
                         {
-                            TableName = bulkOperation.Config.TableName,
+                            TableName = bulkOperation.Config.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>(),
@@ -522,7 +522,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                         // Old values are captured before the update columns are written to the
                         // entity.
-                        foreach (ColumnMapping2 setting in bulkOperation.Config.AuditColumns)
+                        foreach (ColumnMapping2 setting in bulkOperation.Config.DeletedColumns)
                         {
                             var oldValue = item.GetType().GetProperty(setting.DestinationName).GetValue(item, null);
 
@@ -537,7 +537,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     foreach (ColumnMapping2 setting in bulkOperation.Config.UpdateColumns)
                     {
                         object value = action.RowIndex.GetValue(setting.Source);
-                        value = ConvertClrValue(action, value, setting.DestinationColumn.ClrType);
+                        value = ConvertClrValue(action, value, setting.Column.ClrType);
 
                         // Nonpublic properties are included, so update columns with non-public
                         // setters can still be written.
@@ -550,9 +550,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     {
                         // New values are written by position, which relies on Values having been
                         // filled in the same order as AuditColumns just above.
-                        for (int j = 0; j < bulkOperation.Config.AuditColumns.Count; j++)
+                        for (int j = 0; j < bulkOperation.Config.DeletedColumns.Count; j++)
                         {
-                            var setting = bulkOperation.Config.AuditColumns[j];
+                            var setting = bulkOperation.Config.DeletedColumns[j];
                             var newValue = item.GetType().GetProperty(setting.DestinationName).GetValue(item, null);
 
                             auditEntry.Values[j].NewValue = newValue;
@@ -565,7 +565,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                         foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                         {
                             var property = item.GetType().GetProperty(setting.DestinationName);
-                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.DestinationColumn.ClrType);
+                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.Column.ClrType);
 
                             action.ColumnIndex.SetValue(setting.Source, convertedValue);
                         }
@@ -582,7 +582,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 {
                     var column = table.Columns[i];
 
-                    var mapping = bulkOperation.Config.ColumnMappings.SingleOrDefault(x => x.DestinationName == column.Name);
+                    var mapping = bulkOperation.Config.AllMappings.SingleOrDefault(x => x.DestinationName == column.Name);
 
                     if (mapping != null)
                     {
@@ -638,14 +638,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 {
                     var insertAuditEntry = new AuditEntry
                     {
-                        TableName = bulkOperation.Config.TableName,
+                        TableName = bulkOperation.Config.DestinationTableName,
                         Date = DateTime.Now,
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>(),
                     };
                     bulkOperation.AuditBag.Add(insertAuditEntry);
 
-                    foreach (ColumnMapping2 setting in bulkOperation.Config.AuditColumns)
+                    foreach (ColumnMapping2 setting in bulkOperation.Config.DeletedColumns)
                     {
                         var newValue = entity.GetType().GetProperty(setting.DestinationName).GetValue(entity, null);
 
@@ -662,7 +662,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                     {
                         var property = entity.GetType().GetProperty(setting.DestinationName);
-                        var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.DestinationColumn.ClrType);
+                        var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.Column.ClrType);
 
                         action.ColumnIndex.SetValue(setting.Source, convertedValue);
                     }
@@ -723,14 +723,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     {
                         auditEntry = new AuditEntry
                         {
-                            TableName = bulkOperation.Config.TableName,
+                            TableName = bulkOperation.Config.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>(),
                         };
                         bulkOperation.AuditBag.Add(auditEntry);
 
-                        foreach (ColumnMapping2 setting in bulkOperation.Config.AuditColumns)
+                        foreach (ColumnMapping2 setting in bulkOperation.Config.DeletedColumns)
                         {
                             var oldValue = item.GetType().GetProperty(setting.DestinationName).GetValue(item, null);
 
@@ -747,7 +747,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     foreach (ColumnMapping2 setting in bulkOperation.Config.UpdateColumns)
                     {
                         object value = action.RowIndex.GetValue(setting.Source);
-                        value = ConvertClrValue(action, value, setting.DestinationColumn.ClrType);
+                        value = ConvertClrValue(action, value, setting.Column.ClrType);
 
                         item.GetType().GetProperty(setting.DestinationName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).SetValue(item, value, null);
                     }
@@ -756,9 +756,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                     if (bulkOperation.UseAudit)
                     {
-                        for (int j = 0; j < bulkOperation.Config.AuditColumns.Count; j++)
+                        for (int j = 0; j < bulkOperation.Config.DeletedColumns.Count; j++)
                         {
-                            var setting = bulkOperation.Config.AuditColumns[j];
+                            var setting = bulkOperation.Config.DeletedColumns[j];
                             var newValue = item.GetType().GetProperty(setting.DestinationName).GetValue(item, null);
 
                             auditEntry.Values[j].NewValue = newValue;
@@ -770,7 +770,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
                         foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                         {
                             var property = item.GetType().GetProperty(setting.DestinationName);
-                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.DestinationColumn.ClrType);
+                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.Column.ClrType);
 
                             action.ColumnIndex.SetValue(setting.Source, convertedValue);
                         }
@@ -794,7 +794,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
         {
             bool isMatch = true;
 
-            foreach (ColumnMapping2 primaryKey in action.Operation.Config.PrimaryKeyColumns)
+            foreach (ColumnMapping2 primaryKey in action.Operation.Config.PrimaryKeys)
             {
                 isMatch = index.ColumnNames.Contains(primaryKey.DestinationName);
 
@@ -819,7 +819,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
     }
 
     /// <summary>
-    /// Copies output values from a result table back into the caller's rows. "ZZZ_Index" gives the
+    /// Copies output values from a result table back into the caller's rows. "DRALAVEL_Index" gives the
     /// position of the source row each result row belongs to.
     /// </summary>
     internal void ApplyInsertedValues(BulkOperationContext action, DataTable dt)
@@ -828,7 +828,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
         foreach (DataRow row in dt.Rows)
         {
-            int rowIndex = Convert.ToInt32(row["ZZZ_Index"]);
+            int rowIndex = Convert.ToInt32(row["DRALAVEL_Index"]);
 
             foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
             {

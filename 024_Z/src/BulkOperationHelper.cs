@@ -20,22 +20,6 @@ internal class BulkOperationHelper
         if (list.Count == 0)
             return;
 
-        if (context.Configuration.SoftDelete.IsEnabled)
-        {
-            // Entities detected as soft-deletable are updated instead of deleted and removed from
-            // the delete list. If that leaves nothing, no delete is issued.
-            var softDeletedList = context.Configuration.SoftDelete.DetectSoftBulkDelete(context, list);
-
-            if (softDeletedList.Count > 0)
-            {
-                list = EntityBufferHelper.ToList(list.Except(softDeletedList), 0);
-                UpdateEntitiesInternal(context, bulk, softDeletedList);
-
-                if (list.Count == 0)
-                    return;
-            }
-        }
-
         Type entityType = ObjectContext.GetObjectType(list[0].GetType());
         var entityTypeDbModel = ModelResourceExtensions.GetEntityType(context, entityType.Name);
 
@@ -147,11 +131,11 @@ internal class BulkOperationHelper
             columnMappings.ForEach(_ => ColumnMappingExtensions.Add(bulk.ColumnMappings, _.SourceColumn, _.DestinationColumn));
             // _dbColumnMappings is filled on both branches so destination column names and types
             // are known even when the caller supplied the mappings.
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
 
             if (bulk.AllowConcurrency)
             {
-                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsTimeStamp))
+                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsConcurrency))
                 {
                     var columnMapping = bulk.ColumnMappings.FirstOrDefault(_ => _.DestinationName == scalarAccessor.ColumnName);
 
@@ -210,7 +194,7 @@ internal class BulkOperationHelper
         {
             //DETECT DESTINATION COLUMN TYPE
             var columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName);
-            bulk._dbColumnMappings = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
         }
 
         // set destination table name automatically
@@ -385,13 +369,13 @@ internal class BulkOperationHelper
             addColumnMapping = true;
             var columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
             columnMappings.ForEach(_ => ColumnMappingExtensions.Add(bulk.ColumnMappings, _.SourceColumn, _.DestinationColumn));
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
         }
         else
         {
             //DETECT DESTINATION COLUMN TYPE
             var columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName);
-            bulk._dbColumnMappings = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
         }
 
         // With AutoMapOutputDirection, key columns are sent and read back, and identity keys are
@@ -679,11 +663,11 @@ internal class BulkOperationHelper
             addColumnMapping = true;
             columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
             columnMappings.ForEach(_ => ColumnMappingExtensions.Add(bulk.ColumnMappings, _.SourceColumn, _.DestinationColumn));
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
 
             if (bulk.AllowConcurrency)
             {
-                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsTimeStamp))
+                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsConcurrency))
                 {
                     var columnMapping = bulk.ColumnMappings.FirstOrDefault(_ => _.DestinationName == scalarAccessor.ColumnName);
 
@@ -736,7 +720,7 @@ internal class BulkOperationHelper
         {
             //DETECT DESTINATION COLUMN TYPE
             columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
             // When the caller chose input columns by expression but gave no key, the root type's
             // primary key names are used as the merge key.
             if (bulk.ColumnPrimaryKeyExpression == null && (bulk.ColumnPrimaryKeyNames == null || bulk.ColumnPrimaryKeyNames.Count == 0))
@@ -964,11 +948,11 @@ internal class BulkOperationHelper
             addColumnMapping = true;
             columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
             columnMappings.ForEach(_ => ColumnMappingExtensions.Add(bulk.ColumnMappings, _.SourceColumn, _.DestinationColumn));
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
 
             if (bulk.AllowConcurrency)
             {
-                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsTimeStamp))
+                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsConcurrency))
                 {
                     // Under synchronize, each timestamp column is always added as a new
                     // concurrency mapping with direction None, even when a mapping for it already
@@ -1011,7 +995,7 @@ internal class BulkOperationHelper
         {
             //DETECT DESTINATION COLUMN TYPE
             columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
         }
 
         ColumnMappingDirectionType directionMapping = ColumnMappingDirectionType.InputOutput;
@@ -1234,11 +1218,11 @@ internal class BulkOperationHelper
             addColumnMapping = true;
             var columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName).ToList();
             columnMappings.ForEach(_ => ColumnMappingExtensions.Add(bulk.ColumnMappings, _.SourceColumn, _.DestinationColumn));
-            bulk._dbColumnMappings = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
 
             if (bulk.AllowConcurrency)
             {
-                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsTimeStamp))
+                foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsConcurrency))
                 {
                     var columnMapping = bulk.ColumnMappings.FirstOrDefault(_ => _.DestinationName == scalarAccessor.ColumnName);
 
@@ -1291,7 +1275,7 @@ internal class BulkOperationHelper
         {
             //DETECT DESTINATION COLUMN TYPE
             var columnMappings = EdmxMappingExtensions.GetBulkColumnMappings(context, tableName);
-            bulk._dbColumnMappings = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
+            bulk.ColumnNameMapProperty = columnMappings.ToList().ToDictionary(_ => _.SourceColumn, _ => _.DestinationColumn);
         }
 
         if (bulk.ColumnInputExpression != null && schemaEntityType.IsTPT)
@@ -1394,9 +1378,9 @@ internal class BulkOperationHelper
 
             while (entityType != null)
             {
-                if (DbContextDataExtensions.GetCachedModel(context).ConceptualModel.EntityTypeDictionary.ContainsKey(entityType.Name))
+                if (DbContextDataExtensions.GetCachedModel(context).ConceptualModel.EntityTypesByName.ContainsKey(entityType.Name))
                 {
-                    localListSubType.Add(new Tuple<Type, SchemaEntityType>(entityType, dbModel.ConceptualModel.EntityTypeDictionary[entityType.Name]));
+                    localListSubType.Add(new Tuple<Type, SchemaEntityType>(entityType, dbModel.ConceptualModel.EntityTypesByName[entityType.Name]));
                 }
                 entityType = entityType.BaseType;
             }

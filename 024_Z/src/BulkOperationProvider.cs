@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using DynamicQueryable = System.Linq.Dynamic.Core.DynamicQueryableExtensions;
 using Z.BulkOperations;
 
 internal class BulkOperationProvider : BulkOperationExecutor
@@ -99,7 +100,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					Values = new List<AuditEntryItem>()
 				};
 
-				foreach (var mapItem in op.Config.InsertColumnMappings)
+				foreach (var mapItem in op.Config.InsertedColumns)
 				{
 					// Insert audits read inserted values from the primary row itself and use
 					// InsertColumnMappings, not AuditColumnMappings.
@@ -117,7 +118,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					Values = new List<AuditEntryItem>()
 				};
 
-				foreach (var mapItem in op.Config.AuditColumnMappings)
+				foreach (var mapItem in op.Config.DeletedColumns)
 				{
 					var oldObj = old[mapItem.ColumnName + "_zzzdeleted"];
 					var newObj = @new[mapItem.ColumnName + "_zzzinserted"];
@@ -134,7 +135,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					Values = new List<AuditEntryItem>()
 				};
 
-				foreach (var mapItem in op.Config.AuditColumnMappings)
+				foreach (var mapItem in op.Config.DeletedColumns)
 				{
 					var oldObj = old[mapItem.ColumnName + "_zzzdeleted"];
 					audit.Values.Add(new AuditEntryItem {ColumnName = mapItem.ColumnName, OldValue = oldObj});
@@ -159,7 +160,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		// the command runs.
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuting(dbCommand);
+			op.LogCommandStart(dbCommand);
 		}
 
 		using (var adapter = DataAdapterFactory.Create())
@@ -170,7 +171,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuted(dbCommand, dataSet.Tables.Count + " tables");
+			op.LogCommandCompleted(dbCommand, dataSet.Tables.Count + " tables");
 		}
 
 		return dataSet;
@@ -182,7 +183,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuting(dbCommand);
+			op.LogCommandStart(dbCommand);
 		}
 
 		using (var adapter = DataAdapterFactory.Create())
@@ -193,7 +194,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuted(dbCommand, dataTable.Rows.Count + " rows");
+			op.LogCommandCompleted(dbCommand, dataTable.Rows.Count + " rows");
 		}
 
 		return dataTable;
@@ -203,14 +204,14 @@ internal class BulkOperationProvider : BulkOperationExecutor
 	{
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuting(dbCommand);
+			op.LogCommandStart(dbCommand);
 		}
 
 		var rows = dbCommand.ExecuteNonQuery();
 
 		if (op.Logger != null || op.UseLogDump)
 		{
-			op.OnCommandExecuted(dbCommand, rows.ToString());
+			op.LogCommandCompleted(dbCommand, rows.ToString());
 		}
 
 		return rows;
@@ -262,10 +263,10 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					// ordinals left over are the ones that received inserted rows.
 					insertsRowIndex.Remove(rowIndex);
 
-					foreach (var mapItem in tableOperation.Config.OutputColumnMappings)
+					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = update[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.SourceColumnName, newObj);
+						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 			}
@@ -279,10 +280,10 @@ internal class BulkOperationProvider : BulkOperationExecutor
 				var insertedRow = insertedRows[i];
 				var rowIndex = insertedRowIndex[i];
 
-				foreach (var mapItem in ext.Operation.Config.OutputColumnMappings)
+				foreach (var mapItem in ext.Operation.Config.OutputColumns)
 				{
 					var newObj = insertedRow[mapItem.ColumnName + "_zzzinserted"];
-					ext.ColumnIndex.SetValue(rowIndex, mapItem.SourceColumnName, newObj);
+					ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 				}
 			}
 		}
@@ -300,10 +301,10 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					// EndOrdinal; with EndOrdinal 20, output row 3 maps to source ordinal 23.
 					var rowIndex = ext.EndOrdinal + i;
 
-					foreach (var mapItem in tableOperation.Config.OutputColumnMappings)
+					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = row[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.SourceColumnName, newObj);
+						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 				else if (row["$action"].ToString() == "UPDATE")
@@ -311,10 +312,10 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					var tableOperation = ext.Operation;
 					var rowIndex = Convert.ToInt32(row["DRALAVEL_Index"]);
 
-					foreach (var mapItem in tableOperation.Config.OutputColumnMappings)
+					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = row[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.SourceColumnName, newObj);
+						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 			}
@@ -337,7 +338,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumnMappings.Count;
+			var outputLength = ext.Operation.Config.OutputColumns.Count;
 			// With no audit, and either no output columns or a delete, nothing has to be read
 			// back, so a non-query execution is enough.
 			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
@@ -353,7 +354,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			CreateAuditEntries(ext.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumnMappings.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
 			SetGeneratedKeys(ext, dataSet);
@@ -380,7 +381,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 		var context = sqlBuilder.BuildMapping(ext);
 		var query = op.BuildSourceQuery(context);
 
-		var sourceColumnNames = op.Config.PrimaryKeyColumnMappings.Select(x => x.SourceColumnName.ToString()).ToList();
+		var sourceColumnNames = op.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
 		// Projects the source query to only the primary key columns, so the staging subquery
 		// yields just the columns used in the join.
 		var select = "new (" + string.Join(",", sourceColumnNames) + ")";
@@ -441,7 +442,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumnMappings.Count;
+			var outputLength = ext.Operation.Config.OutputColumns.Count;
 			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
 			{
 				ExecuteCommand(dbCommand, ext.Operation);
@@ -455,7 +456,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 			CreateAuditEntries(ext.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumnMappings.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
 			SetGeneratedKeys(ext, dataSet);
@@ -484,7 +485,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumnMappings.Count;
+			var outputLength = ext.Operation.Config.OutputColumns.Count;
 			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
 			{
 				ExecuteCommand(dbCommand, ext.Operation);
@@ -493,7 +494,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 		}
 
 		var dataSet = ReadDataSet(dbCommand, ext.Operation);
-		var hasOutput = ext.Operation.Config.OutputColumnMappings.Count > 0;
+		var hasOutput = ext.Operation.Config.OutputColumns.Count > 0;
 		var hasAudit = ext.Operation.CollectAudit;
 		var hasTransaction = ext.Operation.Transaction != null;
 
@@ -517,7 +518,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 			CreateAuditEntries(ext.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumnMappings.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
 			SetGeneratedKeys(ext, dataSet);
@@ -534,15 +535,15 @@ ON @(Model.PrimaryKeyStagingJoin)
 		// destination, for SynchronizeAfter to read back.
 		dataSource.LockHandle = dataTable;
 
-		foreach (var col in ext.Operation.Config.PrimaryKeyColumnMappings)
+		foreach (var col in ext.Operation.Config.PrimaryKeys)
 		{
-			table.Columns.Add(col.DestinationColumnName);
+			table.Columns.Add(col.DestinationName);
 		}
 
 		// DISTINCT gives each stored key once, so the dictionary in SynchronizeAfter does not meet
 		// the same key twice from this query.
 		string sql = @"SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
-		var keys = string.Join(", ", ext.Operation.Config.PrimaryKeyColumnMappings.Select(x => x.DestinationColumnName));
+		var keys = string.Join(", ", ext.Operation.Config.PrimaryKeys.Select(x => x.ColumnName));
 		sql = sql.Replace("@(Model.PrimaryKeys)", keys).Replace("@(Model.DestinationTable)", ext.Operation.Config.DestinationTableName);
 
 		var dbCommand = ext.Metadata.Connection.CreateCommand();
@@ -628,7 +629,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumnMappings.Count;
+			var outputLength = ext.Operation.Config.OutputColumns.Count;
 			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
 			{
 				ExecuteCommand(dbCommand, ext.Operation);
@@ -642,7 +643,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 			CreateAuditEntries(ext.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumnMappings.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
 			SetGeneratedKeys(ext, dataSet);

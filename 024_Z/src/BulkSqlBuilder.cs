@@ -116,10 +116,10 @@ internal class BulkSqlBuilder
 	public void AppendInsertCommand(BulkOperationContext i, DbCommand c)
 	{
 		BulkOperation bulkOperation = i.Operation;
-		bool hasOutput = bulkOperation.CollectAudit ? true : bulkOperation.Config.ColumnMappingOutputs.Count > 0;
+		bool hasOutput = bulkOperation.CollectAudit ? true : bulkOperation.Config.OutputColumns.Count > 0;
 		bool hasTransaction = bulkOperation.Transaction != null;
 		string text;
-		if (bulkOperation.Config.ColumnMappingInsertsWithoutIdentities.Count > 0)
+		if (bulkOperation.Config.InsertColumns.Count > 0)
 		{
 			text = hasOutput ? (hasTransaction ? InsertWithOutputSql : InsertWithLockSql) : InsertSql;
 		}
@@ -131,7 +131,7 @@ internal class BulkSqlBuilder
 		// @(Model.DestinationTableName) placeholder, which the next Replace fills.
 		text = text.Replace("@(Model.WhereNotExists)", BuildNotExistsClause(i)).Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(i));
 		text = ExpandStagingTable(i, c, text);
-		if (bulkOperation.Config.ColumnMappingInsertsWithoutIdentities.Count == 0)
+		if (bulkOperation.Config.InsertColumns.Count == 0)
 		{
 			// The ordinals run upward from EndOrdinal to StartOrdinal, so StartOrdinal -
 			// EndOrdinal + 1 is the row count. For example, with EndOrdinal 10 and StartOrdinal
@@ -152,7 +152,7 @@ internal class BulkSqlBuilder
 		{
 			// The identity name is read only when output is requested, and the output templates
 			// then require the table to have an identity column.
-			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.TableColumns.Identity.Name);
+			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.Name);
 		}
 		c.CommandText += text;
 	}
@@ -163,7 +163,7 @@ internal class BulkSqlBuilder
 	public void AppendSynchronizeCommand(BulkOperationContext i, DbCommand c)
 	{
 		BulkOperation bulkOperation = i.Operation;
-		bool hasOutput = bulkOperation.Config.ColumnMappingOutputs.Count > 0;
+		bool hasOutput = bulkOperation.Config.OutputColumns.Count > 0;
 		bool isOutput = bulkOperation.CollectAudit;
 		bool hasTransaction = bulkOperation.Transaction != null;
 		// Audit selects old and new values; plain outputs select only new values; with neither,
@@ -173,7 +173,7 @@ internal class BulkSqlBuilder
 		bool flag2 = false;
 		string text2 = "";
 		string text3 = "";
-		if (bulkOperation.Config.UpdateSetColumns.Count > 0)
+		if (bulkOperation.Config.UpdateColumns.Count > 0)
 		{
 			text2 = BuildUpdateSetNames(i);
 			if (text2.Length == 0)
@@ -215,7 +215,7 @@ internal class BulkSqlBuilder
 		text = ExpandStagingTable(i, c, text);
 		if (hasOutput | isOutput)
 		{
-			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.TableColumns.Identity.Name);
+			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.Name);
 		}
 		c.CommandText += text;
 	}
@@ -227,9 +227,8 @@ internal class BulkSqlBuilder
 	public string ExpandStagingTableValues(BulkOperationContext i, DbCommand c, string sql)
 	{
 		BulkOperation bulkOperation = i.Operation;
-		// Insert uses only the staging insert columns. Every other action stages all mapped
-		// columns. SetRowParameters must pick the same list, or parameter lookups fail.
-		List<ColumnMapping2> columnMappings = (i.Operation.ActionType == BulkOperationActionType.Insert) ? bulkOperation.Config.ColumnMappingStagingInserts : bulkOperation.Config.ColumnMappings;
+		// SetRowParameters must pick the same list, or parameter lookups fail.
+		List<ColumnMapping2> columnMappings = bulkOperation.Config.StagingColumns;
 		List<string> list = new List<string>();
 		for (int j = i.EndOrdinal; j <= i.StartOrdinal; j++)
 		{
@@ -243,11 +242,11 @@ internal class BulkSqlBuilder
 				// column 3, the name is "@p2_3" in the relative case and "@p12_3" in the absolute
 				// case, before the suffix is added.
 				string text = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
-				list2.Add(text + " AS " + columnMapping.SourceName);
+				list2.Add(text + " AS " + columnMapping.StagingName);
 				DbParameter dbParameter = c.CreateParameter();
 				dbParameter.ParameterName = text;
-				ParameterValueSetter(dbParameter, columnMapping.BulkColumnAttribute.DataType);
-				dbParameter.Size = columnMapping.BulkColumnAttribute.Length;
+				ParameterValueSetter(dbParameter, columnMapping.Column.DefaultValue);
+				dbParameter.Size = columnMapping.Column.Scale;
 				c.Parameters.Add(dbParameter);
 			}
 			string session_context = "SELECT " + string.Join(", ", list2);
@@ -266,7 +265,7 @@ internal class BulkSqlBuilder
 	public void AppendUpdateCommand(BulkOperationContext i, DbCommand c)
 	{
 		BulkOperation bulkOperation = i.Operation;
-		bool hasOutput = bulkOperation.Config.ColumnMappingOutputs.Count > 0;
+		bool hasOutput = bulkOperation.Config.OutputColumns.Count > 0;
 		bool isOutput = bulkOperation.CollectAudit;
 		string text = isOutput ? UpdateWithOutputBothSql : (hasOutput ? UpdateWithOutputSql : UpdateSql);
 		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(i)).Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
@@ -286,7 +285,7 @@ internal class BulkSqlBuilder
 	{
 		BulkOperation bulkOperation = i.Operation;
 		string value = MappingXmlTemplate;
-		value = value.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName).Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.ColumnMappings.Select((j) => "<Column Name=\"" + j.MappedColumnName + "\" Member=\"" + j.PropertyName.ToString() + "\" />")));
+		value = value.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName).Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.StagingColumns.Select((j) => "<Column Name=\"" + j.ColumnName + "\" Member=\"" + j.Source.ToString() + "\" />")));
 		return new DataContext(bulkOperation.connection, System.Data.Linq.Mapping.XmlMappingSource.FromXml(value));
 	}
 	public void ApplyInsertParameters(BulkOperationContext i, DbCommand c)
@@ -312,7 +311,7 @@ internal class BulkSqlBuilder
 	public void SetRowParameters(BulkOperationContext i, DbCommand c)
 	{
 		BulkOperation bulkOperation = i.Operation;
-		List<ColumnMapping2> columnMappings = (i.Operation.ActionType == BulkOperationActionType.Insert) ? bulkOperation.Config.ColumnMappingStagingInserts : bulkOperation.Config.ColumnMappings;
+		List<ColumnMapping2> columnMappings = bulkOperation.Config.StagingColumns;
 		if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
 		{
 			// For Synchronize, LockHandle must hold a DataTable. Each row gets a DataTable row
@@ -323,16 +322,14 @@ internal class BulkSqlBuilder
 			{
 				DataRow dataRow = dataTable.NewRow();
 				dataTable.Rows.Add(dataRow);
-				// The row cursor is reset before reading each row's properties, and the read
-				// position then advances with the outer loop.
-				i.RowIndex.Reset();
+								i.RowIndex.MoveNext();
 				for (int num3 = 0; num3 < columnMappings.Count; num3++)
 				{
 					ColumnMapping2 columnMapping2 = columnMappings[num3];
 					string parameterName2 = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? num2 + "_" : (num2 - i.EndOrdinal) + "_") + num3 + i.Operation.CommandParameterSuffix;
-					object value = i.RowIndex.GetValue(columnMapping2.PropertyName);
+					object value = i.RowIndex.GetValue(columnMapping2.Source);
 					c.Parameters[parameterName2].Value = value ?? DBNull.Value;
-					if (bulkOperation.Config.ColumnMappingMatches.Contains(columnMapping2))
+					if (bulkOperation.Config.PrimaryKeys.Contains(columnMapping2))
 					{
 						dataRow[columnMapping2.DestinationName] = value;
 					}
@@ -342,12 +339,12 @@ internal class BulkSqlBuilder
 		}
 		for (int j = i.EndOrdinal; j <= i.StartOrdinal; j++)
 		{
-			i.RowIndex.Reset();
+			i.RowIndex.MoveNext();
 			for (int k = 0; k < columnMappings.Count; k++)
 			{
 				ColumnMapping2 columnMapping = columnMappings[k];
 				string parameterName = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
-				object value = i.RowIndex.GetValue(columnMapping.PropertyName);
+				object value = i.RowIndex.GetValue(columnMapping.Source);
 				c.Parameters[parameterName].Value = value ?? DBNull.Value;
 			}
 		}
@@ -375,13 +372,13 @@ internal class BulkSqlBuilder
 	{
 		if (i.Operation.HasOutputColumns)
 		{
-			string text = string.Join(" AND ", i.Operation.Config.ColumnMappingMatches.Select((j) =>
+			string text = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 			{
-				if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaPrimaryKeyUpdateValue))
+				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyUpdateValue))
 				{
-					return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaPrimaryKeyUpdateValue;
+					return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyUpdateValue;
 				}
-				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 			}));
 			return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + text + ")";
 		}
@@ -395,7 +392,7 @@ internal class BulkSqlBuilder
 		{
 			// With output columns, identity columns are included in the insert list so that
 			// explicit keys are written; otherwise they are left to the database.
-			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.ColumnMappingInserts : i.Operation.Config.ColumnMappingInsertsWithoutIdentities);
+			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
 			InsertColumnNamesCache = string.Join(", ", source.Select((j) => j.DestinationName));
 		}
 		return InsertColumnNamesCache;
@@ -404,15 +401,15 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(InsertStagingNamesCache))
 		{
-			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.ColumnMappingInserts : i.Operation.Config.ColumnMappingInsertsWithoutIdentities);
+			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
 			InsertStagingNamesCache = string.Join(", ", source.Select((j) =>
 			{
 				// A formula replaces the staging column as raw SQL text for that column.
-				if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaInsertValue))
+				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaInsertValue))
 				{
-					return j.ColumnMapping.FormulaInsertValue;
+					return j.Mapping.FormulaInsertValue;
 				}
-				return j.SourceName;
+				return j.StagingName;
 			}));
 		}
 		return InsertStagingNamesCache;
@@ -421,7 +418,7 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(OutputDeletedCache))
 		{
-			OutputDeletedCache = string.Join(", ", i.Operation.Config.ColumnMappingOutputDeleteds.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.SourceName));
+			OutputDeletedCache = string.Join(", ", i.Operation.Config.DeletedColumns.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.StagingName));
 			if (string.IsNullOrEmpty(OutputDeletedCache))
 			{
 				// With no output columns, "1" keeps the select list valid after the placeholder is
@@ -435,7 +432,7 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(OutputInsertedCache))
 		{
-			OutputInsertedCache = string.Join(", ", i.Operation.Config.ColumnMappingOutputInserteds.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.SourceName));
+			OutputInsertedCache = string.Join(", ", i.Operation.Config.InsertedColumns.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.StagingName));
 			if (string.IsNullOrEmpty(OutputInsertedCache))
 			{
 				OutputInsertedCache = "1";
@@ -454,13 +451,13 @@ internal class BulkSqlBuilder
 		{
 			if (string.IsNullOrEmpty(JoinCache))
 			{
-				JoinCache = string.Join(" AND ", i.Operation.Config.ColumnMappingMatches.Select((j) =>
+				JoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 				{
-					if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaPrimaryKeyUpdateValue))
+					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyUpdateValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaPrimaryKeyUpdateValue;
+						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyUpdateValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 				}));
 			}
 			return JoinCache;
@@ -469,13 +466,13 @@ internal class BulkSqlBuilder
 		{
 			if (string.IsNullOrEmpty(DeleteJoinCache))
 			{
-				DeleteJoinCache = string.Join(" AND ", i.Operation.Config.ColumnMappingMatches.Select((j) =>
+				DeleteJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 				{
-					if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaPrimaryKeyDeleteValue))
+					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyDeleteValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaPrimaryKeyDeleteValue;
+						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyDeleteValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 				}));
 			}
 			return DeleteJoinCache;
@@ -484,13 +481,13 @@ internal class BulkSqlBuilder
 		{
 			if (string.IsNullOrEmpty(MergeJoinCache))
 			{
-				MergeJoinCache = string.Join(" AND ", i.Operation.Config.ColumnMappingMatches.Select((j) =>
+				MergeJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 				{
-					if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaPrimaryKeyMergeValue))
+					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyMergeValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaPrimaryKeyMergeValue;
+						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyMergeValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 				}));
 			}
 			return MergeJoinCache;
@@ -499,13 +496,13 @@ internal class BulkSqlBuilder
 		{
 			if (string.IsNullOrEmpty(SyncJoinCache))
 			{
-				SyncJoinCache = string.Join(" AND ", i.Operation.Config.ColumnMappingMatches.Select((j) =>
+				SyncJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 				{
-					if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaPrimaryKeySynchronizeValue))
+					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeySynchronizeValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaPrimaryKeySynchronizeValue;
+						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeySynchronizeValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 				}));
 			}
 			return SyncJoinCache;
@@ -516,19 +513,19 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(UpdateSetCache))
 		{
-			UpdateSetCache = string.Join(", ", i.Operation.Config.UpdateSetColumns.Select((j) =>
+			UpdateSetCache = string.Join(", ", i.Operation.Config.UpdateColumns.Select((j) =>
 			{
 				// IgnoreNull keeps the current destination value when the staged value is NULL, by
 				// using IFNULL with the destination column itself.
-				if (j.ColumnMapping != null && j.ColumnMapping.FormulaType == ColumnMappingFormulaType.IgnoreNull)
+				if (j.Mapping != null && j.Mapping.FormulaType == ColumnMappingFormulaType.IgnoreNull)
 				{
-					return "DestinationTable." + j.DestinationName + " = IFNULL(StagingTable." + j.SourceName + ", DestinationTable." + j.DestinationName + ")";
+					return "DestinationTable." + j.DestinationName + " = IFNULL(StagingTable." + j.StagingName + ", DestinationTable." + j.DestinationName + ")";
 				}
-				if (j.ColumnMapping != null && !string.IsNullOrEmpty(j.ColumnMapping.FormulaUpdateValue))
+				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaUpdateValue))
 				{
-					return "DestinationTable." + j.DestinationName + " = " + j.ColumnMapping.FormulaUpdateValue;
+					return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaUpdateValue;
 				}
-				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.SourceName;
+				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
 			}));
 		}
 		return UpdateSetCache;

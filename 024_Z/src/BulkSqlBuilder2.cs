@@ -48,9 +48,9 @@ internal class BulkSqlBuilder2
     /// </summary>
     public void BindArrayParameters(BulkOperationContext context, DbCommand command, List<ColumnMapping2> columns)
     {
-        // ZZZ_INDEX never gets a parameter in BindParameters, so looking it up by name here would
+        // DRALAVEL_INDEX never gets a parameter in BindParameters, so looking it up by name here would
         // fail.
-        columns = columns.Where(c => c.PropertyName != "ZZZ_INDEX").ToList();
+        columns = columns.Where(c => c.StagingName != "DRALAVEL_INDEX").ToList();
 
         Dictionary<ColumnMapping2, List<object>> values = new Dictionary<ColumnMapping2, List<object>>();
 
@@ -65,12 +65,12 @@ internal class BulkSqlBuilder2
         // StartOrdinal no rows are read and BatchCount becomes 0.
         for (int j = context.EndOrdinal; j <= context.StartOrdinal; j++)
         {
-            // Clears the row's cached values so GetValue reads fresh values for the current row.
-            context.RowIndex.ClearPropertyValues();
+            // Moves to the row of this ordinal.
+            context.RowIndex.MoveNext();
 
             foreach (ColumnMapping2 property in columns)
             {
-                object value = context.RowIndex.GetValue(property.EntityName);
+                object value = context.RowIndex.GetValue(property.Source);
 
                 // DBNull is stored as null in the array.
                 if (value == DBNull.Value)
@@ -88,7 +88,7 @@ internal class BulkSqlBuilder2
 
         foreach (ColumnMapping2 property in columns)
         {
-            string parameterName = ParameterNamePrefix + property.PropertyName;
+            string parameterName = ParameterNamePrefix + property.StagingName;
 
             // Binding Each By Indexed Position
             command.Parameters[parameterName].Value = values[property].ToArray();
@@ -132,18 +132,18 @@ internal class BulkSqlBuilder2
 
         foreach (ColumnMapping2 property in columns)
         {
-            // This leaves the method entirely, so any columns listed after ZZZ_INDEX get no
+            // This leaves the method entirely, so any columns listed after DRALAVEL_INDEX get no
             // parameter.
-            if (property.PropertyName == "ZZZ_INDEX")
+            if (property.StagingName == "DRALAVEL_INDEX")
             {
                 return;
             }
 
             DbParameter parameter = command.CreateParameter();
-            parameter.ParameterName = ParameterNamePrefix + property.PropertyName;
+            parameter.ParameterName = ParameterNamePrefix + property.StagingName;
             // Size is taken from the column's Scale.
-            parameter.Size = property.ColumnInfo.Scale;
-            BindParameterAction(parameter, property.ColumnInfo.DefaultValue);
+            parameter.Size = property.Column.Scale;
+            BindParameterAction(parameter, property.Column.DefaultValue);
             command.Parameters.Add(parameter);
         }
     }
@@ -162,11 +162,11 @@ internal class BulkSqlBuilder2
             string parameterName = ParameterNameOutput + i;
 
             parameter.ParameterName = ParameterNamePrefix + parameterName;
-            parameter.Size = property.ColumnInfo.Scale;
+            parameter.Size = property.Column.Scale;
 
             parameter.Direction = ParameterDirection.Output;
 
-            BindParameterAction(parameter, property.ColumnInfo.DefaultValue);
+            BindParameterAction(parameter, property.Column.DefaultValue);
 
             command.Parameters.Add(parameter);
         }
@@ -185,14 +185,14 @@ internal class BulkSqlBuilder2
 
     public void PrepareDeleteCommand(BulkOperationContext context, DbCommand command)
     {
-        // Renames every column except ZZZ_INDEX to P_<index in AllColumns>, e.g. the column at
+        // Renames every column except DRALAVEL_INDEX to P_<index in AllColumns>, e.g. the column at
         // index 3 becomes P_3. This gives short parameter names that stay unique across update and
         // key columns, and it must happen before the SQL text and parameters are built.
-        for (int i = 0; i < context.Operation.Config.AllColumns.Count; i++)
+        for (int i = 0; i < context.Operation.Config.AllMappings.Count; i++)
         {
-            if (context.Operation.Config.AllColumns[i].PropertyName != "ZZZ_INDEX")
+            if (context.Operation.Config.AllMappings[i].StagingName != "DRALAVEL_INDEX")
             {
-                context.Operation.Config.AllColumns[i].PropertyName = "P_" + i;
+                context.Operation.Config.AllMappings[i].StagingName = "P_" + i;
             }
         }
 
@@ -207,18 +207,18 @@ internal class BulkSqlBuilder2
             DeleteCommandText = d;
         }
 
-        BindParameters(context, command, context.Operation.Config.KeyColumns);
+        BindParameters(context, command, context.Operation.Config.PrimaryKeys);
 
         command.CommandText = DeleteCommandText.Replace("@(Model.DestinationTableName)", context.Operation.Config.DestinationTableName);
     }
 
     public void PrepareInsertCommand(BulkOperationContext context, DbCommand command)
     {
-        for (int i = 0; i < context.Operation.Config.AllColumns.Count; i++)
+        for (int i = 0; i < context.Operation.Config.AllMappings.Count; i++)
         {
-            if (context.Operation.Config.AllColumns[i].PropertyName != "ZZZ_INDEX")
+            if (context.Operation.Config.AllMappings[i].StagingName != "DRALAVEL_INDEX")
             {
-                context.Operation.Config.AllColumns[i].PropertyName = "P_" + i;
+                context.Operation.Config.AllMappings[i].StagingName = "P_" + i;
             }
         }
 
@@ -238,7 +238,7 @@ internal class BulkSqlBuilder2
                 a = executeIncludeType ? InsertDefaultReturningTemplate : InsertDefaultTemplate;
                 // With no insert columns, the row is inserted using only defaults, through the
                 // identity column or else the first column. An empty column list throws here.
-                ColumnInfo firstColumn = context.Operation.Config.DestinationColumns.Identity ?? context.Operation.Config.DestinationColumns.Columns[0];
+                ColumnInfo firstColumn = context.Operation.Config.Table.Identity ?? context.Operation.Config.Table.Columns[0];
                 a = a.Replace("@(Model.FirstColumn)", firstColumn.TypeName);
             }
 
@@ -262,11 +262,11 @@ internal class BulkSqlBuilder2
 
     public void PrepareUpsertCommand(BulkOperationContext context, DbCommand command)
     {
-        for (int i = 0; i < context.Operation.Config.AllColumns.Count; i++)
+        for (int i = 0; i < context.Operation.Config.AllMappings.Count; i++)
         {
-            if (context.Operation.Config.AllColumns[i].PropertyName != "ZZZ_INDEX")
+            if (context.Operation.Config.AllMappings[i].StagingName != "DRALAVEL_INDEX")
             {
-                context.Operation.Config.AllColumns[i].PropertyName = "P_" + i;
+                context.Operation.Config.AllMappings[i].StagingName = "P_" + i;
             }
         }
 
@@ -294,7 +294,7 @@ internal class BulkSqlBuilder2
         // Update columns are bound before key columns. A column in both lists gets two parameters
         // with the same name.
         BindParameters(context, command, context.Operation.Config.UpdateColumns);
-        BindParameters(context, command, context.Operation.Config.KeyColumns);
+        BindParameters(context, command, context.Operation.Config.PrimaryKeys);
         // true adds ZZZ_IS_UPDATED to match the "1 INTO :ZZZ_IS_UPDATED" in
         // ReturningClause(context, true).
         AddOutputParameters(context, command, true);
@@ -304,11 +304,11 @@ internal class BulkSqlBuilder2
 
     public void PrepareUpdateCommand(BulkOperationContext context, DbCommand command)
     {
-        for (int i = 0; i < context.Operation.Config.AllColumns.Count; i++)
+        for (int i = 0; i < context.Operation.Config.AllMappings.Count; i++)
         {
-            if (context.Operation.Config.AllColumns[i].PropertyName != "ZZZ_INDEX")
+            if (context.Operation.Config.AllMappings[i].StagingName != "DRALAVEL_INDEX")
             {
-                context.Operation.Config.AllColumns[i].PropertyName = "P_" + i;
+                context.Operation.Config.AllMappings[i].StagingName = "P_" + i;
             }
         }
 
@@ -330,7 +330,7 @@ internal class BulkSqlBuilder2
         }
 
         BindParameters(context, command, context.Operation.Config.UpdateColumns);
-        BindParameters(context, command, context.Operation.Config.KeyColumns);
+        BindParameters(context, command, context.Operation.Config.PrimaryKeys);
         AddOutputParameters(context, command, false);
 
         command.CommandText = UpdateCommandText.Replace("@(Model.DestinationTableName)", context.Operation.Config.DestinationTableName);
@@ -354,7 +354,7 @@ internal class BulkSqlBuilder2
 
             if (arrayBindSize != null)
             {
-                arrayBindSize.SetValue(parameter, Enumerable.Range(0, context.Operation.Config.BatchCount).Select(n => context.Operation.Config.OutputColumns[i].ColumnInfo.Scale).ToArray(), null);
+                arrayBindSize.SetValue(parameter, Enumerable.Range(0, context.Operation.Config.BatchCount).Select(n => context.Operation.Config.OutputColumns[i].Column.Scale).ToArray(), null);
             }
 
             var value = new object[context.Operation.Config.BatchCount];
@@ -391,7 +391,7 @@ internal class BulkSqlBuilder2
 
     public void BindDeleteArrayParameters(BulkOperationContext context, DbCommand command)
     {
-        BindArrayParameters(context, command, context.Operation.Config.KeyColumns);
+        BindArrayParameters(context, command, context.Operation.Config.PrimaryKeys);
     }
 
     public void BindInsertArrayParameters(BulkOperationContext context, DbCommand command)
@@ -404,7 +404,7 @@ internal class BulkSqlBuilder2
     {
         // Union removes columns that appear in both lists, so each parameter gets exactly one
         // array.
-        List<ColumnMapping2> columns = context.Operation.Config.UpdateColumns.Union(context.Operation.Config.KeyColumns).ToList();
+        List<ColumnMapping2> columns = context.Operation.Config.UpdateColumns.Union(context.Operation.Config.PrimaryKeys).ToList();
 
         BindArrayParameters(context, command, columns);
 
@@ -413,7 +413,7 @@ internal class BulkSqlBuilder2
 
     public void BindUpsertArrayParameters(BulkOperationContext context, DbCommand command)
     {
-        List<ColumnMapping2> columns = context.Operation.Config.UpdateColumns.Union(context.Operation.Config.KeyColumns).ToList();
+        List<ColumnMapping2> columns = context.Operation.Config.UpdateColumns.Union(context.Operation.Config.PrimaryKeys).ToList();
 
         BindArrayParameters(context, command, columns);
 
@@ -447,7 +447,7 @@ internal class BulkSqlBuilder2
         // Output columns whose DefaultValue converts to 107 get ":ZZZOUTPUT_i := 0;", and all
         // others yield an empty line. Convert.ToInt32 throws if a DefaultValue is not numeric.
         List<String> defaultValueKeyStatements = context.Operation.Config.OutputColumns.Select((p, i) =>
-                 Convert.ToInt32(p.ColumnInfo.DefaultValue) == 107 ? ":" + ParameterNameOutput + i + " := 0;" : "").ToList();
+                 Convert.ToInt32(p.Column.DefaultValue) == 107 ? ":" + ParameterNameOutput + i + " := 0;" : "").ToList();
 
         return string.Join(Environment.NewLine, defaultValueKeyStatements);
     }
@@ -465,7 +465,7 @@ internal class BulkSqlBuilder2
     {
         // Uses the same filter as InsertColumnNames, so column names and parameters stay paired in
         // the same order.
-        IEnumerable<String> insertParameters = context.Operation.Config.InsertColumns.Where(p => IsInsertColumn(context, p)).Select(p => ":" + p.PropertyName);
+        IEnumerable<String> insertParameters = context.Operation.Config.InsertColumns.Where(p => IsInsertColumn(context, p)).Select(p => ":" + p.StagingName);
         return string.Join(", ", insertParameters);
     }
 
@@ -473,13 +473,13 @@ internal class BulkSqlBuilder2
     {
         // e.g. keys Id and Code mapped to P_0 and P_2 give "Id = :P_0 AND Code = :P_2"; with no
         // keys the WHERE clause is empty.
-        IEnumerable<String> conditions = context.Operation.Config.KeyColumns.Select(p => p.ColumnName + " = :" + p.PropertyName);
+        IEnumerable<String> conditions = context.Operation.Config.PrimaryKeys.Select(p => p.ColumnName + " = :" + p.StagingName);
         return string.Join(" AND ", conditions);
     }
 
     public string UpdateSetNameAndParameter(BulkOperationContext context)
     {
-        IEnumerable<String> conditions = context.Operation.Config.UpdateColumns.Where(p => IsUpdateColumn(context, p)).Select(p => p.ColumnName + " = :" + p.PropertyName);
+        IEnumerable<String> conditions = context.Operation.Config.UpdateColumns.Where(p => IsUpdateColumn(context, p)).Select(p => p.ColumnName + " = :" + p.StagingName);
         return string.Join(", ", conditions);
     }
 

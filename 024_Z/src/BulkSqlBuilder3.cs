@@ -125,7 +125,7 @@ internal class BulkSqlBuilder3
             // The pre-image select must come before the DELETE, because the row no longer exists
             // afterwards.
             var isPreOutput = operation.CollectAudit;
-            var isPostOutput = operation.Config.AllMainOutput.Count > 0;
+            var isPostOutput = operation.Config.OutputColumns.Count > 0;
 
             string sqlDelete;
             if (isPreOutput)
@@ -135,7 +135,7 @@ internal class BulkSqlBuilder3
 
             // Placeholders that do not vary by row are filled once here. Per-row placeholders stay
             // in the cached text and are replaced inside the loop.
-            sqlDelete = sqlDelete.Replace("@(Model.DestinationTableName)", operation.Config.TableNameFormat);
+            sqlDelete = sqlDelete.Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
 
             if (isPreOutput)
                 sqlDelete = sqlDelete.Replace("@(Model.PreOutput)", OutputAliasList(context));
@@ -154,7 +154,7 @@ internal class BulkSqlBuilder3
         for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
         {
             // PrimaryKey
-            var primaryKeys = operation.Config.AllPrimaryKeys;
+            var primaryKeys = operation.Config.PrimaryKeys;
             var primaryKeyStagingJoinList = new List<string>();
 
             for (var j = 0; j < primaryKeys.Count; j++)
@@ -169,10 +169,10 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)pk.ColumnDataType.DataType;
+                parameterValue.DbType = (DbType)pk.Column.DefaultValue;
                 // A size of 0 means none is known, and the provider default is then left in place.
-                if (pk.ColumnDataType.Size != 0)
-                    parameterValue.Size = pk.ColumnDataType.Size;
+                if (pk.Column.Scale != 0)
+                    parameterValue.Size = pk.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 // A composite key becomes "A = @p0 AND B = @p1". With no keys the string is empty
@@ -211,19 +211,19 @@ internal class BulkSqlBuilder3
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             var isPreOutput = operation.CollectAudit;
-            var isPostOutput = operation.Config.AllMainOutput.Count > 0;
+            var isPostOutput = operation.Config.OutputColumns.Count > 0;
 
             // If there is an identity column, duplicates are skipped by key. If no columns are
             // insertable, DEFAULT VALUES is used because an empty column list is not valid SQL.
             var tempSqlInsert = operation.HasIdentityColumn
                                     ? InsertIfNotExistsTemplate
-                                    : operation.Config.InsertableColumns.Count > 0
+                                    : operation.Config.InsertColumns.Count > 0
                                         ? InsertTemplate
                                         : InsertDefaultValuesTemplate;
 
             // A single auto-increment output column can be read straight from last_insert_rowid(),
             // with no select on the table.
-            var isIdentity = operation.Config.PostOutputColumns.Count == 1 && operation.Config.PostOutputColumns[0].ColumnDataType.IsAutoIncrement;
+            var isIdentity = operation.Config.InsertedColumns.Count == 1 && operation.Config.InsertedColumns[0].Column.IsNullable;
 
             var sqlInsert = isPreOutput || isPostOutput
                 ? operation.HasIdentityColumn
@@ -234,7 +234,7 @@ internal class BulkSqlBuilder3
 
             // Without an identity column the key-join placeholder becomes "1 = 2", a condition
             // that never matches.
-            sqlInsert = sqlInsert.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation.HasIdentityColumn ? "1 = 2" : MatchCondition(context)).Replace("@(Model.DestinationTableName)", operation.Config.TableNameFormat);
+            sqlInsert = sqlInsert.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation.HasIdentityColumn ? "1 = 2" : MatchCondition(context)).Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
 
             if (isPreOutput)
                 sqlInsert = sqlInsert.Replace("@(Model.PostOutput)", PostOutputList(context)).Replace("@(Model.IdentityColumn)", operation.Config.Table.Identity.Name);
@@ -254,7 +254,7 @@ internal class BulkSqlBuilder3
             string sqlParameterPrimaryKeyJoin = "";
 
             // BulkMapping
-            var insertColumns = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllMergeInsertableColumns : operation.Config.InsertableColumns;
+            var insertColumns = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
@@ -262,9 +262,9 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 sqlParameterParameterValueList.Add(parameterNameValue);
@@ -275,7 +275,7 @@ internal class BulkSqlBuilder3
             if (operation.HasIdentityColumn)
             {
                 var sqlParameterParameterValueListMerge = new List<string>();
-                var primaryKeys = operation.Config.AllPrimaryKeys;
+                var primaryKeys = operation.Config.PrimaryKeys;
 
                 for (var j = 0; j < primaryKeys.Count; j++)
                 {
@@ -284,9 +284,9 @@ internal class BulkSqlBuilder3
 
                     var parameterValue = command.CreateParameter();
                     parameterValue.ParameterName = parameterNameValue;
-                    parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                    if (colMap.ColumnDataType.Size != 0)
-                        parameterValue.Size = colMap.ColumnDataType.Size;
+                    parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                    if (colMap.Column.Scale != 0)
+                        parameterValue.Size = colMap.Column.Scale;
                     command.Parameters.Add(parameterValue);
 
                     sqlParameterParameterValueListMerge.Add(colMap.ColumnName + " = " + parameterNameValue);
@@ -326,7 +326,7 @@ internal class BulkSqlBuilder3
         if (string.IsNullOrEmpty(CachedMergeSql))
         {
             var isPreOutput = operation.CollectAudit;
-            var isPostOutput = operation.Config.AllMainOutput.Count > 0;
+            var isPostOutput = operation.Config.OutputColumns.Count > 0;
 
             string sqlMerge;
             // The pre-image select has to come before UPDATE to capture the old values. The
@@ -344,7 +344,7 @@ internal class BulkSqlBuilder3
             else if (isPostOutput)
                 sqlMerge = sqlMerge.Replace("@(Model.PostOutput)", PostOutputList(context));
 
-            sqlMerge = sqlMerge.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.DestinationTableName)", operation.Config.TableNameFormat);
+            sqlMerge = sqlMerge.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
 
             CachedMergeSql = sqlMerge;
         }
@@ -361,7 +361,7 @@ internal class BulkSqlBuilder3
             string sqlParameterPrimaryKeyJoin;
 
             // BulkMapping
-            var insertColumns = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllMergeInsertableColumns : operation.Config.InsertableColumns;
+            var insertColumns = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
@@ -369,9 +369,9 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 sqlParameterParameterValueList.Add(parameterNameValue);
@@ -381,7 +381,7 @@ internal class BulkSqlBuilder3
 
 
             // BulkMapping
-            var updateColumns = operation.Config.AllUpdateableColumns;
+            var updateColumns = operation.Config.UpdateColumns;
             for (var j = 0; j < updateColumns.Count; j++)
             {
                 var colMap = updateColumns[j];
@@ -389,9 +389,9 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 sqlParameterUpdateStagingList.Add(colMap.ColumnName + " = " + parameterNameValue);
@@ -401,7 +401,7 @@ internal class BulkSqlBuilder3
 
 
             // PrimaryKey
-            var primaryKeys = operation.Config.AllPrimaryKeys;
+            var primaryKeys = operation.Config.PrimaryKeys;
             for (var j = 0; j < primaryKeys.Count; j++)
             {
                 var colMap = primaryKeys[j];
@@ -409,9 +409,9 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 sqlParameterPrimaryKeyList.Add(colMap.ColumnName + " = " + parameterNameValue);
@@ -447,7 +447,7 @@ internal class BulkSqlBuilder3
         if (string.IsNullOrEmpty(CachedUpdateSql))
         {
             var isPreOutput = operation.CollectAudit;
-            var isPostOutput = operation.Config.AllMainOutput.Count > 0;
+            var isPostOutput = operation.Config.OutputColumns.Count > 0;
 
             string sqlUpdate;
             if (isPreOutput)
@@ -457,7 +457,7 @@ internal class BulkSqlBuilder3
             else
                 sqlUpdate = UpdateTemplate;
 
-            sqlUpdate = sqlUpdate.Replace("@(Model.DestinationTableName)", operation.Config.TableNameFormat);
+            sqlUpdate = sqlUpdate.Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
 
             if (isPreOutput)
                 sqlUpdate = sqlUpdate.Replace("@(Model.PreOutput)", OutputAliasList(context)).Replace("@(Model.PostOutput)", PostOutputList(context));
@@ -479,7 +479,7 @@ internal class BulkSqlBuilder3
 
 
             // UpdateableColumns
-            var updateColumns = operation.Config.AllUpdateableColumns;
+            var updateColumns = operation.Config.UpdateColumns;
             for (var j = 0; j < updateColumns.Count; j++)
             {
                 var colMap = updateColumns[j];
@@ -487,14 +487,14 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 // With UpdateIfNotNull, a null value leaves the existing column value unchanged
                 // instead of writing null.
-                if (colMap.ColumnMapping != null && colMap.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                if (colMap.Mapping != null && colMap.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     sqlParameterUpdateStagingList.Add(colMap.ColumnName + " = CASE WHEN " + parameterNameValue + " IS NULL THEN " + colMap.ColumnName + " ELSE " + parameterNameValue + " END");
                 else
                     sqlParameterUpdateStagingList.Add(colMap.ColumnName + " = " + parameterNameValue);
@@ -504,7 +504,7 @@ internal class BulkSqlBuilder3
 
 
             // PrimaryKey
-            var primaryKeys = operation.Config.AllPrimaryKeys;
+            var primaryKeys = operation.Config.PrimaryKeys;
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var colMap = primaryKeys[j];
@@ -512,9 +512,9 @@ internal class BulkSqlBuilder3
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
-                parameterValue.DbType = (DbType)colMap.ColumnDataType.DataType;
-                if (colMap.ColumnDataType.Size != 0)
-                    parameterValue.Size = colMap.ColumnDataType.Size;
+                parameterValue.DbType = (DbType)colMap.Column.DefaultValue;
+                if (colMap.Column.Scale != 0)
+                    parameterValue.Size = colMap.Column.Scale;
                 command.Parameters.Add(parameterValue);
 
                 sqlParameterPrimaryKeyList.Add(colMap.ColumnName + " = " + parameterNameValue);
@@ -545,21 +545,21 @@ internal class BulkSqlBuilder3
     public void AssignDeleteParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var primaryKeys = operation.Config.AllPrimaryKeys;
+        var primaryKeys = operation.Config.PrimaryKeys;
 
         // Prepare a new loop
         for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
         {
             // Advances the source by one row per ordinal. The reader must therefore sit just
             // before row EndOrdinal, and the batch consumes StartOrdinal - EndOrdinal + 1 rows.
-            context.RowIndex.Read();
+            context.RowIndex.MoveNext();
 
             // PrimaryKey
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
                 var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var pkValue = context.RowIndex.GetValue(pk.ColumnOrdinal);
+                var pkValue = context.RowIndex.GetValue(pk.Source);
                 // A null source value is sent as DBNull.Value, because a parameter whose Value is
                 // null is not sent as SQL NULL.
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
@@ -577,20 +577,20 @@ internal class BulkSqlBuilder3
     public void AssignInsertParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var originalValues = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllMergeInsertableColumns : operation.Config.InsertableColumns;
-        var primaryKeys = operation.Config.AllPrimaryKeys;
+        var originalValues = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+        var primaryKeys = operation.Config.PrimaryKeys;
 
         // Prepare a new loop
         for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
         {
-            context.RowIndex.Read();
+            context.RowIndex.MoveNext();
 
             // BulkMapping
             for (int j = 0; j < originalValues.Count; j++)
             {
                 var colMap = originalValues[j];
                 var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var objValue = context.RowIndex.GetValue(colMap.ColumnOrdinal);
+                var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
 
@@ -607,7 +607,7 @@ internal class BulkSqlBuilder3
             {
                 var pk = primaryKeys[j];
                 var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var pkValue = context.RowIndex.GetValue(pk.ColumnOrdinal);
+                var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
             }
         }
@@ -616,21 +616,21 @@ internal class BulkSqlBuilder3
     public void AssignMergeParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var originalValues = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllMergeInsertableColumns : operation.Config.InsertableColumns;
-        var updatedValues = operation.Config.AllUpdateableColumns;
-        var primaryKeys = operation.Config.AllPrimaryKeys;
+        var originalValues = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+        var updatedValues = operation.Config.UpdateColumns;
+        var primaryKeys = operation.Config.PrimaryKeys;
 
         // Prepare a new loop
         for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
         {
-            context.RowIndex.Read();
+            context.RowIndex.MoveNext();
 
             // BulkMapping
             for (int j = 0; j < originalValues.Count; j++)
             {
                 var colMap = originalValues[j];
                 var parameterNameValue = "@i_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var objValue = context.RowIndex.GetValue(colMap.ColumnOrdinal);
+                var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
 
@@ -639,7 +639,7 @@ internal class BulkSqlBuilder3
             {
                 var colMap = updatedValues[j];
                 var parameterNameValue = "@u_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var objValue = context.RowIndex.GetValue(colMap.ColumnOrdinal);
+                var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
 
@@ -648,7 +648,7 @@ internal class BulkSqlBuilder3
             {
                 var pk = primaryKeys[j];
                 var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var pkValue = context.RowIndex.GetValue(pk.ColumnOrdinal);
+                var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
             }
 
@@ -663,20 +663,20 @@ internal class BulkSqlBuilder3
     public void AssignUpdateParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var updatedValues = operation.Config.AllUpdateableColumns;
-        var primaryKeys = operation.Config.AllPrimaryKeys;
+        var updatedValues = operation.Config.UpdateColumns;
+        var primaryKeys = operation.Config.PrimaryKeys;
 
         // Prepare a new loop
         for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
         {
-            context.RowIndex.Read();
+            context.RowIndex.MoveNext();
 
             // UpdateableColumns
             for (int j = 0; j < updatedValues.Count; j++)
             {
                 var colMap = updatedValues[j];
                 var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var objValue = context.RowIndex.GetValue(colMap.ColumnOrdinal);
+                var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
 
@@ -685,7 +685,7 @@ internal class BulkSqlBuilder3
             {
                 var pk = primaryKeys[j];
                 var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
-                var pkValue = context.RowIndex.GetValue(pk.ColumnOrdinal);
+                var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
             }
 
@@ -708,8 +708,8 @@ internal class BulkSqlBuilder3
                                      || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
 
             CachedInsertColumns = useMergeInsertable
-                                      ? string.Join(", ", operation.Config.AllMergeInsertableColumns.Select(x => x.ColumnName))
-                                      : string.Join(", ", operation.Config.InsertableColumns.Select(x => x.ColumnName));
+                                      ? string.Join(", ", operation.Config.AllInsertColumns.Select(x => x.ColumnName))
+                                      : string.Join(", ", operation.Config.InsertColumns.Select(x => x.ColumnName));
         }
 
         return CachedInsertColumns;
@@ -727,12 +727,12 @@ internal class BulkSqlBuilder3
                                      || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated)
                                      || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
 
-            var columns = useMergeInsertable ? operation.Config.AllMergeInsertableColumns : operation.Config.InsertableColumns;
+            var columns = useMergeInsertable ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
 
             CachedSourceColumns = string.Join(", ",
                                               columns.Select(
                                                   x =>
-                                                  x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaInsertValue) ? x.ColumnMapping.FormulaInsertValue : x.StagingName));
+                                                  x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsertValue) ? x.Mapping.FormulaInsertValue : x.StagingName));
         }
 
         return CachedSourceColumns;
@@ -745,7 +745,7 @@ internal class BulkSqlBuilder3
     {
         if (string.IsNullOrEmpty(CachedOutputAliases))
         {
-            CachedOutputAliases = string.Join(", ", context.Operation.Config.BulkOperationPreOutput.Select(x => x.ColumnName + " AS " + x.StagingName));
+            CachedOutputAliases = string.Join(", ", context.Operation.Config.DeletedColumns.Select(x => x.ColumnName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(CachedOutputAliases))
                 CachedOutputAliases = "1";
@@ -762,9 +762,9 @@ internal class BulkSqlBuilder3
     public string PostOutputList(BulkOperationContext context)
     {
         var operation = context.Operation;
-        var postOutputColumns = operation.Config.PostOutputColumns;
+        var postOutputColumns = operation.Config.InsertedColumns;
 
-        var isIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].ColumnDataType.IsAutoIncrement;
+        var isIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].Column.IsNullable;
         var isInsertIdentity = operation.ActionType == BulkOperationActionType.Insert && isIdentity;
 
         if (isInsertIdentity && !operation.HasIdentityColumn)
@@ -787,7 +787,7 @@ internal class BulkSqlBuilder3
     public string MatchCondition(BulkOperationContext context)
     {
         var operation = context.Operation;
-        var primaryKeys = operation.Config.AllPrimaryKeys;
+        var primaryKeys = operation.Config.PrimaryKeys;
 
         if (operation.ActionType == BulkOperationActionType.Insert)
         {
@@ -803,8 +803,8 @@ internal class BulkSqlBuilder3
         {
             if (string.IsNullOrEmpty(CachedUpdateCondition))
             {
-                CachedUpdateCondition = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaPrimaryKeyUpdateValue)
-                                                                                     ? "DestinationTable." + x.ColumnName + " = " + x.ColumnMapping.FormulaPrimaryKeyUpdateValue
+                CachedUpdateCondition = string.Join(" AND ", primaryKeys.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyUpdateValue)
+                                                                                     ? "DestinationTable." + x.ColumnName + " = " + x.Mapping.FormulaPrimaryKeyUpdateValue
                                                                                      : "DestinationTable." + x.ColumnName + " = StagingTable." + x.StagingName));
             }
 
@@ -815,8 +815,8 @@ internal class BulkSqlBuilder3
         {
             if (string.IsNullOrEmpty(CachedDeleteCondition))
             {
-                CachedDeleteCondition = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaPrimaryKeyDeleteValue)
-                                                                                     ? "DestinationTable." + x.ColumnName + " = " + x.ColumnMapping.FormulaPrimaryKeyDeleteValue
+                CachedDeleteCondition = string.Join(" AND ", primaryKeys.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyDeleteValue)
+                                                                                     ? "DestinationTable." + x.ColumnName + " = " + x.Mapping.FormulaPrimaryKeyDeleteValue
                                                                                      : "DestinationTable." + x.ColumnName + " = StagingTable." + x.StagingName));
             }
 
@@ -827,8 +827,8 @@ internal class BulkSqlBuilder3
         {
             if (string.IsNullOrEmpty(CachedMergeCondition))
             {
-                CachedMergeCondition = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaPrimaryKeyMergeValue)
-                                                                                    ? "DestinationTable." + x.ColumnName + " = " + x.ColumnMapping.FormulaPrimaryKeyMergeValue
+                CachedMergeCondition = string.Join(" AND ", primaryKeys.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyMergeValue)
+                                                                                    ? "DestinationTable." + x.ColumnName + " = " + x.Mapping.FormulaPrimaryKeyMergeValue
                                                                                     : "DestinationTable." + x.ColumnName + " = StagingTable." + x.StagingName));
             }
 
@@ -839,8 +839,8 @@ internal class BulkSqlBuilder3
         {
             if (string.IsNullOrEmpty(CachedSyncCondition))
             {
-                CachedSyncCondition = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaPrimaryKeySynchronizeValue)
-                                                                                   ? "DestinationTable." + x.ColumnName + " = " + x.ColumnMapping.FormulaPrimaryKeySynchronizeValue
+                CachedSyncCondition = string.Join(" AND ", primaryKeys.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeySynchronizeValue)
+                                                                                   ? "DestinationTable." + x.ColumnName + " = " + x.Mapping.FormulaPrimaryKeySynchronizeValue
                                                                                    : "DestinationTable." + x.ColumnName + " = StagingTable." + x.StagingName));
             }
 
@@ -858,11 +858,11 @@ internal class BulkSqlBuilder3
     {
         if (string.IsNullOrEmpty(CachedUpdateSetClause))
         {
-            CachedUpdateSetClause = string.Join(", ", context.Operation.Config.AllUpdateableColumns.Select(x =>
-                x.ColumnMapping != null && x.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
+            CachedUpdateSetClause = string.Join(", ", context.Operation.Config.UpdateColumns.Select(x =>
+                x.Mapping != null && x.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
                     ? x.ColumnName + " = ISNULL(StagingTable." + x.StagingName + ", DestinationTable." + x.ColumnName + ")"
-                    : x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.FormulaUpdateValue)
-                        ? x.ColumnName + " = " + x.ColumnMapping.FormulaUpdateValue
+                    : x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaUpdateValue)
+                        ? x.ColumnName + " = " + x.Mapping.FormulaUpdateValue
                         : x.ColumnName + " = StagingTable." + x.StagingName));
         }
 

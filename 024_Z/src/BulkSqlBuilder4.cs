@@ -31,44 +31,44 @@ internal class BulkSqlBuilder4
     internal const string XmlMappingTemplate = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n<Database Name=\"QuaroRix\" xmlns=\"http://schemas.microsoft.com/linqtosql/mapping/2007\">\r\n\t<Table Name=\"@(Model.DestinationTableName)\" Member=\"@(Model.EntityType)\">\r\n\t\t<Type Name=\"@(Model.EntityType)\">\r\n\t\t\t@(Model.ColumnMappings)\r\n\t\t</Type>\r\n\t</Table>\r\n</Database>";
     /// <summary>
     /// A plain SELECT has no INSERTED pseudo-table, so callers rewrite "INSERTED." to
-    /// "DestinationTable." before using this template. ZZZ_Index ties each result row back to its
+    /// "DestinationTable." before using this template. DRALAVEL_Index ties each result row back to its
     /// source row.
     /// </summary>
-    internal const string InsertSelectOutputTemplate = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string InsertSelectOutputTemplate = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
     /// <summary>
     /// TOP bounds each DELETE to BatchSize rows. The caller must run it repeatedly until nothing is
     /// affected to remove every unmatched row.
     /// </summary>
     internal const string DeleteNotMatchedTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
-    internal const string DeleteNotMatchedOutputTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
+    internal const string DeleteNotMatchedOutputTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
     /// <summary>
     /// The second EXISTS limits the delete to destination rows that share subset key values with
     /// some staging row. Rows outside that subset are never touched.
     /// </summary>
     internal const string DeleteNotMatchedSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n;";
-    internal const string DeleteNotMatchedOutputSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n;";
+    internal const string DeleteNotMatchedOutputSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n;";
     /// <summary>
     /// Returns, without deleting, the same rows that DeleteNotMatchedTemplate would remove. It uses
-    /// -1 as ZZZ_Index because a deleted row has no source row.
+    /// -1 as DRALAVEL_Index because a deleted row has no source row.
     /// </summary>
-    internal const string SelectDeletedTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
-    internal const string SelectDeletedSubsetTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n;";
+    internal const string SelectDeletedTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
+    internal const string SelectDeletedSubsetTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n;";
     /// <summary>
     /// RowNumberCondition and ConcurrencyCondition are each either empty or start with AND, so they
     /// can be placed one after the other after WHEN MATCHED.
     /// </summary>
     internal const string MergeDeleteTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\n;";
-    internal const string MergeDeleteOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeDeleteOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\n;";
     internal const string MergeInsertTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\n;";
-    internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     /// <summary>
     /// ON 1 = 2 never matches, so every staging row is inserted. MERGE is used instead of INSERT
-    /// because only MERGE's OUTPUT may reference source columns such as StagingTable.ZZZ_Index.
+    /// because only MERGE's OUTPUT may reference source columns such as StagingTable.DRALAVEL_Index.
     /// </summary>
     internal const string MergeInsertDefaultTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\n;";
-    internal const string MergeInsertDefaultOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeInsertDefaultOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     internal const string MergeUpdateTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n;";
-    internal const string MergeUpdateOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeUpdateOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     /// <summary>
     /// The WhenMatched and WhenNotMatched placeholders have no parentheses. BuildSynchronize
     /// replaces them with the clauses below or with nothing.
@@ -76,13 +76,13 @@ internal class BulkSqlBuilder4
     internal const string MergeWhenTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\n;";
     internal const string WhenMatchedUpdateClause = "WHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE\r\nSET     @(Model.UpdateSetStagingNames)";
     internal const string WhenNotMatchedInsertClause = "WHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\nINSERT ( @(Model.InsertColumnNames) )\r\nVALUES ( @(Model.InsertStagingNames) )";
-    internal const string MergeWhenOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeWhenOutputTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     internal const string MergeWhenNotMatchedTemplate = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\n;";
     /// <summary>
     /// Used when there is nothing to update but output is wanted. The leading SELECT reports
     /// matched rows as 'UPDATE' with their current values, and the MERGE that follows only inserts.
     /// </summary>
-    internal const string UpdateSelectMergeTemplate = "\r\nSELECT \r\n    'UPDATE' AS [$action],\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInsertedSelect)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nMERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string UpdateSelectMergeTemplate = "\r\nSELECT \r\n    'UPDATE' AS [$action],\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInsertedSelect)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nMERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     /// <summary>
     /// The table variable defines the column shape, and SELECT INTO copies that shape, with no
     /// rows, into the named temporary table. "@@(" becomes "@" plus the name.
@@ -97,19 +97,19 @@ internal class BulkSqlBuilder4
     /// The constraint name uses TemporaryTableNamePK, which has the dots removed, because a
     /// constraint name cannot contain a dot.
     /// </summary>
-    internal const string CreateTemporaryTablePkTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );";
+    internal const string CreateTemporaryTablePkTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY CLUSTERED ( DRALAVEL_Index ASC) );";
     internal const string SelectOutputTableTemplate = "SELECT * FROM @(Model.OutputTableName);";
     internal const string DropTemporaryTableTemplate = "DROP TABLE @(Model.TemporaryTableName);";
     internal const string DeleteTemporaryTableTemplate = "DELETE FROM @(Model.TemporaryTableName);";
     /// <summary>
     /// Both bounds are inclusive. IndexStart gets the lower ordinal and IndexEnd the higher one.
     /// </summary>
-    internal const string SelectIndexRangeTemplate = "SELECT * FROM @(Model.TemporaryTableName)\r\nWHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
+    internal const string SelectIndexRangeTemplate = "SELECT * FROM @(Model.TemporaryTableName)\r\nWHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd)";
     /// <summary>
-    /// Numbers the rows of each key in descending ZZZ_Index order, so the last row given for a key
+    /// Numbers the rows of each key in descending DRALAVEL_Index order, so the last row given for a key
     /// gets ZZZ_Row_Number 1. Conditions on "ZZZ_Row_Number = 1" then apply only that row.
     /// </summary>
-    internal const string RowNumberStagingTemplate = "SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM \r\n(@(Model.StagingTableTemplate))  AS StagingTable\r\n";
+    internal const string RowNumberStagingTemplate = "SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS ZZZ_Row_Number FROM \r\n(@(Model.StagingTableTemplate))  AS StagingTable\r\n";
     /// <summary>
     /// Joins the keys-only output table A back to the destination B after the statement, to read
     /// the final column values.
@@ -153,7 +153,7 @@ internal class BulkSqlBuilder4
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             BulkOperation bulkOperation = context.Operation;
-            bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.UseDeleteOutput;
+            bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.CheckConcurrency;
 
             if (bulkOperation.ReturnsIdentity)
             {
@@ -234,7 +234,7 @@ internal class BulkSqlBuilder4
                 }
 
                 // Add identity insert
-                if (context.Operation.HasOutputColumns && context.Operation.Config.Mapping.Identity != null)
+                if (context.Operation.HasOutputColumns && context.Operation.Config.Table.Identity != null)
                 {
                     // GetInsertColumnNames includes key columns when there are output columns.
                     // IDENTITY_INSERT must therefore be on for the explicit identity values.
@@ -342,7 +342,7 @@ internal class BulkSqlBuilder4
                 }
 
                 // Add identity insert
-                if (((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated)) && context.Operation.Config.Mapping.Identity != null)
+                if (((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated)) && context.Operation.Config.Table.Identity != null)
                 {
                     mergeSql = IdentityInsertOn + Environment.NewLine + mergeSql + Environment.NewLine + IdentityInsertOff;
                 }
@@ -367,7 +367,7 @@ internal class BulkSqlBuilder4
         BulkOperation bulkOperation = context.Operation;
 
         // Output keys only, joined back to the destination
-        if (bulkOperation.Config.OutputKeysOnly && !outputTemporaryTable)
+        if (bulkOperation.Config.HasSelectOutput && !outputTemporaryTable)
         {
             string outputCommandTemporaryTableCreate = BuildTemporaryTableCreate(context, useDeleted, useInserted)
                 .Replace("@(Model.TemporaryTableName)", "@(Model.OutputTableName)")
@@ -396,9 +396,9 @@ internal class BulkSqlBuilder4
             query = query.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
         }
         // Temporary Table
-        else if ((bulkOperation.Config.Mapping.UseInsertOutputTable && (bulkOperation.ActionType == BulkOperationActionType.Insert || bulkOperation.ActionType == BulkOperationActionType.Merge))
-            || (bulkOperation.Config.Mapping.UseUpdateOutputTable && (bulkOperation.ActionType == BulkOperationActionType.Update || bulkOperation.ActionType == BulkOperationActionType.Merge))
-            || (bulkOperation.Config.Mapping.UseDeleteOutputTable && bulkOperation.ActionType == BulkOperationActionType.Delete))
+        else if ((bulkOperation.Config.UseOutputTableForInsert && (bulkOperation.ActionType == BulkOperationActionType.Insert || bulkOperation.ActionType == BulkOperationActionType.Merge))
+            || (bulkOperation.Config.UseOutputTableForUpdate && (bulkOperation.ActionType == BulkOperationActionType.Update || bulkOperation.ActionType == BulkOperationActionType.Merge))
+            || (bulkOperation.Config.UseOutputTableForDelete && bulkOperation.ActionType == BulkOperationActionType.Delete))
         {
             string outputCommandTemporaryTableCreate = BuildTemporaryTableCreate(context, useDeleted, useInserted)
                 .Replace("@(Model.TemporaryTableName)", "@(Model.OutputTableName)")
@@ -441,7 +441,7 @@ internal class BulkSqlBuilder4
         BulkOperation bulkOperation = context.Operation;
         // Delete stages only the delete columns, and BindEntityValues must use this same list in
         // the same order.
-        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete ? bulkOperation.Config.DeleteColumns : bulkOperation.Config.Columns;
+        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete ? bulkOperation.Config.KeyStagingColumns : bulkOperation.Config.StagingColumns;
 
         List<string> selects = new List<string>();
         // EndOrdinal is the lower ordinal. Both ends are inclusive: End 10 and Start 12 give three
@@ -463,25 +463,25 @@ internal class BulkSqlBuilder4
                 // The third constructor argument is the size. The type, size, precision and scale
                 // are read from these Info members exactly as they are stored. Convert.ToByte
                 // throws OverflowException for values above 255.
-                SqlParameter parameter = new SqlParameter(parameterName, (SqlDbType)column.Info.DefaultValue, column.Info.Scale);
-                parameter.Precision = Convert.ToByte(column.Info.MaxLength);
-                parameter.Scale = Convert.ToByte(column.Info.Position);
+                SqlParameter parameter = new SqlParameter(parameterName, (SqlDbType)column.Column.DefaultValue, column.Column.Scale);
+                parameter.Precision = Convert.ToByte(column.Column.MaxLength);
+                parameter.Scale = Convert.ToByte(column.Column.Position);
 
-                if ((SqlDbType)column.Info.DefaultValue == SqlDbType.Udt)
+                if ((SqlDbType)column.Column.DefaultValue == SqlDbType.Udt)
                 {
                     // UDT parameters need a type name. Spatial types are matched by a lowercase
                     // substring, and any other UDT uses the stored name as it is.
-                    if (CoreExtensions.ToLower_InvariantCulture_Core(column.Info.Collation).Contains("sqlgeometry"))
+                    if (CoreExtensions.ToLower_InvariantCulture_Core(column.Column.Collation).Contains("sqlgeometry"))
                     {
                         parameter.UdtTypeName = "Geometry";
                     }
-                    else if (CoreExtensions.ToLower_InvariantCulture_Core(column.Info.Collation).Contains("sqlgeography"))
+                    else if (CoreExtensions.ToLower_InvariantCulture_Core(column.Column.Collation).Contains("sqlgeography"))
                     {
                         parameter.UdtTypeName = "Geography";
                     }
                     else
                     {
-                        parameter.UdtTypeName = column.Info.Collation;
+                        parameter.UdtTypeName = column.Column.Collation;
                     }
                 }
 
@@ -540,7 +540,7 @@ internal class BulkSqlBuilder4
     public void BuildDeleteNotMatched(BulkOperationContext context, DbCommand command)
     {
         BulkOperation bulkOperation = context.Operation;
-        bool hasSubsetKeys = bulkOperation.Config.SubsetKeys.Count > 0;
+        bool hasSubsetKeys = bulkOperation.Config.ColumnMappingsSynchronizeDeleteKeys.Count > 0;
 
         string sql = hasSubsetKeys ? SelectDeletedSubsetTemplate : SelectDeletedTemplate;
         sql = sql.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("@(Model.BatchSize)", bulkOperation.Config.BatchSize.ToString());
@@ -562,8 +562,8 @@ internal class BulkSqlBuilder4
         BulkOperation bulkOperation = context.Operation;
         // Keys-only output has no deleted pre-image join for this path, so the delete runs without
         // OUTPUT.
-        bool useOutput = bulkOperation.CollectAudit && !bulkOperation.Config.OutputKeysOnly;
-        bool hasSubsetKeys = bulkOperation.Config.SubsetKeys.Count > 0;
+        bool useOutput = bulkOperation.CollectAudit && !bulkOperation.Config.HasSelectOutput;
+        bool hasSubsetKeys = bulkOperation.Config.ColumnMappingsSynchronizeDeleteKeys.Count > 0;
 
         string sql = hasSubsetKeys
             ? (useOutput ? DeleteNotMatchedOutputSubsetTemplate : DeleteNotMatchedSubsetTemplate)
@@ -604,13 +604,13 @@ internal class BulkSqlBuilder4
         }
 
         string createTemporaryTable;
-        // Precedence: a clustered key on ZZZ_Index first, then a plain CREATE TABLE, and a table
+        // Precedence: a clustered key on DRALAVEL_Index first, then a plain CREATE TABLE, and a table
         // variable only when neither applies.
-        if (context.Operation.Config.Mapping.UseClusteredTemporaryTable)
+        if (context.Operation.Config.UseClusteredTempTable)
         {
             createTemporaryTable = CreateTemporaryTablePkTemplate;
         }
-        else if (!context.Operation.Config.Mapping.UseTableVariable)
+        else if (!context.Operation.Config.UseTableVariable)
         {
             createTemporaryTable = CreateTemporaryTableTemplate;
         }
@@ -684,7 +684,7 @@ internal class BulkSqlBuilder4
         string mapping = XmlMappingTemplate
             .Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName)
             .Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName)
-            .Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.Columns.Select(c => "<Column Name=\"" + c.ColumnName + "\" Member=\"" + c.Member.ToString() + "\" />")));
+            .Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.StagingColumns.Select(c => "<Column Name=\"" + c.ColumnName + "\" Member=\"" + c.Source.ToString() + "\" />")));
 
         return new DataContext(bulkOperation.connection, XmlMappingSource.FromXml(mapping));
     }
@@ -721,7 +721,7 @@ internal class BulkSqlBuilder4
     public void BindEntityValues(BulkOperationContext context, DbCommand command)
     {
         BulkOperation bulkOperation = context.Operation;
-        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete ? bulkOperation.Config.DeleteColumns : bulkOperation.Config.Columns;
+        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete ? bulkOperation.Config.KeyStagingColumns : bulkOperation.Config.StagingColumns;
 
         // Must visit rows in the same order and range as BuildStagingUnionSql so that each value
         // lands on the parameter made for its row.
@@ -735,7 +735,7 @@ internal class BulkSqlBuilder4
             {
                 ColumnMapping2 column = columns[i];
                 string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? index + "_" : (index - context.EndOrdinal) + "_") + i + context.Operation.CommandParameterSuffix;
-                object value = context.RowIndex.GetValue(column.Member);
+                object value = context.RowIndex.GetValue(column.Source);
                 // ADO.NET treats a null Value as "not supplied", so null must become DBNull to
                 // send SQL NULL.
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -759,7 +759,7 @@ internal class BulkSqlBuilder4
         string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
         string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
 
-        // 0 to int.MaxValue covers every non-negative ZZZ_Index, so the whole staging table is the
+        // 0 to int.MaxValue covers every non-negative DRALAVEL_Index, so the whole staging table is the
         // source.
         command.Parameters[indexStartName].Value = 0;
         command.Parameters[indexEndName].Value = int.MaxValue;
@@ -830,18 +830,18 @@ internal class BulkSqlBuilder4
             {
                 if (context.Operation.ActionType == BulkOperationActionType.Insert)
                 {
-                    if (c.ExcludeOnInsert)
+                    if (c.IsIgnoredOnInsert)
                         return false;
-                    if (c.ColumnMapping != null && c.ColumnMapping.IgnoreOnInsert)
+                    if (c.Mapping != null && c.Mapping.IgnoreOnInsert)
                         return false;
                 }
-                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.ExcludeOnMergeInsert || c.ColumnMapping != null && c.ColumnMapping.IgnoreOnMergeInsert))
+                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.IsIgnoredOnMergeInsert || c.Mapping != null && c.Mapping.IgnoreOnMergeInsert))
                     return false;
                 if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    if (c.ExcludeOnSynchronizeInsert)
+                    if (c.IsIgnoredOnSynchronizeInsert)
                         return false;
-                    return c.ColumnMapping == null || !c.ColumnMapping.IgnoreOnSynchronizeInsert;
+                    return c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert;
                 }
 
                 return true;
@@ -851,7 +851,7 @@ internal class BulkSqlBuilder4
             // on IDENTITY_INSERT.
             if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns))
             {
-                InsertColumnNamesCache = string.Join(", ", context.Operation.Config.InsertColumnsWithKeys.Where(isInsertColumn).Select(c => c.DestinationName));
+                InsertColumnNamesCache = string.Join(", ", context.Operation.Config.AllInsertColumns.Where(isInsertColumn).Select(c => c.DestinationName));
             }
             else
             {
@@ -873,7 +873,7 @@ internal class BulkSqlBuilder4
             List<ColumnMapping2> columns;
             if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns))
             {
-                columns = context.Operation.Config.InsertColumnsWithKeys;
+                columns = context.Operation.Config.AllInsertColumns;
             }
             else
             {
@@ -884,22 +884,22 @@ internal class BulkSqlBuilder4
             {
                 if (context.Operation.ActionType == BulkOperationActionType.Insert)
                 {
-                    if (c.ExcludeOnInsert)
+                    if (c.IsIgnoredOnInsert)
                         return false;
-                    if (c.ColumnMapping != null && c.ColumnMapping.IgnoreOnInsert)
+                    if (c.Mapping != null && c.Mapping.IgnoreOnInsert)
                         return false;
                 }
-                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.ExcludeOnMergeInsert || c.ColumnMapping != null && c.ColumnMapping.IgnoreOnMergeInsert))
+                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.IsIgnoredOnMergeInsert || c.Mapping != null && c.Mapping.IgnoreOnMergeInsert))
                     return false;
                 if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    if (c.ExcludeOnSynchronizeInsert)
+                    if (c.IsIgnoredOnSynchronizeInsert)
                         return false;
-                    return c.ColumnMapping == null || !c.ColumnMapping.IgnoreOnSynchronizeInsert;
+                    return c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert;
                 }
 
                 return true;
-            }).Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaInsertValue) ? c.ColumnMapping.FormulaInsertValue : c.StagingName));
+            }).Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsertValue) ? c.Mapping.FormulaInsertValue : c.StagingName));
         }
 
         return InsertStagingNamesCache;
@@ -925,7 +925,7 @@ internal class BulkSqlBuilder4
     {
         // Keys-only output does not read DELETED values. The "1" still fills the OUTPUT slot, and
         // BuildTemporaryTableCreate adds a matching ZZZ_Deleted column.
-        if (context.Operation.Config.OutputKeysOnly)
+        if (context.Operation.Config.HasSelectOutput)
         {
             DeletedOutputCache = "1";
         }
@@ -953,14 +953,14 @@ internal class BulkSqlBuilder4
             // plain equality, so a NULL single key never matches.
             if (context.Operation.Config.PrimaryKeys.Count > 1)
             {
-                primaryKeyJoin = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyMergeValue)
-                    ? "B." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyMergeValue
+                primaryKeyJoin = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMergeValue)
+                    ? "B." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMergeValue
                     : "(B." + c.DestinationName + " = A." + c.StagingName + " OR (B." + c.DestinationName + " IS NULL AND A." + c.StagingName + " IS NULL))"));
             }
             else
             {
-                primaryKeyJoin = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyMergeValue)
-                    ? "B." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyMergeValue
+                primaryKeyJoin = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMergeValue)
+                    ? "B." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMergeValue
                     : "B." + c.DestinationName + " = A." + c.StagingName));
             }
 
@@ -982,7 +982,7 @@ internal class BulkSqlBuilder4
             string outputInserted = string.Join(", ", context.Operation.Config.InsertedColumns.Select(c => "B." + c.DestinationName + " AS " + c.StagingName));
             // Joins on destination key names, which BuildTemporaryTableCreate also uses as the
             // output table's column names in keys-only mode.
-            string primaryKeyJoin = string.Join(" AND ", context.Operation.Config.DestinationKeys.Select(c => "A." + c.TypeName + " = " + "B." + c.TypeName));
+            string primaryKeyJoin = string.Join(" AND ", context.Operation.Config.SelectOutputColumns.Select(c => "A." + c.TypeName + " = " + "B." + c.TypeName));
 
             // Shares OutputSelectCache with GetOutputTableSelect, so whichever runs first sets the
             // text that both return.
@@ -996,9 +996,9 @@ internal class BulkSqlBuilder4
     {
         if (string.IsNullOrEmpty(InsertedOutputCache))
         {
-            if (context.Operation.Config.OutputKeysOnly)
+            if (context.Operation.Config.HasSelectOutput)
             {
-                InsertedOutputCache = string.Join(", ", context.Operation.Config.DestinationKeys.Select(c => "INSERTED." + c.TypeName));
+                InsertedOutputCache = string.Join(", ", context.Operation.Config.SelectOutputColumns.Select(c => "INSERTED." + c.TypeName));
             }
             else
             {
@@ -1019,18 +1019,18 @@ internal class BulkSqlBuilder4
     {
         if (string.IsNullOrEmpty(TemporaryTableCreateCache))
         {
-            string createTemporaryTable = context.Operation.Config.Mapping.UseClusteredTemporaryTable ? CreateTemporaryTablePkTemplate : CreateTemporaryTableTemplate;
+            string createTemporaryTable = context.Operation.Config.UseClusteredTempTable ? CreateTemporaryTablePkTemplate : CreateTemporaryTableTemplate;
 
             List<string> columnNames = new List<string>();
-            // The first two columns line up with "$action, StagingTable.ZZZ_Index" at the head of
+            // The first two columns line up with "$action, StagingTable.DRALAVEL_Index" at the head of
             // every OUTPUT list. The remaining columns must follow the same order as the output
             // lists.
             columnNames.Add("[$action] VARCHAR(100) NULL");
-            columnNames.Add("ZZZ_Index INT NULL");
+            columnNames.Add("DRALAVEL_Index INT NULL");
 
             if (useDeleted && context.Operation.Config.DeletedColumns != null)
             {
-                if (context.Operation.Config.OutputKeysOnly)
+                if (context.Operation.Config.HasSelectOutput)
                 {
                     // A single INT column receives the "1" placeholder that the deleted output
                     // list uses in this case.
@@ -1038,7 +1038,7 @@ internal class BulkSqlBuilder4
                 }
                 else if (context.Operation.Config.DeletedColumns.Count > 0)
                 {
-                    columnNames.AddRange(context.Operation.Config.DeletedColumns.Select(c => c.StagingName + " " + c.Info.Schema));
+                    columnNames.AddRange(context.Operation.Config.DeletedColumns.Select(c => c.StagingName + " " + c.Column.Schema));
                 }
                 else
                 {
@@ -1048,15 +1048,15 @@ internal class BulkSqlBuilder4
 
             if (useInserted && context.Operation.Config.InsertedColumns != null)
             {
-                if (context.Operation.Config.OutputKeysOnly)
+                if (context.Operation.Config.HasSelectOutput)
                 {
                     // Keys-only output stores only the destination keys, named as in the join used
                     // by GetInsertedJoinSelect.
-                    columnNames.AddRange(context.Operation.Config.DestinationKeys.Select(c => c.TypeName + " " + c.Schema));
+                    columnNames.AddRange(context.Operation.Config.SelectOutputColumns.Select(c => c.TypeName + " " + c.Schema));
                 }
                 else if (context.Operation.Config.InsertedColumns.Count > 0)
                 {
-                    columnNames.AddRange(context.Operation.Config.InsertedColumns.Select(c => c.StagingName + " " + c.Info.Schema));
+                    columnNames.AddRange(context.Operation.Config.InsertedColumns.Select(c => c.StagingName + " " + c.Column.Schema));
                 }
                 else
                 {
@@ -1119,12 +1119,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(UpdateKeyCache))
             {
                 if (context.Operation.Config.PrimaryKeys.Count > 1)
-                    UpdateKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyUpdateValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyUpdateValue
+                    UpdateKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdateValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyUpdateValue
                         : "(DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName + " OR (DestinationTable." + c.DestinationName + " IS NULL AND StagingTable." + c.StagingName + " IS NULL))"));
                 else
-                    UpdateKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyUpdateValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyUpdateValue
+                    UpdateKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdateValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyUpdateValue
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
 
                 if (!string.IsNullOrEmpty(context.Operation.UpdatePrimaryKeyAndFormula))
@@ -1143,12 +1143,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(DeleteKeyCache))
             {
                 if (context.Operation.Config.PrimaryKeys.Count > 1)
-                    DeleteKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyDeleteValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyDeleteValue
+                    DeleteKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDeleteValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyDeleteValue
                         : "(DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName + " OR (DestinationTable." + c.DestinationName + " IS NULL AND StagingTable." + c.StagingName + " IS NULL))"));
                 else
-                    DeleteKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyDeleteValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyDeleteValue
+                    DeleteKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDeleteValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyDeleteValue
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
             }
 
@@ -1160,12 +1160,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(MergeKeyCache))
             {
                 if (context.Operation.Config.PrimaryKeys.Count > 1)
-                    MergeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyMergeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyMergeValue
+                    MergeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMergeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMergeValue
                         : "(DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName + " OR (DestinationTable." + c.DestinationName + " IS NULL AND StagingTable." + c.StagingName + " IS NULL))"));
                 else
-                    MergeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeyMergeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeyMergeValue
+                    MergeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMergeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMergeValue
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
             }
 
@@ -1177,12 +1177,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(SynchronizeKeyCache))
             {
                 if (context.Operation.Config.PrimaryKeys.Count > 1)
-                    SynchronizeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeySynchronizeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeySynchronizeValue
+                    SynchronizeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronizeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronizeValue
                         : "(DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName + " OR (DestinationTable." + c.DestinationName + " IS NULL AND StagingTable." + c.StagingName + " IS NULL))"));
                 else
-                    SynchronizeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeySynchronizeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeySynchronizeValue
+                    SynchronizeKeyCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronizeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronizeValue
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
             }
 
@@ -1201,13 +1201,13 @@ internal class BulkSqlBuilder4
         {
             if (string.IsNullOrEmpty(DeleteSubsetKeyCache))
             {
-                if (context.Operation.Config.SubsetKeys.Count > 1)
-                    DeleteSubsetKeyCache = string.Join(" AND ", context.Operation.Config.SubsetKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeySynchronizeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeySynchronizeValue
+                if (context.Operation.Config.ColumnMappingsSynchronizeDeleteKeys.Count > 1)
+                    DeleteSubsetKeyCache = string.Join(" AND ", context.Operation.Config.ColumnMappingsSynchronizeDeleteKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronizeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronizeValue
                         : "(DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName + " OR (DestinationTable." + c.DestinationName + " IS NULL AND StagingTable." + c.StagingName + " IS NULL))"));
                 else
-                    DeleteSubsetKeyCache = string.Join(" AND ", context.Operation.Config.SubsetKeys.Select(c => c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaPrimaryKeySynchronizeValue)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.ColumnMapping.FormulaPrimaryKeySynchronizeValue
+                    DeleteSubsetKeyCache = string.Join(" AND ", context.Operation.Config.ColumnMappingsSynchronizeDeleteKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronizeValue)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronizeValue
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
             }
 
@@ -1227,11 +1227,11 @@ internal class BulkSqlBuilder4
         {
             if (string.IsNullOrEmpty(TemporaryColumnNamesCache))
             {
-                TemporaryColumnNamesCache = string.Join(", ", context.Operation.Config.DeleteColumns.Select(c =>
+                TemporaryColumnNamesCache = string.Join(", ", context.Operation.Config.KeyStagingColumns.Select(c =>
                 {
-                    if (c.IsRowVersion)
+                    if (c.IsRowIndex)
                         return "0 AS " + c.StagingName;
-                    if (c.Info != null && c.Info.IsNullable)
+                    if (c.Column != null && c.Column.IsNullable)
                         return "CONVERT(INT, 1) AS " + c.StagingName;
                     return c.DestinationName + " AS " + c.StagingName;
                 }));
@@ -1242,11 +1242,11 @@ internal class BulkSqlBuilder4
 
         if (string.IsNullOrEmpty(TemporaryColumnDefinitionsCache))
         {
-            TemporaryColumnDefinitionsCache = string.Join(", ", context.Operation.Config.Columns.Select(c =>
+            TemporaryColumnDefinitionsCache = string.Join(", ", context.Operation.Config.StagingColumns.Select(c =>
             {
-                if (c.IsRowVersion)
+                if (c.IsRowIndex)
                     return "1 AS " + c.DestinationName;
-                if (c.Info != null && c.Info.IsNullable)
+                if (c.Column != null && c.Column.IsNullable)
                     return "CONVERT(INT, 1) AS " + c.DestinationName;
                 return c.DestinationName + " AS " + c.StagingName;
             }));
@@ -1265,7 +1265,7 @@ internal class BulkSqlBuilder4
         {
             if (string.IsNullOrEmpty(TemporaryColumnNamesCache))
             {
-                TemporaryColumnNamesCache = string.Join(", ", context.Operation.Config.DeleteColumns.Select(c => c.StagingName + " " + c.Info.Schema));
+                TemporaryColumnNamesCache = string.Join(", ", context.Operation.Config.KeyStagingColumns.Select(c => c.StagingName + " " + c.Column.Schema));
             }
 
             return TemporaryColumnNamesCache;
@@ -1273,7 +1273,7 @@ internal class BulkSqlBuilder4
 
         if (string.IsNullOrEmpty(TemporaryColumnDefinitionsCache))
         {
-            TemporaryColumnDefinitionsCache = string.Join(", ", context.Operation.Config.Columns.Select(c => c.StagingName + " " + c.Info.Schema));
+            TemporaryColumnDefinitionsCache = string.Join(", ", context.Operation.Config.StagingColumns.Select(c => c.StagingName + " " + c.Column.Schema));
         }
 
         return TemporaryColumnDefinitionsCache;
@@ -1296,11 +1296,11 @@ internal class BulkSqlBuilder4
         }
 
         List<ColumnMapping2> columns = (context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns)
-            ? context.Operation.Config.InsertColumnsWithKeys
+            ? context.Operation.Config.AllInsertColumns
             : context.Operation.Config.InsertColumns;
 
         // Compared by the Info reference, not by name.
-        if (!context.Operation.Config.PrimaryKeys.All(key => columns.Exists(c => key.Info == c.Info)))
+        if (!context.Operation.Config.PrimaryKeys.All(key => columns.Exists(c => key.Column == c.Column)))
         {
             return "";
         }
@@ -1326,18 +1326,18 @@ internal class BulkSqlBuilder4
             {
                 if (context.Operation.ActionType == BulkOperationActionType.Update)
                 {
-                    if (c.ExcludeOnUpdate)
+                    if (c.IsIgnoredOnUpdate)
                         return false;
-                    if (c.ColumnMapping != null && c.ColumnMapping.IgnoreOnUpdate)
+                    if (c.Mapping != null && c.Mapping.IgnoreOnUpdate)
                         return false;
                 }
-                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.ExcludeOnMergeUpdate || c.ColumnMapping != null && c.ColumnMapping.IgnoreOnMergeUpdate))
+                if (context.Operation.ActionType == BulkOperationActionType.Merge && (c.IsIgnoredOnMergeUpdate || c.Mapping != null && c.Mapping.IgnoreOnMergeUpdate))
                     return false;
                 if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    if (c.ExcludeOnSynchronizeUpdate)
+                    if (c.IsIgnoredOnSynchronizeUpdate)
                         return false;
-                    return c.ColumnMapping == null || !c.ColumnMapping.IgnoreOnSynchronizeUpdate;
+                    return c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeUpdate;
                 }
 
                 return true;
@@ -1345,16 +1345,16 @@ internal class BulkSqlBuilder4
             {
                 // First match wins: per-column coalesce, then merge-wide coalesce, then the column
                 // flag, then the reversed coalesce, then a formula, then a plain copy.
-                if (c.ColumnMapping != null && c.ColumnMapping.FormulaType == ColumnMappingFormulaType.MergeUpdateUseCoalesce)
+                if (c.Mapping != null && c.Mapping.FormulaType == ColumnMappingFormulaType.MergeUpdateUseCoalesce)
                     return c.DestinationName + " = ISNULL(StagingTable." + c.StagingName + ", DestinationTable." + c.DestinationName + ")";
                 if (context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.OnMergeUpdateUseCoalesce)
                     return c.DestinationName + " = ISNULL(StagingTable." + c.StagingName + ", DestinationTable." + c.DestinationName + ")";
-                if (c.UseCoalesce)
+                if (c.CoalesceOnMergeUpdate)
                     return c.DestinationName + " = ISNULL(StagingTable." + c.StagingName + ", DestinationTable." + c.DestinationName + ")";
-                if (c.UseOpposedCoalesce)
+                if (c.CoalesceDestinationOnMergeUpdate)
                     return c.DestinationName + " = ISNULL(DestinationTable." + c.DestinationName + ", StagingTable." + c.StagingName + ")";
-                if (c.ColumnMapping != null && !string.IsNullOrEmpty(c.ColumnMapping.FormulaUpdateValue))
-                    return c.DestinationName + " = " + c.ColumnMapping.FormulaUpdateValue;
+                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdateValue))
+                    return c.DestinationName + " = " + c.Mapping.FormulaUpdateValue;
 
                 return c.DestinationName + " = StagingTable." + c.StagingName;
             }));

@@ -18,16 +18,16 @@ internal class BulkTableProvider : BulkOperationProviderBase
     {
         try
         {
-            if (bulk.Logger != null || bulk.LogDebug)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogExecuting(cmd);
+                bulk.LogCommandStart(cmd);
             }
 
             DbDataReader reader = cmd.ExecuteReader(behavior);
 
-            if (bulk.Logger != null || bulk.LogDebug)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogExecuted(cmd, typeof(SqlDataReader).Name);
+                bulk.LogCommandCompleted(cmd, typeof(SqlDataReader).Name);
             }
 
             return reader;
@@ -40,7 +40,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
             }
             else
             {
-                if (bulk.Logger != null || bulk.LogDebug)
+                if (bulk.Logger != null || bulk.UseLogDump)
                 {
                     bulk.LogException(sqlException);
                 }
@@ -58,7 +58,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
         {
             // A zero RetryInterval means retry at once, with no sleep.
             bool retryIntervalEnabled = bulk.RetryInterval != default(TimeSpan);
-            if (bulk.Logger != null || bulk.LogDebug)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
                 bulk.LogRetry(exception, bulk.RetryInterval);
             }
@@ -74,7 +74,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
 
         // The original transient exception is kept as the inner exception.
         var ex = new Exception($"The number of retry (RetryCount property) allowed for transient error is exceeded: {bulk.RetryCount}. See the inner exception for details.", exception);
-        if (bulk.Logger != null || bulk.LogDebug)
+        if (bulk.Logger != null || bulk.UseLogDump)
         {
             bulk.LogException(ex);
         }
@@ -159,7 +159,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
 
             var key = BuildCacheKey(tableReverse.Name);
             // A reload replaces any cached entry for the same connection and table.
-            InformationSchemaManager.Instance.AddOrUpdate(key, tableReverse, (existingKey, existingTable) => tableReverse);
+            InformationSchemaManager.TableCache.AddOrUpdate(key, tableReverse, (existingKey, existingTable) => tableReverse);
         }
 
         // With several tables, which one is returned depends on dictionary enumeration order and
@@ -370,14 +370,14 @@ ORDER BY data_type
 
     private bool IsTableNotCached(string tableName)
     {
-        return !InformationSchemaManager.Instance.ContainsKey(BuildCacheKey(tableName));
+        return !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(tableName));
     }
 
     #region Abstract override
 
     internal override Table GetTableSchema()
     {
-        return LoadTable(false, Operation.Config.TableName);
+        return LoadTable(false, Operation.Config.DestinationTableName);
     }
 
     internal override void ReleaseResources()
@@ -385,8 +385,8 @@ ORDER BY data_type
         int mysqlPSlimitNb = 2090;
 
         int primaryKeyCount = Operation.ActionType == BulkOperationActionType.Delete
-            ? Operation.Config.PropertyColumnsPrimary.Count
-            : Operation.Config.PropertyColumnsNoIdentityWithPrimaryKeys.Count;
+            ? Operation.Config.KeyStagingColumns.Count
+            : Operation.Config.StagingColumns.Count;
 
         // Integer division by the key count: with 2 key columns the page size is 2090 / 2 = 1045
         // rows. A key count of zero throws DivideByZeroException here.
@@ -414,7 +414,7 @@ ORDER BY data_type
 
     internal override string GetWorkingTableName()
     {
-        return BuildCacheKey(Operation.Config.TableName);
+        return BuildCacheKey(Operation.Config.DestinationTableName);
     }
     #endregion
 

@@ -65,7 +65,7 @@ internal static class EdmxMappingExtensions
         List<SqlBulkCopyColumnMapping> list = new List<SqlBulkCopyColumnMapping>();
         entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(r => r.IsStorageMapped && !r.IsComputed).ToList().ForEach(p =>
         {
-            if (p.IsAssociation)
+            if (p.IsMappedDirectedToAssociationTable)
             {
                 list.Add(new SqlBulkCopyColumnMapping("DRALAVEL_Association_" + p.ColumnName, p.ColumnName));
             }

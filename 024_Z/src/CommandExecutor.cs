@@ -11,9 +11,9 @@ internal class CommandExecutor : BulkCommandBase
     /// </summary>
     public override int ExecuteBatch(DbCommand command, BulkOperation bulkOperation, int recordsAffected = 0)
     {
-        if (bulkOperation.Logger != null || bulkOperation.EnableDiagnostics)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommand(command);
+            bulkOperation.LogCommandStart(command);
         }
 
         int recordsAffected2 = 0;
@@ -43,9 +43,9 @@ internal class CommandExecutor : BulkCommandBase
             recordsAffected2 = command.ExecuteNonQuery();
         }
 
-        if (bulkOperation.Logger != null || bulkOperation.EnableDiagnostics)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommandResult(command, recordsAffected2.ToString());
+            bulkOperation.LogCommandCompleted(command, recordsAffected2.ToString());
         }
 
         return recordsAffected2;

@@ -64,10 +64,7 @@ internal class SqlConnectionOpener : ConnectionHolder
         // If none of the three sources is present, Connection stays null and nothing is owned.
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            var sqlConnection = new SqlConnection { ConnectionString = bulk.Config.ConnectionString };
-            // The wrapped object, not the raw SqlConnection, becomes Connection, and it is the one
-            // that gets opened and disposed.
-            Connection = ConnectionInspector.WrapSqlConnection(sqlConnection);
+            Connection = new SqlConnection { ConnectionString = bulk.Config.ConnectionString };
             Connection.Open();
 
             ownsConnection = true;
@@ -418,16 +415,16 @@ internal class RetryingConnectionOpener : ConnectionHolder
                         // Logging goes through SqlConnectionView, which casts Connection to
                         // SqlConnection. The factory must therefore return a SqlConnection
                         // whenever logging is on.
-                        if (!(bulk.Logger is null) || bulk.LogEnabled)
+                        if (!(bulk.Logger is null) || bulk.UseLogDump)
                         {
                             bulk.LogConnectionOpening(SqlConnectionView);
                         }
 
                         Connection.Open();
 
-                        if (!(bulk.Logger is null) || bulk.LogEnabled)
+                        if (!(bulk.Logger is null) || bulk.UseLogDump)
                         {
-                            bulk.LogConnectionOpened(SqlConnectionView);
+                            bulk.LogConnectionCompleted(SqlConnectionView);
                         }
 
                         break;
@@ -435,13 +432,13 @@ internal class RetryingConnectionOpener : ConnectionHolder
 
                     catch (SqlException ex)
                     {
-                        if (TransientErrorDetector.IsTransientError(ex))
+                        if (TransientErrorDetector.IsTransient(ex))
                         {
                             if (tryCount < bulk.RetryCount - 1)
                             {
-                                if (!(bulk.Logger is null) || bulk.LogEnabled)
+                                if (!(bulk.Logger is null) || bulk.UseLogDump)
                                 {
-                                    bulk.LogTransientRetry(ex, bulk.RetryInterval);
+                                    bulk.LogRetry(ex, bulk.RetryInterval);
                                 }
 
                                 // A zero interval retries at once. Otherwise the calling thread
@@ -459,17 +456,17 @@ internal class RetryingConnectionOpener : ConnectionHolder
                             // error numbers stay visible.
                             var exception = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulk.RetryCount), ex);
 
-                            if (!(bulk.Logger is null) || bulk.LogEnabled)
+                            if (!(bulk.Logger is null) || bulk.UseLogDump)
                             {
-                                bulk.LogRetryExceeded(exception);
+                                bulk.LogException(exception);
                             }
 
                             throw exception;
                         }
 
-                        if (!(bulk.Logger is null) || bulk.LogEnabled)
+                        if (!(bulk.Logger is null) || bulk.UseLogDump)
                         {
-                            bulk.LogConnectionError(ex);
+                            bulk.LogException(ex);
                         }
 
                         // A plain rethrow keeps the original stack trace for errors that are not
@@ -497,16 +494,16 @@ internal class RetryingConnectionOpener : ConnectionHolder
             {
                 try
                 {
-                    if (!(bulk.Logger is null) || bulk.LogEnabled)
+                    if (!(bulk.Logger is null) || bulk.UseLogDump)
                     {
                         bulk.LogConnectionOpening(SqlConnectionView);
                     }
 
                     Connection.Open();
 
-                    if (!(bulk.Logger is null) || bulk.LogEnabled)
+                    if (!(bulk.Logger is null) || bulk.UseLogDump)
                     {
-                        bulk.LogConnectionOpened(SqlConnectionView);
+                        bulk.LogConnectionCompleted(SqlConnectionView);
                     }
 
                     break;
@@ -514,13 +511,13 @@ internal class RetryingConnectionOpener : ConnectionHolder
 
                 catch (SqlException ex)
                 {
-                    if (TransientErrorDetector.IsTransientError(ex))
+                    if (TransientErrorDetector.IsTransient(ex))
                     {
                         if (tryCount < bulk.RetryCount - 1)
                         {
-                            if (!(bulk.Logger is null) || bulk.LogEnabled)
+                            if (!(bulk.Logger is null) || bulk.UseLogDump)
                             {
-                                bulk.LogTransientRetry(ex, bulk.RetryInterval);
+                                bulk.LogRetry(ex, bulk.RetryInterval);
                             }
 
                             if (bulk.RetryInterval != default(TimeSpan))
@@ -534,17 +531,17 @@ internal class RetryingConnectionOpener : ConnectionHolder
 
                         var exception = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulk.RetryCount), ex);
 
-                        if (!(bulk.Logger is null) || bulk.LogEnabled)
+                        if (!(bulk.Logger is null) || bulk.UseLogDump)
                         {
-                            bulk.LogRetryExceeded(exception);
+                            bulk.LogException(exception);
                         }
 
                         throw exception;
                     }
 
-                    if (!(bulk.Logger is null) || bulk.LogEnabled)
+                    if (!(bulk.Logger is null) || bulk.UseLogDump)
                     {
-                        bulk.LogConnectionError(ex);
+                        bulk.LogException(ex);
                     }
 
                     throw;

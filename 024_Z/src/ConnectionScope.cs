@@ -25,7 +25,7 @@ internal class ConnectionScope : IDisposable
         Connection = context.Database.Connection;
         // Captured once at construction, so a transaction started on the database after this point
         // is not seen by CreateCommand.
-        Transaction = ConnectionHelpers.CurrentTransaction(context.Database);
+        Transaction = ConnectionHelpers.GetStoreTransaction(context.Database);
     }
 
     /// <summary>Gets the entity framework database context.</summary>

@@ -22,6 +22,11 @@ internal class DataReaderAccessor : ValueAccessor
         OrdinalResolved = true;
     }
 
+    public override object GetValue(object sender)
+    {
+        return GetValue((IDataReader)sender);
+    }
+
     /// <summary>
     /// Unlike ResolveOrdinal, this records neither Reader nor OrdinalResolved. A name-based
     /// accessor therefore looks up the ordinal on every call until ResolveOrdinal has run.

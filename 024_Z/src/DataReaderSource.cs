@@ -218,7 +218,7 @@ internal class DataReaderSource : ListDataSource
 
     public override IDataReader ToDataReader(IEnumerable<ColumnDbType> accessors)
     {
-        return new ReaderDataReader(this, accessors.ToList());
+        return new SourceDataReader(this, accessors.ToList());
     }
 
     /// <summary>

@@ -86,3 +86,9 @@ internal enum ActionKind
     /// <summary>Runs child actions over each batch taken from one source.</summary>
     Grouped
 }
+
+/// <summary>A source that converts its own boolean values to numbers for the mapped columns.</summary>
+internal interface IBulkWritable
+{
+    void SetBooleanAsNumeric(List<ColumnMapping2> mappings);
+}

@@ -46,7 +46,7 @@ internal class DataTableSource : GenericDataSource<DataRow>
 
     public override IDataReader ToDataReader(IEnumerable<ColumnDbType> accessors)
     {
-        return new DataTableDataReader(this, accessors.ToList());
+        return new SourceDataReader(this, accessors.ToList());
     }
 
     /// <summary>

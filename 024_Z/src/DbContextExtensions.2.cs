@@ -89,7 +89,7 @@ public static partial class DbContextExtensions
 							// The input is materialized once so Skip/Take slicing does not
 							// enumerate the source again for every slice. An empty input produces
 							// no update call.
-							List<T> list = EntityBufferHelper.ToEntityList<T>(entities, 0);
+							List<T> list = EntityBufferHelper.ToList<T>(entities, 0);
 							for (int i = 0; i < list.Count; i += entityBulkOperation.DataTableBatchSize)
 							{
 								IEnumerable<T> entities2 = list.Skip(i).Take(entityBulkOperation.DataTableBatchSize);
@@ -307,5 +307,26 @@ public static partial class DbContextExtensions
 			// All synchronous overloads funnel here with a final false argument; the asynchronous
 			// counterparts are not shown calling this core.
 			DbContextExtensions.BulkSaveChangesCore(@this, useEntityFrameworkPropagation, bulkOperationFactory, false);
+		}
+
+		/// <summary>
+		/// Puts each operation of an IncludeGraph save on the main operation's connection and
+		/// transaction, then applies the graph's own options.
+		/// </summary>
+		internal sealed class BulkOperationConfigurator<T> where T : class
+		{
+			public System.Data.Common.DbConnection Connection;
+			public System.Data.Common.DbTransaction Transaction;
+			public Action<BulkOperation> ConfigureOperation;
+
+			public void Configure(BulkOperation operation)
+			{
+				operation.Connection = Connection;
+				operation.Transaction = Transaction;
+				if (ConfigureOperation != null)
+				{
+					ConfigureOperation(operation);
+				}
+			}
 		}
 	}

@@ -26,6 +26,8 @@ public static partial class DbContextExtensions
     /// </summary>
     internal static void BulkSaveChangesCore(this DbContext context, bool isBulkOperationSupported, Action<BulkOperation> bulkOperationFactory, bool useBulkRetrieve)
     {
+        context.VerifyLicense();
+
         var state = new BulkSaveState();
         state.configureBatch = bulkOperationFactory;
         state.dbContext = context;
@@ -59,7 +61,7 @@ public static partial class DbContextExtensions
         // path. Other custom providers fall through to the entry-by-entry path below.
         if (isBulkOperationSupported && EntityFrameworkManager.CustomProvider != null)
         {
-            if (EntityFrameworkManager.CustomProvider.ProviderType == ProviderType.Oracle || EntityFrameworkManager.CustomProvider.ProviderType == ProviderType.OracleDevArt || EntityFrameworkManager.CustomProvider.ProviderType == ProviderType.OracleManaged)
+            if (EntityFrameworkManager.CustomProvider.provider == ProviderType.Oracle || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleDevArt || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleManaged)
             {
                 new EntityBulkExecutor(context, bulkOperationFactory).Execute();
                 return;
@@ -80,11 +82,11 @@ public static partial class DbContextExtensions
                 || connectionString.Contains("oracle.dataaccess")
                 || connectionString.Contains("oracle.manageddataaccess")
                 || connectionString.Contains("effort.provider.effortconnection")
-                || (connectionString.Contains("glimpsedbconnection") && ConnectionInspector.WrappedConnection(context.Database.Connection) is SqlConnection)
-                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.InternalWrappedConnection(context.Database.Connection) is SqlConnection)
-                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.InternalWrappedConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection"))
-                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.InternalWrappedConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess"))
-                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.InternalWrappedConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess")))
+                || (connectionString.Contains("glimpsedbconnection") && ConnectionInspector.GetGlimpseInnerConnection(context.Database.Connection) is SqlConnection)
+                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(context.Database.Connection) is SqlConnection)
+                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection"))
+                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess"))
+                || (connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess")))
             {
                 new EntityBulkExecutor(context, bulkOperationFactory).Execute();
                 return;
@@ -137,13 +139,6 @@ public static partial class DbContextExtensions
             // Graph and constraint checks reuse the update pipeline of Entity Framework through
             // ValidateEntityGraphEf6, so the errors match those of a normal SaveChanges.
             ValidateEntityGraphEf6(context);
-        }
-
-        // Soft delete detection runs before any entry list is built, so entries it rewrites are
-        // read in their new state.
-        if (context.Configuration.SoftDelete.IsEnabled)
-        {
-            context.Configuration.SoftDelete.DetectSoftDelete(DbContextDataExtensions.GetObjectContext(context));
         }
 
         // The state flags start cleared. ConfigureBulkOperation may open the connection or begin a
@@ -464,28 +459,8 @@ public static partial class DbContextExtensions
             throw new ArgumentNullException(nameof(context));
         }
 
-        // This BulkOperation only carries the defaults for the context. It is disposed after the
-        // save completes, and the lambda below reads it for every bulk operation created during
-        // the save.
-        using (var bulkOperation = new BulkOperation(context, true))
-        {
-            bulkOperation.ProviderConnectionFactory = bulkOperationFactory;
-            bulkOperation.SavingChangesWithProviderConnection = true;
-
-            // Audit, timeout and bulk copy settings are copied first and the caller factory runs
-            // after them, so the factory can override any of these defaults.
-            await context.BulkSaveChangesInternalAsync(true, x =>
-            {
-                x.AuditConfiguration = bulkOperation.AuditConfiguration;
-                x.CommandTimeout = bulkOperation.CommandTimeout;
-                x.SqlBulkCopyOptions = bulkOperation.SqlBulkCopyOptions;
-
-                if (bulkOperationFactory != null)
-                {
-                    bulkOperationFactory(x);
-                }
-            }).ConfigureAwait(false);
-        }
+        // Runs the synchronous save on a thread-pool thread, with Entity Framework propagation on.
+        await Task.Run(() => BulkSaveChangesCore(context, true, bulkOperationFactory, false)).ConfigureAwait(false);
     }
 
     /// <summary>Asynchronously saves all bulk changes made in this context to the underlying database.</summary>
@@ -497,26 +472,8 @@ public static partial class DbContextExtensions
             throw new ArgumentNullException(nameof(context));
         }
 
-        // The defaults are copied into each operation before the caller factory runs, so the
-        // factory keeps the last word. The cancellation token is passed through to the internal
-        // save.
-        using (var bulkOperation = new BulkOperation(context, true))
-        {
-            bulkOperation.ProviderConnectionFactory = bulkOperationFactory;
-            bulkOperation.SavingChangesWithProviderConnection = true;
-
-            await context.BulkSaveChangesInternalAsync(true, x =>
-            {
-                x.AuditConfiguration = bulkOperation.AuditConfiguration;
-                x.CommandTimeout = bulkOperation.CommandTimeout;
-                x.SqlBulkCopyOptions = bulkOperation.SqlBulkCopyOptions;
-
-                if (bulkOperationFactory != null)
-                {
-                    bulkOperationFactory(x);
-                }
-            }, cancellationToken).ConfigureAwait(false);
-        }
+        // The token only keeps the save from starting once it is cancelled.
+        await Task.Run(() => BulkSaveChangesCore(context, true, bulkOperationFactory, false), cancellationToken).ConfigureAwait(false);
     }
 
     public static Task BulkSaveChangesAsync(this DbContext context, bool useEntityFrameworkPropagation, Action<BulkOperation> bulkOperationFactory)

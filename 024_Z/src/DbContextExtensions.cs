@@ -78,7 +78,7 @@ public static partial class DbContextExtensions
 			// DataTable Batch
 			if (bulkOperation.DataTableBatchSize != 0)
 			{
-				var list = EntityBufferHelper.GetList(entities, 0);
+				var list = EntityBufferHelper.ToList(entities, 0);
 
 				// Batches start at 0, DataTableBatchSize, 2×DataTableBatchSize and so on. For
 				// 2,500 entities and a size of 1,000, the offsets are 0, 1,000 and 2,000, and the
@@ -175,7 +175,7 @@ public static partial class DbContextExtensions
 			}
 			else
 			{
-				var list = EntityBufferHelper.GetList(entities, 0);
+				var list = EntityBufferHelper.ToList(entities, 0);
 
 				if (EntityFrameworkManager.SetDataSourceBulkInsertAction != null)
 				{
@@ -268,7 +268,7 @@ public static partial class DbContextExtensions
 			// DataTable Batch
 			if (bulkOperation.DataTableBatchSize != 0)
 			{
-				var list = EntityBufferHelper.GetList(entities, 0);
+				var list = EntityBufferHelper.ToList(entities, 0);
 
 				for (var i = 0; i < list.Count; i += bulkOperation.DataTableBatchSize)
 				{
@@ -384,7 +384,7 @@ public static partial class DbContextExtensions
 			// DataTable Batch
 			if (bulkOperation.DataTableBatchSize != 0)
 			{
-				var list = EntityBufferHelper.GetList(entities, 0);
+				var list = EntityBufferHelper.ToList(entities, 0);
 
 				for (var i = 0; i < list.Count; i += bulkOperation.DataTableBatchSize)
 				{
@@ -469,7 +469,7 @@ public static partial class DbContextExtensions
 			// DataTable Batch
 			if (bulkOperation.DataTableBatchSize != 0)
 			{
-				var list = EntityBufferHelper.GetList(entities, 0);
+				var list = EntityBufferHelper.ToList(entities, 0);
 
 				for (var i = 0; i < list.Count; i += bulkOperation.DataTableBatchSize)
 				{

@@ -45,6 +45,34 @@ internal static class DbContextDataExtensions
     }
 
     /// <summary>
+    /// Throws the licence manager's message, for the provider of the context's connection, when no
+    /// valid licence has been added. BulkSaveChanges and the query executors call it before they
+    /// touch the database.
+    /// </summary>
+    internal static void VerifyLicense(this DbContext context)
+    {
+        Z.BulkOperations.ProviderType provider = Z.BulkOperations.ProviderType.SqlServer;
+        switch (context.Database.Connection.GetType().Name)
+        {
+            case "NpgsqlConnection":
+                provider = Z.BulkOperations.ProviderType.PostgreSql;
+                break;
+            case "MySqlConnection":
+                provider = Z.BulkOperations.ProviderType.MySql;
+                break;
+            case "SQLiteConnection":
+                provider = Z.BulkOperations.ProviderType.SQLite;
+                break;
+        }
+
+        string errorMessage;
+        if (!LicenseManager.ValidateLicense(out errorMessage, provider))
+        {
+            throw new Exception(errorMessage);
+        }
+    }
+
+    /// <summary>
     /// Caches the loaded model per context type name, so every instance of the same context type
     /// shares one model. The policy sets no expiration, so an entry stays until the cache itself
     /// drops it. Between the Contains check and the Add, two threads can both load the model; Add
@@ -106,7 +134,7 @@ internal static class DbContextDataExtensions
         }
 
         // Materialize list to avoid recalculate each time the list
-        List<TEntity> realList = list.GetList(0);
+        List<TEntity> realList = EntityBufferHelper.ToList(list, 0);
 
         // A static type of object gives no entity type, so the runtime type of the first item
         // stands for the whole list. An empty list then has nothing to inspect and yields an empty
@@ -156,7 +184,7 @@ internal static class DbContextDataExtensions
         // instance.
         if (keepGraph)
         {
-            reader.Columns.Add(new DataColumn2("dralavel_entity", typeof (object)));
+            reader.ColumnList.Add(new DataColumn2("dralavel_entity", typeof (object)));
         }
 
         // Spatial columns must be found after every column is added, including the entity column,
@@ -186,7 +214,7 @@ internal static class DbContextDataExtensions
         }
 
         // Materialize list to avoid recalculate each time the list
-        List<TEntity> realList = list.GetList(0);
+        List<TEntity> realList = EntityBufferHelper.ToList(list, 0);
 
         if (elementTypeName == typeof (object).Name)
         {
@@ -218,7 +246,7 @@ internal static class DbContextDataExtensions
 
         if (keepGraph)
         {
-            reader.Columns.Add(new DataColumn2("dralavel_entity", typeof (object)));
+            reader.ColumnList.Add(new DataColumn2("dralavel_entity", typeof (object)));
         }
 
         CollectSpatialColumns(reader);
@@ -238,7 +266,7 @@ internal static class DbContextDataExtensions
     {
         var spatialColumns = new List<DataColumn2>();
 
-        foreach (DataColumn2 column in reader.Columns)
+        foreach (DataColumn2 column in reader.ColumnList)
         {
             if (column.DataType.Name == "DbGeometry" || column.DataType.Name == "DbGeography")
             {
@@ -281,7 +309,7 @@ internal static class DbContextDataExtensions
             return dataSet;
         }
 
-        List<TEntity> realList = list.GetList(0);
+        List<TEntity> realList = EntityBufferHelper.ToList(list, 0);
 
         if (elementType == typeof (object))
         {
@@ -363,7 +391,7 @@ internal static class DbContextDataExtensions
             throw new Exception("Type cannot be null");
         }
 
-        List<TEntity> realList = list.GetList(0);
+        List<TEntity> realList = EntityBufferHelper.ToList(list, 0);
 
         // An empty list with an object type gives an empty, unnamed table with no columns.
         if (elementType == typeof (object))
@@ -426,7 +454,7 @@ internal static class DbContextDataExtensions
             throw new Exception("Type cannot be null");
         }
 
-        List<TEntity> realList = list.GetList(0);
+        List<TEntity> realList = EntityBufferHelper.ToList(list, 0);
 
         if (elementTypeName == typeof (object).Name)
         {
@@ -533,7 +561,7 @@ internal static class DbContextDataExtensions
 
     /// <summary>
     /// Accepts only ObjectQuery or DbQuery. For DbQuery, the non-public InternalQuery and
-    /// ObjectQuery properties are read through reflection, so any missing step throws the same
+    /// ObjectQuery properties (the latter public on an internal type) are read through reflection, so any missing step throws the same
     /// message.
     /// </summary>
     public static System.Data.Entity.DbContext GetDbContext<TEntity>(this IQueryable<TEntity> query) where TEntity : class
@@ -558,7 +586,7 @@ internal static class DbContextDataExtensions
 
                 object internalQuery = propertyInfo.GetValue(dbQuery, null);
 
-                PropertyInfo propertyInfo2 = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+                PropertyInfo propertyInfo2 = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
 
                 if (propertyInfo2 == null)
                 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 static class EntityBufferHelper {
-    internal static T Cast<T>(this object @this) {
+    internal static T Cast<T>(object @this) {
         return (T)@this;
     }
 
@@ -59,7 +59,7 @@ static class EntityBufferHelper {
     /// An existing List&lt;T&gt; is returned as the same instance, so callers may share it with the
     /// source.
     /// </summary>
-    public static List<T> ToOptimizedList<T>(this IEnumerable<T> @this, int capacity = 0) {
+    public static List<T> ToList<T>(IEnumerable<T> @this, int capacity) {
         var list = @this as List<T>;
         if (list != null) return list;
 
@@ -88,6 +88,6 @@ static class EntityBufferHelper {
             }
         }
 
-        return @this.ToList();
+        return Enumerable.ToList(@this);
     }
 }

@@ -24,7 +24,7 @@ internal class EntityDataTableBuilder
     {
         foreach (var accessor in stype.EntityTypeMapping.MappingFragment.ScalarAccessors)
         {
-            if (accessor.IsRelationshipKey)
+            if (accessor.IsMappedDirectedToAssociationTable)
             {
                 dt.Columns.Add("DRALAVEL_Association_" + accessor.ColumnName, accessor.Type);
             }
@@ -78,9 +78,9 @@ internal class EntityDataTableBuilder
             {
                 try
                 {
-                    if (accessor.IsRelationshipKey)
+                    if (accessor.IsMappedDirectedToAssociationTable)
                     {
-                        var obj = (IRelatedEnd)DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entityItem).RelationshipManager.GetRelatedEnd(accessor.Container, accessor.Association);
+                        var obj = (IRelatedEnd)DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entityItem).RelationshipManager.GetRelatedEnd(accessor.UnderlyingAssociationSetName, accessor.UnderlyingAssociationEndName);
                         // The EntityKey is read by reflection because IRelatedEnd does not expose
                         // it; only the first key member is used, so composite keys keep just their
                         // first value.
@@ -114,7 +114,7 @@ internal class EntityDataTableBuilder
                         try
                         {
 
-                            if (accessor.IsPropertyExist(entityItem))
+                            if (accessor.CanGetValue(entityItem))
                             {
                                 value = accessor.GetValue(entityItem);
                             }

@@ -35,7 +35,7 @@ internal class GenericDataSource<T> : ListDataSource, IDataSource<T>
         TypedEnumerator = items.GetEnumerator();
     }
 
-    public virtual void SetValue(int position, ColumnDbType accessor, object value)
+    public override void SetValue(int position, ColumnDbType accessor, object value)
     {
         var item = TypedList[position];
 

@@ -157,15 +157,15 @@ internal class ModelLoader
             List<EntityTypeMapping> mappedTypes = s.EntityTypeMappings.Where(t => t.MappingFragment != null).ToList();
             if (mappedTypes.Count == 1)
             {
-                if (!s.HierarchyEntitySetMappings.Contains(mappedTypes[0].EntityType))
-                    s.HierarchyEntitySetMappings.Add(mappedTypes[0].EntityType);
+                if (!s.Fragments.Contains(mappedTypes[0].EntityType))
+                    s.Fragments.Add(mappedTypes[0].EntityType);
                 return;
             }
 
             foreach (EntityTypeMapping mappedType in mappedTypes)
             {
-                if (!s.HierarchyEntitySetMappings.Contains(mappedType.EntityType))
-                    s.HierarchyEntitySetMappings.Add(mappedType.EntityType);
+                if (!s.Fragments.Contains(mappedType.EntityType))
+                    s.Fragments.Add(mappedType.EntityType);
             }
         });
     }
@@ -264,9 +264,9 @@ internal class ModelLoader
                 IsStorageMapped = true,
                 Type = keyOwner.Properties.First(p => p.IsPrimaryKey && p.Name == scalarProperty.Name).Type,
                 AccessorPath = scalarProperty.Name,
-                IsIndependentAssociation = true,
-                AssociationSetName = mapping.Name,
-                AssociationEndName = mapping.EndProperties[0].Name,
+                IsMappedDirectedToAssociationTable = true,
+                UnderlyingAssociationSetName = mapping.Name,
+                UnderlyingAssociationEndName = mapping.EndProperties[0].Name,
                 ColumnName = scalarProperty.ColumnName,
                 IsExternalKey = true
             });
@@ -505,7 +505,7 @@ internal class ModelLoader
 
     internal static void PopulateModelSets(DbModel model, SchemaMapping mapping, Schema conceptualSchema, Schema storageSchema)
     {
-        model.EdmX = new SetCollections();
+        model.BulkSaveOrder = new SetCollections();
         PartitionEntitySets(model, mapping, conceptualSchema, storageSchema);
         PopulateAssociationSets(model, mapping, conceptualSchema, storageSchema);
     }
@@ -558,7 +558,7 @@ internal class ModelLoader
             {
                 found = true;
                 // Only sets released under the relaxed rules are remembered separately; they
-                // become the generate-views list below.
+                // become the update list below.
                 if (fromRelations)
                     relationLinkedSets.AddRange(added);
                 linkedSets.AddRange(added);
@@ -580,14 +580,14 @@ internal class ModelLoader
 
         // Several store sets can map to the same conceptual set, as with TPT or entity splitting,
         // so Distinct keeps the first position. Store sets without a mapping are dropped.
-        model.EdmX.DatabaseFirstSetsMapping = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
-        model.EdmX.DatabaseGenerateViewsSetsMapping = relationLinkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
-        model.EdmX.DatabaseFirstMappingOnlySetsMapping = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
-        model.EdmX.DatabaseFirstMappingSetsMapping = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
+        model.BulkSaveOrder.InsertEntitySets = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
+        model.BulkSaveOrder.UpdateEntitySets = relationLinkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
+        model.BulkSaveOrder.UpdateOnlyEntitySets = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
+        model.BulkSaveOrder.DeleteEntitySets = linkedSets.Where(s => s.EntitySetMapping != null).Select(s => s.EntitySetMapping.ConceptualSet).Distinct().ToList();
 
         // The same principal-first order reversed gives dependents first. This is the only list
         // here that is reversed.
-        model.EdmX.DatabaseFirstMappingSetsMapping.Reverse();
+        model.BulkSaveOrder.DeleteEntitySets.Reverse();
     }
 
     public static void PopulateAssociationSets(DbModel model, SchemaMapping mapping, Schema conceptualSchema, Schema storageSchema)
@@ -595,39 +595,39 @@ internal class ModelLoader
         var manyToMany = conceptualSchema.Associations.Where(a => a.Ends[0].Multiplicity == "*" && a.Ends[1].Multiplicity == "*").ToList();
         foreach (Relationship a in manyToMany)
         {
-            a.AssociationSet.IsManyToManyReference = true;
-            model.EdmX.DatabaseFirstMappingOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsInsertRequired = true;
+            model.BulkSaveOrder.InsertAssociationSets.Add(a.AssociationSet);
         }
         foreach (Relationship a in manyToMany)
         {
-            a.AssociationSet.IsManyToManyParent = true;
-            model.EdmX.DatabaseFirstManyToManyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsJunctionTable = true;
+            model.BulkSaveOrder.DeleteAssociationSets.Add(a.AssociationSet);
         }
 
         var optionalToMany = conceptualSchema.Associations.Where(a => (a.Ends[0].Multiplicity == "0..1" && a.Ends[1].Multiplicity == "*")
             || (a.Ends[0].Multiplicity == "*" && a.Ends[1].Multiplicity == "0..1")).ToList();
         foreach (Relationship a in optionalToMany)
         {
-            a.AssociationSet.IsOneToManyChild = true;
-            model.EdmX.DatabaseFirstChildOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsKeyRestoreRequired = true;
+            model.BulkSaveOrder.RestoreKeyAssociationSets.Add(a.AssociationSet);
         }
         foreach (Relationship a in optionalToMany)
         {
-            a.AssociationSet.IsOneToOneParent = true;
-            model.EdmX.DatabaseFirstParentOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsForeignKeyUpdate = true;
+            model.BulkSaveOrder.SyncAssociationSets.Add(a.AssociationSet);
         }
 
         var requiredToOptional = conceptualSchema.Associations.Where(a => (a.Ends[0].Multiplicity == "0..1" && a.Ends[1].Multiplicity == "1")
             || (a.Ends[0].Multiplicity == "1" && a.Ends[1].Multiplicity == "0..1")).ToList();
         foreach (Relationship a in requiredToOptional)
         {
-            a.AssociationSet.IsOneToManyChild = true;
-            model.EdmX.DatabaseFirstChildOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsKeyRestoreRequired = true;
+            model.BulkSaveOrder.RestoreKeyAssociationSets.Add(a.AssociationSet);
         }
         foreach (Relationship a in requiredToOptional)
         {
-            a.AssociationSet.IsOneToOneParent = true;
-            model.EdmX.DatabaseFirstParentOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsForeignKeyUpdate = true;
+            model.BulkSaveOrder.SyncAssociationSets.Add(a.AssociationSet);
         }
 
         // For 1 to 1 associations with a constraint, the dependent end's entity set is recorded as
@@ -637,7 +637,7 @@ internal class ModelLoader
             if (a.ReferentialConstraint != null)
             {
                 var rEnd = a.Ends[0].Role == a.ReferentialConstraint.Dependent.Role ? a.Ends[0] : a.Ends[1];
-                model.EdmX.DatabaseFirstKeysMapping.Add(rEnd.EntityType.EntitySet);
+                model.BulkSaveOrder.RemovalEntitySets.Add(rEnd.EntityType.EntitySet);
             }
         }
 
@@ -645,19 +645,19 @@ internal class ModelLoader
             || (a.Ends[0].Multiplicity == "*" && a.Ends[1].Multiplicity == "1")).ToList();
         foreach (Relationship a in oneToMany)
         {
-            a.AssociationSet.IsOneToManyChild = true;
-            model.EdmX.DatabaseFirstChildOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsKeyRestoreRequired = true;
+            model.BulkSaveOrder.RestoreKeyAssociationSets.Add(a.AssociationSet);
         }
         foreach (Relationship a in oneToMany)
         {
-            a.AssociationSet.IsOneToManyParent = true;
-            model.EdmX.DatabaseFirstParentOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsParentUpdateRequired = true;
+            model.BulkSaveOrder.SyncAssociationSets.Add(a.AssociationSet);
         }
 
         foreach (Relationship a in conceptualSchema.Associations.Where(a => a.Ends[0].Multiplicity == "0..1" && a.Ends[1].Multiplicity == "0..1").ToList())
         {
-            a.AssociationSet.IsOneToOneParent = true;
-            model.EdmX.DatabaseFirstParentOnlyAssociationsMapping.Add(a.AssociationSet);
+            a.AssociationSet.IsForeignKeyUpdate = true;
+            model.BulkSaveOrder.SyncAssociationSets.Add(a.AssociationSet);
         }
     }
 
@@ -1018,6 +1018,8 @@ internal class ModelLoader
                 throw;
         }
 
+        // The order BulkSaveChanges writes the sets in is part of the model.
+        PopulateModelSets(model, model.MappingModel, model.ConceptualModel, model.StoreModel);
         return model;
     }
     #endregion

@@ -106,6 +106,31 @@ internal static class ObjectQueryFactory
     }
 
     /// <summary>
+    /// For a query that selects a record (x =&gt; new T { A = ..., B = ... }), the position of the
+    /// column of its SQL that each member is read from, as Entity Framework's column map gives it.
+    /// </summary>
+    public static Dictionary<string, int> GetColumnPositions(this ObjectQuery self)
+    {
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        var state = self.GetType().BaseType.GetField("_state", flags).GetValue(self);
+        var executionPlan = state.GetType().GetMethod("GetExecutionPlan", flags).Invoke(state, new object[] { null });
+        var commandDefinition = executionPlan.GetType().GetField("CommandDefinition", flags).GetValue(executionPlan);
+        var columnMap = commandDefinition.GetType().GetMethod("CreateColumnMap", flags, null, new[] { typeof(DbDataReader) }, null).Invoke(commandDefinition, new object[] { null });
+
+        // The query's column map is a collection whose element is the record.
+        var record = columnMap.GetType().GetProperty("Element", flags).GetValue(columnMap, null);
+        var positions = new Dictionary<string, int>();
+        foreach (var member in (System.Collections.IEnumerable)record.GetType().GetProperty("Properties", flags).GetValue(record, null))
+        {
+            var name = (string)member.GetType().GetProperty("Name", flags).GetValue(member, null);
+            positions[name] = (int)member.GetType().GetProperty("ColumnPos", flags).GetValue(member, null);
+        }
+
+        return positions;
+    }
+
+    /// <summary>
     /// Null when no transaction is open on the connection.
     /// </summary>
     public static EntityTransaction GetCurrentTransaction(this EntityConnection @this)

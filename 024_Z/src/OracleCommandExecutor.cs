@@ -9,7 +9,7 @@ internal class OracleCommandExecutor : BulkCommandBase
 {
     public override int ExecuteBatch(DbCommand dbCommand, BulkOperation bulkOperation, int numberOfRetries = 0)
     {
-        var entityCount = bulkOperation.Config.EntityCount;
+        var entityCount = bulkOperation.Config.BatchCount;
         // With zero entities ArrayBindCount keeps its current value and the command runs as a
         // single execution.
         if (entityCount != 0)
@@ -18,33 +18,33 @@ internal class OracleCommandExecutor : BulkCommandBase
             // inner driver command, because the wrapper has no ArrayBindCount property.
             if (bulkOperation.CustomProvider != null && bulkOperation.CustomProvider.SetArrayBindCount != null)
             {
-                bulkOperation.CustomProvider.SetArrayBindCount.Invoke(dbCommand, bulkOperation.Config.EntityCount);
+                bulkOperation.CustomProvider.SetArrayBindCount.Invoke(dbCommand, bulkOperation.Config.BatchCount);
             }
             else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
             {
                 var dbCommandProvider = CommandHelper.GetInnerCommand(dbCommand);
                 var dbCommandType = dbCommandProvider.GetType();
-                dbCommandType.GetPropertyCore("ArrayBindCount").SetValue(dbCommandProvider, bulkOperation.Config.EntityCount, null);
+                dbCommandType.GetPropertyCore("ArrayBindCount").SetValue(dbCommandProvider, bulkOperation.Config.BatchCount, null);
             }
             else
             {
                 // Setting the count by reflection avoids a compile-time dependency on the driver.
                 // GetPropertyCore is expected to find ArrayBindCount on the command type.
                 var dbCommandType = dbCommand.GetType();
-                dbCommandType.GetPropertyCore("ArrayBindCount").SetValue(dbCommand, bulkOperation.Config.EntityCount, null);
+                dbCommandType.GetPropertyCore("ArrayBindCount").SetValue(dbCommand, bulkOperation.Config.BatchCount, null);
             }
         }
 
-        if (bulkOperation.Logger != null || bulkOperation.Debug)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.DebugCommandExecuting(dbCommand);
+            bulkOperation.LogCommandStart(dbCommand);
         }
 
         var numberOfRowAffected = dbCommand.ExecuteNonQuery();
 
-        if (bulkOperation.Logger != null || bulkOperation.Debug)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.DebugCommandExecuted(dbCommand, numberOfRowAffected.ToString());
+            bulkOperation.LogCommandCompleted(dbCommand, numberOfRowAffected.ToString());
         }
 
         return numberOfRowAffected;

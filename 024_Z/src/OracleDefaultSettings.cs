@@ -7,7 +7,7 @@ internal class OracleDefaultSettings : BulkSqlBuilder2
     public OracleDefaultSettings()
     {
         BindParameterAction = ProviderParameterSetters.SetOracleManagedDbType;
-        ParameterMarker = ":";
-        DbTypeEnumCode = 112;
+        ParameterNamePrefix = ":";
+        ParameterDbType = 112;
     }
 }

@@ -18,8 +18,8 @@ internal class OracleBulkSettings : BulkSqlBuilder2
         // Parameters are named with a ':' prefix and bound through the Devart Oracle type setter;
         // 19 is the default type code.
         BindParameterAction = ProviderParameterSetters.SetDevartOracleDbType;
-        ParameterName = ":";
-        ParameterDbTypeDefault = 19;
+        ParameterNamePrefix = ":";
+        ParameterDbType = 19;
     }
 }
 
@@ -57,7 +57,7 @@ internal class OracleBulkWriter : SqlBulkStrategy
 
         // Only the configured mapped columns are streamed, in mapping order, to the destination
         // table.
-        BulkCopyHelper.ExecuteSql(connection, bulk.Config.DestinationTableName, bulk.Config.ColumnMappings.ToArray(), context.ColumnIndex.CreateDataReader(bulk.Config.ColumnMappings.Select(c => c.Column)));
+        BulkCopyHelper.Copy(connection, bulk.Config.DestinationTableName, bulk.Config.InsertColumns.ToArray(), context.ColumnIndex);
     }
 
     public override DataTable FillDataTable(DbCommand cmd, BulkOperation bulk, int tryCount = 0)
@@ -66,9 +66,9 @@ internal class OracleBulkWriter : SqlBulkStrategy
         {
             var dt = new DataTable();
 
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogSqlQuery(cmd);
+                bulk.LogCommandStart(cmd);
             }
 
             using (var adapter = DataAdapterFactory.Create())
@@ -77,10 +77,10 @@ internal class OracleBulkWriter : SqlBulkStrategy
                 adapter.Fill(dt);
             }
 
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
                 // The second log entry records the number of rows filled.
-                bulk.LogSqlQuery(cmd, dt.Rows.Count + " rows");
+                bulk.LogCommandCompleted(cmd, dt.Rows.Count + " rows");
             }
 
             return dt;
@@ -90,12 +90,12 @@ internal class OracleBulkWriter : SqlBulkStrategy
             // Transient errors are retried with the next try count; other errors are logged and
             // rethrown. Only SqlException is caught, so exceptions of other types pass through
             // without retry or logging.
-            if (TransientErrorDetector.IsTransientError(e))
+            if (TransientErrorDetector.IsTransient(e))
             {
                 return SqlServerSchemaProvider.WithRetry<DataTable>(bulk, tryCount, e, retryCount => FillDataTable(cmd, bulk, retryCount));
             }
 
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
                 bulk.LogSqlError(e);
             }
@@ -108,16 +108,16 @@ internal class OracleBulkWriter : SqlBulkStrategy
     /// </summary>
     public override int ExecuteCommand(DbCommand cmd, BulkOperation bulk, int tryCount = 0)
     {
-        if (bulk.Logger != null || bulk.EnabledDiagnostics)
+        if (bulk.Logger != null || bulk.UseLogDump)
         {
-            bulk.LogSqlQuery(cmd);
+            bulk.LogCommandStart(cmd);
         }
 
         var result = cmd.ExecuteNonQuery();
 
-        if (bulk.Logger != null || bulk.EnabledDiagnostics)
+        if (bulk.Logger != null || bulk.UseLogDump)
         {
-            bulk.LogSqlQuery(cmd, result.ToString());
+            bulk.LogCommandCompleted(cmd, result.ToString());
         }
 
         return result;
@@ -133,17 +133,17 @@ internal class OracleBulkWriter : SqlBulkStrategy
         var bulk = context.Operation;
 
         // Inserts use the insert mappings; all other actions use the standard mappings.
-        var list = bulk.ActionType == BulkOperationActionType.Insert ? bulk.Config.InsertColumnMappings : bulk.Config.StandardColumnMappings;
+        var list = bulk.ActionType == BulkOperationActionType.Insert ? bulk.Config.AllInsertColumns : bulk.Config.StagingColumns;
 
         if (connection == null)
         {
             connection = context.Metadata.Connection;
         }
 
-        var dataReader = context.ColumnIndex.CreateDataReader(list.Select(c => c.Column));
+        var dataReader = context.ColumnIndex.ToDataReader(list.Select(c => c.Source));
 
         // Rows go to BaseTableName, not the configured destination name used by BulkCopy.
-        BulkCopyHelper.ExecuteSql(connection, context.BaseTableName, list.ToArray(), dataReader);
+        BulkCopyHelper.Copy(connection, context.BaseTableName, list.ToArray(), dataReader);
 
         // Always returns true; failures surface only as exceptions.
         return true;

@@ -17,16 +17,16 @@ internal class OracleSchemaReader : BulkOperationProviderBase
 
         if (logger is null)
         {
-            if (operation.LogToConsole)
-                operation.LogCommand(command);
+            if (operation.UseLogDump)
+                operation.LogCommandStart(command);
         }
         else
-            operation.LogCommand(command);
+            operation.LogCommandStart(command);
 
         DbDataReader reader = command.ExecuteReader(behavior);
 
-        if (operation.Logger is object || operation.LogToConsole)
-            operation.LogResult(command, "SqlDataReader");
+        if (operation.Logger is object || operation.UseLogDump)
+            operation.LogCommandCompleted(command, "SqlDataReader");
 
         return reader;
     }

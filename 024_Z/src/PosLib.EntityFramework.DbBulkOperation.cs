@@ -111,7 +111,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var prop in deleteCommand.Values.Select(x => deleteCommand.ColumnMap[x.Key]))
         {
-            var type = DbTypeMapper.atb(prop.TypeName, prop.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(prop.TypeName, prop.PrimitiveType);
 
             // Spatial values are recorded by column and stored in an object column. They are
             // converted to SQL Server spatial types per row, because DbGeography and DbGeometry
@@ -220,7 +220,7 @@ internal partial class EntityBulkExecutor
         {
             var column = entityCommand.Columns[index];
 
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             // The index is the column ordinal in the entity's structural members, which is the
             // index GetMemberValue expects later.
@@ -380,7 +380,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var column in ((DbUpdateCommandTree)updateCommand.CommandTree).SetClauses.Select(x => updateCommand.ColumnMap[((DbPropertyExpression)((DbSetClause)x).Property).Property.Name]))
         {
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             if (type == typeof(DbGeography) || type == typeof(DbGeometry))
             {
@@ -395,7 +395,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var column in updateCommand.Values.Select(x => updateCommand.ColumnMap[x.Key]))
         {
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             // Non-key predicate columns are concurrency columns. The value stored is their ordinal
             // in the entity's members, which is used for read-back.
@@ -618,7 +618,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var prop in deleteCommand.Values.Select(x => deleteCommand.ColumnMap[x.Key]))
         {
-            var type = DbTypeMapper.atb(prop.TypeName, prop.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(prop.TypeName, prop.PrimitiveType);
 
             // Original values of non-key columns become concurrency checks. A row whose stored
             // values changed is not deleted, so a concurrency failure can be detected.
@@ -749,7 +749,7 @@ internal partial class EntityBulkExecutor
         {
             var column = entityCommand.Columns[index];
 
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             if (column.IsStoreGeneratedIdentity || column.IsStoreGeneratedComputed)
             {
@@ -902,7 +902,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var column in ((DbUpdateCommandTree)updateCommand.CommandTree).SetClauses.Select(x => updateCommand.ColumnMap[((DbPropertyExpression)((DbSetClause)x).Property).Property.Name]))
         {
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             if (type == typeof(DbGeography) || type == typeof(DbGeometry))
             {
@@ -917,7 +917,7 @@ internal partial class EntityBulkExecutor
 
         foreach (var column in updateCommand.Values.Select(x => updateCommand.ColumnMap[x.Key]))
         {
-            var type = DbTypeMapper.atb(column.TypeName, column.PrimitiveType);
+            var type = DbTypeMapper.GetClrType(column.TypeName, column.PrimitiveType);
 
             if (!IsKeyMember(column))
             {
@@ -1183,7 +1183,7 @@ internal partial class EntityBulkExecutor
             return;
         }
 
-        var entries = EntityBufferHelper.awq(_objectStateManager.GetObjectStateEntries(EntityState.Modified).Where(x => !x.IsRelationship), 0);
+        var entries = EntityBufferHelper.ToList(_objectStateManager.GetObjectStateEntries(EntityState.Modified).Where(x => !x.IsRelationship), 0);
 
         if (entries.Count > 0)
         {
@@ -1324,6 +1324,51 @@ internal partial class EntityBulkExecutor
     }
 
     /// <summary>
+    /// The column values that a command's WHERE predicate compares with: each "column = value" of
+    /// the AND chain, and DBNull.Value for "column IS NULL" or a compared null.
+    /// </summary>
+    private static List<KeyValuePair<string, object>> ExtractPredicate(DbExpression predicate)
+    {
+        var values = new List<KeyValuePair<string, object>>();
+        var pending = new Stack<DbExpression>();
+        pending.Push(predicate);
+
+        while (pending.Count > 0)
+        {
+            var expression = pending.Pop();
+            var and = expression as DbAndExpression;
+            if (and != null)
+            {
+                // The right side is pushed first so the columns come out in predicate order.
+                pending.Push(and.Right);
+                pending.Push(and.Left);
+                continue;
+            }
+
+            var isNull = expression as DbIsNullExpression;
+            if (isNull != null)
+            {
+                values.Add(new KeyValuePair<string, object>(((DbPropertyExpression)isNull.Argument).Property.Name, DBNull.Value));
+                continue;
+            }
+
+            var comparison = expression as DbComparisonExpression;
+            if (comparison != null && comparison.ExpressionKind == DbExpressionKind.Equals)
+            {
+                var property = (comparison.Left as DbPropertyExpression) ?? (DbPropertyExpression)comparison.Right;
+                var other = property == comparison.Left ? comparison.Right : comparison.Left;
+                var constant = other as DbConstantExpression;
+                values.Add(new KeyValuePair<string, object>(property.Property.Name, constant != null && constant.Value != null ? constant.Value : DBNull.Value));
+                continue;
+            }
+
+            throw new Exception("Unsupported predicate in a modification command: " + expression.ExpressionKind);
+        }
+
+        return values;
+    }
+
+    /// <summary>
     /// Repeats the update translator's own SaveChanges preparation in its required order. Entries
     /// are pulled from the state manager, constraints and referential-integrity acyclicity are
     /// validated, and only then are dynamic and function commands produced and handed to the
@@ -1459,7 +1504,7 @@ internal partial class EntityBulkExecutor
             }
             else
             {
-                var groups = batchCommands.GroupBy(x => x.SchemaName).Select(x => EntityBufferHelper.awq(x, 0));
+                var groups = batchCommands.GroupBy(x => x.SchemaName).Select(x => EntityBufferHelper.ToList(x, 0));
                 batches.Add(new List<List<ModificationCommandInfo>>(groups));
             }
 
@@ -1518,10 +1563,10 @@ internal partial class EntityBulkExecutor
         // returned so the caller can build the dependency-ordering exception.
         if (remainingCommands.Count == 0)
         {
-            return new Tuple<bool, List<List<List<ModificationCommandInfo>>>, IEnumerable>(true, EntityBufferHelper.awq(batches, 0), Enumerable.Empty<TVertex>());
+            return new Tuple<bool, List<List<List<ModificationCommandInfo>>>, IEnumerable>(true, EntityBufferHelper.ToList(batches, 0), Enumerable.Empty<TVertex>());
         }
 
-        return new Tuple<bool, List<List<List<ModificationCommandInfo>>>, IEnumerable>(false, EntityBufferHelper.awq(batches, 0), remainingCommands.Select(x => x.Key));
+        return new Tuple<bool, List<List<List<ModificationCommandInfo>>>, IEnumerable>(false, EntityBufferHelper.ToList(batches, 0), remainingCommands.Select(x => x.Key));
     }
 
     /// <summary>
@@ -1804,7 +1849,7 @@ internal partial class EntityBulkExecutor
         if (_objectStateManager != null)
         {
             var entityAdapter = GetEntityAdapter(_objectContext);
-            SetAdapterConnection(entityAdapter, ConnectionHelpers.aqf(_context.Database));
+            SetAdapterConnection(entityAdapter, ConnectionHelpers.GetEntityConnection(_context.Database));
             // Turning off accept-during-update keeps entity states unchanged until every batch has
             // succeeded. AcceptChanges is then called explicitly at the end, and only when
             // propagation is not skipped.
@@ -1837,15 +1882,7 @@ internal partial class EntityBulkExecutor
             DetectChanges(_objectStateManager);
         }
 
-        // Soft-delete detection runs after change detection, because it inspects and rewrites
-        // deleted entries into updates before commands are produced.
-        if (_context.Configuration.SoftDelete.IsEnabled)
-        {
-            _context.Configuration.SoftDelete.DetectSoftDelete(_objectContext);
-        }
-
-        // This check comes after change and soft-delete detection, so edits found by detection
-        // still count.
+        // This check comes after change detection, so edits found by detection still count.
         if (!_objectStateManager.GetObjectStateEntries(EntityState.Added | EntityState.Deleted | EntityState.Modified).Any())
         {
             return;
@@ -1897,29 +1934,29 @@ internal partial class EntityBulkExecutor
 
             var contextConnection = _context.Database.Connection;
             var connectionTypeName = contextConnection.GetType().FullName;
-            var isGlimpse = contextConnection.GetType().Name == "GlimpseDbConnection" && ConnectionInspector.hfz(contextConnection) is SqlConnection;
-            var isProfiler = connectionTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.hga(contextConnection) is SqlConnection;
+            var isGlimpse = contextConnection.GetType().Name == "GlimpseDbConnection" && ConnectionInspector.GetGlimpseInnerConnection(contextConnection) is SqlConnection;
+            var isProfiler = connectionTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(contextConnection) is SqlConnection;
 
             if (isGlimpse)
             {
-                operation.Connection = ConnectionInspector.hfz(contextConnection);
-                if (ConnectionHelpers.aqd(_context.Database) != null)
+                operation.Connection = ConnectionInspector.GetGlimpseInnerConnection(contextConnection);
+                if (ConnectionHelpers.GetStoreTransaction(_context.Database) != null)
                 {
-                    operation.Transaction = TransactionUnwrapper.hko(ConnectionHelpers.aqd(_context.Database));
+                    operation.Transaction = TransactionUnwrapper.UnwrapGlimpse(ConnectionHelpers.GetStoreTransaction(_context.Database));
                 }
             }
             else if (isProfiler)
             {
-                operation.Connection = ConnectionInspector.hga(contextConnection);
-                if (ConnectionHelpers.aqd(_context.Database) != null)
+                operation.Connection = ConnectionInspector.GetProfilerInnerConnection(contextConnection);
+                if (ConnectionHelpers.GetStoreTransaction(_context.Database) != null)
                 {
-                    operation.Transaction = TransactionUnwrapper.hkp(ConnectionHelpers.aqd(_context.Database));
+                    operation.Transaction = TransactionUnwrapper.UnwrapProfiler(ConnectionHelpers.GetStoreTransaction(_context.Database));
                 }
             }
             else
             {
                 operation.Connection = contextConnection;
-                operation.Transaction = ConnectionHelpers.aqd(_context.Database);
+                operation.Transaction = ConnectionHelpers.GetStoreTransaction(_context.Database);
             }
 
             // A connection opened here is flagged so that the finally block closes it. A
@@ -1945,15 +1982,15 @@ internal partial class EntityBulkExecutor
 
             if (isGlimpse)
             {
-                operation.Transaction = TransactionUnwrapper.hko(ConnectionHelpers.aqd(_context.Database));
+                operation.Transaction = TransactionUnwrapper.UnwrapGlimpse(ConnectionHelpers.GetStoreTransaction(_context.Database));
             }
             else if (isProfiler)
             {
-                operation.Transaction = TransactionUnwrapper.hkp(ConnectionHelpers.aqd(_context.Database));
+                operation.Transaction = TransactionUnwrapper.UnwrapProfiler(ConnectionHelpers.GetStoreTransaction(_context.Database));
             }
             else
             {
-                operation.Transaction = ConnectionHelpers.aqd(_context.Database);
+                operation.Transaction = ConnectionHelpers.GetStoreTransaction(_context.Database);
             }
         };
 
@@ -1997,9 +2034,9 @@ internal partial class EntityBulkExecutor
             // "Unsupported provider".
             if (EntityFrameworkManager.CustomProvider != null)
             {
-                isOracle = EntityFrameworkManager.CustomProvider.eds == ProviderType.Oracle;
-                isOracleManaged = EntityFrameworkManager.CustomProvider.eds == ProviderType.OracleManaged;
-                isOracleDevart = EntityFrameworkManager.CustomProvider.eds == ProviderType.OracleDevArt;
+                isOracle = EntityFrameworkManager.CustomProvider.provider == ProviderType.Oracle;
+                isOracleManaged = EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleManaged;
+                isOracleDevart = EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleDevArt;
             }
             else
             {
@@ -2007,8 +2044,8 @@ internal partial class EntityBulkExecutor
 
                 // Providers are detected from the lower-cased connection ToString. For the SQL
                 // Server wrapper cases the inner connection type is checked as well.
-                isGlimpseSqlServer = connectionText.Contains("glimpsedbconnection") && ConnectionInspector.hfz(_context.Database.Connection) is SqlConnection;
-                isProfilerSqlServer = isProfilerConnection && ConnectionInspector.hga(_context.Database.Connection) is SqlConnection;
+                isGlimpseSqlServer = connectionText.Contains("glimpsedbconnection") && ConnectionInspector.GetGlimpseInnerConnection(_context.Database.Connection) is SqlConnection;
+                isProfilerSqlServer = isProfilerConnection && ConnectionInspector.GetProfilerInnerConnection(_context.Database.Connection) is SqlConnection;
                 isSqlServer = connectionText.Contains("system.data.sqlclient.sqlconnection");
                 isSqlite = connectionText.Contains("sqliteconnection");
                 isPostgreSql = connectionText.Contains("npgsql");
@@ -2016,9 +2053,9 @@ internal partial class EntityBulkExecutor
                 isOracleDevart = connectionText.Contains("devart.data.oracle.oracleconnection");
                 isOracle = connectionText.Contains("oracle.dataaccess.client.oracleconnection");
                 isOracleManaged = connectionText.Contains("oracle.manageddataaccess.client.oracleconnection");
-                isProfilerOracleDevart = isProfilerConnection && ConnectionInspector.hga(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection");
-                isProfilerOracle = isProfilerConnection && ConnectionInspector.hga(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess");
-                isProfilerOracleManaged = isProfilerConnection && ConnectionInspector.hga(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess");
+                isProfilerOracleDevart = isProfilerConnection && ConnectionInspector.GetProfilerInnerConnection(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection");
+                isProfilerOracle = isProfilerConnection && ConnectionInspector.GetProfilerInnerConnection(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess");
+                isProfilerOracleManaged = isProfilerConnection && ConnectionInspector.GetProfilerInnerConnection(_context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess");
                 isEffort = connectionText.Contains("effort.provider.effortconnection");
             }
 
@@ -2049,11 +2086,11 @@ internal partial class EntityBulkExecutor
                 }
                 else if (isGlimpseSqlServer)
                 {
-                    connection = ConnectionInspector.hfz(_context.Database.Connection);
+                    connection = ConnectionInspector.GetGlimpseInnerConnection(_context.Database.Connection);
                 }
                 else if (isProfilerSqlServer)
                 {
-                    connection = ConnectionInspector.hga(_context.Database.Connection);
+                    connection = ConnectionInspector.GetProfilerInnerConnection(_context.Database.Connection);
                 }
 
                 // Function commands have no table. All other target tables are resolved once up

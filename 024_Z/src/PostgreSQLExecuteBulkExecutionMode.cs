@@ -23,22 +23,22 @@ internal class CommandRunner : PostgresBulkWriter
 
 		// Logging happens both before and after execution whenever a logger is set or Logged is
 		// true.
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
-			bulkAction.Logging(dbCommand);
+			bulkAction.LogCommandStart(dbCommand);
 		}
 
-		using (var adapter = DataAdapterFactory.DbDataAdapterCreate())
+		using (var adapter = DataAdapterFactory.Create())
 		{
 			adapter.SelectCommand = dbCommand;
 			adapter.Fill(result);
 		}
 
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
 			// For a DataSet the logged result is the number of tables filled, for example "3
 			// tables".
-			bulkAction.LogStatement(dbCommand, result.Tables.Count + " tables");
+			bulkAction.LogCommandCompleted(dbCommand, result.Tables.Count + " tables");
 		}
 
 		return result;
@@ -48,20 +48,20 @@ internal class CommandRunner : PostgresBulkWriter
 	{
 		var result = new DataTable();
 
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
-			bulkAction.Logging(dbCommand);
+			bulkAction.LogCommandStart(dbCommand);
 		}
 
-		using (var adapter = DataAdapterFactory.DbDataAdapterCreate())
+		using (var adapter = DataAdapterFactory.Create())
 		{
 			adapter.SelectCommand = dbCommand;
 			adapter.Fill(result);
 		}
 
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
-			bulkAction.LogStatement(dbCommand, result.Rows.Count + " rows");
+			bulkAction.LogCommandCompleted(dbCommand, result.Rows.Count + " rows");
 		}
 
 		return result;
@@ -69,17 +69,17 @@ internal class CommandRunner : PostgresBulkWriter
 
 	public override int RunNonQuery(DbCommand dbCommand, BulkOperation bulkAction, int timeout = 0)
 	{
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
-			bulkAction.Logging(dbCommand);
+			bulkAction.LogCommandStart(dbCommand);
 		}
 
 		// The timeout argument is not applied to the command here.
 		var result = dbCommand.ExecuteNonQuery();
 
-		if (bulkAction.Logger != null || bulkAction.Logged)
+		if (bulkAction.Logger != null || bulkAction.UseLogDump)
 		{
-			bulkAction.LogStatement(dbCommand, result.ToString());
+			bulkAction.LogCommandCompleted(dbCommand, result.ToString());
 		}
 
 		return result;

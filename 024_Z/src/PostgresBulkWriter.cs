@@ -30,12 +30,12 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                 entry.Date = System.DateTime.Now;
                 entry.Action = Z.BulkOperations.AuditActionType.Insert;
                 entry.Values = new System.Collections.Generic.List<Z.BulkOperations.AuditEntryItem>();
-                foreach (ColumnMapping2 column in operation.Config.AuditInsertColumns)
+                foreach (ColumnMapping2 column in operation.Config.InsertedColumns)
                 {
-                    object newValue = row[column.OutputName + "_zzzinserted"];
+                    object newValue = row[column.ColumnName + "_zzzinserted"];
                     entry.Values.Add(new Z.BulkOperations.AuditEntryItem()
                     {
-                        ColumnName = column.OutputName,
+                        ColumnName = column.ColumnName,
                         NewValue = newValue
                     });
                 }
@@ -49,13 +49,13 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                     Action = Z.BulkOperations.AuditActionType.Update,
                     Values = new System.Collections.Generic.List<Z.BulkOperations.AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 column in operation.Config.AuditColumns)
+                foreach (ColumnMapping2 column in operation.Config.DeletedColumns)
                 {
-                    object oldValue = row[column.OutputName + "_zzzdeleted"];
-                    object newValue = row[column.OutputName + "_zzzinserted"];
+                    object oldValue = row[column.ColumnName + "_zzzdeleted"];
+                    object newValue = row[column.ColumnName + "_zzzinserted"];
                     entry.Values.Add(new Z.BulkOperations.AuditEntryItem()
                     {
-                        ColumnName = column.OutputName,
+                        ColumnName = column.ColumnName,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
@@ -70,12 +70,12 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                     Action = Z.BulkOperations.AuditActionType.Delete,
                     Values = new System.Collections.Generic.List<Z.BulkOperations.AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 column in operation.Config.AuditColumns)
+                foreach (ColumnMapping2 column in operation.Config.DeletedColumns)
                 {
-                    object oldValue = row[column.OutputName + "_zzzdeleted"];
+                    object oldValue = row[column.ColumnName + "_zzzdeleted"];
                     entry.Values.Add(new Z.BulkOperations.AuditEntryItem()
                     {
-                        ColumnName = column.OutputName,
+                        ColumnName = column.ColumnName,
                         OldValue = oldValue
                     });
                 }
@@ -103,7 +103,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         string tableName = current.Config.DestinationTableName;
         // Column names come quoted from the destination metadata, in CopyColumns order, which must
         // match the reader's order.
-        string columnNames = string.Join(",", current.Config.CopyColumns.Select(column => column.DestinationColumn.QuotedName));
+        string columnNames = string.Join(",", current.Config.InsertColumns.Select(column => column.Column.TypeName));
         string copyCommand = string.Format("COPY {0} ({1}) FROM STDIN BINARY", tableName, columnNames);
         System.Data.Common.DbConnection target = connection;
         object[] arguments = new string[]
@@ -123,7 +123,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
             System.Reflection.MethodInfo writeNamed = secondWrite != null ? secondWrite.MakeGenericMethod(typeof(object)) : null;
             // Reader ordinals follow CopyColumns order, so CopyColumns[ordinal] describes the same
             // column the reader returns.
-            System.Data.IDataReader reader = context.ColumnIndex.CreateReader(current.Config.CopyColumns.Select(column => column.SourceColumn));
+            System.Data.IDataReader reader = context.ColumnIndex.ToDataReader(current.Config.InsertColumns.Select(column => column.Source));
             while (reader.Read())
             {
                 startRow.Invoke(importer, new System.Type[0]);
@@ -132,8 +132,8 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                     // DBNull is written with WriteNull, because the typed Write calls are never
                     // given a DBNull value.
                     object rawValue = reader.GetValue(ordinal);
-                    object providerType = current.Config.CopyColumns[ordinal].DestinationColumn.ProviderType;
-                    string dataTypeName = current.Config.CopyColumns[ordinal].DestinationColumn.DataTypeName;
+                    object providerType = current.Config.InsertColumns[ordinal].Column.DefaultValue;
+                    string dataTypeName = current.Config.InsertColumns[ordinal].Column.Comment;
                     // A provider type spelled "Int" is mapped to 9 so that the enum check below
                     // also applies to it.
                     if (providerType != null && providerType.ToString() == "Int")
@@ -214,7 +214,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
             operation.LogCommandStart(command);
         }
 
-        using (System.Data.Common.DbDataAdapter adapter = DataAdapterFactory.CreateDataAdapter())
+        using (System.Data.Common.DbDataAdapter adapter = DataAdapterFactory.Create())
         {
             adapter.SelectCommand = command;
             adapter.Fill(dataSet);
@@ -222,7 +222,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         if (operation.Logger != null || operation.UseLogDump)
         {
-            operation.LogCommandEnd(command, dataSet.Tables.Count + " tables");
+            operation.LogCommandCompleted(command, dataSet.Tables.Count + " tables");
         }
 
         return dataSet;
@@ -236,7 +236,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
             operation.LogCommandStart(command);
         }
 
-        using (System.Data.Common.DbDataAdapter adapter = DataAdapterFactory.CreateDataAdapter())
+        using (System.Data.Common.DbDataAdapter adapter = DataAdapterFactory.Create())
         {
             adapter.SelectCommand = command;
             adapter.Fill(table);
@@ -244,7 +244,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         if (operation.Logger != null || operation.UseLogDump)
         {
-            operation.LogCommandEnd(command, table.Rows.Count + " rows");
+            operation.LogCommandCompleted(command, table.Rows.Count + " rows");
         }
 
         return table;
@@ -260,7 +260,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         int affected = command.ExecuteNonQuery();
         if (operation.Logger != null || operation.UseLogDump)
         {
-            operation.LogCommandEnd(command, affected.ToString());
+            operation.LogCommandCompleted(command, affected.ToString());
         }
 
         return affected;
@@ -276,15 +276,15 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         Z.BulkOperations.BulkOperation operation = context.Operation;
         Z.BulkOperations.BulkOperation current = operation;
         System.Collections.Generic.List<ColumnMapping2> columnList;
-        // Merge copies into the work table with the merge column set; every other action uses the
-        // insert column set.
-        if (current.ActionType == Z.BulkOperations.BulkOperationActionType.Merge)
+        // The columns of the work table that the builder created: a delete stages only the key
+        // columns, every other action the staging columns.
+        if (current.ActionType == Z.BulkOperations.BulkOperationActionType.Delete)
         {
-            columnList = current.Config.MergeTempColumns;
+            columnList = current.Config.KeyStagingColumns;
         }
         else
         {
-            columnList = current.Config.InsertTempColumns;
+            columnList = current.Config.StagingColumns;
         }
 
         System.Reflection.MethodInfo beginImport = connection.GetType().GetMethodCore("BeginBinaryImport");
@@ -307,15 +307,15 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
             System.Reflection.MethodInfo writeNull = importer.GetType().GetMethodCore("WriteNull");
             System.Reflection.MethodInfo writeTyped = firstWrite.MakeGenericMethod(typeof(object));
             System.Reflection.MethodInfo writeNamed = secondWrite != null ? secondWrite.MakeGenericMethod(typeof(object)) : null;
-            System.Data.IDataReader reader = context.ColumnIndex.CreateReader(columns.Select(column => column.SourceColumn));
+            System.Data.IDataReader reader = context.ColumnIndex.ToDataReader(columns.Select(column => column.Source));
             while (reader.Read())
             {
                 startRow.Invoke(importer, new System.Type[0]);
                 for (int ordinal = 0; ordinal < reader.FieldCount; ordinal++)
                 {
                     object rawValue = reader.GetValue(ordinal);
-                    object providerType = columns[ordinal].DestinationColumn.ProviderType;
-                    string dataTypeName = columns[ordinal].DestinationColumn.DataTypeName;
+                    object providerType = columns[ordinal].Column.DefaultValue;
+                    string dataTypeName = columns[ordinal].Column.Comment;
                     if (providerType != null && providerType.ToString() == "Int")
                     {
                         providerType = 9;
@@ -382,15 +382,15 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         Z.BulkOperations.BulkOperation operation = context.Operation;
         foreach (System.Data.DataRow row in table.Rows)
         {
-            // ZZZ_Index is the source row position, so each returned value is written back to the
+            // DRALAVEL_Index is the source row position, so each returned value is written back to the
             // row it came from.
-            int rowIndex = System.Convert.ToInt32(row["ZZZ_Index"]);
+            int rowIndex = System.Convert.ToInt32(row["DRALAVEL_Index"]);
             foreach (ColumnMapping2 column in operation.Config.OutputColumns)
             {
                 // Only the "_zzzinserted" (new) value is written back; old values are used only by
                 // the audit.
-                object value = row[column.OutputName + "_zzzinserted"];
-                context.ColumnIndex.SetValue(rowIndex, column.SourceColumn, value);
+                object value = row[column.ColumnName + "_zzzinserted"];
+                context.ColumnIndex.SetValue(rowIndex, column.Source, value);
             }
         }
     }
@@ -412,7 +412,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
     public override void ApplyDeleteResult(BulkOperationContext context, System.Data.DataTable table)
     {
-        if (context.Operation.Config.KeepWorkTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = table;
         }
@@ -433,7 +433,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
     {
         // The delete result is fetched as a table only when audit or the kept work table needs it;
         // otherwise the command runs as a non-query.
-        if (context.Operation.CollectAudit || context.Operation.Config.KeepWorkTable)
+        if (context.Operation.CollectAudit || context.Operation.Config.CheckConcurrency)
         {
             System.Data.DataTable table = FetchDataTable(command, context.Operation);
             ApplyDeleteResult(context, table);
@@ -463,13 +463,13 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != Z.BulkOperations.BulkOperationActionType.Delete)
         {
-            table.Columns.Add("ZZZ_Index");
+            table.Columns.Add("DRALAVEL_Index");
             for (int position = 0; position < table.Rows.Count; position++)
             {
-                // Update and insert results carry no ZZZ_Index, so positions are assigned by
+                // Update and insert results carry no DRALAVEL_Index, so positions are assigned by
                 // order: the row at position p maps to source row EndOrdinal + p. This relies on
                 // the server returning rows in source order and one row per source row.
-                table.Rows[position]["ZZZ_Index"] = context.EndOrdinal + position;
+                table.Rows[position]["DRALAVEL_Index"] = context.EndOrdinal + position;
             }
 
             ApplyIndexes(context, table);
@@ -521,7 +521,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                 bool hasSourceTable = !string.IsNullOrEmpty(context.Operation.SourceTable);
                 System.Data.DataTable firstTable = dataSet.Tables[0];
                 System.Data.DataTable insertedTable = dataSet.Tables[dataSet.Tables.Count - 1];
-                insertedTable.Columns.Add("ZZZ_Index", typeof(int));
+                insertedTable.Columns.Add("DRALAVEL_Index", typeof(int));
                 int matchedPosition = 0;
                 int insertedPosition = 0;
                 int startIndex = context.EndOrdinal;
@@ -530,10 +530,10 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                     System.Collections.Generic.HashSet<int> knownIndexes = new System.Collections.Generic.HashSet<int>();
                     for (int rowPosition = 0; rowPosition < firstTable.Rows.Count; rowPosition++)
                     {
-                        knownIndexes.Add(System.Convert.ToInt32(firstTable.Rows[rowPosition]["ZZZ_Index"]));
+                        knownIndexes.Add(System.Convert.ToInt32(firstTable.Rows[rowPosition]["DRALAVEL_Index"]));
                     }
 
-                    // Rows from the first result set already carry their ZZZ_Index; every index in
+                    // Rows from the first result set already carry their DRALAVEL_Index; every index in
                     // [EndOrdinal, EndOrdinal + first rows + inserted rows) missing from that set
                     // goes, in ascending order, to the next inserted row. Example: EndOrdinal 10,
                     // first indexes {10, 12}, two inserted rows: indexes 11 and 13 are assigned.
@@ -542,28 +542,28 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                     {
                         if (!knownIndexes.Contains(index))
                         {
-                            insertedTable.Rows[insertedPosition]["ZZZ_Index"] = index;
+                            insertedTable.Rows[insertedPosition]["DRALAVEL_Index"] = index;
                             insertedPosition++;
                         }
                     }
                 }
                 else
                 {
-                    // Same gap filling without a hash set: the result rows are sorted by ZZZ_Index
+                    // Same gap filling without a hash set: the result rows are sorted by DRALAVEL_Index
                     // and walked in step with the index range, so each index not matched by a
                     // result row goes to the next inserted row. This assumes the inserted rows
                     // come back in source order.
                     int endIndex = startIndex + resultTable.Rows.Count + insertedTable.Rows.Count;
-                    System.Data.DataRow[] sortedRows = resultTable.Select("", "ZZZ_Index");
+                    System.Data.DataRow[] sortedRows = resultTable.Select("", "DRALAVEL_Index");
                     for (int index = startIndex; index < endIndex; index++)
                     {
-                        if (matchedPosition < sortedRows.Length && System.Convert.ToInt32(sortedRows[matchedPosition]["ZZZ_Index"]) == index)
+                        if (matchedPosition < sortedRows.Length && System.Convert.ToInt32(sortedRows[matchedPosition]["DRALAVEL_Index"]) == index)
                         {
                             matchedPosition++;
                         }
                         else
                         {
-                            insertedTable.Rows[insertedPosition]["ZZZ_Index"] = index;
+                            insertedTable.Rows[insertedPosition]["DRALAVEL_Index"] = index;
                             insertedPosition++;
                         }
                     }
@@ -577,7 +577,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
                 }
             }
 
-            if (context.Operation.Config.KeepWorkTable)
+            if (context.Operation.Config.CheckConcurrency)
             {
                 context.WorkTable = resultTable;
             }
@@ -697,7 +697,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
     public override void ApplyUpdateResult(BulkOperationContext context, System.Data.DataTable table)
     {
-        if (context.Operation.Config.KeepWorkTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = table;
         }
@@ -709,10 +709,10 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != Z.BulkOperations.BulkOperationActionType.Delete)
         {
-            table.Columns.Add("ZZZ_Index");
+            table.Columns.Add("DRALAVEL_Index");
             for (int position = 0; position < table.Rows.Count; position++)
             {
-                table.Rows[position]["ZZZ_Index"] = context.EndOrdinal + position;
+                table.Rows[position]["DRALAVEL_Index"] = context.EndOrdinal + position;
             }
 
             ApplyIndexes(context, table);

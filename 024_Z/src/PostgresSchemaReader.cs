@@ -16,7 +16,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 
 	internal override Table GetTableSchema()
 	{
-		return LoadMissingTable(false, new string[] { Operation.Config.TableNameWithQuote });
+		return LoadMissingTable(false, new string[] { Operation.Config.DestinationTableName });
 	}
 
 	internal override BulkOperationExecutor Dialect
@@ -46,7 +46,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 		{
 			// With onlyMissing set, names whose cache key is already in TablesToUpdate are
 			// skipped; if all are cached the method returns null instead of a table.
-			tableNamesWithQuoteFiltered = tableNamesWithQuoteFiltered.Where(e => !InformationSchemaManager.TablesToUpdate.ContainsKey(BuildCacheKey(e))).ToArray();
+			tableNamesWithQuoteFiltered = tableNamesWithQuoteFiltered.Where(e => !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(e))).ToArray();
 		}
 
 		if (tableNamesWithQuoteFiltered.Length == 0)
@@ -98,7 +98,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 			var tableName = BuildCacheKey(tempTable.Name);
 
 			// The last loaded schema always replaces any cached entry for the same key.
-			InformationSchemaManager.TablesToUpdate.AddOrUpdate(tableName, tempTable, (k, v) => tempTable);
+			InformationSchemaManager.TableCache.AddOrUpdate(tableName, tempTable, (k, v) => tempTable);
 		}
 
 		// Only the first dictionary entry is returned; the other tables are reachable only through

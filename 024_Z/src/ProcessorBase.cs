@@ -16,15 +16,15 @@ internal class ProcessorBase : BulkOperationProviderBase
         Action<string> svw = bulkOperation.Logger;
         // Connection info is logged both before and after ExecuteReader, so the log shows the
         // state on either side of the call.
-        if (svw != null || bulkOperation.LogKeepConnectionOpen)
+        if (svw != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogConnectionInfo(dbCommand);
+            bulkOperation.LogCommandStart(dbCommand);
         }
 
         DbDataReader dbDataReader = dbCommand.ExecuteReader(commandBehavior);
-        if (bulkOperation.Logger != null || bulkOperation.LogKeepConnectionOpen)
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogConnectionInfo(dbCommand, "SqlDataReader");
+            bulkOperation.LogCommandCompleted(dbCommand, "SqlDataReader");
         }
 
         return dbDataReader;
@@ -55,12 +55,12 @@ internal class ProcessorBase : BulkOperationProviderBase
         tableNames = tableNames.Select(GetDropTableSql).ToArray();
 
         if (skipCachedTables)
-            tableNames = tableNames.Where(q => !InformationSchemaManager._tableSchemaBySchemaName.ContainsKey(BuildCacheKey(q))).ToArray();
+            tableNames = tableNames.Where(q => !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(q))).ToArray();
         if (tableNames.Length == 0)
             return null;
 
         tables = new Dictionary<string, Table>();
-        using (var cn = new ScopedConnectionOpener(Operation))
+        using (var cn = OpenConnection())
         {
             using (var cmd = cn.Connection.CreateCommand())
             {
@@ -148,7 +148,7 @@ internal class ProcessorBase : BulkOperationProviderBase
 
             string cacheKey = BuildCacheKey(table.Name);
             // A fresh load replaces any cached schema for the same key.
-            InformationSchemaManager._tableSchemaBySchemaName.AddOrUpdate(cacheKey, table, (k, v) => table);
+            InformationSchemaManager.TableCache.AddOrUpdate(cacheKey, table, (k, v) => table);
         }
 
         // Only one table is returned even when several were loaded; all of them are cached.
@@ -171,13 +171,13 @@ internal class ProcessorBase : BulkOperationProviderBase
 
     internal override Table GetTableSchema()
     {
-        return LoadTableSchemas(false, Operation.Config.SourceTable);
+        return LoadTableSchemas(false, Operation.Config.DestinationTableName);
     }
 
     internal override void ReleaseResources()
     {
         int max = 998;
-        int count = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Config.PrimaryKeys.Count : Operation.Config.Columns.Count;
+        int count = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Config.PrimaryKeys.Count : Operation.Config.StagingColumns.Count;
         // The per-statement parameter count caps the rows per batch, e.g. 998 / 10 columns gives
         // 100 rows. Deletes count only key columns. A count of zero throws DivideByZeroException.
         int batchSizeLimit = max / count;
@@ -204,12 +204,21 @@ internal class ProcessorBase : BulkOperationProviderBase
 
     internal override string GetWorkingTableName()
     {
-        return BuildCacheKey(Operation.Config.SourceTable);
+        return BuildCacheKey(Operation.Config.DestinationTableName);
+    }
+
+    /// <summary>
+    /// The connection of the System.Data.SQLite driver; SQLiteMicrosoftProvider opens the
+    /// Microsoft.Data.Sqlite one.
+    /// </summary>
+    internal virtual ConnectionHolder OpenConnection()
+    {
+        return new ScopedConnectionOpener(Operation);
     }
 
     internal string BuildCacheKey(string tableName)
     {
-        using (var cn = new ScopedConnectionOpener(Operation))
+        using (var cn = OpenConnection())
         {
             var dbconn = cn.Connection;
             // The key joins the processor type, data source, database and quoted name, so the same

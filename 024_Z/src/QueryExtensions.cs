@@ -35,7 +35,7 @@ internal static class QueryExtensions
     {
         // The query is filtered to the given type before conversion, so the object query only
         // yields that type.
-        return ObjectQueryFactory.CreateObjectQuery(@this.OfTypeUntyped(type));
+        return ObjectQueryFactory.AsObjectQuery(@this.OfTypeUntyped(type));
     }
 
     #endregion

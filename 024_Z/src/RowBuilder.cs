@@ -67,7 +67,7 @@ internal class RowBuilder
     public static MappedRow BuildRow<T>(DbContext currentContext, List<T> sourceList, BulkSourceWrapper sourceDataTableRef, SchemaEntityType schemaEntityType, int index, List<object> cyclingEntities = null, bool ignoreRelationshipSetCorrectForeignKey = false)
     {
         bool includeEntityInformation 
-            = sourceDataTableRef.ColumnDictionary.ContainsKey("zzz_entity");
+            = sourceDataTableRef.ColumnDictionary.ContainsKey("dralavel_entity");
 
         var entity = sourceList[index];
 
@@ -76,7 +76,7 @@ internal class RowBuilder
 
         if (includeEntityInformation)
         {
-            sourceDataRowRef["zzz_entity"] = entity;
+            sourceDataRowRef["dralavel_entity"] = entity;
         }
 
         // Created per call, so it only stops the same entity being added twice within this row,
@@ -225,7 +225,7 @@ internal class RowBuilder
 
         // Conversions run after all values are set, because they read back the values already
         // stored in the row.
-        if (sourceDataTableRef.SqlGeographyWKBPropertyNameList.Count > 0)
+        if (sourceDataTableRef.SpatialColumns.Count > 0)
         {
             RowBuilder.ConvertSpatialValues(sourceDataTableRef, sourceDataRowRef);
         }
@@ -246,7 +246,7 @@ internal class RowBuilder
             throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (sales@vendor.example).");
         }
 
-        foreach (var propertyName in sourceDataTableRef.SqlGeographyWKBPropertyNameList)
+        foreach (var propertyName in sourceDataTableRef.SpatialColumns)
         {
             var currentValue = sourceDataRowRef[propertyName];
             if (currentValue != DBNull.Value)

@@ -30,7 +30,7 @@ internal static class ConnectionHelper
     /// </summary>
     public static DbConnection GetConnection(DbConnection connection)
     {
-        return ConnectionInspector.GetStoreConnection(connection);
+        return ConnectionInspector.GetGlimpseInnerConnection(connection);
     }
 }
 
@@ -64,6 +64,6 @@ internal static class AlternateConnectionHelper
     /// </summary>
     public static DbConnection GetConnection(DbConnection connection)
     {
-        return ConnectionInspector.GetStoreConnectionAlt(connection);
+        return ConnectionInspector.GetProfilerInnerConnection(connection);
     }
 }

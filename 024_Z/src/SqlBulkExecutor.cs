@@ -14,10 +14,10 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
     /// </summary>
     public override void ExecuteBulkCopy(BulkOperationContext infos)
     {
-        DbConnection connection = ConnectionInspector.GetStoreConnection(infos.Metadata.Connection);
+        DbConnection connection = ConnectionInspector.GetGlimpseInnerConnection(infos.Metadata.Connection);
         // With no caller transaction the copy runs outside any transaction rather than starting
         // one.
-        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransaction(infos.Transaction) : null;
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.UnwrapGlimpse(infos.Transaction) : null;
 
         RunBulkCopy(infos, (SqlConnection) connection, (SqlTransaction) transaction);
     }
@@ -29,10 +29,10 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteStartLog(command);
+                bulkOperation.LogCommandStart(command);
             }
 
-            using (DbDataAdapter da = DataAdapterFactory.AsDbDataAdapter(new SqlDataAdapter()))
+            using (DbDataAdapter da = new SqlDataAdapter())
             {
                 da.SelectCommand = command;
                 da.Fill(ds);
@@ -59,7 +59,7 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
             {
                 // The row count logged is that of the chosen table, not the total over all result
                 // sets.
-                bulkOperation.WriteEndLog(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
+                bulkOperation.LogCommandCompleted(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
             }
 
             return dataTableIndex;
@@ -76,7 +76,7 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
             }
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteExceptionLog(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -88,14 +88,14 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
         {
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteStartLog(command);
+                bulkOperation.LogCommandStart(command);
             }
 
             var rowsAffected = command.ExecuteNonQuery();
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteEndLog(command, rowsAffected.ToString());
+                bulkOperation.LogCommandCompleted(command, rowsAffected.ToString());
             }
 
             return rowsAffected;
@@ -110,7 +110,7 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
 
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.WriteExceptionLog(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -121,8 +121,8 @@ internal class SqlBulkExecutor : SqlBulkExecutor2
     /// </summary>
     public override void InsertRows(BulkOperationContext infos)
     {
-        DbConnection connection = ConnectionInspector.GetStoreConnection(infos.Metadata.Connection);
-        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.GetTransaction(infos.Transaction) : null;
+        DbConnection connection = ConnectionInspector.GetGlimpseInnerConnection(infos.Metadata.Connection);
+        DbTransaction transaction = (infos.Transaction != null) ? TransactionUnwrapper.UnwrapGlimpse(infos.Transaction) : null;
 
         BulkCopyRows(infos, (SqlConnection) connection, (SqlTransaction) transaction, 0);
     }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Data.Linq;
 using System.Linq;
+using DynamicQueryable = System.Linq.Dynamic.Core.DynamicQueryableExtensions;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -49,31 +51,31 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
                 // Inserts record every configured property, while updates and deletes use the
                 // key-including set below.
-                foreach (var property in bulk.Config.Properties)
+                foreach (var property in bulk.Config.InsertedColumns)
                 {
-                    object newValue = row[property.Name + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = property.Name, NewValue = newValue});
+                    object newValue = row[property.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = property.ColumnName, NewValue = newValue});
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
             {
                 auditEntry = new AuditEntry {TableName = bulk.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>()};
 
-                foreach (var propery in bulk.Config.PropertiesWithKey)
+                foreach (var propery in bulk.Config.DeletedColumns)
                 {
-                    object oldValue = row[propery.Name + "_zzzdeleted"];
-                    object newValue = row[propery.Name + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = propery.Name, OldValue = oldValue, NewValue = newValue});
+                    object oldValue = row[propery.ColumnName + "_zzzdeleted"];
+                    object newValue = row[propery.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = propery.ColumnName, OldValue = oldValue, NewValue = newValue});
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
             {
                 auditEntry = new AuditEntry {TableName = bulk.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>()};
 
-                foreach (var property in bulk.Config.PropertiesWithKey)
+                foreach (var property in bulk.Config.DeletedColumns)
                 {
-                    object oldValue = row[property.Name + "_zzzdeleted"];
-                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = property.Name, OldValue = oldValue});
+                    object oldValue = row[property.ColumnName + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = property.ColumnName, OldValue = oldValue});
                 }
             }
 
@@ -128,12 +130,12 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             bulkCopy.BatchSize = bulk.Config.BatchSize;
             bulkCopy.BulkCopyTimeout = bulk.Config.BulkCopyTimeout;
             bulkCopy.DestinationTableName = bulk.Config.DestinationTableName;
-            var properties = context.Operation.HasOutputColumns ? bulk.Config.InsertPropertiesWithOutput : bulk.Config.InsertProperties;
+            var properties = context.Operation.HasOutputColumns ? bulk.Config.AllInsertColumns : bulk.Config.InsertColumns;
 
             for (int i = 0; i < properties.Count; i++)
             {
                 var property = properties[i];
-                bulkCopy.ColumnMappings.Add(i, property.Property.Name);
+                bulkCopy.ColumnMappings.Add(i, property.ColumnName);
             }
 
             // With a delay set, NotifyAfter equals the batch size, so the thread sleeps once per
@@ -144,16 +146,16 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 bulkCopy.SqlRowsCopied += (sender, e) => WaitBetweenBatches(context, bulk);
             }
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogBeforeBulkCopy(bulkCopy);
+                bulk.LogBulkCopyStart(bulkCopy);
             }
 
-            bulkCopy.WriteToServerCore(context.ColumnIndex.CreateDataReader(properties.Select(x => x.Member)));
+            bulkCopy.WriteToServerCore(context.ColumnIndex.ToDataReader(properties.Select(x => x.Source)));
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogAfterBulkCopy(bulkCopy);
+                bulk.LogBulkCopyCompleted(bulkCopy);
             }
         }
     }
@@ -174,8 +176,8 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
         {
             DataSet dataSet = new DataSet();
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
-                bulk.LogBeforeCommand(cmd);
+            if (bulk.Logger != null || bulk.UseLogDump)
+                bulk.LogCommandStart(cmd);
 
             using (SqlDataAdapter adapter = new SqlDataAdapter(cmd))
             {
@@ -185,9 +187,9 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             DataTable dt = dataSet.Tables[0];
 
             // With separate output, the statement returns updated rows in the first table and
-            // other rows in the second. Both carry ZZZ_Index, the position of the source row, and
+            // other rows in the second. Both carry DRALAVEL_Index, the position of the source row, and
             // the two are merged into one table by that key.
-            if (dataSet.Tables.Count == 2 && bulk.Config.UseSeparateOutput)
+            if (dataSet.Tables.Count == 2 && bulk.Config.HasSelectOutput)
             {
                 if (bulk.ActionType == BulkOperationActionType.Update || bulk.ActionType == BulkOperationActionType.Merge || bulk.ActionType == BulkOperationActionType.Synchronize)
                 {
@@ -203,13 +205,13 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                         }
                     }
 
-                    // Several output rows can share one ZZZ_Index, so each key maps to a list and
+                    // Several output rows can share one DRALAVEL_Index, so each key maps to a list and
                     // every row in it receives the values.
                     Dictionary<int, List<DataRow>> dictIndex = new Dictionary<int, List<DataRow>>();
 
                     foreach (DataRow row in dtUpdate.Rows)
                     {
-                        int index = Convert.ToInt32(row["ZZZ_Index"]);
+                        int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
                         if (!dictIndex.ContainsKey(index))
                         {
@@ -221,7 +223,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
                     foreach (DataRow row in dataSet.Tables[1].Rows)
                     {
-                        int index = Convert.ToInt32(row["ZZZ_Index"]);
+                        int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
                         // A second-table row with no matching update row is a row of its own, such
                         // as an insert, so it is appended instead of merged.
@@ -237,7 +239,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                             {
                                 // Values from the second table overwrite same-named columns in the
                                 // update row. For example, an update row with index 3 takes every
-                                // value from the second-table row whose ZZZ_Index is 3.
+                                // value from the second-table row whose DRALAVEL_Index is 3.
                                 updateRow[column.ColumnName] = row[column];
                             }
                         }
@@ -252,9 +254,9 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             // A merge without partial update properties returns its two outputs as separate
             // tables. They are concatenated only when audit or identity output needs every row in
             // one table.
-            if (dataSet.Tables.Count == 2 && bulk.ActionType == BulkOperationActionType.Merge && bulk.Config.UpdatePartialProperties.Count == 0)
+            if (dataSet.Tables.Count == 2 && bulk.ActionType == BulkOperationActionType.Merge && bulk.Config.UpdateColumns.Count == 0)
             {
-                if (bulk.CollectAudit || bulk.Config.OutputIdentityProperties.Count > 0)
+                if (bulk.CollectAudit || bulk.Config.OutputColumns.Count > 0)
                 {
                     foreach (DataRow row in dataSet.Tables[1].Rows)
                     {
@@ -266,12 +268,12 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             }
 
             // Any remaining multi-table result falls back to the first table that carries
-            // ZZZ_Index, since only that table can be mapped back to source rows.
+            // DRALAVEL_Index, since only that table can be mapped back to source rows.
             if (dataSet.Tables.Count > 1)
             {
                 foreach (DataTable t in dataSet.Tables)
                 {
-                    if (t.Columns.Contains("ZZZ_Index"))
+                    if (t.Columns.Contains("DRALAVEL_Index"))
                     {
                         dt = t;
                         break;
@@ -279,9 +281,9 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 }
             }
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogAfterCommand(cmd, dt.Rows.Count + " rows");
+                bulk.LogCommandCompleted(cmd, dt.Rows.Count + " rows");
             }
 
             return dt;
@@ -295,7 +297,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 return SqlServerSchemaProvider.WithRetry(bulk, tryCount, ex, (i) => FillResultTable(cmd, bulk, i));
             }
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
                 bulk.LogException(ex);
 
             throw;
@@ -311,13 +313,13 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     {
         try
         {
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
-                bulk.LogBeforeCommand(cmd);
+            if (bulk.Logger != null || bulk.UseLogDump)
+                bulk.LogCommandStart(cmd);
 
             int rowAffected = cmd.ExecuteNonQuery();
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
-                bulk.LogAfterCommand(cmd, rowAffected.ToString());
+            if (bulk.Logger != null || bulk.UseLogDump)
+                bulk.LogCommandCompleted(cmd, rowAffected.ToString());
 
             return rowAffected;
         }
@@ -328,7 +330,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 return SqlServerSchemaProvider.WithRetry(bulk, tryCount, ex, (i) => ExecuteNonQueryWithRetry(cmd, bulk, i));
             }
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
                 bulk.LogException(ex);
 
             throw;
@@ -347,7 +349,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     public bool BulkCopyRows(BulkOperationContext context, SqlConnection cnn, SqlTransaction trans, int tryCount = 0)
     {
         var bulk = context.Operation;
-        var properties = bulk.ActionType == BulkOperationActionType.Delete ? bulk.Config.PrimaryKeysProperties : bulk.Config.PropertiesWithoutIdentity;
+        var properties = bulk.ActionType == BulkOperationActionType.Delete ? bulk.Config.KeyStagingColumns : bulk.Config.StagingColumns;
 
         if (cnn == null)
         {
@@ -371,11 +373,11 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
             // A table lock is taken only when streaming into a table that is not the in-memory
             // kind. Otherwise the default options apply.
-            using (var bulkCopy = bulk.EnableStreaming && !bulk.TemporaryTableIsMemory ?
+            using (var bulkCopy = bulk.TemporaryTableUseTableLock && !bulk.TemporaryTableIsMemory ?
                 new SqlBulkCopy(cnn, SqlBulkCopyOptions.TableLock, trans) :
                 new SqlBulkCopy(cnn, SqlBulkCopyOptions.Default, trans))
             {
-                bulkCopy.BatchSize = bulk.Config.InsertStagingBatchSize;
+                bulkCopy.BatchSize = bulk.TemporaryTableInsertBatchSize;
                 bulkCopy.BulkCopyTimeout = bulk.Config.BulkCopyTimeout;
                 bulkCopy.DestinationTableName = context.BaseTableName;
 
@@ -384,20 +386,20 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 for (int i = 0; i < properties.Count; i++)
                 {
                     var column = properties[i];
-                    bulkCopy.ColumnMappings.Add(i, column.InternalName);
+                    bulkCopy.ColumnMappings.Add(i, column.StagingName);
                 }
 
-                if (bulk.Logger != null || bulk.BulkCopyNotify)
+                if (bulk.Logger != null || bulk.UseLogDump)
                 {
-                    bulk.LogBeforeBulkCopy(bulkCopy);
+                    bulk.LogBulkCopyStart(bulkCopy);
                 }
 
-                IDataReader dataReader = context.ColumnIndex.CreateDataReader(properties.Select(x => x.Member));
+                IDataReader dataReader = context.ColumnIndex.ToDataReader(properties.Select(x => x.Source));
                 bulkCopy.WriteToServerCore(dataReader);
 
-                if (bulk.Logger != null || bulk.BulkCopyNotify)
+                if (bulk.Logger != null || bulk.UseLogDump)
                 {
-                    bulk.LogAfterBulkCopy(bulkCopy);
+                    bulk.LogBulkCopyCompleted(bulkCopy);
                 }
             }
         }
@@ -408,7 +410,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 return SqlServerSchemaProvider.WithRetry(bulk, tryCount, ex, (i) => BulkCopyRows(context, cnn, trans, i));
             }
 
-            if (bulk.Logger != null || bulk.BulkCopyNotify)
+            if (bulk.Logger != null || bulk.UseLogDump)
                 bulk.LogException(ex);
 
             throw;
@@ -418,7 +420,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     }
 
     /// <summary>
-    /// Writes generated values back onto the source rows. ZZZ_Index is the position of the row in
+    /// Writes generated values back onto the source rows. DRALAVEL_Index is the position of the row in
     /// the column index, and each output column is named with the _zzzinserted suffix.
     /// </summary>
     internal void ApplyGeneratedValues(BulkOperationContext context, DataTable outputIdentiyDataTable)
@@ -426,12 +428,12 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
         var bulk = context.Operation;
         foreach (DataRow row in outputIdentiyDataTable.Rows)
         {
-            int index = Convert.ToInt32(row["ZZZ_Index"]);
+            int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
-            foreach (var property in bulk.Config.OutputIdentityProperties)
+            foreach (var property in bulk.Config.OutputColumns)
             {
-                object val = row[property.Name + "_zzzinserted"];
-                context.ColumnIndex.SetValue(index, property.Member, val);
+                object val = row[property.ColumnName + "_zzzinserted"];
+                context.ColumnIndex.SetValue(index, property.Source, val);
             }
         }
     }
@@ -453,7 +455,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void ApplyDeleteResult(BulkOperationContext context, DataTable dtOutput)
     {
-        if (context.Operation.Config.KeepResultTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = dtOutput;
         }
@@ -463,7 +465,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             BuildAuditEntries(context.Operation, dtOutput);
         }
 
-        if (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
+        if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ApplyGeneratedValues(context, dtOutput);
         }
@@ -471,7 +473,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void BuildDeleteFooter(BulkOperationContext context, DbCommand com)
     {
-        if (context.Operation.CollectAudit || context.Operation.Config.KeepResultTable)
+        if (context.Operation.CollectAudit || context.Operation.Config.CheckConcurrency)
         {
             DataTable dtOutput = ExecuteQueryTable(com, context.Operation, 0);
             ApplyDeleteResult(context, dtOutput);
@@ -517,7 +519,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             // too. Without this, the command created below would not be a SqlCommand and would be
             // rejected.
             bool isGlimpseDbConnection = connection.GetType().Name == "GlimpseDbConnection" && ConnectionInspector.GetGlimpseInnerConnection(connection) is SqlConnection;
-            bool isHibernatingRhinosDbConnection = conTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerUnderlyingConnection(connection) is SqlConnection;
+            bool isHibernatingRhinosDbConnection = conTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(connection) is SqlConnection;
 
             if (isGlimpseDbConnection)
             {
@@ -531,7 +533,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             }
             else if (isHibernatingRhinosDbConnection)
             {
-                connection = ConnectionInspector.GetProfilerUnderlyingConnection(connection);
+                connection = ConnectionInspector.GetProfilerInnerConnection(connection);
 
                 if (currentTransaction != null)
                 {
@@ -607,7 +609,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
             var queryable = bulk.BuildSourceQuery(conn);
 
-            List<string> keyColumns = bulk.Config.JoinProperties.Select(x => x.Member.ToString()).ToList();
+            List<string> keyColumns = bulk.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
 
             string keyColumnsSplit = string.Join(",", keyColumns);
             queryable = DynamicQueryable.Select(queryable, "new (" + keyColumnsSplit + ")");
@@ -701,7 +703,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             BuildAuditEntries(context.Operation, dtOutput);
         }
 
-        if (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
+        if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ApplyGeneratedValues(context, dtOutput);
         }
@@ -709,7 +711,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void BuildInsertFooter(BulkOperationContext context, DbCommand com)
     {
-        if (context.Operation.CollectAudit || (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
+        if (context.Operation.CollectAudit || (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dtOutput = ExecuteQueryTable(com, context.Operation, 0);
             ApplyInsertResult(context, dtOutput);
@@ -731,7 +733,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void ApplyMergeResult(BulkOperationContext context, DataTable dtOutput)
     {
-        if (context.Operation.Config.KeepResultTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = dtOutput;
         }
@@ -741,7 +743,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             BuildAuditEntries(context.Operation, dtOutput);
         }
 
-        if (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
+        if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ApplyGeneratedValues(context, dtOutput);
         }
@@ -749,7 +751,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void BuildMergeFooter(BulkOperationContext context, DbCommand com)
     {
-        if (context.Operation.CollectAudit || (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
+        if (context.Operation.CollectAudit || (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dtOutput = ExecuteQueryTable(com, context.Operation, 0);
             ApplyMergeResult(context, dtOutput);
@@ -765,7 +767,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     /// </summary>
     public override void SynchronizeAfter(BulkOperationContext context)
     {
-        if (context.Operation.CollectAudit && context.Operation.Config.UseSeparateOutput)
+        if (context.Operation.CollectAudit && context.Operation.Config.HasSelectOutput)
         {
             using (DbCommand com = context.Metadata.Connection.CreateCommand())
             {
@@ -796,7 +798,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             {
                 hasMoreRows = false;
 
-                if (context.Operation.CollectAudit && !context.Operation.Config.UseSeparateOutput)
+                if (context.Operation.CollectAudit && !context.Operation.Config.HasSelectOutput)
                 {
                     DataTable dtOutput = ExecuteQueryTable(com, context.Operation, 0);
 
@@ -893,7 +895,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void ApplyUpdateResult(BulkOperationContext context, DataTable dtOutput)
     {
-        if (context.Operation.Config.KeepResultTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = dtOutput;
         }
@@ -903,7 +905,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             BuildAuditEntries(context.Operation, dtOutput);
         }
 
-        if (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
+        if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ApplyGeneratedValues(context, dtOutput);
         }
@@ -911,7 +913,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     public override void BuildUpdateFooter(BulkOperationContext context, DbCommand com)
     {
-        if (context.Operation.CollectAudit || (context.Operation.Config.OutputIdentityProperties.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
+        if (context.Operation.CollectAudit || (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dtOutput = ExecuteQueryTable(com, context.Operation, 0);
             ApplyUpdateResult(context, dtOutput);
@@ -951,7 +953,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             string conTypeName = connection.GetType().FullName;
 
             bool isGlimpseDbConnection = connection.GetType().Name == "GlimpseDbConnection" && ConnectionInspector.GetGlimpseInnerConnection(connection) is SqlConnection;
-            bool isHibernatingRhinosDbConnection = conTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerUnderlyingConnection(connection) is SqlConnection;
+            bool isHibernatingRhinosDbConnection = conTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(connection) is SqlConnection;
 
             if (isGlimpseDbConnection)
             {
@@ -965,7 +967,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             }
             else if (isHibernatingRhinosDbConnection)
             {
-                connection = ConnectionInspector.GetProfilerUnderlyingConnection(connection);
+                connection = ConnectionInspector.GetProfilerInnerConnection(connection);
 
                 if (currentTransaction != null)
                 {
@@ -1001,7 +1003,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
             var queryable = (IQueryable) context.Operation.TransformedData;
             Dictionary<string, object> updateColumns = GetUpdateColumns(bulk);
-            List<ColumnMapping2> properties = bulk.Config.PropertiesWithoutIdentity;
+            List<ColumnMapping2> properties = bulk.Config.StagingColumns;
 
             DbCommand valueCommand = connection.CreateCommand();
             valueCommand.Transaction = currentTransaction;
@@ -1022,20 +1024,20 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 // clashing, since the second one becomes @p0_2.
                 columnIndex++;
 
-                var stagingProperty = properties.Find(y => y.Member.ToString() == pair.Key);
+                var stagingProperty = properties.Find(y => y.Source.ToString() == pair.Key);
 
                 if (stagingProperty == null)
                 {
                     // Fallback lookups: a member path of two parts such as A.B is matched by its
                     // first part, and a key containing an underscore is matched against the path
                     // with dots turned into underscores. No match throws.
-                    stagingProperty = properties.Where(y => y.Member.ToString().Split('.').Length == 2).SingleOrDefault(y => y.Member.ToString().Split('.')[0] == pair.Key);
+                    stagingProperty = properties.Where(y => y.Source.ToString().Split('.').Length == 2).SingleOrDefault(y => y.Source.ToString().Split('.')[0] == pair.Key);
 
                     if (stagingProperty == null)
                     {
                         if (pair.Key.Contains("_"))
                         {
-                            stagingProperty = properties.SingleOrDefault(y => y.Member.ToString().Replace(".", "_") == pair.Key);
+                            stagingProperty = properties.SingleOrDefault(y => y.Source.ToString().Replace(".", "_") == pair.Key);
                         }
 
                         if (stagingProperty == null)
@@ -1049,7 +1051,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                     // compiled into a Select over the current query. Its SQL then yields the value
                     // expression.
                     ParameterExpression x = null;
-                    ExpressionHelper.VisitExpression<ParameterExpression>((Expression) pair.Value, (param) =>
+                    ExpressionHelper.Visit<ParameterExpression>((Expression) pair.Value, (param) =>
                     {
                         if (param.Type == bulk.ElementType)
                             x = param;
@@ -1122,7 +1124,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                         setValue = setValue.Substring(0, setValue.LastIndexOf('[') - 4);
                     }
 
-                    columns.Add(stagingProperty.Name, setValue);
+                    columns.Add(stagingProperty.ColumnName, setValue);
                 }
                 else
                 {
@@ -1137,7 +1139,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                     if (sqlParameter.SqlDbType == SqlDbType.DateTime)
                         sqlParameter.SqlDbType = SqlDbType.DateTime2;
 
-                    columns.Add(stagingProperty.Name, sqlParameter.ParameterName);
+                    columns.Add(stagingProperty.ColumnName, sqlParameter.ParameterName);
                 }
             }
 
@@ -1199,9 +1201,9 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             valueCommand.Transaction = context.Operation.Transaction;
 
             Dictionary<string, object> updateColumns = GetUpdateColumns(bulk);
-            List<ColumnMapping2> properties = bulk.Config.PropertiesWithoutIdentity;
+            List<ColumnMapping2> properties = bulk.Config.StagingColumns;
 
-            List<string> keyColumns = bulk.Config.JoinProperties.Select(x => x.Member.ToString()).ToList();
+            List<string> keyColumns = bulk.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
             string keyColumnsSplit = string.Join(",", keyColumns);
             queryable = DynamicQueryable.Select(queryable, "new (" + keyColumnsSplit + ")");
 
@@ -1215,7 +1217,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             // lookups.
             foreach (var pair in updateColumns)
             {
-                var stagingProperty = properties.Find(y => y.Member.ToString() == pair.Key);
+                var stagingProperty = properties.Find(y => y.Source.ToString() == pair.Key);
 
                 if (stagingProperty == null)
                     throw new Exception("The destination column could not be found:" + pair.Key);
@@ -1223,7 +1225,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                 if (pair.Value is Expression)
                 {
                     ParameterExpression x = null;
-                    ExpressionHelper.VisitExpression<ParameterExpression>((Expression) pair.Value, (param) =>
+                    ExpressionHelper.Visit<ParameterExpression>((Expression) pair.Value, (param) =>
                     {
                         if (param.Type == bulk.ElementType)
                             x = param;
@@ -1263,7 +1265,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                     // been moved into the update command's list.
                     selectCommand.Parameters.Clear();
                     setValue = setValue.Replace("[t0]", "DestinationTable");
-                    columns.Add(stagingProperty.Name, setValue);
+                    columns.Add(stagingProperty.ColumnName, setValue);
                 }
                 else
                 {
@@ -1272,7 +1274,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                     parameter.ParameterName = "@zzzupdate_" + i;
                     parameter.Value = pair.Value ?? DBNull.Value;
                     parameters.Add(parameter);
-                    columns.Add(stagingProperty.Name, parameter.ParameterName);
+                    columns.Add(stagingProperty.ColumnName, parameter.ParameterName);
                 }
             }
 

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Data.Linq;
 using System.Linq;
+using DynamicQueryable = System.Linq.Dynamic.Core.DynamicQueryableExtensions;
 using System.Linq.Expressions;
 using System.Threading;
 using Z.BulkOperations;
@@ -162,7 +164,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                 insertEntry.Values = new List<AuditEntryItem>();
                 entry = insertEntry;
 
-                foreach (ColumnMapping2 column in operation.Config.InsertAuditColumns)
+                foreach (ColumnMapping2 column in operation.Config.InsertedColumns)
                 {
                     var newValue = row[column.ColumnName + "_zzzinserted"];
 
@@ -185,7 +187,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (ColumnMapping2 column in operation.Config.AuditColumns)
+                    foreach (ColumnMapping2 column in operation.Config.DeletedColumns)
                     {
                         var oldValue = row[column.ColumnName + "_zzzdeleted"];
                         var newValue = row[column.ColumnName + "_zzzinserted"];
@@ -210,7 +212,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                             Values = new List<AuditEntryItem>()
                         };
 
-                        foreach (ColumnMapping2 column in operation.Config.AuditColumns)
+                        foreach (ColumnMapping2 column in operation.Config.DeletedColumns)
                         {
                             var oldValue = row[column.ColumnName + "_zzzdeleted"];
 
@@ -300,7 +302,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (ColumnMapping2 column in operation.Config.InsertAuditColumns)
+                foreach (ColumnMapping2 column in operation.Config.InsertedColumns)
                 {
                     var newValue = first[column.ColumnName + "_zzzinserted"];
 
@@ -323,7 +325,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (ColumnMapping2 column in operation.Config.AuditColumns)
+                    foreach (ColumnMapping2 column in operation.Config.DeletedColumns)
                     {
                         var oldValue = first[column.ColumnName + "_zzzdeleted"];
                         // For an update, the old value comes from the first table and the new
@@ -388,7 +390,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             connection = context.Metadata.Connection;
         }
 
-        BulkCopyHelper.Copy(connection, operation.Config.DestinationTableName, operation.Config.ColumnMappings.ToArray(), context.ColumnIndex);
+        BulkCopyHelper.Copy(connection, operation.Config.DestinationTableName, operation.Config.InsertColumns.ToArray(), context.ColumnIndex);
     }
 
     #endregion EnsureConnectionOpen
@@ -410,7 +412,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             // appears everywhere logging happens.
             if (operation.Logger != null || operation.UseLogDump)
             {
-                operation.LogCommand(command);
+                operation.LogCommandStart(command);
             }
 
             using (var adapter = DataAdapterFactory.Create())
@@ -421,7 +423,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
             if (operation.Logger != null || operation.UseLogDump)
             {
-                operation.LogCommandResult(command, table.Rows.Count + " rows");
+                operation.LogCommandCompleted(command, table.Rows.Count + " rows");
             }
 
             return table;
@@ -454,14 +456,14 @@ internal class SqlBulkStrategy : BulkOperationExecutor
     {
         if (operation.Logger != null || operation.UseLogDump)
         {
-            operation.LogCommand(command);
+            operation.LogCommandStart(command);
         }
 
         var affectedRows = command.ExecuteNonQuery();
 
         if (operation.Logger != null || operation.UseLogDump)
         {
-            operation.LogCommandResult(command, affectedRows.ToString());
+            operation.LogCommandCompleted(command, affectedRows.ToString());
         }
 
         return affectedRows;
@@ -480,12 +482,12 @@ internal class SqlBulkStrategy : BulkOperationExecutor
     {
         var operation = context.Operation;
 
-        // Insert actions copy only the insert staging columns. All other actions copy the full
-        // staging column set.
+        // A delete copies only the key staging columns; all other actions copy the full staging
+        // column set. These are the columns of the work table that SetOutputSql creates.
         var columns = operation.Config.StagingColumns;
-        if (operation.ActionType == BulkOperationActionType.Insert)
+        if (operation.ActionType == BulkOperationActionType.Delete)
         {
-            columns = operation.Config.InsertStagingColumns;
+            columns = operation.Config.KeyStagingColumns;
         }
 
         if (connection == null)
@@ -521,7 +523,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             foreach (ColumnMapping2 column in operation.Config.OutputColumns)
             {
                 var value = row[column.ColumnName + "_zzzinserted"];
-                context.ColumnIndex.SetValue(index, column.Property, value);
+                context.ColumnIndex.SetValue(index, column.Source, value);
             }
         }
     }
@@ -552,7 +554,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
     public override void ApplyDeleteResult(BulkOperationContext context, DataTable table)
     {
-        if (context.Operation.Config.KeepWorkTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = table;
         }
@@ -571,7 +573,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
     public override void BuildDeleteFooter(BulkOperationContext context, DbCommand command)
     {
-        var needsResult = context.Operation.CollectAudit || context.Operation.Config.KeepWorkTable;
+        var needsResult = context.Operation.CollectAudit || context.Operation.Config.CheckConcurrency;
 
         if (needsResult)
         {
@@ -602,12 +604,12 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             // transaction are used instead. The command must be a SqlCommand, and it must share
             // the transaction the inner connection runs in. The unwrapped transaction is also
             // stored on the context so that later commands use it.
-            if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetInnerConnection(connection) is SqlConnection)
+            if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(connection) is SqlConnection)
             {
-                connection = ConnectionInspector.GetInnerConnection(connection);
+                connection = ConnectionInspector.GetProfilerInnerConnection(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionUnwrapper.GetInnerTransaction(transaction);
+                    transaction = TransactionUnwrapper.UnwrapProfiler(transaction);
                     context.Transaction = transaction;
                 }
             }
@@ -625,7 +627,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             {
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = queryParameter.Item1;
-                parameter.DbType = DbTypeMapper.GetDbType(queryParameter.Item2);
+                parameter.DbType = DbTypeMapper.ConvertToDbType(queryParameter.Item2);
                 parameter.Value = queryParameter.Item3;
                 command.Parameters.Add(parameter);
             }
@@ -664,7 +666,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             var dataContext = Provider.GetDataContext(context);
             var sourceQuery = operation.BuildSourceQuery(dataContext);
 
-            var keyNames = operation.Config.PrimaryKeyColumns.Select(x => x.Property.ToString()).ToList();
+            var keyNames = operation.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
             var keySelector = string.Join(",", keyNames);
 
             // The source query is projected to the primary key properties only. Their names are
@@ -765,7 +767,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
         var needsOutput = context.Operation.CollectAudit || context.Operation.Config.OutputColumns.Count > 0;
         // The sequence path is taken only when a sequence name is set and output or audit is
         // needed. Otherwise a sequence name alone changes nothing.
-        var useSequence = !string.IsNullOrEmpty(context.Operation.Config.IdentitySequence.SequenceName) && needsOutput;
+        var useSequence = !string.IsNullOrEmpty(context.Operation.Config.Table.Schema) && needsOutput;
 
         if (useSequence)
         {
@@ -823,7 +825,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
     public void ApplyMergedResults(BulkOperationContext context, DataTable indexTable, DataTable stagingTable)
     {
-        if (context.Operation.Config.KeepWorkTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = stagingTable;
         }
@@ -845,7 +847,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
     public override void BuildMergeFooter(BulkOperationContext context, DbCommand command)
     {
         var needsOutput = context.Operation.CollectAudit || context.Operation.Config.OutputColumns.Count > 0;
-        var useSequence = !string.IsNullOrEmpty(context.Operation.Config.IdentitySequence.SequenceName) && needsOutput;
+        var useSequence = !string.IsNullOrEmpty(context.Operation.Config.Table.Schema) && needsOutput;
 
         if (useSequence)
         {
@@ -986,7 +988,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
     public void ApplyIndexedResults(BulkOperationContext context, DataTable indexTable, DataTable outputTable)
     {
-        if (context.Operation.Config.KeepWorkTable)
+        if (context.Operation.Config.CheckConcurrency)
         {
             context.WorkTable = outputTable;
         }
@@ -1042,12 +1044,12 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             var connection = context.Metadata.Connection;
             var transaction = context.Operation.Transaction;
 
-            if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetInnerConnection(connection) is SqlConnection)
+            if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionInspector.GetProfilerInnerConnection(connection) is SqlConnection)
             {
-                connection = ConnectionInspector.GetInnerConnection(connection);
+                connection = ConnectionInspector.GetProfilerInnerConnection(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionUnwrapper.GetInnerTransaction(transaction);
+                    transaction = TransactionUnwrapper.UnwrapProfiler(transaction);
                     context.Transaction = transaction;
                 }
             }
@@ -1065,7 +1067,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             {
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = queryParameter.Item1;
-                parameter.DbType = DbTypeMapper.GetDbType(queryParameter.Item2);
+                parameter.DbType = DbTypeMapper.ConvertToDbType(queryParameter.Item2);
                 parameter.Value = queryParameter.Item3;
                 command.Parameters.Add(parameter);
             }
@@ -1086,7 +1088,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             {
                 // Every update key must name a staging column. Otherwise the job stops before any
                 // SQL runs.
-                var column = stagingColumns.Find(x => x.Property.ToString() == updateValue.Key);
+                var column = stagingColumns.Find(x => x.Source.ToString() == updateValue.Key);
 
                 if (column == null)
                 {
@@ -1193,7 +1195,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
             var updateValues = GetUpdateColumns(operation);
             var stagingColumns = operation.Config.StagingColumns;
 
-            var keyNames = operation.Config.PrimaryKeyColumns.Select(x => x.Property.ToString()).ToList();
+            var keyNames = operation.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
             var keySelector = string.Join(",", keyNames);
             sourceQuery = DynamicQueryable.Select(sourceQuery, "new (" + keySelector + ")", new object[0]);
 
@@ -1205,7 +1207,7 @@ internal class SqlBulkStrategy : BulkOperationExecutor
 
             foreach (var updateValue in updateValues)
             {
-                var column = stagingColumns.Find(x => x.Property.ToString() == updateValue.Key);
+                var column = stagingColumns.Find(x => x.Source.ToString() == updateValue.Key);
 
                 if (column == null)
                 {

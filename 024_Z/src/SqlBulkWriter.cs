@@ -59,10 +59,10 @@ internal class SqlBulkWriter : BulkOperationExecutor
                 auditEntry = auditEntryInsert;
                 // Insert entries record the audit mappings, while update and delete entries below
                 // record only the key mappings.
-                foreach (var propertyMapping in bulkOperation.Config.MappingsAudit)
+                foreach (var propertyMapping in bulkOperation.Config.InsertedColumns)
                 {
-                    object newValue = row[propertyMapping.For_Name + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.For_Name, NewValue = newValue });
+                    object newValue = row[propertyMapping.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.ColumnName, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
@@ -76,11 +76,11 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     };
                 // Update entries pair the pre-change ("_zzzdeleted") and post-change
                 // ("_zzzinserted") value of each key column.
-                foreach (var propertyMapping in bulkOperation.Config.MappingsKey)
+                foreach (var propertyMapping in bulkOperation.Config.DeletedColumns)
                 {
-                    object oldValue = row[propertyMapping.For_Name + "_zzzdeleted"];
-                    object newValue = row[propertyMapping.For_Name + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.For_Name, OldValue = oldValue, NewValue = newValue });
+                    object oldValue = row[propertyMapping.ColumnName + "_zzzdeleted"];
+                    object newValue = row[propertyMapping.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.ColumnName, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
@@ -93,10 +93,10 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     Values = new List<AuditEntryItem>()
                 };
                 // Deleted rows have no new value, so only OldValue is filled.
-                foreach (var propertyMapping in bulkOperation.Config.MappingsKey)
+                foreach (var propertyMapping in bulkOperation.Config.DeletedColumns)
                 {
-                    object oldValue = row[propertyMapping.For_Name + "_zzzdeleted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.For_Name, OldValue = oldValue });
+                    object oldValue = row[propertyMapping.ColumnName + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = propertyMapping.ColumnName, OldValue = oldValue });
                 }
             }
 
@@ -151,18 +151,18 @@ internal class SqlBulkWriter : BulkOperationExecutor
 
                 var oqDataRecord = ReaderHelper.CreateRecord(dr);
 
-                foreach (var mapping in bulkOperation.Config.MappingsInsert)
+                foreach (var mapping in bulkOperation.Config.InsertColumns)
                 {
                     // Precision holds the column ordinal in the schema read by GetTableSchema, not
                     // a numeric precision.
-                    var ordinal = mapping.Oq_Column.Precision;
-                    SqlCeRecordSetter.SetSqlCeRecordValue(oqDataRecord, ordinal, batch.RowIndex.GetValue(mapping.For_Member));
+                    var ordinal = mapping.Column.Precision;
+                    SqlCeRecordSetter.SetSqlCeRecordValue(oqDataRecord, ordinal, batch.RowIndex.GetValue(mapping.Source));
                 }
 
                 // When audit or output values are needed, the insert uses option 2 instead of 1 so
                 // that the reader stays on the new row and generated values can be read back
                 // below.
-                if (bulkOperation.UseAudit || bulkOperation.Config.MappingsOutput.Count > 0)
+                if (bulkOperation.UseAudit || bulkOperation.Config.OutputColumns.Count > 0)
                     ReaderHelper.Insert(dr, oqDataRecord, 2);
                 else
                     ReaderHelper.Insert(dr, oqDataRecord, 1);
@@ -181,20 +181,20 @@ internal class SqlBulkWriter : BulkOperationExecutor
 
                     // Key values are read after the insert so that store-generated keys appear in
                     // the audit entry.
-                    foreach (var mapping in bulkOperation.Config.MappingsKey)
+                    foreach (var mapping in bulkOperation.Config.DeletedColumns)
                     {
-                        auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.For_Name, NewValue = dr.GetValue(mapping.Oq_Column.Precision) });
+                        auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.ColumnName, NewValue = dr.GetValue(mapping.Column.Precision) });
                     }
                 }
 
-                if (bulkOperation.Config.MappingsOutput.Count > 0)
+                if (bulkOperation.Config.OutputColumns.Count > 0)
                 {
-                    foreach (var mapping in bulkOperation.Config.MappingsOutput)
+                    foreach (var mapping in bulkOperation.Config.OutputColumns)
                     {
                         // Output values are read from the inserted row, which is how generated
                         // values reach the source objects.
-                        var outputValue = dr.GetValue(mapping.Oq_Column.Precision);
-                        batch.ColumnIndex.SetValue(mapping.For_Member, outputValue);
+                        var outputValue = dr.GetValue(mapping.Column.Precision);
+                        batch.ColumnIndex.SetValue(mapping.Source, outputValue);
                     }
                 }
             }
@@ -216,13 +216,13 @@ internal class SqlBulkWriter : BulkOperationExecutor
             command.CommandType = CommandType.TableDirect;
             // Seek needs an index, so the command is bound to the primary index before the first
             // execution.
-            CommandHelper.SetIndexName(command, batch.Operation.Config.PrimaryIndex.Name);
+            CommandHelper.SetIndexName(command, batch.Operation.Config.UniqueIndex.Name);
         }
         BulkOperation bulkOperation = batch.Operation;
 
-        // The seek array is reused for every row and is indexed by mapping.Index, so each Index
+        // The seek array is reused for every row and is indexed by mapping.IndexOrdinal, so each Index
         // must lie below Mappings.Count.
-        var array = new object[bulkOperation.Config.Mappings.Count];
+        var array = new object[bulkOperation.Config.PrimaryKeys.Count];
 
         using (var dr = CommandHelper.ExecuteResultSet(command, 1))
         {
@@ -230,9 +230,9 @@ internal class SqlBulkWriter : BulkOperationExecutor
             {
                 batch.RowIndex.MoveNext();
 
-                foreach (var mapping in bulkOperation.Config.Mappings)
+                foreach (var mapping in bulkOperation.Config.PrimaryKeys)
                 {
-                    array[mapping.Index] = batch.RowIndex.GetValue(mapping.For_Member);
+                    array[mapping.IndexOrdinal] = batch.RowIndex.GetValue(mapping.Source);
                 }
 
                 // Rows whose key is not found are skipped without any audit entry or error.
@@ -247,29 +247,29 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     {
                         auditEntry = new AuditEntry { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
                         bulkOperation.AuditBag.Add(auditEntry);
-                        foreach (var mapping in bulkOperation.Config.MappingsKey)
+                        foreach (var mapping in bulkOperation.Config.DeletedColumns)
                         {
                             // Old key values are captured before any column is overwritten, and
                             // the new values are filled in after the update.
-                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.For_Name, OldValue = dr.GetValue(mapping.Oq_Column.Precision) });
+                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.ColumnName, OldValue = dr.GetValue(mapping.Column.Precision) });
                         }
                     }
 
-                    foreach (var mapping in bulkOperation.Config.MappingsNoKey)
+                    foreach (var mapping in bulkOperation.Config.UpdateColumns)
                     {
-                        var ordinal = mapping.Oq_Column.Precision;
+                        var ordinal = mapping.Column.Precision;
 
                         // With UpdateIfNotNull, a null or DBNull source value leaves the stored
                         // value unchanged.
-                        if (mapping.Formula != null && mapping.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                        if (mapping.Mapping != null && mapping.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                         {
-                            var obj = batch.RowIndex.GetValue(mapping.For_Member);
+                            var obj = batch.RowIndex.GetValue(mapping.Source);
                             if (obj != DBNull.Value && obj != (object)null)
-                                ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.For_Member));
+                                ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.Source));
                         }
                         else
                         {
-                            ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.For_Member));
+                            ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.Source));
                         }
                     }
 
@@ -279,18 +279,18 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     {
                         // This relies on Values holding exactly one item per key mapping, in the
                         // same order as when it was filled above.
-                        for (int j = 0; j < bulkOperation.Config.MappingsKey.Count; j++)
+                        for (int j = 0; j < bulkOperation.Config.DeletedColumns.Count; j++)
                         {
-                            var mapping = bulkOperation.Config.MappingsKey[j];
-                            auditEntry.Values[j].NewValue = dr.GetValue(mapping.Oq_Column.Precision);
+                            var mapping = bulkOperation.Config.DeletedColumns[j];
+                            auditEntry.Values[j].NewValue = dr.GetValue(mapping.Column.Precision);
                         }
                     }
 
-                    if (bulkOperation.Config.MappingsOutput.Count > 0)
+                    if (bulkOperation.Config.OutputColumns.Count > 0)
                     {
-                        foreach (var mapping in bulkOperation.Config.MappingsOutput)
+                        foreach (var mapping in bulkOperation.Config.OutputColumns)
                         {
-                            batch.ColumnIndex.SetValue(mapping.For_Member, dr.GetValue(mapping.Oq_Column.Precision));
+                            batch.ColumnIndex.SetValue(mapping.Source, dr.GetValue(mapping.Column.Precision));
                         }
                     }
                 }
@@ -311,12 +311,12 @@ internal class SqlBulkWriter : BulkOperationExecutor
         {
             command.CommandText = batch.Operation.Config.DestinationTableName;
             command.CommandType = CommandType.TableDirect;
-            CommandHelper.SetIndexName(command, batch.Operation.Config.PrimaryIndex.Name);
+            CommandHelper.SetIndexName(command, batch.Operation.Config.UniqueIndex.Name);
         }
 
         BulkOperation bulkOperation = batch.Operation;
 
-        var array = new object[bulkOperation.Config.Mappings.Count];
+        var array = new object[bulkOperation.Config.PrimaryKeys.Count];
 
         using (var dr = CommandHelper.ExecuteResultSet(command, 1))
         {
@@ -324,9 +324,9 @@ internal class SqlBulkWriter : BulkOperationExecutor
             {
                 batch.RowIndex.MoveNext();
 
-                foreach (var mapping in bulkOperation.Config.Mappings)
+                foreach (var mapping in bulkOperation.Config.PrimaryKeys)
                 {
-                    array[mapping.Index] = batch.RowIndex.GetValue(mapping.For_Member);
+                    array[mapping.IndexOrdinal] = batch.RowIndex.GetValue(mapping.Source);
                 }
 
                 if (ReaderHelper.Seek(dr, 1, array))
@@ -339,38 +339,38 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     {
                         auditEntry = new AuditEntry { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
                         bulkOperation.AuditBag.Add(auditEntry);
-                        foreach (var mapping in bulkOperation.Config.MappingsKey)
+                        foreach (var mapping in bulkOperation.Config.DeletedColumns)
                         {
-                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.For_Name, OldValue = dr.GetValue(mapping.Oq_Column.Precision) });
+                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.ColumnName, OldValue = dr.GetValue(mapping.Column.Precision) });
                         }
                     }
 
                     // During a Merge, columns excluded from the update step or marked
                     // IgnoreOnMergeUpdate keep their stored values; any other action type writes
                     // all non-key columns.
-                    foreach (var mapping in bulkOperation.Config.MappingsNoKey.Where(x => bulkOperation.ActionType != BulkOperationActionType.Merge || (!x.ExcludeFromUpsertUpdate && (x.Formula == null || !x.Formula.IgnoreOnMergeUpdate))).ToList())
+                    foreach (var mapping in bulkOperation.Config.UpdateColumns.Where(x => bulkOperation.ActionType != BulkOperationActionType.Merge || (!x.IsIgnoredOnMergeUpdate && (x.Mapping == null || !x.Mapping.IgnoreOnMergeUpdate))).ToList())
                     {
-                        var ordinal = mapping.Oq_Column.Precision;
+                        var ordinal = mapping.Column.Precision;
 
-                        ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.For_Member));
+                        ReaderHelper.SetValue(dr, ordinal, batch.RowIndex.GetValue(mapping.Source));
                     }
 
                     ReaderHelper.Update(dr);
 
                     if (bulkOperation.UseAudit)
                     {
-                        for (int j = 0; j < bulkOperation.Config.MappingsKey.Count; j++)
+                        for (int j = 0; j < bulkOperation.Config.DeletedColumns.Count; j++)
                         {
-                            var mapping = bulkOperation.Config.MappingsKey[j];
-                            auditEntry.Values[j].NewValue = dr.GetValue(mapping.Oq_Column.Precision);
+                            var mapping = bulkOperation.Config.DeletedColumns[j];
+                            auditEntry.Values[j].NewValue = dr.GetValue(mapping.Column.Precision);
                         }
                     }
 
-                    if (bulkOperation.Config.MappingsOutput.Count > 0)
+                    if (bulkOperation.Config.OutputColumns.Count > 0)
                     {
-                        foreach (var mapping in bulkOperation.Config.MappingsOutput)
+                        foreach (var mapping in bulkOperation.Config.OutputColumns)
                         {
-                            batch.ColumnIndex.SetValue(mapping.For_Member, dr.GetValue(mapping.Oq_Column.Precision));
+                            batch.ColumnIndex.SetValue(mapping.Source, dr.GetValue(mapping.Column.Precision));
                         }
                     }
                 }
@@ -380,16 +380,16 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     // applied only during a Merge.
                     var oqDataRecord = ReaderHelper.CreateRecord(dr);
 
-                    foreach (var mapping in bulkOperation.Config.MappingsInsert.Where(x => bulkOperation.ActionType != BulkOperationActionType.Merge || (!x.ExcludeFromUpsertInsert && (x.Formula == null || !x.Formula.IgnoreOnMergeInsert))).ToList())
+                    foreach (var mapping in bulkOperation.Config.InsertColumns.Where(x => bulkOperation.ActionType != BulkOperationActionType.Merge || (!x.IsIgnoredOnMergeInsert && (x.Mapping == null || !x.Mapping.IgnoreOnMergeInsert))).ToList())
                     {
-                        var ordinal = mapping.Oq_Column.Precision;
+                        var ordinal = mapping.Column.Precision;
 
-                        SqlCeRecordSetter.SetSqlCeRecordValue(oqDataRecord, ordinal, batch.RowIndex.GetValue(mapping.For_Member));
+                        SqlCeRecordSetter.SetSqlCeRecordValue(oqDataRecord, ordinal, batch.RowIndex.GetValue(mapping.Source));
                     }
 
                     // The same insert option choice as in InsertRows, so generated values can be
                     // read after the insert.
-                    if (bulkOperation.UseAudit || bulkOperation.Config.MappingsOutput.Count > 0)
+                    if (bulkOperation.UseAudit || bulkOperation.Config.OutputColumns.Count > 0)
                         ReaderHelper.Insert(dr, oqDataRecord, 2);
                     else
                         ReaderHelper.Insert(dr, oqDataRecord, 1);
@@ -398,17 +398,17 @@ internal class SqlBulkWriter : BulkOperationExecutor
                     {
                         var auditEntry = new AuditEntry { TableName = bulkOperation.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
                         bulkOperation.AuditBag.Add(auditEntry);
-                        foreach (var mapping in bulkOperation.Config.MappingsKey)
+                        foreach (var mapping in bulkOperation.Config.DeletedColumns)
                         {
-                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.For_Name, NewValue = dr.GetValue(mapping.Oq_Column.Precision) });
+                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = mapping.ColumnName, NewValue = dr.GetValue(mapping.Column.Precision) });
                         }
                     }
 
-                    if (bulkOperation.Config.MappingsOutput.Count > 0)
+                    if (bulkOperation.Config.OutputColumns.Count > 0)
                     {
-                        foreach (var mapping in bulkOperation.Config.MappingsOutput)
+                        foreach (var mapping in bulkOperation.Config.OutputColumns)
                         {
-                            batch.ColumnIndex.SetValue(mapping.For_Member, dr.GetValue(mapping.Oq_Column.Precision));
+                            batch.ColumnIndex.SetValue(mapping.Source, dr.GetValue(mapping.Column.Precision));
                         }
                     }
                 }
@@ -428,12 +428,12 @@ internal class SqlBulkWriter : BulkOperationExecutor
         {
             command.CommandText = batch.Operation.Config.DestinationTableName;
             command.CommandType = CommandType.TableDirect;
-            CommandHelper.SetIndexName(command, batch.Operation.Config.PrimaryIndex.Name);
+            CommandHelper.SetIndexName(command, batch.Operation.Config.UniqueIndex.Name);
         }
 
         BulkOperation bulkOperation = batch.Operation;
 
-        var array = new object[bulkOperation.Config.Mappings.Count];
+        var array = new object[bulkOperation.Config.PrimaryKeys.Count];
 
         using (var dr = CommandHelper.ExecuteResultSet(command, 1))
         {
@@ -441,9 +441,9 @@ internal class SqlBulkWriter : BulkOperationExecutor
             {
                 batch.RowIndex.MoveNext();
 
-                foreach (var mapping in bulkOperation.Config.Mappings)
+                foreach (var mapping in bulkOperation.Config.PrimaryKeys)
                 {
-                    array[mapping.Index] = batch.RowIndex.GetValue(mapping.For_Member);
+                    array[mapping.IndexOrdinal] = batch.RowIndex.GetValue(mapping.Source);
                 }
 
                 if (ReaderHelper.Seek(dr, 1, array))
@@ -464,10 +464,10 @@ internal class SqlBulkWriter : BulkOperationExecutor
 
                         bulkOperation.AuditBag.Add(auditEntry);
 
-                        foreach (var mapping in bulkOperation.Config.MappingsKey)
+                        foreach (var mapping in bulkOperation.Config.DeletedColumns)
                         {
                             auditEntry.Values.Add(new AuditEntryItem
-                                                { ColumnName = mapping.For_Name, OldValue = dr.GetValue(mapping.Oq_Column.Precision) });
+                                                { ColumnName = mapping.ColumnName, OldValue = dr.GetValue(mapping.Column.Precision) });
                         }
                     }
 
@@ -485,14 +485,14 @@ internal class SqlBulkWriter : BulkOperationExecutor
     /// </summary>
     protected internal IndexInfo FindUniqueIndex(BulkOperationContext batch)
     {
-        foreach (IndexInfo index in batch.Operation.Config.TableSchema.Indexes)
+        foreach (IndexInfo index in batch.Operation.Config.Table.Indexes)
         {
             bool join = true;
 
-            foreach (var mapping in batch.Operation.Config.Mappings)
+            foreach (var mapping in batch.Operation.Config.PrimaryKeys)
             {
                 // join ends as false as soon as one mapping's column is missing from the index.
-                join = index.ColumnNames.Contains(mapping.For_Name);
+                join = index.ColumnNames.Contains(mapping.ColumnName);
 
                 if (!join)
                 {
@@ -524,12 +524,12 @@ internal class SqlBulkWriter : BulkOperationExecutor
 
         foreach (DataRow row in dataTable.Rows)
         {
-            // ZZZ_Index identifies the source row that each output row belongs to.
-            int index = Convert.ToInt32(row["ZZZ_Index"]);
-            foreach (var columnMapping in bulkOperation.Config.MappingsOutput)
+            // DRALAVEL_Index identifies the source row that each output row belongs to.
+            int index = Convert.ToInt32(row["DRALAVEL_Index"]);
+            foreach (var columnMapping in bulkOperation.Config.OutputColumns)
             {
-                var outputValue = row[columnMapping.For_Name + "_zzzinserted"];
-                batch.ColumnIndex.SetValue(index, columnMapping.For_Member, outputValue);
+                var outputValue = row[columnMapping.ColumnName + "_zzzinserted"];
+                batch.ColumnIndex.SetValue(index, columnMapping.Source, outputValue);
             }
         }
     }

@@ -18,7 +18,7 @@ internal class SqlDataSetLoader : BulkOperationProvider
         // The fill is the same in both branches; only the start and end log calls differ.
         if (!(bulkOperation.Logger != null || bulkOperation.UseLogDump))
         {
-            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(DataAdapterFactory.CreateAdapter()))
+            using (DbDataAdapter da = DataAdapterFactory.Create())
             {
                 da.SelectCommand = command;
                 da.Fill(ds);
@@ -26,8 +26,8 @@ internal class SqlDataSetLoader : BulkOperationProvider
         }
         else
         {
-            bulkOperation.WriteStartLog(command);
-            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(DataAdapterFactory.CreateAdapter()))
+            bulkOperation.LogCommandStart(command);
+            using (DbDataAdapter da = DataAdapterFactory.Create())
             {
                 da.SelectCommand = command;
                 da.Fill(ds);
@@ -36,7 +36,7 @@ internal class SqlDataSetLoader : BulkOperationProvider
             {
                 // Logs the number of tables, not rows; zero tables is possible if the command
                 // returns no result set.
-                bulkOperation.WriteEndLog(command, string.Format("{0} tables", ds.Tables.Count));
+                bulkOperation.LogCommandCompleted(command, string.Format("{0} tables", ds.Tables.Count));
             }
         }
 
@@ -52,7 +52,7 @@ internal class SqlDataSetLoader : BulkOperationProvider
 
         if (!(bulkOperation.Logger != null || bulkOperation.UseLogDump))
         {
-            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(DataAdapterFactory.CreateAdapter()))
+            using (DbDataAdapter da = DataAdapterFactory.Create())
             {
                 da.SelectCommand = command;
                 da.Fill(dt);
@@ -60,8 +60,8 @@ internal class SqlDataSetLoader : BulkOperationProvider
         }
         else
         {
-            bulkOperation.WriteStartLog(command);
-            using (DbDataAdapter da = DataAdapterFactory.AsDataAdapter(DataAdapterFactory.CreateAdapter()))
+            bulkOperation.LogCommandStart(command);
+            using (DbDataAdapter da = DataAdapterFactory.Create())
             {
                 da.SelectCommand = command;
                 da.Fill(dt);
@@ -69,7 +69,7 @@ internal class SqlDataSetLoader : BulkOperationProvider
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
                 // Logs the row count of the filled table.
-                bulkOperation.WriteEndLog(command, string.Format("{0} rows", dt.Rows.Count));
+                bulkOperation.LogCommandCompleted(command, string.Format("{0} rows", dt.Rows.Count));
             }
         }
 
@@ -84,14 +84,14 @@ internal class SqlDataSetLoader : BulkOperationProvider
     {
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.WriteStartLog(command);
+            bulkOperation.LogCommandStart(command);
         }
 
         var result = command.ExecuteNonQuery();
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.WriteEndLog(command, result.ToString());
+            bulkOperation.LogCommandCompleted(command, result.ToString());
         }
 
         return result;

@@ -27,7 +27,7 @@ internal class SqlServerScopeProvider : BulkOperationHost
     public SqlTransaction SqlTransaction
     {
         // Read on every access, so it reflects the transaction current at the time of the call.
-        get { return ConnectionHelpers.CurrentTransaction<System.Data.SqlClient.SqlTransaction>(Context.Database); }
+        get { return ConnectionHelpers.GetStoreTransactionAs<System.Data.SqlClient.SqlTransaction>(Context.Database); }
     }
 
     /// <summary>Create a new ConnectionScope instance.</summary>

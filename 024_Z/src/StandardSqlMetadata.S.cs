@@ -154,10 +154,12 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
         }
     }
     /// <summary>
-    /// Releases the resources.
+    /// BulkCommandHandler writes one row per command (its output parameters hold one row), so a
+    /// batch is one row.
     /// </summary>
     internal override void ReleaseResources()
     {
+        Operation.BatchSize = 1;
     }
 
     internal override BulkOperationExecutor Dialect

@@ -8,7 +8,7 @@ internal class SyncState
     internal DateTime CreatedTimestamp;
     internal bool HasChanged;
     internal DateTime ModifiedTimestamp;
-    internal ChangeTracker ChangeRecord;
+    internal System.Data.Entity.Infrastructure.DbChangeTracker ChangeRecord;
     public bool IsChanged
     {
       get
@@ -21,7 +21,7 @@ internal class SyncState
         HasChanged = value;
       }
     }
-    public ChangeTracker Record
+    public System.Data.Entity.Infrastructure.DbChangeTracker Record
     {
       get
       {

@@ -17,23 +17,23 @@ internal class TableSchemaLoader : OracleSchemaReader
     {
         try
         {
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogSqlQuery(cmd);
+                bulk.LogCommandStart(cmd);
             }
 
             var reader = cmd.ExecuteReader(behavior);
 
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
-                bulk.LogSqlQuery(cmd, "SqlDataReader");
+                bulk.LogCommandCompleted(cmd, "SqlDataReader");
             }
 
             return reader;
         }
         catch (SqlException e)
         {
-            if (bulk.Logger != null || bulk.EnabledDiagnostics)
+            if (bulk.Logger != null || bulk.UseLogDump)
             {
                 bulk.LogSqlError(e);
             }
@@ -100,7 +100,7 @@ internal class TableSchemaLoader : OracleSchemaReader
         {
             // Destination loads skip tables whose layout is already cached under the
             // connection-qualified key, so only missing tables hit the database.
-            tableNames = tableNames.Where(n => InformationSchemaManager.Cache.ContainsKey(GetCacheKey(n)) == false).ToArray();
+            tableNames = tableNames.Where(n => InformationSchemaManager.TableCache.ContainsKey(GetCacheKey(n)) == false).ToArray();
         }
 
         // Null when every requested table was already cached, or when none were given.
@@ -148,7 +148,7 @@ internal class TableSchemaLoader : OracleSchemaReader
             // yields the same key that the cache filter above used.
             var quotedTableName = GetCacheKey(table.Value.Name);
 
-            InformationSchemaManager.Cache.AddOrUpdate(quotedTableName, table.Value, (s, t) => table.Value);
+            InformationSchemaManager.TableCache.AddOrUpdate(quotedTableName, table.Value, (s, t) => table.Value);
         }
 
         // Returns the first table read, in the order of the requested names that were not skipped.

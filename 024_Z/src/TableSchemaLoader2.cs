@@ -23,31 +23,31 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
     {
         try
         {
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandExecuting(dbCommand);
+                bulkOperation.LogCommandStart(dbCommand);
             }
 
             var dataReader = dbCommand.ExecuteReader(commandBehavior);
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandExecuted(dbCommand, "SqlDataReader");
+                bulkOperation.LogCommandCompleted(dbCommand, "SqlDataReader");
             }
 
             return (DbDataReader)dataReader;
         }
         catch (SqlException ex)
         {
-            if (TransientErrorDetector.IsTransientError(ex))
+            if (TransientErrorDetector.IsTransient(ex))
             {
                 // The retry calls back into this same method with the updated retry count, so
                 // RetryOnTransientError decides when to give up.
                 return RetryOnTransientError<DbDataReader>(bulkOperation, numberOfRetries, ex, retry => ExecuteReaderWithRetry(dbCommand, commandBehavior, bulkOperation, retry));
             }
 
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandFailed(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -140,7 +140,7 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
             var keyTable = GetInformationSchemaKey(tableRef.Name);
             // AddOrUpdate replaces any older cached schema for the same key with the newly loaded
             // one.
-            InformationSchemaManager.DbInformationSchemaList.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
+            InformationSchemaManager.TableCache.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
         }
 
         // The dictionary is keyed by table name, so when a name is listed twice ToDictionary
@@ -314,7 +314,7 @@ begin
 
    if (n = 0) then 
       execute immediate 
-      'CREATE GLOBAL TEMPORARY TABLE QUARORIX_SEQUENCE_INDEX_V1 (ZZZ_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
+      'CREATE GLOBAL TEMPORARY TABLE QUARORIX_SEQUENCE_INDEX_V1 (DRALAVEL_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
    end if;
 end;
 ";
@@ -337,7 +337,7 @@ end;
     /// </summary>
     internal override Table GetTableSchema()
     {
-        return LoadTableSchema(false, Operation.Config.OriginalTableName);
+        return LoadTableSchema(false, Operation.Config.DestinationTableName);
     }
 
     #region Helper method(s)
@@ -347,7 +347,7 @@ end;
     /// </summary>
     private bool IsRelevantTableName(string tableName)
     {
-        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetInformationSchemaKey(tableName));
+        return !InformationSchemaManager.TableCache.ContainsKey(GetInformationSchemaKey(tableName));
     }
 
     #endregion

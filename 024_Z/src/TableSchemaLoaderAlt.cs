@@ -22,24 +22,24 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
     {
         try
         {
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandExecuting(dbCommand);
+                bulkOperation.LogCommandStart(dbCommand);
             }
 
             var dataReader = dbCommand.ExecuteReader(commandBehavior);
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandExecuted(dbCommand, "SqlDataReader");
+                bulkOperation.LogCommandCompleted(dbCommand, "SqlDataReader");
             }
 
             return dataReader;
         }
         catch (SqlException ex)
         {
-            if (bulkOperation.Logger != null || bulkOperation.Debug)
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
-                bulkOperation.DebugCommandFailed(ex);
+                bulkOperation.LogException(ex);
             }
 
             throw;
@@ -123,7 +123,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
 
             var keyTable = GetCacheKey(tableRef.Name);
             // The new schema replaces any cached schema stored under the same key.
-            InformationSchemaManager.DbInformationSchemaList.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
+            InformationSchemaManager.TableCache.AddOrUpdate(keyTable, tableRef, (key, oldValue) => tableRef);
         }
 
         return tables.First().Value;
@@ -361,7 +361,7 @@ where o.object_name = :tableName
     /// </summary>
     internal override Table GetTableSchema()
     {
-        return LoadTableSchema(false, Operation.Config.OriginalTableName);
+        return LoadTableSchema(false, Operation.Config.DestinationTableName);
     }
 
     #region Helper method(s)
@@ -371,7 +371,7 @@ where o.object_name = :tableName
     /// </summary>
     private bool IsRelevantTableName(string tableName)
     {
-        return !InformationSchemaManager.DbInformationSchemaList.ContainsKey(GetCacheKey(tableName));
+        return !InformationSchemaManager.TableCache.ContainsKey(GetCacheKey(tableName));
     }
 
     #endregion

@@ -64,6 +64,18 @@ internal class ValueAccessor : ColumnDbType
         Members = members.ToArray();
     }
 
+    /// <summary>The member path, e.g. "Address.City".</summary>
+    public string Key
+    {
+        get { return ToString(); }
+    }
+
+    /// <summary>The member path, as a name to map.</summary>
+    public string Value
+    {
+        get { return ToString(); }
+    }
+
     public bool TrimString
     {
         get

@@ -11,11 +11,11 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
         {
             try
             {
-                if (operation.Logger != null || operation.IsLogDumpEnabled)
-                    operation.LogCommandExecuting(command);
+                if (operation.Logger != null || operation.UseLogDump)
+                    operation.LogCommandStart(command);
                 var reader = command.ExecuteReader(behavior);
-                if (operation.Logger != null || operation.IsLogDumpEnabled)
-                    operation.LogCommandExecuted(command, "SqlDataReader");
+                if (operation.Logger != null || operation.UseLogDump)
+                    operation.LogCommandCompleted(command, "SqlDataReader");
                 return reader;
             }
             catch (System.Data.SqlClient.SqlException sqlex)
@@ -29,7 +29,7 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
                 }
 
 
-                if (operation.Logger != null || operation.IsLogDumpEnabled)
+                if (operation.Logger != null || operation.UseLogDump)
                     operation.LogException(sqlex);
 
                 // Errors that are not transient are logged once and rethrown with their original
@@ -51,14 +51,14 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
                 // A zero interval means retry at once, but the retry is still logged.
                 if (operation.RetryInterval != default(System.TimeSpan))
                 {
-                    if (operation.Logger != null || operation.IsLogDumpEnabled)
+                    if (operation.Logger != null || operation.UseLogDump)
                     {
                         operation.LogRetry(exception, operation.RetryInterval);
                     }
 
                     System.Threading.Thread.Sleep(operation.RetryInterval);
                 }
-                else if (operation.Logger != null || operation.IsLogDumpEnabled)
+                else if (operation.Logger != null || operation.UseLogDump)
                 {
                     operation.LogRetry(exception, operation.RetryInterval);
                 }
@@ -74,8 +74,8 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
             // inner exception so callers can still see the cause.
             var x = new System.Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", operation.RetryCount), exception);
 
-            if (operation.Logger != null || operation.IsLogDumpEnabled)
-                operation.LogRetryLimitExceeded(x);
+            if (operation.Logger != null || operation.UseLogDump)
+                operation.LogException(x);
 
             throw x;
         }
@@ -813,9 +813,9 @@ ORDER BY DestinationName ,
         // With 10 mappings, the cap is 209 rows per batch.
         const int maxSqlParamsPerBatch = 2090;
         // Deletes send only the key columns, so only the key columns are counted.
-        var count = Operation.ActionType == Z.BulkOperations.BulkOperationActionType.Delete ? Operation.Config.KeyColumnMappings.Count : Operation.Config.ColumnMappings.Count;
+        var count = Operation.ActionType == Z.BulkOperations.BulkOperationActionType.Delete ? Operation.Config.KeyStagingColumns.Count : Operation.Config.StagingColumns.Count;
         var batchCount = maxSqlParamsPerBatch / count;
-        Operation.BatchSize = System.Math.Min(Operation.BatchSize, batchCount);
+        Operation.Config.BatchSize = System.Math.Min(Operation.Config.BatchSize, batchCount);
     }
     internal override BulkOperationExecutor Dialect
     {

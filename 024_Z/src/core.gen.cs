@@ -110,7 +110,7 @@ internal class BulkCommandBuilder {
             BulkOperation operation = context.Operation;
             // A delete's output depends only on audit collection or the deleted-output setting,
             // not on OutputColumns.
-            bool hasOutput = operation.CollectAudit || operation.Config.HasOutputDeleted;
+            bool hasOutput = operation.CollectAudit || operation.Config.DeletedColumns.Count > 0;
             string sql = hasOutput ? DeleteUsingOutputSql : DeleteUsingSql;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.RowNumberCondition)", operation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
             if (hasOutput) {
@@ -198,9 +198,9 @@ internal class BulkCommandBuilder {
     /// </summary>
     public string WrapWithOutputQuery(BulkOperationContext context, string sql, bool includeDeleted, bool includeInserted) {
         BulkOperation operation = context.Operation;
-        bool useOutputTable = operation.Config.Options.UseOutputTableForInsert && (operation.ActionType == BulkOperationActionType.Insert || operation.ActionType == BulkOperationActionType.Merge)
-            || operation.Config.Options.UseOutputTableForUpdate && (operation.ActionType == BulkOperationActionType.Update || operation.ActionType == BulkOperationActionType.Merge)
-            || operation.Config.Options.UseOutputTableForDelete && operation.ActionType == BulkOperationActionType.Delete;
+        bool useOutputTable = operation.Config.UseOutputTableForInsert && (operation.ActionType == BulkOperationActionType.Insert || operation.ActionType == BulkOperationActionType.Merge)
+            || operation.Config.UseOutputTableForUpdate && (operation.ActionType == BulkOperationActionType.Update || operation.ActionType == BulkOperationActionType.Merge)
+            || operation.Config.UseOutputTableForDelete && operation.ActionType == BulkOperationActionType.Delete;
         if (!useOutputTable) {
             return sql.Replace("@(Model.OutputTable)", "");
         }
@@ -247,14 +247,14 @@ internal class BulkCommandBuilder {
                 // A provider type whose text is "26" is set through the setter as 21. Any other
                 // known provider type is passed through unchanged. Without a provider type, the
                 // data type name is used instead.
-                if (column.Column.ProviderType != null && column.Column.ProviderType.ToString() == "26") {
+                if (column.Column.DefaultValue != null && column.Column.DefaultValue.ToString() == "26") {
                     ParameterValueSetter(parameter, 21);
-                } else if (column.Column.ProviderType != null) {
-                    ParameterValueSetter(parameter, column.Column.ProviderType);
+                } else if (column.Column.DefaultValue != null) {
+                    ParameterValueSetter(parameter, column.Column.DefaultValue);
                 } else {
-                    ProviderParameterSetters.SetDataTypeName(parameter, column.Column.DataTypeName);
+                    ProviderParameterSetters.SetDataTypeName(parameter, column.Column.Schema);
                 }
-                parameter.Size = column.Column.Size;
+                parameter.Size = column.Column.Scale;
                 command.Parameters.Add(parameter);
             }
             rows.Add("SELECT " + string.Join(", ", selectColumns));
@@ -315,7 +315,7 @@ internal class BulkCommandBuilder {
     }
 
     public void AppendCreateTempTable(BulkOperationContext context, DbCommand command) {
-        string sql = context.Operation.Config.Options.UseClusteredTempTable ? CreateTableWithPrimaryKeySql : CreateTempTableSql;
+        string sql = context.Operation.Config.UseClusteredTempTable ? CreateTableWithPrimaryKeySql : CreateTempTableSql;
         sql = sql.Replace("@(Model.TemporaryTableName)", context.BaseTableName).Replace("@(Model.TemporaryTableNamePK)", context.BaseTableName.Replace(".", "")).Replace("@(Model.TemporaryTableColumnCreate)", GetTemporaryColumnCreateList(context)).Replace("@(Model.DestinationTableName)", context.Operation.Config.DestinationTableName);
         // The create statement is appended to existing command text. It needs its own statement
         // separator from whatever follows.
@@ -374,8 +374,8 @@ internal class BulkCommandBuilder {
                 // This must produce the same name as BuildMultiRowSource, or the indexer lookup
                 // below will not find the parameter.
                 string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? row + "_" : (row - context.EndOrdinal) + "_") + columnIndex + context.Operation.CommandParameterSuffix;
-                object value = context.RowIndex.GetValue(column.SourceMember);
-                if (value != null && column.Column.ProviderType != null && column.Column.ProviderType.ToString() == "9" && value.GetType().IsEnum) {
+                object value = context.RowIndex.GetValue(column.Source);
+                if (value != null && column.Column.DefaultValue != null && column.Column.DefaultValue.ToString() == "9" && value.GetType().IsEnum) {
                     value = (int)value;
                 }
                 // A null source value is sent as DBNull.Value, because a null parameter value is
@@ -427,14 +427,14 @@ internal class BulkCommandBuilder {
             // left out for another.
             Func<ColumnMapping2, bool> shouldIncludeInsert = column => {
                 BulkOperationActionType actionType = context.Operation.ActionType;
-                if (actionType == BulkOperationActionType.Insert && (column.IgnoreInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)) {
+                if (actionType == BulkOperationActionType.Insert && (column.IsIgnoredOnInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)) {
                     return false;
                 }
-                if (actionType == BulkOperationActionType.Merge && (column.IgnoreMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)) {
+                if (actionType == BulkOperationActionType.Merge && (column.IsIgnoredOnMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)) {
                     return false;
                 }
                 if (actionType == BulkOperationActionType.Synchronize) {
-                    return !column.IgnoreSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
+                    return !column.IsIgnoredOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
                 }
                 return true;
             };
@@ -464,14 +464,14 @@ internal class BulkCommandBuilder {
                 : operation.Config.InsertColumns;
             InsertStagingNames = string.Join(", ", columns.Where(column => {
                 BulkOperationActionType actionType = context.Operation.ActionType;
-                if (actionType == BulkOperationActionType.Insert && (column.IgnoreInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)) {
+                if (actionType == BulkOperationActionType.Insert && (column.IsIgnoredOnInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)) {
                     return false;
                 }
-                if (actionType == BulkOperationActionType.Merge && (column.IgnoreMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)) {
+                if (actionType == BulkOperationActionType.Merge && (column.IsIgnoredOnMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)) {
                     return false;
                 }
                 if (actionType == BulkOperationActionType.Synchronize) {
-                    return !column.IgnoreSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
+                    return !column.IsIgnoredOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
                 }
                 return true;
             }).Select(column => column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaInsertValue) ? column.Mapping.FormulaInsertValue : column.StagingName));
@@ -481,7 +481,7 @@ internal class BulkCommandBuilder {
 
     public string GetOutputDeletedColumns(BulkOperationContext context) {
         if (string.IsNullOrEmpty(OutputDeletedColumns)) {
-            OutputDeletedColumns = string.Join(", ", context.Operation.Config.OutputDeletedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+            OutputDeletedColumns = string.Join(", ", context.Operation.Config.DeletedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
             // A RETURNING list cannot end in an empty item, so the constant 1 stands in when no
             // columns are configured.
             if (string.IsNullOrEmpty(OutputDeletedColumns)) {
@@ -493,7 +493,7 @@ internal class BulkCommandBuilder {
 
     public string GetOutputInsertedColumns(BulkOperationContext context) {
         if (string.IsNullOrEmpty(OutputInsertedColumns)) {
-            OutputInsertedColumns = string.Join(", ", context.Operation.Config.OutputInsertedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+            OutputInsertedColumns = string.Join(", ", context.Operation.Config.InsertedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
             // The constant 1 is used for the same reason as for deleted columns, so the RETURNING
             // clause stays valid.
             if (string.IsNullOrEmpty(OutputInsertedColumns)) {
@@ -507,24 +507,24 @@ internal class BulkCommandBuilder {
         // This SQL is cached after the first call. Later calls return it even when includeDeleted
         // or includeInserted differ from the first call's values.
         if (string.IsNullOrEmpty(TemporaryTableCreateSql)) {
-            string sql = context.Operation.Config.Options.UseClusteredTempTable ? CreateTableWithPrimaryKeySql : CreateTempTableSql;
+            string sql = context.Operation.Config.UseClusteredTempTable ? CreateTableWithPrimaryKeySql : CreateTempTableSql;
             List<string> columns = new List<string>();
             // Every output table starts with the action text and the staging index. The RETURNING
             // lists write those two before the value columns.
             columns.Add("[$action] VARCHAR(100) NULL");
             columns.Add("DRALAVEL_Index INT NULL");
-            if (includeDeleted && context.Operation.Config.OutputDeletedColumns != null) {
-                if (context.Operation.Config.OutputDeletedColumns.Count > 0) {
-                    columns.AddRange(context.Operation.Config.OutputDeletedColumns.Select(column => column.StagingName + " " + column.Column.SqlTypeDefinition));
+            if (includeDeleted && context.Operation.Config.DeletedColumns != null) {
+                if (context.Operation.Config.DeletedColumns.Count > 0) {
+                    columns.AddRange(context.Operation.Config.DeletedColumns.Select(column => column.StagingName + " " + column.Column.Schema));
                 } else {
                     // When no deleted columns are configured, this placeholder column holds the
                     // "1" that GetOutputDeletedColumns emits.
                     columns.Add("DRALAVEL_Deleted INT NULL");
                 }
             }
-            if (includeInserted && context.Operation.Config.OutputInsertedColumns != null) {
-                if (context.Operation.Config.OutputInsertedColumns.Count > 0) {
-                    columns.AddRange(context.Operation.Config.OutputInsertedColumns.Select(column => column.StagingName + " " + column.Column.SqlTypeDefinition));
+            if (includeInserted && context.Operation.Config.InsertedColumns != null) {
+                if (context.Operation.Config.InsertedColumns.Count > 0) {
+                    columns.AddRange(context.Operation.Config.InsertedColumns.Select(column => column.StagingName + " " + column.Column.Schema));
                 } else {
                     columns.Add("DRALAVEL_Inserted INT NULL");
                 }
@@ -609,12 +609,12 @@ internal class BulkCommandBuilder {
             }
             // Real columns are selected from the destination by their quoted name. That way the
             // temporary column takes the destination's type.
-            if (!column.Column.IsPlaceholder) {
+            if (!column.IsRowIndex) {
                 return "\"" + column.ColumnName + "\" AS " + column.StagingName;
             }
             // Placeholder columns have no destination column to copy, so their type comes from a
             // literal. This provider type makes that literal a BIGINT.
-            if (column.Column.ProviderType != null && int.TryParse(column.Column.ProviderType.ToString(), out typeCode) && typeCode == 1) {
+            if (column.Column.DefaultValue != null && int.TryParse(column.Column.DefaultValue.ToString(), out typeCode) && typeCode == 1) {
                 return "CAST(0 as BIGINT) AS " + column.StagingName;
             }
             return "0 AS " + column.StagingName;
@@ -636,14 +636,14 @@ internal class BulkCommandBuilder {
         if (string.IsNullOrEmpty(UpdateSetStagingNames)) {
             UpdateSetStagingNames = string.Join(", ", context.Operation.Config.UpdateColumns.Where(column => {
                 BulkOperationActionType actionType = context.Operation.ActionType;
-                if (actionType == BulkOperationActionType.Update && (column.IgnoreUpdate || column.Mapping != null && column.Mapping.IgnoreOnUpdate)) {
+                if (actionType == BulkOperationActionType.Update && (column.IsIgnoredOnUpdate || column.Mapping != null && column.Mapping.IgnoreOnUpdate)) {
                     return false;
                 }
-                if (actionType == BulkOperationActionType.Merge && (column.IgnoreMergeUpdate || column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate)) {
+                if (actionType == BulkOperationActionType.Merge && (column.IsIgnoredOnMergeUpdate || column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate)) {
                     return false;
                 }
                 if (actionType == BulkOperationActionType.Synchronize) {
-                    return !column.IgnoreSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
+                    return !column.IsIgnoredOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
                 }
                 return true;
             }).Select(column => {

@@ -20,13 +20,13 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
     {
         try
         {
-            if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
-                bulkOperation.LogCommand(command);
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+                bulkOperation.LogCommandStart(command);
 
             var reader = command.ExecuteReader(commandBehavior);
 
-            if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
-                bulkOperation.LogCommandResult(command, "SqlDataReader");
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+                bulkOperation.LogCommandCompleted(command, "SqlDataReader");
 
             return reader;
         }
@@ -37,8 +37,8 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
             if (TransientErrorDetector.IsTransient(ex))
                 return RetryOnTransientError(bulkOperation, i, ex, x => ExecuteReaderWithRetry(command, commandBehavior, bulkOperation, x));
 
-            if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
-                bulkOperation.RaiseOutputErrorMessage(ex);
+            if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+                bulkOperation.LogException(ex);
 
             throw;
         }
@@ -57,14 +57,14 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
             // A zero interval retries at once but still logs the retry.
             if (bulkOperation.RetryInterval != default(TimeSpan))
             {
-                if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
+                if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
                     bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
 
                 Thread.Sleep(bulkOperation.RetryInterval);
             }
             else
             {
-                if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
+                if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
                     bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
             }
 
@@ -74,8 +74,8 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
         // The last transient error is kept as the inner exception.
         var exception = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), ex);
 
-        if (bulkOperation.Logger != null || bulkOperation.RaiseErrorEvent)
-            bulkOperation.LogRetryExceeded(exception);
+        if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
+            bulkOperation.LogException(exception);
 
         throw exception;
     }
@@ -153,7 +153,7 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
 
             var key = GetInformationSchemaKey(obj.table.Name);
             // The freshly loaded table always replaces any cached entry under the same key.
-            InformationSchemaManager.AllTables.AddOrUpdate(key, obj.table, (x, y) => obj.table);
+            InformationSchemaManager.TableCache.AddOrUpdate(key, obj.table, (x, y) => obj.table);
         }
 
         return tables.First().Value;
@@ -319,11 +319,11 @@ where o.object_name = '{0}'
 declare n number(10);
 
 begin
-   select count(*) into n from tab where tname='ZZZPROJECTS_SEQUENCE_INDEX_V1';
+   select count(*) into n from tab where tname='QUARORIX_SEQUENCE_INDEX_V1';
 
    if (n = 0) then 
       execute immediate 
-      'CREATE GLOBAL TEMPORARY TABLE ZZZPROJECTS_SEQUENCE_INDEX_V1 (DRALAVEL_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
+      'CREATE GLOBAL TEMPORARY TABLE QUARORIX_SEQUENCE_INDEX_V1 (DRALAVEL_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
    end if;
 end;
 ";
@@ -359,7 +359,7 @@ end;
         const int max = 2090;
         // Delete uses all mapped columns, other actions the update-by columns; a count of zero
         // throws DivideByZeroException.
-        var number = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Config.Columns.Count : Operation.Config.UpdateByColumns.Count;
+        var number = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Config.KeyStagingColumns.Count : Operation.Config.StagingColumns.Count;
         var result = max / number;
 
         Operation.BatchSize = Math.Min(Operation.BatchSize, result);
@@ -415,7 +415,7 @@ end;
     /// </summary>
     bool QueryInformationSchemaTable(string table)
     {
-        return !InformationSchemaManager.AllTables.ContainsKey(GetInformationSchemaKey(table));
+        return !InformationSchemaManager.TableCache.ContainsKey(GetInformationSchemaKey(table));
     }
 }
 

@@ -39,17 +39,17 @@ namespace Z.BulkOperations
         public BasicColumnMapping(int sourceOrdinal, int destinationOrdinal, ColumnMappingDirectionType direction) : base(sourceOrdinal, destinationOrdinal, direction) { }
         public BasicColumnMapping(string sourceName, string destinationName, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(sourceName, destinationName, isPrimaryKey, direction) { }
         public BasicColumnMapping(int sourceOrdinal, int destinationOrdinal, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(sourceOrdinal, destinationOrdinal, isPrimaryKey, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression) : base(Expression<Func<TEntity, columnExpression) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, bool isPrimaryKey) : base(Expression<Func<TEntity, columnExpression, isPrimaryKey) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, columnExpression, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, columnExpression, isPrimaryKey, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal) : base(Expression<Func<TEntity, sourceExpression, destinationOrdinal) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, bool isPrimaryKey) : base(Expression<Func<TEntity, sourceExpression, destinationOrdinal, isPrimaryKey) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, sourceExpression, destinationOrdinal, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, sourceExpression, destinationOrdinal, isPrimaryKey, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName) : base(Expression<Func<TEntity, sourceExpression, destinationName) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, bool isPrimaryKey) : base(Expression<Func<TEntity, sourceExpression, destinationName, isPrimaryKey) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, sourceExpression, destinationName, direction) { }
-        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(Expression<Func<TEntity, sourceExpression, destinationName, isPrimaryKey, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression) : base(columnExpression) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, bool isPrimaryKey) : base(columnExpression, isPrimaryKey) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, ColumnMappingDirectionType direction) : base(columnExpression, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> columnExpression, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(columnExpression, isPrimaryKey, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal) : base(sourceExpression, destinationOrdinal) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, bool isPrimaryKey) : base(sourceExpression, destinationOrdinal, isPrimaryKey) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, ColumnMappingDirectionType direction) : base(sourceExpression, destinationOrdinal, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, int destinationOrdinal, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(sourceExpression, destinationOrdinal, isPrimaryKey, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName) : base(sourceExpression, destinationName) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, bool isPrimaryKey) : base(sourceExpression, destinationName, isPrimaryKey) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, ColumnMappingDirectionType direction) : base(sourceExpression, destinationName, direction) { }
+        public BasicColumnMapping(Expression<Func<TEntity, object>> sourceExpression, string destinationName, bool isPrimaryKey, ColumnMappingDirectionType direction) : base(sourceExpression, destinationName, isPrimaryKey, direction) { }
     }
 }

@@ -18,7 +18,7 @@ namespace Z.BulkOperations
             var columnMemberNames = new List<string>();
 
             // Object
-            object batch = Config.Object;
+            object batch = Config.DataSource;
 
             // With no Source, names come from ElementType: public properties without index
             // parameters, then public fields, in that order.
@@ -43,7 +43,7 @@ namespace Z.BulkOperations
                 return columnMemberNames;
             }
 
-            // A Source with no Config.Object gives an empty list, which makes MapByName raise its
+            // A Source with no Config.DataSource gives an empty list, which makes MapByName raise its
             // exception.
             if (batch == null)
             {
@@ -95,9 +95,9 @@ namespace Z.BulkOperations
 
             if (Source is IList<ExpandoObject>)
             {
-                // The entities are read from Config.Object rather than from Source. An empty list
+                // The entities are read from Config.DataSource rather than from Source. An empty list
                 // yields no names.
-                var firstEntity = ((IList<ExpandoObject>)Config.Object.Entities).FirstOrDefault();
+                var firstEntity = ((IList<ExpandoObject>)Config.DataSource.Source).FirstOrDefault();
                 if (firstEntity != null)
                 {
                     IDictionary<string, object> expandoObjectDictionary = firstEntity;
@@ -106,7 +106,7 @@ namespace Z.BulkOperations
             }
             else if (Source is IEnumerable<ExpandoObject>)
             {
-                var firstEntity = (ExpandoObject)((IEnumerable<object>)Config.Object.Entities).FirstOrDefault();
+                var firstEntity = (ExpandoObject)((IEnumerable<object>)Config.DataSource.Source).FirstOrDefault();
                 if (firstEntity != null)
                 {
                     IDictionary<string, object> expandoObjectDictionary = firstEntity;
@@ -147,7 +147,7 @@ namespace Z.BulkOperations
                 // Only the first element's runtime type is reflected, so the other elements are
                 // assumed to have the same members. A null or missing first element yields no
                 // names.
-                dynamic firstObject = ((IEnumerable<object>)Config.Object.Entities).FirstOrDefault();
+                dynamic firstObject = ((IEnumerable<object>)Config.DataSource.Source).FirstOrDefault();
 
                 // dynamic equivalent of entity.GetType().GetProperties/GetFields
                 if (firstObject != null)
@@ -192,7 +192,7 @@ namespace Z.BulkOperations
             var columnMemberNames = new List<string>();
 
             // Object
-            object batch = Config.Object;
+            object batch = Config.DataSource;
 
             // Data Table
             var dataTable = batch as DataTableSource;
@@ -274,24 +274,24 @@ namespace Z.BulkOperations
                     {
                         // Names without a matching destination column are skipped silently rather
                         // than reported.
-                        if (Config.DatabaseInformation.ColumnsPropertyInfo.ContainsKey(columnName))
+                        if (Config.Table.ColumnsByName.ContainsKey(columnName))
                         {
-                            var columnInfo = ResolveColumn(columnName, Config.TableColumns, AllowFallback, false);
+                            var columnInfo = ResolveColumn(columnName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             var mapColumnInfo = new ColumnMapping2
                                                     {
-                                                        ObjectMemberInfo = Config.Object.GetIndexAccessor(columnName),
-                                                        ColumnInfo = columnInfo,
+                                                        Source = Config.DataSource.GetIndexAccessor(columnName),
+                                                        Column = columnInfo,
                                                         ColumnName = columnInfo.Name,
-                                                        ColumnTypeString = columnInfo.TypeName,
-                                                        ColumnType = columnInfo.TypeName,
-                                                        ColumnUdtName = columnInfo.UdtName,
+                                                        DestinationName = columnInfo.TypeName,
+                                                        StagingName = columnInfo.TypeName,
+                                                        UdtName = columnInfo.UdtName,
                                                     };
 
                             // The same mapping instance goes into both lists, so flags set on it
                             // later show in both.
-                            Config.MapColumnInfosColumn.Add(mapColumnInfo);
-                            Config.MapColumnInfosValue.Add(mapColumnInfo);
+                            Config.AllMappings.Add(mapColumnInfo);
+                            Config.InputMappings.Add(mapColumnInfo);
                         }
                     }
 
@@ -345,18 +345,18 @@ namespace Z.BulkOperations
                     {
                         // Names without a matching destination column are skipped silently rather
                         // than reported.
-                        if(Config.DatabaseInformation.ColumnsPropertyInfo.ContainsKey(columnName))
+                        if(Config.Table.ColumnsByName.ContainsKey(columnName))
                         {
-                            var columnInfo = ResolveColumn(columnName, Config.TableColumns, AllowFallback, false);
+                            var columnInfo = ResolveColumn(columnName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             var mapColumnInfo = new ColumnMapping2
                                                     {
-                                                        ObjectMemberInfo = Config.Object.GetMemberAccessor(columnName),
-                                                        ColumnInfo = columnInfo,
+                                                        Source = Config.DataSource.CreateAccessor(columnName),
+                                                        Column = columnInfo,
                                                         ColumnName = columnInfo.Name,
-                                                        ColumnTypeString = columnInfo.TypeName,
-                                                        ColumnType = columnInfo.TypeName,
-                                                        ColumnUdtName = columnInfo.UdtName,
+                                                        DestinationName = columnInfo.TypeName,
+                                                        StagingName = columnInfo.TypeName,
+                                                        UdtName = columnInfo.UdtName,
                                                     };
 
                             // create converter
@@ -365,8 +365,8 @@ namespace Z.BulkOperations
                                 // The converter wraps the original accessor, so the column name
                                 // and original accessor are kept. Only the value passes through
                                 // ValueConverter.
-                                mapColumnInfo.ObjectMemberInfo = new FuncAccessor(columnName, ValueConverter, mapColumnInfo.ObjectMemberInfo);
-                                Config.MapColumnInfosByIndexerNameValueConverter.Add(mapColumnInfo);
+                                mapColumnInfo.Source = new FuncAccessor(columnName, ValueConverter, mapColumnInfo.Source);
+                                Config.ValueConverterMappings.Add(mapColumnInfo);
                             }
 
                             if (byNames.Count > 0)
@@ -397,7 +397,7 @@ namespace Z.BulkOperations
                                 Config.ByNameMappings.Add(mapColumnInfo);
                             }
 
-                            Config.MapColumnInfosColumn.Add(mapColumnInfo);
+                            Config.AllMappings.Add(mapColumnInfo);
 
                             // The mapping always joins the column list, but it is kept out of the
                             // value list when the column's default value reads "Timestamp" and the
@@ -408,7 +408,7 @@ namespace Z.BulkOperations
                                     Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
                                     && Provider2 != ProviderType.SqlServer))
                             {
-                                Config.MapColumnInfosValue.Add(mapColumnInfo);
+                                Config.InputMappings.Add(mapColumnInfo);
                             }
                         }
                     }
@@ -432,7 +432,7 @@ namespace Z.BulkOperations
 
             try
             {
-                object bulkObj = Config.Object;
+                object bulkObj = Config.DataSource;
                 // -1 marks a source kind with no positional shape, such as an object list. First()
                 // throws on an empty row set, and the catch below wraps that exception.
                 int entityColumnsCount = bulkObj is DataTableSource
@@ -448,14 +448,14 @@ namespace Z.BulkOperations
                 if (entityColumnsCount != -1)
                 {
                     var index = 0;
-                    for (var j = 0; j < Config.DatabaseInformation.Columns.Count; j++)
+                    for (var j = 0; j < Config.Table.Columns.Count; j++)
                     {
                         // Stop once every source position has a column. Extra destination columns
                         // stay unmapped, and extra source columns are never read.
                         if (index == entityColumnsCount)
                             break;
 
-                        ColumnInfo columnInfo = Config.DatabaseInformation.Columns[j];
+                        ColumnInfo columnInfo = Config.Table.Columns[j];
                         // On insert, nullable destination columns are skipped, and index only
                         // advances when a column is mapped. Source positions therefore pair with
                         // the non-nullable columns in order. For example, with destination A (not
@@ -466,16 +466,16 @@ namespace Z.BulkOperations
                         {
                             var mapColumnInfo = new ColumnMapping2
                                                     {
-                                                        ObjectMemberInfo = Config.Object.GetIndexAccessor(index),
-                                                        ColumnInfo = columnInfo,
+                                                        Source = Config.DataSource.GetIndexAccessor(index),
+                                                        Column = columnInfo,
                                                         ColumnName = columnInfo.Name,
-                                                        ColumnTypeString = columnInfo.TypeName,
-                                                        ColumnType = columnInfo.TypeName,
-                                                        ColumnUdtName = columnInfo.UdtName,
+                                                        DestinationName = columnInfo.TypeName,
+                                                        StagingName = columnInfo.TypeName,
+                                                        UdtName = columnInfo.UdtName,
                                                     };
 
-                            Config.MapColumnInfosColumn.Add(mapColumnInfo);
-                            Config.MapColumnInfosValue.Add(mapColumnInfo);
+                            Config.AllMappings.Add(mapColumnInfo);
+                            Config.InputMappings.Add(mapColumnInfo);
                             index++;
                         }
                     }
@@ -603,11 +603,11 @@ namespace Z.BulkOperations
             {
                 // Only the first mapping whose attribute name equals the key is flagged. Keys with
                 // no mapping are ignored without an error.
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsKey = true;
+                    map.IsIgnoredOnInsert = true;
                 }
             }
         }
@@ -617,11 +617,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ReadOnlyExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsReadOnly = true;
+                    map.IsIgnoredOnUpdate = true;
                 }
             }
         }
@@ -631,11 +631,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(NullableExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsNullable = true;
+                    map.IsIgnoredOnSynchronizeInsert = true;
                 }
             }
         }
@@ -645,11 +645,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(IdentityExpression2);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsIdentity = true;
+                    map.IsIgnoredOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -659,11 +659,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ReferenceExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsSequence = true;
+                    map.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
@@ -673,11 +673,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(CompareExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsTimestamp = true;
+                    map.CoalesceOnMergeUpdate = true;
                 }
             }
         }
@@ -687,13 +687,13 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(IgnoreExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
                     // The mapping stays in the column and value lists; it is only recorded in
                     // IgnoreMappings.
-                    Config.IgnoreMappings.Add(map);
+                    Config.MergeChangedColumns.Add(map);
                 }
             }
         }
@@ -703,13 +703,13 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(GroupExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
                     // The mapping stays in the column and value lists; it is only recorded in
                     // ReferenceMappings.
-                    Config.ReferenceMappings.Add(map);
+                    Config.MergeMatchColumns.Add(map);
                 }
             }
         }
@@ -719,11 +719,11 @@ namespace Z.BulkOperations
             IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ForeignKeyExpression);
             foreach (ValueAccessor property in properties)
             {
-                ColumnMapping2 map = Config.MapColumnInfosColumn.FirstOrDefault(m => m.ObjectMemberInfo.ObjectPropertyAttributeName() == property.Key);
+                ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
 
                 if (map != null)
                 {
-                    map.IsForeignKey = true;
+                    map.IsIgnoredOnMergeInsert = true;
                 }
             }
         }

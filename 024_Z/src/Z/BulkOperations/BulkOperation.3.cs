@@ -26,11 +26,11 @@ namespace Z.BulkOperations
                 MemberMatcher matcher = new MemberMatcher();
                 matcher.Accessor = accessor;
 
-                ColumnMapping2 columnMapping = Config.ColumnMappingsAll.FirstOrDefault(matcher.Matches);
+                ColumnMapping2 columnMapping = Config.AllMappings.FirstOrDefault(matcher.Matches);
 
                 if (columnMapping != null)
                 {
-                    columnMapping.IsMatched = true;
+                    columnMapping.IsIgnoredOnMergeUpdate = true;
                 }
             }
         }
@@ -39,7 +39,7 @@ namespace Z.BulkOperations
         /// Builds one mapping per accessor of ColumnsExpression, first as an Input mapping and then
         /// again as an Output mapping, so each listed member appears in ColumnMappingsAll twice,
         /// once for each direction. An unresolved member that is a class property (not string) is
-        /// expanded into one mapping per child property without a mapping attribute, when doc is
+        /// expanded into one mapping per child property without a mapping attribute, when IsFromDbContext is
         /// set; otherwise the error is rethrown wrapped.
         /// </summary>
         private void ResolveColumnExpressions()
@@ -55,46 +55,46 @@ namespace Z.BulkOperations
                         MemberInfo memberInfoLast = info.Members.Last();
 
                         // Name precedence for every accessor: an explicit entry in
-                        // ColumnMappingFromExpression wins. Next comes the member's name
+                        // columnNameMap wins. Next comes the member's name
                         // attribute, but only if it resolves to a column. Otherwise the accessor
                         // text itself is used, e.g. "Address.City", which ResolveColumn may also
                         // match as "Address_City".
                         string sourceName = null;
-                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                        if (columnNameMap != null && columnNameMap.ContainsKey(key))
                         {
-                            sourceName = ColumnMappingFromExpression[key];
+                            sourceName = columnNameMap[key];
                         }
                         else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                                 !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                                 !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                         {
                             sourceName = key;
                         }
 
                         try
                         {
-                            ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                            ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             ColumnMapping2 columnMapping = new ColumnMapping2
                             {
-                                Source = Config.ColumnExpressionFactory.Create(info),
+                                Source = Config.DataSource.CreateAccessor(info),
                                 Column = column,
                                 MappingDirection = ColumnMappingDirectionType.Input
                             };
 
                             columnMapping.ColumnName = columnMapping.Column.Name;
-                            columnMapping.TypeName = columnMapping.Column.TypeName;
-                            columnMapping.DestinationName = columnMapping.TypeName;
+                            columnMapping.DestinationName = columnMapping.Column.TypeName;
+                            columnMapping.StagingName = columnMapping.DestinationName;
                             columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                            Config.ColumnMappingsAll.Add(columnMapping);
-                            Config.ColumnMappingsAllInput.Add(columnMapping);
+                            Config.AllMappings.Add(columnMapping);
+                            Config.InputMappings.Add(columnMapping);
                         }
                         catch (Exception)
                         {
                             // The fallback applies only when the last member is a property whose
                             // type is a class other than string. For any other member the
                             // resolution error propagates.
-                            if (doc && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
+                            if (IsFromDbContext && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
                                 ((PropertyInfo)info.Members.Last()).PropertyType.IsClassCore() && ((PropertyInfo)info.Members.Last()).PropertyType != typeof(string))
                             {
                                 foreach (var propertyInfo in ((PropertyInfo)info.Members.Last()).PropertyType.GetProperties())
@@ -105,15 +105,15 @@ namespace Z.BulkOperations
                                         // The child key is built by appending the property name to
                                         // the parent accessor text, e.g. "Address" plus "Zip"
                                         // gives "Address.Zip". The same string is used as the
-                                        // lookup key in ColumnMappingFromExpression and as the
+                                        // lookup key in columnNameMap and as the
                                         // source passed to the expression factory.
                                         var keyChild = info.ToString() + "." + propertyInfo.Name;
 
-                                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(keyChild))
+                                        if (columnNameMap != null && columnNameMap.ContainsKey(keyChild))
                                         {
-                                            sourceNameChild = ColumnMappingFromExpression[keyChild];
+                                            sourceNameChild = columnNameMap[keyChild];
                                         }
-                                        else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                        else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                         {
                                             // A child property with no matching column is skipped
                                             // silently rather than failing the whole expansion, so
@@ -121,22 +121,22 @@ namespace Z.BulkOperations
                                             // mapped.
                                             sourceNameChild = info.ToString() + "." + propertyInfo.Name;
 
-                                            if (!TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                            if (!TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                                 continue;
                                         }
                                         var columnMappingChild = new ColumnMapping2
                                         {
-                                            Source = Config.ColumnExpressionFactory.Create(keyChild),
-                                            Column = ResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false),
+                                            Source = Config.DataSource.CreateAccessor(keyChild),
+                                            Column = ResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false),
                                             MappingDirection = ColumnMappingDirectionType.Input
                                         };
                                         columnMappingChild.ColumnName = columnMappingChild.Column.Name;
-                                        columnMappingChild.TypeName = columnMappingChild.Column.TypeName;
-                                        columnMappingChild.DestinationName = columnMappingChild.TypeName;
+                                        columnMappingChild.DestinationName = columnMappingChild.Column.TypeName;
+                                        columnMappingChild.StagingName = columnMappingChild.DestinationName;
                                         columnMappingChild.UdtName = columnMappingChild.Column.UdtName;
 
-                                        Config.ColumnMappingsAll.Add(columnMappingChild);
-                                        Config.ColumnMappingsAllInput.Add(columnMappingChild);
+                                        Config.AllMappings.Add(columnMappingChild);
+                                        Config.InputMappings.Add(columnMappingChild);
                                     }
                                 }
                             }
@@ -171,38 +171,38 @@ namespace Z.BulkOperations
                         MemberInfo memberInfoLast = info.Members.Last();
 
                         string sourceName = null;
-                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                        if (columnNameMap != null && columnNameMap.ContainsKey(key))
                         {
-                            sourceName = ColumnMappingFromExpression[key];
+                            sourceName = columnNameMap[key];
                         }
                         else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                                 !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                                 !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                         {
                             sourceName = key;
                         }
 
                         try
                         {
-                            ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                            ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             ColumnMapping2 columnMapping = new ColumnMapping2
                             {
-                                Source = Config.ColumnExpressionFactory.Create(info),
+                                Source = Config.DataSource.CreateAccessor(info),
                                 Column = column,
                                 MappingDirection = ColumnMappingDirectionType.Output
                             };
 
                             columnMapping.ColumnName = columnMapping.Column.Name;
-                            columnMapping.TypeName = columnMapping.Column.TypeName;
-                            columnMapping.DestinationName = columnMapping.TypeName;
+                            columnMapping.DestinationName = columnMapping.Column.TypeName;
+                            columnMapping.StagingName = columnMapping.DestinationName;
                             columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                            Config.ColumnMappingsAll.Add(columnMapping);
-                            Config.ColumnMappingsAllOutput.Add(columnMapping);
+                            Config.AllMappings.Add(columnMapping);
+                            Config.OutputColumns.Add(columnMapping);
                         }
                         catch (Exception)
                         {
-                            if (doc && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
+                            if (IsFromDbContext && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
                                 ((PropertyInfo)info.Members.Last()).PropertyType.IsClassCore() && ((PropertyInfo)info.Members.Last()).PropertyType != typeof(string))
                             {
                                 foreach (var propertyInfo in ((PropertyInfo)info.Members.Last()).PropertyType.GetProperties())
@@ -212,30 +212,30 @@ namespace Z.BulkOperations
                                         var sourceNameChild = "";
                                         var keyChild = info.ToString() + "." + propertyInfo.Name;
 
-                                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(keyChild))
+                                        if (columnNameMap != null && columnNameMap.ContainsKey(keyChild))
                                         {
-                                            sourceNameChild = ColumnMappingFromExpression[keyChild];
+                                            sourceNameChild = columnNameMap[keyChild];
                                         }
-                                        else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                        else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                         {
                                             sourceNameChild = info.ToString() + "." + propertyInfo.Name;
 
-                                            if (!TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                            if (!TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                                 continue;
                                         }
                                         var columnMappingChild = new ColumnMapping2
                                         {
-                                            Source = Config.ColumnExpressionFactory.Create(keyChild),
-                                            Column = ResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false),
+                                            Source = Config.DataSource.CreateAccessor(keyChild),
+                                            Column = ResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false),
                                             MappingDirection = ColumnMappingDirectionType.Output
                                         };
                                         columnMappingChild.ColumnName = columnMappingChild.Column.Name;
-                                        columnMappingChild.TypeName = columnMappingChild.Column.TypeName;
-                                        columnMappingChild.DestinationName = columnMappingChild.TypeName;
+                                        columnMappingChild.DestinationName = columnMappingChild.Column.TypeName;
+                                        columnMappingChild.StagingName = columnMappingChild.DestinationName;
                                         columnMappingChild.UdtName = columnMappingChild.Column.UdtName;
 
-                                        Config.ColumnMappingsAll.Add(columnMappingChild);
-                                        Config.ColumnMappingsAllOutput.Add(columnMappingChild);
+                                        Config.AllMappings.Add(columnMappingChild);
+                                        Config.OutputColumns.Add(columnMappingChild);
                                     }
                                 }
                             }
@@ -272,38 +272,38 @@ namespace Z.BulkOperations
                         MemberInfo memberInfoLast = info.Members.Last();
 
                         string sourceName = null;
-                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                        if (columnNameMap != null && columnNameMap.ContainsKey(key))
                         {
-                            sourceName = ColumnMappingFromExpression[key];
+                            sourceName = columnNameMap[key];
                         }
                         else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                                 !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                                 !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                         {
                             sourceName = key;
                         }
 
                         try
                         {
-                            ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                            ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             ColumnMapping2 columnMapping = new ColumnMapping2
                             {
-                                Source = Config.ColumnExpressionFactory.Create(info),
+                                Source = Config.DataSource.CreateAccessor(info),
                                 Column = column,
                                 MappingDirection = ColumnMappingDirectionType.Input
                             };
 
                             columnMapping.ColumnName = columnMapping.Column.Name;
-                            columnMapping.TypeName = columnMapping.Column.TypeName;
-                            columnMapping.DestinationName = columnMapping.TypeName;
+                            columnMapping.DestinationName = columnMapping.Column.TypeName;
+                            columnMapping.StagingName = columnMapping.DestinationName;
                             columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                            Config.ColumnMappingsAll.Add(columnMapping);
-                            Config.ColumnMappingsAllInput.Add(columnMapping);
+                            Config.AllMappings.Add(columnMapping);
+                            Config.InputMappings.Add(columnMapping);
                         }
                         catch (Exception)
                         {
-                                if (doc &&
+                                if (IsFromDbContext &&
                                     info.Members != null &&
                                     info.Members.Length != 0 &&
                                     info.Members.Last() is PropertyInfo &&
@@ -317,30 +317,30 @@ namespace Z.BulkOperations
                                             var sourceNameChild = "";
                                             var keyChild = info.ToString() + "." + propertyInfo.Name;
 
-                                            if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(keyChild))
+                                            if (columnNameMap != null && columnNameMap.ContainsKey(keyChild))
                                             {
-                                                sourceNameChild = ColumnMappingFromExpression[keyChild];
+                                                sourceNameChild = columnNameMap[keyChild];
                                             }
-                                            else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                            else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                             {
                                                 sourceNameChild = info.ToString() + "." + propertyInfo.Name;
 
-                                                if (!TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                                if (!TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                                     continue;
                                             }
                                             var columnMappingChild = new ColumnMapping2
                                             {
-                                                Source = Config.ColumnExpressionFactory.Create(keyChild),
-                                                Column = ResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false),
+                                                Source = Config.DataSource.CreateAccessor(keyChild),
+                                                Column = ResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false),
                                                 MappingDirection = ColumnMappingDirectionType.Input
                                             };
                                             columnMappingChild.ColumnName = columnMappingChild.Column.Name;
-                                            columnMappingChild.TypeName = columnMappingChild.Column.TypeName;
-                                            columnMappingChild.DestinationName = columnMappingChild.TypeName;
+                                            columnMappingChild.DestinationName = columnMappingChild.Column.TypeName;
+                                            columnMappingChild.StagingName = columnMappingChild.DestinationName;
                                             columnMappingChild.UdtName = columnMappingChild.Column.UdtName;
 
-                                            Config.ColumnMappingsAll.Add(columnMappingChild);
-                                            Config.ColumnMappingsAllInput.Add(columnMappingChild);
+                                            Config.AllMappings.Add(columnMappingChild);
+                                            Config.InputMappings.Add(columnMappingChild);
                                         }
                                     }
                                 }
@@ -377,38 +377,38 @@ namespace Z.BulkOperations
                         MemberInfo memberInfoLast = info.Members.Last();
 
                         string sourceName = null;
-                        if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                        if (columnNameMap != null && columnNameMap.ContainsKey(key))
                         {
-                            sourceName = ColumnMappingFromExpression[key];
+                            sourceName = columnNameMap[key];
                         }
                         else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                                 !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                                 !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                         {
                             sourceName = key;
                         }
 
                         try
                         {
-                            ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                            ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                             ColumnMapping2 columnMapping = new ColumnMapping2
                             {
-                                Source = Config.ColumnExpressionFactory.Create(info),
+                                Source = Config.DataSource.CreateAccessor(info),
                                 Column = column,
                                 MappingDirection = ColumnMappingDirectionType.Output
                             };
 
                             columnMapping.ColumnName = columnMapping.Column.Name;
-                            columnMapping.TypeName = columnMapping.Column.TypeName;
-                            columnMapping.DestinationName = columnMapping.TypeName;
+                            columnMapping.DestinationName = columnMapping.Column.TypeName;
+                            columnMapping.StagingName = columnMapping.DestinationName;
                             columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                            Config.ColumnMappingsAll.Add(columnMapping);
-                            Config.ColumnMappingsAllOutput.Add(columnMapping);
+                            Config.AllMappings.Add(columnMapping);
+                            Config.OutputColumns.Add(columnMapping);
                         }
                         catch (Exception)
                         {
-                                if (doc && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
+                                if (IsFromDbContext && info.Members != null && info.Members.Length != 0 && info.Members.Last() is PropertyInfo &&
                                     ((PropertyInfo)info.Members.Last()).PropertyType.IsClassCore() && ((PropertyInfo)info.Members.Last()).PropertyType != typeof(string))
                                 {
                                     foreach (var propertyInfo in ((PropertyInfo)info.Members.Last()).PropertyType.GetProperties())
@@ -418,30 +418,30 @@ namespace Z.BulkOperations
                                             var sourceNameChild = "";
                                             var keyChild = info.ToString() + "." + propertyInfo.Name;
 
-                                            if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(keyChild))
+                                            if (columnNameMap != null && columnNameMap.ContainsKey(keyChild))
                                             {
-                                                sourceNameChild = ColumnMappingFromExpression[keyChild];
+                                                sourceNameChild = columnNameMap[keyChild];
                                             }
-                                            else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                            else if (!TryGetNameAttribute(memberInfoLast, out sourceNameChild) || !TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                             {
                                                 sourceNameChild = info.ToString() + "." + propertyInfo.Name;
 
-                                                if (!TryResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false))
+                                                if (!TryResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                                                     continue;
                                             }
                                             var columnMappingChild = new ColumnMapping2
                                             {
-                                                Source = Config.ColumnExpressionFactory.Create(keyChild),
-                                                Column = ResolveColumn(sourceNameChild, Config.IsCaseSensitive, AllowFallback, false),
+                                                Source = Config.DataSource.CreateAccessor(keyChild),
+                                                Column = ResolveColumn(sourceNameChild, !Config.IsDestinationCaseInsensitive, AllowFallback, false),
                                                 MappingDirection = ColumnMappingDirectionType.Output
                                             };
                                             columnMappingChild.ColumnName = columnMappingChild.Column.Name;
-                                            columnMappingChild.TypeName = columnMappingChild.Column.TypeName;
-                                            columnMappingChild.DestinationName = columnMappingChild.TypeName;
+                                            columnMappingChild.DestinationName = columnMappingChild.Column.TypeName;
+                                            columnMappingChild.StagingName = columnMappingChild.DestinationName;
                                             columnMappingChild.UdtName = columnMappingChild.Column.UdtName;
 
-                                            Config.ColumnMappingsAll.Add(columnMappingChild);
-                                            Config.ColumnMappingsAllOutput.Add(columnMappingChild);
+                                            Config.AllMappings.Add(columnMappingChild);
+                                            Config.OutputColumns.Add(columnMappingChild);
                                         }
                                     }
                                 }
@@ -477,22 +477,22 @@ namespace Z.BulkOperations
                     MemberInfo memberInfoLast = info.Members.Last();
 
                     string sourceName = null;
-                    if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                    if (columnNameMap != null && columnNameMap.ContainsKey(key))
                     {
-                        sourceName = ColumnMappingFromExpression[key];
+                        sourceName = columnNameMap[key];
                     }
                     else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                             !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                             !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                     {
                         sourceName = key;
                     }
 
-                    ColumnDbType source = Config.ColumnExpressionFactory.Create(info);
-                    ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                    ColumnDbType source = Config.DataSource.CreateAccessor(info);
+                    ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                     bool isAlreadyPresent = false;
 
-                    foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsAllInput)
+                    foreach (ColumnMapping2 columnMapping in Config.InputMappings)
                     {
                         // Both conditions are needed: the reference check ties the mapping to the
                         // resolved column, and the source text check keeps two members that map to
@@ -507,7 +507,7 @@ namespace Z.BulkOperations
                             if (columnMapping.IsPrimaryKey) break;
 
                             columnMapping.IsPrimaryKey = true;
-                            Config.ColumnMappingsPrimaryKey.Add(columnMapping);
+                            Config.PrimaryKeys.Add(columnMapping);
                             break;
                         }
                     }
@@ -527,13 +527,13 @@ namespace Z.BulkOperations
                         };
 
                         columnMapping.ColumnName = columnMapping.Column.Name;
-                        columnMapping.TypeName = columnMapping.Column.TypeName;
-                        columnMapping.DestinationName = columnMapping.TypeName;
+                        columnMapping.DestinationName = columnMapping.Column.TypeName;
+                        columnMapping.StagingName = columnMapping.DestinationName;
                         columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                        Config.ColumnMappingsAll.Add(columnMapping);
-                        Config.ColumnMappingsAllInput.Add(columnMapping);
-                        Config.ColumnMappingsPrimaryKey.Add(columnMapping);
+                        Config.AllMappings.Add(columnMapping);
+                        Config.InputMappings.Add(columnMapping);
+                        Config.PrimaryKeys.Add(columnMapping);
                     }
                 }
             }
@@ -561,22 +561,22 @@ namespace Z.BulkOperations
                     MemberInfo memberInfoLast = info.Members.Last();
 
                     string sourceName = null;
-                    if (ColumnMappingFromExpression != null && ColumnMappingFromExpression.ContainsKey(key))
+                    if (columnNameMap != null && columnNameMap.ContainsKey(key))
                     {
-                        sourceName = ColumnMappingFromExpression[key];
+                        sourceName = columnNameMap[key];
                     }
                     else if (!TryGetNameAttribute(memberInfoLast, out sourceName) ||
-                             !TryResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false))
+                             !TryResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false))
                     {
                         sourceName = key;
                     }
 
-                    ColumnDbType source = Config.ColumnExpressionFactory.Create(info);
-                    ColumnInfo column = ResolveColumn(sourceName, Config.IsCaseSensitive, AllowFallback, false);
+                    ColumnDbType source = Config.DataSource.CreateAccessor(info);
+                    ColumnInfo column = ResolveColumn(sourceName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                     bool isAlreadyPresent = false;
 
-                    foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsAllInput)
+                    foreach (ColumnMapping2 columnMapping in Config.InputMappings)
                     {
                         if (ReferenceEquals(columnMapping.Column, column) && columnMapping.Source.ToString() == source.ToString())
                         {
@@ -602,12 +602,12 @@ namespace Z.BulkOperations
                         };
 
                         columnMapping.ColumnName = columnMapping.Column.Name;
-                        columnMapping.TypeName = columnMapping.Column.TypeName;
-                        columnMapping.DestinationName = columnMapping.TypeName;
+                        columnMapping.DestinationName = columnMapping.Column.TypeName;
+                        columnMapping.StagingName = columnMapping.DestinationName;
                         columnMapping.UdtName = columnMapping.Column.UdtName;
 
-                        Config.ColumnMappingsAll.Add(columnMapping);
-                        Config.ColumnMappingsAllInput.Add(columnMapping);
+                        Config.AllMappings.Add(columnMapping);
+                        Config.InputMappings.Add(columnMapping);
                         Config.ColumnMappingsSynchronizeDeleteKeys.Add(columnMapping);
                     }
                 }
@@ -649,7 +649,7 @@ namespace Z.BulkOperations
         /// </summary>
         private bool HasNoColumnMappings()
         {
-            return Config.ColumnMappings.Count == 0;
+            return Config.AllMappings.Count == 0;
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace Z.BulkOperations
                         resolvedColumns.Add(column.Name, column);
                     }
 
-                    foreach (var columnMapping in Config.ColumnMappingsToBind)
+                    foreach (var columnMapping in Config.AllMappings)
                     {
                         var key = columnMapping.ColumnName;
 
@@ -732,7 +732,7 @@ namespace Z.BulkOperations
                         }
                     }
 
-                    foreach (ColumnMapping2 columnMapping in Config.ColumnMappings)
+                    foreach (ColumnMapping2 columnMapping in Config.AllMappings)
                     {
                         var key = columnMapping.ColumnName.ToLower_InvariantCulture_Core();
 
@@ -800,33 +800,33 @@ namespace Z.BulkOperations
 
             if (isCaseSensitive)
             {
-                if (Config.Table.ColumnsKeyCaseSensitive.ContainsKey(key))
-                    return Config.Table.ColumnsKeyCaseSensitive[key];
+                if (Config.Table.ColumnsByName.ContainsKey(key))
+                    return Config.Table.ColumnsByName[key];
 
-                if (Config.Table.ColumnsKeyCaseSensitive.ContainsKey(keyUnderscore))
-                    return Config.Table.ColumnsKeyCaseSensitive[keyUnderscore];
+                if (Config.Table.ColumnsByName.ContainsKey(keyUnderscore))
+                    return Config.Table.ColumnsByName[keyUnderscore];
 
                 // With isPartial set, a case-sensitive miss falls through to ColumnsByKey. A key
                 // listed in ColumnsDuplicateKeys raises the missing-column error rather than
                 // picking one of several candidates.
                 if (isPartial)
                 {
-                    if (Config.Table.ColumnsDuplicateKeys.Contains(keyUnderscore))
+                    if (Config.Table.ColumnNameSet.Contains(keyUnderscore))
                     {
                         throw new Exception(BuildMissingColumnMessage(key));
                     }
 
-                    if (Config.Table.ColumnsDuplicateKeys.Contains(keyUnderscore))
+                    if (Config.Table.ColumnNameSet.Contains(keyUnderscore))
                     {
                         throw new Exception(BuildMissingColumnMessage(key));
                     }
 
-                    if (!Config.Table.ColumnsByKey.ContainsKey(key))
+                    if (!Config.Table.ColumnsByNameIgnoreCase.ContainsKey(key))
                     {
                         throw new Exception(BuildMissingColumnMessage(key));
                     }
 
-                    return Config.Table.ColumnsByKey[key];
+                    return Config.Table.ColumnsByNameIgnoreCase[key];
                 }
 
                 // A case-sensitive miss without isPartial always throws, even when
@@ -836,7 +836,7 @@ namespace Z.BulkOperations
 
             // returnNullIfMissing only affects a key absent from ColumnsByKey; a key that exists
             // but is listed as a duplicate still throws.
-            if (!Config.Table.ColumnsByKey.ContainsKey(key))
+            if (!Config.Table.ColumnsByNameIgnoreCase.ContainsKey(key))
             {
                 if (returnNullIfMissing)
                     return null;
@@ -844,17 +844,17 @@ namespace Z.BulkOperations
                 throw new Exception(BuildMissingColumnMessage(key));
             }
 
-            if (Config.Table.ColumnsDuplicateKeys.Contains(keyUnderscore))
+            if (Config.Table.ColumnNameSet.Contains(keyUnderscore))
             {
                 throw new Exception(BuildMissingColumnMessage(key));
             }
 
-            if (Config.Table.ColumnsDuplicateKeys.Contains(keyUnderscore))
+            if (Config.Table.ColumnNameSet.Contains(keyUnderscore))
             {
                 throw new Exception(BuildMissingColumnMessage(key));
             }
 
-            return Config.Table.ColumnsByKey[key];
+            return Config.Table.ColumnsByNameIgnoreCase[key];
         }
 
         /// <summary>
@@ -869,8 +869,8 @@ namespace Z.BulkOperations
             if (ElementType != null)
                 text += "\nOn entity : " + ElementType.Name;
 
-            if (!string.IsNullOrEmpty(Config.TableName))
-                text += "\nOn Table : " + Config.TableName;
+            if (!string.IsNullOrEmpty(Config.DestinationTableName))
+                text += "\nOn Table : " + Config.DestinationTableName;
 
             return text;
         }
@@ -884,10 +884,10 @@ namespace Z.BulkOperations
         {
             try
             {
-                foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsExplicit)
+                foreach (ColumnMapping2 columnMapping in Config.AllMappings)
                 {
-                    columnMapping.DestinationName = !string.IsNullOrEmpty(columnMapping.Expression.NewName)
-                        ? columnMapping.Expression.NewName
+                    columnMapping.StagingName = !string.IsNullOrEmpty(columnMapping.Mapping.DestinationAlias)
+                        ? columnMapping.Mapping.DestinationAlias
                         : columnMapping.Column.Name;
 
                     columnMapping.UdtName = columnMapping.Column.UdtName;
@@ -912,9 +912,9 @@ namespace Z.BulkOperations
             {
                 foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsByExpression)
                 {
-                    LambdaExpression expression = columnMapping.Expression.SourceExpression == columnMapping.Expression.DestinationExpression
-                        ? columnMapping.Expression.SourceExpression
-                        : columnMapping.Expression.DestinationExpression;
+                    LambdaExpression expression = columnMapping.Mapping.SourceExpression == columnMapping.Mapping.DestinationExpression
+                        ? columnMapping.Mapping.SourceExpression
+                        : columnMapping.Mapping.DestinationExpression;
 
                     Type type = expression.Type;
 
@@ -950,12 +950,12 @@ namespace Z.BulkOperations
                                     {
                                         columnMapping.Column = ResolveColumn(name, columnMapping.IsCaseSensitive, AllowFallback, false);
                                         columnMapping.ColumnName = columnMapping.Column.Name;
-                                        columnMapping.TypeName = columnMapping.Column.TypeName;
+                                        columnMapping.DestinationName = columnMapping.Column.TypeName;
                                         // Unlike ApplyMappingNames, the fallback destination here
                                         // is the column's TypeName rather than its Name.
-                                        columnMapping.DestinationName = !string.IsNullOrEmpty(columnMapping.Expression.NewName)
-                                            ? columnMapping.Expression.NewName
-                                            : columnMapping.TypeName;
+                                        columnMapping.StagingName = !string.IsNullOrEmpty(columnMapping.Mapping.DestinationAlias)
+                                            ? columnMapping.Mapping.DestinationAlias
+                                            : columnMapping.DestinationName;
                                         columnMapping.UdtName = columnMapping.Column.UdtName;
                                         continue;
                                     }
@@ -967,16 +967,16 @@ namespace Z.BulkOperations
                         }
                     }
 
-                    string sourceName = columnMapping.Expression.SourceExpression == columnMapping.Expression.DestinationExpression
+                    string sourceName = columnMapping.Mapping.SourceExpression == columnMapping.Mapping.DestinationExpression
                         ? columnMapping.Source.ToString()
-                        : ExpressionHelper2.GetAccessor(columnMapping.Expression.DestinationExpression).ToString();
+                        : ExpressionHelper2.GetAccessor(columnMapping.Mapping.DestinationExpression).ToString();
 
                     columnMapping.Column = ResolveColumn(sourceName, columnMapping.IsCaseSensitive, AllowFallback, false);
                     columnMapping.ColumnName = columnMapping.Column.Name;
-                    columnMapping.TypeName = columnMapping.Column.TypeName;
-                    columnMapping.DestinationName = !string.IsNullOrEmpty(columnMapping.Expression.NewName)
-                        ? columnMapping.Expression.NewName
-                        : columnMapping.TypeName;
+                    columnMapping.DestinationName = columnMapping.Column.TypeName;
+                    columnMapping.StagingName = !string.IsNullOrEmpty(columnMapping.Mapping.DestinationAlias)
+                        ? columnMapping.Mapping.DestinationAlias
+                        : columnMapping.DestinationName;
                     columnMapping.UdtName = columnMapping.Column.UdtName;
                 }
             }
@@ -1003,7 +1003,7 @@ namespace Z.BulkOperations
                     // IsOptional is passed as returnNullIfMissing, which only yields null on the
                     // non case-sensitive path. With case sensitivity, a missing optional column
                     // still throws.
-                    columnMapping.Column = ResolveColumn(columnMapping.Expression.DestinationName, columnMapping.IsCaseSensitive, AllowFallback, columnMapping.IsOptional);
+                    columnMapping.Column = ResolveColumn(columnMapping.Mapping.DestinationName, columnMapping.IsCaseSensitive, AllowFallback, columnMapping.IsOptional);
 
                     if (columnMapping.Column == null && columnMapping.IsOptional)
                     {
@@ -1012,17 +1012,17 @@ namespace Z.BulkOperations
                     }
 
                     columnMapping.ColumnName = columnMapping.Column.Name;
-                    columnMapping.TypeName = columnMapping.Column.TypeName;
-                    columnMapping.DestinationName = !string.IsNullOrEmpty(columnMapping.Expression.NewName)
-                        ? columnMapping.Expression.NewName
-                        : columnMapping.TypeName;
+                    columnMapping.DestinationName = columnMapping.Column.TypeName;
+                    columnMapping.StagingName = !string.IsNullOrEmpty(columnMapping.Mapping.DestinationAlias)
+                        ? columnMapping.Mapping.DestinationAlias
+                        : columnMapping.DestinationName;
                 }
 
                 // Handled after the loop so that the collection being enumerated is not touched
                 // while it is iterated.
                 if (missingColumnMappings.Count > 0)
                 {
-                    missingColumnMappings.ForEach(dxm);
+                    missingColumnMappings.ForEach(RemoveFromTracker);
                 }
             }
             catch (Exception e)
@@ -1043,12 +1043,12 @@ namespace Z.BulkOperations
             {
                 foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsByOrdinal)
                 {
-                    columnMapping.Column = Config.Table.Columns[columnMapping.Expression.DestinationOrdinal];
+                    columnMapping.Column = Config.Table.Columns[columnMapping.Mapping.DestinationOrdinal];
                     columnMapping.ColumnName = columnMapping.Column.Name;
-                    columnMapping.TypeName = columnMapping.Column.TypeName;
-                    columnMapping.DestinationName = !string.IsNullOrEmpty(columnMapping.Expression.NewName)
-                        ? columnMapping.Expression.NewName
-                        : columnMapping.TypeName;
+                    columnMapping.DestinationName = columnMapping.Column.TypeName;
+                    columnMapping.StagingName = !string.IsNullOrEmpty(columnMapping.Mapping.DestinationAlias)
+                        ? columnMapping.Mapping.DestinationAlias
+                        : columnMapping.DestinationName;
                     columnMapping.UdtName = columnMapping.Column.UdtName;
                 }
             }

@@ -17,13 +17,13 @@ namespace Z.BulkOperations {
             try {
                 var names = new HashSet<string>();
 
-                foreach (var item in Config.gnk) {
-                    var direction = item.gli;
+                foreach (var item in Config.AllMappings) {
+                    var direction = item.MappingDirection;
 
-                    if (direction == ColumnMappingDirectionType.Output && names.Contains(item.glh))
-                        throw new Exception($"The following destination column is mapped more than once: '{item.glh}'.");
+                    if (direction == ColumnMappingDirectionType.Output && names.Contains(item.ColumnName))
+                        throw new Exception($"The following destination column is mapped more than once: '{item.ColumnName}'.");
 
-                    names.Add(item.glh);
+                    names.Add(item.ColumnName);
                 }
 
                 isValid = true;
@@ -38,10 +38,10 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <exception cref="System.Exception">An error has occured while resolving the destination column mapping.</exception>
         private void ValidateDestinationMappings() {
-            foreach (var item in Config.gnk) {
-                if (item.gli == ColumnMappingDirectionType.Formula) continue;
+            foreach (var item in Config.AllMappings) {
+                if (item.MappingDirection == ColumnMappingDirectionType.Formula) continue;
 
-                if (item.glf != null) continue;
+                if (item.Column != null) continue;
 
                 throw new Exception("An error occured while resolving the destination column mapping.");
             }
@@ -56,11 +56,11 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                var count = Config.gns.guy.Count;
+                var count = Config.Table.Columns.Count;
 
-                foreach (var item in Config.gmp) {
-                    if (item.glc.DestinationOrdinalValue < 0 || item.glc.DestinationOrdinalValue >= count)
-                        throw new Exception($"The destination ordinal: '{item.glc.DestinationOrdinalValue}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
+                foreach (var item in Config.ColumnMappingsByOrdinal) {
+                    if (item.Mapping.DestinationOrdinalValue < 0 || item.Mapping.DestinationOrdinalValue >= count)
+                        throw new Exception($"The destination ordinal: '{item.Mapping.DestinationOrdinalValue}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
                 }
 
                 isValid = true;
@@ -75,7 +75,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user mapped a source column using an expression; Otherwise False.</returns>
         private bool HasExpressionColumns() {
-            return Config.gnc.Count > 0;
+            return Config.SourceExpressionMappings.Count > 0;
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user mapped a source column using a column name; Otherwise False.</returns>
         private bool HasNameColumns() {
-            return Config.gnd.Count > 0;
+            return Config.SourceNameMappings.Count > 0;
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user mapped a source column using an ordinal; Otherwise False.</returns>
         private bool HasOrdinalColumns() {
-            return Config.gne.Count > 0;
+            return Config.SourceOrdinalMappings.Count > 0;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user mapped a source column using a constant value; Otherwise False.</returns>
         private bool HasConstantColumns() {
-            return Config.gnf.Count > 0;
+            return Config.SourceValueMappings.Count > 0;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user mapped a source column using a value factory; Otherwise False.</returns>
         private bool HasValueFactoryColumns() {
-            return Config.gng.Count > 0;
+            return Config.SourceFactoryMappings.Count > 0;
         }
 
         /// <summary>
@@ -115,11 +115,11 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the source data exposes its columns by name; Otherwise False.</returns>
         private bool IsTableOrReaderSource() {
-            if (Config.gmg is DataTableSource || Config.gmg is DataReaderSource)
+            if (Config.DataSource is DataTableSource || Config.DataSource is DataReaderSource)
                 return true;
 
-            if (Config.gmg is DataRowSource)
-                return !Config.gmg.IsStreaming;
+            if (Config.DataSource is DataRowSource)
+                return !Config.DataSource.IsStreaming;
 
             return false;
         }
@@ -131,7 +131,7 @@ namespace Z.BulkOperations {
         private List<string> GetSourceColumnNames2() {
             var names = new List<string>();
 
-            switch (Config.gmg) {
+            switch (Config.DataSource) {
                 case DataTableSource tableSource: {
                         var dataTable = tableSource.Table;
                         for (var i = 0; i < dataTable.Columns.Count; i++) names.Add(dataTable.Columns[i].ColumnName);
@@ -164,9 +164,9 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                foreach (var item in Config.gnc) {
-                    var expr = ExpressionHelper2.zq(item.glc.SourceLambda);
-                    item.glo = Config.gmg.CreateAccessor(expr);
+                foreach (var item in Config.SourceExpressionMappings) {
+                    var expr = ExpressionHelper2.GetAccessor(item.Mapping.SourceLambda);
+                    item.Source = Config.DataSource.CreateAccessor(expr);
                 }
 
                 isValid = true;
@@ -208,31 +208,31 @@ namespace Z.BulkOperations {
                 }
 
                 // Resolve the names.
-                foreach (var item in Config.gnd) {
-                    var column = item.glc.SourceNameValue;
+                foreach (var item in Config.SourceNameMappings) {
+                    var column = item.Mapping.SourceNameValue;
                     columnName = column;
 
-                    if (item.glc.SourceNameValue.StartsWith_InvariantCulture_Core("(?") ||
-                        item.glc.SourceNameValue.StartsWith_InvariantCulture_Core("(??")) {
-                        item.glo = new ValueAccessor(item.glc.SourceNameValue);
+                    if (item.Mapping.SourceNameValue.StartsWith_InvariantCulture_Core("(?") ||
+                        item.Mapping.SourceNameValue.StartsWith_InvariantCulture_Core("(??")) {
+                        item.Source = new ValueAccessor(item.Mapping.SourceNameValue);
                         continue;
                     }
 
                     if (validColumnNames.Count == 0) {
-                        if (item.glm)
-                            item.glo = Config.gmg.CreateAccessor(column);
+                        if (item.IsSourceCaseSensitive)
+                            item.Source = Config.DataSource.CreateAccessor(column);
                         else
-                            item.glo = Config.gmg.CreateAccessor("(?i:)" + column);
+                            item.Source = Config.DataSource.CreateAccessor("(?i:)" + column);
 
                         continue;
                     }
 
-                    if (item.glm) {
+                    if (item.IsSourceCaseSensitive) {
                         if (sensitiveSourceNames.ContainsKey(column)) {
                             if (insensitiveAmbigeousNames.Contains(column))
                                 throw new Exception("Duplicate Name");
 
-                            item.glo = Config.gmg.CreateAccessor(column);
+                            item.Source = Config.DataSource.CreateAccessor(column);
                         }
                         else
                             throw new Exception("Column not found");
@@ -242,7 +242,7 @@ namespace Z.BulkOperations {
                             if (ambiguousSourceNames.Contains(column))
                                 throw new Exception("Duplicate Name");
 
-                            item.glo = Config.gmg.CreateAccessor(sourceNames[column]);
+                            item.Source = Config.DataSource.CreateAccessor(sourceNames[column]);
                         }
                         else
                             throw new Exception("Column not found.");
@@ -272,8 +272,8 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                foreach (var item in Config.gne)
-                    item.glo = Config.gmg.GetIndexAccessor(item.glc.SourceOrdinal);
+                foreach (var item in Config.SourceOrdinalMappings)
+                    item.Source = Config.DataSource.GetIndexAccessor(item.Mapping.SourceOrdinal);
 
                 isValid = true;
             }
@@ -290,8 +290,8 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                foreach (var item in Config.gnf)
-                    item.glo = new ConstantAccessor(item.glc.SourceValueObject);
+                foreach (var item in Config.SourceValueMappings)
+                    item.Source = new ConstantAccessor(item.Mapping.SourceValueObject);
 
                 isValid = true;
             }
@@ -308,8 +308,8 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                foreach (var item in Config.gng)
-                    item.glo = new FuncAccessor(item.glc.SourceValueFactoryDelegate);
+                foreach (var item in Config.SourceFactoryMappings)
+                    item.Source = new FuncAccessor(item.Mapping.SourceValueFactoryDelegate);
 
                 isValid = true;
             }
@@ -323,14 +323,14 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <exception cref="System.Exception">An error occured while resolving the source name mapping of one of your columns.</exception>
         private void ValidateSourceNameMappings() {
-            foreach (var item in Config.gmr) {
-                if (item.glo != null) continue;
+            foreach (var item in Config.InputMappings) {
+                if (item.Source != null) continue;
 
-                if (item.glc.SourceValueObject != null) continue;
+                if (item.Mapping.SourceValueObject != null) continue;
 
-                if (item.glc.SourceValueFactoryDelegate != null) continue;
+                if (item.Mapping.SourceValueFactoryDelegate != null) continue;
 
-                if (item.glc.FormulaInsertValue != null)
+                if (item.Mapping.FormulaInsertValue != null)
                     continue;
 
                 throw new Exception("An error occured while resolving the source name mapping of one of your columns.");
@@ -346,15 +346,15 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                var count = Config.gmg is DataTableSource tableSource
+                var count = Config.DataSource is DataTableSource tableSource
                     ? tableSource.Table.Columns.Count
-                    : Config.gmg is DataReaderSource readerSource
+                    : Config.DataSource is DataReaderSource readerSource
                         ? readerSource.Reader.FieldCount
-                        : Config.gmg is DataRowSource dataRows ? dataRows.TypedList[0].Table.Columns.Count : -1;
+                        : Config.DataSource is DataRowSource dataRows ? dataRows.TypedList[0].Table.Columns.Count : -1;
 
-                foreach (var item in Config.gne) {
-                    if (item.glc.SourceOrdinal < 0 || item.glc.SourceOrdinal >= count)
-                        throw new Exception($"The source ordinal: '{item.glc.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
+                foreach (var item in Config.SourceOrdinalMappings) {
+                    if (item.Mapping.SourceOrdinal < 0 || item.Mapping.SourceOrdinal >= count)
+                        throw new Exception($"The source ordinal: '{item.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
                 }
 
                 isValid = true;
@@ -372,7 +372,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the user defined column mapping manually; Otherwise False.</returns>
         private bool HasColumnMappings() {
-            return Config.gmu.Count > 0;
+            return Config.CustomPropertyMappings.Count > 0;
         }
 
         /// <summary>
@@ -386,16 +386,16 @@ namespace Z.BulkOperations {
                 Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt ||
                 Provider == ProviderType.HibernatingRhinosAppenderOracleManaged) {
                 var oracleColumn = new ColumnMapping2 {
-                    glo = new DefaultAccessor(),
-                    glh = "DRALAVEL_INDEX",
-                    gld = "DRALAVEL_INDEX",
-                    glg = "\"DRALAVEL_INDEX\"",
-                    gle = "DRALAVEL_INDEX",
-                    glf = new ColumnInfo { UdtName = "DRALAVEL_INDEX", Name = "DRALAVEL_INDEX", Schema = "NUMBER(38)", DefaultValue = Provider == ProviderType.OracleDevArt ? 19 : 107 },
-                    glp = true
+                    Source = new DefaultAccessor(),
+                    ColumnName = "DRALAVEL_INDEX",
+                    StagingName = "DRALAVEL_INDEX",
+                    DestinationName = "\"DRALAVEL_INDEX\"",
+                    UdtName = "DRALAVEL_INDEX",
+                    Column = new ColumnInfo { UdtName = "DRALAVEL_INDEX", Name = "DRALAVEL_INDEX", Schema = "NUMBER(38)", DefaultValue = Provider == ProviderType.OracleDevArt ? 19 : 107 },
+                    IsRowIndex = true
                 };
-                Config.gnh.Add(oracleColumn);
-                Config.gni.Add(oracleColumn);
+                Config.StagingColumns.Add(oracleColumn);
+                Config.KeyStagingColumns.Add(oracleColumn);
                 return;
             }
 
@@ -406,15 +406,15 @@ namespace Z.BulkOperations {
                 dbType = 23;
 
             var indexColumn = new ColumnMapping2 {
-                glo = new DefaultAccessor(),
-                glh = "DRALAVEL_Index",
-                gld = "DRALAVEL_Index",
-                glg = "[DRALAVEL_Index]",
-                glf = new ColumnInfo { Name = "DRALAVEL_Index", Schema = "int", DefaultValue = dbType },
-                glp = true
+                Source = new DefaultAccessor(),
+                ColumnName = "DRALAVEL_Index",
+                StagingName = "DRALAVEL_Index",
+                DestinationName = "[DRALAVEL_Index]",
+                Column = new ColumnInfo { Name = "DRALAVEL_Index", Schema = "int", DefaultValue = dbType },
+                IsRowIndex = true
             };
-            Config.gnh.Add(indexColumn);
-            Config.gni.Add(indexColumn);
+            Config.StagingColumns.Add(indexColumn);
+            Config.KeyStagingColumns.Add(indexColumn);
         }
 
         /// <summary>
@@ -424,16 +424,16 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                Config.gmu.AddRange(columnMappings.Select(m => m));
+                Config.CustomPropertyMappings.AddRange(columnMappings.Select(m => m));
 
                 if (DataItems != null)
-                    Config.gmu.AddRange(DataItems.Cast<ColumnMapping>());
+                    Config.CustomPropertyMappings.AddRange(Enumerable.Cast<ColumnMapping>(DataItems));
 
                 if (ColumnMappings2 != null)
-                    Config.gmu.AddRange(ColumnMappings2.Select(item => (ColumnMapping)item));
+                    Config.CustomPropertyMappings.AddRange(ColumnMappings2.Select(item => (ColumnMapping)item));
 
                 if (MappedItems != null)
-                    Config.gmu.AddRange(MappedItems.Select(item => (ColumnMapping)item));
+                    Config.CustomPropertyMappings.AddRange(MappedItems.Select(item => (ColumnMapping)item));
 
                 isValid = true;
             }
@@ -446,11 +446,11 @@ namespace Z.BulkOperations {
         /// Splits the input columns into the required ones and all of them.
         /// </summary>
         private void PartitionInputColumns() {
-            foreach (var item in Config.gmr) {
-                if (!item.glf.IsNullable && !item.gln)
-                    Config.gms.Add(item);
+            foreach (var item in Config.InputMappings) {
+                if (!item.Column.IsNullable && !item.IsIdentity)
+                    Config.InsertColumns.Add(item);
 
-                Config.gmt.Add(item);
+                Config.AllInsertColumns.Add(item);
             }
         }
 
@@ -462,62 +462,62 @@ namespace Z.BulkOperations {
             var isValid = false;
 
             try {
-                foreach (var item in Config.gmu) {
-                    var columnMapping = new ColumnMapping2 { glc = item, gli = item.Direction, gll = item.IsPrimaryKey, glx = item.IsOptional };
-                    Config.gnk.Add(columnMapping);
+                foreach (var item in Config.CustomPropertyMappings) {
+                    var columnMapping = new ColumnMapping2 { Mapping = item, MappingDirection = item.Direction, IsPrimaryKey = item.IsPrimaryKey, IsOptional = item.IsOptional };
+                    Config.AllMappings.Add(columnMapping);
 
                     if (item.ConcurrencyFlag) {
-                        Config.gnr = true;
-                        Config.gnl.Add(columnMapping);
+                        Config.CheckConcurrency = true;
+                        Config.ConcurrencyColumns.Add(columnMapping);
 
                         if (item.DirectionValue == ColumnMappingDirectionType.Input) {
-                            Config.gmq.Add(columnMapping);
-                            Config.gmv.Add(columnMapping);
+                            Config.FormulaColumns.Add(columnMapping);
+                            Config.OutputColumns.Add(columnMapping);
                         }
                     }
 
                     if (!string.IsNullOrEmpty(item.SourceNameValue))
-                        Config.gnd.Add(columnMapping);
+                        Config.SourceNameMappings.Add(columnMapping);
                     else if (item.SourceOrdinalValue != -1)
-                        Config.gne.Add(columnMapping);
+                        Config.SourceOrdinalMappings.Add(columnMapping);
                     else if (item.SourceLambda != null)
-                        Config.gnc.Add(columnMapping);
+                        Config.SourceExpressionMappings.Add(columnMapping);
                     else if (item.SourceValueObject != null)
-                        Config.gnf.Add(columnMapping);
-                    else if (item.SourceValueFactoryDelegate != null) Config.gng.Add(columnMapping);
+                        Config.SourceValueMappings.Add(columnMapping);
+                    else if (item.SourceValueFactoryDelegate != null) Config.SourceFactoryMappings.Add(columnMapping);
 
                     if (!string.IsNullOrEmpty(item.DestinationNameValue))
-                        Config.gmo.Add(columnMapping);
+                        Config.ColumnMappingsAutoMatch.Add(columnMapping);
                     else if (item.DestinationOrdinalValue != -1)
-                        Config.gmp.Add(columnMapping);
-                    else if (item.DestinationLambda != null) Config.gmn.Add(columnMapping);
+                        Config.ColumnMappingsByOrdinal.Add(columnMapping);
+                    else if (item.DestinationLambda != null) Config.ColumnMappingsByExpression.Add(columnMapping);
 
                     if (item.AuditModeValue == ColumnMappingAuditModeType.Exclude)
-                        Config.gmj.Add(columnMapping);
-                    else if (item.AuditModeValue == ColumnMappingAuditModeType.Include) Config.gmk.Add(columnMapping);
+                        Config.AuditExcludeMappings.Add(columnMapping);
+                    else if (item.AuditModeValue == ColumnMappingAuditModeType.Include) Config.AuditIncludeMappings.Add(columnMapping);
 
                     if (item.DirectionValue == ColumnMappingDirectionType.Input)
-                        Config.gmr.Add(columnMapping);
+                        Config.InputMappings.Add(columnMapping);
                     else if (item.DirectionValue == ColumnMappingDirectionType.Output)
-                        Config.gmv.Add(columnMapping);
+                        Config.OutputColumns.Add(columnMapping);
                     else if (item.DirectionValue == ColumnMappingDirectionType.InputOutput) {
-                        Config.gmr.Add(columnMapping);
-                        Config.gmv.Add(columnMapping);
+                        Config.InputMappings.Add(columnMapping);
+                        Config.OutputColumns.Add(columnMapping);
                     }
                     else if (item.DirectionValue == ColumnMappingDirectionType.Formula)
-                        Config.gmq.Add(columnMapping);
+                        Config.FormulaColumns.Add(columnMapping);
                     else if (item.DirectionValue == ColumnMappingDirectionType.FormulaOutput) {
-                        Config.gmq.Add(columnMapping);
-                        Config.gmv.Add(columnMapping);
+                        Config.FormulaColumns.Add(columnMapping);
+                        Config.OutputColumns.Add(columnMapping);
                     }
 
                     if (item.PrimaryKeyFlag)
-                        Config.gmy.Add(columnMapping);
+                        Config.PrimaryKeys.Add(columnMapping);
                     if (item.IdentityFlag)
-                        columnMapping.gln = true;
+                        columnMapping.IsIdentity = true;
 
-                    var caseSensitiveSource = Config.gnu;
-                    var caseSensitiveDestination = Config.gno;
+                    var caseSensitiveSource = !Config.IsSourceCaseInsensitive;
+                    var caseSensitiveDestination = !Config.IsDestinationCaseInsensitive;
                     if (item.CaseSensitive != ColumnMappingCaseSensitiveType.Default) {
                         caseSensitiveSource = item.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive ||
                             item.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
@@ -527,18 +527,18 @@ namespace Z.BulkOperations {
 
                     }
 
-                    columnMapping.glm = caseSensitiveSource;
-                    columnMapping.glk = caseSensitiveDestination;
+                    columnMapping.IsSourceCaseSensitive = caseSensitiveSource;
+                    columnMapping.IsCaseSensitive = caseSensitiveDestination;
 
                     if (caseSensitiveSource)
-                        Config.gnb.Add(columnMapping);
+                        Config.SourceCaseSensitiveMappings.Add(columnMapping);
                     else
-                        Config.gna.Add(columnMapping);
+                        Config.SourceCaseInsensitiveMappings.Add(columnMapping);
 
                     if (caseSensitiveDestination)
-                        Config.gmm.Add(columnMapping);
+                        Config.DestinationCaseSensitiveMappings.Add(columnMapping);
                     else
-                        Config.gml.Add(columnMapping);
+                        Config.DestinationCaseInsensitiveMappings.Add(columnMapping);
                 }
 
                 isValid = true;
@@ -554,20 +554,20 @@ namespace Z.BulkOperations {
         private void BuildDeleteAuditColumns() {
             switch (AuditMode) {
                 case AuditModeType.IncludeAll when CollectAudit:
-                    using (var enumerator = Config.gns.guy.GetEnumerator())
+                    using (var enumerator = Config.Table.Columns.GetEnumerator())
                     {
                         while (enumerator.MoveNext()) {
                             var column = enumerator.Current;
-                            if (Config.gmj.Exists(col => col.glf.Name == column.Name))
+                            if (Config.AuditExcludeMappings.Exists(col => col.Column.Name == column.Name))
                                 continue;
 
-                            Config.gme.Add(new ColumnMapping2 { glf = column, glh = column.Name, glg = column.TypeName, gli = ColumnMappingDirectionType.None, gld = Executor.QualifyTableName(column.Name + "_zzzdeleted"), gle = column.UdtName });
+                            Config.DeletedColumns.Add(new ColumnMapping2 { Column = column, ColumnName = column.Name, DestinationName = column.TypeName, MappingDirection = ColumnMappingDirectionType.None, StagingName = Executor.QualifyTableName(column.Name + "_zzzdeleted"), UdtName = column.UdtName });
                         }
                         break;
                     }
                 default:
-                    foreach (var item in Config.gmk)
-                        Config.gme.Add(new ColumnMapping2 { glf = item.glf, glh = item.glh, glg = item.glg, gli = ColumnMappingDirectionType.None, gld = Executor.QualifyTableName(item.glf.Name + "_zzzdeleted"), gle = item.gle});
+                    foreach (var item in Config.AuditIncludeMappings)
+                        Config.DeletedColumns.Add(new ColumnMapping2 { Column = item.Column, ColumnName = item.ColumnName, DestinationName = item.DestinationName, MappingDirection = ColumnMappingDirectionType.None, StagingName = Executor.QualifyTableName(item.Column.Name + "_zzzdeleted"), UdtName = item.UdtName});
                     break;
             }
         }
@@ -578,26 +578,26 @@ namespace Z.BulkOperations {
         private void BuildInsertAuditColumns() {
             switch (AuditMode) {
                 case AuditModeType.IncludeAll when CollectAudit:
-                    using (var enumerator = Config.gns.guy.GetEnumerator())
+                    using (var enumerator = Config.Table.Columns.GetEnumerator())
                     {
                         while (enumerator.MoveNext()) {
                             var column = enumerator.Current;
-                            if (Config.gmj.Exists(col => col.glf.Name == column.Name))
+                            if (Config.AuditExcludeMappings.Exists(col => col.Column.Name == column.Name))
                                 continue;
 
-                            Config.gmf.Add(new ColumnMapping2 { glf = column, glh = column.Name, glg = column.TypeName, gli = ColumnMappingDirectionType.None, gld = Executor.QualifyTableName(column.Name + "_zzzinserted"), gly = column.IsIdentity });
+                            Config.InsertedColumns.Add(new ColumnMapping2 { Column = column, ColumnName = column.Name, DestinationName = column.TypeName, MappingDirection = ColumnMappingDirectionType.None, StagingName = Executor.QualifyTableName(column.Name + "_zzzinserted"), IsPrimaryKey = column.IsIdentity });
                         }
                         break;
                     }
                 default:
                     if (CollectAudit) {
-                        var columns = Config.gmk.Union(Config.gmv).Distinct().ToList();
+                        var columns = Config.AuditIncludeMappings.Union(Config.OutputColumns).Distinct().ToList();
 
-                        foreach (var columnName in columns.Select(item => item.glf.Name).Distinct().ToList())
-                            Config.gmf.Add(new ColumnMapping2 { glf = columns.First(item => item.glf.Name == columnName).glf, glh = columnName, glg = Executor.QualifyTableName(columnName), gli = ColumnMappingDirectionType.None, gld = Executor.QualifyTableName(columnName + "_zzzinserted") });
+                        foreach (var columnName in columns.Select(item => item.Column.Name).Distinct().ToList())
+                            Config.InsertedColumns.Add(new ColumnMapping2 { Column = columns.First(item => item.Column.Name == columnName).Column, ColumnName = columnName, DestinationName = Executor.QualifyTableName(columnName), MappingDirection = ColumnMappingDirectionType.None, StagingName = Executor.QualifyTableName(columnName + "_zzzinserted") });
                     }
                     else {
-                        foreach (var item in Config.gmv) Config.gmf.Add(new ColumnMapping2 { glf = item.glf, glh = item.glf.Name, glg = Executor.QualifyTableName(item.glf.Name), gli = ColumnMappingDirectionType.None, gld = Executor.QualifyTableName(item.glf.Name + "_zzzinserted"), gly = item.gll });
+                        foreach (var item in Config.OutputColumns) Config.InsertedColumns.Add(new ColumnMapping2 { Column = item.Column, ColumnName = item.Column.Name, DestinationName = Executor.QualifyTableName(item.Column.Name), MappingDirection = ColumnMappingDirectionType.None, StagingName = Executor.QualifyTableName(item.Column.Name + "_zzzinserted"), IsPrimaryKey = item.IsPrimaryKey });
                     }
                     break;
             }
@@ -607,18 +607,18 @@ namespace Z.BulkOperations {
         /// Collects the input, primary key and formula columns.
         /// </summary>
         private void CollectKeyColumns() {
-            foreach (var item in Config.gmr) {
-                Config.gnh.Add(item);
+            foreach (var item in Config.InputMappings) {
+                Config.StagingColumns.Add(item);
             }
 
-            foreach (var item in Config.gmy) {
-                if (!Config.gnh.Contains(item)) {
-                    Config.gnh.Add(item);
+            foreach (var item in Config.PrimaryKeys) {
+                if (!Config.StagingColumns.Contains(item)) {
+                    Config.StagingColumns.Add(item);
                 }
             }
 
-            foreach (var item in Config.gmq) {
-                Config.gnh.Add(item);
+            foreach (var item in Config.FormulaColumns) {
+                Config.StagingColumns.Add(item);
             }
         }
 
@@ -626,12 +626,12 @@ namespace Z.BulkOperations {
         /// Collects the primary key and concurrency columns.
         /// </summary>
         private void CollectUpdateColumns() {
-            foreach (var item in Config.gmy) {
-                Config.gni.Add(item);
+            foreach (var item in Config.PrimaryKeys) {
+                Config.KeyStagingColumns.Add(item);
             }
 
-            foreach (var item in Config.gnl) {
-                Config.gni.Add(item);
+            foreach (var item in Config.ConcurrencyColumns) {
+                Config.KeyStagingColumns.Add(item);
             }
         }
 
@@ -640,26 +640,26 @@ namespace Z.BulkOperations {
         /// </summary>
         private void ApplyAutoTruncate() {
             if (AutoTruncate) {
-                foreach (var item in Config.gmr) {
+                foreach (var item in Config.InputMappings) {
 
-                    item.glw = true;
+                    item.AutoTruncate = true;
 
-                    if (item.glo == null || item.glf == null) continue;
+                    if (item.Source == null || item.Column == null) continue;
 
-                    switch ((SqlDbType)item.glf.DefaultValue) {
+                    switch ((SqlDbType)item.Column.DefaultValue) {
                         case SqlDbType.Char:
                         case SqlDbType.VarChar:
                         {
-                            item.glo.TrimString = true;
-                            item.glo.MaxLength = item.glf.Scale;
+                            item.Source.TrimString = true;
+                            item.Source.MaxLength = item.Column.Scale;
                             break;
                             
                         }
                         case SqlDbType.NChar:
                         case SqlDbType.NVarChar:
                         {
-                            item.glo.TrimString = true;
-                            item.glo.MaxLength = item.glf.Scale / 2;
+                            item.Source.TrimString = true;
+                            item.Source.MaxLength = item.Column.Scale / 2;
                             break;
                         }
                     }
@@ -671,14 +671,14 @@ namespace Z.BulkOperations {
         /// Collects the input columns that require a value on insert.
         /// </summary>
         private void CollectInsertColumns() {
-            foreach (var item in Config.gmr) {
-                if (item.gll && !UseDefaultSchema) continue;
+            foreach (var item in Config.InputMappings) {
+                if (item.IsPrimaryKey && !UseDefaultSchema) continue;
 
-                if (item.glf.IsNullable) continue;
+                if (item.Column.IsNullable) continue;
 
-                if (item.gln) continue;
+                if (item.IsIdentity) continue;
 
-                Config.gnj.Add(item);
+                Config.UpdateColumns.Add(item);
             }
         }
 
@@ -692,36 +692,36 @@ namespace Z.BulkOperations {
                 foreach (var item in ColumnPrimaryKeyNames) {
                     var columnName = item;
 
-                    if (hmz != null && hmz.ContainsKey(columnName))
-                        columnName = hmz[columnName];
+                    if (columnNameMap != null && columnNameMap.ContainsKey(columnName))
+                        columnName = columnNameMap[columnName];
 
-                    var expr = Config.gmg.CreateAccessor(item);
-                    var column = ResolveColumn(columnName, Config.gno, AllowFallback, false);
+                    var expr = Config.DataSource.CreateAccessor(item);
+                    var column = ResolveColumn(columnName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
                     var found = false;
-                    foreach (var columnMapping in Config.gmr)
-                        if (columnMapping.glf == column && columnMapping.glo.ToString() == expr.ToString()) {
+                    foreach (var columnMapping in Config.InputMappings)
+                        if (columnMapping.Column == column && columnMapping.Source.ToString() == expr.ToString()) {
                             found = true;
 
-                            if (columnMapping.gll)
+                            if (columnMapping.IsPrimaryKey)
                                 break;
 
-                            columnMapping.gll = true;
-                            Config.gmy.Add(columnMapping);
+                            columnMapping.IsPrimaryKey = true;
+                            Config.PrimaryKeys.Add(columnMapping);
                             break;
                         }
 
                     if (found) continue;
 
-                    var columnMap = new ColumnMapping2 { glo = expr, glf = column, gli = ColumnMappingDirectionType.None };
-                    columnMap.glh = columnMap.glf.Name;
-                    columnMap.glg = columnMap.glf.TypeName;
-                    columnMap.gld = columnMap.glg;
-                    columnMap.gle = columnMap.glf.UdtName;
+                    var columnMap = new ColumnMapping2 { Source = expr, Column = column, MappingDirection = ColumnMappingDirectionType.None };
+                    columnMap.ColumnName = columnMap.Column.Name;
+                    columnMap.DestinationName = columnMap.Column.TypeName;
+                    columnMap.StagingName = columnMap.DestinationName;
+                    columnMap.UdtName = columnMap.Column.UdtName;
 
-                    Config.gnk.Add(columnMap);
-                    Config.gmr.Add(columnMap);
-                    Config.gmy.Add(columnMap);
+                    Config.AllMappings.Add(columnMap);
+                    Config.InputMappings.Add(columnMap);
+                    Config.PrimaryKeys.Add(columnMap);
                 }
 
                 isValid = true;
@@ -736,7 +736,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if direct insert is enabled; Otherwise False.</returns>
         private bool IsDirectInsertEnabled() {
-            return dns;
+            return UseDirectInsert;
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the resolved connection string is set; Otherwise False.</returns>
         private bool HasSchemaName() {
-            return !string.IsNullOrEmpty(Config.gnn);
+            return !string.IsNullOrEmpty(Config.ConnectionString);
         }
 
         /// <summary>
@@ -794,14 +794,14 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if the provider is defined; Otherwise False.</returns>
         private bool HasProvider() {
-            return Provider != ProviderType.Default;
+            return Provider != ProviderType.None;
         }
 
         /// <summary>
         /// Resolve the ConnectionStringName into a ConnectionString.
         /// </summary>
         private void LoadConnectionString() {
-            Config.gnn = System.Configuration.ConfigurationManager.ConnectionStrings[DatabaseName].ConnectionString;
+            Config.ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings[DatabaseName].ConnectionString;
         }
     }
 }

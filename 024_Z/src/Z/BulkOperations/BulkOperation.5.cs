@@ -126,7 +126,7 @@ namespace Z.BulkOperations
                         // A Glimpse wrapper resolves only when the connection it wraps is a
                         // SqlConnection. Any other wrapped connection leaves isResolved false and
                         // ends in the exception below.
-                        if (GlimpseConnectionResolver.GetConnection(connection) is SqlConnection)
+                        if (ConnectionInspector.GetGlimpseInnerConnection(connection) is SqlConnection)
                         {
                             Provider = ProviderType.GlimpseSqlServer;
                             isResolved = true;
@@ -135,7 +135,7 @@ namespace Z.BulkOperations
                     else if (connectionTypeName.StartsWith_InvariantCulture_Core("HibernatingRhinos.Profiler.Appender"))
                     {
                         ProviderAssemblies.CachedProfilerAppenderAssembly = connection.GetType().GetAssemblyCore();
-                        var profiledConnection = ProfilerConnectionResolver.GetConnection(connection);
+                        var profiledConnection = ConnectionInspector.GetProfilerInnerConnection(connection);
 
                         if (profiledConnection is SqlConnection)
                         {
@@ -259,7 +259,7 @@ namespace Z.BulkOperations
                     {
                         ProviderAssemblies.CachedGlimpseAdoAssembly = factoryConnection.GetType().GetAssemblyCore();
 
-                        if (GlimpseConnectionResolver.GetConnection(factoryConnection) is SqlConnection)
+                        if (ConnectionInspector.GetGlimpseInnerConnection(factoryConnection) is SqlConnection)
                         {
                             Provider = ProviderType.GlimpseSqlServer;
                             isResolved = true;
@@ -268,7 +268,7 @@ namespace Z.BulkOperations
                     else if (connectionTypeName.StartsWith_InvariantCulture_Core("HibernatingRhinos.Profiler.Appender"))
                     {
                         ProviderAssemblies.CachedProfilerAppenderAssembly = factoryConnection.GetType().GetAssemblyCore();
-                        var profiledConnection = ProfilerConnectionResolver.GetConnection(factoryConnection);
+                        var profiledConnection = ConnectionInspector.GetProfilerInnerConnection(factoryConnection);
 
                         if (profiledConnection is SqlConnection)
                         {
@@ -563,23 +563,23 @@ namespace Z.BulkOperations
         {
             // Without mappings nothing is unlocked, and DataColumnReadOnly keeps its previous
             // value.
-            if (Config.Mappings.Count > 0)
+            if (Config.CustomPropertyMappings.Count > 0)
             {
                 if (Source is DataTable)
                 {
                     // Extract ReadOnly columns.
                     Config.DataColumnReadOnly = new List<DataColumn>();
                     var dataTable = (DataTable)Source;
-                    foreach (var sqlBulkCopyColumnMapping in Config.Mappings)
+                    foreach (var sqlBulkCopyColumnMapping in Config.CustomPropertyMappings)
                     {
                         // Mappings without a Source are skipped in this branch.
-                        if (sqlBulkCopyColumnMapping.Source != null)
+                        if (sqlBulkCopyColumnMapping.SourceName != null || sqlBulkCopyColumnMapping.SourceOrdinal != -1)
                         {
                             // A source name takes precedence over the ordinal. A name missing from
                             // the table yields a null column.
-                            var dataColumn = sqlBulkCopyColumnMapping.Source.SourceName != null
-                                                 ? dataTable.Columns[sqlBulkCopyColumnMapping.Source.SourceName]
-                                                 : dataTable.Columns[sqlBulkCopyColumnMapping.Source.SourceOrdinal];
+                            var dataColumn = sqlBulkCopyColumnMapping.SourceName != null
+                                                 ? dataTable.Columns[sqlBulkCopyColumnMapping.SourceName]
+                                                 : dataTable.Columns[sqlBulkCopyColumnMapping.SourceOrdinal];
 
                             if (dataColumn.ReadOnly)
                             {
@@ -596,11 +596,11 @@ namespace Z.BulkOperations
                     // The table is taken from the first row. First() throws on an empty sequence,
                     // and all rows are assumed to share that table.
                     var dataTable = ((IEnumerable<DataRow>)Source).First().Table;
-                    foreach (var sqlBulkCopyColumnMapping in Config.Mappings)
+                    foreach (var sqlBulkCopyColumnMapping in Config.CustomPropertyMappings)
                     {
-                        var dataColumn = sqlBulkCopyColumnMapping.Source.SourceName != null
-                                             ? dataTable.Columns[sqlBulkCopyColumnMapping.Source.SourceName]
-                                             : dataTable.Columns[sqlBulkCopyColumnMapping.Source.SourceOrdinal];
+                        var dataColumn = sqlBulkCopyColumnMapping.SourceName != null
+                                             ? dataTable.Columns[sqlBulkCopyColumnMapping.SourceName]
+                                             : dataTable.Columns[sqlBulkCopyColumnMapping.SourceOrdinal];
 
                         if (dataColumn.ReadOnly)
                         {
@@ -642,11 +642,11 @@ namespace Z.BulkOperations
                 // A null Source yields an empty iterator instead of an error.
                 if (Source == null)
                 {
-                    Config.AccessorIterator = new DataAccessorIterator();
+                    Config.DataSource = new ListDataSource(new List<object>());
                 }
                 else
                 {
-                    Config.AccessorIterator = DataAccessorIterator.Create(Source);
+                    Config.DataSource = ListDataSource.Create(Source);
                 }
             }
             catch (Exception ex)
@@ -656,7 +656,7 @@ namespace Z.BulkOperations
 
             if (exceptionInner != null)
             {
-                // Any failure from DataAccessorIterator.Create is rethrown with a fixed message;
+                // Any failure from ListDataSource.Create is rethrown with a fixed message;
                 // the original error is kept as the inner exception.
                 throw new Exception(
                             "An error occured while converting the DataSource to AccessorIterator. See the inner exception for details.", exceptionInner);
@@ -688,10 +688,10 @@ namespace Z.BulkOperations
             // Always ends by throwing; the report is the exception message.
             var builder = new StringBuilder();
             builder.AppendLine("Original DataSource Type: " + DataSource.GetType().FullName);
-            builder.AppendLine("IsStreaming: " + Config.AccessorIterator.IsStreaming);
-            builder.AppendLine("IteratorType: " + Config.AccessorIterator.GetType().FullName);
+            builder.AppendLine("IsStreaming: " + Config.DataSource.IsStreaming);
+            builder.AppendLine("IteratorType: " + Config.DataSource.GetType().FullName);
 
-            var iteratorEnumerator = Config.AccessorIterator as DataAccessorIterator;
+            var iteratorEnumerator = Config.DataSource as ListDataSource;
             if (iteratorEnumerator != null)
             {
                 // Walks the whole iterator through MoveNext and logs the position of every null
@@ -749,7 +749,7 @@ namespace Z.BulkOperations
             {
                 // Uses UnderlyingSource, so ConvertDataSourceToIterator must have run before this
                 // method.
-                var iteratorSource = Config.AccessorIterator.UnderlyingSource;
+                var iteratorSource = Config.DataSource.Source;
 
                 // First try to use the type name of the data source as DestinationTableName except for unknown types.
                 if (iteratorSource is DataTable)
@@ -842,10 +842,10 @@ namespace Z.BulkOperations
         private void ConvertBooleanColumnValues()
         {
             // Only NonAutomaticMappings are converted.
-            var boolTypeMappings = Config.NonAutomaticMappings;
+            var boolTypeMappings = Config.AllMappings;
 
-            // Nothing is converted unless _dataSourceDataRow is set.
-            if (_dataSourceDataRow)
+            // The operation was asked to convert boolean values (UseBooleanConversion).
+            if (UseBooleanConversion)
             {
                 if (Source is IBulkWritable)
                 {
@@ -858,11 +858,11 @@ namespace Z.BulkOperations
                     foreach (var mapping in (boolTypeMappings))
                     {
                         // The mapping's SourceColumn is looked up by its text form.
-                        var sourceColumn = dataTable.Columns[mapping.SourceColumn.ToString()];
+                        var sourceColumn = dataTable.Columns[mapping.Source.ToString()];
 
                         // For Microsoft SQL Server, we'll convert true/false to bit for ease of use.
-                        if (mapping.Destination.DataType != null &&
-                            (mapping.Destination.DataType.Equals(SqlDbType.Bit)))
+                        if (mapping.Column.DefaultValue != null &&
+                            (mapping.Column.DefaultValue.Equals(SqlDbType.Bit)))
                         {
                             // Only string columns mapped to a Bit destination are rebuilt; columns
                             // of any other type are left as they are.
@@ -925,7 +925,7 @@ namespace Z.BulkOperations
         {
             // Config.Key alone identifies the cache entry, so two operations with equal keys share
             // one schema.
-            return InformationSchemaManager.Dictionary.ContainsKey(Config.Key);
+            return InformationSchemaManager.TableCache.ContainsKey(Config.Key);
         }
 
         /// <summary>
@@ -941,7 +941,7 @@ namespace Z.BulkOperations
             {
                 // GetOrAdd keeps an entry already stored under the key, for example one added by
                 // another thread first; the stored table is not replaced.
-                InformationSchemaManager.Dictionary.GetOrAdd(Config.Key, Config.InformationSchemaTable);
+                InformationSchemaManager.TableCache.GetOrAdd(Config.Key, Config.Table);
 
             }
             catch (Exception ex)
@@ -969,7 +969,7 @@ namespace Z.BulkOperations
             {
                 // Runs a schema query through Executor; any error is rethrown with the original as
                 // the inner exception.
-                Config.InformationSchemaTable = Executor.GetTableSchema();
+                Config.Table = Executor.GetTableSchema();
                 
             }
             catch (Exception ex)
@@ -998,8 +998,8 @@ namespace Z.BulkOperations
                 // The indexer throws KeyNotFoundException when the key is absent, so
                 // IsInformationSchemaCached should be checked first. Unlike the sibling methods,
                 // the failure surfaces as InvalidOperationException.
-                Config.InformationSchemaTable =
-                    InformationSchemaManager.Dictionary[Config.Key];
+                Config.Table =
+                    InformationSchemaManager.TableCache[Config.Key];
 
             }
             catch (Exception ex)

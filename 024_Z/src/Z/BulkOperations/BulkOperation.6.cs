@@ -24,7 +24,7 @@ namespace Z.BulkOperations
             {
                 // Executor must already be set by CreateProvider, and Config by InitializeContext,
                 // before this runs.
-                Config.InformationSchemaTableKey = Executor.GetInformationSchemaTableKey();
+                Config.Key = Executor.GetWorkingTableName();
                 isLoaded = true;
             }
             catch (Exception ex)
@@ -44,8 +44,8 @@ namespace Z.BulkOperations
         private void InitializeContext()
         {
             var mappingContext = new MappingContext();
-            mappingContext.TableSchema = TableSchema;
-            mappingContext.TableAlias = TableAlias;
+            mappingContext.ConnectionString = TableSchema;
+            mappingContext.DestinationTableName = TableAlias;
             Config = mappingContext;
             // Insensitive sets both sides; DestinationInsensitive and SourceInsensitive each set
             // only their own flag.
@@ -61,9 +61,9 @@ namespace Z.BulkOperations
         internal void LogBulkCopyStart(SqlBulkCopy bulkCopy)
         {
             // Only the start methods create SqlBuilder. The completed, retry and error methods
-            // append without this check, so with IsLogAppend set, a start call must come first in
+            // append without this check, so with UseLogDump set, a start call must come first in
             // the same operation.
-            if (IsLogAppend && SqlBuilder == null)
+            if (UseLogDump && SqlBuilder == null)
             {
                 SqlBuilder = new StringBuilder();
             }
@@ -77,7 +77,7 @@ namespace Z.BulkOperations
 
             var output = stringBuilder.ToString();
             // The same text goes to both sinks; either, both or neither may be active.
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -99,7 +99,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -115,7 +115,7 @@ namespace Z.BulkOperations
         /// <param name="command">The command.</param>
         internal void LogCommandStart(DbCommand command)
         {
-            if (IsLogAppend && SqlBuilder == null)
+            if (UseLogDump && SqlBuilder == null)
             {
                 SqlBuilder = new StringBuilder();
             }
@@ -135,7 +135,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine("-- Executing at " + DateTime.Now);
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -159,7 +159,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -182,7 +182,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -200,7 +200,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -227,7 +227,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -243,7 +243,7 @@ namespace Z.BulkOperations
         /// <param name="connection">The connection.</param>
         internal void LogConnectionOpening(SqlConnection connection)
         {
-            if (IsLogAppend && SqlBuilder == null)
+            if (UseLogDump && SqlBuilder == null)
             {
                 SqlBuilder = new StringBuilder();
             }
@@ -258,7 +258,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine("Executing at " + DateTime.Now);
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -280,7 +280,7 @@ namespace Z.BulkOperations
             stringBuilder.AppendLine();
 
             var output = stringBuilder.ToString();
-            if (IsLogAppend)
+            if (UseLogDump)
             {
                 SqlBuilder.Append(output);
             }
@@ -310,7 +310,7 @@ namespace Z.BulkOperations
 
             // The table-column rule wins: when it applies, the method returns before the
             // mapping-based rule is tried.
-            if (Config.ColumnMappings.Count > 0 && Config.ColumnMappings.Any(AttributeFilters.Instance.IsValidColumn))
+            if (Config.AllMappings.Count > 0 && Config.AllMappings.Any(AttributeFilters.Instance.IsValidColumn))
             {
                 if (Config.Table.Columns.Any(AttributeFilters.Instance.GetColumnFlag))
                 {
@@ -322,10 +322,10 @@ namespace Z.BulkOperations
 
             // Fallback: output columns come from the mappings themselves rather than from the
             // table definition.
-            if (Config.ColumnMappings.Count > 0 && Config.ColumnMappings.Any(AttributeFilters.Instance.GetMappedFlag))
+            if (Config.AllMappings.Count > 0 && Config.AllMappings.Any(AttributeFilters.Instance.GetMappedFlag))
             {
                 Config.HasSelectOutput = true;
-                Config.SelectOutputColumns = Config.ColumnMappings.Where(AttributeFilters.Instance.GetMappedFlagAlt).Select(AttributeFilters.Instance.GetColumn).ToList();
+                Config.SelectOutputColumns = Config.AllMappings.Where(AttributeFilters.Instance.GetMappedFlagAlt).Select(AttributeFilters.Instance.GetColumn).ToList();
             }
         }
 
@@ -362,7 +362,7 @@ namespace Z.BulkOperations
         {
             // With an empty MatchedMappings, All returns true, so a delete with no matched
             // mappings also falls under this branch.
-            if (ActionType == BulkOperationActionType.Delete && Config.MatchedMappings.All(AttributeFilters.Instance.GetPendingFlag))
+            if (ActionType == BulkOperationActionType.Delete && Config.AllMappings.All(AttributeFilters.Instance.GetPendingFlag))
             {
                 return UseDefaultSchema;
             }
@@ -393,7 +393,7 @@ namespace Z.BulkOperations
 
         private bool HasPrimaryKeys()
         {
-            return Config.PrimaryKeyMappings.Count > 0;
+            return Config.PrimaryKeys.Count > 0;
         }
 
         /// <summary>
@@ -406,12 +406,12 @@ namespace Z.BulkOperations
             var keyMappings = new List<ColumnMapping2>();
             bool allFound = true;
 
-            foreach (ColumnDefinition column in Config.Table.PrimaryKeyColumns)
+            foreach (ColumnInfo column in Config.Table.PrimaryKeyColumns)
             {
                 bool found = false;
                 foreach (ColumnMapping2 mapping in Config.AllMappings)
                 {
-                    // Reference comparison on ColumnDefinition. The first mapping for a column
+                    // Reference comparison on ColumnInfo. The first mapping for a column
                     // wins, so duplicate mappings of a key column add it only once.
                     if (mapping.Column == column)
                     {
@@ -432,7 +432,7 @@ namespace Z.BulkOperations
             if (allFound && keyMappings.Count > 0)
             {
                 keyMappings.ForEach(AttributeFilters.Instance.SetPendingFlag);
-                Config.PrimaryKeyMappings.AddRange(keyMappings);
+                Config.PrimaryKeys.AddRange(keyMappings);
                 result = true;
             }
             return result;
@@ -441,7 +441,7 @@ namespace Z.BulkOperations
         private bool MatchIdentityColumn()
         {
             bool result = false;
-            ColumnDefinition identity = Config.Table.Identity;
+            ColumnInfo identity = Config.Table.Identity;
 
             // Without a table identity, the search still runs when some mapping carries the skip
             // flag.
@@ -459,7 +459,7 @@ namespace Z.BulkOperations
                     continue;
                 }
                 mapping.IsPrimaryKey = true;
-                Config.PrimaryKeyMappings.Add(mapping);
+                Config.PrimaryKeys.Add(mapping);
                 result = true;
                 break;
             }
@@ -468,7 +468,7 @@ namespace Z.BulkOperations
 
         private void ValidatePrimaryKeyFound()
         {
-            if (!(Config.PrimaryKeyMappings.Count > 0))
+            if (!(Config.PrimaryKeys.Count > 0))
             {
                 throw new Exception("An error occured, no primary could be found or resolved.");
             }
@@ -664,17 +664,17 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Passes only if SkipAuditValidation is set, or if there are no output mappings and
+        /// Passes only if !HasOptionalValue() is set, or if there are no output mappings and
         /// auditing is off. Any output mapping without the skip fails.
         /// </summary>
         private void ValidateAuditOptions()
         {
             bool isValid;
-            if (SkipAuditValidation)
+            if (!HasOptionalValue())
             {
                 isValid = true;
             }
-            else if (Config.OutputMappings.Count == 0)
+            else if (Config.OutputColumns.Count == 0)
             {
                 isValid = !CollectAudit;
             }
@@ -703,14 +703,14 @@ namespace Z.BulkOperations
                 ordinalMapping.PropertyNameText = uniqueIndex.ColumnNames[i];
                 // Index column names without a matching key mapping are passed over here; the
                 // check below only catches key mappings that received no ordinal.
-                ColumnMapping2 mapping = Config.PrimaryKeyMappings.Find(ordinalMapping.MatchesPropertyName);
+                ColumnMapping2 mapping = Config.PrimaryKeys.Find(ordinalMapping.MatchesPropertyName);
                 if (mapping != null)
                 {
                     mapping.IndexOrdinal = i;
                 }
             }
 
-            if (!Config.PrimaryKeyMappings.All(AttributeFilters.Instance.HasIndex))
+            if (!Config.PrimaryKeys.All(AttributeFilters.Instance.HasIndex))
             {
                 throw new Exception("An error occured while setting index ordinal to column mapping. See the inner exception for details.");
             }
@@ -734,7 +734,7 @@ namespace Z.BulkOperations
                 bool containsAll = true;
                 // With no key mappings, containsAll stays true and any primary-key index
                 // qualifies.
-                foreach (ColumnMapping2 mapping in Config.PrimaryKeyMappings)
+                foreach (ColumnMapping2 mapping in Config.PrimaryKeys)
                 {
                     containsAll = index.ColumnNames.Contains(mapping.ColumnName);
                     if (!containsAll)
@@ -850,7 +850,7 @@ namespace Z.BulkOperations
                         var filter = new ExcludeColumnFilter();
                         // Resolution follows the source case-sensitivity flag set by
                         // InitializeContext and the AllowFallback setting.
-                        filter.ExcludedColumn = ResolveColumn(name, Config.IsSourceCaseInsensitive, AllowFallback, false);
+                        filter.ExcludedColumn = ResolveColumn(name, !Config.IsSourceCaseInsensitive, AllowFallback, false);
                         if (!Config.AllMappings.All(filter.IsNotExcludedColumn))
                         {
                             continue;
@@ -881,7 +881,7 @@ namespace Z.BulkOperations
             var unmappedNames = new List<string>();
             // A table column is reported when every mapping passes IsNotOtherColumn for it. All
             // such names are gathered before a single exception is thrown.
-            foreach (ColumnDefinition column in Config.Table.Columns)
+            foreach (ColumnInfo column in Config.Table.Columns)
             {
                 var lookup = new ColumnLookup();
                 lookup.ExcludedOtherColumn = column;
@@ -903,7 +903,7 @@ namespace Z.BulkOperations
         /// Internal alias of OperationCancellationToken; reading and writing either one affects the
         /// same value.
         /// </summary>
-        internal CancellationToken CancelToken
+        internal CancellationToken CancellationToken
         {
             get { return OperationCancellationToken; }
             set { OperationCancellationToken = value; }

@@ -84,16 +84,16 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// This drops one mapping from gnk, gmo and gmr of Config. Only gmr is checked with
+        /// This drops one mapping from AllMappings, ColumnMappingsAutoMatch and InputMappings of Config. Only InputMappings is checked with
         /// Contains before Remove is called.
         /// </summary>
         private void RemoveFromTracker(ColumnMapping2 mapping)
         {
-            Config.gnk.Remove(mapping);
-            Config.gmo.Remove(mapping);
-            if (Config.gmr.Contains(mapping))
+            Config.AllMappings.Remove(mapping);
+            Config.ColumnMappingsAutoMatch.Remove(mapping);
+            if (Config.InputMappings.Contains(mapping))
             {
-                Config.gmr.Remove(mapping);
+                Config.InputMappings.Remove(mapping);
             }
         }
 
@@ -680,6 +680,15 @@ namespace Z.BulkOperations
         /// <summary>
         ///     This dictionnary allow you to change the name of a property.
         /// </summary>
+        private Dictionary<string, string> columnNameMap;
+
+        /// <summary>Set once the entity helpers have configured the operation, before PostConfiguration runs.</summary>
+        internal bool PostConfigurationDone
+        {
+            get => isConfigured;
+            set => isConfigured = value;
+        }
+
         internal Dictionary<string, string> ColumnNameMapProperty
         {
             // This is the same dictionary instance as columnNameMap, not a copy, so changes
@@ -724,6 +733,8 @@ namespace Z.BulkOperations
         /// <value>
         ///     <c>true</c> if [skip propagation and accept changes]; otherwise, <c>false</c>.
         /// </value>
+        private bool skipPropagationAndAcceptChanges;
+
         public bool SkipPropagationAndAcceptChanges { get => skipPropagationAndAcceptChanges; set => skipPropagationAndAcceptChanges = value; }
 
         /// <summary>
@@ -832,6 +843,8 @@ namespace Z.BulkOperations
             get => SqlBuilder;
             set => SqlBuilder = value;
         }
+
+        private bool useLogDump;
 
         /// <summary>
         ///     Gets or sets a value indicating whether [use log dump].

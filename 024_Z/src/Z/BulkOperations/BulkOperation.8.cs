@@ -206,7 +206,7 @@ namespace Z.BulkOperations
         {
             // The token is kept on the instance so the synchronous run can observe it; it also
             // cancels the Task.Run only if cancellation happens before the work starts.
-            _cancellationToken = cancellationToken;
+            CancellationToken = cancellationToken;
             // The operation runs on a thread-pool thread, so the connection and configuration must
             // not be used by the caller until the task completes.
             return Task.Run(() => { BulkDelete(datasource); }, cancellationToken);
@@ -226,7 +226,7 @@ namespace Z.BulkOperations
         {
             // Same pattern as BulkDeleteAsync: the token is stored on the instance, then the
             // synchronous insert runs on the thread pool.
-            _cancellationToken = cancellationToken;
+            CancellationToken = cancellationToken;
             return Task.Run(() => { BulkInsert(datasource); }, cancellationToken);
         }
 
@@ -244,7 +244,7 @@ namespace Z.BulkOperations
         {
             // Stored token, then the synchronous merge on the thread pool; the instance is busy
             // until the task ends.
-            _cancellationToken = cancellationToken;
+            CancellationToken = cancellationToken;
             return Task.Run(() => { BulkMerge(datasource); }, cancellationToken);
         }
 
@@ -261,7 +261,7 @@ namespace Z.BulkOperations
             CancellationToken cancellationToken = new CancellationToken())
         {
             // Stored token, then the synchronous synchronize on the thread pool.
-            _cancellationToken = cancellationToken;
+            CancellationToken = cancellationToken;
             return Task.Run(() => { BulkSynchronize(datasource); }, cancellationToken);
         }
 
@@ -278,7 +278,7 @@ namespace Z.BulkOperations
             CancellationToken cancellationToken = new CancellationToken())
         {
             // Stored token, then the synchronous update on the thread pool.
-            _cancellationToken = cancellationToken;
+            CancellationToken = cancellationToken;
             return Task.Run(() => { BulkUpdate(datasource); }, cancellationToken);
         }
 

@@ -151,6 +151,15 @@ namespace Z.BulkOperations
 
         internal bool IgnoreNestedErrors;
 
+        /// <summary>True when the operation was made for an Entity Framework context.</summary>
+        internal bool IsFromDbContext;
+
+        /// <summary>True to run again with the state prepared by an earlier run, skipping the preparation.</summary>
+        internal bool UseDirectInsert;
+
+        /// <summary>True when the operation writes the rows of a many-to-many link table.</summary>
+        internal bool IsAssociationTable;
+
         private bool isPrepared;
 
         #endregion
@@ -655,7 +664,7 @@ namespace Z.BulkOperations
             // state prepared by an earlier run and goes straight to the hooks and execution below.
             if (!IsDirectInsertEnabled())
             {
-                InitializeExecution();
+                InitializeContext();
                 ValidateDataSourceNotNull();
                 ConvertDataSourceToIterator();
 
@@ -699,9 +708,9 @@ namespace Z.BulkOperations
                 ValidateAuditSettings();
                 ValidateTemporaryTableSettings();
                 ValidateBatchSettings();
-                ResolveOperationOptions();
+                ValidateTransactionExclusive();
 
-                if (IsCustomOperation())
+                if (IsParallelEnabled())
                 {
                     ApplyCustomOperationOptions();
                 }
@@ -751,9 +760,9 @@ namespace Z.BulkOperations
                     }
                 }
 
-                ResolveSchemaName();
+                CreateProvider();
                 NormalizeDestinationTableName();
-                NormalizeSourceColumns();
+                LoadSchemaTableKey();
 
                 // The information schema is read from the database only on a cache miss, and the
                 // result is cached for later runs.
@@ -954,7 +963,7 @@ namespace Z.BulkOperations
                 // The column preparation steps run in dependency order: keys and update columns
                 // come before insert and audit columns, and identity, truncation and conversion
                 // come last.
-                PrepareSourceColumns();
+                ValidateSourceMapped();
                 PrepareDestinationColumns();
                 CollectKeyColumns();
                 CollectUpdateColumns();
@@ -964,7 +973,7 @@ namespace Z.BulkOperations
                 BuildDeleteAuditColumns();
                 AddIdentityColumns();
                 ApplyAutoTruncate();
-                ApplyColumnConversions();
+                ApplyOutputColumns();
 
                 if (UseBooleanConversion)
                 {
@@ -976,18 +985,18 @@ namespace Z.BulkOperations
                 // connection gives 120, 0 with a 300-second connection gives 300, and an explicit
                 // 45 stays 45.
                 Config.CommandTimeout = TimeOutSeconds == 0 ? connection != null && connection.ConnectionTimeout > 120 ? connection.ConnectionTimeout : 120 : TimeOutSeconds;
-                Config.Timeout = 100000;
+                Config.BulkCopyTimeout = 100000;
 
                 if (Provider2 == ProviderType.MySql || Provider2 == ProviderType.MySqlDevArt)
                 {
                     // For MySQL engines this value is BatchSize2 when one is set, otherwise 200.
                     // For example, BatchSize2 = 0 gives 200 and BatchSize2 = 500 gives 500.
-                    Config.BulkCopyTimeout = BatchSize2 == 0 ? 200 : BatchSize2;
+                    Config.BatchSize = BatchSize2 == 0 ? 200 : BatchSize2;
                 }
                 else if (Provider2 == ProviderType.SQLite || Provider2 == ProviderType.SQLiteMicrosoft)
                 {
                     // For SQLite engines the default is 25 unless BatchSize2 is set.
-                    Config.BulkCopyTimeout = BatchSize2 == 0 ? 25 : BatchSize2;
+                    Config.BatchSize = BatchSize2 == 0 ? 25 : BatchSize2;
 
                     // A SQLite operation with no caller transaction and no transaction mode is
                     // switched to one transaction per operation. A caller transaction or an
@@ -1007,11 +1016,11 @@ namespace Z.BulkOperations
                         Config.CommandTimeout = 0;
                     }
 
-                    Config.BulkCopyTimeout = BatchSize2 == 0 ? 10000 : BatchSize2;
+                    Config.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
 
-                    if (RequiresSqlServerOptions())
+                    if (HasOptionalValue())
                     {
-                        ApplySqlServerOptions();
+                        ValidateAuditOptions();
                     }
 
                     // The executor's resources are released on the SQL Server path only, after the
@@ -1022,22 +1031,22 @@ namespace Z.BulkOperations
                 {
                     // SQL Server Compact always sets the command timeout to 0 here, whatever
                     // TimeOutSeconds or UseNoTimeout hold.
-                    Config.BulkCopyTimeout = BatchSize2 == 0 ? 10000 : BatchSize2;
+                    Config.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
                     Config.CommandTimeout = 0;
 
-                    ApplySqlCompactOptions();
+                    ValidateParallelSynchronize();
 
                     // The Compact command and table are prepared only when an action type has been
                     // chosen. They are skipped when ActionType is None.
                     if (ActionType != BulkOperationActionType.None)
                     {
-                        PrepareSqlCompactCommand();
-                        PrepareSqlCompactTable();
+                        FindUniqueIndex();
+                        AssignOrdinalMappings();
                     }
                 }
                 else if (Provider2 == ProviderType.PostgreSql || Provider2 == ProviderType.PostgreSqlDevArt)
                 {
-                    Config.BulkCopyTimeout = BatchSize2 == 0 ? 10000 : BatchSize2;
+                    Config.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
                 }
                 else if (Provider2 == ProviderType.Oracle || Provider2 == ProviderType.OracleManaged || Provider2 == ProviderType.OracleDevArt || Provider2 == ProviderType.HibernatingRhinosAppenderOracle || Provider2 == ProviderType.HibernatingRhinosAppenderOracleDevArt || Provider2 == ProviderType.HibernatingRhinosAppenderOracleManaged)
                 {
@@ -1045,27 +1054,27 @@ namespace Z.BulkOperations
                     // actions default to 200, unless BatchSize2 overrides either.
                     if (ActionType == BulkOperationActionType.None || ActionType == BulkOperationActionType.Delete)
                     {
-                        Config.BulkCopyTimeout = BatchSize2 == 0 ? 2000 : BatchSize2;
+                        Config.BatchSize = BatchSize2 == 0 ? 2000 : BatchSize2;
                     }
                     else
                     {
-                        Config.BulkCopyTimeout = BatchSize2 == 0 ? 200 : BatchSize2;
+                        Config.BatchSize = BatchSize2 == 0 ? 200 : BatchSize2;
                     }
                 }
                 else if (Provider2 == ProviderType.Firebird)
                 {
                     // Firebird ignores BatchSize2. The value is 1 when audit is on or when any
                     // property types are listed, otherwise 125.
-                    Config.BulkCopyTimeout = UseAudit || Config.PropertyTypeList.Count > 0 ? 1 : 125;
+                    Config.BatchSize = UseAudit || Config.OutputColumns.Count > 0 ? 1 : 125;
                 }
                 else if (Provider2 == ProviderType.Effort)
                 {
                     // In-memory engines get Int32.MaxValue, so this value places no limit on them.
-                    Config.BulkCopyTimeout = Int32.MaxValue;
+                    Config.BatchSize = Int32.MaxValue;
                 }
                 else if (Provider2 == ProviderType.EFCoreInMemory)
                 {
-                    Config.BulkCopyTimeout = Int32.MaxValue;
+                    Config.BatchSize = Int32.MaxValue;
                 }
 
                 // The license check runs after the provider and options are resolved because it
@@ -1140,7 +1149,7 @@ namespace Z.BulkOperations
                 SqlBuilder = new StringBuilder();
             }
 
-            InitializeExecution();
+            InitializeContext();
             ConvertDataSourceToIterator();
 
             ValidateBatchDelayInterval();
@@ -1151,9 +1160,9 @@ namespace Z.BulkOperations
                 ResolveDestinationTableName();
 
             ValidateDestinationTableName();
-            ResolveOperationOptions();
+            ValidateTransactionExclusive();
 
-            if (IsCustomOperation())
+            if (IsParallelEnabled())
             {
                 ApplyCustomOperationOptions();
             }
@@ -1197,9 +1206,9 @@ namespace Z.BulkOperations
                 }
             }
 
-            ResolveSchemaName();
+            CreateProvider();
             NormalizeDestinationTableName();
-            NormalizeSourceColumns();
+            LoadSchemaTableKey();
 
             if (IsInformationSchemaCached())
             {
@@ -1280,7 +1289,7 @@ namespace Z.BulkOperations
 
             // The fast path always applies the 10000 default for BulkCopyTimeout, whatever the
             // provider, because it has no per-engine branch.
-            Config.BulkCopyTimeout = BatchSize2 == 0 ? 10000 : BatchSize2;
+            Config.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
             // The fast path uses a different default from Execute: the connection timeout as it
             // stands, or 15 seconds when there is no connection, rather than a floor of 120.
             Config.CommandTimeout = TimeOutSeconds == 0 ? connection != null ? connection.ConnectionTimeout : 15 : TimeOutSeconds;
@@ -1318,12 +1327,12 @@ namespace Z.BulkOperations
         {
             // Both conditions are needed: the source must need memory and must be an enumerable of
             // objects.
-            return Config.DataSource.RequiresMemory && Source is IEnumerable<object>;
+            return Config.DataSource.IsStreaming && Source is IEnumerable<object>;
         }
 
         private bool HasMemorySource()
         {
-            return Config.DataSource.RequiresMemory;
+            return Config.DataSource.IsStreaming;
         }
 
         private bool CanConvertToMemory()
@@ -1431,6 +1440,110 @@ namespace Z.BulkOperations
         private bool IsMappedByOrdinal()
         {
             return AutoMapMode == AutoMapType.ByOrdinal;
+        }
+
+        private void ValidateAuditSettings()
+        {
+            // SqlBulkCopyOptions cannot be combined with auditing; the output columns are checked
+            // again once the mappings are resolved.
+            if (HasOptionalValue())
+            {
+                ValidateAuditOptions();
+            }
+        }
+
+        private void ValidateTemporaryTableSettings()
+        {
+            ValidateTemporaryTableBatchByTable();
+            ValidateTemporaryTableInsertBatchSize();
+            ValidateTemporaryTableMinRecord();
+        }
+
+        private void ValidateBatchSettings()
+        {
+            ValidateParallelBatchByTask();
+            ValidateParallelMinBatch();
+            ValidateParallelMinRecord();
+        }
+
+        private void ApplyCustomOperationOptions()
+        {
+            ValidateParallelTransaction();
+            ValidateParallelByOperation();
+        }
+
+        private void ApplyDefaultOperationOptions()
+        {
+            // A run that is not parallel has no further option to check.
+        }
+
+        /// <summary>
+        /// The actions that match rows (every action but a plain insert) need primary keys: the
+        /// table's key columns, or else its identity column, unless keys were mapped.
+        /// </summary>
+        private void PrepareDestinationColumns()
+        {
+            ValidateDestinationMapped();
+
+            if (ShouldSkipInsert() && !HasPrimaryKeys())
+            {
+                if (!MatchPrimaryKeyColumns())
+                {
+                    MatchIdentityColumn();
+                }
+
+                if (ShouldValidateOutput())
+                {
+                    ValidatePrimaryKeyFound();
+                }
+            }
+        }
+
+        // A bare BulkOperation has no context to set up.
+        private bool RequiresContextSetup()
+        {
+            return false;
+        }
+
+        private void SetupContext()
+        {
+        }
+
+        private void SetupContextMapping()
+        {
+        }
+
+        private void SetupContextOptions()
+        {
+        }
+
+        // No compiled mapper is kept: the mappings are resolved on every run.
+        private bool IsCompilationRequired()
+        {
+            return false;
+        }
+
+        private bool HasCompiledMapper()
+        {
+            return IsCompiled;
+        }
+
+        private bool TryLoadCompiledMapper()
+        {
+            return false;
+        }
+
+        private void CompileMapper()
+        {
+        }
+
+        private void ApplyCompiledMapper()
+        {
+        }
+
+        private bool ShouldContinueAfterCompile()
+        {
+            return true;
         }
 
         #endregion

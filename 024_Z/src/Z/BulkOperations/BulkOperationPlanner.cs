@@ -81,7 +81,7 @@ namespace Z.BulkOperations
 
                // Starts with a single group holding the single configured entity batch; parallel
                // splitting may replace it with one group per chunk.
-               var listInListItemList = new List<List<EntityBatch>> { new List<EntityBatch> { this.Operation.Config.gmg } };
+               var listInListItemList = new List<List<EntityBatch>> { new List<EntityBatch> { this.Operation.Config.DataSource } };
 
                listInListItemList = this.SplitIntoParallelBatches(listInListItemList);
 
@@ -134,18 +134,18 @@ namespace Z.BulkOperations
                          // Falls back to the per-statement size if the product below overflows.
                          // For example, 1000 per statement times 5 rows gives 5000; an overflowing
                          // product keeps 1000.
-                         int bestLineCount = this.Operation.Config.gmh;
+                         int bestLineCount = this.Operation.Config.BatchSize;
 
                          try
                          {
-                              bestLineCount = checked(this.Operation.Config.gmh * this.Operation.TotalRows);
+                              bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation.TotalRows);
                          }
                          catch (Exception)
                          {
 
                          }
 
-                         var queryParameterBatch = new BulkOperationContext { Kind = ActionKind.Grouped, ChildContexts = queryList, ColumnIndex = this.Operation.Config.gmg, BatchSize = bestLineCount };
+                         var queryParameterBatch = new BulkOperationContext { Kind = ActionKind.Grouped, ChildContexts = queryList, ColumnIndex = this.Operation.Config.DataSource, BatchSize = bestLineCount };
 
                          // Assigned anew rather than appended, so with several groups only the
                          // last group's parameterized wrapper survives before the batch contexts
@@ -177,7 +177,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                }
 
                return queryList;
@@ -196,7 +196,7 @@ namespace Z.BulkOperations
                     return true;
                }
 
-               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.gmg.Count != -1 && this.Operation.Config.gmg.Count < this.Operation.dqe)
+               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.DataSource.Count != -1 && this.Operation.Config.DataSource.Count < this.Operation.TemporaryTableMinRecord)
                {
                     return true;
                }
@@ -227,7 +227,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -255,7 +255,7 @@ namespace Z.BulkOperations
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     // Persisting tables skip the drop so the staging data stays available after
                     // the operation.
                     if (!this.Operation.TemporaryTablePersist)
@@ -270,8 +270,8 @@ namespace Z.BulkOperations
           /// <summary>
           /// Decides whether an insert may run as Inline actions. An explicit BulkCopyOptions
           /// without the doc flag forces yes. Otherwise it needs Smart resolution, a row count that
-          /// is unknown or at least the threshold, an empty gmv, no audit, no identity column, no
-          /// retries, and gns not disabled.
+          /// is unknown or at least the threshold, an empty OutputColumns, no audit, no identity column, no
+          /// retries, and Table not disabled.
           /// </summary>
           public bool CanUseSingleStatement()
           {
@@ -280,14 +280,14 @@ namespace Z.BulkOperations
                     return false;
                }
 
-               if (!this.Operation.doc && this.Operation.BulkCopyOptions.HasValue)
+               if (!this.Operation.IsFromDbContext && this.Operation.BulkCopyOptions.HasValue)
                {
                     return true;
                }
 
                // && binds tighter than ||: this is non-Smart, or a known small count, or a
-               // non-empty gmv.
-               if (this.Operation.Resolution != ResolutionType.Smart || this.Operation.Config.gmg.Count != -1 && this.Operation.Config.gmg.Count < this.Operation.dqe || this.Operation.Config.gmv.Count != 0)
+               // non-empty OutputColumns.
+               if (this.Operation.Resolution != ResolutionType.Smart || this.Operation.Config.DataSource.Count != -1 && this.Operation.Config.DataSource.Count < this.Operation.TemporaryTableMinRecord || this.Operation.Config.OutputColumns.Count != 0)
                {
                     return false;
                }
@@ -298,7 +298,7 @@ namespace Z.BulkOperations
                     return false;
                }
 
-               return !this.Operation.Config.gns.IsDisabled;
+               return !this.Operation.Config.Table.IsDisabled;
           }
 
           public bool ShouldUseWorkingTableForInsert()
@@ -308,7 +308,7 @@ namespace Z.BulkOperations
                     return true;
                }
 
-               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.gmg.Count != -1 && this.Operation.Config.gmg.Count < this.Operation.dqe)
+               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.DataSource.Count != -1 && this.Operation.Config.DataSource.Count < this.Operation.TemporaryTableMinRecord)
                {
                     return true;
                }
@@ -340,7 +340,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                }
 
                return queryList;
@@ -354,7 +354,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -377,7 +377,7 @@ namespace Z.BulkOperations
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
@@ -394,7 +394,7 @@ namespace Z.BulkOperations
                     return true;
                }
 
-               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.gmg.Count != -1 && this.Operation.Config.gmg.Count < this.Operation.dqe)
+               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.DataSource.Count != -1 && this.Operation.Config.DataSource.Count < this.Operation.TemporaryTableMinRecord)
                {
                     return true;
                }
@@ -419,7 +419,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -442,7 +442,7 @@ namespace Z.BulkOperations
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });
@@ -463,16 +463,16 @@ namespace Z.BulkOperations
                     return false;
                }
 
-               if (this.Operation.ParallelMinRecord != 0 && this.Operation.Config.gmg.Count <= this.Operation.ParallelMinRecord)
+               if (this.Operation.ParallelMinRecord != 0 && this.Operation.Config.DataSource.Count <= this.Operation.ParallelMinRecord)
                {
                     return false;
                }
 
                // The left side is a ceiling division giving the number of statements. For example,
                // 2500 rows at 1000 each gives (2500 + 999) / 1000 = 3. It is compared with
-               // TimeoutRetries although the guard checks ParallelBatchByTask. A zero gmh would
+               // TimeoutRetries although the guard checks ParallelBatchByTask. A zero BatchSize would
                // throw here.
-               if (this.Operation.ParallelBatchByTask != 0 && (this.Operation.Config.gmg.Count + this.Operation.Config.gmh - 1) / this.Operation.Config.gmh <= this.Operation.TimeoutRetries)
+               if (this.Operation.ParallelBatchByTask != 0 && (this.Operation.Config.DataSource.Count + this.Operation.Config.BatchSize - 1) / this.Operation.Config.BatchSize <= this.Operation.TimeoutRetries)
                {
                     return false;
                }
@@ -494,7 +494,7 @@ namespace Z.BulkOperations
           }
 
           /// <summary>
-          /// Splits oversized entity batches into chunks of at most gmh * dpl rows, putting each
+          /// Splits oversized entity batches into chunks of at most BatchSize * dpl rows, putting each
           /// chunk in its own group; batches within the limit are kept whole as one group.
           /// </summary>
           public List<List<EntityBatch>> SplitByBatchSize(List<List<EntityBatch>> InputData)
@@ -502,11 +502,11 @@ namespace Z.BulkOperations
                var secondPartListInList = new List<List<EntityBatch>>();
 
                // Falls back to the per-statement size when the product overflows.
-               int bestLineCount = this.Operation.Config.gmh;
+               int bestLineCount = this.Operation.Config.BatchSize;
 
                try
                {
-                    bestLineCount = checked(this.Operation.Config.gmh * this.Operation.dpl);
+                    bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation.ParallelBatchByTask);
                }
                catch (Exception)
                {
@@ -526,7 +526,7 @@ namespace Z.BulkOperations
 
                               while (itemList.Position < itemList.Count - 1)
                               {
-                                   secondPartListInList.Add(new List<EntityBatch> { itemList.__n5aa1a393b2c00210e8d853e8(bestLineCount) });
+                                   secondPartListInList.Add(new List<EntityBatch> { itemList.Take(bestLineCount) });
                               }
                          }
                          else
@@ -554,7 +554,7 @@ namespace Z.BulkOperations
                     {
                          case ProviderType.MySql:
                          case ProviderType.MySqlDevArt:
-                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item, BaseTableName = temporaryTableName });
                               break;
                          default:
                               if (string.IsNullOrWhiteSpace(this.Operation.TemporaryTableName))
@@ -562,7 +562,7 @@ namespace Z.BulkOperations
                                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                               }
                               queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                              queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
 
                               if (!this.Operation.TemporaryTablePersist)
                               {
@@ -642,11 +642,11 @@ namespace Z.BulkOperations
           {
                var secondPartListInList = new List<List<EntityBatch>>();
 
-               // This limit applies only when gmh * TotalRows overflows.
+               // This limit applies only when BatchSize * TotalRows overflows.
                int bestLineCount = 1000000;
                try
                {
-                    bestLineCount = checked(this.Operation.Config.gmh * this.Operation.TotalRows);
+                    bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation.TotalRows);
                }
                catch (Exception)
                {
@@ -667,7 +667,7 @@ namespace Z.BulkOperations
 
                               while (itemList.Position < itemList.Count - 1)
                               {
-                                   x.Add(itemList.__n5aa1a393b2c00210e8d853e8(bestLineCount));
+                                   x.Add(itemList.Take(bestLineCount));
                               }
 
                          }
@@ -687,7 +687,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                }
 
                return queryList;
@@ -705,7 +705,7 @@ namespace Z.BulkOperations
                     return true;
                }
 
-               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.gmg.Count != -1 && this.Operation.Config.gmg.Count < this.Operation.dqe)
+               if (this.Operation.Resolution == ResolutionType.Smart && this.Operation.Config.DataSource.Count != -1 && this.Operation.Config.DataSource.Count < this.Operation.TemporaryTableMinRecord)
                {
                     return true;
                }
@@ -730,7 +730,7 @@ namespace Z.BulkOperations
                {
                     string temporaryTableName = this.GenerateTemporaryTableName(this.Operation);
 
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.gmh, ColumnIndex = item, BaseTableName = temporaryTableName });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Bulk, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item, BaseTableName = temporaryTableName });
                }
 
                return queryList;
@@ -753,7 +753,7 @@ namespace Z.BulkOperations
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.gmh, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Custom, Operation = this.Operation, BaseTableName = temporaryTableName });

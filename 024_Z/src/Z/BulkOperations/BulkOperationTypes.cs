@@ -52,13 +52,13 @@ namespace Z.BulkOperations
         DestinationInsensitive = 3
     }
 
-    /// <summary>How columns are mapped when no mapping is given.</summary>
+    /// <summary>How columns are mapped when no mapping is given; by name unless set.</summary>
     public enum AutoMapType
     {
-        None = 0,
-        ByName = 1,
-        ByOrdinal = 2,
-        ByIndexerName = 3
+        ByName = 0,
+        ByOrdinal = 1,
+        ByIndexerName = 2,
+        None = 3
     }
 
     /// <summary>Which columns are audited.</summary>

@@ -60,11 +60,11 @@ namespace Z.BulkOperations
                     DataTable tempDataTable = tempDataRow.Table;
 
                     // Entries
-                    if (tempDataTable.Columns.Contains("zzz_entity") == true)
+                    if (tempDataTable.Columns.Contains("dralavel_entity") == true)
                     {
                         // This is deferred: the column is read each time Entries is enumerated,
                         // not at construction.
-                        Entries = dataRows.Cast<DataRow>().Select(t => t["zzz_entity"]);
+                        Entries = Enumerable.Cast<DataRow>(dataRows).Select(t => t["dralavel_entity"]);
                     }
                     // Exception
                     else if (tempDataTable.Columns.Contains("zzz_UpdateCommand") == true)

@@ -7,13 +7,13 @@ namespace Z.BulkOperations
         /// <summary>
         /// This is a shared cache of table schemas, keyed by string, for the whole process.
         /// </summary>
-        internal static ConcurrentDictionary<string, Table> tables = new ConcurrentDictionary<string, Table>();
+        internal static ConcurrentDictionary<string, Table> TableCache = new ConcurrentDictionary<string, Table>();
 
         public static void ClearInformationSchemaTable()
         {
             // The dictionary is swapped rather than cleared, so any caller still holding the old
             // instance keeps reading it.
-            tables = new ConcurrentDictionary<string, Table>();
+            TableCache = new ConcurrentDictionary<string, Table>();
         }
     }
 }

@@ -8,7 +8,7 @@ using Z.BulkOperations;
 namespace Z.EntityFramework.Extensions
 {
     /// <summary>
-    /// Bulk operation bound to an existing connection; IgnoreConnection is set so the base class
+    /// Bulk operation bound to an existing connection; IsFromDbContext is set so the base class
     /// does not try to manage that connection itself.
     /// </summary>
     public class EntityBulkOperation : BulkOperation
@@ -16,7 +16,7 @@ namespace Z.EntityFramework.Extensions
         internal EntityBulkOperation(DbConnection connection)
         {
             this.connection = connection;
-            IgnoreConnection = true;
+            IsFromDbContext = true;
         }
     }
 
@@ -43,26 +43,26 @@ namespace Z.EntityFramework.Extensions
         #region Constructor
 
         /// <summary>
-        /// Every constructor sets IgnoreConnection and Context before Initialize, because
+        /// Every constructor sets IsFromDbContext and Context before Initialize, because
         /// Initialize reads the context to fill the timeout, connection and transaction.
         /// </summary>
         internal EntityBulkOperation(System.Data.Entity.DbContext context)
         {
-            IgnoreConnection = true;
+            IsFromDbContext = true;
             Context = context;
             Initialize(null);
         }
 
         internal EntityBulkOperation(System.Data.Entity.DbContext context, Action<EntityBulkOperation<T>> setting)
         {
-            IgnoreConnection = true;
+            IsFromDbContext = true;
             Context = context;
             Initialize(setting);
         }
 
         internal EntityBulkOperation(System.Data.Entity.DbContext context, IEnumerable<T> entities)
         {
-            IgnoreConnection = true;
+            IsFromDbContext = true;
             Context = context; 
             // DataSource must be set before Initialize so the settings callback can see or replace
             // it.
@@ -72,7 +72,7 @@ namespace Z.EntityFramework.Extensions
 
         internal EntityBulkOperation(System.Data.Entity.DbContext context, Action<EntityBulkOperation<T>> setting, IEnumerable<T> entities)
         {
-            IgnoreConnection = true;
+            IsFromDbContext = true;
             Context = context; 
             DataSource = entities;
             Initialize(setting);
@@ -128,7 +128,7 @@ namespace Z.EntityFramework.Extensions
 
                 // Enlists in the context's current transaction so bulk work shares it with other
                 // context commands on the same connection.
-                Transaction = ConnectionHelpers.CurrentTransaction(Context.Database);
+                Transaction = ConnectionHelpers.GetStoreTransaction(Context.Database);
             }
     }
         #endregion

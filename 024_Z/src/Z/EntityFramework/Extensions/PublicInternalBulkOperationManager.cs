@@ -18,7 +18,7 @@ where T: class
 {
   // Enumerable.Cast throws InvalidCastException on the first element that is not a T; a null
   // element passes through. The new list reuses the source capacity to avoid regrowing.
-  var list2 = EntityBufferHelper.ToListWithCapacity<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   // Only these six settings carry over to the typed operation; any other option set on the untyped
   // operation is not copied.
   BulkOperationHelper.BulkInsertInternal<T>(new BulkOperation<T>()
@@ -37,7 +37,7 @@ where T: class
 public static void BulkMergeCast<T>(BulkOperation<object> @this, DbContext context, System.Collections.Generic.List<object> list, bool isManager, Type type = null, string typeName = null)
 where T: class
 {
-  var list2 = EntityBufferHelper.ToListWithCapacity<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   BulkOperationHelper.BulkMergeInternal<T>(new BulkOperation<T>()
   {
     Connection = @this.Connection,
@@ -51,7 +51,7 @@ where T: class
 public static void BulkUpdateCast<T>(BulkOperation<object> @this, DbContext context, System.Collections.Generic.List<object> list, bool isManager, Type type = null, string typeName = null)
 where T: class
 {
-  var list2 = EntityBufferHelper.ToListWithCapacity<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   BulkOperationHelper.BulkUpdateInternal<T>(new BulkOperation<T>()
   {
     Connection = @this.Connection,

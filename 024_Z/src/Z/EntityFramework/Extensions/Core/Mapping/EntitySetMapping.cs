@@ -5,7 +5,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 namespace Z.EntityFramework.Extensions.Core.Mapping
 {
     /// <summary>
-    /// Maps one entity set. EntityTypes, IsFlagged and ConceptualSet are marked XmlIgnore and are
+    /// Maps one entity set. Fragments, IsFlagged and ConceptualSet are marked XmlIgnore and are
     /// filled only by code outside deserialization.
     /// </summary>
     public class EntitySetMapping
@@ -17,7 +17,7 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
         List<EntityTypeMapping> _entityTypeMappings;
 
         /// <summary>
-        /// EntityTypes starts empty rather than null, so it can be appended to at once.
+        /// Fragments starts empty rather than null, so it can be appended to at once.
         /// EntityTypeMappings gets no such default.
         /// </summary>
         public EntitySetMapping()
@@ -26,7 +26,7 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
         }
 
         [XmlIgnore]
-        internal List<SchemaEntityType> EntityTypes
+        internal List<SchemaEntityType> Fragments
         {
             get { return _typesMappedToEntitySet; }
             set { _typesMappedToEntitySet = value; }

@@ -14,7 +14,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		/// something assigns them.
 		/// </summary>
 		[XmlIgnore]
-		internal Dictionary<string, EntityContainerEntitySet> EntitySetLookup
+		internal Dictionary<string, EntityContainerEntitySet> EntitySetsByName
 		{
 			get
 			{
@@ -27,7 +27,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal Dictionary<string, EntityContainerAssociationSet> AssociationSetLookup
+		internal Dictionary<string, EntityContainerAssociationSet> AssociationSetsByName
 		{
 			get
 			{
@@ -40,7 +40,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal Dictionary<string, EntityContainerAssociationSet> AssociationSetRoleLookup
+		internal Dictionary<string, EntityContainerAssociationSet> AssociationTypesByName
 		{
 			get
 			{

@@ -15,7 +15,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		/// through these internal setters.
 		/// </summary>
 		[XmlIgnore]
-		internal bool IsMapped
+		internal bool IsInsertRequired
 		{
 			get
 			{
@@ -28,7 +28,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal bool IsValidated
+		internal bool IsKeyRestoreRequired
 		{
 			get
 			{
@@ -41,7 +41,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal bool IsDirty
+		internal bool IsJunctionTable
 		{
 			get
 			{
@@ -54,7 +54,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal bool IsResolved
+		internal bool IsForeignKeyUpdate
 		{
 			get
 			{
@@ -67,7 +67,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal bool IsProcessed
+		internal bool IsParentUpdateRequired
 		{
 			get
 			{

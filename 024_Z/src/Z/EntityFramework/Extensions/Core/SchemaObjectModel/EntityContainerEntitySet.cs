@@ -34,7 +34,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 			CustomProvider customProvider = EntityFrameworkManager.CustomProvider;
 			if (customProvider != null)
 			{
-				if (EntityFrameworkManager.CustomProvider.provider == ProviderType.Oracle || EntityFrameworkManager.CustomProvider.provider == ProviderType.SapHana || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleDevArt)
+				if (EntityFrameworkManager.CustomProvider.provider == ProviderType.Oracle || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleDevArt)
 				{
 					// A dbo schema, bare or bracketed, is dropped and nothing is quoted: Schema HR
 					// with Table EMP gives HR.EMP, while Schema dbo gives EMP.
@@ -104,7 +104,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 		}
 
 		[XmlIgnore]
-		internal List<Relationship> Relationships
+		internal List<Relationship> SelfReferencingRelationships
 		{
 			get
 			{

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Npgsql;
+using Xunit;
+using Z.BulkOperations;
+
+namespace Z.EntityFramework.Extensions.Tests
+{
+    /// <summary>
+    /// How an operation sorts its columns before the licence check refuses it, on a PostgreSQL
+    /// table (ZBULK_PG, as in PostgreSqlServerTests).
+    /// </summary>
+    public class MappingTests
+    {
+        /// <summary>Each test has its own table: the operation caches a table's schema for the process.</summary>
+        private static NpgsqlConnection Open(string table, string columns)
+        {
+            var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("ZBULK_PG") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=zbulk");
+            connection.Open();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " " + columns;
+                command.ExecuteNonQuery();
+            }
+
+            return connection;
+        }
+
+        [Fact]
+        public void An_update_matches_rows_on_the_table_key_and_sets_the_other_mapped_columns()
+        {
+            using (var connection = Open("za_keyed_shops", "(\"Id\" int PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_keyed_shops" };
+
+                var refused = Assert.Throws<Exception>(() => operation.BulkUpdate(new List<Shop> { new Shop { Id = 1, Name = "a", Rate = 1m } }));
+
+                Assert.Equal("Invalid License.", refused.Message);
+                Assert.Equal(new[] { "Id" }, operation.Config.PrimaryKeys.Select(c => c.ColumnName));
+                Assert.Equal(new[] { "Name", "Rate" }, operation.Config.UpdateColumns.Select(c => c.ColumnName));
+                Assert.Equal(new[] { "Id", "Name", "Rate", "DRALAVEL_Index" }, operation.Config.StagingColumns.Select(c => c.ColumnName));
+            }
+        }
+
+        [Fact]
+        public void An_update_of_a_table_without_key_is_refused_before_the_licence_check()
+        {
+            using (var connection = Open("za_keyless_shops", "(\"Id\" int NOT NULL, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_keyless_shops" };
+
+                var refused = Assert.Throws<Exception>(() => operation.BulkUpdate(new List<Shop> { new Shop { Id = 1, Rate = 1m } }));
+
+                Assert.Equal("An error occured, no primary could be found or resolved.", refused.Message);
+            }
+        }
+    }
+}
