@@ -3,7 +3,7 @@ using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using BRIRAVIK.Data;
-using BRIRAVIK.MiderenProxy.ServiceContracts;
+using BRIRAVIK.RailincProxy.ServiceContracts;
 
 namespace BRIRAVIK.MiderenProxy.Clients
 {
