@@ -12,6 +12,12 @@ namespace BRIRAVIK.Data
         Warning = 35,
         Failure = 40,
         NullifyFailure = 45,
-        Delete = 60
+        Delete = 60,
+        NotSubmitted = 1,
+        Pending = 13,
+        NullifyPending = 15,
+        Processing = 20,
+        Rejected = 43,
+        ValidationError = 44
     }
 }

@@ -9,5 +9,6 @@ namespace BRIRAVIK.Data
         Active = 1,
         Complete = 2,
         Closed = 3,
+        Pending = New,
     }
 }
