@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 using ALRATRA.Logging;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using ALRATRA.Security.Principal;
 using ALRATRA.UpdateClient;
 using IronBarCode;
@@ -145,7 +145,12 @@ namespace ShopManager
             // Centred over and owned by the main window; ShowDialog blocks until the logon window
             // closes.
             var logonDialog = new LogonWindow(true, true, true) {Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner};
-            logonDialog.ShowDialog();
+            // The services are built for the user who logged on (their shop code), so they are
+            // registered once the logon succeeds.
+            if (logonDialog.ShowDialog() == true)
+            {
+                ServiceInjector.InjectServices();
+            }
         }
 
         private static void ImportConnection()

@@ -14,6 +14,7 @@ using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
+using Settings = BRIRAVIK.Services.Settings;
 
 namespace ShopManager
 {

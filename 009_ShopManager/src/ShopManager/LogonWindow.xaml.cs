@@ -91,6 +91,16 @@ namespace ShopManager
     }
 
     /// <summary>
+    /// Instantiate a new logon window headed by the name of the application logging on.
+    /// </summary>
+    public LogonWindow(string clientType, bool filterUsersByShopCode, bool loginToLocalShop, bool canRememberUser, bool allowCancel)
+      : this(filterUsersByShopCode, canRememberUser, allowCancel)
+    {
+      LoginToLocalShop = loginToLocalShop;
+      label_ClientType.Content = clientType;
+    }
+
+    /// <summary>
     /// Log user in using the username and password specified
     /// </summary>
     void TryLogOn()

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using BRIRAVIK.Services;
 using BRIRAVIK.Common.Messages;
-using ShopManager.Messages;
 using System.ComponentModel;
 
 namespace ShopManager

@@ -9,6 +9,7 @@ using System.Windows.Data;
 using System.Windows.Forms;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Security;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Services;

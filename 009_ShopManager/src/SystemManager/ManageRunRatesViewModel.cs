@@ -10,6 +10,7 @@ using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
+using Machine = BRIRAVIK.Services.ViewModels.Machine;
 
 namespace SystemManager
 {

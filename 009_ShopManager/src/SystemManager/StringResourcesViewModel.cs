@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 
@@ -221,6 +220,14 @@ namespace SystemManager
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// Every edit is saved to the resource service as it is made, so nothing is left to save.
+        /// </summary>
+        public override bool Save()
+        {
+            return true;
         }
 
         private bool _loading;

@@ -1,6 +1,6 @@
 namespace SystemManager
 {
-    public abstract class ToolViewModel : BaseViewModel
+    public abstract class ToolViewModel : BaseViewModel, IToolViewModel
     {
         protected SystemManagerViewModel _workspace;
 

@@ -1,4 +1,3 @@
-using ALRATRA.WpfControls.Controls;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 
 namespace ShopManager.View

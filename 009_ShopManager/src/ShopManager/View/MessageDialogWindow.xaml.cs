@@ -1,4 +1,3 @@
-using ALRATRA.WpfControls.Controls;
 using System;
 using System.Windows;
 using System;
@@ -12,7 +11,7 @@ using System.Windows.Interop;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using ALRATRA.MachineSettings;
+using ALRATRA;
 using BRIRAVIK.Services;
 
 namespace ShopManager.View

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ShopManager.ExtensibilityPoints;
 using ShopManager.ViewModel;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Search;

@@ -1,4 +1,3 @@
-using ALRATRA.WpfControls.Controls.Extended;
 using ShopManager.ViewModel;
 using ShopManager.ViewModel.Search;
 using System.Windows;

@@ -17,12 +17,17 @@ using BRIRAVIK.Data;
 using BRIRAVIK.RailincProxy.Clients;
 using BRIRAVIK.RailincProxy.DataContracts;
 using BRIRAVIK.Security;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel.Search;
+using BRIRAVIK.Common.ViewModels;
+using File = System.IO.File;
+using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
+using ShipmentStatus = BRIRAVIK.Services.ViewModels.ShipmentStatus;
 
 namespace ShopManager.ViewModel {
 	public sealed class AssemblySearchViewModel : SearchViewModel {

@@ -4,9 +4,6 @@ using System.Linq;
 using ALRATRA.Logging;
 using ShopManager.Helpers;
 using ShopManager.ManageComponentNotes;
-using ShopManager.Print;
-using ShopManager.View.Search;
-using ShopManager.ViewModel.Edit;
 using ShopManager.ViewModel.Search;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.Messages;
@@ -23,6 +20,7 @@ using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
 using DelegateCommand = BRIRAVIK.Common.DelegateCommand;
+using ShipmentSearchViewModel = ShopManager.ViewModel.Search.ShipmentSearchViewModel;
 
 namespace ShopManager.ViewModel
 {
@@ -46,7 +44,7 @@ namespace ShopManager.ViewModel
 
         private InspectionDefinitionViewModel selectedInspection;
 
-        private BRIRAVIK.Services.DelegateCommand _addInspectionCommand;
+        private BRIRAVIK.Common.DelegateCommand _addInspectionCommand;
 
         private bool _isRegistrationEnable;
 
@@ -281,11 +279,11 @@ namespace ShopManager.ViewModel
             }
         }
 
-        public BRIRAVIK.Services.DelegateCommand AddInspectionCommand
+        public BRIRAVIK.Common.DelegateCommand AddInspectionCommand
         {
             get
             {
-                return _addInspectionCommand ?? (_addInspectionCommand = new BRIRAVIK.Services.DelegateCommand(AddInspectionCommandExecute, AddInspectionCommandCanExecute));
+                return _addInspectionCommand ?? (_addInspectionCommand = new BRIRAVIK.Common.DelegateCommand(AddInspectionCommandExecute, AddInspectionCommandCanExecute));
             }
         }
 

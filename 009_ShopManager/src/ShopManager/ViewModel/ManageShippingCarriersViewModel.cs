@@ -4,10 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ALRATRA.Logging;
 using BRIRAVIK.Security;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.ViewModels;
+using DocumentViewModel = SystemManager.DocumentViewModel;
 
 namespace ShopManager.ViewModel
 {

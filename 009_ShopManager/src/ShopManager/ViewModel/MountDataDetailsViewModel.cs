@@ -7,6 +7,7 @@ using ALRATRA.Logging;
 using Telerik.Windows.Controls;
 using LORRANIA.Charts;
 using BRIRAVIK.PressRecording;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 

@@ -53,7 +53,7 @@ namespace ShopManager.ViewModel
 
         public event EventHandler<Guid?> SearchResultsRefreshRequired;
 
-        protected virtual void OnSearchResultsRefreshRequired(Guid? key)
+        protected virtual void OnSearchResultsRefreshRequired(Guid? key = null)
         {
             SearchResultsRefreshRequired?.Invoke(this, key);
         }

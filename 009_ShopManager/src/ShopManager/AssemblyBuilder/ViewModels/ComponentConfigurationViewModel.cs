@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Media;
 using ShopManager.Annotations;
 using BRIRAVIK.Common;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;

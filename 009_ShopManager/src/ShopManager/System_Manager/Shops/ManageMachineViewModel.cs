@@ -1,10 +1,10 @@
 using ALRATRA.Logging;
-using ShopManager.System_Manager.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Data;
 using BRIRAVIK.Common.Messages;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.ServiceProxy;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ALRATRA.Logging;
-using ShopManager.ViewModel.SystemManager;
+using SystemManager;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Services.Interfaces;

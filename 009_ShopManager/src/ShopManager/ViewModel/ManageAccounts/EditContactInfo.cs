@@ -1,5 +1,6 @@
 using System;
-using ShopManager.ViewModel.SystemManager;
+using SystemManager;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 
 namespace ShopManager.ViewModel.ManageAccounts {

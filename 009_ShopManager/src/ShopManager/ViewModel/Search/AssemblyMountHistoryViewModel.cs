@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using ShopManager.Annotations;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using System.Diagnostics;

@@ -1,5 +1,6 @@
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Common.ViewModels.Edit;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.ViewModels;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Media;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Common.Model;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Resources;

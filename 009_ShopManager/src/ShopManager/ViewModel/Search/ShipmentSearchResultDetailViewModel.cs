@@ -1,6 +1,5 @@
 using ALRATRA.Logging;
 using Microsoft.Win32;
-using ShopManager.ViewManagement;
 using ShopManager.ViewModel.Shipments;
 using System;
 using System.Collections;
@@ -22,6 +21,7 @@ using BRIRAVIK.Reporting;
 using BRIRAVIK.RailincProxy.ApiException;
 using BRIRAVIK.RailincProxy.Clients;
 using BRIRAVIK.Security;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
 using BRIRAVIK.Services.Query;

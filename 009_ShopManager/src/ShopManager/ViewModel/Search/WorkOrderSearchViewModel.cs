@@ -1,15 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ShopManager.ViewModel.SystemManager;
 using BRIRAVIK.Common.ViewModels.Edit;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using WorkOrder = BRIRAVIK.Services.ViewModels.WorkOrder;
 
 namespace ShopManager.ViewModel.Search
 {

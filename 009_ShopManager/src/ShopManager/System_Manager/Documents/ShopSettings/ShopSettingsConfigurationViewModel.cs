@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using ALRATRA.Logging;
 using BRIRAVIK.Common.Messages;

@@ -1,0 +1,209 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using BRIRAVIK.Common;
+using BRIRAVIK.Data;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.ViewModels;
+using ShopManager.Annotations;
+
+namespace ShopManager.ViewModel
+{
+    /// <summary>
+    /// Base of the program's dialog view models: Ok closes the dialog with true, Cancel with false
+    /// (the dialog service closes the window it showed for the view model).
+    /// </summary>
+    public abstract class DialogViewModelBase : INotifyPropertyChanged, ICloseable
+    {
+        private DelegateCommand _okCommand;
+        private DelegateCommand _cancelCommand;
+
+        public DelegateCommand OkCommand => _okCommand ?? (_okCommand = new DelegateCommand(o => Close(true), CanOk));
+
+        public DelegateCommand CancelCommand => _cancelCommand ?? (_cancelCommand = new DelegateCommand(o => Close(false)));
+
+        protected virtual bool CanOk(object parameter) => true;
+
+        protected void Close(bool? result)
+        {
+            OnCloseDialog?.Invoke(this, result);
+        }
+
+        public event EventHandler<bool?> OnCloseDialog;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        [NotifyPropertyChangedInvocator]
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
+    /// <summary>
+    /// The outcome of a component's registration (ViewRegistrationDialog).
+    /// </summary>
+    public class RegistrationStatusViewModel : DialogViewModelBase
+    {
+        public RegistrationStatusViewModel(Guid componentId, string cid, RegistrationStatus status, DateTimeOffset? dateRegistered, string response)
+        {
+            ComponentId = componentId;
+            Cid = cid;
+            Status = status;
+            DateRegistered = dateRegistered;
+            Response = response;
+        }
+
+        public Guid ComponentId { get; }
+
+        public string Cid { get; }
+
+        public RegistrationStatus Status { get; }
+
+        public DateTimeOffset? DateRegistered { get; }
+
+        public string Response { get; }
+    }
+
+    /// <summary>
+    /// Edits a new component inspection (EditComponentInspectionDialog); the caller saves it by
+    /// the status the user gave it.
+    /// </summary>
+    public class EditComponentInspectionViewModel : DialogViewModelBase
+    {
+        public EditComponentInspectionViewModel(ComponentInspectionViewModel inspection)
+        {
+            Inspection = inspection;
+        }
+
+        public ComponentInspectionViewModel Inspection { get; }
+    }
+
+    /// <summary>
+    /// Edits a new assembly inspection (EditAssemblyInspectionDialog); the caller saves it by the
+    /// status the user gave it.
+    /// </summary>
+    public class EditAssemblyInspectionViewModel : DialogViewModelBase
+    {
+        public EditAssemblyInspectionViewModel(AssemblyInspectionViewModel inspection, AssemblyViewModel assembly)
+        {
+            Inspection = inspection;
+            Assembly = assembly;
+        }
+
+        public AssemblyInspectionViewModel Inspection { get; }
+
+        public AssemblyViewModel Assembly { get; }
+    }
+
+    // The dialogs below are registered with their windows at start and opened by nothing in the
+    // program's code: each is the plain dialog its window shows.
+
+    public class ManageUsersViewModel : DialogViewModelBase
+    {
+    }
+
+    public class DocumentManagerViewModel : DialogViewModelBase
+    {
+    }
+
+    public class AuditArchiveViewModel : DialogViewModelBase
+    {
+    }
+
+    public class CopyMachineFromShopViewModel : DialogViewModelBase
+    {
+    }
+
+    public class ComponentNotesViewModel : DialogViewModelBase
+    {
+    }
+
+    public class DowntimeManagerViewModel : DialogViewModelBase
+    {
+    }
+
+    public class ScrapReasonDialogViewModel : DialogViewModelBase
+    {
+    }
+
+    public class EditMountDataViewModel : DialogViewModelBase
+    {
+    }
+
+    public class AssociationHistoryViewModel : DialogViewModelBase
+    {
+    }
+
+    public class ManageSearchServiceSettingsViewModel : DialogViewModelBase
+    {
+    }
+
+    public class QueriesSetupViewModel : DialogViewModelBase
+    {
+    }
+
+    public class MaterialsSetupViewModel : DialogViewModelBase
+    {
+    }
+
+    public class SharedWidgetsSetupViewModel : DialogViewModelBase
+    {
+    }
+
+    public class LicenseSetupViewModel : DialogViewModelBase
+    {
+    }
+}
+
+namespace ShopManager.ViewModel.Reports
+{
+    public class ReportsSetupViewModel : DialogViewModelBase
+    {
+    }
+
+    public class EditReportsViewModel : DialogViewModelBase
+    {
+    }
+}
+
+namespace ShopManager.ViewModel.ShiftScheduler
+{
+    public class ShiftSchedulerSetupViewModel : DialogViewModelBase
+    {
+    }
+}
+
+namespace ShopManager.AssemblyBuilder.ViewModels
+{
+    public class AssemblyBuilderSetupViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+}
+
+namespace ShopManager.System_Manager.Documents.Components_and_Elements.ViewModels
+{
+    public class TestBusinessRuleViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+
+    public class EditComponentRecallViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+
+    public class TestConditionViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+
+    public class SelectBusinessRulesViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+
+    public class ShowDownloadReportsViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+
+    public class ShowImportRecallsViewModel : ShopManager.ViewModel.DialogViewModelBase
+    {
+    }
+}

@@ -1,0 +1,144 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using BRIRAVIK.Common;
+using BRIRAVIK.Security;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.Navigation;
+using ShopManager.Annotations;
+using ShopManager.ViewModel.Search;
+
+namespace ShopManager.ViewModel
+{
+    /// <summary>
+    /// The main window: the screen shown (a search screen, picked from the menu or sent in a
+    /// NavigationMessage), its back/forward, and the menu's dialogs.
+    /// </summary>
+    public class MainWindowViewModel : INotifyPropertyChanged
+    {
+        private object _currentViewModel;
+        private DelegateCommand _navigateCommand;
+        private DelegateCommand _backCommand;
+        private DelegateCommand _forwardCommand;
+        private DelegateCommand _refreshCommand;
+        private DelegateCommand _systemManagerCommand;
+        private DelegateCommand _aboutCommand;
+        private DelegateCommand _logOutCommand;
+
+        public MainWindowViewModel()
+        {
+            Messenger.Register<NavigationMessage>(m => Navigate(m.ViewModel));
+            CurrentUser.LoginOccurred += (s, e) => OnPropertyChanged(nameof(Title));
+        }
+
+        public string Title => string.IsNullOrEmpty(CurrentUser.Username)
+            ? "Shop Manager"
+            : $"Shop Manager - {CurrentUser.Username} ({CurrentUser.AARShopCode}) - {ServerManager.SelectedServer?.Name}";
+
+        /// <summary>
+        /// The screen shown in the main window.
+        /// </summary>
+        public object CurrentViewModel
+        {
+            get { return _currentViewModel; }
+            private set
+            {
+                if (_currentViewModel is INavigateViewModel old)
+                    old.Navigated -= CurrentNavigated;
+                _currentViewModel = value;
+                if (_currentViewModel is INavigateViewModel current)
+                    current.Navigated += CurrentNavigated;
+                OnPropertyChanged();
+                CurrentNavigated(this, EventArgs.Empty);
+            }
+        }
+
+        private void CurrentNavigated(object sender, EventArgs e)
+        {
+            BackCommand.RaiseCanExecuteChanged();
+            ForwardCommand.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// Shows a screen, unless the one shown refuses to be left; the one left is disposed.
+        /// </summary>
+        public void Navigate(object viewModel)
+        {
+            if (viewModel == null || ReferenceEquals(viewModel, CurrentViewModel)) return;
+            if (CurrentViewModel is INavigateViewModel current && !current.CanNavigateAway(viewModel as INavigateViewModel))
+                return;
+            (CurrentViewModel as IDisposable)?.Dispose();
+            CurrentViewModel = viewModel;
+        }
+
+        /// <summary>
+        /// Opens the search screen named by the parameter (Assemblies, Components, WorkOrders,
+        /// Shipments, MachineInspections or Queues).
+        /// </summary>
+        public DelegateCommand NavigateCommand => _navigateCommand ?? (_navigateCommand = new DelegateCommand(o =>
+        {
+            switch (o as string)
+            {
+                case "Assemblies":
+                    Navigate(new AssemblySearchViewModel(null));
+                    break;
+                case "Components":
+                    Navigate(new ComponentSearchViewModel(null));
+                    break;
+                case "WorkOrders":
+                    Navigate(new WorkOrderSearchViewModel(null));
+                    break;
+                case "Shipments":
+                    Navigate(new ShipmentSearchViewModel(null));
+                    break;
+                case "MachineInspections":
+                    Navigate(new MachineInspectionSearchViewModel(null));
+                    break;
+                case "Queues":
+                    Navigate(new QueueSearchViewModelSM());
+                    break;
+            }
+        }, o => !string.IsNullOrEmpty(CurrentUser.Username)));
+
+        public DelegateCommand BackCommand => _backCommand ?? (_backCommand = new DelegateCommand(
+            o => (CurrentViewModel as INavigateViewModel)?.Back(),
+            o => (CurrentViewModel as INavigateViewModel)?.CanGoBack() == true));
+
+        public DelegateCommand ForwardCommand => _forwardCommand ?? (_forwardCommand = new DelegateCommand(
+            o => (CurrentViewModel as INavigateViewModel)?.Forward(),
+            o => (CurrentViewModel as INavigateViewModel)?.CanGoForward() == true));
+
+        public DelegateCommand RefreshCommand => _refreshCommand ?? (_refreshCommand = new DelegateCommand(
+            o => (CurrentViewModel as INavigateViewModel)?.Refresh(),
+            o => CurrentViewModel is INavigateViewModel));
+
+        /// <summary>
+        /// Opens the System Manager (the shop's setup) in its window.
+        /// </summary>
+        public DelegateCommand SystemManagerCommand => _systemManagerCommand ?? (_systemManagerCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new global::SystemManager.SystemManagerViewModel()),
+            o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        public DelegateCommand AboutCommand => _aboutCommand ?? (_aboutCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new AboutViewModel())));
+
+        /// <summary>
+        /// Logs the user out; the program then asks for a logon again.
+        /// </summary>
+        public DelegateCommand LogOutCommand => _logOutCommand ?? (_logOutCommand = new DelegateCommand(o =>
+        {
+            (CurrentViewModel as IDisposable)?.Dispose();
+            CurrentViewModel = null;
+            CurrentUser.Logout();
+            OnPropertyChanged(nameof(Title));
+        }, o => !string.IsNullOrEmpty(CurrentUser.Username)));
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        [NotifyPropertyChangedInvocator]
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

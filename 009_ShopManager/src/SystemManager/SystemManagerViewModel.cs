@@ -1,0 +1,171 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using BRIRAVIK.Common;
+using BRIRAVIK.Security;
+using ShopManager.System_Manager.Documents.ShopSettings;
+using ShopManager.ViewModel;
+
+namespace SystemManager
+{
+    /// <summary>
+    /// The System Manager's workspace: the setup documents open in it, the tool panes that open
+    /// them, and the document and tool in use. Shown in SystemManageWindow.
+    /// </summary>
+    public class SystemManagerViewModel : BaseViewModel
+    {
+        private DocumentViewModel _activeDocument;
+        private IToolViewModel _activeTool;
+        private DelegateCommand _closeDocumentCommand;
+        private DelegateCommand _saveDocumentCommand;
+        private DelegateCommand _openShopSettingsCommand;
+        private DelegateCommand _openStringResourcesCommand;
+        private DelegateCommand _newImageCommand;
+
+        public SystemManagerViewModel()
+        {
+            Title = "System Manager";
+            Documents = new ObservableCollection<DocumentViewModel>();
+            // A document removed from the collection (by its own cancel or by a tool) stops being
+            // the active one.
+            Documents.CollectionChanged += (s, e) =>
+            {
+                if (ActiveDocument != null && !Documents.Contains(ActiveDocument))
+                {
+                    ActiveDocument = Documents.LastOrDefault();
+                }
+            };
+            SettingsViewModel = new SettingsViewModel(this);
+            Tools = new ObservableCollection<ToolViewModel>(SettingsViewModel.Tools);
+            ActiveTool = Tools.FirstOrDefault();
+        }
+
+        public ObservableCollection<DocumentViewModel> Documents { get; }
+
+        public ObservableCollection<ToolViewModel> Tools { get; }
+
+        public SettingsViewModel SettingsViewModel { get; }
+
+        public DocumentViewModel ActiveDocument
+        {
+            get { return _activeDocument; }
+            set
+            {
+                if (Equals(value, _activeDocument))
+                {
+                    return;
+                }
+                _activeDocument = value;
+                OnPropertyChanged();
+                SaveDocumentCommand.RaiseCanExecuteChanged();
+                CloseDocumentCommand.RaiseCanExecuteChanged();
+            }
+        }
+
+        public IToolViewModel ActiveTool
+        {
+            get { return _activeTool; }
+            set
+            {
+                if (Equals(value, _activeTool))
+                {
+                    return;
+                }
+                _activeTool = value;
+                OnPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// Saves the document passed (or the active one) through its own Save.
+        /// </summary>
+        public DelegateCommand SaveDocumentCommand => _saveDocumentCommand ?? (_saveDocumentCommand = new DelegateCommand(
+            o => (o as DocumentViewModel ?? ActiveDocument)?.Save(),
+            o => (o as DocumentViewModel ?? ActiveDocument) != null));
+
+        /// <summary>
+        /// Closes the document passed (or the active one); the document is told with a false result.
+        /// </summary>
+        public DelegateCommand CloseDocumentCommand => _closeDocumentCommand ?? (_closeDocumentCommand = new DelegateCommand(
+            o =>
+            {
+                var document = o as DocumentViewModel ?? ActiveDocument;
+                if (document == null)
+                {
+                    return;
+                }
+                Documents.Remove(document);
+                document.InvokeDocumentClosed(false);
+            },
+            o => (o as DocumentViewModel ?? ActiveDocument) != null));
+
+        public DelegateCommand OpenShopSettingsCommand => _openShopSettingsCommand ?? (_openShopSettingsCommand = new DelegateCommand(
+            o => Open(Documents.OfType<ShopSettingsConfigurationViewModel>().FirstOrDefault() ?? new ShopSettingsConfigurationViewModel(this, CurrentUser.AARShopCode)),
+            o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        /// <summary>
+        /// Opens the translation of the interface text into the culture named by the parameter, or
+        /// the current culture.
+        /// </summary>
+        public DelegateCommand OpenStringResourcesCommand => _openStringResourcesCommand ?? (_openStringResourcesCommand = new DelegateCommand(
+            o =>
+            {
+                var culture = o as string ?? CultureInfo.CurrentCulture.Name;
+                Open(Documents.OfType<StringResourcesViewModel>().FirstOrDefault(d => d.CurrentCulture == culture) ?? new StringResourcesViewModel(culture, this));
+            },
+            o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        public DelegateCommand NewImageCommand => _newImageCommand ?? (_newImageCommand = new DelegateCommand(
+            o => Open(new ImageSetupViewModel(this)),
+            o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        /// <summary>
+        /// Shows a document, adding it when it is not open yet.
+        /// </summary>
+        public void Open(DocumentViewModel document)
+        {
+            if (!Documents.Contains(document))
+            {
+                Documents.Add(document);
+            }
+            ActiveDocument = document;
+        }
+    }
+
+    /// <summary>
+    /// The setup tool panes of the System Manager, each reachable by name for the documents that
+    /// refresh it after a save.
+    /// </summary>
+    public class SettingsViewModel
+    {
+        public SettingsViewModel(SystemManagerViewModel workspace)
+        {
+            ManageQueuesViewModel = new ManageQueuesViewModel(workspace) { Title = "Queues" };
+            ManageRunRatesViewModel = new ManageRunRatesViewModel(workspace) { Title = "Run Rates" };
+            ManageCustomViewsViewModel = new ManageCustomViewsViewModel(workspace, null);
+            ManageDashboardContainersViewModel = new ManageDashboardContainersViewModel(workspace) { Title = "Dashboards" };
+            ManageShippingCarriersViewModel = new ManageShippingCarriersViewModel(workspace, CurrentUser.AARShopCode) { Title = "Shipping Carriers" };
+        }
+
+        public ManageQueuesViewModel ManageQueuesViewModel { get; }
+
+        public ManageRunRatesViewModel ManageRunRatesViewModel { get; }
+
+        public ManageCustomViewsViewModel ManageCustomViewsViewModel { get; }
+
+        public ManageDashboardContainersViewModel ManageDashboardContainersViewModel { get; }
+
+        public ManageShippingCarriersViewModel ManageShippingCarriersViewModel { get; }
+
+        /// <summary>
+        /// No pane lists the images: a saved image has nothing to refresh.
+        /// </summary>
+        public IToolViewModel ManageImagesViewModel { get; set; }
+
+        public ToolViewModel[] Tools => new ToolViewModel[]
+        {
+            ManageQueuesViewModel, ManageRunRatesViewModel, ManageCustomViewsViewModel,
+            ManageDashboardContainersViewModel, ManageShippingCarriersViewModel
+        };
+    }
+}
