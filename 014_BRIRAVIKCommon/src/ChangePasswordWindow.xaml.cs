@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Data.Entity;
 using System.Windows;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;

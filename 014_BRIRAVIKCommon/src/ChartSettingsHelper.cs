@@ -3,6 +3,7 @@ using System.Windows;
 using ALRATRA.Logging;
 using LORRANIA.Charts;
 using LORRANIA.Charts.Wpf;
+using Settings = BRIRAVIK.Services.Settings;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;

@@ -13,6 +13,7 @@ using BRIRAVIK.Common.Annotations;
 using BRIRAVIK.Data;
 using MessageBox = System.Windows.MessageBox;
 using MachineSettings = ALRATRA.MachineSettings;
+using Assembly = System.Reflection.Assembly;
 
 #nullable enable
 
@@ -491,7 +492,14 @@ namespace BRIRAVIK.Common
 				this.OnPropertyChanged();
 			}
 		}
-		
+
+		public string? SPLC { get; set; }
+
+		public string? PerformerCode { get; set; }
+
+		public string? Address { get; set; }
+
+		public string? ReportName { get; set; }
 
 		public event PropertyChangedEventHandler? PropertyChanged;
 

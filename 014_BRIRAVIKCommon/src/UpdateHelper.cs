@@ -239,7 +239,8 @@ namespace BRIRAVIK.Common
         }
 
         /// <summary>
-        /// Collects station and user information for a feature request.
+        /// Collects station and user information for a feature request, asks the user for the
+        /// request and sends it.
         /// </summary>
         /// <param name="obj"></param>
         public static void RequestFeatureCommandExecute(object obj)
@@ -267,10 +268,15 @@ namespace BRIRAVIK.Common
                 // carries no date.
                 stationInfo.Add($"Time Submitted: {DateTimeOffset.Now:hh:mm:ss tt zz}");
 
+                var feature = new RequestFeatureViewModel { Name = CurrentUser.FullName, Email = CurrentUser.Email };
+                if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(feature) != true) return;
+                stationInfo.Add("Request: " + feature.Description);
+
+                Updater.RequestFeature(new GetRequestFeature { Name = feature.Name, UserEmail = feature.Email, Phone = feature.Phone, StationInfo = stationInfo.ToArray() });
             }
             catch (Exception ex)
             {
-                Logger.LogError("Failed to execute GetHelpCommand");
+                Logger.LogError("Failed to execute RequestFeatureCommand");
                 Logger.LogException(ex);
             }
         }

@@ -15,6 +15,7 @@ using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -647,7 +648,7 @@ namespace BRIRAVIK.Services
 
 
 
-        private List<string> GetAssemblyTypes()
+        internal static List<string> GetAssemblyTypes()
         {
             using (var db = Database.getEntities())
             {

@@ -15,6 +15,7 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
 using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -247,6 +248,7 @@ namespace BRIRAVIK.Services
                     demountedComponents = dms.Select( dm => new tempDemount
                     {
                         id = dm.Id,
+                        AssemblyID = dm.AssemblyID,
                         componentType = dm.Component.ComponentTypeName,
                         position = dm.Position,
                         isMountable = dm.Component.ComponentType.IsMountable,

@@ -11,6 +11,7 @@ using BRIRAVIK.Services.ViewModels;
 using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
 using MountData = BRIRAVIK.Services.ViewModels.MountData;
 using DemountData = BRIRAVIK.Services.ViewModels.DemountData;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -30,7 +31,7 @@ namespace BRIRAVIK.Services
 
             // Only rows whose parent is this assembly are handled at this level; deeper levels are
             // picked up through the recursion below.
-            foreach (tempSubcompnent sub in subs.Where(t => t.assemblyId == assemblyId).ToList())
+            foreach (tempSubcompnent sub in subs.Where(t => t.AssemblyID == assemblyId).ToList())
             {
                 Debug.WriteLine(String.Format("Loading {0} {1}...", sub.type, sub.position));
 
@@ -79,7 +80,7 @@ namespace BRIRAVIK.Services
                     TimeIn = sub.location?.TimeIn ?? null,
                     TimeOut = sub.location?.TimeOut ?? null,
                     Status = sub.location?.Status ?? null,
-                    Location = vm.AllLocations.FirstOrDefault(l => l.Id == sub.location?.LocationId)
+                    Location = vm.AllLocations.FirstOrDefault(l => l.LocationId == sub.location?.LocationId)
                 };
 
                 vm.NewLocation = new ComponentLocationViewModel()
@@ -88,15 +89,14 @@ namespace BRIRAVIK.Services
                     TimeIn = sub.location?.TimeIn ?? null,
                     TimeOut = sub.location?.TimeOut ?? null,
                     Status = sub.location?.Status ?? null,
-                    Location = vm.AllLocations.FirstOrDefault(l => l.Id == sub.location?.LocationId)
+                    Location = vm.AllLocations.FirstOrDefault(l => l.LocationId == sub.location?.LocationId)
                 };
 
                 vm.Customer = sub.customer;
                 
-                // Only the newest outbound manifest entry is shown. ManifestType is compared
-                // case-sensitively with "Out", and when no row matches, OutboundShipmentDetails
-                // keeps whatever the view model already held.
-                tempShipments outShipment = shipments.Where(s => s.ComponentId == sub.id && s.ManifestType == "Out")
+                // Only the newest outbound shipment entry is shown, and when no row matches,
+                // OutboundShipmentDetails keeps whatever the view model already held.
+                tempShipments outShipment = shipments.Where(s => s.ComponentId == sub.id && s.Direction == BRIRAVIK.Data.ShipmentDirection.Outbound)
                                                      .OrderByDescending(s => s.Timestamp)
                                                      .FirstOrDefault();
                 if (outShipment != null)
@@ -115,9 +115,9 @@ namespace BRIRAVIK.Services
                                                  };
                 }
 
-                // Same rule for inbound: the newest "In" entry wins, and nothing is assigned when
+                // Same rule for inbound: the newest inbound entry wins, and nothing is assigned when
                 // there is none.
-                tempShipments inShipment = shipments.Where(s => s.ComponentId == sub.id && s.ManifestType == "In")
+                tempShipments inShipment = shipments.Where(s => s.ComponentId == sub.id && s.Direction == BRIRAVIK.Data.ShipmentDirection.Inbound)
                                                     .OrderByDescending(s => s.Timestamp)
                                                     .FirstOrDefault();
                 if (inShipment != null)
@@ -139,7 +139,7 @@ namespace BRIRAVIK.Services
                     // Each element defined on the view model takes the value from the first
                     // matching row; when there is no row, the value becomes null, so stale values
                     // are cleared.
-                    elem.Value = elements.FirstOrDefault(e => e.ComponentId == sub.id && e.Element == elem.Element)?.Value;
+                    elem.Value = elements.FirstOrDefault(e => e.ComponentID == sub.id && e.ElementID == elem.ElementId)?.Value;
                 }
 
                 if (vm is MountedComponentViewModel)
@@ -147,7 +147,7 @@ namespace BRIRAVIK.Services
                     // Several mount records can exist for one component after remounts; the latest
                     // MountTimeStamp wins. When there is none, MountData is set to null
                     // explicitly.
-                    tempMountData md = mountdatas.Where(m => m.ComponentId == sub.id)
+                    tempMountData md = mountdatas.Where(m => m.ComponentID == sub.id)
                                                  .OrderByDescending(m => m.MountTimeStamp)
                                                  .FirstOrDefault();
                     (vm as MountedComponentViewModel).MountData = (md != null)
@@ -206,7 +206,7 @@ namespace BRIRAVIK.Services
                 // Demounted rows are attached only to the assembly whose id is passed in, newest
                 // demount first, so when several demounts map to the same position the oldest one
                 // is written last and its values are what remain on the shared view model.
-                foreach (tempDemount dm in demounts.Where(d => d.parentComponentID == assemblyId).OrderByDescending(d => d.DemountDate).ToList())
+                foreach (tempDemount dm in demounts.Where(d => d.AssemblyID == assemblyId).OrderByDescending(d => d.DemountDate).ToList())
                 {
                     // If this Demounted component is still installed on an assembly, skip it
                     if (result.SubComponents.Any(c => c.Id == dm.componentID && !string.IsNullOrWhiteSpace(c.Cid) && c.Cid != dm.CID)) continue;
@@ -235,7 +235,7 @@ namespace BRIRAVIK.Services
                                                       TimeIn = dm.location?.TimeIn ?? null,
                                                       TimeOut = dm.location?.TimeOut ?? null,
                                                       Status = dm.location?.Status ?? null,
-                                                      Location =  vmSub.AllLocations.FirstOrDefault(l => l.Id == dm.location?.LocationId)
+                                                      Location =  vmSub.AllLocations.FirstOrDefault(l => l.LocationId == dm.location?.LocationId)
                     };
 
                     vmSub.NewLocation = new ComponentLocationViewModel()
@@ -244,12 +244,12 @@ namespace BRIRAVIK.Services
                         TimeIn = dm.location?.TimeIn ?? null,
                         TimeOut = dm.location?.TimeOut ?? null,
                         Status = dm.location?.Status ?? null,
-                        Location = vmSub.AllLocations.FirstOrDefault(l => l.Id == dm.location?.LocationId)
+                        Location = vmSub.AllLocations.FirstOrDefault(l => l.LocationId == dm.location?.LocationId)
                     };
 
                     foreach (ElementViewModel elem in vmSub.Elements)
                     {
-                        tempElement dmElement = elements.FirstOrDefault(e => e.ComponentId == dm.componentID && e.Element == elem.Element);
+                        tempElement dmElement = elements.FirstOrDefault(e => e.ComponentID == dm.componentID && e.ElementID == elem.ElementId);
                         elem.Value = dmElement?.Value;
                     }
 
@@ -258,7 +258,7 @@ namespace BRIRAVIK.Services
                         // Unlike the mounted branch above, this takes the first mount record for
                         // the component without ordering by timestamp, so with several mounts the
                         // one shown depends on list order.
-                        tempMountData md = mountdatas.FirstOrDefault(m => m.ComponentId == dm.componentID);
+                        tempMountData md = mountdatas.FirstOrDefault(m => m.ComponentID == dm.componentID);
 
                         (vmSub as MountedComponentViewModel).MountData = (md != null)
                                                                             ? new MountData

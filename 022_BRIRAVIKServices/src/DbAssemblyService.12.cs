@@ -13,6 +13,7 @@ using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using EntityState = System.Data.Entity.EntityState;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

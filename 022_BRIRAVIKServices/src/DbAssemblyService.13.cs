@@ -6,6 +6,7 @@ using System.Data.Entity;
 using System.ServiceModel;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Services.Interfaces;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -61,6 +62,46 @@ namespace BRIRAVIK.Services
                     Status = EnumerationDescription.GetDescription((MisfitCode)x.MisfitStatus.GetValueOrDefault())
                 })
                 .ToList();
+            }
+        }
+
+        /// <summary>
+        /// Every mount made on the assembly, with the last demount that took the component off
+        /// again (none while it is still mounted).
+        /// </summary>
+        public IEnumerable<MountHistoryItem> GetMountHistory(Guid assemblyId)
+        {
+            using (var entities = Database.getEntities())
+            {
+                return entities.MountDatas.Where(md => md.AssemblyID == assemblyId)
+                    .Select(md => new
+                    {
+                        md.Id,
+                        md.AssemblyID,
+                        md.Component.ComponentTypeName,
+                        md.Position,
+                        ComponentName = md.Component.ComponentType.Description,
+                        SerialNumber = md.Component.ComponentElements.FirstOrDefault(ce => ce.ElementDescription.PropertyName == "SerialNumber").Value,
+                        md.MountTimeStamp,
+                        Demount = md.DemountDatas.OrderByDescending(d => d.DemountDate)
+                            .Select(d => new { d.Machine.MachineName, d.Operator, d.DemountDate, d.Comment }).FirstOrDefault()
+                    })
+                    .ToList()
+                    .Select(x => new MountHistoryItem
+                    {
+                        Id = x.Id,
+                        AssemblyId = x.AssemblyID,
+                        ComponentTypeName = x.ComponentTypeName,
+                        ComponentIndex = x.Position,
+                        ComponentName = x.ComponentName,
+                        SerialNumber = x.SerialNumber,
+                        MountTimestamp = x.MountTimeStamp,
+                        DemountMachine = x.Demount?.MachineName,
+                        DemountOperator = x.Demount?.Operator,
+                        DemountDate = x.Demount?.DemountDate,
+                        DemountComment = x.Demount?.Comment
+                    })
+                    .ToList();
             }
         }
     }

@@ -11,6 +11,7 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using Assembly = BRIRAVIK.Data.Assembly;
 using Component = BRIRAVIK.Data.Component;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

@@ -10,6 +10,8 @@ using BRIRAVIK.Services.Services;
 using BRIRAVIK.Services.ViewModels;
 using Enumerable = System.Linq.Enumerable;
 using MountData = BRIRAVIK.Services.ViewModels.MountData;
+using System.Data.Entity;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

@@ -14,6 +14,7 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using Assembly = BRIRAVIK.Data.Assembly;
 using MountData = BRIRAVIK.Data.MountData;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

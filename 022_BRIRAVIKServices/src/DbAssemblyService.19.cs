@@ -8,6 +8,7 @@ using System.Linq.Dynamic.Core;
 using RENBEVIA.Reports;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

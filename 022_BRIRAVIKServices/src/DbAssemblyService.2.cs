@@ -15,6 +15,7 @@ using BRIRAVIK.Tools.ConditionEvaluator;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Services;
 using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -444,6 +445,47 @@ namespace BRIRAVIK.Services
                     fieldNodeGroups.Add(workOrderGroup);
                 }
             }
+        }
+
+        /// <summary>
+        /// The assembly types: the component types that have subcomponent types.
+        /// </summary>
+        private static List<string> AssemblyTypeList() => DbAssemblyInspectionService.GetAssemblyTypes();
+
+        /// <summary>
+        /// The shop's inspection definitions of the assembly type (every shop's without a shop
+        /// code), with their ids and names.
+        /// </summary>
+        private List<AssemblyInspectionDefinitionViewModel> GetInspectionDefinitionNames(string assemblyType)
+        {
+            using (var db = Database.getEntities())
+            {
+                return db.AssemblyInspectionDefinitions.AsNoTracking()
+                    .Where(i => (i.AARShopCode == _shopCode || _shopCode == null) && i.AssemblyType == assemblyType)
+                    .Select(i => new AssemblyInspectionDefinitionViewModel { Id = i.Id, Name = i.Name }).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The shop's component inspection definitions of the component type, with their ids and
+        /// names.
+        /// </summary>
+        private static List<ComponentInspectionDefinitionViewModel> GetInspectionDefinitionsForAssemblyType(string componentType)
+        {
+            using (var db = Database.getEntities())
+            {
+                return db.ComponentInspectionDefinitions.AsNoTracking()
+                    .Where(i => (i.AARShopCode == _shopCode || _shopCode == null) && i.ComponentTypeName == componentType)
+                    .Select(i => new ComponentInspectionDefinitionViewModel { Id = i.Id, Name = i.Name }).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The positions directly under the assembly type in the shop's configurations.
+        /// </summary>
+        private static IEnumerable<SubcomponentPosition> GetSubcomponentTypesForAssemblyType(string assemblyType)
+        {
+            return new DbAssemblyConfigurationService().GetSubcomponentPositions(_shopCode, assemblyType);
         }
     }
 }

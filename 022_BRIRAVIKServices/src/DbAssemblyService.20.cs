@@ -83,10 +83,10 @@ namespace BRIRAVIK.Services
                     // type is not checked at all.
                     var UniquenessElements = elements.Where(elem => elem.RequiredForUniqueness == true);
                     IQueryable<Assembly> query = UniquenessElements.Aggregate(db.Assemblies.AsQueryable(),
-                        (current, elem) => current.Where(a => a.Component.ComponentType == componentType && 
+                        (current, elem) => current.Where(a => a.Component.ComponentTypeName == componentType && 
                                                               a.Component.ComponentElements.Any(ce =>
-                                                                                                  ce.VehicleModelElementID == elem.VehicleModelElementID &&
-                                                                                                  ce.VehicleModelLookupID == elem.VehicleModelLookupID)));
+                                                                                                  ce.ElementID == elem.ElementId &&
+                                                                                                  ce.Value == elem.Value)));
                     return CreateAssemblyViewModel(query, false).FirstOrDefault();
                 }
                 catch (Exception ex)

@@ -98,7 +98,7 @@ namespace BRIRAVIK.Services
                                             current.Where(c => c.ComponentElements
                                                                 .Any(
                                                                     e =>
-                                                                    new Guid(e.ElementTypeID.ToString()) == element.ElementType.Id
+                                                                    e.ElementID == element.ElementId
                                                                     && e.Value != null && e.Value == element.Value)));
                                     // Only reached for components without an Id, so comp.Id is
                                     // null here and this matches any stored component that carries

@@ -16,6 +16,7 @@ using System.Diagnostics.PerformanceData;
 using System.Collections;
 using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
 using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -131,6 +132,7 @@ namespace BRIRAVIK.Services
         private class tempDemount
         {
             public Guid id { get; set; }
+            public Guid AssemblyID { get; set; }
             public string componentType { get; set; }
             public short position { get; set; }
             public bool isMountable { get; set; }

@@ -12,6 +12,8 @@ namespace BRIRAVIK.Services
 {
     public partial class DbAssemblyService : IAssemblyService, ISearchService
     {
+        private static IElementDescriptionService elemSvc => ServiceLocator.Instance.GetService<IElementDescriptionService>();
+
         /// <summary>
         /// Builds an assembly history view from a dynamic row. Member names on i, its
         /// sub-inspections and their elements bind at run time, so a renamed or missing member

@@ -306,7 +306,7 @@ namespace BRIRAVIK.Services
 
             // Each inspection definition for this type gets its own sub-group, holding the newest
             // inspection of that definition and its recorded elements.
-            foreach (var definition in GetInspectionDefinitionsForAssemblyType(ctype.Name))
+            foreach (var definition in GetInspectionDefinitionsForAssemblyType(ctype.ComponentTypeName))
             {
                 // The field key prefix is the definition name lower-cased, with spaces,
                 // backslashes and forward slashes removed. For example, "Visual / Final" becomes

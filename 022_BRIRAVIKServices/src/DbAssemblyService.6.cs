@@ -7,6 +7,7 @@ using BRIRAVIK.Data;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

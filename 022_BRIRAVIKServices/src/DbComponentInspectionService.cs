@@ -14,6 +14,7 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 using Field = BRIRAVIK.Services.Search.Field;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

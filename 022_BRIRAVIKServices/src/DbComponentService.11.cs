@@ -12,6 +12,7 @@ using ComponentDisposition = BRIRAVIK.Data.ComponentDisposition;
 using Z.EntityFramework.Extensions;
 using System.Data.Entity;
 using RENBEVIA.Reports;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

@@ -7,6 +7,7 @@ using BRIRAVIK.Data;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using ShipmentDirection = BRIRAVIK.Data.ShipmentDirection;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {
@@ -176,8 +177,8 @@ namespace BRIRAVIK.Services
                     }
 
                     // The location chosen is the open one (TimeOut null) with the latest TimeIn.
-                    // With no open location every field is null and Location is null. The match
-                    // needs both AarLoc and CarrierID equal.
+                    // With no open location every field is null and Location is null. The location
+                    // is matched by its id.
                     vm.CurrentLocation = new ComponentLocationViewModel
                     {
                         ComponentId = component.id,
@@ -185,7 +186,7 @@ namespace BRIRAVIK.Services
                         TimeOut = component.location?.TimeOut,
                         Status = component.location?.Status,
                         Location =
-                            vm.AllLocations.FirstOrDefault(l => component.location?.AarLoc == l.AarLoc && component.location?.CarrierID == l.CarrierId)
+                            vm.AllLocations.FirstOrDefault(l => l.LocationId == component.location?.LocationId)
                     };
                     // NewLocation is a separate instance with the same values, so edits to it
                     // leave CurrentLocation as loaded.
@@ -196,7 +197,7 @@ namespace BRIRAVIK.Services
                         TimeOut = component.location?.TimeOut,
                         Status = component.location?.Status,
                         Location =
-                            vm.AllLocations.FirstOrDefault(l => component.location?.AarLoc == l.AarLoc && component.location?.CarrierID == l.CarrierId)
+                            vm.AllLocations.FirstOrDefault(l => l.LocationId == component.location?.LocationId)
                     };
                     vm.Registration = registrations.FirstOrDefault(r => r.Id == component.id);
 
@@ -226,7 +227,7 @@ namespace BRIRAVIK.Services
                     {
                         elem.Value =
                             elements.FirstOrDefault(
-                                e => e.ComponentId == viewmodel.Id && e.ElementId == elem.ElementID)?.Value;
+                                e => e.ComponentId == viewmodel.Id && e.ElementId == elem.ElementId)?.Value;
                     }
 
                     vm.LastModified = component.lastModified;

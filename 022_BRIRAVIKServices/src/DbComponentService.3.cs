@@ -9,6 +9,7 @@ using BRIRAVIK.Data;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

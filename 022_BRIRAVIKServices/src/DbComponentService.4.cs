@@ -416,8 +416,8 @@ namespace BRIRAVIK.Services
                     //start with a queryable IQueryable of all the components, then determine the ids,  
                     IQueryable<Guid> ids = uniqueElements.Aggregate(context.Components.AsQueryable(),
                         (IQueryable<Component> current, ComponentElementViewModel componentElement) =>
-                            current.Where(c => c.Element.Any(e => e.ElementID == componentElement.ElementID &&
-                                                                   e.Value == componentElement.ElementValue)))
+                            current.Where(c => c.ComponentElements.Any(e => e.ElementID == componentElement.ElementId &&
+                                                                   e.Value == componentElement.Value)))
                             .Select(c => c.ID);
 
                     // No matching components also gives null, not an empty list.

@@ -8,6 +8,7 @@ using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

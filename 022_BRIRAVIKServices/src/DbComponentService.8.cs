@@ -11,6 +11,7 @@ using ALRATRA;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using BRIRAVIK.Security;
 using ALRATRA.Logging;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

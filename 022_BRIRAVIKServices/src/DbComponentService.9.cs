@@ -27,6 +27,7 @@ using RENBEVIA.Reports;
 using D = System.Collections.Generic.KeyValuePair<Microsoft.Reporting.WinForms.ReportParameter[], System.Collections.Generic.KeyValuePair<string, System.Data.DataTable>[]>;
 using ALRATRA.Logging;
 using System.Windows.Controls;
+using Database = BRIRAVIK.Data.Database;
 
 
 
@@ -207,8 +208,8 @@ namespace BRIRAVIK.Services
                 // A null component type asks for element descriptions across all types in this
                 // shop. That matches the "All Components" entry inserted earlier.
                 var elements = componentType.Name == null
-                    ? ServiceLocator.Instance.GetService<IElementDescriptionService>().GetComponentElementDescriptions(null, shopCode: _shopCode)
-                    : ServiceLocator.Instance.GetService<IElementDescriptionService>().GetComponentElementDescriptions(componentType.Name, shopCode: _shopCode);
+                    ? ServiceLocator.Instance.GetService<IElementDescriptionService>().GetComponentElementDescriptions(null, _shopCode)
+                    : ServiceLocator.Instance.GetService<IElementDescriptionService>().GetComponentElementDescriptions(componentType.Name, null, _shopCode);
                 
                 foreach (var element in elements)
                 {

@@ -342,7 +342,7 @@ namespace BRIRAVIK.Services
 
                 // Only settings stored for machine zero are copied.
                 var originalSetting = context.Settings.Where(m => m.MachineNumber == 0 && m.AARShopCode == originalShopCode).ToList();
-                var newSetting = originalSetting.Select(s => new Setting
+                var newSetting = originalSetting.Select(s => new Data.Setting
                 {
                     AARShopCode = newShopCode,
                     SettingName = s.SettingName,

@@ -13,8 +13,10 @@ using ALRATRA.Logging;
 using RENBEVIA.Reports;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
+using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.ViewModels.Reports;
 using Report = BRIRAVIK.Data.Report;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services
 {

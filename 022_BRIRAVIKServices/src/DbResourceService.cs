@@ -101,7 +101,7 @@ namespace BRIRAVIK.Services
         /// <param name="id">The resource id</param>
         /// <param name="defaultValue">The default value</param>
         /// <returns>The current value for the given id, or the default</returns>
-        public string GetValue(string id, string defaultValue)
+        public string GetValue(string id, string defaultValue = null)
         {
             // Check to make sure Id is in ParentDictionary
             if (id != null && _parentDictionary.Contains(id.ToUpper()))

@@ -7,6 +7,8 @@ namespace BRIRAVIK.Services
     using BRIRAVIK.Services.ViewModels;
     using System.Threading;
     using System.Linq;
+    using ShopManager;
+    using ShopManager.View;
 
     /// <summary>
     /// Shows the dialogs and windows registered for view models.
@@ -542,7 +544,7 @@ namespace BRIRAVIK.Services
         /// <param name="caption">The caption.</param>
         /// <param name="buttons">The buttons.</param>
         /// <returns></returns>
-        public string ShowMessageBox(string text, string caption, string[] buttons)
+        public string ShowMessageBox(string text, string caption, params string[] buttons)
         {
             return this.ShowMessageBox(text, caption, buttons, MessageDialogIcon.None);
         }

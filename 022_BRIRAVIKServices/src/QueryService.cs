@@ -391,7 +391,7 @@ namespace BRIRAVIK.Services
             // The Work Orders group depends on a maintenance license for the current shop, not on
             // whether work orders exist.
             var license =
-                ServiceLocator.Instance.GetService<Interfaces.ILicenseService>()
+                ServiceLocator.Instance.GetService<ILicenseService>()
                     .GetAllLicenses(CurrentUser.AARShopCode)
                     .Where(l => l.LicenseType == LicenseType.Maintenance);
 
@@ -580,7 +580,7 @@ namespace BRIRAVIK.Services
         /// Each query type is bound to the service that runs its search. Any other type returns
         /// null, and callers skip null results.
         /// </summary>
-        public IQuery CreateQuery(QueryType type, string value, string componentType)
+        public IQuery CreateQuery(QueryType type, string value, string componentType = null)
         {
             IQuery query = null;
             switch (type)

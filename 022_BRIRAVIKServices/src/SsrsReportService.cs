@@ -16,6 +16,7 @@ using BRIRAVIK.Services.ViewModels.Reports;
 using SsrsExecution = BRIRAVIK.Services.CommonServices.SSRS.Execution;
 using Image = BRIRAVIK.Data.Image;
 using ResourceStrings = BRIRAVIK.Services.Resources.ResourceStrings;
+using File = System.IO.File;
 
 namespace BRIRAVIK.Services
 {

@@ -147,6 +147,14 @@ namespace ALRATRA.UpdateClient
             return Call(s => s.PutGetHelpRequest(request));
         }
 
+        /// <summary>
+        /// Sends a user's feature request for the service to mail to the feature request address.
+        /// </summary>
+        public static bool RequestFeature(GetRequestFeature request)
+        {
+            return Call(s => s.PutFeatureRequest(request));
+        }
+
         private static string AppFolder => Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
         private static void PutStation()

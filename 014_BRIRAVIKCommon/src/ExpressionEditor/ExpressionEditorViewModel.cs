@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using BRIRAVIK.Data;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 

@@ -14,10 +14,9 @@ namespace BRIRAVIK.Common.ViewModels
     public class ComponentElementViewModel : ComponentDataField
     {
         /// <summary>
-        /// These two plain properties never notify, so the interface does not see later changes to
-        /// them.
+        /// A plain property that never notifies, so the interface does not see later changes to
+        /// it. The element's id is ElementViewModel.ElementId.
         /// </summary>
-        public string ElementId { get; set; }
         public string ElementType { get; set; }
 
         public ComponentElementViewModel() : base()

@@ -14,6 +14,11 @@ namespace BRIRAVIK.Services
     /// </summary>
     public interface IAssemblyService : ISearchService
     {
+        /// <summary>
+        /// The key and the given fields of the items that meet the conditions, a page of them;
+        /// a field's MatchesSearchCriteria tells whether its value contains startsWith.
+        /// </summary>
+        IEnumerable<QueryResultViewModel> GetQueryResults(string componentType, IEnumerable<WhereCondition> whereConditions, IReadOnlyList<SelectField> resultFields, int skip = 0, int take = int.MaxValue, string orderBy = null, string startsWith = null);
         BRIRAVIK.Services.ViewModels.Lorrania5WheelsetList GetLorrania5WheelsetForExport(System.Collections.Generic.IEnumerable<System.Guid> ids);
         bool Demount(MountedComponentViewModel component);
         bool RemoveComponent(Guid componentId, Guid parentId);
@@ -34,6 +39,7 @@ namespace BRIRAVIK.Services
         AssemblyViewModel Find(IEnumerable<WhereCondition> whereConditions);
         AssemblyViewModel Find(string componentType, IEnumerable<ComponentElementViewModel> elements);
         IEnumerable<Guid> FindKeys(IEnumerable<WhereCondition> whereConditions);
+        int Count(IEnumerable<WhereCondition> whereConditions);
         IEnumerable<BRIRAVIK.Services.ViewModels.AuditTransaction> GetAuditArchive(DateTime? startTime = null, DateTime? endTime = null);
         IEnumerable<BRIRAVIK.Services.ViewModels.AuditTransaction> GetAuditHistory(Guid assemblyId);
         IEnumerable<BRIRAVIK.Services.ViewModels.WorkOrder> GetWorkOrders(string aarShopCode, bool onlyActive = false, int? skip = 0, int? take = null);
@@ -42,6 +48,7 @@ namespace BRIRAVIK.Services
         void PurgeMountData(DateTimeOffset purgeBefore);
         void Delete(ViewModels.AssemblyViewModel assembly, bool deleteSubcomponents);
         IEnumerable<ViewModels.AssemblyViewModel> Find(List<WhereCondition> whereConditions, int skip, int take, string orderBy, string searchText = null);
+        IEnumerable<MountHistoryItem> GetMountHistory(Guid assemblyId);
         IEnumerable<PressLogItem> MountHistory(String aarShopCode, Int16 machineNo, DateTime startDate, DateTime endDate, String componentType, int skip = 0, int? take = null);
         void UpdateMountDataReviewers(List<BRIRAVIK.Services.ViewModels.MountData> mountDatas);
         bool Save(AssemblyViewModel assemblyVm, AssemblyInspectionViewModel inspectionVm = null);

@@ -16,6 +16,11 @@ namespace BRIRAVIK.Services
     /// </summary>
     public interface IComponentService : ISearchService
     {
+        /// <summary>
+        /// The key and the given fields of the items that meet the conditions, a page of them;
+        /// a field's MatchesSearchCriteria tells whether its value contains startsWith.
+        /// </summary>
+        IEnumerable<QueryResultViewModel> GetQueryResults(string componentType, IEnumerable<WhereCondition> whereConditions, IReadOnlyList<SelectField> resultFields, int skip = 0, int take = int.MaxValue, string orderBy = null, string startsWith = null);
         bool WipIdExists(Guid? id, string wipId);
         Dictionary<string, bool> WipIdExists(IEnumerable<string> wipIds);
         bool CidExists(Guid? id, string cid);
@@ -81,6 +86,7 @@ namespace BRIRAVIK.Services
         bool HasParent(Guid id);
         IEnumerable<ComponentViewModel> FindAssemblies(string searchText);
         IEnumerable<Guid> FindKeys(IEnumerable<WhereCondition> whereConditions);
+        int Count(IEnumerable<WhereCondition> whereConditions);
         List<ComponentViewModel> Find(IEnumerable<ComponentElementViewModel> elements);
         IEnumerable<ComponentViewModel> FindBySerialNumber(string AarShopcode, string componentType, string serialNumber, string elementId);
         List<string> ValidateWipId(string componentType, string NewWipId);

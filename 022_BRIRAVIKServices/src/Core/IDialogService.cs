@@ -24,7 +24,7 @@ namespace BRIRAVIK.Services
         bool? ShowChangePasswordDialog();
         void ShowProgressDialog(ProgressViewModel viewModel);
         string ShowMessageBox(string text, string caption, string[] buttons, MessageDialogIcon icon, int defaultButtonIndex = 0);
-        string ShowMessageBox(string text, string caption, string[] buttons);
+        string ShowMessageBox(string text, string caption, params string[] buttons);
         string ShowMessageBox(string text, string caption, MessageDialogIcon icon);
         string ShowMessageBox(string text, string caption);
         string ShowMessageBox(string text);

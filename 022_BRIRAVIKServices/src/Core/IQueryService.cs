@@ -11,7 +11,7 @@ namespace BRIRAVIK.Services
     {
         void GetQueries();
         List<PocoQueryGroup> GetQueryGroups();
-        IQuery CreateQuery(QueryType type, string value, string componentType);
+        IQuery CreateQuery(QueryType type, string value, string componentType = null);
         void DeleteQuery(PocoQuery query);
         void SaveQuery(PocoQuery query);
         void UpdateQueries(IEnumerable<PocoQuery> queries);

@@ -10,7 +10,7 @@ namespace BRIRAVIK.Services
     public interface IResourceService
     {
         string GetValue(LanguageResource res);
-        string GetValue(string id, string defaultValue);
+        string GetValue(string id, string defaultValue = null);
         bool LoadCulture(string cultureName);
         IEnumerable<Culture> GetAvailableCultures();
         Dictionary<string, string> GetResourcesForCulture(string cultureName);

@@ -33,6 +33,7 @@ namespace BRIRAVIK.Services
         ShipmentViewModel GetShipment(string aarShopCode, string loadNumber, BRIRAVIK.Services.ViewModels.ShipmentDirection direction);
         IEnumerable<ShipmentViewModel> GetShipments(string aarShopCode, BRIRAVIK.Services.ViewModels.ShipmentDirection? direction, string searchTerm = null, BRIRAVIK.Services.ViewModels.ShipmentStatus? status = null);
         IEnumerable<ShipmentTypeViewModel> GetShipmentTypes();
+        IEnumerable<ShipmentTypeViewModel> GetShipmentTypes(BRIRAVIK.Services.ViewModels.ShipmentDirection direction, BRIRAVIK.Services.ViewModels.ShipmentItemType itemType);
         ShipmentTypeViewModel GetShipmentType(string name);
         bool AddComponentToShipment(Guid shipmentId, ComponentViewModel componentVm, string username = null);
         bool RemoveComponentFromShipment(Guid shipmentId, Guid componentId);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels;
+using BRIRAVIK.ViewModels;
 
 namespace BRIRAVIK.Services
 {

@@ -21,7 +21,7 @@ namespace BRIRAVIK.Services.Search
 
         public AdvancedSearchContext(ISearchService service, string componentType)
         {
-            AvailableFields = service?.GetAvailableFields(componentType);
+            AvailableFields = service.GetAvailableFields(componentType);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace BRIRAVIK.Services.Search
         private string _dateSearchShortcut;
         private DateTime? _searchStartDate;
         private DateTime? _searchEndDate;
-        private TimeSpan _searchStartTime = TimeSpan.Zero;
+        private TimeSpan _searchStartTime;
         private TimeSpan _searchEndTime = TimeSpan.FromDays(1);
 
         public DateSearchContext()

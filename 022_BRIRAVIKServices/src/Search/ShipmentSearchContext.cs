@@ -1,4 +1,4 @@
-using BRIRAVIK.Data;
+using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services.Search
 {

@@ -22,7 +22,8 @@ namespace BRIRAVIK.Services.Search
             var field = fields.FirstOrDefault(f => string.Equals(f.Name, id, StringComparison.OrdinalIgnoreCase));
             if (field == null) return false;
             var type = field.Value?.GetType() ?? typeof(object);
-            var values = Array.CreateInstance(type, 1);
+            // A nullable element lets a value compare with a missing one.
+            var values = Array.CreateInstance(type.IsValueType ? typeof(Nullable<>).MakeGenericType(type) : type, 1);
             values.SetValue(field.Value, 0);
             return values.AsQueryable().Where($"it {RelationalOperator} @0", ValueAs(type)).Any();
         }

@@ -14,7 +14,7 @@ namespace BRIRAVIK.Services.Services
         CustomViewViewModel GetCustomViewViewModel(string aarShopCode, string name);
         IEnumerable<string> GetCustomViewNames(string aarShopCode, string application);
         CustomView GetCustomView(string aarShopCode, string application, string name);
-        void Save(CustomViewViewModel view);
+        void AddOrUpdate(CustomViewViewModel view, string aarShopCode);
         void Delete(string aarShopCode, string name);
     }
 }

@@ -37,7 +37,10 @@ namespace BRIRAVIK.Services.ViewModels
 
     public class AssemblyConfigurationName
     {
-        public Guid Id { get; set; }
+        /// <summary>
+        /// Null until the configuration is saved.
+        /// </summary>
+        public Guid? Id { get; set; }
 
         public string Name { get; set; }
 
@@ -308,7 +311,7 @@ namespace BRIRAVIK.Services.ViewModels
         public object GetDeserializedObject(object obj, Type targetType)
         {
             return obj is AssemblyConfigurationName n && typeof(AssemblyConfiguration).IsAssignableFrom(targetType)
-                ? ServiceLocator.Instance.GetService<IAssemblyConfigurationService>()?.Find(n.Id)
+                ? ServiceLocator.Instance.GetService<IAssemblyConfigurationService>()?.Find(n.Id.GetValueOrDefault())
                 : obj;
         }
 

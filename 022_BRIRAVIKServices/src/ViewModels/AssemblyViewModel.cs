@@ -112,6 +112,8 @@ namespace BRIRAVIK.Services.ViewModels
         {
             return this.FirstOrDefault(c => c.ComponentType == componentType && c.ComponentIndex == position);
         }
+
+        public ComponentViewModel this[string componentType, int position] => GetComponent(componentType, position);
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace BRIRAVIK.Services.ViewModels
 
         public string TransactionType { get; set; }
 
-        public IEnumerable<Change> Changes { get; set; }
+        public List<Change> Changes { get; set; }
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
+using BRIRAVIK.Services.Services.Interfaces;
 
 namespace BRIRAVIK.Services.ViewModels
 {
@@ -103,6 +104,11 @@ namespace BRIRAVIK.Services.ViewModels
 
         [ExpressionBuilderIncludeToken]
         public ObservableCollection<string> WipIds { get; set; } = new ObservableCollection<string>();
+
+        /// <summary>
+        /// The newest WIP id: the services read WipIds newest first.
+        /// </summary>
+        public string LastWipId => WipIds?.FirstOrDefault();
 
         /// <summary>
         /// A WIP id typed in; it joins WipIds when the component is saved.
@@ -425,7 +431,10 @@ namespace BRIRAVIK.Services.ViewModels
     {
         public string ComponentType { get; set; }
 
-        public short Code { get; set; }
+        /// <summary>
+        /// Null until the reason is saved.
+        /// </summary>
+        public short? Code { get; set; }
 
         public string Reason { get; set; }
 
@@ -459,7 +468,10 @@ namespace BRIRAVIK.Services.ViewModels
 
     public class RecallDefinitionViewModel
     {
-        public int Id { get; set; }
+        /// <summary>
+        /// Null until the recall is saved.
+        /// </summary>
+        public int? Id { get; set; }
 
         public string ComponentType { get; set; }
 

@@ -240,7 +240,10 @@ namespace BRIRAVIK.Services.ViewModels
     {
         public Guid AssemblyId { get; set; }
 
-        public DateTimeOffset Timestamp { get; set; }
+        /// <summary>
+        /// Null for an assembly stored without a timestamp.
+        /// </summary>
+        public DateTimeOffset? Timestamp { get; set; }
     }
 
     public class RecentAssemblyItem

@@ -156,7 +156,7 @@ namespace BRIRAVIK.Services.ViewModels
 
             SetElements(ServiceLocator.Instance.GetService<IElementDescriptionService>()?.GetComponentInspectionElementDescriptions(definition.Name, this, aarShopCode, machineNumber));
             if (!loadPreviousValues || ComponentId == null) return;
-            var previous = ServiceLocator.Instance.GetService<IComponentService>()?.GetLastInspection(ComponentId.Value, definition.Id);
+            var previous = ServiceLocator.Instance.GetService<IComponentService>()?.GetLastInspection(ComponentId.Value, definition.Id.GetValueOrDefault());
             foreach (var element in Elements.Where(e => definition.Elements?.Any(d => d.ElementId == e.ElementId && d.LoadPreviousValue) == true))
                 element.Value = previous?.Elements.FirstOrDefault(p => p.ElementId == element.ElementId)?.Value ?? element.Value;
         }
@@ -283,7 +283,10 @@ namespace BRIRAVIK.Services.ViewModels
     /// </summary>
     public abstract class InspectionDefinitionViewModel
     {
-        public Guid Id { get; set; }
+        /// <summary>
+        /// Null until the definition is saved.
+        /// </summary>
+        public Guid? Id { get; set; }
 
         [ExpressionBuilderIncludeToken]
         public string Name { get; set; }

@@ -151,7 +151,7 @@ namespace BRIRAVIK.Services.Tests.Search
             xml.Serialize(writer, context);
             read = (DateSearchContext)xml.Deserialize(new StringReader(writer.ToString()));
             Assert.Equal(context.SearchEndDateOffset, read.SearchEndDateOffset);
-            Assert.Equal("dueDate", read.AvailableDateFields.First().Id);
+            Assert.Equal(new[] { "startDate", "dueDate", "endDate" }, read.AvailableDateFields.Select(f => f.Id));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
@@ -37,7 +38,8 @@ namespace BRIRAVIK.Services.Tests.ViewModels
             using (var db = new LORRANIA6Entities(NoServer))
             {
                 // Behind the database's licence check: the service's own mapping into the context.
-                var service = new DbComponentService("ABCD");
+                // (Its constructor reads the component types through that check, so it is not run.)
+                var service = (DbComponentService)FormatterServices.GetUninitializedObject(typeof(DbComponentService));
                 var saved = (Component)Invoke(service, "SaveComponent", component, db);
                 Invoke(service, "SaveComponentScrap", component, saved);
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BRIRAVIK.Services.Models.Search;
 using BRIRAVIK.Services.Search;
 
 namespace BRIRAVIK.Common.ViewModels.Search

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Data.PropertyGrid;
 using BRIRAVIK.Services.Search;
 
 namespace BRIRAVIK.Common.Views.Dialogs

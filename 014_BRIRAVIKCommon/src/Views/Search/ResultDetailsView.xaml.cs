@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using Telerik.Windows.Charts;
 using Telerik.Windows.Controls;
 using BRIRAVIK.Common.ViewModels.Search;
 

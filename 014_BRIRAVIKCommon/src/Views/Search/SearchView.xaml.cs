@@ -5,7 +5,6 @@ using ALRATRA;
 using ALRATRA.WpfControls;
 using Telerik.Windows.Controls;
 using BRIRAVIK.Common.ViewModels.Search;
-using BRIRAVIK.Services.Commands;
 using BRIRAVIK.Services.Search;
 
 namespace BRIRAVIK.Common.Views.Search

@@ -48,20 +48,19 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         }
 
         /// <summary>
-        /// Stores the view in the signed-in user's shop, adding it when the shop has none of
-        /// that name.
+        /// Stores the view in the shop, adding it when the shop has none of that name.
         /// </summary>
-        public void Save(CustomViewViewModel view)
+        public void AddOrUpdate(CustomViewViewModel view, string aarShopCode)
         {
             using (var db = Database.getEntities())
             {
-                var row = db.CustomViews.FirstOrDefault(v => v.AARShopCode == CurrentUser.AARShopCode && v.Name == view.Name);
+                var row = db.CustomViews.FirstOrDefault(v => v.AARShopCode == aarShopCode && v.Name == view.Name);
                 if (row == null)
                 {
                     row = db.CustomViews.Add(new CustomView
                     {
                         Name = view.Name,
-                        AARShopCode = CurrentUser.AARShopCode,
+                        AARShopCode = aarShopCode,
                         CreationDate = DateTimeOffset.Now,
                         CreatedBy = CurrentUser.Username
                     });

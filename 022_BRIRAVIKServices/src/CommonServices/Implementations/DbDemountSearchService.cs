@@ -12,6 +12,7 @@ using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
 using DemountDisposition = BRIRAVIK.Data.DemountDisposition;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using Machine = BRIRAVIK.Services.ViewModels.Machine;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
@@ -160,7 +161,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             }
         }
 
-        public List<LocationViewModel> GetLocations(string componentType, short machineNumber = 0)
+        public List<LocationViewModel> GetLocations(string componentType = null, short machineNumber = 0)
         {
             // Machine number 0 means any machine. A null componentType matches every type.
             if (machineNumber == 0)

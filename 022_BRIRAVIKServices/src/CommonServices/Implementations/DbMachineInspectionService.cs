@@ -13,6 +13,7 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Reflection;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

@@ -11,6 +11,7 @@ using BRIRAVIK.Services.ViewModels;
 using ShippingCarrier = BRIRAVIK.Services.ViewModels.ShippingCarrier;
 using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
 using ShipmentItemType = BRIRAVIK.Services.ViewModels.ShipmentItemType;
+using ShippingMethod = BRIRAVIK.Services.ViewModels.ShippingMethod;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
@@ -29,6 +30,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
                 return retVal;
             }
+        }
+
+        /// <summary>
+        /// The shipment types of the direction that carry the kind of item.
+        /// </summary>
+        public IEnumerable<ShipmentTypeViewModel> GetShipmentTypes(ShipmentDirection direction, ShipmentItemType itemType)
+        {
+            return GetShipmentTypes().Where(t => t.Direction == direction && t.ItemType == itemType).ToList();
         }
 
         public ShipmentTypeViewModel GetShipmentType(string name)

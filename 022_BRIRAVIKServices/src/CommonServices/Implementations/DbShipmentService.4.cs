@@ -16,6 +16,8 @@ using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.Search;
 using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
 using ShipmentStatus = BRIRAVIK.Services.ViewModels.ShipmentStatus;
+using Database = BRIRAVIK.Data.Database;
+using ShippingMethod = BRIRAVIK.Data.ShippingMethod;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
@@ -173,7 +175,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 // The shipment's Direction, not the shipment type's, decides what counts as
                 // outbound; an item on any outbound shipment, whatever its status, is excluded.
                 var componentsInOutboundShipment = ctx.ShipmentDetails
-                    .Where(sd => sd.Shipment.Direction == (short)ShipmentDirection.Outbound && keys.Contains(sd.ItemID)).Select(sd => sd.ItemID).ToList();
+                    .Where(sd => (short)sd.Shipment.Direction == (short)ShipmentDirection.Outbound && keys.Contains(sd.ItemID)).Select(sd => sd.ItemID).ToList();
                 
                 // Except removes duplicates from keys and keeps first-seen order; for keys {A, B,
                 // A, C} with B outbounded the result is {A, C}. It runs on the materialised list,

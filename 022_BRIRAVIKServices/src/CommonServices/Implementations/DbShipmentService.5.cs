@@ -12,6 +12,7 @@ using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Services.Interfaces;
 using System.Reflection;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {

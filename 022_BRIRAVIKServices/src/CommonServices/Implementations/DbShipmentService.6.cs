@@ -13,6 +13,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
     using BRIRAVIK.Tools.ConditionEvaluator;
     using BRIRAVIK.Services.Search;
     using BRIRAVIK.Services.ViewModels;
+    using Database = BRIRAVIK.Data.Database;
 
     public partial class DbShipmentService : IShipmentService, ISearchService
     {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
+using BRIRAVIK.Common.Exceptions;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
@@ -58,14 +59,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 // status.
                 if ((int?)(short?)shipment.Status != (int?)shipmentInDb.Status)
                 {
-                    if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.NonReceived)
+                    if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Incomplete)
                     {
-                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Received)
+                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Completed)
                         {
                             shipment.CompletedBy = userName ?? Security.CurrentUser.Username;
                             shipment.DateCompleted = DateTimeOffset.Now;
                         }
-                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Completed)
+                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Reviewed)
                         {
                             shipment.CompletedBy = userName ?? Security.CurrentUser.Username;
                             shipment.DateCompleted = DateTimeOffset.Now;
@@ -73,29 +74,29 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                             shipment.DateReviewed = DateTimeOffset.Now;
                         }
                     }
-                    else if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Received)
+                    else if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Complete)
                     {
                         // Moving back a step clears only the stamps that belong to the later
                         // status.
-                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.NonReceived)
+                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Created)
                         {
                             shipment.CompletedBy = null;
                             shipment.DateCompleted = null;
                         }
-                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Completed)
+                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Reviewed)
                         {
                             shipment.ReviewedBy = userName ?? Security.CurrentUser.Username;
                             shipment.DateReviewed = DateTimeOffset.Now;
                         }
                     }
-                    else if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Completed)
+                    else if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Reviewed)
                     {
-                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Received)
+                        if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Completed)
                         {
                             shipment.ReviewedBy = null;
                             shipment.DateReviewed = null;
                         }
-                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.NonReceived)
+                        else if (shipment.Status == BRIRAVIK.Services.ViewModels.ShipmentStatus.Created)
                         {
                             shipment.CompletedBy = null;
                             shipment.DateCompleted = null;
@@ -262,7 +263,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     return false;
                 }
 
-                if (shipment.Status != BRIRAVIK.Data.ShipmentStatus.NonReceived)
+                if (shipment.Status != BRIRAVIK.Data.ShipmentStatus.Incomplete)
                 {
                     throw new DataConflictException("Only Incomplete shipments can be deleted");
                 }
@@ -382,10 +383,53 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                         (status == null || (short)s.Status == (short)status.Value) &&
                         (searchTerm == null || s.LoadNumber == searchTerm));
                 // GetShipmentViewModel is called inside the using block, so the context is still
-                // open while the query is built.
+                // open while the shipments are read.
                 var results = GetShipmentViewModel(shipments);
                 return results;
             }
+        }
+
+        /// <summary>
+        /// Reads the shipments with their account, location and carrier names and item counts. The
+        /// list is read before returning, while the caller's context is still open.
+        /// </summary>
+        private List<ShipmentViewModel> GetShipmentViewModel(IQueryable<Shipment> shipments)
+        {
+            return shipments.Select(s => new
+            {
+                Shipment = s,
+                ItemType = (short?)s.ShipmentType.ItemType,
+                AccountName = s.Account.Name,
+                AccountLocationName = s.AccountLocation.Name,
+                CarrierName = s.ShippingCarrier.Name,
+                ItemCount = s.ShipmentDetails.Count()
+            }).ToList().Select(r => new ShipmentViewModel
+            {
+                Id = r.Shipment.Id,
+                AarShopCode = r.Shipment.AarShopCode,
+                LoadNumber = r.Shipment.LoadNumber,
+                Direction = (BRIRAVIK.Services.ViewModels.ShipmentDirection)(short)r.Shipment.Direction,
+                ItemType = (BRIRAVIK.Services.ViewModels.ShipmentItemType)r.ItemType.GetValueOrDefault(),
+                ShipmentType = r.Shipment.ShipmentTypeName,
+                Status = (BRIRAVIK.Services.ViewModels.ShipmentStatus?)(short?)r.Shipment.Status,
+                BillOfLading = r.Shipment.BillOfLading,
+                OrderNumber = r.Shipment.OrderNumber,
+                AccountId = r.Shipment.AccountId,
+                AccountName = r.AccountName,
+                AccountLocationId = r.Shipment.AccountLocationId,
+                AccountLocationName = r.AccountLocationName,
+                CarrierId = r.Shipment.CarrierId,
+                CarrierName = r.CarrierName,
+                ShippingMethod = (BRIRAVIK.Services.ViewModels.ShippingMethod)(short)r.Shipment.ShippingMethod.GetValueOrDefault(),
+                TrailerNumber = r.Shipment.TrailerNumber,
+                Comment = r.Shipment.Comment,
+                CreationDate = r.Shipment.CreationDate,
+                CompletedBy = r.Shipment.CompletedBy,
+                DateCompleted = r.Shipment.DateCompleted,
+                ReviewedBy = r.Shipment.ReviewedBy,
+                DateReviewed = r.Shipment.DateReviewed,
+                ItemCount = r.ItemCount
+            }).ToList();
         }
     }
 }

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
+using BRIRAVIK.Common;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using Machine = BRIRAVIK.Services.ViewModels.Machine;
+using Database = BRIRAVIK.Data.Database;
 
 namespace BRIRAVIK.Services.CommonServices.Implementations
 {
@@ -308,7 +310,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 // These queries run after AddRange, so the new machine is already tracked. They
                 // filter on the source shop code, so it cannot appear in the results.
                 var settings2 = dbContext.Settings.Where(ed => ed.MachineNumber == machineNumber && ed.AARShopCode == originalShopCode).ToList();
-                var s2 = settings2.Select(s => new Setting() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, SettingName = s.SettingName, SettingValue = s.SettingValue });
+                var s2 = settings2.Select(s => new Data.Setting() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, SettingName = s.SettingName, SettingValue = s.SettingValue });
                 var elemdefs = dbContext.ElementDefaults.Where(m => m.MachineNumber == machineNumber && m.AARShopCode == originalShopCode).ToList();
                var e2 = elemdefs.Select(s => new ElementDefault() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, ElementID=s.ElementID, Value=s.Value });
                 dbContext.ElementDefaults.AddRange(e2); 

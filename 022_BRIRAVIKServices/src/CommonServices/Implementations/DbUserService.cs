@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using BRIRAVIK.Data;
+using BRIRAVIK.ViewModels;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services.ViewModels;
+using Database = BRIRAVIK.Data.Database;
 
 // ReSharper disable LoopCanBeConvertedToQuery
 

@@ -11,7 +11,7 @@ namespace BRIRAVIK.Services.Services.Interfaces
     {
         void SaveComponentNewLocation(Guid componentId, int locationId);
         ComponentLocationViewModel GetComponentLocation(Guid componentId);
-        List<LocationViewModel> GetLocations(string componentType, short machineNumber = 0);
+        List<LocationViewModel> GetLocations(string componentType = null, short machineNumber = 0);
         LocationViewModel GetLocation(int locationId);
         void SaveLocation(LocationViewModel location);
         void DeleteLocation(LocationViewModel location);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BRIRAVIK.Common;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 

@@ -112,7 +112,10 @@ namespace BRIRAVIK.Services.ViewModels
     /// </summary>
     public class LocationViewModel
     {
-        public int LocationId { get; set; }
+        /// <summary>
+        /// Null until the location is saved.
+        /// </summary>
+        public int? LocationId { get; set; }
 
         public string Name { get; set; }
 

@@ -218,7 +218,10 @@ namespace BRIRAVIK.Services.ViewModels
         private string _description;
         private string _componentType;
 
-        public Guid Id { get; set; }
+        /// <summary>
+        /// Null until the queue is saved.
+        /// </summary>
+        public Guid? Id { get; set; }
 
         public string Name { get => _name; set => SetProperty(ref _name, value); }
 

@@ -167,19 +167,29 @@ namespace BRIRAVIK.Services.ViewModels
 
         public ObservableCollection<ComponentConfigurationFieldDefinition> ComponentFieldDefinitions { get; set; } = new ObservableCollection<ComponentConfigurationFieldDefinition>();
 
-        public string ToXml()
-        {
-            using (var writer = new StringWriter())
-            {
-                new XmlSerializer(GetType()).Serialize(writer, this);
-                return writer.ToString();
-            }
-        }
+        public string ToXml() => StoredXml.Write(this);
 
         /// <summary>
         /// A type saved without configuration gets the defaults.
         /// </summary>
-        protected static T FromXml<T>(string xml) where T : ShipmentConfiguration, new()
+        protected static T FromXml<T>(string xml) where T : ShipmentConfiguration, new() => StoredXml.Read<T>(xml);
+    }
+
+    /// <summary>
+    /// A view model kept as XML in a column beside its row; nothing stored gives the defaults.
+    /// </summary>
+    internal static class StoredXml
+    {
+        public static string Write(object value)
+        {
+            using (var writer = new StringWriter())
+            {
+                new XmlSerializer(value.GetType()).Serialize(writer, value);
+                return writer.ToString();
+            }
+        }
+
+        public static T Read<T>(string xml) where T : new()
         {
             if (string.IsNullOrWhiteSpace(xml)) return new T();
             using (var reader = new StringReader(xml))
@@ -245,6 +255,17 @@ namespace BRIRAVIK.Services.ViewModels
         public string Name { get; set; }
 
         public ShippingMethod Method { get; set; }
+    }
+
+    /// <summary>
+    /// Stored as BRIRAVIK.Data.ShippingMethod (by value); a new carrier starts as Shipment, the
+    /// first method.
+    /// </summary>
+    public enum ShippingMethod : short
+    {
+        Truck = 0,
+        Rail = 1,
+        Shipment = Truck
     }
 
     public enum ShipmentDirection : short
