@@ -17,7 +17,8 @@ namespace BRIRAVIK.PressRecording
 	{
 		None = 0,
 		AarWheelTemplate = 1,
-		En13260Template = 2
+		En13260Template = 2,
+		Rectangular = 3
 	}
 
 	public interface ITemplate

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 
 namespace BRIRAVIK.Plugins.Interfaces

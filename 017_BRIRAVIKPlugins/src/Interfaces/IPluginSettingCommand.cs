@@ -1,4 +1,5 @@
 using System;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 
 namespace BRIRAVIK.Plugins.Interfaces

@@ -1,3 +1,4 @@
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 
 namespace BRIRAVIK.PressRecording.ViewModels
