@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Dashboard.Annotations;
 using BRIRAVIK.Dashboard.ViewModel.WorkOrders;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Services.Interfaces;
 
@@ -183,13 +184,13 @@ namespace BRIRAVIK.Dashboard
                     {
                         foreach (var plugin in DashboardPluginManager.Instance.DashboardWidgetPlugins)
                         {
-                            // Type is the runtime type of the plugin instance, not a declared
-                            // interface, so each plugin class gets its own entry.
+                            // Each plugin gets its own entry; the widget that hosts it is a
+                            // PluginWidget, whose configuration picks the plugin.
                             list.Add(new WidgetType()
                             {
                                 Name = plugin.Value.Title,
                                 Description = plugin.Value.Description,
-                                Type = plugin.Value.GetType()
+                                Type = typeof(PluginWidget)
                             });
                         }
                     }

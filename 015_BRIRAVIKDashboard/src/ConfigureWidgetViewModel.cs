@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using ALRATRA;
 using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;

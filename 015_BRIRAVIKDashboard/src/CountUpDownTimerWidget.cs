@@ -7,6 +7,7 @@ namespace BRIRAVIK.Dashboard
 	using System.Xml.Serialization;
 
 	using BRIRAVIK.Dashboard.ViewModel;
+	using BRIRAVIK.Common;
 	using BRIRAVIK.Services;
 
 	/// <summary>
@@ -195,8 +196,9 @@ namespace BRIRAVIK.Dashboard
 		{
 			get
 			{
-				// With CountDown this is Now minus target, otherwise target minus Now.
-				var duration = this.CountDown ? DateTime.Now.Subtract(this._targetDate) : this._targetDate.Subtract(DateTime.Now);
+				// With CountDown this is target minus Now (the time left), otherwise Now minus target
+				// (the time since), the same signs as DayCount.
+				var duration = this.CountDown ? this._targetDate.Subtract(DateTime.Now) : DateTime.Now.Subtract(this._targetDate);
 				// Rounded to whole seconds, e.g. 3.6 s becomes 4 s.
 				duration = TimeSpan.FromSeconds(Math.Round(duration.TotalSeconds));
 				return duration;

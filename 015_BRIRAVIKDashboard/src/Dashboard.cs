@@ -14,7 +14,6 @@ using BRIRAVIK.Common;
 using BRIRAVIK.Dashboard.Annotations;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services;
-using BRIRAVIK.Services.ComponentModel;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.ViewModels;

@@ -14,6 +14,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using ALRATRA.Logging;
 using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
 using BRIRAVIK.Services.Resources;

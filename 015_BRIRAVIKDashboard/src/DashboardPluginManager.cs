@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using ALRATRA.Logging;
+using BRIRAVIK.Plugins.Interfaces;
 using BRIRAVIK.Services;
 
 namespace BRIRAVIK.Dashboard
@@ -25,11 +26,11 @@ namespace BRIRAVIK.Dashboard
         public static DashboardPluginManager Instance => instance ?? (instance = new DashboardPluginManager());
 
         /// <summary>
-        /// Filled by ComposeParts with every PluginWidget export and its metadata. It stays null
-        /// until LoadPlugins composes.
+        /// Filled by ComposeParts with every IDashboardWidgetPlugin export and its metadata. It stays
+        /// null until LoadPlugins composes.
         /// </summary>
-        [ImportMany(typeof(PluginWidget))]
-        public List<Lazy<PluginWidget, IDictionary<string, object>>> DashboardWidgetPlugins { get; set; }
+        [ImportMany(typeof(IDashboardWidgetPlugin))]
+        public List<Lazy<IDashboardWidgetPlugin, IDictionary<string, object>>> DashboardWidgetPlugins { get; set; }
 
         public void LoadPlugins()
         {

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using ALRATRA.Logging;
 using BRIRAVIK.Dashboard.ViewModel;
 using BRIRAVIK.Services;
-using BRIRAVIK.Services.Entities;
 
 namespace BRIRAVIK.Dashboard
 {

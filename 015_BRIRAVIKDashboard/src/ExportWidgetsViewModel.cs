@@ -10,10 +10,10 @@ using System.Xml;
 using Microsoft.Win32;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using System.Runtime.CompilerServices;
 using ALRATRA.Logging;
-using BRIRAVIK.Services.Entities;
 
 namespace BRIRAVIK.Dashboard
 {

@@ -7,12 +7,12 @@ using System.Text;
 using System.Windows;
 using Microsoft.Win32;
 using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Xml;
-using BRIRAVIK.Services.Entities;
 
 namespace BRIRAVIK.Dashboard
 {

@@ -7,7 +7,6 @@ using System.Windows.Markup;
 using System.Xml.Serialization;
 using ALRATRA.Logging;
 using BRIRAVIK.Common;
-using BRIRAVIK.Common.Helpers;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
@@ -195,7 +194,7 @@ namespace BRIRAVIK.Dashboard
 
                         // Templates are looked up per shop, so the same template name can render
                         // differently for each user's shop.
-                        CustomView ChildTemplateOne = ServiceLocator.Instance.GetService<ICustomViewService>().GetCustomView(CurrentUser.MIBENIAShopCode, "DataTemplate", location.ItemTemplateName);
+                        CustomView ChildTemplateOne = ServiceLocator.Instance.GetService<ICustomViewService>().GetCustomView(CurrentUser.AARShopCode, "DataTemplate", location.ItemTemplateName);
 
                         ParserContext parserContext = new ParserContext();
                         parserContext.XamlTypeMapper = new XamlTypeMapper(new string[0]);

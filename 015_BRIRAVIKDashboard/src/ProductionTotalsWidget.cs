@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using ALRATRA.Logging;
 using BRIRAVIK.Data;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Search;
 

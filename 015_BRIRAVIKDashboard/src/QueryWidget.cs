@@ -64,7 +64,7 @@ namespace BRIRAVIK.Dashboard
 			}
 			set
 			{
-				if (System.Equals(value, this._queryId)) return;
+				if (Equals(value, this._queryId)) return;
 				this._queryId = value;
 				if (this._queryId.HasValue)
 				{
@@ -144,7 +144,7 @@ namespace BRIRAVIK.Dashboard
 			}
 			set
 			{
-				if (System.Equals(value, this._parameters)) return;
+				if (Equals(value, this._parameters)) return;
 				this._parameters = value;
 				this.OnPropertyChanged("Parameters");
 			}

@@ -1,11 +1,11 @@
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Linq;
+using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using System.Collections.Specialized;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Dashboard.Annotations;
-using BRIRAVIK.Services.Entities;
 
 namespace BRIRAVIK.Dashboard
 {

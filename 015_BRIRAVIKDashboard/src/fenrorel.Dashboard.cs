@@ -54,7 +54,7 @@ namespace BRIRAVIK.Dashboard
 			get { return this._legentFontSize; }
 			set
 			{
-				if (System.Equals(value, this._legentFontSize)) return;
+				if (Equals(value, this._legentFontSize)) return;
 				this._legentFontSize = value;
 				this.OnPropertyChanged("LegendFontSize");
 			}
@@ -67,7 +67,7 @@ namespace BRIRAVIK.Dashboard
 			get { return this._labelFontSize; }
 			set
 			{
-				if (System.Equals(value, this._labelFontSize)) return;
+				if (Equals(value, this._labelFontSize)) return;
 				this._labelFontSize = value;
 				this.OnPropertyChanged("LabelFontSize");
 			}
@@ -103,7 +103,7 @@ namespace BRIRAVIK.Dashboard
 			}
 			set
 			{
-				if (System.Equals(value, this._groupBy)) return;
+				if (Equals(value, this._groupBy)) return;
 				this._groupBy = value;
 				this.OnPropertyChanged("GroupBy");
 				// CanGroupByDate is computed from GroupBy, so it changes with it.
@@ -119,7 +119,7 @@ namespace BRIRAVIK.Dashboard
 			}
 			set
 			{
-				if (System.Equals(value, this._orderBy)) return;
+				if (Equals(value, this._orderBy)) return;
 				this._orderBy = value;
 				this.OnPropertyChanged("OrderBy");
 			}

@@ -68,7 +68,7 @@ namespace BRIRAVIK.Dashboard
 			}
 			set
 			{
-				if (System.Equals(value, this._plugin)) return;
+				if (Equals(value, this._plugin)) return;
 				this._plugin = value;
 				this.OnPropertyChanged("Plugin");
 			}
@@ -105,13 +105,30 @@ namespace BRIRAVIK.Dashboard
 			}
 		}
 
-		[IgnoreDataMember]
-		[XmlIgnore]
-		public override System.Windows.DataTemplate WidgetDisplayTemplate { get; set; }
+		private System.Windows.DataTemplate _widgetDataTemplate;
+		private System.Windows.DataTemplate _widgetConfigurationTemplate;
 
+		/// <summary>
+		/// Shows the plugin with its own template.
+		/// </summary>
 		[IgnoreDataMember]
 		[XmlIgnore]
-		public override System.Windows.DataTemplate WidgetConfigurationTemplate { get; set; }
+		public override System.Windows.DataTemplate WidgetDisplayTemplate
+		{
+			get { return this._widgetDataTemplate ?? (this._widgetDataTemplate = new System.Windows.DataTemplate { VisualTree = new System.Windows.FrameworkElementFactory(typeof(PluginWidgetView)) }); }
+			set { this._widgetDataTemplate = value; }
+		}
+
+		/// <summary>
+		/// Picks the plugin by name, then shows the plugin's own configuration.
+		/// </summary>
+		[IgnoreDataMember]
+		[XmlIgnore]
+		public override System.Windows.DataTemplate WidgetConfigurationTemplate
+		{
+			get { return this._widgetConfigurationTemplate ?? (this._widgetConfigurationTemplate = new System.Windows.DataTemplate { VisualTree = new System.Windows.FrameworkElementFactory(typeof(PluginWidgetConfigurationView)) }); }
+			set { this._widgetConfigurationTemplate = value; }
+		}
 
 		public override void AfterDeserialized()
 		{

@@ -12,7 +12,6 @@ using BRIRAVIK.Common.ViewModels.Edit;
 using BRIRAVIK.Common.Views.Dialogs;
 using BRIRAVIK.Dashboard.View.Widgets;
 using BRIRAVIK.Data;
-using BRIRAVIK.Data.ViewModels;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Resources;
@@ -20,6 +19,8 @@ using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Security;
+using WorkOrder = BRIRAVIK.Services.ViewModels.WorkOrder;
+using Query = BRIRAVIK.Services.Query.Query;
 
 namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
 {
@@ -87,7 +88,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
             var workOrder = new WorkOrder()
             {
                 AarShopCode = MachineSettings.AARShopCode,
-                Status = WorkOrderStatus.Open,
+                Status = WorkOrderStatus.Pending,
                 Description = "New Work Order"
 
             };
