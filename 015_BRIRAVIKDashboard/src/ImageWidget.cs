@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using System.Windows;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using BRIRAVIK.Services;
@@ -11,22 +10,19 @@ namespace BRIRAVIK.Dashboard
     /// Shows one of the stored images. The widget keeps the image's id; the picture is read from
     /// the image service on each refresh.
     /// </summary>
-    public class ImageWidget : Widget
+    public class ImageWidget : ViewWidget<ImageWidgetView, ImageWidgetConfigurationView>
     {
         private int _imageId;
         private ImageViewModel _image;
         private string _backgroundColor = "DarkGray";
         private Stretch _stretch = Stretch.Uniform;
-        private DataTemplate _widgetDataTemplate;
-        private DataTemplate _widgetConfigurationTemplate;
 
         private ImageWidget()
         {
         }
 
-        public ImageWidget(Dashboard dashboard) : base(dashboard)
+        public ImageWidget(Dashboard dashboard) : base(dashboard, new WidgetSize(1, 1))
         {
-            Size = new WidgetSize(1, 1);
         }
 
         public int ImageId
@@ -73,30 +69,6 @@ namespace BRIRAVIK.Dashboard
                 _stretch = value;
                 OnPropertyChanged();
             }
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetDisplayTemplate
-        {
-            get { return _widgetDataTemplate ?? (_widgetDataTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(ImageWidgetView)) }); }
-            set { _widgetDataTemplate = value; }
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetConfigurationTemplate
-        {
-            get { return _widgetConfigurationTemplate ?? (_widgetConfigurationTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(ImageWidgetConfigurationView)) }); }
-            set { _widgetConfigurationTemplate = value; }
-        }
-
-        public override void AfterDeserialized()
-        {
-        }
-
-        public override void Dispose()
-        {
         }
 
         public override void Refresh()

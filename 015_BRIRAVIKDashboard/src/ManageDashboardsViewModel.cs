@@ -1,8 +1,6 @@
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
-using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services;
 
 namespace BRIRAVIK.Dashboard
@@ -12,7 +10,7 @@ namespace BRIRAVIK.Dashboard
     /// them, and store chosen ones as a group's default. The container takes the edited list when
     /// the dialog is confirmed.
     /// </summary>
-    public class ManageDashboardsViewModel : INotifyPropertyChanged, ICloseable
+    public class ManageDashboardsViewModel : CloseableViewModel
     {
         private Dashboard _selectedDashboard;
         private DelegateCommand _addDashboardCommand;
@@ -21,7 +19,6 @@ namespace BRIRAVIK.Dashboard
         private DelegateCommand _moveDownCommand;
         private DelegateCommand _setDefaultDashboardCommand;
         private DelegateCommand _saveCommand;
-        private DelegateCommand _closeCommand;
 
         public ManageDashboardsViewModel(DashboardList dashboards)
         {
@@ -91,18 +88,8 @@ namespace BRIRAVIK.Dashboard
             ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(vm, new SetDefaultDashboardDialog());
         }
 
-        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, true)));
+        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => Close(true)));
 
-        public DelegateCommand CloseCommand => _closeCommand ?? (_closeCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, false)));
-
-        public event EventHandler<bool?> OnCloseDialog;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        [NotifyPropertyChangedInvocator]
-        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
+        public DelegateCommand CloseCommand => CancelCommand;
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Windows;
 using System.Xml.Serialization;
 using ALRATRA;
 using BRIRAVIK.Common;
@@ -17,15 +16,13 @@ namespace BRIRAVIK.Dashboard
     /// the text lives in the shop's shared widgets and is written there from the configuration,
     /// by users who may edit shared messages and counters.
     /// </summary>
-    public class SharedMessageWidget : Widget
+    public class SharedMessageWidget : ViewWidget<SharedMessageWidgetView, SharedMessageWidgetConfigurationView>
     {
         private int _sharedMessageId;
         private SharedMessage _sharedMessage;
         private List<SharedMessage> _sharedMessages;
         private string _backgroundColor = "DarkGray";
         private double _fontSize = 24;
-        private DataTemplate _widgetDataTemplate;
-        private DataTemplate _widgetConfigurationTemplate;
         private DelegateCommand _newSharedMessageCommand;
         private DelegateCommand _saveSharedMessageCommand;
         private DelegateCommand _deleteSharedMessageCommand;
@@ -34,9 +31,8 @@ namespace BRIRAVIK.Dashboard
         {
         }
 
-        public SharedMessageWidget(Dashboard dashboard) : base(dashboard)
+        public SharedMessageWidget(Dashboard dashboard) : base(dashboard, new WidgetSize(2, 1))
         {
-            Size = new WidgetSize(2, 1);
         }
 
         public int SharedMessageId
@@ -139,30 +135,6 @@ namespace BRIRAVIK.Dashboard
             ServiceLocator.Instance.GetService<IDashboardService>().DeleteSharedMessage(SharedMessage);
             SharedMessages = SharedMessages.Where(m => m != SharedMessage).ToList();
             SharedMessage = null;
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetDisplayTemplate
-        {
-            get { return _widgetDataTemplate ?? (_widgetDataTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(SharedMessageWidgetView)) }); }
-            set { _widgetDataTemplate = value; }
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetConfigurationTemplate
-        {
-            get { return _widgetConfigurationTemplate ?? (_widgetConfigurationTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(SharedMessageWidgetConfigurationView)) }); }
-            set { _widgetConfigurationTemplate = value; }
-        }
-
-        public override void AfterDeserialized()
-        {
-        }
-
-        public override void Dispose()
-        {
         }
 
         /// <summary>

@@ -1,27 +1,20 @@
-using System.Runtime.Serialization;
-using System.Windows;
-using System.Xml.Serialization;
-
 namespace BRIRAVIK.Dashboard
 {
     /// <summary>
     /// Shows a fixed text.
     /// </summary>
-    public class StaticTextWidget : Widget
+    public class StaticTextWidget : ViewWidget<StaticTextWidgetView, StaticTextWidgetConfigurationView>
     {
         private string _text;
         private double _fontSize = 24;
         private string _backgroundColor = "DarkGray";
-        private DataTemplate _widgetDataTemplate;
-        private DataTemplate _widgetConfigurationTemplate;
 
         private StaticTextWidget()
         {
         }
 
-        public StaticTextWidget(Dashboard dashboard) : base(dashboard)
+        public StaticTextWidget(Dashboard dashboard) : base(dashboard, new WidgetSize(1, 1))
         {
-            Size = new WidgetSize(1, 1);
         }
 
         public string Text
@@ -55,34 +48,6 @@ namespace BRIRAVIK.Dashboard
                 _backgroundColor = value;
                 OnPropertyChanged();
             }
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetDisplayTemplate
-        {
-            get { return _widgetDataTemplate ?? (_widgetDataTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(StaticTextWidgetView)) }); }
-            set { _widgetDataTemplate = value; }
-        }
-
-        [XmlIgnore]
-        [IgnoreDataMember]
-        public override DataTemplate WidgetConfigurationTemplate
-        {
-            get { return _widgetConfigurationTemplate ?? (_widgetConfigurationTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(StaticTextWidgetConfigurationView)) }); }
-            set { _widgetConfigurationTemplate = value; }
-        }
-
-        public override void AfterDeserialized()
-        {
-        }
-
-        public override void Dispose()
-        {
-        }
-
-        public override void Refresh()
-        {
         }
     }
 }

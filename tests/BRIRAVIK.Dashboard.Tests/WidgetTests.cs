@@ -4,8 +4,6 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows;
@@ -20,19 +18,6 @@ using Xunit;
 
 namespace BRIRAVIK.Dashboard.Tests
 {
-    /// <summary>
-    /// Runs only where WPF itself runs (.NET Framework on Windows): widgets raise their changes
-    /// through the WPF application, and Mono has no PresentationFramework.
-    /// </summary>
-    public sealed class WpfFactAttribute : FactAttribute
-    {
-        public WpfFactAttribute()
-        {
-            if (Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
-                Skip = "WPF (PresentationFramework) does not run here";
-        }
-    }
-
     public class WidgetTests
     {
         private static readonly object Started = StartApplication();
@@ -254,33 +239,5 @@ namespace BRIRAVIK.Dashboard.Tests
 
         [XmlIgnore, IgnoreDataMember]
         public override DataTemplate WidgetConfigurationTemplate { get => null; set { } }
-    }
-
-    /// <summary>
-    /// Stands in for one of the program's services: each call is answered by the given function.
-    /// </summary>
-    public class Fake<T> : RealProxy
-    {
-        private readonly Func<IMethodCallMessage, object> _answer;
-
-        private Fake(Func<IMethodCallMessage, object> answer) : base(typeof(T))
-        {
-            _answer = answer;
-        }
-
-        public static T Of(Func<IMethodCallMessage, object> answer) => (T)new Fake<T>(answer).GetTransparentProxy();
-
-        public override IMessage Invoke(IMessage msg)
-        {
-            var call = (IMethodCallMessage)msg;
-            try
-            {
-                return new ReturnMessage(_answer(call), null, 0, call.LogicalCallContext, call);
-            }
-            catch (Exception e)
-            {
-                return new ReturnMessage(e, call);
-            }
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BRIRAVIK.PressRecording.Converters;
 using BRIRAVIK.Services.ViewModels;
@@ -7,19 +6,6 @@ using Xunit;
 
 namespace BRIRAVIK.PressRecording.Tests
 {
-    /// <summary>
-    /// Runs only where WPF runs (.NET Framework on Windows): the converters are WPF value
-    /// converters, and Mono has no PresentationFramework to load them from.
-    /// </summary>
-    public sealed class WpfFactAttribute : FactAttribute
-    {
-        public WpfFactAttribute()
-        {
-            if (Type.GetType("System.Windows.Data.IValueConverter, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
-                Skip = "WPF (PresentationFramework) does not run here";
-        }
-    }
-
     /// <summary>
     /// MisfitHelper.MisfitSettings is static: the tests run one after another.
     /// </summary>

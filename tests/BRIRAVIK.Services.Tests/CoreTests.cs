@@ -8,19 +8,6 @@ using Xunit;
 
 namespace BRIRAVIK.Services.Tests
 {
-    /// <summary>
-    /// Runs only where WPF itself runs (.NET Framework on Windows): Mono has no
-    /// PresentationFramework, which the resource service's dictionaries are.
-    /// </summary>
-    public sealed class WpfFactAttribute : FactAttribute
-    {
-        public WpfFactAttribute()
-        {
-            if (Type.GetType("System.Windows.ResourceDictionary, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
-                Skip = "WPF (PresentationFramework) does not run here";
-        }
-    }
-
     public class CoreTests
     {
         public CoreTests()

@@ -9,19 +9,6 @@ using Xunit;
 
 namespace LORRANIA.Charts.Tests
 {
-    /// <summary>
-    /// Runs only where WPF itself runs (.NET Framework on Windows): Mono has no PresentationCore,
-    /// which the settings' colours and the charts need, so there the test is skipped.
-    /// </summary>
-    public sealed class WpfFactAttribute : FactAttribute
-    {
-        public WpfFactAttribute()
-        {
-            if (Type.GetType("System.Windows.Media.Color, PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
-                Skip = "WPF (PresentationCore) does not run here";
-        }
-    }
-
     public class ChartSettingsTests
     {
         private static void RunOnSta(Action body)

@@ -42,16 +42,18 @@ namespace ShopManager.Tests
             ServerManager.Servers.Add(new DatabaseConnectionViewModel { ConnectionString = "Data Source=unnamed" });
             ServerManager.SaveServerSettings();
 
+            // Server names are registry key names: they compare without case (Mono's registry gives
+            // them in lower case).
             var loaded = Reload().OrderBy(s => s.Name).ToList();
-            Assert.Equal(new[] { "Shop", "Test" }, loaded.Select(s => s.Name));
+            Assert.Equal(new[] { "Shop", "Test" }, loaded.Select(s => s.Name), StringComparer.OrdinalIgnoreCase);
             Assert.Equal("Data Source=shop;Initial Catalog=L6", loaded[0].ConnectionString);
             Assert.Equal("http://127.0.0.1:8000", loaded[0].Lorrania6ServiceAddress);
             // An empty address is saved as "" and read back as none.
             Assert.Null(loaded[1].Lorrania6ServiceAddress);
 
-            ServerManager.Servers.RemoveAll(s => s.Name == "Test");
+            ServerManager.Servers.Remove(loaded[1]);
             ServerManager.SaveServerSettings();
-            Assert.Equal(new[] { "Shop" }, Reload().Select(s => s.Name));
+            Assert.Equal(new[] { "Shop" }, Reload().Select(s => s.Name), StringComparer.OrdinalIgnoreCase);
         }
 
         [Fact]
@@ -65,7 +67,7 @@ namespace ShopManager.Tests
 
             ServerManager.SaveServerSettings();
             Assert.Empty(MachineSettings.GetGroup("Servers"));
-            Assert.Equal(new[] { "Old" }, MachineSettings.GetSubGroupNames("Servers"));
+            Assert.Equal(new[] { "Old" }, MachineSettings.GetSubGroupNames("Servers"), StringComparer.OrdinalIgnoreCase);
             Assert.Equal("Data Source=old", Reload().Single().ConnectionString);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Npgsql;
 using Xunit;
 using Z.BulkOperations;
 
@@ -13,24 +12,11 @@ namespace Z.EntityFramework.Extensions.Tests
     /// </summary>
     public class MappingTests
     {
-        /// <summary>Each test has its own table: the operation caches a table's schema for the process.</summary>
-        private static NpgsqlConnection Open(string table, string columns)
-        {
-            var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("ZBULK_PG") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=zbulk");
-            connection.Open();
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " " + columns;
-                command.ExecuteNonQuery();
-            }
-
-            return connection;
-        }
-
         [Fact]
         public void An_update_matches_rows_on_the_table_key_and_sets_the_other_mapped_columns()
         {
-            using (var connection = Open("za_keyed_shops", "(\"Id\" int PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
+            // Each test has its own table: the operation caches a table's schema for the process.
+            using (var connection = PostgreSqlServerTests.Open("za_keyed_shops", "(\"Id\" int PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
             {
                 var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_keyed_shops" };
 
@@ -46,7 +32,7 @@ namespace Z.EntityFramework.Extensions.Tests
         [Fact]
         public void An_update_of_a_table_without_key_is_refused_before_the_licence_check()
         {
-            using (var connection = Open("za_keyless_shops", "(\"Id\" int NOT NULL, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
+            using (var connection = PostgreSqlServerTests.Open("za_keyless_shops", "(\"Id\" int NOT NULL, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
             {
                 var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_keyless_shops" };
 

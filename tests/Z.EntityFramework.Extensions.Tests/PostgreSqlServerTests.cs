@@ -21,13 +21,13 @@ namespace Z.EntityFramework.Extensions.Tests
             public DateTime Created { get; set; }
         }
 
-        private static NpgsqlConnection Open(string table)
+        internal static NpgsqlConnection Open(string table, string columns)
         {
             var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("ZBULK_PG") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=zbulk");
             connection.Open();
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " (\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Created\" timestamp NOT NULL);";
+                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " " + columns;
                 command.ExecuteNonQuery();
             }
 
@@ -37,7 +37,7 @@ namespace Z.EntityFramework.Extensions.Tests
         [Fact]
         public void Bulk_insert_reads_the_schema_and_is_refused_without_a_licence_then_binary_copy_writes_the_rows()
         {
-            using (var connection = Open("zc_orders"))
+            using (var connection = Open("zc_orders", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Created\" timestamp NOT NULL)"))
             {
                 var orders = new List<Order> { new Order { Name = "a", Created = new DateTime(2020, 1, 2) }, new Order { Name = "b", Created = new DateTime(2021, 3, 4) } };
                 var operation = new BulkOperation<Order> { Connection = connection, DestinationTableName = "zc_orders" };

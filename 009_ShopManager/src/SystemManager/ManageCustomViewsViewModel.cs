@@ -341,7 +341,7 @@ namespace SystemManager
 		{
 			Title = "Custom Views";
 			// When no shop code is given, the current user's own shop code is used.
-			CurrentShopCode = mibeniaShopCode ?? CurrentUser.MIBENIAShopCode;
+			CurrentShopCode = mibeniaShopCode ?? CurrentUser.AARShopCode;
 			RefreshCustomViews();
 		}
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using ShopManager.Annotations;
-using BRIRAVIK.Common.AServices.Dashboards;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 

@@ -1,9 +1,6 @@
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
-using BRIRAVIK.Dashboard.Annotations;
-using BRIRAVIK.Services;
+using BRIRAVIK.Common.ViewModels;
 
 namespace BRIRAVIK.Dashboard.ViewModel
 {
@@ -11,11 +8,10 @@ namespace BRIRAVIK.Dashboard.ViewModel
     /// Dialog that picks a new target date for a timer widget; the caller applies TargetDate only
     /// when the dialog returns true.
     /// </summary>
-    public class EditTimerViewModel : INotifyPropertyChanged, ICloseable
+    public class EditTimerViewModel : CloseableViewModel
     {
         private DateTime _targetDate;
         private DelegateCommand _saveCommand;
-        private DelegateCommand _closeCommand;
 
         public EditTimerViewModel(string title, DateTime targetDate)
         {
@@ -36,18 +32,8 @@ namespace BRIRAVIK.Dashboard.ViewModel
             }
         }
 
-        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, true)));
+        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => Close(true)));
 
-        public DelegateCommand CloseCommand => _closeCommand ?? (_closeCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, false)));
-
-        public event EventHandler<bool?> OnCloseDialog;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        [NotifyPropertyChangedInvocator]
-        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
+        public DelegateCommand CloseCommand => CancelCommand;
     }
 }

@@ -1,5 +1,4 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
+using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services
 {
@@ -7,7 +6,7 @@ namespace BRIRAVIK.Services
     /// One resource string: its id with its default-culture and current-culture texts (the
     /// string resources editor), or with one culture's value (IResourceService.SaveResource).
     /// </summary>
-    public class StringResource : INotifyPropertyChanged
+    public class StringResource : ViewModelBase
     {
         private string _id;
         private string _defaultValue;
@@ -39,12 +38,5 @@ namespace BRIRAVIK.Services
         public string CultureName { get; set; }
 
         public string Value { get; set; }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        private void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }

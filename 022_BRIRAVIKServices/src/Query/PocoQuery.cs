@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
+using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services.Query
 {
@@ -9,7 +8,7 @@ namespace BRIRAVIK.Services.Query
     /// A saved query as the query editors show and change it; QueryService saves it back. A query
     /// with no ID has not been saved yet.
     /// </summary>
-    public class PocoQuery : INotifyPropertyChanged
+    public class PocoQuery : ViewModelBase
     {
         private string _shortName;
         private string _longName;
@@ -28,45 +27,36 @@ namespace BRIRAVIK.Services.Query
         public string ShortName
         {
             get { return _shortName; }
-            set { Set(ref _shortName, value); }
+            set { SetProperty(ref _shortName, value); }
         }
 
         public string LongName
         {
             get { return _longName; }
-            set { Set(ref _longName, value); }
+            set { SetProperty(ref _longName, value); }
         }
 
         public string Value
         {
             get { return _value; }
-            set { Set(ref _value, value); }
+            set { SetProperty(ref _value, value); }
         }
 
         public bool ShowOnDashboard
         {
             get { return _showOnDashboard; }
-            set { Set(ref _showOnDashboard, value); }
+            set { SetProperty(ref _showOnDashboard, value); }
         }
 
         public ObservableCollection<PocoQuery> Children
         {
             get { return _children; }
-            set { Set(ref _children, value); }
+            set { SetProperty(ref _children, value); }
         }
 
         public override string ToString()
         {
             return LongName;
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (Equals(field, value)) return;
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

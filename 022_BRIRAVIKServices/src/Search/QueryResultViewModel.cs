@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
+using BRIRAVIK.Services.ViewModels;
 
 namespace BRIRAVIK.Services.Search
 {
@@ -10,7 +9,7 @@ namespace BRIRAVIK.Services.Search
     /// One row of search results: the key of the found item, its 1-based position in the whole
     /// result set and the values of the selected fields.
     /// </summary>
-    public class QueryResultViewModel : INotifyPropertyChanged
+    public class QueryResultViewModel : ViewModelBase
     {
         private bool _isSelected;
         private DelegateCommand _selectedCommand;
@@ -44,12 +43,5 @@ namespace BRIRAVIK.Services.Search
         public DelegateCommand SelectedCommand => _selectedCommand ?? (_selectedCommand = new DelegateCommand(o => Selected?.Invoke(this, new QueryResultSelectedEventArgs { Key = Key })));
 
         public event EventHandler<QueryResultSelectedEventArgs> Selected;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }

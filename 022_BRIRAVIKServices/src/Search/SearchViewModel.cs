@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using ALRATRA.Barcoding;
 using BRIRAVIK.Common.Messages;
@@ -17,7 +15,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
     /// (Named in BRIRAVIK.Common, as its derived screens are; the program's own search screens
     /// derive from ShopManager.ViewModel.SearchViewModel.)
     /// </summary>
-    public abstract class SearchViewModel : INotifyPropertyChanged
+    public abstract class SearchViewModel : ViewModelBase
     {
         private ComponentTypeViewModel _componentType;
         private FieldDefinitionList _searchFields;
@@ -36,7 +34,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
         public ComponentTypeViewModel ComponentType
         {
             get { return _componentType; }
-            set { Set(ref _componentType, value); }
+            set { SetProperty(ref _componentType, value); }
         }
 
         /// <summary>
@@ -45,19 +43,19 @@ namespace BRIRAVIK.Common.ViewModels.Search
         public FieldDefinitionList SearchFields
         {
             get { return _searchFields; }
-            set { Set(ref _searchFields, value); }
+            set { SetProperty(ref _searchFields, value); }
         }
 
         public List<SearchContext> AvailableSearchContexts
         {
             get { return _availableSearchContexts; }
-            set { Set(ref _availableSearchContexts, value); }
+            set { SetProperty(ref _availableSearchContexts, value); }
         }
 
         public SearchContext SelectedSearchContext
         {
             get { return _selectedSearchContext; }
-            set { Set(ref _selectedSearchContext, value); }
+            set { SetProperty(ref _selectedSearchContext, value); }
         }
 
         /// <summary>
@@ -67,13 +65,13 @@ namespace BRIRAVIK.Common.ViewModels.Search
         public string SearchStatus
         {
             get { return _searchStatus; }
-            set { Set(ref _searchStatus, value); }
+            set { SetProperty(ref _searchStatus, value); }
         }
 
         public List<QueryResultViewModel> SearchResults
         {
             get { return _searchResults; }
-            set { Set(ref _searchResults, value); }
+            set { SetProperty(ref _searchResults, value); }
         }
 
         /// <summary>
@@ -84,7 +82,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
             get { return _selectedResult; }
             set
             {
-                if (!Set(ref _selectedResult, value) || value == null) return;
+                if (!SetProperty(ref _selectedResult, value) || value == null) return;
                 Messenger.Send(new SearchResultSelectedMessage { Key = value.Key });
             }
         }
@@ -118,16 +116,6 @@ namespace BRIRAVIK.Common.ViewModels.Search
         protected IReadOnlyList<SelectField> GetSearchFields()
         {
             return SearchFields;
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (Equals(field, value)) return false;
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            return true;
         }
     }
 }

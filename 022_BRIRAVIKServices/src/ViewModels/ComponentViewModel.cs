@@ -328,6 +328,13 @@ namespace BRIRAVIK.Services.ViewModels
 
         public string LocationName { get; set; }
 
+        /// <summary>
+        /// For the XML serializer of the assembly export.
+        /// </summary>
+        public ComponentShipmentDetails()
+        {
+        }
+
         public ComponentShipmentDetails(Guid shipmentId, string loadNumber, int itemIndex, string customerName, DateTime timestamp, string username)
         {
             Id = shipmentId;

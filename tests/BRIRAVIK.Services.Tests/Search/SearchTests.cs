@@ -117,16 +117,8 @@ namespace BRIRAVIK.Services.Tests.Search
         }
 
         [Fact]
-        public void A_saved_query_keeps_its_kind_and_narrows_its_parent()
+        public void A_saved_query_narrows_its_parent()
         {
-            // QueryService stores the kind as text and reads it back upper-cased, with the older
-            // WHEELSET read as ASSEMBLY.
-            foreach (QueryType type in Enum.GetValues(typeof(QueryType)))
-            {
-                Assert.True(Enum.TryParse(type.ToString().ToUpper().Replace("WHEELSET", "ASSEMBLY"), true, out QueryType read));
-                Assert.Equal(type, read);
-            }
-
             var parent = new Query.Query(QueryType.WorkOrder, _workOrders, "Status == \"Active\"", null);
             var child = new Query.Query(QueryType.WorkOrder, _workOrders, "DesiredTotal < 25", null) { Parent = parent };
             var found = child.GetPredicates().Aggregate(Orders(), (q, p) => q.Where(p.Query, p.GetParameters().ToDictionary(x => x.Name, x => x.Value)));

@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Tools.ConditionEvaluator;
@@ -80,8 +81,10 @@ namespace BRIRAVIK.Services.Tests.ViewModels
         [Fact]
         public void A_required_element_without_a_value_keeps_the_component_from_saving()
         {
-            var component = new ComponentViewModel { Elements = new ObservableCollection<ElementViewModel> { Element("C111"), Element("C112") } };
-            component.Elements[0].Requirement = ConditionParser.Parse(component, "$C112 != \"N/A\"");
+            // The rule names the second element by its property, as a component type's rules do.
+            var condition = new ComponentElementViewModel { ElementId = "C112", DisplayName = "C112", PropertyName = "condition" };
+            var component = new ComponentViewModel { Elements = new ObservableCollection<ElementViewModel> { Element("C111"), condition } };
+            component.Elements[0].Requirement = ConditionParser.Parse(component, "$condition != \"N/A\"");
             component.RefreshBusinessRuleDependancies();
 
             Assert.Equal(new[] { "C111 is required" }, component.Errors);

@@ -6,10 +6,7 @@ using ALRATRA.WpfControls;
 using ShopManager.ViewModel;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Common.External;
-using BRIRAVIK.Common.HardwareManagement;
 using System.Drawing.Printing;
-using BRIRAVIK.Common.Services.Localization;
 
 namespace ShopManager.View {
 	public partial class ShipmentView : UserControl {

@@ -15,7 +15,6 @@ using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
 using BRIRAVIK.Services.Query;
-using BRIRAVIK.Services.ReceiverReport;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;

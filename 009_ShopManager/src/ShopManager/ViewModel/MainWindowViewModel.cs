@@ -2,9 +2,11 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
+using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
+using BRIRAVIK.Services.Services.Interfaces;
 using ShopManager.Annotations;
 using ShopManager.ViewModel.Search;
 
@@ -28,6 +30,7 @@ namespace ShopManager.ViewModel
         public MainWindowViewModel()
         {
             Messenger.Register<NavigationMessage>(m => Navigate(m.ViewModel));
+            Messenger.Register<SearchRequestedMessage>(OnSearchRequested);
             CurrentUser.LoginOccurred += (s, e) => OnPropertyChanged(nameof(Title));
         }
 
@@ -69,6 +72,20 @@ namespace ShopManager.ViewModel
                 return;
             (CurrentViewModel as IDisposable)?.Dispose();
             CurrentViewModel = viewModel;
+        }
+
+        /// <summary>
+        /// Opens the work-order search screen with the query and search context that a dashboard
+        /// widget sent (WorkOrdersWidget), and runs the search; other services have no sender.
+        /// </summary>
+        private void OnSearchRequested(SearchRequestedMessage message)
+        {
+            if (!(message.SearchService is IWorkOrderSearchService))
+                return;
+            var screen = new WorkOrderSearchViewModel(message.SearchContext, message.Query);
+            Navigate(screen);
+            if (ReferenceEquals(CurrentViewModel, screen))
+                screen.SearchCommand.Execute(null);
         }
 
         /// <summary>

@@ -1,12 +1,7 @@
 using System;
 using BRIRAVIK.Common;
-using BRIRAVIK.Common.Attributes.UI;
-using BRIRAVIK.Data.Entities;
-using BRIRAVIK.Data.Entities.Invoices;
-using BRIRAVIK.Data.Search;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
-using BRIRAVIK.Tools.Messaging;
 
 namespace ShopManager.ViewModel
 {

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using ALRATRA;
 using BRIRAVIK.Common;
-using BRIRAVIK.Dashboard.Annotations;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.Services.Interfaces;
@@ -17,7 +15,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
     /// Dialog that arranges the shop's machines into the labelled groups a production totals
     /// widget adds up. It edits copies of the groups, so a cancelled dialog changes nothing.
     /// </summary>
-    public class ProductionTotalsStationsConfigurationViewModel : INotifyPropertyChanged, ICloseable
+    public class ProductionTotalsStationsConfigurationViewModel : CloseableViewModel
     {
         private ProductionTotalsGroup _selectedGroup;
         private DelegateCommand _addGroupCommand;
@@ -25,7 +23,6 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
         private DelegateCommand _addStationCommand;
         private DelegateCommand _removeStationCommand;
         private DelegateCommand _saveCommand;
-        private DelegateCommand _closeCommand;
 
         public ProductionTotalsStationsConfigurationViewModel(List<ProductionTotalsGroup> groups)
         {
@@ -91,18 +88,8 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
             OnPropertyChanged(nameof(SelectedGroup));
         }));
 
-        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, true)));
+        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o => Close(true)));
 
-        public DelegateCommand CloseCommand => _closeCommand ?? (_closeCommand = new DelegateCommand(o => OnCloseDialog?.Invoke(this, false)));
-
-        public event EventHandler<bool?> OnCloseDialog;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        [NotifyPropertyChangedInvocator]
-        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
+        public DelegateCommand CloseCommand => CancelCommand;
     }
 }

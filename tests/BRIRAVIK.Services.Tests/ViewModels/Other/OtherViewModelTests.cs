@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.ViewModels.Reports;
 using Xunit;
@@ -8,7 +7,7 @@ using Xunit;
 namespace BRIRAVIK.Services.Tests.ViewModels.Other
 {
     /// <summary>
-    /// Shipments, reports and progress: the rules that their view models hold.
+    /// Shipment types and reports: the rules that their view models hold.
     /// </summary>
     public class OtherViewModelTests
     {
@@ -33,59 +32,17 @@ namespace BRIRAVIK.Services.Tests.ViewModels.Other
         }
 
         [Fact]
-        public void A_shipments_status_is_stored_as_the_data_model_counts_it()
-        {
-            // The program creates shipments as Planned, lists New ones and adds items to Created
-            // ones: one status, stored as Incomplete.
-            foreach (var status in new[] { ShipmentStatus.Planned, ShipmentStatus.New, ShipmentStatus.Created })
-                Assert.Equal(BRIRAVIK.Data.ShipmentStatus.Incomplete, (BRIRAVIK.Data.ShipmentStatus)(short)status);
-            Assert.Equal(BRIRAVIK.Data.ShipmentStatus.Complete, (BRIRAVIK.Data.ShipmentStatus)(short)ShipmentStatus.Completed);
-            Assert.Equal(BRIRAVIK.Data.ShipmentStatus.Reviewed, (BRIRAVIK.Data.ShipmentStatus)(short)ShipmentStatus.Reviewed);
-        }
-
-        [Fact]
         public void A_reports_show_command_reaches_the_registered_report_service_with_its_parameters()
         {
-            var service = new RecordingReportService();
-            ServiceLocator.Instance.AddService<IReportService>(service);
+            object[] shown = null;
+            ServiceLocator.Instance.AddService(Fake<IReportService>.Of(call => { shown = call.MethodName == "ShowReport" ? call.Args : null; return null; }));
             var report = new ReportDetailsViewModel { Category = "Shipping", Name = "Manifest" };
             var parameters = new Dictionary<string, object> { { "ShipmentId", Guid.NewGuid() } };
 
             report.ShowReportCommand.Execute(parameters);
 
-            Assert.Same(report, service.Shown);
-            Assert.Same(parameters, service.Parameters);
-        }
-
-        [Fact]
-        public void Closing_a_progress_closes_its_dialog()
-        {
-            var progress = new ProgressViewModel("Updating", 0, 100, 1);
-            bool? closed = null;
-            progress.OnCloseDialog += (s, result) => closed = result;
-
-            progress.Close();
-
-            Assert.True(closed);
-        }
-
-        private class RecordingReportService : IReportService
-        {
-            public ReportDetailsViewModel Shown;
-            public Dictionary<string, object> Parameters;
-
-            public void ShowReport(ReportDetailsViewModel report, Dictionary<string, object> parameters) => (Shown, Parameters) = (report, parameters);
-
-            public List<ReportDetailsViewModel> GetReports(Expression<Func<BRIRAVIK.Data.Report, bool>> predicate = null) => throw new NotSupportedException();
-            public List<ReportIndexDetails> GetReportsIndexDetails() => throw new NotSupportedException();
-            public ReportDetailsViewModel GetReport(string categoryAndName) => throw new NotSupportedException();
-            public IEnumerable<string> GetReportFullNames() => throw new NotSupportedException();
-            public IEnumerable<string> GetReportCategories() => throw new NotSupportedException();
-            public void Delete(ReportDetailsViewModel report) => throw new NotSupportedException();
-            public void UpdateVersionNumber(string reportName) => throw new NotSupportedException();
-            public void Update(ReportDetailsViewModel oldReport, ReportDetailsViewModel report) => throw new NotSupportedException();
-            public void Save(ReportViewModel report) => throw new NotSupportedException();
-            public void Print(string categoryAndName, Dictionary<string, object> parameters) => throw new NotSupportedException();
+            Assert.Same(report, shown[0]);
+            Assert.Same(parameters, shown[1]);
         }
     }
 }

@@ -7,7 +7,6 @@ using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;
-using BRIRAVIK.Services.ServiceProxy;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 

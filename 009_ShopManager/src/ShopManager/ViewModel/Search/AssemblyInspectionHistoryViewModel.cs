@@ -9,7 +9,6 @@ using BRIRAVIK.Common.ViewModels.Edit;
 using BRIRAVIK.Security;
 using BRIRAVIK.Common;
 using BRIRAVIK.Services;
-using BRIRAVIK.Services.Entities;
 using BRIRAVIK.Services.ViewModels;
 using ALRATRA;
 
@@ -187,7 +186,7 @@ namespace ShopManager.ViewModel.Search
             { 
                 // Only a sub-component matching on both keys gets the new status; with no match
                 // nothing is saved, though the list still reloads.
-                var component = _assembly.SubComponents.FirstOrDefault(s => s.ComponentType == inspection.Component.ComponentScrap && s.ComponentIndex == inspection.Component.ComponentIndex);
+                var component = _assembly.SubComponents.FirstOrDefault(s => s.ComponentType == inspection.Component.ComponentType && s.ComponentIndex == inspection.Component.ComponentIndex);
                 if (component != null)
                 { 
                     // Same rules as for a new inspection: 2 scraps with the matching scrap code or

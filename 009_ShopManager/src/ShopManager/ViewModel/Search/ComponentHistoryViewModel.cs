@@ -7,12 +7,10 @@ using System.Runtime.CompilerServices;
 using ShopManager.Annotations;
 using BRIRAVIK.Common;
 using BRIRAVIK.Services;
-using BRIRAVIK.Services.Entities;
 using BRIRAVIK.Services.Navigation;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
-using BRIRAVIK.Data.DbModel;
 
 namespace ShopManager.ViewModel.Search
 {

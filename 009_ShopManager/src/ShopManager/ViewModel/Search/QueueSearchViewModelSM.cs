@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
 using BRIRAVIK.Common.Messages;
-using BRIRAVIK.Common.Model;
 using BRIRAVIK.Common;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Query;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using ShopManager.View;
-using BRIRAVIK.Data.EFModel;
 using BRIRAVIK.Plugins;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;

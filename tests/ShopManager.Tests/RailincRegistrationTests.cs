@@ -1,0 +1,59 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using BRIRAVIK.Data;
+using BRIRAVIK.RailincProxy.ServiceContracts;
+using BRIRAVIK.ServiceReplacements;
+using ShopManager.ViewModel;
+using Xunit;
+
+namespace ShopManager.Tests
+{
+    /// <summary>
+    /// Registering the selected assemblies (AssemblySearchViewModel's RegisterSelected) sends their
+    /// ids through the client that RailincServiceHelper makes for the selected server. The search
+    /// screen itself can't load here (its results view holds a WPF CollectionViewSource), so the
+    /// test begins at the helper, with the registration replacement on 127.0.0.1.
+    /// </summary>
+    public class RailincRegistrationTests : IDisposable
+    {
+        private readonly RegistrationServiceReplacement _registry = new RegistrationServiceReplacement();
+        private readonly ServiceHost _host;
+        private readonly string _address;
+
+        public RailincRegistrationTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            _host = new ServiceHost(_registry);
+            _host.AddServiceEndpoint(typeof(IRegistrationServiceV2), new BasicHttpBinding(BasicHttpSecurityMode.None), _address + "BRIRAVIK/RegistrationService/Registration2018");
+            _host.Open();
+        }
+
+        public void Dispose()
+        {
+            _host.Close();
+        }
+
+        [Fact]
+        public void SelectedAssembliesAreRegisteredAtTheSelectedServersService()
+        {
+            var selected = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            ServerManager.SelectedServer = new DatabaseConnectionViewModel { Name = "Shop", Lorrania6ServiceAddress = _address };
+
+            var responses = RailincServiceHelper.GetRegistrationClient().RegisterMultiple(selected);
+
+            Assert.Equal(selected, responses.Select(r => r.ComponentGuid));
+            Assert.All(responses, r => Assert.Equal(RegistrationStatus.Success, r.RegistrationStatus));
+            Assert.All(selected, id => Assert.True(_registry.IsRegistered(id)));
+
+            // With no address for the server, and none in the shop's settings, there is no client.
+            ServerManager.SelectedServer = new DatabaseConnectionViewModel { Name = "Shop" };
+            Assert.Null(RailincServiceHelper.GetRegistrationClient());
+        }
+    }
+}
