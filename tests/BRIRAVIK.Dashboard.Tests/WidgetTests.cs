@@ -93,6 +93,27 @@ namespace BRIRAVIK.Dashboard.Tests
         }
 
         [WpfFact]
+        public void LeavingADashboardInEditModeAsksFirstAndEndsItsEditingOnlyWhenContinued()
+        {
+            var answer = "Cancel";
+            ServiceLocator.Instance.AddService(Fake<IDialogService>.Of(call => answer));
+            var container = new DashboardContainerViewModel(true);
+            var main = container.SelectedDashboard;
+            var line2 = new Dashboard { Name = "Line 2" };
+            container.Dashboards.Add(line2);
+            main.EditMode = true;
+
+            container.SelectedDashboard = line2;
+            Assert.Same(main, container.SelectedDashboard);
+            Assert.True(main.EditMode);
+
+            answer = "Continue";
+            container.SelectedDashboard = line2;
+            Assert.Same(line2, container.SelectedDashboard);
+            Assert.False(main.EditMode);
+        }
+
+        [WpfFact]
         public void AnOldSavedLayoutWithTheOldTypeNamesLoads()
         {
             var list = new DashboardList { new Dashboard { Name = "Line 1" } };
