@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.Threading;
 using BRIRAVIK.Data;
 using BRIRAVIK.RailincProxy.ServiceContracts;
 using BRIRAVIK.ServiceReplacements;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel;
 using Xunit;
 
@@ -54,6 +59,33 @@ namespace ShopManager.Tests
             // With no address for the server, and none in the shop's settings, there is no client.
             ServerManager.SelectedServer = new DatabaseConnectionViewModel { Name = "Shop" };
             Assert.Null(RailincServiceHelper.GetRegistrationClient());
+        }
+
+        /// <summary>
+        /// Register on a component's details (built by the component search, which handles its
+        /// RegisterSelectedComponent) saves the registration as pending, then registers the
+        /// component at the selected server's service.
+        /// </summary>
+        [Fact]
+        public void AComponentIsRegisteredFromItsDetails()
+        {
+            var id = Guid.NewGuid();
+            var saved = new List<RegistrationStatus>();
+            ServiceLocator.Instance.AddService(Fake<IComponentService>.Of(call =>
+            {
+                saved.Add(((RegistrationViewModel)call.Args[0]).Status);
+                return true;
+            }));
+            ServiceLocator.Instance.AddService(Fake<IComponentInspectionService>.Of(call => new List<InspectionDefinitionViewModel>()));
+            ServerManager.SelectedServer = new DatabaseConnectionViewModel { Name = "Shop", Lorrania6ServiceAddress = _address };
+            var screen = (ComponentSearchViewModel)FormatterServices.GetUninitializedObject(typeof(ComponentSearchViewModel));
+            var details = (ComponentSearchResultDetailViewModel)screen.CreateDetailsViewModel();
+            details.Component = new ComponentViewModel { Id = id };
+
+            details.RegisterComponentCommand.Execute(null);
+
+            Assert.Equal(RegistrationStatus.RegisterPending, Assert.Single(saved));
+            Assert.True(SpinWait.SpinUntil(() => _registry.IsRegistered(id), 10000));
         }
     }
 }

@@ -56,11 +56,9 @@ namespace ShopManager.Tests
                 Wheel = new[] { new Wheel { ID = Guid.Empty, WheelNo = 1, WheelsetID = id }, new Wheel { ID = Guid.Empty, WheelNo = 2, WheelsetID = id } },
                 Bearing = new Bearing[2]
             };
-            ServiceLocator.Instance.AddService(Answering<IAssemblyService>.Service(new Dictionary<string, Func<object[], object>>
-            {
-                ["Find"] = a => ((IEnumerable<Guid>)a[0]).Where(k => k == id).Select(k => assembly).ToList(),
-                ["GetLorrania5WheelsetForExport"] = a => new Lorrania5WheelsetList { wheelset }
-            }, out _));
+            ServiceLocator.Instance.AddService(Fake<IAssemblyService>.Of(call => call.MethodName == "Find"
+                ? (object)((IEnumerable<Guid>)call.Args[0]).Where(k => k == id).Select(k => assembly).ToList()
+                : new Lorrania5WheelsetList { wheelset }));
             var screen = Screen<AssemblySearchViewModel>(new QueryResultViewModel(id, new List<Field>()) { IsSelected = true }, new QueryResultViewModel(Guid.NewGuid(), new List<Field>()));
 
             string Export(string format)
@@ -85,17 +83,13 @@ namespace ShopManager.Tests
         {
             var queueId = Guid.NewGuid();
             var item = Guid.NewGuid();
-            ServiceLocator.Instance.AddService(Answering<IQueueService>.Service(new Dictionary<string, Func<object[], object>>
+            var moves = new List<string>();
+            ServiceLocator.Instance.AddService(Fake<IQueueService>.Of(call =>
             {
-                ["MoveUp"] = a => null,
-                ["MoveDown"] = a => null
-            }, out var moves));
-            var query = Answering<IQuery>.Service(new Dictionary<string, Func<object[], object>>
-            {
-                ["get_ID"] = a => queueId,
-                ["Count"] = a => 3,
-                ["Execute"] = a => new List<QueryResultViewModel>()
-            }, out _);
+                moves.Add($"{call.MethodName}({string.Join(", ", call.Args)})");
+                return null;
+            }));
+            var query = Fake<IQuery>.Of(call => call.MethodName == "get_ID" ? queueId : call.MethodName == "Count" ? 3 : (object)new List<QueryResultViewModel>());
             var screen = Screen<QueueSearchViewModelSM>();
             screen.SearchResultsViewModel.Query = query;
             screen.SearchResultsViewModel.SelectedItemKey = item;

@@ -105,6 +105,16 @@ namespace SystemManager
 			}
 		}
 
+		/// <summary>
+		/// Opens the custom view of this name for editing (EditCustomViewMessage).
+		/// </summary>
+		public void Edit(string customViewName)
+		{
+			var view = CustomViews?.FirstOrDefault(v => v.Name == customViewName);
+			if (ManageCustomViewCommand.CanExecute(view))
+				ManageCustomViewCommand.Execute(view);
+		}
+
 		#endregion
 
 		#region NewCustomViewCommand

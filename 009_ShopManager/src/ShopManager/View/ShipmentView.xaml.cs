@@ -11,7 +11,7 @@ using System.Drawing.Printing;
 namespace ShopManager.View {
 	public partial class ShipmentView : UserControl {
 		/// <summary>
-		/// This screen has no behaviour of its own; the view is only its empty grid.
+		/// This screen has no behaviour of its own; the view binds the shipment and its commands.
 		/// </summary>
 		public ShipmentView() {
 			this.InitializeComponent();

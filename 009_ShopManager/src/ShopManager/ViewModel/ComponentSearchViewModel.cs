@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using ALRATRA.Logging;
+using BRIRAVIK.Data;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
+using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Services.ViewModels;
 
 namespace ShopManager.ViewModel
 {
@@ -77,7 +82,45 @@ namespace ShopManager.ViewModel
 
         public override SearchResultDetailViewModel CreateDetailsViewModel()
         {
-            return new ComponentSearchResultDetailViewModel();
+            // As on the assembly search, the details leave registering and nullifying to the
+            // screen.
+            var details = new ComponentSearchResultDetailViewModel();
+            details.RegisterSelectedComponent += (s, component) => Register(component, true);
+            details.UnRegisterSelectedComponent += (s, component) => Register(component, false);
+            return details;
+        }
+
+        /// <summary>
+        /// Saves the component's registration as pending (RegisterPending, ModifyPending after
+        /// RegisterModifyPending, or NullifyPending) and then calls the registration service in the
+        /// background, so a request the service can't take now stays recorded.
+        /// </summary>
+        private static void Register(ComponentViewModel component, bool register)
+        {
+            if (component == null || (!register && component.Registration == null)) return;
+            var registration = component.Registration ?? (component.Registration = new RegistrationViewModel(component.Id.GetValueOrDefault()));
+            registration.Status = !register ? RegistrationStatus.NullifyPending
+                : registration.Status == RegistrationStatus.RegisterModifyPending ? RegistrationStatus.ModifyPending : RegistrationStatus.RegisterPending;
+            ServiceLocator.Instance.GetService<IComponentService>().SaveRegistration(registration);
+            var status = registration.Status;
+
+            Task.Run(() =>
+            {
+                try
+                {
+                    var client = RailincServiceHelper.GetRegistrationClient();
+                    if (status == RegistrationStatus.RegisterPending) client?.RegisterComponent(registration.Id);
+                    else if (status == RegistrationStatus.ModifyPending) client?.ModifyRegistration(registration.Id);
+                    else client?.RemoveRegistration(registration.Id);
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex);
+                    ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("Cannot connect to the registration service at this time." +
+                        "Your request has been recorded and should be processed automatically when the service is back online.",
+                        register ? "Registration Failed" : "Nullify Registration Failed", new[] { ResourceStrings.Ok }, MessageDialogIcon.Error);
+                }
+            });
         }
 
         protected override SearchContext CreateSearchContext()

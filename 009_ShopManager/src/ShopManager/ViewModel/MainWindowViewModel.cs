@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.Messages;
+using BRIRAVIK.Dashboard;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
@@ -26,11 +27,18 @@ namespace ShopManager.ViewModel
         private DelegateCommand _systemManagerCommand;
         private DelegateCommand _aboutCommand;
         private DelegateCommand _logOutCommand;
+        /// <summary>
+        /// The System Manager while its window is open (it is shown modally).
+        /// </summary>
+        private global::SystemManager.SystemManagerViewModel _systemManager;
 
         public MainWindowViewModel()
         {
             Messenger.Register<NavigationMessage>(m => Navigate(m.ViewModel));
             Messenger.Register<SearchRequestedMessage>(OnSearchRequested);
+            // A widget's configuration (LocationMapWidgetConfigurationView) asks for a custom view
+            // to be edited: the open System Manager's custom-view pane opens it.
+            Messenger.Register<EditCustomViewMessage>(m => _systemManager?.SettingsViewModel.ManageCustomViewsViewModel.Edit(m.CustomViewName));
             CurrentUser.LoginOccurred += (s, e) => OnPropertyChanged(nameof(Title));
         }
 
@@ -89,13 +97,16 @@ namespace ShopManager.ViewModel
         }
 
         /// <summary>
-        /// Opens the search screen named by the parameter (Assemblies, Components, WorkOrders,
-        /// Shipments, MachineInspections or Queues).
+        /// Opens the screen named by the parameter: the user's Dashboard, or the search screen of
+        /// Assemblies, Components, WorkOrders, Shipments, MachineInspections or Queues.
         /// </summary>
         public DelegateCommand NavigateCommand => _navigateCommand ?? (_navigateCommand = new DelegateCommand(o =>
         {
             switch (o as string)
             {
+                case "Dashboard":
+                    Navigate(LoadDashboard());
+                    break;
                 case "Assemblies":
                     Navigate(new AssemblySearchViewModel(null));
                     break;
@@ -117,6 +128,20 @@ namespace ShopManager.ViewModel
             }
         }, o => !string.IsNullOrEmpty(CurrentUser.Username)));
 
+        /// <summary>
+        /// The dashboards that the System Manager saves for the user, else for the user's group,
+        /// else for the "Default" group; the built-in dashboard when none is saved.
+        /// </summary>
+        private static DashboardContainerViewModel LoadDashboard()
+        {
+            var xml = ServiceLocator.Instance.GetService<IDashboardService>().GetUserDashboardSetting(CurrentUser.Username);
+            if (string.IsNullOrWhiteSpace(xml))
+                xml = Settings.GetString("DefaultDashboard/" + CurrentUser.GroupName);
+            if (string.IsNullOrWhiteSpace(xml))
+                xml = Settings.GetString("DefaultDashboard/Default");
+            return string.IsNullOrWhiteSpace(xml) ? new DashboardContainerViewModel(true) : DashboardContainerViewModel.FromXML(xml);
+        }
+
         public DelegateCommand BackCommand => _backCommand ?? (_backCommand = new DelegateCommand(
             o => (CurrentViewModel as INavigateViewModel)?.Back(),
             o => (CurrentViewModel as INavigateViewModel)?.CanGoBack() == true));
@@ -133,7 +158,18 @@ namespace ShopManager.ViewModel
         /// Opens the System Manager (the shop's setup) in its window.
         /// </summary>
         public DelegateCommand SystemManagerCommand => _systemManagerCommand ?? (_systemManagerCommand = new DelegateCommand(
-            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new global::SystemManager.SystemManagerViewModel()),
+            o =>
+            {
+                _systemManager = new global::SystemManager.SystemManagerViewModel();
+                try
+                {
+                    ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(_systemManager);
+                }
+                finally
+                {
+                    _systemManager = null;
+                }
+            },
             o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
 
         public DelegateCommand AboutCommand => _aboutCommand ?? (_aboutCommand = new DelegateCommand(
