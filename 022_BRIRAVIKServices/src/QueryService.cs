@@ -497,13 +497,12 @@ namespace BRIRAVIK.Services
         }
 
         /// <summary>
-        /// Children are matched by reference equality on Parent. When query is null, every
-        /// top-level query matches, so an entry with no saved query lists all top-level queries as
-        /// its children.
+        /// Children are matched by reference equality on Parent. An entry with no saved query has
+        /// no children.
         /// </summary>
         private ObservableCollection<PocoQuery> GetChildren(IQuery query, PocoQuery pocoQuery)
         {
-            var children = Queries.Where(x => x.Parent == query).ToList();
+            var children = Queries.Where(x => query != null && x.Parent == query).ToList();
             var pocoQueries = new ObservableCollection<PocoQuery>();
             foreach (var child in children)
             {

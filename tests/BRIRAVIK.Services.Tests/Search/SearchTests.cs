@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Linq.Dynamic.Core.Exceptions;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
+using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Services.ViewModels;
 using Xunit;
 using Component = BRIRAVIK.Data.Component;
 using Field = BRIRAVIK.Services.Search.Field;
@@ -92,6 +95,20 @@ namespace BRIRAVIK.Services.Tests.Search
         }
 
         [Fact]
+        public void Where_conditions_join_in_their_order_each_by_or_or_and()
+        {
+            Component Part(string cid, string type) => new Component { CID = cid, ComponentTypeName = type };
+            var components = new[] { Part("A1", "WHEEL"), Part("A2", "AXLE"), Part("B1", "WHEEL"), Part("B2", "AXLE") }.AsQueryable();
+            WhereCondition Where(string selector, string value, JoinType join) => new WhereCondition(selector, selector, new Dictionary<string, object> { { "@value", value } }, join);
+            // (starts with A, or a wheel) and ends with 1; not: starts with A, or (a wheel ending with 1).
+            var conditions = new[] { Where("CID.StartsWith(@value)", "A", JoinType.And), Where("ComponentTypeName == @value", "WHEEL", JoinType.Or), Where("CID.EndsWith(@value)", "1", JoinType.And) };
+
+            var service = FormatterServices.GetUninitializedObject(typeof(DbComponentService));
+            var join = typeof(DbComponentService).GetMethod("GetQueryable", BindingFlags.Instance | BindingFlags.NonPublic).MakeGenericMethod(typeof(Component));
+            Assert.Equal(new[] { "A1", "B1" }, ((IQueryable<Component>)join.Invoke(service, new object[] { components, conditions })).Select(c => c.CID));
+        }
+
+        [Fact]
         public void Rows_group_and_order_by_the_service_fields()
         {
             var counts = Orders().GroupBy(_workOrders.GetFieldSelector("status"), "it").Select("new (Key as myLabel, Count() as myCount)")
@@ -123,6 +140,32 @@ namespace BRIRAVIK.Services.Tests.Search
             var child = new Query.Query(QueryType.WorkOrder, _workOrders, "DesiredTotal < 25", null) { Parent = parent };
             var found = child.GetPredicates().Aggregate(Orders(), (q, p) => q.Where(p.Query, p.GetParameters().ToDictionary(x => x.Name, x => x.Value)));
             Assert.Equal(new[] { "before", "first" }, Names(found));
+        }
+
+        [Fact]
+        public void Saved_queries_come_back_for_the_editors_under_their_kind_with_their_children()
+        {
+            var sets = new Query.Query(QueryType.Component, null, "Component.ComponentTypeName == \"WHEELSET\"", "WHEELSET") { ID = Guid.NewGuid(), ShortName = "Sets", LongName = "All sets" };
+            var withCid = new Query.Query(QueryType.Component, null, "Component.CID != null", "WHEELSET") { ID = Guid.NewGuid(), ShortName = "With CID", Parent = sets };
+            var service = new QueryService { Queries = new List<IQuery> { sets, withCid } };
+            var types = new List<ComponentTypeViewModel> { new ComponentTypeViewModel { Name = "WHEELSET", Description = "Wheelsets" } };
+            List<PocoQueryGroup> groups = null;
+
+            ServiceRuleTests.With(Fake<IComponentService>.Of(call => types), () =>
+            ServiceRuleTests.With(Fake<ILicenseService>.Of(call => new List<LicenseViewModel>()), () =>
+            ServiceRuleTests.With(Fake<IShipmentService>.Of(call => null), () =>
+            ServiceRuleTests.With(Fake<IMachineInspectionService>.Of(call => null), () =>
+            ServiceRuleTests.With(Fake<IQueueService>.Of(call => null), () => groups = service.GetQueryGroups())))));
+
+            var saved = groups.Single(g => g.Type == QueryType.Component).Queries.Single();
+            Assert.Equal((sets.ID, "Sets", "All sets", sets.Value), (saved.ID.Value, saved.ShortName, saved.LongName, saved.Value));
+            var child = Assert.Single(saved.Children);
+            Assert.Equal((withCid.ID, "With CID"), (child.ID.Value, child.ShortName));
+            Assert.Same(saved, child.Parent);
+            // A kind with no saved query gets a default, which has no children of its own.
+            var unsaved = groups.Single(g => g.Type == QueryType.Assembly).Queries.Single();
+            Assert.Equal(("Wheelsets", "ComponentTypeName == \"WHEELSET\" "), (unsaved.ShortName, unsaved.Value));
+            Assert.Empty(unsaved.Children);
         }
 
         [Fact]

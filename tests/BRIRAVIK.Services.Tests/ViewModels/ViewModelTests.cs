@@ -100,7 +100,7 @@ namespace BRIRAVIK.Services.Tests.ViewModels
             Assert.True(component.HasErrors);
         }
 
-        private static object Invoke(object target, string method, params object[] arguments)
+        internal static object Invoke(object target, string method, params object[] arguments)
         {
             var types = arguments.Select(a => a.GetType()).ToArray();
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, types, null).Invoke(target, arguments);

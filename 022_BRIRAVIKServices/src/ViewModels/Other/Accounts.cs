@@ -126,7 +126,7 @@ namespace BRIRAVIK.Services.ViewModels
         public bool Inactive { get; set; }
 
         /// <summary>
-        /// The component types it serves, comma-separated; null for any.
+        /// The component types it serves, comma-separated.
         /// </summary>
         public string ComponentTypeName { get; set; }
 
