@@ -14,6 +14,8 @@ using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ShopManager.Tests
 {
     /// <summary>
