@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading;
+using ALRATRA;
 using BRIRAVIK.Data;
 using BRIRAVIK.RailincProxy.ServiceContracts;
 using BRIRAVIK.ServiceReplacements;
@@ -32,6 +33,8 @@ namespace ShopManager.Tests
 
         public RailincRegistrationTests()
         {
+            // The test host has no entry assembly to name the program's key.
+            MachineSettings.AppKey = "ShopManager.Tests." + Guid.NewGuid().ToString("N");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             _address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -43,6 +46,7 @@ namespace ShopManager.Tests
 
         public void Dispose()
         {
+            MachineSettings.RootKey.DeleteSubKeyTree(MachineSettings.AppKey, false);
             _host.Close();
         }
 
