@@ -97,7 +97,8 @@ namespace BRIRAVIK.PressRecording
             if (template != null && template.IsTemplateMisfit(data, s.DetectTemplateMisfit) && s.DetectTemplateMisfit) return MisfitCode.TemplateMisfit;
             if (s.DetectDistanceVariation && distanceVariation) return MisfitCode.DistanceVariation;
             float spikeHeight = peak.Force - mountingForce;
-            if (s.DetectSpike && (spikeHeight < s.MinimumSpikeForce || spikeHeight > s.MaximumSpikeForce)) return MisfitCode.Spike;
+            // Without a slope setpoint no spike is looked for, so its height is not judged.
+            if (s.DetectSpike && s.SpikeDetectionSlopeSetpoint != null && (spikeHeight < s.MinimumSpikeForce || spikeHeight > s.MaximumSpikeForce)) return MisfitCode.Spike;
             return MisfitCode.None;
         }
 

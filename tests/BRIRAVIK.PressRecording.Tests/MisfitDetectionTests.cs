@@ -70,6 +70,8 @@ namespace BRIRAVIK.PressRecording.Tests
             Assert.Null(MisfitHelper.GetSpikeBase(curve));
             Assert.True(MisfitHelper.HasMisfits(curve, null, 700, 900, out misfit));
             Assert.Equal(MisfitCode.HighForce, misfit); // the peak, 1100, is the mounting force
+            MisfitHelper.MisfitSettings.DetectHighLowForce = false;
+            Assert.False(MisfitHelper.HasMisfits(curve, null, 700, 900, out misfit)); // no spike looked for
         }
 
         [Fact]
