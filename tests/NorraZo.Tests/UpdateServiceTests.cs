@@ -125,11 +125,11 @@ namespace NorraZo.Tests
         [Fact]
         public void MailsAFeatureRequest()
         {
-            var service = _host.Channel<IUpdateServiceApp>("Update");
-            Assert.True(service.PutFeatureRequest(new GetRequestFeature
+            var station = Station("1.0.0.0");
+            Assert.True(station.Run(() => Updater.RequestFeature(new GetRequestFeature
             {
                 Name = "Tess Ter", UserEmail = "tess@example.test", Phone = "555", StationInfo = new[] { "A bigger font" }
-            }));
+            })));
 
             var mail = _host.Mail.Messages.Single(m => m.Contains("Tess Ter Feature Request"));
             Assert.Contains("A bigger font", mail);
