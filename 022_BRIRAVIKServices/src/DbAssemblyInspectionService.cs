@@ -137,7 +137,7 @@ namespace BRIRAVIK.Services
                             "workordersequence",
                             "Work Order Sequence",
                             "Work Order Sequence",
-                            "Assembly.WorkOrderDetails.FirstOrDefault() == null ? Int32?(null) : WorkOrderDetails.FirstOrDefault().Sequence",
+                            "Assembly.WorkOrderDetails.FirstOrDefault() == null ? Int32?(null) : Assembly.WorkOrderDetails.FirstOrDefault().Sequence",
                             typeof(int)),
                         new FieldDefinition(
                             "workordercustomer",
@@ -149,7 +149,7 @@ namespace BRIRAVIK.Services
                             "registrationstatus",
                             "Registration Status",
                             "Registration Status",
-                            "Assembly.Registration.Status == null ? \"None\" : Registration.Status",
+                            "Assembly.Registration.Status == null ? \"None\" : Assembly.Registration.Status",
                             typeof(RegistrationStatus?)),
                         new FieldDefinition(
                             "registrationdate",
@@ -321,7 +321,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}LastModified",
                             "Last Modified",
                             $"{displayPosition + " Last Modified"}",
-                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified :  (Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null))",
+                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified :  (Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null))",
                             typeof(DateTimeOffset)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(
@@ -342,7 +342,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}ScrapReason",
                             "Scrap Reason",
                             $"{displayPosition + " Scrap Reason"}",
-                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(Component.ComponentType.ComponentScrapReasons.FirstOrDefault(ReasonCode == parent.ReasonCode)).Select(it.Reason).FirstOrDefault() : DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(Component.ComponentType.ComponentScrapReasons.FirstOrDefault(ReasonCode == parent.ReasonCode)).Select(it.Reason).FirstOrDefault()",
+                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(Component.ComponentType.ComponentScrapReasons.FirstOrDefault(ReasonCode == parent.ReasonCode)).Select(it.Reason).FirstOrDefault() : Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(Component.ComponentType.ComponentScrapReasons.FirstOrDefault(ReasonCode == parent.ReasonCode)).Select(it.Reason).FirstOrDefault()",
                             typeof(string)));
 
                         // This branch is taken only if the current subcomponent also has scrap
@@ -352,7 +352,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}ScrapReasonCode",
                             "Scrap Reason Code",
                             $"{displayPosition + " Scrap Reason Code"}",
-                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition} && Component.Scrap.Any()) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault() : Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault() : Int16?(null)",
+                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition} && Component.Scrap.Any()) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault() : Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault() : Int16?(null)",
                             typeof(short?)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(
@@ -546,7 +546,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}ScrapReasonCode",
                             "Scrap Reason Code",
                             $"{displayPosition + " Scrap Reason Code"}",
-                            $"!AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition} && Component.Scrap.Any()) ? Int16?(null) : Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault()",
+                            $"!Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition} && Component.Scrap.Any()) ? Int16?(null) : Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Select(ReasonCode).FirstOrDefault()",
                             typeof(short?)));
 
                         // Scrap date, operator and station take the first scrap record in the

@@ -42,7 +42,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                         ScrapReasons = sd.Component.Scrap.ToList(),
                         Notes = sd.Component.Notes.Select(n => n.Note).ToList(),
                         Elements = sd.Component.ComponentElements.Select(ce => new ShipmentDetailsComponentElement { ElementId = ce.ElementID, Value = ce.Value }).ToList(),
-                        Subcomponents = sd.Component != null && sd.Component.Assembly != null ? sd.Component.Assembly.AssemblySubcomponents.Select(sub => new
+                        // EF6 can't translate a conditional around a nested collection, so the
+                        // subcomponents are always selected and dropped below for a plain component.
+                        IsAssembly = sd.Component.Assembly != null,
+                        Subcomponents = sd.Component.Assembly.AssemblySubcomponents.Select(sub => new
                         {
                             Id = sub.Component.ID,
                             Cid = sub.Component.CID,
@@ -53,7 +56,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                             ScrapReasons = sub.Component.Scrap.ToList(),
                             Notes = sub.Component.Notes.Select(n => n.Note).ToList(),
                             Elements = sub.Component.ComponentElements.Select(ce => new ShipmentDetailsComponentElement { ElementId = ce.ElementID, Value = ce.Value }).ToList()
-                        }).ToList() : null
+                        }).ToList()
                     }).ToList();
 
                 // This second pass runs in memory, where the latest scrap reason can be picked
@@ -70,7 +73,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     ScrapReason = sd.ScrapReasons.Any() ? sd.ScrapReasons.OrderByDescending(s => s.Timestamp).FirstOrDefault()?.ReasonCode : null,
                     Notes = sd.Notes,
                     Elements = sd.Elements,
-                    Subcomponents = sd.Subcomponents?.Select(sub => new ShipmentDetailsComponent
+                    Subcomponents = !sd.IsAssembly ? null : sd.Subcomponents.Select(sub => new ShipmentDetailsComponent
                     {
                         Id = sub.Id,
                         Cid = sub.Cid,
