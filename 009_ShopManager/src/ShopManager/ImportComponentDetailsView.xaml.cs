@@ -69,6 +69,7 @@ namespace ShopManager
         private static void ApplyChartSettings(LORRANIA.Charts.Wpf.MountingChart chart)
         {
             MountedComponentViewModel mcvm = chart.DataContext as MountedComponentViewModel;
+            chart.TemplateData = BRIRAVIK.PressRecording.Template.GetTemplate(mcvm, null)?.TemplateData;
             try
             {
                 // With a null view model, the key ends in the bare backslash. A user preference

@@ -94,6 +94,7 @@ namespace ShopManager
         static void ApplyChartSettings(LORRANIA.Charts.Wpf.MountingChart chart)
         {
             var viewModel = chart.DataContext as MountedComponentViewModel;
+            chart.TemplateData = BRIRAVIK.PressRecording.Template.GetTemplate(viewModel, null)?.TemplateData;
 
             // Set chart title
             try

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using BRIRAVIK.Data;
 using BRIRAVIK.Tools.ConditionEvaluator;
+using LORRANIA.Charts;
 
 namespace BRIRAVIK.Services.ViewModels
 {
@@ -194,6 +195,12 @@ namespace BRIRAVIK.Services.ViewModels
         /// The recorded distance and force points.
         /// </summary>
         public byte[] ChartData { get; set; }
+
+        /// <summary>
+        /// ChartData as the points a mounting chart draws.
+        /// </summary>
+        [IgnoreDataMember]
+        public DataPointList ChartPoints => ChartData == null ? null : new DataPointList(ChartData);
 
         public string[] Reviewers { get; set; }
 

@@ -31,7 +31,7 @@ namespace BRIRAVIK.Services.ViewModels
         private RegistrationViewModel _registration;
         private ComponentLocationViewModel _newLocation;
         private bool _hasEdits;
-        private ObservableCollection<ElementViewModel> _elements = new ObservableCollection<ElementViewModel>();
+        private ElementCollection _elements = new ElementCollection();
 
         public ComponentViewModel()
         {
@@ -52,7 +52,7 @@ namespace BRIRAVIK.Services.ViewModels
             Name = ServiceLocator.Instance.GetService<IComponentService>()?.GetComponentType(componentType)?.Description ?? componentType;
 
             var elements = ServiceLocator.Instance.GetService<IElementDescriptionService>()?.GetComponentElementDescriptions(componentType, this, aarShopCode, machineNumber);
-            Elements = new ObservableCollection<ElementViewModel>(elements ?? Enumerable.Empty<ElementViewModel>());
+            Elements = new ElementCollection(elements ?? Enumerable.Empty<ElementViewModel>());
             foreach (var element in Elements.Where(e => e.Value == null))
                 element.Value = configuration?.DefaultValues.FirstOrDefault(d => d.ElementId == element.ElementId)?.Value ?? element.DefaultValue;
 
@@ -184,7 +184,7 @@ namespace BRIRAVIK.Services.ViewModels
         public string AssociationPositionName { get; set; }
 
         [ExpressionBuilderIncludeToken]
-        public ObservableCollection<ElementViewModel> Elements
+        public ElementCollection Elements
         {
             get => _elements;
             set
@@ -298,6 +298,24 @@ namespace BRIRAVIK.Services.ViewModels
             HasEdits = true;
             OnPropertyChanged(nameof(HasErrors));
         }
+    }
+
+    /// <summary>
+    /// A component's elements. A condition's path names one by the property it holds or by its
+    /// id, as in the chart title's Elements[SerialNumber].Value.
+    /// </summary>
+    public class ElementCollection : ObservableCollection<ElementViewModel>
+    {
+        public ElementCollection()
+        {
+        }
+
+        public ElementCollection(IEnumerable<ElementViewModel> elements) : base(elements)
+        {
+        }
+
+        public ElementViewModel this[string name] =>
+            this.OfType<ComponentElementViewModel>().FirstOrDefault(e => e.PropertyName == name) ?? this.FirstOrDefault(e => e.ElementId == name);
     }
 
     /// <summary>

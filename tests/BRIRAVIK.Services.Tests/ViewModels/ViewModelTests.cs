@@ -32,7 +32,7 @@ namespace BRIRAVIK.Services.Tests.ViewModels
                 AarShopCode = "ABCD", ComponentType = "WHEEL", Cid = "ABCD12345678", Disposition = -1,
                 ComponentScrapValue = 7, ScrapComment = "Flat spot", NewWipId = "W2",
                 WipIds = new ObservableCollection<string> { "W1" },
-                Elements = new ObservableCollection<ElementViewModel> { Element("C111", "S-1"), Element("C112", "") },
+                Elements = new ElementCollection { Element("C111", "S-1"), Element("C112", "") },
                 Notes = new ObservableCollection<NoteViewModel> { new NoteViewModel { Note = "Checked", Username = "op", Timestamp = DateTimeOffset.Now } }
             };
 
@@ -83,7 +83,7 @@ namespace BRIRAVIK.Services.Tests.ViewModels
         {
             // The rule names the second element by its property, as a component type's rules do.
             var condition = new ComponentElementViewModel { ElementId = "C112", DisplayName = "C112", PropertyName = "condition" };
-            var component = new ComponentViewModel { Elements = new ObservableCollection<ElementViewModel> { Element("C111"), condition } };
+            var component = new ComponentViewModel { Elements = new ElementCollection { Element("C111"), condition } };
             component.Elements[0].Requirement = ConditionParser.Parse(component, "$condition != \"N/A\"");
             component.RefreshBusinessRuleDependancies();
 
@@ -98,6 +98,22 @@ namespace BRIRAVIK.Services.Tests.ViewModels
             component.Elements[1].Validations = new ElementValidationViewModel { MaxLength = 3 };
             component.Elements[1].Value = "ABCD";
             Assert.True(component.HasErrors);
+        }
+
+        [Fact]
+        public void A_mounting_charts_default_title_reads_the_serial_number_element()
+        {
+            var wheel = new MountedComponentViewModel
+            {
+                Name = "WHEEL",
+                Elements = new ElementCollection { Element("C111", "x"), new ComponentElementViewModel { ElementId = "C112", PropertyName = "SerialNumber", Value = "S-1" } },
+                MountData = new BRIRAVIK.Services.ViewModels.MountData { MountingForce = 101.6m }
+            };
+
+            // The title format the mounting charts fall back to; the expression editor names an
+            // element by its id instead.
+            Assert.Equal("WHEEL-S-1 (102)", ConditionParser.Parse(wheel, "Format(\"{0}-{1} ({2:#})\", Name, Elements[SerialNumber].Value, MountData.MountingForce)").Value);
+            Assert.Equal("S-1", ConditionParser.Parse(wheel, "Elements[C112].Value").Value);
         }
 
         internal static object Invoke(object target, string method, params object[] arguments)

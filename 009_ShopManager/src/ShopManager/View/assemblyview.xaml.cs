@@ -67,6 +67,7 @@ namespace ShopManager.View
         {
             //Apply title text format
             MountedComponentViewModel mountedComponent = chart.DataContext as MountedComponentViewModel;
+            chart.TemplateData = BRIRAVIK.PressRecording.Template.GetTemplate(mountedComponent, null)?.TemplateData;
             try
             {
                 //try to get the component properties (screw, fastener, etc)
