@@ -73,11 +73,11 @@ internal enum ActionKind
     Bulk,
     /// <summary>A statement over the rows copied into a staging table.</summary>
     BulkRows,
-    /// <summary>Copies the rows into a staging table.</summary>
+    /// <summary>Inserts the rows straight into the destination.</summary>
     Command,
     /// <summary>Creates a staging table.</summary>
     Output,
-    /// <summary>Inserts the rows straight into the destination.</summary>
+    /// <summary>Copies the rows into a staging table.</summary>
     Query,
     /// <summary>Drops a staging table.</summary>
     Custom,

@@ -289,10 +289,10 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         System.Reflection.MethodInfo beginImport = connection.GetType().GetMethodCore("BeginBinaryImport");
         System.Collections.Generic.List<ColumnMapping2> columns = columnList;
-        // The target is the base work table, not the destination, and the column names are written
-        // without quoting.
+        // The target is the base work table, not the destination, under the staging names it was
+        // created with.
         string tableName = context.BaseTableName;
-        string columnNames = string.Join(",", columns.Select(column => column.DestinationName));
+        string columnNames = string.Join(",", columns.Select(column => column.StagingName));
         string copyCommand = string.Format("COPY {0} ({1}) FROM STDIN BINARY", tableName, columnNames);
         System.Data.Common.DbConnection target = connection;
         object[] arguments = new string[]
@@ -503,9 +503,8 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
     public override void BuildMergeFooter(BulkOperationContext context, System.Data.Common.DbCommand command)
     {
-        // This test excludes Merge where the other footers exclude Delete, so a merge that only
-        // needs output values takes the non-query path.
-        if (context.Operation.CollectAudit || (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != Z.BulkOperations.BulkOperationActionType.Merge))
+        // As in the other footers, output values are read back for every action except Delete.
+        if (context.Operation.CollectAudit || (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != Z.BulkOperations.BulkOperationActionType.Delete))
         {
             System.Data.DataSet dataSet = FetchDataSet(command, context.Operation);
             System.Data.DataTable resultTable = dataSet.Tables[0];
@@ -598,7 +597,11 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
         }
     }
 
-    public override void ExecuteDeleteFromQuery(BulkOperationContext context)
+    /// <summary>
+    /// Runs before the merge, once the work table holds the rows: it deletes the destination rows
+    /// whose keys the source lacks, so the rows that the merge inserts are kept.
+    /// </summary>
+    public override void PrepareSynchronize(BulkOperationContext context)
     {
         using (System.Data.Common.DbCommand command = context.Metadata.Connection.CreateCommand())
         {

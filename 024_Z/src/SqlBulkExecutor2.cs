@@ -763,9 +763,10 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
 
     /// <summary>
     /// With audit on and separate output, the rows that will be removed are first read once for the
-    /// audit. After that the delete runs in TOP-limited passes until none are left.
+    /// audit. After that the delete runs in TOP-limited passes until none are left. It runs before
+    /// the merge, so the rows that the merge inserts are kept.
     /// </summary>
-    public override void SynchronizeAfter(BulkOperationContext context)
+    public override void PrepareSynchronize(BulkOperationContext context)
     {
         if (context.Operation.CollectAudit && context.Operation.Config.HasSelectOutput)
         {

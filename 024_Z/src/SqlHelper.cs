@@ -67,7 +67,21 @@ internal class SqlHelper
 
     public void BuildMergeBody(BulkOperationContext context, DbCommand command)
     {
-        SetValues(context, command, MergeValues(context));
+        var columns = MergeValues(context);
+        SetValues(context, command, columns);
+        // A synchronize records the keys it writes in the reference table that PrepareSynchronize
+        // made, so that SynchronizeAfter deletes only the destination rows missing from the source.
+        if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
+        {
+            var reference = (DataTable)context.LockHandle;
+            var row = reference.NewRow();
+            foreach (var key in context.Operation.Config.PrimaryKeys)
+            {
+                row[key.DestinationName] = command.Parameters["@p_" + columns.IndexOf(key)].Value;
+            }
+
+            reference.Rows.Add(row);
+        }
     }
 
     /// <summary>

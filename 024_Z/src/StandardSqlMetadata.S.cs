@@ -154,12 +154,10 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
         }
     }
     /// <summary>
-    /// BulkCommandHandler writes one row per command (its output parameters hold one row), so a
-    /// batch is one row.
+    /// Releases the resources.
     /// </summary>
     internal override void ReleaseResources()
     {
-        Operation.BatchSize = 1;
     }
 
     internal override BulkOperationExecutor Dialect
@@ -173,6 +171,8 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
     /// <returns>List&lt;BulkOperationContext&gt;.</returns>
     internal override List<BulkOperationContext> CreateActions()
     {
+        // BulkCommandHandler writes one row per command (SqlHelper), so a batch is one row.
+        this.Operation.Config.BatchSize = 1;
         // Planning runs first and returns the contexts that ExecuteActions later hands to the
         // command handler.
         var offsetList = bOPostgreSqlSave.Execute(this.Operation);

@@ -10,7 +10,7 @@ namespace Z.EntityFramework.Extensions.Tests
     /// <summary>
     /// Against a PostgreSQL server on this machine (ZBULK_PG connection string, default
     /// 127.0.0.1:5432 postgres/postgres, database zbulk): an operation reads the table's schema, the
-    /// licence then refuses it, and the binary COPY writes the rows it prepared.
+    /// licence then refuses it, and the actions it prepared write the rows.
     /// </summary>
     public class PostgreSqlServerTests
     {
@@ -32,6 +32,26 @@ namespace Z.EntityFramework.Extensions.Tests
             }
 
             return connection;
+        }
+
+        private static string[] Rows(NpgsqlConnection connection, string table)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT \"Id\", \"Name\", \"Rate\" FROM " + table + " ORDER BY \"Id\"";
+                var rows = new List<string>();
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(reader.GetInt32(0) + " " + reader.GetString(1) + " " + reader.GetDecimal(2));
+                return rows.ToArray();
+            }
+        }
+
+        /// <summary>Runs the operation's actions, which the refused licence kept from running.</summary>
+        private static void RunRefused(BulkOperation operation, Action run)
+        {
+            Assert.Equal("Invalid License.", Assert.Throws<Exception>(run).Message);
+            operation.Executor.ExecuteActions(operation.Executor.CreateActions());
         }
 
         [Fact]
@@ -64,6 +84,38 @@ namespace Z.EntityFramework.Extensions.Tests
                         Assert.Equal(new[] { "a 2020-01-02", "b 2021-03-04" }, rows);
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void Bulk_merge_of_a_few_rows_updates_the_matched_row_and_inserts_the_other_and_returns_its_identity()
+        {
+            using (var connection = Open("zc_merged_shops", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Rate\" numeric NOT NULL); INSERT INTO zc_merged_shops (\"Name\", \"Rate\") VALUES ('one', 1), ('two', 2)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zc_merged_shops" };
+                operation.ColumnMappings.Add(x => x.Id, true, ColumnMappingDirectionType.InputOutput);
+                operation.ColumnMappings.Add(x => x.Name);
+                operation.ColumnMappings.Add(x => x.Rate);
+                var shops = new List<Shop> { new Shop { Id = 2, Name = "TWO", Rate = 20 }, new Shop { Name = "new", Rate = 3 } };
+
+                RunRefused(operation, () => operation.BulkMerge(shops));
+
+                Assert.Equal(new[] { "1 one 1", "2 TWO 20", "3 new 3" }, Rows(connection, "zc_merged_shops"));
+                Assert.Equal(3, shops[1].Id);
+            }
+        }
+
+        [Fact]
+        public void Bulk_synchronize_copies_the_rows_to_a_work_table_and_deletes_the_missing_rows_before_it_inserts()
+        {
+            using (var connection = Open("zc_synchronized_shops", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Rate\" numeric NOT NULL); INSERT INTO zc_synchronized_shops (\"Name\", \"Rate\") VALUES ('one', 1), ('two', 2), ('three', 3)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zc_synchronized_shops" };
+
+                // The new row's key is given by the identity (4): the delete must not see it.
+                RunRefused(operation, () => operation.BulkSynchronize(new List<Shop> { new Shop { Id = 2, Name = "TWO", Rate = 20 }, new Shop { Name = "new", Rate = 3 } }));
+
+                Assert.Equal(new[] { "2 TWO 20", "4 new 3" }, Rows(connection, "zc_synchronized_shops"));
             }
         }
     }

@@ -912,9 +912,9 @@ namespace Z.BulkOperations
             {
                 foreach (ColumnMapping2 columnMapping in Config.ColumnMappingsByExpression)
                 {
-                    LambdaExpression expression = columnMapping.Mapping.SourceExpression == columnMapping.Mapping.DestinationExpression
-                        ? columnMapping.Mapping.SourceExpression
-                        : columnMapping.Mapping.DestinationExpression;
+                    LambdaExpression expression = columnMapping.Mapping.SourceLambda == columnMapping.Mapping.DestinationLambda
+                        ? columnMapping.Mapping.SourceLambda
+                        : columnMapping.Mapping.DestinationLambda;
 
                     Type type = expression.Type;
 
@@ -967,9 +967,9 @@ namespace Z.BulkOperations
                         }
                     }
 
-                    string sourceName = columnMapping.Mapping.SourceExpression == columnMapping.Mapping.DestinationExpression
+                    string sourceName = columnMapping.Mapping.SourceLambda == columnMapping.Mapping.DestinationLambda
                         ? columnMapping.Source.ToString()
-                        : ExpressionHelper2.GetAccessor(columnMapping.Mapping.DestinationExpression).ToString();
+                        : ExpressionHelper2.GetAccessor(columnMapping.Mapping.DestinationLambda).ToString();
 
                     columnMapping.Column = ResolveColumn(sourceName, columnMapping.IsCaseSensitive, AllowFallback, false);
                     columnMapping.ColumnName = columnMapping.Column.Name;

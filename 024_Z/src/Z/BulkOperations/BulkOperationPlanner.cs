@@ -254,7 +254,7 @@ namespace Z.BulkOperations
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     // Persisting tables skip the drop so the staging data stays available after
                     // the operation.
@@ -340,7 +340,7 @@ namespace Z.BulkOperations
 
                foreach (var item in InputData)
                {
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                }
 
                return queryList;
@@ -376,7 +376,7 @@ namespace Z.BulkOperations
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
@@ -441,7 +441,7 @@ namespace Z.BulkOperations
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
@@ -561,7 +561,7 @@ namespace Z.BulkOperations
                               {
                                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                               }
-                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                              queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
                               queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
 
                               if (!this.Operation.TemporaryTablePersist)
@@ -752,7 +752,7 @@ namespace Z.BulkOperations
                     {
                          queryList.Add(new BulkOperationContext { Kind = ActionKind.Output, Operation = this.Operation, BaseTableName = temporaryTableName });
                     }
-                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Command, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
+                    queryList.Add(new BulkOperationContext { Kind = ActionKind.Query, Operation = this.Operation, BaseTableName = temporaryTableName, ColumnIndex = item });
                     queryList.Add(new BulkOperationContext { Kind = ActionKind.BulkRows, Operation = this.Operation, BaseTableName = temporaryTableName, BatchSize = this.Operation.Config.BatchSize, ColumnIndex = item });
                     if (!this.Operation.TemporaryTablePersist)
                     {
