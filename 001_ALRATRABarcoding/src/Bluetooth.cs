@@ -128,7 +128,7 @@ namespace ALRATRA.Barcoding
                     }
                     // A scan is complete once it ends in CR or LF. Clearing rawchar afterwards
                     // relies on the null-safe concatenation on the next read.
-                    if ((Data.EndsWith("\r")) || (rawchar.EndsWith("\n")))
+                    if ((rawchar.EndsWith("\r")) || (rawchar.EndsWith("\n")))
                     {
                         Data = Data.TrimEnd('\r', '\n');
                         BarcodeScanned();

@@ -205,7 +205,7 @@ namespace ALRATRA.Barcoding
                     }
 
                     //Handle the carriage return term character and process the barcode
-                    if (Data.EndsWith("\r") || rawchar.EndsWith("\n"))
+                    if (rawchar.EndsWith("\r") || rawchar.EndsWith("\n"))
                     {
                         Data = Data.TrimEnd('\r', '\n');
                         BarcodeScanned();

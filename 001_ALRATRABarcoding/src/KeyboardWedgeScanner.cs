@@ -9,8 +9,9 @@ namespace ALRATRA.Barcoding
     /// <summary>
     /// Scanner that types its scans as keystrokes into this application. A scan starts with the key
     /// whose key code is StartOfTextChar and ends with the key EndOfTextChar; the characters typed
-    /// in between are the scan and don't reach the focused control. Parameters is
-    /// "StartOfTextChar,EndOfTextChar", key codes in decimal (e.g. "2,13").
+    /// in between are the scan and don't reach the focused control. Of those keys only the
+    /// characters are held back: a key-down held back is never translated into a character.
+    /// Parameters is "StartOfTextChar,EndOfTextChar", key codes in decimal (e.g. "2,13").
     /// </summary>
     [Serializable]
     public class KeyboardWedgeScanner : BarcodeScanner, IMessageFilter
@@ -21,10 +22,6 @@ namespace ALRATRA.Barcoding
         [NonSerialized]
         private StringBuilder _buffer;
         private bool _reading;
-        /// <summary>
-        /// The character of the start or end key itself follows its key-down and is dropped.
-        /// </summary>
-        private bool _dropNextChar;
 
         public KeyboardWedgeScanner(SynchronizationContext synchronizingObject, string name, string parameters)
             : base(synchronizingObject, InterfaceType.KeyboardWedge)
@@ -73,31 +70,25 @@ namespace ALRATRA.Barcoding
 
         public bool PreFilterMessage(ref Message m)
         {
-            if (m.Msg == WM_CHAR && _dropNextChar)
-            {
-                _dropNextChar = false;
-                return true;
-            }
             if (m.Msg == WM_KEYDOWN)
             {
                 string key = ((int)m.WParam & 0xFFFF).ToString();
                 if (!_reading && key == StartOfTextChar)
                 {
                     _buffer = new StringBuilder();
-                    _reading = _dropNextChar = true;
+                    _reading = true;
                     return true;
                 }
                 if (_reading && key == EndOfTextChar)
                 {
                     _reading = false;
-                    _dropNextChar = true;
                     Scanned(_buffer.ToString());
                     return true;
                 }
             }
             if (_reading && m.Msg == WM_CHAR)
                 _buffer.Append((char)(int)m.WParam);
-            return _reading && (m.Msg == WM_KEYDOWN || m.Msg == WM_CHAR);
+            return _reading && m.Msg == WM_CHAR;
         }
 
         private void Scanned(string text)

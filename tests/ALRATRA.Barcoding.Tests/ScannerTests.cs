@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.IO.Ports;
+using ALRATRA.UsbLibrary;
 using Xunit;
 
 // The scanners share LabelList.Items and BarcodeScanner.Plugins, so the tests run one at a time.
@@ -30,26 +34,28 @@ namespace ALRATRA.Barcoding.Tests
         }
 
         [Fact]
-        public void A_TcpIp_scanner_reads_a_barcode_and_its_symbology_from_the_AIM_prefix()
+        public void A_TcpIp_scanner_reads_a_barcode_and_its_symbology_from_the_AIM_prefix_or_an_STX_frame()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             BarcodeScanner scanner = ScannerList.CreateScanner(null, InterfaceType.TcpIp, "Dock", "127.0.0.1," + port);
-            BarcodeScannedEventArgs scanned = null;
-            ManualResetEventSlim done = new ManualResetEventSlim();
-            scanner.OnBarcodeScanned += (s, e) => { scanned = e; done.Set(); };
+            var scanned = new List<string>();
+            AutoResetEvent done = new AutoResetEvent(false);
+            scanner.OnBarcodeScanned += (s, e) => { scanned.Add(e.Symbology + ":" + e.Data); done.Set(); };
             try
             {
                 scanner.Connect();
                 using (TcpClient device = listener.AcceptTcpClient())
                 {
-                    byte[] scan = Encoding.ASCII.GetBytes("]C0WS-0042\r");
-                    device.GetStream().Write(scan, 0, scan.Length);
+                    foreach (string scan in new[] { "]C0WS-0042\r", "\u0002S-9\r" })
+                    {
+                        byte[] bytes = Encoding.ASCII.GetBytes(scan);
+                        device.GetStream().Write(bytes, 0, bytes.Length);
+                        Assert.True(done.WaitOne(5000), "no scan of " + scan);
+                    }
 
-                    Assert.True(done.Wait(5000), "no scan");
-                    Assert.Equal(Symbology.Code128, scanned.Symbology);
-                    Assert.Equal("WS-0042", scanned.Data);
+                    Assert.Equal(new[] { "Code128:WS-0042", "Unknown:S-9" }, scanned);
                     scanner.Disconnect();
                 }
             }
@@ -57,6 +63,67 @@ namespace ALRATRA.Barcoding.Tests
             {
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void A_HID_scanner_joins_the_reports_of_a_scan_and_reads_the_AIM_prefix()
+        {
+            // No device here: the reports are handed on as the device's reader thread does.
+            HidScanner scanner = (HidScanner)ScannerList.CreateScanner(null, InterfaceType.HID, "Bench", "3118,2305");
+            BarcodeScannedEventArgs scanned = null;
+            scanner.OnBarcodeScanned += (s, e) => scanned = e;
+            try
+            {
+                scanner.Connect();
+                scanner.Connected = true;
+                var device = (HIDDevice)typeof(HidScanner).GetField("_device", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scanner);
+                var reports = (DataRecievedEventHandler)typeof(HIDDevice).GetField("OnDataRecieved", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+                // Report id, data length, AIM prefix, data; byte 63 is set while more reports follow.
+                foreach (string part in new[] { "WS-", "0042" })
+                {
+                    byte[] report = new byte[64];
+                    report[0] = 2;
+                    report[1] = (byte)part.Length;
+                    Encoding.ASCII.GetBytes("]C0" + part).CopyTo(report, 2);
+                    report[63] = (byte)(part == "WS-" ? 1 : 0);
+                    reports(device, new DataRecievedEventArgs(report));
+                }
+
+                Assert.Equal(Symbology.Code128, scanned.Symbology);
+                Assert.Equal("WS-0042", scanned.Data);
+            }
+            finally
+            {
+                scanner.Dispose();
+            }
+        }
+
+        [Fact]
+        public void A_keyboard_wedge_scanner_reads_the_characters_typed_between_its_start_and_end_keys()
+        {
+            BarcodeScanner scanner = ScannerList.CreateScanner(null, InterfaceType.KeyboardWedge, "Wedge", "113,13");
+            BarcodeScannedEventArgs scanned = null;
+            scanner.OnBarcodeScanned += (s, e) => scanned = e;
+            // As the message loop does: a key-down that no filter holds back is translated into its
+            // character, which the filters see next. True when the key's character is held back.
+            Func<int, char, bool> type = (key, character) =>
+            {
+                Message down = Message.Create(IntPtr.Zero, 0x0100, (IntPtr)key, IntPtr.Zero);
+                if (((IMessageFilter)scanner).PreFilterMessage(ref down))
+                    return true;
+                Message typed = Message.Create(IntPtr.Zero, 0x0102, (IntPtr)character, IntPtr.Zero);
+                return ((IMessageFilter)scanner).PreFilterMessage(ref typed);
+            };
+
+            Assert.False(type(65, 'a'));
+            Assert.True(type(113, '\0'));
+            Assert.All("]C0WS-1", c => Assert.True(type(c, c)));
+            Assert.True(type(13, '\r'));
+            Assert.False(type(65, 'a'));
+
+            Assert.Equal(Symbology.Code128, scanned.Symbology);
+            Assert.Equal("WS-1", scanned.Data);
         }
 
         [Fact]
@@ -143,6 +210,24 @@ namespace ALRATRA.Barcoding.Tests
         }
 
         [Fact]
+        public void The_pattern_wizard_adds_a_new_definition_to_the_label_list_when_it_completes()
+        {
+            using (DefineBarcodePattern form = new DefineBarcodePattern())
+            {
+                form.Show();
+                var wizard = (DevExpress.DXCore.Controls.XtraWizard.WizardControl)form.Controls.Find("wizardControl1", true)[0];
+                wizard.SelectedPageIndex = 1;
+                ((Button)form.Controls.Find("button_AddDefinition", true)[0]).PerformClick();
+                while (wizard.SelectedPageIndex < wizard.Pages.Count - 1)
+                    wizard.SelectedPageIndex++;
+                form.Close();
+            }
+
+            Assert.Equal(new[] { "Component tag", "New Barcode 2" }, LabelList.Items.Select(l => l.Description));
+            Assert.Equal(Symbology.Code128, LabelList.Items[1].Barcodes.Single().Symbology);
+        }
+
+        [Fact]
         public void The_RS232_config_control_produces_the_settings_string_its_scanner_reads()
         {
             RS232Scanner scanner = new RS232Scanner(null, "Line", "COM1,9600,8,None,One");
@@ -156,6 +241,43 @@ namespace ALRATRA.Barcoding.Tests
 
             Assert.Equal(new object[] { "COM1", 19200, 7, Parity.Even, StopBits.Two },
                          new object[] { read.PortName, read.BaudRate, read.DataBits, read.Parity, read.StopBits });
+        }
+
+        [Fact]
+        public void The_TcpIp_HID_and_keyboard_wedge_config_controls_produce_the_settings_strings_their_scanners_read()
+        {
+            Func<Control, string, TextBox> box = (control, name) => (TextBox)control.Controls.Find(name, true)[0];
+            IPScanner ip = new IPScanner(null, "Dock", "127.0.0.1,5000");
+            HidScanner hid = new HidScanner(null, "Bench", "1,2");
+            KeyboardWedgeScanner wedge = new KeyboardWedgeScanner(null, "Wedge", "2,13");
+            try
+            {
+                using (controlConfigTcpIpScanner control = new controlConfigTcpIpScanner { Scanner = ip })
+                {
+                    box(control, "textBox_Address").Text = "10.1.2.3";
+                    box(control, "textBox_Port").Text = "4001";
+                    control.ValidateChildren();
+                }
+                using (controlConfigHIDScanner control = new controlConfigHIDScanner { Scanner = hid })
+                {
+                    box(control, "textBox_VendorID").Text = "3118";
+                    box(control, "textBox_DeviceID").Text = "2305";
+                    box(control, "textBox_SerialNumber").Text = "SN7";
+                }
+                using (controlConfigKeyboardWedgeScanner control = new controlConfigKeyboardWedgeScanner { Scanner = wedge })
+                {
+                    box(control, "textBox_STX").Text = "113";
+                    box(control, "textBox_ETX").Text = "9";
+                }
+
+                Assert.Equal("10.1.2.3,4001", new IPScanner(null, "Dock", ip.Parameters).Parameters);
+                Assert.Equal("3118,2305,SN7", new HidScanner(null, "Bench", hid.Parameters).Parameters);
+                Assert.Equal("113,9", new KeyboardWedgeScanner(null, "Wedge", wedge.Parameters).Parameters);
+            }
+            finally
+            {
+                hid.Dispose();
+            }
         }
 
         [Fact]
