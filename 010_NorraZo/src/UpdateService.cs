@@ -177,7 +177,7 @@ namespace NorraZo
                     var relativeDir = subdirectoryPath == null ? dir.Name : Path.Combine(subdirectoryPath, dir.Name);
                     foreach (var relativePath in GetFileNames(basePath, relativeDir))
                     {
-                        fileNames.Add(Path.Combine(relativeDir, relativePath));
+                        fileNames.Add(Path.Combine(dir.Name, relativePath));
                     }
                 }
             }
@@ -281,7 +281,7 @@ namespace NorraZo
                     var relativeDir = subdirectoryPath == null ? dir.Name : Path.Combine(subdirectoryPath, dir.Name);
                     foreach (var relativePath in GetFiles(basePath, relativeDir))
                     {
-                        files.Add(Path.Combine(relativeDir, relativePath.Key), relativePath.Value);
+                        files.Add(Path.Combine(dir.Name, relativePath.Key), relativePath.Value);
                     }
                 }
             }

@@ -8,6 +8,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.IO;
 using System.Xml;
@@ -766,8 +767,10 @@ namespace RENBEVIA.Reports
                                     // and "b" turns the query into a declaration of @tableIds, two
                                     // inserts bound to @TABLEIDS_0 = "A" and @TABLEIDS_1 = "B",
                                     // then the original text with every "@Ids" replaced by
-                                    // "(select value from @tableIds)", all uppercased.
-                                    cmd.CommandText += parent.Replace("@" + param.Name, "(select value from @table" + param.Name + ")");
+                                    // "(select value from @tableIds)", all uppercased. The match
+                                    // ignores case, as the text is already uppercased when a second
+                                    // multi-value parameter is expanded.
+                                    cmd.CommandText += Regex.Replace(parent, "@" + Regex.Escape(param.Name), "(select value from @table" + param.Name + ")", RegexOptions.IgnoreCase);
                                     cmd.CommandText = cmd.CommandText.ToUpper();
                                 }
                             }

@@ -497,9 +497,9 @@ namespace LORRANIA.Charts
 
                 chart.MisfitLabel.TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle;
                 chart.MisfitLabel.TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center;
-                // The label sits at half of each axis span. With distance 0 to 8 on X and force 0
+                // The label sits halfway along each axis. With distance 0 to 8 on X and force 0
                 // to 180 on Y, that is (4, 90), the middle of the plot.
-                chart.MisfitLabel.TextPosition = new DataPoint((chart.XAxis.Maximum - chart.XAxis.Minimum) * 0.5, (chart.YAxis.Maximum - chart.YAxis.Minimum) * 0.5);
+                chart.MisfitLabel.TextPosition = new DataPoint((chart.XAxis.Maximum + chart.XAxis.Minimum) * 0.5, (chart.YAxis.Maximum + chart.YAxis.Minimum) * 0.5);
 
                 //On initial load of this setting the chart.ActualHeight will be 0 because the OxyPlot control's current height is unknown.
                 //This is done to prevent stretching the chart,

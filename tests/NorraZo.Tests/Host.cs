@@ -37,8 +37,9 @@ namespace NorraZo.Tests
                 File.Copy(file, Path.Combine(HostDir, Path.GetFileName(file)));
 
             EmitApp(Path.Combine(RootDir, "TestApp", "TestApp.exe"), "2.0.0.0");
-            Directory.CreateDirectory(Path.Combine(RootDir, "TestApp", "Lib"));
+            Directory.CreateDirectory(Path.Combine(RootDir, "TestApp", "Lib", "Sub"));
             File.WriteAllBytes(Path.Combine(RootDir, "TestApp", "Lib", "Extra.dll"), new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(Path.Combine(RootDir, "TestApp", "Lib", "Sub", "Deep.dll"), new byte[] { 4, 5 });
             EmitApp(Path.Combine(RootDir, "ZipApp", "ZipApp.exe"), "1.0.0.0");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);

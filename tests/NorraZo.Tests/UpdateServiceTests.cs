@@ -57,6 +57,9 @@ namespace NorraZo.Tests
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(_host.RootDir, "TestApp", "TestApp.exe")), File.ReadAllBytes(Path.Combine(folder, "TestApp.exe")));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(folder, "Lib", "Extra.dll")));
+            // A file two folders down keeps its path, in the list of names and in the files handed on
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Path.Combine(folder, "Lib", "Sub", "Deep.dll")));
+            Assert.Contains(Path.Combine("Lib", "Sub", "Deep.dll"), _host.Channel<IUpdateServiceApp>("Update").GetFileNames("TestApp"));
             Assert.True(File.Exists(Path.Combine(folder, "TestApp.exe.old")));
         }
 
