@@ -67,6 +67,14 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		{
 			foreach (DataRow row in table2.Rows)
 			{
+				// A merge's inserted rows stand only here, indexed by their identity: each is an
+				// entry of its own.
+				if (row["$action"].ToString() == "INSERT")
+				{
+					tuples.Add(new RowPair<DataRow, DataRow>(row));
+					continue;
+				}
+
 				var index = Convert.ToInt32(row["DRALAVEL_Index"]);
 				if (tupleByIndex.ContainsKey(index))
 				{

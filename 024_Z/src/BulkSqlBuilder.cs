@@ -365,12 +365,12 @@ internal class BulkSqlBuilder
 		ApplyParameters(i, c);
 	}
 	/// <summary>
-	/// The not-exists clause is produced only when the operation has output columns. Otherwise an
-	/// insert does not skip rows that already exist.
+	/// The not-exists clause is produced only with InsertIfNotExists. Otherwise an insert does not
+	/// skip rows that already exist.
 	/// </summary>
 	public string BuildNotExistsClause(BulkOperationContext i)
 	{
-		if (i.Operation.HasOutputColumns)
+		if (i.Operation.InsertIfNotExists)
 		{
 			string text = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
 			{

@@ -7,15 +7,15 @@ using Z.BulkOperations;
 namespace Z.EntityFramework.Extensions.Tests
 {
     /// <summary>
-    /// The SQL each provider's builder writes for table Orders (Id: identity key, Name), with the
-    /// operation's columns laid out as its preparation leaves them; the licence check, which comes
+    /// The SQL each provider's builder writes for table Orders (Id: identity key, Name) and
+    /// InsertIfNotExists, with the operation's columns laid out as its preparation leaves them; the licence check, which comes
     /// after the preparation, is not passed.
     /// </summary>
     public class ProviderSqlTests
     {
         internal static BulkOperation Orders(BulkOperationActionType action, string table, System.Func<string, string> quote, object keyType, object nameType, object indexType)
         {
-            var operation = new BulkOperation { ActionType = action, HasIdentityColumn = true };
+            var operation = new BulkOperation { ActionType = action, InsertIfNotExists = true };
             var config = operation.Config;
             config.DestinationTableName = table;
 
@@ -67,7 +67,7 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
-        public void MySql_insert_selects_one_parameter_row_per_source_row_in_index_order()
+        public void MySql_insert_if_not_exists_selects_one_parameter_row_per_source_row_whose_key_is_new_in_index_order()
         {
             var operation = Orders(BulkOperationActionType.Insert, "`Orders`", n => "`" + n + "`", 3, 253, 3);
             var context = new BulkOperationContext { Operation = operation, Kind = ActionKind.Bulk, EndOrdinal = 0, StartOrdinal = 1 };
@@ -75,7 +75,7 @@ namespace Z.EntityFramework.Extensions.Tests
 
             new BulkSqlBuilder().AppendInsertCommand(context, command);
 
-            Assert.Equal("INSERT INTO `Orders` (`Name`) SELECT `Name` FROM ( SELECT @0_0 AS `Name`, @0_1 AS `Id`, @0_2 AS DRALAVEL_Index UNION ALL SELECT @1_0 AS `Name`, @1_1 AS `Id`, @1_2 AS DRALAVEL_Index ) AS StagingTable ORDER BY DRALAVEL_Index;", Flat(command.CommandText));
+            Assert.Equal("INSERT INTO `Orders` (`Name`) SELECT `Name` FROM ( SELECT @0_0 AS `Name`, @0_1 AS `Id`, @0_2 AS DRALAVEL_Index UNION ALL SELECT @1_0 AS `Name`, @1_1 AS `Id`, @1_2 AS DRALAVEL_Index ) AS StagingTable WHERE NOT EXISTS (SELECT 1 FROM `Orders` AS DestinationTable WHERE DestinationTable.`Id` = StagingTable.`Id`) ORDER BY DRALAVEL_Index;", Flat(command.CommandText));
             Assert.Equal(6, command.Parameters.Count);
             Assert.Equal(MySql.Data.MySqlClient.MySqlDbType.VarChar, command.Parameters["@0_0"].MySqlDbType);
         }
