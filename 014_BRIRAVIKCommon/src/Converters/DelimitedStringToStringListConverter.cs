@@ -37,9 +37,7 @@ namespace BRIRAVIK.Common.Converters
             }
             else if (value is string && targetType == typeof(List<string>))
             {
-                // Returns a string array even though List<string> was asked for; ConvertBack adds
-                // ToList.
-                return (value as string)?.Split(new string[] { Seperator }, options: RemoveEmptyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+                return (value as string)?.Split(new string[] { Seperator }, options: RemoveEmptyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None).ToList();
             }
             else
                 return value;

@@ -13,9 +13,7 @@ namespace BRIRAVIK.Common.Converters
         {
 
             if (value == null) return null;
-            // GetUnderlyingType returns null for a plain bool, so only a bool? target passes this
-            // check.
-            if (Nullable.GetUnderlyingType(targetType) != typeof(Boolean)) return null;
+            if ((Nullable.GetUnderlyingType(targetType) ?? targetType) != typeof(Boolean)) return null;
 
             switch (value.ToString().ToLower())
             {

@@ -33,10 +33,10 @@ namespace BRIRAVIK.Common.Converters
                 var year = int.Parse(match.Groups["year"].Value);
                 var month = int.Parse(match.Groups["month"].Value);
                 // Two-digit years use the culture's TwoDigitYearMax: with a max of 2029, "29"
-                // becomes 1929 and "28" becomes 2028.
+                // becomes 2029 and "30" becomes 1930.
                 if (year < 100)
                 {
-                    return new DateTime((2000 + year >= culture.Calendar.TwoDigitYearMax ? 1900 : 2000) + year, month, 1);
+                    return new DateTime((2000 + year > culture.Calendar.TwoDigitYearMax ? 1900 : 2000) + year, month, 1);
                 }
                 else
                     return new DateTime(year, month, 1);

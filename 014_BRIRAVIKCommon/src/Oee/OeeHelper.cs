@@ -33,9 +33,8 @@ namespace BRIRAVIK.Common.Oee
         public static string GetOeeServiceAddress()
         {
             string wcfAddress = Settings.GetString("Lorrania6ServiceAddress", null);
-            // When the setting is missing, the null-conditional yields null and concatenation
-            // still returns the path suffix, so the whitespace checks in callers do not catch it.
-            string oeeServiceAddress = wcfAddress?.TrimEnd(new char[] { '\\', '/' }) + "/BRIRAVIK/OEEService/OEE";
+            // Null when the setting is missing, so the callers skip the call.
+            string oeeServiceAddress = string.IsNullOrWhiteSpace(wcfAddress) ? null : wcfAddress.TrimEnd(new char[] { '\\', '/' }) + "/BRIRAVIK/OEEService/OEE";
             return oeeServiceAddress;
         }
 

@@ -93,5 +93,20 @@ namespace BRIRAVIK.Services.Tests.Common
                 OeeHelper.StopWork(machine);
             }
         }
+
+        [Fact]
+        public void WithoutTheServiceAddressSettingThereIsNoOeeServiceToCall()
+        {
+            var address = Settings.GetString("Lorrania6ServiceAddress");
+            Settings.Set("Lorrania6ServiceAddress", null);
+            try
+            {
+                Assert.Null(OeeHelper.GetOeeServiceAddress());
+            }
+            finally
+            {
+                Settings.Set("Lorrania6ServiceAddress", address);
+            }
+        }
     }
 }

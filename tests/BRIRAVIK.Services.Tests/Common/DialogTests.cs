@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BRIRAVIK.Common;
+using BRIRAVIK.Common.ViewModels.Edit;
+using BRIRAVIK.Services.Search;
+using BRIRAVIK.Services.ViewModels;
+using BRIRAVIK.Services.ViewModels.Reports;
+using RENBEVIA.Reports;
+using Xunit;
+
+namespace BRIRAVIK.Services.Tests.Common
+{
+    /// <summary>
+    /// What BRIRAVIK.Common's dialogs hand to the services they call. (The dialog service can't
+    /// be stood in for here: its members name WPF windows, which Mono lacks.)
+    /// </summary>
+    public class DialogTests
+    {
+        public DialogTests()
+        {
+            ServiceLocator.Instance.AddService(Fake<IResourceService>.Of(call => call.Args[1]));
+        }
+
+        [Fact]
+        public void TheComponentFoundByTheCidGivenIsMergedIntoTheShownOneWhichIsKept()
+        {
+            var shown = new ComponentViewModel { Id = Guid.NewGuid() };
+            var found = new ComponentViewModel { Id = Guid.NewGuid() };
+            object cid = null;
+            var merged = new List<object[]>();
+            ServiceLocator.Instance.AddService(Fake<IComponentService>.Of(call =>
+            {
+                if (call.MethodName == "MergeComponent") merged.Add(call.Args);
+                if (call.MethodName != "Find") return null;
+                cid = ((IEnumerable<WhereCondition>)call.Args[0]).Single().Parameters["@cid"];
+                return found;
+            }));
+            var dialog = new MergeComponentViewModel(shown) { Cid = "0004711" };
+            bool? closed = null;
+            dialog.OnCloseDialog += (s, result) => closed = result;
+
+            dialog.MergeCommand.Execute(null);
+
+            Assert.Equal("0004711", cid);
+            Assert.Equal(new object[] { shown, found }, merged.Single());
+            Assert.True(closed);
+        }
+
+        [Fact]
+        public void EveryReportOfAFolderIsImportedUnderItsFileNameInTheCategoryGiven()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Scrap.rdl"), "<Report />");
+            File.WriteAllText(Path.Combine(folder, "Output.rdl"), "<Report />");
+            File.WriteAllText(Path.Combine(folder, "Readme.txt"), "");
+            var saved = new List<ReportViewModel>();
+            ServiceLocator.Instance.AddService(Fake<IReportService>.Of(call =>
+            {
+                saved.Add((ReportViewModel)call.Args[0]);
+                return null;
+            }));
+            try
+            {
+                new ImportReportsViewModel { FilePath = folder, Category = "Shop" }.ImportCommand.Execute(null);
+
+                Assert.Equal(new[] { "Output", "Scrap" }, saved.Select(r => r.Name).OrderBy(n => n));
+                Assert.All(saved, r => Assert.Equal(("Shop", ReportEngines.RDL, 10), (r.Category, r.Engine, r.Data.Length)));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
