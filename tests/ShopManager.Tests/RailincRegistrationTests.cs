@@ -13,7 +13,10 @@ using BRIRAVIK.ServiceReplacements;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel;
+using ShopManager.ViewModel.Search;
 using Xunit;
+using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
+using ShipmentStatus = BRIRAVIK.Services.ViewModels.ShipmentStatus;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -92,6 +95,42 @@ namespace ShopManager.Tests
 
             Assert.Equal(RegistrationStatus.RegisterPending, Assert.Single(saved));
             Assert.True(SpinWait.SpinUntil(() => _registry.IsRegistered(id), 10000));
+        }
+
+        /// <summary>
+        /// Review on a shipment's details saves it as Reviewed; an outbound shipment whose
+        /// configuration registers on review then has its items registered.
+        /// </summary>
+        [Fact]
+        public void AReviewedOutboundShipmentHasItsItemsRegistered()
+        {
+            var items = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            var shipment = new ShipmentViewModel { Id = Guid.NewGuid(), Direction = ShipmentDirection.Outbound, Status = ShipmentStatus.Completed };
+            var savedStatus = new List<ShipmentStatus?>();
+            ServiceLocator.Instance.AddService(Fake<IShipmentService>.Of(call =>
+            {
+                switch (call.MethodName)
+                {
+                    case nameof(IShipmentService.SaveShipment):
+                        savedStatus.Add(((ShipmentViewModel)call.Args[0]).Status);
+                        return true;
+                    case nameof(IShipmentService.GetShipment):
+                        return shipment;
+                    case nameof(IShipmentService.GetShipmentConfiguration):
+                        return new OutboundShipmentConfiguration { RegisterOnReview = true };
+                    default:
+                        return items;
+                }
+            }));
+            ServiceLocator.Instance.AddService(Fake<IAssemblyService>.Of(call => call.Args[0]));
+            ServiceLocator.Instance.AddService(Fake<IComponentService>.Of(call => new List<AttachmentViewModel>()));
+            ServerManager.SelectedServer = new DatabaseConnectionViewModel { Name = "Shop", Lorrania6ServiceAddress = _address };
+            var details = new ShipmentSearchResultDetailViewModel { Key = shipment.Id, Shipment = shipment };
+
+            details.ReviewCommand.Execute(null);
+
+            Assert.Equal(ShipmentStatus.Reviewed, Assert.Single(savedStatus));
+            Assert.True(SpinWait.SpinUntil(() => items.All(_registry.IsRegistered), 10000));
         }
     }
 }

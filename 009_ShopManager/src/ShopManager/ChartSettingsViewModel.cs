@@ -86,12 +86,13 @@ namespace ShopManager
                 }
                 else
                 {
-                    // The first non-null value wins: the user's setting for this type, then the
-                    // user's generic setting, then the global one for this type, then the global
-                    // generic one. If none exist, defaults are used.
+                    // The first non-null value wins, in the order the charts read them: the
+                    // user's setting for this type, then the global one for this type, then the
+                    // user's generic setting, then the global generic one. If none exist,
+                    // defaults are used.
                     string xml = Preferences.GetString("MountingChartConfigurator/" + SelectedComponentType.Name) ??
-                                 Preferences.GetString("MountingChartConfigurator") ??
                                  Settings.GetString("MountingChartConfigurator/" + SelectedComponentType.Name) ??
+                                 Preferences.GetString("MountingChartConfigurator") ??
                                  Settings.GetString("MountingChartConfigurator");
                     MountingChartSettings settings = xml == null ? new MountingChartSettings() : MountingChartSettings.FromXml(xml);
                     SelectedChartSettings = settings;

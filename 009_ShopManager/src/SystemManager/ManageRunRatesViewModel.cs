@@ -264,6 +264,7 @@ namespace SystemManager
                 {
                     var pm = new PocoMachine()
                     {
+                        MachineNumber = m.MachineNumber,
                         MachineName = m.MachineName,
                         RunRates = oeeService.GetRunRates(CurrentShopCode, m.MachineNumber).ToList()
                     };

@@ -668,14 +668,12 @@ namespace ShopManager.ViewModel {
 					"One or more items are already on an outbound shipment.  These items will not be added.  If you want to ship them again try them one at a time." +
 					"\n\nWould you like to proceed with adding the remaining selected items to the outbound shipment?";
 
-				// Default button index 1 is "No". The lowercased answer is compared with
-				// ResourceStrings.No, so this only matches if that resource string is itself
-				// lowercase.
+				// Default button index 1 is "No"; the answer is compared without regard to case.
 				if (ServiceLocator.Instance
 					.GetService<IDialogService>()
 					.ShowMessageBox(msg, "Item(s) already shipped",
 						new[] { ResourceStrings.Yes, ResourceStrings.No },
-						MessageDialogIcon.Error, 1).ToLowerInvariant() == ResourceStrings.No)
+						MessageDialogIcon.Error, 1).ToLowerInvariant() == ResourceStrings.No.ToLowerInvariant())
 					return;
 			}
 

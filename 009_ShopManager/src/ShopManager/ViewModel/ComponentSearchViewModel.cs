@@ -38,7 +38,7 @@ namespace ShopManager.ViewModel
             }
         }
 
-        protected override QueryType QueryType => QueryType.Component;
+        protected override QueryType QueryType => QueryType.Components;
 
         public override string Title => "Components";
 
