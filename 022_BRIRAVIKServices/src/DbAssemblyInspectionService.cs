@@ -321,7 +321,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}LastModified",
                             "Last Modified",
                             $"{displayPosition + " Last Modified"}",
-                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified :  (Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null))",
+                            $"(Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified :  (Assembly.DemountDatas.Any(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null)))",
                             typeof(DateTimeOffset)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(
@@ -384,7 +384,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}MountTimestamp",
                             "Mount Timestamp",
                             $"{displayPosition + " Mount Timestamp"}",
-                            $"Assembly.MountDatas.OrderByDescending(MountTimeStamp).FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) == null ? DateTimeOffset?(null) : Assembly.MountDatas.OrderByDescending(MountTimeStamp).FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).MountTimeStamp",
+                            $"(Assembly.MountDatas.OrderByDescending(MountTimeStamp).FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) == null ? DateTimeOffset?(null) : Assembly.MountDatas.OrderByDescending(MountTimeStamp).FirstOrDefault(Component.ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).MountTimeStamp)",
                             typeof(DateTimeOffset)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(
@@ -518,7 +518,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}LastModified",
                             "Last Modified",
                             $"{displayPosition + " Last Modified"}",
-                            $"Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null) ",
+                            $"(Assembly.AssemblySubcomponents.Any(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}) ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.LastModified : DateTimeOffset?(null))",
                             typeof(DateTimeOffset)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(
@@ -555,7 +555,7 @@ namespace BRIRAVIK.Services
                             $"{position.ComponentTypeName}{position.ComponentPosition}ScrapTimestamp",
                             $"{position.ComponentTypeName}{position.ComponentPosition} Scrap Date",
                             $"{position.ComponentTypeName}{position.ComponentPosition} Scrap Date",
-                            $"Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Any() ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.FirstOrDefault().Timestamp : DateTimeOffset?(null)",
+                            $"(Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.Any() ? Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{position.ComponentTypeName}\" && Position == {position.ComponentPosition}).Component.Scrap.FirstOrDefault().Timestamp : DateTimeOffset?(null))",
                             typeof(DateTimeOffset?)));
 
                         compTypeFields.Fields.Add(new FieldDefinition(

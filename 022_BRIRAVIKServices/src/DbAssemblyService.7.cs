@@ -134,10 +134,9 @@ namespace BRIRAVIK.Services
                     }
                     else
                     {
-                        // The selector text is inserted twice into the expression, once for the
-                        // null check and once for the comparison, while the date itself goes in as
-                        // a named parameter.
-                        q = q.Where(GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " != null && " + GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " >= @startDate", new Dictionary<string, object> { { "@startDate", dateAsDTO } });
+                        // The date goes in as a named parameter. A null date compares false, so
+                        // the selector needs no null check (which a non-nullable date can't take).
+                        q = q.Where(GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " >= @startDate", new Dictionary<string, object> { { "@startDate", dateAsDTO } });
                     }
                 }
 
@@ -151,7 +150,7 @@ namespace BRIRAVIK.Services
                     }
                     else
                     {
-                        q = q.Where(GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " != null && " + GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " < @endDate", new Dictionary<string, object> { { "@endDate", dateAsDTO } });
+                        q = q.Where(GetFieldSelector(dateSearchContext.DateFieldId, componentType) + " < @endDate", new Dictionary<string, object> { { "@endDate", dateAsDTO } });
                     }
                 }
 

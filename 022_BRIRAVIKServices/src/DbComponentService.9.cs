@@ -115,7 +115,7 @@ namespace BRIRAVIK.Services
                     DisplayName = "Inspections",
                     Fields = new ObservableCollection<IFieldNode>()
                     {
-                        new FieldDefinition("lastInspected", "Last Inspected", "Last Inspected Date", "ComponentInspections.FirstOrDefault() == null ? DateTimeOffset?(null) : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault().Timestamp", typeof(DateTimeOffset?), false, "g"),
+                        new FieldDefinition("lastInspected", "Last Inspected", "Last Inspected Date", "(ComponentInspections.FirstOrDefault() == null ? DateTimeOffset?(null) : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault().Timestamp)", typeof(DateTimeOffset?), false, "g"),
                         new FieldDefinition("inspectionOperator", "Last Inspected By", "Last Inspection Operator", "ComponentInspections.FirstOrDefault() == null ? null : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault().UserName", typeof(string), false),
                         new FieldDefinition("inspectionStation", "Last Inspected At", "Last Inspection Station", "ComponentInspections.FirstOrDefault() == null ? null : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault().Machine.MachineName", typeof(string), false),
                         new FieldDefinition("inspectionName", "Last Inspection", "Last Inspection Name", "ComponentInspections.FirstOrDefault() == null ? null : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault().ComponentInspectionDefinition.Name", typeof(string), false),

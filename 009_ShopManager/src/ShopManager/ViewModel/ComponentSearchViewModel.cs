@@ -47,7 +47,7 @@ namespace ShopManager.ViewModel
             var componentTypeName = QueriesViewModel.SelectedQuery.ComponentTypeName;
             var contextTypes = new List<SearchContextType>
             {
-                new SearchContextType("Date", typeof(DateSearchContext), Service.GetDateFields(componentTypeName).ToList(), "Timestamp"),
+                new SearchContextType("Date", typeof(DateSearchContext), Service.GetDateFields(componentTypeName).ToList(), "lastmodified"),
                 new SearchContextType("CID", typeof(CidSearchContext), null),
                 new SearchContextType("Wip Id", typeof(WipIdSearchContext), null),
                 new SearchContextType("Shipment", typeof(ShipmentSearchContext), null),
@@ -69,7 +69,7 @@ namespace ShopManager.ViewModel
         {
             return new FieldDefinitionList(new List<FieldDefinition>
             {
-                new FieldDefinition("Timestamp", "Timestamp", "Timestamp", "Timestamp", typeof(DateTimeOffset), false, "g") { Order = 0 },
+                new FieldDefinition("lastmodified", "Last Modified", "Last Modified", "LastModified", typeof(DateTimeOffset), false, "g") { Order = 0 },
                 new FieldDefinition("cid", "CID", "CID", "Cid", typeof(string), false) { Order = 1 },
                 new FieldDefinition("disposition", "Disposition", "Disposition", "Disposition.Value", typeof(string), false) { Order = 2 },
             });
@@ -126,7 +126,7 @@ namespace ShopManager.ViewModel
         protected override SearchContext CreateSearchContext()
         {
             var componentTypeName = QueriesViewModel.SelectedQuery.ComponentTypeName;
-            return new DateSearchContext(Service.GetDateFields(componentTypeName).ToList(), "Timestamp", "Today");
+            return new DateSearchContext(Service.GetDateFields(componentTypeName).ToList(), "lastmodified", "Today");
         }
     }
 }

@@ -291,10 +291,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
             using (var db = Database.getEntities())
             {
-                // orderBy is Dynamic LINQ text, and the default "CreationDate DESC" must name a
-                // member of MachineInspection.
+                // orderBy is Dynamic LINQ text over MachineInspection; by default the newest
+                // inspections come first, as in the other queries.
                 var queryable = GetInspections(db).Where(mi => keys.Contains(mi.Id))
-                    .OrderBy(orderBy ?? "CreationDate DESC");
+                    .OrderBy(orderBy ?? "Timestamp DESC");
 
                 // This restricts the results to the current user's shop on top of the service's
                 // own shop filter.
