@@ -210,6 +210,7 @@ namespace BRIRAVIK.Services
                         creationDate = s.Component.CreationDate,
                         LastModified = s.Component.LastModified,
                         isMountable = s.Component.ComponentType.IsMountable,
+                        location = s.Component.ComponentLocations.OrderByDescending(l => l.TimeIn).FirstOrDefault(l => l.TimeOut == null),
                         customer = s.Component.Account == null ? null : new Customer
                                    {
                                        Id = s.Component.Account.ID,
@@ -437,7 +438,7 @@ namespace BRIRAVIK.Services
                     var ShipmentIn = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.Inbound);
                     if (ShipmentIn != null)
                     {
-                        wsVM.OutboundShipmentDetails = new ComponentShipmentDetails(ShipmentIn.ShipmentID,
+                        wsVM.InboundShipmentDetails = new ComponentShipmentDetails(ShipmentIn.ShipmentID,
                                                                                     ShipmentIn.LoadNumber,
                                                                                     ShipmentIn.ItemIndex,
                                                                                     ShipmentIn.CustomerName,
@@ -453,7 +454,7 @@ namespace BRIRAVIK.Services
                     var ShipmentOut = shipments?.OrderByDescending(d => d.Timestamp).FirstOrDefault(d => d.ComponentId == ws.id && d.Direction == ShipmentDirection.Outbound);
                     if (ShipmentOut != null)
                     {
-                        wsVM.InboundShipmentDetails = new ComponentShipmentDetails(ShipmentOut.ShipmentID,
+                        wsVM.OutboundShipmentDetails = new ComponentShipmentDetails(ShipmentOut.ShipmentID,
                                                                                    ShipmentOut.LoadNumber,
                                                                                    ShipmentOut.ItemIndex,
                                                                                    ShipmentOut.CustomerName,

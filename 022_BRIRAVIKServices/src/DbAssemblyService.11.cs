@@ -60,9 +60,7 @@ namespace BRIRAVIK.Services
                 vm.ComponentScrapValue = sub.scrap?.ReasonCode ?? null;
                 vm.ScrapComment = sub.scrap?.Comment ?? null;
                 vm.Recalls = sub.recalls;
-                // Notes are matched by CID, not by component id, so every component sharing a CID
-                // gets the same notes.
-                vm.Notes = new ObservableCollection<NoteViewModel>(notes.Where(n => n.CID == sub.cid).ToList());
+                vm.Notes = new ObservableCollection<NoteViewModel>(notes.Where(n => n.ComponentId == sub.id).ToList());
 
                 // Each note is labelled with this component's display name so it can be shown
                 // outside the component context.

@@ -103,7 +103,7 @@ namespace BRIRAVIK.Services
                     if (dbAssembly.AssemblySubcomponents.Any(s =>
                                 s.Component.AssemblySubcomponents.Any(x => x.AssemblyID != dbAssembly.ComponentID) ||
                                 s.Component.MountDatas.Any(x => x.AssemblyID != dbAssembly.ComponentID) ||
-                                s.Component.ComponentInspections.Any(x => x.AssemblyInspectionSubInspections.Any(si => si.AssemblyInspectionId != dbAssembly.ComponentID)) ||
+                                s.Component.ComponentInspections.Any(x => x.AssemblyInspectionSubInspections.Any(si => si.AssemblyInspection.AssemblyId != dbAssembly.ComponentID)) ||
                                 s.Component.DemountDatas.Any(x => x.AssemblyID != dbAssembly.ComponentID)
                         ))
                     {
