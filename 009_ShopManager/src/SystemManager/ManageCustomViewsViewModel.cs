@@ -300,6 +300,7 @@ namespace SystemManager
 						//already open so bring it back into focus
 						if (viewModel != null)
 						{
+							viewModel.Document.Text = view.XamlData;
 							_workspace.ActiveDocument = viewModel;
 						}
 						else

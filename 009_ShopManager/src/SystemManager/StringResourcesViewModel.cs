@@ -150,12 +150,8 @@ namespace SystemManager
                 ClearSearchCommand.RaiseCanExecuteChanged();
                 ExecuteSearchCommand.RaiseCanExecuteChanged();
 
-                // Typing runs the search at once. When the text is cleared, CanExecute is false,
-                // so the list is not refreshed here. ClearSearchExecute refreshes it explicitly.
-                if (ExecuteSearchCommand.CanExecute(null))
-                {
-                    ExecuteSearchCommand.Execute(null);
-                }
+                // Typing runs the search at once; clearing the text shows every row again.
+                SearchAndFilter();
             }
         }
         bool _filterUntranslatedOnly;
@@ -299,9 +295,9 @@ namespace SystemManager
             {
                 foreach (var stringResource in _allStrings)
                 {
-                    // A missing key gives null, which the untranslated filter counts as
-                    // untranslated.
-                    stringResource.CurrentValue = resources.ContainsKey(stringResource.Id) ? resources[stringResource.Id] : null;
+                    // The keys are upper case, as in the constructor. A missing key gives null,
+                    // which the untranslated filter counts as untranslated.
+                    stringResource.CurrentValue = resources.ContainsKey(stringResource.Id.ToUpper()) ? resources[stringResource.Id.ToUpper()] : null;
                 }
             }
             finally
@@ -329,8 +325,8 @@ namespace SystemManager
         }
         void ClearSearchExecute(object obj)
         {
-            // Setting SearchText to null does not refresh the list, because CanExecuteSearch is
-            // false. That is why the next line refreshes it.
+            // Setting SearchText to null refreshes the list only when it held text; the next line
+            // refreshes it in every case.
             SearchText = null;
             SearchAndFilter();
         }

@@ -25,7 +25,7 @@ namespace SystemManager
                     Properties = new List<string>();
                 // Grid placement is appended to Properties, so each call with a row or column adds
                 // another entry that later calls keep.
-                Properties.Add((row != null ? string.Format(" Grid.Row={0}", row) : "") + (column != null ? string.Format(" Grid.Column={0}", column) : ""));
+                Properties.Add((row != null ? string.Format(" Grid.Row=\"{0}\"", row) : "") + (column != null ? string.Format(" Grid.Column=\"{0}\"", column) : ""));
             }
             string xaml;
 
