@@ -199,7 +199,7 @@ namespace BRIRAVIK.Services
                         Location =
                             vm.AllLocations.FirstOrDefault(l => l.LocationId == component.location?.LocationId)
                     };
-                    vm.Registration = registrations.FirstOrDefault(r => r.Id == component.id);
+                    vm.Registration = registrations.FirstOrDefault(r => r?.Id == component.id);
 
                     // This takes the latest outbound shipment for this component by timestamp. It
                     // stays unset when the component has none.

@@ -521,9 +521,9 @@ namespace BRIRAVIK.Services
             {
                 dbComponent.Notes.Remove(note);
             }
-            // Numbering for new notes starts at the highest stored note Id, or at 1 when the
+            // Numbering for new notes starts after the highest stored note Id, or at 1 when the
             // component has no notes, and counts up from there.
-            short noteIndex = dbComponent.Notes.OrderByDescending(n => n.Id).FirstOrDefault()?.Id ?? 1;
+            short noteIndex = (short)((dbComponent.Notes.OrderByDescending(n => n.Id).FirstOrDefault()?.Id ?? 0) + 1);
 
             // Only non-empty notes that are not already stored are added. Notes with Id 0, or with
             // no ComponentId, get the next number.

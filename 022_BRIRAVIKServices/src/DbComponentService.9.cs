@@ -272,10 +272,10 @@ namespace BRIRAVIK.Services
         {
             using (var ctx = Database.getEntities())
             {
-                // This overload restricts results to the service's own shop and sorts them. It
-                // does not use the keys argument.
+                // This overload restricts results to the given keys of the service's own shop and
+                // sorts them.
                 var query =
-                    ctx.Components.Where(x => x.AARShopCode == _shopCode).OrderBy(orderBy ?? "CreationDate DESC");
+                    ctx.Components.Where(x => x.AARShopCode == _shopCode && keys.Contains(x.ID)).OrderBy(orderBy ?? "CreationDate DESC");
                 var ret = GetQueryResults(componentType, query, 0, selectedFieldDefinitions, null);
                 return ret;
             }

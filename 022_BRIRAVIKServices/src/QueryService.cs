@@ -171,13 +171,13 @@ namespace BRIRAVIK.Services
                                 // statuses added to ShipmentStatus later.
                                 foreach (var status in Enum.GetNames(typeof(ShipmentStatus)))
                                 {
-                                    // Status queries carry the direction in ComponentTypeName but
-                                    // are saved with no Parent, so they show as top level, and the
-                                    // shipment lookup above can match them by direction.
+                                    // Status queries sit under their direction's query, whose
+                                    // predicate narrows them to that direction.
                                     var statusQuery = CreateQuery(QueryType.Shipment, "Status == \"" + status + "\"", dir);
                                     if (statusQuery != null)
                                     {
                                         statusQuery.ID = Guid.NewGuid();
+                                        statusQuery.Parent = add;
                                         statusQuery.LongName = status + " " + dir + " Shipments";
                                         statusQuery.ShortName = status ?? "";
                                         Queries.Add(statusQuery);

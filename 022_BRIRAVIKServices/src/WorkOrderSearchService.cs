@@ -231,8 +231,8 @@ namespace BRIRAVIK.Services
         {
             using (var context = BRIRAVIK.Data.Database.getEntities())
             {
-                // The keys are built without ParseSearch, so searchContext does not filter them.
-                var results = GetWorkOrders(context, predicates, parameters)
+                // The keys come from the same search as Query and Count.
+                var results = GetWorkOrders(context, predicates, parameters, searchContext)
                     .OrderBy(orderBy ?? "CreationDate DESC")
                     .Select(KeySelector).Cast<Guid>();
                 if (index.HasValue)

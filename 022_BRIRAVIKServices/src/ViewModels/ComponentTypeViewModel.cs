@@ -41,6 +41,11 @@ namespace BRIRAVIK.Services.ViewModels
         /// </summary>
         public ComponentTypeFields Fields => _fields ?? (_fields = new ComponentTypeFields(this));
 
+        /// <summary>
+        /// The type's name, as the services that key fields by a type read it.
+        /// </summary>
+        public override string ToString() => Name;
+
         public class ComponentTypeFields
         {
             private readonly ComponentTypeViewModel _type;

@@ -103,8 +103,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 						// Unlinks the row by joining its neighbours to each other. When the
 						// removed row was the head or the tail, the neighbour that remains gets a
 						// null link.
-						ComponentQueue prev = db.ComponentQueues.FirstOrDefault(cq => cq.ComponentId == component.PreviousComponentId);
-						ComponentQueue next = db.ComponentQueues.FirstOrDefault(cq => cq.ComponentId == component.NextComponentId);
+						ComponentQueue prev = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.ComponentId == component.PreviousComponentId);
+						ComponentQueue next = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.ComponentId == component.NextComponentId);
 						if (prev != null)
 							prev.NextComponentId = next?.ComponentId;
 						if (next != null)
@@ -358,8 +358,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				(specificComponent == null && cq.PreviousComponentId == null)));
 				if (comp != null)
 				{
-					ComponentQueue next = db.ComponentQueues.FirstOrDefault(cq => cq.ComponentId == comp.NextComponentId);
-					ComponentQueue prev = db.ComponentQueues.FirstOrDefault(cq => cq.ComponentId == comp.PreviousComponentId);
+					ComponentQueue next = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.ComponentId == comp.NextComponentId);
+					ComponentQueue prev = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.ComponentId == comp.PreviousComponentId);
 					// Both neighbours are relinked to each other before the row is removed, so the
 					// list stays connected across the gap.
 					if (next != null)

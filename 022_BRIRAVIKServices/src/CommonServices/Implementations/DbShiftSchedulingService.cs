@@ -178,9 +178,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                         // fractions of a millisecond are dropped, e.g. 1.5 ms is stored as 1.
                         e.Duration = (int)exception.Duration.TotalMilliseconds;
                         e.ExceptionStart = (int)exception.ExceptionStart.TotalMilliseconds;
-                        // ShiftId comes from the view model as given, not from dbShift, so the
-                        // caller must set it, including for a shift that was just created.
-                        e.ShiftId = exception.ShiftId;
+                        // The exception belongs to the shift just saved, new or not.
+                        e.ShiftId = dbShift.ID;
                     }
                 }
                 catch (System.Data.Entity.Core.EntityCommandExecutionException)

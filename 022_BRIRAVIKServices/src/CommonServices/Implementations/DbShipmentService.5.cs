@@ -189,13 +189,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                             date = DateTime.Today.AddDays(-1 * ((int)DateTime.Today.DayOfWeek));
                             break;
                         case "@ThisMonth":
-                            // Subtracting the day of the month lands on the last day of the
-                            // previous month, not the first of this one; likewise the year case
-                            // lands on the last day of the previous year.
-                            date = DateTime.Today.AddDays(-1 * DateTime.Today.Day);
+                            date = DateTime.Today.AddDays(-1 * (DateTime.Today.Day - 1));
                             break;
                         case "@ThisYear":
-                            date = DateTime.Today.AddDays(-1 * DateTime.Today.DayOfYear);
+                            date = DateTime.Today.AddDays(-1 * (DateTime.Today.DayOfYear - 1));
                             break;
                     }
 
