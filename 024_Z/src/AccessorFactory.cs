@@ -38,8 +38,22 @@ internal static class AccessorFactory
         var parameter = Expression.Parameter(typeof(object));
         var value = Expression.Parameter(typeof(T));
         var target = BuildChain(parameter, type, members);
-        var body = Expression.Assign(target, Expression.Convert(value, target.Type));
+        var converted = Expression.Call(typeof(AccessorFactory).GetMethod("ChangeType", BindingFlags.NonPublic | BindingFlags.Static), Expression.Convert(value, typeof(object)), Expression.Constant(target.Type));
+        var body = Expression.Assign(target, Expression.Convert(converted, target.Type));
         return Expression.Lambda<Action<object, T>>(body, parameter, value).Compile();
+    }
+
+    /// <summary>
+    /// A value read back from the database in another type than the member's (SQLite gives every
+    /// integer as Int64) is converted to the member's type.
+    /// </summary>
+    private static object ChangeType(object value, Type type)
+    {
+        if (value == null || type.IsInstanceOfType(value) || !(value is IConvertible))
+            return value;
+
+        var underlying = Nullable.GetUnderlyingType(type) ?? type;
+        return underlying.IsEnum ? Enum.ToObject(underlying, value) : Convert.ChangeType(value, underlying, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>obj (cast to type) followed by each member; an empty chain is obj itself.</summary>

@@ -40,12 +40,12 @@ internal class BulkSqlBuilder3
     /// Matches either the existing row found by key (when the insert was skipped as a duplicate) or
     /// the row just inserted, so every source row returns one result.
     /// </summary>
-    internal const string MergeRowIdOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
+    internal const string MergeRowIdOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
     /// <summary>
     /// Like the merge read-back, but keyed on the plain key join. Either the updated row or the
     /// inserted row is returned.
     /// </summary>
-    internal const string JoinRowIdOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string JoinRowIdOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
 
     internal const string InsertTemplate = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) VALUES ( @(Model.InsertStagingNames) );";
     /// <summary>

@@ -712,10 +712,14 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
         if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != Z.BulkOperations.BulkOperationActionType.Delete)
         {
-            table.Columns.Add("DRALAVEL_Index");
-            for (int position = 0; position < table.Rows.Count; position++)
+            // RETURNING gives each row's own index; rows are numbered by position only without it.
+            if (!table.Columns.Contains("DRALAVEL_Index"))
             {
-                table.Rows[position]["DRALAVEL_Index"] = context.EndOrdinal + position;
+                table.Columns.Add("DRALAVEL_Index");
+                for (int position = 0; position < table.Rows.Count; position++)
+                {
+                    table.Rows[position]["DRALAVEL_Index"] = context.EndOrdinal + position;
+                }
             }
 
             ApplyIndexes(context, table);

@@ -90,8 +90,9 @@ internal class ProcessorBase : BulkOperationProviderBase
                             column.IsIdentity = row["IsKey"].ToString() == "True";
                             column.IsNullable = row["IsAutoIncrement"].ToString() == "True";
                             column.Scale = Convert.ToInt32(row["ColumnSize"]);
-                            column.DefaultValue = (DbType)row["ProviderType"];
-                            int type = Convert.ToInt32(row["ProviderType"]);
+                            // Microsoft.Data.Sqlite's schema table has no ProviderType: the DbType comes from DataType.
+                            column.DefaultValue = tableSchema.Columns.Contains("ProviderType") ? (DbType)row["ProviderType"] : DbTypeMapper.ConvertToDbType((Type)row["DataType"]);
+                            int type = Convert.ToInt32(column.DefaultValue);
 
                             if (column.IsNullable)
                             {

@@ -19,7 +19,7 @@ namespace Z.BulkOperations
         
         /// <summary>
         /// The first and last operation indexes are inclusive. Rows in dataTable carry the
-        /// ZZZ_Index of each operation that succeeded, and every index in that range that is absent
+        /// DRALAVEL_Index of each operation that succeeded, and every index in that range that is absent
         /// there is reported as failed.
         /// </summary>
         internal DbBulkOperationConcurrencyException(DataTable dataTable, EntityBatch source, int firstOperationIndex, int lastOperationIndex) 
@@ -34,7 +34,7 @@ namespace Z.BulkOperations
 
                 for (int i = 0; i < dataTable.Rows.Count; ++i)
                 {
-                    configEFE4.Add(Convert.ToInt32(dataTable.Rows[i]["ZZZ_Index"]));
+                    configEFE4.Add(Convert.ToInt32(dataTable.Rows[i]["DRALAVEL_Index"]));
                 }
 
                 var configEFE5 = new List<int>();
