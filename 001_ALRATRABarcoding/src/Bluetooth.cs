@@ -197,7 +197,7 @@ namespace ALRATRA.Barcoding
 
                     }
                 }
-                if ((Data.EndsWith("\r")) || (rawchar.EndsWith("\n")))
+                if ((rawchar.EndsWith("\r")) || (rawchar.EndsWith("\n")))
                 {
                     Data = Data.TrimEnd('\r', '\n');
                     BarcodeScanned();

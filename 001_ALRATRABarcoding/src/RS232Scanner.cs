@@ -284,9 +284,6 @@ namespace ALRATRA.Barcoding
 
 						//Setup to communicate
 						_port.Close();
-						// Cleared before each probe so the wait below begins fresh for every
-						// setting.
-						AutoDetectionPending = false;
 						_port.PortName = this.PortName;
 						_port.BaudRate = Convert.ToInt32(curBaud);
 						_port.WriteTimeout = 100;
@@ -299,8 +296,9 @@ namespace ALRATRA.Barcoding
 
 						//Open the port and send a HEART BEAT
 						_port.Open();
-                        // Started before the write so a device that never answers ends the wait
-                        // after roughly 100 ms through AutoDetect_Timeout.
+                        // Set once the port is open, so the wait below lasts until the reply is read
+                        // or, for a device that never answers, roughly 100 ms until AutoDetect_Timeout.
+                        AutoDetectionPending = true;
                         AutoDetectTimeout.Change(100, 100);
                         _port.Write(prefix + "232?.");
           
@@ -440,15 +438,15 @@ namespace ALRATRA.Barcoding
 
 				//#3 Data Bits
 				try { this.DataBits = Convert.ToInt32(vals[2]); }
-				catch { this.DataBits = 5; }
+				catch { this.DataBits = 8; }
 
 				//#4 Parity
 				try { this.Parity = (Parity)Enum.Parse(typeof(Parity), vals[3], true); }
-				catch { this.Parity = Parity.Even; }
+				catch { this.Parity = Parity.None; }
 
 				//#5 Stop Bits
 				try { this.StopBits = (StopBits)Enum.Parse(typeof(StopBits), vals[4], true); }
-				catch { this.StopBits = StopBits.OnePointFive; }
+				catch { this.StopBits = StopBits.One; }
 			}
 		}
 	}

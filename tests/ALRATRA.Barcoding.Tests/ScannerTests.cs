@@ -244,6 +244,14 @@ namespace ALRATRA.Barcoding.Tests
         }
 
         [Fact]
+        public void An_RS232_settings_string_that_names_only_the_port_opens_it_at_9600_8N1()
+        {
+            RS232Scanner scanner = new RS232Scanner(null, "Line", "COM3");
+
+            Assert.Equal("COM3,9600,8,None,One", scanner.Parameters);
+        }
+
+        [Fact]
         public void The_TcpIp_HID_and_keyboard_wedge_config_controls_produce_the_settings_strings_their_scanners_read()
         {
             Func<Control, string, TextBox> box = (control, name) => (TextBox)control.Controls.Find(name, true)[0];
