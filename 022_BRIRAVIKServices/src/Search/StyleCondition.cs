@@ -21,8 +21,10 @@ namespace BRIRAVIK.Services.Search
             var id = Field?.Id;
             var field = fields.FirstOrDefault(f => string.Equals(f.Name, id, StringComparison.OrdinalIgnoreCase));
             if (field == null) return false;
-            var type = field.Value?.GetType() ?? typeof(object);
-            // A nullable element lets a value compare with a missing one.
+            // A missing value takes the field's value type; a nullable element lets a value compare
+            // with a missing one.
+            var declared = Nullable.GetUnderlyingType(Field?.DataType ?? typeof(object)) ?? Field?.DataType;
+            var type = field.Value?.GetType() ?? (declared?.IsValueType == true ? declared : typeof(object));
             var values = Array.CreateInstance(type.IsValueType ? typeof(Nullable<>).MakeGenericType(type) : type, 1);
             values.SetValue(field.Value, 0);
             return values.AsQueryable().Where($"it {RelationalOperator} @0", ValueAs(type)).Any();

@@ -260,6 +260,8 @@ namespace BRIRAVIK.Services.ViewModels
     /// </summary>
     public class MachineInspectionViewModel : InspectionViewModel
     {
+        private IEnumerable<string> _reviewers = new List<string>();
+
         public MachineInspectionViewModel(string aarShopCode, short machineNumber, string @operator, Guid definitionId, Guid? id = null)
             : base(aarShopCode, machineNumber, @operator)
         {
@@ -272,7 +274,14 @@ namespace BRIRAVIK.Services.ViewModels
         /// <summary>
         /// The users who reviewed the inspection.
         /// </summary>
-        public IEnumerable<string> Reviewers { get; set; } = new List<string>();
+        public IEnumerable<string> Reviewers
+        {
+            get => _reviewers;
+            set
+            {
+                if (SetProperty(ref _reviewers, value)) OnPropertyChanged(nameof(ReviewedBy));
+            }
+        }
 
         [ExpressionBuilderIncludeToken]
         public string ReviewedBy => Reviewers == null || !Reviewers.Any() ? null : string.Join(", ", Reviewers);
