@@ -116,9 +116,10 @@ namespace ShopManager
         // Spaces are removed from the typed name and written back into the box before signing in.
         textBox_UserName.Text = textBox_UserName.Text.Replace(" ", string.Empty);
         var server = comboBox_Servers.SelectedItem as DatabaseConnectionViewModel;
-        // The login uses whatever server is selected in the combo box at this moment, which may
-        // differ from ServerManager.SelectedServer.
+        // The login uses whatever server is selected in the combo box at this moment, and so does
+        // the program after it (its title, the registration services).
         BRIRAVIK.Data.Database.sqlConnectionString = server?.ConnectionString;
+        ServerManager.SelectedServer = server;
         bool success = BRIRAVIK.Security.CurrentUser.Login(textBox_UserName.Text, passwordBox_Password.Password, 0);
         Mouse.OverrideCursor = null;
         if (success)
@@ -488,8 +489,8 @@ namespace ShopManager
     {
       try
       {
-        // Reads ServerManager.SelectedServer, which this window sets only at load, and not the
-        // current combo box selection.
+        // Reads ServerManager.SelectedServer, which this window sets at load and at each logon
+        // attempt, and not the current combo box selection.
         var dataSource = new ConnectionViewModel
         {
           Name = ServerManager.SelectedServer.Name,

@@ -90,14 +90,16 @@ namespace ShopManager.ViewModel
                 {
                     return;
                 }
-                InspectionHistory = new AssemblyInspectionHistoryViewModel(Assembly);
-                MountHistory = new AssemblyMountHistoryViewModel(Assembly.Id.Value);
+                // The tab shown stays selected in the rebuilt histories, as in the component's
+                // details; a history loads while its tab is selected.
+                InspectionHistory = new AssemblyInspectionHistoryViewModel(Assembly) { IsSelected = InspectionHistory?.IsSelected ?? false };
+                MountHistory = new AssemblyMountHistoryViewModel(Assembly.Id.Value) { IsSelected = MountHistory?.IsSelected ?? false };
                 var objects = new Dictionary<Guid, string> { { Assembly.Id.Value, Assembly.ComponentType } };
                 foreach (var component in Assembly.SubComponents.Where(c => c.Id.HasValue && !objects.ContainsKey(c.Id.Value)))
                 {
                     objects.Add(component.Id.Value, component.ComponentType);
                 }
-                AuditHistory = new AuditHistoryViewModel(objects);
+                AuditHistory = new AuditHistoryViewModel(objects) { IsSelected = AuditHistory?.IsSelected ?? false };
             }
             finally
             {

@@ -39,7 +39,14 @@ namespace ShopManager.ViewModel
             // A widget's configuration (LocationMapWidgetConfigurationView) asks for a custom view
             // to be edited: the open System Manager's custom-view pane opens it.
             Messenger.Register<EditCustomViewMessage>(m => _systemManager?.SettingsViewModel.ManageCustomViewsViewModel.Edit(m.CustomViewName));
-            CurrentUser.LoginOccurred += (s, e) => OnPropertyChanged(nameof(Title));
+            // The menu's commands hang on the user, who logs on after the window is shown.
+            CurrentUser.LoginOccurred += (s, e) =>
+            {
+                OnPropertyChanged(nameof(Title));
+                NavigateCommand.RaiseCanExecuteChanged();
+                SystemManagerCommand.RaiseCanExecuteChanged();
+                LogOutCommand.RaiseCanExecuteChanged();
+            };
         }
 
         public string Title => string.IsNullOrEmpty(CurrentUser.Username)

@@ -453,14 +453,14 @@ namespace ShopManager.ViewModel
 
         private void LastPageCommandExecute(object obj)
         {
-            // Integer division gives the zero-based last page. For Count 45 and size 20, this is
-            // 45/20 = 2.
-            Page = NumberToShow==null?1:Count/NumberToShow.Value;
+            // Integer division of the last item's zero-based index gives the zero-based last
+            // page: for Count 45 and size 20, 44/20 = 2; for Count 40, 39/20 = 1.
+            Page = NumberToShow==null?1:(Count - 1)/NumberToShow.Value;
         }
 
         private bool LastPageCommandCanExecute(object obj)
         {
-            return NumberToShow != null && Page < Count/NumberToShow.Value;
+            return NumberToShow != null && Page < (Count - 1)/NumberToShow.Value;
         }
         #endregion
 

@@ -207,8 +207,9 @@ namespace ShopManager.ViewModel
 
             if (selectedQuery != null)
             {
-                UpdateSearchContexts();
+                // The contexts' kinds are built after the context, so the kind shown is its own.
                 SearchContext = searchContext ?? CreateSearchContext();
+                UpdateSearchContexts();
             }
             else
             {
@@ -248,7 +249,16 @@ namespace ShopManager.ViewModel
         public virtual void SearchResultSelected(object key)
         {
             if (DetailsViewModel == null)
+            {
                 DetailsViewModel = CreateDetailsViewModel();
+                // The details ask for the results to be searched again after an edit, or, with no
+                // key, after their item was deleted, which also closes them.
+                DetailsViewModel.SearchResultsRefreshRequired += (s, k) =>
+                {
+                    if (k == null) ItemSelected = false;
+                    Refresh();
+                };
+            }
             SearchResultsViewModel.SelectedItemKey = key;
             DetailsViewModel.Key = key;
             DetailsViewModel.Refresh();
@@ -307,7 +317,9 @@ namespace ShopManager.ViewModel
         private void Revert(SearchViewModelState state)
         {
             _state = state;
-            SearchContext = state.SearchContext;
+            // The screen edits a copy: the step keeps its own context, and the results, holding
+            // another instance, see the step's context as a change and search it again.
+            SearchContext = state.SearchContext?.Clone();
             SearchResultsViewModel.Revert(state);
             ItemSelected = state.ShowDetails;
             DetailsViewModel?.Revert(state);

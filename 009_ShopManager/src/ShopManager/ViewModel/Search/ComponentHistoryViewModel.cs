@@ -140,7 +140,7 @@ namespace ShopManager.ViewModel.Search
                 {
                     // Only a top-level query (no Parent) of the given type and kind is used; if
                     // none exists the search receives a null query.
-                    var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Assembly && q.Parent == null);
+                    var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Assemblies && q.Parent == null);
                     Messenger.Send(new NavigationMessage
                     {
                         ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? (string)null : item.ChildId.Value.ToString() }, query, item.ChildId)
@@ -148,7 +148,7 @@ namespace ShopManager.ViewModel.Search
                 }
                 else
                 {
-                    var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Component && q.Parent == null);
+                    var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Components && q.Parent == null);
                     Messenger.Send(new NavigationMessage
                     {
                         ViewModel = new ComponentSearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? (string)null : item.ChildId.Value.ToString() }, query, item.ChildId)
@@ -157,7 +157,7 @@ namespace ShopManager.ViewModel.Search
             }
             else
             {
-                var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ParentType && q.QueryType == QueryType.Assembly && q.Parent == null);
+                var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ParentType && q.QueryType == QueryType.Assemblies && q.Parent == null);
                 Messenger.Send(new NavigationMessage
                 {
                     ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ParentId.HasValue ? (string)null : item.ParentId.Value.ToString() }, query, item.ParentId)

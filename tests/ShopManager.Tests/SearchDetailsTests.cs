@@ -1,0 +1,35 @@
+using System;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.ViewModels;
+using ShopManager.ViewModel;
+using Xunit;
+using AssemblyConfiguration = BRIRAVIK.Services.ViewModels.AssemblyConfiguration;
+
+namespace ShopManager.Tests
+{
+    public class SearchDetailsTests
+    {
+        /// <summary>
+        /// Refreshing an assembly's details (after a registration, or on Next) rebuilds its history
+        /// tabs; the tab shown stays selected, so its history is loaded again, not left empty.
+        /// </summary>
+        [Fact]
+        public void TheOpenHistoryTabIsLoadedAgainWhenTheAssemblysDetailsRefresh()
+        {
+            var id = Guid.NewGuid();
+            ServiceLocator.Instance.AddService(Fake<IComponentService>.Of(call => null));
+            var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", new AssemblyConfiguration { ComponentType = "WHEELSET" }) { Id = id };
+            var mount = new MountHistoryItem { Id = Guid.NewGuid(), AssemblyId = id };
+            ServiceLocator.Instance.AddService(Fake<IAssemblyService>.Of(call => call.MethodName == "Find" ? assembly
+                : call.MethodName == nameof(IAssemblyService.GetMountHistory) ? new[] { mount } : (object)new HistoryInspection[0]));
+            ServiceLocator.Instance.AddService(Fake<IAssemblyInspectionService>.Of(call => new InspectionDefinitionViewModel[0]));
+            var details = new AssemblySearchResultDetailViewModel { Key = id };
+            details.Refresh();
+            details.MountHistory.IsSelected = true;
+
+            details.Refresh();
+
+            Assert.Equal(new[] { mount }, details.MountHistory.MountItems);
+        }
+    }
+}
