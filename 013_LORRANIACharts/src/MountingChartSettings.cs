@@ -400,7 +400,7 @@ namespace LORRANIA.Charts
                     xAxis.MajorGridlineStyle = majorLineStyle;
                 }
 
-                if (Enum.TryParse(xAxisSettings.GridlineDashStyle.ToString(), out LineStyle minorLineStyle))
+                if (Enum.TryParse(xAxisSettings.MinorGridlineDashStyle.ToString(), out LineStyle minorLineStyle))
                 {
                     xAxis.MinorGridlineStyle = minorLineStyle;
                 }
@@ -460,7 +460,7 @@ namespace LORRANIA.Charts
                     yAxis.MajorGridlineStyle = majorYLineStyle;
                 }
 
-                if (Enum.TryParse(yAxisSettings.GridlineDashStyle.ToString(), out LineStyle minorYLineStyle))
+                if (Enum.TryParse(yAxisSettings.MinorGridlineDashStyle.ToString(), out LineStyle minorYLineStyle))
                 {
                     yAxis.MinorGridlineStyle = minorYLineStyle;
                 }
@@ -474,6 +474,7 @@ namespace LORRANIA.Charts
                 yAxis.Angle = yAxisSettings.LabelRotationAngle;
                 yAxis.FontSize = yAxisSettings.FontSize;
                 yAxis.Font = yAxisSettings.FontFamily;
+                yAxis.FontWeight = ((FontWeight)new FontWeightConverter().ConvertFrom(yAxisSettings.FontWeight)).ToOpenTypeWeight();
                 yAxis.MajorGridlineColor = OxyColor.FromArgb(yAxisSettings.GridlineColor.A, yAxisSettings.GridlineColor.R, yAxisSettings.GridlineColor.G, yAxisSettings.GridlineColor.B);
                 yAxis.MajorGridlineThickness = yAxisSettings.GridlineThickness;
                 yAxis.TicklineColor = OxyColor.FromArgb(yAxisSettings.GridlineColor.A, yAxisSettings.GridlineColor.R, yAxisSettings.GridlineColor.G, yAxisSettings.GridlineColor.B);
