@@ -122,7 +122,7 @@ namespace ALRATRA.Logging
                 _RuleInfo = new LoggingRule("*", NLog.LogLevel.Info, _FileTarget);
                 _RuleWarn = new LoggingRule("*", NLog.LogLevel.Warn, _FileTarget);
                 _RuleError = new LoggingRule("*", NLog.LogLevel.Error, _FileTarget);
-                _RuleFatal = new LoggingRule("*", NLog.LogLevel.Error, _FileTarget);
+                _RuleFatal = new LoggingRule("*", NLog.LogLevel.Fatal, _FileTarget);
                 // LogLog writes straight to the console, so it works before any NLog configuration
                 // exists.
                 LogLog("ALRATRALog initialized");
@@ -489,7 +489,7 @@ namespace ALRATRA.Logging
                         break;
                     case ALRATRALevel.Fatal:
                         config.LoggingRules.Add(_RuleFatal);
-                        LogLog("LogLevel changed to ERROR");
+                        LogLog("LogLevel changed to FATAL");
                         break;
                     // An out-of-range enum value falls back to the Info rule.
                     default:
@@ -523,9 +523,6 @@ namespace ALRATRA.Logging
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
-                // The rethrow means a failure here escapes the catch block that called
-                // WriteToEventLog, so the surrounding method throws instead of returning -1.
-                throw;
             }
         }
 
@@ -602,9 +599,9 @@ namespace ALRATRA.Logging
                 // more than 30×24 hours ago are deleted.
                 DateTime oldestDateToKeep = today.AddDays(-1 * DaysToKeep);
 
-                // The scan covers the application directory with the pattern "*." + LogExtension,
-                // whatever LogFolder is set to.
-                DirectoryInfo dir = new DirectoryInfo(GetApplicationDirectory());
+                // The scan covers LogFolder, where the log files are written, with the pattern
+                // "*." + LogExtension.
+                DirectoryInfo dir = new DirectoryInfo(LogFolder);
                 FileInfo[] allLogFiles = dir.GetFiles("*." + LogExtension);
 
                 LogLog("ALRATRALog ran DeleteOldLogs");

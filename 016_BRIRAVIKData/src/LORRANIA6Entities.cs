@@ -475,7 +475,7 @@ namespace BRIRAVIK.Data
                 {
                     FieldName = "Note",
                     NewValue = c.Key.State == System.Data.Entity.EntityState.Deleted || c.Key.State == System.Data.Entity.EntityState.Detached ? null : Truncate((c.Key.Entity as ComponentNote)?.Note, 500),
-                    OldValue = c.Value.ContainsKey("Note") ? c.Value["Note"] : null
+                    OldValue = c.Value.ContainsKey("Note") ? Truncate(c.Value["Note"], 500) : null
                 })
                 .Where(d => d.OldValue != d.NewValue && (!string.IsNullOrEmpty(d.OldValue) || !string.IsNullOrEmpty(d.NewValue)))
                 .ToList()

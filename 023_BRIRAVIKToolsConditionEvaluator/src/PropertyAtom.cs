@@ -198,10 +198,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
                                 try
                                 {
-                                    // A null object in the middle of the path stops resolution and
-                                    // skips resubscription, so the value reads as null and later
-                                    // changes higher up are not seen.
-                                    if (lastContext == null) return;
+                                    // A null object in the middle of the path stops resolution, so
+                                    // the value reads as null; the objects above it stay watched.
+                                    if (lastContext == null) break;
                                     propInfo = lastContext.GetType().GetProperty(token, bindingFlags);
                                 }
                                 catch

@@ -44,9 +44,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         private bool CurrentCharIsWhitespace()
         {
-            // Only newline, tab and space are skipped; a carriage return is not skipped and
-            // produces an ErrorToken.
-            if (this.Source.CurrentChar() != '\n' && this.Source.CurrentChar() != '\t' && this.Source.CurrentChar() != ' ')
+            // Newline, carriage return, tab and space are skipped, so a condition typed over
+            // several lines in the editor scans.
+            if (this.Source.CurrentChar() != '\n' && this.Source.CurrentChar() != '\r' && this.Source.CurrentChar() != '\t' && this.Source.CurrentChar() != ' ')
                 return false;
             return true;
         }

@@ -44,6 +44,9 @@ namespace ALRATRA.Logging.Tests
             Logger.ChangeLevel(Logger.ALRATRALevel.Error);
             Logger.LogWarn("second warn line");
             Logger.LogException(new InvalidOperationException("broken", new Exception("inner cause")), "while testing");
+            Logger.ChangeLevel(Logger.ALRATRALevel.Fatal);
+            Logger.LogError("error line");
+            Logger.LogFatal("fatal line");
 
             string log = ReadLog();
             Assert.DoesNotContain("info line", log);
@@ -53,6 +56,37 @@ namespace ALRATRA.Logging.Tests
             Assert.Contains("<EXCEPTION>", log);
             Assert.Contains("[MESSAGE = broken]", log);
             Assert.Contains("<INNER EXCEPTION> [MESSAGE = inner cause]", log);
+            Assert.DoesNotContain("error line", log);
+            Assert.Contains("fatal line", log);
+        }
+
+        [Fact]
+        public void Old_log_files_of_the_log_folder_are_deleted()
+        {
+            string old = Path.Combine(Logger.LogFolder, "2000-01-01.log");
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-Logger.DaysToKeep - 1));
+            Logger.LogInfo("today");
+
+            Assert.Equal(0, Logger.DeleteOldLogs());
+            Assert.False(File.Exists(old));
+            Assert.Contains("today", ReadLog());
+        }
+
+        [Fact]
+        public void A_failed_line_returns_an_error_when_the_event_log_cannot_be_written_either()
+        {
+            // Mono picks its event log by this variable; an unknown kind makes writing fail.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "none-such");
+            try
+            {
+                // A path with a NUL character can't be read, so logging the line fails.
+                Assert.Equal(-1, Logger.LogInfo("line", "member", "bad\0path"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
         }
     }
 }

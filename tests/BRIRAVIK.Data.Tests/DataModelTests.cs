@@ -7,6 +7,7 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
+using System.Reflection;
 using BRIRAVIK.Data;
 using Xunit;
 
@@ -88,6 +89,29 @@ namespace BRIRAVIK.Data.Tests
                 // A function import that the model lacks would fail with InvalidOperationException
                 // before any connection is opened.
                 Assert.Throws<EntityException>(() => context.GetDatabaseVersion(version));
+            }
+        }
+
+        [Fact]
+        public void A_components_audit_lists_its_changed_children_and_not_unchanged_notes()
+        {
+            // SaveChanges sits behind the licence check, so its snapshot and the component's detail
+            // collection are taken over the change tracker without saving.
+            using (var context = new LORRANIA6Entities(NoServer))
+            {
+                var id = Guid.NewGuid();
+                context.ComponentNotes.Attach(new ComponentNote { ComponentId = id, Id = 1, Note = new string('n', 600) });
+                var element = new ComponentElement { ComponentID = id, ElementID = "E-100", Value = "36.5" };
+                context.ComponentElements.Attach(element);
+                element.Value = "36.6";
+                context.ComponentNotes.Add(new ComponentNote { ComponentId = id, Id = 2, Note = "Tread checked" });
+
+                var snapshot = typeof(LORRANIA6Entities).GetMethod("GetEntryOriginalValues", BindingFlags.NonPublic | BindingFlags.Instance);
+                var entries = context.ChangeTracker.Entries().ToDictionary(e => e, e => (Dictionary<string, string>)snapshot.Invoke(context, new object[] { e }));
+                var details = (List<AuditTransactionDetail>)typeof(LORRANIA6Entities).GetMethod("GetComponentDetails", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { id, entries });
+
+                Assert.Equal(new[] { "E-100: 36.5 -> 36.6", "Note:  -> Tread checked" }, details.Select(d => $"{d.FieldName}: {d.OldValue} -> {d.NewValue}").OrderBy(d => d));
             }
         }
 

@@ -19,11 +19,18 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             public Dictionary<string, string> Ids = new Dictionary<string, string>();
             public List<Component> Wheels = new List<Component>();
             private string _shop;
+            private Component _owner;
 
             public string Shop
             {
                 get { return _shop; }
                 set { _shop = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Shop))); }
+            }
+
+            public Component Owner
+            {
+                get { return _owner; }
+                set { _owner = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Owner))); }
             }
 
             public void SetValue(string id, object value)
@@ -45,7 +52,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
         [Fact]
         public void Operators_functions_and_conversions_evaluate()
         {
-            Assert.Equal(true, Evaluate("1 + 2 * 3 == 7 && !false"));
+            Assert.Equal(true, Evaluate("1 + 2 * 3 == 7\r\n&& !false"));
             Assert.Equal(5, Evaluate("(8 - 3) % 6"));
             Assert.Equal(2.5, Evaluate("5.0 / 2"));
             Assert.Equal(true, Evaluate("2 < 2.5 || 1 > 2"));
@@ -83,6 +90,22 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             component.Shop = "XYZ";
             Assert.Equal(3, changes.Count);
             Assert.Equal(false, condition.Value);
+        }
+
+        [Fact]
+        public void A_property_path_through_a_missing_object_reads_null_and_follows_the_one_set_later()
+        {
+            var component = new Component { Owner = new Component { Shop = "ABC" } };
+            Condition condition = ConditionParser.Parse(component, "Owner.Shop == \"ABC\"");
+            condition.RefreshDependancies();
+            var changes = 0;
+            condition.PropertyChanged += (s, e) => changes++;
+
+            component.Owner = null;
+            Assert.Equal(false, condition.Value);
+            component.Owner = new Component { Shop = "ABC" };
+            Assert.Equal(2, changes);
+            Assert.Equal(true, condition.Value);
         }
 
         [Fact]
