@@ -182,6 +182,8 @@ namespace BRIRAVIK.Dashboard
                 // imported copy.
                 dash.Widgets.Add(import.Widget);
                 import.Widget.Dashboard = dash;
+                // As a loaded or copied widget is: its settings read (a query widget's query).
+                import.Widget.AfterDeserialized();
             }
 
             OnCloseDialog?.Invoke(this, true);

@@ -489,13 +489,14 @@ namespace ShopManager
     {
       try
       {
-        // Reads ServerManager.SelectedServer, which this window sets at load and at each logon
-        // attempt, and not the current combo box selection.
+        // Exports the server the combo box shows, the one whose connection decides whether the
+        // Export button is offered.
+        var server = (DatabaseConnectionViewModel)comboBox_Servers.SelectedItem;
         var dataSource = new ConnectionViewModel
         {
-          Name = ServerManager.SelectedServer.Name,
-          ConnectionString = ServerManager.SelectedServer.ConnectionString,
-          Lorrania6ServiceAddress = ServerManager.SelectedServer.Lorrania6ServiceAddress,
+          Name = server.Name,
+          ConnectionString = server.ConnectionString,
+          Lorrania6ServiceAddress = server.Lorrania6ServiceAddress,
         };
 
         // The XML service is registered on first use.
