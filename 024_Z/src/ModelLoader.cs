@@ -145,7 +145,8 @@ internal class ModelLoader
                         ColumnName = p.ColumnName,
                         IsComputed = property.IsComputed,
                         IsConcurrency = property.IsConcurrency,
-                        IsIdentity = property.StoreGeneratedPattern == "Identity"
+                        // The fragment's own table tells: a TPT type's key column takes the base row's identity.
+                        IsIdentity = mappingFragment.StoreEntitySet.EntityType.PropertiesByName.GetValueOrDefault(p.ColumnName)?.StoreGeneratedPattern == "Identity"
                     });
                 });
                 mappingFragment.ComplexProperties.ForEach(c => FlattenComplexProperties(mappingFragment, c, ""));

@@ -13,7 +13,7 @@ internal class RowBuilder
 
     /// <summary>
     /// Adds one column per scalar accessor, in mapping order, so column ordinals follow that order.
-    /// Columns for association-table accessors get the "ZZZ_Association_" prefix plus the column
+    /// Columns for association-table accessors get the "DRALAVEL_Association_" prefix plus the column
     /// name, and BuildRow writes to that same name.
     /// </summary>
     public static void AddAccessorColumns(BulkSourceWrapper sourceDataTableRef, SchemaEntityType schemaEntityType, bool includeProperties)
@@ -29,7 +29,7 @@ internal class RowBuilder
                 continue;
             }
 
-            sourceDataTableRef.ColumnList.Add(new DataColumn2("ZZZ_Association_" + scalarAccessorMap.ColumnName, scalarAccessorMap.Type));
+            sourceDataTableRef.ColumnList.Add(new DataColumn2("DRALAVEL_Association_" + scalarAccessorMap.ColumnName, scalarAccessorMap.Type));
         }
     }
 
@@ -139,7 +139,7 @@ internal class RowBuilder
                         }
                         else
                         {
-                            sourceDataRowRef["ZZZ_Association_" + scalarAccessorMap.ColumnName] = DBNull.Value;
+                            sourceDataRowRef["DRALAVEL_Association_" + scalarAccessorMap.ColumnName] = DBNull.Value;
                         }
 
                         if (cyclingEntities != null && !containsZombieObject.Contains(entity))
@@ -150,7 +150,7 @@ internal class RowBuilder
                     }
                     else
                     {
-                        sourceDataRowRef["ZZZ_Association_" + scalarAccessorMap.ColumnName] = value ?? DBNull.Value;
+                        sourceDataRowRef["DRALAVEL_Association_" + scalarAccessorMap.ColumnName] = value ?? DBNull.Value;
                     }
                 }
                 else

@@ -39,6 +39,13 @@ namespace Z.EntityFramework.Extensions.Tests
         public ShopConfiguration()
         {
             SetManifestTokenResolver(new FixedManifestToken());
+            // No EF6 provider for PostgreSQL or MySQL is to be had: SQL Server's provider services
+            // build the model of a context on their connections (DbContextPathTests), whose bulk
+            // operations then run on the connection itself.
+            SetProviderFactory("Npgsql", Npgsql.NpgsqlFactory.Instance);
+            SetProviderServices("Npgsql", System.Data.Entity.SqlServer.SqlProviderServices.Instance);
+            SetProviderFactory("MySql.Data.MySqlClient", MySql.Data.MySqlClient.MySqlClientFactory.Instance);
+            SetProviderServices("MySql.Data.MySqlClient", System.Data.Entity.SqlServer.SqlProviderServices.Instance);
         }
 
         private class FixedManifestToken : IManifestTokenResolver

@@ -1420,11 +1420,12 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Any custom property mapping disables automatic mapping in Execute and ExecuteFast.
+        /// Any custom property mapping, or a column input (or input-output) expression, disables
+        /// automatic mapping in Execute and ExecuteFast.
         /// </summary>
         private bool HasCustomKeys()
         {
-            return Config.CustomPropertyMappings.Count > 0;
+            return Config.CustomPropertyMappings.Count > 0 || HasTableNameExpression() || HasSchemaExpression();
         }
 
         private bool IsMappedByIndexer()
