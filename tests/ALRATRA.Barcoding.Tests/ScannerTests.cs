@@ -228,7 +228,7 @@ namespace ALRATRA.Barcoding.Tests
         }
 
         [Fact]
-        public void The_RS232_config_control_produces_the_settings_string_its_scanner_reads()
+        public void The_RS232_config_control_produces_the_settings_string_its_scanner_reads_and_a_port_alone_opens_at_9600_8N1()
         {
             RS232Scanner scanner = new RS232Scanner(null, "Line", "COM1,9600,8,None,One");
             using (controlConfigRS232Scanner control = new controlConfigRS232Scanner { Scanner = scanner })
@@ -241,14 +241,8 @@ namespace ALRATRA.Barcoding.Tests
 
             Assert.Equal(new object[] { "COM1", 19200, 7, Parity.Even, StopBits.Two },
                          new object[] { read.PortName, read.BaudRate, read.DataBits, read.Parity, read.StopBits });
-        }
-
-        [Fact]
-        public void An_RS232_settings_string_that_names_only_the_port_opens_it_at_9600_8N1()
-        {
-            RS232Scanner scanner = new RS232Scanner(null, "Line", "COM3");
-
-            Assert.Equal("COM3,9600,8,None,One", scanner.Parameters);
+            // A settings string that names only the port opens it at 9600 8N1.
+            Assert.Equal("COM3,9600,8,None,One", new RS232Scanner(null, "Line", "COM3").Parameters);
         }
 
         [Fact]

@@ -4,13 +4,18 @@ using Xunit;
 
 namespace ALRATRA.Logging.Tests
 {
-    public class LoggerTests
+    public class LoggerTests : IDisposable
     {
         public LoggerTests()
         {
             Logger.LogFolder = Path.Combine(Path.GetTempPath(), "ALRATRA.Logging.Tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Logger.LogFolder);
             Logger.ChangeLevel(Logger.ALRATRALevel.Info);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Logger.LogFolder, true);
         }
 
         private static string ReadLog()

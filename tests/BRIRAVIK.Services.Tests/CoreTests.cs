@@ -12,8 +12,7 @@ namespace BRIRAVIK.Services.Tests
     {
         public CoreTests()
         {
-            // The program's own machine settings (the test runner is no program of its own).
-            ALRATRA.MachineSettings.AppKey = "ShopManager";
+            ServiceRuleTests.UseOwnMachineKey();
         }
 
         [Fact]

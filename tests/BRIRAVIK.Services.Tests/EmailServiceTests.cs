@@ -13,7 +13,7 @@ namespace BRIRAVIK.Services.Tests
     {
         public EmailServiceTests()
         {
-            ALRATRA.MachineSettings.AppKey = "ShopManager";
+            ServiceRuleTests.UseOwnMachineKey();
         }
 
         /// <summary>
@@ -28,27 +28,17 @@ namespace BRIRAVIK.Services.Tests
             {
                 var data = new StringBuilder();
                 writer.WriteLine("220 localhost");
-                string line;
-                while ((line = await reader.ReadLineAsync()) != null)
+                for (string line; (line = await reader.ReadLineAsync()) != null && !line.StartsWith("QUIT");)
                 {
-                    var command = line.ToUpperInvariant();
-                    if (command.StartsWith("EHLO") || command.StartsWith("HELO") || command.StartsWith("MAIL") || command.StartsWith("RCPT"))
-                        writer.WriteLine("250 OK");
-                    else if (command.StartsWith("DATA"))
+                    if (line.StartsWith("DATA"))
                     {
                         writer.WriteLine("354 Send");
-                        while ((line = await reader.ReadLineAsync()) != "." && line != null)
-                            data.AppendLine(line);
-                        writer.WriteLine("250 Queued");
+                        for (string text; (text = await reader.ReadLineAsync()) != "." && text != null;)
+                            data.AppendLine(text);
                     }
-                    else if (command.StartsWith("QUIT"))
-                    {
-                        writer.WriteLine("221 Bye");
-                        break;
-                    }
-                    else
-                        writer.WriteLine("500 Unknown");
+                    writer.WriteLine("250 OK");
                 }
+                writer.WriteLine("221 Bye");
                 return data.ToString();
             }
         }

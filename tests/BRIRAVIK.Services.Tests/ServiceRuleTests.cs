@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.Serialization;
+using BRIRAVIK.Common.ViewModels;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services.CommonServices.Implementations;
 using BRIRAVIK.Services.Search;
@@ -27,8 +28,16 @@ namespace BRIRAVIK.Services.Tests
     {
         public ServiceRuleTests()
         {
-            ALRATRA.MachineSettings.AppKey = "ShopManager";
+            UseOwnMachineKey();
         }
+
+        private static readonly string OwnMachineKey = "BRIRAVIK.Services.Tests." + Guid.NewGuid().ToString("N");
+
+        /// <summary>
+        /// The test runner is no program with a machine-settings key of its own: the tests read
+        /// one that nothing writes, so no value of this machine's registry reaches them.
+        /// </summary>
+        internal static void UseOwnMachineKey() => ALRATRA.MachineSettings.AppKey = OwnMachineKey;
 
         /// <summary>
         /// A service whose constructor reads behind the database's licence, without running it.
@@ -164,6 +173,23 @@ namespace BRIRAVIK.Services.Tests
             Assert.Equal(("Day", (short)5, runRate.StartTime, runRate.EndTime, runRate.UnitTime, runRate.Days), (back.Name, back.Machine.MachineNumber, back.StartTime, back.EndTime, back.UnitTime, back.Days));
             var exception = Assert.Single(back.Exceptions);
             Assert.Equal((TimeSpan.FromHours(10), TimeSpan.FromMinutes(30), FlaggableDays.Friday, "Break"), (exception.StartTime, exception.Duration, exception.Days, exception.Description));
+        }
+
+        [Fact]
+        public void A_demount_search_offers_the_elements_of_each_assembly_type_asked_for_by_its_name()
+        {
+            var wheelset = new ComponentTypeViewModel { Name = "WHEELSET", Description = "Wheelset", SubComponentTypes = { "WHEEL" } };
+            var diameter = new ComponentElementViewModel { ElementId = "C101", PropertyName = "Diameter", DisplayName = "Diameter" };
+
+            With(Fake<IComponentService>.Of(call => new List<ComponentTypeViewModel> { wheelset }), () =>
+            With(Fake<IElementDescriptionService>.Of(call =>
+                new List<ComponentElementViewModel>((string)call.Args[0] == "WHEELSET" ? new[] { diameter } : new ComponentElementViewModel[0])), () =>
+            {
+                var demounts = new DbDemountSearchService("ABCD");
+
+                Assert.Equal("Assembly.Component.ComponentElements.FirstOrDefault(ElementId == \"C101\").Value", demounts.GetFieldSelector("ElementsC101", "WHEELSET"));
+                Assert.Equal("WHEELSET Diameter", demounts.GetField("ElementsDiameter", "WHEELSET").Description);
+            }));
         }
 
         [Fact]

@@ -114,11 +114,17 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             var error = Assert.Throws<InvalidOperationException>(() => ConditionParser.Parse(null, "1 # 2"));
             Assert.Equal("Unknown token '#' at position 2.", error.Message);
 
-            Logger.LogFolder = Path.Combine(Path.GetTempPath(), "BRIRAVIK.Tools.ConditionEvaluator.Tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Logger.LogFolder);
+            Logger.LogFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             Logger.ChangeLevel(Logger.ALRATRALevel.Info);
-            Assert.Null(Evaluate("(1 + 2"));
-            Assert.Contains("Condition '(1 + 2' failed", File.ReadAllText(Logger.CurrentLogFileName));
+            try
+            {
+                Assert.Null(Evaluate("(1 + 2"));
+                Assert.Contains("Condition '(1 + 2' failed", File.ReadAllText(Logger.CurrentLogFileName));
+            }
+            finally
+            {
+                Directory.Delete(Logger.LogFolder, true);
+            }
         }
     }
 }

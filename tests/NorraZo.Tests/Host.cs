@@ -18,7 +18,7 @@ namespace NorraZo.Tests
     /// <summary>
     /// The update service as it is started (mono NorraZo.exe) from a copy of the build, on a free port of
     /// 127.0.0.1, over a root folder of its own, mailing to an SMTP sink on 127.0.0.1, with DeveloperMode
-    /// set so that the station list is not uploaded.
+    /// set so that the station list is not uploaded, in a registry of its own.
     /// </summary>
     public sealed class Host : IDisposable
     {
@@ -56,6 +56,10 @@ namespace NorraZo.Tests
             appSettings.Add(new XElement("add", new XAttribute("key", "CurrentVersionRootDirectory"), new XAttribute("value", RootDir)));
             config.Save(configPath);
 
+            // The service keeps its settings under the fixed key "Update Service". Under Mono the
+            // service and the tests share a registry of their own (MONO_REGISTRY_PATH, read at the
+            // first registry access), so this machine's is neither read nor changed.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Dir, "registry")).FullName);
             MachineSettings.AppKey = "Update Service";
             MachineSettings.Set("DeveloperMode", 1);
 

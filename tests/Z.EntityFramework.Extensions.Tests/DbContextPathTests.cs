@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
-using MySql.Data.MySqlClient;
 using Xunit;
 using Z.BulkOperations;
 
@@ -183,28 +182,19 @@ namespace Z.EntityFramework.Extensions.Tests
         [Fact]
         public void Bulk_insert_on_MySQL_writes_the_key_of_an_independent_association_and_returns_each_identity_in_batches()
         {
-            using (var connection = new MySqlConnection(Environment.GetEnvironmentVariable("ZBULK_MYSQL") ?? "Server=127.0.0.1;Port=3306;User Id=zbulk;Password=zbulk;Database=zbulk;SslMode=None"))
+            using (var connection = MySqlServerTests.Open("zd_boxes", null, "(Id int AUTO_INCREMENT PRIMARY KEY, Label varchar(50) NULL, Depot_Id int NULL)"))
+            using (var context = new DepotContext(connection))
             {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = "DROP TABLE IF EXISTS zd_boxes; CREATE TABLE zd_boxes (Id int AUTO_INCREMENT PRIMARY KEY, Label varchar(50) NULL, Depot_Id int NULL)";
-                    command.ExecuteNonQuery();
-                }
+                var depot = new Depot { Id = 7, Boxes = new List<Box>() };
+                context.Depots.Attach(depot);
+                var boxes = new List<Box> { new Box { Label = "a" }, new Box { Label = "b" } };
+                depot.Boxes.Add(boxes[0]);
+                context.Boxes.Add(boxes[1]);
 
-                using (var context = new DepotContext(connection))
-                {
-                    var depot = new Depot { Id = 7, Boxes = new List<Box>() };
-                    context.Depots.Attach(depot);
-                    var boxes = new List<Box> { new Box { Label = "a" }, new Box { Label = "b" } };
-                    depot.Boxes.Add(boxes[0]);
-                    context.Boxes.Add(boxes[1]);
+                RunRefused<Box>(options => context.BulkInsert(boxes, o => { o.BatchSize = 1; options(o); }));
 
-                    RunRefused<Box>(options => context.BulkInsert(boxes, o => { o.BatchSize = 1; options(o); }));
-
-                    Assert.Equal(new[] { 1, 2 }, boxes.Select(b => b.Id));
-                    Assert.Equal(new[] { "1 a 7", "2 b " }, Rows(connection, "SELECT * FROM zd_boxes ORDER BY 1"));
-                }
+                Assert.Equal(new[] { 1, 2 }, boxes.Select(b => b.Id));
+                Assert.Equal(new[] { "1 a 7", "2 b " }, Rows(connection, "SELECT * FROM zd_boxes ORDER BY 1"));
             }
         }
     }

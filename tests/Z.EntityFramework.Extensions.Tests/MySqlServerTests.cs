@@ -4,6 +4,11 @@ using System.Linq;
 using MySql.Data.MySqlClient;
 using Xunit;
 using Z.BulkOperations;
+using static Z.EntityFramework.Extensions.Tests.PostgreSqlServerTests;
+
+// BulkOperationManager.BulkOperationBuilder, which the synchronize test sets, is called by every
+// new operation of the process: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Z.EntityFramework.Extensions.Tests
 {
@@ -14,13 +19,13 @@ namespace Z.EntityFramework.Extensions.Tests
     /// </summary>
     public class MySqlServerTests
     {
-        private static MySqlConnection Open(string table, string rows)
+        internal static MySqlConnection Open(string table, string rows, string columns = "(Id int AUTO_INCREMENT PRIMARY KEY, Name varchar(50) NOT NULL, Rate decimal(10,2) NOT NULL)")
         {
             var connection = new MySqlConnection(Environment.GetEnvironmentVariable("ZBULK_MYSQL") ?? "Server=127.0.0.1;Port=3306;User Id=zbulk;Password=zbulk;Database=zbulk;SslMode=None");
             connection.Open();
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " (Id int AUTO_INCREMENT PRIMARY KEY, Name varchar(50) NOT NULL, Rate decimal(10,2) NOT NULL)"
+                command.CommandText = "DROP TABLE IF EXISTS " + table + "; CREATE TABLE " + table + " " + columns
                     + (rows == null ? "" : "; INSERT INTO " + table + " (Name, Rate) VALUES " + rows);
                 command.ExecuteNonQuery();
             }
@@ -39,13 +44,6 @@ namespace Z.EntityFramework.Extensions.Tests
                         rows.Add(reader.GetInt32(0) + " " + reader.GetString(1) + " " + reader.GetDecimal(2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
                 return rows.ToArray();
             }
-        }
-
-        /// <summary>Runs the operation's actions, which the refused licence kept from running.</summary>
-        private static void RunRefused(BulkOperation operation, Action run)
-        {
-            Assert.Equal("Invalid License.", Assert.Throws<Exception>(run).Message);
-            operation.Executor.ExecuteActions(operation.Executor.CreateActions());
         }
 
         private static BulkOperation<Shop> WithIdOutput(MySqlConnection connection, string table)

@@ -48,7 +48,7 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         /// <summary>Runs the operation's actions, which the refused licence kept from running.</summary>
-        private static void RunRefused(BulkOperation operation, Action run)
+        internal static void RunRefused(BulkOperation operation, Action run)
         {
             Assert.Equal("Invalid License.", Assert.Throws<Exception>(run).Message);
             operation.Executor.ExecuteActions(operation.Executor.CreateActions());

@@ -6,6 +6,7 @@ using System.Linq;
 using Microsoft.Data.Sqlite;
 using Xunit;
 using Z.BulkOperations;
+using static Z.EntityFramework.Extensions.Tests.PostgreSqlServerTests;
 
 namespace Z.EntityFramework.Extensions.Tests
 {
@@ -51,13 +52,6 @@ namespace Z.EntityFramework.Extensions.Tests
                         rows.Add(reader.GetInt64(0) + " " + reader.GetString(1) + " " + reader.GetDecimal(2));
                 return rows.ToArray();
             }
-        }
-
-        /// <summary>Runs the operation's actions, which the refused licence kept from running.</summary>
-        private static void RunRefused(BulkOperation operation, Action run)
-        {
-            Assert.Equal("Invalid License.", Assert.Throws<Exception>(run).Message);
-            operation.Executor.ExecuteActions(operation.Executor.CreateActions());
         }
 
         private BulkOperation<Shop> WithIdOutput()

@@ -32,8 +32,7 @@ namespace BRIRAVIK.Services.Tests.Common
             _host = new ServiceHost(Oee);
             _host.AddServiceEndpoint(typeof(IOeeService), new BasicHttpBinding(BasicHttpSecurityMode.None), baseAddress + "BRIRAVIK/OEEService/OEE");
             _host.Open();
-            // The program's own machine settings (the test runner is no program of its own).
-            ALRATRA.MachineSettings.AppKey = "ShopManager";
+            ServiceRuleTests.UseOwnMachineKey();
             Settings.Set("Lorrania6ServiceAddress", baseAddress);
         }
 

@@ -28,7 +28,7 @@ namespace BRIRAVIK.Services.Tests.Search
     {
         public FieldDefinitionTests()
         {
-            ALRATRA.MachineSettings.AppKey = "ShopManager";
+            ServiceRuleTests.UseOwnMachineKey();
         }
 
         private static ComponentElementViewModel Element(string id, bool lookups) => new ComponentElementViewModel

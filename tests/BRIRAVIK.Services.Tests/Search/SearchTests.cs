@@ -131,6 +131,13 @@ namespace BRIRAVIK.Services.Tests.Search
             Assert.False(ended.Evaluate(Row(WorkOrderStatus.Active, null).Fields.AsQueryable()));
             Assert.True(ended.Evaluate(Row(WorkOrderStatus.Active, DateTimeOffset.Now).Fields.AsQueryable()));
             Assert.False(new StyleCondition { Field = null, Value = true }.Evaluate(Row(WorkOrderStatus.Active, null).Fields.AsQueryable()));
+
+            // A row without a date passes over a date comparison, so the next style is tried for it.
+            var overdue = new StyleCondition { Field = _workOrders.GetField("dueDate"), RelationalOperator = "<", Value = "2024-03-12" };
+            bool Styled(DateTimeOffset? due) => overdue.Evaluate(new List<Field> { new Field("dueDate", due, "g") }.AsQueryable());
+            Assert.True(Styled(new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero)));
+            Assert.False(Styled(new DateTimeOffset(2024, 3, 20, 0, 0, 0, TimeSpan.Zero)));
+            Assert.False(Styled(null));
         }
 
         [Fact]
