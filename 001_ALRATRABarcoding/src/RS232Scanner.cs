@@ -158,6 +158,7 @@ namespace ALRATRA.Barcoding
                         //raw events can fire simultaneously during a heavy data stream.
                         try
                         {
+                            this.Symbology = Symbology.Unknown;
                             Symbology[] symbologyList = (Symbology[])Enum.GetValues(typeof(Symbology));
                             foreach (Symbology curSymbology in symbologyList)
                             {
@@ -177,8 +178,8 @@ namespace ALRATRA.Barcoding
                                 catch (Exception ex) { Console.WriteLine(ex.Message); }
                             }
 
-                            // When no symbology matches, the whole buffer is reported and
-                            // Symbology keeps its value from the previous scan.
+                            // When no symbology matches, the whole buffer is reported as
+                            // Unknown.
                             Data = rawchar;
                             BarcodeScanned();
                             rawchar = null;

@@ -410,7 +410,7 @@ namespace RENBEVIA.Reports
 						cbl.SetItemChecked(i, e.NewValue == CheckState.Checked);
 					}
 					cbl.EndUpdate();
-					checkedItems = cbl.Items.OfType<ValidValue>().Cast<object>().ToList();
+					checkedItems = cbl.CheckedItems.OfType<ValidValue>().Cast<object>().ToList();
 				}
 				else
 				{

@@ -964,7 +964,7 @@ namespace RENBEVIA.Reports
 					InsertCmd.Parameters.Add("@Description", System.Data.SqlDbType.VarChar);
 					InsertCmd.Parameters.Add("@Category", System.Data.SqlDbType.VarChar);
 					InsertCmd.Parameters.Add("@Engine", System.Data.SqlDbType.VarChar);
-					InsertCmd.Parameters.Add("@Version", System.Data.SqlDbType.VarChar);
+					InsertCmd.Parameters.AddWithValue("@Version", version.ToString()).SqlDbType = System.Data.SqlDbType.VarChar;
 					InsertCmd.Parameters.AddWithValue("@Data", data).SqlDbType = System.Data.SqlDbType.VarBinary;
 					InsertCmd.Parameters.AddWithValue("@ParentReport", parentReport == null ? (object)DBNull.Value : (object)parentReport);
 					InsertCmd.ExecuteNonQuery();

@@ -187,10 +187,10 @@ namespace BRIRAVIK.Common
 		public ConnectionSettingsWindow(bool includeShop = true, bool includeMachine = true)
 		{
 			InitializeComponent();
-			// The XAML binds to this window's own properties.
-			this.DataContext = this;
 			this.IncludeShop = includeShop;
 			this.IncludeMachine = includeMachine;
+			// The XAML binds to this window's own properties.
+			this.DataContext = this;
 		}
 		
 		

@@ -112,6 +112,8 @@ namespace BRIRAVIK.Dashboard
 
         public DashboardContainerViewModel(bool createDefaultDashboard)
         {
+            //Load Plugins
+            DashboardPluginManager.Instance.LoadPlugins();
             if (createDefaultDashboard)
                 LoadDefaultDashboards();
         }
@@ -378,6 +380,8 @@ namespace BRIRAVIK.Dashboard
         {
             var contractResolver = new DashboardContractResolver();
             var surrogate = new DashboardSurrogate();
+            //Load Plugins before the widgets are read: a plugin widget looks its plugin up as it is read
+            DashboardPluginManager.Instance.LoadPlugins();
 
             try
             {

@@ -170,6 +170,9 @@ namespace BRIRAVIK.Dashboard
                     Dashboards.Add(dash);
                 }
 
+                // The widget's Dashboard now points at the target, replacing the link to the
+                // imported copy, so a move below is checked against the target's widgets.
+                import.Widget.Dashboard = dash;
 
                 // Checked before adding, so only widgets already on the target can clash. A
                 // clashing widget moves to the next free slot for its size.
@@ -178,10 +181,7 @@ namespace BRIRAVIK.Dashboard
                     import.Widget.Position = dash.GetNextAvailablePosition(import.Widget.Size);
                 }
 
-                // The widget's Dashboard now points at the target, replacing the link to the
-                // imported copy.
                 dash.Widgets.Add(import.Widget);
-                import.Widget.Dashboard = dash;
                 // As a loaded or copied widget is: its settings read (a query widget's query).
                 import.Widget.AfterDeserialized();
             }

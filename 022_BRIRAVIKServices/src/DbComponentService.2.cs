@@ -148,7 +148,7 @@ namespace BRIRAVIK.Services
                         .Select(ce => new { ComponentId = ce.ComponentID, ElementId = ce.ElementID, Value = ce.Value })
                         .ToList();
 
-                foreach (var component in dbc)
+                foreach (var component in dbc.Where(c => !c.isAssembly))
                 {
                     // ComponentIndex is 0 here and in the constructor.
                     var vm = new ViewModels.ComponentViewModel(component.AarShopCode, _machineNumber, component.componentType, 0, null)

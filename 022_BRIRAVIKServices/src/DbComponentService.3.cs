@@ -209,9 +209,9 @@ namespace BRIRAVIK.Services
             {
                 foreach (var m in asm.SubComponents)
                 {
-                   // Sub-component results are discarded, so a conflict on a sub-component never
-                   // reaches the caller; the method still returns null.
-                   HasUniquenessConflicts(m);
+                   // The first sub-component with a conflict reports it.
+                   var conflict = HasUniquenessConflicts(m);
+                   if (conflict != null) return conflict;
                 }
             }
             return null;

@@ -90,13 +90,14 @@ namespace BRIRAVIK.Services
 
                 // Change ComponentNote
                 var componentNote = componentToDeleteInDb.Notes.ToList();
+                // Moved notes are numbered after the kept component's last note, as new notes are.
+                short noteId = (short)((componentToKeepInDb.Notes.OrderByDescending(n => n.Id).FirstOrDefault()?.Id ?? 0) + 1);
                 foreach (var cn in componentNote)
                 {
                     componentToDeleteInDb.Notes.Remove(cn);
-                    // The note keeps its original Id. Only the owning component changes.
                     componentToKeepInDb.Notes.Add(new ComponentNote()
                     {
-                        Id = cn.Id,
+                        Id = noteId++,
                         Timestamp = cn.Timestamp,
                         UserName = cn.UserName,
                         Note = cn.Note

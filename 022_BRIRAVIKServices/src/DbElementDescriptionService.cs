@@ -125,9 +125,9 @@ namespace BRIRAVIK.Services
                         // handed out.
                         vm.Condition = e.Condition == null ? new Condition() : ConditionParser.Parse(null, e.Condition);
                         vm.Hidden = e.Hidden == null ? new Condition() : ConditionParser.Parse(null, e.Hidden);
-                        // Lookups match on element ID and the shop code passed to this call,
-                        // ordered by index and then by name for ties.
-                        vm.Lookups = new ObservableCollection<ElementLookupViewModel>(lookups.Where(el => el.ElementID == e.ElementID && el.AARShopCode == aarShopCode).OrderBy(el => el.Index).ThenBy(el => el.Name).Select(el => new ElementLookupViewModel
+                        // Lookups match on element ID and the element's own shop code, ordered by
+                        // index and then by name for ties.
+                        vm.Lookups = new ObservableCollection<ElementLookupViewModel>(lookups.Where(el => el.ElementID == e.ElementID && el.AARShopCode == e.AARShopCode).OrderBy(el => el.Index).ThenBy(el => el.Name).Select(el => new ElementLookupViewModel
                         {
                             Condition = el.Condition,
                             Name = el.Name,
@@ -159,8 +159,7 @@ namespace BRIRAVIK.Services
                 }
             }
 
-            // The cache holds every shop's elements, but lookups were filtered by the shop code of
-            // the first call that filled it; a null shop code returns all shops.
+            // The cache holds every shop's elements; a null shop code returns all shops.
             var retval = AllElements.Where(e => aarShopCode == null || e.AarShopCode == aarShopCode).ToList();
 
             return retval;

@@ -141,17 +141,43 @@ namespace BRIRAVIK.Dashboard.Tests
                 DashboardPluginManager.Instance.LoadPlugins();
 
                 Assert.Contains("Test gauge", DashboardPluginManager.Instance.PluginNames);
-                var widget = new PluginWidget(new Dashboard()) { Title = "Press gauge", PluginName = "Test gauge" };
+                var dashboard = new Dashboard { Name = "Gauges" };
+                var widget = new PluginWidget(dashboard) { Title = "Press gauge", PluginName = "Test gauge", Position = new WidgetPosition(0, 0) };
                 Assert.Equal(typeof(GaugePlugin).FullName, widget.Plugin.GetType().FullName);
                 Assert.Equal("Press gauge", widget.Plugin.Title);
                 widget.Refresh();
                 Assert.Equal("refreshed", widget.Plugin.Description);
+
+                // Its saved layout loads in a new session, where nothing has loaded the plugins yet.
+                dashboard.Widgets.Add(widget);
+                var xml = new DashboardList { dashboard }.ToXML();
+                DashboardPluginManager.Instance.DashboardWidgetPlugins = null;
+                var loaded = (PluginWidget)DashboardContainerViewModel.FromXML(xml).Dashboards.Single().Widgets.Single();
+                Assert.Equal((typeof(GaugePlugin).FullName, "Press gauge"), (loaded.Plugin.GetType().FullName, loaded.Plugin.Title));
             }
             finally
             {
                 // The loaded copy stays locked until the process ends.
                 try { Directory.Delete(plugins, true); } catch (Exception) { }
             }
+        }
+
+        [WpfFact]
+        public void AWidgetImportedOntoATakenCellMovesToTheNextFreeCellOfItsTargetDashboard()
+        {
+            var file = new Dashboard { Name = "Line" };
+            var imported = new StaticTextWidget(file) { Position = new WidgetPosition(0, 0) };
+            file.Widgets.Add(imported);
+            file.Widgets.Add(new StaticTextWidget(file) { Position = new WidgetPosition(0, 1) });
+            var line1 = new Dashboard { Name = "Line 1" };
+            line1.Widgets.Add(new StaticTextWidget(line1) { Position = new WidgetPosition(0, 0) });
+            var import = new ImportWidgetsViewModel(new DashboardList { line1 }) { WidgetsToImport = new List<ImportWidget> { new ImportWidget { Widget = imported, Dashboard = "Line 1" } } };
+
+            import.ImportCommand.Execute(null);
+
+            Assert.Same(line1, imported.Dashboard);
+            Assert.Equal((0, 1), (imported.Position.Column, imported.Position.Row));
+            Assert.Equal(2, line1.Widgets.Count);
         }
 
         [WpfFact]

@@ -44,6 +44,7 @@ namespace LORRANIA.Charts.Tests
                 Assert.Equal("0.#", chart.XAxis.StringFormat);
                 Assert.Equal("Inches", chart.YAxis.Title);
                 Assert.Equal(OxyColors.Orange, chart.ChartDataSeries.Color);
+                Assert.Same(chart.DataCursorStyle, ((System.Windows.Controls.TextBlock)chart.FindName("textX")).Style);
                 // The minimum force line spans the distance axis.
                 Assert.Equal(new[] { "0/100", "8/100" }, chart.MinimumForceData.Select(p => $"{p.Distance}/{p.Force}"));
             });

@@ -83,6 +83,11 @@ namespace RENBEVIA.Reports.Tests
                 Assert.Equal(new[] { "2" }, values["Shop"].Values);
                 Assert.Equal(new[] { "A", "C" }, values["Axles"].Values);
                 Assert.Equal(new[] { "True" }, values["Final"].Values);
+
+                axles.SetItemChecked(0, true);
+                Assert.Equal(new[] { "A", "B", "C" }, prompt.Report.GetParameters()["Axles"].Values);
+                axles.SetItemChecked(0, false);
+                Assert.Empty(prompt.Report.GetParameters()["Axles"].Values);
             }
             finally
             {

@@ -147,6 +147,9 @@ namespace ShopManager
             if (logonDialog.ShowDialog() == true)
             {
                 ServiceInjector.InjectServices();
+                // The station registers with the update service and installs a newer version
+                // (then restarts) once the shop's settings can be read.
+                _ = BRIRAVIK.Common.UpdateHelper.CheckForUpdate();
             }
         }
 

@@ -310,6 +310,7 @@ namespace LORRANIA.Charts.Wpf
                     return;
                 }
                 _dataCursorStyle = value;
+                textX.Style = textY.Style = value;
                 OnPropertyChanged();
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
@@ -16,6 +17,8 @@ namespace ShopManager.ManageComponentNotes
             if (component?.Id == null) return;
             var note = new NoteViewModel
             {
+                // Note keys are component plus Id, so a new note is numbered after the last one.
+                Id = (short)(component.Notes.Select(n => (int)n.Id).DefaultIfEmpty(0).Max() + 1),
                 ComponentId = component.Id.Value,
                 CID = component.Cid,
                 ComponentName = component.Name,

@@ -211,7 +211,7 @@ namespace BRIRAVIK.MiderenProxy.Clients
                     // faulted channel, so the same interface method is invoked on the new proxy
                     // instead. Any other delegate is simply called again, and it reads the
                     // replaced field.
-                    returnValue = method.Target is IRegistrationService
+                    returnValue = method.Target is IRegistrationService && method.Target != this
                         ? (TReturn)method.Method.Invoke(proxy, null)
                         : method();
                 }

@@ -13,9 +13,7 @@ namespace BRIRAVIK.RailincProxy.ServiceContracts
         string Password { [OperationContract] get; [OperationContract(IsOneWay = true)] set; }
         string CompanyCode { [OperationContract] get; [OperationContract(IsOneWay = true)] set; }
 
-        /// <summary>
-        /// Carries no OperationContract, so it is not exposed over the service.
-        /// </summary>
+        [OperationContract(IsOneWay = true)]
         void RefreshSettings();
     }
 }

@@ -173,8 +173,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 						l.Contact = location.PointOfContact;
 					}
 
-					// For a new account this is read before SaveChanges, so it holds whatever ID
-					// the entity has at that point.
+					// Saved first, so a new account and its new locations carry the IDs the
+					// database gave them.
+					db.SaveChanges(CurrentUser.Username);
 					account.Id = a.ID;
 
 					//	get ids of new locations

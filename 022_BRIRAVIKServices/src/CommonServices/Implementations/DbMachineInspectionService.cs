@@ -910,10 +910,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     .Where(e => e.LoadPreviousValue)
                     .ToList();
 
-                // This takes the newest inspection for the machine in the given shop. The
-                // requested definition is ignored, so values may come from an inspection of
-                // another checklist.
-                var firstInspection = context.MachineInspections.Where(i => i.AarShopCode == shopCode && i.MachineNumber == machineNumber)
+                // This takes the newest inspection of the requested definition for the machine in
+                // the given shop.
+                var firstInspection = context.MachineInspections.Where(i => i.AarShopCode == shopCode && i.MachineNumber == machineNumber && i.InspectionDefinitionId == definition)
                         .OrderByDescending(i => i.Timestamp).FirstOrDefault();
 
                 var inspectionElements = firstInspection?.Elements.OrderByDescending(e => e.MachineInspection.Timestamp).ToList();
