@@ -10,9 +10,7 @@ namespace ALRATRA.Extensions
             // its own while an ancestor does.
             while (caller != null)
             {
-                if (caller.Site == null)
-                    return false;
-                if (caller.Site.DesignMode)
+                if (caller.Site != null && caller.Site.DesignMode)
                     return true;
                 caller = caller.Parent;
             }

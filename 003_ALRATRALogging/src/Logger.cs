@@ -523,6 +523,7 @@ namespace ALRATRA.Logging
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                OnLogError(msg);
             }
         }
 

@@ -129,7 +129,7 @@ namespace ALRATRA.WpfControls
            new UIPropertyMetadata(null));
 
         public static readonly DependencyProperty FilterButtonInactiveStyleProperty =
-         DependencyProperty.Register("FilterButtonInActiveStyle", typeof(Style), typeof(FilterableGridView),
+         DependencyProperty.Register("FilterButtonInactiveStyle", typeof(Style), typeof(FilterableGridView),
            new UIPropertyMetadata(null));
 
         public static readonly ICommand ShowFilter = new RoutedCommand();
@@ -666,7 +666,7 @@ namespace ALRATRA.WpfControls
                 FilterItem compareObho = (FilterItem)obj;
 
                 // A null item sorts before everything else, apart from another null item.
-                if (this.Item == null && obj == null)
+                if (this.Item == null && compareObho.Item == null)
                 {
                     return 0;
                 }

@@ -111,7 +111,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
                         else if (tokens.Peek().Text == "[")
                         {
                             // Copies tokens up to and including ']'; if the ']' is missing this
-                            // will reach the end of the input and throw.
+                            // will reach the end of the input and throw. The '[' is taken first, so
+                            // an index that follows another, as in A[1][2], is copied too.
+                            propTokens.Add(tokens.Next());
                             while (tokens.Current().Text != "]")
                             {
                                 propTokens.Add(tokens.Next());

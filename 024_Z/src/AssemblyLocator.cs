@@ -39,7 +39,7 @@ internal class AssemblyLocator
     }
     public static Assembly MicrosoftSQLiteAssembly()
     {
-        return CachedMicrosoftSQLiteAssembly ?? (CachedMicrosoftSQLiteAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "Microsoft.Data.SQLite"));
+        return CachedMicrosoftSQLiteAssembly ?? (CachedMicrosoftSQLiteAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "Microsoft.Data.Sqlite"));
     }
     public static Assembly MySqlAssembly()
     {

@@ -158,7 +158,8 @@ internal class EntityWriter : BulkOperationExecutor
         {
             var deleted = group.FirstOrDefault(row => row["$action"].ToString() == "Deleted");
             var inserted = group.FirstOrDefault(row => row["$action"].ToString() == "Inserted");
-            var entry = new AuditEntry { TableName = operation.Config.DestinationTableName, Date = DateTime.Now, Action = action, Values = new List<AuditEntryItem>() };
+            // A merged row that had no old row was inserted.
+            var entry = new AuditEntry { TableName = operation.Config.DestinationTableName, Date = DateTime.Now, Action = deleted == null && inserted != null ? AuditActionType.Insert : action, Values = new List<AuditEntryItem>() };
 
             var columns = inserted != null ? operation.Config.InsertedColumns : operation.Config.DeletedColumns;
             foreach (var column in columns)

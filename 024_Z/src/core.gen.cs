@@ -237,7 +237,7 @@ internal class BulkCommandBuilder {
                 string castSuffix = "";
                 // A json column gets an explicit cast around its parameter, so the value is typed
                 // as json in the UNION ALL select.
-                if (column.Column != null && column.Column.TypeName != null && column.Column.TypeName.Equals("json", StringComparison.OrdinalIgnoreCase)) {
+                if (column.Column != null && column.Column.Comment != null && column.Column.Comment.Equals("json", StringComparison.OrdinalIgnoreCase)) {
                     castPrefix = "CAST(";
                     castSuffix = " AS json)";
                 }

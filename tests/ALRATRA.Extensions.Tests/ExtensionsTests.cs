@@ -22,7 +22,7 @@ namespace ALRATRA.Extensions.Tests
         public void A_control_inside_a_designed_parent_is_in_design_mode()
         {
             var parent = new Panel { Site = new DesignSite { DesignMode = true } };
-            var child = new Button { Site = new DesignSite() };
+            var child = new Button();
             parent.Controls.Add(child);
             Assert.True(Designer.IsDesignMode(child));
             Assert.False(Designer.IsDesignMode(new Button()));

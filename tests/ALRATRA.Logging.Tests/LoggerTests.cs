@@ -79,17 +79,22 @@ namespace ALRATRA.Logging.Tests
         }
 
         [Fact]
-        public void A_failed_line_returns_an_error_when_the_event_log_cannot_be_written_either()
+        public void A_failed_line_returns_an_error_and_is_reported_when_the_event_log_cannot_be_written_either()
         {
             // Mono picks its event log by this variable; an unknown kind makes writing fail.
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "none-such");
+            string reported = null;
+            OnLogErrorHandler onError = error => reported = error;
+            Logger.OnLogErrorEvent += onError;
             try
             {
                 // A path with a NUL character can't be read, so logging the line fails.
                 Assert.Equal(-1, Logger.LogInfo("line", "member", "bad\0path"));
+                Assert.StartsWith("[ALRATRALog EXCEPTION-LogInfo]", reported);
             }
             finally
             {
+                Logger.OnLogErrorEvent -= onError;
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
             }
         }

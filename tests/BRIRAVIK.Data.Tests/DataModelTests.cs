@@ -81,6 +81,17 @@ namespace BRIRAVIK.Data.Tests
         }
 
         [Fact]
+        public void Keys_the_services_read_back_after_saving_are_made_by_the_store()
+        {
+            using (var context = new LORRANIA6Entities(NoServer))
+            {
+                var workspace = ((IObjectContextAdapter)context).ObjectContext.MetadataWorkspace;
+                foreach (var table in new[] { "AssemblyConfigurations", "Components", "Accounts", "ComponentInspections", "Images", "Documents", "ComponentAssociations" })
+                    Assert.Equal(StoreGeneratedPattern.Identity, workspace.GetItem<EntityType>("LORRANIA6Model.Store." + table, DataSpace.SSpace).KeyProperties.Single().StoreGeneratedPattern);
+            }
+        }
+
+        [Fact]
         public void GetDatabaseVersion_is_mapped_and_only_the_connection_fails()
         {
             using (var context = new LORRANIA6Entities(NoServer))

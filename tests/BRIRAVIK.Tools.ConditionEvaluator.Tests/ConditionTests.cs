@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Threading.Tasks;
 using ALRATRA.Logging;
 using Xunit;
 
@@ -18,6 +19,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             public Dictionary<string, object> Values = new Dictionary<string, object>();
             public Dictionary<string, string> Ids = new Dictionary<string, string>();
             public List<Component> Wheels = new List<Component>();
+            public List<List<string>> Grades { get; } = new List<List<string>>();
             private string _shop;
             private Component _owner;
 
@@ -106,6 +108,16 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             component.Owner = new Component { Shop = "ABC" };
             Assert.Equal(2, changes);
             Assert.Equal(true, condition.Value);
+        }
+
+        [Fact]
+        public void A_property_path_reads_through_chained_indexes()
+        {
+            var component = new Component();
+            component.Grades.Add(new List<string> { "A", "B" });
+            object value = null;
+            Assert.True(Task.Run(() => value = ConditionParser.Parse(component, "Grades[0][1] == \"B\"").Value).Wait(10000));
+            Assert.Equal(true, value);
         }
 
         [Fact]

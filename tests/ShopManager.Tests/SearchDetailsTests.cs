@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel;
@@ -30,6 +31,30 @@ namespace ShopManager.Tests
             details.Refresh();
 
             Assert.Equal(new[] { mount }, details.MountHistory.MountItems);
+        }
+
+        /// <summary>
+        /// A component's inspection, added or edited on its details (EditComponentInspectionDialog,
+        /// which the dialog service shows), is saved when its dialog is confirmed.
+        /// </summary>
+        [Fact]
+        public void AConfirmedInspectionIsSavedThroughTheComponentService()
+        {
+            var saved = new List<ComponentInspectionViewModel>();
+            ServiceLocator.Instance.AddService(Fake<IComponentService>.Of(call =>
+            {
+                saved.Add((ComponentInspectionViewModel)call.Args[0]);
+                return true;
+            }));
+            var inspection = new ComponentInspectionViewModel("ABCD", 1, "op", null, new ComponentViewModel { Id = Guid.NewGuid() }, false);
+            var dialog = new EditComponentInspectionViewModel(inspection);
+            bool? closed = null;
+            dialog.OnCloseDialog += (s, result) => closed = result;
+
+            dialog.OkCommand.Execute(null);
+
+            Assert.Same(inspection, Assert.Single(saved));
+            Assert.True(closed);
         }
     }
 }

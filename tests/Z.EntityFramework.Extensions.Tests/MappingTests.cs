@@ -30,6 +30,24 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void An_update_keyed_by_an_expression_matches_on_that_column_and_maps_it_once()
+        {
+            using (var connection = PostgreSqlServerTests.Open("za_named_shops", "(\"Id\" serial PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL); INSERT INTO za_named_shops (\"Name\", \"Rate\") VALUES ('one', 1), ('two', 2)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_named_shops", ColumnPrimaryKeyExpression = x => x.Name };
+
+                PostgreSqlServerTests.RunRefused(operation, () => operation.BulkUpdate(new List<Shop> { new Shop { Id = 9, Name = "two", Rate = 20m } }));
+
+                Assert.Equal(new[] { "Name", "Id", "Rate", "DRALAVEL_Index" }, operation.Config.StagingColumns.Select(c => c.ColumnName));
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT \"Rate\" FROM za_named_shops WHERE \"Name\" = 'two'";
+                    Assert.Equal(20m, command.ExecuteScalar());
+                }
+            }
+        }
+
+        [Fact]
         public void An_update_of_a_table_without_key_is_refused_before_the_licence_check()
         {
             using (var connection = PostgreSqlServerTests.Open("za_keyless_shops", "(\"Id\" int NOT NULL, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))

@@ -105,6 +105,29 @@ namespace Z.EntityFramework.Extensions.Tests
             }
         }
 
+        public class Note
+        {
+            public int Id { get; set; }
+            public string Body { get; set; }
+        }
+
+        [Fact]
+        public void Bulk_update_of_a_few_rows_casts_the_parameter_of_a_json_column()
+        {
+            using (var connection = Open("zc_notes", "(\"Id\" int PRIMARY KEY, \"Body\" json NOT NULL); INSERT INTO zc_notes VALUES (1, '{}')"))
+            {
+                var operation = new BulkOperation<Note> { Connection = connection, DestinationTableName = "zc_notes" };
+
+                RunRefused(operation, () => operation.BulkUpdate(new List<Note> { new Note { Id = 1, Body = "{\"a\":1}" } }));
+
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT \"Body\"::text FROM zc_notes";
+                    Assert.Equal("{\"a\":1}", command.ExecuteScalar());
+                }
+            }
+        }
+
         [Fact]
         public void Bulk_synchronize_copies_the_rows_to_a_work_table_and_deletes_the_missing_rows_before_it_inserts()
         {

@@ -122,10 +122,11 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
-        public void Bulk_merge_updates_the_matched_row_and_inserts_the_other_returning_its_identity()
+        public void Bulk_merge_updates_the_matched_row_and_inserts_the_other_returning_its_identity_and_auditing_each()
         {
             Create("('one', 1), ('two', 2)");
             var operation = WithIdOutput();
+            operation.UseAudit = true;
             // The inserted row comes first: the updated row's read-back must not take its identity.
             var shops = new List<Shop> { new Shop { Name = "new", Rate = 3 }, new Shop { Id = 2, Name = "TWO", Rate = 20 } };
 
@@ -133,6 +134,7 @@ namespace Z.EntityFramework.Extensions.Tests
 
             Assert.Equal(new[] { "1 one 1", "2 TWO 20", "3 new 3" }, Rows());
             Assert.Equal(new[] { 3, 2 }, shops.Select(s => s.Id));
+            Assert.Equal(new[] { "Insert new", "Update TWO" }, operation.AuditBag.Select(a => a.Action + " " + a.Values.Single(v => v.ColumnName == "Name").NewValue).OrderBy(a => a));
         }
     }
 }

@@ -49,17 +49,16 @@ namespace SystemManager
         {
             Exception = exception;
 
-            // Sunday to Saturday, each checked by masking exception.Days with that day's DayOfWeek
-            // value.
+            // Sunday to Saturday, each checked when that day's flag is set in exception.Days.
             AvailableDays = new List<PocoSelectableDay>()
             {
-                new PocoSelectableDay(){Day = DayOfWeek.Sunday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Sunday) == (int)DayOfWeek.Sunday},
-                new PocoSelectableDay(){Day = DayOfWeek.Monday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Monday) == (int)DayOfWeek.Monday},
-                new PocoSelectableDay(){Day = DayOfWeek.Tuesday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Tuesday) == (int)DayOfWeek.Tuesday},
-                new PocoSelectableDay(){Day = DayOfWeek.Wednesday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Wednesday) == (int)DayOfWeek.Wednesday},
-                new PocoSelectableDay(){Day = DayOfWeek.Thursday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Thursday) == (int)DayOfWeek.Thursday},
-                new PocoSelectableDay(){Day = DayOfWeek.Friday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Friday) == (int)DayOfWeek.Friday},
-                new PocoSelectableDay(){Day = DayOfWeek.Saturday, IsChecked  = ((int)exception.Days&(int)DayOfWeek.Saturday) == (int)DayOfWeek.Saturday}
+                new PocoSelectableDay(){Day = DayOfWeek.Sunday, IsChecked  = (exception.Days & FlaggableDays.Sunday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Monday, IsChecked  = (exception.Days & FlaggableDays.Monday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Tuesday, IsChecked  = (exception.Days & FlaggableDays.Tuesday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Wednesday, IsChecked  = (exception.Days & FlaggableDays.Wednesday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Thursday, IsChecked  = (exception.Days & FlaggableDays.Thursday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Friday, IsChecked  = (exception.Days & FlaggableDays.Friday) > FlaggableDays.None},
+                new PocoSelectableDay(){Day = DayOfWeek.Saturday, IsChecked  = (exception.Days & FlaggableDays.Saturday) > FlaggableDays.None}
             };
 
             Initialize();

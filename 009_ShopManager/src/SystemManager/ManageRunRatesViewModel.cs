@@ -92,6 +92,7 @@ namespace SystemManager
             // Setting CurrentShopCode already calls UpdateRunRates when the code differs, so the
             // explicit call below also covers the case where the user's shop code equals the
             // initial null value.
+            AvailableShops = ServiceLocator.Instance.GetService<IShopService>().GetShopCodes().ToList();
             CurrentShopCode = CurrentUser.AARShopCode;
             UpdateRunRates();
         }

@@ -42,7 +42,9 @@ namespace ShopManager.View
 
         void VM_Close(object sender, EventArgs e)
         {
-            Close();
+            // A clicked button ends the modal window with true, so the dialog service returns its
+            // text (closing the window otherwise gives null).
+            DialogResult = true;
         }
  
         private void UIElement_OnMouseDown(object sender, MouseButtonEventArgs e)

@@ -18,11 +18,18 @@ namespace ShopManager.ViewModel
         private DelegateCommand _okCommand;
         private DelegateCommand _cancelCommand;
 
-        public DelegateCommand OkCommand => _okCommand ?? (_okCommand = new DelegateCommand(o => Close(true), CanOk));
+        public DelegateCommand OkCommand => _okCommand ?? (_okCommand = new DelegateCommand(o => { Save(); Close(true); }, CanOk));
 
         public DelegateCommand CancelCommand => _cancelCommand ?? (_cancelCommand = new DelegateCommand(o => Close(false)));
 
         protected virtual bool CanOk(object parameter) => true;
+
+        /// <summary>
+        /// The dialog's work on Ok, before it closes; none by default.
+        /// </summary>
+        protected virtual void Save()
+        {
+        }
 
         protected void Close(bool? result)
         {
@@ -66,8 +73,8 @@ namespace ShopManager.ViewModel
     }
 
     /// <summary>
-    /// Edits a new component inspection (EditComponentInspectionDialog); the caller saves it by
-    /// the status the user gave it.
+    /// Edits a component inspection (EditComponentInspectionDialog); Ok saves it, and the caller
+    /// then sets the component's disposition by the status the user gave it.
     /// </summary>
     public class EditComponentInspectionViewModel : DialogViewModelBase
     {
@@ -77,11 +84,13 @@ namespace ShopManager.ViewModel
         }
 
         public ComponentInspectionViewModel Inspection { get; }
+
+        protected override void Save() => ServiceLocator.Instance.GetService<IComponentService>().Save(Inspection);
     }
 
     /// <summary>
-    /// Edits a new assembly inspection (EditAssemblyInspectionDialog); the caller saves it by the
-    /// status the user gave it.
+    /// Edits a new assembly inspection (EditAssemblyInspectionDialog); Ok saves it with its
+    /// assembly, and the caller then sets the assembly's disposition by the status the user gave it.
     /// </summary>
     public class EditAssemblyInspectionViewModel : DialogViewModelBase
     {
@@ -94,6 +103,8 @@ namespace ShopManager.ViewModel
         public AssemblyInspectionViewModel Inspection { get; }
 
         public AssemblyViewModel Assembly { get; }
+
+        protected override void Save() => ServiceLocator.Instance.GetService<IAssemblyService>().Save(Assembly, Inspection);
     }
 
     // The dialogs below are registered with their windows at start and opened by nothing in the

@@ -16,6 +16,7 @@ namespace BRIRAVIK.Services.ViewModels
         private TimeSpan _endTime;
         private TimeSpan _unitTime;
         private FlaggableDays _days;
+        private List<RunRateExceptionViewModel> _exceptions = new List<RunRateExceptionViewModel>();
 
         public Guid Id { get; set; }
 
@@ -33,7 +34,7 @@ namespace BRIRAVIK.Services.ViewModels
 
         public FlaggableDays Days { get => _days; set => SetProperty(ref _days, value); }
 
-        public List<RunRateExceptionViewModel> Exceptions { get; set; } = new List<RunRateExceptionViewModel>();
+        public List<RunRateExceptionViewModel> Exceptions { get => _exceptions; set => SetProperty(ref _exceptions, value); }
     }
 
     /// <summary>

@@ -349,6 +349,9 @@ namespace Z.BulkOperations
                         {
                             var columnInfo = ResolveColumn(columnName, !Config.IsDestinationCaseInsensitive, AllowFallback, false);
 
+                            // A key (or synchronize delete key) expression already mapped this column.
+                            if (Config.InputMappings.Any(m => ReferenceEquals(m.Column, columnInfo))) continue;
+
                             var mapColumnInfo = new ColumnMapping2
                                                     {
                                                         Source = Config.DataSource.CreateAccessor(columnName),
