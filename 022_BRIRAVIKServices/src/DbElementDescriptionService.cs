@@ -106,10 +106,10 @@ namespace BRIRAVIK.Services
                                 Value = d.Value
                             })
                             .ToList();
-                        // Only the first validation row for the element ID is used, and an empty
+                        // The element's own validation row (same ID and shop) is used, and an empty
                         // validation object stands in when none exists, so callers can read it
                         // without a null check.
-                        vm.Validation = validations.Where(ev => ev.ElementID == e.ElementID)
+                        vm.Validation = validations.Where(ev => ev.ElementID == e.ElementID && ev.AARShopCode == e.AARShopCode)
                             .Select(ev => new ElementValidationViewModel
                             {
                                 MaxValue = ev.MaxValue,
@@ -135,9 +135,8 @@ namespace BRIRAVIK.Services
                             Image = images.FirstOrDefault(i => i.Id == el.ImageID),
                             Value = el.Value
                         }));
-                        // Requirements are matched by element ID only, not by shop code, so the
-                        // first one found is used when several shops define the same element.
-                        var requirement = requirements.FirstOrDefault(er => er.ElementID == e.ElementID);
+                        // Requirements match on element ID and the element's own shop code.
+                        var requirement = requirements.FirstOrDefault(er => er.ElementID == e.ElementID && er.AARShopCode == e.AARShopCode);
 
                         vm.Requirement = new ElementRequirementViewModel
                         {
@@ -1527,8 +1526,8 @@ namespace BRIRAVIK.Services
         {
             using (var ctx = Database.getEntities())
             {
-                // The element is found by ID only, so the first matching shop's row is deleted.
-                var dbDescription = ctx.ElementDescriptions.FirstOrDefault(ed => ed.ElementID == elem.ElementId);
+                // The element is found by its ID and shop code.
+                var dbDescription = ctx.ElementDescriptions.FirstOrDefault(ed => ed.ElementID == elem.ElementId && ed.AARShopCode == elem.AarShopCode);
                 if (dbDescription == null) return;
 
                 // Children are cleared and removed before the element so the delete does not leave

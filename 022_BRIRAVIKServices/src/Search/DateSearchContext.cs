@@ -21,6 +21,7 @@ namespace BRIRAVIK.Services.Search
         public const string ThisYear = "This Year";
         public const string All = "All";
 
+        private List<FieldDefinition> _availableDateFields;
         private string _dateFieldId;
         private string _dateSearchShortcut;
         private DateTime? _searchStartDate;
@@ -42,7 +43,11 @@ namespace BRIRAVIK.Services.Search
         /// <summary>
         /// The date fields of the query that the range can apply to.
         /// </summary>
-        public List<FieldDefinition> AvailableDateFields { get; set; }
+        public List<FieldDefinition> AvailableDateFields
+        {
+            get { return _availableDateFields; }
+            set { _availableDateFields = value; OnPropertyChanged(); }
+        }
 
         /// <summary>
         /// Id of the field the range applies to; empty for the service's own default date.

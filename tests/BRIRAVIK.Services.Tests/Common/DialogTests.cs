@@ -5,6 +5,7 @@ using System.Linq;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.ViewModels.Edit;
 using BRIRAVIK.Services.Search;
+using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.ViewModels.Reports;
 using RENBEVIA.Reports;
@@ -73,6 +74,20 @@ namespace BRIRAVIK.Services.Tests.Common
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void AWorkOrderOpensForEditingOnlyWithAMaintenanceLicence()
+        {
+            var licences = new List<LicenseViewModel> { new LicenseViewModel { LicenseType = Data.LicenseType.ShopAccess } };
+            ServiceLocator.Instance.AddService(Fake<ILicenseService>.Of(call => licences));
+            ServiceLocator.Instance.AddService(Fake<IAccountService>.Of(call => new List<AccountViewModel>()));
+
+            var refused = Assert.Throws<LicenseException>(() => new EditWorkOrderViewModel(new WorkOrder()));
+            Assert.Equal(Data.LicenseType.Maintenance, refused.LicenseType);
+
+            licences.Add(new LicenseViewModel { LicenseType = Data.LicenseType.Maintenance });
+            Assert.NotNull(new EditWorkOrderViewModel(new WorkOrder()).Accounts);
         }
     }
 }

@@ -190,6 +190,13 @@ namespace ShopManager.ViewModel
         public virtual void Initialize(IQuery query, SearchContext searchContext)
         {
             QueriesViewModel = new QueriesViewModel(QueryType, query);
+            // Without a query the first one of its kind is taken, through the screen's own
+            // Initialize, so what a screen works out from its query (the queue's component type) is set.
+            if (query == null && QueriesViewModel.SelectedQuery != null)
+            {
+                Initialize(QueriesViewModel.SelectedQuery, searchContext);
+                return;
+            }
             QueriesViewModel.PropertyChanged += QueriesViewModelOnPropertyChanged;
             var selectedQuery = QueriesViewModel.SelectedQuery;
             Styles = GetDefaultStyles(selectedQuery?.ComponentTypeName);
@@ -267,11 +274,11 @@ namespace ShopManager.ViewModel
         }
 
         /// <summary>
-        /// Leaves the details and forgets the picked result, so the list shows no selection.
+        /// Forgets the picked result, so the list shows no selection; the screens call it after
+        /// opening the details of an item given by key, and those details stay open.
         /// </summary>
         public void Reset()
         {
-            ItemSelected = false;
             SearchResultsViewModel.SelectedItemKey = null;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Resources;
 using BRIRAVIK.Services.Services.Interfaces;
@@ -19,6 +20,10 @@ namespace BRIRAVIK.Common.ViewModels.Edit
 
         public EditWorkOrderViewModel(WorkOrder workOrder)
         {
+            // Work orders are a maintenance feature: without that licence for the shop the dialog
+            // is refused, and its callers tell the user which licence is missing.
+            if (!ServiceLocator.Instance.GetService<ILicenseService>().GetAllLicenses(CurrentUser.AARShopCode).Any(l => l.LicenseType == BRIRAVIK.Data.LicenseType.Maintenance))
+                throw new LicenseException(BRIRAVIK.Data.LicenseType.Maintenance);
             WorkOrder = workOrder;
             Accounts = ServiceLocator.Instance.GetService<IAccountService>().GetAccounts(workOrder.AarShopCode, null).ToList();
         }

@@ -209,7 +209,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                                 Operator = dw.Operator,
                                 EndedBy = dw.EndedBy,
                                 Comment = dw.Comment,
-                                MachineName = db.Machines.FirstOrDefault(m => m.MachineNumber == dw.MachineNumber).MachineName,
+                                MachineName = db.Machines.FirstOrDefault(m => m.AARShopCode == dw.AARShopCode && m.MachineNumber == dw.MachineNumber).MachineName,
                                 Reason = dw.DowntimeReason == null ? null :
                                     new DowntimeReason
                                     {
@@ -230,7 +230,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                                     EndTime = dw.DownTimeStop,
                                     Operator = dw.Operator,
                                     Comment = dw.Comment,
-                                    MachineName = db.Machines.FirstOrDefault(m => m.MachineNumber == dw.MachineNumber).MachineName,
+                                    MachineName = db.Machines.FirstOrDefault(m => m.AARShopCode == dw.AARShopCode && m.MachineNumber == dw.MachineNumber).MachineName,
                                     Reason = dw.DowntimeReason == null ? null :
                                         new DowntimeReason
                                         {

@@ -378,14 +378,13 @@ namespace ShopManager.ViewModel.Search
                                 return;
                             }
                         }
-                        // Reached when plugins are loaded but none carries the configured name.
-                        // Removal is refused instead of deleting without the plugin.
-                        ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("Plugin " + Config?.IShipmentOnRemoved + " is configured but cannot be found. Cannot remove shipment");
-                        return;
                     }
+                    // Reached when no loaded plugin carries the configured name, or none was loaded.
+                    // Removal is refused instead of deleting without the plugin.
+                    ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("Plugin " + Config?.IShipmentOnRemoved + " is configured but cannot be found. Cannot remove shipment");
+                    return;
                 }
-                // Reached when no removal plugin is configured, or when one is configured but no
-                // plugins were composed.
+                // Reached when no removal plugin is configured.
                 ServiceLocator.Instance.GetService<IShipmentService>().DeleteShipment(Shipment.Id.GetValueOrDefault());
                 OnSearchResultsRefreshRequired();
             }
@@ -432,9 +431,9 @@ namespace ShopManager.ViewModel.Search
                         {
                             if (Config?.IShipmentBeforeComplete == (string)plugin.Metadata["Name"])
                             {
-                                // The before-complete plugin's outcome cannot cancel the step.
-                                // Completion continues even after it throws.
-                                plugin.Value.BeforeComplete(Shipment);
+                                // A before-complete plugin that returns false or throws cancels the
+                                // completion before the status changes.
+                                if (!plugin.Value.BeforeComplete(Shipment)) return;
                             }
                         }
                         catch (Exception ex)
@@ -446,6 +445,7 @@ namespace ShopManager.ViewModel.Search
                                 ex = ex.InnerException;
                             }
                             ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(string.Format("Error executing IShipmentBeforeComplete plugin: {0}\n\n{1}", plugin?.Metadata["Name"], ex.Message));
+                            return;
                         }
                     }
                 }

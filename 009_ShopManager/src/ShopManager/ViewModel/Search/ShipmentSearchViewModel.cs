@@ -215,7 +215,7 @@ namespace ShopManager.ViewModel.Search
 				shipmentService.GetField("type"),
 				shipmentService.GetField("itemcount"),
 				shipmentService.GetField("status"),
-				shipmentService.GetField("customer")
+				shipmentService.GetField("accountname")
 			}.ToList();
 
 			// GetField can return null for unknown names, so those are dropped before Order is
