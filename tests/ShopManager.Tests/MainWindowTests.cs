@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Reflection;
 using BRIRAVIK.Security;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.Services.Interfaces;
+using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel;
 using Xunit;
 
@@ -26,6 +29,31 @@ namespace ShopManager.Tests
             typeof(CurrentUser).GetMethod("OnLoginOccurred", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
             Assert.Equal(new[] { "Navigate", "SystemManager", "LogOut" }, asked);
+        }
+
+        /// <summary>
+        /// The menu's work orders, like the query groups, are offered only with a maintenance
+        /// licence for the shop; the other screens don't ask for one.
+        /// </summary>
+        [Fact]
+        public void TheMenusWorkOrdersNeedAMaintenanceLicence()
+        {
+            var licences = new List<LicenseViewModel> { new LicenseViewModel { LicenseType = BRIRAVIK.Data.LicenseType.ShopAccess } };
+            ServiceLocator.Instance.AddService(Fake<ILicenseService>.Of(call => licences));
+            CurrentUser.Username = "operator";
+            try
+            {
+                var menu = new MainWindowViewModel().NavigateCommand;
+                Assert.False(menu.CanExecute("WorkOrders"));
+                Assert.True(menu.CanExecute("Assemblies"));
+
+                licences.Add(new LicenseViewModel { LicenseType = BRIRAVIK.Data.LicenseType.Maintenance });
+                Assert.True(menu.CanExecute("WorkOrders"));
+            }
+            finally
+            {
+                CurrentUser.Username = null;
+            }
         }
     }
 }

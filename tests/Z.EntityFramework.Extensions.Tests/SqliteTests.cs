@@ -136,5 +136,15 @@ namespace Z.EntityFramework.Extensions.Tests
             Assert.Equal(new[] { 3, 2 }, shops.Select(s => s.Id));
             Assert.Equal(new[] { "Insert new", "Update TWO" }, operation.AuditBag.Select(a => a.Action + " " + a.Values.Single(v => v.ColumnName == "Name").NewValue).OrderBy(a => a));
         }
+
+        [Fact]
+        public void Delete_from_query_on_a_bulk_operation_is_refused_without_a_licence()
+        {
+            Create("('one', 1)");
+            var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "Shops" };
+
+            Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => operation.DeleteFromQuery(q => q.Where(s => s.Id == 1))).Message);
+            Assert.Equal(new[] { "1 one 1" }, Rows());
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
@@ -133,7 +134,10 @@ namespace ShopManager.ViewModel
                     Navigate(new QueueSearchViewModelSM());
                     break;
             }
-        }, o => !string.IsNullOrEmpty(CurrentUser.Username)));
+        }, o => !string.IsNullOrEmpty(CurrentUser.Username)
+            // Work orders are offered only with a maintenance licence for the shop, as the query
+            // groups show them (QueryService.GetQueryGroups).
+            && (!"WorkOrders".Equals(o) || ServiceLocator.Instance.GetService<ILicenseService>().GetAllLicenses(CurrentUser.AARShopCode)?.Any(l => l.LicenseType == BRIRAVIK.Data.LicenseType.Maintenance) == true)));
 
         /// <summary>
         /// The dashboards that the System Manager saves for the user, else for the user's group,

@@ -1299,6 +1299,12 @@ namespace Z.BulkOperations
                 Config.CommandTimeout = 0;
             }
 
+            // As in Execute, an invalid license stops the operation before any action is built.
+            if (!SamplingConfig.IsValid(Provider2, UseBooleanConversion, _isDapperPlus, _isLinqToSql))
+            {
+                throw new Exception("Invalid License.");
+            }
+
             if (BeforeOperation != null)
             {
                 BeforeOperation(this);
