@@ -131,6 +131,8 @@ namespace BRIRAVIK.Data.Tests
         {
             var ex = Assert.Throws<TypeInitializationException>(() => BRIRAVIK.Data.Database.getEntities(NoServer));
             Assert.Equal(typeof(BRIRAVIK.Data.Database).FullName, ex.TypeName);
+            // The licence it adds is named in the refusal.
+            Assert.Contains("YOUR_LICENSE_NAME", ex.InnerException.Message);
         }
     }
 }

@@ -1,31 +1,23 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace BRIRAVIK.Services
 {
     /// <summary>
-    /// Protects the licence counts that DbLicenseService stores, with the machine's own data
-    /// protection: no key is kept here. Text that this machine did not protect does not decrypt;
-    /// Decrypt then gives null, which the licence service reads as no licence.
+    /// Stand-in for the vendor's cipher of the licence counts that DbLicenseService stores; the
+    /// cipher isn't in these sources, and no key is kept or made here. It always refuses: no stored
+    /// count decrypts (Decrypt gives null, which the licence service reads as no licence), and no
+    /// count can be written.
     /// </summary>
     public static class CryptoEngine
     {
         public static string Encrypt(string text)
         {
-            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.LocalMachine));
+            throw new NotSupportedException("The licence cipher isn't part of these sources.");
         }
 
         public static string Decrypt(string text)
         {
-            try
-            {
-                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.LocalMachine));
-            }
-            catch (Exception ex) when (ex is CryptographicException || ex is FormatException || ex is ArgumentNullException)
-            {
-                return null;
-            }
+            return null;
         }
     }
 }

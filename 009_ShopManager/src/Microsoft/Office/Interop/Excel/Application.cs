@@ -1,3 +1,6 @@
+// Stands in for the part of the Excel interop assembly (Microsoft.Office.Interop.Excel, not served
+// here) that 009's export (ImportExportHelper) uses and the embedded types beside it lack:
+// Application and Workbook, declared as those are; on Windows they reach Excel through COM.
 namespace Microsoft.Office.Interop.Excel {
 	using System;
 	using System.Runtime.CompilerServices;
