@@ -15,6 +15,17 @@ namespace ALRATRA.Barcoding
         {
             get { return _label; }
             set {
+                // The previous label's elements leave the panel and are no longer followed, so
+                // only the new label's are shown and edited.
+                foreach (Barcode barcode in _barcodes)
+                    barcode.PropertyChanged -= barcodeChanged;
+                foreach (PictureBox pictureBox in _barcodePictureBoxes)
+                    sizeablePanel_Label.Controls.Remove(pictureBox);
+                foreach (PictureBox pictureBox in _staticTextPictureBoxes)
+                    sizeablePanel_Label.Controls.Remove(pictureBox);
+                _barcodePictureBoxes.Clear();
+                _staticTextPictureBoxes.Clear();
+                _staticText.Clear();
                 _label = value;
                 if (_label != null)
                 {

@@ -228,6 +228,43 @@ namespace ALRATRA.Barcoding.Tests
         }
 
         [Fact]
+        public void The_label_builder_adds_a_static_text_and_a_barcode_and_a_scan_fills_the_selected_barcode()
+        {
+            BarcodeLabel label = new BarcodeLabel("Axle tag");
+            SoftwareScanner scanner = new SoftwareScanner();
+            ScannerList.Items.Add(scanner);
+            try
+            {
+                using (Form form = new Form())
+                using (LabelBuilder builder = new LabelBuilder { Dock = DockStyle.Fill })
+                {
+                    form.Controls.Add(builder);
+                    form.Show();
+                    builder.Label = label;
+                    MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                    onClick.Invoke(builder.Controls.Find("button_AddText", true)[0], new object[] { EventArgs.Empty });
+                    onClick.Invoke(builder.Controls.Find("button_AddBarcode", true)[0], new object[] { EventArgs.Empty });
+
+                    Barcode barcode = Assert.Single(label.Barcodes);
+                    Assert.Same(barcode, builder.SelectedBarcode);
+                    Assert.Equal(2, builder.Controls.Find("sizeablePanel_Label", true)[0].Controls.OfType<PictureBox>().Count());
+
+                    scanner.GetBarcode(Symbology.Code39, "AX-77");
+
+                    Assert.Equal(new object[] { "AX-77", Symbology.Code39 }, new object[] { barcode.Text, barcode.Symbology });
+
+                    // The wizard's Back and Next set the label again: the panel then shows its barcode once.
+                    builder.Label = label;
+                    Assert.Single(builder.Controls.Find("sizeablePanel_Label", true)[0].Controls.OfType<PictureBox>());
+                }
+            }
+            finally
+            {
+                ScannerList.Items.Remove(scanner);
+            }
+        }
+
+        [Fact]
         public void The_RS232_config_control_produces_the_settings_string_its_scanner_reads_and_a_port_alone_opens_at_9600_8N1()
         {
             RS232Scanner scanner = new RS232Scanner(null, "Line", "COM1,9600,8,None,One");
