@@ -387,7 +387,7 @@ namespace NorraZo
                         Directory.CreateDirectory(uploadDir);
                     }
 
-                    using (var fileStream = new FileStream(CombineWithinBase(uploadDir, version), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                    using (var fileStream = new FileStream(CombineWithinBase(uploadDir, version), FileMode.Create, FileAccess.ReadWrite))
                     using (var bw = new BinaryWriter(fileStream))
                     {
                         bw.Write(filesArchive, 0, filesArchive.Length);
@@ -564,6 +564,10 @@ namespace NorraZo
 
                         // Rename backup folder to temp
                         Directory.Move(backupPath, tempPath);
+
+                        // The subfolders, which the backup doesn't hold and the install doesn't touch, go back too
+                        foreach (var dir in Directory.GetDirectories(newApp.FolderPath))
+                            Directory.Move(dir, Path.Combine(tempPath, Path.GetFileName(dir)));
 
                         // Delete old version
                         if (Directory.Exists(newApp.FolderPath))

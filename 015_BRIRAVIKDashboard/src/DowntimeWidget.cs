@@ -336,9 +336,9 @@ namespace BRIRAVIK.Dashboard
                 SearchContext.SearchEndDate = DateTime.Today;
             }
 
-            var endDate = DateTime.Today;
-            // A search end earlier than today moves the end back; a null end offset leaves today
-            // in place because the comparison is false.
+            var endDate = DateTime.Now;
+            // A search end earlier than now moves the end back; a null end offset leaves now in
+            // place because the comparison is false.
             if (endDate > SearchContext.SearchEndDateOffset) endDate = SearchContext.SearchEndDateOffset.GetValueOrDefault();
             // A missing end date is filled after endDate has already been taken, so it affects
             // later refreshes, not this one.
@@ -435,9 +435,7 @@ namespace BRIRAVIK.Dashboard
                         .GetFirstComponentCreated();
                 }
 
-                // Uptime is measured up to now, clipped to the search end, while RefreshChartData
-                // passes today's midnight as the downtime end, so the two totals can cover
-                // slightly different ranges.
+                // Uptime is measured up to now, clipped to the search end, as the downtime is.
                 var endDate = DateTime.Now;
                 if (endDate > SearchContext.SearchEndDateOffset) endDate = SearchContext.SearchEndDateOffset.GetValueOrDefault();
                 // Shifts, when any are loaded, define available time; otherwise the whole elapsed

@@ -234,13 +234,13 @@ namespace BRIRAVIK.Services
                     // slashes removed, plus "timestamp". For example "Final / Check" becomes
                     // "finalchecktimestamp". Two names that differ only in those characters give
                     // the same id, and FindField returns the first. The selector yields null when
-                    // the assembly has no inspection of this definition, otherwise the earliest
+                    // the assembly has no inspection of this definition, otherwise the latest
                     // such inspection's Timestamp.
                     typeFields.First(ft => ft.DisplayName == "Assembly").Fields.Add(new FieldDefinition(
                         $"{t.Name.ToLower().Replace(" ", "").Replace("\\", "").Replace("/", "")}timestamp", 
                         t.Name + " Timestamp",
                         t.Name + "Timestamp",
-                        $"(Assembly.AssemblyInspections.FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{t.Id}\")) == null ? DateTimeOffset?(null) : Assembly.AssemblyInspections.OrderBy(Timestamp).FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{t.Id}\")).Timestamp)",
+                        $"(Assembly.AssemblyInspections.FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{t.Id}\")) == null ? DateTimeOffset?(null) : Assembly.AssemblyInspections.OrderByDescending(Timestamp).FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{t.Id}\")).Timestamp)",
                         typeof(DateTimeOffset),
                         false,
                         "g"));

@@ -235,7 +235,7 @@ namespace BRIRAVIK.Services
                 var vm = db.WorkOrders.FirstOrDefault(wo => wo.Id == assemblyVm.WorkOrderId);
                 wod = new WorkOrderDetail
                 {
-                    ComponentId = dbAssembly.ComponentID,
+                    Assembly = dbAssembly,
                     Sequence = assemblyVm.WorkOrderSequenceNumber ?? 0
                 };
                 vm.Details.Add(wod);

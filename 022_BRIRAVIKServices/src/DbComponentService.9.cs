@@ -143,13 +143,13 @@ namespace BRIRAVIK.Services
                                 new FieldDefinition(inspectionName + "timestamp", inspectionDef.Name + " Timestamp", inspectionDef.Name + " Timestamp",
                                     $"(ComponentInspections.FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")) == null " +
                                     $"  ? DateTimeOffset?(null) " +
-                                    $"  : ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Timestamp)", typeof(DateTimeOffset), false, "g"),
+                                    $"  : ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Timestamp)", typeof(DateTimeOffset), false, "g"),
                                 new FieldDefinition(inspectionName + "Operator", inspectionDef.Name + " Operator", "Last " + inspectionDef.Name + " Operator",
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).UserName)", typeof(SearchResultUser), false),
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).UserName)", typeof(SearchResultUser), false),
                                 new FieldDefinition(inspectionName + "Station", inspectionDef.Name + " Station", "Last " + inspectionDef.Name + " Station",
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Machine.MachineName)", typeof(SearchResultMachine), false, "g"),
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Machine.MachineName)", typeof(SearchResultMachine), false, "g"),
                                 new FieldDefinition(inspectionName + "Shift", inspectionDef.Name + " Shift", "Last " + inspectionDef.Name + " Shift",
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Shift)", typeof(SearchResultShift), false, "g")
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).Shift)", typeof(SearchResultShift), false, "g")
                         }
                         };
 
@@ -164,21 +164,21 @@ namespace BRIRAVIK.Services
                                 inspElement.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
                                     inspectionElement.DisplayName,
                                     "Last " + inspectionElement.DisplayName,
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Lookup.Name)", typeof(string), false, inspectionElement.FormatString));
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Lookup.Name)", typeof(string), false, inspectionElement.FormatString));
 
                                 // This key has no inspection prefix. The same element id used by
                                 // two inspections of one type therefore gives duplicate keys.
                                 inspElement.Fields.Add(new FieldDefinition("Elements" + inspectionElement.ElementId + ".Value",
                                     inspectionElement.DisplayName + ".Value",
                                     "Last " + inspectionElement.DisplayName+ " Value",
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
                             }
                             else
                             {
                                 inspElement.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
                                     inspectionElement.DisplayName,
                                     "Last " + inspectionElement.DisplayName,
-                                    $"(ComponentInspections.OrderBy(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
+                                    $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
                             }
                         }
                         // Each per-inspection group is nested inside the "Inspections" group, so

@@ -152,7 +152,7 @@ internal class BulkOperationHelper
                     else
                     {
                         // A timestamp column without a mapping is added with direction None, so it
-                        // is only used for the concurrency check.
+                        // is checked and read back but never written.
                         bulk.ColumnMappings.Add(new ColumnMapping<T>(scalarAccessor.AccessorPath, scalarAccessor.ColumnName, ColumnMappingDirectionType.None)
                         {
                             IsConcurrencyColumn = true,

@@ -344,7 +344,7 @@ internal class ModelLoader
             e.GenericEntitySetMapping.MappingFragment.ScalarAccessors
                 .Where(a => !e.EntityTypeMapping.MappingFragment.ScalarAccessors.Exists(x => x.AccessorPath == a.AccessorPath))
                 .ToList()
-                .ForEach(a => e.EntityTypeMapping.MappingFragment.ScalarAccessors.Add(new ScalarAccessorMapping { IsStorageMapped = true, Type = a.Type, AccessorPath = a.AccessorPath, ColumnName = a.ColumnName, IsComputed = a.IsComputed }));
+                .ForEach(a => e.EntityTypeMapping.MappingFragment.ScalarAccessors.Add(new ScalarAccessorMapping { IsStorageMapped = true, Type = a.Type, AccessorPath = a.AccessorPath, ColumnName = a.ColumnName, IsComputed = a.IsComputed, IsConcurrency = a.IsConcurrency }));
         });
 
         // Each TPH type gets every column of each mapped base type it does not already map,

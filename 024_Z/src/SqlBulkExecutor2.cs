@@ -808,7 +808,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                         BuildAuditEntries(context.Operation, dtOutput);
                     }
 
-                    hasMoreRows = dtOutput.Rows.Count > 1;
+                    hasMoreRows = dtOutput.Rows.Count > 0;
                 }
                 else
                 {

@@ -79,12 +79,19 @@ namespace NorraZo.Tests
             Directory.CreateDirectory(Path.Combine(app, "Broken.dll"));
             Assert.False(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(app, "ZipApp.exe")));
-            Assert.False(Directory.Exists(Path.Combine(app, "Broken.dll")));
+            // The old version's subfolders stay
+            Assert.True(Directory.Exists(Path.Combine(app, "Broken.dll")));
+            Directory.Delete(Path.Combine(app, "Broken.dll"));
 
             Assert.True(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
             Assert.Equal(File.ReadAllBytes(Path.Combine(upload, "ZipApp.exe")), File.ReadAllBytes(Path.Combine(app, "ZipApp.exe")));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(app, "Backup", "ZipApp.exe")));
             Assert.Equal("1.1.0.0", service.GetCurrentVersionNumber("ZipApp", null, "ABC"));
+
+            // A file of the override tool replaces the one of the same name
+            Assert.True(service.PutNewVersion("OVERRIDE", "Tool.zip", new byte[] { 1, 2, 3 }));
+            Assert.True(service.PutNewVersion("OVERRIDE", "Tool.zip", new byte[] { 4 }));
+            Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(Path.Combine(_host.RootDir, "Uploads", "Tool.zip")));
         }
 
         [Fact]

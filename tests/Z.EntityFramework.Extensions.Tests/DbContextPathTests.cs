@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Common;
 using System.Data.Entity;
@@ -48,6 +49,20 @@ namespace Z.EntityFramework.Extensions.Tests
         public string Label { get; set; }
     }
 
+    /// <summary>Table per hierarchy: trucks and other vehicles share zd_vehicles; a row version guards updates.</summary>
+    public class Vehicle
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        [Timestamp]
+        public byte[] Version { get; set; }
+    }
+
+    public class Truck : Vehicle
+    {
+        public int Load { get; set; }
+    }
+
     /// <summary>A Code First context on a PostgreSQL or MySQL connection (see ShopConfiguration).</summary>
     [DbConfigurationType(typeof(ShopConfiguration))]
     public class DepotContext : DbContext
@@ -66,6 +81,7 @@ namespace Z.EntityFramework.Extensions.Tests
         public DbSet<Component> Components { get; set; }
         public DbSet<Depot> Depots { get; set; }
         public DbSet<Box> Boxes { get; set; }
+        public DbSet<Vehicle> Vehicles { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
@@ -76,6 +92,7 @@ namespace Z.EntityFramework.Extensions.Tests
             modelBuilder.Entity<Axle>().ToTable("zd_axles");
             modelBuilder.Entity<Depot>().ToTable("zd_depots");
             modelBuilder.Entity<Box>().ToTable("zd_boxes");
+            modelBuilder.Entity<Vehicle>().ToTable("zd_vehicles");
         }
     }
 
@@ -161,6 +178,23 @@ namespace Z.EntityFramework.Extensions.Tests
                 RunRefused<Wheel>(options => context.BulkUpdate(wheels, o => { o.ColumnInputExpression = x => new { x.Id, x.Size.Diameter }; options(o); }));
 
                 Assert.Equal(new[] { "1 w1 900 130", "2 w2 840 135" }, Rows(connection, "SELECT * FROM zd_wheels ORDER BY 1"));
+            }
+        }
+
+        [Fact]
+        public void Bulk_update_of_a_TPH_type_with_concurrency_stages_the_row_version_once_and_reads_it_back()
+        {
+            using (var connection = PostgreSqlServerTests.Open("zd_vehicles", "(\"Id\" serial PRIMARY KEY, \"Name\" text NULL, \"Version\" bytea NULL, \"Load\" int NULL, \"Discriminator\" text NOT NULL)"))
+            using (var context = new DepotContext(connection))
+            {
+                var trucks = new List<Vehicle> { new Truck { Id = 1, Name = "T1", Version = new byte[] { 1 }, Load = 6 } };
+                EntityBulkOperation<Vehicle> operation = null;
+
+                Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => context.BulkUpdate(trucks, o => { o.AllowConcurrency = true; operation = o; })).Message);
+
+                Assert.Equal(new[] { "Version" }, operation.Config.ConcurrencyColumns.Select(c => c.ColumnName));
+                Assert.Single(operation.Config.StagingColumns, c => c.ColumnName == "Version");
+                Assert.Contains(operation.Config.OutputColumns, c => c.ColumnName == "Version");
             }
         }
 

@@ -48,6 +48,20 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void A_merge_matches_and_compares_on_the_columns_that_its_conditions_name_among_the_automatic_mappings()
+        {
+            using (var connection = PostgreSqlServerTests.Open("za_matched_shops", "(\"Id\" int PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "za_matched_shops", MergeMatchedAndConditionExpression = x => x.Name, MergeMatchedAndOneNotConditionExpression = x => x.Rate };
+
+                Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => operation.BulkMerge(new List<Shop> { new Shop { Id = 1, Name = "a", Rate = 1m } })).Message);
+
+                Assert.Equal(new[] { "Name" }, operation.Config.MergeMatchColumns.Select(c => c.ColumnName));
+                Assert.Equal(new[] { "Rate" }, operation.Config.MergeChangedColumns.Select(c => c.ColumnName));
+            }
+        }
+
+        [Fact]
         public void An_update_of_a_table_without_key_is_refused_before_the_licence_check()
         {
             using (var connection = PostgreSqlServerTests.Open("za_keyless_shops", "(\"Id\" int NOT NULL, \"Name\" text NULL, \"Rate\" numeric NOT NULL)"))

@@ -261,7 +261,7 @@ namespace SystemManager
             // list can be partial rather than empty.
             try
             {
-                foreach (var m in shopService.GetMachines().Where(m => m.MachineNumber != 0))
+                foreach (var m in shopService.GetMachines(CurrentShopCode).Where(m => m.MachineNumber != 0))
                 {
                     var pm = new PocoMachine()
                     {

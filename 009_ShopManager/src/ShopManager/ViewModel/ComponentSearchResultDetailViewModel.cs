@@ -239,6 +239,7 @@ namespace ShopManager.ViewModel
                 // preselects the first one. This happens even when the new component is null, in
                 // which case a null type is passed.
                 AvailableInspections = ServiceLocator.Instance.GetService<IComponentInspectionService>().GetInspectionDefinitionsByComponentType(_component?.ComponentType);
+                OnPropertyChanged(nameof(AvailableInspections));
 
                 // When no definitions are found this sets null, which disables
                 // AddInspectionCommand through the SelectedInspection setter.

@@ -128,8 +128,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 			{
 				try
 				{
-					Queue q = db.Queues.FirstOrDefault(qu => qu.Id == vm.Id.Value);
-					// An id with no matching queue creates a new queue.
+					Queue q = db.Queues.FirstOrDefault(qu => qu.Id == vm.Id);
+					// A new queue (no id), or an id with no matching queue, creates a new queue.
 					if (q == null)
 					{
 						q = new Queue();
@@ -159,6 +159,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 					q.Name = vm.Name;
 					q.Description = vm.Description;
 					db.SaveChanges();
+					// The store makes a new queue's id; a later save of the same view model updates it.
+					vm.Id = q.Id;
 				}
 				catch (Exception e)
 				{
@@ -602,11 +604,11 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				all = all.Where(r => r.Component.AARShopCode == shopCode);
 				if (vm != null && vm.SubComponentTypes.Any())
 				{
-					return GetQueryResults(componentType, all.Select(q => q.Component.Assembly), 0, selectedFields);
+					return GetQueryResults(componentType, all.Select(q => q.Component.Assembly), index ?? 0, selectedFields);
 				}
 				else
 				{
-					return GetQueryResults(componentType, all.Select(q => q.Component), 0, selectedFields);
+					return GetQueryResults(componentType, all.Select(q => q.Component), index ?? 0, selectedFields);
 				}
 			}
 		}

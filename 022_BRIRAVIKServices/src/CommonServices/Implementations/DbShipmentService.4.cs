@@ -15,7 +15,7 @@ using System.Runtime.CompilerServices;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.Search;
 using ShipmentDirection = BRIRAVIK.Services.ViewModels.ShipmentDirection;
-using ShipmentStatus = BRIRAVIK.Services.ViewModels.ShipmentStatus;
+using ShipmentStatus = BRIRAVIK.Data.ShipmentStatus;
 using Database = BRIRAVIK.Data.Database;
 using ShippingMethod = BRIRAVIK.Data.ShippingMethod;
 

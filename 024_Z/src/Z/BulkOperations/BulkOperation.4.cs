@@ -470,7 +470,7 @@ namespace Z.BulkOperations {
                         Config.CheckConcurrency = true;
                         Config.ConcurrencyColumns.Add(columnMapping);
 
-                        if (item.DirectionValue == ColumnMappingDirectionType.Input) {
+                        if (item.DirectionValue == ColumnMappingDirectionType.None) {
                             Config.FormulaColumns.Add(columnMapping);
                             Config.OutputColumns.Add(columnMapping);
                         }

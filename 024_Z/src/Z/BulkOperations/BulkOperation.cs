@@ -862,16 +862,6 @@ namespace Z.BulkOperations
                     ResolvePrimaryKeyColumns();
                 }
 
-                if (HasReferenceExpression())
-                {
-                    ApplyReferenceExpressions();
-                }
-
-                if (HasIgnoreExpression())
-                {
-                    ApplyIgnoreExpressions();
-                }
-
                 // These three checks run after every mapping source has been applied, so they see
                 // the final set of mappings. For example, two mappings to the same destination are
                 // checked at this point.
@@ -895,6 +885,16 @@ namespace Z.BulkOperations
                     {
                         MapByIndexerName();
                     }
+                }
+
+                if (HasReferenceExpression())
+                {
+                    ApplyReferenceExpressions();
+                }
+
+                if (HasIgnoreExpression())
+                {
+                    ApplyIgnoreExpressions();
                 }
 
                 if (HasKeyExpression())
