@@ -521,8 +521,7 @@ namespace RENBEVIA.Reports
 					var ctrl = FindParamControl(param, this);
 					if (ctrl != null)
 					{
-						// The fresh ReportParameterInfo replaces Tag, because FindParamControl
-						// matches by reference.
+						// The fresh ReportParameterInfo replaces Tag, so its Dependents are current.
 						ctrl.Tag = refreshedParam;
 						ParametersUpdated();
 					}
@@ -555,7 +554,7 @@ namespace RENBEVIA.Reports
 
 				if (param.Values.Count > 0)
 				{
-					cb.SelectedItem = param.Values[0];
+					cb.SelectedItem = cb.Items.OfType<ValidValue>().FirstOrDefault(v => v.Value == param.Values[0]);
 				}
 			}
 			catch
@@ -567,8 +566,8 @@ namespace RENBEVIA.Reports
 		{
 			foreach (Control c in parentControl.Controls)
 			{
-				// Reference equality: Tag must be this exact ReportParameterInfo instance.
-				if (c.Tag == param)
+				// Matched by name: each GetParameters call gives new ReportParameterInfo instances.
+				if ((c.Tag as ReportParameterInfo)?.Name == param.Name)
 				{
 					return c;
 				}

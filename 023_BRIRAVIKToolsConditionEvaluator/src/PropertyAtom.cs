@@ -291,9 +291,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         private void OnContextPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Re-resolves only when the changed name appears in this path; a change on an
-            // unrelated property of a watched object is ignored.
-            if (_tokens.ToList().Any(t => t.Text == e.PropertyName))
+            // Re-resolves only when the changed name appears in this path, ignoring case as the path
+            // is resolved; a change on an unrelated property of a watched object is ignored.
+            if (_tokens.ToList().Any(t => string.Equals(t.Text, e.PropertyName, StringComparison.OrdinalIgnoreCase)))
             {
                 GetProperty(_tokens, _parentContext);
                 this.ContextPropertyChanged?.Invoke(this, e);

@@ -125,8 +125,8 @@ namespace BRIRAVIK.ServiceReplacements
         }
 
         /// <summary>
-        /// Run-rate time left on the current unit, the goal, the units done and the units expected
-        /// so far in the run-rate window.
+        /// Run-rate time left on the current unit (null while no run rate is in effect), the goal, the
+        /// units done and the units expected so far in the run-rate window.
         /// </summary>
         public RetrieveMachineResponse RetrieveMachine(RetrieveMachineRequest request)
         {
@@ -138,7 +138,7 @@ namespace BRIRAVIK.ServiceReplacements
                 bool inEffect = runRate != null && InEffect(runRate, now);
                 return new RetrieveMachineResponse
                 {
-                    RunRateTime = runRate?.UnitTime - (machine.Running ? now - machine.UnitStarted : TimeSpan.Zero),
+                    RunRateTime = inEffect ? runRate.UnitTime - (machine.Running ? now - machine.UnitStarted : TimeSpan.Zero) : (TimeSpan?)null,
                     QuotaGoal = machine.QuotaGoal,
                     QuotaCount = machine.UnitCount,
                     QuotaRate = inEffect ? (int)(((now.TimeOfDay - runRate.StartTime).Ticks + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay / runRate.UnitTime.Ticks) : 0,

@@ -76,7 +76,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             component.Wheels.Add(new Component());
             component.Wheels[1].Values["Grade"] = "B";
 
-            Condition condition = ConditionParser.Parse(component, "$Diameter >= 36.5 && $Wheel[2].Grade == \"B\" && Shop == \"ABC\"");
+            Condition condition = ConditionParser.Parse(component, "$Diameter >= 36.5 && $Wheel[2].Grade == \"B\" && shop == \"ABC\"");
             Assert.Equal(true, condition.Value);
 
             var changes = new List<string>();

@@ -181,7 +181,7 @@ namespace SystemManager
             // with the queues that remain.
             Refresh();
             //clear from documents
-            var documentsToRemove = _workspace.Documents.Where(d => Queues.All(queue => queue.Name != d.Title)).ToList();
+            var documentsToRemove = _workspace.Documents.OfType<QueueSetupViewModel>().Where(d => Queues.All(queue => queue.Id != d.Queue.Id)).ToList();
             foreach (var d in documentsToRemove)
             {
                 _workspace.Documents.Remove(d);

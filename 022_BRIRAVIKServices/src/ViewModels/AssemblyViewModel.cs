@@ -114,10 +114,7 @@ namespace BRIRAVIK.Services.ViewModels
             return this.FirstOrDefault(c => c.ComponentType == componentType && c.ComponentIndex == position);
         }
 
-        /// <summary>
-        /// The n-th subcomponent of a type, counting from 0 (callers ask for the first AXLE with 0).
-        /// </summary>
-        public ComponentViewModel this[string componentType, int index] => this.Where(c => c.ComponentType == componentType).ElementAtOrDefault(index);
+        public ComponentViewModel this[string componentType, int position] => GetComponent(componentType, position);
     }
 
     /// <summary>

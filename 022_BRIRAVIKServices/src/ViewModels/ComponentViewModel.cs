@@ -205,11 +205,12 @@ namespace BRIRAVIK.Services.ViewModels
         public List<BusinessRule> BusinessRules { get; set; } = new List<BusinessRule>();
 
         /// <summary>
-        /// True when the component holds the values loaded from the database.
+        /// True when the component holds values, loaded from the database or entered: only such
+        /// subcomponents are saved with their assembly.
         /// </summary>
         public bool HasData { get; set; }
 
-        public bool HasEdits { get => _hasEdits; set => SetProperty(ref _hasEdits, value); }
+        public bool HasEdits { get => _hasEdits; set { SetProperty(ref _hasEdits, value); if (value) HasData = true; } }
 
         /// <summary>
         /// A visible element breaks its requirement or validation, or a business rule's error

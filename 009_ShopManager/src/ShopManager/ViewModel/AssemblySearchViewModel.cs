@@ -318,9 +318,10 @@ namespace ShopManager.ViewModel {
 				var vm = DetailsViewModel as AssemblySearchResultDetailViewModel;
 				pdict.Add("CID", vm?.Assembly?.Cid);
 				pdict.Add("ComponentId", vm?.Assembly?.Cid);
-				// The WIP id comes from the first AXLE sub-component of the assembly open in the
-				// detail view. It is null when no detail view is open.
-				pdict.Add("WipId", vm?.Assembly?.SubComponents["AXLE", 0]?.LastWipId);
+				// The WIP id comes from the AXLE at position 1 (positions count from 1, as the save
+				// path reads them) of the assembly open in the detail view. It is null when no detail
+				// view is open.
+				pdict.Add("WipId", vm?.Assembly?.SubComponents["AXLE", 1]?.LastWipId);
 
 				return pdict;
 			}
