@@ -152,7 +152,7 @@ internal class BulkSqlBuilder
 		{
 			// The identity name is read only when output is requested, and the output templates
 			// then require the table to have an identity column.
-			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.Name);
+			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
 		}
 		c.CommandText += text;
 	}
@@ -215,7 +215,7 @@ internal class BulkSqlBuilder
 		text = ExpandStagingTable(i, c, text);
 		if (hasOutput | isOutput)
 		{
-			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.Name);
+			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
 		}
 		c.CommandText += text;
 	}

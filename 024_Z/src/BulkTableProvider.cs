@@ -236,7 +236,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
                                     mySQLDateTime = false;
                                     column.DefaultValue = 7;
                                 }
-                                else if (table.Columns.Contains("DataTypeName") && row["DataTypeName"].ToString() == "timestamptz")
+                                else if (table.Columns.Contains("DataTypeName") && (row["DataTypeName"].ToString() == "timestamptz" || row["DataTypeName"].ToString() == "timestamp with time zone"))
                                 {
                                     column.DefaultValue = 26;
                                 }

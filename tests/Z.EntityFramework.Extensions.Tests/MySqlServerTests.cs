@@ -37,7 +37,7 @@ namespace Z.EntityFramework.Extensions.Tests
         {
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "SELECT Id, Name, Rate FROM " + table + " ORDER BY Id";
+                command.CommandText = "SELECT * FROM " + table + " ORDER BY 1";
                 var rows = new List<string>();
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
@@ -63,16 +63,19 @@ namespace Z.EntityFramework.Extensions.Tests
         [Fact]
         public void Bulk_insert_reads_the_schema_and_writes_the_rows_in_batches_returning_each_identity()
         {
-            using (var connection = Open("zm_inserted_shops", null))
+            using (var connection = Open("zm_inserted_shops", null, "(`Key` int AUTO_INCREMENT PRIMARY KEY, Name varchar(50) NOT NULL, Rate decimal(10,2) NOT NULL)"))
             {
-                var operation = WithIdOutput(connection, "zm_inserted_shops");
-                operation.BatchSize = 2;
+                // The identity's name is a reserved word: the SQL that reads it back quotes it.
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zm_inserted_shops", BatchSize = 2 };
+                operation.ColumnMappings.Add("Id", "Key", true, ColumnMappingDirectionType.InputOutput);
+                operation.ColumnMappings.Add("Name");
+                operation.ColumnMappings.Add("Rate");
                 var shops = Enumerable.Range(1, 3).Select(n => new Shop { Name = "n" + n, Rate = n }).ToList();
 
                 RunRefused(operation, () => operation.BulkInsert(shops));
 
                 var table = operation.Config.Table;
-                Assert.Equal("Id", table.Identity.Name);
+                Assert.Equal("Key", table.Identity.Name);
                 Assert.Equal(new object[] { 3, 253, 246 }, table.Columns.Select(c => c.DefaultValue));
                 string[] rows = Rows(connection, "zm_inserted_shops");
                 Assert.Equal(new[] { "n1 1", "n2 2", "n3 3" }, rows.Select(r => r.Substring(r.IndexOf(' ') + 1)));

@@ -57,7 +57,7 @@ namespace Z.EntityFramework.Extensions.Tests
         [Fact]
         public void Bulk_insert_reads_the_schema_and_is_refused_without_a_licence_then_binary_copy_writes_the_rows()
         {
-            using (var connection = Open("zc_orders", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Created\" timestamp NOT NULL)"))
+            using (var connection = Open("zc_orders", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Created\" timestamp NOT NULL, \"Stamped\" timestamptz)"))
             {
                 var orders = new List<Order> { new Order { Name = "a", Created = new DateTime(2020, 1, 2) }, new Order { Name = "b", Created = new DateTime(2021, 3, 4) } };
                 var operation = new BulkOperation<Order> { Connection = connection, DestinationTableName = "zc_orders" };
@@ -66,9 +66,10 @@ namespace Z.EntityFramework.Extensions.Tests
                 Assert.Equal("Invalid License.", refused.Message);
 
                 var table = operation.Config.Table;
-                Assert.Equal(new[] { "Id", "Name", "Created" }, table.Columns.Select(c => c.Name));
+                Assert.Equal(new[] { "Id", "Name", "Created", "Stamped" }, table.Columns.Select(c => c.Name));
                 Assert.Equal("Id", table.Identity.Name);
-                Assert.Equal(new object[] { 9, 19, 21 }, table.Columns.Select(c => c.DefaultValue));
+                // timestamptz is copied as such (26): the copy then writes the instant, not the local time.
+                Assert.Equal(new object[] { 9, 19, 21, 26 }, table.Columns.Select(c => c.DefaultValue));
 
                 var context = new BulkOperationContext { Operation = operation, ColumnIndex = operation.Config.DataSource };
                 new PostgresBulkWriter().WriteBinaryCopy(context, connection, null);

@@ -324,9 +324,12 @@ namespace ShopManager.ViewModel
         private void Revert(SearchViewModelState state)
         {
             _state = state;
+            QueriesViewModel.SelectedQuery = state.Query;
             // The screen edits a copy: the step keeps its own context, and the results, holding
             // another instance, see the step's context as a change and search it again.
             SearchContext = state.SearchContext?.Clone();
+            SelectedSearchContext = AvailableSearchContexts?.FirstOrDefault(sc => sc.Type == SearchContext?.GetType());
+            SearchResultsViewModel.SelectedItemKey = state.SelectedKey;
             SearchResultsViewModel.Revert(state);
             ItemSelected = state.ShowDetails;
             DetailsViewModel?.Revert(state);
