@@ -57,11 +57,10 @@ namespace ALRATRA.Windows.Forms
 				// If no button's Tag parses to the value, including a null value, nothing changes.
 				if (radio != null)
 				{
-					// When the button was unchecked, this raises CheckedChanged first, which
-					// already updates both fields and raises SelectedChanged before the two lines
-					// below run.
-					radio.Checked = true;
+					// Taken before checking: when the button was unchecked, this raises CheckedChanged,
+					// which updates both fields and raises SelectedChanged.
 					PreviousValue = _selected;
+					radio.Checked = true;
 					// -1 maps to null. A button tagged "-1" therefore stands for no selection.
 					_selected = tempValue == -1 ? (int?)null : tempValue;
 				}

@@ -284,9 +284,11 @@ namespace BRIRAVIK.Dashboard
                         Widgets = new ObservableCollection<Widget>(),
                         Editable = true,
                     };
-                    foreach (var widget in dashboard.Widgets)
+                    foreach (var widget in Dashboard.FromXML(dashboard.ToXML()).Widgets)
                     {
+                        widget.Dashboard = copy;
                         copy.Widgets.Add(widget);
+                        widget.AfterDeserialized();
                     }
                     Dashboards.Add(copy);
 
@@ -327,6 +329,7 @@ namespace BRIRAVIK.Dashboard
             try
             {
                 var dashboardList = DashboardList.FromXML(Dashboards.ToXML());
+                for (var i = 0; i < dashboardList.Count; i++) dashboardList[i].Editable = Dashboards[i].Editable;
                 var vm = new ManageDashboardsViewModel(dashboardList);
                 var result = ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(vm,
                                                                                              new

@@ -149,6 +149,7 @@ namespace ALRATRA.Windows.Forms.Tests
             buttons[3].PerformClick();
             Assert.Null(panel.Selected);
             Assert.True(buttons[0].Checked);
+            Assert.Equal(2, panel.PreviousValue);
             Assert.Equal(new[] { Tuple.Create((int?)0, (int?)null), Tuple.Create((int?)2, (int?)0), Tuple.Create((int?)null, (int?)2) }, seen);
         }
     }

@@ -114,6 +114,21 @@ namespace BRIRAVIK.Dashboard.Tests
         }
 
         [WpfFact]
+        public void ACopiedDashboardHasWidgetsOfItsOwn()
+        {
+            var container = new DashboardContainerViewModel(true);
+            var main = container.SelectedDashboard;
+            main.Widgets.Add(new StaticTextWidget(main) { Text = "Safety first", Position = new WidgetPosition(1, 0) });
+
+            container.CopyDashboardsCommand.Execute(main);
+
+            var copy = (StaticTextWidget)container.Dashboards[1].Widgets.Single();
+            Assert.NotSame(main.Widgets[0], copy);
+            Assert.Same(container.Dashboards[1], copy.Dashboard);
+            Assert.Equal(("Safety first", 1, 0), (copy.Text, copy.Position.Column, copy.Position.Row));
+        }
+
+        [WpfFact]
         public void AnOldSavedLayoutWithTheOldTypeNamesLoads()
         {
             var list = new DashboardList { new Dashboard { Name = "Line 1" } };

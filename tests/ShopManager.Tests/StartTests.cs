@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BRIRAVIK.Services;
+using BRIRAVIK.Services.Navigation;
 using Mono.Cecil;
 using ShopManager.Service;
+using ShopManager.ViewModel;
 using Xunit;
 
 namespace ShopManager.Tests
@@ -42,6 +44,23 @@ namespace ShopManager.Tests
                 .SelectMany(a => ServiceTypes(a, "GetService", m => true)).Distinct();
 
             Assert.Empty(fetched.Except(registered));
+        }
+
+        /// <summary>
+        /// The toolbar's Refresh is offered for the screen shown, so showing one has it asked again.
+        /// </summary>
+        [Fact]
+        public void ShowingAScreenHasTheToolbarsRefreshAskedAgain()
+        {
+            var window = new MainWindowViewModel();
+            var asked = 0;
+            window.RefreshCommand.CanExecuteChanged += (s, e) => asked++;
+            Assert.False(window.RefreshCommand.CanExecute(null));
+
+            window.Navigate(Fake<INavigateViewModel>.Of(call => null));
+
+            Assert.Equal(1, asked);
+            Assert.True(window.RefreshCommand.CanExecute(null));
         }
     }
 }

@@ -142,11 +142,8 @@ namespace ShopManager
             // Centred over and owned by the main window; ShowDialog blocks until the logon window
             // closes.
             var logonDialog = new LogonWindow(true, true, true) {Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner};
-            // The services are built for the user who logged on (their shop code), so they are
-            // registered once the logon succeeds.
             if (logonDialog.ShowDialog() == true)
             {
-                ServiceInjector.InjectServices();
                 // The station registers with the update service and installs a newer version
                 // (then restarts) once the shop's settings can be read.
                 _ = BRIRAVIK.Common.UpdateHelper.CheckForUpdate();
@@ -208,6 +205,9 @@ namespace ShopManager
 
             // Listen for logouts as we don't want to be able to stay in ShopManager.
             CurrentUser.LogoutOccurred += CurrentUser_LogoutOccurred;
+            // The services are built for the user who logs on (their shop code); registered on
+            // each logon, before the main window's menu (subscribed next) asks them what it offers.
+            CurrentUser.LoginOccurred += (s, args) => ServiceInjector.InjectServices();
             MainWindowViewModel mainWindowViewModel = new MainWindowViewModel();
             mainWindow.DataContext = mainWindowViewModel;
             

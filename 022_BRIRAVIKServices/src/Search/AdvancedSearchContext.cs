@@ -43,7 +43,7 @@ namespace BRIRAVIK.Services.Search
         public override SearchContext Clone()
         {
             var clone = (AdvancedSearchContext)base.Clone();
-            clone.SearchConditions = new ObservableCollection<PocoSearchCondition>(SearchConditions);
+            clone.SearchConditions = new ObservableCollection<PocoSearchCondition>(SearchConditions.Select(c => new PocoSearchCondition { Field = c.Field, RelationalOperator = c.RelationalOperator, Value = c.Value }));
             clone._addConditionCommand = null;
             clone._removeConditionCommand = null;
             return clone;

@@ -92,6 +92,10 @@ namespace BRIRAVIK.Services.Tests.Search
             Assert.Equal(new[] { "first", "after" }, Names(_workOrders.ParseSearch(Orders(), context)));
             context.SearchConditions[1].Value = "null";
             Assert.Empty(_workOrders.ParseSearch(Orders(), context));
+            // A search kept in the history keeps its conditions when the screen's are edited.
+            var kept = context.Clone();
+            context.SearchConditions[1].Value = "20";
+            Assert.Empty(_workOrders.ParseSearch(Orders(), kept));
         }
 
         [Fact]
