@@ -21,9 +21,9 @@ namespace BRIRAVIK.Services
         /// <returns>List of Component View Models</returns>
         private IEnumerable<ComponentViewModel> CreateComponentViewModel(IQueryable<Component> components)
         {
-            // An empty or null query gives null, not an empty list, so callers must check for
-            // null. Any() runs one database round trip before the main projection.
-            if (components == null || !components.Any()) return null;
+            // An empty or null query gives an empty list, as the callers read the result as one.
+            // Any() runs one database round trip before the main projection.
+            if (components == null || !components.Any()) return new List<ComponentViewModel>();
             var viewmodels = new List<ComponentViewModel>();
             using (var database = Database.getEntities())
             {
