@@ -443,9 +443,8 @@ namespace BRIRAVIK.Dashboard
                 if (ShiftsList?.Any() ?? false) {
                     var totalShiftHours = new TimeSpan();
                     foreach (var shift in ShiftsList) {
-                        // A shift whose EndTime is earlier than its StartTime yields a negative
-                        // span here and lowers the daily total.
-                        totalShiftHours += shift.EndTime - shift.StartTime;
+                        // A shift whose EndTime is earlier than its StartTime runs past midnight.
+                        totalShiftHours += shift.EndTime - shift.StartTime + (shift.EndTime < shift.StartTime ? TimeSpan.FromDays(1) : TimeSpan.Zero);
                     }
 
                     var temp = totalShiftHours.Ticks;

@@ -291,9 +291,8 @@ namespace BRIRAVIK.Services
                         // because MachineNumber is compared to null.
                         var machineSettings = comp.MachineSettings.Where(m => (shopCode == null && machineNumber == null) || (m.AarShopCode == shopCode && m.MachineNumber == machineNumber && m.MachineNumber != 0));
 
-                        // Groups by machine number only. Rows for the same number in different
-                        // shops fall into one group and take the shop and name of the first row.
-                        foreach (var machine in machineSettings.GroupBy(m => m.MachineNumber).ToList())
+                        // One group per machine: its shop and number, as the save matches them.
+                        foreach (var machine in machineSettings.GroupBy(m => new { m.AarShopCode, m.MachineNumber }).ToList())
                         {
                             var m = machine.FirstOrDefault();
                             if (m == null)
