@@ -135,10 +135,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 Fields = new ObservableCollection<IFieldNode>()
                 {
                     new FieldDefinition("timestamp", "Timestamp", "Inspection Timestamp", "Timestamp", typeof(DateTimeOffset), formatString:"g"),
-                    new FieldDefinition("inspectiondefinition", "Definition", "InspectionDefinition", "Definition.Name", typeof(short)),
+                    new FieldDefinition("inspectiondefinition", "Definition", "InspectionDefinition", "Definition.Name", typeof(string)),
                     new FieldDefinition("operator", "Operator", "InspectionOperator", "UserName", typeof(SearchResultUser)),
                     new FieldDefinition("shift", "Shift", "Shift", "Shift", typeof(short)),
-                    new FieldDefinition("reviewedby", "Reviewed By", "Reviewed By", "ReviewedBy.FirstOrDefault()", typeof(string))
+                    new FieldDefinition("reviewedby", "Reviewed By", "Reviewed By", "ReviewedBy.FirstOrDefault().Reviewer", typeof(string))
                 }
             };
             list.Add(inspectionFields);
