@@ -111,10 +111,7 @@ namespace BRIRAVIK.Services.Tests
         [Fact]
         public void A_mounted_component_takes_the_association_position_of_its_place_among_its_type()
         {
-            var configuration = new AssemblyConfiguration { ComponentType = "WHEELSET" };
-            configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 1, IsMountable = true });
-            configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 2, IsMountable = true });
-            var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", configuration);
+            var assembly = ViewModelTests.Wheelset();
             // A negative index counts from the last of the type.
             var positions = new List<AssociationPosition>
             {

@@ -54,14 +54,22 @@ namespace BRIRAVIK.Services.Tests.ViewModels
             }
         }
 
-        [Fact]
-        public void An_assembly_lays_out_its_positions_and_its_rules_read_them()
+        /// <summary>
+        /// A wheelset of an axle and two mountable wheels, laid out from its configuration.
+        /// </summary>
+        internal static AssemblyViewModel Wheelset()
         {
             var configuration = new AssemblyConfiguration { ComponentType = "WHEELSET" };
             configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "AXLE", Index = 1 });
             configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 1, IsMountable = true });
             configuration.ComponentConfigurations.Add(new ComponentConfiguration { ComponentType = "WHEEL", Index = 2, IsMountable = true });
-            var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", configuration);
+            return new AssemblyViewModel("ABCD", 1, "WHEELSET", configuration);
+        }
+
+        [Fact]
+        public void An_assembly_lays_out_its_positions_and_its_rules_read_them()
+        {
+            var assembly = Wheelset();
 
             var wheel = assembly.SubComponents.GetComponent("WHEEL", 2);
             Assert.IsType<MountedComponentViewModel>(wheel);
@@ -76,6 +84,20 @@ namespace BRIRAVIK.Services.Tests.ViewModels
             Assert.False(assembly.HasErrors);
             wheel.Elements.Single().Value = "35";
             Assert.Equal(new[] { "Wheel too small" }, assembly.Errors);
+        }
+
+        [Fact]
+        public void A_subcomponent_entered_in_an_empty_position_is_saved_with_its_assembly()
+        {
+            var assembly = Wheelset();
+            // As the assembly service lays out a stored assembly before reading its subcomponents.
+            foreach (var sub in assembly.SubComponents)
+                sub.HasData = false;
+
+            assembly.SubComponents.GetComponent("WHEEL", 2).Cid = "ABCD12345678";
+
+            // The service saves only the subcomponents that hold data.
+            Assert.Equal(new[] { ("WHEEL", 2) }, assembly.SubComponents.Where(s => s.HasData).Select(s => (s.ComponentType, s.ComponentIndex)));
         }
 
         [Fact]
