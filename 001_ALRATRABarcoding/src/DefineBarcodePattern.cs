@@ -448,8 +448,10 @@ namespace ALRATRA.Barcoding
         private void button_Import_Click(object sender, EventArgs e)
         {
             formImportExportBarcodeLabels.Import();
-            // This also saves the current definition and refreshes the Cancel snapshot to include
-            // the imported list.
+            // The selected definition belongs to the list the import replaced, so it is dropped
+            // rather than saved back in; the save then only refreshes the Cancel snapshot to
+            // include the imported list.
+            _currentDefinition = null;
             SaveCurrentDefinition();
             RefreshDefinitionList();
         }

@@ -275,8 +275,8 @@ namespace NorraZo
                     }
                 }
 
-                // Collect files in subdirectories recursively
-                foreach (var dir in dirInfo.EnumerateDirectories())
+                // Collect files in subdirectories recursively, except the backup of the previous version
+                foreach (var dir in dirInfo.EnumerateDirectories().Where(d => !d.Name.Equals("Backup", StringComparison.OrdinalIgnoreCase)))
                 {
                     var relativeDir = subdirectoryPath == null ? dir.Name : Path.Combine(subdirectoryPath, dir.Name);
                     foreach (var relativePath in GetFiles(basePath, relativeDir))
@@ -474,13 +474,13 @@ namespace NorraZo
                 Directory.CreateDirectory(backupPath);
                 Logger.LogInfo("Backup folder created at " + backupPath);
 
-                // Move existing files into backup folder
+                // Move existing files, those of subfolders too, into backup folder under their relative paths
                 tempDir = new DirectoryInfo(newApp.FolderPath);
-                var files = tempDir.EnumerateFiles();
+                var files = tempDir.GetFiles("*", SearchOption.AllDirectories);
                 foreach (var movingFile in files)
                 {
-                    var newMovingFile = Path.Combine(backupPath, movingFile.Name);
-                    var sourceFile = Path.Combine(newApp.FolderPath, movingFile.Name);
+                    var newMovingFile = Path.Combine(backupPath, movingFile.FullName.Substring(tempDir.FullName.Length + 1));
+                    var sourceFile = movingFile.FullName;
                     try
                     {
                         Logger.LogInfo("Backing up " + sourceFile);
@@ -504,11 +504,11 @@ namespace NorraZo
                 // Install updated files
                 tempDir = new DirectoryInfo(tempPath);
                 var includeExtensions = new[] { ".exe", ".dll" };
-                files = tempDir.EnumerateFiles().Where(f => includeExtensions.Contains(f.Extension, StringComparer.OrdinalIgnoreCase));
+                files = tempDir.GetFiles("*", SearchOption.AllDirectories).Where(f => includeExtensions.Contains(f.Extension, StringComparer.OrdinalIgnoreCase)).ToArray();
                 Logger.LogInfo("installing from " + tempPath + " to " + newApp.FolderPath);
                 foreach (var movingFile in files)
                 {
-                    var destFile = Path.Combine(newApp.FolderPath, movingFile.Name);
+                    var destFile = Path.Combine(newApp.FolderPath, movingFile.FullName.Substring(tempDir.FullName.Length + 1));
 
                     try
                     {
@@ -564,10 +564,6 @@ namespace NorraZo
 
                         // Rename backup folder to temp
                         Directory.Move(backupPath, tempPath);
-
-                        // The subfolders, which the backup doesn't hold and the install doesn't touch, go back too
-                        foreach (var dir in Directory.GetDirectories(newApp.FolderPath))
-                            Directory.Move(dir, Path.Combine(tempPath, Path.GetFileName(dir)));
 
                         // Delete old version
                         if (Directory.Exists(newApp.FolderPath))
@@ -707,8 +703,8 @@ namespace NorraZo
                 mail.Body = stringBuilder.ToString();
                 tempDir = new DirectoryInfo(tempPath);
 
-                // Add zips to attachments
-                var includeExtensions = new[] { ".zip" };
+                // Add zips and PDF logs (of an offline request) to attachments
+                var includeExtensions = new[] { ".zip", ".pdf" };
                 foreach (var zip in tempDir
                     .EnumerateFiles()
                     .Where(f => includeExtensions.Contains(f.Extension, StringComparer.OrdinalIgnoreCase)))

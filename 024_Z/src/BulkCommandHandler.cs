@@ -648,7 +648,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
         bulkContext.DataSource = dictionary2.Select(p => p.Value).ToList();
         bulkContext.Connection = context.Metadata.Connection;
-        bulkContext.Transaction = context.Operation.Transaction;
+        bulkContext.Transaction = context.Transaction;
         bulkContext.BatchSize = context.Operation.BatchSize;
         bulkContext.DestinationTableName = context.Operation.Config.DestinationTableName;
 

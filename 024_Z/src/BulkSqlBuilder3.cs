@@ -643,14 +643,21 @@ internal class BulkSqlBuilder3
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
 
-            // PrimaryKey
+            // PrimaryKey; a synchronize records the keys in the reference table that
+            // PrepareSynchronize made, so that SynchronizeAfter deletes only the rows missing here.
+            var reference = operation.ActionType == BulkOperationActionType.Synchronize ? ((DataTable)context.LockHandle).NewRow() : null;
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
                 var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
+                if (reference != null)
+                    reference[pk.DestinationName] = pkValue ?? DBNull.Value;
             }
+
+            if (reference != null)
+                reference.Table.Rows.Add(reference);
 
             // BulkColumnOrdinal
             command.Parameters["@DRALAVEL_Index_" + (i - context.EndOrdinal)].Value = i;

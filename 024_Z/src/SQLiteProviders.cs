@@ -14,6 +14,10 @@ internal class EntityWriter : BulkOperationExecutor
 {
     internal BulkSqlBuilder3 SqlBuilder = new BulkSqlBuilder3();
 
+    // A synchronize takes the command handler's delete step: a snapshot of the destination's keys
+    // before the merge, then a bulk delete of those the merge did not write.
+    private readonly BulkCommandHandler synchronizer = new BulkCommandHandler();
+
     public override ConnectionHolder CreateExecutionScope(BulkOperationContext context)
     {
         if (context.Operation.Provider == ProviderType.SQLiteMicrosoft)
@@ -67,6 +71,16 @@ internal class EntityWriter : BulkOperationExecutor
     public override void BuildMergeFooter(BulkOperationContext context, DbCommand command)
     {
         ExecuteBlock(context, command);
+    }
+
+    public override void PrepareSynchronize(BulkOperationContext context)
+    {
+        synchronizer.PrepareSynchronize(context);
+    }
+
+    public override void SynchronizeAfter(BulkOperationContext context)
+    {
+        synchronizer.SynchronizeAfter(context);
     }
 
     public override void BuildUpdateHeader(BulkOperationContext context, DbCommand command)

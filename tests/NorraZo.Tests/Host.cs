@@ -41,6 +41,9 @@ namespace NorraZo.Tests
             File.WriteAllBytes(Path.Combine(RootDir, "TestApp", "Lib", "Extra.dll"), new byte[] { 1, 2, 3 });
             File.WriteAllBytes(Path.Combine(RootDir, "TestApp", "Lib", "Sub", "Deep.dll"), new byte[] { 4, 5 });
             EmitApp(Path.Combine(RootDir, "ZipApp", "ZipApp.exe"), "1.0.0.0");
+            EmitApp(Path.Combine(RootDir, "SubApp", "SubApp.exe"), "1.0.0.0");
+            Directory.CreateDirectory(Path.Combine(RootDir, "SubApp", "Lib"));
+            File.WriteAllBytes(Path.Combine(RootDir, "SubApp", "Lib", "Old.dll"), new byte[] { 9 });
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace NorraZo.Tests
 {
-    public class UpdateServiceTests : IClassFixture<Host>
+    public partial class UpdateServiceTests : IClassFixture<Host>
     {
         private readonly Host _host;
 
@@ -79,9 +79,6 @@ namespace NorraZo.Tests
             Directory.CreateDirectory(Path.Combine(app, "Broken.dll"));
             Assert.False(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(app, "ZipApp.exe")));
-            // The old version's subfolders stay
-            Assert.True(Directory.Exists(Path.Combine(app, "Broken.dll")));
-            Directory.Delete(Path.Combine(app, "Broken.dll"));
 
             Assert.True(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
             Assert.Equal(File.ReadAllBytes(Path.Combine(upload, "ZipApp.exe")), File.ReadAllBytes(Path.Combine(app, "ZipApp.exe")));

@@ -14,7 +14,7 @@ namespace Z.EntityFramework.Extensions.Tests
     /// The SQLite path through Microsoft.Data.Sqlite on a temporary file: an operation reads the
     /// table's schema, the licence then refuses it, and the actions it prepared write the rows.
     /// </summary>
-    public class SqliteTests : IDisposable
+    public partial class SqliteTests : IDisposable
     {
         private readonly string file = Path.Combine(Path.GetTempPath(), "zbulk-" + Guid.NewGuid().ToString("N") + ".db");
         private readonly SqliteConnection connection;
