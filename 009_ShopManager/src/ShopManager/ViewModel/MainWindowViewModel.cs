@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Linq;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Dashboard;
+using BRIRAVIK.Plugins.Interfaces;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
 using BRIRAVIK.Services.Navigation;
@@ -27,6 +30,10 @@ namespace ShopManager.ViewModel
         private DelegateCommand _refreshCommand;
         private DelegateCommand _systemManagerCommand;
         private DelegateCommand _aboutCommand;
+        private DelegateCommand _getHelpCommand;
+        private DelegateCommand _requestFeatureCommand;
+        private DelegateCommand _getLogsCommand;
+        private DelegateCommand _pluginMenuCommand;
         private DelegateCommand _logOutCommand;
         /// <summary>
         /// The System Manager while its window is open (it is shown modally).
@@ -38,8 +45,17 @@ namespace ShopManager.ViewModel
             Messenger.Register<NavigationMessage>(m => Navigate(m.ViewModel));
             Messenger.Register<SearchRequestedMessage>(OnSearchRequested);
             // A widget's configuration (LocationMapWidgetConfigurationView) asks for a custom view
-            // to be edited: the open System Manager's custom-view pane opens it.
-            Messenger.Register<EditCustomViewMessage>(m => _systemManager?.SettingsViewModel.ManageCustomViewsViewModel.Edit(m.CustomViewName));
+            // to be edited: the System Manager's custom-view pane opens it, in the System Manager
+            // open or (from View > Dashboard) in one opened for it.
+            Messenger.Register<EditCustomViewMessage>(m =>
+            {
+                if (_systemManager != null)
+                    _systemManager.SettingsViewModel.ManageCustomViewsViewModel.Edit(m.CustomViewName);
+                else if (SystemManagerCommand.CanExecute(null))
+                    SystemManagerCommand.Execute(m.CustomViewName);
+            });
+            // The plug-ins' entries of the Tools and Settings menus.
+            ShipmentSearchViewModel.LoadPlugins(this);
             // The menu's commands hang on the user, who logs on after the window is shown.
             CurrentUser.LoginOccurred += (s, e) =>
             {
@@ -172,7 +188,8 @@ namespace ShopManager.ViewModel
             o => CurrentViewModel is INavigateViewModel));
 
         /// <summary>
-        /// Opens the System Manager (the shop's setup) in its window.
+        /// Opens the System Manager (the shop's setup) in its window; with the name of a custom
+        /// view as the parameter, that custom view is open in it for editing.
         /// </summary>
         public DelegateCommand SystemManagerCommand => _systemManagerCommand ?? (_systemManagerCommand = new DelegateCommand(
             o =>
@@ -180,6 +197,8 @@ namespace ShopManager.ViewModel
                 _systemManager = new global::SystemManager.SystemManagerViewModel();
                 try
                 {
+                    if (o is string customViewName)
+                        _systemManager.SettingsViewModel.ManageCustomViewsViewModel.Edit(customViewName);
                     ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(_systemManager);
                 }
                 finally
@@ -191,6 +210,28 @@ namespace ShopManager.ViewModel
 
         public DelegateCommand AboutCommand => _aboutCommand ?? (_aboutCommand = new DelegateCommand(
             o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new AboutViewModel())));
+
+        public DelegateCommand GetHelpCommand => _getHelpCommand ?? (_getHelpCommand = new DelegateCommand(UpdateHelper.GetHelpCommandExecute));
+
+        public DelegateCommand RequestFeatureCommand => _requestFeatureCommand ?? (_requestFeatureCommand = new DelegateCommand(UpdateHelper.RequestFeatureCommandExecute));
+
+        public DelegateCommand GetLogsCommand => _getLogsCommand ?? (_getLogsCommand = new DelegateCommand(UpdateHelper.GetLogsCommandExecute));
+
+        /// <summary>
+        /// The entries that plug-ins in the Plugins folder add to the Tools and Settings menus.
+        /// </summary>
+        [ImportMany(typeof(IShopManagerTools))]
+        public List<IShopManagerTools> ToolsMenuPlugins { get; set; }
+
+        [ImportMany(typeof(IShopManagerSettings))]
+        public List<IShopManagerSettings> SettingsMenuPlugins { get; set; }
+
+        /// <summary>
+        /// Runs the plug-in menu entry passed, when it allows.
+        /// </summary>
+        public DelegateCommand PluginMenuCommand => _pluginMenuCommand ?? (_pluginMenuCommand = new DelegateCommand(
+            o => ((IShopManagerMenuItem)o).Execute(),
+            o => (o as IShopManagerMenuItem)?.CanExecute() == true));
 
         /// <summary>
         /// Logs the user out; the program then asks for a logon again.

@@ -16,7 +16,6 @@ namespace ShopManager.ViewModel
     /// Dashboard widget of the program's own dashboards: the list of the reports the report service
     /// offers; double-clicking one shows it.
     /// </summary>
-    [DataContract]
     public class ReportListWidget : Widget
     {
         private DataTemplate _widgetDisplayTemplate;
@@ -24,7 +23,16 @@ namespace ShopManager.ViewModel
         private List<ReportDetailsViewModel> _reports;
         private DelegateCommand _showReportCommand;
 
-        [XmlIgnore]
+        public ReportListWidget()
+        {
+        }
+
+        // The dashboard editor creates its widgets with the dashboard they join (Dashboard.AddWidgetExecute).
+        public ReportListWidget(Dashboard dashboard) : base(dashboard)
+        {
+        }
+
+        [XmlIgnore, IgnoreDataMember]
         public override DataTemplate WidgetDisplayTemplate
         {
             get
@@ -39,14 +47,14 @@ namespace ShopManager.ViewModel
             set { _widgetDisplayTemplate = value; }
         }
 
-        [XmlIgnore]
+        [XmlIgnore, IgnoreDataMember]
         public override DataTemplate WidgetConfigurationTemplate
         {
             get { return _widgetConfigurationTemplate ?? (_widgetConfigurationTemplate = new DataTemplate()); }
             set { _widgetConfigurationTemplate = value; }
         }
 
-        [XmlIgnore]
+        [XmlIgnore, IgnoreDataMember]
         public List<ReportDetailsViewModel> Reports
         {
             get { return _reports; }
@@ -60,7 +68,7 @@ namespace ShopManager.ViewModel
         /// <summary>
         /// Shows the report passed, without parameters.
         /// </summary>
-        [XmlIgnore]
+        [XmlIgnore, IgnoreDataMember]
         public DelegateCommand ShowReportCommand => _showReportCommand ?? (_showReportCommand = new DelegateCommand(o =>
         {
             if (o is ReportDetailsViewModel report)

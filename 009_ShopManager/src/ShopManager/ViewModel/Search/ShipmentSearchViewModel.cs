@@ -38,7 +38,7 @@ namespace ShopManager.ViewModel.Search
 		public ShipmentSearchViewModel(SearchContext searchContext, IQuery query = null, object key = null)
 		{
 			// load plugins before assigning contexts
-			LoadPlugins();
+			LoadPlugins(this);
 			
 			Service = ServiceLocator.Instance.GetService<IShipmentService>();
 
@@ -89,12 +89,12 @@ namespace ShopManager.ViewModel.Search
 		public List<ShipmentTypeViewModel> ShipmentTypes { get; set; }
 
 		/// <summary>
-		/// Loads all assemblies that contain plugins.
+		/// Loads all assemblies that contain plugins and fills the imports of the part passed.
 		/// </summary>
-		private void LoadPlugins()
+		internal static void LoadPlugins(object part)
 		{
 			// Plugins are looked for in a Plugins folder beside the executing assembly; when that
-			// folder is missing no composition happens and ShipmentOnCreate stays unset.
+			// folder is missing no composition happens and the part's imports (ShipmentOnCreate) stay unset.
 			var pluginsLocation = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Plugins");
 
 			if (!pluginsLocation.Exists)
@@ -131,11 +131,11 @@ namespace ShopManager.ViewModel.Search
 				}
 			}
 
-			// compose this instance
+			// compose the part
 			CompositionContainer container = new CompositionContainer(catalog);
-			// Composing this instance fills the ImportMany list from every catalog added, and it
-			// is empty when the folder holds no usable dll.
-			container.ComposeParts(this);
+			// Composing the part fills its ImportMany lists from every catalog added, and they
+			// are empty when the folder holds no usable dll.
+			container.ComposeParts(part);
 		}
 
 		protected override QueryType QueryType { get { return QueryType.Shipment; } }
