@@ -18,7 +18,7 @@ namespace ShopManager.Tests
     /// </summary>
     public class SystemManagerTests
     {
-        private static SystemManagerViewModel Workspace()
+        internal static SystemManagerViewModel Workspace()
         {
             var workspace = (SystemManagerViewModel)FormatterServices.GetUninitializedObject(typeof(SystemManagerViewModel));
             typeof(SystemManagerViewModel).GetField("<Documents>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance)

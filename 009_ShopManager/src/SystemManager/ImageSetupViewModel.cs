@@ -15,7 +15,7 @@ using Image = System.Drawing.Image;
 
 namespace SystemManager
 {
-    class ImageSetupViewModel : DocumentViewModel
+    public class ImageSetupViewModel : DocumentViewModel
     {
         private ImageViewModel _image;
         public ImageViewModel Image

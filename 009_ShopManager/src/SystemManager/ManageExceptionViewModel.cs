@@ -15,7 +15,7 @@ namespace SystemManager
     /// Dialog model for one run-rate exception: its weekdays as checkable entries, plus
     /// per-property errors.
     /// </summary>
-    class ManageExceptionViewModel : INotifyPropertyChanged, INotifyDataErrorInfo
+    public class ManageExceptionViewModel : INotifyPropertyChanged, INotifyDataErrorInfo
     {
         private DelegateCommand _saveLookupCommand;
 
@@ -74,6 +74,23 @@ namespace SystemManager
         {
             CloseWindow?.Invoke(this, result);
         }
+
+        /// <summary>
+        /// Writes the ticked days into the exception and closes the dialog with true.
+        /// </summary>
+        public DelegateCommand SaveCommand => _saveLookupCommand ?? (_saveLookupCommand = new DelegateCommand(o =>
+        {
+            // Bit n of the flags is DayOfWeek n, as RunRateSetupViewModel writes a run rate's days.
+            Exception.Days = FlaggableDays.None;
+            foreach (var day in AvailableDays.Where(d => d.IsChecked))
+                Exception.Days |= (FlaggableDays)(1 << (int)day.Day);
+            OnCloseWindow(true);
+        }));
+
+        /// <summary>
+        /// Closes the dialog with false; the exception keeps its days.
+        /// </summary>
+        public DelegateCommand CancelCommand => _cancelEditLookupCommand ?? (_cancelEditLookupCommand = new DelegateCommand(o => OnCloseWindow(false)));
 
 
         

@@ -10,6 +10,7 @@ using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Data;
 using BRIRAVIK.Security;
+using ShopManager.System_Manager.Shops;
 using Machine = BRIRAVIK.Services.ViewModels.Machine;
 
 namespace SystemManager
@@ -26,6 +27,7 @@ namespace SystemManager
         DelegateCommand _removeElementCommand;
         DelegateCommand _refreshRunRatesCommand;
         DelegateCommand _selectStationCommand;
+        DelegateCommand _manageMachineCommand;
         List<String> _availableShops;
         string _currentShopCode;
         List<PocoMachine> _machines;
@@ -184,6 +186,23 @@ namespace SystemManager
                 selectedMachine = new Machine { MachineNumber = machine.MachineNumber };
             }
         }
+
+        /// <summary>
+        /// Opens the document of the machine passed (a PocoMachine of the list), or of a new machine
+        /// of the current shop; a save refreshes the list.
+        /// </summary>
+        public DelegateCommand ManageMachineCommand => _manageMachineCommand ?? (_manageMachineCommand = new DelegateCommand(o =>
+        {
+            var number = (o as PocoMachine)?.MachineNumber;
+            var document = _workspace.Documents.OfType<ManageMachineViewModel>().FirstOrDefault(d => d.Machine.ShopCode == CurrentShopCode && d.Machine.MachineNumber == number);
+            if (document == null)
+            {
+                var machine = number == null ? new Machine { ShopCode = CurrentShopCode, MachineNumber = -1, MachineName = "New Machine" } : ServiceLocator.Instance.GetService<IShopService>().GetMachine(CurrentShopCode, number.Value);
+                document = new ManageMachineViewModel(machine, _workspace);
+                document.DocumentClosed += (sender, saved) => UpdateRunRates();
+            }
+            _workspace.Open(document);
+        }, o => CurrentUser.HasPermission(Permission.ManageMachines)));
 
         /// <summary>
         /// Gets the RemoveElementCommand.

@@ -4,6 +4,7 @@ using System.Linq;
 using BRIRAVIK.Common;
 using BRIRAVIK.Security;
 using ShopManager.System_Manager.Documents.ShopSettings;
+using ShopManager.ViewModel.ManageAccounts;
 using ShopManager.ViewModel;
 
 namespace SystemManager
@@ -145,6 +146,8 @@ namespace SystemManager
             ManageCustomViewsViewModel = new ManageCustomViewsViewModel(workspace, null);
             ManageDashboardContainersViewModel = new ManageDashboardContainersViewModel(workspace) { Title = "Dashboards" };
             ManageShippingCarriersViewModel = new ManageShippingCarriersViewModel(workspace, CurrentUser.AARShopCode) { Title = "Shipping Carriers" };
+            ManageAccountsViewModel = new ManageAccountsViewModel(workspace, CurrentUser.AARShopCode) { Title = "Accounts" };
+            ManageImagesViewModel = new ManageImagesViewModel(workspace) { Title = "Images" };
         }
 
         public ManageQueuesViewModel ManageQueuesViewModel { get; }
@@ -157,14 +160,17 @@ namespace SystemManager
 
         public ManageShippingCarriersViewModel ManageShippingCarriersViewModel { get; }
 
+        public ManageAccountsViewModel ManageAccountsViewModel { get; }
+
         /// <summary>
-        /// No pane lists the images: a saved image has nothing to refresh.
+        /// The saved images; ImageSetupViewModel refreshes it after a save.
         /// </summary>
-        public IToolViewModel ManageImagesViewModel { get; set; }
+        public ManageImagesViewModel ManageImagesViewModel { get; }
 
         public ToolViewModel[] Tools => new ToolViewModel[]
         {
             ManageQueuesViewModel, ManageRunRatesViewModel, ManageCustomViewsViewModel,
+            ManageAccountsViewModel, ManageImagesViewModel,
             ManageDashboardContainersViewModel, ManageShippingCarriersViewModel
         };
     }

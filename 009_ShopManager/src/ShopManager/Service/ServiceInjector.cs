@@ -237,6 +237,7 @@ namespace ShopManager.Service {
             dialogService.Register(typeof(ScrapReasonDialogViewModel), typeof(ScrapReasonDialog));
             dialogService.Register(typeof(ComponentNotesViewModel), typeof(ComponentNotes));
             dialogService.Register(typeof(SystemManager.TemplateGeneratorViewModel), typeof(SystemManager.TemplateGeneratorDialog));
+            dialogService.Register(typeof(SystemManager.ManageExceptionViewModel), typeof(SystemManager.ManageExceptionWindow));
             dialogService.Register(typeof(ReportsSetupViewModel), typeof(View.ManageReportsView));
             dialogService.Register(typeof(RequestLicenseViewModel), typeof(RequestLicenseDialog));
             dialogService.Register(typeof(SplitComponentViewModel), typeof(SplitComponentDialog));

@@ -87,6 +87,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
                 ConvertRunRateViewModel(runRate, dbRunRate);
                 m.SaveChanges();
+                // The database gives a new run rate its Id: written back, a second save of the
+                // same run rate updates its row.
+                runRate.Id = dbRunRate.Id;
             }
         }
 
@@ -98,6 +101,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
             using (var m = Database.getEntities())
             {
+                var saved = new Dictionary<RunRateViewModel, RunRate>();
                 foreach (var runRate in runRates)
                 {
                     var dbRunRate = m.RunRates.FirstOrDefault(r=> r.Id == runRate.Id);
@@ -109,9 +113,13 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     }
 
                     ConvertRunRateViewModel(runRate,dbRunRate);
+                    saved[runRate] = dbRunRate;
                 }
 
                 m.SaveChanges();
+                // As in SaveRunRate: new run rates take the Ids the database gave them.
+                foreach (var pair in saved)
+                    pair.Key.Id = pair.Value.Id;
             }
         }
 

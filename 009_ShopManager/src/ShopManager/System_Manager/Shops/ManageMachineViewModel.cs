@@ -29,6 +29,7 @@ namespace ShopManager.System_Manager.Shops
         private DelegateCommand _saveMachineCommand;
         private DelegateCommand _addRunRateExceptonCommand;
         private DelegateCommand _removeRunRateExceptonCommand;
+        private DelegateCommand _editRunRateExceptionCommand;
         #endregion
 
         #region Private Properties
@@ -107,6 +108,7 @@ namespace ShopManager.System_Manager.Shops
             {
                 var quotas = ServiceLocator.Instance.GetService<IOeeService>().GetQuotas(Machine.ShopCode, Machine.MachineNumber)
                     .ToList();
+                var storedQuotas = quotas.Count;
                 var shifts = ServiceLocator.Instance.GetService<IShiftSchedulingService>().GetShifts(Machine.ShopCode);
                 // Shifts are matched to quotas by shift Id. Every shift without a quota gets a
                 // zero-goal placeholder so it can be edited here.
@@ -126,7 +128,8 @@ namespace ShopManager.System_Manager.Shops
                     .ToList();
                 // Run rates are matched to shifts by start time, end time and days, not by Id. A
                 // shift with no exact match gets a new run rate with an empty Id.
-                foreach (var shift in shifts.Where(s => !runrates.Any(r => r.StartTime == s.StartTime && r.EndTime == s.EndTime && r.Days == s.DayOfWeek)))
+                Func<ShiftSchedulingViewModel, RunRateViewModel, bool> sameTimes = (s, r) => r.StartTime == s.StartTime && r.EndTime == s.EndTime && r.Days == s.DayOfWeek;
+                foreach (var shift in shifts.Where(s => !runrates.Any(r => sameTimes(s, r))))
                 {
                     try
                     {
@@ -168,17 +171,18 @@ namespace ShopManager.System_Manager.Shops
                     }
                 }
 
-                RunRatesWithQuotas = new List<RunRateWithQuota>();
-                // Quotas and run rates are paired by position. The two lists have to line up shift
-                // for shift. An index past the end of the quotas ends up in the outer catch.
-                for (var index = 0; index < runrates.Count; index++)
+                // Each shift pairs its run rate with its quota, whatever order they were stored in;
+                // the quotas added above are new. A stored run rate that matches no shift is left
+                // out.
+                RunRatesWithQuotas = shifts.Select(shift =>
                 {
-                    RunRatesWithQuotas.Add(new RunRateWithQuota
+                    var quota = quotas.First(q => q.Shift.Id == shift.Id);
+                    return new RunRateWithQuota
                     {
-                        RunRate = runrates[index],
-                        Quota = quotas[index]
-                    } );
-                }
+                        RunRate = runrates.First(r => sameTimes(shift, r)),
+                        Quota = new SystemManager.QuotaSetupViewModel(quota, quotas.IndexOf(quota) >= storedQuotas)
+                    };
+                }).ToList();
 
             }
             catch (Exception e)
@@ -225,6 +229,17 @@ namespace ShopManager.System_Manager.Shops
             run.RunRate.Exceptions.Remove(exception);
             CollectionViewSource.GetDefaultView(RunRatesWithQuotas).Refresh();
         }
+        public DelegateCommand EditRunRateExceptionCommand => _editRunRateExceptionCommand ?? (_editRunRateExceptionCommand = new DelegateCommand(EditRunRateExceptionExecute));
+
+        /// <summary>
+        /// Edits the days of the exception passed in its dialog (ManageExceptionWindow).
+        /// </summary>
+        private void EditRunRateExceptionExecute(object obj)
+        {
+            if (obj is RunRateExceptionViewModel exception)
+                ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new SystemManager.ManageExceptionViewModel(exception));
+        }
+
         #region Public Commands
 
         public DelegateCommand SaveMachineCommand => _saveMachineCommand ?? (_saveMachineCommand = new DelegateCommand(SaveMachineExecute, SaveMachineCanExecute));
@@ -268,7 +283,7 @@ namespace ShopManager.System_Manager.Shops
                     return false;
                 }
                 ServiceLocator.Instance.GetService<IShopService>().SaveMachine(Machine);
-                ServiceLocator.Instance.GetService<IOeeService>().SaveQuotas(RunRatesWithQuotas.Select(r => r.Quota));
+                ServiceLocator.Instance.GetService<IOeeService>().SaveQuotas(RunRatesWithQuotas.Select(r => r.Quota.Quota));
                 ServiceLocator.Instance.GetService<IOeeService>().SaveRunRates(RunRatesWithQuotas.Select(r => r.RunRate));
                 DocumentClosed?.Invoke(this, true);
                 // Once saved, the machine counts as existing, so a later save skips the duplicate

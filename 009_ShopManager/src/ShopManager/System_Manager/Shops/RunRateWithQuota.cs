@@ -1,4 +1,5 @@
 using BRIRAVIK.Services.ViewModels;
+using SystemManager;
 
 namespace ShopManager.System_Manager.Shops
 {
@@ -9,6 +10,6 @@ namespace ShopManager.System_Manager.Shops
     {
         public RunRateViewModel RunRate { get; set; }
 
-        public QuotaViewModel Quota { get; set; }
+        public QuotaSetupViewModel Quota { get; set; }
     }
 }

@@ -68,9 +68,9 @@ namespace ShopManager.ViewModel.ManageAccounts {
                 ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("Name is required.", "Failed to save");
                 return;
             }
-            // Only new accounts (Id null) are checked for duplicate names, using a
+            // Only new accounts (Id null or empty) are checked for duplicate names, using a
             // case-insensitive comparison against the whole list.
-            if (Id == null && _accountList.Any(c => c.Name.Equals(Name, StringComparison.InvariantCultureIgnoreCase))) {
+            if ((Id == null || Id == Guid.Empty) && _accountList.Any(c => c.Name.Equals(Name, StringComparison.InvariantCultureIgnoreCase))) {
                 ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("An account with this name already exists.  Please change the name and try again", "Failed to save", MessageDialogIcon.Warning);
                 return;
             }
@@ -101,6 +101,8 @@ namespace ShopManager.ViewModel.ManageAccounts {
             _account.Enabled = Enabled;
             try {
                 ServiceLocator.Instance.GetService<IAccountService>().SaveAccount(_account);
+                // The id the service gave a new account: a second save updates it.
+                Id = _account.Id;
                 HasChanged = false;
                 // The account is added to the list only after SaveAccount succeeds, so a failed
                 // save never shows an unsaved account. The Contains check prevents adding an

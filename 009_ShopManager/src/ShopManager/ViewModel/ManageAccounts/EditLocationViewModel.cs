@@ -80,6 +80,9 @@ namespace ShopManager.ViewModel.ManageAccounts {
             _location.Enabled = Enabled;
             try {
                 ServiceLocator.Instance.GetService<IAccountService>().SaveAccount(_account);
+                // The id the service gave a new location: a second save is not taken for a
+                // duplicate of it.
+                Id = _location.Id;
                 HasChanged = false;
             }
             catch (Exception ex) {
