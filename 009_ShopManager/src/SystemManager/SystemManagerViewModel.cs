@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using BRIRAVIK.Common;
 using BRIRAVIK.Security;
+using BRIRAVIK.Services;
 using ShopManager.System_Manager.Documents.ShopSettings;
 using ShopManager.ViewModel.ManageAccounts;
 using ShopManager.ViewModel;
@@ -22,6 +23,12 @@ namespace SystemManager
         private DelegateCommand _openShopSettingsCommand;
         private DelegateCommand _openStringResourcesCommand;
         private DelegateCommand _newImageCommand;
+        private DelegateCommand _generateTemplateCommand;
+        private DelegateCommand _importComponentsCommand;
+        private DelegateCommand _importWheelsetsCommand;
+        private DelegateCommand _importReportsCommand;
+        private DelegateCommand _importReportFileCommand;
+        private DelegateCommand _requestLicenseCommand;
 
         public SystemManagerViewModel()
         {
@@ -119,6 +126,69 @@ namespace SystemManager
         public DelegateCommand NewImageCommand => _newImageCommand ?? (_newImageCommand = new DelegateCommand(
             o => Open(new ImageSetupViewModel(this)),
             o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        /// <summary>
+        /// Writes an Excel template of the component types and elements picked in its dialog.
+        /// </summary>
+        public DelegateCommand GenerateTemplateCommand => _generateTemplateCommand ?? (_generateTemplateCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new TemplateGeneratorViewModel()),
+            o => CurrentUser.HasPermission(Permission.CanManageConfiguration)));
+
+        /// <summary>
+        /// Imports the components of a LORRANIA 6 JSON file.
+        /// </summary>
+        public DelegateCommand ImportComponentsCommand => _importComponentsCommand ?? (_importComponentsCommand = new DelegateCommand(
+            o =>
+            {
+                var import = new ShopManager.ImportComponentsViewModel();
+                ShowImport(import, "LORRANIA 6 JSON|*.json", import.Read);
+            },
+            o => CurrentUser.HasPermission(Permission.CreateComponent)));
+
+        /// <summary>
+        /// Imports the wheelsets of a LORRANIA 5 wheelset file.
+        /// </summary>
+        public DelegateCommand ImportWheelsetsCommand => _importWheelsetsCommand ?? (_importWheelsetsCommand = new DelegateCommand(
+            o =>
+            {
+                var import = new ShopManager.ImportAssemblyViewModel();
+                ShowImport(import, "LORRANIA 5 wheelset format|*.xml", import.Read);
+            },
+            o => CurrentUser.HasPermission(Permission.CreateComponent)));
+
+        /// <summary>
+        /// Imports a report file, or every report of a folder, under a category.
+        /// </summary>
+        public DelegateCommand ImportReportsCommand => _importReportsCommand ?? (_importReportsCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new ImportReportsViewModel()),
+            o => CurrentUser.HasPermission(Permission.ImportReports)));
+
+        /// <summary>
+        /// Imports one report file with its description (the Reports library's own dialog).
+        /// </summary>
+        public DelegateCommand ImportReportFileCommand => _importReportFileCommand ?? (_importReportFileCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowImportReportDialog(),
+            o => CurrentUser.HasPermission(Permission.ImportReports)));
+
+        /// <summary>
+        /// Tells how to request a licence; it grants none.
+        /// </summary>
+        public DelegateCommand RequestLicenseCommand => _requestLicenseCommand ?? (_requestLicenseCommand = new DelegateCommand(
+            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new RequestLicenseViewModel())));
+
+        /// <summary>
+        /// Reads the file picked into the import's view model and shows its dialog.
+        /// </summary>
+        private static void ShowImport(object import, string filter, System.Action<string> read)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = filter };
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+            read(dialog.FileName);
+            ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(import);
+        }
 
         /// <summary>
         /// Shows a document, adding it when it is not open yet.

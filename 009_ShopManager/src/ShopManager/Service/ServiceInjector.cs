@@ -238,6 +238,8 @@ namespace ShopManager.Service {
             dialogService.Register(typeof(ComponentNotesViewModel), typeof(ComponentNotes));
             dialogService.Register(typeof(SystemManager.TemplateGeneratorViewModel), typeof(SystemManager.TemplateGeneratorDialog));
             dialogService.Register(typeof(SystemManager.ManageExceptionViewModel), typeof(SystemManager.ManageExceptionWindow));
+            dialogService.Register(typeof(ImportComponentsViewModel), typeof(ImportComponentsDialog));
+            dialogService.Register(typeof(ImportAssemblyViewModel), typeof(ImportWheelsetDialog));
             dialogService.Register(typeof(ReportsSetupViewModel), typeof(View.ManageReportsView));
             dialogService.Register(typeof(RequestLicenseViewModel), typeof(RequestLicenseDialog));
             dialogService.Register(typeof(SplitComponentViewModel), typeof(SplitComponentDialog));

@@ -13,6 +13,11 @@ namespace ShopManager.ViewModel.ImportExport
         private const int BlankThreshold = 20;
 
         /// <summary>
+        /// Starts the Excel instance that GetExportSheet fills; tests hand in one of their own.
+        /// </summary>
+        public static Func<Microsoft.Office.Interop.Excel.Application> CreateExcel = () => new Microsoft.Office.Interop.Excel.Application();
+
+        /// <summary>
         /// Returns a running Excel instance holding the new template workbook, or null if any step
         /// fails. The instance is not made visible or closed here, so the caller owns it and must
         /// show, save or quit it.
@@ -21,7 +26,7 @@ namespace ShopManager.ViewModel.ImportExport
         {
             try
             {
-                Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
+                Microsoft.Office.Interop.Excel.Application excel = CreateExcel();
                 // Missing.Value stands in for the optional template argument, so the workbook is
                 // created from Excel's default.
                 Workbook wb = excel.Workbooks.Add(Missing.Value);
