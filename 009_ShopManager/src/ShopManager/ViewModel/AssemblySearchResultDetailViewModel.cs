@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ALRATRA;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.Messages;
+using BRIRAVIK.Common.ViewModels.Edit;
 using BRIRAVIK.Security;
 using BRIRAVIK.Services;
+using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.ViewModels;
 using ShopManager.ViewModel.Search;
 
@@ -14,6 +17,8 @@ namespace ShopManager.ViewModel
     /// The details of an assembly picked in the assembly search: the assembly with its mounted
     /// components, its inspection, mount and audit history. Registering, unregistering and the
     /// association requests are raised to the search screen, which talks to the Railinc services.
+    /// The assembly is edited, its subcomponents demounted and the components of its association
+    /// picked here.
     /// </summary>
     public class AssemblySearchResultDetailViewModel : SearchResultDetailViewModel
     {
@@ -26,6 +31,9 @@ namespace ShopManager.ViewModel
         private DelegateCommand _submitAssociationCommand;
         private DelegateCommand _nullifyAssociationCommand;
         private DelegateCommand _nextAssemblyCommand;
+        private DelegateCommand _editCommand;
+        private DelegateCommand _demountCommand;
+        private DelegateCommand _associateCommand;
 
         public AssemblyViewModel Assembly
         {
@@ -117,6 +125,7 @@ namespace ShopManager.ViewModel
             UnRegisterCommand.RaiseCanExecuteChanged();
             SubmitAssociationCommand.RaiseCanExecuteChanged();
             NullifyAssociationCommand.RaiseCanExecuteChanged();
+            EditCommand.RaiseCanExecuteChanged();
         }
 
         private bool CanRegister(object obj) => Assembly != null && CurrentUser.HasPermission(Permission.COMPONENT_REGISTRATION);
@@ -135,5 +144,71 @@ namespace ShopManager.ViewModel
 
         public DelegateCommand NextAssemblyCommand => _nextAssemblyCommand ?? (_nextAssemblyCommand = new DelegateCommand(
             o => AdvanceToNextAssembly?.Invoke(this, EventArgs.Empty)));
+
+        /// <summary>
+        /// Edits the assembly and its subcomponents (EditAssemblyDialog); the results and details
+        /// are read again afterwards, as a cancelled edit leaves its changes in the assembly.
+        /// </summary>
+        public DelegateCommand EditCommand => _editCommand ?? (_editCommand = new DelegateCommand(o =>
+        {
+            ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new EditAssemblyViewModel(Assembly), false);
+            OnSearchResultsRefreshRequired(Key as Guid?);
+        }, o => Assembly != null && CurrentUser.HasPermission(Permission.SE_WRITE)));
+
+        /// <summary>
+        /// Demounts the mounted subcomponent given (a stored one) with what the operator enters in
+        /// DemountDialog.
+        /// </summary>
+        public DelegateCommand DemountCommand => _demountCommand ?? (_demountCommand = new DelegateCommand(o =>
+        {
+            var dialog = new DemountDialogViewModel();
+            if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(dialog, false) == true)
+                Demount((MountedComponentViewModel)o, dialog);
+        }, o => o is MountedComponentViewModel { Id: { } } && CurrentUser.HasPermission(Permission.DemountComponent)));
+
+        /// <summary>
+        /// Picks the component associated at the position of the subcomponent given
+        /// (AssociationSearchDialog) by its CID or WIP id.
+        /// </summary>
+        public DelegateCommand AssociateCommand => _associateCommand ?? (_associateCommand = new DelegateCommand(o =>
+        {
+            var search = new AssociationSearchViewModel(new List<SearchContext> { new CidSearchContext { Name = "CID" }, new WipIdSearchContext { Name = "WIP ID" } }, (ComponentViewModel)o);
+            if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(search, false) == true)
+                Associate((ComponentViewModel)o, search.SelectedComponent);
+        }, o => o is ComponentViewModel));
+
+        private void Demount(MountedComponentViewModel component, DemountDialogViewModel dialog)
+        {
+            // The record the assembly service's demount writes; it ends the component's mount.
+            component.DemountData = new DemountData
+            {
+                AarShopCode = MachineSettings.AARShopCode,
+                MachineNumber = MachineSettings.MachineNumber,
+                Operator = dialog.Operator,
+                Timestamp = dialog.DemountDate,
+                Disposition = dialog.Disposition,
+                Comment = dialog.Comment,
+                Position = (short)component.ComponentIndex
+            };
+            ServiceLocator.Instance.GetService<IAssemblyService>().Demount(component);
+            OnSearchResultsRefreshRequired(Key as Guid?);
+        }
+
+        /// <summary>
+        /// The picked component becomes the association's line item at the subcomponent's
+        /// association position, in place of the one there; the association, new if the assembly
+        /// has none, is saved and can then be submitted.
+        /// </summary>
+        private void Associate(ComponentViewModel subcomponent, ComponentViewModel associated)
+        {
+            var service = ServiceLocator.Instance.GetService<IAssemblyService>();
+            var location = service.GetAssociationPosition(subcomponent);
+            var association = Assembly.Association ?? (Assembly.Association = new AssociationViewModel { ComponentId = Assembly.Id.Value, Status = BRIRAVIK.Data.AssociationStatus.NotSubmitted, StartDate = DateTimeOffset.Now });
+            foreach (var item in association.LineItems.OfType<ComponentLineItem>().Where(i => i.Location == location).ToList())
+                association.LineItems.Remove(item);
+            association.LineItems.Add(new ComponentLineItem { ItemId = associated.Id.Value, ComponentType = associated.ComponentType, Cid = associated.Cid, Location = location });
+            service.SaveAssociation(association);
+            RefreshCommands();
+        }
     }
 }

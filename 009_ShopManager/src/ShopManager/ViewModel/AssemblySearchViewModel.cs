@@ -987,8 +987,11 @@ namespace ShopManager.ViewModel {
 			};
 
 			// The new assembly defaults to the component type of the selected query, or null when
-			// no query is selected.
-			ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(vm, new ShopManager.View.Dialogs.AddAssemblyDialog());
+			// no query is selected. The assembly made on Ok is filled in and saved in the assembly
+			// editor; the results then show it.
+			if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(vm, new ShopManager.View.Dialogs.AddAssemblyDialog()) == true
+				&& ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new BRIRAVIK.Common.ViewModels.Edit.EditAssemblyViewModel(vm.Assembly)) == true)
+				Refresh();
 		}
 
 		#endregion AddAssembly

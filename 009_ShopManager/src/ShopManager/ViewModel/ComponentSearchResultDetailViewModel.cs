@@ -30,6 +30,8 @@ namespace ShopManager.ViewModel
         private DelegateCommand _nullifyComponentCommand;
         private DelegateCommand _dontRegisterComponentCommand;
         private DelegateCommand _editCommand;
+        private DelegateCommand _splitCommand;
+        private DelegateCommand _mergeCommand;
         ManageNotes manageNotes;
         MaterialHistoryViewModel _materialHistory;
 
@@ -626,6 +628,27 @@ namespace ShopManager.ViewModel
             }
 
         }
+
+        /// <summary>
+        /// Splits the component off the assembly that holds it (SplitComponentDialog).
+        /// </summary>
+        public DelegateCommand SplitCommand => _splitCommand ?? (_splitCommand = new DelegateCommand(o =>
+        {
+            if (Component == null) return;
+            var assemblyId = ServiceLocator.Instance.GetService<IAssemblyService>().FindKeys(new[] { new WhereCondition("subcomponent", "AssemblySubcomponents.Any(ComponentID == @id)",
+                new Dictionary<string, object> { { "@id", Component.Id.Value } }) }).FirstOrDefault();
+            if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new SplitComponentViewModel(assemblyId, Component), false) == true)
+                OnSearchResultsRefreshRequired(Key as Guid?);
+        }, EditCommandCanExecute));
+
+        /// <summary>
+        /// Merges another component, given by its CID, into this one (MergeComponentDialog).
+        /// </summary>
+        public DelegateCommand MergeCommand => _mergeCommand ?? (_mergeCommand = new DelegateCommand(o =>
+        {
+            if (Component != null && ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new MergeComponentViewModel(Component), false) == true)
+                OnSearchResultsRefreshRequired(Key as Guid?);
+        }, EditCommandCanExecute));
 
         public DelegateCommand EditInspectionCommand
         {

@@ -4,8 +4,8 @@ using BRIRAVIK.Services.ViewModels;
 namespace BRIRAVIK.Common.ViewModels.Edit
 {
     /// <summary>
-    /// Edits the elements of an assembly (EditAssemblyDialog) as a component is edited, and saves
-    /// it as an assembly.
+    /// Edits an assembly (EditAssemblyDialog) as a component is edited, with the CIDs and elements
+    /// of its subcomponents, and saves it as an assembly.
     /// </summary>
     public class EditAssemblyViewModel : EditComponentViewModel
     {
