@@ -24,7 +24,7 @@ namespace ShopManager.Tests
     /// </summary>
     public class ScreenTests
     {
-        private static TScreen Screen<TScreen>(params QueryResultViewModel[] results) where TScreen : SearchViewModel
+        internal static TScreen Screen<TScreen>(params QueryResultViewModel[] results) where TScreen : SearchViewModel
         {
             var screen = (TScreen)FormatterServices.GetUninitializedObject(typeof(TScreen));
             var list = (SearchResultsViewModel)FormatterServices.GetUninitializedObject(typeof(SearchResultsViewModel));

@@ -41,6 +41,7 @@ namespace ShopManager.ViewModel
         }
 
         private AuditHistoryViewModel _auditHistory;
+        private BRIRAVIK.Services.ViewModels.MountData _mountData;
         private ComponentViewModel _component;
 
         private InspectionDefinitionViewModel selectedInspection;
@@ -175,6 +176,12 @@ namespace ShopManager.ViewModel
                         IsSelected = ManageAttachment?.IsSelected ?? false
                     };
 
+                    // The chart shows the current mount: the component's latest mount or demount
+                    // as a part of an assembly, when that was a mount.
+                    var lastMount = ServiceLocator.Instance.GetService<IComponentService>().GetCompleteHistory(Component.Id)
+                        .Where(h => h.ParentId != null).OrderBy(h => h.Timestamp).LastOrDefault();
+                    MountData = lastMount?.TransactionType == "mounted" ? ServiceLocator.Instance.GetService<IComponentService>().GetMountData(lastMount.TransactionId) : null;
+
                     // The audit history takes a map of id to component type; here it holds just
                     // this one component.
                     var guids = new Dictionary<Guid, string> { { Component.Id.Value, Component.ComponentType } };
@@ -251,6 +258,21 @@ namespace ShopManager.ViewModel
         }
 
 
+
+        /// <summary>
+        /// The press record of the component's current mount, which the mounting chart draws; null
+        /// while it is not mounted.
+        /// </summary>
+        public BRIRAVIK.Services.ViewModels.MountData MountData
+        {
+            get { return _mountData; }
+            set
+            {
+                if (Equals(value, _mountData)) return;
+                _mountData = value;
+                OnPropertyChanged(nameof(MountData));
+            }
+        }
 
         public AuditHistoryViewModel AuditHistory
         {

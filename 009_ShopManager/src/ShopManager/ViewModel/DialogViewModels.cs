@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BRIRAVIK.Common;
 using BRIRAVIK.Data;
 using BRIRAVIK.Services;
+using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.ViewModels;
 using ShopManager.Annotations;
 
@@ -150,8 +153,47 @@ namespace ShopManager.ViewModel
     {
     }
 
+    /// <summary>
+    /// The saved queries of the query groups (ManageQueriesDialog): a query is added under a saved
+    /// one, whose condition narrows it, and deleted at once; Ok saves the names and conditions.
+    /// </summary>
     public class QueriesSetupViewModel : DialogViewModelBase
     {
+        private DelegateCommand _addCommand;
+        private DelegateCommand _deleteCommand;
+
+        public List<PocoQueryGroup> Groups { get; } = ServiceLocator.Instance.GetService<IQueryService>().GetQueryGroups();
+
+        public DelegateCommand AddCommand => _addCommand ?? (_addCommand = new DelegateCommand(o =>
+        {
+            var parent = (PocoQuery)o;
+            var query = new PocoQuery { Parent = parent, Type = parent.Type, ComponentTypeName = parent.ComponentTypeName, ShortName = "New query", LongName = "New query", Value = "true" };
+            ServiceLocator.Instance.GetService<IQueryService>().SaveQuery(query);
+            parent.Children.Add(query);
+        }, o => (o as PocoQuery)?.ID != null));
+
+        /// <summary>
+        /// Deletes an added query (the groups' own queries come back on the next load); one with
+        /// sub-queries is refused.
+        /// </summary>
+        public DelegateCommand DeleteCommand => _deleteCommand ?? (_deleteCommand = new DelegateCommand(o =>
+        {
+            var query = (PocoQuery)o;
+            try
+            {
+                ServiceLocator.Instance.GetService<IQueryService>().DeleteQuery(query);
+                query.Parent.Children.Remove(query);
+            }
+            catch (Exception ex)
+            {
+                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ex.Message);
+            }
+        }, o => (o as PocoQuery)?.Parent != null));
+
+        protected override void Save()
+        {
+            ServiceLocator.Instance.GetService<IQueryService>().UpdateQueries(Groups.SelectMany(g => g.Queries));
+        }
     }
 
     public class MaterialsSetupViewModel : DialogViewModelBase

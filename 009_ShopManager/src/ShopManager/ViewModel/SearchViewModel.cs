@@ -10,6 +10,7 @@ using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
+using BRIRAVIK.Services.ViewModels.Reports;
 using ShopManager.Annotations;
 
 namespace ShopManager.ViewModel
@@ -34,6 +35,9 @@ namespace ShopManager.ViewModel
         private DelegateCommand _backCommand;
         private DelegateCommand _forwardCommand;
         private DelegateCommand _closeDetailsCommand;
+        private DelegateCommand _runReportCommand;
+        private DelegateCommand _manageQueriesCommand;
+        private List<ReportDetailsViewModel> _reports;
 
         /// <summary>
         /// The search service of the screen's kind.
@@ -162,6 +166,27 @@ namespace ShopManager.ViewModel
         {
             { "Id", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList() }
         };
+
+        /// <summary>
+        /// The reports of the report service, run on the selected results.
+        /// </summary>
+        public List<ReportDetailsViewModel> Reports => _reports ?? (_reports = ServiceLocator.Instance.GetService<IReportService>().GetReports());
+
+        /// <summary>
+        /// Shows the report given with the screen's ReportParameters.
+        /// </summary>
+        public DelegateCommand RunReportCommand => _runReportCommand ?? (_runReportCommand = new DelegateCommand(o =>
+            ServiceLocator.Instance.GetService<IReportService>().ShowReport((ReportDetailsViewModel)o, ReportParameters)));
+
+        /// <summary>
+        /// Opens the saved queries (ManageQueriesDialog), then loads the screen's queries again,
+        /// keeping the selected one unless it was deleted.
+        /// </summary>
+        public DelegateCommand ManageQueriesCommand => _manageQueriesCommand ?? (_manageQueriesCommand = new DelegateCommand(o =>
+        {
+            ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new QueriesSetupViewModel());
+            Initialize(ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ID == QueriesViewModel.SelectedQuery?.ID), SearchContext);
+        }));
 
         public event EventHandler Search;
 

@@ -151,24 +151,33 @@ namespace ShopManager.ViewModel.Search
             Attachments = ServiceLocator.Instance.GetService<IComponentService>().GetAttachments(_componentId);
         }
 
+        /// <summary>
+        /// Attaches the file named by the parameter, else the one the user picks.
+        /// </summary>
         public DelegateCommand AddCommand => _addCommand ?? (_addCommand = new DelegateCommand(o =>
         {
-            var dialog = new OpenFileDialog();
-            if (dialog.ShowDialog() != true) return;
-            using (var stream = new MemoryStream(File.ReadAllBytes(dialog.FileName)))
+            var fileName = o as string ?? PickFile();
+            if (fileName == null) return;
+            using (var stream = new MemoryStream(File.ReadAllBytes(fileName)))
             {
                 ServiceLocator.Instance.GetService<IComponentService>().UploadAttachment(
                     new AttachmentViewModel
                     {
                         ObjectId = _componentId,
                         ObjectTypeName = ComponentType,
-                        FileName = Path.GetFileName(dialog.FileName),
+                        FileName = Path.GetFileName(fileName),
                         Username = CurrentUser.Username,
                         Timestamp = DateTimeOffset.Now
                     }, stream, false);
             }
             Refresh();
         }, o => AllowEdit));
+
+        private static string PickFile()
+        {
+            var dialog = new OpenFileDialog();
+            return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
 
         public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o =>
         {
