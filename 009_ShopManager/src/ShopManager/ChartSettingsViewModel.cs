@@ -86,14 +86,8 @@ namespace ShopManager
                 }
                 else
                 {
-                    // The first non-null value wins, in the order the charts read them: the
-                    // user's setting for this type, then the global one for this type, then the
-                    // user's generic setting, then the global generic one. If none exist,
-                    // defaults are used.
-                    string xml = Preferences.GetString("MountingChartConfigurator/" + SelectedComponentType.Name) ??
-                                 Settings.GetString("MountingChartConfigurator/" + SelectedComponentType.Name) ??
-                                 Preferences.GetString("MountingChartConfigurator") ??
-                                 Settings.GetString("MountingChartConfigurator");
+                    // What the charts read (ReadChartSettings); if none exist, defaults are used.
+                    string xml = ReadChartSettings(SelectedComponentType.Name);
                     MountingChartSettings settings = xml == null ? new MountingChartSettings() : MountingChartSettings.FromXml(xml);
                     SelectedChartSettings = settings;
                 }
@@ -106,6 +100,19 @@ namespace ShopManager
                 Logger.LogException(e);
                 ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox("An error has occurred: " + '\n' + e.Message, "Failed To Load Charts", new[] { "Ok" }, MessageDialogIcon.Error);
             }
+        }
+
+        /// <summary>
+        /// The stored chart settings of a component type, as the charts read them: the first found
+        /// of the user's setting for the type, the global one for the type, the user's generic
+        /// setting and the global generic one; null when none is stored.
+        /// </summary>
+        public static string ReadChartSettings(string componentType)
+        {
+            return Preferences.GetString("MountingChartConfigurator/" + componentType) ??
+                   Settings.GetString("MountingChartConfigurator/" + componentType) ??
+                   Preferences.GetString("MountingChartConfigurator") ??
+                   Settings.GetString("MountingChartConfigurator");
         }
 
         /// <summary>

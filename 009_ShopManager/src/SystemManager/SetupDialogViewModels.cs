@@ -116,11 +116,23 @@ namespace SystemManager
     }
 
     /// <summary>
-    /// The view model of ManageLookupWindow, which closes when CloseWindow is raised with the
-    /// dialog's result.
+    /// The view model of ManageLookupWindow: the lookups of one element, edited in place (they are
+    /// saved with the element). The window closes when CloseWindow is raised with the dialog's
+    /// result.
     /// </summary>
     public class ManageLookupViewModel
     {
+        private DelegateCommand _closeCommand;
+
+        public ManageLookupViewModel(ElementDescriptionViewModel element)
+        {
+            Element = element;
+        }
+
+        public ElementDescriptionViewModel Element { get; }
+
+        public DelegateCommand CloseCommand => _closeCommand ?? (_closeCommand = new DelegateCommand(o => Close(true)));
+
         public event EventHandler<bool> CloseWindow;
 
         public void Close(bool result)

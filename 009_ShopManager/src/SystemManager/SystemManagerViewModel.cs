@@ -218,6 +218,7 @@ namespace SystemManager
             ManageShippingCarriersViewModel = new ManageShippingCarriersViewModel(workspace, CurrentUser.AARShopCode) { Title = "Shipping Carriers" };
             ManageAccountsViewModel = new ManageAccountsViewModel(workspace, CurrentUser.AARShopCode) { Title = "Accounts" };
             ManageImagesViewModel = new ManageImagesViewModel(workspace) { Title = "Images" };
+            ManageComponentTypesViewModel = new ManageComponentTypesViewModel(workspace) { Title = "Component Types" };
         }
 
         public ManageQueuesViewModel ManageQueuesViewModel { get; }
@@ -232,6 +233,8 @@ namespace SystemManager
 
         public ManageAccountsViewModel ManageAccountsViewModel { get; }
 
+        public ManageComponentTypesViewModel ManageComponentTypesViewModel { get; }
+
         /// <summary>
         /// The saved images; ImageSetupViewModel refreshes it after a save.
         /// </summary>
@@ -241,6 +244,7 @@ namespace SystemManager
         {
             ManageQueuesViewModel, ManageRunRatesViewModel, ManageCustomViewsViewModel,
             ManageAccountsViewModel, ManageImagesViewModel,
+            ManageComponentTypesViewModel,
             ManageDashboardContainersViewModel, ManageShippingCarriersViewModel
         };
     }

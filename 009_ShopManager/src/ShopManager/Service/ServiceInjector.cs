@@ -250,6 +250,8 @@ namespace ShopManager.Service {
             dialogService.Register(typeof(ShopSettingsConfigurationViewModel), typeof(ShopSettingsConfigurationView));
             dialogService.Register(typeof(AssociationHistoryViewModel), typeof(AssociationHistoryDialog));
             dialogService.Register(typeof(EditReportsViewModel), typeof(EditReportsView));
+            dialogService.Register(typeof(SystemManager.ManageLookupViewModel), typeof(SystemManager.ManageLookupWindow));
+            dialogService.Register(typeof(BRIRAVIK.Common.ExpressionEditor.ExpressionEditorViewModel), typeof(BRIRAVIK.Common.ExpressionEditor.ExpressionEditorDialog));
         }
     }
 }

@@ -115,6 +115,21 @@ namespace ShopManager.View
             }
         }
 
+        /// <summary>
+        /// Edits the user's own settings of the chart's component type, then applies them to the
+        /// charts shown.
+        /// </summary>
+        private void ChartSettings_Click(object sender, RoutedEventArgs e)
+        {
+            MountedComponentViewModel mountedComponent = (sender as MenuItem)?.DataContext as MountedComponentViewModel;
+            if (mountedComponent == null)
+                return;
+
+            ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new ChartSettingsViewModel(false, new ComponentTypeViewModel { Name = mountedComponent.ComponentType }));
+            foreach (var chart in this.ChildrenOfType<MountingChart>())
+                ApplyChartSettings(chart);
+        }
+
         private void Chart_OnUnloaded(object sender, RoutedEventArgs e)
         {
             var chart = sender as MountingChart;
@@ -136,10 +151,7 @@ namespace ShopManager.View
             var componentType = component?.ComponentType ?? chart.GetValue(ChartSettingsHelper.ComponentTypeProperty);
             // This lookup falls back one step further than ApplyChartSettings, to the general
             // settings value, so the popup can show settings the inline chart ignores.
-            var chartSettingsXml = Preferences.GetString(string.Format("MountingChartConfigurator/{0}", componentType), null)
-                ?? Settings.GetString(string.Format("MountingChartConfigurator/{0}", componentType), null)
-                ?? Preferences.GetString("MountingChartConfigurator", null)
-                ?? Settings.GetString("MountingChartConfigurator", null);
+            var chartSettingsXml = ChartSettingsViewModel.ReadChartSettings(componentType?.ToString());
             MountingChartSettings popupChartSettings = chartSettingsXml == null
                 ? new MountingChartSettings()
                 : MountingChartSettings.FromXml(chartSettingsXml);

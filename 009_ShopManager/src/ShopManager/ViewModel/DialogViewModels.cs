@@ -229,8 +229,33 @@ namespace ShopManager.ViewModel.ShiftScheduler
 
 namespace ShopManager.AssemblyBuilder.ViewModels
 {
+    /// <summary>
+    /// The layout of an assembly configuration (AssemblyBuilderDialog): each position's rotation
+    /// and default values, edited in place by its ComponentConfigurationViewModel; Ok saves the
+    /// configuration.
+    /// </summary>
     public class AssemblyBuilderSetupViewModel : ShopManager.ViewModel.DialogViewModelBase
     {
+        public AssemblyBuilderSetupViewModel(BRIRAVIK.Services.ViewModels.AssemblyConfiguration configuration)
+        {
+            Configuration = configuration;
+            Components = configuration.ComponentConfigurations.Select(c => new ComponentConfigurationViewModel(c.ComponentType)
+            {
+                Name = c.Name,
+                Index = c.Index,
+                LayoutSettings = c.LayoutSettings,
+                DefaultValues = c.DefaultValues
+            }).ToList();
+        }
+
+        public BRIRAVIK.Services.ViewModels.AssemblyConfiguration Configuration { get; }
+
+        public List<ComponentConfigurationViewModel> Components { get; }
+
+        protected override void Save()
+        {
+            ServiceLocator.Instance.GetService<IAssemblyConfigurationService>().Save(Configuration);
+        }
     }
 }
 

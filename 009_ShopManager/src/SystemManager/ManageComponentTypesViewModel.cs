@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using BRIRAVIK.Common;
+using BRIRAVIK.Services;
+using BRIRAVIK.Services.ViewModels;
+
+namespace SystemManager
+{
+    /// <summary>
+    /// Tool pane that lists the component types and opens a setup document for the one chosen.
+    /// </summary>
+    public class ManageComponentTypesViewModel : ToolViewModel
+    {
+        private List<ComponentTypeViewModel> _componentTypes;
+        private DelegateCommand _manageComponentTypeCommand;
+
+        public ManageComponentTypesViewModel(SystemManagerViewModel workspace) : base(workspace)
+        {
+            Refresh();
+        }
+
+        public List<ComponentTypeViewModel> ComponentTypes
+        {
+            get { return _componentTypes; }
+            set
+            {
+                _componentTypes = value;
+                OnPropertyChanged("ComponentTypes");
+            }
+        }
+
+        /// <summary>
+        /// Opens the setup document of the type passed, or shows the one already open for it.
+        /// </summary>
+        public DelegateCommand ManageComponentTypeCommand => _manageComponentTypeCommand ?? (_manageComponentTypeCommand = new DelegateCommand(
+            o => _workspace.Open(_workspace.Documents.OfType<ComponentTypeSetupViewModel>().FirstOrDefault(d => d.ComponentType.Name == ((ComponentTypeViewModel)o).Name)
+                                 ?? new ComponentTypeSetupViewModel((ComponentTypeViewModel)o, _workspace)),
+            o => o is ComponentTypeViewModel));
+
+        public override void Refresh()
+        {
+            ComponentTypes = ServiceLocator.Instance.GetService<IComponentService>().GetComponentTypes().ToList();
+        }
+    }
+}
