@@ -2,7 +2,7 @@ namespace BRIRAVIK.Common
 {
     /// <summary>
     /// The dialog that tells how to request a licence (RequestLicenseDialog). It is registered
-    /// with its window at start and opened by nothing in the program's code.
+    /// with its window at start and opened from the System Manager's Tools menu.
     /// </summary>
     public class RequestLicenseViewModel
     {

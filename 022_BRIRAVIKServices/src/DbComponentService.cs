@@ -62,6 +62,8 @@ namespace BRIRAVIK.Services
                                     JobCode = ct.JobCode,
                                     Qualifier = ct.Modifier,
                                     IsMountable = ct.IsMountable,
+                                    // Read so that a type saved again (SaveComponentType) keeps its image.
+                                    ImageId = ct.ImageId,
                                     AssemblyTypes = ct.AssemblyTypes.Select(t => t.Name).ToList(),
                                     SubComponentTypes = ct.SubComponentTypes.Select(t => t.Name).ToList(),
                                     Image = ct.Image == null ? null : ct.Image.Bitmap

@@ -126,7 +126,8 @@ namespace ShopManager.Tests
 
         /// <summary>
         /// The mounting chart of a component's details draws its current mount: the press record
-        /// of its latest mount onto an assembly, none once that mount was followed by a demount.
+        /// of its latest mount onto an assembly (a later inspection of that assembly aside), none once
+        /// that mount was followed by a demount.
         /// </summary>
         [Fact]
         public void TheComponentsChartShowsItsCurrentMount()
@@ -138,7 +139,8 @@ namespace ShopManager.Tests
                 new ComponentHistoryItem { Timestamp = DateTimeOffset.Now.AddDays(-2), TransactionType = "mounted", TransactionId = Guid.NewGuid(), ParentId = Guid.NewGuid() },
                 new ComponentHistoryItem { Timestamp = DateTimeOffset.Now.AddDays(-1), TransactionType = "demounted", TransactionId = Guid.NewGuid(), ParentId = Guid.NewGuid() },
                 new ComponentHistoryItem { Timestamp = DateTimeOffset.Now, TransactionType = "mounted", TransactionId = mount.Id.Value, ParentId = Guid.NewGuid() },
-                new ComponentHistoryItem { Timestamp = DateTimeOffset.Now, TransactionType = "demounted", TransactionId = Guid.NewGuid(), ChildId = Guid.NewGuid() }
+                new ComponentHistoryItem { Timestamp = DateTimeOffset.Now, TransactionType = "demounted", TransactionId = Guid.NewGuid(), ChildId = Guid.NewGuid() },
+                new ComponentHistoryItem { Timestamp = DateTimeOffset.Now.AddSeconds(30), TransactionType = "inspected", TransactionId = Guid.NewGuid(), ParentId = Guid.NewGuid() }
             };
             ServiceLocator.Instance.AddService(Fake<IQueueService>.Of(call => null));
             ServiceLocator.Instance.AddService(Fake<IComponentInspectionService>.Of(call => new List<InspectionDefinitionViewModel>()));
@@ -215,8 +217,7 @@ namespace ShopManager.Tests
             Assert.Same(top, added.Parent);
             Assert.Equal(QueryType.Shipment, added.Type);
             Assert.Equal(new[] { added }, top.Children);
-            Assert.False(dialog.DeleteCommand.CanExecute(top));
-
+            dialog.DeleteCommand.Execute(top);
             dialog.DeleteCommand.Execute(added);
             dialog.OkCommand.Execute(null);
 

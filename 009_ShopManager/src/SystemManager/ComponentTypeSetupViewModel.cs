@@ -69,10 +69,11 @@ namespace SystemManager
         public DelegateCommand RemoveElementCommand => _removeElementCommand ?? (_removeElementCommand = new DelegateCommand(
             o =>
             {
+                if (o == null) return;
                 _workspace.SettingsViewModel.ManageRunRatesViewModel.RemoveElementCommand.Execute(o);
                 LoadElements();
             },
-            o => o != null && _workspace.SettingsViewModel.ManageRunRatesViewModel.RemoveElementCommand.CanExecute(o)));
+            _workspace.SettingsViewModel.ManageRunRatesViewModel.RemoveElementCommand.CanExecute));
 
         /// <summary>
         /// Edits a rule of the selected element in the expression editor: its "Condition" (the
@@ -98,8 +99,7 @@ namespace SystemManager
         /// Opens the lookups of the element passed; they are saved with the element.
         /// </summary>
         public DelegateCommand EditLookupsCommand => _editLookupsCommand ?? (_editLookupsCommand = new DelegateCommand(
-            o => ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new ManageLookupViewModel((ElementDescriptionViewModel)o)),
-            o => o is ElementDescriptionViewModel));
+            o => { if (o is ElementDescriptionViewModel element) ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new ManageLookupViewModel(element)); }));
 
         /// <summary>
         /// Opens the assembly builder for the configuration passed, then lists the configurations
@@ -108,10 +108,10 @@ namespace SystemManager
         public DelegateCommand OpenConfigurationCommand => _openConfigurationCommand ?? (_openConfigurationCommand = new DelegateCommand(
             o =>
             {
-                ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new AssemblyBuilderSetupViewModel((AssemblyConfiguration)o));
+                if (!(o is AssemblyConfiguration configuration)) return;
+                ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(new AssemblyBuilderSetupViewModel(configuration));
                 LoadConfigurations();
-            },
-            o => o is AssemblyConfiguration));
+            }));
 
         /// <summary>
         /// Opens the chart settings of the type for all stations.

@@ -33,9 +33,12 @@ namespace SystemManager
         /// Opens the setup document of the type passed, or shows the one already open for it.
         /// </summary>
         public DelegateCommand ManageComponentTypeCommand => _manageComponentTypeCommand ?? (_manageComponentTypeCommand = new DelegateCommand(
-            o => _workspace.Open(_workspace.Documents.OfType<ComponentTypeSetupViewModel>().FirstOrDefault(d => d.ComponentType.Name == ((ComponentTypeViewModel)o).Name)
-                                 ?? new ComponentTypeSetupViewModel((ComponentTypeViewModel)o, _workspace)),
-            o => o is ComponentTypeViewModel));
+            o =>
+            {
+                if (o is ComponentTypeViewModel type)
+                    _workspace.Open(_workspace.Documents.OfType<ComponentTypeSetupViewModel>().FirstOrDefault(d => d.ComponentType.Name == type.Name)
+                                    ?? new ComponentTypeSetupViewModel(type, _workspace));
+            }));
 
         public override void Refresh()
         {

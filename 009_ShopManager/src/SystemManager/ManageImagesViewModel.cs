@@ -34,9 +34,12 @@ namespace SystemManager
         /// Shows the image passed in its open document, or in a new one.
         /// </summary>
         public DelegateCommand OpenImageCommand => _openImageCommand ?? (_openImageCommand = new DelegateCommand(
-            o => _workspace.Open(_workspace.Documents.OfType<ImageSetupViewModel>().FirstOrDefault(d => d.Image.Id == ((ImageViewModel)o).Id)
-                                 ?? new ImageSetupViewModel(_workspace) { Image = (ImageViewModel)o }),
-            o => o is ImageViewModel));
+            o =>
+            {
+                if (o is ImageViewModel image)
+                    _workspace.Open(_workspace.Documents.OfType<ImageSetupViewModel>().FirstOrDefault(d => d.Image.Id == image.Id)
+                                    ?? new ImageSetupViewModel(_workspace) { Image = image });
+            }));
 
         public override void Refresh()
         {

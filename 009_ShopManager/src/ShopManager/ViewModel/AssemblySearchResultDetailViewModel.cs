@@ -161,10 +161,11 @@ namespace ShopManager.ViewModel
         /// </summary>
         public DelegateCommand DemountCommand => _demountCommand ?? (_demountCommand = new DelegateCommand(o =>
         {
+            if (!(o is MountedComponentViewModel { Id: { } } component)) return;
             var dialog = new DemountDialogViewModel();
             if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(dialog, false) == true)
-                Demount((MountedComponentViewModel)o, dialog);
-        }, o => o is MountedComponentViewModel { Id: { } } && CurrentUser.HasPermission(Permission.DemountComponent)));
+                Demount(component, dialog);
+        }, o => CurrentUser.HasPermission(Permission.DemountComponent)));
 
         /// <summary>
         /// Picks the component associated at the position of the subcomponent given
@@ -172,10 +173,11 @@ namespace ShopManager.ViewModel
         /// </summary>
         public DelegateCommand AssociateCommand => _associateCommand ?? (_associateCommand = new DelegateCommand(o =>
         {
-            var search = new AssociationSearchViewModel(new List<SearchContext> { new CidSearchContext { Name = "CID" }, new WipIdSearchContext { Name = "WIP ID" } }, (ComponentViewModel)o);
+            if (!(o is ComponentViewModel subcomponent)) return;
+            var search = new AssociationSearchViewModel(new List<SearchContext> { new CidSearchContext { Name = "CID" }, new WipIdSearchContext { Name = "WIP ID" } }, subcomponent);
             if (ServiceLocator.Instance.GetService<IDialogService>().ShowDialog(search, false) == true)
-                Associate((ComponentViewModel)o, search.SelectedComponent);
-        }, o => o is ComponentViewModel));
+                Associate(subcomponent, search.SelectedComponent);
+        }));
 
         private void Demount(MountedComponentViewModel component, DemountDialogViewModel dialog)
         {

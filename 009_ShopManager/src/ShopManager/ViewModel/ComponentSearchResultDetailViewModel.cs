@@ -177,9 +177,9 @@ namespace ShopManager.ViewModel
                     };
 
                     // The chart shows the current mount: the component's latest mount or demount
-                    // as a part of an assembly, when that was a mount.
+                    // as a part of an assembly (not an inspection of that assembly), when that was a mount.
                     var lastMount = ServiceLocator.Instance.GetService<IComponentService>().GetCompleteHistory(Component.Id)
-                        .Where(h => h.ParentId != null).OrderBy(h => h.Timestamp).LastOrDefault();
+                        .Where(h => h.ParentId != null && h.TransactionType != "inspected").OrderBy(h => h.Timestamp).LastOrDefault();
                     MountData = lastMount?.TransactionType == "mounted" ? ServiceLocator.Instance.GetService<IComponentService>().GetMountData(lastMount.TransactionId) : null;
 
                     // The audit history takes a map of id to component type; here it holds just

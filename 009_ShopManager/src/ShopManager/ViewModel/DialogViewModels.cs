@@ -110,8 +110,9 @@ namespace ShopManager.ViewModel
         protected override void Save() => ServiceLocator.Instance.GetService<IAssemblyService>().Save(Assembly, Inspection);
     }
 
-    // The dialogs below are registered with their windows at start and opened by nothing in the
-    // program's code: each is the plain dialog its window shows.
+    // The dialogs below are registered with their windows at start and, but for the saved queries
+    // and the assembly builder, opened by nothing in the program's code: each is the plain dialog
+    // its window shows.
 
     public class ManageUsersViewModel : DialogViewModelBase
     {
@@ -166,11 +167,11 @@ namespace ShopManager.ViewModel
 
         public DelegateCommand AddCommand => _addCommand ?? (_addCommand = new DelegateCommand(o =>
         {
-            var parent = (PocoQuery)o;
+            if (!(o is PocoQuery parent) || parent.ID == null) return;
             var query = new PocoQuery { Parent = parent, Type = parent.Type, ComponentTypeName = parent.ComponentTypeName, ShortName = "New query", LongName = "New query", Value = "true" };
             ServiceLocator.Instance.GetService<IQueryService>().SaveQuery(query);
             parent.Children.Add(query);
-        }, o => (o as PocoQuery)?.ID != null));
+        }));
 
         /// <summary>
         /// Deletes an added query (the groups' own queries come back on the next load); one with
@@ -178,7 +179,7 @@ namespace ShopManager.ViewModel
         /// </summary>
         public DelegateCommand DeleteCommand => _deleteCommand ?? (_deleteCommand = new DelegateCommand(o =>
         {
-            var query = (PocoQuery)o;
+            if (!(o is PocoQuery query) || query.Parent == null) return;
             try
             {
                 ServiceLocator.Instance.GetService<IQueryService>().DeleteQuery(query);
@@ -188,7 +189,7 @@ namespace ShopManager.ViewModel
             {
                 ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ex.Message);
             }
-        }, o => (o as PocoQuery)?.Parent != null));
+        }));
 
         protected override void Save()
         {

@@ -40,20 +40,20 @@ namespace ShopManager.ViewModel.ManageAccounts {
         /// The account passed.
         /// </summary>
         public DelegateCommand EditAccountCommand => _editAccountCommand ?? (_editAccountCommand = new DelegateCommand(
-            o => _workspace.Open(new EditAccountViewModel(Accounts, (AccountViewModel)o, _workspace)), o => o is AccountViewModel && CanManage(o)));
+            o => { if (o is AccountViewModel account) _workspace.Open(new EditAccountViewModel(Accounts, account, _workspace)); }, CanManage));
 
         /// <summary>
         /// A new location of the account passed.
         /// </summary>
         public DelegateCommand AddLocationCommand => _addLocationCommand ?? (_addLocationCommand = new DelegateCommand(
-            o => _workspace.Open(new EditLocationViewModel((AccountViewModel)o, null, _workspace)), o => o is AccountViewModel && CanManage(o)));
+            o => { if (o is AccountViewModel account) _workspace.Open(new EditLocationViewModel(account, null, _workspace)); }, CanManage));
 
         /// <summary>
         /// The location passed, with its account.
         /// </summary>
         public DelegateCommand EditLocationCommand => _editLocationCommand ?? (_editLocationCommand = new DelegateCommand(
-            o => _workspace.Open(new EditLocationViewModel(Accounts.First(a => a.Id == ((AccountLocationViewModel)o).AccountId), (AccountLocationViewModel)o, _workspace)),
-            o => o is AccountLocationViewModel && CanManage(o)));
+            o => { if (o is AccountLocationViewModel location) _workspace.Open(new EditLocationViewModel(Accounts.First(a => a.Id == location.AccountId), location, _workspace)); },
+            CanManage));
 
         public DelegateCommand RefreshCommand => _refreshCommand ?? (_refreshCommand = new DelegateCommand(o => Refresh()));
 
