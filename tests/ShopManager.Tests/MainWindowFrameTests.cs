@@ -85,9 +85,8 @@ namespace ShopManager.Tests
                 var tool = window.ToolsMenuPlugins.Single();
                 var setting = window.SettingsMenuPlugins.Single();
                 Assert.Equal(("Reset press counter", "Press limits"), (tool.DisplayName, setting.DisplayName));
-                Assert.False(window.PluginMenuCommand.CanExecute(setting));
-                Assert.True(window.PluginMenuCommand.CanExecute(tool));
                 window.PluginMenuCommand.Execute(tool);
+                window.PluginMenuCommand.Execute(setting);
                 Assert.Equal("Reset press counter", AppDomain.CurrentDomain.GetData("ExecutedPluginEntry"));
             }
             finally

@@ -227,11 +227,14 @@ namespace ShopManager.ViewModel
         public List<IShopManagerSettings> SettingsMenuPlugins { get; set; }
 
         /// <summary>
-        /// Runs the plug-in menu entry passed, when it allows.
+        /// Runs the plug-in menu entry passed, when it allows at the click (nothing tells the menu
+        /// when an entry's CanExecute changes).
         /// </summary>
-        public DelegateCommand PluginMenuCommand => _pluginMenuCommand ?? (_pluginMenuCommand = new DelegateCommand(
-            o => ((IShopManagerMenuItem)o).Execute(),
-            o => (o as IShopManagerMenuItem)?.CanExecute() == true));
+        public DelegateCommand PluginMenuCommand => _pluginMenuCommand ?? (_pluginMenuCommand = new DelegateCommand(o =>
+        {
+            if (o is IShopManagerMenuItem entry && entry.CanExecute())
+                entry.Execute();
+        }));
 
         /// <summary>
         /// Logs the user out; the program then asks for a logon again.
