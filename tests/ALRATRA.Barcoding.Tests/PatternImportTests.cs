@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,6 +11,9 @@ namespace ALRATRA.Barcoding.Tests
         [Fact]
         public void Importing_a_patterns_file_in_the_pattern_wizard_replaces_the_label_list()
         {
+            // Mono's open dialog starts in the last folder it used, else on the Desktop, and stops
+            // on a message box where that folder is missing.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             LabelList.Items = new BarcodeLabelList { new BarcodeLabel("Component tag") };
             string file = Path.GetTempFileName();
             File.WriteAllText(file, new BarcodeLabelList { new BarcodeLabel("Bearing tag") }.ToXml());
