@@ -124,10 +124,7 @@ namespace ShopManager
             // The type name falls back to the helper's ComponentTypeProperty.
             var cvm = ((ComponentViewModel)c.GetValue(BRIRAVIK.Common.ChartSettingsHelper.ComponentProperty)) ?? c.DataContext as MountedComponentViewModel;
             var typeName = cvm?.ComponentType ?? c.GetValue(BRIRAVIK.Common.ChartSettingsHelper.ComponentTypeProperty);
-            string xml = Preferences.GetString($"MountingChartConfigurator/{typeName}") ??
-                         Settings.GetString($"MountingChartConfigurator/{typeName}") ??
-                         Preferences.GetString("MountingChartConfigurator") ??
-                         Settings.GetString("MountingChartConfigurator");
+            string xml = ChartSettingsViewModel.ReadChartSettings(typeName?.ToString());
             MountingChartSettings settings = xml == null ? new MountingChartSettings() : MountingChartSettings.FromXml(xml);
 
             // The popup is modal, owned by the main window, and starts with the chart's current

@@ -168,10 +168,7 @@ namespace ShopManager
                            chart.GetValue(ChartSettingsHelper.ComponentTypeProperty);
             // Same order as when the chart loads, plus a final fallback to the shared application
             // setting.
-            var keyString = Preferences.GetString($"MountingChartConfigurator/{compType}", null) ??
-                            Settings.GetString($"MountingChartConfigurator/{compType}", null) ??
-                            Preferences.GetString("MountingChartConfigurator", null) ??
-                            Settings.GetString("MountingChartConfigurator", null);
+            var keyString = ChartSettingsViewModel.ReadChartSettings(compType?.ToString());
             
             var settings = (keyString == null) ? new MountingChartSettings() : MountingChartSettings.FromXml(keyString);
 
