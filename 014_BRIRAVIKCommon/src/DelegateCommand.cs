@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows.Input;
 
 namespace BRIRAVIK.Common
@@ -19,6 +20,10 @@ namespace BRIRAVIK.Common
 
 		readonly Predicate<object> _canExecute;
 		readonly Action<object> _execute;
+		EventHandler _canExecuteChanged;
+
+		// WPF's CommandManager is in PresentationCore, which Mono lacks; where it is missing only RaiseCanExecuteChanged tells.
+		static readonly bool Requery = Type.GetType("System.Windows.Input.CommandManager, PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
 
 		#endregion // Fields
 
@@ -53,7 +58,22 @@ namespace BRIRAVIK.Common
 			return _canExecute == null ? true : _canExecute(parameter);
 		}
 
-		public event EventHandler CanExecuteChanged;
+		/// <summary>
+		/// Raised by RaiseCanExecuteChanged, and whenever WPF's CommandManager suggests a requery (after the
+		/// user's input), so that a bound control asks again, such as when its CommandParameter has changed.
+		/// </summary>
+		public event EventHandler CanExecuteChanged
+		{
+			add { _canExecuteChanged += value; if (Requery) FollowRequerySuggested(value, true); }
+			remove { _canExecuteChanged -= value; if (Requery) FollowRequerySuggested(value, false); }
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void FollowRequerySuggested(EventHandler handler, bool follow)
+		{
+			if (follow) CommandManager.RequerySuggested += handler;
+			else CommandManager.RequerySuggested -= handler;
+		}
 
 		public void Execute(object parameter)
 		{
@@ -65,9 +85,8 @@ namespace BRIRAVIK.Common
 
 		public void RaiseCanExecuteChanged()
 		{
-			// Nothing raises this automatically; callers must invoke it after state affecting
-			// CanExecute changes, or bound controls keep a stale enabled state.
-			CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+			// Tells bound controls at once when state affecting CanExecute changes outside the user's input.
+			_canExecuteChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
 }

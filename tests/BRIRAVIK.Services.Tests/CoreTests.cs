@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using BRIRAVIK.Common;
 using BRIRAVIK.Common.Messages;
 using BRIRAVIK.Services.CommonServices.Implementations;
 using BRIRAVIK.Services.Resources;
@@ -91,6 +96,27 @@ namespace BRIRAVIK.Services.Tests
 
             Assert.Equal("Abbrechen", ResourceStrings.Cancel);
             Assert.Equal("Ok", ResourceStrings.Ok);
+        }
+
+        [WpfFact]
+        public void AButtonWhoseCommandNeedsItsParameterIsEnabledOnceTheParameterIsSetAndWpfAsksAgain()
+        {
+            bool before = true, after = false;
+            var thread = new Thread(() =>
+            {
+                var button = new Button { Command = new DelegateCommand(item => { }, item => item != null) };
+                before = button.IsEnabled;
+                button.CommandParameter = "selected item";
+                CommandManager.InvalidateRequerySuggested();
+                Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ContextIdle);
+                after = button.IsEnabled;
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+
+            Assert.False(before);
+            Assert.True(after);
         }
     }
 }
