@@ -254,7 +254,7 @@ internal class BulkSqlBuilder3
             string sqlParameterPrimaryKeyJoin = "";
 
             // BulkMapping
-            var insertColumns = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+            var insertColumns = InsertableColumns(operation);
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
@@ -361,7 +361,7 @@ internal class BulkSqlBuilder3
             string sqlParameterPrimaryKeyJoin;
 
             // BulkMapping
-            var insertColumns = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+            var insertColumns = InsertableColumns(operation);
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
@@ -577,7 +577,7 @@ internal class BulkSqlBuilder3
     public void AssignInsertParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var originalValues = operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+        var originalValues = InsertableColumns(operation);
         var primaryKeys = operation.Config.PrimaryKeys;
 
         // Prepare a new loop
@@ -616,7 +616,7 @@ internal class BulkSqlBuilder3
     public void AssignMergeParameters(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
-        var originalValues = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+        var originalValues = InsertableColumns(operation);
         var updatedValues = operation.Config.UpdateColumns;
         var primaryKeys = operation.Config.PrimaryKeys;
 
@@ -702,21 +702,27 @@ internal class BulkSqlBuilder3
     }
 
     /// <summary>
-    /// Join of the target column names used in the INSERT column list. The order must match the
-    /// order of the value parameters.
+    /// The columns an INSERT writes: all insertable ones (the key too) when the operation keeps its
+    /// identity, else the insert columns. The column list and the value parameters both take them,
+    /// so their order matches.
+    /// </summary>
+    private static List<ColumnMapping2> InsertableColumns(BulkOperation operation)
+    {
+        var keepIdentity = (operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge)
+                           || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated)
+                           || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
+
+        return keepIdentity ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
+    }
+
+    /// <summary>
+    /// Join of the target column names used in the INSERT column list.
     /// </summary>
     public string InsertColumnList(BulkOperationContext context)
     {
         if (string.IsNullOrEmpty(CachedInsertColumns))
         {
-            var operation = context.Operation;
-            var useMergeInsertable = (operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge)
-                                     || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated)
-                                     || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
-
-            CachedInsertColumns = useMergeInsertable
-                                      ? string.Join(", ", operation.Config.AllInsertColumns.Select(x => x.ColumnName))
-                                      : string.Join(", ", operation.Config.InsertColumns.Select(x => x.ColumnName));
+            CachedInsertColumns = string.Join(", ", InsertableColumns(context.Operation).Select(x => x.ColumnName));
         }
 
         return CachedInsertColumns;

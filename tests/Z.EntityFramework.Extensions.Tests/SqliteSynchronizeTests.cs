@@ -11,18 +11,18 @@ namespace Z.EntityFramework.Extensions.Tests
     public partial class SqliteTests
     {
         /// <summary>
-        /// Synchronizes rows 1 and 3 into the table: the merge runs, the bulk delete that follows is
-        /// refused in its turn and given back.
+        /// Synchronizes rows 1 and 3 (or the given rows) into the table: the merge runs, the bulk
+        /// delete that follows is refused in its turn and given back.
         /// </summary>
-        private BulkOperation Synchronize(SqliteTransaction transaction)
+        private BulkOperation Synchronize(SqliteTransaction transaction, bool keepIdentity = false, params Shop[] shops)
         {
             var operations = new List<BulkOperation>();
             BulkOperationManager.BulkOperationBuilder = made => operations.Add(made);
             try
             {
-                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "Shops", Transaction = transaction };
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "Shops", Transaction = transaction, SynchronizeKeepidentity = keepIdentity };
 
-                Assert.Throws<Exception>(() => operation.BulkSynchronize(new List<Shop> { new Shop { Id = 1, Name = "ONE", Rate = 10 }, new Shop { Id = 3, Name = "three", Rate = 3 } }));
+                Assert.Throws<Exception>(() => operation.BulkSynchronize(shops.Length > 0 ? shops.ToList() : new List<Shop> { new Shop { Id = 1, Name = "ONE", Rate = 10 }, new Shop { Id = 3, Name = "three", Rate = 3 } }));
                 Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => operation.Executor.ExecuteActions(operation.Executor.CreateActions())).Message);
                 return operations.Last(made => made != operation && made.ActionType == BulkOperationActionType.Delete);
             }
@@ -44,6 +44,20 @@ namespace Z.EntityFramework.Extensions.Tests
             }
 
             Assert.Equal(new[] { "1 ONE 10", "3 three 3" }, Rows());
+        }
+
+        [Fact]
+        public void Bulk_synchronize_keeping_identity_inserts_the_new_row_with_its_own_id()
+        {
+            Create("('one', 1), ('two', 2); INSERT INTO Shops VALUES (5, 'five', 5)");
+            using (var transaction = connection.BeginTransaction())
+            {
+                var delete = Synchronize(transaction, true, new Shop { Id = 2, Name = "TWO", Rate = 20 }, new Shop { Id = 3, Name = "three", Rate = 3 });
+                delete.Executor.ExecuteActions(delete.Executor.CreateActions());
+                transaction.Commit();
+            }
+
+            Assert.Equal(new[] { "2 TWO 20", "3 three 3" }, Rows());
         }
 
         [Fact]
