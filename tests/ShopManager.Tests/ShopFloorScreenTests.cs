@@ -93,12 +93,15 @@ namespace ShopManager.Tests
 
             add.OkCommand.Execute(null);
             add.Assembly.Cid = "ABCD00000001";
+            add.Assembly.SubComponents["WHEEL", 2].Cid = "ABCD00000002";
             new EditAssemblyViewModel(add.Assembly).SaveCommand.Execute(null);
 
             Assert.Equal("WHEELSET", asked[1]);
             var assembly = Assert.Single(saved);
             Assert.Equal(("WHEELSET", "ABCD00000001"), (assembly.ComponentType, assembly.Cid));
             Assert.Equal(new[] { 1, 2 }, assembly.MountedComponents.Select(w => w.ComponentIndex));
+            // The assembly service saves only the positions given data.
+            Assert.Equal(new[] { 2 }, assembly.SubComponents.Where(s => s.HasData).Select(s => s.ComponentIndex));
         }
 
         [Fact]
@@ -107,8 +110,6 @@ namespace ShopManager.Tests
             var saved = new List<AssemblyViewModel>();
             ServiceLocator.Instance.AddService(Fake<IAssemblyService>.Of(call => Saved(saved, call)));
             var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", Configuration()) { Id = _id };
-            foreach (var sub in assembly.SubComponents)
-                sub.HasData = false;
             var editor = new EditAssemblyViewModel(assembly);
             bool? closed = null;
             editor.OnCloseDialog += (s, result) => closed = result;

@@ -148,21 +148,25 @@ namespace ShopManager.Tests
 
         /// <summary>
         /// An element of the file keeps the shop's element of its type and id; one with no such
-        /// element is left out; a component whose CID is stored already is refused and told so.
+        /// element is left out; a component whose CID is stored already is refused and told so. A
+        /// component exported by another shop, with its id and customer, is saved as a new one of
+        /// this shop.
         /// </summary>
         [Fact]
         public void TheComponentsOfAFileAreSavedWithTheirElementsMappedAndAStoredCidIsRefused()
         {
             var saved = Saved(call => (string)call.Args[1] == "ABCD00000002");
+            BRIRAVIK.Security.CurrentUser.AARShopCode = "ABCD";
             var import = new ImportComponentsViewModel();
 
-            import.Read(ImportFile("[{\"Cid\":\"ABCD00000001\",\"ComponentType\":\"AXLE\",\"Elements\":[{\"ElementId\":\"SN\",\"Value\":\"A-1\"},{\"ElementId\":\"OLD\",\"Value\":\"x\"}]}," +
+            import.Read(ImportFile("[{\"Id\":\"" + Guid.NewGuid() + "\",\"AarShopCode\":\"WXYZ\",\"Customer\":{\"Id\":\"" + Guid.NewGuid() + "\"},\"Cid\":\"ABCD00000001\",\"ComponentType\":\"AXLE\",\"Elements\":[{\"ElementId\":\"SN\",\"Value\":\"A-1\"},{\"ElementId\":\"OLD\",\"Value\":\"x\"}]}," +
                              "{\"Cid\":\"ABCD00000002\",\"ComponentType\":\"AXLE\",\"Elements\":[{\"ElementId\":\"SN\",\"Value\":\"A-2\"}]}]"));
             import.ImportCommand.Execute(null);
 
             Assert.Equal(new[] { "SN", "UNMAPPED" }, import.ElementPairs.Select(p => p.Value.ElementId ?? p.Value.DisplayName));
             var component = Assert.IsType<ComponentViewModel>(saved.Single());
             Assert.Equal(("ABCD00000001", "SN", "A-1", "Serial"), (component.Cid, component.Elements.Single().ElementId, component.Elements.Single().Value, component.Elements.Single().DisplayName));
+            Assert.Equal(((Guid?)null, "ABCD", (Customer)null), (component.Id, component.AarShopCode, component.Customer));
             Assert.Equal(new[] { "Imported", "CID ABCD00000002 already exists" }, import.Components.Select(c => c.Message));
         }
 

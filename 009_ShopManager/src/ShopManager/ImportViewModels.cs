@@ -67,7 +67,8 @@ namespace ShopManager
 
         /// <summary>
         /// Gives the component's elements the ids they are mapped to (dropping the unmapped ones)
-        /// and saves it, an assembly with its subcomponents; a CID already stored is refused.
+        /// and saves it as a new component of this shop (the file's ids, shop and customer are
+        /// another's), an assembly with its subcomponents; a CID already stored is refused.
         /// </summary>
         private string Save(ComponentViewModel component)
         {
@@ -75,6 +76,9 @@ namespace ShopManager
                 return "CID " + component.Cid + " already exists";
             foreach (var part in Parts(component))
             {
+                part.Id = null;
+                part.AarShopCode = CurrentUser.AARShopCode;
+                part.Customer = null;
                 foreach (var element in part.Elements.ToList())
                 {
                     var pair = ElementPairs.FirstOrDefault(p => p.Key.ComponentType == part.ComponentType && p.Key.ElementId == element.ElementId);

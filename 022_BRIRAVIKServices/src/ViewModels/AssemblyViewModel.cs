@@ -86,7 +86,8 @@ namespace BRIRAVIK.Services.ViewModels
                 component = new ComponentViewModel(aarShopCode, machineNumber, componentType, position, configuration);
             if (!string.IsNullOrEmpty(configuration?.Name)) component.Name = configuration.Name;
             component.ParentAssembly = this;
-            component.HasEdits = false;
+            // A position just laid out holds nothing to save (setting its name counted as an edit).
+            component.HasEdits = component.HasData = false;
             SubComponents.Add(component);
             return component;
         }

@@ -90,9 +90,6 @@ namespace BRIRAVIK.Services.Tests.ViewModels
         public void A_subcomponent_entered_in_an_empty_position_is_saved_with_its_assembly()
         {
             var assembly = Wheelset();
-            // As the assembly service lays out a stored assembly before reading its subcomponents.
-            foreach (var sub in assembly.SubComponents)
-                sub.HasData = false;
 
             assembly.SubComponents.GetComponent("WHEEL", 2).Cid = "ABCD12345678";
 
