@@ -10,7 +10,10 @@ using BRIRAVIK.Services;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
 using BRIRAVIK.Services.ViewModels.Reports;
+using BRIRAVIK.ViewModels;
+using ShopManager.Service;
 using ShopManager.ViewModel;
+using SystemManager;
 using Xunit;
 
 namespace ShopManager.Tests
@@ -48,9 +51,7 @@ namespace ShopManager.Tests
                 new Application();
             ServiceLocator.Instance.AddService(Fake<IDialogService>.Of(call => null));
             ServiceLocator.Instance.AddService(Fake<IReportService>.Of(call => new List<ReportDetailsViewModel> { new ReportDetailsViewModel { Name = "Scrap by reason" } }));
-            // The System Manager's dashboard setup offers the widget and adds it to the known types.
-            if (!DashboardList.IncludeTypes.Contains(typeof(ReportListWidget)))
-                DashboardList.IncludeTypes.Add(typeof(ReportListWidget));
+            ServiceInjector.ConfigureDialogServices();
             var saved = new DashboardContainerViewModel(true);
             var dashboard = saved.SelectedDashboard;
             dashboard.Widgets.Add(new ReportListWidget(dashboard) { Title = "Reports", Size = new WidgetSize(2, 1), Position = new WidgetPosition(1, 0) });
@@ -66,6 +67,44 @@ namespace ShopManager.Tests
             Assert.Equal(("Reports", 1, 2), (reports.Title, reports.Position.Column, reports.Size.ColumnSpan));
             Assert.Equal("Scrap by reason", reports.Reports.Single().Name);
             Assert.Equal("Safety first", Assert.IsType<StaticTextWidget>(widgets[1]).Text);
+        }
+
+        /// <summary>
+        /// In a session that opens the System Manager before View > Dashboard, a user's dashboard
+        /// with the Reports widget opens for editing and is saved with the widget.
+        /// </summary>
+        [WpfFact]
+        public void ADashboardWithAReportsWidgetOpenedFirstInTheSystemManagerIsSaved()
+        {
+            if (Application.Current == null)
+                new Application();
+            ServiceLocator.Instance.AddService(Fake<IDialogService>.Of(call => null));
+            ServiceLocator.Instance.AddService(Fake<IReportService>.Of(call => new List<ReportDetailsViewModel>()));
+            // A new session: the program's start alone has made the widget a known type.
+            DashboardList.IncludeTypes.Remove(typeof(ReportListWidget));
+            ServiceInjector.ConfigureDialogServices();
+            var stored = new DashboardContainerViewModel(true);
+            stored.SelectedDashboard.Widgets.Add(new ReportListWidget(stored.SelectedDashboard) { Title = "Reports", Size = new WidgetSize(1, 1), Position = new WidgetPosition(0, 0) });
+            var xml = stored.ToXML();
+            string saved = null;
+            ServiceLocator.Instance.AddService(Fake<IShopService>.Of(call => new List<Machine>()));
+            ServiceLocator.Instance.AddService(Fake<IUserService>.Of(call => call.MethodName == nameof(IUserService.GetUsers)
+                ? new List<UserViewModel> { new UserViewModel { Name = "jsmith" } }
+                : call.MethodName == nameof(IUserService.GetUserGroupNames) ? (object)new List<string>() : null));
+            ServiceLocator.Instance.AddService(Fake<IDashboardService>.Of(call =>
+            {
+                if (call.MethodName == nameof(IDashboardService.SetUserDashboard))
+                    saved = (string)call.Args[2];
+                return call.MethodName == nameof(IDashboardService.GetUserDashboardSetting) ? xml : (object)new List<string> { "jsmith" };
+            }));
+            var workspace = SystemManagerTests.Workspace();
+            var pane = new ManageDashboardContainersViewModel(workspace);
+
+            pane.EditDashboardCommand.Execute(((PocoShopManagerApplicationGroup)pane.ApplicationGroups.Last()).Existing.Single());
+            // Saving goes on to the shop's settings in the database, which isn't here.
+            Record.Exception(() => workspace.ActiveDocument.Save());
+
+            Assert.Single(DashboardContainerViewModel.FromXML(saved).Dashboards.SelectMany(d => d.Widgets).OfType<ReportListWidget>());
         }
 
         /// <summary>

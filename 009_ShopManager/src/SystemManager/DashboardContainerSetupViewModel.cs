@@ -91,9 +91,9 @@ namespace SystemManager
 
         public void RemoveOrAddReportWidget()
         {
-            // WidgetTypes and IncludeTypes are shared lists, so this changes what every other
-            // dashboard editor offers. Reports is removed for a machine (non-zero) and added back
-            // only when the number is 0.
+            // WidgetTypes is a shared list, so this changes what every other dashboard editor
+            // offers. Reports is removed for a machine (non-zero) and added back only when the
+            // number is 0; the start made it a known type (ServiceInjector.ConfigureDialogServices).
             var reportWidget = AddWidgetViewModel.WidgetTypes.FirstOrDefault(w => w.Name == "Reports");
 
             if (reportWidget != null && MachineNumber != 0)
@@ -102,7 +102,6 @@ namespace SystemManager
             }
             else if (reportWidget == null && MachineNumber == 0)
             {
-                DashboardList.IncludeTypes.Add(typeof (ShopManager.ViewModel.ReportListWidget));
                 AddWidgetViewModel.WidgetTypes.Add(new WidgetType()
                 {
                     Name = "Reports",

@@ -15,6 +15,7 @@ using ShopManager.ViewModel.Shipments;
 using ShopManager.ViewModel.ShiftScheduler;
 using System.Diagnostics;
 using BRIRAVIK.Common.ViewModels;
+using BRIRAVIK.Dashboard;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.CommonServices;
 using BRIRAVIK.Services.CommonServices.Implementations;
@@ -180,9 +181,9 @@ namespace ShopManager.Service {
         }
 
         /// <summary>
-        /// Maps each dialog view model type to the window type that displays it. It requires the
-        /// IDialogService to already be in the locator, which InjectServices ensures by registering
-        /// it first.
+        /// Maps each dialog view model type to the window type that displays it, and makes the
+        /// program's Reports widget a known dashboard type. It requires the IDialogService to
+        /// already be in the locator, which InjectServices ensures by registering it first.
         /// </summary>
         public static void ConfigureDialogServices() {
             var dialogService = ServiceLocator.Instance.GetService<IDialogService>();
@@ -252,6 +253,12 @@ namespace ShopManager.Service {
             dialogService.Register(typeof(EditReportsViewModel), typeof(EditReportsView));
             dialogService.Register(typeof(SystemManager.ManageLookupViewModel), typeof(SystemManager.ManageLookupWindow));
             dialogService.Register(typeof(BRIRAVIK.Common.ExpressionEditor.ExpressionEditorViewModel), typeof(BRIRAVIK.Common.ExpressionEditor.ExpressionEditorDialog));
+            // The System Manager offers the Reports widget on the dashboards that it and View >
+            // Dashboard read; it reads back only as a known type, added after the plug-ins' (as
+            // FromXML loads them) at the start, before either reads one.
+            DashboardPluginManager.Instance.LoadPlugins();
+            if (!DashboardList.IncludeTypes.Contains(typeof(ReportListWidget)))
+                DashboardList.IncludeTypes.Add(typeof(ReportListWidget));
         }
     }
 }

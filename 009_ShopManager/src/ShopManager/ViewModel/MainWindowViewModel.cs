@@ -167,11 +167,6 @@ namespace ShopManager.ViewModel
                 xml = Settings.GetString("DefaultDashboard/" + CurrentUser.GroupName);
             if (string.IsNullOrWhiteSpace(xml))
                 xml = Settings.GetString("DefaultDashboard/Default");
-            // The System Manager offers the program's Reports widget on these dashboards; it reads
-            // back only as a known type, added after the plug-ins' (as FromXML loads them).
-            DashboardPluginManager.Instance.LoadPlugins();
-            if (!DashboardList.IncludeTypes.Contains(typeof(ReportListWidget)))
-                DashboardList.IncludeTypes.Add(typeof(ReportListWidget));
             return string.IsNullOrWhiteSpace(xml) ? new DashboardContainerViewModel(true) : DashboardContainerViewModel.FromXML(xml);
         }
 
