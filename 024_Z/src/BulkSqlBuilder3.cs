@@ -735,15 +735,8 @@ internal class BulkSqlBuilder3
     {
         if (string.IsNullOrEmpty(CachedSourceColumns))
         {
-            var operation = context.Operation;
-            var useMergeInsertable = (operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge)
-                                     || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated)
-                                     || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
-
-            var columns = useMergeInsertable ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
-
             CachedSourceColumns = string.Join(", ",
-                                              columns.Select(
+                                              InsertableColumns(context.Operation).Select(
                                                   x =>
                                                   x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsertValue) ? x.Mapping.FormulaInsertValue : x.StagingName));
         }
