@@ -387,9 +387,6 @@ namespace BRIRAVIK.Services
 
                     var wsVM = new AssemblyViewModel( ws.AarShopCode, _machineNumber, ws.componentTypeName, assemblyConfig );
 
-                    foreach (var sub in wsVM.SubComponents)
-                        sub.HasData = false;
-
                     wsVM.Name = ws.name;
                     wsVM.Id = ws.id;
                     wsVM.Timestamp = ws.Timestamp;
