@@ -177,10 +177,10 @@ namespace ALRATRA.Barcoding
                 _device.OnDataRecieved -= new DataRecievedEventHandler(_device_OnDataReceived);
                 _device.OnDataRecieved += new DataRecievedEventHandler(_device_OnDataReceived);
 
-                ScannerConnected();
-                // Connected reflects whether a device path was found, yet the connected event is
-                // raised in either case.
+                // Connected reflects whether a device path was found, and the connected event is
+                // raised only when one was.
                 Connected = !string.IsNullOrEmpty(_device?.DevicePath);
+                if (Connected) ScannerConnected();
 
                 _keepAwakeTimer = new System.Threading.Timer(KeepAwake, null, KEEP_ALIVE_TIME, Timeout.Infinite);
             }
