@@ -5,7 +5,7 @@ using System.Drawing;
 
 namespace ALRATRA.Barcoding
 {
-    public class StaticImage
+    public class StaticImage : INotifyPropertyChanged
     {
         [NonSerialized]
         private float _width = 350.0f;
