@@ -82,13 +82,18 @@ namespace ALRATRA.Barcoding
             try
             {
                 //generate a barcode to scan...
-                Bitmap bitmap = new Bitmap(200,50);
+                Font font = new Font("Keith Dimmock's 3 of 9 Barcode", 128);
+                SizeF size;
+                using (Bitmap probe = new Bitmap(1, 1))
+                using (Graphics measure = Graphics.FromImage(probe))
+                    size = measure.MeasureString("*ALRATRA*", font);
+                Bitmap bitmap = new Bitmap((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height));
                 Graphics gr = Graphics.FromImage(bitmap);
                 gr.Clear(Color.White);
                 // The asterisks are the start and stop characters of a 3 of 9 barcode and are not
                 // typed by the scanner, so a good scan yields ALRATRA, the text ValidateAutoScan
                 // checks for.
-                gr.DrawString("*ALRATRA*", new Font("Keith Dimmock's 3 of 9 Barcode", 128), Brushes.Black, new PointF(0, 0));
+                gr.DrawString("*ALRATRA*", font, Brushes.Black, new PointF(0, 0));
                 gr.Flush();
                 gr.Dispose();
 
@@ -126,6 +131,7 @@ namespace ALRATRA.Barcoding
                 // integer prefix and suffix fields.
                 AutoScanStart = e.KeyValue.ToString();
                 e.Handled = true;   //prevent first character from being displayed in the textbox...
+                e.SuppressKeyPress = true;
             }
 
             //keep getting last character typed...
