@@ -58,10 +58,10 @@ namespace ALRATRA.WcfTraceLogger
 
             // Determine directory of running assembly.
 
-            String assembly = Assembly.GetEntryAssembly().Location;
+            String assembly = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location;
             
             // Files go beside the entry executable. GetEntryAssembly can be null in some hosts,
-            // such as unmanaged ones.
+            // such as unmanaged ones; then this assembly's folder is used.
             _path = System.IO.Path.GetDirectoryName(assembly);
             try
             {
@@ -101,10 +101,13 @@ namespace ALRATRA.WcfTraceLogger
                 if (_log == null)
                     return;
                 _log.LogRequest(transaction, request);
-                // Checks against a snapshot copy. The Add that follows is not synchronized.
-                if (!waitingForReply.ToList().Contains(transaction))
+                // Checks against a snapshot copy. The check and the Add are synchronized on the list.
+                lock (waitingForReply)
                 {
-                    waitingForReply.Add(transaction);
+                    if (!waitingForReply.ToList().Contains(transaction))
+                    {
+                        waitingForReply.Add(transaction);
+                    }
                 }
             }
         }
@@ -117,11 +120,14 @@ namespace ALRATRA.WcfTraceLogger
         public void LogResponse(Guid messageId, String response)
         {
             // A reply with no match, for example after a restart or a skipped request, is dropped.
-            T transaction = waitingForReply.ToList().FirstOrDefault(t => t.MessageId == messageId);
-            if (transaction != null)
+            lock (waitingForReply)
             {
-                _log.LogResponse(transaction, response);
-                waitingForReply.Remove(transaction);
+                T transaction = waitingForReply.ToList().FirstOrDefault(t => t.MessageId == messageId);
+                if (transaction != null)
+                {
+                    _log.LogResponse(transaction, response);
+                    waitingForReply.Remove(transaction);
+                }
             }
         }
 

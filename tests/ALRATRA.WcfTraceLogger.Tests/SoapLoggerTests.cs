@@ -62,6 +62,41 @@ namespace ALRATRA.WcfTraceLogger.Tests
             }
         }
 
+        [Fact]
+        public void A_logger_is_made_in_a_host_that_has_no_entry_program()
+        {
+            AppDomain host = AppDomain.CreateDomain("no entry program", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                host.DoCallBack(MakeLogger);
+                string failure = (string)host.GetData("failure");
+                Assert.True(failure == null, failure);
+            }
+            finally
+            {
+                AppDomain.Unload(host);
+            }
+        }
+
+        /// <summary>
+        /// Runs in a domain that executed no program, so it has no entry assembly.
+        /// </summary>
+        private static void MakeLogger()
+        {
+            try
+            {
+                Assert.Null(System.Reflection.Assembly.GetEntryAssembly());
+                string run = Guid.NewGuid().ToString("N");
+                var logger = new SoapLogger<Transaction>(run + ".xml", run, "Echo");
+                Assert.Empty(logger.GetLogIndex());
+                if (Directory.Exists(logger.Path + "\\" + run)) Directory.Delete(logger.Path + "\\" + run);
+            }
+            catch (Exception ex)
+            {
+                AppDomain.CurrentDomain.SetData("failure", ex.ToString());
+            }
+        }
+
         /// <summary>
         /// Runs in the client's domain; a failure is handed back as text.
         /// </summary>
