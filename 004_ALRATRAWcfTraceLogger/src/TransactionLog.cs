@@ -61,11 +61,19 @@ namespace ALRATRA.WcfTraceLogger
             this.logName = logName;
         }
 
+        private List<T> Snapshot()
+        {
+            lock (transactionLock)
+            {
+                return transactions.ToList();
+            }
+        }
+
         public string GetRequestPath(String id)
         {
             // Works on a snapshot copy, so the search does not walk the live list while another
             // thread changes it.
-            if (transactions.ToList().Any(x => x.ID == id))
+            if (Snapshot().Any(x => x.ID == id))
                 return path + "\\" + traceFolder + "\\" + id + ".request.xml";
             else
                 return null;
@@ -74,7 +82,7 @@ namespace ALRATRA.WcfTraceLogger
         public string GetResponsePath(String id)
         {
             // Returns null both for an unknown ID and for a transaction with no reply yet.
-            T tran = transactions.ToList().FirstOrDefault(x => x.ID == id);
+            T tran = Snapshot().FirstOrDefault(x => x.ID == id);
             if (tran != null)
             {
                 if (tran.HasResponse)
@@ -107,7 +115,7 @@ namespace ALRATRA.WcfTraceLogger
         {
             // Collects matches first, because removing while enumerating the list itself would
             // throw.
-            List<T> redundants = transactions.ToList().Where(x => x.ID == detail.ID).ToList();
+            List<T> redundants = Snapshot().Where(x => x.ID == detail.ID).ToList();
             foreach (T redundant in redundants)
             {
                 RemoveTransaction(redundant);
