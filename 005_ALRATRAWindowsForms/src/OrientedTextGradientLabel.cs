@@ -281,6 +281,7 @@ namespace ALRATRA.Windows.Forms
                     g.ResetTransform();
                     break;
             }
+            b.Dispose();
         }
         #region gradient
         /// <summary>
