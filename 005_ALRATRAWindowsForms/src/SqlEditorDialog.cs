@@ -173,13 +173,20 @@ namespace ALRATRA.Windows.Forms
 
             if (error)
             {
-                string appName = Assembly.GetEntryAssembly().GetName().Name;
-                string appEventLogName = "Application";
+                try
+                {
+                    string appName = Assembly.GetEntryAssembly().GetName().Name;
+                    string appEventLogName = "Application";
 
-                if (!EventLog.SourceExists(appName))
-                    EventLog.CreateEventSource(appName, appEventLogName);
+                    if (!EventLog.SourceExists(appName))
+                        EventLog.CreateEventSource(appName, appEventLogName);
 
-                EventLog.WriteEntry(appName, "Error in SQL editor - " + message, EventLogEntryType.Warning);
+                    EventLog.WriteEntry(appName, "Error in SQL editor - " + message, EventLogEntryType.Warning);
+                }
+                catch
+                {
+                    // The message is already shown in the Messages tab.
+                }
             }
         }
 

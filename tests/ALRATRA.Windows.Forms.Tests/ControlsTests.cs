@@ -75,6 +75,18 @@ namespace ALRATRA.Windows.Forms.Tests
         }
 
         [Fact]
+        public void The_sql_editor_reports_a_failed_connection_in_its_messages()
+        {
+            using (var editor = new SqlEditorDialog("Data Source=127.0.0.1,1;Initial Catalog=Wheels;Integrated Security=False;User ID=shop;Password=shop;Connect Timeout=1"))
+            {
+                editor.Show();
+                Find<TextBox>(editor, "textBox_SqlCommand").Text = "SELECT 1";
+                Find<Button>(editor, "button_Execute").PerformClick();
+                Assert.Contains("Database connection failed!", Find<RichTextBox>(editor, "richTextBox_Results").Text);
+            }
+        }
+
+        [Fact]
         public void A_picker_takes_typed_values_and_updates_its_binding()
         {
             var picker = Show(new ColorPicker());
