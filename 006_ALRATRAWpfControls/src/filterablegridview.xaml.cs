@@ -742,6 +742,7 @@ namespace ALRATRA.WpfControls
 
         private void ListView_Loaded_1(object sender, RoutedEventArgs e)
         {
+            RemoveHandler(Button.ClickEvent, new RoutedEventHandler(GridViewColumnHeaderClickedHandler));
             AddHandler(Button.ClickEvent, new RoutedEventHandler(GridViewColumnHeaderClickedHandler));
 
 
