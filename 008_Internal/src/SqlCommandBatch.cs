@@ -224,7 +224,10 @@ public class SqlCommandBatch
                             .Replace(parameterNameSql + "\r", parameterName + "\r")
                             .Replace(parameterNameSql + "\n", parameterName + "\n")
                             .Replace(parameterNameSql + "\\", parameterName + "\\")
-                            .Replace(parameterNameSql + "-", parameterName + "-");
+                            .Replace(parameterNameSql + "-", parameterName + "-")
+                            .Replace(parameterNameSql + ",", parameterName + ",")
+                            .Replace(parameterNameSql + ";", parameterName + ";")
+                            .Replace(parameterNameSql + "=", parameterName + "=");
 
                         // A name at the very end of the text has no trailing delimiter and is
                         // handled separately.
