@@ -229,12 +229,12 @@ public class UpdateBatcher
                   }
                   if (!dynamicUpdateCommand.ModificationCommandTree.HasReader)
                     interceptableDbCommand.CommandText = interceptableDbCommand.CommandText + Environment.NewLine + "SELECT @@ROWCOUNT";
-                  commandBatch.AddCommandWithCallback(commandBatch.UnwrapSqlCommand((DbCommand) interceptableDbCommand.Command), (Action<DbDataReader>) (async reader =>
+                  commandBatch.AddCommandWithCallback(commandBatch.UnwrapSqlCommand((DbCommand) interceptableDbCommand.Command), (Action<DbDataReader>) (reader =>
                   {
                     if (dynamicUpdateCommand.ModificationCommandTree.HasReader)
                     {
                       int num = 0;
-                      if (await reader.ReadAsync(cancellationToken).WithCurrentCulture())
+                      if (reader.Read())
                       {
                         ++num;
                         IBaseList<EdmMember> structuralMembers = TypeHelpers.GetAllStructuralMembers((EdmType) dynamicUpdateCommand.CurrentValues.StructuralType);
@@ -243,10 +243,10 @@ public class UpdateBatcher
                           string name = reader.GetName(index);
                           EdmMember member = structuralMembers[name];
                           object obj = (object) null;
-                          if (Helper.IsSpatialType(member.TypeUsage) && !await reader.IsDBNullAsync(index, cancellationToken).WithCurrentCulture())
-                            obj = await SpatialHelpers.GetSpatialValueAsync(translator.MetadataWorkspace, reader, member.TypeUsage, index, cancellationToken).WithCurrentCulture();
+                          if (Helper.IsSpatialType(member.TypeUsage) && !reader.IsDBNull(index))
+                            obj = SpatialHelpers.GetSpatialValue(translator.MetadataWorkspace, reader, member.TypeUsage, index);
                           else
-                            obj = await reader.GetFieldValueAsync<object>(index, cancellationToken).WithCurrentCulture();
+                            obj = reader.GetValue(index);
                           int ordinal = structuralMembers.IndexOf(member);
                           PropagatorResult memberValue = dynamicUpdateCommand.CurrentValues.GetMemberValue(ordinal);
                           generatedValues.Add(new KeyValuePair<PropagatorResult, object>(memberValue, obj));
@@ -261,7 +261,7 @@ public class UpdateBatcher
                     {
                       if (reader is InterceptableDbCommand.NullDataReader)
                         return;
-                      if (!await reader.ReadAsync(cancellationToken).WithCurrentCulture())
+                      if (!reader.Read())
                         throw new Exception("A general error occured. Please report information to help us to debug this error at: support@vendor.example");
                       int rowsAffected = reader.GetInt32(0);
                       translator.ValidateRowsAffected(rowsAffected, ex2);
