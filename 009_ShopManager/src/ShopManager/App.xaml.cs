@@ -84,9 +84,9 @@ namespace ShopManager
                 // failure to the runtime.
                 if (Assembly.GetExecutingAssembly()?.GetReferencedAssemblies().Select(a => a.FullName).Contains(args.Name) == false)
                 {
-                    // The path is relative, so it resolves against the current working directory
-                    // rather than the executable's folder.
-                    return Assembly.LoadFrom(@"Plugins\" + argNameSplit[0] + ".dll");
+                    // The path is built from the application's base folder, so it does not depend
+                    // on the current working directory.
+                    return Assembly.LoadFrom(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins", argNameSplit[0] + ".dll"));
                 }
                 return null;
             }
