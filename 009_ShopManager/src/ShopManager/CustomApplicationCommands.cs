@@ -10,6 +10,7 @@ using BRIRAVIK.Services;
 using System.Windows.Media.Imaging;
 using SystemParameters = System.Windows.SystemParameters;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 
 namespace ShopManager
@@ -89,20 +90,33 @@ namespace ShopManager
             }
         }
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(System.IntPtr hObject);
+
+        [DllImport("user32.dll")]
+        private static extern int GetSystemMetrics(int nIndex);
+
         private static BitmapSource CopyScreen()
         {
-            // The size comes from WPF SystemParameters in device-independent units, so on a
-            // display scaled above 100% the bitmap covers only the top-left part of the primary
-            // screen.
-            using (Bitmap printScreenFrame = new Bitmap((int)SystemParameters.PrimaryScreenWidth, (int)SystemParameters.PrimaryScreenHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            // The size comes from the system metrics in physical pixels, so the bitmap covers the
+            // whole primary screen at any display scaling.
+            using (Bitmap printScreenFrame = new Bitmap(GetSystemMetrics(0), GetSystemMetrics(1), System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
                 using (Graphics graphics = Graphics.FromImage(printScreenFrame))
                 {
                     graphics.CopyFromScreen(0, 0, 0, 0, printScreenFrame.Size);
                     // The bitmap wraps a GDI handle from GetHbitmap, and the source must be built
                     // before the using blocks dispose the Bitmap.
-                    BitmapSource printScreenFrameBitmapSource = Imaging.CreateBitmapSourceFromHBitmap(printScreenFrame.GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                    return printScreenFrameBitmapSource;
+                    System.IntPtr hBitmap = printScreenFrame.GetHbitmap();
+                    try
+                    {
+                        BitmapSource printScreenFrameBitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        return printScreenFrameBitmapSource;
+                    }
+                    finally
+                    {
+                        DeleteObject(hBitmap);
+                    }
                 }
             }
         }
