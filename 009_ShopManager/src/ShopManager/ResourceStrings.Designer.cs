@@ -30,7 +30,7 @@ namespace ShopManager
     /// <summary>
     ///   Looks up a localized string similar to This will purge all mount records and logs for assemblies mounted before {0}..
     /// </summary>
-    public static string ConfirmPurgeDataPrompt => ServiceLocator.Instance.GetService<BRIRAVIK.Services.IResourceService>().GetValue("ConfirmPurgeDataPrompt", "This will purge all mount records and logs for assemblies mounted before {0}.\r\nPlease confirm that you want to purge mount records for:\r\n\r\n{3} assemblies\r\n\r\nThis may take a while.");
+    public static string ConfirmPurgeDataPrompt => ServiceLocator.Instance.GetService<BRIRAVIK.Services.IResourceService>().GetValue("ConfirmPurgeDataPrompt", "This will purge all mount records and logs for assemblies mounted before {0}.\r\nPlease confirm that you want to purge mount records for:\r\n\r\n{1} assemblies\r\n\r\nThis may take a while.");
 
     /// <summary>
     ///   Looks up a localized string similar to Old data successfully purged!.
