@@ -50,8 +50,9 @@ namespace ShopManager.View
         private void UIElement_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
             // DragMove only works while the left mouse button is down; this handler is wired to
-            // any MouseDown on the border.
-            this.DragMove();
+            // any MouseDown on the border, so only a left press starts the drag.
+            if (e.ChangedButton == MouseButton.Left)
+                this.DragMove();
         }
 
         /// <summary>
