@@ -152,9 +152,18 @@ namespace ShopManager.View
             // This lookup falls back one step further than ApplyChartSettings, to the general
             // settings value, so the popup can show settings the inline chart ignores.
             var chartSettingsXml = ChartSettingsViewModel.ReadChartSettings(componentType?.ToString());
-            MountingChartSettings popupChartSettings = chartSettingsXml == null
-                ? new MountingChartSettings()
-                : MountingChartSettings.FromXml(chartSettingsXml);
+            MountingChartSettings popupChartSettings;
+            try
+            {
+                popupChartSettings = chartSettingsXml == null
+                    ? new MountingChartSettings()
+                    : MountingChartSettings.FromXml(chartSettingsXml);
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(e);
+                popupChartSettings = new MountingChartSettings();
+            }
 
             // The dialog is modal and owned by the main window, so this handler blocks until the
             // popup closes.
