@@ -780,13 +780,17 @@ namespace ShopManager.ViewModel {
 			Messenger.Send<ShowWaitCursorMessage>(new ShowWaitCursorMessage(true));
 			try {
 				var selected = SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).Cast<Guid>();
-				// The selection may be null here. In that case the exception is swallowed by the
-				// empty catch, and only the wait cursor is reset.
+				// The selection may be null here. In that case the exception is logged and reported
+				// by the catch, and the wait cursor is reset.
 				var items = ServiceLocator.Instance.GetService<IAssemblyService>().Find(selected!);
 
 				File.WriteAllText(filename, Newtonsoft.Json.JsonConvert.SerializeObject(items, Newtonsoft.Json.Formatting.None, new JsonComponentViewModelConverter()));
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				Logger.LogException(ex, "Failed to export assemblies.");
+				ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox
+					($"Failed to export assemblies: \n\n{ex.Message}", "Export Failed",
+					new[] { ResourceStrings.Ok }, MessageDialogIcon.Error);
 			}
 			finally {
 				Messenger.Send<ShowWaitCursorMessage>(new ShowWaitCursorMessage(false));
@@ -815,7 +819,11 @@ namespace ShopManager.ViewModel {
 				using var writer = XmlWriter.Create(filename, settings);
 				dcs.WriteObject(writer, items);
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				Logger.LogException(ex, "Failed to export assemblies.");
+				ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox
+					($"Failed to export assemblies: \n\n{ex.Message}", "Export Failed",
+					new[] { ResourceStrings.Ok }, MessageDialogIcon.Error);
 			}
 			finally {
 				Messenger.Send<ShowWaitCursorMessage>(new ShowWaitCursorMessage(false));
