@@ -97,7 +97,14 @@ namespace ShopManager.ViewModel
                     AuditHistory = auditHistory;
                     Loading = false;
                 }));
-            });
+            }).ContinueWith(t =>
+            {
+                ALRATRA.Logging.Logger.LogException(t.Exception);
+                System.Windows.Application.Current.Dispatcher.Invoke((() =>
+                {
+                    Loading = false;
+                }));
+            }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
