@@ -643,11 +643,10 @@ namespace ShopManager.ViewModel
             var dialog = ServiceLocator.Instance.GetService<IDialogService>();
 
             var editViewModel = new EditComponentViewModel(viewModel);
-            // The search results are refreshed only when the dialog does not return true.
-            if (dialog.ShowDialog(editViewModel, false) != true)
-            {
-                OnSearchResultsRefreshRequired(Key is Guid ? (Guid?)Key : null);
-            }
+            // The search results are refreshed whether the edit is saved or cancelled, as a
+            // cancelled edit leaves its changes in the component.
+            dialog.ShowDialog(editViewModel, false);
+            OnSearchResultsRefreshRequired(Key is Guid ? (Guid?)Key : null);
 
         }
 
