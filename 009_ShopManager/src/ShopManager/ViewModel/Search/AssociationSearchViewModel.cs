@@ -273,7 +273,9 @@ namespace ShopManager.ViewModel.Search
         });
         // The continuation resumes on the captured UI context, so the bound collections are
         // replaced on the UI thread.
-        var result = await searchTask;
+        var task = searchTask;
+        var result = await task;
+        if (task != searchTask) return;
         SearchResults = result != null ? new ObservableCollection<QueryResultViewModel>(result) : null;
         SelectedResult = SearchResults?.FirstOrDefault();
         // A null result (failed query) and an empty result both lead here. If the text is the CID
@@ -389,7 +391,9 @@ namespace ShopManager.ViewModel.Search
             return null;
           }
         });
-        var result = await searchTask;
+        var task = searchTask;
+        var result = await task;
+        if (task != searchTask) return;
         SearchResults = result != null ? new ObservableCollection<QueryResultViewModel>(result) : null;
         SelectedResult = SearchResults?.FirstOrDefault();
         if (SearchResults == null || !SearchResults.Any())
@@ -506,7 +510,9 @@ namespace ShopManager.ViewModel.Search
             return null;
           }
         });
-        var result = await searchTask;
+        var task = searchTask;
+        var result = await task;
+        if (task != searchTask) return;
         SearchResults = result != null ? new ObservableCollection<QueryResultViewModel>(result) : null;
         SelectedResult = SearchResults?.FirstOrDefault();
         if (SearchResults == null || !SearchResults.Any())
