@@ -193,7 +193,7 @@ namespace ShopManager.ViewModel.Search
 
     private void DeleteExecute (object obj)
     {
-      if (!(obj is WorkOrder))
+      if (!(obj is MachineInspectionViewModel))
         return;
 
       var result = ServiceLocator.Instance.GetService <IDialogService> ().ShowMessageBox (
