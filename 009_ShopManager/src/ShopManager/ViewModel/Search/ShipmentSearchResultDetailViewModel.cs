@@ -117,6 +117,10 @@ namespace ShopManager.ViewModel.Search
                 {
                     Logger.LogException(ex);
                 }
+                catch (BadImageFormatException ex)
+                {
+                    Logger.LogException(ex);
+                }
             }
             var container = new CompositionContainer(pluginsCatalog);
             // This fills the ImportMany properties on this instance from all assemblies that
