@@ -134,5 +134,28 @@ namespace ShopManager.Tests
                 try { Directory.Delete(plugins, true); } catch (Exception) { }
             }
         }
+
+        /// <summary>
+        /// A DLL in the Plugins folder that is no .NET assembly (a native library) is skipped:
+        /// the window is still built and the plug-ins beside it still add their entries.
+        /// </summary>
+        [Fact]
+        public void ADllInThePluginsFolderThatIsNoAssemblyIsSkipped()
+        {
+            var plugins = Path.Combine(Path.GetDirectoryName(typeof(MainWindowViewModel).Assembly.Location), "Plugins");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(ResetCounterTool).Assembly.Location, Path.Combine(plugins, "PressTools.dll"), true);
+            File.WriteAllBytes(Path.Combine(plugins, "Native.dll"), new byte[] { 0x4D, 0x5A, 0, 0, 1, 2, 3, 4 });
+            try
+            {
+                var window = new MainWindowViewModel();
+
+                Assert.Equal("Reset press counter", window.ToolsMenuPlugins.Single().DisplayName);
+            }
+            finally
+            {
+                try { Directory.Delete(plugins, true); } catch (Exception) { }
+            }
+        }
     }
 }

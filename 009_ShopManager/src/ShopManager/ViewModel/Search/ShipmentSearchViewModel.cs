@@ -111,9 +111,9 @@ namespace ShopManager.ViewModel.Search
 			// loop plugins
 			foreach (var p in plugins)
 			{
-				// Only type-load failures are caught, so one plugin with broken dependencies is
-				// logged and skipped while the rest still load; any other exception ends the whole
-				// load.
+				// Type-load failures and files that are not managed assemblies are caught, so one
+				// plugin with broken dependencies or a native dll is logged and skipped while the
+				// rest still load; any other exception ends the whole load.
 				try
 				{
 					// load plugin assembly
@@ -126,6 +126,10 @@ namespace ShopManager.ViewModel.Search
 					catalog.Catalogs.Add(pluginAssembly);
 				}
 				catch (ReflectionTypeLoadException e)
+				{
+					Logger.LogException(e);
+				}
+				catch (BadImageFormatException e)
 				{
 					Logger.LogException(e);
 				}
