@@ -175,6 +175,10 @@ namespace ShopManager.ViewModel.Shipments
                 {
                     Logger.LogException(ex);
                 }
+                catch (BadImageFormatException ex)
+                {
+                    Logger.LogException(ex);
+                }
             }
 
             CompositionContainer container = new CompositionContainer(catalog);
