@@ -94,9 +94,10 @@ namespace SystemManager
                             // The removal is tied to the control's lifetime so the static trace
                             // source does not keep the listener once the preview is replaced or
                             // closed.
+                            BindingErrorListener controlListener = bindingListener;
                             userControl.Unloaded += (o, args) =>
                                 {
-                                    PresentationTraceSources.DataBindingSource.Listeners.Remove(bindingListener);
+                                    PresentationTraceSources.DataBindingSource.Listeners.Remove(controlListener);
                                 };
                             XamlPreviewArea.Children.Clear();
                             XamlPreviewArea.Children.Add(userControl);
