@@ -221,11 +221,12 @@ namespace SystemManager
         {
             // Any readable image is re-encoded as PNG, so the store always holds PNG bytes
             // regardless of the source format.
-            Image img = System.Drawing.Image.FromFile(fileName, useEmbeddedColorManagement:true);
-
-            MemoryStream ms = new MemoryStream();
-            img.Save(ms, ImageFormat.Png);
-            return ms.ToArray();
+            using (Image img = System.Drawing.Image.FromFile(fileName, useEmbeddedColorManagement:true))
+            using (MemoryStream ms = new MemoryStream())
+            {
+                img.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
+            }
         }
 
         private void ImportImage()
