@@ -338,11 +338,21 @@ namespace SystemManager
 
 		private void RefreshCommandExecute(object obj)
 		{
-			// The wait cursor is switched off again only if Refresh returns normally. An exception
-			// leaves it on.
+			// The wait cursor is switched off again whether or not Refresh returns normally.
 			Messenger.Send(new ShowWaitCursorMessage(true));
-			Refresh();
-			Messenger.Send(new ShowWaitCursorMessage(false));
+			try
+			{
+				Refresh();
+			}
+			catch (Exception e)
+			{
+				Logger.LogException(e);
+				ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
+			}
+			finally
+			{
+				Messenger.Send(new ShowWaitCursorMessage(false));
+			}
         }
 
         #endregion
