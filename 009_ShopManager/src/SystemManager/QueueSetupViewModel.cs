@@ -119,13 +119,12 @@ namespace SystemManager
         #endregion
 
         /// <summary>
-        /// Returns true even when CanExecute is false or the save fails, because the command is run
-        /// directly and its outcome is not checked.
+        /// Returns true only when no unsaved changes remain after the save is attempted.
         /// </summary>
         public override bool Save()
         {
-            SaveCommand.Execute(null);
-            return true;
+            if (SaveCommand.CanExecute(null)) SaveCommand.Execute(null);
+            return !HasChanged;
         }
 
     }
