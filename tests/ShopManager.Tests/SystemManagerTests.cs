@@ -57,5 +57,32 @@ namespace ShopManager.Tests
             Assert.Same(machines[0], saved.Machine);
             Assert.Equal(FlaggableDays.Sunday | FlaggableDays.Friday, saved.Days);
         }
+
+        /// <summary>
+        /// A run rate moved to a shop without its machine loses that machine, so it isn't saved
+        /// for the new shop with the first shop's machine.
+        /// </summary>
+        [Fact]
+        public void ARunRateMovedToAnotherShopIsNotSavedWithTheFirstShopsMachine()
+        {
+            var press = new Machine("ABCD", "Shop", 3, "Press 3", "Wheel Press Recorder");
+            var saves = new List<RunRateViewModel>();
+            ServiceLocator.Instance.AddService(Fake<IShopService>.Of(call => call.MethodName == nameof(IShopService.GetShopCodes) ? (object)new[] { "ABCD", "WXYZ" }
+                : new List<Machine> { (string)call.Args[0] == "ABCD" ? press : new Machine("WXYZ", "Other", 5, "Press 5", "Wheel Press Recorder") }));
+            ServiceLocator.Instance.AddService(Fake<IOeeService>.Of(call =>
+            {
+                if (call.MethodName == nameof(IOeeService.SaveRunRate))
+                    saves.Add((RunRateViewModel)call.Args[0]);
+                return null;
+            }));
+            var runRate = new RunRateViewModel { Id = Guid.NewGuid(), Name = "Day shift", AarShopCode = "ABCD", Machine = press, Days = FlaggableDays.Monday, StartTime = TimeSpan.FromHours(6), EndTime = TimeSpan.FromHours(14), UnitTime = TimeSpan.FromMinutes(5) };
+            var document = new RunRateSetupViewModel(runRate, false, Workspace());
+
+            document.RunRate.AarShopCode = "WXYZ";
+
+            Assert.Null(document.RunRate.Machine);
+            Assert.False(document.Save());
+            Assert.Empty(saves);
+        }
     }
 }

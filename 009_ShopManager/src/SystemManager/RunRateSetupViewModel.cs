@@ -222,6 +222,8 @@ namespace SystemManager
                        // selector bound to Machines shows it as selected.
                        RunRate.Machine = Machines.FirstOrDefault(m => m.MachineNumber == RunRate.Machine.MachineNumber); 
                     }
+                    else
+                        RunRate.Machine = null;
                 }
             }
             catch (Exception ex)
@@ -240,7 +242,7 @@ namespace SystemManager
             if (!SaveCommandCanExecute(null))
                 return false;
             SaveCommandExecute(null);
-            return true;
+            return !HasChanged;
         }
 
         private void GetSelectedExceptionDays()
@@ -363,7 +365,7 @@ namespace SystemManager
                 SelectedException.Days |= (FlaggableDays)(1 << (int)day.Day);
 
             // An exception already in the list only gets its days updated; it stays selected and
-            // HasChanged is not set for it here.
+            // HasChanged is set for it below.
             if (!RunRate.Exceptions.Contains(SelectedException))
             {
                 List<RunRateExceptionViewModel> newList = new List<RunRateExceptionViewModel>(RunRate.Exceptions);
@@ -374,6 +376,8 @@ namespace SystemManager
                 SelectedException = null;   //deselect the selecteditem
                 HasChanged = true;  //change the parent object
             }
+            else
+                HasChanged = true;
         }
 
         private bool EditExceptionCommandCanExecute(object obj)
