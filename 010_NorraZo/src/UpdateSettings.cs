@@ -187,8 +187,8 @@ namespace NorraZo
                 // Rebuilt from config on every access, so each caller gets a fresh credential with
                 // its own SecureString.
                 var pass = new SecureString();
-                (ConfigurationManager.AppSettings[PasswordKey] ?? "<ftp-password>").ToCharArray().ToList().ForEach(s => pass.AppendChar(s));
-                return new NetworkCredential(ConfigurationManager.AppSettings["Username"] ?? "updater@updates.example", pass);
+                (ConfigurationManager.AppSettings[PasswordKey] ?? string.Empty).ToCharArray().ToList().ForEach(s => pass.AppendChar(s));
+                return new NetworkCredential(ConfigurationManager.AppSettings["Username"] ?? string.Empty, pass);
             }
         }
 
