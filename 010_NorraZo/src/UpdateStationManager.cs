@@ -42,7 +42,7 @@ namespace NorraZo
             // Stays null when every key is blank, so no station matches.
             UpdateStation station = null;
 
-            // Load leaves this null if reading the file threw.
+            // Null only while Load has not yet run.
             if (_stations == null)
                 return null;
 
@@ -174,9 +174,11 @@ namespace NorraZo
             }
             catch (Exception ex)
             {
-                // On failure _stations keeps its previous value, which may be null.
+                // On failure _stations keeps its previous value, or starts empty if there was none.
                 Logger.LogError("Failed to load update station list.");
                 Logger.LogException(ex);
+                if (_stations == null)
+                    _stations = new UpdateStationList();
             }
         }
     }

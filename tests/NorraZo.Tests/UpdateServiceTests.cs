@@ -105,6 +105,21 @@ namespace NorraZo.Tests
         }
 
         [Fact]
+        public void AddsAStationWhenTheSavedStationListCannotBeRead()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(_host.Dir, "station-list-unreadable")).FullName;
+            File.WriteAllText(Path.Combine(folder, "UpdateStations.xml"), "<not a station list");
+            var station = Tests.Station.Start(folder, "1.0.0.0");
+            Assert.True(station.Run(() =>
+            {
+                var manager = new UpdateStationManager();
+                manager.Load();
+                manager.AddOrUpdate(new UpdateStation { ComputerName = "PRESS-4", Application = "TestApp", LastStartup = DateTimeOffset.Now });
+                return manager.Get(null, null, null, "PRESS-4", null, "TestApp") != null;
+            }));
+        }
+
+        [Fact]
         public void GetsAndSavesSettings()
         {
             var controller = _host.Channel<IUpdateServiceController>("Controller");
