@@ -214,7 +214,7 @@ namespace LORRANIA.Charts
                     finally
                     {
                         _loading = false;
-                        RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                        OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
                     }
                 }
                 return true;
