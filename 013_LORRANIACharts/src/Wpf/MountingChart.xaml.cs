@@ -425,6 +425,7 @@ namespace LORRANIA.Charts.Wpf
                 }
 
                 PlotModel.Title = value;
+                SetCurrentValue(TitleProperty, value);
                 OnPropertyChanged();
             }
         }
@@ -552,7 +553,10 @@ namespace LORRANIA.Charts.Wpf
 
             // With no limit set, the list is left empty.
             if (!AarMinForce.HasValue)
+            {
+                PlotModel.InvalidatePlot(true);
                 return;
+            }
 
             // Both points carry the same force, giving a constant-force line between the two
             // distance and time endpoints.
@@ -596,7 +600,10 @@ namespace LORRANIA.Charts.Wpf
             MaximumForceData.Clear();
 
             if (!AarMaxForce.HasValue)
+            {
+                PlotModel.InvalidatePlot(true);
                 return;
+            }
 
             MaximumForceData.Add(MinDistance, AarMaxForce.Value, MinTime);
             MaximumForceData.Add(MaxDistance, AarMaxForce.Value, MaxTime);
