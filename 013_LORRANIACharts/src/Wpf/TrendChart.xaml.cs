@@ -20,11 +20,12 @@ namespace LORRANIA.Charts.Wpf
             // This builds baseChart and its three series mappings from XAML. The change callbacks
             // above dereference baseChart, so they depend on this having run.
             InitializeComponent();
+            SetCurrentValue(ChartDataProperty, new TrendPointList());
         }
 
         #region DepedancyProperties
         [DefaultValue(double.NaN)]
-        public static readonly DependencyProperty YAxisCursorProperty = DependencyProperty.Register("YaxisCursorPosition", typeof(double), typeof(TrendChart), new PropertyMetadata(0.0));
+        public static readonly DependencyProperty YAxisCursorProperty = DependencyProperty.Register("YAxisCursorPosition", typeof(double), typeof(TrendChart), new PropertyMetadata(0.0));
 
         /// <summary>
         /// The getter and setter only forward to the property system; add no logic to them. The
@@ -37,7 +38,7 @@ namespace LORRANIA.Charts.Wpf
         }
 
         [DefaultValue(double.NaN)]
-        public static readonly DependencyProperty XAxisCursorProperty = DependencyProperty.Register("XaxisCursorPosition", typeof(double), typeof(TrendChart), new PropertyMetadata(0.0));
+        public static readonly DependencyProperty XAxisCursorProperty = DependencyProperty.Register("XAxisCursorPosition", typeof(double), typeof(TrendChart), new PropertyMetadata(0.0));
 
         public double XAxisCursorPosition
         {
@@ -78,8 +79,8 @@ namespace LORRANIA.Charts.Wpf
         }
 
         /// <summary>
-        /// This default is a single TrendPointList instance, created once at registration and
-        /// shared by every TrendChart that never assigns ChartData.
+        /// This default is a single TrendPointList instance, created once at registration. Each
+        /// TrendChart sets its own list as the current value in its constructor.
         /// </summary>
         public static readonly DependencyProperty ChartDataProperty = DependencyProperty.Register("ChartData", typeof(TrendPointList), typeof(TrendChart), new PropertyMetadata(new TrendPointList(), ChartDataPropertyChanged));
 
