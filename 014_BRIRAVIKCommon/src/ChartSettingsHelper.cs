@@ -330,7 +330,8 @@ namespace BRIRAVIK.Common
 				object componentType = chart.GetValue(ComponentTypeProperty);
 
 				//If there is no setting with this key, this will be null
-				var settingsXml = Preferences.GetString($"{nameof(TrendChartConfigurator)}/{componentType}", null);
+				var settingsXml = Preferences.GetString($"{nameof(TrendChartConfigurator)}/{componentType}", null) ??
+					Settings.GetString($"{nameof(TrendChartConfigurator)}/{componentType}", null);
 
 				var settings = settingsXml == null ? new TrendChartSettings() : TrendChartSettings.FromXml(settingsXml);
 
