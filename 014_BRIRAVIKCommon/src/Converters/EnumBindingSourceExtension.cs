@@ -51,10 +51,11 @@ namespace BRIRAVIK.Common.Converters
                 return enumValues;
 
             // For a nullable enum the array has one extra leading slot. Index 0 stays at the
-            // default value, the first enum value, not null. Example: three values give a length
+            // default value, null. Example: three values give a length
             // of 4.
-            Array tempArray = Array.CreateInstance(actualEnumType, enumValues.Length + 1);
-            enumValues.CopyTo(tempArray, 1);
+            Array tempArray = Array.CreateInstance(this._enumType, enumValues.Length + 1);
+            for (int i = 0; i < enumValues.Length; i++)
+                tempArray.SetValue(enumValues.GetValue(i), i + 1);
             return tempArray;
         }
     }
