@@ -67,12 +67,25 @@ namespace BRIRAVIK.Common.Converters
 
                 if (ptrIcon != IntPtr.Zero)
                 {
-                    return Icon.FromHandle(ptrIcon);
+                    try
+                    {
+                        using (var icon = Icon.FromHandle(ptrIcon))
+                        {
+                            return (Icon)icon.Clone();
+                        }
+                    }
+                    finally
+                    {
+                        DestroyIcon(ptrIcon);
+                    }
                 }
             }
 
             return null;
         }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -84,8 +97,7 @@ namespace BRIRAVIK.Common.Converters
                 if (File.Exists(folderItem.Path))
                 {
                     // If extraction returns null, using sysicon.Handle throws and the catch
-                    // returns null. Disposing only the Icon wrapper may not free the native handle
-                    // from FromHandle.
+                    // returns null. The returned Icon owns its handle, so disposing it frees it.
                     using (var sysicon = ExtractAssociatedIcon(folderItem.Path))
                     {
                         var bmSrc = Imaging.CreateBitmapSourceFromHIcon(sysicon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
