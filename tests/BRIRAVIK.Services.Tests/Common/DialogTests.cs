@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BRIRAVIK.Common;
 using BRIRAVIK.Common.ViewModels.Edit;
+using BRIRAVIK.Common.ViewModels.Search;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
 using BRIRAVIK.Services.ViewModels;
@@ -73,6 +75,39 @@ namespace BRIRAVIK.Services.Tests.Common
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AnAssemblySearchWithNoSearchContextFindsNothingAndThrowsNothing()
+        {
+            // An async void search throws onto the context it started on.
+            var previous = SynchronizationContext.Current;
+            var context = new ErrorKeepingContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                // The screen searches at once when it opens; with no context there is nothing to
+                // search by.
+                var screen = new AssemblySearchViewModel(new FieldDefinitionList(), null, new List<string>(), new List<SearchContext>(), false, "CID");
+
+                Assert.Null(context.Error);
+                Assert.Null(screen.SearchResults);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private class ErrorKeepingContext : SynchronizationContext
+        {
+            public Exception Error;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); }
+                catch (Exception e) { Error = e; }
             }
         }
 

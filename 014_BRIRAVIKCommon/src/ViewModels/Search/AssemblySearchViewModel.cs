@@ -60,9 +60,9 @@ namespace BRIRAVIK.Common.ViewModels.Search
 
         protected override async void SearchByText()
         {
-            if (SelectedSearchContext == null)
-                SelectedResult = null;
+            SelectedResult = null;
             SearchResults = null;
+            if (SelectedSearchContext == null) return;
             // A CID, WIP ID or serial-number context with an empty value returns before any
             // status, cursor or SearchComplete change. Results have already been cleared at this
             // point.
@@ -70,8 +70,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
             if (SelectedSearchContext is WipIdSearchContext wipSearchContext && string.IsNullOrEmpty(wipSearchContext.WipId)) return;
             if (SelectedSearchContext is SerialNumberSearchContext snSearchContext && string.IsNullOrEmpty(snSearchContext.SerialNumber)) return;
 
-            // If SelectedSearchContext is null, this dereference throws before the try block, so
-            // the wait cursor is never shown.
+            // SelectedSearchContext is known to be non-null at this point.
             Logger.LogInfo("User searching for: " + SelectedSearchContext.AsString);
             SearchStatus = "Searching...";
             Messenger.Send(new ShowWaitCursorMessage(true));
