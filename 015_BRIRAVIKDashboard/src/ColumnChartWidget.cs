@@ -195,8 +195,9 @@ namespace BRIRAVIK.Dashboard
                     // decimal first avoids the integer division 3/100 = 0.
                     if (OtherThresholdPercent.HasValue)
                         _otherThreshold = (int) (total*((decimal) OtherThresholdPercent.Value/100));
-                    // With no percent set, the last computed threshold is kept; it is 0 until one
-                    // is first computed.
+                    else
+                        _otherThreshold = null;
+                    // With no percent set, the threshold is 0.
                     vals = vals.Where(c => c.Count > _otherThreshold.GetValueOrDefault()).ToList();
                     var count = 0;
                     foreach (var val in vals)
