@@ -256,6 +256,14 @@ namespace BRIRAVIK.Dashboard
                     if (newWidget.Size == null) newWidget.Size = new WidgetSize(1,1);
                     // Null when no free cell exists for that size.
                     newWidget.Position = GetNextAvailablePosition(newWidget.Size);
+                    // With no free cell, rows (or, with no column at all, a column) are added until
+                    // one is free.
+                    while (newWidget.Position == null)
+                    {
+                        if (ColumnCount < 1) ColumnCount++;
+                        else RowCount++;
+                        newWidget.Position = GetNextAvailablePosition(newWidget.Size);
+                    }
                     // Numbers the title by the count of that type, so with two of that type
                     // already present the new one ends in 3.
                     newWidget.Title = $"{vm.SelectedType.Name} {Widgets.Count(w => vm.SelectedType.Type == w.GetType()) + 1}";
