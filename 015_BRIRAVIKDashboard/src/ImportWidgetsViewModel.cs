@@ -150,7 +150,7 @@ namespace BRIRAVIK.Dashboard
         private void ImportExecute(object obj)
         {
             // Works on the list loaded by Browse. Rows with an empty target are skipped.
-            foreach (var import in WidgetsToImport.Where(w => !string.IsNullOrEmpty(w.Dashboard)))
+            foreach (var import in (WidgetsToImport ?? new List<ImportWidget>()).Where(w => !string.IsNullOrEmpty(w.Dashboard)))
             {
                 // Exact, case-sensitive name match. The first match wins.
                 var dash = Dashboards.FirstOrDefault(d => d.Name == import.Dashboard);
