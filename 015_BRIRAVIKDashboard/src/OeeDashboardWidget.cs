@@ -216,6 +216,9 @@ namespace BRIRAVIK.Dashboard
         {
             RefreshTimer?.Stop();
             RefreshTimer = null;
+            UnitTimer?.Stop();
+            UnitTimer?.Dispose();
+            UnitTimer = null;
         }
 
         public override void Refresh()
