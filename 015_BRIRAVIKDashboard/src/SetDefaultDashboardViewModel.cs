@@ -93,7 +93,8 @@ namespace BRIRAVIK.Dashboard
                 dashboard.ColumnCount = sourceDashboard.ColumnCount;
                 dashboard.RemoveUnsedRowsAndColumns = sourceDashboard.RemoveUnsedRowsAndColumns;
                 // This is the source's own collection, not a copy, so the loop below re-points the
-                // live widgets' Dashboard at this new object.
+                // live widgets' Dashboard at this new object until they are pointed back after
+                // serializing.
                 dashboard.Widgets = sourceDashboard.Widgets;
 
                 // Assign the widgets to the new dashboard:
@@ -109,6 +110,15 @@ namespace BRIRAVIK.Dashboard
 
             // Serialized once, so every selected group gets the same XML string.
             var xml = dashboardList.ToXML();
+
+            // Point the live widgets back at the dashboards they belong to:
+            foreach (var selectableDashboard in Dashboards.Where(d => d.Selected))
+            {
+                foreach (var widget in selectableDashboard.Dashboard.Widgets)
+                {
+                    widget.Dashboard = selectableDashboard.Dashboard;
+                }
+            }
 
             // Assign the dashboards to the selected user groups:
             foreach (var groupName in UserGroups.Where(g => g.Selected).Select(g => g.Group))
