@@ -352,8 +352,9 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
                 // the previous text is kept.
                 RefreshQueryString();
 
-                SqlConnection myConnection = new SqlConnection(Database.sqlConnectionString);
-                SqlCommand myCommand = new SqlCommand(QueryString, myConnection);
+                using (SqlConnection myConnection = new SqlConnection(Database.sqlConnectionString))
+                using (SqlCommand myCommand = new SqlCommand(QueryString, myConnection))
+                {
 
                 myCommand.Parameters.AddWithValue("@StartDateTime", start);
                 myCommand.Parameters.AddWithValue("@EndDateTime", end);
@@ -458,6 +459,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
                 myReader.Close();
                 myCommand.Dispose();
                 myConnection.Close();
+                }
             }
             catch (Exception ex)
             {
