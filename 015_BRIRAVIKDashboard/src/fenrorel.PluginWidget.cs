@@ -95,8 +95,8 @@ namespace BRIRAVIK.Dashboard
 
 				// A new instance is made only when none exists or the type differs, so setting the
 				// same name again keeps the current instance. If no plugin matches, t is null and
-				// CreateInstance throws.
-				if (this.Plugin == null || this.Plugin.GetType() != t)
+				// no instance is created.
+				if (t != null && (this.Plugin == null || this.Plugin.GetType() != t))
 				{
 					this.Plugin = (DashboardWidgetPlugin) Activator.CreateInstance(t);
 					this.Plugin.Title = this.Title;
