@@ -20,6 +20,7 @@ namespace BRIRAVIK.PressRecording.Views
         {
             InitializeComponent();
             Application.Current.DispatcherUnhandledException += CurrentOnDispatcherUnhandledException;
+            Closed += (s, args) => Application.Current.DispatcherUnhandledException -= CurrentOnDispatcherUnhandledException;
         }
 
         private void CurrentOnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -54,7 +55,7 @@ namespace BRIRAVIK.PressRecording.Views
                 var inst = ServiceLocator.Instance.GetService<ICalibrationService>().GetCustomInstruction(instructionName, (short)type);
                 if(inst != null && inst.CustomView != null)
                 {
-                    MemoryStream reader = new MemoryStream(Encoding.ASCII.GetBytes(inst.CustomView));
+                    MemoryStream reader = new MemoryStream(Encoding.UTF8.GetBytes(inst.CustomView));
                     var content = XamlReader.Load(reader) as UserControl;
                     if(content != null)
                     {
