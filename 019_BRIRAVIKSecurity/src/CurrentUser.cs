@@ -118,6 +118,10 @@ namespace BRIRAVIK.Security
                 throw new Exception("Invalid Username/Password combination.");
             }
 
+            if (user.AccountDisabled) {
+                throw new Exception("User account is disabled. See administrator for assistance.");
+            }
+
             group = context.Groups.FirstOrDefault(g => g.Name == user.GroupName);
 
             if (HasPermission((Permission)group.Permissions, permissionLevel)) {
@@ -193,7 +197,7 @@ namespace BRIRAVIK.Security
                     FullName = user == null ? null : user.FullName;
                     Shift = 0;
                     Description = user == null ? null : user.Description;
-                    PasswordChangeRequired = user != null && (user.PasswordChangeRequired || user.Password.Trim() == "");
+                    PasswordChangeRequired = user != null && (user.PasswordChangeRequired || String.IsNullOrWhiteSpace(user.Password));
                     AccountDisabled = user == null ? false : user.AccountDisabled;
                     GroupName = user == null ? null : user.GroupName;
                     AARShopCode = user?.AARShopCode ?? aarShopCode;
@@ -284,7 +288,7 @@ namespace BRIRAVIK.Security
                    //If password is null and user's stored password is null or empty, OR hashed password matches the stored password
                    if ((!String.IsNullOrEmpty(passwordHash) || !String.IsNullOrEmpty(user.Password))
                       &&
-                       !String.Equals(passwordHash, user.Password.ToUpperInvariant())
+                       !String.Equals(passwordHash, user.Password?.ToUpperInvariant())
                    ) {
                        OnLoginFailed("Invalid Username/Password combination.");
                        return false;
@@ -293,7 +297,7 @@ namespace BRIRAVIK.Security
                    FullName = user.FullName;
                    Shift = shift;
                    Description = user.Description;
-                   PasswordChangeRequired = user.PasswordChangeRequired || user.Password.Trim() == "";
+                   PasswordChangeRequired = user.PasswordChangeRequired || String.IsNullOrWhiteSpace(user.Password);
                    AccountDisabled = user.AccountDisabled;
                    GroupName = user.GroupName;
                    AARShopCode = user.AARShopCode;
