@@ -30,6 +30,8 @@ namespace BRIRAVIK.Security
                 return context.Users.Select(u => u.Name).ToList();
             } catch (Exception ex) {
                 throw ex;
+            } finally {
+                context.Dispose();
             }
 
 
@@ -65,6 +67,10 @@ namespace BRIRAVIK.Security
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                context.Dispose();
             }
 
 
