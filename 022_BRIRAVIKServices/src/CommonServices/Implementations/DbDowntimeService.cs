@@ -110,10 +110,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             //Calculate Downtime for each downtime within date range and sum Over all
             foreach (var DownTimes in timeRange)
             {
-                // Lifted arithmetic: an open downtime gives a null difference, and adding null
-                // makes the whole total null. For example, 2h plus an open entry gives null, which
-                // the return below turns into zero.
-                Over_All_Downtime += (DownTimes.DownTimeStop - DownTimes.DownTimeStart);
+                // Lifted arithmetic: an open downtime gives a null difference, which counts as
+                // zero so the total keeps the sum of the closed downtimes.
+                Over_All_Downtime += (DownTimes.DownTimeStop - DownTimes.DownTimeStart) ?? TimeSpan.Zero;
             }
             }
 
