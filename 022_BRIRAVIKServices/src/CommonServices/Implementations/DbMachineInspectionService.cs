@@ -320,7 +320,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 // The order must come before Skip and Take. Entity Framework refuses to page an
                 // unordered query, and the order is what makes the pages stable.
+                // The shop filter is applied before paging, so each page holds only this shop's
+                // records.
                 var queryable = GetInspections(componentType, context, predicates, parameters, searchContext)
+                    .Where(r => r.AarShopCode == shopCode)
                     .OrderBy(orderBy ?? "Timestamp DESC");
 
                 if (index != null)
@@ -328,10 +331,6 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
                 if (count != null)
                     queryable = queryable.Take(() => (int)count);
-
-                // The shop filter is applied after Skip and Take. A page can therefore hold fewer
-                // than count rows when other shops' records fill the window.
-                queryable = queryable.Where(r => r.AarShopCode == shopCode);
 
                 // Text highlighting only happens for a TextSearchContext. Other search contexts
                 // pass null.
@@ -457,10 +456,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 {
                     Type t = item.GetType();
                     string label;
-                    // Labels are read as DateTime whenever dateGroupBy is set. In the non-date
-                    // fallback path the label is not a DateTime, so it becomes null and then an
-                    // empty key.
-                    if (!string.IsNullOrWhiteSpace(dateGroupBy))
+                    // With dateGroupBy set, labels holding a DateTime are formatted as short
+                    // dates. Any other label uses its string form.
+                    if (!string.IsNullOrWhiteSpace(dateGroupBy) && t.GetProperty("myLabel").GetValue(item) is DateTime)
                     {
                         var dateVal = t.GetProperty("myLabel").GetValue(item) as DateTime?;
                         label = dateVal != null ? ((DateTime)dateVal).ToString("d") : null;
@@ -714,10 +712,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 MachineInspection inspection = null;
                 if (machineInspectionVm.Id != null)
                 {
-                    // If the id is not found, the new MachineInspection is never added to the
-                    // context, so nothing is inserted. Its Timestamp is also not set.
-                    inspection = context.MachineInspections.FirstOrDefault(bd => bd.Id == machineInspectionVm.Id) ??
-                                 new MachineInspection();
+                    // If the id is not found, a new MachineInspection with that id is added to the
+                    // context and its Timestamp is set.
+                    inspection = context.MachineInspections.FirstOrDefault(bd => bd.Id == machineInspectionVm.Id);
+                    if (inspection == null)
+                    {
+                        inspection = new MachineInspection { Id = (Guid)machineInspectionVm.Id, Timestamp = DateTimeOffset.Now };
+                        context.MachineInspections.Add(inspection);
+                    }
                 }
                 else
                 {
