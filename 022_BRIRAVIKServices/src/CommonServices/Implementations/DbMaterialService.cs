@@ -216,10 +216,11 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 {
                     // Matches on either the id or a case-insensitive part number, so a new item
                     // whose part number already exists updates that row instead of adding a
-                    // duplicate. If both match different rows, the first row returned wins.
+                    // duplicate. A row matching the id is used before any part-number match.
                     // PartNumber must not be null here, or the comparison throws and the save
                     // returns false.
-                    var dbMaterial = entities.Materials.FirstOrDefault(m => m.Id == materialVm.Id || m.PartNumber.ToLower().Equals(materialVm.PartNumber.ToLower()));
+                    var dbMaterial = entities.Materials.FirstOrDefault(m => m.Id == materialVm.Id)
+                        ?? entities.Materials.FirstOrDefault(m => m.PartNumber.ToLower().Equals(materialVm.PartNumber.ToLower()));
                     if (dbMaterial == null)
                     {
                         dbMaterial = new Material();
@@ -307,9 +308,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				{
 					foreach (var materialVm in materials)
 					{
-						// This comparison overload runs inside a database query. If the provider
-						// cannot translate it, the whole batch fails and nothing is saved.
-						var dbMaterial = entities.Materials.FirstOrDefault(m => m.Id == materialVm.Id || m.PartNumber.Equals(materialVm.PartNumber, StringComparison.OrdinalIgnoreCase));
+						// A row matching the id is used before any case-insensitive part-number
+						// match.
+						var dbMaterial = entities.Materials.FirstOrDefault(m => m.Id == materialVm.Id)
+							?? entities.Materials.FirstOrDefault(m => m.PartNumber.ToLower().Equals(materialVm.PartNumber.ToLower()));
 						if (dbMaterial == null)
 						{
 							dbMaterial = new Material();
