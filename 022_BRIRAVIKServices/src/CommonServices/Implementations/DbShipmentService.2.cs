@@ -203,14 +203,17 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 var myArbitraryDate = new DateTime(2016, 1, 1);
 
-                // Max here is the largest string by character ordering, not by numeric value. Only
-                // load numbers starting with a digit, of this shop and direction, and created
-                // after the cutoff are considered. With none found, "0" is used and the result is
-                // "1".
+                // The longest load number is taken, and among equal lengths the largest by
+                // character ordering. Only load numbers starting with a digit, of this shop and
+                // direction, and created after the cutoff are considered. With none found, "0" is
+                // used and the result is "1".
                 var lastLoadNumber = ctx.Shipments.Where(s => s.AarShopCode == aarShopCode && (int)s.Direction == (short)direction
                                                                     && s.CreationDate > myArbitraryDate
                                                                     && SqlFunctions.PatIndex("[0-9]%", s.LoadNumber) > 0)
-                                                        .Max(s => s.LoadNumber) ?? "0";
+                                                        .OrderByDescending(s => s.LoadNumber.Length)
+                                                        .ThenByDescending(s => s.LoadNumber)
+                                                        .Select(s => s.LoadNumber)
+                                                        .FirstOrDefault() ?? "0";
                 // Prefix is lazy and number is greedy, so the number takes every trailing digit.
                 // "12AB0099" gives prefix "12AB" and number "0099", and the result is "12AB0100".
                 var regex = new Regex("^(?<prefix>([\\d]*?[A-Za-z\\d- ]*?))(?<number>\\d*)$");
