@@ -151,6 +151,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     {
                         var subAssemblyId = subAssembly.ComponentID;
                         db.AssemblySubcomponents.Remove(subAssembly);
+                        db.SaveChanges(Security.CurrentUser.Username);
                         RemoveSubComponent(subAssemblyId);
                     }
 
@@ -241,6 +242,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     if (component.AssemblySnapshot_Components.Any())
                         db.AssemblySnapshot_Components.RemoveRange(component.AssemblySnapshot_Components);
 
+                    if (component.ShipmentDetails.Any())
+                        db.ShipmentDetails.RemoveRange(component.ShipmentDetails);
+
                     db.Components.Remove(component);
                 }
 
@@ -276,21 +280,27 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     {
                         //delete all assemblies that are inbound
                         var componentElementsToDelete = shipment.ShipmentDetails.ToList();
+                        var componentIds = new List<Guid>();
 
                         foreach (var component in componentElementsToDelete)
                         {
+                            // The detail is removed and saved in this context first; afterwards
                             // RemoveSubComponent saves in a separate context, including removing
-                            // the component's shipment details. The detail is also removed in this
-                            // context, and this context's SaveChanges runs after those separate
-                            // saves.
-                            RemoveSubComponent(component.Component.ID);
+                            // the component's remaining shipment details.
+                            componentIds.Add(component.Component.ID);
                             db.ShipmentDetails.Remove(component);
+                        }
+
+                        db.SaveChanges(Security.CurrentUser.Username);
+
+                        foreach (var componentId in componentIds)
+                        {
+                            RemoveSubComponent(componentId);
                         }
                     }
                 }
 
-                // The shipment row is removed only after the detail rows, so it is saved together
-                // with their removal.
+                // The shipment row is removed only after the detail rows.
                 db.Shipments.Remove(shipment);
 
                 db.SaveChanges(Security.CurrentUser.Username);
