@@ -330,7 +330,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
                 if(!string.IsNullOrWhiteSpace(user.Email))
                 {
-                    var userPref = context.Preferences.FirstOrDefault(p => p.AARShopCode == CurrentUser.AARShopCode && p.UserName == user.Name &&
+                    var userPref = context.Preferences.FirstOrDefault(p => p.AARShopCode == entUser.AARShopCode && p.UserName == user.Name &&
                                                               p.PrefName == "UserEmail");
                     if(userPref != null)
                     {
@@ -338,13 +338,13 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     }
                     else
                     {
-                        userPref = new Preference(CurrentUser.AARShopCode, entUser.Name, "UserEmail", user.Email);
+                        userPref = new Preference(entUser.AARShopCode, entUser.Name, "UserEmail", user.Email);
                         context.Preferences.Add(userPref);
                     }
                 }
                 else
                 {
-                    var userPref = context.Preferences.FirstOrDefault(p => p.AARShopCode == CurrentUser.AARShopCode && p.UserName == user.Name &&
+                    var userPref = context.Preferences.FirstOrDefault(p => p.AARShopCode == entUser.AARShopCode && p.UserName == user.Name &&
                                                               p.PrefName == "UserEmail");
                     if(userPref != null)
                     {
@@ -398,7 +398,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
                     if(!string.IsNullOrWhiteSpace(user.Email))
                     {
-                        context.Preferences.Add(new Preference(CurrentUser.AARShopCode, entUser.Name, "UserEmail", user.Email));
+                        context.Preferences.Add(new Preference(entUser.AARShopCode, entUser.Name, "UserEmail", user.Email));
                         context.SaveChanges();
                     }
                 }
