@@ -8,7 +8,7 @@ namespace BRIRAVIK.Services.Tests
 {
     /// <summary>
     /// The XML export and import of XmlService, without their file dialogs: a file holds the
-    /// exported list, and an import keeps its first record.
+    /// exported list, and an import keeps all of its records.
     /// </summary>
     public class XmlServiceTests
     {

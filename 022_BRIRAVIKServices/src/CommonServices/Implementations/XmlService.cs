@@ -169,11 +169,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     var filestream = new StreamReader(selectedFile);
                     file = filestream.ReadToEnd();
                     filestream.Close();
-                    // Each file must hold a serialized List<T>; only its first element is kept, so
-                    // a file with several records contributes one. A file that yields no list
-                    // makes FirstOrDefault throw on null, and the catch then returns null for the
-                    // whole import.
-                    listOfObjectsFromFile.Add(DeserializeXml<List<T>>(file).FirstOrDefault());
+                    // Each file must hold a serialized List<T>; all of its elements are kept. A
+                    // file that yields no list makes AddRange throw on null, and the catch then
+                    // returns null for the whole import.
+                    listOfObjectsFromFile.AddRange(DeserializeXml<List<T>>(file));
                 }
 
                 return listOfObjectsFromFile;
