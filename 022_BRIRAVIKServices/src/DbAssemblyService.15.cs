@@ -143,9 +143,9 @@ namespace BRIRAVIK.Services
                             MachineNumber = compVM.DemountData.MachineNumber,
                             Operator = compVM.DemountData.Operator,
                             Comment = compVM.DemountData.Comment,
-                            Disposition = (DemountDisposition)compVM.DemountData.Disposition.Value,
+                            Disposition = (DemountDisposition?)compVM.DemountData.Disposition,
                             AssemblyID = compVM.ParentAssembly.Id.Value,
-                            DemountDate = DateTime.Now,
+                            DemountDate = compVM.DemountData.Timestamp ?? DateTime.Now,
                             ComponentID = compVM.Id.Value,
                             MountId = compVM.MountData?.Id,
                             Position = compVM.DemountData.Position
