@@ -49,6 +49,10 @@ namespace BRIRAVIK.Services
             // below.
             if (!String.IsNullOrEmpty(assemblyVm.NewWipId) && (assemblyVm.WipIds == null || assemblyVm.WipIds.All(w => w != assemblyVm.NewWipId)))
             {
+                if (assemblyVm.WipIds == null)
+                {
+                    assemblyVm.WipIds = new System.Collections.ObjectModel.ObservableCollection<string>();
+                }
                 assemblyVm.WipIds.Add(assemblyVm.NewWipId);
             }
             // Stored WIP ids that are not in the view model are removed. A null list removes every

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
+using BRIRAVIK.Data;
 using BRIRAVIK.Services.ViewModels;
 using Xunit;
 
@@ -54,6 +56,23 @@ namespace BRIRAVIK.Services.Tests
             var loaded = assembly.SubComponents.GetComponent("WHEEL", 1);
             Assert.Equal(new[] { "Flange checked" }, loaded.Notes.Select(n => n.Note));
             Assert.True(loaded.HasData);
+        }
+
+        [Fact]
+        public void A_typed_in_wip_id_is_saved_on_an_assembly_without_a_wip_id_list()
+        {
+            System.Data.Entity.Database.SetInitializer<LORRANIA6Entities>(null);
+            var assembly = new AssemblyViewModel("ABCD", 1, "WHEELSET", null) { WipIds = null, NewWipId = "W9" };
+
+            // Port 1 of the loopback has no server: the service maps onto the context and saves nothing.
+            using (var db = new LORRANIA6Entities("Data Source=127.0.0.1,1;Initial Catalog=LORRANIA6;User ID=u;Password=p;Connect Timeout=2"))
+            {
+                var service = (DbAssemblyService)FormatterServices.GetUninitializedObject(typeof(DbAssemblyService));
+                var saved = (BRIRAVIK.Data.Assembly)typeof(DbAssemblyService).GetMethod("SaveAssembly", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(service, new object[] { assembly, null, db });
+
+                Assert.Equal(new[] { "W9" }, saved.Component.WipIds.Select(w => w.WipId));
+            }
         }
     }
 }
