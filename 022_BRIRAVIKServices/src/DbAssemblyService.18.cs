@@ -32,14 +32,14 @@ namespace BRIRAVIK.Services
 			dbComponent.AccountId = subcomponent.Customer?.Id;
 
 			// The typed-in WIP ID is merged into the list before syncing, so it survives the
-			// removal step below; a null WipIds list with a non-empty NewWipId reaches Add on
-			// null.
+			// removal step below; a null WipIds list is left null and the typed-in ID is stored
+			// directly after the sync.
 			if (!string.IsNullOrEmpty(subcomponent.NewWipId) && (subcomponent.WipIds == null || subcomponent.WipIds.All(w => w != subcomponent.NewWipId)))
 			{
-				subcomponent.WipIds.Add(subcomponent.NewWipId);
+				subcomponent.WipIds?.Add(subcomponent.NewWipId);
 			}
-			// WIP IDs not in the view model are deleted; a null list removes every stored WIP ID.
-			foreach (var wipId in dbComponent.WipIds.Where(x => subcomponent.WipIds == null || subcomponent.WipIds.All(y => y != x.WipId)).ToList())
+			// WIP IDs not in the view model are deleted; a null list keeps only the typed-in WIP ID.
+			foreach (var wipId in dbComponent.WipIds.Where(x => subcomponent.WipIds == null ? x.WipId != subcomponent.NewWipId : subcomponent.WipIds.All(y => y != x.WipId)).ToList())
 			{
 				dbComponent.WipIds.Remove(wipId);
 			}
@@ -51,6 +51,10 @@ namespace BRIRAVIK.Services
 				{
 					dbComponent.WipIds.Add(new ComponentWipId {Component = dbComponent, WipId = wipId});
 				}
+			}
+			else if (!string.IsNullOrEmpty(subcomponent.NewWipId) && dbComponent.WipIds.All(y => y.WipId != subcomponent.NewWipId))
+			{
+				dbComponent.WipIds.Add(new ComponentWipId {Component = dbComponent, WipId = subcomponent.NewWipId});
 			}
 
 			// The open location is the one with no TimeOut; a new row is only written when the
@@ -219,10 +223,12 @@ namespace BRIRAVIK.Services
 			using (var db = Database.getEntities())
 			{
 				// Entity auditing is turned off for the raw SQL and the previous setting is put
-				// back afterwards, since the SQL writes its own audit rows; if the command throws,
-				// the flag stays disabled.
+				// back afterwards, since the SQL writes its own audit rows; the setting is put back
+				// even if the command throws.
 				var auditDisabled = Database.AuditingDisabled;
 				Database.AuditingDisabled = true;
+				try
+				{
 				// Child rows are deleted before their parents (audit details before transactions,
 				// demount and chart data before MountData) so foreign keys are not violated.
 				// Afterwards one purge audit row per affected assembly and per component is
@@ -279,7 +285,11 @@ namespace BRIRAVIK.Services
                                                                                     select distinct AuditId, 'Mount Records Purged'
 						                                                                from @newComponentAuditIds a", new SqlParameter("@purgeBefore", purgeBefore), new SqlParameter("@userName", CurrentUser.Username));
 
-				Database.AuditingDisabled = auditDisabled;
+				}
+				finally
+				{
+					Database.AuditingDisabled = auditDisabled;
+				}
 			}
 		}
 		#endregion
