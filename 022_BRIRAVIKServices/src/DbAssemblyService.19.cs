@@ -16,8 +16,8 @@ namespace BRIRAVIK.Services
     {
         /// <summary>
         /// Removes an assembly, every record linked to it and, when asked, its subcomponents. All
-        /// removals are staged on one context and saved together at the end, so a throw before the
-        /// save leaves the database unchanged.
+        /// removals are staged on one context and saved together at the end; sub-assemblies are
+        /// deleted after that save in the same transaction, so a throw leaves the database unchanged.
         /// </summary>
         public void Delete(ViewModels.AssemblyViewModel assembly, bool deleteSubcomponents)
         {
@@ -25,11 +25,13 @@ namespace BRIRAVIK.Services
             // error.
             if (assembly?.Id == null) return;
 
+            using (var scope = new System.Transactions.TransactionScope())
             using (var context = Database.getEntities())
             {
                 var dbAssembly = context.Assemblies.FirstOrDefault(a => a.ComponentID == assembly.Id);
 
                 if (dbAssembly == null) return;
+                var subAssembliesToDelete = new List<ViewModels.AssemblyViewModel>();
 
                 // Mount, reviewer, chart and demount rows are cleared by ComponentID here, and
                 // again below through the assembly's own navigation collections, so rows reachable
@@ -112,13 +114,13 @@ namespace BRIRAVIK.Services
                     foreach (var subAssembly in dbAssembly.AssemblySubcomponents.ToList())
                     {
                         // A subcomponent that is itself an assembly is deleted recursively. That
-                        // call opens its own context and saves on its own, before this outer
-                        // delete saves.
+                        // call is made after this outer delete saves, inside the same
+                        // transaction, so the shared link row is removed only once.
                         var subcomponent = Find(subAssembly.ComponentID);
 
                         if (subcomponent != null)
                         {
-                            Delete(subcomponent, true);
+                            subAssembliesToDelete.Add(subcomponent);
                         }
                         else
                         {
@@ -202,6 +204,11 @@ namespace BRIRAVIK.Services
                 context.Assemblies.Remove(dbAssembly);
                 // The current user's name is passed to SaveChanges together with the changes.
                 context.SaveChanges(BRIRAVIK.Security.CurrentUser.Username);
+                foreach (var pending in subAssembliesToDelete)
+                {
+                    Delete(pending, true);
+                }
+                scope.Complete();
             }
         }
 
