@@ -79,10 +79,10 @@ namespace BRIRAVIK.Services
                 try
                 {
                     // Each element marked as required for uniqueness adds another Where to the
-                    // chain. With no such elements the query is every assembly, and the component
-                    // type is not checked at all.
+                    // chain. With no such elements the query is every assembly of the component
+                    // type.
                     var UniquenessElements = elements.Where(elem => elem.RequiredForUniqueness == true);
-                    IQueryable<Assembly> query = UniquenessElements.Aggregate(db.Assemblies.AsQueryable(),
+                    IQueryable<Assembly> query = UniquenessElements.Aggregate(db.Assemblies.Where(a => a.Component.ComponentTypeName == componentType),
                         (current, elem) => current.Where(a => a.Component.ComponentTypeName == componentType && 
                                                               a.Component.ComponentElements.Any(ce =>
                                                                                                   ce.ElementID == elem.ElementId &&
