@@ -68,10 +68,9 @@ namespace BRIRAVIK.Services
                         // unchanged and its id is not returned.
                         if (reg.Status == RegistrationStatus.Registered && !reRegister)
                         { continue; }
-                        // Registered becomes ReRegisterPending. Every other status becomes
-                        // RegisterPending, including a new row's default status. For example, a
-                        // ReRegisterPending row goes back to RegisterPending here.
-                        reg.Status = reg.Status == RegistrationStatus.Registered ?
+                        // Registered and ReRegisterPending become ReRegisterPending. Every other
+                        // status becomes RegisterPending, including a new row's default status.
+                        reg.Status = reg.Status == RegistrationStatus.Registered || reg.Status == RegistrationStatus.ReRegisterPending ?
                             RegistrationStatus.ReRegisterPending :
                             RegistrationStatus.RegisterPending;
 
@@ -87,7 +86,7 @@ namespace BRIRAVIK.Services
                         }
                         if (reg.Status == RegistrationStatus.Registered && !reRegister)
                         { continue; }
-                        // Unlike the ComponentRegistrations branch, this one keeps a row that is
+                        // Like the ComponentRegistrations branch, this one keeps a row that is
                         // already ReRegisterPending as ReRegisterPending. Registered also becomes
                         // ReRegisterPending, and anything else becomes RegisterPending.
                         reg.Status = reg.Status == RegistrationStatus.Registered || reg.Status== RegistrationStatus.ReRegisterPending ?
