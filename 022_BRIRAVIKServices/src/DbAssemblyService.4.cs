@@ -131,7 +131,7 @@ namespace BRIRAVIK.Services
                 string.Format("(AssemblySubcomponents.Any(ComponentTypeName == \"{0}\" && Position == {1}) ", ctype.ComponentTypeName, ctype.ComponentPosition) +
                 string.Format("? AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{0}\" && Position == {1}).Component.Attachments.Any()", ctype.ComponentTypeName, ctype.ComponentPosition) +
                 string.Format(": DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{0}\" && Position == {1}).Component.Attachments.Any())", ctype.ComponentTypeName, ctype.ComponentPosition),
-                typeof(string)));
+                typeof(bool)));
             // A recall counts only while it is not acknowledged. The comparison is "!= true"
             // rather than "== false", so recalls whose Acknowledged value is null also count.
             subcomponent.Fields.Add(new FieldDefinition(
@@ -232,13 +232,13 @@ namespace BRIRAVIK.Services
                             "Mount Comment",
                             name + " Mount Comment",
                             string.Format("(MountDatas.OrderByDescending(MountTimeStamp).FirstOrDefault(Component.ComponentTypeName == \"{0}\" && Position == {1}).Comment)", ctype.ComponentTypeName, ctype.ComponentPosition),
-                            typeof(int)),
+                            typeof(string)),
                         new FieldDefinition(
                             string.Format("{0}{1}IsDemounted", ctype.ComponentTypeName, ctype.ComponentPosition),
                             "Demounted",
                             name + " Demounted",
                             string.Format("(DemountDatas.OrderByDescending(DemountDate).Any(Component.ComponentTypeName == \"{0}\" && Position == {1}))", ctype.ComponentTypeName, ctype.ComponentPosition),
-                            typeof(int)),
+                            typeof(bool)),
                         new FieldDefinition(
                             string.Format("{0}{1}DemountDate", ctype.ComponentTypeName, ctype.ComponentPosition),
                             "Demount Date",
