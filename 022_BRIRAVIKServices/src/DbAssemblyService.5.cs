@@ -181,7 +181,7 @@ namespace BRIRAVIK.Services
 				$" ?    DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{parentType.ComponentTypeName}\" && Position == {parentType.ComponentPosition}).Component.Assembly.AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{ctype.ComponentTypeName}\" && Position == {ctype.ComponentPosition}).Component.Attachments.Any() " +
 				$" :    DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{parentType.ComponentTypeName}\" && Position == {parentType.ComponentPosition}).Component.Assembly.DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{ctype.ComponentTypeName}\" && Position == {ctype.ComponentPosition}).Component.Attachments.Any() " +
 				"\t)",
-				typeof(string), false));
+				typeof(bool), false));
             // "!= true" counts both false and null Acknowledged values as open, so a recall that
             // was never marked either way still sets this flag.
             result.Fields.Add(new FieldDefinition($"{parentType.ComponentTypeName}{parentType.ComponentPosition}{ctype.ComponentTypeName}{ctype.ComponentPosition}HasRecall", "Has Recall", subPrefix + " Has Recall",
