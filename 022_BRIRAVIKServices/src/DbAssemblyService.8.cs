@@ -213,10 +213,10 @@ namespace BRIRAVIK.Services
                 foreach (dynamic g in grouped)
                 {
                     var type = g.GetType();
-                    // When dateGroupBy is set, labels are read as DateTime. A label that is not a
-                    // DateTime (for example a DateTimeOffset key from the fallback grouping, or a
-                    // non-date field) comes out null and is stored as an empty string.
-                    var label = !string.IsNullOrWhiteSpace(dateGroupBy)
+                    // When dateGroupBy is set, DateTime labels are formatted as short dates. A label
+                    // that is not a DateTime (for example a DateTimeOffset key from the fallback
+                    // grouping, or a non-date field) uses its ToString value.
+                    var label = !string.IsNullOrWhiteSpace(dateGroupBy) && type.GetProperty("myLabel").GetValue(g) is DateTime
                         ? (type.GetProperty("myLabel").GetValue(g) as DateTime?)?.ToString("d")
                         : type.GetProperty("myLabel").GetValue(g)?.ToString();
                     var count = (int)type.GetProperty("myCount").GetValue(g);
