@@ -260,9 +260,9 @@ namespace BRIRAVIK.Services {
                         vReturn.Bearing[0].ManufacturedTimestamp = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C204"))?.Value;
                         vReturn.Bearing[0].Length = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C209"))?.Value;
                         vReturn.Bearing[0].Premium = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "ALRATRA204"))?.Value;
-                        // Bearing Class reads element C313, the same element ID used for the
-                        // axle's Class above.
-                        vReturn.Bearing[0].Class = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C313"))?.Value;
+                        // Bearing Class reads element C212 from the bearing's own element series,
+                        // not the axle's C313.
+                        vReturn.Bearing[0].Class = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C212"))?.Value;
                         vReturn.Bearing[0].Condition = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C211"))?.Value;
                         vReturn.Bearing[0].BackingRingType = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C216"))?.Value;
                         vReturn.Bearing[0].BatchNumber = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 1)?.elements.FirstOrDefault((ce) => (ce.ElementID == "ALRATRA201"))?.Value;
@@ -295,7 +295,7 @@ namespace BRIRAVIK.Services {
                         vReturn.Bearing[1].ManufacturedTimestamp = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C204"))?.Value;
                         vReturn.Bearing[1].Length = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C209"))?.Value;
                         vReturn.Bearing[1].Premium = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "ALRATRA204"))?.Value;
-                        vReturn.Bearing[1].Class = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C313"))?.Value;
+                        vReturn.Bearing[1].Class = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C212"))?.Value;
                         vReturn.Bearing[1].Condition = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C211"))?.Value;
                         vReturn.Bearing[1].BackingRingType = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "C216"))?.Value;
                         vReturn.Bearing[1].BatchNumber = Enumerable.FirstOrDefault(subComps, s => s.AssemblyID == ws.id && s.type == "BEARING" && s.position == 2)?.elements.FirstOrDefault((ce) => (ce.ElementID == "ALRATRA201"))?.Value;
