@@ -100,9 +100,9 @@ namespace BRIRAVIK.Services
                 foreach (var e in queryable)
                 {
                     var t = e.GetType();
-                    // With a date grouping the label is shown as a short date. A label that is not
-                    // a DateTime becomes null here and ends up under the empty key.
-                    var key = !string.IsNullOrWhiteSpace(dateGroupBy) ?
+                    // With a date grouping a DateTime label is shown as a short date. Any other
+                    // label is shown through its string form.
+                    var key = !string.IsNullOrWhiteSpace(dateGroupBy) && t.GetProperty("myLabel").GetValue(e) is DateTime ?
                         (t.GetProperty("myLabel").GetValue(e) as DateTime?)?.ToString("d") :
                         t.GetProperty("myLabel").GetValue(e)?.ToString();
                     var count = (int) t.GetProperty("myCount").GetValue(e);
