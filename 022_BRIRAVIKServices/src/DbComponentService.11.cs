@@ -95,6 +95,7 @@ namespace BRIRAVIK.Services
 
                             }
                         }
+                        _recallStore = null;
                     }
                     catch (Exception exc)
                     {
@@ -173,15 +174,15 @@ namespace BRIRAVIK.Services
                             {
                                 command.Parameters.AddWithValue("@Id", recallViewModel.Id ?? 0);
                                 command.Parameters.AddWithValue("@ComponentType", recallViewModel.ComponentType);
-                                command.Parameters.AddWithValue("@Reference", recallViewModel.Reference);
+                                command.Parameters.AddWithValue("@Reference", (object)recallViewModel.Reference ?? DBNull.Value);
                                 // A null value on an AddWithValue parameter counts as not
                                 // supplied, so a missing expiration date must be sent as
                                 // DBNull.Value. Dates go as sortable "s" strings of the form
                                 // yyyy-MM-ddTHH:mm:ss.
                                 command.Parameters.AddWithValue("@ExpirationDate", (object)(recallViewModel.ExpirationDate.HasValue? recallViewModel.ExpirationDate.Value.ToString("s"): null)??DBNull.Value);
                                 command.Parameters.AddWithValue("@DateAdded", recallViewModel.DateAdded.ToString("s"));
-                                command.Parameters.AddWithValue("@AddedBy", recallViewModel.AddedBy);
-                                command.Parameters.AddWithValue("@Criteria", recallViewModel.Criteria);
+                                command.Parameters.AddWithValue("@AddedBy", (object)recallViewModel.AddedBy ?? DBNull.Value);
+                                command.Parameters.AddWithValue("@Criteria", (object)recallViewModel.Criteria ?? DBNull.Value);
 
                                 connection.Open();
                                 int rowsAffected = command.ExecuteNonQuery();                                
@@ -189,6 +190,7 @@ namespace BRIRAVIK.Services
 
                             }
                         }
+                        _recallStore = null;
                     }
                     catch (Exception exc)
                     {
