@@ -151,8 +151,9 @@ namespace BRIRAVIK.Services
             {
                 // Deletes by key without loading the row. The returned count is the number of rows
                 // SaveChanges reports.
-                ctx.ComponentTypes.Attach(componentType.ToDef());
-                ctx.Entry(componentType.ToDef()).State = System.Data.Entity.EntityState.Deleted;
+                var def = componentType.ToDef();
+                ctx.ComponentTypes.Attach(def);
+                ctx.Entry(def).State = System.Data.Entity.EntityState.Deleted;
                 var count = ctx.SaveChanges();
                 return count;
             }
@@ -761,7 +762,7 @@ namespace BRIRAVIK.Services
                     // no sort order takes code 8 and sort order 9, and the next one starts at 10.
                     // Codes of zero or below are also replaced.
                     if (l.Code == null || l.Code <= 0)
-                        l.Code = value++;
+                        do { l.Code = value++; } while (ctx.ComponentScrapReasons.Any(lr => lr.Id == l.Code));
                     // A code already in the table is skipped, not updated, so the return value
                     // counts only new rows. An empty input saves nothing and returns 0.
                     if (ctx.ComponentScrapReasons.FirstOrDefault(lr => lr.Id == l.Code) != null)
@@ -786,8 +787,9 @@ namespace BRIRAVIK.Services
         {
             using (var ctx = new LORRANIAContext())
             {
-                ctx.ComponentScrapReasons.Attach(reason.ToDef());
-                ctx.Entry(reason.ToDef()).State = EntityState.Deleted;
+                var def = reason.ToDef();
+                ctx.ComponentScrapReasons.Attach(def);
+                ctx.Entry(def).State = EntityState.Deleted;
                 return ctx.SaveChanges();
             }
         }
@@ -831,7 +833,7 @@ namespace BRIRAVIK.Services
 
                 return cats == null
                     ? null
-                    : cats.Select(cat => new AttributeCategoryViewModel
+                    : cats.ToList().Select(cat => new AttributeCategoryViewModel
                     {
                         CategoryId = cat.CategoryId,
                         Name = cat.Name,
@@ -1240,11 +1242,9 @@ namespace BRIRAVIK.Services
                     from l in ctx.ComponentLocations
                     where (l.ComponentId == component.ID && l.LocationId == locationId)
                     select l;
-                // TimeSpan.Milliseconds is only the 0–999 millisecond part of the age, not the
-                // total. A row is skipped while that part exceeds 1: an age of 5.003 s has
-                // Milliseconds 3 and is skipped. The first row not skipped is deleted. If every
-                // row is skipped, nothing is removed and 0 is returned.
-                var toDelete = query.ToList().SkipWhile(l => DateTime.UtcNow.Subtract(l.TimeOf).Milliseconds > 1).FirstOrDefault();
+                // The newest row for this component and location is deleted. If there is none,
+                // nothing is removed and 0 is returned.
+                var toDelete = query.OrderByDescending(l => l.TimeOf).FirstOrDefault();
                 if (toDelete != null)
                 {
                     ctx.ComponentLocations.Remove(toDelete);
@@ -1299,10 +1299,10 @@ namespace BRIRAVIK.Services
                             ScrapReasonId = ((short?)result.Reason),
                             Disposition = (short)result.Disposition,
                             Location = ctx.Components.First(c => c.ID == result.ComponentId).Location.LocationCode,
-                            Inspection = ((byte?)inspection.Score),
+                            Inspection = ((byte?)inspection?.Score),
                             Reviewed = result.Reviewed ?? false,
                             CurrentUser = Environment.UserName,
-                            InspectionId = inspection.InspectionId,
+                            InspectionId = inspection?.InspectionId ?? default(Guid),
                             WipId = GetLatestComponentWipId(cid),
                             ComponentTypeCode = componentType != null ? componentType.ComponentTypeId : 0
                         };
@@ -1336,7 +1336,7 @@ namespace BRIRAVIK.Services
                 // shipment, 7 component mount. A location row later matched by the gap test is
                 // retagged 101.
                 var locationHistory =
-                    from lh in ctx.ComponentLocations
+                    from lh in ctx.ComponentLocations.Where(x => x.ComponentId == comp.ID).ToList()
                     where lh.ComponentId == comp.ID
                     select new ComponentHistoryItem
                     {
@@ -1367,13 +1367,14 @@ namespace BRIRAVIK.Services
                         Value = string.Format("{0} - {1} => {2}", GetCallOutName(eh.ElementID), eh.Value, eh.LDAPUsername),
                         Type = 3
                     };
+                var latestWipId = GetLatestComponentWipId(comp.ComponentId);
                 var recallHistory =
                     from cr in ctx.ComponentRecalls
                     where cr.ComponentId == comp.ID
                     join r in ctx.Recalls on cr.RecallId equals r.Id
                     select new ComponentHistoryItem
                     {
-                        ComponentWipId = GetLatestComponentWipId(comp.ComponentId),
+                        ComponentWipId = latestWipId,
                         UpdateSource = "Recall",
                         UpdateDateTime = cr.Timestamp,
                         ComponentCid = comp.ComponentId,
@@ -1412,9 +1413,9 @@ namespace BRIRAVIK.Services
                     };
 
                 var shippingHistory =
-                    from cr in ctx.ComponentShipments
+                    from cr in ctx.ComponentShipments.Where(x => x.ComponentId == comp.ID).ToList()
                     where cr.ComponentId == comp.ID
-                    join s in ctx.Shipments on cr.ShipmentID equals s.Id
+                    join s in ctx.Shipments.Where(x => ctx.ComponentShipments.Any(y => y.ComponentId == comp.ID && y.ShipmentID == x.Id)).ToList() on cr.ShipmentID equals s.Id
                     select new ComponentHistoryItem
                     {
                         // The entry's time is the shipment's TimeOfShipment, not the time the
@@ -1441,7 +1442,7 @@ namespace BRIRAVIK.Services
                     if (item.Type == 2)
                     {
                         DateTime curlocationDT = item.UpdateDateTime;
-                        DateTime distance = new DateTime(curlocationDT.Subtract(oldlocationDT).Ticks);
+                        DateTime distance = new DateTime(curlocationDT.Subtract(oldlocationDT).Duration().Ticks);
 
                         // Subtracting the times gives a gap in ticks, which becomes a date counted
                         // from 0001-01-01. Day == 1 therefore holds for any gap under one day, and
