@@ -145,8 +145,10 @@ namespace BRIRAVIK.Services
         {
             using (var context = Database.getEntities())
             {
-                // With no components at all, comp is null and the next line throws.
+                // With no components at all, comp is null and today's date is returned.
                 var comp = context.Components.OrderBy(c => c.CreationDate).FirstOrDefault();
+                if (comp == null)
+                    return DateTime.Today;
                 return comp.CreationDate.Date;
             }
         }
