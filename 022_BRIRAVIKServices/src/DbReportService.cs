@@ -22,8 +22,7 @@ namespace BRIRAVIK.Services
 {
     /// <summary>
     /// Two recalls are equal when Criteria and Reference match, ignoring case, and two nulls count
-    /// as equal. The hash uses the case-sensitive Reference, so recalls that differ only in case
-    /// can land in different hash buckets, and a null Reference throws.
+    /// as equal. The hash uses the Reference ignoring case, and a null Reference hashes as empty.
     /// </summary>
     public class RecallComparer : IEqualityComparer<Data.Recall>
     {
@@ -39,7 +38,7 @@ namespace BRIRAVIK.Services
 
         public int GetHashCode(Recall obj)
         {
-            return obj.Reference.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj?.Reference ?? string.Empty);
         }
     }
 
@@ -57,12 +56,14 @@ namespace BRIRAVIK.Services
 
         public int GetHashCode(RecallDefinitionViewModel obj)
         {
-            return obj.Reference.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj?.Reference ?? string.Empty);
         }
     }
 
     public class DbReportService : IReportService
     {
+        private static readonly object PrintLock = new object();
+
         /// <summary>
         /// Points the static ReportFactory at the same database before any report is loaded.
         /// </summary>
@@ -295,13 +296,12 @@ namespace BRIRAVIK.Services
             using (var db = Database.getEntities())
             {
                 var revisionNumber = GetRevisionNumber(report.Data).ToString();
-                // The document id is the first segment of the revision string. IndexOf returns -1
-                // when there is no "/", and Substring then throws. An empty revision gives an
-                // empty id.
-                var docId = string.IsNullOrWhiteSpace(revisionNumber) ? string.Empty : revisionNumber.Substring(0, revisionNumber.IndexOf("/", StringComparison.Ordinal));
-                // With an empty docId, Contains("") matches every row, so this list is discarded
-                // by the branch below.
-                var dbReports = db.Reports.Where(r => r.Version.Contains(docId)).OrderByDescending(x => x.Version).ToList();
+                // The document id is the first segment of the revision string, or the whole string
+                // when there is no "/". An empty revision gives an empty id.
+                var docId = string.IsNullOrWhiteSpace(revisionNumber) ? string.Empty : revisionNumber.Split('/')[0];
+                // With an empty docId this list is discarded by the branch below.
+                var docPrefix = docId + "/";
+                var dbReports = db.Reports.Where(r => r.Version == docId || r.Version.StartsWith(docPrefix)).OrderByDescending(x => x.Version).ToList();
                 if (string.IsNullOrWhiteSpace(docId))
                 {
                     var dbReport = db.Reports.FirstOrDefault(r => r.Name == report.Name);
@@ -327,6 +327,7 @@ namespace BRIRAVIK.Services
                     db.Reports.Add(dbReport);
                 }
 
+                var subReportsSaved = false;
                 foreach (var dbReport in dbReports.ToList())
                 {
                     // Compares categories case-insensitively. A null dbReport.Category throws
@@ -354,9 +355,11 @@ namespace BRIRAVIK.Services
                         dbReport.Version = revisionNumber;
                     }
 
-                    // Runs once per matched row. Because the Where executes before the new
-                    // subreports are added, each pass removes only existing rows and re-adds the
-                    // subreports.
+                    // Runs only on the first matched row, removing existing rows and adding the
+                    // subreports once.
+                    if (subReportsSaved)
+                        continue;
+                    subReportsSaved = true;
                     var subReports = db.Reports.Where(r => r.ParentReport == report.Name).ToList();
                     foreach (var subReport in subReports)
                     {
@@ -386,17 +389,24 @@ namespace BRIRAVIK.Services
         }
 
         /// <summary>
-        /// async void, so exceptions after the await cannot be observed by callers. The view model
-        /// is built on a worker thread. The version update and dialog run after the await, on the
-        /// caller's context.
+        /// async void, so exceptions cannot be observed by callers: they are logged here. The view
+        /// model is built on a worker thread. The version update and dialog run after the await,
+        /// on the caller's context.
         /// </summary>
         public async void ShowReport(ReportDetailsViewModel reportDetailsViewModel, Dictionary<string, object> parameters)
         {
-            var createReport = Task.Run(() => new DisplayReportViewModel(reportDetailsViewModel.Name, reportDetailsViewModel.Category, parameters));
-            await createReport;
-            var reportVm = createReport.Result;
-            UpdateVersionNumber(reportDetailsViewModel.Name);
-            ServiceLocator.Instance.GetService<IDialogService>().Show(reportVm, false);
+            try
+            {
+                var createReport = Task.Run(() => { lock (PrintLock) return new DisplayReportViewModel(reportDetailsViewModel.Name, reportDetailsViewModel.Category, parameters); });
+                await createReport;
+                var reportVm = createReport.Result;
+                UpdateVersionNumber(reportDetailsViewModel.Name);
+                ServiceLocator.Instance.GetService<IDialogService>().Show(reportVm, false);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex);
+            }
         }
 
         /// <summary>
@@ -410,10 +420,13 @@ namespace BRIRAVIK.Services
                 var thread = new Thread(() => {
                     try
                     {
-                        // Static parameters are shared, so concurrent prints can overwrite each
-                        // other's parameters.
-                        ReportFactory.Parameters = parameters;
-                        ReportFactory.PrintReport(categoryAndName);
+                        // Static parameters are shared, so prints and report displays set and
+                        // use them one at a time.
+                        lock (PrintLock)
+                        {
+                            ReportFactory.Parameters = parameters;
+                            ReportFactory.PrintReport(categoryAndName);
+                        }
                     }
                     catch (Exception ex)
                     {
