@@ -422,11 +422,11 @@ namespace BRIRAVIK.Services
                 {
                     db.SaveChanges(CurrentUser.Username);
                     // The in-memory dictionaries are updated only after a successful save, so they
-                    // never hold a value the database rejected.
+                    // never hold a value the database rejected. A default text goes only to the
+                    // merged default dictionary, so it never hides the active translation.
                     if (culture == DefaultCulture)
                     {
                         _defaultCulture[id.ToUpper()] = value;
-                        _parentDictionary[id.ToUpper()] = value;
                     }
                     else if (culture == _currentCulture)
                     {
@@ -478,9 +478,10 @@ namespace BRIRAVIK.Services
                 foreach (Culture c in cultures)
                 {
                     //Add it to the database
+                    BRIRAVIK.Data.Culture culture = null;
                     try
                     {
-                        var culture = new BRIRAVIK.Data.Culture
+                        culture = new BRIRAVIK.Data.Culture
                         {
                             Name = c.Name,
                             Description = c.Description
@@ -494,6 +495,8 @@ namespace BRIRAVIK.Services
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        if (culture != null)
+                            db.Cultures.Remove(culture);
                     }
                 }
             }
