@@ -201,11 +201,16 @@ namespace BRIRAVIK.Services
 
                     // Setting DialogResult throws when the window was not shown modally or is
                     // already closing; the error is swallowed so that Close in finally still runs.
-                    try { dialog.DialogResult = e; }catch { }
-                    finally
+                    // The close request can come from any thread, so this runs on the window's
+                    // thread.
+                    dialog.Dispatcher.Invoke(() =>
                     {
-                        dialog.Close();
-                    }
+                        try { dialog.DialogResult = e; }catch { }
+                        finally
+                        {
+                            dialog.Close();
+                        }
+                    });
                 };
                 viewModel.OnCloseDialog += closeHandler;
 
