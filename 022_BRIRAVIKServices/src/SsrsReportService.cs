@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -160,12 +161,12 @@ namespace BRIRAVIK.Services
 
             execHeader.ExecutionID = execInfo.ExecutionID;
 
-            // Values are sent as ToString() text under the "en-us" culture, so numbers and dates
-            // are rendered in that culture's format.
+            // Values are formatted as text in the "en-us" culture and sent under that culture, so
+            // numbers and dates are rendered in that culture's format.
             rea.SetExecutionParameters(execHeader, trustedHeader, parms.Select(x => new SsrsExecution.ParameterValue
             {
                 Name = x.Key,
-                Value = x.Value.ToString()
+                Value = Convert.ToString(x.Value, CultureInfo.GetCultureInfo("en-US"))
             }).ToArray(), "en-us", out execInfo);
 
             string outputFormat = "PDF";
