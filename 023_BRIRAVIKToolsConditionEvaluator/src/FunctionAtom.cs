@@ -19,7 +19,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             { "Pow", Tuple.Create((int?)2, new Evaluate(values => Math.Pow(Convert.ToDouble(values[0]), Convert.ToDouble(values[1])))) },
             { "StartsWith", Tuple.Create((int?)2, new Evaluate(values => (values[0] as string)?.StartsWith(values[1] as string) )) },
             { "EndsWith", Tuple.Create((int?)2, new Evaluate(values => (values[0] as string)?.EndsWith(values[1] as string) )) },
-            { "Compare", Tuple.Create((int?)2, new Evaluate(values => (values[0] as IComparable).CompareTo(values[1]))) },
+            { "Compare", Tuple.Create((int?)2, new Evaluate(values => CompareValues(values[0], values[1]))) },
             { "Contains", Tuple.Create((int?)2, new Evaluate(values => {
             // A single comma-free string is checked with a substring match, while a list such as
             // "a, b" needs an exact item match after trimming.
@@ -37,8 +37,8 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             // Format("{0}-{1}", 1, 2) gives "1-2".
             return string.Format(s, values.Skip(1).ToArray());
         })) },
-            { "Min", Tuple.Create((int?)null, new Evaluate(values => values.Min())) },
-            { "Max", Tuple.Create((int?)null, new Evaluate(values => values.Max())) },
+            { "Min", Tuple.Create((int?)null, new Evaluate(values => values.Where(v => v != null).Aggregate((object)null, (m, v) => m == null || CompareValues(v, m) < 0 ? v : m))) },
+            { "Max", Tuple.Create((int?)null, new Evaluate(values => values.Where(v => v != null).Aggregate((object)null, (m, v) => m == null || CompareValues(v, m) > 0 ? v : m))) },
             
     };
 
@@ -74,6 +74,19 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
         {
             if (AlratraFunctions.ContainsKey(text)) return true;
             return false;
+        }
+
+        private static int CompareValues(object a, object b)
+        {
+            if (a != null && b != null && a.GetType() != b.GetType() && IsNumeric(a) && IsNumeric(b))
+                return Convert.ToDouble(a).CompareTo(Convert.ToDouble(b));
+            return Comparer<object>.Default.Compare(a, b);
+        }
+
+        private static bool IsNumeric(object v)
+        {
+            return v is sbyte || v is byte || v is short || v is ushort || v is int || v is uint
+                || v is long || v is ulong || v is float || v is double || v is decimal;
         }
     }
 }

@@ -67,6 +67,13 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
         }
 
         [Fact]
+        public void Compare_and_Max_order_a_whole_number_against_a_decimal_one()
+        {
+            Assert.Equal(-1, Evaluate("Compare(2, 2.5)"));
+            Assert.Equal(2.5, Evaluate("Max(1, 2.5, 2)"));
+        }
+
+        [Fact]
         public void Element_values_are_read_from_the_context_and_changes_notify()
         {
             var component = new Component { Shop = "ABC" };
