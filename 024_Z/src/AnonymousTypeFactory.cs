@@ -76,8 +76,8 @@ internal static class AnonymousTypeFactory
     }
 
     /// <summary>
-    /// The key joins each name with its type's short Name, for example "Id;Int32;Name;String;".
-    /// Types sharing a short Name in different namespaces therefore map to the same cached type.
+    /// The key joins each name with its type's assembly-qualified name, for example
+    /// "Id;System.Int32, mscorlib, ...;". Types sharing a short Name therefore get separate cached types.
     /// </summary>
     private static string GetTypeKey(List<Tuple<string, System.Type>> fields)
     {
@@ -87,7 +87,7 @@ internal static class AnonymousTypeFactory
         {
             sb.Append(item.Item1)
                  .Append(";")
-                 .Append(item.Item2.Name)
+                 .Append(item.Item2.AssemblyQualifiedName ?? item.Item2.Name)
                  .Append(";");
         }
 

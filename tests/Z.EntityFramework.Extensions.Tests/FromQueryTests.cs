@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -45,6 +46,16 @@ namespace Z.EntityFramework.Extensions.Tests
                 Assert.StartsWith("DELETE A\n", sql);
                 Assert.DoesNotContain("OFFSET", sql);
             }
+        }
+
+        [Fact]
+        public void Query_rows_whose_fields_differ_only_in_the_type_argument_of_a_nullable_get_their_own_row_types()
+        {
+            var asInt = AnonymousTypeFactory.CreateMemberInitExpression(new List<Tuple<string, System.Linq.Expressions.Expression>> { Tuple.Create("Rate", (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Constant(1, typeof(int?))) });
+            var asLong = AnonymousTypeFactory.CreateMemberInitExpression(new List<Tuple<string, System.Linq.Expressions.Expression>> { Tuple.Create("Rate", (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Constant(1L, typeof(long?))) });
+
+            Assert.Equal(typeof(int?), asInt.Type.GetField("Rate").FieldType);
+            Assert.Equal(typeof(long?), asLong.Type.GetField("Rate").FieldType);
         }
 
         [Fact]
