@@ -90,6 +90,7 @@ internal class BulkChangeWriter {
                     if (entitySet.SelfReferencingRelationships != null && entitySet.SelfReferencingRelationships.Count > 0) {
                         var remainingEntries = setEntries;
                         var hasInserted = true;
+                        var insertedEntities = new HashSet<object>();
 
                         while (hasInserted) {
                             hasInserted = false;
@@ -112,7 +113,7 @@ internal class BulkChangeWriter {
                                         foreach (var related in entry.RelationshipManager.GetRelatedEnd(relationship.Name, principalEnd.Role)) {
                                             // If any related entity is still in the Added state,
                                             // this entry waits for a later pass.
-                                            if (DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(related).State == EntityState.Added) {
+                                            if (DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(related).State == EntityState.Added && !insertedEntities.Contains(related)) {
                                                 hasAddedRelated = true;
                                             }
                                         }
@@ -135,16 +136,17 @@ internal class BulkChangeWriter {
                                 context.BulkInsert<object>(insertableEntries.Select(x => x.Entity), bulkOperationAction);
 
                                 foreach (var insertedEntry in insertableEntries) {
+                                    insertedEntities.Add(insertedEntry.Entity);
                                     if (!skipAcceptChanges) {
                                         insertedEntry.AcceptChanges();
                                     }
                                 }
 
-                                // AcceptChanges moves the entries just inserted out of the Added
-                                // state, so only the ones still Added stay for the next pass. This
-                                // is also what lets principals inserted in this wave unblock their
+                                // Entries already inserted are left out, so only the ones still
+                                // Added and not yet inserted stay for the next pass. This is also
+                                // what lets principals inserted in this wave unblock their
                                 // dependents.
-                                remainingEntries = EntityBufferHelper.ToList<ObjectStateEntry>(remainingEntries.Where(x => x.State == EntityState.Added), 0);
+                                remainingEntries = EntityBufferHelper.ToList<ObjectStateEntry>(remainingEntries.Where(x => x.State == EntityState.Added && !insertedEntities.Contains(x.Entity)), 0);
                                 // The loop continues only while a pass inserts something. A pass
                                 // that inserts nothing ends it.
                                 hasInserted = true;
@@ -421,7 +423,7 @@ internal class BulkChangeWriter {
 
                             // Only the side whose navigation is a foreign key holds the column, so
                             // only that entity needs to be written again.
-                            if (firstNavigation.IsForeignKey) {
+                            if (firstNavigation != null && firstNavigation.IsForeignKey) {
                                 var firstEntity = DbContextDataExtensions.GetObjectContext(context).GetObjectByKey(firstKey);
                                 DbEntityEntry firstEntry = context.Entry(firstEntity);
 
@@ -432,7 +434,7 @@ internal class BulkChangeWriter {
                                     firstEntry.State = EntityState.Modified;
                             }
 
-                            if (secondNavigation.IsForeignKey) {
+                            if (secondNavigation != null && secondNavigation.IsForeignKey) {
                                 var secondEntity = DbContextDataExtensions.GetObjectContext(context).GetObjectByKey(secondKey);
                                 DbEntityEntry secondEntry = context.Entry(secondEntity);
 
