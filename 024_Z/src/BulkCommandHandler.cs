@@ -198,8 +198,6 @@ internal class BulkCommandHandler : BulkOperationExecutor
             adapter.Fill(dataSet);
         }
 
-        command.ExecuteNonQuery();
-
         DataRow row = dataSet.Tables[0].NewRow();
         dataSet.Tables[0].Rows.Add(row);
 
