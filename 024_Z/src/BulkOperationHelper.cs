@@ -401,11 +401,11 @@ internal class BulkOperationHelper
                         var columnMapping = bulk.ColumnMappings.Find(_ => _.SourceName == propertyRef.Name);
                         if (columnMapping != null)
                         {
-                            columnMapping.Direction = directionMapping;
+                            columnMapping.Direction = bulk.InsertKeepIdentity || propertyRef.Property.StoreGeneratedPattern != "Identity" ? directionMapping : directionMappingKey;
                         }
                         else
                         {
-                            ColumnMappingExtensions.Add(bulk.ColumnMappings, propertyRef.Name, propertyRef.Property.Name, directionMapping);
+                            ColumnMappingExtensions.Add(bulk.ColumnMappings, propertyRef.Name, propertyRef.Property.Name, bulk.InsertKeepIdentity || propertyRef.Property.StoreGeneratedPattern != "Identity" ? directionMapping : directionMappingKey);
                         }
                     }
 
@@ -954,9 +954,18 @@ internal class BulkOperationHelper
             {
                 foreach (var scalarAccessor in schemaEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(_ => _.IsConcurrency))
                 {
-                    // Under synchronize, each timestamp column is always added as a new
-                    // concurrency mapping with direction None, even when a mapping for it already
-                    // exists.
+                    // A timestamp column that already has a mapping is marked as a concurrency
+                    // column and read back; otherwise it is added with direction None.
+                    var columnMapping = bulk.ColumnMappings.FirstOrDefault(_ => _.DestinationName == scalarAccessor.ColumnName);
+                    if (columnMapping != null)
+                    {
+                        columnMapping.IsConcurrencyColumn = true;
+                        if (columnMapping.Direction == ColumnMappingDirectionType.Input)
+                        {
+                            columnMapping.Direction = ColumnMappingDirectionType.InputOutput;
+                        }
+                        continue;
+                    }
                     bulk.ColumnMappings.Add(new ColumnMapping<T>(scalarAccessor.AccessorPath, scalarAccessor.ColumnName, ColumnMappingDirectionType.None)
                     {
                         IsConcurrencyColumn = true,
