@@ -417,7 +417,7 @@ internal class BulkSqlBuilder2
 
         BindArrayParameters(context, command, columns);
 
-        BindArrayOutputParameters(context, command, false);
+        BindArrayOutputParameters(context, command, true);
     }
 
     /// <summary>
