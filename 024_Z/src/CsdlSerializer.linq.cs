@@ -5,7 +5,7 @@ using Z.EntityFramework.Extensions;
 
 static class CsdlSerializer {
     internal static T DeserializeXml<T>(this string @this) {
-        var serializer = XmlSerializer.FromTypes(new[] { typeof(T) })[0]; var stringReader = new StringReader(@this);
+        var serializer = new XmlSerializer(typeof(T)); var stringReader = new StringReader(@this);
         // DTDs are prohibited and no resolver is set, so the input cannot pull in external
         // entities or documents.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
