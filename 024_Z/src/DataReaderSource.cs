@@ -20,6 +20,7 @@ internal class DataReaderSource : ListDataSource
     public int RowOffset = -1;
 
     public bool IsExhausted;
+    private DataReaderSource LastBatch;
     public IDataReader Reader;
     public IRecordAccessor RecordAccessor;
 
@@ -119,15 +120,19 @@ internal class DataReaderSource : ListDataSource
 
 
         // With a known count, the result comes from the position rather than from Read. For
-        // example, with KnownCount 3, calls at positions -1, 0 and 1 return true, true and false.
-        // Once HasCurrentRow is false, later calls return false without reading.
+        // example, with KnownCount 3, calls at positions -1, 0 and 1 read and return true, and the
+        // call at position 2 returns false without reading, which leaves the next row for the
+        // following batch. Once HasCurrentRow is false, later calls return false without reading.
         if (HasCurrentRow)
         {
             if (KnownCount != -1)
             {
                 HasCurrentRow = CurrentPosition < KnownCount - 1;
 
-                Reader.Read();
+                if (HasCurrentRow)
+                {
+                    Reader.Read();
+                }
                 CurrentPosition += 1;
                 return HasCurrentRow;
             }
@@ -141,6 +146,7 @@ internal class DataReaderSource : ListDataSource
             }
 
             HasCurrentRow = Reader.Read();
+            IsExhausted = !HasCurrentRow;
             if (HasCurrentRow)
             {
                 CurrentPosition += 1;
@@ -168,19 +174,33 @@ internal class DataReaderSource : ListDataSource
 
         if (KnownCount == -1)
         {
+            if (LastBatch != null && LastBatch.IsExhausted)
+            {
+                HasCurrentRow = false;
+                return null;
+            }
             var size = count;
             RowOffset += size;
-            return new DataReaderSource(Reader)
+            LastBatch = new DataReaderSource(Reader)
             {
                 RowLimit = size
             };
+            return LastBatch;
         }
         else
         {
             var remaining = KnownCount - RowOffset;
+            if (remaining <= 0)
+            {
+                HasCurrentRow = false;
+                return null;
+            }
             var size = System.Math.Min(count, remaining);
 
             RowOffset += size;
+            // The position moves past the rows handed out, so callers that take batches until
+            // Position reaches Count - 1 stop after the last one.
+            CurrentPosition += size;
             return new DataReaderSource(Reader)
             {
                 KnownCount = size
