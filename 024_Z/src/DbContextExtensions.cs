@@ -55,9 +55,9 @@ public static partial class DbContextExtensions
 		{
 			if (bulkOperation.IsParallel)
 			{
-				// Parallel mode hands the same entities and configuration to BulkSynchronize and
-				// skips every delete path below.
-				BulkSynchronize(@this, entities, bulkOperationFactory);
+				// Parallel mode hands the entities and the operation straight to DeleteEntities and
+				// skips every other delete path below.
+				BulkOperationHelper.DeleteEntities(bulkOperation, @this, entities);
 				return;
 			}
 

@@ -214,6 +214,20 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void Bulk_delete_in_parallel_mode_deletes_only_the_given_entities()
+        {
+            using (var connection = PostgreSqlServerTests.Open("zd_shops", "(\"Id\" serial PRIMARY KEY, \"Name\" text NULL, \"Rate\" numeric NOT NULL); INSERT INTO zd_shops (\"Name\", \"Rate\") VALUES ('one', 1), ('two', 2), ('three', 3)"))
+            using (var context = new DepotContext(connection))
+            {
+                var shops = new List<Shop> { new Shop { Id = 2, Name = "two", Rate = 2 } };
+
+                RunRefused<Shop>(options => context.BulkDelete(shops, o => { o.IsParallel = true; options(o); }));
+
+                Assert.Equal(new[] { "1 one 1", "3 three 3" }, Rows(connection, "SELECT * FROM zd_shops ORDER BY 1"));
+            }
+        }
+
+        [Fact]
         public void Bulk_insert_on_MySQL_writes_the_key_of_an_independent_association_and_returns_each_identity_in_batches()
         {
             using (var connection = MySqlServerTests.Open("zd_boxes", null, "(Id int AUTO_INCREMENT PRIMARY KEY, Label varchar(50) NULL, Depot_Id int NULL)"))
