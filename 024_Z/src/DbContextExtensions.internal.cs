@@ -167,10 +167,9 @@ internal static class DbContextDataExtensions
             throw new Exception("TPC base type is invalid for method \"ToDataTable\", use method \"ToDataSet\" and include inheritance instead.");
         }
 
-        // The predicate checks elementType against itself and never reads x, so the result depends
-        // only on whether elementType is already its own object type, which the mapping above has
-        // made it.
-        if (conceptualEntityType.IsTPH && realList.Any(x => ObjectContext.GetObjectType(elementType) != elementType))
+        // The predicate compares the object type of each item with elementType, so a list that
+        // holds other derived types is refused.
+        if (conceptualEntityType.IsTPH && realList.Any(x => ObjectContext.GetObjectType(x.GetType()) != elementType))
         {
             throw new Exception(String.Format("All TPH entity must be from the same type: {0}", elementType.Name));
         }
@@ -343,8 +342,8 @@ internal static class DbContextDataExtensions
             }
 
             // For TPT, the base table is built from the CLR base of the first type found and holds
-            // the whole list. With an empty list, types is empty and types[0] throws.
-            if (conceptualEntityType.IsTPT)
+            // the whole list. With an empty list, types is empty and no base table is added.
+            if (conceptualEntityType.IsTPT && types.Count > 0)
             {
                 if (types[0].BaseType != null)
                 {
@@ -419,7 +418,7 @@ internal static class DbContextDataExtensions
             throw new Exception("TPC base type is invalid for method \"ToDataTable\", use method \"ToDataSet\" and include inheritance instead.");
         }
 
-        if (conceptualEntityType.IsTPH && realList.Any(x => ObjectContext.GetObjectType(elementType) != elementType))
+        if (conceptualEntityType.IsTPH && realList.Any(x => ObjectContext.GetObjectType(x.GetType()) != elementType))
         {
             throw new Exception(String.Format("All TPH entity must be from the same type: {0}", elementType.Name));
         }
