@@ -92,7 +92,7 @@ internal class EntityDataTableBuilder
                         // added to primaryKeyList for later handling.
                         if (primaryKey != null && accessor.IsExternalKey && ((accessor.Type == typeof(int) && (int)primaryKey == 0) || (accessor.Type == typeof(long) && (long)primaryKey == 0) || (accessor.Type == typeof(Guid) && (Guid)primaryKey == Guid.Empty)))
                         {
-                            row[accessor.AccessorPath] = DBNull.Value;
+                            row["DRALAVEL_Association_" + accessor.ColumnName] = DBNull.Value;
 
                             if (primaryKeyList != null)
                             {
