@@ -2108,7 +2108,7 @@ internal partial class EntityBulkExecutor
 
                 // Sequential path: every group runs as its own bulk call in order, and generated
                 // values are read back right away. It is used when command order must be preserved
-                // or OUTPUT cannot be used. Function commands (StatusFlags 3) are not dispatched
+                // or OUTPUT cannot be used. Function commands (StatusFlags 3) run in order too
                 // on this path.
                 if ((EntityFrameworkManager.PreserveCommandOrder || EntityFrameworkManager.ForceSelectOutput) | forceSelectOutput)
                 {
@@ -2135,6 +2135,10 @@ internal partial class EntityBulkExecutor
                             else if (firstCommand.StatusFlags == 2)
                             {
                                 InsertRows(group, generatedValues, generatedValuesByIdentifier);
+                            }
+                            else if (firstCommand.StatusFlags == 3)
+                            {
+                                ExecuteFunctionCommands(group, generatedValues, generatedValuesByIdentifier);
                             }
                         }
                     }
@@ -2217,7 +2221,7 @@ internal partial class EntityBulkExecutor
                         ApplyParameterValues(group, generatedValuesByIdentifier);
 
                         var firstCommand = group[0];
-                        if (stripDefaultSchema && firstCommand.Table.ToLower().StartsWith("dbo.", StringComparison.InvariantCulture))
+                        if (stripDefaultSchema && firstCommand.Table != null && firstCommand.Table.ToLower().StartsWith("dbo.", StringComparison.InvariantCulture))
                         {
                             firstCommand.Table = firstCommand.Table.Substring(4);
                         }
@@ -2233,6 +2237,10 @@ internal partial class EntityBulkExecutor
                         else if (firstCommand.StatusFlags == 2)
                         {
                             InsertRows(group, generatedValues, generatedValuesByIdentifier);
+                        }
+                        else if (firstCommand.StatusFlags == 3)
+                        {
+                            ExecuteFunctionCommands(group, generatedValues, generatedValuesByIdentifier);
                         }
                     }
                 }
