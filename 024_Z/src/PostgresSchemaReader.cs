@@ -69,14 +69,6 @@ internal class PostgresSchemaReader : BulkTableProvider
 		{
 			var tempTable = item.Value;
 
-			if (tempTable.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-			{
-				tempTable.Columns.Add(new ColumnInfo()
-				{
-					Name = "columnIntTest"
-				});
-			}
-
 			foreach (var column in tempTable.Columns)
 			{
 				// ColumnsByName.Add throws if a column name repeats within one table, so a second
@@ -123,7 +115,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 		{
 			command.Transaction = Operation.Transaction;
 			command.CommandText = text;
-			var columnsToAdd = new List<string>();
+			var columnsToAdd = new List<Tuple<Table, string, string, string>>();
 			var schemaName = "";
 			var tableName = "";
 			var checkDataTypes = true;
@@ -175,7 +167,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 									// Information_Schema lookup below for every table.
 									checkDataTypes = false; column.DefaultValue = 1082; break;
 								}
-								columnsToAdd.Add(column.Name);
+								columnsToAdd.Add(Tuple.Create(table, schemaName, tableName, column.Name));
 								column.DefaultValue = 1114;
 								break;
 							}
@@ -185,7 +177,7 @@ internal class PostgresSchemaReader : BulkTableProvider
 								{
 									checkDataTypes = false; column.DefaultValue = 1186; break;
 								}
-								columnsToAdd.Add(column.Name);
+								columnsToAdd.Add(Tuple.Create(table, schemaName, tableName, column.Name));
 								column.DefaultValue = 1083;
 								break;
 							}
@@ -273,44 +265,47 @@ AND    ad.adsrc = 'nextval('''
 
 			if (checkDataTypes && columnsToAdd.Count > 0)
 			{
-				// The lookup uses the schema and table name of the last table read, so
-				// columnsToAdd is resolved against that table only.
-				var table = tables.Last();
+				// Each table's columns are resolved against the schema and table name read for
+				// that table.
+				foreach (var group in columnsToAdd.GroupBy(e => e.Item1))
+				{
+					var table = group.Key;
 
-				var escapedSchemaName = schemaName.Replace("'", "''");
-				var escapedTableName = tableName.Replace("'", "''");
+					var escapedSchemaName = group.First().Item2.Replace("'", "''");
+					var escapedTableName = group.First().Item3.Replace("'", "''");
 
-				var query = $@"
+					var query = $@"
 SELECT column_name, data_type FROM Information_Schema.Columns 
 WHERE table_schema = '{escapedSchemaName}'
 AND  table_name = '{escapedTableName}'
 ORDER BY data_type
 ";
 
-				command.CommandText = query;
+					command.CommandText = query;
 
-				var dataTypes = new Dictionary<string, string>();
-				using (var reader = ExecuteReaderWithRetry(command, CommandBehavior.Default, Operation, 0))
-				{
-					while (reader.Read())
+					var dataTypes = new Dictionary<string, string>();
+					using (var reader = ExecuteReaderWithRetry(command, CommandBehavior.Default, Operation, 0))
 					{
-						// Add throws if a column name repeats in the result.
-						dataTypes.Add(reader.GetString(0), reader.GetString(1));
+						while (reader.Read())
+						{
+							// Add throws if a column name repeats in the result.
+							dataTypes.Add(reader.GetString(0), reader.GetString(1));
+						}
 					}
-				}
 
-				foreach (var colToAdd in columnsToAdd)
-				{
-					// The indexer throws KeyNotFoundException if a listed column is missing from
-					// Information_Schema.
-					var dataType = dataTypes[colToAdd];
-					if (dataType == "date")
+					foreach (var colToAdd in group.Select(e => e.Item4))
 					{
-						table.Columns.Find(e => e.Name == colToAdd).DefaultValue = 7;
-					}
-					else if (dataType == "interval")
-					{
-						table.Columns.Find(e => e.Name == colToAdd).DefaultValue = 30;
+						// The indexer throws KeyNotFoundException if a listed column is missing from
+						// Information_Schema.
+						var dataType = dataTypes[colToAdd];
+						if (dataType == "date")
+						{
+							table.Columns.Find(e => e.Name == colToAdd).DefaultValue = 1082;
+						}
+						else if (dataType == "interval")
+						{
+							table.Columns.Find(e => e.Name == colToAdd).DefaultValue = 1186;
+						}
 					}
 				}
 			}
