@@ -1245,14 +1245,14 @@ internal class SqlBulkStrategy : BulkOperationExecutor
                     // @zzzupdate_N sequence. This keeps names unique across all SET expressions
                     // and constant values that end up in one command. The match requires a
                     // trailing space, so a name that is only a prefix of another name is not
-                    // replaced, and the space is dropped from the text by the replace.
+                    // replaced, and the space is kept in the text by the replace.
                     foreach (DbParameter queryParameter in queryCommand.Parameters)
                     {
                         if (valueSql.Contains(queryParameter.ParameterName + " "))
                         {
                             parameterIndex++;
                             var parameterName = "@zzzupdate_" + parameterIndex;
-                            valueSql = valueSql.Replace(queryParameter.ParameterName + " ", parameterName);
+                            valueSql = valueSql.Replace(queryParameter.ParameterName + " ", parameterName + " ");
                             queryParameter.ParameterName = parameterName;
                             parameters.Add(queryParameter);
                         }
