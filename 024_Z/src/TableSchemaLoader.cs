@@ -261,6 +261,7 @@ internal class TableSchemaLoader : OracleSchemaReader
                 if (tables.Last().Identity != null)
                 {
                     var formatedTableName = GetUnqualifiedName(tableName);
+                    var ownerName = tableName.Contains(".") ? tableName.Split('.')[0].Trim('"') : null;
 
                     // Unquoted mode compares lowercased names, because the database may store them
                     // in a different case. Single quotes are doubled so names are safe inside the
@@ -277,14 +278,18 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where LOWER(o.object_name) = '{0}'
+      {2}
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and LOWER(c.column_name) = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ",
                                     formatedTableName.ToLower().Replace("'", "''"),
-                                    tables.Last().Identity.Name.ToLower().Replace("'", "''")
+                                    tables.Last().Identity.Name.ToLower().Replace("'", "''"),
+                                    ownerName != null ? "and LOWER(o.owner) = LOWER(:ownerName)" : ""
                                 );
                     }
                     else
@@ -299,15 +304,29 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      {2}
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ",
                                     formatedTableName.Replace("'", "''"),
-                                    tables.Last().Identity.Name.Replace("'", "''")
+                                    tables.Last().Identity.Name.Replace("'", "''"),
+                                    ownerName != null ? "and o.owner = :ownerName" : ""
                                 );
+                    }
+
+                    // The table's own schema, when its name gives one, selects the owner;
+                    // otherwise the current schema's table comes first.
+                    if (ownerName != null)
+                    {
+                        var ownerParameter = command.CreateParameter();
+                        ownerParameter.ParameterName = "ownerName";
+                        ownerParameter.Value = ownerName;
+                        command.Parameters.Add(ownerParameter);
                     }
 
                     // The query quotes the owner and opens the object-name quote, and the closing
