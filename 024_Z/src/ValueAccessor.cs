@@ -137,7 +137,7 @@ internal class ValueAccessor : ColumnDbType
 
     /// <summary>
     /// A member name takes precedence over Members. Binder is created on the first call and then
-    /// reused for later types. Returns null when neither a name nor members are set.
+    /// reused for later types. Returns null when no name, members or expression are set.
     /// </summary>
     public Func<object, object> CreateGetter(Type type, string key)
     {
@@ -154,6 +154,15 @@ internal class ValueAccessor : ColumnDbType
         if(Members != null)
         {
             return AccessorFactory.CreateMemberGetter<object>(type, Members);
+        }
+
+        if(Expression != null)
+        {
+            ParameterExpression objParam = System.Linq.Expressions.Expression.Parameter(typeof(object), "obj");
+            Expression body = System.Linq.Expressions.Expression.Convert(
+                System.Linq.Expressions.Expression.Invoke(Expression, System.Linq.Expressions.Expression.Convert(objParam, Expression.Parameters[0].Type)),
+                typeof(object));
+            return System.Linq.Expressions.Expression.Lambda<Func<object, object>>(body, objParam).Compile();
         }
 
         return null;
