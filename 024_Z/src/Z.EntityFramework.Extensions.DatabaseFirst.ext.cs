@@ -117,7 +117,7 @@ internal static class ModelResourceExtensions
         // +4 makes end the index of the final 'l' of ".csdl", so the length end - start + 1
         // includes the extension.
         int end = connectionString.IndexOf(".csdl", StringComparison.InvariantCulture) + 4;
-        if (end == -1)
+        if (end < 4)
         {
             return null;
         }
@@ -131,7 +131,7 @@ internal static class ModelResourceExtensions
         string connectionString = GetConnectionString(context);
 
         int end = connectionString.IndexOf(".csdl", StringComparison.InvariantCulture) + 4;
-        if (end == -1)
+        if (end < 4)
         {
             return null;
         }
@@ -147,7 +147,7 @@ internal static class ModelResourceExtensions
 
         // ".msl" has four characters, so the offset is +3 rather than +4.
         int end = connectionString.IndexOf(".msl", StringComparison.InvariantCulture) + 3;
-        if (end == -1)
+        if (end < 3)
         {
             return null;
         }
@@ -161,7 +161,7 @@ internal static class ModelResourceExtensions
         string connectionString = GetConnectionString(context);
 
         int end = connectionString.IndexOf(".msl", StringComparison.InvariantCulture) + 3;
-        if (end == -1)
+        if (end < 3)
         {
             return null;
         }
@@ -176,7 +176,7 @@ internal static class ModelResourceExtensions
         string connectionString = GetConnectionString(context);
 
         int end = connectionString.IndexOf(".ssdl", StringComparison.InvariantCulture) + 4;
-        if (end == -1)
+        if (end < 4)
         {
             return null;
         }
@@ -190,7 +190,7 @@ internal static class ModelResourceExtensions
         string connectionString = GetConnectionString(context);
 
         int end = connectionString.IndexOf(".ssdl", StringComparison.InvariantCulture) + 4;
-        if (end == -1)
+        if (end < 4)
         {
             return null;
         }
