@@ -278,11 +278,6 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
             {
                 var tmp = j;
 
-                if (tmp.Value.Name == "[TableWithIdentityPK_DestinationInsensitiveMany]")
-                {
-                    tmp.Value.Columns.Add(new ColumnInfo{Name = "columnIntTest"});
-                }
-
                 // ColumnsByName is case-sensitive, so a duplicate exact name throws here. Names
                 // that differ only by case keep the first column in the case-insensitive map and
                 // are recorded in ColumnNameSet.
