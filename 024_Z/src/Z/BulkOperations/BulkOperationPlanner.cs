@@ -127,8 +127,8 @@ namespace Z.BulkOperations
                     }
 
                     // When more than one row is planned and a group yields several actions, the
-                    // result list is replaced by one Parameterized context that owns those actions
-                    // as children.
+                    // group's action list is replaced by one Parameterized context that owns those
+                    // actions as children.
                     if (this.HasMultipleBatches() && queryList.Count > 1)
                     {
                          // Falls back to the per-statement size if the product below overflows.
@@ -147,10 +147,9 @@ namespace Z.BulkOperations
 
                          var queryParameterBatch = new BulkOperationContext { Kind = ActionKind.Grouped, ChildContexts = queryList, ColumnIndex = this.Operation.Config.DataSource, BatchSize = bestLineCount };
 
-                         // Assigned anew rather than appended, so with several groups only the
-                         // last group's parameterized wrapper survives before the batch contexts
-                         // are added.
-                         OutputQueryList = new List<BulkOperationContext> { queryParameterBatch };
+                         // The wrapper stands in for this group's actions, so each group keeps its
+                         // own parameterized context in the result.
+                         queryList = new List<BulkOperationContext> { queryParameterBatch };
                     }
 
                     // With a single group there is nothing to keep apart, so the actions go into
