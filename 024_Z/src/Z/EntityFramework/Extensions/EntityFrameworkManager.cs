@@ -194,8 +194,8 @@ namespace Z.EntityFramework.Extensions
                     DbContext newContext = CreateContext(context, bulk);
 
                     // Sets the source context's state manager's private _isDisposed flag to true
-                    // while the entities are added, then restores the saved value. An exception
-                    // from AddRange skips the restore.
+                    // while the entities are added, then restores the saved value, also when
+                    // AddRange throws.
                     var objectStateManager = DbContextDataExtensions.GetObjectContext(context).ObjectStateManager;
                     // Private field lookup by name; if the field is missing, field is null and the
                     // next line throws.
@@ -203,9 +203,14 @@ namespace Z.EntityFramework.Extensions
                     var o = field.GetValue(objectStateManager);
                     field.SetValue(objectStateManager, true);
 
-                    newContext.Set<TEntity>().AddRange(entities);
-
-                    field.SetValue(objectStateManager, o);
+                    try
+                    {
+                        newContext.Set<TEntity>().AddRange(entities);
+                    }
+                    finally
+                    {
+                        field.SetValue(objectStateManager, o);
+                    }
 
                     return newContext;
                 }
