@@ -125,7 +125,16 @@ namespace ShopManager
             var cvm = ((ComponentViewModel)c.GetValue(BRIRAVIK.Common.ChartSettingsHelper.ComponentProperty)) ?? c.DataContext as MountedComponentViewModel;
             var typeName = cvm?.ComponentType ?? c.GetValue(BRIRAVIK.Common.ChartSettingsHelper.ComponentTypeProperty);
             string xml = ChartSettingsViewModel.ReadChartSettings(typeName?.ToString());
-            MountingChartSettings settings = xml == null ? new MountingChartSettings() : MountingChartSettings.FromXml(xml);
+            MountingChartSettings settings;
+            try
+            {
+                settings = xml == null ? new MountingChartSettings() : MountingChartSettings.FromXml(xml);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogException(exception);
+                settings = new MountingChartSettings();
+            }
 
             // The popup is modal, owned by the main window, and starts with the chart's current
             // data-cursor state.

@@ -170,7 +170,16 @@ namespace ShopManager
             // setting.
             var keyString = ChartSettingsViewModel.ReadChartSettings(compType?.ToString());
             
-            var settings = (keyString == null) ? new MountingChartSettings() : MountingChartSettings.FromXml(keyString);
+            MountingChartSettings settings;
+            try
+            {
+                settings = (keyString == null) ? new MountingChartSettings() : MountingChartSettings.FromXml(keyString);
+            }
+            catch (Exception exc)
+            {
+                Logger.LogException(exc);
+                settings = new MountingChartSettings();
+            }
 
             // Open popup window
             var popup = new MountingChartPopup(chart, settings, chart.ShowDataCursor)
