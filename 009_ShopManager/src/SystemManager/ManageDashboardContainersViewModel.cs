@@ -428,10 +428,22 @@ namespace SystemManager
         /// <param name="obj">Passed parameter</param>
         private void RefreshCommandExecute(object obj)
         {
-            // The wait cursor is shown only for the duration of the rebuild.
+            // The wait cursor is shown only for the duration of the rebuild, and reset whether or
+            // not Refresh returns normally.
             Messenger.Send(new ShowWaitCursorMessage(true));
-            Refresh();
-            Messenger.Send(new ShowWaitCursorMessage(false));
+            try
+            {
+                Refresh();
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(e);
+                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
+            }
+            finally
+            {
+                Messenger.Send(new ShowWaitCursorMessage(false));
+            }
         }
 
         /// <summary>

@@ -201,11 +201,22 @@ namespace SystemManager
 
         private void RefreshCommandExecute(object obj)
         {
-            // The wait cursor is shown only while the reload runs; if Refresh throws, the cursor
-            // is not reset.
+            // The wait cursor is shown only while the reload runs; it is reset whether or not
+            // Refresh returns normally.
             Messenger.Send(new ShowWaitCursorMessage(true));
-            Refresh();
-            Messenger.Send(new ShowWaitCursorMessage(false));
+            try
+            {
+                Refresh();
+            }
+            catch (Exception e)
+            {
+                ALRATRA.Logging.Logger.LogException(e);
+                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
+            }
+            finally
+            {
+                Messenger.Send(new ShowWaitCursorMessage(false));
+            }
         }
 
         public override void Refresh()
