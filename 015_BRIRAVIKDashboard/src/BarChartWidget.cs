@@ -208,9 +208,10 @@ namespace BRIRAVIK.Dashboard
                     // truncated to zero by integer division.
                     if(OtherThresholdPercent.HasValue)
                         _otherThreshold = (int)(total * ((decimal)OtherThresholdPercent.Value / 100));
-                    // When no percent is set, a threshold from an earlier refresh is still used,
-                    // and before any has been set the default of 0 drops only empty or negative
-                    // groups.
+                    else
+                        _otherThreshold = null;
+                    // When no percent is set, the threshold is 0, which drops only empty or
+                    // negative groups.
                     vals = vals.Where(c => c.Count > _otherThreshold.GetValueOrDefault()).ToList();
                     var count = 0;
                     foreach (var val in vals)

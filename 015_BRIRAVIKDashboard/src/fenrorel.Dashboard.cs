@@ -77,9 +77,8 @@ namespace BRIRAVIK.Dashboard
 		private BRIRAVIK.Services.Search.FieldDefinition _orderBy;
 		private System.Collections.Generic.IEnumerable<GroupingDataPoint> _chartData;
 		/// <summary>
-		/// Absolute count derived from OtherThresholdPercent. If no percent is set, the last
-		/// computed value still applies, or 0 before any, so only slices with Count &gt; 0 are
-		/// kept.
+		/// Absolute count derived from OtherThresholdPercent. If no percent is set, it is 0, so
+		/// only slices with Count &gt; 0 are kept.
 		/// </summary>
 		private int? _otherThreshold;
 		private int? _otherThresholdPercent;
@@ -237,6 +236,8 @@ namespace BRIRAVIK.Dashboard
 
 				if (this.OtherThresholdPercent.HasValue)
 					this._otherThreshold = (int)((decimal)all * ((decimal)this.OtherThresholdPercent.Value / 100));
+				else
+					this._otherThreshold = null;
 				result = result.Where(c => c.Count > this._otherThreshold.GetValueOrDefault()).ToList();
 
 				var r = 0;
