@@ -1142,7 +1142,7 @@ namespace BRIRAVIK.Services
                     var resultType = result.GetType();
                     // Date buckets are labelled with the short date pattern ("d"). Other labels
                     // use ToString, and a null label becomes an empty string.
-                    var label = string.IsNullOrWhiteSpace(dateGroupBy) ? resultType.GetProperty("myLabel").GetValue(result)?.ToString() : (resultType.GetProperty("myLabel").GetValue(result) as DateTime?)?.ToString("d");
+                    var label = string.IsNullOrWhiteSpace(dateGroupBy) || !(resultType.GetProperty("myLabel").GetValue(result) is DateTime) ? resultType.GetProperty("myLabel").GetValue(result)?.ToString() : (resultType.GetProperty("myLabel").GetValue(result) as DateTime?)?.ToString("d");
                     var count = (int)resultType.GetProperty("myCount").GetValue(result);
 
                     // Add throws if two groups give the same label string, for example two values

@@ -536,10 +536,10 @@ namespace BRIRAVIK.Services
                     Type type = result.GetType();
                     var label = type.GetProperty("myLabel").GetValue(result);
                     string strLabel;
-                    // Whenever dateGroupBy is set, labels are formatted as short dates. A label
-                    // that is not a DateTime (including a non-date field) becomes null and then an
-                    // empty string.
-                    if (!string.IsNullOrWhiteSpace(dateGroupBy))
+                    // When dateGroupBy is set, DateTime labels are formatted as short dates. A
+                    // label that is not a DateTime (including a non-date field) uses its string
+                    // form.
+                    if (!string.IsNullOrWhiteSpace(dateGroupBy) && label is DateTime)
                     {
                         strLabel = (label as DateTime?)?.ToString("d");
                     }

@@ -317,10 +317,9 @@ namespace BRIRAVIK.Services
                 {
                     var type = r.GetType();
                     string label;
-                    // When dateGroupBy is set, labels are read as DateTime and shown as short
-                    // dates. A label that is not a DateTime, as after the fallback above, becomes
-                    // an empty key.
-                    if (!string.IsNullOrWhiteSpace(dateGroupBy))
+                    // When dateGroupBy is set, labels holding a DateTime are shown as short
+                    // dates. Any other label, as after the fallback above, uses its string form.
+                    if (!string.IsNullOrWhiteSpace(dateGroupBy) && type.GetProperty("myLabel").GetValue(r) is DateTime)
                     {
                         DateTime? date = type.GetProperty("myLabel").GetValue(r) as DateTime?;
                         label = date?.ToString("d");

@@ -802,7 +802,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				{
 					var key = r.GetType();
 					string label;
-					if (!string.IsNullOrWhiteSpace(dateGroupBy))
+					if (!string.IsNullOrWhiteSpace(dateGroupBy) && key.GetProperty("myLabel").GetValue(r) is DateTime)
 						label = (key.GetProperty("myLabel").GetValue(r) as DateTime?)?.ToString("d");
 					else
 						label = key.GetProperty("myLabel").GetValue(r)?.ToString();

@@ -376,9 +376,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 foreach (var item in query)
                 {
                     var type = item.GetType();
-                    // When a period was requested, labels become short date strings; a label that
-                    // is not a DateTime becomes null and is stored under the empty string key.
-                    String key = !String.IsNullOrWhiteSpace(dateGroupBy) ? (type.GetProperty("myLabel").GetValue(item) as DateTime?) != null ? (type.GetProperty("myLabel").GetValue(item) as DateTime?).GetValueOrDefault().ToString("d") : null : (type.GetProperty("myLabel").GetValue(item))?.ToString();
+                    // When a period was requested, DateTime labels become short date strings; any
+                    // other label uses its string form.
+                    String key = !String.IsNullOrWhiteSpace(dateGroupBy) && type.GetProperty("myLabel").GetValue(item) is DateTime ? (type.GetProperty("myLabel").GetValue(item) as DateTime?) != null ? (type.GetProperty("myLabel").GetValue(item) as DateTime?).GetValueOrDefault().ToString("d") : null : (type.GetProperty("myLabel").GetValue(item))?.ToString();
                     int count = (int)type.GetProperty("myCount").GetValue(item);
 
                     // Add throws on duplicate keys, so two labels that both end up as the empty
