@@ -84,6 +84,45 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void A_reader_of_known_length_is_taken_in_batches_that_hand_out_each_row_once_and_then_stop()
+        {
+            var table = new DataTable();
+            table.Columns.Add("Id", typeof(int));
+            for (var i = 1; i <= 5; i++)
+                table.Rows.Add(i);
+            var source = new DataReaderSource(table.CreateDataReader()) { KnownCount = 5 };
+
+            var ids = new List<int>();
+            for (var batches = 0; source.Position < source.Count - 1; batches++)
+            {
+                Assert.True(batches < 3);
+                var batch = (DataReaderSource)source.Take(2);
+                while (batch.MoveNext())
+                    ids.Add((int)batch.GetValue(0));
+            }
+
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, ids);
+        }
+
+        [Fact]
+        public void ToDataTable_writes_a_zero_key_of_an_independent_association_as_null_in_its_own_column()
+        {
+            using (var connection = new Npgsql.NpgsqlConnection("Host=127.0.0.1"))
+            using (var context = new DepotContext(connection))
+            {
+                var boxes = new List<Box> { new Box { Id = 5, Label = "a" }, new Box { Id = 6, Label = "b" } };
+                context.Depots.Attach(new Depot { Id = 0, Boxes = new List<Box> { boxes[0] } });
+                context.Depots.Attach(new Depot { Id = 7, Boxes = new List<Box> { boxes[1] } });
+
+                DataTable table = context.ToDataTable(boxes);
+
+                Assert.Equal(5, table.Rows[0]["Id"]);
+                Assert.Equal(System.DBNull.Value, table.Rows[0]["DRALAVEL_Association_Depot_Id"]);
+                Assert.Equal(7, table.Rows[1]["DRALAVEL_Association_Depot_Id"]);
+            }
+        }
+
+        [Fact]
         public void ToDataReader_streams_the_same_rows()
         {
             using (var context = new ShopContext())
