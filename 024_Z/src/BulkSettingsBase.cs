@@ -62,13 +62,6 @@ internal class BulkSettingsBase : BulkOperationProviderBase
                         table.Columns.Add(tableColumn);
                     }
                 }
-
-                // This column exists only in the table's metadata, not in the database; it is
-                // added before the name maps below are built so it is included in them.
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new ColumnInfo() { Name = "columnIntTest" });
-                }
             }
 
             // ColumnsByName.Add throws on a duplicate exact name. Names that differ only by case

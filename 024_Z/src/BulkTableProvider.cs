@@ -136,11 +136,6 @@ internal class BulkTableProvider : BulkOperationProviderBase
         {
             var tableReverse = kv.Value;
 
-            if (tableReverse.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                tableReverse.Columns.Add(new ColumnInfo() { Name = "columnIntTest" });
-            }
-
             foreach (var column in tableReverse.Columns)
             {
                 // ColumnsByName.Add throws on an exact duplicate name. Names that differ only by

@@ -82,9 +82,6 @@ internal class OracleSchemaReader : BulkOperationProviderBase
         {
             var table = entry.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                table.Columns.Add(new ColumnInfo() { Name = "columnIntTest" });
-
             foreach (var column in table.Columns)
             {
                 // ColumnsByName throws on a duplicate exact name. A name that differs from an

@@ -130,11 +130,6 @@ internal class ProcessorBase : BulkOperationProviderBase
         foreach (var kp in tables)
         {
             var table = kp.Value;
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new ColumnInfo { Name = "columnIntTest" });
-            }
-
             foreach (var column in table.Columns)
             {
                 // Dictionary.Add throws on an exact duplicate name. Names differing only by case

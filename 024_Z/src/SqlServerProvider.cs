@@ -113,15 +113,6 @@ internal class SqlServerProvider : BulkOperationProviderBase
                         inedx.ColumnNames.Add(columnName);
                     }
                 }
-
-                // For testing
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new ColumnInfo()
-                    {
-                        Name = "columnIntTest"
-                    });
-                }
             }
 
             // ColumnsByName throws on an exact duplicate name; names that differ only by case go

@@ -122,11 +122,6 @@ internal class TableSchemaLoader : OracleSchemaReader
         {
             var table = tables.ElementAt(i);
 
-            if (table.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Value.Columns.Add(new ColumnInfo {Name = "columnIntTest"});
-            }
-
             foreach (var column in table.Value.Columns)
             {
                 // A repeated column name throws here, since ColumnsByName is case-sensitive.

@@ -114,13 +114,6 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
         {
             var tableRef = table.Value;
 
-            // Only this exact quoted table name gets an extra column added by hand before the name
-            // lookups are built.
-            if (tableRef.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                tableRef.Columns.Add(new ColumnInfo { Name = "columnIntTest" });
-            }
-
             foreach (var column in tableRef.Columns)
             {
                 // ColumnsByName.Add throws when two columns share the exact same name.

@@ -100,12 +100,6 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
         {
             var tableRef = table.Value;
 
-            // Only this exact quoted table name gets an extra column added by hand.
-            if (tableRef.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                tableRef.Columns.Add(new ColumnInfo { Name = "columnIntTest" });
-            }
-
             foreach (var column in tableRef.Columns)
             {
                 // An exact duplicate column name makes Add throw. A name that differs only by case

@@ -135,9 +135,6 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
         {
             var obj = new { table = item.Value };
 
-            if (obj.table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                obj.table.Columns.Add(new ColumnInfo { Name = "columnIntTest" });
-
             foreach (var column in obj.table.Columns)
             {
                 // ColumnsByName is case sensitive; a name that differs from an earlier one only by
