@@ -300,6 +300,7 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = :tableName
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = :columnName
       and i.obj# = o.object_id
