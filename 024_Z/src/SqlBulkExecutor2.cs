@@ -1256,7 +1256,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
                         {
                             i++;
                             string newParameterName = "@zzzupdate_" + i;
-                            setValue = setValue.Replace(parameter.ParameterName + " ", newParameterName);
+                            setValue = setValue.Replace(parameter.ParameterName + " ", newParameterName + " ");
                             parameter.ParameterName = newParameterName;
                             parameters.Add(parameter);
                         }
