@@ -276,8 +276,9 @@ namespace ShopManager
           var dbVersion = new System.Data.Entity.Core.Objects.ObjectParameter("Version", typeof(decimal)) { Value = 1.00001 };
           entities.GetDatabaseVersion(dbVersion);
           // The decimal is formatted with an invariant culture so the decimal point parses as a
-          // version separator, for example 6.2 gives Version 6.2.
-          Version siteDbVersion = new Version(Convert.ToDouble(dbVersion.Value).ToString(CultureInfo.InvariantCulture));
+          // version separator, for example 6.2 gives Version 6.2; a whole number gets ".0".
+          var versionText = Convert.ToDouble(dbVersion.Value).ToString(CultureInfo.InvariantCulture);
+          Version siteDbVersion = new Version(versionText.Contains(".") ? versionText : versionText + ".0");
           Version appVersion = Assembly.GetExecutingAssembly().GetName().Version;
           // Only Major and Minor are compared; build and revision on the assembly are ignored.
           if (siteDbVersion.CompareTo(new Version(appVersion.Major, appVersion.Minor)) != 0)
