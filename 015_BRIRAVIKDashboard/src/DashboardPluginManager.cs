@@ -48,12 +48,16 @@ namespace BRIRAVIK.Dashboard
                 {
                     try
                     {
-                        // Only type-load failures are skipped per file. Any other error ends the
-                        // whole load in the outer catch.
+                        // Type-load failures and files that are not managed assemblies are skipped
+                        // per file. Any other error ends the whole load in the outer catch.
                         var assemblyCatalog = new AssemblyCatalog(Assembly.LoadFile(pluginLibrary.FullName));
                         catalog.Catalogs.Add(assemblyCatalog);
                     }
                     catch (ReflectionTypeLoadException ex)
+                    {
+                        Logger.LogException(ex);
+                    }
+                    catch (BadImageFormatException ex)
                     {
                         Logger.LogException(ex);
                     }
