@@ -338,21 +338,7 @@ namespace SystemManager
 
 		private void RefreshCommandExecute(object obj)
 		{
-			// The wait cursor is switched off again whether or not Refresh returns normally.
-			Messenger.Send(new ShowWaitCursorMessage(true));
-			try
-			{
-				Refresh();
-			}
-			catch (Exception e)
-			{
-				Logger.LogException(e);
-				ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
-			}
-			finally
-			{
-				Messenger.Send(new ShowWaitCursorMessage(false));
-			}
+			RefreshShowingWaitCursor();
         }
 
         #endregion

@@ -428,22 +428,7 @@ namespace SystemManager
         /// <param name="obj">Passed parameter</param>
         private void RefreshCommandExecute(object obj)
         {
-            // The wait cursor is shown only for the duration of the rebuild, and reset whether or
-            // not Refresh returns normally.
-            Messenger.Send(new ShowWaitCursorMessage(true));
-            try
-            {
-                Refresh();
-            }
-            catch (Exception e)
-            {
-                Logger.LogException(e);
-                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
-            }
-            finally
-            {
-                Messenger.Send(new ShowWaitCursorMessage(false));
-            }
+            RefreshShowingWaitCursor();
         }
 
         /// <summary>

@@ -201,22 +201,7 @@ namespace SystemManager
 
         private void RefreshCommandExecute(object obj)
         {
-            // The wait cursor is shown only while the reload runs; it is reset whether or not
-            // Refresh returns normally.
-            Messenger.Send(new ShowWaitCursorMessage(true));
-            try
-            {
-                Refresh();
-            }
-            catch (Exception e)
-            {
-                ALRATRA.Logging.Logger.LogException(e);
-                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
-            }
-            finally
-            {
-                Messenger.Send(new ShowWaitCursorMessage(false));
-            }
+            RefreshShowingWaitCursor();
         }
 
         public override void Refresh()
