@@ -445,16 +445,16 @@ namespace BRIRAVIK.Common
 		{
 			// This only opens and closes a plain connection. It neither saves the settings nor
 			// changes them.
-			SqlConnection con2 = new SqlConnection(ConnectionSettings.ConnectionString);
+			SqlConnection connection = new SqlConnection(ConnectionSettings.ConnectionString);
 			try
 			{
-				con2.Open();
+				connection.Open();
 				MessageBox.Show("Test Connection Succeeded");
-				con2.Close();
+				connection.Close();
 			}
-			catch (Exception exc2)
+			catch (Exception ex)
 			{
-				MessageBox.Show(exc2.Message);
+				MessageBox.Show(ex.Message);
 			}
 		}
 	}

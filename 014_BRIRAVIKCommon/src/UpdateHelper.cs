@@ -83,7 +83,7 @@ namespace BRIRAVIK.Common
                     try
                     {
                         ServiceLocator.Instance.GetService<IDialogService>().ShowProgressDialog(progress);
-                        string erroMessage = null;
+                        string errorMessage = null;
                         // The update runs on a worker thread so the UI thread stays free to show
                         // progress. Exceptions there are caught and turned into a false result,
                         // and the message is kept for the failure dialog.
@@ -101,7 +101,7 @@ namespace BRIRAVIK.Common
                             }
                             catch (Exception ex)
                             {
-                                erroMessage = ex.Message;
+                                errorMessage = ex.Message;
 
                                 return false;
                             }
@@ -144,7 +144,7 @@ namespace BRIRAVIK.Common
                             // return false and keep running.
                             if (!unattended)
                             {
-                                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.UpdateFailed + ".\n" + erroMessage,
+                                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.UpdateFailed + ".\n" + errorMessage,
                                 ResourceStrings.UpdateFailed, MessageDialogIcon.Information);
 
                                 Form.Application.Restart();

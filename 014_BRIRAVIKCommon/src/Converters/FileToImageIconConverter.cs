@@ -59,11 +59,11 @@ namespace BRIRAVIK.Common.Converters
 
                 // Capacity 260 matches MAX_PATH for the native call, which may write into this
                 // buffer.
-                var tmp = new StringBuilder(260);
-                tmp.Append(filePath);
+                var iconPath = new StringBuilder(260);
+                iconPath.Append(filePath);
 
                 var ptrIcon = SafeNativeMethods.ExtractAssociatedIcon(new HandleRef(null, IntPtr.Zero),
-                    tmp, ref index);
+                    iconPath, ref index);
 
                 if (ptrIcon != IntPtr.Zero)
                 {

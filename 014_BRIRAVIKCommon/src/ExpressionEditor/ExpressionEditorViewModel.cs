@@ -288,9 +288,9 @@ namespace BRIRAVIK.Common.ExpressionEditor
                     // Recurses into every public property of the item, marked or not. In the
                     // nested branch, TokenDescription.Find filters them, and properties it cannot
                     // match get no sub-tokens. Depth follows the item object graph.
-                    foreach (PropertyInfo field2 in value.GetType().GetProperties().ToList())
+                    foreach (PropertyInfo itemField in value.GetType().GetProperties().ToList())
                     {
-                        FindSubOperations(field2, value, newSubOperation);
+                        FindSubOperations(itemField, value, newSubOperation);
                     }
                 }
             }
@@ -761,12 +761,12 @@ namespace BRIRAVIK.Common.ExpressionEditor
                     }
                     if (nameToLookFor == TokenIdType.Id)
                     {
-                        object idProperty1 = GetPropertyValue(propertyInfo, "ComponentType", TokenIdType.Id);
-                        object idProperty2 = GetPropertyValue(propertyInfo, "ComponentIndex", TokenIdType.Id);
+                        object typeProperty = GetPropertyValue(propertyInfo, "ComponentType", TokenIdType.Id);
+                        object indexProperty = GetPropertyValue(propertyInfo, "ComponentIndex", TokenIdType.Id);
                         // Never null, even with blank parts. ComponentType 2 and ComponentIndex 1
                         // give "[2,1]", which FormatIncreaseStringValue joins to a parent Id
                         // without a dot.
-                        return new PropertyInfoFormatString { Format = "[" + idProperty1 + "," + idProperty2 + "]", OnlyValue = false };
+                        return new PropertyInfoFormatString { Format = "[" + typeProperty + "," + indexProperty + "]", OnlyValue = false };
                     }
                     break;
                 case 34: //CustomViewViewModel 
@@ -1165,10 +1165,10 @@ namespace BRIRAVIK.Common.ExpressionEditor
                     }
                     if (nameToLookFor == TokenIdType.Id)
                     {
-                        object idProperty1 = GetPropertyValue(propertyInfo, "ComponentType", TokenIdType.Id);
-                        object idProperty2 = GetPropertyValue(propertyInfo, "ComponentIndex", TokenIdType.Id);
+                        object typeProperty = GetPropertyValue(propertyInfo, "ComponentType", TokenIdType.Id);
+                        object indexProperty = GetPropertyValue(propertyInfo, "ComponentIndex", TokenIdType.Id);
                         // The same bracketed pair as ComponentViewModel, and likewise never null.
-                        return new PropertyInfoFormatString { Format = "[" + idProperty1 + "," + idProperty2 + "]", OnlyValue = false };
+                        return new PropertyInfoFormatString { Format = "[" + typeProperty + "," + indexProperty + "]", OnlyValue = false };
                     }
                     break;
                 case 67: //MountHistoryItem

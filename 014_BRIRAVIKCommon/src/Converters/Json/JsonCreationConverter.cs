@@ -55,10 +55,10 @@ public abstract class JsonCreationConverter<T> : JsonConverter
             var target = Create(objectType, jObject);
 
             // Populate target object with properties
-            var pop = jObject.CreateReader();
+            var jObjectReader = jObject.CreateReader();
             // Populate fills the new object from a fresh reader over the loaded JObject, because
             // the original reader has already moved past it.
-            serializer.Populate(pop, target);
+            serializer.Populate(jObjectReader, target);
 
             return target;
         }

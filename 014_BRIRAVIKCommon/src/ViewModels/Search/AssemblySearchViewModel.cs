@@ -458,10 +458,10 @@ namespace BRIRAVIK.Common.ViewModels.Search
                                 // Any other barcode type is accepted only if it names a component
                                 // type known to the component service, compared in upper case.
                                 var validTypes = ServiceLocator.Instance.GetService<IComponentService>().GetComponentTypes().Select(ct => ct.Name.ToUpper()).ToList();
-                                var t = e.Type.ToUpper();
-                                if (validTypes.Contains(t))
+                                var barcodeType = e.Type.ToUpper();
+                                if (validTypes.Contains(barcodeType))
                                 {
-                                    ComponentViewModel component = new ComponentViewModel(ALRATRA.MachineSettings.AARShopCode, ALRATRA.MachineSettings.MachineNumber, t, 0);
+                                    ComponentViewModel component = new ComponentViewModel(ALRATRA.MachineSettings.AARShopCode, ALRATRA.MachineSettings.MachineNumber, barcodeType, 0);
                                     ComponentViewModel.SetBarcodeProperties(component, e.Properties);
                                     SearchByProperties(component);
                                     break;

@@ -23,7 +23,7 @@ namespace BRIRAVIK.Common.Views.Dialogs
 			if (model == null) return;
 
 		    // The file need not exist, so a typed name is accepted, but its folder must.
-		    var d = new OpenFileDialog
+		    var dialog = new OpenFileDialog
 		    {
 			    AddExtension = false,
 			    CheckFileExists = false,
@@ -32,12 +32,12 @@ namespace BRIRAVIK.Common.Views.Dialogs
 			    Title = "Select Report File/Folder"
 		    };
 
-		    var res = d.ShowDialog();
+		    var res = dialog.ShowDialog();
 
 		    // ShowDialog returns bool?. Cancelling leaves FilePath unchanged.
 		    if (res == true)
 		    {
-			    model.FilePath = d.FileName;
+			    model.FilePath = dialog.FileName;
 		    }
 	    }
 

@@ -26,11 +26,11 @@ namespace BRIRAVIK.Common.Views.Dialogs
 			var item = sender as StackPanel;
 			if (item == null) return;
 
-			var memberTemplateProvider = item.DataContext as DateSearchContext;
+			var dateSearchContext = item.DataContext as DateSearchContext;
 
-			if (memberTemplateProvider == null) return;
-			if (!memberTemplateProvider.SearchStartDate.HasValue) memberTemplateProvider.SearchStartDate = DateTime.Today;
-			if (!memberTemplateProvider.SearchEndDate.HasValue) memberTemplateProvider.SearchEndDate = DateTime.Today;
+			if (dateSearchContext == null) return;
+			if (!dateSearchContext.SearchStartDate.HasValue) dateSearchContext.SearchStartDate = DateTime.Today;
+			if (!dateSearchContext.SearchEndDate.HasValue) dateSearchContext.SearchEndDate = DateTime.Today;
 		}
 
 		private void SearchConditionField_OnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

@@ -3,7 +3,7 @@ using BRIRAVIK.Services.Search;
 
 namespace BRIRAVIK.Common.ViewModels.Search
 {
-    internal class QueryResultComaprer : IEqualityComparer<QueryResultViewModel>
+    internal class QueryResultComparer : IEqualityComparer<QueryResultViewModel>
     {
         /// <summary>
         /// Null results throw here.
