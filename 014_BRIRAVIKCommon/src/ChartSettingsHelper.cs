@@ -161,8 +161,7 @@ namespace BRIRAVIK.Common
 							@"Format(""{0}-{1} ({2:#})"", Name, Elements[SerialNumber].Value, MountData.MountingForce)");
 
 						// A result that is not a string sets the title to null.
-						var parsedText = ConditionParser.Parse(mountedComponent, titleSettings).Value as string;
-						chart.Title = parsedText;
+						chart.Title = ConditionParser.Parse(mountedComponent, titleSettings).Value as string;
 					}
 				}
 				catch(Exception ex)
@@ -297,8 +296,7 @@ namespace BRIRAVIK.Common
 						var titleSettings = Settings.GetString(titleSettingsPath,
 							@"Format(""{0}-{1} ({2:#})"", Name, Elements[SerialNumber].Value, MountData.MountingForce)");
 
-						var parsedText = ConditionParser.Parse(mountedComponent, titleSettings).Value as string;
-						chart.Title = parsedText;
+						chart.Title = ConditionParser.Parse(mountedComponent, titleSettings).Value as string;
 					}
 				}
 				catch (Exception ex)

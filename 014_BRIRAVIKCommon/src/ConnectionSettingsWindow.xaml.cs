@@ -408,7 +408,7 @@ namespace BRIRAVIK.Common
 					Logger.LogInfo($"Shop Code = {this.SelectedShop?.ShopCode}", @"SaveMachineSettings");
 				}
 
-				if ((short?) this.SelectedMachine?.Number != MachineSettings.MachineNumber)
+				if (this.SelectedMachine?.Number != MachineSettings.MachineNumber)
 				{
 					Logger.LogInfo(@"Machine Information Updated", @"SaveMachineSettings");
 					Logger.LogInfo($"Machine Name = {this.SelectedMachine?.Name}", @"SaveMachineSettings");
@@ -424,7 +424,7 @@ namespace BRIRAVIK.Common
 
 			// When no machine is selected, 0 is stored. When no shop is selected, a null shop code
 			// is stored.
-			MachineSettings.MachineNumber = this.SelectedMachine?.Number ?? (short) 0;
+			MachineSettings.MachineNumber = this.SelectedMachine?.Number ?? 0;
 		}
 
 		private void button_Cancel_Click(object sender, RoutedEventArgs e)

@@ -25,8 +25,7 @@ namespace BRIRAVIK.Common.Converters
                 if (value is ValueType)
                 {
                     GridLengthConverter converter = new GridLengthConverter();
-                    GridLength gridLen = (GridLength)converter.ConvertFrom(value);
-                    return gridLen;
+                    return (GridLength)converter.ConvertFrom(value);
                 }
                 return GridLength.Auto;
             }

@@ -100,8 +100,7 @@ namespace BRIRAVIK.Common.Converters
                     // returns null. The returned Icon owns its handle, so disposing it frees it.
                     using (var sysicon = ExtractAssociatedIcon(folderItem.Path))
                     {
-                        var bmSrc = Imaging.CreateBitmapSourceFromHIcon(sysicon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                        return bmSrc;
+                        return Imaging.CreateBitmapSourceFromHIcon(sysicon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                     }
                 }
 

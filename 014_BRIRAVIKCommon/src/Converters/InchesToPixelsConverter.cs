@@ -47,7 +47,7 @@ namespace BRIRAVIK.Common.Converters
             else if (value is int)
                 return (int)((int)value * horRes);
             else if (value is float)
-                return (float)((float)value * horRes);
+                return (float)value * horRes;
             else if (value is double)
                 return ((double)value * horRes);
             else

@@ -24,10 +24,10 @@ namespace BRIRAVIK.Common.Converters
                         ? "Good Press"
                         // using EnumerationDescription.GetDescription instead of Description property of EnumText
                         // so that this converter works for columns that use enums that are not wrapped in EnumText<T>.
-                        : EnumerationDescription.GetDescription((Enum)(MisfitCode)value);
+                        : EnumerationDescription.GetDescription((Enum)value);
                     // The resource key is the enum name, and the description is the fallback text.
                     // Any failure, such as a missing service, shows nothing.
-                    return resourceService.GetValue(((MisfitCode?)value).ToString(), displayValue);
+                    return resourceService.GetValue(value.ToString(), displayValue);
                 }
                 catch (Exception)
                 {

@@ -26,8 +26,7 @@ namespace BRIRAVIK.Common.Converters
         {
             // A null value passes through as null instead of throwing.
             var initialString = value?.ToString();
-            string outputString = initialString?.Replace(CharacterToReplace, ReplaceFor);
-            return outputString;
+            return initialString?.Replace(CharacterToReplace, ReplaceFor);
         }
 
         public object ConvertBack(object value, Type targetType,

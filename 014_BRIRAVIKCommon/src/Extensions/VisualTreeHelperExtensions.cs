@@ -24,8 +24,7 @@ namespace BRIRAVIK.Common.Extensions
                     if (child is T)
                         children.Add((T)child);
 
-                    List<T> subChildren = child.GetVisualChildren<T>();
-                    children.AddRange(subChildren);
+                    children.AddRange(child.GetVisualChildren<T>());
                 }
             }
             return children;

@@ -34,8 +34,7 @@ namespace BRIRAVIK.Common.Oee
         {
             string wcfAddress = Settings.GetString("Lorrania6ServiceAddress", null);
             // Null when the setting is missing, so the callers skip the call.
-            string oeeServiceAddress = string.IsNullOrWhiteSpace(wcfAddress) ? null : wcfAddress.TrimEnd(new char[] { '\\', '/' }) + "/BRIRAVIK/OEEService/OEE";
-            return oeeServiceAddress;
+            return string.IsNullOrWhiteSpace(wcfAddress) ? null : wcfAddress.TrimEnd(new char[] { '\\', '/' }) + "/BRIRAVIK/OEEService/OEE";
         }
 
         private static System.Threading.Timer _oeeRunRateTimer;

@@ -94,8 +94,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
                         
                         // The same predicate list supplies both the conditions and, flattened,
                         // their parameters. The top-level predicate adds no parameters.
-                        var result = ServiceLocator.Instance.GetService<IAssemblyService>().Query(ComponentType?.Name,predicates,predicates.SelectMany(p=>p.Parameters).ToList(),SelectedSearchContext,SearchFields,null).ToList();
-                        return result;
+                        return ServiceLocator.Instance.GetService<IAssemblyService>().Query(ComponentType?.Name,predicates,predicates.SelectMany(p=>p.Parameters).ToList(),SelectedSearchContext,SearchFields,null).ToList();
                     }
                     catch (Exception ex)
                     {
@@ -213,8 +212,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
                     queryString += ")";
 
                     conditions.Add(new WhereCondition("byProperties", queryString, parameters, JoinType.And));
-                    var result = ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(), 0, 100, null, null).ToList();
-                    return result;
+                    return ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(), 0, 100, null, null).ToList();
                 });
                 SearchResults = await searchTask;
                 SelectedResult = SearchResults?.FirstOrDefault();
@@ -271,8 +269,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
                             conditions.Add(new WhereCondition("componentType", "Component.ComponentTypeName == @componentType", new Dictionary<string, object> {{"@componentType", ComponentType?.Name}}));
                         }
                         conditions.Add(new WhereCondition("cidSearch", "Component.Cid != null && Component.Cid == @cid", new Dictionary<string, object> { { "@cid", cid } }));
-                        var result = ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(),0, 100, null, cid).ToList();
-                        return result;
+                        return ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(),0, 100, null, cid).ToList();
                     }
                     catch (Exception ex)
                     {
@@ -359,8 +356,7 @@ namespace BRIRAVIK.Common.ViewModels.Search
                                                                                                                                                                                 , new Dictionary<string, object> { { "@wipid", wipid } }));
                             // NOTE: the subcomponent queries pull back all results that the machine is connected to.  although it seems odd, this allows the machine to display an error about the site mismatch instead of displaying 'no matching results'
                         }
-                        var result = ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(), 0, 100, null, wipid).ToList();
-                        return result;
+                        return ServiceLocator.Instance.GetService<IAssemblyService>().GetQueryResults(ComponentType?.Name, conditions, GetSearchFields(), 0, 100, null, wipid).ToList();
                     }
                     catch (Exception ex)
                     {
