@@ -179,8 +179,8 @@ namespace ALRATRA.Barcoding
                                 {
                                     try
                                     {
-                                        string err = StringValueAttribute.GetStringValue(ss);
-                                        if (rawchar.StartsWith(err))
+                                        string prefix = StringValueAttribute.GetStringValue(ss);
+                                        if (rawchar.StartsWith(prefix))
                                         {
                                             // Drops three characters, which assumes every
                                             // symbology prefix string is three characters long.

@@ -275,7 +275,7 @@ namespace ALRATRA.Barcoding
 			//Do the auto detection
 			foreach (string curBaud in AvailableBaudRates)
 			{
-				foreach (string curPort in AvailableSettings)
+				foreach (string curSettings in AvailableSettings)
 				{
 
 					try
@@ -290,7 +290,7 @@ namespace ALRATRA.Barcoding
 						_port.WriteTimeout = 100;
 
 						//Parse parameters
-						PortSettings parms = PortSettings.Parse(curPort);
+						PortSettings parms = PortSettings.Parse(curSettings);
 						_port.DataBits = parms.DataBits;
 						_port.Parity = parms.Parity;
 						_port.StopBits = parms.StopBits;

@@ -369,17 +369,17 @@ namespace ALRATRA.WpfControls
                                 value = prop1.GetValue(item);
                             }
 
-                            Binding column = columnHeader.Column.DisplayMemberBinding as Binding;
-                            if (column == null)
+                            Binding binding = columnHeader.Column.DisplayMemberBinding as Binding;
+                            if (binding == null)
                             {
-                                column = ((FilterableGridViewColumn)columnHeader.Column).FilterMemberBinding as Binding;
+                                binding = ((FilterableGridViewColumn)columnHeader.Column).FilterMemberBinding as Binding;
                             }
 
                             // This converter and string format pipeline must stay step for step
                             // the same as the one in ApplyCurrentFilters. The filter compares the
                             // picked entry with a value rebuilt the same way, so any difference
                             // means no row matches.
-                            IValueConverter converter = column.Converter;
+                            IValueConverter converter = binding.Converter;
 
                             object convertedValue = value;
                             if (converter != null)
@@ -401,7 +401,7 @@ namespace ALRATRA.WpfControls
                             }
 
                             // Apply string format
-                            string stringFormat = column.StringFormat;
+                            string stringFormat = binding.StringFormat;
                             // Reset so that a failed format leaves value as it was after the
                             // converter.
                             convertedValue = value;
@@ -522,13 +522,13 @@ namespace ALRATRA.WpfControls
                             value = prop1.GetValue(item);
                         }
 
-                        Binding column = filterControl.column.DisplayMemberBinding as Binding;
-                        if (column == null)
+                        Binding binding = filterControl.column.DisplayMemberBinding as Binding;
+                        if (binding == null)
                         {
-                            column = ((FilterableGridViewColumn)filterControl.column).FilterMemberBinding as Binding;
+                            binding = ((FilterableGridViewColumn)filterControl.column).FilterMemberBinding as Binding;
                         }
 
-                        IValueConverter converter = column.Converter;
+                        IValueConverter converter = binding.Converter;
 
                         object convertedValue = value;
 
@@ -550,7 +550,7 @@ namespace ALRATRA.WpfControls
                         }
 
                         // Apply string format
-                        string stringFormat = column.StringFormat;
+                        string stringFormat = binding.StringFormat;
                         convertedValue = value;
                         if (!string.IsNullOrEmpty(stringFormat) && value != null)
                         {
@@ -663,16 +663,16 @@ namespace ALRATRA.WpfControls
 
             public int CompareTo(object obj)
             {
-                FilterItem compareObho = (FilterItem)obj;
+                FilterItem compareObject = (FilterItem)obj;
 
                 // A null item sorts before everything else, apart from another null item.
-                if (this.Item == null && compareObho.Item == null)
+                if (this.Item == null && compareObject.Item == null)
                 {
                     return 0;
                 }
-                else if (compareObho.item != null && this.Item != null)
+                else if (compareObject.item != null && this.Item != null)
                 {
-                    return ((IComparable)item).CompareTo(compareObho.item);
+                    return ((IComparable)item).CompareTo(compareObject.item);
                 }
                 else
                 {
