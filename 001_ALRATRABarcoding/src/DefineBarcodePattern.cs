@@ -427,8 +427,7 @@ namespace ALRATRA.Barcoding
             // The name must be the full manifest resource name, and the caller owns the returned
             // bitmap.
             Stream stream = asm.GetManifestResourceStream(picturename);
-            Bitmap picture1 = new Bitmap(stream);
-            return picture1;
+            return new Bitmap(stream);
         }
 
         #region wizardPage_SelectDefinition events

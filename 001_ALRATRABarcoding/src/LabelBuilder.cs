@@ -461,8 +461,7 @@ namespace ALRATRA.Barcoding
             // unchanged.
             if (e.Value.GetType() != typeof(Symbology)) return;
             if (e.DesiredType != typeof(string)) return;
-            Symbology symbology = (Symbology)e.Value;
-            e.Value = Enum.GetName(typeof(Symbology), symbology);
+            e.Value = Enum.GetName(typeof(Symbology), e.Value);
 
         }
 

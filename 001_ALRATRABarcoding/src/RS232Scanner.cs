@@ -330,7 +330,7 @@ namespace ALRATRA.Barcoding
 						 "\nParity: " + _port.Parity +
 						 "\nStop Bits: " + _port.StopBits + "\n");
 						_port.DataReceived -= AutoDetect_DataRecieved;
-						AutoDetectTimeout.Change(-1, -1);
+						AutoDetectTimeout.Change(Timeout.Infinite, Timeout.Infinite);
 						return true;
 					}
 
@@ -352,7 +352,7 @@ namespace ALRATRA.Barcoding
 		/// <param name="sender"></param>
 		void AutoDetect_Timeout(object sender)
 		{
-			AutoDetectTimeout.Change(-1, -1);
+			AutoDetectTimeout.Change(Timeout.Infinite, Timeout.Infinite);
 			AutoDetectionPending = false;
 		}
 
@@ -367,7 +367,7 @@ namespace ALRATRA.Barcoding
             // Holds the detection loop in its wait while the reply is read, and stops the timeout
             // so it cannot end the wait early.
             AutoDetectionPending = true;
-			AutoDetectTimeout.Change(-1, -1);
+			AutoDetectTimeout.Change(Timeout.Infinite, Timeout.Infinite);
 			string rawData = "";
             try
             {

@@ -143,7 +143,7 @@ namespace ALRATRA.Barcoding
                         // the target's centre.
                         g.TranslateTransform(target.Width / 2f, target.Height / 2f);
                         g.RotateTransform(Orientation);
-                        g.TranslateTransform(-(((float)this.Image.Width) / 2f), -(((float)this.Image.Height) / 2f));
+                        g.TranslateTransform(-(this.Image.Width / 2f), -(this.Image.Height / 2f));
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         g.DrawImage(this.Image, new System.Drawing.Point(0, 0));
                         g.Dispose();

@@ -31,7 +31,7 @@ namespace ALRATRA.Windows.Forms
             }
             set
             {
-                base.Value = (Font) value;
+                base.Value = value;
             }
         }
         #endregion Properties

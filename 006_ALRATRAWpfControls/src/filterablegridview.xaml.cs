@@ -214,8 +214,7 @@ namespace ALRATRA.WpfControls
                         newDir = ListSortDirection.Ascending;
                     }
                     {
-                        string SortPropertyName = column.SortPropertyName;
-                        Sort(SortPropertyName, newDir);
+                        Sort(column.SortPropertyName, newDir);
                         // Every sortable header template must contain a Label named sortIndicator,
                         // or the cast fails.
                         Label ctrl = (Label)(FilterableGridViewHelpers.SingleFindDownInTree(clickedHeader, new FilterableGridViewHelpers.FinderMatchName("sortIndicator")));
