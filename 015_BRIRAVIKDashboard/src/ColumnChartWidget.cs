@@ -20,7 +20,7 @@ namespace BRIRAVIK.Dashboard
     {
         private DataTemplate _widgetDataTemplate;
         private DataTemplate _widgetConfigurationTemplate;
-        private double _legentFontSize = 16;
+        private double _legendFontSize = 16;
         private double _labelFontSize = 16;
         private double _labelXRotation = 60;
 
@@ -69,12 +69,12 @@ namespace BRIRAVIK.Dashboard
         {
             get
             {
-                return _legentFontSize;
+                return _legendFontSize;
             }
             set
             {
-                if (Equals(value, _legentFontSize)) return;
-                _legentFontSize = value;
+                if (Equals(value, _legendFontSize)) return;
+                _legendFontSize = value;
                 OnPropertyChanged("LegendFontSize");
             }
         }

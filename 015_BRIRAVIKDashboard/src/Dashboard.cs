@@ -187,10 +187,10 @@ namespace BRIRAVIK.Dashboard
 
         public void RefreshAll()
         {
-            foreach (var widg in Widgets)
+            foreach (var widget in Widgets)
             {
                 // Each refresh runs on the thread pool; this returns without waiting for them.
-                Task.Run(()=>widg.Refresh());
+                Task.Run(()=>widget.Refresh());
             }
         }
 

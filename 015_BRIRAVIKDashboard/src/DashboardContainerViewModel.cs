@@ -357,10 +357,10 @@ namespace BRIRAVIK.Dashboard
         public string ToXML()
         {
             // create xml output
-            using (var stringwriter = new MemoryStream())
+            using (var memoryStream = new MemoryStream())
             {
                 var serializer = new DataContractSerializer(GetType(), DashboardList.IncludeTypes);
-                using (var writer = XmlWriter.Create(stringwriter,
+                using (var writer = XmlWriter.Create(memoryStream,
                                                      new XmlWriterSettings
                                                      {
                                                          Indent = true,
@@ -370,8 +370,8 @@ namespace BRIRAVIK.Dashboard
                 {
                     serializer.WriteObject(writer, this);
                     writer.Close();
-                    stringwriter.Seek(0, SeekOrigin.Begin);
-                    using (var reader = new StreamReader(stringwriter))
+                    memoryStream.Seek(0, SeekOrigin.Begin);
+                    using (var reader = new StreamReader(memoryStream))
                     {
                         return reader.ReadToEnd();
                     }

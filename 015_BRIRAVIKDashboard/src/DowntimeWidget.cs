@@ -253,7 +253,7 @@ namespace BRIRAVIK.Dashboard
             }
         }
 
-        private void GetCharData()
+        private void GetChartData()
         {
             try {
                 using (var context = BRIRAVIK.Data.Database.getEntities()) {
@@ -357,7 +357,7 @@ namespace BRIRAVIK.Dashboard
             // logged and leaves ChartData unchanged.
             switch (SelectedTemplate) {
                 case "Reason Bar chart":
-                    GetCharData();
+                    GetChartData();
                     break;
                 // The label view needs only the totals already computed above.
                 case "Uptime/Downtime Label":
@@ -366,10 +366,10 @@ namespace BRIRAVIK.Dashboard
                     DowntimeLabelToChartData();
                     break;
                 case "Reason Column chart":
-                    GetCharData();
+                    GetChartData();
                     break;
                 case "Reason Pie chart":
-                    GetCharData();
+                    GetChartData();
                     break;
                 default:
                     Logger.LogError("Template selected it is not support: ", SelectedTemplate);

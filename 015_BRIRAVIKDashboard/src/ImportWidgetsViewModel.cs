@@ -77,9 +77,9 @@ namespace BRIRAVIK.Dashboard
                 ImportFilePath = dialog.FileName;
                 Debug.WriteLine(ImportFilePath);
                 // Read or parse errors from the file are not caught in this method.
-                var d = Deserializ(ImportFilePath);
+                var importedDashboards = Deserialize(ImportFilePath);
                 var widgets = new List<ImportWidget>();
-                foreach (var db in d)
+                foreach (var db in importedDashboards)
                 {
                     var dashName = db.Name;
                     var i = 1;
@@ -196,7 +196,7 @@ namespace BRIRAVIK.Dashboard
 
         #endregion
 
-        private DashboardList Deserializ(string path)
+        private DashboardList Deserialize(string path)
         {
             var xml = System.IO.File.ReadAllText(path);
             // The default quotas limit nesting depth and string length, so very large or deeply

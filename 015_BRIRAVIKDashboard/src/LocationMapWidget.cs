@@ -194,7 +194,7 @@ namespace BRIRAVIK.Dashboard
 
                         // Templates are looked up per shop, so the same template name can render
                         // differently for each user's shop.
-                        CustomView ChildTemplateOne = ServiceLocator.Instance.GetService<ICustomViewService>().GetCustomView(CurrentUser.AARShopCode, "DataTemplate", location.ItemTemplateName);
+                        CustomView itemTemplateView = ServiceLocator.Instance.GetService<ICustomViewService>().GetCustomView(CurrentUser.AARShopCode, "DataTemplate", location.ItemTemplateName);
 
                         ParserContext parserContext = new ParserContext();
                         parserContext.XamlTypeMapper = new XamlTypeMapper(new string[0]);
@@ -204,7 +204,7 @@ namespace BRIRAVIK.Dashboard
                         parserContext.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
                         // Empty XAML yields no template; non-DataTemplate XAML also ends up null
                         // via the "as" cast rather than throwing.
-                        DataTemplate customView = string.IsNullOrEmpty(ChildTemplateOne.XamlData) ? null : System.Windows.Markup.XamlReader.Parse(ChildTemplateOne.XamlData, parserContext) as DataTemplate;
+                        DataTemplate customView = string.IsNullOrEmpty(itemTemplateView.XamlData) ? null : System.Windows.Markup.XamlReader.Parse(itemTemplateView.XamlData, parserContext) as DataTemplate;
                         location.ItemTemplate = customView;
                     }
                     catch (Exception ex)

@@ -61,10 +61,10 @@ namespace BRIRAVIK.Dashboard
 
             // The popup shows the widget's image with this row's border colour. Bounds change only
             // when the dialog returns true, so cancelling or closing keeps the previous area.
-            var s = new SelectLocationAreaPopup(map.Image, loc.BorderColor);
+            var popup = new SelectLocationAreaPopup(map.Image, loc.BorderColor);
             
-            if (s.ShowDialog().GetValueOrDefault())
-                loc.Bounds = s.SelectedBounds;
+            if (popup.ShowDialog().GetValueOrDefault())
+                loc.Bounds = popup.SelectedBounds;
             
         }
 

@@ -48,14 +48,14 @@ namespace BRIRAVIK.Dashboard
 
 		private System.Windows.DataTemplate _widgetDataTemplate;
 		private System.Windows.DataTemplate _widgetConfigurationTemplate;
-		private double _legentFontSize = 16;
+		private double _legendFontSize = 16;
 		public double LegendFontSize
 		{
-			get { return this._legentFontSize; }
+			get { return this._legendFontSize; }
 			set
 			{
-				if (Equals(value, this._legentFontSize)) return;
-				this._legentFontSize = value;
+				if (Equals(value, this._legendFontSize)) return;
+				this._legendFontSize = value;
 				this.OnPropertyChanged("LegendFontSize");
 			}
 		}
@@ -240,10 +240,10 @@ namespace BRIRAVIK.Dashboard
 					this._otherThreshold = null;
 				result = result.Where(c => c.Count > this._otherThreshold.GetValueOrDefault()).ToList();
 
-				var r = 0;
+				var kept = 0;
 				foreach (var p in result)
 				{
-					r += p.Count;
+					kept += p.Count;
 				}
 
 				// Non-date groups are shown largest first. Date groups keep the order GroupCount
@@ -251,12 +251,12 @@ namespace BRIRAVIK.Dashboard
 				if (!this.CanGroupByDate) this._chartData = result?.OrderByDescending(g => g.Count).ToList();
 				else this._chartData = result.ToList();
 				// "Other" is added last, and only when something was folded into it.
-				if (all - r > 0) this._chartData = this._chartData.Union(new[]
+				if (all - kept > 0) this._chartData = this._chartData.Union(new[]
 				{
 					new GroupingDataPoint
 					{
-						Label = $"Other - {all - r:#,#.#}",
-						Count = all - r
+						Label = $"Other - {all - kept:#,#.#}",
+						Count = all - kept
 					}
 				});
 				// This runs on the worker thread, so the change notification is raised on the UI

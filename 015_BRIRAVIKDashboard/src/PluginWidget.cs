@@ -12,7 +12,7 @@ namespace BRIRAVIK.Dashboard
 	/// </summary>
 	public class PluginWidget : Widget
 	{
-		private string _title1;
+		private string _title;
 		private DashboardWidgetPlugin _plugin;
 		private string _pluginName;
 		private string _description;
@@ -32,12 +32,12 @@ namespace BRIRAVIK.Dashboard
 		{
 			get
 			{
-				return this._title1;
+				return this._title;
 			}
 			set
 			{
-				if (value == this._title1) return;
-				this._title1 = value;
+				if (value == this._title) return;
+				this._title = value;
 				this.OnPropertyChanged("Title");
 				// Keeps the plugin's title in step with the widget's title.
 				if (this.Plugin != null) this.Plugin.Title = value;

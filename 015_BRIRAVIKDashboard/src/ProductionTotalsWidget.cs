@@ -44,7 +44,7 @@ namespace BRIRAVIK.Dashboard
 		private int _status;
         private readonly TimeSpan _offsetHours = DateTimeOffset.Now.Offset;
 	    private string _backgroundColor = "DarkGray";
-	    private string _title2 = "Production Totals";
+	    private string _title = "Production Totals";
 	    private List<ProductionTotalsGroup> _groups = new List<ProductionTotalsGroup>();
 	    private double _labelFontSize = 16;
 	    private double _labelXRotation = 60;
@@ -88,11 +88,11 @@ namespace BRIRAVIK.Dashboard
 
 	    public override string Title
 		{
-		    get { return _title2; }
+		    get { return _title; }
 		    set
 			{
-				if (value == _title2) return;
-			    _title2 = value;
+				if (value == _title) return;
+			    _title = value;
 				OnPropertyChanged("Title");
 			}
 		}
@@ -185,26 +185,26 @@ namespace BRIRAVIK.Dashboard
 			{
                 // Every station's count must be refreshed before the per-group totals below read
                 // it, because those totals use whatever Count each station holds.
-                foreach (var group in Groups.SelectMany(g => g.Stations))
+                foreach (var station in Groups.SelectMany(g => g.Stations))
                 {
-                    group.RefreshCount(SearchContext);
+                    station.RefreshCount(SearchContext);
                 }
                 
                 var dataPoints = new List<GroupingDataPoint>();
-                foreach (var groups in Groups)
+                foreach (var group in Groups)
                 {
                     int count = 0;
-                    foreach (var stations in groups.Stations)
+                    foreach (var station in group.Stations)
                     {
                         // A station with no count adds zero, so a group whose stations all failed
                         // to load shows 0 rather than being skipped.
-                        count += stations.Count ?? 0;
+                        count += station.Count ?? 0;
                     }
 
                     // Add in the chart values
                     dataPoints.Add(new GroupingDataPoint
                     {
-                        Label = groups.Label,
+                        Label = group.Label,
                         Count = count,
                     });
                 }

@@ -200,9 +200,9 @@ namespace BRIRAVIK.Dashboard
 
         public void toXML()
         {
-            var m = new MemoryStream();
+            var stream = new MemoryStream();
             var xmlSerializer = new XmlSerializer(typeof(Widget), DashboardList.IncludeTypes.ToArray());
-            xmlSerializer.Serialize(m, this);
+            xmlSerializer.Serialize(stream, this);
         }
 
         void CopyToDashboardExecute(object obj)
@@ -214,10 +214,10 @@ namespace BRIRAVIK.Dashboard
             {
                 try
                 {
-                    using (var stringwriter = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
                         var serializer = new DataContractSerializer(GetType(), DashboardList.IncludeTypes);
-                        using (var writer = XmlWriter.Create(stringwriter,
+                        using (var writer = XmlWriter.Create(memoryStream,
                                                              new XmlWriterSettings
                                                                  {
                                                                      Indent = true,
@@ -227,9 +227,9 @@ namespace BRIRAVIK.Dashboard
                         {
                             serializer.WriteObject(writer, this);
                             writer.Close();
-                            stringwriter.Seek(0, SeekOrigin.Begin);
-                            stringwriter.Position = 0;
-                            var widget = (Widget)serializer.ReadObject(stringwriter);
+                            memoryStream.Seek(0, SeekOrigin.Begin);
+                            memoryStream.Position = 0;
+                            var widget = (Widget)serializer.ReadObject(memoryStream);
 
                             if (clonedDashboard.IsOccupied(widget.Position, widget.Size, null))
                             {

@@ -18,10 +18,10 @@ namespace BRIRAVIK.Data
         {
         }
 
-        public DatabaseVersionAttribute(string txt)
+        public DatabaseVersionAttribute(string version)
         {
 
-            this.Version = txt;
+            this.Version = version;
         }
 
         public string GetVersion()

@@ -277,9 +277,9 @@ namespace BRIRAVIK.Data
         {
             foreach (var entry in parentEntries)
             {
-                var entity = entry.Key.Key;
+                var entityEntry = entry.Key.Key;
                 var obj = entry.Key.Key.Entity;
-                var originalVales = entry.Key.Value;
+                var originalValues = entry.Key.Value;
 
                 // Assemblies are only audited here when they are deleted
                 if (obj is Assembly && entry.Value != AuditTransactionType.Deleted)
@@ -304,7 +304,7 @@ namespace BRIRAVIK.Data
                 // subcomponent details.
                 if (entry.Value != AuditTransactionType.Deleted)
                 {
-                    foreach (var d in GetAuditTransactionDetails(entity, originalVales))
+                    foreach (var d in GetAuditTransactionDetails(entityEntry, originalValues))
                         auditTransaction.AuditTransactionDetails.Add(d);
 
                     // Find child audit items
@@ -588,7 +588,7 @@ namespace BRIRAVIK.Data
             return result;
         }
 
-        private static List<AuditTransactionDetail> GetAuditTransactionDetails(DbEntityEntry entry, Dictionary<string, string> originalVales)
+        private static List<AuditTransactionDetail> GetAuditTransactionDetails(DbEntityEntry entry, Dictionary<string, string> originalValues)
         {
             var result = new List<AuditTransactionDetail>();
 
@@ -605,7 +605,7 @@ namespace BRIRAVIK.Data
                 // On delete the new value is always null, so every non-empty original field is
                 // recorded as removed.
                 var newValue = entry.State != System.Data.Entity.EntityState.Deleted && entry.CurrentValues.PropertyNames.Contains(propertyName) ? entry.CurrentValues[propertyName]?.ToString() : null;
-                var oldValue = originalVales.ContainsKey(propertyName) ? originalVales[propertyName] : null;
+                var oldValue = originalValues.ContainsKey(propertyName) ? originalValues[propertyName] : null;
                 
                 // A detail is kept only when the values differ and at least one is non-empty. Null
                 // to empty, or empty to null, is dropped.

@@ -77,7 +77,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
         [IgnoreDataMember]
         public DelegateCommand AddWorkOrderCommand
         {
-            get { return _addWorkOrderCommand ?? (_addWorkOrderCommand = new DelegateCommand(AddWorkOrderExecute, CanAddWOrkOrder)); }
+            get { return _addWorkOrderCommand ?? (_addWorkOrderCommand = new DelegateCommand(AddWorkOrderExecute, CanAddWorkOrder)); }
             set { _addWorkOrderCommand = value; }
         }
 
@@ -98,7 +98,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
             }
         }
 
-        private bool CanAddWOrkOrder(object obj)
+        private bool CanAddWorkOrder(object obj)
         {
             // Add, edit and remove all check the same AssembliesEdit permission.
             return CurrentUser.HasPermission(Permission.AssembliesEdit);
@@ -153,7 +153,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
         [IgnoreDataMember]
         public DelegateCommand RemoveWorkOrderCommand
         {
-            get { return _removeWorkOrderCommand ?? (_removeWorkOrderCommand = new DelegateCommand(RemoveWorkOrderExecute, CanRemoveWOrkOrder)); }
+            get { return _removeWorkOrderCommand ?? (_removeWorkOrderCommand = new DelegateCommand(RemoveWorkOrderExecute, CanRemoveWorkOrder)); }
             set { _removeWorkOrderCommand = value; }
         }
 
@@ -197,19 +197,19 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
             }
         }
 
-        private bool CanRemoveWOrkOrder(object obj)
+        private bool CanRemoveWorkOrder(object obj)
         {
             return (obj is RecentWorkOrderViewModel) && CurrentUser.HasPermission(Permission.AssembliesEdit);
         }
 
-        private DelegateCommand _queryClickedCommand;
+        private DelegateCommand _viewWorkOrdersCommand;
 
         [XmlIgnore]
         [IgnoreDataMember]
         public DelegateCommand ViewWorkOrdersCommand
         {
-            get { return _queryClickedCommand ?? (_queryClickedCommand = new DelegateCommand(obj => ViewWorkOrderExecute(obj), obj => CanViewWorkOrder(obj))); }
-            set { _queryClickedCommand = value; }
+            get { return _viewWorkOrdersCommand ?? (_viewWorkOrdersCommand = new DelegateCommand(obj => ViewWorkOrderExecute(obj), obj => CanViewWorkOrder(obj))); }
+            set { _viewWorkOrdersCommand = value; }
         }
 
         private bool CanViewWorkOrder(object obj)
