@@ -118,7 +118,7 @@ namespace BRIRAVIK.Dashboard
 				// CountDown flips the sign, e.g. a target 10 days ahead gives -10, or 10 with
 				// CountDown.
 				var timeSpan = DateTime.Today - this._targetDate;
-				var result = (int?)timeSpan.Days;
+				var result = timeSpan.Days;
 				if (this.CountDown)
 				{
 					result = result * -1;

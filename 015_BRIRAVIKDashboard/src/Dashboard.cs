@@ -318,7 +318,7 @@ namespace BRIRAVIK.Dashboard
             }
             // On cancel the edited widget is disposed and replaced by the copy, which is given
             // this dashboard and added at the end of the collection.
-            if (!ConfigureWidget((Widget)obj))
+            if (!ConfigureWidget(beforeWidget))
             {
                 Widgets.Remove(beforeWidget);
                 beforeWidget.Dispose();
@@ -487,8 +487,7 @@ namespace BRIRAVIK.Dashboard
                     var assemblysurrogate = new AssemblyConfigurationSurrogate();
                     var serializer = new DataContractSerializer(typeof(Dashboard), DashboardList.IncludeTypes, int.MaxValue, false, false, assemblysurrogate);
                     memoryStream.Seek(0, SeekOrigin.Begin);
-                    var obj = (Dashboard)serializer.ReadObject(memoryStream);
-                    return obj;
+                    return (Dashboard)serializer.ReadObject(memoryStream);
                 }
                 catch
                 {
@@ -501,8 +500,7 @@ namespace BRIRAVIK.Dashboard
                     if (includes != null && includes.Any())
                         DashboardList.IncludeTypes.AddRange(includes);
                     var serializer = new XmlSerializer(typeof(Dashboard), DashboardList.IncludeTypes.ToArray());
-                    var obj = serializer.Deserialize(strReader) as Dashboard;
-                    return obj;
+                    return serializer.Deserialize(strReader) as Dashboard;
                 }
             }
         }

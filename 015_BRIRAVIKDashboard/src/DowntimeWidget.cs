@@ -447,11 +447,10 @@ namespace BRIRAVIK.Dashboard
                         totalShiftHours += shift.EndTime - shift.StartTime + (shift.EndTime < shift.StartTime ? TimeSpan.FromDays(1) : TimeSpan.Zero);
                     }
 
-                    var temp = totalShiftHours.Ticks;
                     // Shift hours are per day, so the daily total is multiplied by whole days
                     // only; a 2.5-day range counts as 2 days. Example: two 8-hour shifts over 3
                     // days give 16 h × 3 = 48 h available.
-                    totalShiftHours = TimeSpan.FromTicks(temp *
+                    totalShiftHours = TimeSpan.FromTicks(totalShiftHours.Ticks *
                                                          (endDate - SearchContext.SearchStartDateOffset)
                         .GetValueOrDefault().Days);
 

@@ -210,9 +210,7 @@ namespace BRIRAVIK.Dashboard
                 var serializer = new DataContractSerializer(typeof(DashboardList), DashboardList.IncludeTypes.ToArray());
 
 
-                var list = (DashboardList)serializer.ReadObject(reader);
-
-                return list;
+                return (DashboardList)serializer.ReadObject(reader);
             }
         }
     }

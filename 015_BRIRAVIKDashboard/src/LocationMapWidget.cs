@@ -189,8 +189,7 @@ namespace BRIRAVIK.Dashboard
                     {
                         // The -1 fallback is never reached here, because null locations were
                         // skipped above.
-                        List<ComponentViewModel> componentList = ServiceLocator.Instance.GetService<IComponentService>().GetByLocationId(location.Location?.Id ?? -1).ToList();
-                        location.Components = componentList;
+                        location.Components = ServiceLocator.Instance.GetService<IComponentService>().GetByLocationId(location.Location?.Id ?? -1).ToList();
 
                         // Templates are looked up per shop, so the same template name can render
                         // differently for each user's shop.
@@ -204,8 +203,7 @@ namespace BRIRAVIK.Dashboard
                         parserContext.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
                         // Empty XAML yields no template; non-DataTemplate XAML also ends up null
                         // via the "as" cast rather than throwing.
-                        DataTemplate customView = string.IsNullOrEmpty(itemTemplateView.XamlData) ? null : System.Windows.Markup.XamlReader.Parse(itemTemplateView.XamlData, parserContext) as DataTemplate;
-                        location.ItemTemplate = customView;
+                        location.ItemTemplate = string.IsNullOrEmpty(itemTemplateView.XamlData) ? null : System.Windows.Markup.XamlReader.Parse(itemTemplateView.XamlData, parserContext) as DataTemplate;
                     }
                     catch (Exception ex)
                     {

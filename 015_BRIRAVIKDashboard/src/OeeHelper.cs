@@ -17,8 +17,7 @@ namespace BRIRAVIK.Dashboard
         {
             string serverAddress = Settings.GetString("Lorrania6ServiceAddress", null);
 
-            string endpointAddress = serverAddress?.TrimEnd('\\', '/') + "/BRIRAVIK/OEEService/OEE";
-            return endpointAddress;
+            return serverAddress?.TrimEnd('\\', '/') + "/BRIRAVIK/OEEService/OEE";
             
         }
 

@@ -235,7 +235,7 @@ namespace BRIRAVIK.Dashboard
 				}
 
 				if (this.OtherThresholdPercent.HasValue)
-					this._otherThreshold = (int)((decimal)all * ((decimal)this.OtherThresholdPercent.Value / 100));
+					this._otherThreshold = (int)(all * ((decimal)this.OtherThresholdPercent.Value / 100));
 				else
 					this._otherThreshold = null;
 				result = result.Where(c => c.Count > this._otherThreshold.GetValueOrDefault()).ToList();

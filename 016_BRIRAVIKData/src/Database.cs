@@ -67,8 +67,7 @@ namespace BRIRAVIK.Data
                         // Invariant culture keeps the decimal point a dot so Version can parse it,
                         // e.g. 6.02 becomes "6.02", which gives major 6 and minor 2.
                         var versionText = Convert.ToDouble(version.Value).ToString(CultureInfo.InvariantCulture);
-                        var parseVersion = new Version(versionText.Contains(".") ? versionText : versionText + ".0");
-                        return parseVersion;
+                        return new Version(versionText.Contains(".") ? versionText : versionText + ".0");
                     }
 
                 }

@@ -428,27 +428,27 @@ namespace BRIRAVIK.Dashboard.ViewModel.Widgets
 	                }
 	                else if (max.TotalHours > 5)
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000L * 30);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute * 30);
 	                }
 	                else if (max.TotalHours > 1)
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000L * 20);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute * 20);
 	                }
 	                else if (max.TotalMinutes > 30)
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000L * 10);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute * 10);
 	                }
 	                else if (max.TotalMinutes > 10)
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000 * 2);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute * 2);
 	                }
 	                else if (max.TotalMinutes > 1)
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000 / 2);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute / 2);
 	                }
 	                else
 	                {
-		                VerticalAxisInterval = Convert.ToDouble(600000000 / 6);
+		                VerticalAxisInterval = Convert.ToDouble(TimeSpan.TicksPerMinute / 6);
 	                }
 
 	                // With no rows the nullable values stay null, so both statistics show zero.

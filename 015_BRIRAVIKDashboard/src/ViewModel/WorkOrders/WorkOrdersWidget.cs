@@ -228,8 +228,7 @@ namespace BRIRAVIK.Dashboard.ViewModel.WorkOrders
             };
 
             //Send the query request.
-            var searchRequestedMessage = new SearchRequestedMessage(searchService, query, null);
-            Messenger.Send(searchRequestedMessage);
+            Messenger.Send(new SearchRequestedMessage(searchService, query, null));
         }
 
         /// <summary>
