@@ -9,8 +9,8 @@ namespace NorraZo
         {
             // Reflection-only load reads the version metadata without running any code from the
             // file.
-            var v = System.Reflection.Assembly.ReflectionOnlyLoadFrom(fileName);
-            return v.GetName().Version.ToString();
+            var assembly = System.Reflection.Assembly.ReflectionOnlyLoadFrom(fileName);
+            return assembly.GetName().Version.ToString();
         }
     }
 }

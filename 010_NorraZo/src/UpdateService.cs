@@ -95,8 +95,8 @@ namespace NorraZo
             {
                 Dictionary<string, string> apps = new Dictionary<string, string>();
 
-                var d = new DirectoryInfo(UpdateSettings.RootPath);
-                foreach (var folder in d.GetDirectories())
+                var rootDirectory = new DirectoryInfo(UpdateSettings.RootPath);
+                foreach (var folder in rootDirectory.GetDirectories())
                 {
                     apps.Add(folder.Name, folder.FullName);
                 }

@@ -27,16 +27,16 @@ namespace NorraZo
             {
                 // A value set in code wins over the config. The config key is read on every
                 // access, so a refreshed appSettings section takes effect without a restart.
-                var p = _rootPath ?? ConfigurationManager.AppSettings["CurrentVersionRootDirectory"];
+                var rootPath = _rootPath ?? ConfigurationManager.AppSettings["CurrentVersionRootDirectory"];
                 // Empty or whitespace text also falls back to the default, and the error is logged
                 // on every read while the key is unset.
-                if (string.IsNullOrWhiteSpace(p))
+                if (string.IsNullOrWhiteSpace(rootPath))
                 {
-                    p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Northwind Suite");
-                    Logger.LogError("CurrentVersionRootDirectory not set.  Using Default (" + p + ").");
+                    rootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Northwind Suite");
+                    Logger.LogError("CurrentVersionRootDirectory not set.  Using Default (" + rootPath + ").");
                 }
 
-                return p;
+                return rootPath;
             }
             set
             {
@@ -66,11 +66,11 @@ namespace NorraZo
             {
                 try
                 {
-                    var ss = ConfigurationManager.AppSettings[UpdateTimeKey];
+                    var setting = ConfigurationManager.AppSettings[UpdateTimeKey];
                     TimeSpan t;
                     // For example, "02:30" parses to 2 hours 30 minutes. Missing or unparsable
                     // text yields null instead of throwing.
-                    return TimeSpan.TryParse(ss, out t) ? t : default(TimeSpan?);
+                    return TimeSpan.TryParse(setting, out t) ? t : default(TimeSpan?);
                 }
                 catch (Exception)
                 { }

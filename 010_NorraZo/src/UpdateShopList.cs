@@ -62,11 +62,11 @@ namespace NorraZo
                 catch
                 {
                     // If this fallback read also fails, its exception propagates to the caller.
-                    DataContractSerializerSettings d = new DataContractSerializerSettings();
-                    d.KnownTypes = IncludeTypes;
-                    d.DataContractResolver = new MyDataContractResolver();
-                    d.DataContractSurrogate = new MyDataContractSurrogate();
-                    var serializer = new DataContractSerializer(typeof(UpdateShop[]), d);
+                    DataContractSerializerSettings settings = new DataContractSerializerSettings();
+                    settings.KnownTypes = IncludeTypes;
+                    settings.DataContractResolver = new MyDataContractResolver();
+                    settings.DataContractSurrogate = new MyDataContractSurrogate();
+                    var serializer = new DataContractSerializer(typeof(UpdateShop[]), settings);
                     // Rewind, because the failed first read may have advanced the stream.
                     ms.Seek(0, SeekOrigin.Begin);
                     UpdateShop[] ss = (UpdateShop[])serializer.ReadObject(ms);

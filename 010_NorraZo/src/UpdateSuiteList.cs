@@ -50,17 +50,17 @@ namespace NorraZo
                 var serializer = new DataContractSerializer(typeof(UpdateSuiteList), IncludeTypes);
 
                 ms.Seek(0, SeekOrigin.Begin);
-                UpdateSuiteList ss = (UpdateSuiteList)serializer.ReadObject(ms);
+                UpdateSuiteList suites = (UpdateSuiteList)serializer.ReadObject(ms);
                 // Each version's Parent link to its owning suite is set here, after
                 // deserialization. An empty list returns unchanged.
-                foreach (var s in ss)
+                foreach (var s in suites)
                 {
                     foreach (var v in s.Versions)
                     {
                         v.Parent = s;
                     }
                 }
-                return ss;
+                return suites;
             }
         }
 

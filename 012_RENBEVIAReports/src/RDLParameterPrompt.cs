@@ -130,22 +130,22 @@ namespace RENBEVIA.Reports
 							if (param.MultiValue)
 							{
 								//it's a mutli=value and there is no query defined to get valid values that can be presented
-								ComboBox tb = new ComboBox();
+								ComboBox comboBox = new ComboBox();
 								// A drop-down height of 1 keeps the native list out of sight.
 								// Opening it shows the multi-line editor from comboBox_DropDown
 								// instead, and the single item only displays the values joined by
 								// ", ".
-								tb.DisplayMember = "Label";
-								((ComboBox)tb).DropDownStyle = ComboBoxStyle.DropDownList;
-								((ComboBox)tb).DropDownHeight = 1;
-								((ComboBox)tb).DropDown += comboBox_DropDown;
-								tb.Tag = param;
-								ctrl = tb;
+								comboBox.DisplayMember = "Label";
+								((ComboBox)comboBox).DropDownStyle = ComboBoxStyle.DropDownList;
+								((ComboBox)comboBox).DropDownHeight = 1;
+								((ComboBox)comboBox).DropDown += comboBox_DropDown;
+								comboBox.Tag = param;
+								ctrl = comboBox;
 
 								string s = string.Join(", ", param.Values);
-								((ComboBox)tb).Items.Clear();
-								((ComboBox)tb).Items.Add(s);
-								((ComboBox)tb).SelectedIndex = 0;
+								((ComboBox)comboBox).Items.Clear();
+								((ComboBox)comboBox).Items.Add(s);
+								((ComboBox)comboBox).SelectedIndex = 0;
 							}
 							else
 							{
@@ -575,9 +575,9 @@ namespace RENBEVIA.Reports
 				//iterate over the children of the tempory panel we add to the UI
 				foreach (Control childControl in c.Controls)
 				{
-					Control x = FindParamControl(param, childControl);
-					if (x != null)
-						return x;
+					Control found = FindParamControl(param, childControl);
+					if (found != null)
+						return found;
 				}
 			}
 

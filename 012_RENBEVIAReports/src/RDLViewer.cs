@@ -755,13 +755,13 @@ namespace RENBEVIA.Reports
                                     string parent = cmd.CommandText;
                                     cmd.CommandText = "declare @table" + param.Name + " table(value varchar(4000) )\n";
                                     int valueIndex = 0;
-                                    foreach (string i in param.Values)
+                                    foreach (string value in param.Values)
                                     {
                                         string valueParameterName = ("@table" + param.Name + "_" + valueIndex++).ToUpper();
                                         cmd.CommandText += "insert into @table" + param.Name + " VALUES(" + valueParameterName + ")\n";
                                         // Null values are bound as empty strings, and values are
                                         // uppercased to match the uppercased command text.
-                                        cmd.Parameters.AddWithValue(valueParameterName, (i ?? "").ToUpper());
+                                        cmd.Parameters.AddWithValue(valueParameterName, (value ?? "").ToUpper());
                                     }
                                     // Worked example: a multi-value parameter Ids with values "a"
                                     // and "b" turns the query into a declaration of @tableIds, two

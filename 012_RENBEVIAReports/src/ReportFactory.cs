@@ -101,9 +101,9 @@ namespace RENBEVIA.Reports
 			switch (report.Engine)
 			{
 				case ReportEngines.RDL:
-					RDLViewer vr = new RDLViewer(report);
+					RDLViewer viewer = new RDLViewer(report);
 					Console.WriteLine("Executing report took {0} ms", timer.ElapsedMilliseconds);
-					return vr;
+					return viewer;
 				default:
 					return null;
 			}
@@ -171,23 +171,23 @@ namespace RENBEVIA.Reports
 							delegate(object sender, SubreportProcessingEventArgs e)
 							{
 								lr.ShowDetailedSubreportMessages = true;
-								foreach (Report sRpt in report.SubReports)
+								foreach (Report subReport in report.SubReports)
 								{
-									if (sRpt.Name == e.ReportPath)
+									if (subReport.Name == e.ReportPath)
 									{
 										string errormsg;
-										RDLViewer.RefreshReportDataSources(sRpt, e.Parameters, e.DataSources, out errormsg);
+										RDLViewer.RefreshReportDataSources(subReport, e.Parameters, e.DataSources, out errormsg);
 									}
 								}
 							};
 						// Every subreport definition has to be registered under its Name before
 						// processing, because the SubreportProcessing handler and the report's
 						// subreport references both match on that name.
-						foreach (Report sRpt in report.SubReports)
+						foreach (Report subReport in report.SubReports)
 						{
-							using (Stream sRpt_Str = new MemoryStream(sRpt.Data))
+							using (Stream definitionStream = new MemoryStream(subReport.Data))
 							{
-								lr.LoadSubreportDefinition(sRpt.Name, sRpt_Str);
+								lr.LoadSubreportDefinition(subReport.Name, definitionStream);
 							}
 						}
 
@@ -935,13 +935,13 @@ namespace RENBEVIA.Reports
 		private static void UploadFile(string reportName, Version version, Stream application, string parentReport= null)
 		{
 			//New data
-			using (SqlConnection Conton = new SqlConnection(ConnectionString))
+			using (SqlConnection conn = new SqlConnection(ConnectionString))
 			{
 				try
 				{
 					try
 					{
-						Conton.Open();
+						conn.Open();
 					}
 					catch
 					{
@@ -954,7 +954,7 @@ namespace RENBEVIA.Reports
 					application.Close();
 					reader.Close();
 
-					SqlCommand InsertCmd = new SqlCommand("UPDATE Reports SET Description = @Description, Category = @Category, Engine = @Engine, Version = @Version, Data = @Data ParentReport = @ParentReport WHERE Name = @Name IF @@ROWCOUNT = 0 INSERT INTO Files(Name, Description, Category, Engine, Version, Data)VALUES (@Name, @Description, @Category, @Engine, @Version, @Data, ParentReport)", Conton);
+					SqlCommand InsertCmd = new SqlCommand("UPDATE Reports SET Description = @Description, Category = @Category, Engine = @Engine, Version = @Version, Data = @Data ParentReport = @ParentReport WHERE Name = @Name IF @@ROWCOUNT = 0 INSERT INTO Files(Name, Description, Category, Engine, Version, Data)VALUES (@Name, @Description, @Category, @Engine, @Version, @Data, ParentReport)", conn);
 					// A file with no readable version is stored as 0.0.0.0.
 					if (version == null)
 					{
@@ -980,13 +980,13 @@ namespace RENBEVIA.Reports
 		public static void DeleteFile(string filename)
 		{
 			//New data
-			using (SqlConnection Conton = new SqlConnection(ConnectionString))
+			using (SqlConnection conn = new SqlConnection(ConnectionString))
 			{
 				try
 				{
 					try
 					{
-						Conton.Open();
+						conn.Open();
 					}
 					catch
 					{
@@ -994,7 +994,7 @@ namespace RENBEVIA.Reports
 					}
 
 
-					SqlCommand DeleteCmd = new SqlCommand("DELETE FROM Reports WHERE Name = @AppName", Conton);
+					SqlCommand DeleteCmd = new SqlCommand("DELETE FROM Reports WHERE Name = @AppName", conn);
 					DeleteCmd.Parameters.AddWithValue("@AppName", Path.GetFileName(filename));
 					DeleteCmd.ExecuteNonQuery();
 				}

@@ -175,29 +175,29 @@ namespace LORRANIA.Charts
                         // point throws, and the load then returns false.
                         while (reader.BaseStream.Position != reader.BaseStream.Length)
                         {
-                            float d, f;
-                            int t = 0;
+                            float distance, force;
+                            int time = 0;
                             // Type 0 is the short-integer format of 4 bytes per point, force
                             // first. Force is stored in hundredths and distance in thousandths, so
                             // 250 and 1500 read as 2.5 and 1.5. Time stays 0.
                             if (type == 0)
                             {
-                                f = Convert.ToSingle(reader.ReadInt16()) / 100;
-                                d = Convert.ToSingle(reader.ReadInt16()) / 1000;
+                                force = Convert.ToSingle(reader.ReadInt16()) / 100;
+                                distance = Convert.ToSingle(reader.ReadInt16()) / 1000;
                             } else if (type == 8)
                             {
-                                d = reader.ReadSingle();
-                                f = reader.ReadSingle();
-                                t = reader.ReadInt32();
+                                distance = reader.ReadSingle();
+                                force = reader.ReadSingle();
+                                time = reader.ReadInt32();
                             }
                             else
                             {
                                 // Any other type is read as two floats per point, with time 0.
-                                d = reader.ReadSingle();
-                                f = reader.ReadSingle();
+                                distance = reader.ReadSingle();
+                                force = reader.ReadSingle();
                             }
 
-                            base.Add(new ChartPoint(d, f, t));
+                            base.Add(new ChartPoint(distance, force, time));
                         }
 
                         // The closing point has force 0 at the largest distance and time. Max

@@ -23,13 +23,13 @@ namespace BRIRAVIK.PressRecording
             _maxForce = maxForce;
 
             // A rectangle, closed on its first point like the EN 13260 outline.
-            var temp = new DataPointList();
-            temp.Add(_windowStart, minForce, SegmentType.Normal);
-            temp.Add(peakDistance, minForce, SegmentType.Normal);
-            temp.Add(peakDistance, maxForce, SegmentType.Normal);
-            temp.Add(_windowStart, maxForce, SegmentType.Normal);
-            temp.Add(_windowStart, minForce, SegmentType.Normal);
-            TemplateData = temp;
+            var outline = new DataPointList();
+            outline.Add(_windowStart, minForce, SegmentType.Normal);
+            outline.Add(peakDistance, minForce, SegmentType.Normal);
+            outline.Add(peakDistance, maxForce, SegmentType.Normal);
+            outline.Add(_windowStart, maxForce, SegmentType.Normal);
+            outline.Add(_windowStart, minForce, SegmentType.Normal);
+            TemplateData = outline;
         }
 
         public bool IsTemplateMisfit(DataPointList chartData, bool detectionEnabled)

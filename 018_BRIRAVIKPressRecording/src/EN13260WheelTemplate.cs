@@ -85,7 +85,7 @@ namespace BRIRAVIK.PressRecording
             _distFromStart = Convert.ToSingle(parameters[3] ?? 30);
             _distFromEnd = Convert.ToSingle(parameters[4] ?? 25);
 
-            DataPointList temp = new DataPointList();
+            DataPointList outline = new DataPointList();
 
             PointF pt1 = new PointF(0, 0);
             PointF pt2 = new PointF(_distFromStart, 0);
@@ -97,15 +97,15 @@ namespace BRIRAVIK.PressRecording
             PointF pt5 = new PointF(_seatLength - _distFromEnd, 1.45f * _fittingForce);
             PointF pt6 = new PointF(0, 1.3f * _nominalSeatDiameter);
 
-            temp.Add(pt1.X, pt1.Y, SegmentType.Normal);
-            temp.Add(pt2.X, pt2.Y, SegmentType.Normal);
-            temp.Add(pt3.X, pt3.Y, SegmentType.Normal);
-            temp.Add(pt4.X, pt4.Y, SegmentType.Normal);
-            temp.Add(pt5.X, pt5.Y, SegmentType.Normal);
-            temp.Add(pt6.X, pt6.Y, SegmentType.Normal);
-            temp.Add(pt1.X, pt1.Y, SegmentType.Normal);
+            outline.Add(pt1.X, pt1.Y, SegmentType.Normal);
+            outline.Add(pt2.X, pt2.Y, SegmentType.Normal);
+            outline.Add(pt3.X, pt3.Y, SegmentType.Normal);
+            outline.Add(pt4.X, pt4.Y, SegmentType.Normal);
+            outline.Add(pt5.X, pt5.Y, SegmentType.Normal);
+            outline.Add(pt6.X, pt6.Y, SegmentType.Normal);
+            outline.Add(pt1.X, pt1.Y, SegmentType.Normal);
 
-            TemplateData = temp;
+            TemplateData = outline;
         }
 
         public bool IsTemplateMisfit(DataPointList chartData, bool detectionEnabled)
@@ -128,10 +128,10 @@ namespace BRIRAVIK.PressRecording
                 {
                     if (!Template.PointInPolygon(new PointF(point.Distance, point.Force), TemplateData))
                     {
-                        string DetectionEnabled = detectionEnabled ? "" : "(but misfit detection was Disabled)";
+                        string detection = detectionEnabled ? "" : "(but misfit detection was Disabled)";
 
                         Logger.LogInfo(
-                            $"[MISFIT] - Chart falls outside of {GetType().Name}: Point ({point.Distance:F2}, {point.Force:F2}) not in template. {DetectionEnabled}");
+                            $"[MISFIT] - Chart falls outside of {GetType().Name}: Point ({point.Distance:F2}, {point.Force:F2}) not in template. {detection}");
                         // The first point outside the envelope decides the result. The log wording
                         // changes with detectionEnabled, but the return value does not.
                         return true;

@@ -55,10 +55,10 @@ namespace BRIRAVIK.PressRecording
 
         private static MisfitCode FindMisfit(DataPointList data, ITemplate template, float minForce, float maxForce)
         {
-            var s = MisfitSettings ?? new MisfitSettings();
+            var settings = MisfitSettings ?? new MisfitSettings();
             var peak = VerticalLinePeak(data);
             if (peak == null)
-                return s.DetectAbnormalMounts ? MisfitCode.AbnormalMount : MisfitCode.None;
+                return settings.DetectAbnormalMounts ? MisfitCode.AbnormalMount : MisfitCode.None;
 
             // The stroke ends at the peak; what follows is the closing line of a loaded curve.
             var stroke = data.Take(data.IndexOf(peak) + 1).ToList();
@@ -76,29 +76,29 @@ namespace BRIRAVIK.PressRecording
                 {
                     // A drop before the force first reaches the minimum is the entry spike falling back.
                     entrySpike |= i < reachedMin;
-                    pressureDip |= p.Distance > s.PressureDipExclusionStart && p.Distance < travel - s.PressureDipExclusionEnd;
+                    pressureDip |= p.Distance > settings.PressureDipExclusionStart && p.Distance < travel - settings.PressureDipExclusionEnd;
                 }
                 dropoff |= reachedMin >= 0 && i > reachedMin && p.Force < minForce;
-                distanceVariation |= p.Distance < furthest - s.DistanceVariationAmount;
+                distanceVariation |= p.Distance < furthest - settings.DistanceVariationAmount;
                 highestForce = Math.Max(highestForce, p.Force);
                 furthest = Math.Max(furthest, p.Distance);
             }
 
-            if (s.DetectAbnormalMounts && (travel <= 0 || highestForce <= 0)) return MisfitCode.AbnormalMount;
-            if (s.DetectBuildForceTo75Percent && mountingForce < 0.75f * minForce) return MisfitCode.BuildForceTo75Percent;
-            if (s.DetectDropoffAfterMinForce && dropoff) return MisfitCode.DropoffAfterMinForce;
-            if (s.DetectEntrySpike && entrySpike) return MisfitCode.EntrySpike;
-            if (s.DetectHighDistance && travel > s.HighDistanceValue) return MisfitCode.HighDistance;
-            if (s.DetectLowDistance && travel < s.LowDistanceValue) return MisfitCode.LowDistance;
-            if (s.DetectHighLowForce && mountingForce > maxForce) return MisfitCode.HighForce;
-            if (s.DetectHighLowForce && mountingForce < minForce) return MisfitCode.LowForce;
-            if (s.DetectPressureDip && pressureDip) return MisfitCode.PressureDip;
+            if (settings.DetectAbnormalMounts && (travel <= 0 || highestForce <= 0)) return MisfitCode.AbnormalMount;
+            if (settings.DetectBuildForceTo75Percent && mountingForce < 0.75f * minForce) return MisfitCode.BuildForceTo75Percent;
+            if (settings.DetectDropoffAfterMinForce && dropoff) return MisfitCode.DropoffAfterMinForce;
+            if (settings.DetectEntrySpike && entrySpike) return MisfitCode.EntrySpike;
+            if (settings.DetectHighDistance && travel > settings.HighDistanceValue) return MisfitCode.HighDistance;
+            if (settings.DetectLowDistance && travel < settings.LowDistanceValue) return MisfitCode.LowDistance;
+            if (settings.DetectHighLowForce && mountingForce > maxForce) return MisfitCode.HighForce;
+            if (settings.DetectHighLowForce && mountingForce < minForce) return MisfitCode.LowForce;
+            if (settings.DetectPressureDip && pressureDip) return MisfitCode.PressureDip;
             // The template is asked even when its check is off: it logs what it would flag.
-            if (template != null && template.IsTemplateMisfit(data, s.DetectTemplateMisfit) && s.DetectTemplateMisfit) return MisfitCode.TemplateMisfit;
-            if (s.DetectDistanceVariation && distanceVariation) return MisfitCode.DistanceVariation;
+            if (template != null && template.IsTemplateMisfit(data, settings.DetectTemplateMisfit) && settings.DetectTemplateMisfit) return MisfitCode.TemplateMisfit;
+            if (settings.DetectDistanceVariation && distanceVariation) return MisfitCode.DistanceVariation;
             float spikeHeight = peak.Force - mountingForce;
             // Without a slope setpoint no spike is looked for, so its height is not judged.
-            if (s.DetectSpike && s.SpikeDetectionSlopeSetpoint != null && (spikeHeight < s.MinimumSpikeForce || spikeHeight > s.MaximumSpikeForce)) return MisfitCode.Spike;
+            if (settings.DetectSpike && settings.SpikeDetectionSlopeSetpoint != null && (spikeHeight < settings.MinimumSpikeForce || spikeHeight > settings.MaximumSpikeForce)) return MisfitCode.Spike;
             return MisfitCode.None;
         }
 

@@ -46,15 +46,15 @@ namespace BRIRAVIK.PressRecording
                 switch (templateType)
                 {
                     case TemplateType.AarWheelTemplate:
-                        var l = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
-                        return new AarWheelTemplate(peakDistance, minForce, maxForce, l );
+                        var percentOfStroke = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
+                        return new AarWheelTemplate(peakDistance, minForce, maxForce, percentOfStroke );
                     case TemplateType.En13260Template:
-                        var lo = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
-                        var offset = par.Length > 1 ? Convert.ToSingle(par[1]) : 0;
-                        var upper = par.Length > 2 ? Convert.ToSingle(par[2]) : 0;
-                        var lower = par.Length > 3 ? Convert.ToSingle(par[3]) : 30;
-                        var angle = par.Length > 4 ? Convert.ToSingle(par[4]) : 25;
-                        return new EN13260WheelTemplate(lo, offset, upper, lower, angle);
+                        var seatLength = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
+                        var nominalSeatDiameter = par.Length > 1 ? Convert.ToSingle(par[1]) : 0;
+                        var fittingForce = par.Length > 2 ? Convert.ToSingle(par[2]) : 0;
+                        var distFromStart = par.Length > 3 ? Convert.ToSingle(par[3]) : 30;
+                        var distFromEnd = par.Length > 4 ? Convert.ToSingle(par[4]) : 25;
+                        return new EN13260WheelTemplate(seatLength, nominalSeatDiameter, fittingForce, distFromStart, distFromEnd);
                 }
             }
             catch (Exception e)
@@ -78,15 +78,15 @@ namespace BRIRAVIK.PressRecording
                 switch (templateType)
                 {
                     case TemplateType.AarWheelTemplate:
-                        var l = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
-                        return new AarWheelTemplate(peakDistance, minForce, maxForce, l);
+                        var percentOfStroke = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
+                        return new AarWheelTemplate(peakDistance, minForce, maxForce, percentOfStroke);
                     case TemplateType.En13260Template:
-                        var lo = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
-                        var offset = par.Length > 1 ? Convert.ToSingle(par[1]) : 0;
-                        var upper = par.Length > 2 ? Convert.ToSingle(par[2]) : 0;
-                        var lower = par.Length > 3 ? Convert.ToSingle(par[3]) : 30;
-                        var angle = par.Length > 4 ? Convert.ToSingle(par[4]) : 25;
-                        return new EN13260WheelTemplate(lo, offset, upper, lower, angle);
+                        var seatLength = par.Length > 0 ? Convert.ToSingle(par[0]) : 0;
+                        var nominalSeatDiameter = par.Length > 1 ? Convert.ToSingle(par[1]) : 0;
+                        var fittingForce = par.Length > 2 ? Convert.ToSingle(par[2]) : 0;
+                        var distFromStart = par.Length > 3 ? Convert.ToSingle(par[3]) : 30;
+                        var distFromEnd = par.Length > 4 ? Convert.ToSingle(par[4]) : 25;
+                        return new EN13260WheelTemplate(seatLength, nominalSeatDiameter, fittingForce, distFromStart, distFromEnd);
                 }
             }
             catch (Exception e)

@@ -14,8 +14,8 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             Precedence = 1;
             // Resolved case-insensitively and throws if the type is missing; IsConverter has
             // already checked that the name resolves.
-            var t = Type.GetType(Value, true, true);
-            Action = () => interpreter.ConvertTo(t);
+            var type = Type.GetType(Value, true, true);
+            Action = () => interpreter.ConvertTo(type);
         }
         public static bool IsConverter(string text)
         {
@@ -23,8 +23,8 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             {
                 // Only types that resolve under the System namespace count, so a word like Double
                 // is a converter while an unknown word becomes a property.
-                var t = "System." +  text;
-                var type = Type.GetType(t, false, true);
+                var typeName = "System." +  text;
+                var type = Type.GetType(typeName, false, true);
                 if (type == null) return false;
                 return true;
             }

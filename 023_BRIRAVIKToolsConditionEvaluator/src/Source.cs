@@ -10,7 +10,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
     {
         private string str;
         private char[] src;
-        private int i;
+        private int position;
         private int length;
 
         /// <summary>
@@ -23,26 +23,26 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             // Throws if the source string is null.
             src = str.ToCharArray();
             length = src.Count();
-            i = 0; // Starting position is 0.
+            position = 0; // Starting position is 0.
         }
 
         public char CurrentChar()
         {
-            return GetChar(i);
+            return GetChar(position);
         }
 
         public char NextChar()
         {
-            ++i;
-            return GetChar(i);
+            ++position;
+            return GetChar(position);
         }
         
         public char PeekChar()
         {
-            return GetChar(i + 1);
+            return GetChar(position + 1);
         }
 
-        internal int CurrentIndex => i;
+        internal int CurrentIndex => position;
         internal string source => str;
 
         private char GetChar(int i)
@@ -55,7 +55,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         public bool AtEof()
         {
-            return i >= length;
+            return position >= length;
         }
     }
 }

@@ -15,42 +15,42 @@ namespace BRIRAVIK.PressRecording.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			DataPointList d = null;
+			DataPointList data = null;
 			if (value is byte[])
 			{
-				d = new DataPointList((byte[])value);
+				data = new DataPointList((byte[])value);
 			}
 			else if (value is DataPointList)
 			{
-				d = (DataPointList)value;
+				data = (DataPointList)value;
 			}
 
-			if (d == null)
+			if (data == null)
 				return null;
 			else
 			{
-				var Velocities = new List<PointF>();
+				var velocities = new List<PointF>();
 				try
 				{
-					var sb = MisfitHelper.GetSpikeBase(d) ?? MisfitHelper.VerticalLinePeak(d);
-					var vi = d.IndexOf(sb);
+					var spikeBase = MisfitHelper.GetSpikeBase(data) ?? MisfitHelper.VerticalLinePeak(data);
+					var endIndex = data.IndexOf(spikeBase);
 
 					// IndexOf gives -1 when the point is absent, and 0 leaves no range, so both
 					// fall back to the last index.
-					if (vi < 1)
-						vi = d.Count - 1;
+					if (endIndex < 1)
+						endIndex = data.Count - 1;
 					
-					for (int i = 2; i < vi; i++)
+					for (int i = 2; i < endIndex; i++)
 					{
-						float velocity = (d[i].Distance - d[i - 1].Distance) / (d[i].Time - d[i - 1].Time);
-						PointF p = new PointF((float)d[i].Time, velocity);
-						Velocities.Add(p);
+						float velocity = (data[i].Distance - data[i - 1].Distance) / (data[i].Time - data[i - 1].Time);
+						PointF p = new PointF((float)data[i].Time, velocity);
+						velocities.Add(p);
 					}
 
 					// Average throws on an empty list when fewer than four points remain; the
 					// catch then returns null.
-					float averageVelocity = Velocities.Average(p  => p.Y);
-					float extrapolatedVelocity = (d[vi].Distance - d[2].Distance) / (d[vi].Time - d[2].Time);
+					float averageVelocity = velocities.Average(p  => p.Y);
+					float extrapolatedVelocity = (data[endIndex].Distance - data[2].Distance) / (data[endIndex].Time - data[2].Time);
 				   // A zero time step divides to infinity or NaN, so such a result is returned as
 				   // null.
 				   if (double.IsInfinity(averageVelocity) || double.IsNaN(averageVelocity))

@@ -13,30 +13,30 @@ namespace BRIRAVIK.PressRecording.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			DataPointList d = null;
+			DataPointList data = null;
 			if (value is byte[])
 			{
-				d = new DataPointList((byte[])value);
+				data = new DataPointList((byte[])value);
 			}
 			else if (value is DataPointList)
 			{
-				d = (DataPointList)value;
+				data = (DataPointList)value;
 			}
-			if (d == null)
+			if (data == null)
 				return null;
 			else
 			{
-				var Velocities = new List<PointF> ();
+				var velocities = new List<PointF> ();
 				// Starting at 1 pairs each point with its predecessor, so a list of n points
 				// yields n-1 velocities and an empty list yields an empty series.
-				for (int i = 1; i < d.Count; i++)
+				for (int i = 1; i < data.Count; i++)
 				{
 					// Equal times produce infinity or NaN here; nothing filters them out.
-					float velocity = (d[i].Distance - d[i - 1].Distance) / (d[i].Time - d[i - 1].Time);
-					PointF p = new PointF((float)d[i].Time, velocity);
-					Velocities.Add(p);
+					float velocity = (data[i].Distance - data[i - 1].Distance) / (data[i].Time - data[i - 1].Time);
+					PointF p = new PointF((float)data[i].Time, velocity);
+					velocities.Add(p);
 				}
-				return Velocities;
+				return velocities;
 			}
 		}
 

@@ -52,11 +52,11 @@ namespace BRIRAVIK.PressRecording.Views
                         break;
                 }
 
-                var inst = ServiceLocator.Instance.GetService<ICalibrationService>().GetCustomInstruction(instructionName, (short)type);
-                if(inst != null && inst.CustomView != null)
+                var instruction = ServiceLocator.Instance.GetService<ICalibrationService>().GetCustomInstruction(instructionName, (short)type);
+                if(instruction != null && instruction.CustomView != null)
                 {
-                    MemoryStream reader = new MemoryStream(Encoding.UTF8.GetBytes(inst.CustomView));
-                    var content = XamlReader.Load(reader) as UserControl;
+                    MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(instruction.CustomView));
+                    var content = XamlReader.Load(stream) as UserControl;
                     if(content != null)
                     {
                         userControl = content;
@@ -77,9 +77,9 @@ namespace BRIRAVIK.PressRecording.Views
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var ico = (e.NewValue as ICalibrateViewModel)?.InputOutput;
-            if (ico == null) return;
-            LoadCustomView(ico.CalibrationInstructionName, ico.Type);
+            var inputOutput = (e.NewValue as ICalibrateViewModel)?.InputOutput;
+            if (inputOutput == null) return;
+            LoadCustomView(inputOutput.CalibrationInstructionName, inputOutput.Type);
         }
     }
 }

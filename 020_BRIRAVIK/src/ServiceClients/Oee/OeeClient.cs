@@ -15,7 +15,7 @@ namespace BRIRAVIK.ServiceClients.Oee
     {
         private IOeeService _serviceProxy;
         private readonly ChannelFactory<IOeeService> _channelFactory;
-        private readonly ServiceEndpoint _serviceEntpoint;
+        private readonly ServiceEndpoint _serviceEndpoint;
 
         public OeeClient(string serverAddress)
         {
@@ -29,13 +29,13 @@ namespace BRIRAVIK.ServiceClients.Oee
                 SendTimeout = new TimeSpan(0, 0, 30),
             };
 
-            _serviceEntpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOeeService)), binding,
+            _serviceEndpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOeeService)), binding,
                new EndpointAddress(serverAddress));
 
 
-            _channelFactory = new ChannelFactory<IOeeService>(_serviceEntpoint);
+            _channelFactory = new ChannelFactory<IOeeService>(_serviceEndpoint);
 
-            _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+            _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
         }
 
         /// <summary>
@@ -44,12 +44,12 @@ namespace BRIRAVIK.ServiceClients.Oee
         /// </summary>
         public OeeClient(BasicHttpBinding binding, EndpointAddress endpointAddress)
         {
-            _serviceEntpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOeeService)), binding,
+            _serviceEndpoint = new ServiceEndpoint(ContractDescription.GetContract(typeof(IOeeService)), binding,
                endpointAddress);
 
-            _channelFactory = new ChannelFactory<IOeeService>(_serviceEntpoint);
+            _channelFactory = new ChannelFactory<IOeeService>(_serviceEndpoint);
 
-            _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+            _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
         }
 
         public SetRunRateResponse SetRunRate(SetRunRateRequest request)
@@ -104,7 +104,7 @@ namespace BRIRAVIK.ServiceClients.Oee
             }
             catch
             {
-                _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+                _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
                 try
                 {
                     // A parameterless Func bound to the old proxy is re-invoked against the new
@@ -133,7 +133,7 @@ namespace BRIRAVIK.ServiceClients.Oee
             }
             catch
             {
-                _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+                _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
                 try
                 {
                     // The request object is sent unchanged a second time. If the first send
@@ -159,7 +159,7 @@ namespace BRIRAVIK.ServiceClients.Oee
             }
             catch
             {
-                _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+                _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
                 try
                 {
                     method.Method.Invoke(_serviceProxy, null);
@@ -179,7 +179,7 @@ namespace BRIRAVIK.ServiceClients.Oee
             }
             catch
             {
-                _serviceProxy = _channelFactory.CreateChannel(_serviceEntpoint.Address);
+                _serviceProxy = _channelFactory.CreateChannel(_serviceEndpoint.Address);
                 try
                 {
                     method.Method.Invoke(_serviceProxy, new object[] { param });
