@@ -1008,14 +1008,12 @@ namespace NorraZo
         /// </summary>
         public SettingsResponse GetSettings()
         {
-            var r = new SettingsResponse
+            return new SettingsResponse
             {
                 RootDir = UpdateSettings.RootPath,
                 UpdateTime = UpdateSettings.UpdateTime,
                 SupportEmail = UpdateSettings.SupportEmail
             };
-
-            return r;
         }
 
         /// <summary>

@@ -92,8 +92,7 @@ namespace NorraZo
             {
                 // A value set in code overrides the config. The result is null when neither is
                 // set.
-                var s = _dbConnectionString ?? ConfigurationManager.AppSettings[DatabaseConnectionStringKey];
-                return s;
+                return _dbConnectionString ?? ConfigurationManager.AppSettings[DatabaseConnectionStringKey];
             }
             set { _dbConnectionString = value; }
         }

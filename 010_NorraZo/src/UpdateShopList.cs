@@ -56,8 +56,7 @@ namespace NorraZo
                     var serializer = new DataContractSerializer(typeof(UpdateShopList), IncludeTypes);
 
                     ms.Seek(0, SeekOrigin.Begin);
-                    UpdateShopList ss = (UpdateShopList)serializer.ReadObject(ms);
-                    return ss;
+                    return (UpdateShopList)serializer.ReadObject(ms);
                 }
                 catch
                 {
@@ -69,8 +68,7 @@ namespace NorraZo
                     var serializer = new DataContractSerializer(typeof(UpdateShop[]), settings);
                     // Rewind, because the failed first read may have advanced the stream.
                     ms.Seek(0, SeekOrigin.Begin);
-                    UpdateShop[] ss = (UpdateShop[])serializer.ReadObject(ms);
-                    return new UpdateShopList(ss);
+                    return new UpdateShopList((UpdateShop[])serializer.ReadObject(ms));
                 }
             }
         }
@@ -158,8 +156,7 @@ namespace NorraZo
             {
                 // Looks up "Namespace.Name" in the executing assembly only; for example, NorraZo
                 // and UpdateShop give NorraZo.UpdateShop.
-                var x = System.Reflection.Assembly.GetExecutingAssembly().GetType(string.Format("{0}.{1}", value.Value, key.Value));
-                return x;
+                return System.Reflection.Assembly.GetExecutingAssembly().GetType(string.Format("{0}.{1}", value.Value, key.Value));
             }
             else
             {

@@ -136,16 +136,16 @@ namespace RENBEVIA.Reports
 								// instead, and the single item only displays the values joined by
 								// ", ".
 								comboBox.DisplayMember = "Label";
-								((ComboBox)comboBox).DropDownStyle = ComboBoxStyle.DropDownList;
-								((ComboBox)comboBox).DropDownHeight = 1;
-								((ComboBox)comboBox).DropDown += comboBox_DropDown;
+								comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+								comboBox.DropDownHeight = 1;
+								comboBox.DropDown += comboBox_DropDown;
 								comboBox.Tag = param;
 								ctrl = comboBox;
 
 								string s = string.Join(", ", param.Values);
-								((ComboBox)comboBox).Items.Clear();
-								((ComboBox)comboBox).Items.Add(s);
-								((ComboBox)comboBox).SelectedIndex = 0;
+								comboBox.Items.Clear();
+								comboBox.Items.Add(s);
+								comboBox.SelectedIndex = 0;
 							}
 							else
 							{

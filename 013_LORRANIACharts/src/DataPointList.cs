@@ -127,7 +127,7 @@ namespace LORRANIA.Charts
                 writer.Write(Count);
                 // Type 8 marks the layout written below of 12 bytes per point (float distance,
                 // float force, int time). For example, 3 points give 8 + 3 * 12 = 44 bytes.
-                writer.Write((int) 8);
+                writer.Write(8);
                 // The header is exactly 8 bytes, so point data always starts at offset 8.
                 writer.Seek(8, SeekOrigin.Begin);
 

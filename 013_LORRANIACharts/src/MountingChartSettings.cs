@@ -429,8 +429,8 @@ namespace LORRANIA.Charts
                 // inch. A count of zero or less is treated as 1, so the minor step equals the
                 // major step and nothing is divided by zero.
                 xAxis.MinorStep = xAxisSettings.MajorTickmarkInterval / (xAxisSettings.MinorTickmarkInterval <= 0 ? 1 : xAxisSettings.MinorTickmarkInterval);
-                xAxis.Minimum = (double)xAxisSettings.Minimum;
-                xAxis.Maximum = (double)xAxisSettings.Maximum;
+                xAxis.Minimum = xAxisSettings.Minimum;
+                xAxis.Maximum = xAxisSettings.Maximum;
                 // Inversion swaps the start and end positions, so the maximum is drawn where the
                 // minimum would be.
                 if (xAxisSettings.Inverted)
@@ -482,8 +482,8 @@ namespace LORRANIA.Charts
                 yAxis.MinorGridlineColor = OxyColor.FromArgb(yAxisSettings.MinorGridlineColor.A, yAxisSettings.MinorGridlineColor.R, yAxisSettings.MinorGridlineColor.G, yAxisSettings.MinorGridlineColor.B);
                 yAxis.MinorGridlineThickness = yAxisSettings.MinorGridlineThickness < 1 ? 1 : yAxisSettings.MinorGridlineThickness;
                 yAxis.MinorStep = yAxisSettings.MajorTickmarkInterval / (yAxisSettings.MinorTickmarkInterval <= 0 ? 1 : yAxisSettings.MinorTickmarkInterval);
-                yAxis.Minimum = (double)yAxisSettings.Minimum;
-                yAxis.Maximum = (double)yAxisSettings.Maximum;
+                yAxis.Minimum = yAxisSettings.Minimum;
+                yAxis.Maximum = yAxisSettings.Maximum;
                 if (yAxisSettings.Inverted)
                 {
                     yAxis.StartPosition = 1;

@@ -83,8 +83,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
                     // precedence, so a - b - c becomes (a - b) - c.
                     while (this._opStack.Count > 0 && !(this._opStack.Peek() is FunctionAtom) && !(this._opStack.Peek() is ConverterAtom) && this._opStack.Peek().Value != "(" && opAtom.Precedence >= this._opStack.Peek().Precedence)
                     {
-                        var op = this._opStack.Pop();
-                        this._queue.Enqueue(op);
+                        this._queue.Enqueue(this._opStack.Pop());
                     }
                     this._opStack.Push(opAtom);
                 }

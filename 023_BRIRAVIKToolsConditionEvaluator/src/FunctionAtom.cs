@@ -49,8 +49,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         public FunctionAtom(TokenCollection tokens, ConditionInterpreter interpreter)
         {
-            var t = tokens.Current();
-            var textVal = t.Text;
+            var textVal = tokens.Current().Text;
 
             Value = textVal;
 

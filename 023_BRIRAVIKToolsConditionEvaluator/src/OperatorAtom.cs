@@ -16,8 +16,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         public OperatorAtom(TokenCollection tokens, ConditionInterpreter interpreter)
         {
-            var t = tokens.Current();
-            var textVal = t.Text;
+            var textVal = tokens.Current().Text;
             Value = textVal;
 
             // Parentheses share the tightest precedence with functions and converters, which also

@@ -77,8 +77,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
         public override object GetValue()
         {
             // Returns null when the path did not resolve or an intermediate object was null.
-            object value = (PropInfo != null && _context != null) ? (IndexValues == null) ? PropInfo?.GetValue(_context) : PropInfo?.GetValue(_context, IndexValues) : null;
-            return value;
+            return (PropInfo != null && _context != null) ? (IndexValues == null) ? PropInfo?.GetValue(_context) : PropInfo?.GetValue(_context, IndexValues) : null;
         }
 
         

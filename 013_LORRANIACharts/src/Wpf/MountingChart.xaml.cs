@@ -502,8 +502,7 @@ namespace LORRANIA.Charts.Wpf
         {
             get
             {
-                var list = (DataPointList)GetValue(TemplateDataProperty);
-                return list;
+                return (DataPointList)GetValue(TemplateDataProperty);
             }
             set
             {

@@ -43,7 +43,7 @@ namespace BRIRAVIK.PressRecording.Converters
 					for (int i = 2; i < endIndex; i++)
 					{
 						float velocity = (data[i].Distance - data[i - 1].Distance) / (data[i].Time - data[i - 1].Time);
-						PointF p = new PointF((float)data[i].Time, velocity);
+						PointF p = new PointF(data[i].Time, velocity);
 						velocities.Add(p);
 					}
 

@@ -33,7 +33,7 @@ namespace BRIRAVIK.PressRecording.Converters
 				{
 					// Equal times produce infinity or NaN here; nothing filters them out.
 					float velocity = (data[i].Distance - data[i - 1].Distance) / (data[i].Time - data[i - 1].Time);
-					PointF p = new PointF((float)data[i].Time, velocity);
+					PointF p = new PointF(data[i].Time, velocity);
 					velocities.Add(p);
 				}
 				return velocities;

@@ -14,7 +14,7 @@ namespace BRIRAVIK.ServiceClients
 
         }
         public ServiceConnectionLostException(string message)
-            : base(message, (Exception)null)
+            : base(message, null)
         {
 
         }
