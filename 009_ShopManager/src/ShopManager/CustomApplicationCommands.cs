@@ -41,12 +41,12 @@ namespace ShopManager
 
         }
 
-        private static DelegateCommand _saveScreenComand;
+        private static DelegateCommand _saveScreenCommand;
         public static DelegateCommand SaveScreenCommand
         {
             get
             {
-                return _saveScreenComand ?? (_saveScreenComand = new DelegateCommand(SaveScreenExecute));
+                return _saveScreenCommand ?? (_saveScreenCommand = new DelegateCommand(SaveScreenExecute));
             }
         }
         private static void SaveScreenExecute(object obj)

@@ -22,10 +22,10 @@ namespace ShopManager
             // Refreshes the shared "componentElements" view so its filter runs again each time a
             // drop-down opens.
             ComboBox cBox = sender as ComboBox;
-            var dc = cBox.DataContext as ElementPair;
-            var dc2 = this.DataContext as ImportComponentsViewModel;
-            var r = (this.FindResource("componentElements") as CollectionViewSource);
-            var rr = r.View;
+            var pair = cBox.DataContext as ElementPair;
+            var viewModel = this.DataContext as ImportComponentsViewModel;
+            var componentElements = (this.FindResource("componentElements") as CollectionViewSource);
+            var rr = componentElements.View;
             rr.Refresh();
         }
 

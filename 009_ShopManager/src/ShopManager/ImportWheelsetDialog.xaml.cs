@@ -20,10 +20,10 @@ namespace ShopManager
 
         private void ComboBox_OnDropDownOpened(object sender, EventArgs e)
         {
-            var helper1 = sender as ComboBox;
-            var pair = helper1.DataContext;
+            var comboBox = sender as ComboBox;
+            var pair = comboBox.DataContext;
 
-            var helper2 = this.DataContext;
+            var viewModel = this.DataContext;
             CollectionViewSource res = this.FindResource("componentElements") as CollectionViewSource;
 
             // The filter reads FilterType, which nothing in this class sets, so the view is

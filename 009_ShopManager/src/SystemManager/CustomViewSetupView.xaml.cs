@@ -326,10 +326,10 @@ namespace SystemManager
         {
             // Every BindingErrorListener on the process-wide trace source is removed, including
             // ones added by other instances of this view.
-            var lists = PresentationTraceSources.DataBindingSource.Listeners.OfType<BindingErrorListener>().ToList();
-            foreach (BindingErrorListener list in lists)
+            var listeners = PresentationTraceSources.DataBindingSource.Listeners.OfType<BindingErrorListener>().ToList();
+            foreach (BindingErrorListener listener in listeners)
             {
-                PresentationTraceSources.DataBindingSource.Listeners.Remove(list);
+                PresentationTraceSources.DataBindingSource.Listeners.Remove(listener);
             }
         }
     }

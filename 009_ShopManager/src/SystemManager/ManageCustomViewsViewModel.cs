@@ -385,9 +385,9 @@ namespace SystemManager
 
 		private bool FilterCustomViews(object obj)
 		{
-			var preference = obj as CustomViewViewModel;
+			var view = obj as CustomViewViewModel;
 			// Items that are not CustomViewViewModel are always hidden.
-			if (preference == null)
+			if (view == null)
 				return false;
 
 			// A null or empty filter shows every view. Otherwise the name must contain the filter
@@ -395,7 +395,7 @@ namespace SystemManager
 			if (string.IsNullOrEmpty(CustomViewFilter))
 				return true;
 
-			return preference.Name.IndexOf(CustomViewFilter, StringComparison.OrdinalIgnoreCase) >= 0;
+			return view.Name.IndexOf(CustomViewFilter, StringComparison.OrdinalIgnoreCase) >= 0;
 		}
 
 		public override void Refresh()

@@ -125,7 +125,7 @@ namespace SystemManager
 
         #region Edit Dashboard Command
 
-        private DelegateCommand _selectStationCommand;
+        private DelegateCommand _editDashboardCommand;
 
         /// <summary>
         /// Edit dashboard command
@@ -134,7 +134,7 @@ namespace SystemManager
         {
             // The command is created on first access and then reused, so its can-execute check
             // stays tied to one instance.
-            get { return _selectStationCommand ?? (_selectStationCommand = new DelegateCommand(EditDashboardExecute, CanEditDashboard)); }
+            get { return _editDashboardCommand ?? (_editDashboardCommand = new DelegateCommand(EditDashboardExecute, CanEditDashboard)); }
         }
 
         /// <summary>

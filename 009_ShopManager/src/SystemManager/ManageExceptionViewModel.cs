@@ -17,9 +17,9 @@ namespace SystemManager
     /// </summary>
     public class ManageExceptionViewModel : INotifyPropertyChanged, INotifyDataErrorInfo
     {
-        private DelegateCommand _saveLookupCommand;
+        private DelegateCommand _saveCommand;
 
-        private DelegateCommand _cancelEditLookupCommand;
+        private DelegateCommand _cancelCommand;
 
         public event EventHandler<bool> CloseWindow;
 
@@ -78,7 +78,7 @@ namespace SystemManager
         /// <summary>
         /// Writes the ticked days into the exception and closes the dialog with true.
         /// </summary>
-        public DelegateCommand SaveCommand => _saveLookupCommand ?? (_saveLookupCommand = new DelegateCommand(o =>
+        public DelegateCommand SaveCommand => _saveCommand ?? (_saveCommand = new DelegateCommand(o =>
         {
             // Bit n of the flags is DayOfWeek n, as RunRateSetupViewModel writes a run rate's days.
             Exception.Days = FlaggableDays.None;
@@ -90,7 +90,7 @@ namespace SystemManager
         /// <summary>
         /// Closes the dialog with false; the exception keeps its days.
         /// </summary>
-        public DelegateCommand CancelCommand => _cancelEditLookupCommand ?? (_cancelEditLookupCommand = new DelegateCommand(o => OnCloseWindow(false)));
+        public DelegateCommand CancelCommand => _cancelCommand ?? (_cancelCommand = new DelegateCommand(o => OnCloseWindow(false)));
 
 
         

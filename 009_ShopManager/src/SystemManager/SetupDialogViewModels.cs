@@ -24,10 +24,10 @@ namespace SystemManager
         public TemplateGeneratorViewModel()
         {
             var shop = CurrentUser.AARShopCode;
-            var elements = ServiceLocator.Instance.GetService<IElementDescriptionService>();
+            var elementService = ServiceLocator.Instance.GetService<IElementDescriptionService>();
             Components = ServiceLocator.Instance.GetService<IComponentService>().GetComponentTypes().Select(t => new TemplatePick(t.Name, t)).ToList();
-            ComponentDetails = Components.Select(c => new TemplatePick(c.Name, null, elements.GetEditableComponentElementDescriptions(shop, c.Name).Select(e => new TemplatePick(e.DisplayName, e)))).ToList();
-            InspectionElements = elements.GetEditableInspectionElementDescriptions(shop).Select(e => new TemplatePick(e.DisplayName, e)).ToList();
+            ComponentDetails = Components.Select(c => new TemplatePick(c.Name, null, elementService.GetEditableComponentElementDescriptions(shop, c.Name).Select(e => new TemplatePick(e.DisplayName, e)))).ToList();
+            InspectionElements = elementService.GetEditableInspectionElementDescriptions(shop).Select(e => new TemplatePick(e.DisplayName, e)).ToList();
         }
 
         public List<TemplatePick> Components { get; }

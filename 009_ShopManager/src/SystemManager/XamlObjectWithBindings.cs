@@ -45,16 +45,16 @@ namespace SystemManager
             // declares the namespaces.
             xaml = Regex.Replace(xaml, @"(?:xmlns=""[\S]*""[\s]*)*", "");
             string pattern = @"([^>]*)>(.*)(</.*>)";
-            string replace = "";
+            string propertiesXaml = "";
             if (Properties != null && Properties.Any())
-                replace = string.Join(" ", Properties) ?? "";
-            string replace2 = "";
+                propertiesXaml = string.Join(" ", Properties) ?? "";
+            string childrenXaml = "";
             if(Children != null)
-                replace2 = string.Join(" ", Children.Select(c => c.Print()));
+                childrenXaml = string.Join(" ", Children.Select(c => c.Print()));
 
             // $1 is the opening tag before '>', $2 the content and $3 the last closing tag;
             // attributes go before '>' and child XAML before the closing tag.
-            string replacement = @"$1 " + replace + ">$2" + replace2 + "$3";
+            string replacement = @"$1 " + propertiesXaml + ">$2" + childrenXaml + "$3";
 
             return "\t" + Regex.Replace(xaml, pattern, replacement); ;
         }

@@ -21,9 +21,9 @@ namespace ShopManager.View {
 		private void SearchConditionField_OnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) {
 			var control = sender as Control;
 			if(control != null && control.DataContext is PocoSearchCondition) {
-				var sc = control.DataContext as PocoSearchCondition;
+				var condition = control.DataContext as PocoSearchCondition;
 				if(e.NewValue is FieldDefinition) {
-					sc.Field = e.NewValue as FieldDefinition;
+					condition.Field = e.NewValue as FieldDefinition;
 					control.GetVisualParent<PopupButton>().IsOpen = false;
 				}
 			}
@@ -91,8 +91,8 @@ namespace ShopManager.View {
 				// position is saved before the new layout overwrites the grid sizes.
 				var removedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] as ComboBoxItem : null;
 				if(removedItem != null) {
-					int ivalue = (sender as ComboBox).Items.IndexOf(removedItem);
-					switch(ivalue) {
+					int removedIndex = (sender as ComboBox).Items.IndexOf(removedItem);
+					switch(removedIndex) {
 						case 0: break;
 						case 1: this.SaveColumnSplitterPosition(); break;
 						case 2: this.SaveRowSplitterPosition(); break;

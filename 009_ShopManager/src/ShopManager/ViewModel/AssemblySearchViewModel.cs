@@ -37,12 +37,12 @@ namespace ShopManager.ViewModel {
 		}
 
 		public AssemblySearchViewModel(SearchContext searchContext, IQuery query = null, object key = null) {
-			var asc = ServiceLocator.Instance.GetService<IAssemblyService>();
+			var assemblyService = ServiceLocator.Instance.GetService<IAssemblyService>();
 			// The preference key includes the service's runtime type name, so each service keeps
 			// its own page size. The default is 50.
-			_numberToShow = Preferences.GetInt($"{asc.GetType().Name} NumberToShow", 50);
+			_numberToShow = Preferences.GetInt($"{assemblyService.GetType().Name} NumberToShow", 50);
 
-			Service = asc;
+			Service = assemblyService;
 			Initialize(query, searchContext);
 
 			Shipment = new Shipments.ShipmentManager();
@@ -77,15 +77,15 @@ namespace ShopManager.ViewModel {
 			var dateFields =
 				Service.GetDateFields(componentTypeName)
 				    .ToList();
-			var avSc = new List<SearchContextType>();
-			avSc.Add(new SearchContextType("Date", typeof(DateSearchContext), dateFields, "Timestamp"));
-			avSc.Add(new SearchContextType("CID", typeof(CidSearchContext), null));
-			avSc.Add(new SearchContextType("Wip Id", typeof(WipIdSearchContext), null));
-			avSc.Add(new SearchContextType("Shipment", typeof(ShipmentSearchContext), null));
+			var contextTypes = new List<SearchContextType>();
+			contextTypes.Add(new SearchContextType("Date", typeof(DateSearchContext), dateFields, "Timestamp"));
+			contextTypes.Add(new SearchContextType("CID", typeof(CidSearchContext), null));
+			contextTypes.Add(new SearchContextType("Wip Id", typeof(WipIdSearchContext), null));
+			contextTypes.Add(new SearchContextType("Shipment", typeof(ShipmentSearchContext), null));
 			var addlSearchTypes = ServiceLocator.Instance.GetService<BRIRAVIK.Services.Services.Interfaces.ILocationService>()
 				.GetLocations(componentTypeName, 0);
 
-			avSc.Add(new SearchContextType("Location", typeof(LocationSearchContext), addlSearchTypes));
+			contextTypes.Add(new SearchContextType("Location", typeof(LocationSearchContext), addlSearchTypes));
 
 			// Collects the names of the sub-component types of the selected component type,
 			// without duplicates.
@@ -109,11 +109,11 @@ namespace ShopManager.ViewModel {
 					return false;
 				return string.Equals(el.PropertyName?.Replace(" ", ""), "serialnumber", StringComparison.OrdinalIgnoreCase);
 			}))
-				avSc.Add(new SearchContextType($"{el.ComponentTypeName} {el.DisplayName}", typeof(SerialNumberSearchContext), el.ComponentTypeName, el.ElementId));
+				contextTypes.Add(new SearchContextType($"{el.ComponentTypeName} {el.DisplayName}", typeof(SerialNumberSearchContext), el.ComponentTypeName, el.ElementId));
 
-			avSc.Add(new SearchContextType("Advanced Search", typeof(AdvancedSearchContext), Service, componentTypeName));
+			contextTypes.Add(new SearchContextType("Advanced Search", typeof(AdvancedSearchContext), Service, componentTypeName));
 
-			AvailableSearchContexts = avSc;
+			AvailableSearchContexts = contextTypes;
 
 			// The selection is restored to the context of the same type as the current
 			// SearchContext. It is null when none matches or when no context is set.
@@ -310,20 +310,20 @@ namespace ShopManager.ViewModel {
 				// Keys are case-insensitive. The same selection goes under both "ID" and
 				// "AssemblyId", and the same CID under both "CID" and "ComponentId", so reports
 				// using either name receive the value.
-				var pdict = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase) { { "AARShopCode", CurrentUser.AARShopCode } };
+				var parameters = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase) { { "AARShopCode", CurrentUser.AARShopCode } };
 
-				pdict.Add("ID", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList());
-				pdict.Add("AssemblyId", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList());
+				parameters.Add("ID", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList());
+				parameters.Add("AssemblyId", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList());
 
 				var vm = DetailsViewModel as AssemblySearchResultDetailViewModel;
-				pdict.Add("CID", vm?.Assembly?.Cid);
-				pdict.Add("ComponentId", vm?.Assembly?.Cid);
+				parameters.Add("CID", vm?.Assembly?.Cid);
+				parameters.Add("ComponentId", vm?.Assembly?.Cid);
 				// The WIP id comes from the AXLE at position 1 (positions count from 1, as the save
 				// path reads them) of the assembly open in the detail view. It is null when no detail
 				// view is open.
-				pdict.Add("WipId", vm?.Assembly?.SubComponents["AXLE", 1]?.LastWipId);
+				parameters.Add("WipId", vm?.Assembly?.SubComponents["AXLE", 1]?.LastWipId);
 
-				return pdict;
+				return parameters;
 			}
 		}
 
@@ -809,7 +809,7 @@ namespace ShopManager.ViewModel {
 				// kept, object references not preserved, and a surrogate for assembly
 				// configurations. The known types let the serializer write derived component view
 				// models.
-				var dcs = new DataContractSerializer(items.GetType(), knownTypes, int.MaxValue, false, false, surrogate);
+				var serializer = new DataContractSerializer(items.GetType(), knownTypes, int.MaxValue, false, false, surrogate);
 				var settings = new XmlWriterSettings {
 					Indent = true
 				};
@@ -817,7 +817,7 @@ namespace ShopManager.ViewModel {
 				// The using declaration disposes the writer at the end of the try block, which
 				// flushes the file before the wait cursor is cleared.
 				using var writer = XmlWriter.Create(filename, settings);
-				dcs.WriteObject(writer, items);
+				serializer.WriteObject(writer, items);
 			}
 			catch (Exception ex) {
 				Logger.LogException(ex, "Failed to export assemblies.");
@@ -895,37 +895,37 @@ namespace ShopManager.ViewModel {
 					// Wheel and Bearing elements are added to the Wheelset element, as siblings of
 					// Axle, not inside it.
 					foreach (var wheel in wheelset.Wheel) {
-						var w = new XElement("Wheel");
-						element.Add(w);
+						var wheelItem = new XElement("Wheel");
+						element.Add(wheelItem);
 
-						w.Add(new XElement("ID", new XAttribute("value", wheel.ID)));
-						w.Add(new XElement("ComponentID", new XAttribute("value", wheel.ComponentID ?? string.Empty)));
-						w.Add(new XElement("SerialNumber", new XAttribute("value", wheel.SerialNumber ?? string.Empty)));
-						w.Add(new XElement("MaxPressure", new XAttribute("value", wheel.MaxPressure ?? string.Empty)));
-						w.Add(new XElement("Misfit", new XAttribute("value", wheel.Misfit ?? string.Empty)));
-						w.Add(new XElement("TapeSize", new XAttribute("value", wheel.TapeSize ?? string.Empty)));
-						w.Add(new XElement("Remount", new XAttribute("value", wheel.Remount ?? string.Empty)));
-						w.Add(new XElement("HeatNumber", new XAttribute("value", wheel.HeatNumber ?? string.Empty)));
-						w.Add(new XElement("Temperature", new XAttribute("value", wheel.Temperature ?? string.Empty)));
-						w.Add(new XElement("NominalDiameter", new XAttribute("value", wheel.NominalDiameter ?? string.Empty)));
-						w.Add(new XElement("DesignCode", new XAttribute("value", wheel.DesignCode ?? string.Empty)));
-						w.Add(new XElement("RimType", new XAttribute("value", wheel.RimType ?? string.Empty)));
-						w.Add(new XElement("AARMinForce", new XAttribute("value", wheel.AARMinForce ?? string.Empty)));
-						w.Add(new XElement("AARMaxForce", new XAttribute("value", wheel.AARMaxForce ?? string.Empty)));
-						w.Add(new XElement("FacilityCode", new XAttribute("value", wheel.FacilityCode ?? string.Empty)));
-						w.Add(new XElement("ManufacturedTimestamp", new XAttribute("value", wheel.ManufacturedTimestamp ?? string.Empty)));
-						w.Add(new XElement("StampedYear", new XAttribute("value", wheel.StampedYear ?? string.Empty)));
-						w.Add(new XElement("StampedMonth", new XAttribute("value", wheel.StampedMonth ?? string.Empty)));
-						w.Add(new XElement("ManufacturerCode", new XAttribute("value", wheel.ManufacturerCode ?? string.Empty)));
-						w.Add(new XElement("HeatClass", new XAttribute("value", wheel.HeatClass ?? string.Empty)));
-						w.Add(new XElement("RimThickness", new XAttribute("value", wheel.RimThickness ?? string.Empty)));
-						w.Add(new XElement("FlangeThickness", new XAttribute("value", wheel.FlangeThickness ?? string.Empty)));
-						w.Add(new XElement("Condition", new XAttribute("value", wheel.Condition ?? string.Empty)));
-						w.Add(new XElement("RoughBore", new XAttribute("value", wheel.RoughBore ?? string.Empty)));
-						w.Add(new XElement("PlateType", new XAttribute("value", wheel.PlateType ?? string.Empty)));
-						w.Add(new XElement("MountTimestamp", new XAttribute("value", wheel.MountTimestamp ?? string.Empty)));
-						w.Add(new XElement("WheelsetID", new XAttribute("value", wheel.WheelsetID)));
-						w.Add(new XElement("WheelNo", new XAttribute("value", wheel.WheelNo)));
+						wheelItem.Add(new XElement("ID", new XAttribute("value", wheel.ID)));
+						wheelItem.Add(new XElement("ComponentID", new XAttribute("value", wheel.ComponentID ?? string.Empty)));
+						wheelItem.Add(new XElement("SerialNumber", new XAttribute("value", wheel.SerialNumber ?? string.Empty)));
+						wheelItem.Add(new XElement("MaxPressure", new XAttribute("value", wheel.MaxPressure ?? string.Empty)));
+						wheelItem.Add(new XElement("Misfit", new XAttribute("value", wheel.Misfit ?? string.Empty)));
+						wheelItem.Add(new XElement("TapeSize", new XAttribute("value", wheel.TapeSize ?? string.Empty)));
+						wheelItem.Add(new XElement("Remount", new XAttribute("value", wheel.Remount ?? string.Empty)));
+						wheelItem.Add(new XElement("HeatNumber", new XAttribute("value", wheel.HeatNumber ?? string.Empty)));
+						wheelItem.Add(new XElement("Temperature", new XAttribute("value", wheel.Temperature ?? string.Empty)));
+						wheelItem.Add(new XElement("NominalDiameter", new XAttribute("value", wheel.NominalDiameter ?? string.Empty)));
+						wheelItem.Add(new XElement("DesignCode", new XAttribute("value", wheel.DesignCode ?? string.Empty)));
+						wheelItem.Add(new XElement("RimType", new XAttribute("value", wheel.RimType ?? string.Empty)));
+						wheelItem.Add(new XElement("AARMinForce", new XAttribute("value", wheel.AARMinForce ?? string.Empty)));
+						wheelItem.Add(new XElement("AARMaxForce", new XAttribute("value", wheel.AARMaxForce ?? string.Empty)));
+						wheelItem.Add(new XElement("FacilityCode", new XAttribute("value", wheel.FacilityCode ?? string.Empty)));
+						wheelItem.Add(new XElement("ManufacturedTimestamp", new XAttribute("value", wheel.ManufacturedTimestamp ?? string.Empty)));
+						wheelItem.Add(new XElement("StampedYear", new XAttribute("value", wheel.StampedYear ?? string.Empty)));
+						wheelItem.Add(new XElement("StampedMonth", new XAttribute("value", wheel.StampedMonth ?? string.Empty)));
+						wheelItem.Add(new XElement("ManufacturerCode", new XAttribute("value", wheel.ManufacturerCode ?? string.Empty)));
+						wheelItem.Add(new XElement("HeatClass", new XAttribute("value", wheel.HeatClass ?? string.Empty)));
+						wheelItem.Add(new XElement("RimThickness", new XAttribute("value", wheel.RimThickness ?? string.Empty)));
+						wheelItem.Add(new XElement("FlangeThickness", new XAttribute("value", wheel.FlangeThickness ?? string.Empty)));
+						wheelItem.Add(new XElement("Condition", new XAttribute("value", wheel.Condition ?? string.Empty)));
+						wheelItem.Add(new XElement("RoughBore", new XAttribute("value", wheel.RoughBore ?? string.Empty)));
+						wheelItem.Add(new XElement("PlateType", new XAttribute("value", wheel.PlateType ?? string.Empty)));
+						wheelItem.Add(new XElement("MountTimestamp", new XAttribute("value", wheel.MountTimestamp ?? string.Empty)));
+						wheelItem.Add(new XElement("WheelsetID", new XAttribute("value", wheel.WheelsetID)));
+						wheelItem.Add(new XElement("WheelNo", new XAttribute("value", wheel.WheelNo)));
 					}
 
 					// Null entries in the bearing list are skipped. Wheels are written without

@@ -73,12 +73,12 @@ namespace ShopManager.ViewModel
                 List<AuditTransaction> auditHistory = new List<AuditTransaction>();
                 foreach (KeyValuePair<Guid, string> obj in objects)
                 {
-                    IEnumerable<AuditTransaction> tmp = ServiceLocator.Instance.GetService<IAssemblyService>().GetAuditHistory(obj.Key);
-                    foreach (AuditTransaction t in tmp)
+                    IEnumerable<AuditTransaction> transactions = ServiceLocator.Instance.GetService<IAssemblyService>().GetAuditHistory(obj.Key);
+                    foreach (AuditTransaction t in transactions)
                     {
                         t.Name = obj.Value;
                     }
-                    auditHistory.AddRange(tmp);
+                    auditHistory.AddRange(transactions);
                 }
 
                 // Oldest first; only transactions with equal timestamps are ordered by Name, and

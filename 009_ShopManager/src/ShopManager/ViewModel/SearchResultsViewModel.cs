@@ -97,41 +97,41 @@ namespace ShopManager.ViewModel
                 Query = selectedQuery;
         }
 
-        private FieldDefinitionList _fieldDefinitions1;
+        private FieldDefinitionList _fieldDefinitions;
 
         /// <summary>
         /// Definitions for search result columns. Specifies which columns (fields) to include in results. 
         /// </summary>
         public FieldDefinitionList FieldDefinitions
         {
-            get { return _fieldDefinitions1; }
+            get { return _fieldDefinitions; }
             set
             {
-                if (Equals(value, _fieldDefinitions1))
+                if (Equals(value, _fieldDefinitions))
                     return;
-                _fieldDefinitions1 = value;
+                _fieldDefinitions = value;
                 OnPropertyChanged();
                 // The view is rebuilt on each assignment, and hidden fields are excluded before
                 // sorting by Order. A null value throws here unless the field was already null.
                 SortedFieldDefinitions = new CollectionViewSource
                 {
-                    Source = _fieldDefinitions1.Where(fd => !fd.Hidden)
+                    Source = _fieldDefinitions.Where(fd => !fd.Hidden)
                 };
                 SortedFieldDefinitions.SortDescriptions.Add(new SortDescription("Order", ListSortDirection.Ascending));
             }
         }
 
-        private CollectionViewSource _fieldDefinitions;
+        private CollectionViewSource _sortedFieldDefinitions;
 
         /// <summary>
         /// Column definitions with "order" key applied
         /// </summary>
         public CollectionViewSource SortedFieldDefinitions
         {
-            get { return _fieldDefinitions; }
+            get { return _sortedFieldDefinitions; }
             private set
             {
-                _fieldDefinitions = value;
+                _sortedFieldDefinitions = value;
                 OnPropertyChanged();
             }
         }
@@ -394,7 +394,7 @@ namespace ShopManager.ViewModel
         {
             get
             {
-                return _nextPageCommand ?? (_nextPageCommand = new DelegateCommand(NextPageCommandExicute, NextPageCommandCanExicute));
+                return _nextPageCommand ?? (_nextPageCommand = new DelegateCommand(NextPageCommandExecute, NextPageCommandCanExecute));
             }
             set
             {
@@ -409,7 +409,7 @@ namespace ShopManager.ViewModel
         {
             get
             {
-                return _previousPageCommand ?? (_previousPageCommand = new DelegateCommand(PreviousPageCommandExicute, PreviousPageCommandCanExicute));
+                return _previousPageCommand ?? (_previousPageCommand = new DelegateCommand(PreviousPageCommandExecute, PreviousPageCommandCanExecute));
             }
             set { _previousPageCommand = value; }
         }
@@ -616,22 +616,22 @@ namespace ShopManager.ViewModel
             StateChanged?.Invoke(this, new EventArgs());
         }
 
-        private void PreviousPageCommandExicute(object obj)
+        private void PreviousPageCommandExecute(object obj)
         {
             Page -= 1;
         }
 
-        private bool PreviousPageCommandCanExicute(object obj)
+        private bool PreviousPageCommandCanExecute(object obj)
         {
             return Page > 0;
         }
 
-        private void NextPageCommandExicute(object obj)
+        private void NextPageCommandExecute(object obj)
         {
             Page += 1;
         }
 
-        private bool NextPageCommandCanExicute(object obj)
+        private bool NextPageCommandCanExecute(object obj)
         {
             // EndIndex is the one-based number of the last shown item. At 45 of 45, there is no
             // next page.

@@ -31,13 +31,13 @@ namespace ShopManager.AssemblyBuilder.ViewModels
 
             // The element choices are fetched once for this component type and the current user's
             // shop. They are not refreshed later.
-            var avialableElements =
+            var availableElements =
                 ServiceLocator.Instance.GetService<IElementDescriptionService>()
                     .GetComponentElementDescriptions(componentType, null, CurrentUser.AARShopCode).ToList();
 
             // A blank entry with a null ElementId always comes first, so the picker can show
             // "nothing chosen".
-            avialableElements.Insert(0, new ComponentElementViewModel(){ElementId = null});
+            availableElements.Insert(0, new ComponentElementViewModel(){ElementId = null});
 
             var availableAssemblyConfigurations = ServiceLocator.Instance.GetService<IAssemblyConfigurationService>()
                 .GetAssemblyConfigurationNames(CurrentUser.AARShopCode, null, componentType)
@@ -47,7 +47,7 @@ namespace ShopManager.AssemblyBuilder.ViewModels
             // configuration for this type. It goes at index 1, right after the blank entry.
             if (availableAssemblyConfigurations.Any())
             {
-                avialableElements.Insert(1, new ComponentElementViewModel()
+                availableElements.Insert(1, new ComponentElementViewModel()
                 {
                     DisplayName = "Configuration",
                     ElementId = "AssemblyConfiguration",
@@ -59,7 +59,7 @@ namespace ShopManager.AssemblyBuilder.ViewModels
                 });
             }
 
-            AvailableElementIds = avialableElements;
+            AvailableElementIds = availableElements;
         }
 
         #region Name

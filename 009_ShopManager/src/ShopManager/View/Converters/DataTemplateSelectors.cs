@@ -167,14 +167,14 @@ namespace ShopManager.View.Converters
             {
                 try
                 {
-                    var rs = BRIRAVIK.Services.ServiceLocator.Instance.GetService<BRIRAVIK.Services.IResourceService>();
+                    var resourceService = BRIRAVIK.Services.ServiceLocator.Instance.GetService<BRIRAVIK.Services.IResourceService>();
                     // None gets a fixed text. Other codes use their enum description as the
                     // fallback when the resource service has no entry for the key.
                     var defaultText = misfitCode == MisfitCode.None ? "Good Press" : EnumerationDescription.GetDescription(misfitCode);
                     // Boxing as a nullable keeps ToString giving the member name, which is the
                     // resource key.
                     var val = misfitCode as MisfitCode?;
-                    return rs.GetValue(val.ToString(), defaultText);
+                    return resourceService.GetValue(val.ToString(), defaultText);
                 }
                 catch (Exception e)
                 {

@@ -108,7 +108,7 @@ namespace ShopManager.ViewModel.Search
 
         public DelegateCommand NavigateToAssemblyCommand
         {
-            get { return _navigateToAssemblyCommand ?? (_navigateToAssemblyCommand = new DelegateCommand(NavigateTAssemblyExecute, CanNavigateToAssembly)); }
+            get { return _navigateToAssemblyCommand ?? (_navigateToAssemblyCommand = new DelegateCommand(NavigateToAssemblyExecute, CanNavigateToAssembly)); }
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace ShopManager.ViewModel.Search
             return true;
         }
 
-        private void NavigateTAssemblyExecute(object obj)
+        private void NavigateToAssemblyExecute(object obj)
         {
             var item = obj as ComponentHistoryItem;
             if (item == null)

@@ -633,11 +633,11 @@ namespace ShopManager.ViewModel.Search
                 if (report != null)
                 {
                     // Report parameter names are matched without regard to case.
-                    var params1 = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
-                    params1.Add("ShipmentId", Shipment.Id);
-                    params1.Add("LoadNumber", Shipment?.LoadNumber);
-                    params1.Add("AARShopCode", CurrentUser.AARShopCode);
-                    report.ShowReportCommand.Execute(params1);
+                    var parameters = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
+                    parameters.Add("ShipmentId", Shipment.Id);
+                    parameters.Add("LoadNumber", Shipment?.LoadNumber);
+                    parameters.Add("AARShopCode", CurrentUser.AARShopCode);
+                    report.ShowReportCommand.Execute(parameters);
                 }
             }
         }

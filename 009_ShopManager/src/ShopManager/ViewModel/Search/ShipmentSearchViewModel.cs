@@ -66,19 +66,19 @@ namespace ShopManager.ViewModel.Search
 		/// </summary>
 		protected override void UpdateSearchContexts()
 		{
-			var selectedQuery = QueriesViewModel.SelectedQuery.ComponentTypeName;
-			var dateFields = Service.GetDateFields(selectedQuery).ToList();
+			var componentTypeName = QueriesViewModel.SelectedQuery.ComponentTypeName;
+			var dateFields = Service.GetDateFields(componentTypeName).ToList();
 			var customers = ServiceLocator.Instance.GetService<IAccountService>().GetCustomers(CurrentUser.AARShopCode, false).OrderBy(c => c.Name).ToList();
 
-			var availableFormats = new List<SearchContextType>
+			var contextTypes = new List<SearchContextType>
 				{
 					new SearchContextType("Date", typeof (DateSearchContext), dateFields, "creationDate"),
 					new SearchContextType("Load Number", typeof (TextSearchContext), null),
 					new SearchContextType("Customer", typeof (CustomerSearchContext), customers),
-					new SearchContextType("Advanced Search", typeof (AdvancedSearchContext), Service, selectedQuery)
+					new SearchContextType("Advanced Search", typeof (AdvancedSearchContext), Service, componentTypeName)
 				};
 
-			AvailableSearchContexts = availableFormats;
+			AvailableSearchContexts = contextTypes;
 
 			// The selection is matched by context type, not by instance, because the list is
 			// rebuilt on every query change; with no current context the result is null.
@@ -109,7 +109,7 @@ namespace ShopManager.ViewModel.Search
 			var catalog = new AggregateCatalog();
 
 			// loop plugins
-			foreach (var p in plugins)
+			foreach (var pluginInfo in plugins)
 			{
 				// Type-load failures and files that are not managed assemblies are caught, so one
 				// plugin with broken dependencies or a native dll is logged and skipped while the
@@ -117,13 +117,13 @@ namespace ShopManager.ViewModel.Search
 				try
 				{
 					// load plugin assembly
-					var pluginAssembly = new AssemblyCatalog(Assembly.LoadFile(p.FullName));
+					var assemblyCatalog = new AssemblyCatalog(Assembly.LoadFile(pluginInfo.FullName));
 
 					// get all parts of the plugin
-					pluginAssembly.Parts.ToArray();
+					assemblyCatalog.Parts.ToArray();
 
 					// add part (plugin) to the catalog
-					catalog.Catalogs.Add(pluginAssembly);
+					catalog.Catalogs.Add(assemblyCatalog);
 				}
 				catch (ReflectionTypeLoadException e)
 				{
@@ -240,8 +240,8 @@ namespace ShopManager.ViewModel.Search
 
 		protected override SearchContext CreateSearchContext()
 		{
-			var selectedQuery = QueriesViewModel.SelectedQuery.ComponentTypeName;
-			var dateFields = Service.GetDateFields(selectedQuery).ToList();
+			var componentTypeName = QueriesViewModel.SelectedQuery.ComponentTypeName;
+			var dateFields = Service.GetDateFields(componentTypeName).ToList();
 			// A new search starts on creation date set to today.
 			var context = new DateSearchContext(dateFields, "creationDate", "Today");
 			return context;

@@ -153,9 +153,9 @@ namespace ShopManager.ViewModel.Search
 			try
 			{
 				var vm = new EditWorkOrderViewModel(wo);
-				var diagsvc = ServiceLocator.Instance.GetService<IDialogService>();
+				var dialogService = ServiceLocator.Instance.GetService<IDialogService>();
 
-				var result = diagsvc.ShowDialog(vm);
+				var result = dialogService.ShowDialog(vm);
 				// ShowDialog returns a nullable result; only an explicit true, meaning a confirmed
 				// edit, reloads the order.
 				if (result != null && (bool)result)
@@ -181,7 +181,7 @@ namespace ShopManager.ViewModel.Search
 		/// <summary> command to delete a work order </summary>
 		public DelegateCommand DeleteWorkOrderCommand
 		{
-			get { return _deleteWorkOrderCommand ?? (_deleteWorkOrderCommand = new DelegateCommand(DeleteWorkOrderExecute, CanDeleteWOrkOrder)); }
+			get { return _deleteWorkOrderCommand ?? (_deleteWorkOrderCommand = new DelegateCommand(DeleteWorkOrderExecute, CanDeleteWorkOrder)); }
 			set { _deleteWorkOrderCommand = value; }
 		}
 
@@ -237,7 +237,7 @@ namespace ShopManager.ViewModel.Search
 		/// </summary>
 		/// <param name="obj"></param>
 		/// <returns></returns>
-		private bool CanDeleteWOrkOrder(object obj)
+		private bool CanDeleteWorkOrder(object obj)
 		{
 			// Removal is allowed whenever the parameter is a WorkOrder; permissions are not
 			// checked here.

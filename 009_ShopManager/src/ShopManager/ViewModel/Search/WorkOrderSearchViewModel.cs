@@ -41,7 +41,7 @@ namespace ShopManager.ViewModel.Search
         }
 
         public DelegateCommand AddWorkOrderCommand {
-            get { return _addWorkOrderCommand ?? (_addWorkOrderCommand = new DelegateCommand(AddWorkOrderExecute, CanAddWOrkOrder)); }
+            get { return _addWorkOrderCommand ?? (_addWorkOrderCommand = new DelegateCommand(AddWorkOrderExecute, CanAddWorkOrder)); }
             set { _addWorkOrderCommand = value; }
         }
 
@@ -67,12 +67,12 @@ namespace ShopManager.ViewModel.Search
                     "By email: sales@vendor.example \n" +
                     "By phone: 555-010-0100", "Licensed Feature", MessageDialogIcon.Warning);
             }
-            catch (Exception orEx) {
-                ALRATRA.Logging.Logger.LogException(orEx);
+            catch (Exception ex) {
+                ALRATRA.Logging.Logger.LogException(ex);
             }
         }
 
-        private bool CanAddWOrkOrder(object obj) {
+        private bool CanAddWorkOrder(object obj) {
             return true;
         }
 

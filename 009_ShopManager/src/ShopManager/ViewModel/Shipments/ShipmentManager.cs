@@ -142,7 +142,7 @@ namespace ShopManager.ViewModel.Shipments
             //Notify view that shipment was added.
             if (shipmentOpened == true)
             {
-                OnShipmnetAdded();
+                OnShipmentAdded();
             }
         }
 
@@ -187,7 +187,7 @@ namespace ShopManager.ViewModel.Shipments
             container.ComposeParts(this);
         }
 
-        private void OnShipmnetAdded()
+        private void OnShipmentAdded()
         {
             ShipmentAdded?.Invoke(this, EventArgs.Empty);
         }
