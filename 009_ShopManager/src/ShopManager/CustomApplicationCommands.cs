@@ -35,7 +35,7 @@ namespace ShopManager
             {
                 // The capture is drawn at its pixel size into a visual, because PrintVisual takes
                 // a Visual rather than an image.
-                context.DrawImage((ImageSource)screenSource, new Rect(0, 0, screenSource.Width, screenSource.Height));
+                context.DrawImage(screenSource, new Rect(0, 0, screenSource.Width, screenSource.Height));
             }
             dialog.PrintVisual(drawingVisual, "Shop Manager");
 
@@ -51,7 +51,7 @@ namespace ShopManager
         }
         private static void SaveScreenExecute(object obj)
         {
-            var screenSource = (BitmapSource)CopyScreen();
+            var screenSource = CopyScreen();
 
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.AddExtension = true;
@@ -110,8 +110,7 @@ namespace ShopManager
                     System.IntPtr hBitmap = printScreenFrame.GetHbitmap();
                     try
                     {
-                        BitmapSource printScreenFrameBitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                        return printScreenFrameBitmapSource;
+                        return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                     }
                     finally
                     {

@@ -24,9 +24,8 @@ namespace ShopManager
             ComboBox cBox = sender as ComboBox;
             var pair = cBox.DataContext as ElementPair;
             var viewModel = this.DataContext as ImportComponentsViewModel;
-            var componentElements = (this.FindResource("componentElements") as CollectionViewSource);
-            var rr = componentElements.View;
-            rr.Refresh();
+            var componentElements = this.FindResource("componentElements") as CollectionViewSource;
+            componentElements.View.Refresh();
         }
 
         private void ListOnFilter(object sender, FilterEventArgs e)

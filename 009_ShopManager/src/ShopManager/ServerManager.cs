@@ -94,7 +94,7 @@ namespace ShopManager
 				try
 				{
 					// Load the servers stored as plain values
-					var connections = (Dictionary<string, object>)ALRATRA.MachineSettings.GetGroup("Servers");
+					var connections = ALRATRA.MachineSettings.GetGroup("Servers");
 					foreach (var connection in connections)
 					{
 						var name = connection.Key;
@@ -182,7 +182,7 @@ namespace ShopManager
 
 				// Plain-value entries are always removed after the subgroups, so the next load
 				// reads only the subgroup layout.
-				storedServerNames = ((Dictionary<string, object>)ALRATRA.MachineSettings.GetGroup("Servers")).Select(kvp => kvp.Key).ToList();
+				storedServerNames = ALRATRA.MachineSettings.GetGroup("Servers").Select(kvp => kvp.Key).ToList();
 				if (storedServerNames.Any())
 				{
 					// Get rid of older stuffs

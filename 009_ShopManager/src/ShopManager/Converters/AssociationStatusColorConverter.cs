@@ -44,22 +44,21 @@ namespace ShopManager.Converters {
                 }
             }
 
-            // The nullable enum is cast to short? so that a null status reaches the default branch
-            // instead of throwing.
-            switch ((short?)tempStatus) {
-                case (short)AssociationStatus.NotSubmitted:
+            // A null status reaches the default branch.
+            switch (tempStatus) {
+                case AssociationStatus.NotSubmitted:
                     return System.Windows.Media.Brushes.Black;
-                case (short)AssociationStatus.Processing:
+                case AssociationStatus.Processing:
                     return System.Windows.Media.Brushes.Black;
-                case (short)AssociationStatus.Success:
+                case AssociationStatus.Success:
                     return System.Windows.Media.Brushes.Green;
-                case (short)AssociationStatus.Warning:
+                case AssociationStatus.Warning:
                     return System.Windows.Media.Brushes.Blue;
-                case (short)AssociationStatus.Rejected:
+                case AssociationStatus.Rejected:
                     return System.Windows.Media.Brushes.Red;
-                case (short)AssociationStatus.ValidationError:
+                case AssociationStatus.ValidationError:
                     return System.Windows.Media.Brushes.Red;
-                case (short)AssociationStatus.Delete:
+                case AssociationStatus.Delete:
                     return System.Windows.Media.Brushes.Black;
                 default:
                     return System.Windows.Media.Brushes.Black;
@@ -93,25 +92,25 @@ namespace ShopManager.Converters {
                 tempStatus = null;
             }
 
-            switch ((short?)tempStatus) {
+            switch (tempStatus) {
                 // A null status and NotSubmitted share the same label, so input with no status
                 // reads "Not submitted". A value outside the listed cases returns null.
                 case null:
-                case (short)AssociationStatus.NotSubmitted:
+                case AssociationStatus.NotSubmitted:
                     return "Not submitted";
-                case (short)AssociationStatus.Processing:
+                case AssociationStatus.Processing:
                     return "Processing";
-                case (short)AssociationStatus.Success:
+                case AssociationStatus.Success:
                     return "Success";
-                case (short)AssociationStatus.Warning:
+                case AssociationStatus.Warning:
                     // Rejected and ValidationError both show "ERROR", so the label cannot tell
                     // them apart; the colour converter also gives both red.
                     return "WARNING";
-                case (short)AssociationStatus.Rejected:
+                case AssociationStatus.Rejected:
                     return "ERROR";
-                case (short)AssociationStatus.ValidationError:
+                case AssociationStatus.ValidationError:
                     return "ERROR";
-                case (short)AssociationStatus.Delete:
+                case AssociationStatus.Delete:
                     return "Delete";
                 default:
                     return null;
@@ -164,21 +163,21 @@ namespace ShopManager.Converters {
                 }
             }
 
-            switch ((short?)tempStatus) {
+            switch (tempStatus) {
                 case null:
-                case (short)AssociationStatus.NotSubmitted:
+                case AssociationStatus.NotSubmitted:
                     return "Not submitted";
-                case (short)AssociationStatus.Processing:
+                case AssociationStatus.Processing:
                     return "Processing";
-                case (short)AssociationStatus.Success:
+                case AssociationStatus.Success:
                     return "Success";
-                case (short)AssociationStatus.Warning:
+                case AssociationStatus.Warning:
                     return "WARNING";
-                case (short)AssociationStatus.Rejected:
+                case AssociationStatus.Rejected:
                     return "ERROR";
-                case (short)AssociationStatus.ValidationError:
+                case AssociationStatus.ValidationError:
                     return "ERROR";
-                case (short)AssociationStatus.Delete:
+                case AssociationStatus.Delete:
                     return "Delete";
                 default:
                     return null;
@@ -223,20 +222,20 @@ namespace ShopManager.Converters {
                 }
             }
 
-            switch ((short?)tempStatus) {
-                case (short)AssociationStatus.NotSubmitted:
+            switch (tempStatus) {
+                case AssociationStatus.NotSubmitted:
                     return System.Windows.Visibility.Collapsed;
-                case (short)AssociationStatus.Processing:
+                case AssociationStatus.Processing:
                     return System.Windows.Visibility.Collapsed;
-                case (short)AssociationStatus.Success:
+                case AssociationStatus.Success:
                     return System.Windows.Visibility.Visible;
-                case (short)AssociationStatus.Warning:
+                case AssociationStatus.Warning:
                     return System.Windows.Visibility.Visible;
-                case (short)AssociationStatus.Rejected:
+                case AssociationStatus.Rejected:
                     return System.Windows.Visibility.Visible;
-                case (short)AssociationStatus.ValidationError:
+                case AssociationStatus.ValidationError:
                     return System.Windows.Visibility.Visible;
-                case (short)AssociationStatus.Delete:
+                case AssociationStatus.Delete:
                     return System.Windows.Visibility.Collapsed;
                 default:
                     return System.Windows.Visibility.Collapsed;

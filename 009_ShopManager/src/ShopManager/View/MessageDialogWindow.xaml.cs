@@ -27,8 +27,7 @@ namespace ShopManager.View
         /// </summary>
         public MessageDialogWindow()
         {
-            MessageDialogViewModel VM = new MessageDialogViewModel();
-            this.DataContext = VM;
+            this.DataContext = new MessageDialogViewModel();
             InitializeComponent();
         }
 

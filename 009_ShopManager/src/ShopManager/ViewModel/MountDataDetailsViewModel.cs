@@ -102,8 +102,7 @@ namespace ShopManager.ViewModel
             ChartData = new DataPointList(chartData);
             // The template is sized to the furthest recorded distance, or to 0 when the chart has
             // no points. The force limits are narrowed from decimal to float.
-            ITemplate template = BRIRAVIK.PressRecording.Template.GetTemplate(Configuration.RecordingSettings, templateType, Convert.ToSingle(ChartData.Any() ? ChartData.Max(x => x.Distance) : 0.0f), (float)AarMinForce, (float)AarMaxForce);
-            Template = template;
+            Template = BRIRAVIK.PressRecording.Template.GetTemplate(Configuration.RecordingSettings, templateType, Convert.ToSingle(ChartData.Any() ? ChartData.Max(x => x.Distance) : 0.0f), (float)AarMinForce, (float)AarMaxForce);
         }
 
         public ITemplate Template

@@ -171,10 +171,8 @@ namespace ShopManager.View.Converters
                     // None gets a fixed text. Other codes use their enum description as the
                     // fallback when the resource service has no entry for the key.
                     var defaultText = misfitCode == MisfitCode.None ? "Good Press" : EnumerationDescription.GetDescription(misfitCode);
-                    // Boxing as a nullable keeps ToString giving the member name, which is the
-                    // resource key.
-                    var val = misfitCode as MisfitCode?;
-                    return resourceService.GetValue(val.ToString(), defaultText);
+                    // The member name is the resource key.
+                    return resourceService.GetValue(misfitCode.ToString(), defaultText);
                 }
                 catch (Exception e)
                 {

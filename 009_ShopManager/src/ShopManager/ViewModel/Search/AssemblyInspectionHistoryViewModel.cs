@@ -133,7 +133,7 @@ namespace ShopManager.ViewModel.Search
                 // Status 2 scraps: Disposition becomes -1. Status 1 restores PreviousDisposition,
                 // using 1 when that is 0; e.g. previous 0 gives 1, previous 3 gives 3. Any other
                 // positive status saves without changing the disposition.
-                if (inspection.Status == 2)
+                if (inspection.Status == InspectionStatus.RescrapNotOk)
                 {
                     // Set assembly status
                     _assembly.Disposition = -1;
@@ -143,7 +143,7 @@ namespace ShopManager.ViewModel.Search
                     // when there is none.
                     _assembly.ComponentScrapValue = scrapElement?.ScrapCode ?? -1;
                 }
-                else if (inspection.Status == 1)
+                else if (inspection.Status == InspectionStatus.Ok)
                 {
                     // Set assembly status
                     _assembly.Disposition = _assembly.PreviousDisposition == 0 ? (short)1 : _assembly.PreviousDisposition;
@@ -192,7 +192,7 @@ namespace ShopManager.ViewModel.Search
                     // Same rules as for a new inspection: 2 scraps with the matching scrap code or
                     // -1, 1 restores the previous disposition or 1. The whole assembly is saved,
                     // carrying the changed sub-component.
-                    if (inspection.Status == 2)
+                    if (inspection.Status == InspectionStatus.RescrapNotOk)
                     {
                         // Set component status
                         component.Disposition = -1;
@@ -200,7 +200,7 @@ namespace ShopManager.ViewModel.Search
                         var scrapElement = inspection.Elements.FirstOrDefault(e => (e as InspectionElementViewModel).IsStatusElement && e.Value == "2") as InspectionElementViewModel;
                         component.ComponentScrapValue = scrapElement?.ScrapCode ?? -1;
                     }
-                    else if (inspection.Status == 1)
+                    else if (inspection.Status == InspectionStatus.Ok)
                     {
                         // Set component status
                         component.Disposition = component.PreviousDisposition == 0 ? (short)1 : component.PreviousDisposition;

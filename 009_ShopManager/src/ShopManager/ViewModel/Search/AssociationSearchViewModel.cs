@@ -234,7 +234,7 @@ namespace ShopManager.ViewModel.Search
               query += "AssemblySubcomponents.Where(ComponentTypeName == @subcomponentType).Any(true ";
               var parameters = new Dictionary<string, object>()
               {
-                {"@componentType", ((AssemblyViewModel)SubComponent.ParentAssembly).ComponentType},
+                {"@componentType", SubComponent.ParentAssembly.ComponentType},
                 {"@subcomponentType", SubComponent.ComponentType},
               };
               // Placeholder names are built from ElementId. An ElementId of 7 gives @7, bound to

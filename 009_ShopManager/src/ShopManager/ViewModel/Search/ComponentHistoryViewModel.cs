@@ -143,7 +143,7 @@ namespace ShopManager.ViewModel.Search
                     var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Assemblies && q.Parent == null);
                     Messenger.Send(new NavigationMessage
                     {
-                        ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? (string)null : item.ChildId.Value.ToString() }, query, item.ChildId)
+                        ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? null : item.ChildId.Value.ToString() }, query, item.ChildId)
                     });
                 }
                 else
@@ -151,7 +151,7 @@ namespace ShopManager.ViewModel.Search
                     var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ChildType && q.QueryType == QueryType.Components && q.Parent == null);
                     Messenger.Send(new NavigationMessage
                     {
-                        ViewModel = new ComponentSearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? (string)null : item.ChildId.Value.ToString() }, query, item.ChildId)
+                        ViewModel = new ComponentSearchViewModel(new CidSearchContext { Cid = !item.ChildId.HasValue ? null : item.ChildId.Value.ToString() }, query, item.ChildId)
                     });
                 }
             }
@@ -160,7 +160,7 @@ namespace ShopManager.ViewModel.Search
                 var query = ServiceLocator.Instance.GetService<IQueryService>().Queries.FirstOrDefault(q => q.ComponentTypeName == item.ParentType && q.QueryType == QueryType.Assemblies && q.Parent == null);
                 Messenger.Send(new NavigationMessage
                 {
-                    ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ParentId.HasValue ? (string)null : item.ParentId.Value.ToString() }, query, item.ParentId)
+                    ViewModel = new AssemblySearchViewModel(new CidSearchContext { Cid = !item.ParentId.HasValue ? null : item.ParentId.Value.ToString() }, query, item.ParentId)
                 });
             }
         }

@@ -243,8 +243,7 @@ namespace ShopManager.ViewModel.Search
 			var componentTypeName = QueriesViewModel.SelectedQuery.ComponentTypeName;
 			var dateFields = Service.GetDateFields(componentTypeName).ToList();
 			// A new search starts on creation date set to today.
-			var context = new DateSearchContext(dateFields, "creationDate", "Today");
-			return context;
+			return new DateSearchContext(dateFields, "creationDate", "Today");
 		}
 	}
 }
