@@ -509,9 +509,9 @@ internal class BulkOperationExecutor
                                 ApplyRangeState(context);
                                 // The command text and parameters are reused only when a later
                                 // chunk has exactly BatchSize rows. The first chunk, a short last
-                                // chunk, or SkipDuplicateCheck clears them so the header is built
+                                // chunk, or _commandParameterAddRowIndex clears them so the header is built
                                 // again.
-                                bool rebuildCommand = position == 0 || context.Operation.SkipDuplicateCheck || !(end - start + 1 == context.BatchSize);
+                                bool rebuildCommand = position == 0 || context.Operation._commandParameterAddRowIndex || !(end - start + 1 == context.BatchSize);
                                 if (rebuildCommand)
                                 {
                                     command.CommandText = "";

@@ -12,7 +12,7 @@ internal class BulkOperationRunner2
                 InlineEnabled = true,
                 ParallelEnabled = true,
                 WorkingTableEnabled = true,
-                TemporaryTableNaming = bulkOperation.Config.Table.IsLegacyVersion || bulkOperation.IsAsync || bulkOperation.IsTempTableEmpty ? TemporaryTableNameGenerationType.Guid : TemporaryTableNameGenerationType.HashGuid
+                TemporaryTableNaming = bulkOperation.Config.Table.IsLegacyVersion || bulkOperation._usePermanentTable || bulkOperation._hasColumnEncrypted ? TemporaryTableNameGenerationType.Guid : TemporaryTableNameGenerationType.HashGuid
             };
             // Returns one context per unit of work the planner produced. Inline, parallel and
             // working-table strategies are all enabled here, so the planner chooses among them.

@@ -100,7 +100,7 @@ internal class BulkSqlBuilder
 		string text = isOutput ? DeleteWithOutputSql : DeleteSql;
 		// The table name and join must be substituted before the staging select is expanded. The
 		// staging values themselves are bound as parameters, not inlined.
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
 		text = ExpandStagingTable(i, c, text);
 		if (isOutput)
 		{
@@ -211,7 +211,7 @@ internal class BulkSqlBuilder
 		}
 		// RowNumberCondition appears in none of the templates here, so that replacement has no
 		// effect on the text.
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", text2).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.InsertStagingNames)", text3).Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", text2).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.InsertStagingNames)", text3).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
 		text = ExpandStagingTable(i, c, text);
 		if (hasOutput | isOutput)
 		{
@@ -237,11 +237,11 @@ internal class BulkSqlBuilder
 			{
 				ColumnMapping2 columnMapping = columnMappings[k];
 				// The parameter name is the prefix, then the row, then "_", then the column index,
-				// then the suffix. The row is absolute when SkipDuplicateCheck is set and relative
+				// then the suffix. The row is absolute when _commandParameterAddRowIndex is set and relative
 				// to EndOrdinal otherwise. For example, with prefix "p", EndOrdinal 10, row 12 and
 				// column 3, the name is "@p2_3" in the relative case and "@p12_3" in the absolute
 				// case, before the suffix is added.
-				string text = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
+				string text = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
 				list2.Add(text + " AS " + columnMapping.StagingName);
 				DbParameter dbParameter = c.CreateParameter();
 				dbParameter.ParameterName = text;
@@ -268,7 +268,7 @@ internal class BulkSqlBuilder
 		bool hasOutput = bulkOperation.Config.OutputColumns.Count > 0;
 		bool isOutput = bulkOperation.CollectAudit;
 		string text = isOutput ? UpdateWithOutputBothSql : (hasOutput ? UpdateWithOutputSql : UpdateSql);
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(i)).Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(i)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
 		text = ExpandStagingTable(i, c, text);
 		if (isOutput | hasOutput)
 		{
@@ -326,7 +326,7 @@ internal class BulkSqlBuilder
 				for (int num3 = 0; num3 < columnMappings.Count; num3++)
 				{
 					ColumnMapping2 columnMapping2 = columnMappings[num3];
-					string parameterName2 = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? num2 + "_" : (num2 - i.EndOrdinal) + "_") + num3 + i.Operation.CommandParameterSuffix;
+					string parameterName2 = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? num2 + "_" : (num2 - i.EndOrdinal) + "_") + num3 + i.Operation.CommandParameterSuffix;
 					object value = i.RowIndex.GetValue(columnMapping2.Source);
 					c.Parameters[parameterName2].Value = value ?? DBNull.Value;
 					if (bulkOperation.Config.PrimaryKeys.Contains(columnMapping2))
@@ -343,7 +343,7 @@ internal class BulkSqlBuilder
 			for (int k = 0; k < columnMappings.Count; k++)
 			{
 				ColumnMapping2 columnMapping = columnMappings[k];
-				string parameterName = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
+				string parameterName = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
 				object value = i.RowIndex.GetValue(columnMapping.Source);
 				c.Parameters[parameterName].Value = value ?? DBNull.Value;
 			}
@@ -355,8 +355,8 @@ internal class BulkSqlBuilder
 	/// </summary>
 	public void SetIndexRangeParameters(BulkOperationContext i, DbCommand c)
 	{
-		string parameterName = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? i.EndOrdinal + "_" : "") + "IndexStart" + i.Operation.CommandParameterSuffix;
-		string parameterName2 = "@" + i.Operation.ConnectionString2 + (i.Operation.SkipDuplicateCheck ? i.EndOrdinal + "_" : "") + "IndexEnd" + i.Operation.CommandParameterSuffix;
+		string parameterName = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? i.EndOrdinal + "_" : "") + "IndexStart" + i.Operation.CommandParameterSuffix;
+		string parameterName2 = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? i.EndOrdinal + "_" : "") + "IndexEnd" + i.Operation.CommandParameterSuffix;
 		c.Parameters[parameterName].Value = 0;
 		c.Parameters[parameterName2].Value = int.MaxValue;
 	}
@@ -392,7 +392,7 @@ internal class BulkSqlBuilder
 		{
 			// With output columns, identity columns are included in the insert list so that
 			// explicit keys are written; otherwise they are left to the database.
-			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
+			List<ColumnMapping2> source = (i.Operation._insertKeepIdentity ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
 			InsertColumnNamesCache = string.Join(", ", source.Select((j) => j.DestinationName));
 		}
 		return InsertColumnNamesCache;
@@ -401,7 +401,7 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(InsertStagingNamesCache))
 		{
-			List<ColumnMapping2> source = (i.Operation.HasOutputColumns ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
+			List<ColumnMapping2> source = (i.Operation._insertKeepIdentity ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
 			InsertStagingNamesCache = string.Join(", ", source.Select((j) =>
 			{
 				// A formula replaces the staging column as raw SQL text for that column.

@@ -160,12 +160,12 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
-                // The name is prefix, ConnectionString2, row token, "_", key position and
+                // The name is prefix, _commandParameterPrefix, row token, "_", key position and
                 // CommandParameterSuffix. The row token is the absolute ordinal when
-                // SkipDuplicateCheck is set and is relative to EndOrdinal otherwise. For example,
+                // _commandParameterAddRowIndex is set and is relative to EndOrdinal otherwise. For example,
                 // i = 12 with EndOrdinal 10 and j = 1 gives the token "2_1", or "12_1" when the
                 // flag is set.
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -185,7 +185,7 @@ internal class BulkSqlBuilder3
 
             // BulkColumnOrdinal
             var parameterValueBulkIndex = command.CreateParameter();
-            // This name is always relative to EndOrdinal, whatever SkipDuplicateCheck says. The
+            // This name is always relative to EndOrdinal, whatever _commandParameterAddRowIndex says. The
             // Assign methods look it up by that same name and store the absolute ordinal i in it.
             parameterValueBulkIndex.ParameterName = "@DRALAVEL_Index_" + (i - context.EndOrdinal);
             parameterValueBulkIndex.DbType = DbType.Int32;
@@ -215,7 +215,7 @@ internal class BulkSqlBuilder3
 
             // If there is an identity column, duplicates are skipped by key. If no columns are
             // insertable, DEFAULT VALUES is used because an empty column list is not valid SQL.
-            var tempSqlInsert = operation.HasIdentityColumn
+            var tempSqlInsert = operation._insertIfNotExists
                                     ? InsertIfNotExistsTemplate
                                     : operation.Config.InsertColumns.Count > 0
                                         ? InsertTemplate
@@ -226,7 +226,7 @@ internal class BulkSqlBuilder3
             var isIdentity = operation.Config.InsertedColumns.Count == 1 && operation.Config.InsertedColumns[0].Column.IsNullable;
 
             var sqlInsert = isPreOutput || isPostOutput
-                ? operation.HasIdentityColumn
+                ? operation._insertIfNotExists
                     ? tempSqlInsert + MergeRowIdOutputTemplate
                     : tempSqlInsert + (isIdentity ? IdentityOutputTemplate : RowIdOutputTemplate)
                 : tempSqlInsert;
@@ -234,7 +234,7 @@ internal class BulkSqlBuilder3
 
             // Without an identity column the key-join placeholder becomes "1 = 2", a condition
             // that never matches.
-            sqlInsert = sqlInsert.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation.HasIdentityColumn ? "1 = 2" : MatchCondition(context)).Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
+            sqlInsert = sqlInsert.Replace("@(Model.InsertColumnNames)", InsertColumnList(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation._insertIfNotExists ? "1 = 2" : MatchCondition(context)).Replace("@(Model.DestinationTableName)", operation.Config.DestinationTableName);
 
             if (isPreOutput)
                 sqlInsert = sqlInsert.Replace("@(Model.PostOutput)", PostOutputList(context)).Replace("@(Model.IdentityColumn)", operation.Config.Table.Identity.Name);
@@ -258,7 +258,7 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
-                var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -272,7 +272,7 @@ internal class BulkSqlBuilder3
 
 
             // PrimaryKey
-            if (operation.HasIdentityColumn)
+            if (operation._insertIfNotExists)
             {
                 var sqlParameterParameterValueListMerge = new List<string>();
                 var primaryKeys = operation.Config.PrimaryKeys;
@@ -280,7 +280,7 @@ internal class BulkSqlBuilder3
                 for (var j = 0; j < primaryKeys.Count; j++)
                 {
                     var colMap = primaryKeys[j];
-                    var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                    var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                     var parameterValue = command.CreateParameter();
                     parameterValue.ParameterName = parameterNameValue;
@@ -365,7 +365,7 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < insertColumns.Count; j++)
             {
                 var colMap = insertColumns[j];
-                var parameterNameValue = "@i_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@i_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -385,7 +385,7 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < updateColumns.Count; j++)
             {
                 var colMap = updateColumns[j];
-                var parameterNameValue = "@u_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@u_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -405,7 +405,7 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < primaryKeys.Count; j++)
             {
                 var colMap = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -483,7 +483,7 @@ internal class BulkSqlBuilder3
             for (var j = 0; j < updateColumns.Count; j++)
             {
                 var colMap = updateColumns[j];
-                var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -508,7 +508,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var colMap = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
 
                 var parameterValue = command.CreateParameter();
                 parameterValue.ParameterName = parameterNameValue;
@@ -558,7 +558,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var pkValue = context.RowIndex.GetValue(pk.Source);
                 // A null source value is sent as DBNull.Value, because a parameter whose Value is
                 // null is not sent as SQL NULL.
@@ -589,7 +589,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < originalValues.Count; j++)
             {
                 var colMap = originalValues[j];
-                var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
@@ -599,14 +599,14 @@ internal class BulkSqlBuilder3
 
             // Key parameters were only created when there is an identity column, so they are only
             // filled in that case.
-            if (!operation.HasIdentityColumn)
+            if (!operation._insertIfNotExists)
                 continue;
 
             // PrimaryKey
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
             }
@@ -629,7 +629,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < originalValues.Count; j++)
             {
                 var colMap = originalValues[j];
-                var parameterNameValue = "@i_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@i_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
@@ -638,7 +638,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < updatedValues.Count; j++)
             {
                 var colMap = updatedValues[j];
-                var parameterNameValue = "@u_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@u_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
@@ -649,7 +649,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
                 if (reference != null)
@@ -682,7 +682,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < updatedValues.Count; j++)
             {
                 var colMap = updatedValues[j];
-                var parameterNameValue = "@" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var objValue = context.RowIndex.GetValue(colMap.Source);
                 command.Parameters[parameterNameValue].Value = objValue ?? DBNull.Value;
             }
@@ -691,7 +691,7 @@ internal class BulkSqlBuilder3
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var pk = primaryKeys[j];
-                var parameterNameValue = "@pk_" + operation.ConnectionString2 + (operation.SkipDuplicateCheck ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
+                var parameterNameValue = "@pk_" + operation._commandParameterPrefix + (operation._commandParameterAddRowIndex ? i.ToString() : (i - context.EndOrdinal).ToString()) + "_" + j + operation.CommandParameterSuffix;
                 var pkValue = context.RowIndex.GetValue(pk.Source);
                 command.Parameters[parameterNameValue].Value = pkValue ?? DBNull.Value;
             }
@@ -708,9 +708,9 @@ internal class BulkSqlBuilder3
     /// </summary>
     private static List<ColumnMapping2> InsertableColumns(BulkOperation operation)
     {
-        var keepIdentity = (operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge)
-                           || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated)
-                           || (operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns);
+        var keepIdentity = (operation.ActionType == BulkOperationActionType.Merge && operation._mergeKeepIdentity)
+                           || (operation.ActionType == BulkOperationActionType.Synchronize && operation._synchronizeKeepIdentity)
+                           || (operation.ActionType == BulkOperationActionType.Insert && operation._insertKeepIdentity);
 
         return keepIdentity ? operation.Config.AllInsertColumns : operation.Config.InsertColumns;
     }
@@ -773,7 +773,7 @@ internal class BulkSqlBuilder3
         var isIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].Column.IsNullable;
         var isInsertIdentity = operation.ActionType == BulkOperationActionType.Insert && isIdentity;
 
-        if (isInsertIdentity && !operation.HasIdentityColumn)
+        if (isInsertIdentity && !operation._insertIfNotExists)
         {
             return postOutputColumns[0].StagingName;
         }

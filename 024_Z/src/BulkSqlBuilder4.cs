@@ -155,7 +155,7 @@ internal class BulkSqlBuilder4
             BulkOperation bulkOperation = context.Operation;
             bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.CheckConcurrency;
 
-            if (bulkOperation.ReturnsIdentity)
+            if (bulkOperation._isReadOnly)
             {
                 if (useOutput)
                 {
@@ -176,7 +176,7 @@ internal class BulkSqlBuilder4
                 mergeSql = mergeSql
                     .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context))
                     .Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context))
-                    .Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND ZZZ_Row_Number = 1 " : "");
+                    .Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
 
                 if (useOutput)
                 {
@@ -205,7 +205,7 @@ internal class BulkSqlBuilder4
             // Output is needed both for audit and for reading back values into OutputColumns.
             bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.OutputColumns.Count > 0;
 
-            if (bulkOperation.ReturnsIdentity)
+            if (bulkOperation._isReadOnly)
             {
                 // "1" keeps the select list valid when no output columns are wanted.
                 CachedMergeInsertSql = InsertSelectOutputTemplate.Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", useOutput ? GetInsertedOutputList(context) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("INSERTED.", "DestinationTable.");
@@ -225,7 +225,7 @@ internal class BulkSqlBuilder4
 
                 // Without an identity column, ON 1 = 2 makes every staging row NOT MATCHED, so
                 // every row is inserted whatever its key values are.
-                mergeSql = mergeSql.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !bulkOperation.HasIdentityColumn ? "1 = 2" : GetPrimaryKeyJoin(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context)).Replace("@(Model.NotMatchedAnd)", GetRowNumberFilter(context));
+                mergeSql = mergeSql.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !bulkOperation._insertIfNotExists ? "1 = 2" : GetPrimaryKeyJoin(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context)).Replace("@(Model.NotMatchedAnd)", GetRowNumberFilter(context));
 
                 if (useOutput)
                 {
@@ -234,7 +234,7 @@ internal class BulkSqlBuilder4
                 }
 
                 // Add identity insert
-                if (context.Operation.HasOutputColumns && context.Operation.Config.Table.Identity != null)
+                if (context.Operation._insertKeepIdentity && context.Operation.Config.Table.Identity != null)
                 {
                     // GetInsertColumnNames includes key columns when there are output columns.
                     // IDENTITY_INSERT must therefore be on for the explicit identity values.
@@ -260,7 +260,7 @@ internal class BulkSqlBuilder4
             // INSERTED values.
             bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.OutputColumns.Count > 0;
 
-            if (bulkOperation.ReturnsIdentity)
+            if (bulkOperation._isReadOnly)
             {
                 CachedSynchronizeSql = InsertSelectOutputTemplate.Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", useOutput ? GetInsertedOutputList(context) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("INSERTED.", "DestinationTable.");
             }
@@ -300,7 +300,7 @@ internal class BulkSqlBuilder4
                     {
                         // Replaced after the clause is inserted, because its placeholders only
                         // exist in WhenMatchedUpdateClause.
-                        mergeSql = mergeSql.Replace("@Model.WhenMatched", WhenMatchedUpdateClause).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames).Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND ZZZ_Row_Number = 1 " : "");
+                        mergeSql = mergeSql.Replace("@Model.WhenMatched", WhenMatchedUpdateClause).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -342,7 +342,7 @@ internal class BulkSqlBuilder4
                 }
 
                 // Add identity insert
-                if (((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated)) && context.Operation.Config.Table.Identity != null)
+                if (((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation._mergeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation._synchronizeKeepIdentity)) && context.Operation.Config.Table.Identity != null)
                 {
                     mergeSql = IdentityInsertOn + Environment.NewLine + mergeSql + Environment.NewLine + IdentityInsertOff;
                 }
@@ -453,11 +453,11 @@ internal class BulkSqlBuilder4
             {
                 ColumnMapping2 column = columns[i];
                 // The name is prefix, row, "_", column position and suffix. With
-                // SkipDuplicateCheck the row is absolute, so names stay distinct across batches in
+                // _commandParameterAddRowIndex the row is absolute, so names stay distinct across batches in
                 // one command. Otherwise it is relative: row 12 with End 10 gives "2_", so column
                 // 3 becomes "...2_3...". BindEntityValues builds the same name and must stay
                 // identical.
-                string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? index + "_" : (index - context.EndOrdinal) + "_") + i + context.Operation.CommandParameterSuffix;
+                string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? index + "_" : (index - context.EndOrdinal) + "_") + i + context.Operation.CommandParameterSuffix;
                 values.Add(parameterName + " AS " + column.StagingName);
 
                 // The third constructor argument is the size. The type, size, precision and scale
@@ -498,7 +498,7 @@ internal class BulkSqlBuilder4
 
         // Numbering needs a partition key. Without primary keys the staging rows are used
         // unnumbered.
-        if (context.Operation.IsCompressed && context.Operation.Config.PrimaryKeys.Count > 0)
+        if (context.Operation._allowDuplicateKeys && context.Operation.Config.PrimaryKeys.Count > 0)
         {
             stagingTable = RowNumberStagingTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable).Replace("@(Model.PrimaryKeysName)", string.Join(",", context.Operation.Config.PrimaryKeys.Select(c => c.StagingName)));
         }
@@ -509,14 +509,14 @@ internal class BulkSqlBuilder4
 
     public string BuildIndexRangeSource(BulkOperationContext context, DbCommand command, string query)
     {
-        // Unlike the row parameters, no row part is added unless SkipDuplicateCheck is set.
+        // Unlike the row parameters, no row part is added unless _commandParameterAddRowIndex is set.
         // BindIndexParameters and BindFullRangeParameters rebuild exactly this name.
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
 
         string stagingTable = SelectIndexRangeTemplate;
 
-        if (context.Operation.IsCompressed && context.Operation.Config.PrimaryKeys.Count > 0)
+        if (context.Operation._allowDuplicateKeys && context.Operation.Config.PrimaryKeys.Count > 0)
         {
             stagingTable = RowNumberStagingTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable).Replace("@(Model.PrimaryKeysName)", string.Join(",", context.Operation.Config.PrimaryKeys.Select(c => c.StagingName)));
         }
@@ -644,7 +644,7 @@ internal class BulkSqlBuilder4
             BulkOperation bulkOperation = context.Operation;
             bool useOutput = bulkOperation.CollectAudit || bulkOperation.Config.OutputColumns.Count > 0;
 
-            if (bulkOperation.ReturnsIdentity)
+            if (bulkOperation._isReadOnly)
             {
                 CachedMergeUpdateSql = InsertSelectOutputTemplate.Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", useOutput ? GetInsertedOutputList(context) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("INSERTED.", "DestinationTable.");
             }
@@ -655,7 +655,7 @@ internal class BulkSqlBuilder4
                     .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context))
                     .Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context))
                     .Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetClause(context))
-                    .Replace("@(Model.RowNumberCondition)", bulkOperation.IsCompressed ? "AND ZZZ_Row_Number = 1 " : "");
+                    .Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
 
                 if (useOutput)
                 {
@@ -734,7 +734,7 @@ internal class BulkSqlBuilder4
             for (int i = 0; i < columns.Count; i++)
             {
                 ColumnMapping2 column = columns[i];
-                string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? index + "_" : (index - context.EndOrdinal) + "_") + i + context.Operation.CommandParameterSuffix;
+                string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? index + "_" : (index - context.EndOrdinal) + "_") + i + context.Operation.CommandParameterSuffix;
                 object value = context.RowIndex.GetValue(column.Source);
                 // ADO.NET treats a null Value as "not supplied", so null must become DBNull to
                 // send SQL NULL.
@@ -745,8 +745,8 @@ internal class BulkSqlBuilder4
 
     public void BindIndexParameters(BulkOperationContext context, DbCommand command)
     {
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
 
         // The lower ordinal goes to IndexStart and the higher one to IndexEnd, matching the
         // inclusive range in SelectIndexRangeTemplate.
@@ -756,8 +756,8 @@ internal class BulkSqlBuilder4
 
     public void BindFullRangeParameters(BulkOperationContext context, DbCommand command)
     {
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
 
         // 0 to int.MaxValue covers every non-negative DRALAVEL_Index, so the whole staging table is the
         // source.
@@ -788,10 +788,10 @@ internal class BulkSqlBuilder4
 
             if (context.Operation.ActionType == BulkOperationActionType.Update)
             {
-                if (!string.IsNullOrEmpty(context.Operation.TargetTable))
+                if (!string.IsNullOrEmpty(context.Operation._updateMatchedAndFormula))
                 {
-                    // TargetTable is inserted as a raw SQL condition.
-                    ConcurrencyConditionCache = ConcurrencyConditionCache + " AND " + context.Operation.TargetTable;
+                    // _updateMatchedAndFormula is inserted as a raw SQL condition.
+                    ConcurrencyConditionCache = ConcurrencyConditionCache + " AND " + context.Operation._updateMatchedAndFormula;
                 }
             }
             else if (context.Operation.ActionType == BulkOperationActionType.Merge)
@@ -809,10 +809,10 @@ internal class BulkSqlBuilder4
                     ConcurrencyConditionCache = ConcurrencyConditionCache + " AND (" + string.Join(" OR ", context.Operation.Config.MergeChangedColumns.Select(c => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(context.Operation.SourceTable))
+                if (!string.IsNullOrEmpty(context.Operation._mergeMatchedAndFormula))
                 {
-                    // SourceTable is inserted as a raw SQL condition.
-                    ConcurrencyConditionCache = ConcurrencyConditionCache + " AND " + context.Operation.SourceTable;
+                    // _mergeMatchedAndFormula is inserted as a raw SQL condition.
+                    ConcurrencyConditionCache = ConcurrencyConditionCache + " AND " + context.Operation._mergeMatchedAndFormula;
                 }
             }
         }
@@ -849,7 +849,7 @@ internal class BulkSqlBuilder4
 
             // In these cases the key columns are written explicitly, which is why the callers turn
             // on IDENTITY_INSERT.
-            if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns))
+            if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation._mergeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation._synchronizeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation._insertKeepIdentity))
             {
                 InsertColumnNamesCache = string.Join(", ", context.Operation.Config.AllInsertColumns.Where(isInsertColumn).Select(c => c.DestinationName));
             }
@@ -871,7 +871,7 @@ internal class BulkSqlBuilder4
         if (string.IsNullOrEmpty(InsertStagingNamesCache))
         {
             List<ColumnMapping2> columns;
-            if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns))
+            if ((context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation._mergeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation._synchronizeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation._insertKeepIdentity))
             {
                 columns = context.Operation.Config.AllInsertColumns;
             }
@@ -1285,7 +1285,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public string GetRowNumberFilter(BulkOperationContext context)
     {
-        if (!context.Operation.IsCompressed)
+        if (!context.Operation._allowDuplicateKeys)
         {
             return "";
         }
@@ -1295,7 +1295,7 @@ internal class BulkSqlBuilder4
             return "";
         }
 
-        List<ColumnMapping2> columns = (context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation.SupportsMerge) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation.IsAggregated) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation.HasOutputColumns)
+        List<ColumnMapping2> columns = (context.Operation.ActionType == BulkOperationActionType.Merge && context.Operation._mergeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.Operation._synchronizeKeepIdentity) || (context.Operation.ActionType == BulkOperationActionType.Insert && context.Operation._insertKeepIdentity)
             ? context.Operation.Config.AllInsertColumns
             : context.Operation.Config.InsertColumns;
 

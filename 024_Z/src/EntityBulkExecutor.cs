@@ -196,7 +196,7 @@ internal partial class EntityBulkExecutor
                 bulkOperation.Source = temporaryTable;
             }
 
-            bulkOperation.TableAlias = deleteCommand.Table;
+            bulkOperation._destinationTableName = deleteCommand.Table;
             bulkOperation.BulkDelete();
         }
     }
@@ -313,7 +313,7 @@ internal partial class EntityBulkExecutor
                 bulkOperation.Source = temporaryTable;
             }
 
-            bulkOperation.TableAlias = entityCommand.Table;
+            bulkOperation._destinationTableName = entityCommand.Table;
             bulkOperation.BulkInsert();
         }
 
@@ -555,7 +555,7 @@ internal partial class EntityBulkExecutor
                 bulkOperation.Source = temporaryTable;
             }
 
-            bulkOperation.TableAlias = updateCommand.Table;
+            bulkOperation._destinationTableName = updateCommand.Table;
             bulkOperation.BulkUpdate();
         }
 
@@ -718,14 +718,14 @@ internal partial class EntityBulkExecutor
 
             bulkOperation.AllowFallback = true;
             bulkOperation.Source = temporaryTable;
-            bulkOperation.TableAlias = deleteCommand.Table;
+            bulkOperation._destinationTableName = deleteCommand.Table;
             bulkOperation.ResultsOnly = true;
             // The per-batch index prefix keeps temporary names unique across groups executed
             // together.
-            bulkOperation.ConnectionString2 = commandIndex + "_";
+            bulkOperation._commandParameterPrefix = commandIndex + "_";
             // Rows within one group are already distinct per entity, so the duplicate-key check is
             // skipped.
-            bulkOperation.SkipDuplicateCheck = true;
+            bulkOperation._commandParameterAddRowIndex = true;
             bulkOperation.BulkDelete();
 
             return bulkOperation.ResultList;
@@ -831,10 +831,10 @@ internal partial class EntityBulkExecutor
 
             bulkOperation.AllowFallback = true;
             bulkOperation.Source = temporaryTable;
-            bulkOperation.TableAlias = entityCommand.Table;
+            bulkOperation._destinationTableName = entityCommand.Table;
             bulkOperation.ResultsOnly = true;
-            bulkOperation.ConnectionString2 = commandIndex + "_";
-            bulkOperation.SkipDuplicateCheck = true;
+            bulkOperation._commandParameterPrefix = commandIndex + "_";
+            bulkOperation._commandParameterAddRowIndex = true;
             bulkOperation.BulkInsert();
 
             results = bulkOperation.ResultList;
@@ -1071,10 +1071,10 @@ internal partial class EntityBulkExecutor
 
             bulkOperation.AllowFallback = true;
             bulkOperation.Source = temporaryTable;
-            bulkOperation.TableAlias = updateCommand.Table;
+            bulkOperation._destinationTableName = updateCommand.Table;
             bulkOperation.ResultsOnly = true;
-            bulkOperation.ConnectionString2 = commandIndex + "_";
-            bulkOperation.SkipDuplicateCheck = true;
+            bulkOperation._commandParameterPrefix = commandIndex + "_";
+            bulkOperation._commandParameterAddRowIndex = true;
             bulkOperation.BulkUpdate();
 
             results = bulkOperation.ResultList;

@@ -55,20 +55,20 @@ internal class MappingContext
 
     // The values a statement returns go through an output table when the destination has a
     // trigger for that action (the schema reader keeps the insert, update and delete trigger flags
-    // in Table.IsIdentityColumn, IsKey and IsComputed).
+    // in Table.HasInsertTrigger, HasUpdateTrigger and HasDeleteTrigger).
     public bool UseOutputTableForInsert
     {
-        get { return Table != null && Table.IsIdentityColumn; }
+        get { return Table != null && Table.HasInsertTrigger; }
     }
 
     public bool UseOutputTableForUpdate
     {
-        get { return Table != null && Table.IsKey; }
+        get { return Table != null && Table.HasUpdateTrigger; }
     }
 
     public bool UseOutputTableForDelete
     {
-        get { return Table != null && Table.IsComputed; }
+        get { return Table != null && Table.HasDeleteTrigger; }
     }
 
     public bool HasSelectOutput;

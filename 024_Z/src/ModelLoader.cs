@@ -637,8 +637,8 @@ internal class ModelLoader
         {
             if (a.ReferentialConstraint != null)
             {
-                var rEnd = a.Ends[0].Role == a.ReferentialConstraint.Dependent.Role ? a.Ends[0] : a.Ends[1];
-                model.BulkSaveOrder.RemovalEntitySets.Add(rEnd.EntityType.EntitySet);
+                var dependentEnd = a.Ends[0].Role == a.ReferentialConstraint.Dependent.Role ? a.Ends[0] : a.Ends[1];
+                model.BulkSaveOrder.RemovalEntitySets.Add(dependentEnd.EntityType.EntitySet);
             }
         }
 

@@ -22,9 +22,9 @@ internal static class ModelResourceExtensions
     {
         SchemaEntityType entityConceptualType;
 
-        bool lResult = DbContextDataExtensions.GetCachedModel(context).ConceptualModel.EntityTypesByName.TryGetValue(identity, out entityConceptualType);
+        bool found = DbContextDataExtensions.GetCachedModel(context).ConceptualModel.EntityTypesByName.TryGetValue(identity, out entityConceptualType);
 
-        while (!lResult)
+        while (!found)
         {
             // refresh model
             DbContextExtensions.RefreshModel(context);

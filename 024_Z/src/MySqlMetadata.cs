@@ -16,9 +16,9 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <returns>Table.</returns>
     internal override Table GetTableSchema()
     {
-        using (ConnectionStringOpener csp = new ConnectionStringOpener(Operation))
+        using (ConnectionStringOpener opener = new ConnectionStringOpener(Operation))
         {
-            return ReadTableSchema(csp.Connection);
+            return ReadTableSchema(opener.Connection);
         }
     }
 
@@ -28,9 +28,9 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <returns>System.String.</returns>
     internal override string GetWorkingTableName()
     {
-        using (ConnectionStringOpener csp = new ConnectionStringOpener(Operation))
+        using (ConnectionStringOpener opener = new ConnectionStringOpener(Operation))
         {
-            DbConnection conn = csp.Connection;
+            DbConnection conn = opener.Connection;
             // Same key layout as StandardSqlMetadata; the type name at the start keeps the keys of
             // the two classes apart.
             return this.GetType().FullName + ";" + conn.DataSource + "." + conn.Database + "." + this.Operation.Config.DestinationTableName;
@@ -51,7 +51,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <returns>List&lt;BulkOperationContext&gt;.</returns>
     internal override List<BulkOperationContext> CreateActions()
     {
-        var offsetList = bOPostgreSqlSave.Execute(this.Operation);
+        var offsetList = planner.Execute(this.Operation);
         return offsetList;
     }
 
@@ -73,5 +73,5 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <summary>
     /// The save planner.
     /// </summary>
-    private readonly EntityReader bOPostgreSqlSave = new EntityReader();
+    private readonly EntityReader planner = new EntityReader();
 }

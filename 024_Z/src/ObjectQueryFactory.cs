@@ -168,11 +168,11 @@ internal static class ObjectQueryFactory
         {
             // Unwraps DbQuery through its internal query; the result is null if that does not
             // yield an ObjectQuery.
-            var p1 = dbQuery.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
-            var internalQuery1 = p1.GetValue(dbQuery, null);
+            var internalQueryProperty = dbQuery.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            var internalQuery = internalQueryProperty.GetValue(dbQuery, null);
 
-            var p2 = internalQuery1.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = p2.GetValue(internalQuery1, null) as ObjectQuery;
+            var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
+            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
 
             return query;
         }
@@ -181,22 +181,22 @@ internal static class ObjectQueryFactory
         // the exception.
         if (@this.GetType().IsGenericType && @this.GetType().GetGenericTypeDefinition() == typeof(DbQuery<>))
         {
-            var p1 = typeof(DbQuery<>).MakeGenericType(@this.ElementType).GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
-            var internalQuery1 = p1.GetValue(@this, null);
+            var internalQueryProperty = typeof(DbQuery<>).MakeGenericType(@this.ElementType).GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            var internalQuery = internalQueryProperty.GetValue(@this, null);
 
-            var p2 = internalQuery1.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = p2.GetValue(internalQuery1, null) as ObjectQuery;
+            var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
+            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
 
             return query;
         }
 
         if (@this.GetType().IsGenericType && @this.GetType().GetGenericTypeDefinition() == typeof(DbSet<>))
         {
-            var p1 = typeof(DbSet<>).MakeGenericType(@this.ElementType).GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
-            var internalQuery1 = p1.GetValue(@this, null);
+            var internalQueryProperty = typeof(DbSet<>).MakeGenericType(@this.ElementType).GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            var internalQuery = internalQueryProperty.GetValue(@this, null);
 
-            var p2 = internalQuery1.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = p2.GetValue(internalQuery1, null) as ObjectQuery;
+            var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
+            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
 
             return query;
         }

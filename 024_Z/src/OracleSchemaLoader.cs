@@ -179,13 +179,13 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
                     {
                         do
                         {
-                            var tableschema = reader.GetSchemaTable_Core();
+                            var schemaTable = reader.GetSchemaTable_Core();
 
                             var t = new Table { Name = obj.tableName };
 
                             tables.Add(t);
 
-                            foreach (DataRow row in tableschema.Rows)
+                            foreach (DataRow row in schemaTable.Rows)
                             {
                                 // The fields are filled from other schema columns than their names
                                 // suggest: IsIdentity carries IsKey, IsNullable carries
@@ -277,7 +277,7 @@ internal class OracleSchemaLoader : BulkOperationProviderBase
                     // for this name.
                     if (tables.Last().Identity != null)
                     {
-                        var tablenamewithoutquotes = StripSchemaName(obj.tableName);
+                        var tableNameWithoutQuotes = StripSchemaName(obj.tableName);
 
                         // Looks up the identity sequence by joining the table and column to
                         // sys.idnseq$; names are stripped of quotes and schema, and single quotes
@@ -295,7 +295,7 @@ where o.object_name = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
-", tablenamewithoutquotes.Replace("'", "''"), tables.Last().Identity.Name.Replace("'", "''"));
+", tableNameWithoutQuotes.Replace("'", "''"), tables.Last().Identity.Name.Replace("'", "''"));
 
                         // The query opens the quote before object_name but leaves it open, so it
                         // is closed here, giving a form like "OWNER"."SEQ".

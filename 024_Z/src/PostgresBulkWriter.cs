@@ -517,7 +517,7 @@ internal class PostgresBulkWriter : BulkOperationExecutor {
 
             if (dataSet.Tables.Count > 1)
             {
-                bool hasSourceTable = !string.IsNullOrEmpty(context.Operation.SourceTable);
+                bool hasSourceTable = !string.IsNullOrEmpty(context.Operation._mergeMatchedAndFormula);
                 System.Data.DataTable firstTable = dataSet.Tables[0];
                 System.Data.DataTable insertedTable = dataSet.Tables[dataSet.Tables.Count - 1];
                 insertedTable.Columns.Add("DRALAVEL_Index", typeof(int));

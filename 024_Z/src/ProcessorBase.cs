@@ -13,10 +13,10 @@ internal class ProcessorBase : BulkOperationProviderBase
 
     public DbDataReader ExecuteReaderLogged(DbCommand dbCommand, CommandBehavior commandBehavior, Z.BulkOperations.BulkOperation bulkOperation, int skipRows = 0)
     {
-        Action<string> svw = bulkOperation.Logger;
+        Action<string> logger = bulkOperation.Logger;
         // Connection info is logged both before and after ExecuteReader, so the log shows the
         // state on either side of the call.
-        if (svw != null || bulkOperation.UseLogDump)
+        if (logger != null || bulkOperation.UseLogDump)
         {
             bulkOperation.LogCommandStart(dbCommand);
         }

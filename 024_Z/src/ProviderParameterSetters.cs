@@ -25,7 +25,7 @@ internal class ProviderParameterSetters
             // assembly is dereferenced.
             var source = AssemblyLocator.FirebirdAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("FirebirdSql.Data.FirebirdClient.FbDbType");
+            var dbTypeEnumType = source.GetType("FirebirdSql.Data.FirebirdClient.FbDbType");
             var parameterType = source.GetType("FirebirdSql.Data.FirebirdClient.FbParameter");
 
             // ReSharper disable once PossibleNullReferenceException
@@ -33,14 +33,14 @@ internal class ProviderParameterSetters
             // The lambda takes DbParameter and object so callers stay driver-neutral; the casts
             // inside do the typing.
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             // Built once and cached for the process; the first parameter's property info is reused
             // for all later calls.
             _setFbDbTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         // A parameter from another driver fails the cast to FbParameter and throws
@@ -64,20 +64,20 @@ internal class ProviderParameterSetters
             // Throws on first use when MySql.Data is not loaded.
             var source = AssemblyLocator.MySqlAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("MySql.Data.MySqlClient.MySqlDbType");
+            var dbTypeEnumType = source.GetType("MySql.Data.MySqlClient.MySqlDbType");
             var parameterType = source.GetType("MySql.Data.MySqlClient.MySqlParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("MySqlDbType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             // Built on the first call and reused; the property is read from the first parameter's
             // runtime type.
             _setMySqlDbTypeValueForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setMySqlDbTypeValueForParameter(parameter, enumValue);
@@ -100,18 +100,18 @@ internal class ProviderParameterSetters
             // Throws on first use when Devart.Data.MySql is not loaded.
             var source = AssemblyLocator.DevartMySqlAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("Devart.Data.MySql.MySqlType");
+            var dbTypeEnumType = source.GetType("Devart.Data.MySql.MySqlType");
             var parameterType = source.GetType("Devart.Data.MySql.MySqlParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("MySqlType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             _setMySqlTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setMySqlTypeForParameter(parameter, enumValue);
@@ -134,19 +134,19 @@ internal class ProviderParameterSetters
             // Throws on first use when Npgsql is not loaded.
             var source = AssemblyLocator.NpgsqlAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("NpgsqlTypes.NpgsqlDbType");
+            var dbTypeEnumType = source.GetType("NpgsqlTypes.NpgsqlDbType");
             var parameterType = source.GetType("Npgsql.NpgsqlParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("NpgsqlDbType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             // Built once; later calls skip reflection and only run the cast and the assignment.
             _setNpgsqlDbTypeValueForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setNpgsqlDbTypeValueForParameter(parameter, enumValue);
@@ -169,12 +169,12 @@ internal class ProviderParameterSetters
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("DataTypeName");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             // The parameter is typed string, so no Convert is needed on the value side.
             var paramValue = Expression.Parameter(typeof(string));
 
             _setTypeNameForParameter = Expression.Lambda<Action<DbParameter, string>>(
-                Expression.Assign(Expression.Property(parameter2, property), paramValue),
+                Expression.Assign(Expression.Property(typedParameter, property), paramValue),
                 paramParameter, paramValue).Compile();
         }
         _setTypeNameForParameter(parameter, text);
@@ -196,18 +196,18 @@ internal class ProviderParameterSetters
             // Throws on first use when Devart.Data.PostgreSql is not loaded.
             var source = AssemblyLocator.DevartPostgreSqlAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("Devart.Data.PostgreSql.PgSqlType");
+            var dbTypeEnumType = source.GetType("Devart.Data.PostgreSql.PgSqlType");
             var parameterType = source.GetType("Devart.Data.PostgreSql.PgSqlParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("PgSqlType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             _setPgSqlTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setPgSqlTypeForParameter(parameter, enumValue);
@@ -230,18 +230,18 @@ internal class ProviderParameterSetters
             // Throws on first use when Oracle.DataAccess is not loaded.
             var source = AssemblyLocator.OracleDataAccessAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("Oracle.DataAccess.Client.OracleDbType");
+            var dbTypeEnumType = source.GetType("Oracle.DataAccess.Client.OracleDbType");
             var parameterType = source.GetType("Oracle.DataAccess.Client.OracleParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("OracleDbType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             _setOracleDbTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setOracleDbTypeForParameter(parameter, enumValue);
@@ -264,18 +264,18 @@ internal class ProviderParameterSetters
             // Throws on first use when Oracle.ManagedDataAccess is not loaded.
             var source = AssemblyLocator.OracleManagedDataAccessAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("Oracle.ManagedDataAccess.Client.OracleDbType");
+            var dbTypeEnumType = source.GetType("Oracle.ManagedDataAccess.Client.OracleDbType");
             var parameterType = source.GetType("Oracle.ManagedDataAccess.Client.OracleParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("OracleDbType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             _setOracleManagedDataAccessDbTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setOracleManagedDataAccessDbTypeForParameter(parameter, enumValue);
@@ -297,18 +297,18 @@ internal class ProviderParameterSetters
             // Throws on first use when Devart.Data.Oracle is not loaded.
             var source = AssemblyLocator.DevartOracleAssembly();
             // ReSharper disable once PossibleNullReferenceException
-            var paramTypeType = source.GetType("Devart.Data.Oracle.OracleDbType");
+            var dbTypeEnumType = source.GetType("Devart.Data.Oracle.OracleDbType");
             var parameterType = source.GetType("Devart.Data.Oracle.OracleParameter");
 
             // ReSharper disable once PossibleNullReferenceException
             var property = parameter.GetType().GetPropertyCore("OracleDbType");
             var paramParameter = Expression.Parameter(typeof(DbParameter));
-            var parameter2 = Expression.Convert(paramParameter, parameterType);
+            var typedParameter = Expression.Convert(paramParameter, parameterType);
             var paramValue = Expression.Parameter(typeof(object));
-            var value = Expression.Convert(paramValue, paramTypeType);
+            var value = Expression.Convert(paramValue, dbTypeEnumType);
 
             _setDevartOracleDbTypeForParameter = Expression.Lambda<Action<DbParameter, object>>(
-                Expression.Assign(Expression.Property(parameter2, property), value),
+                Expression.Assign(Expression.Property(typedParameter, property), value),
                 paramParameter, paramValue).Compile();
         }
         _setDevartOracleDbTypeForParameter(parameter, enumValue);

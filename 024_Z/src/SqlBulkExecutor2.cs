@@ -61,11 +61,11 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             {
                 auditEntry = new AuditEntry {TableName = bulk.Config.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>()};
 
-                foreach (var propery in bulk.Config.DeletedColumns)
+                foreach (var property in bulk.Config.DeletedColumns)
                 {
-                    object oldValue = row[propery.ColumnName + "_zzzdeleted"];
-                    object newValue = row[propery.ColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = propery.ColumnName, OldValue = oldValue, NewValue = newValue});
+                    object oldValue = row[property.ColumnName + "_zzzdeleted"];
+                    object newValue = row[property.ColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem {ColumnName = property.ColumnName, OldValue = oldValue, NewValue = newValue});
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
@@ -114,7 +114,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
         {
             options = (SqlBulkCopyOptions) (int) bulk.BulkCopyOptions.Value;
         }
-        else if (bulk.HasOutputColumns)
+        else if (bulk._insertKeepIdentity)
         {
             // When output columns are wanted, KeepIdentity keeps the identity values supplied by
             // the source instead of letting the server generate new ones.
@@ -130,7 +130,7 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
             bulkCopy.BatchSize = bulk.Config.BatchSize;
             bulkCopy.BulkCopyTimeout = bulk.Config.BulkCopyTimeout;
             bulkCopy.DestinationTableName = bulk.Config.DestinationTableName;
-            var properties = context.Operation.HasOutputColumns ? bulk.Config.AllInsertColumns : bulk.Config.InsertColumns;
+            var properties = context.Operation._insertKeepIdentity ? bulk.Config.AllInsertColumns : bulk.Config.InsertColumns;
 
             for (int i = 0; i < properties.Count; i++)
             {
@@ -423,10 +423,10 @@ internal class SqlBulkExecutor2 : BulkOperationExecutor
     /// Writes generated values back onto the source rows. DRALAVEL_Index is the position of the row in
     /// the column index, and each output column is named with the _zzzinserted suffix.
     /// </summary>
-    internal void ApplyGeneratedValues(BulkOperationContext context, DataTable outputIdentiyDataTable)
+    internal void ApplyGeneratedValues(BulkOperationContext context, DataTable outputIdentityDataTable)
     {
         var bulk = context.Operation;
-        foreach (DataRow row in outputIdentiyDataTable.Rows)
+        foreach (DataRow row in outputIdentityDataTable.Rows)
         {
             int index = Convert.ToInt32(row["DRALAVEL_Index"]);
 

@@ -26,12 +26,12 @@ internal class SqlCeRecordSetter
             var setValueMethodInfo = record.GetType().GetMethodCore("SetValue", typeof(int), typeof(object));
 
             var paramRecord = Expression.Parameter(typeof(IDataRecord));
-            var record2 = Expression.Convert(paramRecord, sqlCeUpdatableRecordType);
+            var typedRecord = Expression.Convert(paramRecord, sqlCeUpdatableRecordType);
             var paramFieldIndex = Expression.Parameter(typeof(int));
             var paramValue = Expression.Parameter(typeof(object));
 
             _setValue = Expression.Lambda<Action<IDataRecord, int, object>>(
-                Expression.Call(record2, setValueMethodInfo, paramFieldIndex, paramValue),
+                Expression.Call(typedRecord, setValueMethodInfo, paramFieldIndex, paramValue),
                 paramRecord, paramFieldIndex, paramValue).Compile();
         }
         // The delegate is built once and reused, so every later record must be the same

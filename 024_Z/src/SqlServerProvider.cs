@@ -79,7 +79,7 @@ internal class SqlServerProvider : BulkOperationProviderBase
                 using (var reader = cmd.ExecuteReader())
                 {
                     table.Indexes = new List<IndexInfo>();
-                    IndexInfo inedx = null;
+                    IndexInfo index = null;
 
                     while (reader.Read())
                     {
@@ -93,41 +93,41 @@ internal class SqlServerProvider : BulkOperationProviderBase
 
                         // Rows are ordered by index name, so a new name starts a new index and
                         // later rows add its columns in ordinal order.
-                        if (inedx == null || inedx.Name != indexName)
+                        if (index == null || index.Name != indexName)
                         {
-                            inedx = new IndexInfo
+                            index = new IndexInfo
                                 {
                                     Name = indexName,
                                     IsUnique = isPrimaryKey,
                                     IsPrimaryKey = isUnique,
                                     ColumnNames = new List<string>()
                                 };
-                            table.Indexes.Add(inedx);
+                            table.Indexes.Add(index);
 
-                            if (inedx.IsUnique)
+                            if (index.IsUnique)
                             {
-                                table.PrimaryKey = inedx;
+                                table.PrimaryKey = index;
                             }
                         }
 
-                        inedx.ColumnNames.Add(columnName);
+                        index.ColumnNames.Add(columnName);
                     }
                 }
             }
 
             // ColumnsByName throws on an exact duplicate name; names that differ only by case go
             // into ColumnNameSet instead of the case-insensitive map.
-            foreach (var complumn in table.Columns)
+            foreach (var column in table.Columns)
             {
-                table.ColumnsByName.Add(complumn.Name, complumn);
+                table.ColumnsByName.Add(column.Name, column);
 
-                if (table.ColumnsByNameIgnoreCase.ContainsKey(complumn.Name))
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    table.ColumnNameSet.Add(complumn.Name);
+                    table.ColumnNameSet.Add(column.Name);
                 }
                 else
                 {
-                    table.ColumnsByNameIgnoreCase.Add(complumn.Name, complumn);
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
             }
         }

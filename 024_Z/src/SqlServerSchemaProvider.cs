@@ -191,13 +191,13 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
                                     // The trigger columns are NULL when no matching trigger
                                     // exists, so NULL is read as false.
                                     var value = reader.GetValue(1);
-                                    table.IsIdentityColumn = value != System.DBNull.Value && System.Convert.ToBoolean(value);
+                                    table.HasInsertTrigger = value != System.DBNull.Value && System.Convert.ToBoolean(value);
 
                                     value = reader.GetValue(2);
-                                    table.IsKey = value != System.DBNull.Value && System.Convert.ToBoolean(value);
+                                    table.HasUpdateTrigger = value != System.DBNull.Value && System.Convert.ToBoolean(value);
 
                                     value = reader.GetValue(3);
-                                    table.IsComputed = value != System.DBNull.Value && System.Convert.ToBoolean(value);
+                                    table.HasDeleteTrigger = value != System.DBNull.Value && System.Convert.ToBoolean(value);
 
                                     tables.Add(table.Name, table);
                                 }
@@ -242,11 +242,11 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
                             }
                         }
                     }
-                    catch (System.Data.SqlClient.SqlException exx)
+                    catch (System.Data.SqlClient.SqlException sqlException)
                     {
                         // Only error 229 switches to the limited-permission path. All other SQL
                         // errors are rethrown.
-                        if (exx.Number != 229)
+                        if (sqlException.Number != 229)
                             throw;
 
                         // The connection string is remembered, so later lookups on it skip the
@@ -268,38 +268,38 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
             {
                 foreach (var table in tables.Values)
                 {
-                    table.IsComputed = true;
-                    table.IsIdentityColumn = true;
-                    table.IsKey = true;
+                    table.HasDeleteTrigger = true;
+                    table.HasInsertTrigger = true;
+                    table.HasUpdateTrigger = true;
                 }
             }
 
-            foreach (var j in tables)
+            foreach (var pair in tables)
             {
-                var tmp = j;
+                var entry = pair;
 
                 // ColumnsByName is case-sensitive, so a duplicate exact name throws here. Names
                 // that differ only by case keep the first column in the case-insensitive map and
                 // are recorded in ColumnNameSet.
-                foreach (var column in tmp.Value.Columns)
+                foreach (var column in entry.Value.Columns)
                 {
-                    tmp.Value.ColumnsByName.Add(column.Name, column);
+                    entry.Value.ColumnsByName.Add(column.Name, column);
 
-                    if (tmp.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                    if (entry.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                     {
-                        tmp.Value.ColumnNameSet.Add(column.Name);
+                        entry.Value.ColumnNameSet.Add(column.Name);
                     }
                     else
                     {
-                        tmp.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
+                        entry.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
                     }
                 }
 
-                var key = BuildCacheKey(tmp.Value.Name);
+                var key = BuildCacheKey(entry.Value.Name);
 
                 // The newest schema always replaces any cached entry for the same server, database
                 // and table.
-                Z.BulkOperations.InformationSchemaManager.TableCache.AddOrUpdate(key, tmp.Value, (k, v) => tmp.Value);
+                Z.BulkOperations.InformationSchemaManager.TableCache.AddOrUpdate(key, entry.Value, (k, v) => entry.Value);
             }
 
             // Only the first table in the dictionary is returned. The others are reached through
@@ -360,7 +360,7 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
             // This is sys.types.is_user_defined.
             if (reader.GetBoolean(12))
             {
-                table.IsUniqueTable = true;
+                table.HasUserDefinedType = true;
             }
 
             if (typeName == "varchar" || typeName == "char" || typeName == "varbinary" || typeName == "binary")
@@ -661,7 +661,7 @@ ORDER BY DestinationName ,
 
                         if (!tables.ContainsKey(tableName))
                         {
-                            tables.Add(tableName, new Z.BulkOperations.Internal.InformationSchema.Table { Name = tableName, ProductVersion = version, IsDisabled = true, IsIdentityColumn = true, IsComputed = true, IsKey = true });
+                            tables.Add(tableName, new Z.BulkOperations.Internal.InformationSchema.Table { Name = tableName, ProductVersion = version, IsDisabled = true, HasInsertTrigger = true, HasDeleteTrigger = true, HasUpdateTrigger = true });
                         }
 
                         var table = tables[tableName];

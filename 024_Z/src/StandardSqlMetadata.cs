@@ -50,9 +50,9 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
             this.Operation.Config.DestinationTableName = @"""Table_AllColumnTypes""";
 
         Table table = new Table() { Name = this.Operation.Config.DestinationTableName };
-        using (SecondaryConnectionOpener csp = new SecondaryConnectionOpener(Operation))
+        using (SecondaryConnectionOpener opener = new SecondaryConnectionOpener(Operation))
         {
-            using (var command = csp.Connection.CreateCommand())
+            using (var command = opener.Connection.CreateCommand())
             {
                 command.Transaction = Operation.Transaction;
                 // "ROWS 1 TO 1" limits the probe to at most one row; only the reader's schema
@@ -62,27 +62,27 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
                 // IsKey and IsAutoIncrement reads below rely on.
                 using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
                 {
-                    foreach (DataRow dataClumnRow in reader.GetSchemaTable_Core().Rows)
+                    foreach (DataRow dataColumnRow in reader.GetSchemaTable_Core().Rows)
                     {
                         ColumnInfo tableColumn = new ColumnInfo()
                         {
-                            TypeName = "\"" + dataClumnRow["ColumnName"] + "\"",
-                            Name = dataClumnRow["ColumnName"].ToString(),
-                            Precision = Convert.ToInt32(dataClumnRow["ColumnOrdinal"]),
-                            Scale = Convert.ToInt32(dataClumnRow["ColumnSize"]),
-                            IsIdentity = Convert.ToBoolean(dataClumnRow["IsKey"]),
-                            IsNullable = Convert.ToBoolean(dataClumnRow["IsAutoIncrement"]),
-                            DefaultValue = (int)dataClumnRow["ProviderType"]
+                            TypeName = "\"" + dataColumnRow["ColumnName"] + "\"",
+                            Name = dataColumnRow["ColumnName"].ToString(),
+                            Precision = Convert.ToInt32(dataColumnRow["ColumnOrdinal"]),
+                            Scale = Convert.ToInt32(dataColumnRow["ColumnSize"]),
+                            IsIdentity = Convert.ToBoolean(dataColumnRow["IsKey"]),
+                            IsNullable = Convert.ToBoolean(dataColumnRow["IsAutoIncrement"]),
+                            DefaultValue = (int)dataColumnRow["ProviderType"]
                         };
 
                         // NumericPrecision and NumericScale are DBNull for non-numeric columns; in
                         // that case MaxLength and Position keep their defaults.
-                        object numericPrecisionO = dataClumnRow["NumericPrecision"];
-                        object numericScaleO = dataClumnRow["NumericScale"];
-                        if (numericPrecisionO != System.DBNull.Value)
-                            tableColumn.MaxLength = (int)numericPrecisionO;
-                        if (numericScaleO != System.DBNull.Value)
-                            tableColumn.Position = (int)numericScaleO;
+                        object numericPrecision = dataColumnRow["NumericPrecision"];
+                        object numericScale = dataColumnRow["NumericScale"];
+                        if (numericPrecision != System.DBNull.Value)
+                            tableColumn.MaxLength = (int)numericPrecision;
+                        if (numericScale != System.DBNull.Value)
+                            tableColumn.Position = (int)numericScale;
 
                         // The IsAutoIncrement value, stored in IsNullable, marks the identity
                         // column, as does a ColumnIdentityPK column in the two named tables. If
@@ -137,9 +137,9 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
         if (this.Operation.Config.DestinationTableName == @"""TableWithIdentityPK_AllColumnTypes""")
             this.Operation.Config.DestinationTableName = @"""Table_AllColumnTypes""";
 
-        using (SecondaryConnectionOpener csp = new SecondaryConnectionOpener(Operation))
+        using (SecondaryConnectionOpener opener = new SecondaryConnectionOpener(Operation))
         {
-            DbConnection conn = csp.Connection;
+            DbConnection conn = opener.Connection;
             // The key joins type, data source, database and table name. Example:
             // "T;srv.db.\"Orders\"". Two tables give different keys only if one of these parts
             // differs.
@@ -168,7 +168,7 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
         this.Operation.Config.BatchSize = 1;
         // Planning runs first and returns the contexts that ExecuteActions later hands to the
         // command handler.
-        var offsetList = bOPostgreSqlSave.Execute(this.Operation);
+        var offsetList = planner.Execute(this.Operation);
         return offsetList;
     }
 
@@ -189,5 +189,5 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
     /// <summary>
     /// The operation executor.
     /// </summary>
-    private readonly BulkOperationExecutor2 bOPostgreSqlSave = new BulkOperationExecutor2();
+    private readonly BulkOperationExecutor2 planner = new BulkOperationExecutor2();
 }

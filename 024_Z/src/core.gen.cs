@@ -112,7 +112,7 @@ internal class BulkCommandBuilder {
             // not on OutputColumns.
             bool hasOutput = operation.CollectAudit || operation.Config.DeletedColumns.Count > 0;
             string sql = hasOutput ? DeleteUsingOutputSql : DeleteUsingSql;
-            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.RowNumberCondition)", operation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.RowNumberCondition)", operation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
             if (hasOutput) {
                 sql = sql.Replace("@(Model.OutputDeleted)", GetOutputDeletedColumns(context));
                 sql = WrapWithOutputQuery(context, sql, true, false);
@@ -139,7 +139,7 @@ internal class BulkCommandBuilder {
             }
             // Without an identity column, the key join becomes "1 = 2". That condition is never
             // true, so no staged row can match a destination row.
-            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation.HasIdentityColumn ? "1 = 2" : GetPrimaryKeyStagingJoin(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context));
+            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", !operation._insertIfNotExists ? "1 = 2" : GetPrimaryKeyStagingJoin(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context));
             if (operation.Config.InsertColumns.Count == 0) {
                 // StartOrdinal is the upper bound and EndOrdinal the lower one, the same as in the
                 // staging loops. For example, EndOrdinal 10 and StartOrdinal 14 give 5 rows and
@@ -176,12 +176,12 @@ internal class BulkCommandBuilder {
             }
             // PostgreSQL's RETURNING sees DestinationTable only after the update. Prepending this
             // SELECT captures the matched rows' current values first.
-            if (operation.CollectAudit || hasOutput && !string.IsNullOrEmpty(context.Operation.SourceTable)) {
+            if (operation.CollectAudit || hasOutput && !string.IsNullOrEmpty(context.Operation._mergeMatchedAndFormula)) {
                 sql = SynchronizeSelectDeletedSql + " " + sql;
             }
-            // SourceTable text is added to the update's match condition as "AND (...)". When it is
+            // _mergeMatchedAndFormula text is added to the update's match condition as "AND (...)". When it is
             // empty, every key match is updated.
-            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetStagingNames(context)).Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context)).Replace("@(Model.MergeMatchedAndFormula)", !string.IsNullOrEmpty(context.Operation.SourceTable) ? "AND (" + context.Operation.SourceTable + ")" : "").Replace("@(Model.RowNumberCondition)", operation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetStagingNames(context)).Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(context)).Replace("@(Model.MergeMatchedAndFormula)", !string.IsNullOrEmpty(context.Operation._mergeMatchedAndFormula) ? "AND (" + context.Operation._mergeMatchedAndFormula + ")" : "").Replace("@(Model.RowNumberCondition)", operation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
             if (hasOutput) {
                 sql = sql.Replace("@(Model.OutputDeleted)", GetOutputDeletedColumns(context)).Replace("@(Model.OutputInserted)", GetOutputInsertedColumns(context));
                 sql = WrapWithOutputQuery(context, sql, true, true);
@@ -229,10 +229,10 @@ internal class BulkCommandBuilder {
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++) {
                 ColumnMapping2 column = columns[columnIndex];
                 // This name must be built exactly as in BindRowParameters, because binding looks
-                // parameters up by name. With SkipDuplicateCheck off, the row part is the offset
+                // parameters up by name. With _commandParameterAddRowIndex off, the row part is the offset
                 // from EndOrdinal. For example, row 12 with EndOrdinal 10 and column 3 gives the
                 // middle part "2_3". With it on, the absolute row gives "12_3".
-                string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? row + "_" : (row - context.EndOrdinal) + "_") + columnIndex + context.Operation.CommandParameterSuffix;
+                string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? row + "_" : (row - context.EndOrdinal) + "_") + columnIndex + context.Operation.CommandParameterSuffix;
                 string castPrefix = "";
                 string castSuffix = "";
                 // A json column gets an explicit cast around its parameter, so the value is typed
@@ -264,7 +264,7 @@ internal class BulkCommandBuilder {
         string source = string.Join(Environment.NewLine + "UNION ALL ", rows);
         // Compression applies to every action except insert; an insert keeps all staged rows,
         // including repeated keys.
-        if (context.Operation.IsCompressed && context.Operation.ActionType != BulkOperationActionType.Insert) {
+        if (context.Operation._allowDuplicateKeys && context.Operation.ActionType != BulkOperationActionType.Insert) {
             // The UNION ALL rows become the inner source of the row-numbering query. It partitions
             // on the primary key staging names.
             source = SelectRowNumberSql.Replace("@(Model.StagingTableTemplate)", source).Replace("@(Model.PrimaryKeysName)", string.Join(",", context.Operation.Config.PrimaryKeys.Select(column => column.StagingName)));
@@ -273,14 +273,14 @@ internal class BulkCommandBuilder {
     }
 
     public string BuildIndexRangeSource(BulkOperationContext context, DbCommand command, string sql) {
-        // When SkipDuplicateCheck is on, the names carry EndOrdinal. Every bind method must then
+        // When _commandParameterAddRowIndex is on, the names carry EndOrdinal. Every bind method must then
         // see the same EndOrdinal, or the lookup by name fails.
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
         string source = SelectIndexRangeSql;
         // This applies the same compression rule as the parameter source, but over the temporary
         // table's index range.
-        if (context.Operation.IsCompressed && context.Operation.ActionType != BulkOperationActionType.Insert) {
+        if (context.Operation._allowDuplicateKeys && context.Operation.ActionType != BulkOperationActionType.Insert) {
             source = SelectRowNumberSql.Replace("@(Model.StagingTableTemplate)", source).Replace("@(Model.PrimaryKeysName)", string.Join(",", context.Operation.Config.PrimaryKeys.Select(column => column.StagingName)));
         }
         // The index-range parameters are created here without values. BindIndexRangeParameters or
@@ -332,7 +332,7 @@ internal class BulkCommandBuilder {
             BulkOperation operation = context.Operation;
             bool hasOutput = operation.CollectAudit || operation.Config.OutputColumns.Count > 0;
             string sql = hasOutput ? UpdateFromOutputSql : UpdateFromSql;
-            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetStagingNames(context)).Replace("@(Model.RowNumberCondition)", operation.IsCompressed ? "AND DRALAVEL_Row_Number = 1 " : "");
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(context)).Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetStagingNames(context)).Replace("@(Model.RowNumberCondition)", operation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
             if (hasOutput) {
                 sql = sql.Replace("@(Model.OutputDeleted)", GetOutputDeletedColumns(context)).Replace("@(Model.OutputInserted)", GetOutputInsertedColumns(context));
                 sql = WrapWithOutputQuery(context, sql, true, true);
@@ -373,7 +373,7 @@ internal class BulkCommandBuilder {
                 ColumnMapping2 column = columns[columnIndex];
                 // This must produce the same name as BuildMultiRowSource, or the indexer lookup
                 // below will not find the parameter.
-                string parameterName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? row + "_" : (row - context.EndOrdinal) + "_") + columnIndex + context.Operation.CommandParameterSuffix;
+                string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? row + "_" : (row - context.EndOrdinal) + "_") + columnIndex + context.Operation.CommandParameterSuffix;
                 object value = context.RowIndex.GetValue(column.Source);
                 if (value != null && column.Column.DefaultValue != null && column.Column.DefaultValue.ToString() == "9" && value.GetType().IsEnum) {
                     value = (int)value;
@@ -386,8 +386,8 @@ internal class BulkCommandBuilder {
     }
 
     public void BindIndexRangeParameters(BulkOperationContext context, DbCommand command) {
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
         // The lower ordinal is bound to IndexStart and the higher to IndexEnd. This matches the
         // ">= start AND <= end" filter.
         command.Parameters[indexStartName].Value = context.EndOrdinal;
@@ -395,8 +395,8 @@ internal class BulkCommandBuilder {
     }
 
     public void BindFullRangeParameters(BulkOperationContext context, DbCommand command) {
-        string indexStartName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ConnectionString2 + (context.Operation.SkipDuplicateCheck ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
         // A range from 0 to int.MaxValue selects every row of the temporary table in one
         // statement.
         command.Parameters[indexStartName].Value = 0;
@@ -441,9 +441,9 @@ internal class BulkCommandBuilder {
             // These cases take every insertable column rather than only the configured insert
             // columns. This must match GetInsertStagingNames so the column and value lists line
             // up.
-            if (operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge
-                || operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated
-                || operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns) {
+            if (operation.ActionType == BulkOperationActionType.Merge && operation._mergeKeepIdentity
+                || operation.ActionType == BulkOperationActionType.Synchronize && operation._synchronizeKeepIdentity
+                || operation.ActionType == BulkOperationActionType.Insert && operation._insertKeepIdentity) {
                 InsertColumnNames = string.Join(", ", operation.Config.AllInsertColumns.Where(shouldIncludeInsert).Select(column => column.DestinationName));
             } else {
                 InsertColumnNames = string.Join(", ", operation.Config.InsertColumns.Where(shouldIncludeInsert).Select(column => column.DestinationName));
@@ -457,9 +457,9 @@ internal class BulkCommandBuilder {
             BulkOperation operation = context.Operation;
             // This must choose the same list, with the same filter, as GetInsertColumnNames.
             // Otherwise the INSERT column list and the SELECT list differ in count or order.
-            List<ColumnMapping2> columns = operation.ActionType == BulkOperationActionType.Merge && operation.SupportsMerge
-                || operation.ActionType == BulkOperationActionType.Synchronize && operation.IsAggregated
-                || operation.ActionType == BulkOperationActionType.Insert && operation.HasOutputColumns
+            List<ColumnMapping2> columns = operation.ActionType == BulkOperationActionType.Merge && operation._mergeKeepIdentity
+                || operation.ActionType == BulkOperationActionType.Synchronize && operation._synchronizeKeepIdentity
+                || operation.ActionType == BulkOperationActionType.Insert && operation._insertKeepIdentity
                 ? operation.Config.AllInsertColumns
                 : operation.Config.InsertColumns;
             InsertStagingNames = string.Join(", ", columns.Where(column => {

@@ -193,18 +193,18 @@ namespace Z.BulkOperations {
                 var sourceNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var ambiguousSourceNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var sensitiveSourceNames = new Dictionary<string, string>();
-                var insensitiveAmbigeousNames = new HashSet<string>();
+                var sensitiveAmbiguousNames = new HashSet<string>();
 
-                foreach (var vcn in validColumnNames) {
-                    if (sourceNames.ContainsKey(vcn))
-                        ambiguousSourceNames.Add(vcn);
+                foreach (var validColumnName in validColumnNames) {
+                    if (sourceNames.ContainsKey(validColumnName))
+                        ambiguousSourceNames.Add(validColumnName);
                     else
-                        sourceNames.Add(vcn, vcn);
+                        sourceNames.Add(validColumnName, validColumnName);
 
-                    if (sensitiveSourceNames.ContainsKey(vcn))
-                        insensitiveAmbigeousNames.Add(vcn);
+                    if (sensitiveSourceNames.ContainsKey(validColumnName))
+                        sensitiveAmbiguousNames.Add(validColumnName);
                     else
-                        sensitiveSourceNames.Add(vcn, vcn);
+                        sensitiveSourceNames.Add(validColumnName, validColumnName);
                 }
 
                 // Resolve the names.
@@ -229,7 +229,7 @@ namespace Z.BulkOperations {
 
                     if (item.IsSourceCaseSensitive) {
                         if (sensitiveSourceNames.ContainsKey(column)) {
-                            if (insensitiveAmbigeousNames.Contains(column))
+                            if (sensitiveAmbiguousNames.Contains(column))
                                 throw new Exception("Duplicate Name");
 
                             item.Source = Config.DataSource.CreateAccessor(column);
@@ -672,7 +672,7 @@ namespace Z.BulkOperations {
         /// </summary>
         private void CollectInsertColumns() {
             foreach (var item in Config.InputMappings) {
-                if (item.IsPrimaryKey && !UseDefaultSchema) continue;
+                if (item.IsPrimaryKey && !_allowUpdatePrimaryKeys) continue;
 
                 if (item.Column.IsNullable) continue;
 
@@ -751,16 +751,16 @@ namespace Z.BulkOperations {
         /// Returns True if the resolved connection string is set.
         /// </summary>
         /// <returns>Returns True if the resolved connection string is set; Otherwise False.</returns>
-        private bool HasSchemaName() {
+        private bool HasConnectionString() {
             return !string.IsNullOrEmpty(Config.ConnectionString);
         }
 
         /// <summary>
-        /// Returns the DisableMemoryConversion value.
+        /// Returns the _useParallel value.
         /// </summary>
-        /// <returns>Returns True if DisableMemoryConversion is set; Otherwise False.</returns>
-        private bool IsTransactionUsed() {
-            return DisableMemoryConversion;
+        /// <returns>Returns True if _useParallel is set; Otherwise False.</returns>
+        private bool IsParallelUsed() {
+            return _useParallel;
         }
 
         /// <summary>
@@ -776,7 +776,7 @@ namespace Z.BulkOperations {
         /// </summary>
         /// <returns>Returns True if an ConnectionStringName is given; Otherwise False.</returns>
         private bool HasConnectionStringName() {
-            return !string.IsNullOrEmpty(DatabaseName);
+            return !string.IsNullOrEmpty(_connectionName);
         }
 
         /// <summary>
@@ -786,7 +786,7 @@ namespace Z.BulkOperations {
         private bool HasConnectionProvider() {
             return
                 !string.IsNullOrEmpty(
-                    System.Configuration.ConfigurationManager.ConnectionStrings[DatabaseName].ProviderName);
+                    System.Configuration.ConfigurationManager.ConnectionStrings[_connectionName].ProviderName);
         }
 
         /// <summary>
@@ -801,7 +801,7 @@ namespace Z.BulkOperations {
         /// Resolve the ConnectionStringName into a ConnectionString.
         /// </summary>
         private void LoadConnectionString() {
-            Config.ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings[DatabaseName].ConnectionString;
+            Config.ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings[_connectionName].ConnectionString;
         }
     }
 }

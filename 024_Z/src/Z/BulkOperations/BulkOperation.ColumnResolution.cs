@@ -16,12 +16,12 @@ namespace Z.BulkOperations
 
         /// <summary>
         /// Sets IsMatched on the first mapping, across all mappings, that the matcher accepts for
-        /// each accessor of DeleteExpression. An accessor with no matching mapping is ignored
+        /// each accessor of _ignoreOnMergeUpdateExpression. An accessor with no matching mapping is ignored
         /// without error.
         /// </summary>
         private void MarkMatchedColumns()
         {
-            foreach (ValueAccessor accessor in ExpressionHelper2.GetAccessors(DeleteExpression))
+            foreach (ValueAccessor accessor in ExpressionHelper2.GetAccessors(_ignoreOnMergeUpdateExpression))
             {
                 MemberMatcher matcher = new MemberMatcher();
                 matcher.Accessor = accessor;
@@ -36,7 +36,7 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Builds one mapping per accessor of ColumnsExpression, first as an Input mapping and then
+        /// Builds one mapping per accessor of _columnInputOutputExpression, first as an Input mapping and then
         /// again as an Output mapping, so each listed member appears in ColumnMappingsAll twice,
         /// once for each direction. An unresolved member that is a class property (not string) is
         /// expanded into one mapping per child property without a mapping attribute, when IsFromDbContext is
@@ -44,11 +44,11 @@ namespace Z.BulkOperations
         /// </summary>
         private void ResolveColumnExpressions()
         {
-            for (bool b = false; !b; )
+            for (bool done = false; !done; )
             {
                 try
                 {
-                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(ColumnsExpression))
+                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnInputOutputExpression))
                     {
                         string key = info.ToString();
 
@@ -146,7 +146,7 @@ namespace Z.BulkOperations
                     }
                     // Set only after every accessor has been processed, so an exception leaves the
                     // loop through the catch below and the loop body runs a single time.
-                    b = true;
+                    done = true;
                 }
                 catch (Exception e)
                 {
@@ -158,13 +158,13 @@ namespace Z.BulkOperations
                 }
             }
 
-            // Second pass over the same ColumnsExpression, producing Output mappings. It follows
+            // Second pass over the same _columnInputOutputExpression, producing Output mappings. It follows
             // the same name precedence and the same nested fallback as the input pass above.
-            for (bool b = false; !b; )
+            for (bool done = false; !done; )
             {
                 try
                 {
-                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(ColumnsExpression))
+                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnInputOutputExpression))
                     {
                         string key = info.ToString();
 
@@ -243,7 +243,7 @@ namespace Z.BulkOperations
                                 throw;
                         }
                     }
-                    b = true;
+                    done = true;
                 }
                 catch (Exception e)
                 {
@@ -255,17 +255,17 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Resolves IdentityExpression into Input mappings. Unlike the other resolvers, a failure
+        /// Resolves _columnInputExpression into Input mappings. Unlike the other resolvers, a failure
         /// that the nested fallback does not handle is swallowed when IgnoreNestedErrors is true,
         /// so the member is left unmapped instead of aborting the operation.
         /// </summary>
         private void ResolveInputColumns()
         {
-            for (bool b = false; !b;)
+            for (bool done = false; !done;)
             {
                 try
                 {
-                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(IdentityExpression))
+                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnInputExpression))
                     {
                         string key = info.ToString();
 
@@ -349,7 +349,7 @@ namespace Z.BulkOperations
 
                         }
                     }
-                    b = true;                    
+                    done = true;                    
                 }
                 catch (Exception e)
                 {
@@ -361,16 +361,16 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Resolves CollateExpression into Output mappings, using the same name precedence and the
+        /// Resolves _columnOutputExpression into Output mappings, using the same name precedence and the
         /// same nested class-property fallback as the input resolvers.
         /// </summary>
         private void ResolveOutputColumns()
         {
-            for (bool b = false; !b;)
+            for (bool done = false; !done;)
             {
                 try
                 {
-                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(CollateExpression))
+                    foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnOutputExpression))
                     {
                         string key = info.ToString();
 
@@ -449,7 +449,7 @@ namespace Z.BulkOperations
                                     throw;
                             }
                         }
-                    b = true;
+                    done = true;
                 }
                 catch (Exception e)
                 {
@@ -461,7 +461,7 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Marks the columns of LengthExpression as primary keys. An existing input mapping is
+        /// Marks the columns of _columnPrimaryKeyExpression as primary keys. An existing input mapping is
         /// reused when it points to the same ColumnInfo instance and has the same source text.
         /// Otherwise a new mapping with direction None is created and added to the all, input and
         /// primary-key lists, so the key value is still sent to the server.
@@ -470,7 +470,7 @@ namespace Z.BulkOperations
         {
             try
             {
-                foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(LengthExpression))
+                foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnPrimaryKeyExpression))
                 {
                     string key = info.ToString();
 
@@ -546,7 +546,7 @@ namespace Z.BulkOperations
         }
 
         /// <summary>
-        /// Same reuse-or-create rule as ResolvePrimaryKeys, applied to PrecisionExpression and
+        /// Same reuse-or-create rule as ResolvePrimaryKeys, applied to _columnSynchronizeDeleteKeySubsetExpression and
         /// collected into ColumnMappingsSynchronizeDeleteKeys. Membership in that list is the only
         /// marker here; no flag is set on the mapping.
         /// </summary>
@@ -554,7 +554,7 @@ namespace Z.BulkOperations
         {
             try
             {
-                foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(PrecisionExpression))
+                foreach (ValueAccessor info in ExpressionHelper2.GetAccessors(_columnSynchronizeDeleteKeySubsetExpression))
                 {
                     string key = info.ToString();
 
@@ -659,7 +659,7 @@ namespace Z.BulkOperations
         /// </summary>
         private void BindColumnsBySchema()
         {
-            for (bool b = false; !b; )
+            for (bool done = false; !done; )
             {
                 try
                 {
@@ -689,7 +689,7 @@ namespace Z.BulkOperations
                                 columnMapping.ColumnName));
                     }
 
-                    b = true;
+                    done = true;
                 }
                 catch (Exception e)
                 {
@@ -707,7 +707,7 @@ namespace Z.BulkOperations
         /// </summary>
         private void BindColumnsCaseInsensitive()
         {
-            for (bool b = false; !b; )
+            for (bool done = false; !done; )
             {
                 try
                 {
@@ -760,7 +760,7 @@ namespace Z.BulkOperations
                                 columnMapping.ColumnName));
                     }
 
-                    b = true;
+                    done = true;
                 }
                 catch (Exception e)
                 {

@@ -61,24 +61,24 @@ namespace Z.BulkOperations
             // Each typed expression property below is a cast view over a base-class slot whose
             // name differs from the property; the getter throws InvalidCastException if that slot
             // holds a lambda of another shape.
-            get => (Expression<Func<TEntity, object>>) IdentityExpression;
-            set => IdentityExpression = value;
+            get => (Expression<Func<TEntity, object>>) _columnInputExpression;
+            set => _columnInputExpression = value;
         }
 
         /// <summary>Gets or sets the column input output expression.</summary>
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
-            // This slot is shared through the base class, so setting ColumnsExpression there
+            // This slot is shared through the base class, so setting _columnInputOutputExpression there
             // changes this value too.
-            get => (Expression<Func<TEntity, object>>) ColumnsExpression;
-            set => ColumnsExpression = value;
+            get => (Expression<Func<TEntity, object>>) _columnInputOutputExpression;
+            set => _columnInputOutputExpression = value;
         }
 
         /// <summary>Gets or sets the column output expression.</summary>
         public Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>) CollateExpression;
-            set => CollateExpression = value;
+            get => (Expression<Func<TEntity, object>>) _columnOutputExpression;
+            set => _columnOutputExpression = value;
         }
 
         /// <summary>Gets or sets the auto map key expression.</summary>
@@ -98,87 +98,87 @@ namespace Z.BulkOperations
         /// <summary>Gets or sets the column primary key expression.</summary>
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
-            get => (Expression<Func<TEntity, object>>) LengthExpression;
-            set => LengthExpression = value;
+            get => (Expression<Func<TEntity, object>>) _columnPrimaryKeyExpression;
+            set => _columnPrimaryKeyExpression = value;
         }
 
         /// <summary>Gets or sets the column synchronize delete key subset expression.</summary>
         public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get => (Expression<Func<TEntity, object>>) PrecisionExpression;
-            set => PrecisionExpression = value;
+            get => (Expression<Func<TEntity, object>>) _columnSynchronizeDeleteKeySubsetExpression;
+            set => _columnSynchronizeDeleteKeySubsetExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on insert expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
-            get => (Expression<Func<TEntity, object>>) FilterExpression;
-            set => FilterExpression = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnInsertExpression;
+            set => _ignoreOnInsertExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on update expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>) ReadOnlyExpression;
-            set => ReadOnlyExpression = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnUpdateExpression;
+            set => _ignoreOnUpdateExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on merge insert expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
-            get => (Expression<Func<TEntity, object>>) ForeignKeyExpression;
-            set => ForeignKeyExpression = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnMergeInsertExpression;
+            set => _ignoreOnMergeInsertExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on merge update expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>) DeleteExpression;
-            set => DeleteExpression = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnMergeUpdateExpression;
+            set => _ignoreOnMergeUpdateExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on synchronize insert expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get => (Expression<Func<TEntity, object>>) NullableExpression;
-            set => NullableExpression = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnSynchronizeInsertExpression;
+            set => _ignoreOnSynchronizeInsertExpression = value;
         }
 
         /// <summary>Gets or sets the ignore on synchronize update expression.</summary>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            // Backed by IdentityExpression2, not IdentityExpression, which ColumnInputExpression
+            // Backed by _ignoreOnSynchronizeUpdateExpression, not _columnInputExpression, which ColumnInputExpression
             // already uses.
-            get => (Expression<Func<TEntity, object>>) IdentityExpression2;
-            set => IdentityExpression2 = value;
+            get => (Expression<Func<TEntity, object>>) _ignoreOnSynchronizeUpdateExpression;
+            set => _ignoreOnSynchronizeUpdateExpression = value;
         }
 
         /// <summary>Gets or sets the merge matched and condition expression.</summary>
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>) GroupExpression;
-            set => GroupExpression = value;
+            get => (Expression<Func<TEntity, object>>) _mergeMatchedAndConditionExpression;
+            set => _mergeMatchedAndConditionExpression = value;
         }
 
         /// <summary>Gets or sets the merge matched and one not condition expression.</summary>
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>) IgnoreExpression;
-            set => IgnoreExpression = value;
+            get => (Expression<Func<TEntity, object>>) _mergeMatchedAndOneNotConditionExpression;
+            set => _mergeMatchedAndOneNotConditionExpression = value;
         }
 
         /// <summary>Gets or sets the coalesce when updating.</summary>
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>) CompareExpression;
-            set => CompareExpression = value;
+            get => (Expression<Func<TEntity, object>>) _coalesceOnMergeUpdateExpression;
+            set => _coalesceOnMergeUpdateExpression = value;
         }
 
         /// <summary>Gets or sets the coalesce destinationd when updating.</summary>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>) ReferenceExpression;
-            set => ReferenceExpression = value;
+            get => (Expression<Func<TEntity, object>>) _coalesceDestinationOnMergeUpdateExpression;
+            set => _coalesceDestinationOnMergeUpdateExpression = value;
         }
 
         /// <summary>Gets or sets the post configuration action</summary>

@@ -116,8 +116,8 @@ namespace Z.BulkOperations
             // This is the same storage as IgnoreOnUpdateExpression. Any LambdaExpression is
             // accepted here, but only one typed Func<object, object> can later be read through
             // that property.
-            get => ReadOnlyExpression;
-            set => ReadOnlyExpression = value;
+            get => _ignoreOnUpdateExpression;
+            set => _ignoreOnUpdateExpression = value;
         }
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as IgnoreOnMergeInsertExpression. A value assigned here
             // replaces one set there.
-            get => ForeignKeyExpression;
-            set => ForeignKeyExpression = value;
+            get => _ignoreOnMergeInsertExpression;
+            set => _ignoreOnMergeInsertExpression = value;
         }
 
         /// <summary>
@@ -144,8 +144,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as IgnoreOnMergeUpdateExpression. A value assigned here
             // replaces one set there.
-            get => DeleteExpression;
-            set => DeleteExpression = value;
+            get => _ignoreOnMergeUpdateExpression;
+            set => _ignoreOnMergeUpdateExpression = value;
         }
 
         /// <summary>
@@ -158,8 +158,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as IgnoreOnSynchronizeInsertExpression. A value assigned
             // here replaces one set there.
-            get => NullableExpression;
-            set => NullableExpression = value;
+            get => _ignoreOnSynchronizeInsertExpression;
+            set => _ignoreOnSynchronizeInsertExpression = value;
         }
 
         /// <summary>
@@ -172,8 +172,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as IgnoreOnSynchronizeUpdateExpression. A value assigned
             // here replaces one set there.
-            get => IdentityExpression2;
-            set => IdentityExpression2 = value;
+            get => _ignoreOnSynchronizeUpdateExpression;
+            set => _ignoreOnSynchronizeUpdateExpression = value;
         }
 
         /// <summary>
@@ -187,8 +187,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as MergeMatchedAndConditionExpression. A value assigned
             // here replaces one set there.
-            get => GroupExpression;
-            set => GroupExpression = value;
+            get => _mergeMatchedAndConditionExpression;
+            set => _mergeMatchedAndConditionExpression = value;
         }
 
         /// <summary>
@@ -202,8 +202,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as MergeMatchedAndOneNotConditionExpression. A value
             // assigned here replaces one set there.
-            get => IgnoreExpression;
-            set => IgnoreExpression = value;
+            get => _mergeMatchedAndOneNotConditionExpression;
+            set => _mergeMatchedAndOneNotConditionExpression = value;
         }
 
         /// <summary>
@@ -216,8 +216,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as CoalesceOnMergeUpdateExpression. A value assigned here
             // replaces one set there.
-            get => CompareExpression;
-            set => CompareExpression = value;
+            get => _coalesceOnMergeUpdateExpression;
+            set => _coalesceOnMergeUpdateExpression = value;
         }
 
         /// <summary>
@@ -231,8 +231,8 @@ namespace Z.BulkOperations
         {
             // This is the same storage as CoalesceDestinationOnMergeUpdateExpression. A value
             // assigned here replaces one set there.
-            get => ReferenceExpression;
-            set => ReferenceExpression = value;
+            get => _coalesceDestinationOnMergeUpdateExpression;
+            set => _coalesceDestinationOnMergeUpdateExpression = value;
         }
 
         #endregion
@@ -250,8 +250,8 @@ namespace Z.BulkOperations
             // The getter casts the stored expression. If that member holds an expression that is
             // not an Expression<Func<object, object>>, reading here throws InvalidCastException. A
             // null value comes back as null.
-            get => (Expression<Func<object, object>>) IdentityExpression;
-            set => IdentityExpression = value;
+            get => (Expression<Func<object, object>>) _columnInputExpression;
+            set => _columnInputExpression = value;
         }
 
         /// <summary>
@@ -262,8 +262,8 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> ColumnInputOutputExpression
         {
-            get => (Expression<Func<object, object>>) ColumnsExpression;
-            set => ColumnsExpression = value;
+            get => (Expression<Func<object, object>>) _columnInputOutputExpression;
+            set => _columnInputOutputExpression = value;
         }
 
         /// <summary>
@@ -274,8 +274,8 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> ColumnOutputExpression
         {
-            get => (Expression<Func<object, object>>) CollateExpression;
-            set => CollateExpression = value;
+            get => (Expression<Func<object, object>>) _columnOutputExpression;
+            set => _columnOutputExpression = value;
         }
 
         /// <summary>
@@ -286,8 +286,8 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> ColumnPrimaryKeyExpression
         {
-            get => (Expression<Func<object, object>>) LengthExpression;
-            set => LengthExpression = value;
+            get => (Expression<Func<object, object>>) _columnPrimaryKeyExpression;
+            set => _columnPrimaryKeyExpression = value;
         }
 
         /// <summary>
@@ -298,8 +298,8 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get => (Expression<Func<object, object>>) PrecisionExpression;
-            set => PrecisionExpression = value;
+            get => (Expression<Func<object, object>>) _columnSynchronizeDeleteKeySubsetExpression;
+            set => _columnSynchronizeDeleteKeySubsetExpression = value;
         }
 
         /// <summary>
@@ -310,8 +310,8 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnInsertExpression
         {
-            get => (Expression<Func<object, object>>) FilterExpression;
-            set => FilterExpression = value;
+            get => (Expression<Func<object, object>>) _ignoreOnInsertExpression;
+            set => _ignoreOnInsertExpression = value;
         }
 
         /// <summary>
@@ -322,11 +322,11 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnUpdateExpression
         {
-            // This shares ReadOnlyExpression with LambdaIgnoreOnUpdateExpression, so assigning
+            // This shares _ignoreOnUpdateExpression with LambdaIgnoreOnUpdateExpression, so assigning
             // either replaces both. A lambda of any other delegate type assigned there makes this
             // getter throw InvalidCastException.
-            get => (Expression<Func<object, object>>) ReadOnlyExpression;
-            set => ReadOnlyExpression = value;
+            get => (Expression<Func<object, object>>) _ignoreOnUpdateExpression;
+            set => _ignoreOnUpdateExpression = value;
         }
 
         /// <summary>
@@ -337,11 +337,11 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnMergeInsertExpression
         {
-            // This shares ForeignKeyExpression with LambdaIgnoreOnMergeInsertExpression. The last
+            // This shares _ignoreOnMergeInsertExpression with LambdaIgnoreOnMergeInsertExpression. The last
             // assignment through either property wins, and a lambda of another signature set there
             // breaks the cast here.
-            get => (Expression<Func<object, object>>) ForeignKeyExpression;
-            set => ForeignKeyExpression = value;
+            get => (Expression<Func<object, object>>) _ignoreOnMergeInsertExpression;
+            set => _ignoreOnMergeInsertExpression = value;
         }
 
         /// <summary>
@@ -352,11 +352,11 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnMergeUpdateExpression
         {
-            // This shares DeleteExpression with LambdaIgnoreOnMergeUpdateExpression. A
+            // This shares _ignoreOnMergeUpdateExpression with LambdaIgnoreOnMergeUpdateExpression. A
             // non-matching lambda assigned through that property makes this getter throw
             // InvalidCastException.
-            get => (Expression<Func<object, object>>) DeleteExpression;
-            set => DeleteExpression = value;
+            get => (Expression<Func<object, object>>) _ignoreOnMergeUpdateExpression;
+            set => _ignoreOnMergeUpdateExpression = value;
         }
 
         /// <summary>
@@ -367,10 +367,10 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression
         {
-            // This shares NullableExpression with LambdaIgnoreOnSynchronizeInsertExpression. The
+            // This shares _ignoreOnSynchronizeInsertExpression with LambdaIgnoreOnSynchronizeInsertExpression. The
             // cast fails if a lambda of another shape was stored through that property.
-            get => (Expression<Func<object, object>>) NullableExpression;
-            set => NullableExpression = value;
+            get => (Expression<Func<object, object>>) _ignoreOnSynchronizeInsertExpression;
+            set => _ignoreOnSynchronizeInsertExpression = value;
         }
 
         /// <summary>
@@ -381,10 +381,10 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            // This shares IdentityExpression2 with LambdaIgnoreOnSynchronizeUpdateExpression. The
+            // This shares _ignoreOnSynchronizeUpdateExpression with LambdaIgnoreOnSynchronizeUpdateExpression. The
             // value read back is whichever of the two was set last.
-            get => (Expression<Func<object, object>>) IdentityExpression2;
-            set => IdentityExpression2 = value;
+            get => (Expression<Func<object, object>>) _ignoreOnSynchronizeUpdateExpression;
+            set => _ignoreOnSynchronizeUpdateExpression = value;
         }
 
         /// <summary>
@@ -396,10 +396,10 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> MergeMatchedAndConditionExpression
         {
-            // This shares GroupExpression with LambdaMergeMatchedAndConditionExpression. Only
+            // This shares _mergeMatchedAndConditionExpression with LambdaMergeMatchedAndConditionExpression. Only
             // lambdas typed as Func<object, object> survive the cast here.
-            get => (Expression<Func<object, object>>) GroupExpression;
-            set => GroupExpression = value;
+            get => (Expression<Func<object, object>>) _mergeMatchedAndConditionExpression;
+            set => _mergeMatchedAndConditionExpression = value;
         }
 
         /// <summary>
@@ -411,10 +411,10 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> MergeMatchedAndOneNotConditionExpression
         {
-            // This shares IgnoreExpression with LambdaMergeMatchedAndOneNotConditionExpression.
+            // This shares _mergeMatchedAndOneNotConditionExpression with LambdaMergeMatchedAndOneNotConditionExpression.
             // Setting one overwrites the other, and a mismatched lambda makes this getter throw.
-            get => (Expression<Func<object, object>>) IgnoreExpression;
-            set => IgnoreExpression = value;
+            get => (Expression<Func<object, object>>) _mergeMatchedAndOneNotConditionExpression;
+            set => _mergeMatchedAndOneNotConditionExpression = value;
         }
 
         /// <summary>
@@ -425,10 +425,10 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> CoalesceOnMergeUpdateExpression
         {
-            // This shares CompareExpression with LambdaCoalesceOnMergeUpdateExpression. The cast
+            // This shares _coalesceOnMergeUpdateExpression with LambdaCoalesceOnMergeUpdateExpression. The cast
             // fails for a lambda stored there with a different delegate type.
-            get => (Expression<Func<object, object>>) CompareExpression;
-            set => CompareExpression = value;
+            get => (Expression<Func<object, object>>) _coalesceOnMergeUpdateExpression;
+            set => _coalesceOnMergeUpdateExpression = value;
         }
 
         /// <summary>
@@ -439,11 +439,11 @@ namespace Z.BulkOperations
         /// </value>
         public System.Linq.Expressions.Expression<Func<object, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            // This shares ReferenceExpression with
+            // This shares _coalesceDestinationOnMergeUpdateExpression with
             // LambdaCoalesceDestinationOnMergeUpdateExpression. The last writer through either
             // property wins.
-            get => (Expression<Func<object, object>>) ReferenceExpression;
-            set => ReferenceExpression = value;
+            get => (Expression<Func<object, object>>) _coalesceDestinationOnMergeUpdateExpression;
+            set => _coalesceDestinationOnMergeUpdateExpression = value;
         }
 
         #endregion
@@ -473,10 +473,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool CommandParameterAddRowIndex
         {
-            // This is stored in SkipDuplicateCheck, so this property and that member always hold
+            // This is stored in _commandParameterAddRowIndex, so this property and that member always hold
             // the same value.
-            get => SkipDuplicateCheck;
-            set => SkipDuplicateCheck = value;
+            get => _commandParameterAddRowIndex;
+            set => _commandParameterAddRowIndex = value;
         }
 
         /// <summary>
@@ -487,10 +487,10 @@ namespace Z.BulkOperations
         /// </value>
         public string CommandParameterPrefix
         {
-            // This is stored in ConnectionString2. Any code reading that member sees the prefix
+            // This is stored in _commandParameterPrefix. Any code reading that member sees the prefix
             // assigned here.
-            get => ConnectionString2;
-            set => ConnectionString2 = value;
+            get => _commandParameterPrefix;
+            set => _commandParameterPrefix = value;
         }
 
         /// <summary>
@@ -501,10 +501,10 @@ namespace Z.BulkOperations
         /// </value>
         public string CommandParameterSuffix
         {
-            // This is stored in ProviderName. Any code reading that member sees the suffix
+            // This is stored in _commandParameterSuffix. Any code reading that member sees the suffix
             // assigned here.
-            get => ProviderName;
-            set => ProviderName = value;
+            get => _commandParameterSuffix;
+            set => _commandParameterSuffix = value;
         }
 
 
@@ -532,9 +532,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool OnMergeUpdateUseCoalesce
         {
-            // This is backed by isPrepared. Setting the coalesce option changes that member too.
-            get => isPrepared;
-            set => isPrepared = value;
+            // This is backed by _onMergeUpdateUseCoalesce. Setting the coalesce option changes that member too.
+            get => _onMergeUpdateUseCoalesce;
+            set => _onMergeUpdateUseCoalesce = value;
         }
 
         /// <summary>
@@ -545,9 +545,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool UseCompile
         {
-            // This is backed by RecompileRequested, so both always agree.
-            get => RecompileRequested;
-            set => RecompileRequested = value;
+            // This is backed by _useCompile, so both always agree.
+            get => _useCompile;
+            set => _useCompile = value;
         }
 
         /// <summary>
@@ -570,7 +570,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The name of the connection.
         /// </value>
-        public string ConnectionName { get => DatabaseName; set => DatabaseName = value; }
+        public string ConnectionName { get => _connectionName; set => _connectionName = value; }
 
         /// <summary>
         ///     Gets or sets the connection string.
@@ -578,7 +578,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The connection string.
         /// </value>
-        public string ConnectionString { get => TableSchema; set => TableSchema = value; }
+        public string ConnectionString { get => _connectionString; set => _connectionString = value; }
 
         /// <summary>
         ///     Gets or sets the connection factory.
@@ -586,7 +586,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The connection factory.
         /// </value>
-        public Func<DbConnection> ConnectionFactory { get => ConnectionFactory2; set => ConnectionFactory2 = value; }
+        public Func<DbConnection> ConnectionFactory { get => _connectionFactory; set => _connectionFactory = value; }
 
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     <c>true</c> if [debug mode]; otherwise, <c>false</c>.
         /// </value>
-        public bool Debug1 { get => isInitialized; set => isInitialized = value; }
+        public bool Debug1 { get => _debug; set => _debug = value; }
 
 
         /// <summary>
@@ -630,10 +630,10 @@ namespace Z.BulkOperations
         /// </value>
         public string DestinationTableName
         {
-            // This is stored in TableAlias. The destination name assigned here is what that member
+            // This is stored in _destinationTableName. The destination name assigned here is what that member
             // returns.
-            get => TableAlias;
-            set => TableAlias = value;
+            get => _destinationTableName;
+            set => _destinationTableName = value;
         }
 
         /// <summary>
@@ -644,9 +644,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool IncludeGraph
         {
-            // This is backed by isExecuting. Assigning IncludeGraph writes that member.
-            get => isExecuting;
-            set => isExecuting = value;
+            // This is backed by _includeGraph. Assigning IncludeGraph writes that member.
+            get => _includeGraph;
+            set => _includeGraph = value;
         }
 
 
@@ -671,10 +671,10 @@ namespace Z.BulkOperations
         /// </value>
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            // This is stored in operationStarting. The builder assigned here is that same
+            // This is stored in _includeGraphOperationBuilder. The builder assigned here is that same
             // delegate.
-            get => operationStarting;
-            set => operationStarting = value;
+            get => _includeGraphOperationBuilder;
+            set => _includeGraphOperationBuilder = value;
         }
 
         /// <summary>
@@ -705,10 +705,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool IncludeJunctionTable
         {
-            // This is stored in UseSqlBulkCopy, so turning on junction tables sets that member as
+            // This is stored in _includeJunctionTable, so turning on junction tables sets that member as
             // well.
-            get => UseSqlBulkCopy;
-            set => UseSqlBulkCopy = value;
+            get => _includeJunctionTable;
+            set => _includeJunctionTable = value;
         }
 
         /// <summary>
@@ -717,7 +717,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     <c>true</c> if [force update unmodified values]; otherwise, <c>false</c>.
         /// </value>
-        public bool? ForceUpdateUnmodifiedValues { get => IsSortedInput; set => IsSortedInput = value; }
+        public bool? ForceUpdateUnmodifiedValues { get => _forceUpdateUnmodifiedValues; set => _forceUpdateUnmodifiedValues = value; }
 
         /// <summary>
         ///     Gets or sets the type of entity.
@@ -767,7 +767,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The action method to perform when the delete from query has been executed.
         /// </value>
-        public Action<BulkOperation> DeleteFromQueryExecuted { get => errorHandler; set => errorHandler = value; }
+        public Action<BulkOperation> DeleteFromQueryExecuted { get => _deleteFromQueryExecuted; set => _deleteFromQueryExecuted = value; }
 
         /// <summary>
         ///     Gets or sets the server UPDATE query formula to replace when using MERGE ... UPDATE... WHEN MATCHED.
@@ -775,7 +775,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The SQL formula.
         /// </value>
-        public string MergeMatchedAndFormula { get => SourceTable; set => SourceTable = value; }
+        public string MergeMatchedAndFormula { get => _mergeMatchedAndFormula; set => _mergeMatchedAndFormula = value; }
 
         /// <summary>
         ///     Gets or sets the server UPDATE query formula to replace when using UPDATE... WHERE.
@@ -783,7 +783,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The SQL formula.
         /// </value>
-        public string UpdateMatchedAndFormula { get => TargetTable; set => TargetTable = value; }
+        public string UpdateMatchedAndFormula { get => _updateMatchedAndFormula; set => _updateMatchedAndFormula = value; }
 
         /// <summary>
         ///     Gets or sets the server UPDATE formula to replace when using UPDATE ... WHERE on primary key.
@@ -791,7 +791,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The SQL formula.
         /// </value>
-        public string UpdatePrimaryKeyAndFormula { get => StagingTableName; set => StagingTableName = value; }
+        public string UpdatePrimaryKeyAndFormula { get => _updatePrimaryKeyAndFormula; set => _updatePrimaryKeyAndFormula = value; }
 
         #region Unexposed
 
@@ -840,8 +840,8 @@ namespace Z.BulkOperations
         {
             // This returns the StringBuilder itself, so text appended by the caller or by the
             // operation appears in both places.
-            get => SqlBuilder;
-            set => SqlBuilder = value;
+            get => _logDump;
+            set => _logDump = value;
         }
 
         private bool useLogDump;
@@ -866,9 +866,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool UseOracleGlobalSequenceIndexTable
         {
-            // This is stored in IsSaving. Assigning the Oracle sequence option writes that member.
-            get => IsSaving;
-            set => IsSaving = value;
+            // This is stored in _useOracleGlobalSequenceIndexTable. Assigning the Oracle sequence option writes that member.
+            get => _useOracleGlobalSequenceIndexTable;
+            set => _useOracleGlobalSequenceIndexTable = value;
         }
 
 
@@ -880,9 +880,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool ForceSelectOutput
         {
-            // This is stored in isAutoCommit. Assigning ForceSelectOutput writes that member.
-            get => isAutoCommit;
-            set => isAutoCommit = value;
+            // This is stored in _forceSelectOutput. Assigning ForceSelectOutput writes that member.
+            get => _forceSelectOutput;
+            set => _forceSelectOutput = value;
         }
 
 
@@ -917,9 +917,9 @@ namespace Z.BulkOperations
         /// </value>
         public int ParallelMinBatch
         {
-            // This is stored in TimeoutRetries. Code reading that member sees this parallel value.
-            get => TimeoutRetries;
-            set => TimeoutRetries = value;
+            // This is stored in _parallelMinBatch. Code reading that member sees this parallel value.
+            get => _parallelMinBatch;
+            set => _parallelMinBatch = value;
         }
 
 
@@ -932,9 +932,9 @@ namespace Z.BulkOperations
         /// </value>
         public int ParallelMinRecord
         {
-            // This is stored in CommandTimeout. Code reading that member sees this threshold.
-            get => CommandTimeout;
-            set => CommandTimeout = value;
+            // This is stored in _parallelMinRecord. Code reading that member sees this threshold.
+            get => _parallelMinRecord;
+            set => _parallelMinRecord = value;
         }
 
         /// <summary>
@@ -945,10 +945,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool UseParallel
         {
-            // This is stored in DisableMemoryConversion, so UseParallel and that member move
+            // This is stored in _useParallel, so UseParallel and that member move
             // together.
-            get => DisableMemoryConversion;
-            set => DisableMemoryConversion = value;
+            get => _useParallel;
+            set => _useParallel = value;
         }
 
         /// <summary>
@@ -960,9 +960,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool AllowDuplicateKeys
         {
-            // This is stored in IsCompressed. Assigning AllowDuplicateKeys writes that member.
-            get => IsCompressed;
-            set => IsCompressed = value;
+            // This is stored in _allowDuplicateKeys. Assigning AllowDuplicateKeys writes that member.
+            get => _allowDuplicateKeys;
+            set => _allowDuplicateKeys = value;
         }
 
         /// <summary>
@@ -973,10 +973,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool AllowUpdatePrimaryKeys
         {
-            // This is stored in UseDefaultSchema. Assigning AllowUpdatePrimaryKeys writes that
+            // This is stored in _allowUpdatePrimaryKeys. Assigning AllowUpdatePrimaryKeys writes that
             // member.
-            get => UseDefaultSchema;
-            set => UseDefaultSchema = value;
+            get => _allowUpdatePrimaryKeys;
+            set => _allowUpdatePrimaryKeys = value;
         }
 
         /// <summary>
@@ -987,9 +987,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool InsertIfNotExists
         {
-            // This is stored in HasIdentityColumn. Assigning InsertIfNotExists writes that member.
-            get => HasIdentityColumn;
-            set => HasIdentityColumn = value;
+            // This is stored in _insertIfNotExists. Assigning InsertIfNotExists writes that member.
+            get => _insertIfNotExists;
+            set => _insertIfNotExists = value;
         }
 
         /// <summary>
@@ -1020,10 +1020,10 @@ namespace Z.BulkOperations
         /// </value>
         public int RowsAffected
         {
-            // This is stored in retryCount, which is a different member from the ExecutionCount
+            // This is stored in _rowsAffected, which is a different member from the _retryCount
             // used by RetryCount.
-            get => retryCount;
-            set => retryCount = value;
+            get => _rowsAffected;
+            set => _rowsAffected = value;
         }
 
         /// <summary>
@@ -1034,9 +1034,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool AutoTruncate
         {
-            // This is stored in UseSequence. Assigning AutoTruncate writes that member.
-            get => UseSequence;
-            set => UseSequence = value;
+            // This is stored in _autoTruncate. Assigning AutoTruncate writes that member.
+            get => _autoTruncate;
+            set => _autoTruncate = value;
         }
 
         /// <summary>
@@ -1047,9 +1047,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool IsReadOnly
         {
-            // This is stored in ReturnsIdentity. Assigning IsReadOnly writes that member.
-            get => ReturnsIdentity;
-            set => ReturnsIdentity = value;
+            // This is stored in _isReadOnly. Assigning IsReadOnly writes that member.
+            get => _isReadOnly;
+            set => _isReadOnly = value;
         }
 
 
@@ -1071,9 +1071,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool MergeKeepIdentity
         {
-            // This is stored in SupportsMerge. Assigning MergeKeepIdentity writes that member.
-            get => SupportsMerge;
-            set => SupportsMerge = value;
+            // This is stored in _mergeKeepIdentity. Assigning MergeKeepIdentity writes that member.
+            get => _mergeKeepIdentity;
+            set => _mergeKeepIdentity = value;
         }
 
         /// <summary>
@@ -1084,10 +1084,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool SynchronizeKeepidentity
         {
-            // This is stored in IsAggregated. Assigning SynchronizeKeepidentity writes that
+            // This is stored in _synchronizeKeepIdentity. Assigning SynchronizeKeepidentity writes that
             // member.
-            get => IsAggregated;
-            set => IsAggregated = value;
+            get => _synchronizeKeepIdentity;
+            set => _synchronizeKeepIdentity = value;
         }
 
         /// <summary>
@@ -1098,9 +1098,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool InsertKeepIdentity
         {
-            // This is stored in HasOutputColumns. Assigning InsertKeepIdentity writes that member.
-            get => HasOutputColumns;
-            set => HasOutputColumns = value;
+            // This is stored in _insertKeepIdentity. Assigning InsertKeepIdentity writes that member.
+            get => _insertKeepIdentity;
+            set => _insertKeepIdentity = value;
         }
 
 
@@ -1113,9 +1113,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool HasColumnEncrypted
         {
-            // This is stored in IsTempTableEmpty. Assigning HasColumnEncrypted writes that member.
-            get => IsTempTableEmpty;
-            set => IsTempTableEmpty = value;
+            // This is stored in _hasColumnEncrypted. Assigning HasColumnEncrypted writes that member.
+            get => _hasColumnEncrypted;
+            set => _hasColumnEncrypted = value;
         }
 
         /// <summary>
@@ -1126,9 +1126,9 @@ namespace Z.BulkOperations
         /// </value>
         public int TemporaryTableBatchByTable
         {
-            // This is stored in TotalRows. Assigning the batch-by-table count writes that member.
-            get => TotalRows;
-            set => TotalRows = value;
+            // This is stored in _temporaryTableBatchByTable. Assigning the batch-by-table count writes that member.
+            get => _temporaryTableBatchByTable;
+            set => _temporaryTableBatchByTable = value;
         }
 
         /// <summary>
@@ -1139,9 +1139,9 @@ namespace Z.BulkOperations
         /// </value>
         public int TemporaryTableInsertBatchSize
         {
-            // This is stored in ProcessedRows. Assigning the insert batch size writes that member.
-            get => ProcessedRows;
-            set => ProcessedRows = value;
+            // This is stored in _temporaryTableInsertBatchSize. Assigning the insert batch size writes that member.
+            get => _temporaryTableInsertBatchSize;
+            set => _temporaryTableInsertBatchSize = value;
         }
 
         /// <summary>
@@ -1187,10 +1187,10 @@ namespace Z.BulkOperations
         /// </value>
         public string TemporaryTableSchemaName
         {
-            // This is stored in TempTablePrefix. The schema name assigned here is what that member
+            // This is stored in _temporaryTableSchemaName. The schema name assigned here is what that member
             // returns.
-            get => TempTablePrefix;
-            set => TempTablePrefix = value;
+            get => _temporaryTableSchemaName;
+            set => _temporaryTableSchemaName = value;
         }
 
         /// <summary>
@@ -1201,9 +1201,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool UsePermanentTable
         {
-            // This is stored in IsAsync. Assigning UsePermanentTable writes that member.
-            get => IsAsync;
-            set => IsAsync = value;
+            // This is stored in _usePermanentTable. Assigning UsePermanentTable writes that member.
+            get => _usePermanentTable;
+            set => _usePermanentTable = value;
         }
 
         /// <summary>
@@ -1214,10 +1214,10 @@ namespace Z.BulkOperations
         /// </value>
         public string TemporaryTableName
         {
-            // This is stored in SchemaFilter. The table name assigned here is what that member
+            // This is stored in _temporaryTableName. The table name assigned here is what that member
             // returns.
-            get => SchemaFilter;
-            set => SchemaFilter = value;
+            get => _temporaryTableName;
+            set => _temporaryTableName = value;
         }
 
         /// <summary>
@@ -1228,10 +1228,10 @@ namespace Z.BulkOperations
         /// </value>
         public bool TemporaryTablePersist
         {
-            // This is stored in UseTransactionScope. Assigning TemporaryTablePersist writes that
+            // This is stored in _temporaryTablePersist. Assigning TemporaryTablePersist writes that
             // member.
-            get => UseTransactionScope;
-            set => UseTransactionScope = value;
+            get => _temporaryTablePersist;
+            set => _temporaryTablePersist = value;
         }
 
         /// <summary>
@@ -1240,7 +1240,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     <c>true</c> if [memory]; otherwise, <c>false</c> and disk.
         /// </value>
-        public bool TemporaryTableIsMemory { get => IsAutoIncrement; set => IsAutoIncrement = value; }
+        public bool TemporaryTableIsMemory { get => _temporaryTableIsMemory; set => _temporaryTableIsMemory = value; }
 
 
         /// <summary>
@@ -1273,7 +1273,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The number of retry.
         /// </value>
-        public int RetryCount { get => ExecutionCount; set => ExecutionCount = value; }
+        public int RetryCount { get => _retryCount; set => _retryCount = value; }
 
         /// <summary>
         ///     Gets or sets the timeout interval between retry.
@@ -1281,7 +1281,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     The time out interval.
         /// </value>
-        public TimeSpan RetryInterval { get => Elapsed; set => Elapsed = value; }
+        public TimeSpan RetryInterval { get => _retryInterval; set => _retryInterval = value; }
 
 
         /// <summary>
@@ -1293,9 +1293,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool UnsafeMode
         {
-            // This is stored in IsCancelled. Assigning UnsafeMode writes that member.
-            get => IsCancelled;
-            set => IsCancelled = value;
+            // This is stored in _unsafeMode. Assigning UnsafeMode writes that member.
+            get => _unsafeMode;
+            set => _unsafeMode = value;
         }
 
         /// <summary>
@@ -1307,9 +1307,9 @@ namespace Z.BulkOperations
         /// </value>
         public bool ValidateAllSourceMapped
         {
-            // This is stored in IsFinished. Assigning ValidateAllSourceMapped writes that member.
-            get => IsFinished;
-            set => IsFinished = value;
+            // This is stored in _validateAllSourceMapped. Assigning ValidateAllSourceMapped writes that member.
+            get => _validateAllSourceMapped;
+            set => _validateAllSourceMapped = value;
         }
 
         /// <summary>
@@ -1319,7 +1319,7 @@ namespace Z.BulkOperations
         /// <value>
         ///     <c>true</c> if validate all destination properties are mapped;  otherwise, <c>false</c>.
         /// </value>
-        public bool ValidateAllDestinationMapped { get => UseCustomSql; set => UseCustomSql = value; }
+        public bool ValidateAllDestinationMapped { get => _validateAllDestinationMapped; set => _validateAllDestinationMapped = value; }
 
 
 

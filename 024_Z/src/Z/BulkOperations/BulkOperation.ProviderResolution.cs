@@ -176,10 +176,10 @@ namespace Z.BulkOperations
                     }
                 }
             }
-            else if (ConnectionFactory2 != null)
+            else if (_connectionFactory != null)
             {
                 // Resolve by connection factory.
-                var factoryConnection = ConnectionFactory2();
+                var factoryConnection = _connectionFactory();
                 if (factoryConnection is SqlConnection)
                 {
                     Provider = ProviderType.SqlServer;
@@ -323,9 +323,9 @@ namespace Z.BulkOperations
         /// <exception cref="Exception">Thrown when an exception error condition occurs.</exception>
         private void ResolveProviderFromConnectionString()
         {
-            // A non-empty TableSchema takes precedence over Config.ConnectionString as the
+            // A non-empty _connectionString takes precedence over Config.ConnectionString as the
             // connection string to probe.
-            var connectionString = !string.IsNullOrEmpty(TableSchema) ? TableSchema : Config.ConnectionString;
+            var connectionString = !string.IsNullOrEmpty(_connectionString) ? _connectionString : Config.ConnectionString;
 
             try
             {
@@ -358,7 +358,7 @@ namespace Z.BulkOperations
         {
             // Resolve by connection name.
             var connectionProviderName =
-                ConfigurationManager.ConnectionStrings[DatabaseName].ProviderName.Trim().ToLower_InvariantCulture_Core();
+                ConfigurationManager.ConnectionStrings[_connectionName].ProviderName.Trim().ToLower_InvariantCulture_Core();
 
             // SqlClient needs an exact match; every other name below is matched by prefix. When
             // nothing matches, Provider keeps its previous value and no exception is thrown.
@@ -421,7 +421,7 @@ namespace Z.BulkOperations
         private void ValidateConnectionCreation()
         {
             // Verify if we have valid connection string, connection name, or factory to create a connection dynamically.
-            if (String.IsNullOrEmpty(TableSchema) && String.IsNullOrEmpty(DatabaseName) && ConnectionFactory2 == null)
+            if (String.IsNullOrEmpty(_connectionString) && String.IsNullOrEmpty(_connectionName) && _connectionFactory == null)
             {
                 throw new Exception(
                     "The Connection must be created dynamically. You must set a valid _connectionString, ConnectionName or ConnectionFactory");
@@ -436,10 +436,10 @@ namespace Z.BulkOperations
         private void ValidateExclusiveConnection()
         {
             // Verify if the connection, connection name, or factory are not combined together.
-            if ((connection != null && (!String.IsNullOrEmpty(TableSchema) || !String.IsNullOrEmpty(DatabaseName) || ConnectionFactory2 != null)) ||
-                (!String.IsNullOrEmpty(TableSchema) && (connection != null || !String.IsNullOrEmpty(DatabaseName) || ConnectionFactory2 != null)) ||
-                (!String.IsNullOrEmpty(DatabaseName) && (connection != null || !String.IsNullOrEmpty(TableSchema) || ConnectionFactory2 != null)) ||
-                (ConnectionFactory2 != null && (connection != null || !String.IsNullOrEmpty(TableSchema) || !String.IsNullOrEmpty(DatabaseName))))
+            if ((connection != null && (!String.IsNullOrEmpty(_connectionString) || !String.IsNullOrEmpty(_connectionName) || _connectionFactory != null)) ||
+                (!String.IsNullOrEmpty(_connectionString) && (connection != null || !String.IsNullOrEmpty(_connectionName) || _connectionFactory != null)) ||
+                (!String.IsNullOrEmpty(_connectionName) && (connection != null || !String.IsNullOrEmpty(_connectionString) || _connectionFactory != null)) ||
+                (_connectionFactory != null && (connection != null || !String.IsNullOrEmpty(_connectionString) || !String.IsNullOrEmpty(_connectionName))))
             {
                 throw new Exception(
                     "The Connection must be exclusive. You can only set one connection at a time.");
@@ -454,7 +454,7 @@ namespace Z.BulkOperations
         private void ValidateConnectionName()
         {
             // Verify if the connection name exists
-            if (ConfigurationManager.ConnectionStrings[DatabaseName] == null)
+            if (ConfigurationManager.ConnectionStrings[_connectionName] == null)
             {
                 throw new Exception(
                     "The ConnectionName doesn't exists. You must specify a valid ConnectionName.");
@@ -469,8 +469,8 @@ namespace Z.BulkOperations
         private void ValidateConnectionNotNull()
         {
             // Verify if we have valid connection, connection string, connection name, or factory.
-            if (connection == null && String.IsNullOrEmpty(TableSchema) && String.IsNullOrEmpty(DatabaseName) &&
-                ConnectionFactory2 == null)
+            if (connection == null && String.IsNullOrEmpty(_connectionString) && String.IsNullOrEmpty(_connectionName) &&
+                _connectionFactory == null)
             {
                 throw new Exception(
                     "The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");

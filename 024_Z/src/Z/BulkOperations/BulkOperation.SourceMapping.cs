@@ -524,84 +524,84 @@ namespace Z.BulkOperations
             }
         }
 
-        private bool HasKeyExpression()
+        private bool HasIgnoreOnInsertExpression()
         {
-            return FilterExpression != null;
+            return _ignoreOnInsertExpression != null;
         }
 
-        private bool HasTimestampExpression()
+        private bool HasCoalesceOnMergeUpdateExpression()
         {
-            return CompareExpression != null;
+            return _coalesceOnMergeUpdateExpression != null;
         }
 
-        private bool HasSequenceExpression()
+        private bool HasCoalesceDestinationOnMergeUpdateExpression()
         {
-            return ReferenceExpression != null;
+            return _coalesceDestinationOnMergeUpdateExpression != null;
         }
 
-        private bool HasReadOnlyExpression()
+        private bool HasIgnoreOnUpdateExpression()
         {
-            return ReadOnlyExpression != null;
+            return _ignoreOnUpdateExpression != null;
         }
 
-        private bool HasNullableExpression()
+        private bool HasIgnoreOnSynchronizeInsertExpression()
         {
-            return NullableExpression != null;
+            return _ignoreOnSynchronizeInsertExpression != null;
         }
 
-        private bool HasIdentityExpression()
+        private bool HasIgnoreOnSynchronizeUpdateExpression()
         {
-            return IdentityExpression2 != null;
+            return _ignoreOnSynchronizeUpdateExpression != null;
         }
 
-        private bool HasSchemaExpression()
+        private bool HasColumnInputOutputExpression()
         {
-            return ColumnsExpression != null;
+            return _columnInputOutputExpression != null;
         }
 
-        private bool HasIgnoreExpression()
+        private bool HasMergeMatchedAndOneNotConditionExpression()
         {
-            return IgnoreExpression != null;
+            return _mergeMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasReferenceExpression()
+        private bool HasMergeMatchedAndConditionExpression()
         {
-            return GroupExpression != null;
+            return _mergeMatchedAndConditionExpression != null;
         }
 
-        private bool HasForeignKeyExpression()
+        private bool HasIgnoreOnMergeInsertExpression()
         {
-            return ForeignKeyExpression != null;
+            return _ignoreOnMergeInsertExpression != null;
         }
 
-        private bool HasScaleExpression()
+        private bool HasIgnoreOnMergeUpdateExpression()
         {
-            return DeleteExpression != null;
+            return _ignoreOnMergeUpdateExpression != null;
         }
 
-        private bool HasTableNameExpression()
+        private bool HasColumnInputExpression()
         {
-            return IdentityExpression != null;
+            return _columnInputExpression != null;
         }
 
-        private bool HasCollateExpression()
+        private bool HasColumnOutputExpression()
         {
-            return CollateExpression != null;
+            return _columnOutputExpression != null;
         }
 
-        private bool HasLengthExpression()
+        private bool HasColumnPrimaryKeyExpression()
         {
-            return LengthExpression != null;
+            return _columnPrimaryKeyExpression != null;
         }
 
-        private bool HasPrecisionExpression()
+        private bool HasColumnSynchronizeDeleteKeySubsetExpression()
         {
-            return PrecisionExpression != null;
+            return _columnSynchronizeDeleteKeySubsetExpression != null;
         }
 
-        private void ApplyKeyExpressions()
+        private void ApplyIgnoreOnInsertExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(FilterExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_ignoreOnInsertExpression);
             foreach (ValueAccessor property in properties)
             {
                 // Only the first mapping whose attribute name equals the key is flagged. Keys with
@@ -615,9 +615,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyReadOnlyExpressions()
+        private void ApplyIgnoreOnUpdateExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ReadOnlyExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_ignoreOnUpdateExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -629,9 +629,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyNullableExpressions()
+        private void ApplyIgnoreOnSynchronizeInsertExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(NullableExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_ignoreOnSynchronizeInsertExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -643,9 +643,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyIdentityExpressions()
+        private void ApplyIgnoreOnSynchronizeUpdateExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(IdentityExpression2);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_ignoreOnSynchronizeUpdateExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -657,9 +657,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplySequenceExpressions()
+        private void ApplyCoalesceDestinationOnMergeUpdateExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ReferenceExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_coalesceDestinationOnMergeUpdateExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -671,9 +671,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyTimestampExpressions()
+        private void ApplyCoalesceOnMergeUpdateExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(CompareExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_coalesceOnMergeUpdateExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -685,9 +685,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyIgnoreExpressions()
+        private void ApplyMergeMatchedAndOneNotConditionExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(IgnoreExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_mergeMatchedAndOneNotConditionExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -701,9 +701,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyReferenceExpressions()
+        private void ApplyMergeMatchedAndConditionExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(GroupExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_mergeMatchedAndConditionExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);
@@ -717,9 +717,9 @@ namespace Z.BulkOperations
             }
         }
 
-        private void ApplyForeignKeyExpressions()
+        private void ApplyIgnoreOnMergeInsertExpression()
         {
-            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(ForeignKeyExpression);
+            IEnumerable<ValueAccessor> properties = ExpressionHelper2.GetExpressionPropertyNames(_ignoreOnMergeInsertExpression);
             foreach (ValueAccessor property in properties)
             {
                 ColumnMapping2 map = Config.AllMappings.FirstOrDefault(m => m.Source.ObjectPropertyAttributeName() == property.Key);

@@ -44,8 +44,8 @@ namespace Z.BulkOperations
         private void InitializeContext()
         {
             var mappingContext = new MappingContext();
-            mappingContext.ConnectionString = TableSchema;
-            mappingContext.DestinationTableName = TableAlias;
+            mappingContext.ConnectionString = _connectionString;
+            mappingContext.DestinationTableName = _destinationTableName;
             Config = mappingContext;
             // Insensitive sets both sides; DestinationInsensitive and SourceInsensitive each set
             // only their own flag.
@@ -60,12 +60,12 @@ namespace Z.BulkOperations
         /// <param name="bulkCopy">The bulk copy.</param>
         internal void LogBulkCopyStart(SqlBulkCopy bulkCopy)
         {
-            // Only the start methods create SqlBuilder. The completed, retry and error methods
+            // Only the start methods create _logDump. The completed, retry and error methods
             // append without this check, so with UseLogDump set, a start call must come first in
             // the same operation.
-            if (UseLogDump && SqlBuilder == null)
+            if (UseLogDump && _logDump == null)
             {
-                SqlBuilder = new StringBuilder();
+                _logDump = new StringBuilder();
             }
 
             var stringBuilder = new StringBuilder();
@@ -79,7 +79,7 @@ namespace Z.BulkOperations
             // The same text goes to both sinks; either, both or neither may be active.
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -101,7 +101,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -115,9 +115,9 @@ namespace Z.BulkOperations
         /// <param name="command">The command.</param>
         internal void LogCommandStart(DbCommand command)
         {
-            if (UseLogDump && SqlBuilder == null)
+            if (UseLogDump && _logDump == null)
             {
-                SqlBuilder = new StringBuilder();
+                _logDump = new StringBuilder();
             }
 
             var stringBuilder = new StringBuilder();
@@ -137,7 +137,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -161,7 +161,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -184,7 +184,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -202,7 +202,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -229,7 +229,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -243,9 +243,9 @@ namespace Z.BulkOperations
         /// <param name="connection">The connection.</param>
         internal void LogConnectionOpening(SqlConnection connection)
         {
-            if (UseLogDump && SqlBuilder == null)
+            if (UseLogDump && _logDump == null)
             {
-                SqlBuilder = new StringBuilder();
+                _logDump = new StringBuilder();
             }
 
             // Parses a copy so the key can be dropped from the logged text while
@@ -260,7 +260,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -282,7 +282,7 @@ namespace Z.BulkOperations
             var output = stringBuilder.ToString();
             if (UseLogDump)
             {
-                SqlBuilder.Append(output);
+                _logDump.Append(output);
             }
             if (Logger != null)
             {
@@ -292,13 +292,13 @@ namespace Z.BulkOperations
         #endregion
 
         /// <summary>
-        /// Output columns are chosen only when ForceSelectOutput or isAutoCommit is set, and only
+        /// Output columns are chosen only when BulkOperationManager.ForceSelectOutput or _forceSelectOutput is set, and only
         /// for the three SQL Server provider types. If nothing matches, HasSelectOutput keeps its
         /// previous value.
         /// </summary>
         private void ApplyOutputColumns()
         {
-            if (!BulkOperationManager.ForceSelectOutput && !isAutoCommit)
+            if (!BulkOperationManager.ForceSelectOutput && !_forceSelectOutput)
             {
                 return;
             }
@@ -331,7 +331,7 @@ namespace Z.BulkOperations
 
         private bool IsParallelEnabled()
         {
-            return DisableMemoryConversion;
+            return _useParallel;
         }
 
         private void ValidateParallelBatchByTask()
@@ -344,7 +344,7 @@ namespace Z.BulkOperations
 
         private void ValidateParallelMinBatch()
         {
-            if (TimeoutRetries < 0)
+            if (_parallelMinBatch < 0)
             {
                 throw new Exception("Invalid ParallelMinBatch value. The value must be greater than or equal to Zero.");
             }
@@ -352,7 +352,7 @@ namespace Z.BulkOperations
 
         private void ValidateParallelMinRecord()
         {
-            if (CommandTimeout < 0)
+            if (_parallelMinRecord < 0)
             {
                 throw new Exception("Invalid ParallelMinRecord value. The value must be greater than or equal to Zero.");
             }
@@ -364,7 +364,7 @@ namespace Z.BulkOperations
             // mappings also falls under this branch.
             if (ActionType == BulkOperationActionType.Delete && Config.AllMappings.All(AttributeFilters.Instance.GetPendingFlag))
             {
-                return UseDefaultSchema;
+                return _allowUpdatePrimaryKeys;
             }
             return true;
         }
@@ -658,19 +658,19 @@ namespace Z.BulkOperations
             }
         }
 
-        private bool HasOptionalValue()
+        private bool HasSqlBulkCopyOptions()
         {
             return BulkCopyOptions.HasValue;
         }
 
         /// <summary>
-        /// Passes only if !HasOptionalValue() is set, or if there are no output mappings and
+        /// Passes only if !HasSqlBulkCopyOptions() is set, or if there are no output mappings and
         /// auditing is off. Any output mapping without the skip fails.
         /// </summary>
         private void ValidateAuditOptions()
         {
             bool isValid;
-            if (!HasOptionalValue())
+            if (!HasSqlBulkCopyOptions())
             {
                 isValid = true;
             }
@@ -761,8 +761,8 @@ namespace Z.BulkOperations
         private void ValidateParallelSynchronize()
         {
             // Either setting alone is enough to fail: Synchronize is rejected even when
-            // DisableMemoryConversion is off.
-            if (DisableMemoryConversion || ActionType == BulkOperationActionType.Synchronize)
+            // _useParallel is off.
+            if (_useParallel || ActionType == BulkOperationActionType.Synchronize)
             {
                 throw new Exception("Parallel and BulkSynchronize is not supported for SQL Compact provider. UseParallel must be set to false.");
             }
@@ -770,7 +770,7 @@ namespace Z.BulkOperations
 
         private void ValidateTemporaryTableBatchByTable()
         {
-            if (TotalRows < 0)
+            if (_temporaryTableBatchByTable < 0)
             {
                 throw new Exception("Invalid TemporaryTableBatchByTable value. The value must be greater than or equal to Zero.");
             }
@@ -778,7 +778,7 @@ namespace Z.BulkOperations
 
         private void ValidateTemporaryTableInsertBatchSize()
         {
-            if (ProcessedRows < 0)
+            if (_temporaryTableInsertBatchSize < 0)
             {
                 throw new Exception("Invalid TemporaryTableInsertBatchSize value. The value must be greater than or equal to Zero.");
             }
@@ -811,7 +811,7 @@ namespace Z.BulkOperations
 
         private void ValidateParallelTransaction()
         {
-            if (DisableMemoryConversion && Transaction != null)
+            if (_useParallel && Transaction != null)
             {
                 throw new Exception("An external transaction cannot be used with parallel. Use an internal transaction instead.");
             }
@@ -819,7 +819,7 @@ namespace Z.BulkOperations
 
         private void ValidateParallelByOperation()
         {
-            if (DisableMemoryConversion && TransactionMode == InternalTransactionType.ByOperation)
+            if (_useParallel && TransactionMode == InternalTransactionType.ByOperation)
             {
                 throw new Exception("The InternalTransaction value 'ByOperation' cannot be used with parallel.");
             }
@@ -827,7 +827,7 @@ namespace Z.BulkOperations
 
         private void ValidateSourceMapped()
         {
-            if (!IsFinished)
+            if (!_validateAllSourceMapped)
             {
                 return;
             }
@@ -872,7 +872,7 @@ namespace Z.BulkOperations
 
         private void ValidateDestinationMapped()
         {
-            if (!UseCustomSql)
+            if (!_validateAllDestinationMapped)
             {
                 return;
             }
@@ -999,44 +999,44 @@ namespace Z.BulkOperations
 
         public List<string> ColumnPrimaryKeyNames
         {
-            get { return IgnoredColumnNames; }
-            set { IgnoredColumnNames = value; }
+            get { return _columnPrimaryKeyNames; }
+            set { _columnPrimaryKeyNames = value; }
         }
 
         public LambdaExpression LambdaInputExpression
         {
-            get { return IdentityExpression; }
-            set { IdentityExpression = value; }
+            get { return _columnInputExpression; }
+            set { _columnInputExpression = value; }
         }
 
         public LambdaExpression LambdaInputOutputExpression
         {
-            get { return ColumnsExpression; }
-            set { ColumnsExpression = value; }
+            get { return _columnInputOutputExpression; }
+            set { _columnInputOutputExpression = value; }
         }
 
         public LambdaExpression LambdaOutputExpression
         {
-            get { return CollateExpression; }
-            set { CollateExpression = value; }
+            get { return _columnOutputExpression; }
+            set { _columnOutputExpression = value; }
         }
 
         public LambdaExpression LambdaPrimaryKeyExpression
         {
-            get { return LengthExpression; }
-            set { LengthExpression = value; }
+            get { return _columnPrimaryKeyExpression; }
+            set { _columnPrimaryKeyExpression = value; }
         }
 
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
         {
-            get { return PrecisionExpression; }
-            set { PrecisionExpression = value; }
+            get { return _columnSynchronizeDeleteKeySubsetExpression; }
+            set { _columnSynchronizeDeleteKeySubsetExpression = value; }
         }
 
         public LambdaExpression LambdaIgnoreOnInsertExpression
         {
-            get { return FilterExpression; }
-            set { FilterExpression = value; }
+            get { return _ignoreOnInsertExpression; }
+            set { _ignoreOnInsertExpression = value; }
         }
     }
 }

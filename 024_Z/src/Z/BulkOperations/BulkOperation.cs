@@ -57,37 +57,37 @@ namespace Z.BulkOperations
 
         internal bool AllowFallback;
 
-        private List<string> IgnoredColumnNames;
+        private List<string> _columnPrimaryKeyNames;
 
-        internal LambdaExpression IdentityExpression;
+        internal LambdaExpression _columnInputExpression;
 
-        internal LambdaExpression ColumnsExpression;
+        internal LambdaExpression _columnInputOutputExpression;
 
-        internal LambdaExpression CollateExpression;
+        internal LambdaExpression _columnOutputExpression;
 
-        internal LambdaExpression LengthExpression;
+        internal LambdaExpression _columnPrimaryKeyExpression;
 
-        internal LambdaExpression PrecisionExpression;
+        internal LambdaExpression _columnSynchronizeDeleteKeySubsetExpression;
 
-        internal LambdaExpression ForeignKeyExpression;
+        internal LambdaExpression _ignoreOnMergeInsertExpression;
 
-        internal LambdaExpression DeleteExpression;
+        internal LambdaExpression _ignoreOnMergeUpdateExpression;
 
-        internal LambdaExpression NullableExpression;
+        internal LambdaExpression _ignoreOnSynchronizeInsertExpression;
 
-        internal LambdaExpression IdentityExpression2;
+        internal LambdaExpression _ignoreOnSynchronizeUpdateExpression;
 
-        internal LambdaExpression FilterExpression;
+        internal LambdaExpression _ignoreOnInsertExpression;
 
-        internal LambdaExpression ReadOnlyExpression;
+        internal LambdaExpression _ignoreOnUpdateExpression;
 
-        internal LambdaExpression GroupExpression;
+        internal LambdaExpression _mergeMatchedAndConditionExpression;
 
-        internal LambdaExpression IgnoreExpression;
+        internal LambdaExpression _mergeMatchedAndOneNotConditionExpression;
 
-        internal LambdaExpression CompareExpression;
+        internal LambdaExpression _coalesceOnMergeUpdateExpression;
 
-        internal LambdaExpression ReferenceExpression;
+        internal LambdaExpression _coalesceDestinationOnMergeUpdateExpression;
 
         internal List<BasicColumnMapping> ColumnMappings2;
 
@@ -95,33 +95,33 @@ namespace Z.BulkOperations
 
         internal IEnumerable<object> DataItems;
 
-        internal bool SkipDuplicateCheck;
+        internal bool _commandParameterAddRowIndex;
 
-        internal string ConnectionString2;
+        internal string _commandParameterPrefix;
 
-        internal string ProviderName;
+        internal string _commandParameterSuffix;
 
         internal bool IsCompiled;
 
-        internal bool RecompileRequested;
+        internal bool _useCompile;
 
         /// <summary>The connection instance</summary>
         internal DbConnection connection;
 
-        internal Func<DbConnection> ConnectionFactory2;
+        internal Func<DbConnection> _connectionFactory;
 
-        internal string DatabaseName;
+        internal string _connectionName;
 
-        internal string TableSchema;
+        internal string _connectionString;
 
         internal CustomProvider CustomProviderSettings;
 
         /// <summary>The data source</summary>
         internal object Source;
 
-        private bool isInitialized;
+        private bool _debug;
 
-        internal string TableAlias;
+        internal string _destinationTableName;
 
         internal bool UseBooleanConversion;
 
@@ -141,11 +141,11 @@ namespace Z.BulkOperations
 
         internal bool UseTableLock;
 
-        internal bool UseSqlBulkCopy;
+        internal bool _includeJunctionTable;
 
-        private bool isExecuting;
+        private bool _includeGraph;
 
-        private Action<BulkOperation> operationStarting;
+        private Action<BulkOperation> _includeGraphOperationBuilder;
 
         private Dictionary<string, string> items;
 
@@ -160,7 +160,7 @@ namespace Z.BulkOperations
         /// <summary>True when the operation writes the rows of a many-to-many link table.</summary>
         internal bool IsAssociationTable;
 
-        private bool isPrepared;
+        private bool _onMergeUpdateUseCoalesce;
 
         #endregion
 
@@ -170,7 +170,7 @@ namespace Z.BulkOperations
         /// <value>The context factory.</value>
         public Func<System.Data.Entity.DbContext, System.Data.Entity.DbContext> ContextFactory;
 
-        private bool? IsSortedInput;
+        private bool? _forceUpdateUnmodifiedValues;
 
         public int _StreamSize;
 
@@ -183,13 +183,13 @@ namespace Z.BulkOperations
 
         internal Action<BulkOperation> BeforeOperation;
 
-        private Action<BulkOperation> errorHandler;
+        private Action<BulkOperation> _deleteFromQueryExecuted;
 
-        internal string SourceTable;
+        internal string _mergeMatchedAndFormula;
 
-        internal string TargetTable;
+        internal string _updateMatchedAndFormula;
 
-        internal string StagingTableName;
+        internal string _updatePrimaryKeyAndFormula;
 
         internal object CurrentItem;
 
@@ -205,73 +205,73 @@ namespace Z.BulkOperations
 
         internal Action<string> Logger;
 
-        internal StringBuilder SqlBuilder;
+        internal StringBuilder _logDump;
 
         internal bool UseSqlLogging;
 
-        internal bool IsSaving;
+        internal bool _useOracleGlobalSequenceIndexTable;
 
-        private bool isAutoCommit;
+        private bool _forceSelectOutput;
 
-        internal int TimeoutRetries;
+        internal int _parallelMinBatch;
 
-        internal int CommandTimeout;
+        internal int _parallelMinRecord;
 
-        internal bool DisableMemoryConversion;
+        internal bool _useParallel;
 
-        internal bool IsCompressed;
+        internal bool _allowDuplicateKeys;
 
-        internal bool UseDefaultSchema;
+        internal bool _allowUpdatePrimaryKeys;
 
-        internal bool HasIdentityColumn;
+        internal bool _insertIfNotExists;
 
         internal ProviderType Provider2;
 
         internal ResolutionType ConflictResolution;
 
-        private int retryCount;
+        private int _rowsAffected;
 
-        internal bool UseSequence;
+        internal bool _autoTruncate;
 
-        internal bool IsTempTableEmpty;
+        internal bool _hasColumnEncrypted;
 
-        internal bool HasOutputColumns;
+        internal bool _insertKeepIdentity;
 
-        internal bool SupportsMerge;
+        internal bool _mergeKeepIdentity;
 
-        internal bool IsAggregated;
+        internal bool _synchronizeKeepIdentity;
 
-        internal bool ReturnsIdentity;
+        internal bool _isReadOnly;
 
         internal SqlBulkCopyOptions? BulkCopyOptions;
 
-        internal int TotalRows;
+        internal int _temporaryTableBatchByTable;
 
-        internal int ProcessedRows;
+        internal int _temporaryTableInsertBatchSize;
 
-        internal string TempTablePrefix;
+        internal string _temporaryTableSchemaName;
 
-        internal bool IsAsync;
+        internal bool _usePermanentTable;
 
-        internal string SchemaFilter;
+        internal string _temporaryTableName;
 
-        internal bool UseTransactionScope;
+        internal bool _temporaryTablePersist;
 
-        internal bool IsAutoIncrement;
+        internal bool _temporaryTableIsMemory;
 
         internal InternalTransactionType TransactionMode;
 
         /// <summary>The transaction instance</summary>
 
-        internal int ExecutionCount;
+        internal int _retryCount;
 
-        internal TimeSpan Elapsed;
+        internal TimeSpan _retryInterval;
 
-        internal bool IsCancelled;
+        internal bool _unsafeMode;
 
-        internal bool IsFinished;
+        internal bool _validateAllSourceMapped;
 
-        internal bool UseCustomSql;
+        internal bool _validateAllDestinationMapped;
 
         /// <summary>The type of the operation.</summary>
         internal BulkOperationActionType ActionType;
@@ -657,7 +657,7 @@ namespace Z.BulkOperations
             // Each run creates a new builder, so logged SQL covers only the current execution.
             if (UseSqlLogging)
             {
-                SqlBuilder = new StringBuilder();
+                _logDump = new StringBuilder();
             }
 
             // Direct insert skips all validation, mapping, timeout and license setup. It relies on
@@ -722,8 +722,8 @@ namespace Z.BulkOperations
                 ValidateConnectionNotNull();
                 ValidateExclusiveConnection();
 
-                // Connection creation is validated only when a transaction is used.
-                if (IsTransactionUsed())
+                // Connection creation is validated only when parallel is used.
+                if (IsParallelUsed())
                 {
                     ValidateConnectionCreation();
                 }
@@ -746,11 +746,11 @@ namespace Z.BulkOperations
                 }
 
                 // An explicit provider is kept as is. Otherwise the provider comes from the
-                // connection string when a schema name exists, and from the connection itself when
+                // connection string when one exists, and from the connection itself when
                 // it does not.
                 if (!HasProvider())
                 {
-                    if (HasSchemaName())
+                    if (HasConnectionString())
                     {
                         ResolveProviderFromConnectionString();
                     }
@@ -830,27 +830,27 @@ namespace Z.BulkOperations
                     }
                 }
 
-                if (HasTableNameExpression())
+                if (HasColumnInputExpression())
                 {
                     ResolveInputColumns();
                 }
 
-                if (HasSchemaExpression())
+                if (HasColumnInputOutputExpression())
                 {
                     ResolveColumnExpressions();
                 }
 
-                if (HasCollateExpression())
+                if (HasColumnOutputExpression())
                 {
                     ResolveOutputColumns();
                 }
 
-                if (HasLengthExpression())
+                if (HasColumnPrimaryKeyExpression())
                 {
                     ResolvePrimaryKeys();
                 }
 
-                if (HasPrecisionExpression())
+                if (HasColumnSynchronizeDeleteKeySubsetExpression())
                 {
                     ResolveSynchronizeDeleteKeys();
                 }
@@ -887,54 +887,54 @@ namespace Z.BulkOperations
                     }
                 }
 
-                if (HasReferenceExpression())
+                if (HasMergeMatchedAndConditionExpression())
                 {
-                    ApplyReferenceExpressions();
+                    ApplyMergeMatchedAndConditionExpression();
                 }
 
-                if (HasIgnoreExpression())
+                if (HasMergeMatchedAndOneNotConditionExpression())
                 {
-                    ApplyIgnoreExpressions();
+                    ApplyMergeMatchedAndOneNotConditionExpression();
                 }
 
-                if (HasKeyExpression())
+                if (HasIgnoreOnInsertExpression())
                 {
-                    ApplyKeyExpressions();
+                    ApplyIgnoreOnInsertExpression();
                 }
 
-                if (HasReadOnlyExpression())
+                if (HasIgnoreOnUpdateExpression())
                 {
-                    ApplyReadOnlyExpressions();
+                    ApplyIgnoreOnUpdateExpression();
                 }
 
-                if (HasForeignKeyExpression())
+                if (HasIgnoreOnMergeInsertExpression())
                 {
-                    ApplyForeignKeyExpressions();
+                    ApplyIgnoreOnMergeInsertExpression();
                 }
 
-                if (HasScaleExpression())
+                if (HasIgnoreOnMergeUpdateExpression())
                 {
                     MarkMatchedColumns();
                 }
 
-                if (HasNullableExpression())
+                if (HasIgnoreOnSynchronizeInsertExpression())
                 {
-                    ApplyNullableExpressions();
+                    ApplyIgnoreOnSynchronizeInsertExpression();
                 }
 
-                if (HasIdentityExpression())
+                if (HasIgnoreOnSynchronizeUpdateExpression())
                 {
-                    ApplyIdentityExpressions();
+                    ApplyIgnoreOnSynchronizeUpdateExpression();
                 }
 
-                if (HasTimestampExpression())
+                if (HasCoalesceOnMergeUpdateExpression())
                 {
-                    ApplyTimestampExpressions();
+                    ApplyCoalesceOnMergeUpdateExpression();
                 }
 
-                if (HasSequenceExpression())
+                if (HasCoalesceDestinationOnMergeUpdateExpression())
                 {
-                    ApplySequenceExpressions();
+                    ApplyCoalesceDestinationOnMergeUpdateExpression();
                 }
 
                 // The mapper is compiled or loaded whenever compilation is required or UseCompile
@@ -1018,7 +1018,7 @@ namespace Z.BulkOperations
 
                     Config.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
 
-                    if (HasOptionalValue())
+                    if (HasSqlBulkCopyOptions())
                     {
                         ValidateAuditOptions();
                     }
@@ -1087,7 +1087,7 @@ namespace Z.BulkOperations
 
                 // A pending recompile request marks the mapper as compiled only after every
                 // preparation step above has succeeded.
-                if (RecompileRequested)
+                if (_useCompile)
                 {
                     IsCompiled = true;
                 }
@@ -1146,7 +1146,7 @@ namespace Z.BulkOperations
 
             if (UseSqlLogging)
             {
-                SqlBuilder = new StringBuilder();
+                _logDump = new StringBuilder();
             }
 
             InitializeContext();
@@ -1174,7 +1174,7 @@ namespace Z.BulkOperations
             ValidateConnectionNotNull();
             ValidateExclusiveConnection();
 
-            if (IsTransactionUsed())
+            if (IsParallelUsed())
             {
                 ValidateConnectionCreation();
             }
@@ -1196,7 +1196,7 @@ namespace Z.BulkOperations
 
             if (!HasProvider())
             {
-                if (HasSchemaName())
+                if (HasConnectionString())
                 {
                     ResolveProviderFromConnectionString();
                 }
@@ -1246,12 +1246,12 @@ namespace Z.BulkOperations
                 }
             }
 
-            if (HasTableNameExpression())
+            if (HasColumnInputExpression())
             {
                 ResolveInputColumns();
             }
 
-            if (HasLengthExpression())
+            if (HasColumnPrimaryKeyExpression())
             {
                 ResolvePrimaryKeys();
             }
@@ -1343,7 +1343,7 @@ namespace Z.BulkOperations
 
         private bool CanConvertToMemory()
         {
-            return !DisableMemoryConversion;
+            return !_useParallel;
         }
 
         private void ConvertEnumerableToMemory()
@@ -1431,7 +1431,7 @@ namespace Z.BulkOperations
         /// </summary>
         private bool HasCustomKeys()
         {
-            return Config.CustomPropertyMappings.Count > 0 || HasTableNameExpression() || HasSchemaExpression();
+            return Config.CustomPropertyMappings.Count > 0 || HasColumnInputExpression() || HasColumnInputOutputExpression();
         }
 
         private bool IsMappedByIndexer()
@@ -1453,7 +1453,7 @@ namespace Z.BulkOperations
         {
             // SqlBulkCopyOptions cannot be combined with auditing; the output columns are checked
             // again once the mappings are resolved.
-            if (HasOptionalValue())
+            if (HasSqlBulkCopyOptions())
             {
                 ValidateAuditOptions();
             }

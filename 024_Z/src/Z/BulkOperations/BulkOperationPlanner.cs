@@ -138,7 +138,7 @@ namespace Z.BulkOperations
 
                          try
                          {
-                              bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation.TotalRows);
+                              bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation._temporaryTableBatchByTable);
                          }
                          catch (Exception)
                          {
@@ -291,8 +291,8 @@ namespace Z.BulkOperations
                     return false;
                }
 
-               // Audit collection, identity columns and retries each rule out Inline.
-               if (this.Operation.CollectAudit || this.Operation.HasIdentityColumn || this.Operation.RetryCount != 0)
+               // Audit collection, InsertIfNotExists and retries each rule out Inline.
+               if (this.Operation.CollectAudit || this.Operation._insertIfNotExists || this.Operation.RetryCount != 0)
                {
                     return false;
                }
@@ -452,12 +452,12 @@ namespace Z.BulkOperations
           }
 
           /// <summary>
-          /// Parallel splitting needs the feature enabled and DisableMemoryConversion set, a row
+          /// Parallel splitting needs the feature enabled and _useParallel set, a row
           /// count above ParallelMinRecord when that is non-zero, and never applies to Synchronize.
           /// </summary>
           public bool CanRunInParallel()
           {
-               if (!this.ParallelEnabled || !this.Operation.DisableMemoryConversion)
+               if (!this.ParallelEnabled || !this.Operation._useParallel)
                {
                     return false;
                }
@@ -469,9 +469,9 @@ namespace Z.BulkOperations
 
                // The left side is a ceiling division giving the number of statements. For example,
                // 2500 rows at 1000 each gives (2500 + 999) / 1000 = 3. It is compared with
-               // TimeoutRetries although the guard checks ParallelBatchByTask. A zero BatchSize would
+               // _parallelMinBatch although the guard checks ParallelBatchByTask. A zero BatchSize would
                // throw here.
-               if (this.Operation.ParallelBatchByTask != 0 && (this.Operation.Config.DataSource.Count + this.Operation.Config.BatchSize - 1) / this.Operation.Config.BatchSize <= this.Operation.TimeoutRetries)
+               if (this.Operation.ParallelBatchByTask != 0 && (this.Operation.Config.DataSource.Count + this.Operation.Config.BatchSize - 1) / this.Operation.Config.BatchSize <= this.Operation._parallelMinBatch)
                {
                     return false;
                }
@@ -580,7 +580,7 @@ namespace Z.BulkOperations
           /// </summary>
           public bool HasMultipleBatches()
           {
-               return this.Operation.TotalRows > 1 && !(this.Operation.ActionType == BulkOperationActionType.Synchronize);
+               return this.Operation._temporaryTableBatchByTable > 1 && !(this.Operation.ActionType == BulkOperationActionType.Synchronize);
           }
 
           public List<List<EntityBatch>> SplitIntoBatches(List<List<EntityBatch>> InputData)
@@ -598,10 +598,10 @@ namespace Z.BulkOperations
           /// A caller-supplied TemporaryTableName is used unchanged; otherwise a name is generated
           /// by the naming mode. A non-empty TemporaryTableSchemaName is prefixed as "schema.name".
           /// </summary>
-          public string GenerateTemporaryTableName(BulkOperation BulkOperationM)
+          public string GenerateTemporaryTableName(BulkOperation bulkOperation)
           {
                string temporaryTableName = "";
-               if (string.IsNullOrEmpty(BulkOperationM.TemporaryTableName))
+               if (string.IsNullOrEmpty(bulkOperation.TemporaryTableName))
                {
                     switch (this.TemporaryTableNaming)
                     {
@@ -627,7 +627,7 @@ namespace Z.BulkOperations
                }
                else
                {
-                    temporaryTableName = BulkOperationM.TemporaryTableName;
+                    temporaryTableName = bulkOperation.TemporaryTableName;
                }
                temporaryTableName = string.IsNullOrEmpty(this.Operation.TemporaryTableSchemaName) ? temporaryTableName : this.Operation.TemporaryTableSchemaName + "." + temporaryTableName;
                return temporaryTableName;
@@ -641,11 +641,11 @@ namespace Z.BulkOperations
           {
                var secondPartListInList = new List<List<EntityBatch>>();
 
-               // This limit applies only when BatchSize * TotalRows overflows.
+               // This limit applies only when BatchSize * _temporaryTableBatchByTable overflows.
                int bestLineCount = 1000000;
                try
                {
-                    bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation.TotalRows);
+                    bestLineCount = checked(this.Operation.Config.BatchSize * this.Operation._temporaryTableBatchByTable);
                }
                catch (Exception)
                {

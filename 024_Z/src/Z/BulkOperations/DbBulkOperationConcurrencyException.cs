@@ -30,27 +30,27 @@ namespace Z.BulkOperations
             {
                 // This set holds the indexes the database reported as affected. A set keeps the
                 // lookups in the range scan constant-time.
-                var configEFE4 = new HashSet<int>();
+                var affectedIndexes = new HashSet<int>();
 
                 for (int i = 0; i < dataTable.Rows.Count; ++i)
                 {
-                    configEFE4.Add(Convert.ToInt32(dataTable.Rows[i]["DRALAVEL_Index"]));
+                    affectedIndexes.Add(Convert.ToInt32(dataTable.Rows[i]["DRALAVEL_Index"]));
                 }
 
-                var configEFE5 = new List<int>();
+                var failedIndexes = new List<int>();
                 // Example: with a range of 5..8 and reported indexes {5, 7}, the failed indexes
                 // are 6 and 8.
                 for (int i = firstOperationIndex; i <= lastOperationIndex; ++i)
                 {
-                    if (configEFE4.Contains(i) == false)
+                    if (affectedIndexes.Contains(i) == false)
                     {
-                        configEFE5.Add(i);
+                        failedIndexes.Add(i);
                     }
                 }
 
                 // The failed indexes are mapped back to the caller's items, keeping the order of
                 // the range.
-                List<object> dataRows = configEFE5.Select<int, object>(source.GetItemAt).ToList();
+                List<object> dataRows = failedIndexes.Select<int, object>(source.GetItemAt).ToList();
 
                 // The first item decides the shape of the whole list, so all items are expected to
                 // share one type.

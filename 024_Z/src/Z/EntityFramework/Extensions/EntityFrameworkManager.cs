@@ -200,7 +200,7 @@ namespace Z.EntityFramework.Extensions
                     // Private field lookup by name; if the field is missing, field is null and the
                     // next line throws.
                     System.Reflection.FieldInfo field = objectStateManager.GetType().GetField("_isDisposed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-                    var o = field.GetValue(objectStateManager);
+                    var savedIsDisposed = field.GetValue(objectStateManager);
                     field.SetValue(objectStateManager, true);
 
                     try
@@ -209,7 +209,7 @@ namespace Z.EntityFramework.Extensions
                     }
                     finally
                     {
-                        field.SetValue(objectStateManager, o);
+                        field.SetValue(objectStateManager, savedIsDisposed);
                     }
 
                     return newContext;
@@ -220,15 +220,15 @@ namespace Z.EntityFramework.Extensions
         }
 
         /// <summary>Re-attaches the proxy entities tracked by a context to another context.</summary>
-        /// <param name="entityvContext">Context containing the entities passed in.</param>
+        /// <param name="entityContext">Context containing the entities passed in.</param>
         /// <param name="context">The context the proxy entities are attached to.</param>
-        internal static void MoveProxyEntities(DbContext entityvContext, DbContext context)
+        internal static void MoveProxyEntities(DbContext entityContext, DbContext context)
         {
-            var objectStateManager = DbContextDataExtensions.GetObjectContext(entityvContext).ObjectStateManager;
+            var objectStateManager = DbContextDataExtensions.GetObjectContext(entityContext).ObjectStateManager;
             var objectContextFrom = DbContextDataExtensions.GetObjectContext(context);
             // Snapshots the entries first, because detaching during enumeration would change the
             // tracker's list.
-            var entries = EntityBufferHelper.ToList<System.Data.Entity.Infrastructure.DbEntityEntry>(entityvContext.ChangeTracker.Entries(), 0);
+            var entries = EntityBufferHelper.ToList<System.Data.Entity.Infrastructure.DbEntityEntry>(entityContext.ChangeTracker.Entries(), 0);
 
             foreach (var entry in entries)
             {

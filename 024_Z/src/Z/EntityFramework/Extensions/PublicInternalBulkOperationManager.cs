@@ -18,7 +18,7 @@ where T: class
 {
   // Enumerable.Cast throws InvalidCastException on the first element that is not a T; a null
   // element passes through. The new list reuses the source capacity to avoid regrowing.
-  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var typedList = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   // Only these six settings carry over to the typed operation; any other option set on the untyped
   // operation is not copied.
   BulkOperationHelper.BulkInsertInternal<T>(new BulkOperation<T>()
@@ -29,7 +29,7 @@ where T: class
     IsTempTableCreated = @this.IsTempTableCreated,
     IsTempTableRequired = @this.IsTempTableRequired,
     IncludeGraphOperationBuilder = @this.IncludeGraphOperationBuilder
-  }, context, list2, isManager, entitiesToUpdate, type, typeName);
+  }, context, typedList, isManager, entitiesToUpdate, type, typeName);
 }
 /// <summary>
 /// Same conversion as BulkInsertCast, without the entitiesToUpdate list.
@@ -37,7 +37,7 @@ where T: class
 public static void BulkMergeCast<T>(BulkOperation<object> @this, DbContext context, System.Collections.Generic.List<object> list, bool isManager, Type type = null, string typeName = null)
 where T: class
 {
-  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var typedList = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   BulkOperationHelper.BulkMergeInternal<T>(new BulkOperation<T>()
   {
     Connection = @this.Connection,
@@ -46,12 +46,12 @@ where T: class
     IsTempTableCreated = @this.IsTempTableCreated,
     IsTempTableRequired = @this.IsTempTableRequired,
     IncludeGraphOperationBuilder = @this.IncludeGraphOperationBuilder
-  }, context, list2, isManager, type, typeName);
+  }, context, typedList, isManager, type, typeName);
 }
 public static void BulkUpdateCast<T>(BulkOperation<object> @this, DbContext context, System.Collections.Generic.List<object> list, bool isManager, Type type = null, string typeName = null)
 where T: class
 {
-  var list2 = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
+  var typedList = EntityBufferHelper.ToList<T>(System.Linq.Enumerable.Cast<T>(list), list.Capacity);
   BulkOperationHelper.BulkUpdateInternal<T>(new BulkOperation<T>()
   {
     Connection = @this.Connection,
@@ -60,7 +60,7 @@ where T: class
     IsTempTableCreated = @this.IsTempTableCreated,
     IsTempTableRequired = @this.IsTempTableRequired,
     IncludeGraphOperationBuilder = @this.IncludeGraphOperationBuilder
-  }, context, list2, isManager, type, typeName);
+  }, context, typedList, isManager, type, typeName);
 }
     }
 }

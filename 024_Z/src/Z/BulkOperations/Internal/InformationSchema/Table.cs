@@ -11,10 +11,10 @@ namespace Z.BulkOperations.Internal.InformationSchema
         public IndexInfo PrimaryKey;
         internal string ProductVersion;
         internal bool? LegacyVersionCache;
-        internal bool IsKey;
-        internal bool IsIdentityColumn;
-        internal bool IsComputed;
-        internal bool IsUniqueTable;
+        internal bool HasUpdateTrigger;
+        internal bool HasInsertTrigger;
+        internal bool HasDeleteTrigger;
+        internal bool HasUserDefinedType;
         internal bool IsDisabled;
         public string Schema;
         public object Definition;
