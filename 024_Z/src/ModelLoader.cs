@@ -400,8 +400,7 @@ internal class ModelLoader
     {
         // With no type name, the complex type is looked up by the property name itself.
         var aliasType = string.IsNullOrEmpty(propertyMapping.TypeName) ? propertyMapping.Name : propertyMapping.TypeName.SplitLast(".");
-        var complexEntityType = csdl.ComplexTypesByName[aliasType];
-        propertyMapping.ComplexEntityType = complexEntityType;
+        propertyMapping.ComplexEntityType = csdl.ComplexTypesByName[aliasType];
         propertyMapping.ComplexProperties.ForEach(p => ResolveComplexProperty(csdl, p));
     }
 
@@ -719,8 +718,7 @@ internal class ModelLoader
             if (String.IsNullOrEmpty(et.BaseTypeName) == false)
             {
                 string baseTypeName = et.BaseTypeName.SplitLast(".");
-                var type = CSDL.EntityTypesByName[baseTypeName];
-                et.BaseType = type;
+                et.BaseType = CSDL.EntityTypesByName[baseTypeName];
             }
         });
     }

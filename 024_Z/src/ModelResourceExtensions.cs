@@ -107,7 +107,7 @@ internal static class ModelResourceExtensions
 
     private static string GetConnectionString(System.Data.Entity.DbContext context)
     {
-        return ((DbConnection)ConnectionHelpers.GetConnection<DbConnection>(context.Database)).ConnectionString;
+        return ConnectionHelpers.GetConnection<DbConnection>(context.Database).ConnectionString;
     }
 
     internal static string GetCsdlResourceName(this System.Data.Entity.DbContext context)

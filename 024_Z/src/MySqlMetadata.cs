@@ -51,8 +51,7 @@ internal class MySqlMetadata : BulkSettingsBase
     /// <returns>List&lt;BulkOperationContext&gt;.</returns>
     internal override List<BulkOperationContext> CreateActions()
     {
-        var offsetList = planner.Execute(this.Operation);
-        return offsetList;
+        return planner.Execute(this.Operation);
     }
 
     /// <summary>

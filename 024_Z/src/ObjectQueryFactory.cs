@@ -172,9 +172,7 @@ internal static class ObjectQueryFactory
             var internalQuery = internalQueryProperty.GetValue(dbQuery, null);
 
             var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
-
-            return query;
+            return objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
         }
 
         // The generic-definition checks match these exact types only; any other query type reaches
@@ -185,9 +183,7 @@ internal static class ObjectQueryFactory
             var internalQuery = internalQueryProperty.GetValue(@this, null);
 
             var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
-
-            return query;
+            return objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
         }
 
         if (@this.GetType().IsGenericType && @this.GetType().GetGenericTypeDefinition() == typeof(DbSet<>))
@@ -196,9 +192,7 @@ internal static class ObjectQueryFactory
             var internalQuery = internalQueryProperty.GetValue(@this, null);
 
             var objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
-            var query = objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
-
-            return query;
+            return objectQueryProperty.GetValue(internalQuery, null) as ObjectQuery;
         }
 
         // Default
@@ -299,7 +293,7 @@ internal static class ObjectQueryFactory
 
     internal static DbContext GetDbContext<T>(this IQueryable<T> @this)
     {
-        return DbContextDataExtensions.GetOwningDbContext(((ObjectQuery)GetObjectQuery(@this)).Context);
+        return DbContextDataExtensions.GetOwningDbContext(GetObjectQuery(@this).Context);
     }
 
     internal static ObjectQuery<T> GetObjectQuery<T>(this IQueryable<T> @this)

@@ -18,8 +18,7 @@ internal class PropertyChainCompiler
         #region Action
 
         // Compiling is costly, so callers should cache the returned delegate.
-        var result = Expression.Lambda<Func<object, object>>(Expression.Convert(Expression.Property(Expression.Convert(param, type), propertyName), typeof(object)), param).Compile();
-        return result;
+        return Expression.Lambda<Func<object, object>>(Expression.Convert(Expression.Property(Expression.Convert(param, type), propertyName), typeof(object)), param).Compile();
 
         #endregion
     }
@@ -52,8 +51,7 @@ internal class PropertyChainCompiler
 
         #endregion
 
-        var result = Expression.Lambda<Func<object, object>>(expression, param).Compile();
-        return result;
+        return Expression.Lambda<Func<object, object>>(expression, param).Compile();
     }
 
     internal static Func<object, bool> CreateNullCheckPredicate(List<Tuple<Type, PropertyInfo>> propertyList)
@@ -101,8 +99,7 @@ internal class PropertyChainCompiler
 
         #endregion
 
-        var result = Expression.Lambda<Func<object, bool>>(body, param).Compile();
-        return result;
+        return Expression.Lambda<Func<object, bool>>(body, param).Compile();
     }
 
     internal static Action<object, object> CreatePropertyPathSetter(List<Tuple<Type, PropertyInfo>> propertyList)
@@ -136,7 +133,6 @@ internal class PropertyChainCompiler
 
         #endregion
 
-        var result = Expression.Lambda<Action<object, object>>(expression, param, paramValue).Compile();
-        return result;
+        return Expression.Lambda<Action<object, object>>(expression, param, paramValue).Compile();
     }
 }

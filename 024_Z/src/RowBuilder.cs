@@ -96,7 +96,7 @@ internal class RowBuilder
                     var relatedEnd = DbContextDataExtensions.GetObjectContext(currentContext).ObjectStateManager.GetObjectStateEntry(entity).RelationshipManager.GetRelatedEnd(scalarAccessorMap.UnderlyingAssociationSetName, scalarAccessorMap.UnderlyingAssociationEndName);
 
                     // We need to use the reflection since the System.Data.Objects.DataClasses.RelatedEnd or System.Data.Entity.Core.Objects.DataClasses.IRelatedEnd class.
-                    var entityKey = (System.Data.Entity.Core.EntityKey)((object)relatedEnd).GetType().GetProperty("EntityKey").GetValue((object)relatedEnd, null);
+                    var entityKey = (System.Data.Entity.Core.EntityKey)relatedEnd.GetType().GetProperty("EntityKey").GetValue(relatedEnd, null);
 
                     object value = null;
                     if (entityKey != null)

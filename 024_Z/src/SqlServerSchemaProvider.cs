@@ -276,30 +276,28 @@ internal class SqlServerSchemaProvider : BulkOperationProviderBase
 
             foreach (var pair in tables)
             {
-                var entry = pair;
-
                 // ColumnsByName is case-sensitive, so a duplicate exact name throws here. Names
                 // that differ only by case keep the first column in the case-insensitive map and
                 // are recorded in ColumnNameSet.
-                foreach (var column in entry.Value.Columns)
+                foreach (var column in pair.Value.Columns)
                 {
-                    entry.Value.ColumnsByName.Add(column.Name, column);
+                    pair.Value.ColumnsByName.Add(column.Name, column);
 
-                    if (entry.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                    if (pair.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                     {
-                        entry.Value.ColumnNameSet.Add(column.Name);
+                        pair.Value.ColumnNameSet.Add(column.Name);
                     }
                     else
                     {
-                        entry.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
+                        pair.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
                     }
                 }
 
-                var key = BuildCacheKey(entry.Value.Name);
+                var key = BuildCacheKey(pair.Value.Name);
 
                 // The newest schema always replaces any cached entry for the same server, database
                 // and table.
-                Z.BulkOperations.InformationSchemaManager.TableCache.AddOrUpdate(key, entry.Value, (k, v) => entry.Value);
+                Z.BulkOperations.InformationSchemaManager.TableCache.AddOrUpdate(key, pair.Value, (k, v) => pair.Value);
             }
 
             // Only the first table in the dictionary is returned. The others are reached through

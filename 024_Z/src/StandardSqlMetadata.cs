@@ -168,8 +168,7 @@ internal class StandardSqlMetadata : BulkOperationProviderBase
         this.Operation.Config.BatchSize = 1;
         // Planning runs first and returns the contexts that ExecuteActions later hands to the
         // command handler.
-        var offsetList = planner.Execute(this.Operation);
-        return offsetList;
+        return planner.Execute(this.Operation);
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
                 bulkOperation.LogCommandCompleted(dbCommand, "SqlDataReader");
             }
 
-            return (DbDataReader)dataReader;
+            return dataReader;
         }
         catch (SqlException ex)
         {
@@ -120,7 +120,7 @@ internal class TableSchemaLoader2 : OracleSchemaLoader
                 tableRef.ColumnsByName.Add(column.Name, column);
                 // A name that differs from an earlier one only by case goes into ColumnNameSet
                 // instead, so the case-insensitive map keeps the first column with that name.
-                if (tableRef.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) // See Bug 3063 Duplicate column in source columns are not valid
+                if (tableRef.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) // Duplicate column in source columns are not valid
                 {
                     tableRef.ColumnNameSet.Add(column.Name);
                 }

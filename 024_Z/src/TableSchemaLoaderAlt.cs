@@ -105,7 +105,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
                 // An exact duplicate column name makes Add throw. A name that differs only by case
                 // is recorded in ColumnNameSet, and the first column with that name is kept.
                 tableRef.ColumnsByName.Add(column.Name, column);
-                if (tableRef.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) // See Bug 3063 Duplicate column in source columns are not valid
+                if (tableRef.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) // Duplicate column in source columns are not valid
                 {
                     tableRef.ColumnNameSet.Add(column.Name);
                 }

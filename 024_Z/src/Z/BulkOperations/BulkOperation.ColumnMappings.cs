@@ -433,7 +433,7 @@ namespace Z.BulkOperations {
                     Config.CustomPropertyMappings.AddRange(ColumnMappings2.Select(item => (ColumnMapping)item));
 
                 if (MappedItems != null)
-                    Config.CustomPropertyMappings.AddRange(MappedItems.Select(item => (ColumnMapping)item));
+                    Config.CustomPropertyMappings.AddRange(MappedItems.Select(item => item));
 
                 isValid = true;
             }

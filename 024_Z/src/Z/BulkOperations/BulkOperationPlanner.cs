@@ -485,8 +485,7 @@ namespace Z.BulkOperations
                {
                     // Each resulting chunk becomes its own group, so Execute wraps each group's
                     // actions in a separate Batch context.
-                    var secondPartListInList = this.SplitByBatchSize(InputData);
-                    return secondPartListInList;
+                    return this.SplitByBatchSize(InputData);
                }
 
                return InputData;
@@ -587,8 +586,7 @@ namespace Z.BulkOperations
           {
                if (this.HasMultipleBatches())
                {
-                    var secondPartListInList = this.SplitIntoLimitedBatches(InputData);
-                    return secondPartListInList;
+                    return this.SplitIntoLimitedBatches(InputData);
                }
 
                return InputData;
