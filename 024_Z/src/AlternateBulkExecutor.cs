@@ -37,7 +37,7 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
             }
 
             // Throws when no result set is returned, because table 0 must exist.
-            var dataTableIndex = ds.Tables[0];
+            var resultTable = ds.Tables[0];
             // When several result sets come back, the first table holding a DRALAVEL_Index column
             // is chosen, else the first table.
             if (ds.Tables.Count > 1)
@@ -46,7 +46,7 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
                 {
                     if (item.Columns.Contains("DRALAVEL_Index"))
                     {
-                        dataTableIndex = item;
+                        resultTable = item;
                         break;
                     }
                 }
@@ -55,10 +55,10 @@ internal class AlternateBulkExecutor : SqlBulkExecutor2
             if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
             {
                 // Logs the row count of the chosen table only.
-                bulkOperation.LogCommandCompleted(command, string.Format("{0} rows", dataTableIndex.Rows.Count));
+                bulkOperation.LogCommandCompleted(command, string.Format("{0} rows", resultTable.Rows.Count));
             }
 
-            return dataTableIndex;
+            return resultTable;
         }
         catch (SqlException ex)
         {

@@ -159,15 +159,15 @@ internal class BulkChangeWriter {
                             throw new Exception("A general error occured!");
                         }
                     } else {
-                        var existingEntities = new List<object>();
+                        var cyclingEntities = new List<object>();
                         // Entities that the insert reports as already existing are collected into
-                        // existingEntities rather than raising an error.
-                        DbContextExtensions.BulkInsertCore<object>(context, setEntries.Select(x => x.Entity), bulkOperationAction, existingEntities);
+                        // cyclingEntities rather than raising an error.
+                        DbContextExtensions.BulkInsertCore<object>(context, setEntries.Select(x => x.Entity), bulkOperationAction, cyclingEntities);
 
-                        if (existingEntities.Count > 0) {
+                        if (cyclingEntities.Count > 0) {
                             // ToDictionary throws if the same entity object is reported twice.
                             // Each reported entity must appear only once.
-                            var keyIndex = existingEntities.ToDictionary(x => x);
+                            var keyIndex = cyclingEntities.ToDictionary(x => x);
                             // Only the entries whose entity was reported are appended to the
                             // caller's insertedEntries list.
                             insertedEntries.AddRange(setEntries.Where(x => keyIndex.ContainsKey(x.Entity)));

@@ -277,11 +277,11 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
     internal void ApplyMergeResults(BulkOperationContext context, DataSet dataSet)
     {
-        int nbTable = dataSet.Tables.Count;
+        int tableCount = dataSet.Tables.Count;
         DataTable generateValueInsertedTable;
         // With two result tables, the second holds the generated values; any other count uses the
         // first.
-        switch (nbTable)
+        switch (tableCount)
         {
             case 2:
                 generateValueInsertedTable = dataSet.Tables[1];
@@ -295,13 +295,13 @@ internal class BulkCommandHandler : BulkOperationExecutor
         switch (generateValueInsertedTable.TableName)
         {
             case "Merge":
-                HashSet<int> skipIndex = new HashSet<int>();
+                HashSet<int> insertOrdinals = new HashSet<int>();
 
                 // Every ordinal from EndOrdinal through StartOrdinal starts as a candidate for an
                 // inserted row; the set is empty when EndOrdinal is greater than StartOrdinal.
                 for (int i = context.EndOrdinal; i <= context.StartOrdinal; i++)
                 {
-                    skipIndex.Add(i);
+                    insertOrdinals.Add(i);
                 }
 
                 List<DataRow> inserted = new List<DataRow>();
@@ -313,23 +313,23 @@ internal class BulkCommandHandler : BulkOperationExecutor
                     }
                     else if (row["$action"].ToString() == "UPDATE")
                     {
-                        BulkOperation callback = context.Operation;
+                        BulkOperation operation = context.Operation;
 
-                        int iColumn = Convert.ToInt32(row["DRALAVEL_Index"]);
+                        int ordinal = Convert.ToInt32(row["DRALAVEL_Index"]);
 
                         // An updated row names its own ordinal through DRALAVEL_Index, so that ordinal
                         // is no longer free for an inserted row.
-                        skipIndex.Remove(iColumn);
+                        insertOrdinals.Remove(ordinal);
 
-                        foreach (ColumnMapping2 expressionMap in callback.Config.OutputColumns)
+                        foreach (ColumnMapping2 columnMap in operation.Config.OutputColumns)
                         {
-                            object insertedValue = row[expressionMap.ColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(iColumn, expressionMap.Source, insertedValue);
+                            object insertedValue = row[columnMap.ColumnName + "_zzzinserted"];
+                            context.ColumnIndex.SetValue(ordinal, columnMap.Source, insertedValue);
                         }
                     }
                 }
 
-                IList<int> entryIDsCopy = skipIndex.ToList();
+                IList<int> entryIDsCopy = insertOrdinals.ToList();
 
                 // The ordinals left over are sorted and paired with the INSERT rows by position.
                 // For example, with ordinals 10 to 14 and updates at 11 and 13, the three inserted
@@ -354,34 +354,34 @@ internal class BulkCommandHandler : BulkOperationExecutor
                 break;
             default:
 
-                int row2;
-                for (row2 = 0; row2 < generateValueInsertedTable.Rows.Count; row2++)
+                int rowIndex;
+                for (rowIndex = 0; rowIndex < generateValueInsertedTable.Rows.Count; rowIndex++)
                 {
-                    DataRow row = generateValueInsertedTable.Rows[row2];
+                    DataRow row = generateValueInsertedTable.Rows[rowIndex];
                     if (row["$action"].ToString() == "INSERT")
                     {
-                        BulkOperation callback = context.Operation;
+                        BulkOperation operation = context.Operation;
                         // Without a DRALAVEL_Index, an inserted row's ordinal is taken from its
                         // position in the whole result table, update rows included. For example,
                         // EndOrdinal 20 and row 3 give ordinal 23.
-                        int iColumn = context.EndOrdinal + row2;
+                        int ordinal = context.EndOrdinal + rowIndex;
 
-                        foreach (ColumnMapping2 expressionMap in callback.Config.OutputColumns)
+                        foreach (ColumnMapping2 columnMap in operation.Config.OutputColumns)
                         {
-                            object insertedValue = row[expressionMap.ColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(iColumn, expressionMap.Source, insertedValue);
+                            object insertedValue = row[columnMap.ColumnName + "_zzzinserted"];
+                            context.ColumnIndex.SetValue(ordinal, columnMap.Source, insertedValue);
                         }
                     }
                     else if (row["$action"].ToString() == "UPDATE")
                     {
-                        BulkOperation callback = context.Operation;
+                        BulkOperation operation = context.Operation;
 
-                        int indexFormRow = Convert.ToInt32(row["DRALAVEL_Index"]);
+                        int indexFromRow = Convert.ToInt32(row["DRALAVEL_Index"]);
 
-                        foreach (ColumnMapping2 columnMap in callback.Config.OutputColumns)
+                        foreach (ColumnMapping2 columnMap in operation.Config.OutputColumns)
                         {
                             object insertedValue = row[columnMap.ColumnName + "_zzzinserted"];
-                            context.ColumnIndex.SetValue(indexFormRow, columnMap.Source, insertedValue);
+                            context.ColumnIndex.SetValue(indexFromRow, columnMap.Source, insertedValue);
                         }
                     }
                 }
@@ -401,35 +401,35 @@ internal class BulkCommandHandler : BulkOperationExecutor
 
     public override void BuildDeleteFooter(BulkOperationContext context, DbCommand command)
     {
-        var action = context.Operation;
+        var operation = context.Operation;
 
-        if (action.CollectAudit || (action.Config.OutputColumns.Count > 0 && action.ActionType != BulkOperationActionType.Delete))
+        if (operation.CollectAudit || (operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable returnBeforeSource = null;
 
-            if (action.CollectAudit)
+            if (operation.CollectAudit)
             {
                 // The audit SELECT must run before the statement itself, because it captures the
                 // rows as they were; the original text is restored afterward so the real statement
                 // runs next.
                 string lastCommandText = command.CommandText;
                 helper.BuildAuditSelect(context, command);
-                returnBeforeSource = ExecuteToDataTable(command, action);
+                returnBeforeSource = ExecuteToDataTable(command, operation);
                 command.CommandText = lastCommandText;
             }
 
             // When no audit is collected, the statement still runs here, so it executes exactly
             // once on either branch.
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
 
-            if (action.CollectAudit)
+            if (operation.CollectAudit)
             {
-                AddDeleteAudit(action, returnBeforeSource);
+                AddDeleteAudit(operation, returnBeforeSource);
             }
         }
         else
         {
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
         }
     }
 
@@ -524,25 +524,25 @@ ON @(Model.PrimaryKeyStagingJoin)
 
     public override void BuildInsertFooter(BulkOperationContext context, DbCommand command)
     {
-        var action = context.Operation;
+        var operation = context.Operation;
 
-        if (action.CollectAudit || (action.Config.OutputColumns.Count > 0 && action.ActionType != BulkOperationActionType.Delete))
+        if (operation.CollectAudit || (operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete))
         {
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
 
-            if (action.CollectAudit)
+            if (operation.CollectAudit)
             {
-                AddInsertAudit(action, command);
+                AddInsertAudit(operation, command);
             }
 
-            if (action.Config.OutputColumns.Count > 0 && action.ActionType != BulkOperationActionType.Delete)
+            if (operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyOutputValues(context, command);
             }
         }
         else
         {
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
         }
     }
 
@@ -558,10 +558,10 @@ ON @(Model.PrimaryKeyStagingJoin)
 
     public override void BuildMergeFooter(BulkOperationContext context, DbCommand command)
     {
-        var action = context.Operation;
+        var operation = context.Operation;
 
         // A synchronize batch with StartOrdinal at or below -1 executes nothing here.
-        if (action.ActionType == BulkOperationActionType.Synchronize && context.StartOrdinal <= -1)
+        if (operation.ActionType == BulkOperationActionType.Synchronize && context.StartOrdinal <= -1)
         {
             return;
         }
@@ -589,25 +589,25 @@ ON @(Model.PrimaryKeyStagingJoin)
         command.CommandTimeout = context.Operation.Config.CommandTimeout;
         command.Transaction = context.Transaction;
         command.CommandText = query;
-        DataTable dataTable = ExecuteToDataTable(command, context.Operation);
+        DataTable snapshot = ExecuteToDataTable(command, context.Operation);
 
         // The snapshot is carried to SynchronizeAfter in context.Command, and the reference key
         // table in context.LockHandle.
-        context.Command = dataTable;
+        context.Command = snapshot;
     }
 
     public override void SynchronizeAfter(BulkOperationContext context)
     {
         DataTable reference = (DataTable)context.LockHandle;
-        DataTable dataTable2 = (DataTable)context.Command;
+        DataTable snapshot = (DataTable)context.Command;
 
-        Dictionary<string, DataRow> dictionary2 = new Dictionary<string, DataRow>();
+        Dictionary<string, DataRow> rowsByKey = new Dictionary<string, DataRow>();
 
-        foreach (DataRow row in dataTable2.Rows)
+        foreach (DataRow row in snapshot.Rows)
         {
             string text = "";
             string key = "";
-            foreach (DataColumn item in dataTable2.Columns)
+            foreach (DataColumn item in snapshot.Columns)
             {
                 text = row[item] != DBNull.Value ? row[item].ToString() : "";
                 key += text + "\u001F";
@@ -618,7 +618,7 @@ ON @(Model.PrimaryKeyStagingJoin)
             // snapshot query prevents that.
             if (!string.IsNullOrEmpty(text))
             {
-                dictionary2.Add(key, row);
+                rowsByKey.Add(key, row);
             }
         }
 
@@ -636,26 +636,26 @@ ON @(Model.PrimaryKeyStagingJoin)
 
             if (!string.IsNullOrEmpty(text))
             {
-                dictionary2.Remove(key);
+                rowsByKey.Remove(key);
             }
         }
 
         // A separate bulk delete runs on the same connection, transaction and batch size, matching
         // rows on every snapshot column as a key.
-        BulkOperation bulkContext = new BulkOperation();
+        BulkOperation deleteOperation = new BulkOperation();
 
-        bulkContext.DataSource = dictionary2.Select(p => p.Value).ToList();
-        bulkContext.Connection = context.Metadata.Connection;
-        bulkContext.Transaction = context.Transaction;
-        bulkContext.BatchSize = context.Operation.BatchSize;
-        bulkContext.DestinationTableName = context.Operation.Config.DestinationTableName;
+        deleteOperation.DataSource = rowsByKey.Select(p => p.Value).ToList();
+        deleteOperation.Connection = context.Metadata.Connection;
+        deleteOperation.Transaction = context.Transaction;
+        deleteOperation.BatchSize = context.Operation.BatchSize;
+        deleteOperation.DestinationTableName = context.Operation.Config.DestinationTableName;
 
-        foreach (DataColumn item in dataTable2.Columns)
+        foreach (DataColumn item in snapshot.Columns)
         {
-            bulkContext.ColumnMappings.Add(item.ColumnName, true);
+            deleteOperation.ColumnMappings.Add(item.ColumnName, true);
         }
 
-        bulkContext.BulkDelete();
+        deleteOperation.BulkDelete();
     }
 
     public override void BuildUpdateHeader(BulkOperationContext context, DbCommand command)
@@ -675,39 +675,39 @@ ON @(Model.PrimaryKeyStagingJoin)
 
     private void ExecuteUpdateOrMerge(BulkOperationContext context, DbCommand command)
     {
-        var action = context.Operation;
+        var operation = context.Operation;
 
-        if (action.CollectAudit || (action.Config.OutputColumns.Count > 0 && action.ActionType != BulkOperationActionType.Delete))
+        if (operation.CollectAudit || (operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable returnBeforeSource = null;
 
-            if (action.CollectAudit)
+            if (operation.CollectAudit)
             {
                 // The before-image is read first, and the command text is restored so the update
                 // or merge itself executes next.
                 string lastCommandText = command.CommandText;
                 helper.BuildAuditSelect(context, command);
-                returnBeforeSource = ExecuteToDataTable(command, action);
+                returnBeforeSource = ExecuteToDataTable(command, operation);
                 command.CommandText = lastCommandText;
             }
 
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
 
-            if (action.CollectAudit)
+            if (operation.CollectAudit)
             {
-                AddUpdateAudit(action, command, returnBeforeSource);
+                AddUpdateAudit(operation, command, returnBeforeSource);
             }
 
             // Output parameters are only filled after execution, so they are copied back to the
             // source only after ExecuteNonQueryCount.
-            if (action.Config.OutputColumns.Count > 0 && action.ActionType != BulkOperationActionType.Delete)
+            if (operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyOutputValues(context, command);
             }
         }
         else
         {
-            ExecuteNonQueryCount(command, action);
+            ExecuteNonQueryCount(command, operation);
         }
     }
 

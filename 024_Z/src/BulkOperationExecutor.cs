@@ -399,15 +399,15 @@ internal class BulkOperationExecutor
         }
     }
 
-    public void Execute(List<BulkOperationContext> actions)
+    public void Execute(List<BulkOperationContext> contexts)
     {
-        BulkOperationContext first = actions[0];
-        if (TryRunParallel(actions))
+        BulkOperationContext first = contexts[0];
+        if (TryRunParallel(contexts))
         {
             return;
         }
 
-        if (TryRunGrouped(actions))
+        if (TryRunGrouped(contexts))
         {
             return;
         }
@@ -427,7 +427,7 @@ internal class BulkOperationExecutor
 
             try
             {
-                foreach (BulkOperationContext context in actions)
+                foreach (BulkOperationContext context in contexts)
                 {
                     // Cancellation is checked before each action and again before each chunk. A
                     // cancel therefore stops between chunks and goes through the rollback path.
@@ -700,7 +700,7 @@ internal class BulkOperationExecutor
                 // stays as the inner exception.
                 if (sqlException.Number == -2)
                 {
-                    if (actions[0].Operation.IsFromDbContext)
+                    if (contexts[0].Operation.IsFromDbContext)
                     {
                         throw new Exception("A timeout error occured. Please increase the timeout globally: ctx.Database.CommandTimeout = 60; or BulkOperationManager.BulkOperationBuilder = operation => operation.BatchTimeout = 60; or by operation: db.BulkSaveChanges(operation => operation.BatchTimeout = 60);", sqlException);
                     }
@@ -731,11 +731,11 @@ internal class BulkOperationExecutor
             {
                 // Any action that recorded output column names has its output state reset before
                 // the rollback.
-                foreach (BulkOperationContext action in actions)
+                foreach (BulkOperationContext context in contexts)
                 {
-                    if (action.LazyColumnNames.Value.Count > 0)
+                    if (context.LazyColumnNames.Value.Count > 0)
                     {
-                        ResetOutputState(action);
+                        ResetOutputState(context);
                     }
                 }
 

@@ -25,9 +25,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// reflection, so the connection must carry both fields. If the converter has no
     /// ConvertClrObjectReverse method, the value comes back unchanged.
     /// </summary>
-    public static object ConvertValueReverse(BulkOperationContext action, object value, Type type)
+    public static object ConvertValueReverse(BulkOperationContext context, object value, Type type)
     {
-        var connection = action.Operation.Connection;
+        var connection = context.Operation.Connection;
 
         var connectionAdapter = connection.GetType().GetField("container", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
         var converter = connectionAdapter.GetType().GetField("converter", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connectionAdapter);
@@ -45,9 +45,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// Unlike ConvertValueReverse there is no fallback here: the converter must expose
     /// ConvertClrObject, because the result of GetMethod is invoked without a check.
     /// </summary>
-    public static object ConvertClrValue(BulkOperationContext action, object value, Type type)
+    public static object ConvertClrValue(BulkOperationContext context, object value, Type type)
     {
-        var connection = action.Operation.Connection;
+        var connection = context.Operation.Connection;
 
         var connectionAdapter = connection.GetType().GetField("container", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
         var converter = connectionAdapter.GetType().GetField("converter", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connectionAdapter);
@@ -62,9 +62,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// called. With no primary key columns configured no filter is added and every row of the table
     /// comes back.
     /// </summary>
-    public static List<object> GetAllByPrimaryKeys(BulkOperationContext action, object effortTable, Type genericType, object transaction)
+    public static List<object> GetAllByPrimaryKeys(BulkOperationContext context, object effortTable, Type genericType, object transaction)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         var whereMethod = WhereMethod.MakeGenericMethod(new[] { genericType });
         var executeMethod = effortTable.GetType().GetMethod("Execute", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -80,7 +80,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
         // TenantId = 2 the result is Where(Where(table, x => x.Id == 5), x => x.TenantId == 2).
         foreach (ColumnMapping2 primaryKeySetting in bulkOperation.Config.PrimaryKeys)
         {
-            object value = action.RowIndex.GetValue(primaryKeySetting.Source);
+            object value = context.RowIndex.GetValue(primaryKeySetting.Source);
 
             // x.{property value} == {column value}
             var parameterExpression = Expression.Parameter(genericType, "x");
@@ -113,7 +113,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// <summary>
     /// Blocks the calling thread for DelayInterval milliseconds between batches.
     /// </summary>
-    public void PauseBetweenBatches(BulkOperationContext action, BulkOperation bulkOperation)
+    public void PauseBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)
     {
         Thread.Sleep(bulkOperation.DelayInterval);
     }
@@ -143,13 +143,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 };
 
                 // Only the new value exists for an insert.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.InsertedColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.InsertedColumns)
                 {
-                    var value = row[firstPrimaryKeySetting.DestinationName + "_zzzinserted"];
+                    var value = row[column.DestinationName + "_zzzinserted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = firstPrimaryKeySetting.DestinationName,
+                        ColumnName = column.DestinationName,
                         NewValue = value,
                     });
                 }
@@ -165,14 +165,14 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 };
 
                 // An update records both the old and the new value of each audit column.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.DeletedColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
                 {
-                    var oldValue = row[firstPrimaryKeySetting.DestinationName + "_zzzdeleted"];
-                    var newValue = row[firstPrimaryKeySetting.DestinationName + "_zzzinserted"];
+                    var oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    var newValue = row[column.DestinationName + "_zzzinserted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = firstPrimaryKeySetting.DestinationName,
+                        ColumnName = column.DestinationName,
                         OldValue = oldValue,
                         NewValue = newValue,
                     });
@@ -189,13 +189,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 };
 
                 // Only the old value exists for a delete.
-                foreach (ColumnMapping2 firstPrimaryKeySetting in bulkOperation.Config.DeletedColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Config.DeletedColumns)
                 {
-                    var value = row[firstPrimaryKeySetting.DestinationName + "_zzzdeleted"];
+                    var value = row[column.DestinationName + "_zzzdeleted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = firstPrimaryKeySetting.DestinationName,
+                        ColumnName = column.DestinationName,
                         OldValue = value,
                     });
                 }
@@ -214,9 +214,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// <summary>
     /// Operations run through ConfiguredConnectionOpener built from the bulk operation's settings.
     /// </summary>
-    public override ConnectionHolder CreateExecutionScope(BulkOperationContext action)
+    public override ConnectionHolder CreateExecutionScope(BulkOperationContext context)
     {
-        return new ConfiguredConnectionOpener(action.Operation);
+        return new ConfiguredConnectionOpener(context.Operation);
     }
 
     #endregion
@@ -227,13 +227,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// Deletes every table row matching the primary key of each source row in the batch, recording
     /// an audit entry per deleted row when auditing is on.
     /// </summary>
-    protected internal void DeleteRows(BulkOperationContext action, DbCommand command)
+    protected internal void DeleteRows(BulkOperationContext context, DbCommand command)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         dynamic connection = bulkOperation.Connection;
 
-        dynamic tableDefinition = action.Operation.Config.Table.Definition;
+        dynamic tableDefinition = context.Operation.Config.Table.Definition;
 
         dynamic effortTable = connection.GetTable(tableDefinition);
 
@@ -265,13 +265,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
         // Runs StartOrdinal - EndOrdinal + 1 times, advancing RowIndex by one source row per pass.
         // For EndOrdinal 0 and StartOrdinal 9 that is ten rows.
-        for (int index = action.EndOrdinal; index <= action.StartOrdinal; index++)
+        for (int index = context.EndOrdinal; index <= context.StartOrdinal; index++)
         {
             // Must run before GetAllByPrimaryKeys, which reads key values from the current
             // position.
-            action.RowIndex.MoveNext();
+            context.RowIndex.MoveNext();
 
-            dynamic allItems = GetAllByPrimaryKeys(action, effortTable, genericType, transaction);
+            dynamic allItems = GetAllByPrimaryKeys(context, effortTable, genericType, transaction);
 
             if (allItems.Count > 0)
             {
@@ -317,13 +317,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// columns back to the source. Here the transaction stays null unless the command's transaction
     /// exposes InternalTransaction.
     /// </summary>
-    protected internal void InsertRows(BulkOperationContext action, DbCommand command)
+    protected internal void InsertRows(BulkOperationContext context, DbCommand command)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         dynamic connection = bulkOperation.Connection;
 
-        dynamic tableDefinition = action.Operation.Config.Table.Definition;
+        dynamic tableDefinition = context.Operation.Config.Table.Definition;
 
         dynamic effortTable = connection.GetTable(tableDefinition);
 
@@ -334,7 +334,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
         // the values array below is filled in.
         var entityInitializer = (Func<object[], object>)tableDefinition.EntityInitializer;
 
-        Table table = action.Operation.Config.Table;
+        Table table = context.Operation.Config.Table;
 
         object transaction = null;
 
@@ -348,9 +348,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
             }
         }
 
-        for (int index = action.EndOrdinal; index <= action.StartOrdinal; index++)
+        for (int index = context.EndOrdinal; index <= context.StartOrdinal; index++)
         {
-            action.RowIndex.MoveNext();
+            context.RowIndex.MoveNext();
 
             var values = new object[table.Columns.Count];
 
@@ -364,8 +364,8 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                 if (mapping != null)
                 {
-                    object value = action.RowIndex.GetValue(mapping.Source);
-                    value = ConvertClrValue(action, value, column.ClrType);
+                    object value = context.RowIndex.GetValue(mapping.Source);
+                    value = ConvertClrValue(context, value, column.ClrType);
                     values[i] = value;
                 }
                 else if (column.IsNullable)
@@ -445,9 +445,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
                 foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                 {
                     var property = entity.GetType().GetProperty(setting.DestinationName);
-                    var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.Column.ClrType);
+                    var convertedValue = ConvertValueReverse(context, property.GetValue(entity, null), setting.Column.ClrType);
 
-                    action.ColumnIndex.SetValue(setting.Source, convertedValue);
+                    context.ColumnIndex.SetValue(setting.Source, convertedValue);
                 }
             }
         }
@@ -461,13 +461,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// Updates every row matching the source row's primary key; when none matches, inserts a new
     /// entity built the same way as InsertRows.
     /// </summary>
-    protected internal void MergeRows(BulkOperationContext action, DbCommand command)
+    protected internal void MergeRows(BulkOperationContext context, DbCommand command)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         dynamic connection = bulkOperation.Connection;
 
-        dynamic tableDefinition = action.Operation.Config.Table.Definition;
+        dynamic tableDefinition = context.Operation.Config.Table.Definition;
 
         dynamic effortTable = connection.GetTable(tableDefinition);
 
@@ -477,7 +477,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
         var entityInitializer = (Func<object[], object>)tableDefinition.EntityInitializer;
 
-        Table table = action.Operation.Config.Table;
+        Table table = context.Operation.Config.Table;
 
         // Selected like the Delete overload in DeleteRows: the first parameter must be the entity
         // type, and Single throws on zero or several matches.
@@ -497,11 +497,11 @@ internal class BulkOperationHandler : BulkOperationExecutor
             }
         }
 
-        for (int index = action.EndOrdinal; index <= action.StartOrdinal; index++)
+        for (int index = context.EndOrdinal; index <= context.StartOrdinal; index++)
         {
-            action.RowIndex.MoveNext();
+            context.RowIndex.MoveNext();
 
-            dynamic allItems = GetAllByPrimaryKeys(action, effortTable, genericType, transaction);
+            dynamic allItems = GetAllByPrimaryKeys(context, effortTable, genericType, transaction);
 
             if (allItems.Count > 0)
             {
@@ -536,8 +536,8 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                     foreach (ColumnMapping2 setting in bulkOperation.Config.UpdateColumns)
                     {
-                        object value = action.RowIndex.GetValue(setting.Source);
-                        value = ConvertClrValue(action, value, setting.Column.ClrType);
+                        object value = context.RowIndex.GetValue(setting.Source);
+                        value = ConvertClrValue(context, value, setting.Column.ClrType);
 
                         // Nonpublic properties are included, so update columns with non-public
                         // setters can still be written.
@@ -565,9 +565,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
                         foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                         {
                             var property = item.GetType().GetProperty(setting.DestinationName);
-                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.Column.ClrType);
+                            var convertedValue = ConvertValueReverse(context, property.GetValue(item, null), setting.Column.ClrType);
 
-                            action.ColumnIndex.SetValue(setting.Source, convertedValue);
+                            context.ColumnIndex.SetValue(setting.Source, convertedValue);
                         }
                     }
                 }
@@ -586,8 +586,8 @@ internal class BulkOperationHandler : BulkOperationExecutor
 
                     if (mapping != null)
                     {
-                        object value = action.RowIndex.GetValue(mapping.Source);
-                        value = ConvertClrValue(action, value, column.ClrType);
+                        object value = context.RowIndex.GetValue(mapping.Source);
+                        value = ConvertClrValue(context, value, column.ClrType);
                         values[i] = value;
                     }
                     else if (column.IsNullable)
@@ -662,9 +662,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                     {
                         var property = entity.GetType().GetProperty(setting.DestinationName);
-                        var convertedValue = ConvertValueReverse(action, property.GetValue(entity, null), setting.Column.ClrType);
+                        var convertedValue = ConvertValueReverse(context, property.GetValue(entity, null), setting.Column.ClrType);
 
-                        action.ColumnIndex.SetValue(setting.Source, convertedValue);
+                        context.ColumnIndex.SetValue(setting.Source, convertedValue);
                     }
                 }
             }
@@ -679,13 +679,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// Applies UpdateColumns to every row matching the source row's primary key. A source row with
     /// no match is skipped without an error or an audit entry.
     /// </summary>
-    protected internal void UpdateRows(BulkOperationContext action, DbCommand command)
+    protected internal void UpdateRows(BulkOperationContext context, DbCommand command)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         dynamic connection = bulkOperation.Connection;
 
-        dynamic tableDefinition = action.Operation.Config.Table.Definition;
+        dynamic tableDefinition = context.Operation.Config.Table.Definition;
 
         dynamic effortTable = connection.GetTable(tableDefinition);
 
@@ -707,11 +707,11 @@ internal class BulkOperationHandler : BulkOperationExecutor
             }
         }
 
-        for (int index = action.EndOrdinal; index <= action.StartOrdinal; index++)
+        for (int index = context.EndOrdinal; index <= context.StartOrdinal; index++)
         {
-            action.RowIndex.MoveNext();
+            context.RowIndex.MoveNext();
 
-            dynamic allItems = GetAllByPrimaryKeys(action, effortTable, genericType, transaction);
+            dynamic allItems = GetAllByPrimaryKeys(context, effortTable, genericType, transaction);
 
             if (allItems.Count > 0)
             {
@@ -746,8 +746,8 @@ internal class BulkOperationHandler : BulkOperationExecutor
                     // it is assigned to the entity.
                     foreach (ColumnMapping2 setting in bulkOperation.Config.UpdateColumns)
                     {
-                        object value = action.RowIndex.GetValue(setting.Source);
-                        value = ConvertClrValue(action, value, setting.Column.ClrType);
+                        object value = context.RowIndex.GetValue(setting.Source);
+                        value = ConvertClrValue(context, value, setting.Column.ClrType);
 
                         item.GetType().GetProperty(setting.DestinationName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).SetValue(item, value, null);
                     }
@@ -770,9 +770,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
                         foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
                         {
                             var property = item.GetType().GetProperty(setting.DestinationName);
-                            var convertedValue = ConvertValueReverse(action, property.GetValue(item, null), setting.Column.ClrType);
+                            var convertedValue = ConvertValueReverse(context, property.GetValue(item, null), setting.Column.ClrType);
 
-                            action.ColumnIndex.SetValue(setting.Source, convertedValue);
+                            context.ColumnIndex.SetValue(setting.Source, convertedValue);
                         }
                     }
                 }
@@ -788,13 +788,13 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// With no key columns configured, the first index matches, and a table with no matching index
     /// throws.
     /// </summary>
-    protected internal IndexInfo FindPrimaryKeyIndex(BulkOperationContext action)
+    protected internal IndexInfo FindPrimaryKeyIndex(BulkOperationContext context)
     {
-        foreach (IndexInfo index in action.Operation.Config.Table.Indexes)
+        foreach (IndexInfo index in context.Operation.Config.Table.Indexes)
         {
             bool isMatch = true;
 
-            foreach (ColumnMapping2 primaryKey in action.Operation.Config.PrimaryKeys)
+            foreach (ColumnMapping2 primaryKey in context.Operation.Config.PrimaryKeys)
             {
                 isMatch = index.ColumnNames.Contains(primaryKey.DestinationName);
 
@@ -822,9 +822,9 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// Copies output values from a result table back into the caller's rows. "DRALAVEL_Index" gives the
     /// position of the source row each result row belongs to.
     /// </summary>
-    internal void ApplyInsertedValues(BulkOperationContext action, DataTable dt)
+    internal void ApplyInsertedValues(BulkOperationContext context, DataTable dt)
     {
-        var bulkOperation = action.Operation;
+        var bulkOperation = context.Operation;
 
         foreach (DataRow row in dt.Rows)
         {
@@ -833,7 +833,7 @@ internal class BulkOperationHandler : BulkOperationExecutor
             foreach (ColumnMapping2 setting in bulkOperation.Config.OutputColumns)
             {
                 var value = row[setting.DestinationName + "_zzzinserted"];
-                action.ColumnIndex.SetValue(rowIndex, setting.Source, value);
+                context.ColumnIndex.SetValue(rowIndex, setting.Source, value);
             }
         }
     }
@@ -841,32 +841,32 @@ internal class BulkOperationHandler : BulkOperationExecutor
     /// <summary>
     /// The footer runs the delete directly against the in-memory table.
     /// </summary>
-    public override void BuildDeleteFooter(BulkOperationContext action, DbCommand command)
+    public override void BuildDeleteFooter(BulkOperationContext context, DbCommand command)
     {
-        DeleteRows(action, command);
+        DeleteRows(context, command);
     }
 
     /// <summary>
     /// The footer runs the insert directly against the in-memory table.
     /// </summary>
-    public override void BuildInsertFooter(BulkOperationContext action, DbCommand command)
+    public override void BuildInsertFooter(BulkOperationContext context, DbCommand command)
     {
-        InsertRows(action, command);
+        InsertRows(context, command);
     }
 
     /// <summary>
     /// The footer runs the merge directly against the in-memory table.
     /// </summary>
-    public override void BuildMergeFooter(BulkOperationContext action, DbCommand command)
+    public override void BuildMergeFooter(BulkOperationContext context, DbCommand command)
     {
-        MergeRows(action, command);
+        MergeRows(context, command);
     }
 
     /// <summary>
     /// The footer runs the update directly against the in-memory table.
     /// </summary>
-    public override void BuildUpdateFooter(BulkOperationContext action, DbCommand command)
+    public override void BuildUpdateFooter(BulkOperationContext context, DbCommand command)
     {
-        UpdateRows(action, command);
+        UpdateRows(context, command);
     }
 }

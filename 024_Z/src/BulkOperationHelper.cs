@@ -254,7 +254,7 @@ internal class BulkOperationHelper
             bulk.DestinationTableName = "";
     }
 
-    internal static void InsertEntitiesInternal<T>(DbContext context, BulkOperation<T> bulk, IEnumerable<T> source, List<object> internalKeywords = null) where T : class
+    internal static void InsertEntitiesInternal<T>(DbContext context, BulkOperation<T> bulk, IEnumerable<T> source, List<object> cyclingEntities = null) where T : class
     {
         List<T> list = EntityBufferHelper.ToList(source, 0);
 
@@ -269,7 +269,7 @@ internal class BulkOperationHelper
             foreach (var type in GetTypeHierarchy(context, list))
             {
                 var subList = EntityBufferHelper.ToList(list.Where(x => type.Item1.IsAssignableFrom(ObjectContext.GetObjectType(x.GetType()))), list.Capacity);
-                BulkInsertInternal(bulk, context, subList, true, internalKeywords, type.Item1, null);
+                BulkInsertInternal(bulk, context, subList, true, cyclingEntities, type.Item1, null);
             }
             return;
         }
@@ -282,16 +282,16 @@ internal class BulkOperationHelper
         entityTypeDbModel.EntitySet.EntitySetMapping.Fragments.ForEach(mappingFragment =>
         {
             var listFragment = EntityBufferHelper.ToList(list.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == mappingFragment.Name), list.Capacity);
-            BulkInsertInternal(bulk, context, listFragment, true, internalKeywords, null, null);
+            BulkInsertInternal(bulk, context, listFragment, true, cyclingEntities, null, null);
         });
     }
 
-    public static void InsertEntities<T>(BulkOperation<T> bulk, DbContext context, IEnumerable<T> source, List<object> internalKeywords = null) where T : class
+    public static void InsertEntities<T>(BulkOperation<T> bulk, DbContext context, IEnumerable<T> source, List<object> cyclingEntities = null) where T : class
     {
-        InsertEntitiesInternal(context, bulk, source, internalKeywords);
+        InsertEntitiesInternal(context, bulk, source, cyclingEntities);
     }
 
-    internal static void BulkInsertInternal<T>(BulkOperation<T> bulk, DbContext context, List<T> list, bool adjustedAndMapped, List<object> internalKeywords = null, Type entityType = null, string tableName = null) where T : class
+    internal static void BulkInsertInternal<T>(BulkOperation<T> bulk, DbContext context, List<T> list, bool adjustedAndMapped, List<object> cyclingEntities = null, Type entityType = null, string tableName = null) where T : class
     {
         if (list.Count == 0)
             return;
@@ -313,7 +313,7 @@ internal class BulkOperationHelper
             {
                 var method = typeof(PublicInternalBulkOperationManager).GetMethod("BulkInsertCast", BindingFlags.Static | BindingFlags.Public);
                 var genericMethod = method.MakeGenericMethod(entityType);
-                genericMethod.Invoke(null, new object[] { bulk, context, list, adjustedAndMapped, internalKeywords, entityType, tableName });
+                genericMethod.Invoke(null, new object[] { bulk, context, list, adjustedAndMapped, cyclingEntities, entityType, tableName });
                 return;
             }
             else
@@ -347,14 +347,14 @@ internal class BulkOperationHelper
         if (bulk.UseParallel)
         {
             dataReader = entityType != null
-                ? DbContextDataExtensions.BuildDataTable<T>(context, list, entityType, internalKeywords, false, true)
-                : DbContextDataExtensions.BuildDataTableByName<T>(context, list, tableName, internalKeywords, false, true);
+                ? DbContextDataExtensions.BuildDataTable<T>(context, list, entityType, cyclingEntities, false, true)
+                : DbContextDataExtensions.BuildDataTableByName<T>(context, list, tableName, cyclingEntities, false, true);
         }
         else
         {
             dataReader = entityType != null
-                ? DbContextDataExtensions.BuildDataReader<T>(context, list, entityType, internalKeywords, false, true)
-                : DbContextDataExtensions.BuildDataReaderByName<T>(context, list, tableName, internalKeywords, false, true);
+                ? DbContextDataExtensions.BuildDataReader<T>(context, list, entityType, cyclingEntities, false, true)
+                : DbContextDataExtensions.BuildDataReaderByName<T>(context, list, tableName, cyclingEntities, false, true);
         }
 
         bool addColumnMapping = false;

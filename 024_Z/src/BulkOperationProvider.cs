@@ -155,9 +155,9 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		}
 	}
 
-	public override ConnectionHolder CreateExecutionScope(BulkOperationContext ext)
+	public override ConnectionHolder CreateExecutionScope(BulkOperationContext context)
 	{
-		return new DefaultConnectionOpener(ext.Operation);
+		return new DefaultConnectionOpener(context.Operation);
 	}
 
 	public virtual DataSet ReadDataSet(DbCommand dbCommand, BulkOperation op)
@@ -225,7 +225,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		return rows;
 	}
 
-	internal void SetGeneratedKeys(BulkOperationContext ext, DataSet dataSet)
+	internal void SetGeneratedKeys(BulkOperationContext context, DataSet dataSet)
 	{
 		var tableCount = dataSet.Tables.Count;
 
@@ -248,7 +248,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			// Ordinals run from EndOrdinal up to StartOrdinal inclusive; with EndOrdinal 10 and
 			// StartOrdinal 14 the set holds 10..14. If EndOrdinal exceeds StartOrdinal the set
 			// stays empty.
-			for (var i = ext.EndOrdinal; i <= ext.StartOrdinal; i++)
+			for (var i = context.EndOrdinal; i <= context.StartOrdinal; i++)
 			{
 				insertsRowIndex.Add(i);
 			}
@@ -264,7 +264,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 				}
 				else if (update["$action"].ToString() == "UPDATE")
 				{
-					var tableOperation = ext.Operation;
+					var tableOperation = context.Operation;
 					var rowIndex = Convert.ToInt32(update["DRALAVEL_Index"]);
 
 					// A row the merge updated is not an insert, so its ordinal is dropped; the
@@ -274,7 +274,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = update[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
+						context.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 			}
@@ -288,10 +288,10 @@ internal class BulkOperationProvider : BulkOperationExecutor
 				var insertedRow = insertedRows[i];
 				var rowIndex = insertedRowIndex[i];
 
-				foreach (var mapItem in ext.Operation.Config.OutputColumns)
+				foreach (var mapItem in context.Operation.Config.OutputColumns)
 				{
 					var newObj = insertedRow[mapItem.ColumnName + "_zzzinserted"];
-					ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
+					context.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 				}
 			}
 		}
@@ -304,74 +304,74 @@ internal class BulkOperationProvider : BulkOperationExecutor
 				// Insert
 				if (row["$action"].ToString() == "INSERT")
 				{
-					var tableOperation = ext.Operation;
+					var tableOperation = context.Operation;
 					// Rows here are addressed by position in the output table, offset by
 					// EndOrdinal; with EndOrdinal 20, output row 3 maps to source ordinal 23.
-					var rowIndex = ext.EndOrdinal + i;
+					var rowIndex = context.EndOrdinal + i;
 
 					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = row[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
+						context.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 				else if (row["$action"].ToString() == "UPDATE")
 				{
-					var tableOperation = ext.Operation;
+					var tableOperation = context.Operation;
 					var rowIndex = Convert.ToInt32(row["DRALAVEL_Index"]);
 
 					foreach (var mapItem in tableOperation.Config.OutputColumns)
 					{
 						var newObj = row[mapItem.ColumnName + "_zzzinserted"];
-						ext.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
+						context.ColumnIndex.SetValue(rowIndex, mapItem.Source, newObj);
 					}
 				}
 			}
 		}
 	}
 
-	public override void BuildDeleteHeader(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildDeleteHeader(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.AppendDeleteCommand(ext, dbCommand);
+		sqlBuilder.AppendDeleteCommand(context, dbCommand);
 	}
 
-	public override void BuildDeleteBody(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildDeleteBody(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.ApplyInsertParameters(ext, dbCommand);
+		sqlBuilder.ApplyInsertParameters(context, dbCommand);
 	}
 
-	public override void BuildDeleteFooter(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildDeleteFooter(BulkOperationContext context, DbCommand dbCommand)
 	{
-		var isAudit = ext.Operation.CollectAudit;
+		var isAudit = context.Operation.CollectAudit;
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumns.Count;
+			var outputLength = context.Operation.Config.OutputColumns.Count;
 			// With no audit, and either no output columns or a delete, nothing has to be read
 			// back, so a non-query execution is enough.
-			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
+			if (outputLength <= 0 || context.Operation.ActionType == BulkOperationActionType.Delete)
 			{
-				ExecuteCommand(dbCommand, ext.Operation);
+				ExecuteCommand(dbCommand, context.Operation);
 				return;
 			}
 		}
 
-		var dataSet = ReadDataSet(dbCommand, ext.Operation);
-		if (ext.Operation.CollectAudit)
+		var dataSet = ReadDataSet(dbCommand, context.Operation);
+		if (context.Operation.CollectAudit)
 		{
-			CreateAuditEntries(ext.Operation, dataSet);
+			CreateAuditEntries(context.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
-			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
-			SetGeneratedKeys(ext, dataSet);
+			dataSet.Tables[dataSet.Tables.Count - 1].TableName = context.Operation.ActionType.ToString();
+			SetGeneratedKeys(context, dataSet);
 		}
 	}
 
-	public override void ExecuteDeleteFromQuery(BulkOperationContext ext)
+	public override void ExecuteDeleteFromQuery(BulkOperationContext context)
 	{
-		var op = ext.Operation;
+		var op = context.Operation;
 
 		string sql = @"DELETE  DestinationTable
 FROM @(Model.DestinationTableName) AS DestinationTable
@@ -381,13 +381,13 @@ INNER JOIN (
 ON @(Model.PrimaryKeyStagingJoin)
 ;";
 
-		if (ext.Operation.IsNewEntry)
+		if (context.Operation.IsNewEntry)
 		{
 			throw new Exception("Currently not supported for MySQL. Use http://bulk-tools.example/ instead.");
 		}
 
-		var context = sqlBuilder.BuildMapping(ext);
-		var query = op.BuildSourceQuery(context);
+		var dataContext = sqlBuilder.BuildMapping(context);
+		var query = op.BuildSourceQuery(dataContext);
 
 		var sourceColumnNames = op.Config.PrimaryKeys.Select(x => x.Source.ToString()).ToList();
 		// Projects the source query to only the primary key columns, so the staging subquery
@@ -397,7 +397,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
 		var on = string.Join(" AND ", sourceColumnNames.Select(x => "StagingTable." + x + " = " + "DestinationTable." + x));
 
-		var dbCommand = context.GetCommand(query);
+		var dbCommand = dataContext.GetCommand(query);
 		dbCommand.CommandText = sql
 			.Replace("@(Model.DestinationTableName)", op.Config.DestinationTableName)
 			.Replace("@(Model.StagingTable)", dbCommand.CommandText)
@@ -409,8 +409,8 @@ ON @(Model.PrimaryKeyStagingJoin)
 
 		using (dbCommand)
 		{
-			dbCommand.Transaction = ext.Transaction;
-			dbCommand.CommandTimeout = ext.Operation.Config.CommandTimeout;
+			dbCommand.Transaction = context.Transaction;
+			dbCommand.CommandTimeout = context.Operation.Config.CommandTimeout;
 
 			var isFinished = true;
 			var sum = 0;
@@ -418,93 +418,93 @@ ON @(Model.PrimaryKeyStagingJoin)
 			// passes. The callback fires after every pass, including the final zero pass.
 			while (isFinished)
 			{
-				ext.Operation.CancellationToken.ThrowIfCancellationRequested();
+				context.Operation.CancellationToken.ThrowIfCancellationRequested();
 
 				var n = ExecuteCommand(dbCommand, op);
 				sum += n;
 				isFinished = n > 0;
 
-				if (ext.Operation.DeleteFromQueryExecuted != null)
+				if (context.Operation.DeleteFromQueryExecuted != null)
 				{
-					ext.Operation.DeleteFromQueryExecuted(ext.Operation);
+					context.Operation.DeleteFromQueryExecuted(context.Operation);
 				}
 			}
 
-			ext.Operation.RowsAffected = sum;
+			context.Operation.RowsAffected = sum;
 		}
 	}
 
-	public override void BuildInsertHeader(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildInsertHeader(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.AppendInsertCommand(ext, dbCommand);
+		sqlBuilder.AppendInsertCommand(context, dbCommand);
 	}
 
-	public override void BuildInsertBody(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildInsertBody(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.ApplyUpdateParameters(ext, dbCommand);
+		sqlBuilder.ApplyUpdateParameters(context, dbCommand);
 	}
 
-	public override void BuildInsertFooter(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildInsertFooter(BulkOperationContext context, DbCommand dbCommand)
 	{
-		var isAudit = ext.Operation.CollectAudit;
+		var isAudit = context.Operation.CollectAudit;
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumns.Count;
-			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
+			var outputLength = context.Operation.Config.OutputColumns.Count;
+			if (outputLength <= 0 || context.Operation.ActionType == BulkOperationActionType.Delete)
 			{
-				ExecuteCommand(dbCommand, ext.Operation);
+				ExecuteCommand(dbCommand, context.Operation);
 				return;
 			}
 		}
 
-		var dataSet = ReadDataSet(dbCommand, ext.Operation);
-		if (ext.Operation.CollectAudit)
+		var dataSet = ReadDataSet(dbCommand, context.Operation);
+		if (context.Operation.CollectAudit)
 		{
-			CreateAuditEntries(ext.Operation, dataSet);
+			CreateAuditEntries(context.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
-			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
-			SetGeneratedKeys(ext, dataSet);
+			dataSet.Tables[dataSet.Tables.Count - 1].TableName = context.Operation.ActionType.ToString();
+			SetGeneratedKeys(context, dataSet);
 		}
 	}
 
-	public override void BuildMergeHeader(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildMergeHeader(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.AppendSynchronizeCommand(ext, dbCommand);
+		sqlBuilder.AppendSynchronizeCommand(context, dbCommand);
 	}
 
-	public override void BuildMergeBody(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildMergeBody(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.ApplyDeleteParameters(ext, dbCommand);
+		sqlBuilder.ApplyDeleteParameters(context, dbCommand);
 	}
 
-	public override void BuildMergeFooter(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildMergeFooter(BulkOperationContext context, DbCommand dbCommand)
 	{
 		// A synchronize with StartOrdinal at -1 or below returns before any command runs.
-		if (ext.Operation.ActionType == BulkOperationActionType.Synchronize && ext.StartOrdinal <= -1)
+		if (context.Operation.ActionType == BulkOperationActionType.Synchronize && context.StartOrdinal <= -1)
 		{
 			return;
 		}
 
-		var isAudit = ext.Operation.CollectAudit;
+		var isAudit = context.Operation.CollectAudit;
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumns.Count;
-			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
+			var outputLength = context.Operation.Config.OutputColumns.Count;
+			if (outputLength <= 0 || context.Operation.ActionType == BulkOperationActionType.Delete)
 			{
-				ExecuteCommand(dbCommand, ext.Operation);
+				ExecuteCommand(dbCommand, context.Operation);
 				return;
 			}
 		}
 
-		var dataSet = ReadDataSet(dbCommand, ext.Operation);
-		var hasOutput = ext.Operation.Config.OutputColumns.Count > 0;
-		var hasAudit = ext.Operation.CollectAudit;
-		var hasTransaction = ext.Operation.Transaction != null;
+		var dataSet = ReadDataSet(dbCommand, context.Operation);
+		var hasOutput = context.Operation.Config.OutputColumns.Count > 0;
+		var hasAudit = context.Operation.CollectAudit;
+		var hasTransaction = context.Operation.Transaction != null;
 
 		// Without a transaction the last two result tables are folded into one, so
 		// CreateAuditEntries and SetGeneratedKeys see their rows together. With audit on, this
@@ -521,29 +521,29 @@ ON @(Model.PrimaryKeyStagingJoin)
 			}
 		}
 
-		if (ext.Operation.CollectAudit)
+		if (context.Operation.CollectAudit)
 		{
-			CreateAuditEntries(ext.Operation, dataSet);
+			CreateAuditEntries(context.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
-			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
-			SetGeneratedKeys(ext, dataSet);
+			dataSet.Tables[dataSet.Tables.Count - 1].TableName = context.Operation.ActionType.ToString();
+			SetGeneratedKeys(context, dataSet);
 		}
 	}
 
-	public override void PrepareSynchronize(BulkOperationContext ext)
+	public override void PrepareSynchronize(BulkOperationContext context)
 	{
 		var table = new DataTable();
-		var dataSource = ext;
+		var dataSource = context;
 		var dataTable = table;
 
 		// LockHandle carries the empty key table, and Command carries the keys read from the
 		// destination, for SynchronizeAfter to read back.
 		dataSource.LockHandle = dataTable;
 
-		foreach (var col in ext.Operation.Config.PrimaryKeys)
+		foreach (var col in context.Operation.Config.PrimaryKeys)
 		{
 			table.Columns.Add(col.DestinationName);
 		}
@@ -551,30 +551,30 @@ ON @(Model.PrimaryKeyStagingJoin)
 		// DISTINCT gives each stored key once, so the dictionary in SynchronizeAfter does not meet
 		// the same key twice from this query.
 		string sql = @"SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
-		var keys = string.Join(", ", ext.Operation.Config.PrimaryKeys.Select(x => x.ColumnName));
-		sql = sql.Replace("@(Model.PrimaryKeys)", keys).Replace("@(Model.DestinationTable)", ext.Operation.Config.DestinationTableName);
+		var keys = string.Join(", ", context.Operation.Config.PrimaryKeys.Select(x => x.ColumnName));
+		sql = sql.Replace("@(Model.PrimaryKeys)", keys).Replace("@(Model.DestinationTable)", context.Operation.Config.DestinationTableName);
 
-		var dbCommand = ext.Metadata.Connection.CreateCommand();
-		dbCommand.CommandTimeout = ext.Operation.Config.CommandTimeout;
-		dbCommand.Transaction = ext.Transaction;
+		var dbCommand = context.Metadata.Connection.CreateCommand();
+		dbCommand.CommandTimeout = context.Operation.Config.CommandTimeout;
+		dbCommand.Transaction = context.Transaction;
 		dbCommand.CommandText = sql;
 
-		var dataSetPk = ReadDataTable(dbCommand, ext.Operation);
+		var dataSetPk = ReadDataTable(dbCommand, context.Operation);
 
-		ext.Command = dataSetPk;
+		context.Command = dataSetPk;
 	}
 
-	public override void SynchronizeAfter(BulkOperationContext ext)
+	public override void SynchronizeAfter(BulkOperationContext context)
 	{
-		var source = (DataTable) ext.LockHandle;
-		var source2 = (DataTable) ext.Command;
+		var reference = (DataTable) context.LockHandle;
+		var snapshot = (DataTable) context.Command;
 
-		var listKeys = new Dictionary<string, DataRow>();
+		var rowsByKey = new Dictionary<string, DataRow>();
 
-		foreach (DataRow row in source2.Rows)
+		foreach (DataRow row in snapshot.Rows)
 		{
 			var keys = new List<string>();
-			foreach (DataColumn column in source2.Columns)
+			foreach (DataColumn column in snapshot.Columns)
 			{
 				// DBNull becomes an empty string, so null and empty values make the same key part.
 				// A key whose parts are all empty is skipped.
@@ -585,14 +585,14 @@ ON @(Model.PrimaryKeyStagingJoin)
 				// Key parts are joined with a separator so that, for example, values "1","23" and
 				// "12","3" give different keys.
 				var key = string.Join(";dralavel;", keys);
-				listKeys.Add(key, row);
+				rowsByKey.Add(key, row);
 			}
 		}
 
-		foreach (DataRow row in source.Rows)
+		foreach (DataRow row in reference.Rows)
 		{
 			var keys = new List<string>();
-			foreach (DataColumn column in source.Columns)
+			foreach (DataColumn column in reference.Columns)
 			{
 				keys.Add(row[column] != DBNull.Value ? row[column].ToString() : "");
 			}
@@ -601,17 +601,17 @@ ON @(Model.PrimaryKeyStagingJoin)
 				var key = string.Join(";dralavel;", keys);
 				// Removes every stored key that also appears in the source; the remaining
 				// destination rows are the ones to delete.
-				listKeys.Remove(key);
+				rowsByKey.Remove(key);
 			}
 		}
 
 		var op = new BulkOperation();
-		op.DataSource = listKeys.Select(x => x.Value).ToList();
-		op.Connection = ext.Metadata.Connection;
-		op.Transaction = ext.Operation.Transaction;
-		op.BatchSize = ext.Operation.BatchSize;
-		op.DestinationTableName = ext.Operation.Config.DestinationTableName;
-		foreach (DataColumn column in source2.Columns)
+		op.DataSource = rowsByKey.Select(x => x.Value).ToList();
+		op.Connection = context.Metadata.Connection;
+		op.Transaction = context.Operation.Transaction;
+		op.BatchSize = context.Operation.BatchSize;
+		op.DestinationTableName = context.Operation.Config.DestinationTableName;
+		foreach (DataColumn column in snapshot.Columns)
 		{
 			// Each column is mapped with the flag set to true, so the stored key columns are what
 			// the delete matches on.
@@ -621,40 +621,40 @@ ON @(Model.PrimaryKeyStagingJoin)
 		op.BulkDelete();
 	}
 
-	public override void BuildUpdateHeader(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildUpdateHeader(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.AppendUpdateCommand(ext, dbCommand);
+		sqlBuilder.AppendUpdateCommand(context, dbCommand);
 	}
 
-	public override void BuildUpdateBody(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildUpdateBody(BulkOperationContext context, DbCommand dbCommand)
 	{
-		sqlBuilder.ApplyMergeParameters(ext, dbCommand);
+		sqlBuilder.ApplyMergeParameters(context, dbCommand);
 	}
 
-	public override void BuildUpdateFooter(BulkOperationContext ext, DbCommand dbCommand)
+	public override void BuildUpdateFooter(BulkOperationContext context, DbCommand dbCommand)
 	{
-		var isAudit = ext.Operation.CollectAudit;
+		var isAudit = context.Operation.CollectAudit;
 
 		if (!isAudit)
 		{
-			var outputLength = ext.Operation.Config.OutputColumns.Count;
-			if (outputLength <= 0 || ext.Operation.ActionType == BulkOperationActionType.Delete)
+			var outputLength = context.Operation.Config.OutputColumns.Count;
+			if (outputLength <= 0 || context.Operation.ActionType == BulkOperationActionType.Delete)
 			{
-				ExecuteCommand(dbCommand, ext.Operation);
+				ExecuteCommand(dbCommand, context.Operation);
 				return;
 			}
 		}
 
-		var dataSet = ReadDataSet(dbCommand, ext.Operation);
-		if (ext.Operation.CollectAudit)
+		var dataSet = ReadDataSet(dbCommand, context.Operation);
+		if (context.Operation.CollectAudit)
 		{
-			CreateAuditEntries(ext.Operation, dataSet);
+			CreateAuditEntries(context.Operation, dataSet);
 		}
 
-		if (ext.Operation.Config.OutputColumns.Count > 0 && ext.Operation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Config.OutputColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
-			dataSet.Tables[dataSet.Tables.Count - 1].TableName = ext.Operation.ActionType.ToString();
-			SetGeneratedKeys(ext, dataSet);
+			dataSet.Tables[dataSet.Tables.Count - 1].TableName = context.Operation.ActionType.ToString();
+			SetGeneratedKeys(context, dataSet);
 		}
 	}
 }

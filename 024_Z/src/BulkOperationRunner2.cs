@@ -6,7 +6,7 @@ internal class BulkOperationRunner2
 
     public virtual List<BulkOperationContext> Execute(BulkOperation bulkOperation)
     {
-            var temp = new BulkOperationPlanner
+            var planner = new BulkOperationPlanner
             {
                 Operation = bulkOperation,
                 InlineEnabled = true,
@@ -16,7 +16,7 @@ internal class BulkOperationRunner2
             };
             // Returns one context per unit of work the planner produced. Inline, parallel and
             // working-table strategies are all enabled here, so the planner chooses among them.
-            return temp.Execute();
+            return planner.Execute();
     }
 
 #endregion

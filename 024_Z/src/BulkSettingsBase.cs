@@ -34,17 +34,17 @@ internal class BulkSettingsBase : BulkOperationProviderBase
                 command.CommandText = "SELECT * FROM " + this.Operation.Config.DestinationTableName + " LIMIT 0";
                 using (var reader = command.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
                 {
-                    foreach (System.Data.DataRow dataClumnRow in reader.GetSchemaTable_Core().Rows)
+                    foreach (System.Data.DataRow schemaRow in reader.GetSchemaTable_Core().Rows)
                     {
                         ColumnInfo tableColumn = new ColumnInfo()
                         {
-                            TypeName = "`" + dataClumnRow["ColumnName"] + "`",
-                            Name = dataClumnRow["ColumnName"].ToString(),
-                            Precision = System.Convert.ToInt32(dataClumnRow["ColumnOrdinal"]),
-                            Scale = System.Convert.ToInt32(dataClumnRow["ColumnSize"]),
-                            IsIdentity = System.Convert.ToBoolean(dataClumnRow["IsKey"]),
-                            IsNullable = System.Convert.ToBoolean(dataClumnRow["IsAutoIncrement"]),
-                            DefaultValue = (int)dataClumnRow["ProviderType"]
+                            TypeName = "`" + schemaRow["ColumnName"] + "`",
+                            Name = schemaRow["ColumnName"].ToString(),
+                            Precision = System.Convert.ToInt32(schemaRow["ColumnOrdinal"]),
+                            Scale = System.Convert.ToInt32(schemaRow["ColumnSize"]),
+                            IsIdentity = System.Convert.ToBoolean(schemaRow["IsKey"]),
+                            IsNullable = System.Convert.ToBoolean(schemaRow["IsAutoIncrement"]),
+                            DefaultValue = (int)schemaRow["ProviderType"]
                         };
 
                         // The IsAutoIncrement value, stored in IsNullable, picks the identity

@@ -93,29 +93,29 @@ internal class BulkSqlBuilder
 	/// columns. When audit is collected, the old values are selected before the delete, because
 	/// afterwards the rows are gone.
 	/// </summary>
-	public void AppendDeleteCommand(BulkOperationContext i, DbCommand c)
+	public void AppendDeleteCommand(BulkOperationContext context, DbCommand command)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		bool isOutput = bulkOperation.CollectAudit;
 		string text = isOutput ? DeleteWithOutputSql : DeleteSql;
 		// The table name and join must be substituted before the staging select is expanded. The
 		// staging values themselves are bound as parameters, not inlined.
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
-		text = ExpandStagingTable(i, c, text);
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = ExpandStagingTable(context, command, text);
 		if (isOutput)
 		{
-			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i));
+			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context));
 		}
-		c.CommandText += text;
+		command.CommandText += text;
 	}
 	/// <summary>
 	/// Inserts the batch. When outputs or audit are requested, the template with a transaction is
 	/// chosen; otherwise a locked template is chosen, so that the identity read-back sees a
 	/// contiguous range.
 	/// </summary>
-	public void AppendInsertCommand(BulkOperationContext i, DbCommand c)
+	public void AppendInsertCommand(BulkOperationContext context, DbCommand command)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		bool hasOutput = bulkOperation.CollectAudit ? true : bulkOperation.Config.OutputColumns.Count > 0;
 		bool hasTransaction = bulkOperation.Transaction != null;
 		string text;
@@ -129,18 +129,18 @@ internal class BulkSqlBuilder
 		}
 		// WhereNotExists is replaced first, because the clause it inserts contains the
 		// @(Model.DestinationTableName) placeholder, which the next Replace fills.
-		text = text.Replace("@(Model.WhereNotExists)", BuildNotExistsClause(i)).Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(i));
-		text = ExpandStagingTable(i, c, text);
+		text = text.Replace("@(Model.WhereNotExists)", BuildNotExistsClause(context)).Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(context));
+		text = ExpandStagingTable(context, command, text);
 		if (bulkOperation.Config.InsertColumns.Count == 0)
 		{
 			// The ordinals run upward from EndOrdinal to StartOrdinal, so StartOrdinal -
 			// EndOrdinal + 1 is the row count. For example, with EndOrdinal 10 and StartOrdinal
 			// 12, three rows give "(), (), ()".
-			int num = i.StartOrdinal - i.EndOrdinal + 1;
+			int rowCount = context.StartOrdinal - context.EndOrdinal + 1;
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int num2 = 0; num2 < num; num2++)
+			for (int row = 0; row < rowCount; row++)
 			{
-				if (num2 > 0)
+				if (row > 0)
 				{
 					stringBuilder.Append(", ");
 				}
@@ -152,36 +152,36 @@ internal class BulkSqlBuilder
 		{
 			// The identity name is read only when output is requested, and the output templates
 			// then require the table to have an identity column.
-			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
+			text = text.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(context)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
 		}
-		c.CommandText += text;
+		command.CommandText += text;
 	}
 	/// <summary>
 	/// Builds an update of matched rows followed by an insert of unmatched rows. Either half is
 	/// dropped when it has no columns, and an exception is thrown when both are empty.
 	/// </summary>
-	public void AppendSynchronizeCommand(BulkOperationContext i, DbCommand c)
+	public void AppendSynchronizeCommand(BulkOperationContext context, DbCommand command)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		bool hasOutput = bulkOperation.Config.OutputColumns.Count > 0;
 		bool isOutput = bulkOperation.CollectAudit;
 		bool hasTransaction = bulkOperation.Transaction != null;
 		// Audit selects old and new values; plain outputs select only new values; with neither,
 		// only the update and the insert run.
 		string text = isOutput ? (hasTransaction ? SynchronizeWithIdentitySql : SynchronizeWithLockSql) : (hasOutput ? (hasTransaction ? SynchronizeUnionSql : SynchronizeLockSql) : UpdateInsertTemplate);
-		bool flag = false;
-		bool flag2 = false;
-		string text2 = "";
-		string text3 = "";
+		bool noInsert = false;
+		bool noUpdate = false;
+		string updateSetNames = "";
+		string insertStagingNames = "";
 		if (bulkOperation.Config.UpdateColumns.Count > 0)
 		{
-			text2 = BuildUpdateSetNames(i);
-			if (text2.Length == 0)
+			updateSetNames = BuildUpdateSetNames(context);
+			if (updateSetNames.Length == 0)
 			{
 				// An empty SET list would produce invalid SQL, so the update statement is dropped
 				// entirely.
 				text = text.Replace("@(Model.Update)", "");
-				flag2 = true;
+				noUpdate = true;
 			}
 			else
 			{
@@ -191,13 +191,13 @@ internal class BulkSqlBuilder
 		else
 		{
 			text = text.Replace("@(Model.Update)", "");
-			flag2 = true;
+			noUpdate = true;
 		}
-		text3 = BuildInsertStagingNames(i);
-		if (text3.Length == 0)
+		insertStagingNames = BuildInsertStagingNames(context);
+		if (insertStagingNames.Length == 0)
 		{
 			text = text.Replace("@(Model.Insert)", "").Replace("@(Model.InsertOrderBy)", "");
-			flag = true;
+			noInsert = true;
 		}
 		else
 		{
@@ -205,34 +205,34 @@ internal class BulkSqlBuilder
 			// those fragments carry placeholders of their own.
 			text = text.Replace("@(Model.Insert)", InsertNotExistsSql).Replace("@(Model.InsertOrderBy)", InsertNotExistsOrderedSql);
 		}
-		if (flag & flag2)
+		if (noInsert & noUpdate)
 		{
 			throw new Exception("A BulkMerge requires either columns to UPDATE or column to INSERT.");
 		}
 		// RowNumberCondition appears in none of the templates here, so that replacement has no
 		// effect on the text.
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", text2).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.InsertStagingNames)", text3).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
-		text = ExpandStagingTable(i, c, text);
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.UpdateSetStagingNames)", updateSetNames).Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).Replace("@(Model.InsertStagingNames)", insertStagingNames).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = ExpandStagingTable(context, command, text);
 		if (hasOutput | isOutput)
 		{
-			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
+			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(context)).Replace("@(Model.IdentityColumnName)", bulkOperation.Config.Table.Identity.TypeName);
 		}
-		c.CommandText += text;
+		command.CommandText += text;
 	}
-	public string ExpandStagingTable(BulkOperationContext i, DbCommand c, string sql)
+	public string ExpandStagingTable(BulkOperationContext context, DbCommand command, string sql)
 	{
-		sql = ExpandStagingTableValues(i, c, sql);
+		sql = ExpandStagingTableValues(context, command, sql);
 		return sql;
 	}
-	public string ExpandStagingTableValues(BulkOperationContext i, DbCommand c, string sql)
+	public string ExpandStagingTableValues(BulkOperationContext context, DbCommand command, string sql)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		// SetRowParameters must pick the same list, or parameter lookups fail.
 		List<ColumnMapping2> columnMappings = bulkOperation.Config.StagingColumns;
-		List<string> list = new List<string>();
-		for (int j = i.EndOrdinal; j <= i.StartOrdinal; j++)
+		List<string> rowSelects = new List<string>();
+		for (int j = context.EndOrdinal; j <= context.StartOrdinal; j++)
 		{
-			List<string> list2 = new List<string>();
+			List<string> columnParameters = new List<string>();
 			for (int k = 0; k < columnMappings.Count; k++)
 			{
 				ColumnMapping2 columnMapping = columnMappings[k];
@@ -241,111 +241,111 @@ internal class BulkSqlBuilder
 				// to EndOrdinal otherwise. For example, with prefix "p", EndOrdinal 10, row 12 and
 				// column 3, the name is "@p2_3" in the relative case and "@p12_3" in the absolute
 				// case, before the suffix is added.
-				string text = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
-				list2.Add(text + " AS " + columnMapping.StagingName);
-				DbParameter dbParameter = c.CreateParameter();
-				dbParameter.ParameterName = text;
+				string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? j + "_" : (j - context.EndOrdinal) + "_") + k + context.Operation.CommandParameterSuffix;
+				columnParameters.Add(parameterName + " AS " + columnMapping.StagingName);
+				DbParameter dbParameter = command.CreateParameter();
+				dbParameter.ParameterName = parameterName;
 				ParameterValueSetter(dbParameter, columnMapping.Column.DefaultValue);
 				dbParameter.Size = columnMapping.Column.Scale;
-				c.Parameters.Add(dbParameter);
+				command.Parameters.Add(dbParameter);
 			}
-			string session_context = "SELECT " + string.Join(", ", list2);
-			list.Add(session_context);
+			string rowSelect = "SELECT " + string.Join(", ", columnParameters);
+			rowSelects.Add(rowSelect);
 		}
 		// Rows are joined with a newline and "UNION ALL", so the first row's column aliases name
 		// the derived table's columns.
-		string replacement = string.Join(Environment.NewLine + "UNION ALL ", list);
+		string replacement = string.Join(Environment.NewLine + "UNION ALL ", rowSelects);
 		sql = sql.Replace("@(Model.StagingTable)", replacement);
 		return sql;
 	}
-	public void ThrowUnsupported(BulkOperationContext i, DbCommand c)
+	public void ThrowUnsupported(BulkOperationContext context, DbCommand command)
 	{
 		throw new Exception("Unsupported");
 	}
-	public void AppendUpdateCommand(BulkOperationContext i, DbCommand c)
+	public void AppendUpdateCommand(BulkOperationContext context, DbCommand command)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		bool hasOutput = bulkOperation.Config.OutputColumns.Count > 0;
 		bool isOutput = bulkOperation.CollectAudit;
 		string text = isOutput ? UpdateWithOutputBothSql : (hasOutput ? UpdateWithOutputSql : UpdateSql);
-		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(i)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(i)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
-		text = ExpandStagingTable(i, c, text);
+		text = text.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(context)).Replace("@(Model.RowNumberCondition)", bulkOperation._allowDuplicateKeys ? "AND DRALAVEL_Row_Number = 1 " : "");
+		text = ExpandStagingTable(context, command, text);
 		if (isOutput | hasOutput)
 		{
-			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(i)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(i));
+			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context)).Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(context));
 		}
-		c.CommandText += text;
+		command.CommandText += text;
 	}
 	/// <summary>
 	/// Creates a LINQ to SQL DataContext over the operation's connection. It uses an XML mapping
 	/// that binds each mapped column to its entity property, so results can be read back as
 	/// entities.
 	/// </summary>
-	public DataContext BuildMapping(BulkOperationContext i)
+	public DataContext BuildMapping(BulkOperationContext context)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		string value = MappingXmlTemplate;
-		value = value.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName).Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.StagingColumns.Select((j) => "<Column Name=\"" + j.ColumnName + "\" Member=\"" + j.Source.ToString() + "\" />")));
+		value = value.Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName).Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName).Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Config.StagingColumns.Select((column) => "<Column Name=\"" + column.ColumnName + "\" Member=\"" + column.Source.ToString() + "\" />")));
 		return new DataContext(bulkOperation.connection, System.Data.Linq.Mapping.XmlMappingSource.FromXml(value));
 	}
-	public void ApplyInsertParameters(BulkOperationContext i, DbCommand c)
+	public void ApplyInsertParameters(BulkOperationContext context, DbCommand command)
 	{
-		ApplyParameters(i, c);
+		ApplyParameters(context, command);
 	}
-	public void ApplyUpdateParameters(BulkOperationContext i, DbCommand c)
+	public void ApplyUpdateParameters(BulkOperationContext context, DbCommand command)
 	{
-		ApplyParameters(i, c);
+		ApplyParameters(context, command);
 	}
-	public void ApplyDeleteParameters(BulkOperationContext i, DbCommand c)
+	public void ApplyDeleteParameters(BulkOperationContext context, DbCommand command)
 	{
-		ApplyParameters(i, c);
+		ApplyParameters(context, command);
 	}
-	public void ApplyParameters(BulkOperationContext i, DbCommand c)
+	public void ApplyParameters(BulkOperationContext context, DbCommand command)
 	{
-		SetRowParameters(i, c);
+		SetRowParameters(context, command);
 	}
 	/// <summary>
 	/// Fills the values of parameters created by ExpandStagingTableValues. Names are rebuilt with
 	/// the same formula, so both methods must stay in step. A null value is sent as DBNull.
 	/// </summary>
-	public void SetRowParameters(BulkOperationContext i, DbCommand c)
+	public void SetRowParameters(BulkOperationContext context, DbCommand command)
 	{
-		BulkOperation bulkOperation = i.Operation;
+		BulkOperation bulkOperation = context.Operation;
 		List<ColumnMapping2> columnMappings = bulkOperation.Config.StagingColumns;
 		if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
 		{
 			// For Synchronize, LockHandle must hold a DataTable. Each row gets a DataTable row
 			// holding the values of its match columns, apparently to record which keys the batch
 			// touched.
-			DataTable dataTable = (DataTable)i.LockHandle;
-			for (int num2 = i.EndOrdinal; num2 <= i.StartOrdinal; num2++)
+			DataTable dataTable = (DataTable)context.LockHandle;
+			for (int j = context.EndOrdinal; j <= context.StartOrdinal; j++)
 			{
 				DataRow dataRow = dataTable.NewRow();
 				dataTable.Rows.Add(dataRow);
-								i.RowIndex.MoveNext();
-				for (int num3 = 0; num3 < columnMappings.Count; num3++)
+								context.RowIndex.MoveNext();
+				for (int k = 0; k < columnMappings.Count; k++)
 				{
-					ColumnMapping2 columnMapping2 = columnMappings[num3];
-					string parameterName2 = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? num2 + "_" : (num2 - i.EndOrdinal) + "_") + num3 + i.Operation.CommandParameterSuffix;
-					object value = i.RowIndex.GetValue(columnMapping2.Source);
-					c.Parameters[parameterName2].Value = value ?? DBNull.Value;
-					if (bulkOperation.Config.PrimaryKeys.Contains(columnMapping2))
+					ColumnMapping2 columnMapping = columnMappings[k];
+					string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? j + "_" : (j - context.EndOrdinal) + "_") + k + context.Operation.CommandParameterSuffix;
+					object value = context.RowIndex.GetValue(columnMapping.Source);
+					command.Parameters[parameterName].Value = value ?? DBNull.Value;
+					if (bulkOperation.Config.PrimaryKeys.Contains(columnMapping))
 					{
-						dataRow[columnMapping2.DestinationName] = value;
+						dataRow[columnMapping.DestinationName] = value;
 					}
 				}
 			}
 			return;
 		}
-		for (int j = i.EndOrdinal; j <= i.StartOrdinal; j++)
+		for (int j = context.EndOrdinal; j <= context.StartOrdinal; j++)
 		{
-			i.RowIndex.MoveNext();
+			context.RowIndex.MoveNext();
 			for (int k = 0; k < columnMappings.Count; k++)
 			{
 				ColumnMapping2 columnMapping = columnMappings[k];
-				string parameterName = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? j + "_" : (j - i.EndOrdinal) + "_") + k + i.Operation.CommandParameterSuffix;
-				object value = i.RowIndex.GetValue(columnMapping.Source);
-				c.Parameters[parameterName].Value = value ?? DBNull.Value;
+				string parameterName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? j + "_" : (j - context.EndOrdinal) + "_") + k + context.Operation.CommandParameterSuffix;
+				object value = context.RowIndex.GetValue(columnMapping.Source);
+				command.Parameters[parameterName].Value = value ?? DBNull.Value;
 			}
 		}
 	}
@@ -353,38 +353,38 @@ internal class BulkSqlBuilder
 	/// The IndexStart and IndexEnd parameters must already exist on the command. They are set to 0
 	/// and int.MaxValue, which covers every index.
 	/// </summary>
-	public void SetIndexRangeParameters(BulkOperationContext i, DbCommand c)
+	public void SetIndexRangeParameters(BulkOperationContext context, DbCommand command)
 	{
-		string parameterName = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? i.EndOrdinal + "_" : "") + "IndexStart" + i.Operation.CommandParameterSuffix;
-		string parameterName2 = "@" + i.Operation._commandParameterPrefix + (i.Operation._commandParameterAddRowIndex ? i.EndOrdinal + "_" : "") + "IndexEnd" + i.Operation.CommandParameterSuffix;
-		c.Parameters[parameterName].Value = 0;
-		c.Parameters[parameterName2].Value = int.MaxValue;
+		string indexStartName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+		string indexEndName = "@" + context.Operation._commandParameterPrefix + (context.Operation._commandParameterAddRowIndex ? context.EndOrdinal + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+		command.Parameters[indexStartName].Value = 0;
+		command.Parameters[indexEndName].Value = int.MaxValue;
 	}
-	public void ApplyMergeParameters(BulkOperationContext i, DbCommand c)
+	public void ApplyMergeParameters(BulkOperationContext context, DbCommand command)
 	{
-		ApplyParameters(i, c);
+		ApplyParameters(context, command);
 	}
 	/// <summary>
 	/// The not-exists clause is produced only with InsertIfNotExists. Otherwise an insert does not
 	/// skip rows that already exist.
 	/// </summary>
-	public string BuildNotExistsClause(BulkOperationContext i)
+	public string BuildNotExistsClause(BulkOperationContext context)
 	{
-		if (i.Operation.InsertIfNotExists)
+		if (context.Operation.InsertIfNotExists)
 		{
-			string text = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
+			string text = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select((column) =>
 			{
-				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyUpdateValue))
+				if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyUpdateValue))
 				{
-					return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyUpdateValue;
+					return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaPrimaryKeyUpdateValue;
 				}
-				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+				return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 			}));
 			return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + text + ")";
 		}
 		return "";
 	}
-	public string BuildInsertColumnNames(BulkOperationContext i)
+	public string BuildInsertColumnNames(BulkOperationContext context)
 	{
 		// An empty result is not cached and is rebuilt on every call, since IsNullOrEmpty treats
 		// it as unset.
@@ -392,33 +392,33 @@ internal class BulkSqlBuilder
 		{
 			// With output columns, identity columns are included in the insert list so that
 			// explicit keys are written; otherwise they are left to the database.
-			List<ColumnMapping2> source = (i.Operation._insertKeepIdentity ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
-			InsertColumnNamesCache = string.Join(", ", source.Select((j) => j.DestinationName));
+			List<ColumnMapping2> source = (context.Operation._insertKeepIdentity ? context.Operation.Config.AllInsertColumns : context.Operation.Config.InsertColumns);
+			InsertColumnNamesCache = string.Join(", ", source.Select((column) => column.DestinationName));
 		}
 		return InsertColumnNamesCache;
 	}
-	public string BuildInsertStagingNames(BulkOperationContext i)
+	public string BuildInsertStagingNames(BulkOperationContext context)
 	{
 		if (string.IsNullOrEmpty(InsertStagingNamesCache))
 		{
-			List<ColumnMapping2> source = (i.Operation._insertKeepIdentity ? i.Operation.Config.AllInsertColumns : i.Operation.Config.InsertColumns);
-			InsertStagingNamesCache = string.Join(", ", source.Select((j) =>
+			List<ColumnMapping2> source = (context.Operation._insertKeepIdentity ? context.Operation.Config.AllInsertColumns : context.Operation.Config.InsertColumns);
+			InsertStagingNamesCache = string.Join(", ", source.Select((column) =>
 			{
 				// A formula replaces the staging column as raw SQL text for that column.
-				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaInsertValue))
+				if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaInsertValue))
 				{
-					return j.Mapping.FormulaInsertValue;
+					return column.Mapping.FormulaInsertValue;
 				}
-				return j.StagingName;
+				return column.StagingName;
 			}));
 		}
 		return InsertStagingNamesCache;
 	}
-	public string BuildOutputDeletedColumns(BulkOperationContext i)
+	public string BuildOutputDeletedColumns(BulkOperationContext context)
 	{
 		if (string.IsNullOrEmpty(OutputDeletedCache))
 		{
-			OutputDeletedCache = string.Join(", ", i.Operation.Config.DeletedColumns.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.StagingName));
+			OutputDeletedCache = string.Join(", ", context.Operation.Config.DeletedColumns.Select((column) => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
 			if (string.IsNullOrEmpty(OutputDeletedCache))
 			{
 				// With no output columns, "1" keeps the select list valid after the placeholder is
@@ -428,11 +428,11 @@ internal class BulkSqlBuilder
 		}
 		return OutputDeletedCache;
 	}
-	public string BuildOutputInsertedColumns(BulkOperationContext i)
+	public string BuildOutputInsertedColumns(BulkOperationContext context)
 	{
 		if (string.IsNullOrEmpty(OutputInsertedCache))
 		{
-			OutputInsertedCache = string.Join(", ", i.Operation.Config.InsertedColumns.Select((j) => "DestinationTable." + j.DestinationName + " AS " + j.StagingName));
+			OutputInsertedCache = string.Join(", ", context.Operation.Config.InsertedColumns.Select((column) => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
 			if (string.IsNullOrEmpty(OutputInsertedCache))
 			{
 				OutputInsertedCache = "1";
@@ -444,88 +444,88 @@ internal class BulkSqlBuilder
 	/// Each action has its own cache and its own formula property, so a key formula for one action
 	/// does not leak into another. Insert is not handled here and throws.
 	/// </summary>
-	public string BuildPrimaryKeyJoin(BulkOperationContext i)
+	public string BuildPrimaryKeyJoin(BulkOperationContext context)
 	{
-		BulkOperationActionType actionType = i.Operation.ActionType;
+		BulkOperationActionType actionType = context.Operation.ActionType;
 		if (actionType == BulkOperationActionType.Update)
 		{
 			if (string.IsNullOrEmpty(JoinCache))
 			{
-				JoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
+				JoinCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select((column) =>
 				{
-					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyUpdateValue))
+					if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyUpdateValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyUpdateValue;
+						return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaPrimaryKeyUpdateValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+					return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 				}));
 			}
 			return JoinCache;
 		}
-		if (i.Operation.ActionType == BulkOperationActionType.Delete)
+		if (context.Operation.ActionType == BulkOperationActionType.Delete)
 		{
 			if (string.IsNullOrEmpty(DeleteJoinCache))
 			{
-				DeleteJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
+				DeleteJoinCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select((column) =>
 				{
-					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyDeleteValue))
+					if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyDeleteValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyDeleteValue;
+						return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaPrimaryKeyDeleteValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+					return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 				}));
 			}
 			return DeleteJoinCache;
 		}
-		if (i.Operation.ActionType == BulkOperationActionType.Merge)
+		if (context.Operation.ActionType == BulkOperationActionType.Merge)
 		{
 			if (string.IsNullOrEmpty(MergeJoinCache))
 			{
-				MergeJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
+				MergeJoinCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select((column) =>
 				{
-					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeyMergeValue))
+					if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyMergeValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeyMergeValue;
+						return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaPrimaryKeyMergeValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+					return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 				}));
 			}
 			return MergeJoinCache;
 		}
-		if (i.Operation.ActionType == BulkOperationActionType.Synchronize)
+		if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
 		{
 			if (string.IsNullOrEmpty(SyncJoinCache))
 			{
-				SyncJoinCache = string.Join(" AND ", i.Operation.Config.PrimaryKeys.Select((j) =>
+				SyncJoinCache = string.Join(" AND ", context.Operation.Config.PrimaryKeys.Select((column) =>
 				{
-					if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaPrimaryKeySynchronizeValue))
+					if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeySynchronizeValue))
 					{
-						return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaPrimaryKeySynchronizeValue;
+						return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaPrimaryKeySynchronizeValue;
 					}
-					return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+					return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 				}));
 			}
 			return SyncJoinCache;
 		}
 		throw new Exception("Unsupport Action!!!");
 	}
-	public string BuildUpdateSetNames(BulkOperationContext i)
+	public string BuildUpdateSetNames(BulkOperationContext context)
 	{
 		if (string.IsNullOrEmpty(UpdateSetCache))
 		{
-			UpdateSetCache = string.Join(", ", i.Operation.Config.UpdateColumns.Select((j) =>
+			UpdateSetCache = string.Join(", ", context.Operation.Config.UpdateColumns.Select((column) =>
 			{
 				// IgnoreNull keeps the current destination value when the staged value is NULL, by
 				// using IFNULL with the destination column itself.
-				if (j.Mapping != null && j.Mapping.FormulaType == ColumnMappingFormulaType.IgnoreNull)
+				if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.IgnoreNull)
 				{
-					return "DestinationTable." + j.DestinationName + " = IFNULL(StagingTable." + j.StagingName + ", DestinationTable." + j.DestinationName + ")";
+					return "DestinationTable." + column.DestinationName + " = IFNULL(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
 				}
-				if (j.Mapping != null && !string.IsNullOrEmpty(j.Mapping.FormulaUpdateValue))
+				if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdateValue))
 				{
-					return "DestinationTable." + j.DestinationName + " = " + j.Mapping.FormulaUpdateValue;
+					return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaUpdateValue;
 				}
-				return "DestinationTable." + j.DestinationName + " = StagingTable." + j.StagingName;
+				return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
 			}));
 		}
 		return UpdateSetCache;

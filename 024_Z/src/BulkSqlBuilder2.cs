@@ -200,11 +200,11 @@ internal class BulkSqlBuilder2
         // changed column set is not reflected.
         if (string.IsNullOrEmpty(DeleteCommandText))
         {
-            string d = DeleteByKeyTemplate;
+            string sql = DeleteByKeyTemplate;
 
-            d = d.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
 
-            DeleteCommandText = d;
+            DeleteCommandText = sql;
         }
 
         BindParameters(context, command, context.Operation.Config.PrimaryKeys);
@@ -227,31 +227,31 @@ internal class BulkSqlBuilder2
             BulkOperation operation = context.Operation;
             bool executeIncludeType = operation.CollectAudit || operation.Config.OutputColumns.Count > 0;
 
-            string a;
+            string sql;
 
             if (operation.Config.InsertColumns.Count > 0)
             {
-                a = executeIncludeType ? InsertReturningTemplate : InsertTemplate;
+                sql = executeIncludeType ? InsertReturningTemplate : InsertTemplate;
             }
             else
             {
-                a = executeIncludeType ? InsertDefaultReturningTemplate : InsertDefaultTemplate;
+                sql = executeIncludeType ? InsertDefaultReturningTemplate : InsertDefaultTemplate;
                 // With no insert columns, the row is inserted using only defaults, through the
                 // identity column or else the first column. An empty column list throws here.
                 ColumnInfo firstColumn = context.Operation.Config.Table.Identity ?? context.Operation.Config.Table.Columns[0];
-                a = a.Replace("@(Model.FirstColumn)", firstColumn.TypeName);
+                sql = sql.Replace("@(Model.FirstColumn)", firstColumn.TypeName);
             }
 
             // In the default-only templates these placeholders are absent, so Replace has no
             // effect.
-            a = a.Replace("@(Model.InsertColumnNames)", InsertColumnNames(context)).Replace("@(Model.ParameterNames)", ParameterNames(context));
+            sql = sql.Replace("@(Model.InsertColumnNames)", InsertColumnNames(context)).Replace("@(Model.ParameterNames)", ParameterNames(context));
 
             if (executeIncludeType)
             {
-                a = a.Replace("@(Model.ReturningName)", ReturningClause(context, false));
+                sql = sql.Replace("@(Model.ReturningName)", ReturningClause(context, false));
             }
 
-            InsertCommandText = a;
+            InsertCommandText = sql;
         }
 
         BindParameters(context, command, context.Operation.Config.InsertColumns);
@@ -274,21 +274,21 @@ internal class BulkSqlBuilder2
         {
             bool executeIncludeType = context.Operation.CollectAudit || context.Operation.Config.OutputColumns.Count > 0;
 
-            string m = executeIncludeType ? UpdateReturningWithInsertTemplate : UpdateWithInsertTemplate;
+            string sql = executeIncludeType ? UpdateReturningWithInsertTemplate : UpdateWithInsertTemplate;
 
-            m = m.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
-            m = m.Replace("@(Model.UpdateSetNameAndParameter)", UpdateSetNameAndParameter(context));
-            m = m.Replace("@(Model.InsertColumnNames)", InsertColumnNames(context)).Replace("@(Model.ParameterNames)", ParameterNames(context));
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
+            sql = sql.Replace("@(Model.UpdateSetNameAndParameter)", UpdateSetNameAndParameter(context));
+            sql = sql.Replace("@(Model.InsertColumnNames)", InsertColumnNames(context)).Replace("@(Model.ParameterNames)", ParameterNames(context));
             if (executeIncludeType)
             {
-                m = m.Replace("@(Model.ReturningName)", ReturningClause(context, true)).Replace("@(Model.ArrayBindingInitialize)", ArrayBindingInitialize(context));
+                sql = sql.Replace("@(Model.ReturningName)", ReturningClause(context, true)).Replace("@(Model.ArrayBindingInitialize)", ArrayBindingInitialize(context));
             }
             else
             {
-                m = m.Replace("@(Model.ReturningName)", ReturningClause(context, true));
+                sql = sql.Replace("@(Model.ReturningName)", ReturningClause(context, true));
             }
 
-            UpsertCommandText = m;
+            UpsertCommandText = sql;
         }
 
         // Update columns are bound before key columns. A column in both lists gets two parameters
@@ -317,16 +317,16 @@ internal class BulkSqlBuilder2
             BulkOperation operation = context.Operation;
             bool executeIncludeType = operation.CollectAudit || operation.Config.OutputColumns.Count > 0;
 
-            string m = executeIncludeType ? UpdateReturningTemplate : UpdateTemplate;
+            string sql = executeIncludeType ? UpdateReturningTemplate : UpdateTemplate;
 
-            m = m.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
-            m = m.Replace("@(Model.UpdateSetNameAndParameter)", UpdateSetNameAndParameter(context));
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyStagingJoin(context));
+            sql = sql.Replace("@(Model.UpdateSetNameAndParameter)", UpdateSetNameAndParameter(context));
             if (executeIncludeType)
             {
-                m = m.Replace("@(Model.ReturningName)", ReturningClause(context, false)).Replace("@(Model.ArrayBindingInitialize)", ArrayBindingInitialize(context));
+                sql = sql.Replace("@(Model.ReturningName)", ReturningClause(context, false)).Replace("@(Model.ArrayBindingInitialize)", ArrayBindingInitialize(context));
             }
 
-            UpdateCommandText = m;
+            UpdateCommandText = sql;
         }
 
         BindParameters(context, command, context.Operation.Config.UpdateColumns);
@@ -375,8 +375,8 @@ internal class BulkSqlBuilder2
         {
             string parameterName = ParameterNameIsUpdated;
 
-            var p = command.Parameters[ParameterNamePrefix + parameterName];
-            p.Direction = ParameterDirection.InputOutput;
+            var isUpdatedParameter = command.Parameters[ParameterNamePrefix + parameterName];
+            isUpdatedParameter.Direction = ParameterDirection.InputOutput;
 
             var value = new object[context.Operation.Config.BatchCount];
 
@@ -385,7 +385,7 @@ internal class BulkSqlBuilder2
                 value[j] = DBNull.Value;
             }
 
-            p.Value = value;
+            isUpdatedParameter.Value = value;
         }
     }
 

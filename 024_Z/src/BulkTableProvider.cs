@@ -125,14 +125,14 @@ internal class BulkTableProvider : BulkOperationProviderBase
             return null;
         }
 
-        var retDico = new Dictionary<string, Table>();
+        var tables = new Dictionary<string, Table>();
 
-        using (var oc = new NamedConnectionOpener(Operation))
+        using (var opener = new NamedConnectionOpener(Operation))
         {
-            retDico = LoadTableSchemas(oc, tableNames).ToDictionary(p => p.Name);
+            tables = LoadTableSchemas(opener, tableNames).ToDictionary(p => p.Name);
         }
 
-        foreach (var kv in retDico)
+        foreach (var kv in tables)
         {
             var tableReverse = kv.Value;
 
@@ -159,10 +159,10 @@ internal class BulkTableProvider : BulkOperationProviderBase
 
         // With several tables, which one is returned depends on dictionary enumeration order and
         // is not tied to the order of the arguments.
-        return retDico.First().Value;
+        return tables.First().Value;
     }
 
-    internal List<Table> LoadTableSchemas(NamedConnectionOpener oc, params string[] tableNames)
+    internal List<Table> LoadTableSchemas(NamedConnectionOpener opener, params string[] tableNames)
     {
         var list = new List<Table>();
 
@@ -175,7 +175,7 @@ internal class BulkTableProvider : BulkOperationProviderBase
         string command = sql + string.Join(Environment.NewLine, tableNames.Select
           (p => (select.Replace("{0}", p))));
 
-        DbCommand cmd = oc.Connection.CreateCommand();
+        DbCommand cmd = opener.Connection.CreateCommand();
         try
         {
             cmd.Transaction = Operation.Transaction;
@@ -329,13 +329,13 @@ ORDER BY data_type
                 tableParameter.Value = tableName;
                 cmd.Parameters.Add(tableParameter);
 
-                var dico = new Dictionary<string, string>();
+                var dataTypes = new Dictionary<string, string>();
                 using (DbDataReader reader = ExecuteReaderWithRetry(cmd, CommandBehavior.Default, Operation, 0))
                 {
                     while (reader.Read())
                     {
                         // Dictionary.Add throws if the query returns the same column name twice.
-                        dico.Add(reader.GetString(0), reader.GetString(1));
+                        dataTypes.Add(reader.GetString(0), reader.GetString(1));
                     }
                 }
 
@@ -343,7 +343,7 @@ ORDER BY data_type
                 {
                     // The indexer throws KeyNotFoundException if a listed column is missing from
                     // the information_schema result.
-                    string type = dico[name];
+                    string type = dataTypes[name];
                     if (type == "date")
                     {
                         tableLast.Columns.Find(i => i.Name == name).DefaultValue = 7;
@@ -377,7 +377,7 @@ ORDER BY data_type
 
     internal override void ReleaseResources()
     {
-        int mysqlPSlimitNb = 2090;
+        int parameterLimit = 2090;
 
         int primaryKeyCount = Operation.ActionType == BulkOperationActionType.Delete
             ? Operation.Config.KeyStagingColumns.Count
@@ -385,7 +385,7 @@ ORDER BY data_type
 
         // Integer division by the key count: with 2 key columns the page size is 2090 / 2 = 1045
         // rows. A key count of zero throws DivideByZeroException here.
-        int pageSize = mysqlPSlimitNb / primaryKeyCount;
+        int pageSize = parameterLimit / primaryKeyCount;
 
         // The batch size only ever shrinks here: a configured 5000 with 2 keys becomes 1045, while
         // a configured 500 stays 500.
@@ -417,9 +417,9 @@ ORDER BY data_type
     {
         // The key includes the data source and database, so tables with the same name on different
         // servers or databases are cached separately.
-        using (var oc = new NamedConnectionOpener(Operation))
+        using (var opener = new NamedConnectionOpener(Operation))
         {
-            DbConnection dbConnection = oc.Connection;
+            DbConnection dbConnection = opener.Connection;
             return GetType().FullName + ";" + dbConnection.DataSource + "." + dbConnection.Database + "." + GetDropTableSql(tableName);
         }
     }

@@ -9,14 +9,14 @@ internal class CommandExecutor : BulkCommandBase
     /// Sends the whole batch in one ExecuteArray call when rows were array-bound, and otherwise
     /// runs a single statement.
     /// </summary>
-    public override int ExecuteBatch(DbCommand command, BulkOperation bulkOperation, int recordsAffected = 0)
+    public override int ExecuteBatch(DbCommand command, BulkOperation bulkOperation, int retryCount = 0)
     {
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
             bulkOperation.LogCommandStart(command);
         }
 
-        int recordsAffected2 = 0;
+        int recordsAffected = 0;
 
         if (bulkOperation.Config.BatchCount != 0)
         {
@@ -24,31 +24,31 @@ internal class CommandExecutor : BulkCommandBase
             {
                 // A custom provider's ExecuteArray delegate takes precedence over the reflection
                 // lookups below.
-                recordsAffected2 = bulkOperation.CustomProvider.ExecuteArray.Invoke(command, bulkOperation.Config.BatchCount);
+                recordsAffected = bulkOperation.CustomProvider.ExecuteArray.Invoke(command, bulkOperation.Config.BatchCount);
             }
             else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
             {
                 var commandOriginal = CommandHelper.GetInnerCommand(command);
                 // Reflection calls ExecuteArray(int) on the unwrapped inner command; the result is
                 // cast to int.
-                recordsAffected2 = (int)commandOriginal.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(commandOriginal, new object[] { bulkOperation.Config.BatchCount });
+                recordsAffected = (int)commandOriginal.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(commandOriginal, new object[] { bulkOperation.Config.BatchCount });
             }
             else
             {
-                recordsAffected2 = (int)command.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(command, new object[] { bulkOperation.Config.BatchCount });
+                recordsAffected = (int)command.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(command, new object[] { bulkOperation.Config.BatchCount });
             }
         }
         else
         {
-            recordsAffected2 = command.ExecuteNonQuery();
+            recordsAffected = command.ExecuteNonQuery();
         }
 
         if (bulkOperation.Logger != null || bulkOperation.UseLogDump)
         {
-            bulkOperation.LogCommandCompleted(command, recordsAffected2.ToString());
+            bulkOperation.LogCommandCompleted(command, recordsAffected.ToString());
         }
 
-        return recordsAffected2;
+        return recordsAffected;
     }
 
     public CommandExecutor()

@@ -98,7 +98,7 @@ internal class ConnectionStringOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateStringConnection();
+            Connection = ConnectionInspector.CreateDevartMySqlConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -133,7 +133,7 @@ internal class DefaultConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateDefaultConnection();
+            Connection = ConnectionInspector.CreateMySqlConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -168,7 +168,7 @@ internal class ProviderConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateProviderConnection();
+            Connection = ConnectionInspector.CreateOracleDataAccessConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -203,7 +203,7 @@ internal class FallbackConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateFallbackConnection();
+            Connection = ConnectionInspector.CreateDevartOracleConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -238,7 +238,7 @@ internal class TypedConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateTypedConnection();
+            Connection = ConnectionInspector.CreateOracleManagedDataAccessConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -273,7 +273,7 @@ internal class ReadyConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateReadyConnection();
+            Connection = ConnectionInspector.CreateDevartPostgreSqlConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -308,7 +308,7 @@ internal class NamedConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateNamedConnection();
+            Connection = ConnectionInspector.CreateNpgsqlConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -375,7 +375,7 @@ internal class ConfiguredConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateConfiguredConnection();
+            Connection = ConnectionInspector.CreateSqlServerCeConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -588,7 +588,7 @@ internal class SecondaryConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateSecondaryConnection();
+            Connection = ConnectionInspector.CreateFirebirdConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -623,7 +623,7 @@ internal class ProfiledConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateProfiledConnection();
+            Connection = ConnectionInspector.CreateMicrosoftSqliteConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 
@@ -658,7 +658,7 @@ internal class ScopedConnectionOpener : ConnectionHolder
 
         if (!String.IsNullOrEmpty(bulk.Config.ConnectionString))
         {
-            Connection = ConnectionInspector.CreateScopedConnection();
+            Connection = ConnectionInspector.CreateSQLiteConnection();
             Connection.ConnectionString = bulk.Config.ConnectionString;
             Connection.Open();
 

@@ -133,9 +133,9 @@ internal static class ConnectionHelpers
 
         // NonPublic | Instance finds only fields declared on the runtime type itself. A private
         // field declared on a base class is not returned here.
-        object _transaction = @this.GetType().GetField("_storeTransaction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(@this);
+        object storeTransaction = @this.GetType().GetField("_storeTransaction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(@this);
 
-        return (DbTransaction)_transaction;
+        return (DbTransaction)storeTransaction;
     }
 
     /// <summary>
@@ -162,10 +162,10 @@ internal static class ConnectionHelpers
     /// <returns>The entity transaction.</returns>
     public static EntityTransaction GetEntityTransaction(this Database @this)
     {
-        var sqlConnection = @this.GetEntityConnection();
+        var entityConnection = @this.GetEntityConnection();
         // A null field value casts to null, which GetStoreTransaction treats as having no
         // transaction.
-        return (EntityTransaction)sqlConnection.GetType().GetField("_currentTransaction", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sqlConnection);
+        return (EntityTransaction)entityConnection.GetType().GetField("_currentTransaction", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(entityConnection);
     }
 
     /// <summary>

@@ -19,27 +19,27 @@ internal static class ConnectionInspector
         return GetWrappedConnection(connection);
     }
 
-    public static DbConnection CreateDefaultConnection() { return Create(AssemblyLocator.MySqlAssembly(), "MySql.Data.MySqlClient.MySqlConnection"); }
+    public static DbConnection CreateMySqlConnection() { return Create(AssemblyLocator.MySqlAssembly(), "MySql.Data.MySqlClient.MySqlConnection"); }
 
-    public static DbConnection CreateStringConnection() { return Create(AssemblyLocator.DevartMySqlAssembly(), "Devart.Data.MySql.MySqlConnection"); }
+    public static DbConnection CreateDevartMySqlConnection() { return Create(AssemblyLocator.DevartMySqlAssembly(), "Devart.Data.MySql.MySqlConnection"); }
 
-    public static DbConnection CreateNamedConnection() { return Create(AssemblyLocator.NpgsqlAssembly(), "Npgsql.NpgsqlConnection"); }
+    public static DbConnection CreateNpgsqlConnection() { return Create(AssemblyLocator.NpgsqlAssembly(), "Npgsql.NpgsqlConnection"); }
 
-    public static DbConnection CreateReadyConnection() { return Create(AssemblyLocator.DevartPostgreSqlAssembly(), "Devart.Data.PostgreSql.PgSqlConnection"); }
+    public static DbConnection CreateDevartPostgreSqlConnection() { return Create(AssemblyLocator.DevartPostgreSqlAssembly(), "Devart.Data.PostgreSql.PgSqlConnection"); }
 
-    public static DbConnection CreateProviderConnection() { return Create(AssemblyLocator.OracleDataAccessAssembly(), "Oracle.DataAccess.Client.OracleConnection"); }
+    public static DbConnection CreateOracleDataAccessConnection() { return Create(AssemblyLocator.OracleDataAccessAssembly(), "Oracle.DataAccess.Client.OracleConnection"); }
 
-    public static DbConnection CreateTypedConnection() { return Create(AssemblyLocator.OracleManagedDataAccessAssembly(), "Oracle.ManagedDataAccess.Client.OracleConnection"); }
+    public static DbConnection CreateOracleManagedDataAccessConnection() { return Create(AssemblyLocator.OracleManagedDataAccessAssembly(), "Oracle.ManagedDataAccess.Client.OracleConnection"); }
 
-    public static DbConnection CreateFallbackConnection() { return Create(AssemblyLocator.DevartOracleAssembly(), "Devart.Data.Oracle.OracleConnection"); }
+    public static DbConnection CreateDevartOracleConnection() { return Create(AssemblyLocator.DevartOracleAssembly(), "Devart.Data.Oracle.OracleConnection"); }
 
-    public static DbConnection CreateConfiguredConnection() { return Create(AssemblyLocator.SqlServerCeAssembly(), "System.Data.SqlServerCe.SqlCeConnection"); }
+    public static DbConnection CreateSqlServerCeConnection() { return Create(AssemblyLocator.SqlServerCeAssembly(), "System.Data.SqlServerCe.SqlCeConnection"); }
 
-    public static DbConnection CreateSecondaryConnection() { return Create(AssemblyLocator.FirebirdAssembly(), "FirebirdSql.Data.FirebirdClient.FbConnection"); }
+    public static DbConnection CreateFirebirdConnection() { return Create(AssemblyLocator.FirebirdAssembly(), "FirebirdSql.Data.FirebirdClient.FbConnection"); }
 
-    public static DbConnection CreateScopedConnection() { return Create(AssemblyLocator.SQLiteAssembly(), "System.Data.SQLite.SQLiteConnection"); }
+    public static DbConnection CreateSQLiteConnection() { return Create(AssemblyLocator.SQLiteAssembly(), "System.Data.SQLite.SQLiteConnection"); }
 
-    public static DbConnection CreateProfiledConnection() { return Create(ProviderAssemblies.CachedMicrosoftSQLiteAssembly ?? AssemblyLocator.MicrosoftSQLiteAssembly(), "Microsoft.Data.Sqlite.SqliteConnection"); }
+    public static DbConnection CreateMicrosoftSqliteConnection() { return Create(ProviderAssemblies.CachedMicrosoftSQLiteAssembly ?? AssemblyLocator.MicrosoftSQLiteAssembly(), "Microsoft.Data.Sqlite.SqliteConnection"); }
 
     /// <summary>
     /// A new connection of the driver type, from the driver assembly already loaded in the process.

@@ -118,13 +118,13 @@ internal static class DbContextDataExtensions
         return DbContextDataExtensions.BuildDataReaderByName<TEntity>(context, list, type, null, insertToTable, keepGraph);
     }
 
-    internal static System.Data.IDataReader ToDataReaderWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> keys, bool insertToTable = false)
+    internal static System.Data.IDataReader ToDataReaderWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> cyclingEntities, bool insertToTable = false)
     {
         Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, type, keys, insertToTable, false);
+        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, type, cyclingEntities, insertToTable, false);
     }
 
-    internal static System.Data.IDataReader BuildDataReader<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> keys, bool insertToTable = false, bool keepGraph = false)
+    internal static System.Data.IDataReader BuildDataReader<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
     {
         Type elementType = type;
 
@@ -192,7 +192,7 @@ internal static class DbContextDataExtensions
 
         // Rows are built lazily as the reader advances, so realList must stay unchanged until the
         // reader is consumed. Values written through OnSetValue go back into the same list items.
-        reader.OnDataRead = source => RowBuilder.BuildRow<TEntity>(context, realList, source, conceptualEntityType, source.CurrentIndex, keys, insertToTable);
+        reader.OnDataRead = source => RowBuilder.BuildRow<TEntity>(context, realList, source, conceptualEntityType, source.CurrentIndex, cyclingEntities, insertToTable);
         reader.OnSetValue = (row, column, value) => reader.GetAccessor(column).SetValue(realList[row], value);
         reader.OnValueRead = row => realList[row];
 
@@ -203,7 +203,7 @@ internal static class DbContextDataExtensions
     /// Same as BuildDataReader, but resolves the entity by model name; the type name is compared
     /// with the short name of object, and the TPH same-type check is not made here.
     /// </summary>
-    internal static System.Data.IDataReader BuildDataReaderByName<TEntity>(this DbContext context, IEnumerable<TEntity> list, string type, List<object> keys, bool insertToTable = false, bool keepGraph = false)
+    internal static System.Data.IDataReader BuildDataReaderByName<TEntity>(this DbContext context, IEnumerable<TEntity> list, string type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
     {
         string elementTypeName = type;
 
@@ -250,7 +250,7 @@ internal static class DbContextDataExtensions
 
         CollectSpatialColumns(reader);
 
-        reader.OnDataRead = source => RowBuilder.BuildRow<TEntity>(context, realList, source, conceptualEntityType, source.CurrentIndex, keys, insertToTable);
+        reader.OnDataRead = source => RowBuilder.BuildRow<TEntity>(context, realList, source, conceptualEntityType, source.CurrentIndex, cyclingEntities, insertToTable);
         reader.OnSetValue = (row, column, value) => reader.GetAccessor(column).SetValue(realList[row], value);
         reader.OnValueRead = row => realList[row];
 
@@ -375,13 +375,13 @@ internal static class DbContextDataExtensions
         return DbContextDataExtensions.BuildDataTableByName<TEntity>(context, list, type, null, insertToTable, keepGraph);
     }
 
-    internal static DataTable ToDataTableWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> keys, bool insertToTable = false)
+    internal static DataTable ToDataTableWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> cyclingEntities, bool insertToTable = false)
     {
         Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, type, keys, insertToTable, false);
+        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, type, cyclingEntities, insertToTable, false);
     }
 
-    internal static DataTable BuildDataTable<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> keys, bool insertToTable = false, bool keepGraph = false)
+    internal static DataTable BuildDataTable<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
     {
         Type elementType = type;
 
@@ -437,14 +437,14 @@ internal static class DbContextDataExtensions
         }
 
         // Rows are filled before spatial conversion because conversion reads the filled values.
-        EntityDataTableBuilder.FillRows<TEntity>(context, realList, table, conceptualEntityType, keys, insertToTable);
+        EntityDataTableBuilder.FillRows<TEntity>(context, realList, table, conceptualEntityType, cyclingEntities, insertToTable);
 
         ConvertSpatialColumns(table);
 
         return table;
     }
 
-    internal static DataTable BuildDataTableByName<TEntity>(this DbContext context, IEnumerable<TEntity> list, string type, List<object> keys, bool insertToTable = false, bool keepGraph = false)
+    internal static DataTable BuildDataTableByName<TEntity>(this DbContext context, IEnumerable<TEntity> list, string type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
     {
         string elementTypeName = type;
 
@@ -489,7 +489,7 @@ internal static class DbContextDataExtensions
             table.Columns.Add("dralavel_entity", typeof (object));
         }
 
-        EntityDataTableBuilder.FillRows<TEntity>(context, realList, table, conceptualEntityType, keys, insertToTable);
+        EntityDataTableBuilder.FillRows<TEntity>(context, realList, table, conceptualEntityType, cyclingEntities, insertToTable);
 
         ConvertSpatialColumns(table);
 
@@ -576,23 +576,23 @@ internal static class DbContextDataExtensions
                     throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
                 }
 
-                PropertyInfo propertyInfo = dbQuery.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+                PropertyInfo internalQueryProperty = dbQuery.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
 
-                if (propertyInfo == null)
+                if (internalQueryProperty == null)
                 {
                     throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
                 }
 
-                object internalQuery = propertyInfo.GetValue(dbQuery, null);
+                object internalQuery = internalQueryProperty.GetValue(dbQuery, null);
 
-                PropertyInfo propertyInfo2 = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
+                PropertyInfo objectQueryProperty = internalQuery.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance);
 
-                if (propertyInfo2 == null)
+                if (objectQueryProperty == null)
                 {
                     throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
                 }
 
-                System.Data.Entity.Core.Objects.ObjectQuery<TEntity> objectQuery = propertyInfo2.GetValue(internalQuery, null) as System.Data.Entity.Core.Objects.ObjectQuery<TEntity>;
+                System.Data.Entity.Core.Objects.ObjectQuery<TEntity> objectQuery = objectQueryProperty.GetValue(internalQuery, null) as System.Data.Entity.Core.Objects.ObjectQuery<TEntity>;
 
                 if (objectQuery == null)
                 {

@@ -24,7 +24,7 @@ public static partial class DbContextExtensions
     /// written in a fixed order inside one try block, so any failure rolls back an owned
     /// transaction and is rethrown wrapped in ErrorMessages.UpdateErrorMessage.
     /// </summary>
-    internal static void BulkSaveChangesCore(this DbContext context, bool isBulkOperationSupported, Action<BulkOperation> bulkOperationFactory, bool useBulkRetrieve)
+    internal static void BulkSaveChangesCore(this DbContext context, bool useEntityFrameworkPropagation, Action<BulkOperation> bulkOperationFactory, bool useBulkRetrieve)
     {
         context.VerifyLicense();
 
@@ -59,7 +59,7 @@ public static partial class DbContextExtensions
 
         // With a custom provider registered, only the Oracle provider types take the executor
         // path. Other custom providers fall through to the entry-by-entry path below.
-        if (isBulkOperationSupported && EntityFrameworkManager.CustomProvider != null)
+        if (useEntityFrameworkPropagation && EntityFrameworkManager.CustomProvider != null)
         {
             if (EntityFrameworkManager.CustomProvider.provider == ProviderType.Oracle || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleDevArt || EntityFrameworkManager.CustomProvider.provider == ProviderType.OracleManaged)
             {
@@ -71,7 +71,7 @@ public static partial class DbContextExtensions
         // The provider is recognised from the connection type text. Glimpse and profiler wrappers
         // are unwrapped and their inner connection tested. MySQL qualifies only when
         // UseMySqlEntityFrameworkPropagation is set.
-        if (isBulkOperationSupported && EntityFrameworkManager.CustomProvider == null)
+        if (useEntityFrameworkPropagation && EntityFrameworkManager.CustomProvider == null)
         {
             if (context.Database.Connection is SqlConnection
                 || connectionString.Contains("npgsql")
@@ -276,11 +276,11 @@ public static partial class DbContextExtensions
             .GetValue(updateTranslator);
 
         // run ValidateConstraints
-        var vcMethod = constraintValidator.GetType()
+        var validateConstraintsMethod = constraintValidator.GetType()
             .GetMethod("ValidateConstraints", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
         try
         {
-            vcMethod.Invoke(constraintValidator, null);
+            validateConstraintsMethod.Invoke(constraintValidator, null);
         }
         catch (Exception ex)
         {
@@ -368,11 +368,11 @@ public static partial class DbContextExtensions
             .GetValue(updateTranslator);
 
         // run ValidateConstraints
-        var vcMethod = constraintValidator.GetType()
+        var validateConstraintsMethod = constraintValidator.GetType()
             .GetMethod("ValidateConstraints", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
         try
         {
-            vcMethod.Invoke(constraintValidator, null);
+            validateConstraintsMethod.Invoke(constraintValidator, null);
         }
         catch (Exception ex)
         {

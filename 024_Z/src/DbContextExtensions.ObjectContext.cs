@@ -343,22 +343,22 @@ public static partial class DbContextExtensions
 
 	#region Core
 	
-	internal static void CloseConnection(this DbConnection @this, DbContext @in)
+	internal static void CloseConnection(this DbConnection @this, DbContext context)
 	{
-		var ctx = @in;
+		var ctx = context;
 		
 		if (ctx != null)
 		{
 			// When the connection is the context's own, it is closed through the ObjectContext
 			// connection so the context sees the state change. Otherwise the given connection is
 			// closed directly.
-			if (@this == @in.Database.Connection)
+			if (@this == context.Database.Connection)
 			{
 				// If the context connection is already closed, execution falls through to close
 				// the given connection directly.
-				if (DbContextDataExtensions.GetObjectContext(@in).Connection.State != ConnectionState.Closed)
+				if (DbContextDataExtensions.GetObjectContext(context).Connection.State != ConnectionState.Closed)
 				{
-					DbContextDataExtensions.GetObjectContext(@in).Connection.Close();
+					DbContextDataExtensions.GetObjectContext(context).Connection.Close();
 					return;
 				}
 			}
@@ -367,21 +367,21 @@ public static partial class DbContextExtensions
 		@this.Close();
 	}
 
-	internal static void OpenConnection(this DbConnection @this, DbContext @in)
+	internal static void OpenConnection(this DbConnection @this, DbContext context)
 	{
-		var ctx = @in;
+		var ctx = context;
 		
 		if (ctx != null)
 		{
 			// Same rule as CloseConnection: the context's own connection is opened through the
 			// ObjectContext so its state stays in step with Entity Framework.
-			if (@this == @in.Database.Connection)
+			if (@this == context.Database.Connection)
 			{
 				// If the context connection is already open, execution falls through to open the
 				// given connection directly.
-				if (DbContextDataExtensions.GetObjectContext(@in).Connection.State != ConnectionState.Open)
+				if (DbContextDataExtensions.GetObjectContext(context).Connection.State != ConnectionState.Open)
 				{
-					DbContextDataExtensions.GetObjectContext(@in).Connection.Open();
+					DbContextDataExtensions.GetObjectContext(context).Connection.Open();
 					return;
 				}
 			}
@@ -390,18 +390,18 @@ public static partial class DbContextExtensions
 		@this.Open();
 	}
 
-	internal static Task OpenConnectionAsync(this DbConnection @this, DbContext @in, CancellationToken cancellationToken = default(CancellationToken))
+	internal static Task OpenConnectionAsync(this DbConnection @this, DbContext context, CancellationToken cancellationToken = default(CancellationToken))
 	{	
-		var ctx = @in;
+		var ctx = context;
 		
 		if (ctx != null)
 		{
 			// Async counterpart of OpenConnection with the same branching. The returned task is
 			// the open operation itself and is not awaited here.
-			if (@this == @in.Database.Connection)
+			if (@this == context.Database.Connection)
 			{
-				if (DbContextDataExtensions.GetObjectContext(@in).Connection.State != ConnectionState.Open)
-					return DbContextDataExtensions.GetObjectContext(@in).Connection.OpenAsync(cancellationToken);
+				if (DbContextDataExtensions.GetObjectContext(context).Connection.State != ConnectionState.Open)
+					return DbContextDataExtensions.GetObjectContext(context).Connection.OpenAsync(cancellationToken);
 			}
 		}
 		
@@ -417,39 +417,39 @@ public static partial class DbContextExtensions
 	/// Thin factories that keep the EntityBulkOperation construction in one place for callers in
 	/// this assembly.
 	/// </summary>
-	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext @in) where T : class
+	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext context) where T : class
 	{
-		return new EntityBulkOperation<T>(@in);
+		return new EntityBulkOperation<T>(context);
 	}
 
-	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext @in, Action<EntityBulkOperation<T>> action) where T : class
+	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext context, Action<EntityBulkOperation<T>> action) where T : class
 	{
-		return new EntityBulkOperation<T>(@in, action);
+		return new EntityBulkOperation<T>(context, action);
 	}
 
-	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext @in, IEnumerable<T> entities) where T : class
+	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext context, IEnumerable<T> entities) where T : class
 	{
-		return new EntityBulkOperation<T>(@in, entities);
+		return new EntityBulkOperation<T>(context, entities);
 	}
 
-	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext @in, Action<Z.BulkOperations.BulkOperation<T>> action, IEnumerable<T> entities) where T : class
+	internal static EntityBulkOperation<T> CreateBulkOperation<T>(this DbContext context, Action<Z.BulkOperations.BulkOperation<T>> action, IEnumerable<T> entities) where T : class
 	{
-		return new EntityBulkOperation<T>(@in, (Action<EntityBulkOperation<T>>)action, entities);
+		return new EntityBulkOperation<T>(context, (Action<EntityBulkOperation<T>>)action, entities);
 	}
 	
 	/// <summary>
 	/// Returns the name used as the cache key for this context's model, so two context types never
 	/// share cached metadata.
 	/// </summary>
-	internal static string GetContextTypeName(this DbContext @in)
+	internal static string GetContextTypeName(this DbContext context)
 	{
-		var currentType = @in.GetType();
+		var currentType = context.GetType();
 		
 		// A plain DbContext built over an ObjectContext has no model-specific type of its own, so
 		// the derived ObjectContext type is used as the key instead.
 		if (currentType == typeof(DbContext))
 		{
-			var objectContext = DbContextDataExtensions.GetObjectContext(@in);
+			var objectContext = DbContextDataExtensions.GetObjectContext(context);
 			
 			if (objectContext.GetType() != typeof(ObjectContext))
 				currentType = objectContext.GetType();

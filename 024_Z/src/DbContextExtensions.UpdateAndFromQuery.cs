@@ -59,12 +59,12 @@ public static partial class DbContextExtensions
 					if (entityBulkOperation.IncludeGraph)
 					{
 						DbContextExtensions.BulkOperationConfigurator<T> configurator = new DbContextExtensions.BulkOperationConfigurator<T>();
-						bool flag;
+						bool isNewContext;
 						// With IncludeGraph the entities are added to a context and saved through
 						// BulkSaveChanges instead of updated directly. The out flag reports that a
 						// different context was used, and only then are proxy entities moved back
 						// into the caller's context.
-						DbContext dbContext = EntityFrameworkManager.AddRangeToContext<T>(@this, entityBulkOperation, entities, entityBulkOperation.UnsafeMode, out flag);
+						DbContext dbContext = EntityFrameworkManager.AddRangeToContext<T>(@this, entityBulkOperation, entities, entityBulkOperation.UnsafeMode, out isNewContext);
 						// Connection and transaction are copied from the main operation so the
 						// graph save runs on the same connection and inside the same transaction.
 						configurator.Connection = entityBulkOperation.Connection;
@@ -74,7 +74,7 @@ public static partial class DbContextExtensions
 						// the configurator applies IncludeGraphOperationBuilder to each inner
 						// operation.
 						dbContext.BulkSaveChanges(false, new Action<BulkOperation>(configurator.Configure));
-						if (flag)
+						if (isNewContext)
 						{
 							EntityFrameworkManager.MoveProxyEntities(dbContext, @this);
 						}
@@ -92,8 +92,8 @@ public static partial class DbContextExtensions
 							List<T> list = EntityBufferHelper.ToList<T>(entities, 0);
 							for (int i = 0; i < list.Count; i += entityBulkOperation.DataTableBatchSize)
 							{
-								IEnumerable<T> entities2 = list.Skip(i).Take(entityBulkOperation.DataTableBatchSize);
-								BulkOperationHelper.UpdateEntities<T>(entityBulkOperation, @this, entities2);
+								IEnumerable<T> slice = list.Skip(i).Take(entityBulkOperation.DataTableBatchSize);
+								BulkOperationHelper.UpdateEntities<T>(entityBulkOperation, @this, slice);
 							}
 						}
 						else
@@ -216,26 +216,26 @@ public static partial class DbContextExtensions
 			// returns right after so the TPC loop below never runs.
 			if (entity.IsTPT)
 			{
-				UpdateQueryHierarchyExecutor jitUpdateExpression2 = new UpdateQueryHierarchyExecutor();
+				UpdateQueryHierarchyExecutor hierarchyExecutor = new UpdateQueryHierarchyExecutor();
 				if (bulkOperationFactory != null)
 				{
 					BulkOperation bulkOperation = new BulkOperation();
 					bulkOperationFactory(bulkOperation);
-					jitUpdateExpression2.BulkOperation = bulkOperation;
+					hierarchyExecutor.BulkOperation = bulkOperation;
 				}
-				jitUpdateExpression2.Execute<TEntity>(query, updateExpression);
+				hierarchyExecutor.Execute<TEntity>(query, updateExpression);
 				return;
 			}
 			if (!entity.IsTPC)
 			{
-				UpdateQueryExecutor jitUpdateExpressionMix = new UpdateQueryExecutor();
+				UpdateQueryExecutor executor = new UpdateQueryExecutor();
 				if (bulkOperationFactory != null)
 				{
 					BulkOperation bulkOperation2 = new BulkOperation();
 					bulkOperationFactory(bulkOperation2);
-					jitUpdateExpressionMix.BulkOperation = bulkOperation2;
+					executor.BulkOperation = bulkOperation2;
 				}
-				jitUpdateExpressionMix.Execute<TEntity>(query, updateExpression);
+				executor.Execute<TEntity>(query, updateExpression);
 				return;
 			}
 			// Entity CLR types are resolved from the assembly of the query's first generic type
@@ -249,7 +249,7 @@ public static partial class DbContextExtensions
 				Type clrType = schemaEntityType.GetClrType(assembly);
 				if (!(clrType == null) && !clrType.IsAbstract && !clrType.IsInterface)
 				{
-					UpdateQueryHierarchyExecutor jitUpdateExpression = new UpdateQueryHierarchyExecutor();
+					UpdateQueryHierarchyExecutor derivedTypeExecutor = new UpdateQueryHierarchyExecutor();
 					if (bulkOperationFactory != null)
 					{
 						// A fresh BulkOperation is built and the options callback runs again for
@@ -257,9 +257,9 @@ public static partial class DbContextExtensions
 						// should not depend on being called only once.
 						BulkOperation bulkOperation3 = new BulkOperation();
 						bulkOperationFactory(bulkOperation3);
-						jitUpdateExpression.BulkOperation = bulkOperation3;
+						derivedTypeExecutor.BulkOperation = bulkOperation3;
 					}
-					jitUpdateExpression.ExecuteForDerivedType<TEntity>(query, updateExpression, schemaEntityType, clrType);
+					derivedTypeExecutor.ExecuteForDerivedType<TEntity>(query, updateExpression, schemaEntityType, clrType);
 				}
 			}
 		}

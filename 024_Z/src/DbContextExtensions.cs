@@ -155,11 +155,11 @@ public static partial class DbContextExtensions
 	}
 
 	internal static void BulkInsertCore<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory
-	, List<object> afterSaveActions
+	, List<object> cyclingEntities
 	) where T : class
 	{
 		// Unlike BulkInsert, this core path has no stream or IncludeGraph branch and passes
-		// afterSaveActions through to every insert batch.
+		// cyclingEntities through to every insert batch.
 		EntityFrameworkManager.PreBulkInsert?.Invoke(@this, entities);
 		using (var bulkOperation = CreateBulkOperation<T>(@this, bulkOperationFactory))
 		{
@@ -191,11 +191,11 @@ public static partial class DbContextExtensions
 					for (var i = 0; i < list.Count; i += bulkOperation.DataTableBatchSize)
 					{
 						var entitiesToProceed = list.Skip(i).Take(bulkOperation.DataTableBatchSize);
-						BulkOperationHelper.InsertEntities(bulkOperation, @this, entitiesToProceed, afterSaveActions);
+						BulkOperationHelper.InsertEntities(bulkOperation, @this, entitiesToProceed, cyclingEntities);
 					}
 					return;
 				}
-				BulkOperationHelper.InsertEntities(bulkOperation, @this, list, afterSaveActions);
+				BulkOperationHelper.InsertEntities(bulkOperation, @this, list, cyclingEntities);
 			}
 		}
 	}
@@ -246,13 +246,13 @@ public static partial class DbContextExtensions
 				var transaction = bulkOperation.Transaction;
 				var includeGraphOperationBuilder = bulkOperation.IncludeGraphOperationBuilder;
 
-				ctx.BulkSaveChanges(false, b =>
+				ctx.BulkSaveChanges(false, operation =>
 				{
-					b.Connection = connection;
-					b.Transaction = transaction;
+					operation.Connection = connection;
+					operation.Transaction = transaction;
 					if (includeGraphOperationBuilder != null)
 					{
-						includeGraphOperationBuilder(b);
+						includeGraphOperationBuilder(operation);
 					}
 				});
 
@@ -364,13 +364,13 @@ public static partial class DbContextExtensions
 				var transaction = bulkOperation.Transaction;
 				var includeGraphOperationBuilder = bulkOperation.IncludeGraphOperationBuilder;
 
-				ctx.BulkSaveChanges(false, b =>
+				ctx.BulkSaveChanges(false, operation =>
 				{
-					b.Connection = connection;
-					b.Transaction = transaction;
+					operation.Connection = connection;
+					operation.Transaction = transaction;
 					if (includeGraphOperationBuilder != null)
 					{
-						includeGraphOperationBuilder(b);
+						includeGraphOperationBuilder(operation);
 					}
 				});
 

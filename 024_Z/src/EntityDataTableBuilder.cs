@@ -20,9 +20,9 @@ internal class EntityDataTableBuilder
     /// Relationship keys get a prefixed column so they cannot clash with a scalar property of the
     /// same name; FillRows depends on this naming.
     /// </summary>
-    public static void AddScalarColumns(DataTable dt, SchemaEntityType stype, bool isDRALAVEL)
+    public static void AddScalarColumns(DataTable dt, SchemaEntityType entityType, bool isDRALAVEL)
     {
-        foreach (var accessor in stype.EntityTypeMapping.MappingFragment.ScalarAccessors)
+        foreach (var accessor in entityType.EntityTypeMapping.MappingFragment.ScalarAccessors)
         {
             if (accessor.IsMappedDirectedToAssociationTable)
             {
@@ -35,21 +35,21 @@ internal class EntityDataTableBuilder
         }
     }
 
-    public static void AddAssociationColumns(DataTable dt, EntityContainerAssociationSet schemaEntityType)
+    public static void AddAssociationColumns(DataTable dt, EntityContainerAssociationSet associationSet)
     {
-        foreach (var accessor in schemaEntityType.Ends[0].AssociationEndMapping.ScalarAccessors)
+        foreach (var accessor in associationSet.Ends[0].AssociationEndMapping.ScalarAccessors)
         {
             dt.Columns.Add(accessor.AccessorPath, accessor.Type);
         }
 
 
-        foreach (var accessor in schemaEntityType.Ends[1].AssociationEndMapping.ScalarAccessors)
+        foreach (var accessor in associationSet.Ends[1].AssociationEndMapping.ScalarAccessors)
         {
             // When both ends map a column with the same path, the second end's column is prefixed
             // with its end mapping name so names stay unique.
             if (dt.Columns.Contains(accessor.AccessorPath))
             {
-                dt.Columns.Add(schemaEntityType.Ends[1].AssociationEndMapping.Name + "." + accessor.AccessorPath, accessor.Type);
+                dt.Columns.Add(associationSet.Ends[1].AssociationEndMapping.Name + "." + accessor.AccessorPath, accessor.Type);
             }
             else
             {
@@ -58,7 +58,7 @@ internal class EntityDataTableBuilder
         }
     }
 
-    public static void FillRows<T>(DbContext context, List<T> list, DataTable dt, SchemaEntityType stype, List<object> primaryKeyList = null, bool ignoreColumnException = false)
+    public static void FillRows<T>(DbContext context, List<T> list, DataTable dt, SchemaEntityType entityType, List<object> cyclingEntities = null, bool ignoreColumnException = false)
     {
         // The entity itself is stored in the row only when the caller added a "dralavel_entity"
         // column, so the row can be mapped back to its object.
@@ -74,29 +74,29 @@ internal class EntityDataTableBuilder
             }
 
 
-            foreach (ScalarAccessorMapping accessor in stype.EntityTypeMapping.MappingFragment.ScalarAccessors)
+            foreach (ScalarAccessorMapping accessor in entityType.EntityTypeMapping.MappingFragment.ScalarAccessors)
             {
                 try
                 {
                     if (accessor.IsMappedDirectedToAssociationTable)
                     {
-                        var obj = (IRelatedEnd)DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entityItem).RelationshipManager.GetRelatedEnd(accessor.UnderlyingAssociationSetName, accessor.UnderlyingAssociationEndName);
+                        var relatedEnd = (IRelatedEnd)DbContextDataExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entityItem).RelationshipManager.GetRelatedEnd(accessor.UnderlyingAssociationSetName, accessor.UnderlyingAssociationEndName);
                         // The EntityKey is read by reflection because IRelatedEnd does not expose
                         // it; only the first key member is used, so composite keys keep just their
                         // first value.
-                        var objEntityKey = (EntityKey)obj.GetType().GetProperty("EntityKey").GetValue(obj, null);
-                        object primaryKey = objEntityKey != null ? objEntityKey.EntityKeyValues[0].Value : null;
+                        var entityKey = (EntityKey)relatedEnd.GetType().GetProperty("EntityKey").GetValue(relatedEnd, null);
+                        object primaryKey = entityKey != null ? entityKey.EntityKeyValues[0].Value : null;
 
                         // A foreign key that is an external key and holds zero or Guid.Empty is
                         // treated as not yet assigned: it is written as null and the entity is
-                        // added to primaryKeyList for later handling.
+                        // added to cyclingEntities for later handling.
                         if (primaryKey != null && accessor.IsExternalKey && ((accessor.Type == typeof(int) && (int)primaryKey == 0) || (accessor.Type == typeof(long) && (long)primaryKey == 0) || (accessor.Type == typeof(Guid) && (Guid)primaryKey == Guid.Empty)))
                         {
                             row["DRALAVEL_Association_" + accessor.ColumnName] = DBNull.Value;
 
-                            if (primaryKeyList != null)
+                            if (cyclingEntities != null)
                             {
-                                primaryKeyList.Add(entityItem);
+                                cyclingEntities.Add(entityItem);
                             }
                         }
                         else
@@ -139,9 +139,9 @@ internal class EntityDataTableBuilder
                         {
                             row[accessor.AccessorPath] = DBNull.Value;
 
-                            if (primaryKeyList != null)
+                            if (cyclingEntities != null)
                             {
-                                primaryKeyList.Add(entityItem);
+                                cyclingEntities.Add(entityItem);
                             }
                         }
                         else
@@ -165,22 +165,22 @@ internal class EntityDataTableBuilder
         }
     }
 
-    public static void AddAssociationRows(DataTable dt, EntityContainerAssociationSet assiociationSet, List<ObjectStateEntry> ldesItem)
+    public static void AddAssociationRows(DataTable dt, EntityContainerAssociationSet associationSet, List<ObjectStateEntry> entries)
     {
         // An empty list adds no rows, and the early return also keeps the first entry from being
         // read.
-        if (ldesItem.Count == 0) return;
+        if (entries.Count == 0) return;
 
-        ObjectStateEntry firstEntry = ldesItem[0];
+        ObjectStateEntry firstEntry = entries[0];
         // The field count is taken once from the first entry and reused for every row, so all
         // entries in the list are expected to share its state and shape.
         int fieldCount = firstEntry.State == EntityState.Added ? firstEntry.CurrentValues.FieldCount : firstEntry.OriginalValues.FieldCount;
 
         // Detect self reference table
-        bool isSefReferenceTable = false;
+        bool isSelfReferenceTable = false;
 
         // Add Row
-        foreach (ObjectStateEntry objectStateEntryItem in ldesItem)
+        foreach (ObjectStateEntry objectStateEntryItem in entries)
         {
             var row = dt.NewRow();
 
@@ -190,29 +190,29 @@ internal class EntityDataTableBuilder
                 // A one-to-one optional relationship whose row is not being added is marked as
                 // self-referencing as soon as either end entity is deleted, and the flag then
                 // stays set for every later row.
-                if (assiociationSet.Ends[0].AssociationEnd.Multiplicity== "0..1"
-                    && assiociationSet.Ends[1].AssociationEnd.Multiplicity == "0..1")
+                if (associationSet.Ends[0].AssociationEnd.Multiplicity== "0..1"
+                    && associationSet.Ends[1].AssociationEnd.Multiplicity == "0..1")
                 {
-                    var o1 = firstEntry.State == EntityState.Added
+                    var firstKey = firstEntry.State == EntityState.Added
                     ? objectStateEntryItem.CurrentValues.GetValue(0)
                     : objectStateEntryItem.OriginalValues.GetValue(0);
 
-                    var o2 = firstEntry.State == EntityState.Added
+                    var secondKey = firstEntry.State == EntityState.Added
                         ? objectStateEntryItem.CurrentValues.GetValue(1)
                         : objectStateEntryItem.OriginalValues.GetValue(1);
 
                     // Both keys take the container name from the second end and the set name from
                     // their own end.
-                    var eKey1 = new EntityKey(((dynamic)o2).EntityContainerName + "." + ((dynamic)o1).EntitySetName,
-                        ((dynamic)o1).EntityKeyValues);
+                    var firstEntityKey = new EntityKey(((dynamic)secondKey).EntityContainerName + "." + ((dynamic)firstKey).EntitySetName,
+                        ((dynamic)firstKey).EntityKeyValues);
 
-                    var eKey2 = new EntityKey(((dynamic)o2).EntityContainerName + "." + ((dynamic)o2).EntitySetName,
-                        ((dynamic)o2).EntityKeyValues);
+                    var secondEntityKey = new EntityKey(((dynamic)secondKey).EntityContainerName + "." + ((dynamic)secondKey).EntitySetName,
+                        ((dynamic)secondKey).EntityKeyValues);
 
-                    ObjectStateEntry object1 = objectStateEntryItem.ObjectStateManager.GetObjectStateEntry(eKey1);
-                    ObjectStateEntry object2 = objectStateEntryItem.ObjectStateManager.GetObjectStateEntry(eKey2);
+                    ObjectStateEntry firstEndEntry = objectStateEntryItem.ObjectStateManager.GetObjectStateEntry(firstEntityKey);
+                    ObjectStateEntry secondEndEntry = objectStateEntryItem.ObjectStateManager.GetObjectStateEntry(secondEntityKey);
 
-                    if (object1.State == EntityState.Deleted || object2.State == EntityState.Deleted) isSefReferenceTable = true;
+                    if (firstEndEntry.State == EntityState.Deleted || secondEndEntry.State == EntityState.Deleted) isSelfReferenceTable = true;
                 }
             }
 
@@ -222,12 +222,12 @@ internal class EntityDataTableBuilder
                 // Added entries are read from CurrentValues and all others from OriginalValues,
                 // since a deleted relationship entry has no current values; the first entry's
                 // state decides this for every row.
-                var o = firstEntry.State == EntityState.Added
+                var endKey = firstEntry.State == EntityState.Added
                         ? objectStateEntryItem.CurrentValues.GetValue(i)
                         : objectStateEntryItem.OriginalValues.GetValue(i);
 
-                var entitySetName = ((dynamic)o).EntitySetName;
-                EntityKeyMember[] keyMembers = ((dynamic)o).EntityKeyValues;
+                var entitySetName = ((dynamic)endKey).EntitySetName;
+                EntityKeyMember[] keyMembers = ((dynamic)endKey).EntityKeyValues;
 
                 foreach (EntityKeyMember keyMember in keyMembers)
                 {
@@ -236,7 +236,7 @@ internal class EntityDataTableBuilder
                         row[entitySetName + "." + keyMember.Key] = keyMember.Value;
                     }
                     else if (firstEntry.State == EntityState.Deleted
-                        && assiociationSet.Ends[0].EntitySetName == (string)assiociationSet.Ends[1].EntitySetName)
+                        && associationSet.Ends[0].EntitySetName == (string)associationSet.Ends[1].EntitySetName)
                     {
                         // Self reference table case
                         var columnName = entitySetName + "." + keyMember.Key;
@@ -246,7 +246,7 @@ internal class EntityDataTableBuilder
                         // the first end keeps its key value.
                         if (i == 1)
                         {
-                            columnName = assiociationSet.Ends[1].AssociationEndMapping.Name + "." + columnName;
+                            columnName = associationSet.Ends[1].AssociationEndMapping.Name + "." + columnName;
                             row[columnName] = DBNull.Value;
                         }
                         else
@@ -254,12 +254,12 @@ internal class EntityDataTableBuilder
                             row[columnName] = keyMember.Value;
                         }
                     }
-                    else if (assiociationSet.Ends[0].AssociationEnd.Multiplicity == "0..1"
-                        && assiociationSet.Ends[1].AssociationEnd.Multiplicity == "0..1")
+                    else if (associationSet.Ends[0].AssociationEnd.Multiplicity == "0..1"
+                        && associationSet.Ends[1].AssociationEnd.Multiplicity == "0..1")
                     {
-                        if (isSefReferenceTable)
+                        if (isSelfReferenceTable)
                         {
-                            var containerName = ((dynamic)o).EntityContainerName;
+                            var containerName = ((dynamic)endKey).EntityContainerName;
                             EntityKey entityKey = new EntityKey(containerName + "." + entitySetName, keyMembers);
 
                             if (objectStateEntryItem.ObjectStateManager.GetObjectStateEntry(entityKey).State == EntityState.Deleted)
@@ -276,17 +276,17 @@ internal class EntityDataTableBuilder
                             // When neither entity is deleted, an end whose key is not
                             // store-generated is written as null; an identity key end keeps its
                             // key value.
-                            bool isNotIdentity = assiociationSet.Ends[0].EntitySet.EntityType.Key.PropertyRefs.All(p => p.Property.StoreGeneratedPattern != "Identity");
+                            bool isNotIdentity = associationSet.Ends[0].EntitySet.EntityType.Key.PropertyRefs.All(p => p.Property.StoreGeneratedPattern != "Identity");
 
-                            if (isNotIdentity && assiociationSet.Ends[0].EntitySet.Name == entitySetName)
+                            if (isNotIdentity && associationSet.Ends[0].EntitySet.Name == entitySetName)
                             {
                                 row[entitySetName + "." + keyMember.Key] = DBNull.Value;
                             }
                             else
                             {
-                                isNotIdentity = assiociationSet.Ends[1].EntitySet.EntityType.Key.PropertyRefs.All(p => p.Property.StoreGeneratedPattern != "Identity");
+                                isNotIdentity = associationSet.Ends[1].EntitySet.EntityType.Key.PropertyRefs.All(p => p.Property.StoreGeneratedPattern != "Identity");
 
-                                if (isNotIdentity && assiociationSet.Ends[1].EntitySet.Name == entitySetName)
+                                if (isNotIdentity && associationSet.Ends[1].EntitySet.Name == entitySetName)
                                 {
                                     row[entitySetName + "." + keyMember.Key] = DBNull.Value;
                                 }
@@ -301,11 +301,11 @@ internal class EntityDataTableBuilder
                     {
                         // Any end with optional multiplicity is written as null here, and a
                         // required end keeps its key value.
-                        if (assiociationSet.Ends[0].AssociationEnd.Multiplicity == "0..1" && assiociationSet.Ends[0].EntitySet.Name == entitySetName)
+                        if (associationSet.Ends[0].AssociationEnd.Multiplicity == "0..1" && associationSet.Ends[0].EntitySet.Name == entitySetName)
                         {
                             row[entitySetName + "." + keyMember.Key] = DBNull.Value;
                         }
-                        else if (assiociationSet.Ends[1].AssociationEnd.Multiplicity == "0..1" && assiociationSet.Ends[1].EntitySet.Name == entitySetName)
+                        else if (associationSet.Ends[1].AssociationEnd.Multiplicity == "0..1" && associationSet.Ends[1].EntitySet.Name == entitySetName)
                         {
                             row[entitySetName + "." + keyMember.Key] = DBNull.Value;
                         }

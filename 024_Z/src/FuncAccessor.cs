@@ -31,14 +31,14 @@ internal class FuncAccessor : ValueAccessor
         {
             // If the named factory hands back the sender itself, the value comes from
             // ContextAccessor instead.
-            object t = namedValueFactory(ContextName, sender);
+            object value = namedValueFactory(ContextName, sender);
 
-            if(t == sender)
+            if(value == sender)
             {
-                t = ContextAccessor.GetValue(sender);
+                value = ContextAccessor.GetValue(sender);
             }
 
-            return t;
+            return value;
         }
     }
 
