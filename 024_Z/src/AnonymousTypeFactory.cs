@@ -70,9 +70,7 @@ internal static class AnonymousTypeFactory
             memberBindingList.Add(Expression.Bind(type.GetField(item.Item1), item.Item2));
         }
 
-        var anonymousType = Expression.MemberInit(Expression.New(constructor), memberBindingList);
-
-        return anonymousType;
+        return Expression.MemberInit(Expression.New(constructor), memberBindingList);
     }
 
     /// <summary>

@@ -445,8 +445,6 @@ INNER JOIN (
 ON @(Model.PrimaryKeyStagingJoin)
 ;";
 
-        string queryToExecute = query;
-
         if (bulkOperation.IsNewEntry)
         {
             throw new Exception("Currently not supported for MySQL. Use http://bulk-library.example/ instead.");
@@ -464,7 +462,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
         DbCommand command = dataContext.GetCommand(sourceQuery);
 
-        command.CommandText = queryToExecute
+        command.CommandText = query
             .Replace("@(Model.DestinationTableName)", bulkOperation.Config.DestinationTableName)
             .Replace("@(Model.StagingTable)", command.CommandText)
             .Replace("@(Model.PrimaryKeyStagingJoin)", joinColumnModel)

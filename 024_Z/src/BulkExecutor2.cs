@@ -8,7 +8,6 @@ internal class BulkExecutor2
         // Inline, parallel and working-table execution are all disabled, so the plan relies only
         // on the cursor-based writer.
         var planner = new BulkOperationPlanner { Operation = bulkOperation, InlineEnabled = false, ParallelEnabled = false, WorkingTableEnabled = false };
-        var result = planner.Execute();
-        return result;
+        return planner.Execute();
     }
 }

@@ -48,10 +48,7 @@ internal class BulkOperationExecutor
         toTraceStringMethod.Invoke(objectQuery, new object[0]);
         foreach (ObjectParameter parameter in (ObjectParameterCollection)parametersProperty.GetValue(objectQuery, null))
         {
-            string name = parameter.Name;
-            Type type = parameter.ParameterType;
-            object value = parameter.Value;
-            parameters.Add(new Tuple<string, Type, object>(name, type, value));
+            parameters.Add(new Tuple<string, Type, object>(parameter.Name, parameter.ParameterType, parameter.Value));
         }
 
         return parameters;
@@ -92,10 +89,7 @@ internal class BulkOperationExecutor
         toTraceStringMethod.Invoke(objectQuery, new object[0]);
         foreach (ObjectParameter parameter in (ObjectParameterCollection)parametersProperty.GetValue(objectQuery, null))
         {
-            string name = parameter.Name;
-            Type type = parameter.ParameterType;
-            object value = parameter.Value;
-            parameters.Add(new Tuple<string, Type, object>(name, type, value));
+            parameters.Add(new Tuple<string, Type, object>(parameter.Name, parameter.ParameterType, parameter.Value));
         }
 
         return parameters;
@@ -248,8 +242,7 @@ internal class BulkOperationExecutor
     /// </summary>
     public bool TryRunParallel(List<BulkOperationContext> contexts)
     {
-        ActionKind kind = contexts[0].Kind;
-        if (kind != ActionKind.Parallel)
+        if (contexts[0].Kind != ActionKind.Parallel)
         {
             return false;
         }
@@ -263,8 +256,7 @@ internal class BulkOperationExecutor
     public bool TryRunGrouped(List<BulkOperationContext> contexts)
     {
         BulkOperationContext first = contexts[0];
-        ActionKind kind = first.Kind;
-        if (kind != ActionKind.Grouped)
+        if (first.Kind != ActionKind.Grouped)
         {
             return false;
         }

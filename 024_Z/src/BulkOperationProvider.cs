@@ -536,12 +536,10 @@ ON @(Model.PrimaryKeyStagingJoin)
 	public override void PrepareSynchronize(BulkOperationContext context)
 	{
 		var table = new DataTable();
-		var dataSource = context;
-		var dataTable = table;
 
 		// LockHandle carries the empty key table, and Command carries the keys read from the
 		// destination, for SynchronizeAfter to read back.
-		dataSource.LockHandle = dataTable;
+		context.LockHandle = table;
 
 		foreach (var col in context.Operation.Config.PrimaryKeys)
 		{
@@ -559,9 +557,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 		dbCommand.Transaction = context.Transaction;
 		dbCommand.CommandText = sql;
 
-		var dataSetPk = ReadDataTable(dbCommand, context.Operation);
-
-		context.Command = dataSetPk;
+		context.Command = ReadDataTable(dbCommand, context.Operation);
 	}
 
 	public override void SynchronizeAfter(BulkOperationContext context)

@@ -221,8 +221,7 @@ internal class BulkSqlBuilder
 	}
 	public string ExpandStagingTable(BulkOperationContext context, DbCommand command, string sql)
 	{
-		sql = ExpandStagingTableValues(context, command, sql);
-		return sql;
+		return ExpandStagingTableValues(context, command, sql);
 	}
 	public string ExpandStagingTableValues(BulkOperationContext context, DbCommand command, string sql)
 	{
@@ -249,8 +248,7 @@ internal class BulkSqlBuilder
 				dbParameter.Size = columnMapping.Column.Scale;
 				command.Parameters.Add(dbParameter);
 			}
-			string rowSelect = "SELECT " + string.Join(", ", columnParameters);
-			rowSelects.Add(rowSelect);
+			rowSelects.Add("SELECT " + string.Join(", ", columnParameters));
 		}
 		// Rows are joined with a newline and "UNION ALL", so the first row's column aliases name
 		// the derived table's columns.

@@ -10,7 +10,7 @@ static class CsdlSerializer {
         // entities or documents.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
         using (var xmlReader = XmlReader.Create(stringReader, settings)) {
-            T result = (T)serializer.Deserialize(xmlReader); return result;
+            return (T)serializer.Deserialize(xmlReader);
         }
     }
 }

@@ -104,8 +104,7 @@ internal static class DbContextDataExtensions
 
     public static System.Data.IDataReader ToDataReader<TEntity>(this DbContext context, IEnumerable<TEntity> list)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, type, null, false, false);
+        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, typeof (TEntity), null, false, false);
     }
 
     public static System.Data.IDataReader ToDataReader<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, bool insertToTable = false, bool keepGraph = false)
@@ -120,8 +119,7 @@ internal static class DbContextDataExtensions
 
     internal static System.Data.IDataReader ToDataReaderWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> cyclingEntities, bool insertToTable = false)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, type, cyclingEntities, insertToTable, false);
+        return DbContextDataExtensions.BuildDataReader<TEntity>(context, list, typeof (TEntity), cyclingEntities, insertToTable, false);
     }
 
     internal static System.Data.IDataReader BuildDataReader<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
@@ -283,14 +281,12 @@ internal static class DbContextDataExtensions
 
     public static DataSet ToDataSet<TEntity>(this DbContext context, IEnumerable<TEntity> list)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataSet(context, list, type, false);
+        return DbContextDataExtensions.BuildDataSet(context, list, typeof (TEntity), false);
     }
 
     public static DataSet ToDataSet<TEntity>(this DbContext context, IEnumerable<TEntity> list, bool includeInheritance)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataSet(context, list, type, includeInheritance);
+        return DbContextDataExtensions.BuildDataSet(context, list, typeof (TEntity), includeInheritance);
     }
 
     /// <summary>
@@ -361,8 +357,7 @@ internal static class DbContextDataExtensions
 
     public static DataTable ToDataTable<TEntity>(this DbContext context, IEnumerable<TEntity> list)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, type, null, false, false);
+        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, typeof (TEntity), null, false, false);
     }
 
     public static DataTable ToDataTable<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, bool insertToTable = false, bool keepGraph = false)
@@ -377,8 +372,7 @@ internal static class DbContextDataExtensions
 
     internal static DataTable ToDataTableWithMembers<TEntity>(this DbContext context, IEnumerable<TEntity> list, List<object> cyclingEntities, bool insertToTable = false)
     {
-        Type type = typeof (TEntity);
-        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, type, cyclingEntities, insertToTable, false);
+        return DbContextDataExtensions.BuildDataTable<TEntity>(context, list, typeof (TEntity), cyclingEntities, insertToTable, false);
     }
 
     internal static DataTable BuildDataTable<TEntity>(this DbContext context, IEnumerable<TEntity> list, Type type, List<object> cyclingEntities, bool insertToTable = false, bool keepGraph = false)
@@ -571,7 +565,7 @@ internal static class DbContextDataExtensions
             {
                 System.Data.Entity.Infrastructure.DbQuery<TEntity> dbQuery = query as System.Data.Entity.Infrastructure.DbQuery<TEntity>;
 
-                if ((System.Object) dbQuery == null)
+                if (dbQuery == null)
                 {
                     throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
                 }
@@ -599,8 +593,7 @@ internal static class DbContextDataExtensions
                     throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
                 }
 
-                System.Data.Entity.Core.Objects.ObjectQuery innerObjectQuery = objectQuery;
-                return innerObjectQuery.Context.GetOwningDbContext();
+                return objectQuery.Context.GetOwningDbContext();
             }
 
             throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
@@ -608,13 +601,12 @@ internal static class DbContextDataExtensions
 
         System.Data.Entity.Core.Objects.ObjectQuery<TEntity> objectQuery2 = query as System.Data.Entity.Core.Objects.ObjectQuery<TEntity>;
 
-        if ((System.Object) objectQuery2 == null)
+        if (objectQuery2 == null)
         {
             throw new Exception("Could not find the context from the IQueryable expression. Are you sure this is coming from an Entity Framework Context?");
         }
 
-        System.Data.Entity.Core.Objects.ObjectQuery objectQuery3 = (System.Data.Entity.Core.Objects.ObjectQuery)objectQuery2;
-        return objectQuery3.Context.GetOwningDbContext();
+        return objectQuery2.Context.GetOwningDbContext();
     }
 
     /// <summary>
@@ -628,7 +620,7 @@ internal static class DbContextDataExtensions
             .GetProperty("InterceptionContext", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
             .GetValue(context, null) as System.Data.Entity.Infrastructure.Interception.DbInterceptionContext;
 
-        if ((object) interceptionContext == null)
+        if (interceptionContext == null)
         {
             return null;
         }

@@ -18,17 +18,11 @@ public static partial class DbContextExtensions
 	#region - DbContext extensions -
 	public static async Task BulkSaveChangesAsync(this DbContext @this, bool useEntityFrameworkPropagation, Action<Z.BulkOperations.BulkOperation> bulkOperationFactory, CancellationToken cancellationToken)
 	{
-		// The arguments are copied into locals, which the lambda below captures.
-		var dbContext = @this;
-		var @bool = useEntityFrameworkPropagation;
-		var action = bulkOperationFactory;
-
 		// Task.Run runs the synchronous BulkSaveChanges on a thread-pool thread. The token only
 		// stops the task if it is cancelled before the task starts; a save that is already running
 		// is not interrupted. ConfigureAwait(false) keeps the continuation from resuming on the
 		// caller's synchronization context.
-		var t = System.Threading.Tasks.Task.Run(()=> dbContext.BulkSaveChanges(@bool, action), cancellationToken).ConfigureAwait(false);
-		await t;
+		await System.Threading.Tasks.Task.Run(()=> @this.BulkSaveChanges(useEntityFrameworkPropagation, bulkOperationFactory), cancellationToken).ConfigureAwait(false);
 	}
 	
 	public static void ExecuteFutureAction<T>(this T @this)
@@ -345,9 +339,7 @@ public static partial class DbContextExtensions
 	
 	internal static void CloseConnection(this DbConnection @this, DbContext context)
 	{
-		var ctx = context;
-		
-		if (ctx != null)
+		if (context != null)
 		{
 			// When the connection is the context's own, it is closed through the ObjectContext
 			// connection so the context sees the state change. Otherwise the given connection is
@@ -369,9 +361,7 @@ public static partial class DbContextExtensions
 
 	internal static void OpenConnection(this DbConnection @this, DbContext context)
 	{
-		var ctx = context;
-		
-		if (ctx != null)
+		if (context != null)
 		{
 			// Same rule as CloseConnection: the context's own connection is opened through the
 			// ObjectContext so its state stays in step with Entity Framework.
@@ -392,9 +382,7 @@ public static partial class DbContextExtensions
 
 	internal static Task OpenConnectionAsync(this DbConnection @this, DbContext context, CancellationToken cancellationToken = default(CancellationToken))
 	{	
-		var ctx = context;
-		
-		if (ctx != null)
+		if (context != null)
 		{
 			// Async counterpart of OpenConnection with the same branching. The returned task is
 			// the open operation itself and is not awaited here.

@@ -19,9 +19,7 @@ static class EntityBufferHelper {
         Type targetType;
         bool isSameType;
         TypeConverter converter;
-        Type type;
-        type = typeof(T);
-        targetType = type;
+        targetType = typeof(T);
         isSameType = @this.GetType() == targetType;
         if (isSameType)
             return (T)@this;

@@ -236,7 +236,7 @@ internal class EntityDataTableBuilder
                         row[entitySetName + "." + keyMember.Key] = keyMember.Value;
                     }
                     else if (firstEntry.State == EntityState.Deleted
-                        && associationSet.Ends[0].EntitySetName == (string)associationSet.Ends[1].EntitySetName)
+                        && associationSet.Ends[0].EntitySetName == associationSet.Ends[1].EntitySetName)
                     {
                         // Self reference table case
                         var columnName = entitySetName + "." + keyMember.Key;

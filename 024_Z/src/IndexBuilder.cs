@@ -10,10 +10,7 @@ static class IndexBuilder {
     internal static Dictionary<TKey, TSource> ToDictionaryUnique<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, string dictionaryId) {
         var dictionary = new Dictionary<TKey, TSource>();
         foreach (var item in source) {
-            TKey selectedKey;
-            TKey key;
-            selectedKey = keySelector(item);
-            key = selectedKey;
+            TKey key = keySelector(item);
             // Checked before Add, so a duplicate reports those details instead of the bare
             // exception Dictionary.Add would throw.
             if (dictionary.ContainsKey(key)) throw new Exception("Oops! An error occurred when reading your model. A duplicate key has been found when adding value to a dictionary. Please report the issue to our support team: info@support-desk.example" + ";Dictionary ID=" + dictionaryId + ";Key=" + key + ";Value=" + item);
