@@ -233,7 +233,7 @@ namespace BRIRAVIK.Services
                 List<AssemblyConfiguration> dto = new List<AssemblyConfiguration>();
                 foreach (var config in configurations)
                 {
-                    var a = new AssemblyConfiguration
+                    var configVm = new AssemblyConfiguration
                     {
                         Id = config.ID,
                         Name = config.Name,
@@ -252,10 +252,10 @@ namespace BRIRAVIK.Services
                             // Enabled". If both names are stored, whichever comes later wins.
                             if(s.Name == "RequireRegistration")
                                 s.Name = "Registration Enabled";
-                            if (a.Settings.ContainsKey(s.Name))
-                                a.Settings[s.Name] = s.Value;
+                            if (configVm.Settings.ContainsKey(s.Name))
+                                configVm.Settings[s.Name] = s.Value;
                             else
-                                a.Settings.Add(new ComponentConfigurationSetting(s.Name, s.Value));
+                                configVm.Settings.Add(new ComponentConfigurationSetting(s.Name, s.Value));
                         }
                     }
                     catch(Exception ex)
@@ -305,21 +305,21 @@ namespace BRIRAVIK.Services
                             if(defOutputs != null)
                             {
                                 var defaultOutputs = defOutputs.Split(';');
-                                foreach(var aO in defaultOutputs)
+                                foreach(var defaultOutput in defaultOutputs)
                                 {
                                     try
                                     {
                                         // An empty piece, as from a trailing ';', yields [""] and
-                                        // is skipped. A piece with no '=' throws at i[1] and is
+                                        // is skipped. A piece with no '=' throws at parts[1] and is
                                         // skipped by the catch, as is a piece that is not a valid
                                         // Guid.
-                                        var i = aO.Split('=');
+                                        var parts = defaultOutput.Split('=');
 
-                                        if (!i.Any() || string.IsNullOrEmpty(i[0]))
+                                        if (!parts.Any() || string.IsNullOrEmpty(parts[0]))
                                             continue;
 
-                                        var id = Guid.Parse(i[0]);
-                                        var value = i[1];
+                                        var id = Guid.Parse(parts[0]);
+                                        var value = parts[1];
                                         machineVm.Outputs.Add(new ComponentOutputSetting(id, value, null));
                                     }
                                     catch(Exception ex)
@@ -427,9 +427,9 @@ namespace BRIRAVIK.Services
                                 elem.Value = def.Value;
                             }
                         }
-                        a.ComponentConfigurations.Add(component);
+                        configVm.ComponentConfigurations.Add(component);
                     }
-                    dto.Add(a);
+                    dto.Add(configVm);
                 }
                 return dto;
             }
@@ -561,11 +561,11 @@ namespace BRIRAVIK.Services
                 if (configData != null)
                     return configData;
 
-                var obj = CreateAssemblyConfigurationVm(a => a.ID == id).FirstOrDefault();
-                if(obj != null)
-                    ConfigurationRepository.Add(obj);
+                var configuration = CreateAssemblyConfigurationVm(a => a.ID == id).FirstOrDefault();
+                if(configuration != null)
+                    ConfigurationRepository.Add(configuration);
 
-                return obj;
+                return configuration;
             }
             catch(Exception)
             {
@@ -699,8 +699,8 @@ namespace BRIRAVIK.Services
                     data.Name = config.Name;
                     // A component is identified by its type name and index. Changing either on the
                     // view model deletes the old row with all its children and inserts a new one.
-                    var deltedComponentData = data.ComponentConfigurations.Where(d => !config.ComponentConfigurations.Any(v => v.ComponentType == d.ComponentTypeName && v.Index == d.Index)).ToList();
-                    foreach (var comp in deltedComponentData)
+                    var deletedComponentData = data.ComponentConfigurations.Where(d => !config.ComponentConfigurations.Any(v => v.ComponentType == d.ComponentTypeName && v.Index == d.Index)).ToList();
+                    foreach (var comp in deletedComponentData)
                     {
                         // Child rows are removed before the component itself, matching the same
                         // order used in DeleteConfiguration.

@@ -1735,19 +1735,19 @@ namespace BRIRAVIK.Services
         /// Merges element values into the inspection: it adds new ones, updates changed ones and
         /// removes cleared ones. Elements not listed in the view model are left untouched.
         /// </summary>
-        private void UpdateInspectionElements(ComponentInspection inpsection, ComponentInspectionViewModel inspectionVm)
+        private void UpdateInspectionElements(ComponentInspection inspection, ComponentInspectionViewModel inspectionVm)
         {
             foreach (ElementViewModel elem in inspectionVm.Elements)
             {
                 if (!string.IsNullOrEmpty(elem.Value))
                 {
-                    ComponentInspectionElement componentInspectionElement = inpsection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
+                    ComponentInspectionElement componentInspectionElement = inspection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
 
                     if (componentInspectionElement == null)
                     {
-                        inpsection.ComponentInspectionElements.Add(new ComponentInspectionElement()
+                        inspection.ComponentInspectionElements.Add(new ComponentInspectionElement()
                         {
-                            AARShopCode = inpsection.AARShopCode,
+                            AARShopCode = inspection.AARShopCode,
                             ElementID = elem.ElementId,
                             Value = elem.Value
                         });
@@ -1759,11 +1759,11 @@ namespace BRIRAVIK.Services
                 }
                 else
                 {
-                    ComponentInspectionElement componentInspectionElement = inpsection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
+                    ComponentInspectionElement componentInspectionElement = inspection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
 
                     if (componentInspectionElement != null)
                     {
-                        inpsection.ComponentInspectionElements.Remove(componentInspectionElement);
+                        inspection.ComponentInspectionElements.Remove(componentInspectionElement);
                     }
                 }
             }
@@ -1822,19 +1822,19 @@ namespace BRIRAVIK.Services
                 // Every element value of every inspection of the component is loaded newest first.
                 // The first match per element id is therefore the latest recorded value, whichever
                 // definition it came from.
-                var lastInpsectionElements = lastInspections.SelectMany(i => i.ComponentInspectionElements).OrderByDescending(e => e.ComponentInspection.Timestamp).ToList();
+                var lastInspectionElements = lastInspections.SelectMany(i => i.ComponentInspectionElements).OrderByDescending(e => e.ComponentInspection.Timestamp).ToList();
 
                 foreach (InspectionElementViewModel element in elements)
                 {
                     if (definitionElements != null && definitionElements.Any(e => e.ElementID == element.ElementId))
                     {
-                        var lastInpsectionElement = lastInpsectionElements.FirstOrDefault(e => e.ElementID == element.ElementId);
+                        var lastInspectionElement = lastInspectionElements.FirstOrDefault(e => e.ElementID == element.ElementId);
 
-                        if (lastInpsectionElement != null)
+                        if (lastInspectionElement != null)
                         {
                             // An element never recorded before keeps whatever value the caller
                             // passed in.
-                            element.Value = lastInpsectionElement.Value;
+                            element.Value = lastInspectionElement.Value;
                         }
                     }
 

@@ -23,14 +23,14 @@ namespace BRIRAVIK.Services
         {
             using (var context = Database.getEntities())
             {
-                var tmpItem = context.ComponentAssociations.FirstOrDefault(a => a.Id == association.Id);
+                var dbAssociation = context.ComponentAssociations.FirstOrDefault(a => a.Id == association.Id);
                 // An id that is already gone counts as a successful delete.
-                if (tmpItem == null) return true;
+                if (dbAssociation == null) return true;
 
                 // Line items are removed explicitly before their parent so they are not left
                 // without an association.
-                context.ComponentAssociation_LineItems.RemoveRange(tmpItem.LineItems);
-                context.ComponentAssociations.Remove(tmpItem);
+                context.ComponentAssociation_LineItems.RemoveRange(dbAssociation.LineItems);
+                context.ComponentAssociations.Remove(dbAssociation);
                 context.SaveChanges(CurrentUser.Username);
                 return true;
             }
@@ -189,7 +189,7 @@ namespace BRIRAVIK.Services
             }
         }
 
-        public bool ComponentAssocationAvailable()
+        public bool ComponentAssociationAvailable()
         {
             try
             {

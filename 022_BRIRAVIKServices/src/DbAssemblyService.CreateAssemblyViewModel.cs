@@ -124,11 +124,11 @@ namespace BRIRAVIK.Services
                     }).ToList();
                 }
 
-                List<tmpComponentAssocation> assemblyAssocations = null;
+                List<tmpComponentAssocation> assemblyAssociations = null;
 
                 try
                 {
-                    assemblyAssocations = db.ComponentAssociations.Where(a => assemblyIds.Contains(a.ComponentId))
+                    assemblyAssociations = db.ComponentAssociations.Where(a => assemblyIds.Contains(a.ComponentId))
                     .OrderByDescending(a => a.StartDate)
                     .Select(a => new tmpComponentAssocation
                     {
@@ -147,9 +147,9 @@ namespace BRIRAVIK.Services
                     Logger.LogInfo("Table ComponentAssociations does not exist.", nameof(CreateAssemblyViewModel));
                 }
 
-                var Ass = db.AssemblySubcomponents.AsNoTracking();
+                var assemblySubcomponents = db.AssemblySubcomponents.AsNoTracking();
 
-                var subAssemblies = Ass.Where(s => assemblyIds.Contains(s.AssemblyID));
+                var subAssemblies = assemblySubcomponents.Where(s => assemblyIds.Contains(s.AssemblyID));
 
                 var subAssembliesVM = subAssemblies.Select(s => new tempSubcompnent
                 {
@@ -195,9 +195,9 @@ namespace BRIRAVIK.Services
 
                     var nestedSubAssemblies = subAssembliesVM;
 
-                    var assemblies2 = Ass.Where(s => nestedAssemblyIds.Contains(s.AssemblyID));
+                    var nestedSubcomponents = assemblySubcomponents.Where(s => nestedAssemblyIds.Contains(s.AssemblyID));
 
-                    nestedSubAssemblies.AddRange(assemblies2.Select(s => new tempSubcompnent
+                    nestedSubAssemblies.AddRange(nestedSubcomponents.Select(s => new tempSubcompnent
                     {
                         id = s.ComponentID,
                         AssemblyID = s.AssemblyID,
@@ -466,7 +466,7 @@ namespace BRIRAVIK.Services
                     }
 
                     wsVM.Registration = assemblyRegistrations.FirstOrDefault(r => r.Id == ws.id);
-                    var associationDAO = assemblyAssocations?.FirstOrDefault(a => a.ComponentId == ws.id );
+                    var associationDAO = assemblyAssociations?.FirstOrDefault(a => a.ComponentId == ws.id );
                     if (associationDAO != null)
                     {
                         wsVM.Association = new AssociationViewModel()

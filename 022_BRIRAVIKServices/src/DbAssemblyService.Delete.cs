@@ -259,21 +259,21 @@ namespace BRIRAVIK.Services
         /// ElementDescription, so rows without a description are never matched and get a new
         /// element added alongside.
         /// </summary>
-        private void UpdateInspectionElements(ComponentInspection inpsection, ViewModels.ComponentInspectionViewModel inspectionVm)
+        private void UpdateInspectionElements(ComponentInspection inspection, ViewModels.ComponentInspectionViewModel inspectionVm)
         {
             if (inspectionVm.Elements == null) return;
             foreach (var elem in inspectionVm.Elements)
             {
                 if (!string.IsNullOrEmpty(elem.Value))
                 {
-                    var inspectionElem = inpsection.ComponentInspectionElements.FirstOrDefault(
+                    var inspectionElem = inspection.ComponentInspectionElements.FirstOrDefault(
                         ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
 
                     if (inspectionElem == null)
                     {
-                        inpsection.ComponentInspectionElements.Add(new ComponentInspectionElement()
+                        inspection.ComponentInspectionElements.Add(new ComponentInspectionElement()
                         {
-                            AARShopCode = inpsection.AARShopCode,
+                            AARShopCode = inspection.AARShopCode,
                             ElementID = elem.ElementId,
                             Value = elem.Value
                         });
@@ -285,10 +285,10 @@ namespace BRIRAVIK.Services
                 }
                 else
                 {
-                    var existing = inpsection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
+                    var existing = inspection.ComponentInspectionElements.FirstOrDefault(ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
                     if (existing != null)
                     {
-                        inpsection.ComponentInspectionElements.Remove(existing);
+                        inspection.ComponentInspectionElements.Remove(existing);
                     }
                 }
 

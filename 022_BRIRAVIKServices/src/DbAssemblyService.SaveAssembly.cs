@@ -290,29 +290,29 @@ namespace BRIRAVIK.Services
                 var wsInspection = inspectionVm.Inspections.FirstOrDefault(i => i.ComponentType == assemblyVm.ComponentType);
                 if (wsInspection != null)
                 {
-                    ComponentInspection busSwipInspection = null;
+                    ComponentInspection dbComponentInspection = null;
                     if (wsInspection.Id != null)
                     {
-                        busSwipInspection = assemblyInspection.AssemblyInspectionSubInspections.FirstOrDefault(i => i.ComponentInspectionId == wsInspection.Id)?.ComponentInspection;
+                        dbComponentInspection = assemblyInspection.AssemblyInspectionSubInspections.FirstOrDefault(i => i.ComponentInspectionId == wsInspection.Id)?.ComponentInspection;
                     }
-                    if (busSwipInspection == null)
+                    if (dbComponentInspection == null)
                     {
-                        busSwipInspection = new ComponentInspection();
-                        busSwipInspection.Component = dbAssembly.Component;
+                        dbComponentInspection = new ComponentInspection();
+                        dbComponentInspection.Component = dbAssembly.Component;
 
                         assemblyInspection.AssemblyInspectionSubInspections.Add(new AssemblyInspectionSubInspection
                         {
                             AssemblyInspection = assemblyInspection,
-                            ComponentInspection = busSwipInspection,
+                            ComponentInspection = dbComponentInspection,
                             ComponentTypeName = wsInspection.ComponentType,
                             Position = wsInspection.ComponentPosition
                         });
                     }
-                    busSwipInspection.UserName = inspectionVm.Operator;
-                    busSwipInspection.MachineNumber = inspectionVm.MachineNumber;
-                    busSwipInspection.AARShopCode = inspectionVm.AarShopCode;
-                    busSwipInspection.ComponentInspectionDefinitionId = wsInspection.InspectionDefinitionId;
-                    UpdateInspectionElements(busSwipInspection, wsInspection);
+                    dbComponentInspection.UserName = inspectionVm.Operator;
+                    dbComponentInspection.MachineNumber = inspectionVm.MachineNumber;
+                    dbComponentInspection.AARShopCode = inspectionVm.AarShopCode;
+                    dbComponentInspection.ComponentInspectionDefinitionId = wsInspection.InspectionDefinitionId;
+                    UpdateInspectionElements(dbComponentInspection, wsInspection);
 
                 }
             }
@@ -338,18 +338,18 @@ namespace BRIRAVIK.Services
                     {
                         // Materials are matched by Id. Unmatched ones are added and tagged with
                         // the current inspection id, which is null when there is no inspection.
-                        var bmat = dbAssembly.Component.ComponentMaterials.FirstOrDefault(m => m.Id == componentVmMaterial.Id);
-                        if (bmat == null)
+                        var dbMaterial = dbAssembly.Component.ComponentMaterials.FirstOrDefault(m => m.Id == componentVmMaterial.Id);
+                        if (dbMaterial == null)
                         {
-                            bmat = new ComponentMaterial
+                            dbMaterial = new ComponentMaterial
                             {
                                 Component = dbAssembly.Component,
                                 TransactionId = inspectionVm?.Id,
                                 MaterialId = componentVmMaterial.MaterialId,
                             };
-                            dbAssembly.Component.ComponentMaterials.Add(bmat);
+                            dbAssembly.Component.ComponentMaterials.Add(dbMaterial);
                         }
-                        bmat.Quantity = componentVmMaterial.Quantity;
+                        dbMaterial.Quantity = componentVmMaterial.Quantity;
                     }
                 }
             }
@@ -365,49 +365,49 @@ namespace BRIRAVIK.Services
             // materials of their own.
             foreach (var subcomponent in assemblyVm.SubComponents.Where(s => s.HasData).ToList())
             {
-                Component subcompcomp;
+                Component dbSubcomponent;
                 if (subcomponent is AssemblyViewModel subAssembly)
                 {
-                    subcompcomp = SaveAssembly(subAssembly, null, db).Component;
+                    dbSubcomponent = SaveAssembly(subAssembly, null, db).Component;
                 }
                 else
                 {
-                    subcompcomp = SaveSubComponent(inspectionVm, db, subcomponent, assemblyInspection, dbAssembly);
+                    dbSubcomponent = SaveSubComponent(inspectionVm, db, subcomponent, assemblyInspection, dbAssembly);
                 }
                 // A subcomponent's inspection is matched by both component type and position.
                 var compInspection = inspectionVm?.Inspections.FirstOrDefault(i => i.ComponentType == subcomponent.ComponentType && i.ComponentPosition == subcomponent.ComponentIndex);
                 if (compInspection != null)
                 {
-                    ComponentInspection busSwipInspection = null;
+                    ComponentInspection dbComponentInspection = null;
                     if (compInspection.Id != null)
                     {
-                        busSwipInspection = assemblyInspection.AssemblyInspectionSubInspections.FirstOrDefault(i => i.ComponentInspectionId == compInspection.Id)?.ComponentInspection;
+                        dbComponentInspection = assemblyInspection.AssemblyInspectionSubInspections.FirstOrDefault(i => i.ComponentInspectionId == compInspection.Id)?.ComponentInspection;
                     }
-                    if (busSwipInspection == null)
+                    if (dbComponentInspection == null)
                     {
-                        busSwipInspection = new ComponentInspection();
-                        busSwipInspection.Component = subcompcomp;
+                        dbComponentInspection = new ComponentInspection();
+                        dbComponentInspection.Component = dbSubcomponent;
                         assemblyInspection.AssemblyInspectionSubInspections.Add(new AssemblyInspectionSubInspection
                         {
                             AssemblyInspection = assemblyInspection,
-                            ComponentInspection = busSwipInspection,
+                            ComponentInspection = dbComponentInspection,
                             ComponentTypeName = compInspection.ComponentType,
                             Position = compInspection.ComponentPosition
                         });
                     }
-                    busSwipInspection.UserName = inspectionVm.Operator;
-                    busSwipInspection.MachineNumber = inspectionVm.MachineNumber;
-                    busSwipInspection.AARShopCode = inspectionVm.AarShopCode;
-                    busSwipInspection.ComponentInspectionDefinitionId = compInspection.InspectionDefinitionId;
-                    busSwipInspection.Shift = compInspection.Shift;
-                    UpdateInspectionElements(busSwipInspection, compInspection);
+                    dbComponentInspection.UserName = inspectionVm.Operator;
+                    dbComponentInspection.MachineNumber = inspectionVm.MachineNumber;
+                    dbComponentInspection.AARShopCode = inspectionVm.AarShopCode;
+                    dbComponentInspection.ComponentInspectionDefinitionId = compInspection.InspectionDefinitionId;
+                    dbComponentInspection.Shift = compInspection.Shift;
+                    UpdateInspectionElements(dbComponentInspection, compInspection);
                 }
                 try
                 {
                     if (subcomponent.Materials != null)
                     {
                         // Remove any that aren't still in the list
-                        foreach (var existingMaterial in subcompcomp.ComponentMaterials.ToList())
+                        foreach (var existingMaterial in dbSubcomponent.ComponentMaterials.ToList())
                         {
                             // Only delete the ones from this inspection
                             if (existingMaterial.TransactionId != null &&
@@ -415,24 +415,24 @@ namespace BRIRAVIK.Services
                                 subcomponent.Materials.All(m => m.Id != existingMaterial.Id))
                             {
 
-                                subcompcomp.ComponentMaterials.Remove(existingMaterial);
+                                dbSubcomponent.ComponentMaterials.Remove(existingMaterial);
                             }
                         }
                         // Add or Update the ones in the list
                         foreach (var componentVmMaterial in subcomponent.Materials)
                         {
-                            var bmat = subcompcomp.ComponentMaterials.FirstOrDefault(m => m.Id == componentVmMaterial.Id);
-                            if (bmat == null)
+                            var dbMaterial = dbSubcomponent.ComponentMaterials.FirstOrDefault(m => m.Id == componentVmMaterial.Id);
+                            if (dbMaterial == null)
                             {
-                                bmat = new ComponentMaterial
+                                dbMaterial = new ComponentMaterial
                                 {
-                                    Component = subcompcomp,
+                                    Component = dbSubcomponent,
                                     MaterialId = componentVmMaterial.MaterialId,
                                     TransactionId = inspectionVm?.Id
                                 };
-                                subcompcomp.ComponentMaterials.Add(bmat);
+                                dbSubcomponent.ComponentMaterials.Add(dbMaterial);
                             }
-                            bmat.Quantity = componentVmMaterial.Quantity;
+                            dbMaterial.Quantity = componentVmMaterial.Quantity;
                         }
                     }
                 }
@@ -450,7 +450,7 @@ namespace BRIRAVIK.Services
                 {
                     sub = new AssemblySubcomponent
                     {
-                        Component = subcompcomp,
+                        Component = dbSubcomponent,
                         ComponentTypeName = subcomponent.ComponentType,
                         Position = (Int16) subcomponent.ComponentIndex
                     };

@@ -139,7 +139,7 @@ namespace BRIRAVIK.Services
                 // The "ALL" entry gets no element fields, because element descriptions are looked
                 // up per component type name.
                 if(componentType.Name == null) continue;
-                FieldDefinitionGroup elemenets = new FieldDefinitionGroup()
+                FieldDefinitionGroup elementFields = new FieldDefinitionGroup()
                 {
                     DisplayName = "Elements",
                     Fields = new ObservableCollection<IFieldNode>()
@@ -155,19 +155,19 @@ namespace BRIRAVIK.Services
                     // only the raw value is exposed.
                     if (elem.HasLookups)
                     {
-                        elemenets.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}", elem.DisplayName, $"{componentType} {elem.DisplayName}",
+                        elementFields.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}", elem.DisplayName, $"{componentType} {elem.DisplayName}",
                             $@"Component.ComponentElements.FirstOrDefault(ElementId == ""{elem.ElementId}"").Lookup.Name", typeof(string)));
-                        elemenets.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}.Value", $"{elem.DisplayName}.Value", $"{componentType} {elem.DisplayName} Value",
+                        elementFields.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}.Value", $"{elem.DisplayName}.Value", $"{componentType} {elem.DisplayName} Value",
                             $@"Component.ComponentElements.FirstOrDefault(ElementId == ""{elem.ElementId}"").Value", typeof(string)));
                     }
                     else
                     {
-                        elemenets.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}", elem.DisplayName, $"{componentType} {elem.DisplayName}",
+                        elementFields.Fields.Add(new FieldDefinition($"Elements{elem.ElementId}", elem.DisplayName, $"{componentType} {elem.DisplayName}",
                             $@"Component.ComponentElements.FirstOrDefault(ElementId == ""{elem.ElementId}"").Value", typeof(string)));
                     }
                 }
 
-                generalFields.Fields.Add(elemenets);
+                generalFields.Fields.Add(elementFields);
             }
         }
 
@@ -204,9 +204,9 @@ namespace BRIRAVIK.Services
         protected IEnumerable<FieldDefinition> GetDateFields(FieldDefinitionGroup group)
         {
             IEnumerable<FieldDefinition> fields = group.Fields.OfType<FieldDefinition>().Where(fd => (fd.DataType == typeof(DateTimeOffset)) || (fd.DataType == typeof(DateTimeOffset?)) || (fd.DataType == typeof(DateTime)) || (fd.DataType == typeof(DateTime?)));
-            foreach (var group1 in group.Fields.OfType<FieldDefinitionGroup>())
+            foreach (var subgroup in group.Fields.OfType<FieldDefinitionGroup>())
             {
-                fields = fields.Union(GetDateFields(group1));
+                fields = fields.Union(GetDateFields(subgroup));
             }
             return fields;
         }
@@ -907,7 +907,7 @@ namespace BRIRAVIK.Services
         /// Each element is added or updated when it has a value, and removed when its value is null
         /// or empty. Elements not listed are left untouched.
         /// </summary>
-        private void UpdateInspectionElements(ComponentInspection inpsection, List<Element> elements)
+        private void UpdateInspectionElements(ComponentInspection inspection, List<Element> elements)
         {
             foreach (Element elem in elements)
             {
@@ -916,14 +916,14 @@ namespace BRIRAVIK.Services
                 {
                     //We need to UPDATE or ADD
                     var element =
-                        inpsection.ComponentInspectionElements.FirstOrDefault(
+                        inspection.ComponentInspectionElements.FirstOrDefault(
                             ce => (ce.ElementDescription != null) && (ce.ElementDescription.ElementID == elem.ElementId));
                     if (element == null)
                     {
-                        inpsection.ComponentInspectionElements.Add(
+                        inspection.ComponentInspectionElements.Add(
                             new ComponentInspectionElement
                             {
-                                AARShopCode = inpsection.AARShopCode,
+                                AARShopCode = inspection.AARShopCode,
                                 ElementID = elem.ElementId,
                                 Value = elem.Value
                             });
@@ -937,11 +937,11 @@ namespace BRIRAVIK.Services
                 {
                     //We need to REMOVE if it exists, else do nothing
                     var element =
-                        inpsection.ComponentInspectionElements.FirstOrDefault(
+                        inspection.ComponentInspectionElements.FirstOrDefault(
                             ce => (ce.ElementDescription != null) && (ce.ElementDescription.ElementID == elem.ElementId));
                     if (element != null)
                     {
-                        inpsection.ComponentInspectionElements.Remove(element);
+                        inspection.ComponentInspectionElements.Remove(element);
                     }
                 }
             }
@@ -951,7 +951,7 @@ namespace BRIRAVIK.Services
                 /// Same add, update and remove rules as the list overload, driven by the view
                 /// model's Elements.
                 /// </summary>
-                private void UpdateInspectionElements(ComponentInspection inpsection, ComponentInspectionViewModel inspectionVm)
+                private void UpdateInspectionElements(ComponentInspection inspection, ComponentInspectionViewModel inspectionVm)
                 {
                     foreach (ElementViewModel elem in inspectionVm.Elements)
                     {
@@ -960,14 +960,14 @@ namespace BRIRAVIK.Services
                         {
                             //We need to UPDATE or ADD
                             var element =
-                                inpsection.ComponentInspectionElements.FirstOrDefault(
+                                inspection.ComponentInspectionElements.FirstOrDefault(
                                     ce => (ce.ElementDescription != null) && (ce.ElementDescription.ElementID == elem.ElementId));
                             if (element == null)
                             {
-                                inpsection.ComponentInspectionElements.Add(
+                                inspection.ComponentInspectionElements.Add(
                                     new ComponentInspectionElement
                                     {
-                                        AARShopCode = inpsection.AARShopCode,
+                                        AARShopCode = inspection.AARShopCode,
                                         ElementID = elem.ElementId,
                                         Value = elem.Value
                                     });
@@ -981,11 +981,11 @@ namespace BRIRAVIK.Services
                         {
                             //We need to REMOVE if it exists, else do nothing
                             var element =
-                                inpsection.ComponentInspectionElements.FirstOrDefault(
+                                inspection.ComponentInspectionElements.FirstOrDefault(
                                     ce => (ce.ElementDescription != null) && (ce.ElementDescription.ElementID == elem.ElementId));
                             if (element != null)
                             {
-                                inpsection.ComponentInspectionElements.Remove(element);
+                                inspection.ComponentInspectionElements.Remove(element);
                             }
                         }
                     }

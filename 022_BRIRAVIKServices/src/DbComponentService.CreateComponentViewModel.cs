@@ -119,7 +119,7 @@ namespace BRIRAVIK.Services
 
                 // Shipment rows in both directions are loaded once for all IDs. Each direction is
                 // then filtered in memory per component.
-                var outboundShipmentDetails = database.ShipmentDetails.AsNoTracking()
+                var shipmentDetails = database.ShipmentDetails.AsNoTracking()
                     .Where(sd => ids.Contains(sd.ItemID))
                     .Select(s => new
                     {
@@ -203,18 +203,18 @@ namespace BRIRAVIK.Services
 
                     // This takes the latest outbound shipment for this component by timestamp. It
                     // stays unset when the component has none.
-                    var inbSD = outboundShipmentDetails.Where(d => d.ComponentId == component.id && d.Direction == ShipmentDirection.Outbound).OrderByDescending(d => d.Timestamp).FirstOrDefault();
-                    if (inbSD != null)
+                    var outboundDetail = shipmentDetails.Where(d => d.ComponentId == component.id && d.Direction == ShipmentDirection.Outbound).OrderByDescending(d => d.Timestamp).FirstOrDefault();
+                    if (outboundDetail != null)
                     {
-                        vm.OutboundShipmentDetails = new ViewModels.ComponentShipmentDetails(inbSD.ShipmentID, inbSD.LoadNumber, inbSD.ItemIndex, inbSD.CustomerName, inbSD.Timestamp, inbSD.Username) { Order = inbSD.OrderNumber, BillOfLading = inbSD.BillOfLading, Comment = inbSD.Comment, LocationName = inbSD.LocationName };
+                        vm.OutboundShipmentDetails = new ViewModels.ComponentShipmentDetails(outboundDetail.ShipmentID, outboundDetail.LoadNumber, outboundDetail.ItemIndex, outboundDetail.CustomerName, outboundDetail.Timestamp, outboundDetail.Username) { Order = outboundDetail.OrderNumber, BillOfLading = outboundDetail.BillOfLading, Comment = outboundDetail.Comment, LocationName = outboundDetail.LocationName };
                     }
 
                     // This takes the latest inbound shipment. It is picked the same way and
                     // likewise stays unset when none exists.
-                    var outSD = outboundShipmentDetails.Where(d => d.ComponentId == component.id && d.Direction == ShipmentDirection.Inbound).OrderByDescending(d => d.Timestamp).FirstOrDefault();
-                    if (outSD != null)
+                    var inboundDetail = shipmentDetails.Where(d => d.ComponentId == component.id && d.Direction == ShipmentDirection.Inbound).OrderByDescending(d => d.Timestamp).FirstOrDefault();
+                    if (inboundDetail != null)
                     {
-                        vm.InboundShipmentDetails = new ViewModels.ComponentShipmentDetails(outSD.ShipmentID, outSD.LoadNumber, outSD.ItemIndex, outSD.CustomerName, outSD.Timestamp, outSD.Username) { Order = outSD.OrderNumber, BillOfLading = outSD.BillOfLading, Comment = outSD.Comment, LocationName = outSD.LocationName };
+                        vm.InboundShipmentDetails = new ViewModels.ComponentShipmentDetails(inboundDetail.ShipmentID, inboundDetail.LoadNumber, inboundDetail.ItemIndex, inboundDetail.CustomerName, inboundDetail.Timestamp, inboundDetail.Username) { Order = inboundDetail.OrderNumber, BillOfLading = inboundDetail.BillOfLading, Comment = inboundDetail.Comment, LocationName = inboundDetail.LocationName };
                     }
 
                     vm.Customer = component.customer;

@@ -258,9 +258,9 @@ namespace BRIRAVIK.Services
         /// <summary>
         /// Updates inspection elements
         /// </summary>
-        /// <param name="inpsection"></param>
+        /// <param name="inspection"></param>
         /// <param name="inspectionVm"></param>
-        private void UpdateInspectionElements(ComponentInspection inpsection, ComponentInspectionViewModel inspectionVm)
+        private void UpdateInspectionElements(ComponentInspection inspection, ComponentInspectionViewModel inspectionVm)
         {
             // Go through each element and see if we need to add or update it
             foreach (var elem in inspectionVm.Elements)
@@ -271,13 +271,13 @@ namespace BRIRAVIK.Services
                 {
                     // Add or update the element
                     ComponentInspectionElement existing =
-                        inpsection.ComponentInspectionElements.FirstOrDefault(
+                        inspection.ComponentInspectionElements.FirstOrDefault(
                             ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
                     if (existing == null)
                     {
-                        inpsection.ComponentInspectionElements.Add(new ComponentInspectionElement()
+                        inspection.ComponentInspectionElements.Add(new ComponentInspectionElement()
                         {
-                            AARShopCode = inpsection.AARShopCode,
+                            AARShopCode = inspection.AARShopCode,
                             ElementID = elem.ElementId,
                             Value = elem.Value
                         });
@@ -291,11 +291,11 @@ namespace BRIRAVIK.Services
                 {
                     // This element is no longer valid for this component.
                     ComponentInspectionElement todelete =
-                        inpsection.ComponentInspectionElements.FirstOrDefault(
+                        inspection.ComponentInspectionElements.FirstOrDefault(
                             ce => ce.ElementDescription != null && ce.ElementDescription.ElementID == elem.ElementId);
                     if (todelete != null)
                     {
-                        inpsection.ComponentInspectionElements.Remove(todelete);
+                        inspection.ComponentInspectionElements.Remove(todelete);
                     }
                 }
             }

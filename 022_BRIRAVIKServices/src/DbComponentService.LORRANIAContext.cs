@@ -461,16 +461,16 @@ namespace BRIRAVIK.Services
                 var componentResults = ctx.Components.Where(co => compAarShopcodes.Contains(co.AARShopCode) && (co.IsPackSize == false)).ToList();
                 if (componentResults != null)
                 {
-                    List<string> listMateralSpecs = new List<string>();
+                    List<string> listMaterialSpecs = new List<string>();
                     foreach (var componentResult in componentResults)
                     {
                         // A component with no material spec enters the list as an empty string
                         // rather than null.
                         string material_spec = ctx.ComponentElements.FirstOrDefault(ce => ce.ComponentID == componentResult.ID && (ce.ElementID == (int)ElementType.MaterialSpec))?.Value;
                         if (material_spec == null) { material_spec = ""; }
-                        listMateralSpecs.AddIfNotExists(material_spec);
+                        listMaterialSpecs.AddIfNotExists(material_spec);
                     }
-                    return listMateralSpecs;
+                    return listMaterialSpecs;
                 }
                 else
                 {

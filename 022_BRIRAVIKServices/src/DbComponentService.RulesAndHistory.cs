@@ -403,7 +403,7 @@ namespace BRIRAVIK.Services
 
                 // These are assembly inspections that include a sub-inspection of this component.
                 // The inspected assembly is reported as the parent.
-                var assemblyInspectionAsSinleInspectionHistory =
+                var assemblyInspectionAsSingleInspectionHistory =
                     ctx.AssemblyInspections
                     .Where(ai => ai.AssemblyInspectionSubInspections
                         .Any(sub => sub.ComponentInspection.ComponentID == componentId))
@@ -444,7 +444,7 @@ namespace BRIRAVIK.Services
                         .Union(mountHistory)
                         .Union(singleInspectionHistory)
                         .Union(assemblyInspectionHistory)
-                        .Union(assemblyInspectionAsSinleInspectionHistory);
+                        .Union(assemblyInspectionAsSingleInspectionHistory);
 
                 // The result is sorted oldest first. OrderBy is stable, so entries with the same
                 // timestamp keep their order from the union above.

@@ -153,7 +153,7 @@ namespace BRIRAVIK.Services
                         }
                         };
 
-                        var inspElement = group;
+                        var inspectionGroup = group;
                         foreach (var inspectionElement in GetInspectionElements(inspectionDef.Id))
                         {
                             if (inspectionElement.HasLookups)
@@ -161,21 +161,21 @@ namespace BRIRAVIK.Services
                                 // An element with lookups gets two fields: the lookup's name under
                                 // the inspection-prefixed key, and the raw Value under an
                                 // "Elements{id}.Value" key.
-                                inspElement.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
+                                inspectionGroup.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
                                     inspectionElement.DisplayName,
                                     "Last " + inspectionElement.DisplayName,
                                     $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Lookup.Name)", typeof(string), false, inspectionElement.FormatString));
 
                                 // This key has no inspection prefix. The same element id used by
                                 // two inspections of one type therefore gives duplicate keys.
-                                inspElement.Fields.Add(new FieldDefinition("Elements" + inspectionElement.ElementId + ".Value",
+                                inspectionGroup.Fields.Add(new FieldDefinition("Elements" + inspectionElement.ElementId + ".Value",
                                     inspectionElement.DisplayName + ".Value",
                                     "Last " + inspectionElement.DisplayName+ " Value",
                                     $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
                             }
                             else
                             {
-                                inspElement.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
+                                inspectionGroup.Fields.Add(new FieldDefinition(inspectionName + inspectionElement.ElementId,
                                     inspectionElement.DisplayName,
                                     "Last " + inspectionElement.DisplayName,
                                     $"(ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{inspectionDef.Id}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{inspectionElement.ElementId}\").Value)", typeof(string), false, inspectionElement.FormatString));
@@ -183,7 +183,7 @@ namespace BRIRAVIK.Services
                         }
                         // Each per-inspection group is nested inside the "Inspections" group, so
                         // fields form a tree of IFieldNode, not a flat list.
-                        inspectionFields.Fields.Add(inspElement);
+                        inspectionFields.Fields.Add(inspectionGroup);
                     }
                 }
 

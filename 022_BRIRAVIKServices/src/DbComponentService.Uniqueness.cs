@@ -156,26 +156,26 @@ namespace BRIRAVIK.Services
             using (var entities = Database.getEntities())
             {
                 /* get cid */
-                var cided = !string.IsNullOrEmpty(comp?.Cid) ? entities.Components.FirstOrDefault(c => !string.IsNullOrEmpty(c.CID) && c.CID == comp.Cid && c.ID != comp.Id) : null;
-                if (cided != null)
-                    return Find(cided.ID);
+                var cidMatch = !string.IsNullOrEmpty(comp?.Cid) ? entities.Components.FirstOrDefault(c => !string.IsNullOrEmpty(c.CID) && c.CID == comp.Cid && c.ID != comp.Id) : null;
+                if (cidMatch != null)
+                    return Find(cidMatch.ID);
 
                 /* check wsids */
                 var wipIds = comp.WipIds.ToList();
                 // The pending WIP ID is checked along with the saved ones, so a conflict is found
                 // before it is added.
                 if (!string.IsNullOrWhiteSpace(comp.NewWipId)) wipIds.Add(comp.NewWipId);
-                var newWipId = entities.ComponentWipIds.FirstOrDefault(w => wipIds.Contains(w.WipId) && w.ComponentId != comp.Id);
-                if (newWipId != null)
-                    return Find(newWipId.Component.ID);
+                var conflictingWipId = entities.ComponentWipIds.FirstOrDefault(w => wipIds.Contains(w.WipId) && w.ComponentId != comp.Id);
+                if (conflictingWipId != null)
+                    return Find(conflictingWipId.Component.ID);
 
                 /* determine elements that need to match for uniqueness */
                 if (comp.Id == null)
                 {
                     // Element uniqueness is checked only for a new component, and only when each
                     // element required for uniqueness has a non-empty value.
-                    var crits = comp.Elements.OfType<ComponentElementViewModel>().Where(e => e.RequiredForUniqueness).ToList();
-                    if (crits.Any() && crits.All(e => !string.IsNullOrEmpty(e.Value)))
+                    var criteria = comp.Elements.OfType<ComponentElementViewModel>().Where(e => e.RequiredForUniqueness).ToList();
+                    if (criteria.Any() && criteria.All(e => !string.IsNullOrEmpty(e.Value)))
                     {
                         /* test that criteria */
                         try
@@ -184,7 +184,7 @@ namespace BRIRAVIK.Services
                             // only when it holds all of them with equal non-null values. With two
                             // criteria (A=1, B=2), a stored component with A=1 and B=3 does not
                             // match.
-                            var query = crits.Aggregate(entities.Components.AsQueryable(),
+                            var query = criteria.Aggregate(entities.Components.AsQueryable(),
                                                         (current, cond) =>
                                                         current.Where(c => c.ComponentElements.Any(ce => ce.ElementID == cond.ElementId && ce.Value != null && ce.Value == cond.Value)));
 
@@ -257,12 +257,12 @@ namespace BRIRAVIK.Services
                     {
                         // Each required element adds one Where; a stored component conflicts only
                         // when it has every one of them with the same non-null value.
-                        var aggressive = criteria.Aggregate(entities.Components.AsQueryable(),
+                        var query = criteria.Aggregate(entities.Components.AsQueryable(),
                                                             (current, cond) =>
                                                             current.Where(c => c.ComponentElements.Any(ce => ce.ElementID == cond.ElementId && ce.Value != null && ce.Value == cond.Value)));
 
                         /* if items are found, there is a conflict */
-                        if (aggressive.Any(c => c.ID != componentVm.Id))
+                        if (query.Any(c => c.ID != componentVm.Id))
                         {
                             details = "ELEMENTS";
                             return true;

@@ -159,8 +159,8 @@ namespace BRIRAVIK.Services
                 var comp = context.Components.Where(ct => ct.ComponentTypeName == ComponentTypeName);
                 // comp.FirstOrDefault() has no ordering, so which row counts as "first" is up to
                 // the database. If the type has no components, this throws.
-                var comq = context.Components.Where(c => c.ID == comp.FirstOrDefault().ID);
-                return CreateComponentViewModel(comq).FirstOrDefault();
+                var firstComponentQuery = context.Components.Where(c => c.ID == comp.FirstOrDefault().ID);
+                return CreateComponentViewModel(firstComponentQuery).FirstOrDefault();
             }
         }
     }

@@ -15,7 +15,7 @@ namespace BRIRAVIK.Services
         #region Private Data Members
 
         /// <summary>
-        /// Cache of every image row, filled on first read of iStore; null means it must be
+        /// Cache of every image row, filled on first read of ImageStore; null means it must be
         /// reloaded, so writers reset it to null after a save or delete.
         /// </summary>
         private List<Image> _store = null;
@@ -27,7 +27,7 @@ namespace BRIRAVIK.Services
         /// <summary>
         ///     The private store
         /// </summary>
-        private List<Image> iStore
+        private List<Image> ImageStore
         {
             get
             {
@@ -68,7 +68,7 @@ namespace BRIRAVIK.Services
             var images = new List<ImageViewModel>();
             // Every stored image, not just one page, is converted on each call; the cache avoids
             // only the database round trip.
-            foreach (Image i in iStore)
+            foreach (Image i in ImageStore)
                 images.Add(GetViewModelFromStore(i));
 
             return images;
@@ -83,7 +83,7 @@ namespace BRIRAVIK.Services
         {
             // Reads from the cache, not the database, so an image saved by another process is not
             // seen until this instance resets its cache. A missing id gives null.
-            ImageViewModel img = GetViewModelFromStore(iStore.FirstOrDefault(i => i.ID == id));
+            ImageViewModel img = GetViewModelFromStore(ImageStore.FirstOrDefault(i => i.ID == id));
             return img;
         }
 

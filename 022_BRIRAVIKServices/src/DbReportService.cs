@@ -76,13 +76,13 @@ namespace BRIRAVIK.Services
         {
             using (var db = Database.getEntities())
             {
-                var temp = db.Reports.AsQueryable();
+                var reports = db.Reports.AsQueryable();
                 if (predicate != null)
                 {
-                    temp = db.Reports.Where(predicate);
+                    reports = db.Reports.Where(predicate);
                 }
 
-                return temp.Select(x => new ReportDetailsViewModel
+                return reports.Select(x => new ReportDetailsViewModel
                 {
                     Category = x.Category,
                     Name = x.Name,
@@ -156,10 +156,10 @@ namespace BRIRAVIK.Services
         {
             using (var db = Database.getEntities())
             {
-                var temp = db.Reports.Select(r => new {r.Category, r.Name}).ToList();
+                var reports = db.Reports.Select(r => new {r.Category, r.Name}).ToList();
 
                 // Built in memory after ToList so the concatenation is not translated into SQL.
-                var list = temp.Select(row => string.IsNullOrEmpty(row.Category) ? row.Name : row.Category + "/" + row.Name).ToList();
+                var list = reports.Select(row => string.IsNullOrEmpty(row.Category) ? row.Name : row.Category + "/" + row.Name).ToList();
                 return list;
             }
         }
@@ -237,10 +237,10 @@ namespace BRIRAVIK.Services
 
             // Applied only to the text of the single first-stage match, so every Value inside that
             // block adds one segment.
-            var regex2Str = "<Value>\\s*[A-Z,a-z,0-9,\\-?,\\s]*</Value>";
-            var regex2 = new Regex(regex2Str, RegexOptions.IgnoreCase);
-            var matches2 = regex2.Matches(matches[0].Value);
-            foreach (Match match in matches2)
+            var valueRegexStr = "<Value>\\s*[A-Z,a-z,0-9,\\-?,\\s]*</Value>";
+            var valueRegex = new Regex(valueRegexStr, RegexOptions.IgnoreCase);
+            var valueMatches = valueRegex.Matches(matches[0].Value);
+            foreach (Match match in valueMatches)
             {
                 revisionNumber.Append(match.Value.ToUpper().Replace(" ", string.Empty).Replace("<VALUE>", string.Empty).Replace("</VALUE>", string.Empty));
                 revisionNumber.Append("/");

@@ -215,8 +215,8 @@ namespace BRIRAVIK.Services
                             }
                         }
                     }
-                    var definations = ServiceLocator.Instance.GetService<IMachineInspectionService>().GetInspectionDefinitions();
-                    if (definations != null && definations.Any())
+                    var definitions = ServiceLocator.Instance.GetService<IMachineInspectionService>().GetInspectionDefinitions();
+                    if (definitions != null && definitions.Any())
                     {
                         foreach (var definition in ServiceLocator.Instance.GetService<IMachineInspectionService>().GetInspectionDefinitions())
                         {
@@ -423,8 +423,8 @@ namespace BRIRAVIK.Services
                 groups.Add(group);
             }
 
-            var definations = ServiceLocator.Instance.GetService<IMachineInspectionService>().GetInspectionDefinitions();
-            if (definations != null && definations.Any())
+            var definitions = ServiceLocator.Instance.GetService<IMachineInspectionService>().GetInspectionDefinitions();
+            if (definitions != null && definitions.Any())
             {
                 var group = new PocoQueryGroup()
                 {
@@ -432,7 +432,7 @@ namespace BRIRAVIK.Services
                     Name = "Machine Inspections",
                     Type = QueryType.Inspection
                 };
-                foreach (var definition in definations)
+                foreach (var definition in definitions)
                 {
                     var query =
                         Queries.FirstOrDefault(
@@ -559,8 +559,8 @@ namespace BRIRAVIK.Services
                 {
                     resourceService.SaveResource(resourceService.DefaultCulture, theQuery.Name, query.ShortName);
                 }
-                var value1 = resourceService.GetValue(theQuery.FullName);
-                if (value1 == null || value1 != query.LongName)
+                var fullNameValue = resourceService.GetValue(theQuery.FullName);
+                if (fullNameValue == null || fullNameValue != query.LongName)
                 {
                     resourceService.SaveResource(resourceService.DefaultCulture, theQuery.FullName, query.LongName);
                 }
@@ -678,8 +678,8 @@ namespace BRIRAVIK.Services
                 {
                     resourceService.SaveResource(resourceService.DefaultCulture, theQuery.Name, query.ShortName);
                 }
-                var value1 = resourceService.GetValue(theQuery.FullName);
-                if (value1 == null || value1 != query.LongName)
+                var fullNameValue = resourceService.GetValue(theQuery.FullName);
+                if (fullNameValue == null || fullNameValue != query.LongName)
                 {
                     resourceService.SaveResource(resourceService.DefaultCulture, theQuery.FullName, query.LongName);
                 }
@@ -752,8 +752,8 @@ namespace BRIRAVIK.Services
                     {
                         resourceService.SaveResource(resourceService.DefaultCulture, pocoQuery.Key.Name, pocoQuery.Value.ShortName);
                     }
-                    var value1 = resourceService.GetValue(pocoQuery.Key.FullName);
-                    if (value1 == null || value1 != pocoQuery.Value.LongName)
+                    var fullNameValue = resourceService.GetValue(pocoQuery.Key.FullName);
+                    if (fullNameValue == null || fullNameValue != pocoQuery.Value.LongName)
                     {
                         resourceService.SaveResource(resourceService.DefaultCulture, pocoQuery.Key.FullName, pocoQuery.Value.LongName);
                     }

@@ -126,7 +126,7 @@ namespace BRIRAVIK.Services
 
         public void Print(string categoryAndName, Dictionary<string, object> parameters)
         {
-            var rea = CreateExecutionProxy();
+            var executionProxy = CreateExecutionProxy();
 
             // ServerReport is used here only to read the report's parameter definitions. Rendering
             // goes through the execution proxy.
@@ -157,13 +157,13 @@ namespace BRIRAVIK.Services
 
             // LoadReport has to run first because it creates the server-side execution whose ID
             // the later calls carry in the header.
-            rea.LoadReport(trustedHeader, categoryAndName, null, out var srvInfo, out execInfo);
+            executionProxy.LoadReport(trustedHeader, categoryAndName, null, out var srvInfo, out execInfo);
 
             execHeader.ExecutionID = execInfo.ExecutionID;
 
             // Values are formatted as text in the "en-us" culture and sent under that culture, so
             // numbers and dates are rendered in that culture's format.
-            rea.SetExecutionParameters(execHeader, trustedHeader, parms.Select(x => new SsrsExecution.ParameterValue
+            executionProxy.SetExecutionParameters(execHeader, trustedHeader, parms.Select(x => new SsrsExecution.ParameterValue
             {
                 Name = x.Key,
                 Value = Convert.ToString(x.Value, CultureInfo.GetCultureInfo("en-US"))
@@ -177,7 +177,7 @@ namespace BRIRAVIK.Services
             string[] streams;
             byte[] outputStream;
 
-            rea.Render(execHeader, trustedHeader, outputFormat, null,
+            executionProxy.Render(execHeader, trustedHeader, outputFormat, null,
                 out outputStream, out fileNameExtension, out mimeType, out encoding,
                 out warnings, out streams);
 

@@ -71,7 +71,7 @@ namespace BRIRAVIK.Services
         bool DeleteAssociation(AssociationViewModel association);
         bool SaveAssociation(AssociationViewModel association);
         AssociationViewModel GetAssociation(Guid associationId);
-        bool ComponentAssocationAvailable();
+        bool ComponentAssociationAvailable();
         List<AssociationViewModel> GetAssociationHistory(Guid assemblyId);
         List<AssociationViewModel> GetAssociationsInProcess();
         string GetAssociationPosition(ComponentViewModel component);

@@ -19,7 +19,7 @@ namespace BRIRAVIK.Services
         void RemoveQueue(QueueViewModel vm);
         IEnumerable<QueryResultViewModel> GetQueuedComponents(Guid queueId, ComponentTypeViewModel componentType, IReadOnlyList<SelectField> searchFields);
         void Push(Guid queueId, Guid componentId, Guid? nextComponent = null);
-        ComponentViewModel GetComponentToPop(Guid queueId, ComponentTypeViewModel componentType, short? postition = null);
+        ComponentViewModel GetComponentToPop(Guid queueId, ComponentTypeViewModel componentType, short? position = null);
         ComponentViewModel Pop(Guid queueId, ComponentTypeViewModel componentType, Guid? specificComponent = null);
         void MoveUp(Guid queueId, Guid componentId);
         void MoveDown(Guid queueId, Guid componentId);

@@ -127,27 +127,27 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 			{
 				// An empty Id never matches, so a view model with no Id always creates a new
 				// account.
-				var a = (from c in db.Accounts where c.ID == account.Id && account.Id != Guid.Empty select c).FirstOrDefault();
-				if (a ==null)
+				var dbAccount = (from c in db.Accounts where c.ID == account.Id && account.Id != Guid.Empty select c).FirstOrDefault();
+				if (dbAccount ==null)
 				{
-					a = new Account()
+					dbAccount = new Account()
 					{
 						AARShopCode = account.AarShopCode,
 						AccountType = (Int16)account.AccountType
 					};
-					a.AccountLocations = new List<AccountLocation>();
-					db.Accounts.Add(a);
+					dbAccount.AccountLocations = new List<AccountLocation>();
+					db.Accounts.Add(dbAccount);
 				}
-				a.AccountNumber = account.AccountNumber;
-				a.Enabled = account.Enabled;
-				a.Name = account.Name;
-				a.Address = account.Address;
-				a.City = account.City;
-				a.State = account.State;
-				a.ZIP = account.ZIP;
-				a.Phone = account.Phone;
-				a.EmailAddress = account.Email;
-				a.Contact = account.PointOfContact;
+				dbAccount.AccountNumber = account.AccountNumber;
+				dbAccount.Enabled = account.Enabled;
+				dbAccount.Name = account.Name;
+				dbAccount.Address = account.Address;
+				dbAccount.City = account.City;
+				dbAccount.State = account.State;
+				dbAccount.ZIP = account.ZIP;
+				dbAccount.Phone = account.Phone;
+				dbAccount.EmailAddress = account.Email;
+				dbAccount.Contact = account.PointOfContact;
 
                 if (account.Locations != null)
 				{
@@ -156,11 +156,11 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 					{
 						// A new location has an empty Id that matches no stored location, so it is
 						// added as new.
-						var l = (from x in a.AccountLocations where x.ID == location.Id select x).FirstOrDefault();
+						var l = (from x in dbAccount.AccountLocations where x.ID == location.Id select x).FirstOrDefault();
 						if(l == null)
 						{
 							l = new AccountLocation();
-							a.AccountLocations.Add(l);
+							dbAccount.AccountLocations.Add(l);
 						}
 						l.Name = location.Name;
 						l.Address = location.Address;
@@ -176,14 +176,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 					// Saved first, so a new account and its new locations carry the IDs the
 					// database gave them.
 					db.SaveChanges(CurrentUser.Username);
-					account.Id = a.ID;
+					account.Id = dbAccount.ID;
 
 					//	get ids of new locations
 					foreach(var location in account.Locations.Where(l=>l.Id == Guid.Empty).ToList())
 					{
 						// Locations the caller no longer lists are not removed here;
 						// DeleteLocation does that.
-						location.Id = (a.AccountLocations.Where(x => x.Name == location.Name).FirstOrDefault()?.ID) ?? Guid.Empty;
+						location.Id = (dbAccount.AccountLocations.Where(x => x.Name == location.Name).FirstOrDefault()?.ID) ?? Guid.Empty;
 					}
                 }
 
@@ -264,11 +264,11 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 		{
 			using (var db = Database.getEntities())
 			{
-				var a = (from c in db.Accounts where c.ID == id select c).FirstOrDefault();
+				var dbAccount = (from c in db.Accounts where c.ID == id select c).FirstOrDefault();
 				// An account that does not exist is reported as not in use.
-				if (a == null)
+				if (dbAccount == null)
 					return false;
-				return a.AccountLocations.Any(l => l.Shipments.Any()) || a.Shipments.Any() || a.WorkOrders.Any();
+				return dbAccount.AccountLocations.Any(l => l.Shipments.Any()) || dbAccount.Shipments.Any() || dbAccount.WorkOrders.Any();
 			}
 		}
 	}

@@ -192,9 +192,9 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
       IEnumerable<FieldDefinition> filteredFDs = group.Fields.OfType<FieldDefinition>().Where(fd => fd.DataType == typeof(DateTimeOffset)
       || fd.DataType == typeof(DateTimeOffset?) || fd.DataType == typeof(DateTime) || fd.DataType == typeof(DateTime?));
 
-      foreach (FieldDefinitionGroup fieldDef in group.Fields.OfType<FieldDefinitionGroup>())
+      foreach (FieldDefinitionGroup subgroup in group.Fields.OfType<FieldDefinitionGroup>())
       {
-        filteredFDs = filteredFDs.Union(GetDateFields(fieldDef));
+        filteredFDs = filteredFDs.Union(GetDateFields(subgroup));
       }
 
       return filteredFDs;

@@ -75,7 +75,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
              var downtimes = db.Downtimes.Where(m => m.MachineNumber == machine && m.AARShopCode == shopCode);
 
             //Downtimes projected to an anonymous type
-            var downtimedatac = from dt in downtimes
+            var downtimeData = from dt in downtimes
                                 select new
                                 {
                                     dt.MachineNumber,
@@ -86,16 +86,16 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             //Filter downtimes to selected date range
             if (StartDate != DateTime.MinValue)
             {
-                downtimedatac = downtimedatac.Where(dt => dt.DownTimeStart >= StartDate);
+                downtimeData = downtimeData.Where(dt => dt.DownTimeStart >= StartDate);
             }
             if (EndDate != DateTime.MinValue)
             {
                 // Downtimes that are still open have a null stop, which fails this comparison, so
                 // they are left out when an end date is given.
-                downtimedatac = downtimedatac.Where(dt => dt.DownTimeStop <= EndDate);
+                downtimeData = downtimeData.Where(dt => dt.DownTimeStop <= EndDate);
             }
             //List of all downtimes within the date range and selected machine number
-            var DowntimesInRange = downtimedatac;
+            var DowntimesInRange = downtimeData;
 
             //Project results to another object
             var timeRange = from dt in DowntimesInRange
@@ -130,7 +130,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 var downtimes = db.Downtimes.Where(m => m.ReasonID == ReasonId && m.AARShopCode == shopCode && m.DownTimeStart >= StartDate && m.DownTimeStop <= EndDate);
 
                 //Downtimes projected to an anonymous type
-                var downtimedatac = from dt in downtimes
+                var downtimeData = from dt in downtimes
                                     select new
                                     {
                                         dt.MachineNumber,
@@ -140,7 +140,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                                     };
 
                 //List of all downtimes within the date range and selected reason
-                var DowntimesInRange = downtimedatac;
+                var DowntimesInRange = downtimeData;
 
                 //Calculate Downtime for each downtime within date range and sum Over all
                 foreach (var DownTimes in DowntimesInRange)

@@ -241,13 +241,13 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 // Lists every stored procedure in the connected database. Only names starting with
                 // "Quota" are returned below, and the match is case-sensitive because it runs in
                 // memory.
-                var cmdini = new SqlCommand("SELECT Name FROM dbo.sysobjects WHERE (type = 'P')", con);//query the database for procedures
+                var command = new SqlCommand("SELECT Name FROM dbo.sysobjects WHERE (type = 'P')", con);//query the database for procedures
 
-                cmdini.CommandType = System.Data.CommandType.Text;
+                command.CommandType = System.Data.CommandType.Text;
 
 
                 var procNames = new List<string>();
-                var dataReader = cmdini.ExecuteReader();
+                var dataReader = command.ExecuteReader();
                 while (dataReader.Read())//all the procs into the list
                     procNames.Add(dataReader["Name"].ToString());                //add the name to the list
                 dataReader.Close();
@@ -705,14 +705,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 using (var m = Database.getEntities())
                 {
-                    var q1 = m.ComponentInspections
+                    var componentInspectionCount = m.ComponentInspections
                         .Count(
                             i => i.MachineNumber == machine.MachineNumber &&
                                  i.AARShopCode == machine.ShopCode &&
                                  (i.ComponentInspectionDefinitionId == machine.InspectionId ||
                                   machine.InspectionId == null) && i.Timestamp >= startDate &&
                                  i.Timestamp < endDate);
-                    var q2 = m.AssemblyInspections
+                    var assemblyInspectionCount = m.AssemblyInspections
                         .Count(
                             i => i.MachineNumber == machine.MachineNumber &&
                                  i.AARShopCode == machine.ShopCode &&
@@ -720,7 +720,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                                   || machine.InspectionId == null) &&
                                  i.Timestamp >=
                                  startDate && i.Timestamp < endDate);
-                    return q1 + q2;
+                    return componentInspectionCount + assemblyInspectionCount;
                 }
             }
             catch (Exception ex)

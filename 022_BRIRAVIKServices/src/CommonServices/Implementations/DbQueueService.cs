@@ -317,7 +317,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 			}
 		}
 
-		public ComponentViewModel GetComponentToPop(Guid queueId, ComponentTypeViewModel componentType, short? postition = null)
+		public ComponentViewModel GetComponentToPop(Guid queueId, ComponentTypeViewModel componentType, short? position = null)
 		{
 			using (LORRANIA6Entities db = Database.getEntities())
 			{
@@ -327,7 +327,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				ComponentQueue comp = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.PreviousComponentId == null);
 				if (comp != null)
 				{
-					if(postition > 1)
+					if(position > 1)
 					{
 						comp = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.PreviousComponentId == comp.ComponentId);
 						if (comp == null)

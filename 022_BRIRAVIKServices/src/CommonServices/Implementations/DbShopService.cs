@@ -155,8 +155,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     .Include("ElementRequirement.Machines")
                     .Include("ElementValidation")
                     .Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
-                var cids = dbContext.ComponentInspectionDefinitions.Include("ComponentInspectionDefinition_Elements").Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
-                var aids = dbContext.AssemblyInspectionDefinitions.Include("AssemblyInspectionDefinition_ComponentInspections").Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
+                var componentInspectionDefinitions = dbContext.ComponentInspectionDefinitions.Include("ComponentInspectionDefinition_Elements").Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
+                var assemblyInspectionDefinitions = dbContext.AssemblyInspectionDefinitions.Include("AssemblyInspectionDefinition_ComponentInspections").Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
                 var cvs = dbContext.CustomViews.Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
                 var settings = dbContext.Settings.Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
                 var prefs = dbContext.Preferences.Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
@@ -164,8 +164,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 var machines = dbContext.Machines.Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
                 var shops = dbContext.Shops.Where(ed => ed.AARShopCode == shopToRemove.ShopCode).ToList();
                 dbContext.ElementDescriptions.RemoveRange(eds);
-                dbContext.ComponentInspectionDefinitions.RemoveRange(cids);
-                dbContext.AssemblyInspectionDefinitions.RemoveRange(aids);
+                dbContext.ComponentInspectionDefinitions.RemoveRange(componentInspectionDefinitions);
+                dbContext.AssemblyInspectionDefinitions.RemoveRange(assemblyInspectionDefinitions);
                 dbContext.CustomViews.RemoveRange(cvs);
                 dbContext.Settings.RemoveRange(settings);
                 dbContext.User_Shops.RemoveRange(users);
@@ -251,7 +251,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         /// Merges the view model's elements into the inspection. Elements in the inspection that
         /// are missing from the view model are kept as they are.
         /// </summary>
-        private void UpdateInspectionElements(MachineInspection inpsection, MachineInspectionViewModel inspectionVm)
+        private void UpdateInspectionElements(MachineInspection inspection, MachineInspectionViewModel inspectionVm)
         {
            
             foreach (ElementViewModel elem in inspectionVm.Elements)
@@ -263,12 +263,12 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     // Elements whose description is not loaded or is null are never matched here.
                     // An element like that is left alone, and a new row for the same element ID
                     // may be added beside it.
-                    var existing = inpsection.Elements.FirstOrDefault(ce => ce.InspectionElementDescription != null && ce.InspectionElementDescription.ElementID == elem.ElementId);
+                    var existing = inspection.Elements.FirstOrDefault(ce => ce.InspectionElementDescription != null && ce.InspectionElementDescription.ElementID == elem.ElementId);
                     if (existing == null)
                     {
                         // A new element takes the shop code already set on the inspection, so the
                         // inspection fields must be assigned before this method is called.
-                        inpsection.Elements.Add(new MachineInspectionElement() { AarShopCode = inpsection.AarShopCode, ElementId = elem.ElementId, Value = elem.Value });
+                        inspection.Elements.Add(new MachineInspectionElement() { AarShopCode = inspection.AarShopCode, ElementId = elem.ElementId, Value = elem.Value });
                     }
                     else
                     {
@@ -277,10 +277,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 }
                 else
                 {
-                    var existing = inpsection.Elements.FirstOrDefault(ce => ce.InspectionElementDescription != null && ce.InspectionElementDescription.ElementID == elem.ElementId);
+                    var existing = inspection.Elements.FirstOrDefault(ce => ce.InspectionElementDescription != null && ce.InspectionElementDescription.ElementID == elem.ElementId);
                     if (existing != null)
                     {
-                        inpsection.Elements.Remove(existing);
+                        inspection.Elements.Remove(existing);
                     }
                 }
             }
@@ -296,7 +296,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
             using (var dbContext = Database.getEntities())
             {
-                var settings = dbContext.Machines.Where(m => m.MachineNumber == machineNumber && m.AARShopCode == originalShopCode).ToList();
+                var sourceMachines = dbContext.Machines.Where(m => m.MachineNumber == machineNumber && m.AARShopCode == originalShopCode).ToList();
                 var exist = dbContext.Machines.FirstOrDefault(m => m.MachineNumber == machineNumber && m.AARShopCode == newShopCode);
 
                 if(exist == null)
@@ -304,17 +304,17 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     // Each copied requirement link takes the new shop code and keeps the source
                     // element ID and machine number. The source list holds zero or one machine,
                     // since it is filtered on shop code and machine number.
-                    var newMachines = settings.Select(s => new Data.Machine() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, ApplicationType= s.ApplicationType, MachineName=s.MachineName, ElementRequirement_Machines = s.ElementRequirement_Machines.Select(e => new ElementRequirement_Machines() { AARShopCode = newShopCode, ElementID = e.ElementID, MachineNumber = e.MachineNumber }).ToList() });
+                    var newMachines = sourceMachines.Select(s => new Data.Machine() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, ApplicationType= s.ApplicationType, MachineName=s.MachineName, ElementRequirement_Machines = s.ElementRequirement_Machines.Select(e => new ElementRequirement_Machines() { AARShopCode = newShopCode, ElementID = e.ElementID, MachineNumber = e.MachineNumber }).ToList() });
                     dbContext.Machines.AddRange(newMachines);
                 }
                 // These queries run after AddRange, so the new machine is already tracked. They
                 // filter on the source shop code, so it cannot appear in the results.
-                var settings2 = dbContext.Settings.Where(ed => ed.MachineNumber == machineNumber && ed.AARShopCode == originalShopCode).ToList();
-                var s2 = settings2.Select(s => new Data.Setting() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, SettingName = s.SettingName, SettingValue = s.SettingValue });
+                var sourceSettings = dbContext.Settings.Where(ed => ed.MachineNumber == machineNumber && ed.AARShopCode == originalShopCode).ToList();
+                var newSettings = sourceSettings.Select(s => new Data.Setting() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, SettingName = s.SettingName, SettingValue = s.SettingValue });
                 var elemdefs = dbContext.ElementDefaults.Where(m => m.MachineNumber == machineNumber && m.AARShopCode == originalShopCode).ToList();
-               var e2 = elemdefs.Select(s => new ElementDefault() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, ElementID=s.ElementID, Value=s.Value });
-                dbContext.ElementDefaults.AddRange(e2); 
-                dbContext.Settings.AddRange(s2);
+               var newElementDefaults = elemdefs.Select(s => new ElementDefault() { AARShopCode = newShopCode, MachineNumber = s.MachineNumber, ElementID=s.ElementID, Value=s.Value });
+                dbContext.ElementDefaults.AddRange(newElementDefaults); 
+                dbContext.Settings.AddRange(newSettings);
                 dbContext.SaveChanges(CurrentUser.Username);
             }
         }

@@ -277,8 +277,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
             if (string.IsNullOrEmpty(unhashedPassword))
                 return "";
-            var uencoder = new System.Text.UTF8Encoding();
-            var unencodedBytes = uencoder.GetBytes(unhashedPassword);
+            var encoder = new System.Text.UTF8Encoding();
+            var unencodedBytes = encoder.GetBytes(unhashedPassword);
             var sha = new System.Security.Cryptography.SHA1CryptoServiceProvider();
             var hashedPasswordBytes = sha.ComputeHash(unencodedBytes);
             var newResult = System.BitConverter.ToString(hashedPasswordBytes).Replace("-", "");
