@@ -144,8 +144,7 @@ namespace BRIRAVIK.Services
                                 $"(AssemblyInspections.FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{inspectionResult.Id}\")) == null ? null : AssemblyInspections.OrderByDescending(Timestamp).FirstOrDefault(AssemblyInspectionDefinitionId == Guid(\"{inspectionResult.Id}\")).Shift)",
                                 typeof(SearchResultShift))
                         };
-                        var fieldGroup = group;
-                        inspectionGroup.Fields.Add(fieldGroup);
+                        inspectionGroup.Fields.Add(group);
                     }
 
                     assemblyGroup.Fields.Add(inspectionGroup);
@@ -411,8 +410,7 @@ namespace BRIRAVIK.Services
                             "(Component.ShipmentDetails.OrderByDescending(Timestamp).FirstOrDefault(Shipment.Direction == \"Outbound\").Shipment.DateReviewed)",
                             typeof (DateTimeOffset?))
                     };
-                    var shippingGroup = group;
-                    fieldNodeGroups.Add(shippingGroup);
+                    fieldNodeGroups.Add(group);
 
                     group = new FieldDefinitionGroup { DisplayName = "Work Order" };
                     group.Fields = new ObservableCollection<IFieldNode>
@@ -441,8 +439,7 @@ namespace BRIRAVIK.Services
                             "Work Order Current Quantity",
                             "WorkOrderDetails.FirstOrDefault().WorkOrder.Details.Count", typeof (int))
                     };
-                    var workOrderGroup = group;
-                    fieldNodeGroups.Add(workOrderGroup);
+                    fieldNodeGroups.Add(group);
                 }
             }
         }

@@ -269,7 +269,7 @@ namespace BRIRAVIK.Services
                 if (dm.Assembly.AssemblySubcomponents.Any(s => dm.Component.DispositionId == -1))
                 {
                     // Only need to do this part if we're marking the component itself as needing edits:
-                    dm.Assembly.Component.DispositionId = (short)-1;
+                    dm.Assembly.Component.DispositionId = -1;
                 }
 
                 // Track Change:
@@ -357,13 +357,13 @@ namespace BRIRAVIK.Services
                 }
                 else
                 {
-                    item = new ComponentViewModel(sub.Component.AARShopCode, (short)0, sub.ComponentTypeName, sub.Position, null);
+                    item = new ComponentViewModel(sub.Component.AARShopCode, 0, sub.ComponentTypeName, sub.Position, null);
                 }
 
                 item.AarShopCode = sub.Component.AARShopCode;
                 item.Cid = sub.Component.CID;
                 item.ComponentType = sub.ComponentTypeName;
-                item.ComponentIndex = (int)sub.Position;
+                item.ComponentIndex = sub.Position;
                 // WIP ids are sorted by timestamp here so the oldest comes first, unlike Restore,
                 // which keeps the stored order.
                 item.WipIds = new System.Collections.ObjectModel.ObservableCollection<string>(sub.Component.WipIds.OrderBy(w => w.Timestamp).Select(w => w.WipId).ToList());

@@ -100,7 +100,7 @@ namespace BRIRAVIK.Services
                     dbAssembly.Component.Notes.Add(new ComponentNote
                     {
                         Component = dbAssembly.Component,
-                        Id = (short)componentNote.Id,
+                        Id = componentNote.Id,
                         Timestamp = componentNote.Timestamp,
                         UserName = componentNote.Username,
                         Note = componentNote.Note
@@ -274,7 +274,7 @@ namespace BRIRAVIK.Services
 
                 if (assemblyInspection == null)
                 {
-                    var dbInspDef = ((IInspectionsService)ServiceLocator.Instance.GetService<IAssemblyInspectionService>()).GetInspectionDefinition(inspectionVm.InspectionDefinitionName);
+                    var dbInspDef = ServiceLocator.Instance.GetService<IAssemblyInspectionService>().GetInspectionDefinition(inspectionVm.InspectionDefinitionName);
                     assemblyInspection = new AssemblyInspection
                     {
                         AssemblyInspectionDefinitionId = dbInspDef.Id,

@@ -117,7 +117,7 @@ namespace BRIRAVIK.Services
 				// The scrap list is rebuilt only when the selected reason differs from every
 				// stored one, so saving the same reason again keeps the existing operator, machine
 				// number and comment.
-				if (dbComponent.Scrap.All(s => s.ReasonCode != (int?) subcomponent.ComponentScrapValue))
+				if (dbComponent.Scrap.All(s => s.ReasonCode != subcomponent.ComponentScrapValue))
 				{
 					dbComponent.Scrap.Clear();
 					dbComponent.Scrap.Add(new ComponentScrap { ReasonCode = subcomponent.ComponentScrapValue.Value, 

@@ -615,8 +615,7 @@ namespace BRIRAVIK.Services
                 // The component type must match exactly. A null componentType uses database null
                 // comparison in the generated query.
                 var query = context.ComponentInspectionDefinitions.AsNoTracking().Where(i => (i.AARShopCode == _aarShopCode || _aarShopCode == null) && i.ComponentTypeName == componentType);
-                var res = query;
-                var toReturn = res.Select(dbResult => new ComponentInspectionDefinitionViewModel
+                var toReturn = query.Select(dbResult => new ComponentInspectionDefinitionViewModel
                 {
                     Id = dbResult.Id,
                     Name = dbResult.Name,

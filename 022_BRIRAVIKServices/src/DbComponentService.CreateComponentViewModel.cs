@@ -220,14 +220,13 @@ namespace BRIRAVIK.Services
                     vm.Customer = component.customer;
 
                     // Process the elements
-                    var viewmodel = vm;
                     // Elements with no stored measurement get a null Value rather than keeping
                     // whatever the view model held.
                     foreach (var elem in vm.Elements)
                     {
                         elem.Value =
                             elements.FirstOrDefault(
-                                e => e.ComponentId == viewmodel.Id && e.ElementId == elem.ElementId)?.Value;
+                                e => e.ComponentId == vm.Id && e.ElementId == elem.ElementId)?.Value;
                     }
 
                     vm.LastModified = component.lastModified;

@@ -237,9 +237,7 @@ namespace BRIRAVIK.Services
         public IEnumerable<ComponentTypeViewModel> GetMountableComponentTypes()
         {
             // Only types flagged IsMountable are returned, as a new list.
-            var s = ComponentTypesStore.Where(ct => ct.IsMountable).ToList();
-
-            return s;
+            return ComponentTypesStore.Where(ct => ct.IsMountable).ToList();
         }
 
         public ComponentViewModel Find(object keyValue)

@@ -443,8 +443,8 @@ namespace BRIRAVIK.Services
         public List<string> GetMaterialSpecs(List<string> lstComponentIds)
         {
             //take in a list of componentid's, we need to convert them to a list of corresponding AARShopcodes,
-            //in case the plant's MUI the alternate MUI doesn't actually match to part to StdMUI but the userstory 
-            //(18c-US09) doesn't specify coping with this matching problem so keep it simple.
+            //in case the plant's MUI the alternate MUI doesn't actually match to part to StdMUI, but coping with
+            //this matching problem is not asked for, so keep it simple.
             using (var ctx = new LORRANIAContext())
             {
                 //add codes to a list converting from comp ID
@@ -927,8 +927,6 @@ namespace BRIRAVIK.Services
         }
 
 
-        #region User Story 24
-
         public string GetLastConfirmedLocation(string componentId)
         {
             using (var ctx = new LORRANIAContext())
@@ -972,8 +970,6 @@ namespace BRIRAVIK.Services
                                                           && wip.WipId != componentID.ToString())?.WipId;
             }
         }
-
-        #endregion Story 24
 
 
         #endregion Misc

@@ -124,7 +124,7 @@ namespace BRIRAVIK.Services
 
             // ToDictionary throws if two parameters share a name. Null parameters give an empty
             // set, so predicates that refer to a parameter will fail.
-            var paramDictionary = parameters?.ToDictionary(k => k.Name, v => (object)v.Value) ?? new Dictionary<string, object>();
+            var paramDictionary = parameters?.ToDictionary(k => k.Name, v => v.Value) ?? new Dictionary<string, object>();
 
             // Predicates are chained with Where, so all of them must hold. A null predicate list
             // throws here.

@@ -714,14 +714,13 @@ namespace BRIRAVIK.Services
                     .Select(ed =>
                     {
                         var e = ed.ElementDescription;
-                        var context1 = context;
                         // A requirement is enforced when the definition link says so, or when the
                         // element's requirement lists this machine number in any shop.
                         var requirement = ed.EnforceRequirement ||
                                           machineNumber != null && (ed.ElementDescription.ElementRequirement?.Machines
                                                                         .Any(m => m.MachineNumber == machineNumber.Value) ??
                                                                     false);
-                        return GetInspectionElement(e, context1, requirement);
+                        return GetInspectionElement(e, context, requirement);
                     })
                     .OrderBy(e => e.GroupBy).ThenBy(e => e.OrderBy ?? short.MaxValue).ToList();
 
@@ -826,12 +825,11 @@ namespace BRIRAVIK.Services
                         .Select(ed =>
                         {
                             var e = ed.InspectionElementDescription;
-                            var context1 = context;
                             var requirement = ed.EnforceRequirement ||
                                               machineNumber != null && (ed.InspectionElementDescription.ElementRequirement?.Machines
                                                                             .Any(m => m.MachineNumber == machineNumber.Value) ??
                                                                         false);
-                            return GetInspectionElement(e, context1, requirement);
+                            return GetInspectionElement(e, context, requirement);
                         })
                         .OrderBy(e => e.GroupBy).ThenBy(e => e.OrderBy ?? short.MaxValue).ToList();
 
@@ -1290,12 +1288,12 @@ namespace BRIRAVIK.Services
                             ((ComponentElementDescription)dbDescription).RequiredForUniqueness = ce.RequiredForUniqueness;
                             ((ComponentElementDescription)dbDescription).IsUserDefined = true;
                             ((ComponentElementDescription)dbDescription).SearchableByDefault = false;
-                            ((ElementDescription)(ComponentElementDescription)dbDescription).AARShopCode = shopCode;
+                            ((ComponentElementDescription)dbDescription).AARShopCode = shopCode;
                             break;
                         case InspectionElementDescriptionViewModel ie:
                             ((InspectionElementDescription)dbDescription).IsStatusElement = ie.IsStatusElement;
                             ((InspectionElementDescription)dbDescription).ScrapReasonCode = ie.ScrapReasonCode;
-                            ((ElementDescription)(InspectionElementDescription)dbDescription).AARShopCode = shopCode;
+                            ((InspectionElementDescription)dbDescription).AARShopCode = shopCode;
                             break;
                         default:
                             throw new FailedToSaveElementException("Unknown element type detected.");

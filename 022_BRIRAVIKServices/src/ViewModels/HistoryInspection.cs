@@ -41,7 +41,7 @@ namespace BRIRAVIK.Services.ViewModels
         protected static List<DisplayOnlyElement> Display(IEnumerable<dynamic> elements, IElementDescriptionService service)
         {
             return (elements ?? Enumerable.Empty<dynamic>())
-                .Select(e => (DisplayOnlyElement)service?.GetDisplayOnlyElement((string)e.ElementID, (string)e.Value, (string)e.GroupBy, (short?)e.OrderBy))
+                .Select(e => service?.GetDisplayOnlyElement((string)e.ElementID, (string)e.Value, (string)e.GroupBy, (short?)e.OrderBy))
                 .ToList();
         }
 

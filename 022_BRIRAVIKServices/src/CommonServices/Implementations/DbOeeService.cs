@@ -598,7 +598,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 using (var m = Database.getEntities())
                 {
-                    return m.Components.Count(c => c.ShipmentDetails.Any(d => d.Shipment.Direction == 0 && d.Shipment.AarShopCode == machine.ShopCode &&
+                    return m.Components.Count(c => c.ShipmentDetails.Any(d => d.Shipment.Direction == BRIRAVIK.Data.ShipmentDirection.Inbound && d.Shipment.AarShopCode == machine.ShopCode &&
                         d.Shipment.DateCompleted.HasValue && d.Shipment.DateCompleted.Value >= startDate && d.Shipment.DateCompleted.Value < endDate));
                 }
             }
@@ -619,7 +619,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 using (var m = Database.getEntities())
                 {
-                    return m.Components.Count(c => c.ShipmentDetails.Any(d => (short)d.Shipment.Direction == 1 && d.Shipment.AarShopCode == machine.ShopCode &&
+                    return m.Components.Count(c => c.ShipmentDetails.Any(d => d.Shipment.Direction == BRIRAVIK.Data.ShipmentDirection.Outbound && d.Shipment.AarShopCode == machine.ShopCode &&
                         d.Shipment.DateCompleted.HasValue && d.Shipment.DateCompleted.Value >= startDate && d.Shipment.DateCompleted.Value < endDate));
                 }
             }

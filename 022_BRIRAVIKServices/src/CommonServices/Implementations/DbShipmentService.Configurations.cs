@@ -328,8 +328,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
         {
              var fields = new List<FieldDefinition> ();
 
-            var availableFields = _availableFields;                
-            foreach (var fieldDefinitionGroup in availableFields)
+            foreach (var fieldDefinitionGroup in _availableFields)
             {
                 // Union drops fields that compare equal, so a field reachable through two groups
                 // is listed once.

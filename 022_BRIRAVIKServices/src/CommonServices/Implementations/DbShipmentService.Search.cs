@@ -80,7 +80,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             {
                 var query = GetShipments(db, shopCode);
 
-                Dictionary<string, object> paramDictionary = parameters?.ToDictionary(k => k.Name, v => (object)v.Value) ?? new Dictionary<string, object>();
+                Dictionary<string, object> paramDictionary = parameters?.ToDictionary(k => k.Name, v => v.Value) ?? new Dictionary<string, object>();
 
                 // Each predicate narrows the previous query, so all predicates must hold. Named
                 // parameters from the list are shared by every predicate; a null parameter list

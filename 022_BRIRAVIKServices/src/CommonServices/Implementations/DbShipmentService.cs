@@ -57,7 +57,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 // model is edited here, and its values are copied onto the entity below, so a
                 // caller's explicit CompletedBy or ReviewedBy values survive a save with the same
                 // status.
-                if ((int?)(short?)shipment.Status != (int?)shipmentInDb.Status)
+                if ((short?)shipment.Status != (int?)shipmentInDb.Status)
                 {
                     if (shipmentInDb.Status == BRIRAVIK.Data.ShipmentStatus.Incomplete)
                     {
