@@ -77,15 +77,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
 
         private static int CompareValues(object a, object b)
         {
-            if (a != null && b != null && a.GetType() != b.GetType() && IsNumeric(a) && IsNumeric(b))
+            if (a != null && b != null && a.GetType() != b.GetType() && ConditionInterpreter.IsNumber(a) && ConditionInterpreter.IsNumber(b))
                 return Convert.ToDouble(a).CompareTo(Convert.ToDouble(b));
             return Comparer<object>.Default.Compare(a, b);
-        }
-
-        private static bool IsNumeric(object v)
-        {
-            return v is sbyte || v is byte || v is short || v is ushort || v is int || v is uint
-                || v is long || v is ulong || v is float || v is double || v is decimal;
         }
     }
 }
