@@ -344,7 +344,7 @@ internal class BulkOperationExecutor
             // } gives the key "Address_City".
             if (assignment.Expression.NodeType == ExpressionType.MemberInit)
             {
-                CollectUpdateColumns(columns, assignment.Expression.Type, (MemberInitExpression)assignment.Expression, prefix + memberName + "_");
+                CollectUpdateColumns(columns, elementType, (MemberInitExpression)assignment.Expression, prefix + memberName + "_");
                 continue;
             }
 

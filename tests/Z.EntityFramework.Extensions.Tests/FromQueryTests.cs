@@ -30,6 +30,18 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void An_update_expression_keeps_a_nested_value_that_reads_the_row_as_an_expression()
+        {
+            System.Linq.Expressions.Expression<Func<Wheel, Wheel>> update = x => new Wheel { Name = "w", Size = new WheelSize { Width = x.Size.Width + 5 } };
+            var values = new Dictionary<string, object>();
+
+            new BulkOperationExecutor().CollectUpdateColumns(values, typeof(Wheel), (System.Linq.Expressions.MemberInitExpression)update.Body);
+
+            Assert.Equal("w", values["Name"]);
+            Assert.IsAssignableFrom<System.Linq.Expressions.BinaryExpression>(values["Size_Width"]);
+        }
+
+        [Fact]
         public void DeleteFromQuery_deletes_in_batches_unless_the_query_takes_a_page()
         {
             using (var context = new ShopContext())
