@@ -405,8 +405,8 @@ internal class RetryingConnectionOpener : ConnectionHolder
             if (Connection.State != ConnectionState.Open)
             {
                 // For example, with RetryCount 3 a transient failure is retried while tryCount is
-                // 0 or 1. The third such failure throws, so there are at most three open attempts.
-                // With RetryCount 0 or 1, the first transient failure throws.
+                // 0, 1 or 2. The fourth such failure throws, so there are at most four open attempts.
+                // With RetryCount 0, the first transient failure throws.
                 int tryCount = 0;
                 while (tryCount <= bulk.RetryCount)
                 {
@@ -434,7 +434,7 @@ internal class RetryingConnectionOpener : ConnectionHolder
                     {
                         if (TransientErrorDetector.IsTransient(ex))
                         {
-                            if (tryCount < bulk.RetryCount - 1)
+                            if (tryCount < bulk.RetryCount)
                             {
                                 if (!(bulk.Logger is null) || bulk.UseLogDump)
                                 {
@@ -513,7 +513,7 @@ internal class RetryingConnectionOpener : ConnectionHolder
                 {
                     if (TransientErrorDetector.IsTransient(ex))
                     {
-                        if (tryCount < bulk.RetryCount - 1)
+                        if (tryCount < bulk.RetryCount)
                         {
                             if (!(bulk.Logger is null) || bulk.UseLogDump)
                             {
