@@ -431,30 +431,30 @@ namespace BRIRAVIK.Data
                 .Where(d => d.OldValue != d.NewValue && (!string.IsNullOrEmpty(d.OldValue) || !string.IsNullOrEmpty(d.NewValue)))
                 .ToList()
                 .ForEach(d => result.Add(d));
-            // Whole-entity child records contribute one detail per changed property. Detached
-            // ones, which were never saved, are excluded.
+            // Whole-entity child records contribute one detail per changed property. Deleted ones
+            // are Detached once saved and record their snapshot values as removed.
             childEntries
-                .Where(c => c.Key.Entity is MountData && (c.Key.Entity as MountData).ComponentID == parentId && c.Key.State != System.Data.Entity.EntityState.Detached)
+                .Where(c => c.Key.Entity is MountData && (c.Key.Entity as MountData).ComponentID == parentId)
                 .SelectMany(c => GetAuditTransactionDetails(c.Key, c.Value))
                 .ToList()
                 .ForEach(d => result.Add(d));
             childEntries
-                .Where(c => c.Key.Entity is DemountData && (c.Key.Entity as DemountData).ComponentID == parentId && c.Key.State != System.Data.Entity.EntityState.Detached)
+                .Where(c => c.Key.Entity is DemountData && (c.Key.Entity as DemountData).ComponentID == parentId)
                 .SelectMany(c => GetAuditTransactionDetails(c.Key, c.Value))
                 .ToList()
                 .ForEach(d => result.Add(d));
             childEntries
-                .Where(c => c.Key.Entity is DemountData && (c.Key.Entity as DemountData).AssemblyID == parentId && c.Key.State != System.Data.Entity.EntityState.Detached)
+                .Where(c => c.Key.Entity is DemountData && (c.Key.Entity as DemountData).AssemblyID == parentId)
                 .SelectMany(c => GetAuditTransactionDetails(c.Key, c.Value))
                 .ToList()
                 .ForEach(d => result.Add(d));
             childEntries
-                .Where(c => c.Key.Entity is Registration && (c.Key.Entity as Registration).AssemblyID == parentId && c.Key.State != System.Data.Entity.EntityState.Detached)
+                .Where(c => c.Key.Entity is Registration && (c.Key.Entity as Registration).AssemblyID == parentId)
                 .SelectMany(c => GetAuditTransactionDetails(c.Key, c.Value))
                 .ToList()
                 .ForEach(d => result.Add(d));
             childEntries
-                .Where(c => c.Key.Entity is ComponentRegistration && (c.Key.Entity as ComponentRegistration).ComponentID == parentId && c.Key.State != System.Data.Entity.EntityState.Detached)
+                .Where(c => c.Key.Entity is ComponentRegistration && (c.Key.Entity as ComponentRegistration).ComponentID == parentId)
                 .SelectMany(c => GetAuditTransactionDetails(c.Key, c.Value))
                 .ToList()
                 .ForEach(d => result.Add(d));
@@ -593,8 +593,8 @@ namespace BRIRAVIK.Data
             var result = new List<AuditTransactionDetail>();
 
             // A deleted entry has no current values, so its property list comes from the original
-            // values.
-            var propertyNames = entry.State == System.Data.Entity.EntityState.Deleted ? entry.OriginalValues.PropertyNames : entry.CurrentValues.PropertyNames;
+            // values; one detached by the save, from the snapshot of them.
+            var propertyNames = entry.State == System.Data.Entity.EntityState.Deleted ? entry.OriginalValues.PropertyNames : entry.State == System.Data.Entity.EntityState.Detached ? originalValues.Keys : entry.CurrentValues.PropertyNames;
 
             foreach (string propertyName in propertyNames)
             {
@@ -604,7 +604,7 @@ namespace BRIRAVIK.Data
 
                 // On delete the new value is always null, so every non-empty original field is
                 // recorded as removed.
-                var newValue = entry.State != System.Data.Entity.EntityState.Deleted && entry.CurrentValues.PropertyNames.Contains(propertyName) ? entry.CurrentValues[propertyName]?.ToString() : null;
+                var newValue = entry.State != System.Data.Entity.EntityState.Deleted && entry.State != System.Data.Entity.EntityState.Detached && entry.CurrentValues.PropertyNames.Contains(propertyName) ? entry.CurrentValues[propertyName]?.ToString() : null;
                 var oldValue = originalValues.ContainsKey(propertyName) ? originalValues[propertyName] : null;
                 
                 // A detail is kept only when the values differ and at least one is non-empty. Null

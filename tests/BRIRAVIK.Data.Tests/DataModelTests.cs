@@ -127,6 +127,27 @@ namespace BRIRAVIK.Data.Tests
         }
 
         [Fact]
+        public void A_mount_record_deleted_with_its_component_is_audited_after_the_save_detaches_it()
+        {
+            using (var context = new LORRANIA6Entities(NoServer))
+            {
+                var id = Guid.NewGuid();
+                var mount = new MountData { Id = Guid.NewGuid(), ComponentID = id, Operator = "Jo" };
+                context.MountDatas.Attach(mount);
+                context.MountDatas.Remove(mount);
+
+                var snapshot = typeof(LORRANIA6Entities).GetMethod("GetEntryOriginalValues", BindingFlags.NonPublic | BindingFlags.Instance);
+                var entries = context.ChangeTracker.Entries().ToDictionary(e => e, e => (Dictionary<string, string>)snapshot.Invoke(context, new object[] { e }));
+                // The save accepts the delete, which leaves the entry Detached before the audit.
+                context.Entry(mount).State = EntityState.Detached;
+                var details = (List<AuditTransactionDetail>)typeof(LORRANIA6Entities).GetMethod("GetComponentDetails", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { id, entries });
+
+                Assert.Contains(details, d => d.FieldName == "Operator" && d.OldValue == "Jo" && d.NewValue == null);
+            }
+        }
+
+        [Fact]
         public void Database_refuses_without_a_licence()
         {
             var ex = Assert.Throws<TypeInitializationException>(() => BRIRAVIK.Data.Database.getEntities(NoServer));
