@@ -497,6 +497,9 @@ namespace NorraZo
                     catch (Exception)
                     {
                         Logger.LogError("Failed to backup file " + sourceFile + ".  Aborting");
+                        // The files backed up so far go back in place, so the old version stays whole
+                        foreach (var backedUpFile in files.TakeWhile(f => f != movingFile))
+                            File.Move(Path.Combine(backupPath, backedUpFile.FullName.Substring(tempDir.FullName.Length + 1)), backedUpFile.FullName);
                         throw;
                     }
                 }

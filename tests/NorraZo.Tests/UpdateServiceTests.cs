@@ -75,6 +75,22 @@ namespace NorraZo.Tests
             var zip = Path.Combine(_host.Dir, "ZipApp.zip");
             ZipFile.CreateFromDirectory(upload, zip);
 
+            // A file that can't be moved (chattr +i, as a locked file on Windows) stops the backup
+            // after ZipApp.exe is moved: it goes back in place
+            var locked = Path.Combine(Directory.CreateDirectory(Path.Combine(app, "Lib")).FullName, "Locked.dll");
+            File.WriteAllBytes(locked, new byte[1]);
+            System.Diagnostics.Process.Start("chattr", "+i " + locked).WaitForExit();
+            try
+            {
+                Assert.False(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
+                Assert.Equal(old, File.ReadAllBytes(Path.Combine(app, "ZipApp.exe")));
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("chattr", "-i " + locked).WaitForExit();
+                Directory.Delete(Path.Combine(app, "Lib"), true);
+            }
+
             // A folder in the way of Broken.dll makes the install fail after the backup
             Directory.CreateDirectory(Path.Combine(app, "Broken.dll"));
             Assert.False(service.PutNewVersion("ZipApp", "1.1.0.0", File.ReadAllBytes(zip)));
