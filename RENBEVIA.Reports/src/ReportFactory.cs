@@ -954,7 +954,7 @@ namespace RENBEVIA.Reports
 					application.Close();
 					reader.Close();
 
-					SqlCommand InsertCmd = new SqlCommand("UPDATE Reports SET Description = @Description, Category = @Category, Engine = @Engine, Version = @Version, Data = @Data ParentReport = @ParentReport WHERE Name = @Name IF @@ROWCOUNT = 0 INSERT INTO Files(Name, Description, Category, Engine, Version, Data)VALUES (@Name, @Description, @Category, @Engine, @Version, @Data, ParentReport)", conn);
+					SqlCommand InsertCmd = new SqlCommand("UPDATE Reports SET Description = @Description, Category = @Category, Engine = @Engine, Version = @Version, Data = @Data, ParentReport = @ParentReport WHERE Name = @Name IF @@ROWCOUNT = 0 INSERT INTO Reports(Name, Description, Category, Engine, Version, Data, ParentReport)VALUES (@Name, @Description, @Category, @Engine, @Version, @Data, @ParentReport)", conn);
 					// A file with no readable version is stored as 0.0.0.0.
 					if (version == null)
 					{
