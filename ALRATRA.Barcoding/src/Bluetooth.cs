@@ -68,10 +68,10 @@ namespace ALRATRA.Barcoding
         /// </summary>
         private void DataAvailable(IAsyncResult result)
         {
-            stream.EndRead(result);
+            int count = stream.EndRead(result);
             try
             {
-                stream.Write(rawData, 0, rawData.Length);
+                stream.Write(rawData, 0, count);
                 char[] d = System.Text.Encoding.UTF8.GetString(rawData).ToCharArray();
                 // Trailing NULs come from the unused tail of the zero-filled buffer, so trimming
                 // them leaves only the bytes actually received.

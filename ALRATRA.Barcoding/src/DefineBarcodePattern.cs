@@ -279,18 +279,15 @@ namespace ALRATRA.Barcoding
                 //adding new definition.
                 int countIdentical = LabelList.Items.Count(d => d.Description == _currentDefinition?.Description);
 
-                if (countIdentical > 1)
+                if (countIdentical > 0)
                 {
                     _currentDefinition.Description += "(Copy #" + countIdentical + ")";
                 }
                 // Counting happens before the add, so the new definition is not yet among the
-                // matches. No match adds it unchanged, and two or more rename it first: two
-                // existing "Pallet" entries turn it into "Pallet(Copy #2)". Exactly one match
-                // leaves the list unchanged.
-                if (countIdentical != 1)
-                {
-                    LabelList.Items.Add(_currentDefinition);
-                }
+                // matches. No match adds it unchanged, and any match renames it first: one
+                // existing "Pallet" entry turns it into "Pallet(Copy #1)", two into
+                // "Pallet(Copy #2)".
+                LabelList.Items.Add(_currentDefinition);
             }
             // Cancel restores this snapshot, so Cancel discards only the changes made since the
             // last save, delete or import.

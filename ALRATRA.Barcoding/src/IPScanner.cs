@@ -122,11 +122,12 @@ namespace ALRATRA.Barcoding
 
         private void DataAvailable(IAsyncResult result)
         {
+            int count;
             try
             {
-                // The returned byte count is not used; trailing zero bytes are trimmed off the
-                // decoded text instead.
-                stream.EndRead(result);
+                // The returned byte count is what this chunk holds; the decoded text still has the
+                // trailing zero bytes of the cleared buffer trimmed off.
+                count = stream.EndRead(result);
             }
             catch (ObjectDisposedException)
             {
@@ -134,11 +135,25 @@ namespace ALRATRA.Barcoding
                 // new BeginRead.
                 return;
             }
+            catch (System.IO.IOException)
+            {
+                // The scanner reset the connection, as it does when it closes with data unread.
+                count = 0;
+            }
+
+            if (count == 0)
+            {
+                // The scanner closed its side: the connection is closed here too and, with
+                // AutoReconnect set, connected again as the reconnect timer does.
+                Disconnect();
+                AutoReconnectMethod(null);
+                return;
+            }
 
             try
             {
                 //Send Data back.
-                stream.Write(rawData, 0, rawData.Length);
+                stream.Write(rawData, 0, count);
                 //Process received data
                 Char[] c = System.Text.Encoding.UTF8.GetString(rawData).ToCharArray();
                 rawchar += new String(c).TrimEnd('\0');

@@ -19,6 +19,8 @@ namespace ALRATRA.Barcoding
                 // only the new label's are shown and edited.
                 foreach (Barcode barcode in _barcodes)
                     barcode.PropertyChanged -= barcodeChanged;
+                foreach (StaticText staticText in _staticText)
+                    staticText.PropertyChanged -= staticTextChange;
                 foreach (PictureBox pictureBox in _barcodePictureBoxes)
                     sizeablePanel_Label.Controls.Remove(pictureBox);
                 foreach (PictureBox pictureBox in _staticTextPictureBoxes)

@@ -53,9 +53,47 @@ namespace ALRATRA.Barcoding.Tests
                         byte[] bytes = Encoding.ASCII.GetBytes(scan);
                         device.GetStream().Write(bytes, 0, bytes.Length);
                         Assert.True(done.WaitOne(5000), "no scan of " + scan);
+                        // The scanner gets back the bytes it sent, and nothing more.
+                        Thread.Sleep(100);
+                        byte[] echo = new byte[device.Available];
+                        device.GetStream().Read(echo, 0, echo.Length);
+                        Assert.Equal(bytes, echo);
                     }
 
                     Assert.Equal(new[] { "Code128:WS-0042", "Unknown:S-9" }, scanned);
+                    scanner.Disconnect();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void A_TcpIp_scanner_whose_device_closes_or_resets_the_connection_connects_again()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            BarcodeScanner scanner = ScannerList.CreateScanner(null, InterfaceType.TcpIp, "Dock", "127.0.0.1," + ((IPEndPoint)listener.LocalEndpoint).Port);
+            AutoResetEvent scanned = new AutoResetEvent(false);
+            scanner.OnBarcodeScanned += (s, e) => scanned.Set();
+            try
+            {
+                scanner.Connect();
+                // Closed with the scan's echo unread, the connection is reset; the next is closed.
+                Socket device = listener.AcceptSocket();
+                device.Send(Encoding.ASCII.GetBytes("S-1\r"));
+                Assert.True(scanned.WaitOne(5000));
+                Thread.Sleep(100);
+                device.Close();
+                Assert.True(SpinWait.SpinUntil(listener.Pending, 5000), "no connection after a reset");
+                listener.AcceptTcpClient().Close();
+
+                Assert.True(SpinWait.SpinUntil(listener.Pending, 5000), "no connection after a close");
+                using (listener.AcceptTcpClient())
+                {
+                    Assert.True(SpinWait.SpinUntil(() => scanner.Connected, 5000));
                     scanner.Disconnect();
                 }
             }
@@ -209,9 +247,13 @@ namespace ALRATRA.Barcoding.Tests
             Assert.True(readLabel.IsMatch(Symbology.QR, "W77"));
         }
 
-        [Fact]
-        public void The_pattern_wizard_adds_a_new_definition_to_the_label_list_when_it_completes()
+        [Theory]
+        [InlineData("Component tag", "New Barcode 2")]
+        // A new definition named as one already there is added under a copy's name.
+        [InlineData("New Barcode 2", "New Barcode 2(Copy #1)")]
+        public void The_pattern_wizard_adds_a_new_definition_to_the_label_list_when_it_completes(string existing, string added)
         {
+            LabelList.Items[0].Description = existing;
             using (DefineBarcodePattern form = new DefineBarcodePattern())
             {
                 form.Show();
@@ -223,7 +265,7 @@ namespace ALRATRA.Barcoding.Tests
                 form.Close();
             }
 
-            Assert.Equal(new[] { "Component tag", "New Barcode 2" }, LabelList.Items.Select(l => l.Description));
+            Assert.Equal(new[] { existing, added }, LabelList.Items.Select(l => l.Description));
             Assert.Equal(Symbology.Code128, LabelList.Items[1].Barcodes.Single().Symbology);
         }
 
@@ -256,6 +298,8 @@ namespace ALRATRA.Barcoding.Tests
                     // The wizard's Back and Next set the label again: the panel then shows its barcode once.
                     builder.Label = label;
                     Assert.Single(builder.Controls.Find("sizeablePanel_Label", true)[0].Controls.OfType<PictureBox>());
+                    // The static text's properties stay shown, and editing them no longer looks for its box.
+                    builder.Controls.Find("textBox_StaticTextValue", true)[0].Text = "Changed";
                 }
             }
             finally
