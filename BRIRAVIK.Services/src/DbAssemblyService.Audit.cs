@@ -29,8 +29,8 @@ namespace BRIRAVIK.Services
             WhereCondition firstCondition = whereConditions.FirstOrDefault();
 
             // The first condition's join type is never read; it only seeds the query. An empty
-            // condition list makes firstCondition null, so this line throws.
-            IQueryable<T> resultQuery = baseQuery.Where(firstCondition.Selector, firstCondition.Parameters);
+            // condition list makes firstCondition null and leaves the seed unfiltered.
+            IQueryable<T> resultQuery = firstCondition == null ? baseQuery : baseQuery.Where(firstCondition.Selector, firstCondition.Parameters);
 
             foreach (WhereCondition whereCondition in whereConditions.Skip(1))
             {

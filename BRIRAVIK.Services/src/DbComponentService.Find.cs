@@ -339,7 +339,7 @@ namespace BRIRAVIK.Services
         {
             var condition = whereConditions.FirstOrDefault();
 
-            var result = seed.Where(condition.Selector, condition.Parameters);
+            var result = condition == null ? seed : seed.Where(condition.Selector, condition.Parameters);
 
             foreach (var workCondition in whereConditions.Skip(1))
             {

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using BRIRAVIK.Data;
+using BRIRAVIK.Services.CommonServices.Implementations;
 using BRIRAVIK.Services.Query;
 using BRIRAVIK.Services.Search;
 using BRIRAVIK.Services.Services.Interfaces;
@@ -110,6 +111,18 @@ namespace BRIRAVIK.Services.Tests.Search
             var service = FormatterServices.GetUninitializedObject(typeof(DbComponentService));
             var join = typeof(DbComponentService).GetMethod("GetQueryable", BindingFlags.Instance | BindingFlags.NonPublic).MakeGenericMethod(typeof(Component));
             Assert.Equal(new[] { "A1", "B1" }, ((IQueryable<Component>)join.Invoke(service, new object[] { components, conditions })).Select(c => c.CID));
+        }
+
+        [Fact]
+        public void No_where_conditions_leave_the_rows_unfiltered()
+        {
+            var components = new[] { new Component { CID = "A1" }, new Component { CID = "B1" } }.AsQueryable();
+            foreach (var type in new[] { typeof(DbDemountSearchService), typeof(DbAssemblyService), typeof(DbComponentService), typeof(DbMachineInspectionService) })
+            {
+                var join = type.GetMethod("GetQueryable", BindingFlags.Instance | BindingFlags.NonPublic).MakeGenericMethod(typeof(Component));
+                var found = (IQueryable<Component>)join.Invoke(FormatterServices.GetUninitializedObject(type), new object[] { components, new List<WhereCondition>() });
+                Assert.Equal(new[] { "A1", "B1" }, found.Select(c => c.CID));
+            }
         }
 
         [Fact]

@@ -403,13 +403,14 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
     /// <summary>
     /// Conditions are combined strictly left to right with no precedence. An And intersects with
     /// the result so far and an Or unions with it. For example, "A Or B And C" gives (A ∪ B) ∩ C.
-    /// Each condition is applied to the unfiltered seed, not to the running result.
+    /// Each condition is applied to the unfiltered seed, not to the running result. No conditions
+    /// leave the seed unfiltered.
     /// </summary>
     private IQueryable<T> GetQueryable<T>(IQueryable<T> seed, IList<WhereCondition> whereConditions)
     {
       IQueryable<T> queryable = seed;
       var firstCondition = whereConditions.FirstOrDefault();
-      var firstQueryable = queryable.Where(firstCondition.Selector, firstCondition.Parameters);
+      var firstQueryable = firstCondition == null ? queryable : queryable.Where(firstCondition.Selector, firstCondition.Parameters);
 
       foreach (var condition in whereConditions.Skip(1))
       {

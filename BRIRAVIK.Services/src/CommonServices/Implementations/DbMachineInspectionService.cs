@@ -361,8 +361,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             // the seed and merged in order, with Intersect for And and Union for Or. There is no
             // operator precedence: the conditions A OR B AND C evaluate as (A OR B) AND C.
             var first = whereConditions.FirstOrDefault();
-            // An empty condition list makes first null, and this line then throws.
-            var current = seed.Where(first.Selector, (Dictionary<string, object>)first.Parameters);
+            // An empty condition list makes first null and leaves the seed unfiltered.
+            var current = first == null ? seed : seed.Where(first.Selector, (Dictionary<string, object>)first.Parameters);
 
             foreach (var condition in whereConditions.Skip(1))
             {
