@@ -297,20 +297,24 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 
 				// Finds the row whose NextComponentId equals nextComponent. With the default null
 				// this is the tail, so the new item is appended at the end. On an empty queue
-				// nothing matches and the new row becomes the head with no links.
+				// nothing matches and the new row becomes the head with no links. Inserting before
+				// the head also matches nothing, and the new row becomes the new head.
 				ComponentQueue next = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.NextComponentId == nextComponent);
+				ComponentQueue following = db.ComponentQueues.FirstOrDefault(cq => cq.QueueId == queueId && cq.ComponentId == nextComponent);
 				ComponentQueue cmp = new ComponentQueue()
 				{
 					QueueId = queueId,
 					ComponentId = componentId,
 					PreviousComponentId = next?.ComponentId,
-					NextComponentId = next?.NextComponentId,
+					NextComponentId = following?.ComponentId,
 					Timestamp = DateTimeOffset.Now,
 				};
-				// The anchor row is linked forward to the new item before both changes are saved
-				// together in one SaveChanges.
+				// The anchor row is linked forward and the following row back to the new item
+				// before all changes are saved together in one SaveChanges.
 				if (next != null)
 					next.NextComponentId = componentId;
+				if (following != null)
+					following.PreviousComponentId = componentId;
 
 				db.ComponentQueues.Add(cmp);
 				db.SaveChanges();
