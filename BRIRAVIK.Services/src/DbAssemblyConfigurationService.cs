@@ -404,9 +404,9 @@ namespace BRIRAVIK.Services
                             if (elem == null)
                             {
                                 var descriptor = ServiceLocator.Instance.GetService<IElementDescriptionService>();
-                                // Element descriptions are looked up per shop. The placeholder is
-                                // built only for "AssemblyConfiguration". Any other unknown
-                                // element leaves elem null, and the next assignment throws.
+                                // Element descriptions are looked up per shop. An element with no
+                                // description gets a placeholder named by its id ("Configuration"
+                                // for "AssemblyConfiguration"), so its default is kept.
                                 elem = descriptor.GetComponentElementDescription(def.ElementId, null, shopCode);
                                 if (elem == null)
                                 {
@@ -418,6 +418,8 @@ namespace BRIRAVIK.Services
                                             ElementId = "AssemblyConfiguration"
                                         };
                                     }
+                                    else
+                                        elem = new ComponentElementViewModel() { DisplayName = def.ElementId, ElementId = def.ElementId };
                                 }
                                 elem.Value = def.Value;
                                 component.DefaultValues.Add(elem);
