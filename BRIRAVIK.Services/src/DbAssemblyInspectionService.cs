@@ -961,15 +961,15 @@ namespace BRIRAVIK.Services
         }
 
         /// <summary>
-        /// Fetches specific inspections by key for the current shop. The default order is newest
-        /// Timestamp first.
+        /// Fetches the inspections by key (KeySelector, the assembly id) for the current shop. The
+        /// default order is newest Timestamp first.
         /// </summary>
         public List<QueryResultViewModel> Query(string componentType, IEnumerable<Guid> keys, FieldDefinitionList selectedFieldDefinitions, string orderBy = null)
         {
             using (var db = Database.getEntities())
             {
                 var query = GetInspections(componentType, db, null, null, null)
-                    .Where(i => keys.Contains(i.Id))
+                    .Where(i => keys.Contains(i.AssemblyId))
                     .OrderBy(orderBy ?? "Timestamp DESC");
 
                 // This exact equality on the shop code is added on top of the shop filter in
