@@ -395,7 +395,7 @@ namespace BRIRAVIK.Services
                 // Predicates and parameters are null here, so only the shop scope applies. A null
                 // search context adds no filter.
                 var queryResult = GetInspections(componentType, context, null, null, null)
-                    .Where(i => keys.Contains(i.ID))
+                    .Where(i => keys.Contains(i.ComponentID))
                     .OrderBy(orderBy ?? "Timestamp DESC");
                 // Adds a second condition on the component's shop, so inspections are returned
                 // only when the component belongs to this shop too.
@@ -881,20 +881,22 @@ namespace BRIRAVIK.Services
                 ComponentInspection toSave = context.ComponentInspections.FirstOrDefault(bd => bd.ID == vm.Id);
                 if (toSave == null)
                 {
-                    // A null Id throws. A non-null Id with no matching row takes the
-                    // new-inspection branch instead.
-                    if (vm.Id == null)
+                    // A non-null Id with no matching row throws. A null Id creates a new
+                    // inspection of the view model's component.
+                    if (vm.Id != null)
                     {
                         throw new IndexOutOfRangeException(string.Format("No inspection with ID: {0} found in database.  Cannot update inspection.", vm.Id));
                     }
                     toSave = new ComponentInspection();
+                    toSave.ComponentID = vm.ComponentId.GetValueOrDefault();
+                    context.ComponentInspections.Add(toSave);
                 }
 
                 toSave.UserName = vm.Operator;
                 toSave.MachineNumber = vm.MachineNumber;
                 toSave.AARShopCode = vm.AarShopCode;
                 toSave.ComponentInspectionDefinitionId = vm.InspectionDefinitionId;
-                // Timestamp and ComponentID are not written here.
+                // Timestamp is set by the database; ComponentID is written only on creation.
                 toSave.Shift = vm.Shift;
 
                 UpdateInspectionElements(toSave, vm);
