@@ -309,9 +309,10 @@ namespace BRIRAVIK.Services
             foreach (var definition in GetInspectionDefinitionsForAssemblyType(ctype.ComponentTypeName))
             {
                 // The field key prefix is the definition name lower-cased, with spaces,
-                // backslashes and forward slashes removed. For example, "Visual / Final" becomes
-                // "visualfinal". This prefix is not combined with the type name or position.
-                var rootName = definition.Name.ToLower().Replace(" ", "").Replace("\\", "").Replace("/", "");
+                // backslashes and forward slashes removed, followed by the type name and position.
+                // For example, "Visual / Final" on WHEEL 2 becomes "visualfinalWHEEL2", so two
+                // positions sharing a definition get their own keys.
+                var rootName = definition.Name.ToLower().Replace(" ", "").Replace("\\", "").Replace("/", "") + ctype.ComponentTypeName + ctype.ComponentPosition;
                 // In each field of this group, OrderByDescending(Timestamp) followed by
                 // FirstOrDefault(definition id) selects the newest inspection of this definition
                 // only. Guid("...") turns the definition id text back into a Guid, so the
@@ -375,11 +376,9 @@ namespace BRIRAVIK.Services
                             string.Format("? AssemblySubcomponents.FirstOrDefault(ComponentTypeName == \"{0}\" && Position == {1}).Component.ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{2}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{3}\").Lookup.Name", ctype.ComponentTypeName, ctype.ComponentPosition, definition.Id, element.ElementId) +
                             string.Format(": DemountDatas.FirstOrDefault(Component.ComponentTypeName == \"{0}\" && Position == {1}).Component.ComponentInspections.OrderByDescending(Timestamp).FirstOrDefault(ComponentInspectionDefinitionId == Guid(\"{2}\")).ComponentInspectionElements.FirstOrDefault(ElementID == \"{3}\").Lookup.Name)", ctype.ComponentTypeName, ctype.ComponentPosition, definition.Id, element.ElementId),
                             typeof(string), false, element.FormatString));
-                        // The key here starts with "Elements" rather than the definition prefix.
-                        // Its shape is "Elements" + id + ".Value", with no type, position or
-                        // definition in it.
+                        // The key here is the lookup field's key with ".Value" appended.
                         inspection.Fields.Add(new FieldDefinition(
-                            "Elements" + element.ElementId + ".Value",
+                            rootName + element.ElementId + ".Value",
                             element.DisplayName + ".Value",
                             "Last " + element.DisplayName + " Value",
                             string.Format("(AssemblySubcomponents.Any(ComponentTypeName == \"{0}\" && Position == {1} ) ", ctype.ComponentTypeName, ctype.ComponentPosition) +
