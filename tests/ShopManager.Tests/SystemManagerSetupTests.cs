@@ -81,6 +81,21 @@ namespace ShopManager.Tests
         }
 
         /// <summary>
+        /// A machine saved from its document tells the document's listeners once that it closed saved.
+        /// </summary>
+        [Fact]
+        public void ASavedMachineIsReportedClosedOnce()
+        {
+            var document = MachineDocument(new Dictionary<string, object>());
+            var closed = new List<bool>();
+            document.DocumentClosed += (s, saved) => closed.Add(saved);
+
+            Assert.True(document.Save());
+
+            Assert.Equal(new[] { true }, closed);
+        }
+
+        /// <summary>
         /// A new account and a new location are saved from their documents, each twice: the second
         /// save updates what the first stored (a location was refused as a duplicate of itself).
         /// </summary>

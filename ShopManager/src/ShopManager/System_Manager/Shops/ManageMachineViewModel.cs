@@ -300,7 +300,6 @@ namespace ShopManager.System_Manager.Shops
             }
             finally
             {
-                InvokeDocumentClosed(true);
                 // The wait cursor is cleared on every path, including validation failures and
                 // errors.
                 Messenger.Send(new ShowWaitCursorMessage(false));
