@@ -160,9 +160,9 @@ namespace ShopManager.ViewModel.Search
 
 				parameters.Add("ShipmentId", SearchResultsViewModel?.SelectedResults?.Select(r => r.Key).ToList());
 				parameters.Add("LoadNumber", (DetailsViewModel as ShipmentSearchResultDetailViewModel)?.Shipment?.LoadNumber);
-				// Each entry is the LoadNumber field of a result, not its value, and is null for a
-				// result without that field.
-				parameters.Add("LoadNumbers", SearchResultsViewModel?.SelectedResults?.Select(r => r.Fields.FirstOrDefault(f => f.Name == "LoadNumber")).ToList());
+				// Each entry is the value of a result's LoadNumber field, and is null for a result
+				// without that field.
+				parameters.Add("LoadNumbers", SearchResultsViewModel?.SelectedResults?.Select(r => r.Fields.FirstOrDefault(f => f.Name == "LoadNumber")?.Value).ToList());
 
 				parameters.Add("AARShopCode", CurrentUser.AARShopCode);
 
