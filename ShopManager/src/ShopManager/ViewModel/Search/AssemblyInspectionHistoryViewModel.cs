@@ -184,9 +184,10 @@ namespace ShopManager.ViewModel.Search
             // Fix status
             if ((inspection.Status > 0) && (_assembly != null))
             { 
-                // Only a sub-component matching on both keys gets the new status; with no match
-                // nothing is saved, though the list still reloads.
-                var component = _assembly.SubComponents.FirstOrDefault(s => s.ComponentType == inspection.Component.ComponentType && s.ComponentIndex == inspection.Component.ComponentIndex);
+                // Only the inspected sub-component gets the new status (the reloaded inspection
+                // carries its id, not the component); with no match nothing is saved, though the
+                // list still reloads.
+                var component = _assembly.SubComponents.FirstOrDefault(s => s.Id == inspection.ComponentId);
                 if (component != null)
                 { 
                     // Same rules as for a new inspection: 2 scraps with the matching scrap code or
