@@ -41,6 +41,7 @@ namespace ShopManager.Tests
         public void AnAddedRowShowsItsTranslationAfterTheCultureIsChangedBack()
         {
             var screen = Open("fr-FR");
+            screen.Strings.Add(new StringResource());
             var row = new StringResource { Id = "save_button" };
             screen.Strings.Add(row);
             row.CurrentValue = "Enregistrer";
@@ -58,11 +59,12 @@ namespace ShopManager.Tests
         public void EmptyingTheSearchTextListsEveryRowAgain()
         {
             var screen = Open("fr-FR", "BTN_OK", "BTN_CANCEL");
+            screen.Strings.Add(new StringResource());
 
             screen.SearchText = "ok";
             Assert.Equal(new[] { "BTN_OK" }, screen.Strings.Select(s => s.Id));
             screen.SearchText = "";
-            Assert.Equal(2, screen.Strings.Count);
+            Assert.Equal(3, screen.Strings.Count);
         }
     }
 }

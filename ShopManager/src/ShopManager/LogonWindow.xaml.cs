@@ -137,9 +137,13 @@ namespace ShopManager
 
           if (RememberUser)
           {
-            // A stored name is only ever written here; unticking the box leaves any earlier stored
-            // name in place.
             ALRATRA.MachineSettings.Set("StoredUserName", BRIRAVIK.Security.CurrentUser.Username);
+          }
+          else if (CanRememberUser)
+          {
+            // Unticking the box clears the stored name, so the next start neither ticks it nor
+            // signs in automatically.
+            ALRATRA.MachineSettings.Set("StoredUserName", string.Empty);
           }
           // Saved so both this window and ServerManager preselect the same server on the next
           // start.

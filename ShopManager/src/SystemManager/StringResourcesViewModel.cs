@@ -9,7 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using ICSharpCode.AvalonEdit.Highlighting;
 using BRIRAVIK.Common;
+using ALRATRA.Logging;
 using BRIRAVIK.Services;
+using BRIRAVIK.Services.Resources;
 
 namespace SystemManager
 {
@@ -213,8 +215,10 @@ namespace SystemManager
 
                 SearchAndFilter();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.LogException(ex);
+                ServiceLocator.Instance.GetService<IDialogService>().ShowMessageBox(ResourceStrings.ProblemLoadingView);
             }
         }
 
@@ -297,7 +301,7 @@ namespace SystemManager
                 {
                     // The keys are upper case, as in the constructor. A missing key gives null,
                     // which the untranslated filter counts as untranslated.
-                    stringResource.CurrentValue = resources.ContainsKey(stringResource.Id.ToUpper()) ? resources[stringResource.Id.ToUpper()] : null;
+                    stringResource.CurrentValue = stringResource.Id != null && resources.ContainsKey(stringResource.Id.ToUpper()) ? resources[stringResource.Id.ToUpper()] : null;
                 }
             }
             finally
@@ -363,7 +367,7 @@ namespace SystemManager
 
             if (!string.IsNullOrEmpty(SearchText))
             {
-                strings = _allStrings.Where(r => r.Id.IndexOf(SearchText, StringComparison.OrdinalIgnoreCase) >= 0
+                strings = _allStrings.Where(r => (r.Id != null && r.Id.IndexOf(SearchText, StringComparison.OrdinalIgnoreCase) >= 0)
                             || (r.DefaultValue != null && r.DefaultValue.IndexOf(SearchText, StringComparison.OrdinalIgnoreCase) >= 0)
                             || (r.CurrentValue != null && r.CurrentValue.IndexOf(SearchText, StringComparison.OrdinalIgnoreCase) >= 0));
             }
