@@ -183,8 +183,9 @@ namespace BRIRAVIK.Dashboard
 				if (!this.Difference.HasValue) return null;
 				var difference = this.Difference.Value;
 				// TimeSpan custom formats print no sign, so an escaped "-" is added for negative
-				// values. A literal backslash-n in the stored format becomes a real line break.
-				var format = (difference < TimeSpan.Zero ? "\\-" : "") + this.FormatString.Replace("\\n", Environment.NewLine);
+				// values. A literal backslash-n in the stored format becomes a real line break (quoted, as
+				// a custom format takes a line break only as a literal).
+				var format = (difference < TimeSpan.Zero ? "\\-" : "") + this.FormatString.Replace("\\n", "'" + Environment.NewLine + "'");
 				return difference.ToString(format);
 			}
 		}

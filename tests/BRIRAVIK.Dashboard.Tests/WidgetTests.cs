@@ -266,6 +266,8 @@ namespace BRIRAVIK.Dashboard.Tests
 
             timer.CountDown = false;
             Assert.Equal("-10", timer.FormattedValue);
+            timer.FormatString = @"d\nhh";
+            Assert.Equal("-10" + Environment.NewLine + "01", timer.FormattedValue);
             timer.TargetDate = DateTime.Today.AddDays(10);
             Assert.Equal(-10, timer.DayCount);
         }
