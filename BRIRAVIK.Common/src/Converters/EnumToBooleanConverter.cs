@@ -5,7 +5,7 @@ using System.Windows.Data;
 namespace BRIRAVIK.Common.Converters
 {
     /// <summary>
-    /// Checked when the value equals the parameter. Unchecking returns null instead of a value.
+    /// Checked when the value equals the parameter. Unchecking leaves the source as it is (another button of the group set it).
     /// </summary>
     public class EnumToBooleanConverter : IValueConverter
     {
@@ -16,7 +16,7 @@ namespace BRIRAVIK.Common.Converters
 
         public Object ConvertBack(Object value, Type targetType, Object param, CultureInfo culture)
         {
-            return (bool)(value ?? false) ? param : null;
+            return (bool)(value ?? false) ? param : Binding.DoNothing;
         }
     }
 }
