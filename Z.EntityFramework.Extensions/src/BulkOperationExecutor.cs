@@ -262,7 +262,7 @@ internal class BulkOperationExecutor
         }
 
         // Count -1 means the source size is unknown. The loop keeps taking batches until a batch
-        // ends short of a full BatchSize.
+        // ends short of a full BatchSize, or Take returns null once the source is exhausted.
         if (first.ColumnIndex.Count == -1)
         {
             EntityBatch batch;
@@ -277,7 +277,7 @@ internal class BulkOperationExecutor
                     Execute(first.ChildContexts);
                 }
             }
-            while (batch.Position >= first.BatchSize - 1);
+            while (batch != null && batch.Position >= first.BatchSize - 1);
         }
         else if (first.ColumnIndex.Count <= first.BatchSize)
         {

@@ -150,7 +150,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
                         {
                             // The schema-table fields are stored in ColumnInfo properties whose
                             // names differ from the fields, for example ordinal in Precision and
-                            // size in Scale. IsNullable is never set here.
+                            // size in Scale, IsKey in IsIdentity and IsIdentity in IsNullable.
                             var column = new ColumnInfo
                             {
                                 UdtName = string.Concat("COL_", Convert.ToInt32(row["ColumnOrdinal"])),
@@ -159,6 +159,7 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
                                 Precision = Convert.ToInt32(row["ColumnOrdinal"]),
                                 Scale = Convert.ToInt32(row["ColumnSize"]),
                                 IsIdentity = Convert.ToBoolean(row["IsKey"]),
+                                IsNullable = Convert.ToBoolean(row["IsIdentity"]),
                                 DefaultValue = (int)row["ProviderType"],
                             };
                             var specificType = (int)row["ProviderType"];
@@ -290,8 +291,8 @@ internal class TableSchemaLoaderAlt : OracleSchemaReader
                             {
                             }
 
-                            // IsNullable is not assigned in this loader, so Identity and the
-                            // sequence lookup depend only on the ColumnInfo default.
+                            // IsNullable holds the IsIdentity flag, so this picks the identity
+                            // column whose sequence is looked up below.
                             if (column.IsNullable)
                             {
                                 tableTmp.Identity = column;

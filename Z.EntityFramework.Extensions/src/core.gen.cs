@@ -9,12 +9,13 @@ using Z.BulkOperations;
 /// <summary>
 /// Each SQL template is assembled once and cached in a field on first use; later calls reuse it
 /// whatever the context says. One instance must therefore serve a single operation configuration.
-/// Only the staging source, table names and parameters are resolved again on every call.
+/// Only the staging source, table names and parameters are resolved again on every call, and an
+/// insert without insert columns is assembled again for each batch's row count.
 /// </summary>
 internal class BulkCommandBuilder {
     internal const string DeleteNotMatchedSql = "DELETE FROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n;";
 
-    internal const string DeleteNotMatchedOutputSql = "DELETE FROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nRETURNING 'DELETE' AS \"$action\", StagingTable.\"DRALAVEL_Index\", @(Model.OutputDeleted)\r\n;";
+    internal const string DeleteNotMatchedOutputSql = "DELETE FROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nRETURNING 'DELETE' AS \"$action\", -1 AS \"DRALAVEL_Index\", @(Model.OutputDeleted)\r\n;";
 
     internal const string DeleteUsingSql = "DELETE \r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nUSING (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoin)\r\n;";
 
@@ -125,7 +126,7 @@ internal class BulkCommandBuilder {
     }
 
     public void BuildInsertCommand(BulkOperationContext context, DbCommand command) {
-        if (string.IsNullOrEmpty(InsertSql)) {
+        if (string.IsNullOrEmpty(InsertSql) || context.Operation.Config.InsertColumns.Count == 0) {
             BulkOperation operation = context.Operation;
             // An insert gets output when audit is collected or any output column is configured.
             bool hasOutput = operation.CollectAudit || operation.Config.OutputColumns.Count > 0;

@@ -105,6 +105,18 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void A_grouped_run_over_an_exhausted_reader_of_unknown_length_ends_when_no_batch_is_left()
+        {
+            var table = new DataTable();
+            table.Columns.Add("Id", typeof(int));
+            var source = new DataReaderSource(table.CreateDataReader());
+            Assert.False(source.MoveNext());
+            var grouped = new BulkOperationContext { Kind = ActionKind.Grouped, ColumnIndex = source, BatchSize = 2, ChildContexts = new List<BulkOperationContext>() };
+
+            Assert.True(new BulkOperationExecutor().TryRunGrouped(new List<BulkOperationContext> { grouped }));
+        }
+
+        [Fact]
         public void ToDataTable_writes_a_zero_key_of_an_independent_association_as_null_in_its_own_column()
         {
             using (var connection = new Npgsql.NpgsqlConnection("Host=127.0.0.1"))

@@ -134,12 +134,13 @@ namespace Z.EntityFramework.Extensions.Tests
         {
             using (var connection = Open("zc_synchronized_shops", "(\"Id\" serial PRIMARY KEY, \"Name\" text NOT NULL, \"Rate\" numeric NOT NULL); INSERT INTO zc_synchronized_shops (\"Name\", \"Rate\") VALUES ('one', 1), ('two', 2), ('three', 3)"))
             {
-                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zc_synchronized_shops" };
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zc_synchronized_shops", UseAudit = true };
 
                 // The new row's key is given by the identity (4): the delete must not see it.
                 RunRefused(operation, () => operation.BulkSynchronize(new List<Shop> { new Shop { Id = 2, Name = "TWO", Rate = 20 }, new Shop { Name = "new", Rate = 3 } }));
 
                 Assert.Equal(new[] { "2 TWO 20", "4 new 3" }, Rows(connection, "zc_synchronized_shops"));
+                Assert.Equal(new[] { "one", "three" }, operation.AuditBag.Where(a => a.Action == AuditActionType.Delete).Select(a => a.Values.Single(v => v.ColumnName == "Name").OldValue).OrderBy(n => n));
             }
         }
     }

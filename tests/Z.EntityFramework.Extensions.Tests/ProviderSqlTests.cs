@@ -81,6 +81,22 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void PostgreSql_insert_without_insert_columns_inserts_one_default_row_per_row_of_each_batch()
+        {
+            var operation = Orders(BulkOperationActionType.Insert, "\"orders\"", n => "\"" + n + "\"", 9, 19, 9);
+            operation.Config.InsertColumns.Clear();
+            var builder = new BulkCommandBuilder();
+            var command = new Npgsql.NpgsqlCommand();
+
+            builder.BuildInsertCommand(new BulkOperationContext { Operation = operation, Kind = ActionKind.BulkRows, BaseTableName = "QuaroRix_1", EndOrdinal = 0, StartOrdinal = 2 }, command);
+            Assert.Equal("INSERT INTO \"orders\" AS DestinationTable VALUES (DEFAULT), (DEFAULT), (DEFAULT) ;", Flat(command.CommandText));
+
+            // The last batch holds a single row.
+            builder.BuildInsertCommand(new BulkOperationContext { Operation = operation, Kind = ActionKind.BulkRows, BaseTableName = "QuaroRix_1", EndOrdinal = 3, StartOrdinal = 3 }, command = new Npgsql.NpgsqlCommand());
+            Assert.Equal("INSERT INTO \"orders\" AS DestinationTable VALUES (DEFAULT) ;", Flat(command.CommandText));
+        }
+
+        [Fact]
         public void PostgreSql_update_joins_the_staging_rows_on_the_key()
         {
             var operation = Orders(BulkOperationActionType.Update, "\"public\".\"orders\"", n => "\"" + n + "\"", 9, 19, 9);
