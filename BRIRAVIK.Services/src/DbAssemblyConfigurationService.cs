@@ -629,9 +629,8 @@ namespace BRIRAVIK.Services
                     var assemblyConfigurationCache = ConfigurationRepository.FirstOrDefault(c => c.Id == config.Id);
                     if (assemblyConfigurationCache != null)
                         ConfigurationRepository.Remove(assemblyConfigurationCache);
-                    // This throws when the name cache has never been loaded. The outer catch then
-                    // returns false before anything is saved.
-                    var assemblyConfigurationNamesCache = ConfigurationNamesRepository.FirstOrDefault(c => c.Id == config.Id);
+                    // The name cache is null until it is first loaded; then there is nothing to drop.
+                    var assemblyConfigurationNamesCache = ConfigurationNamesRepository?.FirstOrDefault(c => c.Id == config.Id);
                     if (assemblyConfigurationNamesCache != null)
                         ConfigurationNamesRepository.Remove(assemblyConfigurationNamesCache);
 
@@ -901,7 +900,7 @@ namespace BRIRAVIK.Services
                     {
                         ConfigurationRepository.Add(conf);
                         // Subcomponent keys use the same type-plus-index form as the cached query.
-                        ConfigurationNamesRepository.Add(new ConfigurationName
+                        ConfigurationNamesRepository?.Add(new ConfigurationName
                         {
                             Id = data.ID,
                             Name = data.Name,
@@ -935,7 +934,7 @@ namespace BRIRAVIK.Services
 
         /// <summary>
         /// Removes every child collection, then the configuration, then drops both cache entries.
-        /// An unknown id does nothing. This throws if the name cache was never loaded.
+        /// An unknown id does nothing.
         /// </summary>
         public void DeleteConfiguration(Guid configurationId)
         {
@@ -972,7 +971,7 @@ namespace BRIRAVIK.Services
                 var conf = ConfigurationRepository.FirstOrDefault(c => c.Id == configurationId);
                 if (conf != null)
                     ConfigurationRepository.Remove(conf);
-                var confNames = ConfigurationNamesRepository.FirstOrDefault(c => c.Id == configurationId);
+                var confNames = ConfigurationNamesRepository?.FirstOrDefault(c => c.Id == configurationId);
                 if (confNames != null)
                     ConfigurationNamesRepository.Remove(confNames);
             }

@@ -178,6 +178,8 @@ namespace BRIRAVIK.Services
                  a => new { Id = a.ComponentID, a.Component.ComponentTypeName
                      , Subcomponents = a.AssemblySubcomponents.Select(
                           s => new { Id = s.ComponentID, s.ComponentTypeName, s.Position }).ToList() }).FirstOrDefault(a => a.Id == assemblyId);
+                if (defn == null || dbAsmbly == null)
+                    return result;
 
                 // Only one entry per component type is used; if the definition lists a type twice,
                 // the first one wins.

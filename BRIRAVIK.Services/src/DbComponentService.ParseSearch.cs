@@ -176,13 +176,12 @@ namespace BRIRAVIK.Services
                     break;
                 case DateSearchContext timestamp:
                     // The start bound is inclusive and the end bound is exclusive. Without a
-                    // DateFieldId the filter uses LastModified, and the time of day is also
-                    // checked against the search time.
+                    // DateFieldId the filter uses LastModified.
                     if (timestamp.SearchStartDateOffset != null)
                     {
                         var dateAsDTO = new DateTimeOffset(timestamp.SearchStartDateOffset.Value);
                         if (string.IsNullOrEmpty(timestamp.DateFieldId))
-                            assembly = assembly.Where(c => c.LastModified >= dateAsDTO && c.LastModified.TimeOfDay >= timestamp.SearchStartTime);
+                            assembly = assembly.Where(c => c.LastModified >= dateAsDTO);
                         else
                             assembly = assembly.Where($"{GetFieldSelector(timestamp.DateFieldId, componentType)} >= @0 ", dateAsDTO);
                     }
@@ -190,7 +189,7 @@ namespace BRIRAVIK.Services
                     {
                         var dateAsDTO = new DateTimeOffset(timestamp.SearchEndDateOffset.Value);
                         if (string.IsNullOrEmpty(timestamp.DateFieldId))
-                            assembly = assembly.Where(c => c.LastModified < dateAsDTO && c.LastModified.TimeOfDay <= timestamp.SearchEndTime);
+                            assembly = assembly.Where(c => c.LastModified < dateAsDTO);
                         else
                             assembly = assembly.Where($"{GetFieldSelector(timestamp.DateFieldId, componentType)} < @0 ", dateAsDTO);
                     }

@@ -1326,7 +1326,7 @@ namespace BRIRAVIK.Services
             }
         }
         /// <summary>
-        /// Saves many elements; each is matched by element ID alone, and existing lookups are kept
+        /// Saves many elements; each is matched by element ID and shop, and existing lookups are kept
         /// and updated rather than replaced.
         /// </summary>
         public void SaveEditableElementDescriptions(IEnumerable<ElementDescriptionViewModel> elements)
@@ -1341,9 +1341,8 @@ namespace BRIRAVIK.Services
                 foreach (var e in elements)
                 {
                     var isNew = false;
-                    // Without a shop filter, an ID present in several shops updates the first row
-                    // found.
-                    var dbDescription = allElements.FirstOrDefault(d => d.ElementID == e.ElementId);
+                    // An element is keyed by its ID and its shop.
+                    var dbDescription = allElements.FirstOrDefault(d => d.ElementID == e.ElementId && d.AARShopCode == e.AarShopCode);
 
                     switch (e)
                     {

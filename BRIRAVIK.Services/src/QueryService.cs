@@ -701,10 +701,8 @@ namespace BRIRAVIK.Services
                 var resourceService = ServiceLocator.Instance.GetService<IResourceService>();
                 var pocoQueries = queries as PocoQuery[] ?? queries.ToArray();
                 var allQueries = db.Queries.ToList();
-                // Only top-level entries with an ID are walked, so the children of an unsaved
-                // top-level entry are not kept and would be deleted even when they already have
-                // IDs.
-                var queriesToKeep = this.GetQueryIDs(pocoQueries.Where(x => x.ID.HasValue).ToList());
+                // Every entry is walked, so stored children of an unsaved entry are kept too.
+                var queriesToKeep = this.GetQueryIDs(pocoQueries.ToList());
                 var queriesToDelete = allQueries.Where(x => !queriesToKeep.Contains(x.ID)).ToList();
                 
                 foreach (var userQueryList in queriesToDelete.Select(query => db.UserQueries.Where(x => x.QueryID == query.ID).ToList()))
@@ -808,17 +806,17 @@ namespace BRIRAVIK.Services
         }
         
         /// <summary>
-        /// This collects IDs recursively. Children with a null ID are filtered out, so their
-        /// descendants are not collected either.
+        /// This collects IDs recursively. Entries with a null ID add no ID, but their
+        /// descendants are still collected.
         /// </summary>
         private List<Guid> GetQueryIDs(IEnumerable<PocoQuery> pocoQueries)
         {
             var guids = pocoQueries.Where(x => x.ID != null)
                 .Select(x => x.ID.Value)
                 .ToList();
-            foreach (var pocoQuery in pocoQueries.Where(x => x.Children != null && x.Children.Any(y => y.ID != null)))
+            foreach (var pocoQuery in pocoQueries.Where(x => x.Children != null && x.Children.Any()))
             {
-                var childIds = GetQueryIDs(pocoQuery.Children.Where(x => x.ID != null));
+                var childIds = GetQueryIDs(pocoQuery.Children);
                 guids.AddRange(childIds.Select(childID => childID));
             }
             return guids;

@@ -82,6 +82,17 @@ namespace BRIRAVIK.Services.Tests.Search
         }
 
         [Fact]
+        public void A_component_date_search_keeps_every_hour_of_the_days_between()
+        {
+            var service = (DbComponentService)FormatterServices.GetUninitializedObject(typeof(DbComponentService));
+            Component Part(string cid, DateTime modified) => new Component { CID = cid, LastModified = new DateTimeOffset(modified) };
+            var components = new[] { Part("early", Day.AddHours(7)), Part("night", Day.AddDays(1).AddHours(2)), Part("evening", Day.AddDays(1).AddHours(20)), Part("late", Day.AddDays(2).AddHours(18)) }.AsQueryable();
+            var context = new DateSearchContext { SearchStartDate = Day, SearchStartTime = TimeSpan.FromHours(8), SearchEndDate = Day.AddDays(2), SearchEndTime = TimeSpan.FromHours(17) };
+
+            Assert.Equal(new[] { "night", "evening" }, service.ParseSearch(null, components, context).Select(c => c.CID));
+        }
+
+        [Fact]
         public void An_advanced_search_keeps_the_rows_meeting_every_condition()
         {
             var context = new AdvancedSearchContext(_workOrders);
@@ -190,6 +201,18 @@ namespace BRIRAVIK.Services.Tests.Search
             var unsaved = groups.Single(g => g.Type == QueryType.Assembly).Queries.Single();
             Assert.Equal(("Wheelsets", "ComponentTypeName == \"WHEELSET\" "), (unsaved.ShortName, unsaved.Value));
             Assert.Empty(unsaved.Children);
+        }
+
+        [Fact]
+        public void Saving_the_query_tree_keeps_the_stored_queries_under_an_unsaved_one()
+        {
+            PocoQuery Stored() => new PocoQuery { ID = Guid.NewGuid() };
+            PocoQuery top = Stored(), child = Stored(), grandchild = Stored();
+            top.Children.Add(new PocoQuery { Children = { grandchild } });
+            var tree = new List<PocoQuery> { top, new PocoQuery { Children = { child } } };
+
+            var kept = (List<Guid>)ViewModels.ViewModelTests.Invoke(new QueryService(), "GetQueryIDs", tree);
+            Assert.Equal(new[] { top.ID.Value, grandchild.ID.Value, child.ID.Value }, kept);
         }
 
         [Fact]

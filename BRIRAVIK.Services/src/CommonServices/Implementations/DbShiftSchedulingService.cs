@@ -30,7 +30,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
             using (var dbe = Database.getEntities())
             {
                 ShiftSchedulingViewModel result = (from s in dbe.Shifts
-                                                   where s.AarShopCode == shopCode && s.DayOfWeek == dayOfWeek && s.StartTime < time && s.EndTime > time
+                                                   where s.AarShopCode == shopCode && s.DayOfWeek == dayOfWeek
+                                                         && (s.StartTime <= time && s.EndTime > time || s.EndTime < s.StartTime && (s.StartTime <= time || s.EndTime > time))
                                                    select s).AsEnumerable().Select(ConvertShiftEntity).FirstOrDefault();
                 return result;
             }
