@@ -64,11 +64,33 @@ namespace ALRATRA.Barcoding
 
         /// <summary>
         /// Read callback. The finally block always re-arms BeginRead, so reading continues after a
-        /// bad chunk; if the stream has failed, the exception from BeginRead escapes this callback.
+        /// bad chunk. A closed or failed connection ends the loop: the scanner is disconnected and,
+        /// with AutoReconnect set, connected again.
         /// </summary>
         private void DataAvailable(IAsyncResult result)
         {
-            int count = stream.EndRead(result);
+            int count;
+            try
+            {
+                count = stream.EndRead(result);
+            }
+            catch (ObjectDisposedException)
+            {
+                // The stream was closed by Disconnect.
+                return;
+            }
+            catch (System.IO.IOException)
+            {
+                count = 0;
+            }
+
+            if (count == 0)
+            {
+                Disconnect();
+                AutoReconnectMethod(null);
+                return;
+            }
+
             try
             {
                 stream.Write(rawData, 0, count);
@@ -258,13 +280,14 @@ namespace ALRATRA.Barcoding
 
         /// <summary>
         /// Every error is swallowed, so an exception in EndRead or Close also skips clearing
-        /// Connected and the disconnect event.
+        /// Connected and the disconnect event. A read already completed was ended by DataAvailable.
         /// </summary>
         public override void Disconnect()
         {
             try
             {
-                stream.EndRead(AsyncResult);
+                if (!AsyncResult.IsCompleted)
+                    stream.EndRead(AsyncResult);
                 stream.Close();
                 AutoReconnectTimer?.Dispose();
                 ScannerDisconnected();

@@ -20,12 +20,12 @@ namespace ALRATRA.Barcoding
         /// </summary>
         public BarcodeLabel _currentDefinition;
         /// <summary>
-        /// These invocation lists are taken from the scanners at load and reattached when the form
-        /// closes.
+        /// These invocation lists are taken from each scanner at load and reattached to it when the
+        /// form closes.
         /// </summary>
-        Delegate[] KnownBarcodeScannedDelegates;
-        Delegate[] UnknownBarcodeScannedDelegates;
-        Delegate[] NewDataAvailableDelegates;
+        Dictionary<BarcodeScanner, Delegate[]> KnownBarcodeScannedDelegates = new Dictionary<BarcodeScanner, Delegate[]>();
+        Dictionary<BarcodeScanner, Delegate[]> UnknownBarcodeScannedDelegates = new Dictionary<BarcodeScanner, Delegate[]>();
+        Dictionary<BarcodeScanner, Delegate[]> NewDataAvailableDelegates = new Dictionary<BarcodeScanner, Delegate[]>();
         BarcodeLabelList _definitions;
         private WizardControl wizardControl1;
         private WelcomeWizardPage welcomeWizardPage1;
@@ -113,15 +113,15 @@ namespace ALRATRA.Barcoding
         {
             foreach (BarcodeScanner scanner in ScannerList.Items)
             {
-                KnownBarcodeScannedDelegates = scanner.OnRegularExpressionDetectedInvocationList;
+                KnownBarcodeScannedDelegates[scanner] = scanner.OnRegularExpressionDetectedInvocationList;
                 if (scanner.OnRegularExpressionDetectedInvocationList != null)
                     foreach (Delegate @delegate in scanner.OnRegularExpressionDetectedInvocationList)
                         scanner.OnRegularExpressionDetected -= (EventHandler<RegularExpressionScannedEventArgs>)@delegate;
-                UnknownBarcodeScannedDelegates = scanner.OnUnknownBarcodeScannedInvocationList;
+                UnknownBarcodeScannedDelegates[scanner] = scanner.OnUnknownBarcodeScannedInvocationList;
                 if (scanner.OnUnknownBarcodeScannedInvocationList != null)
                     foreach (Delegate @delegate in scanner.OnUnknownBarcodeScannedInvocationList)
                         scanner.OnUnknownBarcodeScanned -= (EventHandler<BarcodeScannedEventArgs>)@delegate;
-                NewDataAvailableDelegates = scanner.OnBarcodeScannedInvocationList;
+                NewDataAvailableDelegates[scanner] = scanner.OnBarcodeScannedInvocationList;
                 if (scanner.OnBarcodeScannedInvocationList != null)
                     foreach (Delegate @delegate in scanner.OnBarcodeScannedInvocationList)
                         scanner.OnBarcodeScanned -= (EventHandler<BarcodeScannedEventArgs>)@delegate;
@@ -145,15 +145,15 @@ namespace ALRATRA.Barcoding
                     foreach (Delegate @delegate in scanner.OnBarcodeScannedInvocationList)
                         scanner.OnBarcodeScanned -= (EventHandler<BarcodeScannedEventArgs>)@delegate;
 
-                // The same saved lists are attached to every scanner in the list.
-                if (KnownBarcodeScannedDelegates != null)
-                    foreach (Delegate @delegate in KnownBarcodeScannedDelegates)
+                // Each scanner gets back the lists saved from it.
+                if (KnownBarcodeScannedDelegates.TryGetValue(scanner, out Delegate[] known) && known != null)
+                    foreach (Delegate @delegate in known)
                         scanner.OnRegularExpressionDetected += (EventHandler<RegularExpressionScannedEventArgs>)@delegate;
-                if (UnknownBarcodeScannedDelegates != null)
-                    foreach (Delegate @delegate in UnknownBarcodeScannedDelegates)
+                if (UnknownBarcodeScannedDelegates.TryGetValue(scanner, out Delegate[] unknown) && unknown != null)
+                    foreach (Delegate @delegate in unknown)
                         scanner.OnUnknownBarcodeScanned += (EventHandler<BarcodeScannedEventArgs>)@delegate;
-                if (NewDataAvailableDelegates != null)
-                    foreach (Delegate @delegate in NewDataAvailableDelegates)
+                if (NewDataAvailableDelegates.TryGetValue(scanner, out Delegate[] newData) && newData != null)
+                    foreach (Delegate @delegate in newData)
                         scanner.OnBarcodeScanned += (EventHandler<BarcodeScannedEventArgs>)@delegate;
             }
         }

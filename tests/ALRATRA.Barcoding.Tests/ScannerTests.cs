@@ -31,6 +31,7 @@ namespace ALRATRA.Barcoding.Tests
         {
             LabelList.Items = new BarcodeLabelList();
             BarcodeScanner.Plugins.Clear();
+            ScannerList.Items.Clear();
         }
 
         [Fact]
@@ -101,6 +102,36 @@ namespace ALRATRA.Barcoding.Tests
             {
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void A_Bluetooth_scanner_reads_an_STX_framed_scan_and_is_disconnected_when_its_connection_resets()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Bluetooth scanner = new Bluetooth(null, "Pocket", "001122334455") { AutoReconnect = false };
+            string scanned = null;
+            scanner.OnBarcodeScanned += (s, e) => scanned = e.Data;
+            // No radio here: a TCP stream stands in for the RFCOMM one and is read as Connect does.
+            using (TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (Socket device = listener.AcceptSocket())
+            {
+                Func<string, FieldInfo> field = name => typeof(Bluetooth).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                field("stream").SetValue(scanner, client.GetStream());
+                scanner.Connected = true;
+                var read = (AsyncCallback)typeof(Bluetooth).GetMethod("DataAvailable", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(AsyncCallback), scanner);
+                byte[] buffer = (byte[])field("rawData").GetValue(scanner);
+                field("AsyncResult").SetValue(scanner, client.GetStream().BeginRead(buffer, 0, buffer.Length, read, null));
+
+                device.Send(Encoding.ASCII.GetBytes("\u0002S-9\r"));
+                Assert.True(SpinWait.SpinUntil(() => scanned != null, 5000));
+                Assert.Equal("S-9", scanned);
+                // Closed with the scan's echo unread, the connection is reset.
+                Thread.Sleep(100);
+                device.Close();
+                Assert.True(SpinWait.SpinUntil(() => !scanner.Connected, 5000), "still connected after a reset");
+            }
+            listener.Stop();
         }
 
         [Fact]
@@ -251,9 +282,14 @@ namespace ALRATRA.Barcoding.Tests
         [InlineData("Component tag", "New Barcode 2")]
         // A new definition named as one already there is added under a copy's name.
         [InlineData("New Barcode 2", "New Barcode 2(Copy #1)")]
-        public void The_pattern_wizard_adds_a_new_definition_to_the_label_list_when_it_completes(string existing, string added)
+        public void The_pattern_wizard_adds_a_new_definition_to_the_label_list_when_it_completes_and_gives_each_scanner_back_its_handlers(string existing, string added)
         {
             LabelList.Items[0].Description = existing;
+            SoftwareScanner first = new SoftwareScanner(), second = new SoftwareScanner();
+            string heard = "";
+            first.OnBarcodeScanned += (s, e) => heard += "1";
+            second.OnBarcodeScanned += (s, e) => heard += "2";
+            ScannerList.Items.AddRange(new[] { first, second });
             using (DefineBarcodePattern form = new DefineBarcodePattern())
             {
                 form.Show();
@@ -267,6 +303,9 @@ namespace ALRATRA.Barcoding.Tests
 
             Assert.Equal(new[] { existing, added }, LabelList.Items.Select(l => l.Description));
             Assert.Equal(Symbology.Code128, LabelList.Items[1].Barcodes.Single().Symbology);
+            first.GetBarcode(Symbology.Code39, "X");
+            second.GetBarcode(Symbology.Code39, "X");
+            Assert.Equal("12", heard);
         }
 
         [Fact]
