@@ -230,6 +230,36 @@ namespace ALRATRA.Barcoding
         }
 
         /// <summary>
+        /// Ends a read of the scanner's stream and returns the byte count; 0 ends the caller's read
+        /// loop. The stream closed by Disconnect gives 0; the device closing its side (a zero-byte
+        /// read) or resetting the connection (as it does when it closes with data unread) also
+        /// disconnects here and hands on to reconnect.
+        /// </summary>
+        protected int EndRead(System.IO.Stream stream, IAsyncResult result, TimerCallback reconnect)
+        {
+            int count;
+            try
+            {
+                count = stream.EndRead(result);
+            }
+            catch (ObjectDisposedException)
+            {
+                return 0;
+            }
+            catch (System.IO.IOException)
+            {
+                count = 0;
+            }
+
+            if (count == 0)
+            {
+                Disconnect();
+                reconnect(null);
+            }
+            return count;
+        }
+
+        /// <summary>
         /// Handles data as if it had been scanned; returns the matching barcode, or null.
         /// </summary>
         protected Barcode GetBarcode(Symbology symbology, string data)

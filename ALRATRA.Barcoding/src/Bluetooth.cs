@@ -69,27 +69,9 @@ namespace ALRATRA.Barcoding
         /// </summary>
         private void DataAvailable(IAsyncResult result)
         {
-            int count;
-            try
-            {
-                count = stream.EndRead(result);
-            }
-            catch (ObjectDisposedException)
-            {
-                // The stream was closed by Disconnect.
-                return;
-            }
-            catch (System.IO.IOException)
-            {
-                count = 0;
-            }
-
+            int count = EndRead(stream, result, AutoReconnectMethod);
             if (count == 0)
-            {
-                Disconnect();
-                AutoReconnectMethod(null);
                 return;
-            }
 
             try
             {

@@ -122,33 +122,13 @@ namespace ALRATRA.Barcoding
 
         private void DataAvailable(IAsyncResult result)
         {
-            int count;
-            try
-            {
-                // The returned byte count is what this chunk holds; the decoded text still has the
-                // trailing zero bytes of the cleared buffer trimmed off.
-                count = stream.EndRead(result);
-            }
-            catch (ObjectDisposedException)
-            {
-                // The stream was closed by Disconnect; returning here ends the read loop without a
-                // new BeginRead.
-                return;
-            }
-            catch (System.IO.IOException)
-            {
-                // The scanner reset the connection, as it does when it closes with data unread.
-                count = 0;
-            }
-
+            // The returned byte count is what this chunk holds; the decoded text still has the
+            // trailing zero bytes of the cleared buffer trimmed off. None: the stream was closed, by
+            // Disconnect or by the scanner (then, with AutoReconnect set, it is connected again as
+            // the reconnect timer does), and the read loop ends without a new BeginRead.
+            int count = EndRead(stream, result, AutoReconnectMethod);
             if (count == 0)
-            {
-                // The scanner closed its side: the connection is closed here too and, with
-                // AutoReconnect set, connected again as the reconnect timer does.
-                Disconnect();
-                AutoReconnectMethod(null);
                 return;
-            }
 
             try
             {
