@@ -137,8 +137,8 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
         }
 
         /// <summary>
-        /// Errors are swallowed at the end, so a path that cannot be resolved leaves the previous
-        /// PropInfo and reads as null or a stale value rather than throwing.
+        /// Errors are swallowed at the end, so a path that cannot be resolved reads as null rather
+        /// than throwing; the objects reached before the error stay watched.
         /// </summary>
         private void GetProperty(TokenCollection tokens, object context)
         {
@@ -238,8 +238,9 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
                                 try
                                 {
                                     // Looks for the type's Item property, which is how C# indexers
-                                    // appear through reflection.
-                                    propInfo = propInfo.PropertyType.GetProperties().FirstOrDefault(p => p.Name == "Item");
+                                    // appear through reflection; an array has none, so its elements
+                                    // are read through IList<T>.
+                                    propInfo = (propInfo.PropertyType.IsArray ? typeof(IList<>).MakeGenericType(propInfo.PropertyType.GetElementType()) : propInfo.PropertyType).GetProperties().FirstOrDefault(p => p.Name == "Item");
                                 }
                                 catch
                                 {
@@ -284,6 +285,13 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
             }
             catch (Exception)
             {
+                _context = null;
+                PropInfo = null;
+                IndexValues = null;
+                foreach (INotifyPropertyChanged newContext in this.contexts)
+                {
+                    newContext.PropertyChanged += this.OnContextPropertyChanged;
+                }
             }
         }
 

@@ -20,6 +20,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             public Dictionary<string, string> Ids = new Dictionary<string, string>();
             public List<Component> Wheels = new List<Component>();
             public List<List<string>> Grades { get; } = new List<List<string>>();
+            public string[] Codes { get; set; }
             private string _shop;
             private Component _owner;
 
@@ -118,6 +119,24 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
         }
 
         [Fact]
+        public void A_property_path_that_fails_to_resolve_reads_null_and_follows_the_one_set_later()
+        {
+            var owner = new Component();
+            owner.Grades.Add(new List<string> { "A" });
+            var component = new Component { Owner = owner };
+            Condition condition = ConditionParser.Parse(component, "Owner.Grades[0][0] == \"A\"");
+            condition.RefreshDependancies();
+            var changes = 0;
+            condition.PropertyChanged += (s, e) => changes++;
+
+            component.Owner = new Component();
+            Assert.Equal(false, condition.Value);
+            component.Owner = owner;
+            Assert.Equal(2, changes);
+            Assert.Equal(true, condition.Value);
+        }
+
+        [Fact]
         public void A_property_path_reads_through_chained_indexes()
         {
             var component = new Component();
@@ -125,6 +144,7 @@ namespace BRIRAVIK.Tools.ConditionEvaluator.Tests
             object value = null;
             Assert.True(Task.Run(() => value = ConditionParser.Parse(component, "Grades[0][1] == \"B\"").Value).Wait(10000));
             Assert.Equal(true, value);
+            Assert.Equal(true, ConditionParser.Parse(new Component { Codes = new[] { "A", "B" } }, "Codes[1] == \"B\"").Value);
         }
 
         [Fact]
