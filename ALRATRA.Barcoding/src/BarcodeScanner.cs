@@ -260,6 +260,28 @@ namespace ALRATRA.Barcoding
         }
 
         /// <summary>
+        /// Reads the scanner's stream again after a chunk. A stream closed by Disconnect meanwhile
+        /// ends the read loop; a failed connection disconnects and hands on to reconnect, as
+        /// EndRead does.
+        /// </summary>
+        protected IAsyncResult BeginRead(System.IO.Stream stream, byte[] buffer, AsyncCallback callback, TimerCallback reconnect)
+        {
+            try
+            {
+                return stream.BeginRead(buffer, 0, buffer.Length, callback, null);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (System.IO.IOException)
+            {
+                Disconnect();
+                reconnect(null);
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Handles data as if it had been scanned; returns the matching barcode, or null.
         /// </summary>
         protected Barcode GetBarcode(Symbology symbology, string data)

@@ -143,7 +143,7 @@ namespace ALRATRA.Barcoding
             }
             finally
             {
-                AsyncResult = stream.BeginRead(rawData, 0, rawData.Length, DataAvailable, null);
+                AsyncResult = BeginRead(stream, rawData, DataAvailable, AutoReconnectMethod);
             }
         }
 
@@ -261,15 +261,13 @@ namespace ALRATRA.Barcoding
         }
 
         /// <summary>
-        /// Every error is swallowed, so an exception in EndRead or Close also skips clearing
-        /// Connected and the disconnect event. A read already completed was ended by DataAvailable.
+        /// Every error is swallowed, so an exception in Close also skips clearing Connected and the
+        /// disconnect event. A pending read is ended by DataAvailable once the stream is closed.
         /// </summary>
         public override void Disconnect()
         {
             try
             {
-                if (!AsyncResult.IsCompleted)
-                    stream.EndRead(AsyncResult);
                 stream.Close();
                 AutoReconnectTimer?.Dispose();
                 ScannerDisconnected();

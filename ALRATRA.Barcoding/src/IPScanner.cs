@@ -213,8 +213,9 @@ namespace ALRATRA.Barcoding
             }
             finally
             {
-                // Re-arms the read loop after every chunk, even if processing threw.
-                AsyncResult = stream.BeginRead(rawData, 0, rawData.Length, new AsyncCallback(DataAvailable), null);
+                // Re-arms the read loop after every chunk, even if processing threw; a stream closed
+                // by Disconnect meanwhile ends it, a failed connection reconnects as above.
+                AsyncResult = BeginRead(stream, rawData, new AsyncCallback(DataAvailable), AutoReconnectMethod);
             }
         }
 

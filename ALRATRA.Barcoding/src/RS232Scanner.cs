@@ -114,9 +114,11 @@ namespace ALRATRA.Barcoding
 		void _ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
 		{
 			// Reopens the port on any reported line error; Disconnect removes the handlers first
-			// so Connect does not attach them twice.
+			// so Connect does not attach them twice. A port that cannot be reopened leaves the
+			// scanner disconnected (Connect has written why).
 			Disconnect();
-			Connect();
+			try { Connect(); }
+			catch { }
 		}
 
         void _DataReceived(object sender, SerialDataReceivedEventArgs e)

@@ -104,14 +104,17 @@ namespace ALRATRA.Barcoding.Tests
             }
         }
 
-        [Fact]
-        public void A_Bluetooth_scanner_reads_an_STX_framed_scan_and_is_disconnected_when_its_connection_resets()
+        [Theory]
+        [InlineData("reset")]
+        [InlineData("Disconnect")]
+        [InlineData("Disconnect in the scan's handler")]
+        public void A_Bluetooth_scanner_reads_an_STX_framed_scan_and_is_disconnected_when_its_connection_resets_or_it_is_disconnected(string end)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Bluetooth scanner = new Bluetooth(null, "Pocket", "001122334455") { AutoReconnect = false };
             string scanned = null;
-            scanner.OnBarcodeScanned += (s, e) => scanned = e.Data;
+            scanner.OnBarcodeScanned += (s, e) => { scanned = e.Data; if (end == "Disconnect in the scan's handler") scanner.Disconnect(); };
             // No radio here: a TCP stream stands in for the RFCOMM one and is read as Connect does.
             using (TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
             using (Socket device = listener.AcceptSocket())
@@ -119,17 +122,25 @@ namespace ALRATRA.Barcoding.Tests
                 Func<string, FieldInfo> field = name => typeof(Bluetooth).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
                 field("stream").SetValue(scanner, client.GetStream());
                 scanner.Connected = true;
-                var read = (AsyncCallback)typeof(Bluetooth).GetMethod("DataAvailable", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(AsyncCallback), scanner);
+                var dataAvailable = (AsyncCallback)typeof(Bluetooth).GetMethod("DataAvailable", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(AsyncCallback), scanner);
+                // The test host swallows what escapes a thread-pool callback; a process ends on it.
+                Exception escaped = null;
+                AsyncCallback read = r => { try { dataAvailable(r); } catch (Exception ex) { escaped = ex; } };
                 byte[] buffer = (byte[])field("rawData").GetValue(scanner);
                 field("AsyncResult").SetValue(scanner, client.GetStream().BeginRead(buffer, 0, buffer.Length, read, null));
 
                 device.Send(Encoding.ASCII.GetBytes("\u0002S-9\r"));
                 Assert.True(SpinWait.SpinUntil(() => scanned != null, 5000));
                 Assert.Equal("S-9", scanned);
-                // Closed with the scan's echo unread, the connection is reset.
+                // Closed with the scan's echo unread, the connection is reset. Disconnect, with no
+                // scan coming, returns at once.
                 Thread.Sleep(100);
-                device.Close();
-                Assert.True(SpinWait.SpinUntil(() => !scanner.Connected, 5000), "still connected after a reset");
+                if (end == "reset")
+                    device.Close();
+                else if (end == "Disconnect")
+                    Assert.True(System.Threading.Tasks.Task.Run(() => scanner.Disconnect()).Wait(5000), "Disconnect hangs");
+                Assert.True(SpinWait.SpinUntil(() => !scanner.Connected, 5000), "still connected after " + end);
+                Assert.Null(escaped);
             }
             listener.Stop();
         }
@@ -363,6 +374,15 @@ namespace ALRATRA.Barcoding.Tests
                          new object[] { read.PortName, read.BaudRate, read.DataBits, read.Parity, read.StopBits });
             // A settings string that names only the port opens it at 9600 8N1.
             Assert.Equal("COM3,9600,8,None,One", new RS232Scanner(null, "Line", "COM3").Parameters);
+        }
+
+        [Fact]
+        public void An_RS232_scanner_whose_port_cannot_be_reopened_after_a_line_error_stays_disconnected()
+        {
+            RS232Scanner scanner = new RS232Scanner(null, "Line", "COM3");
+            // No port here: the line error is handed on as the port's event thread does.
+            typeof(RS232Scanner).GetMethod("_ErrorReceived", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scanner, new object[] { null, null });
+            Assert.False(scanner.Connected);
         }
 
         [Fact]
