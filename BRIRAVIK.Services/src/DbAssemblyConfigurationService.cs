@@ -70,6 +70,7 @@ namespace BRIRAVIK.Services
         public List<AssemblyConfiguration> ConfigurationRepository { get; set; } = new List<AssemblyConfiguration>();
         public List<Data.Image> ImageRepository { get; set; } = new List<Data.Image>();
         private List<ConfigurationName> ConfigurationNamesRepository { get; set; }
+        private string ConfigurationNamesShopCode { get; set; }
 
         private IEnumerable<AssemblyConfiguration> CreateAssemblyConfigurationVm(System.Linq.Expressions.Expression<Func<Data.AssemblyConfiguration, bool>> qry, string shopCode = null, short? machineNumber = null)
         {
@@ -443,15 +444,14 @@ namespace BRIRAVIK.Services
         public bool LoadImages { get; set; }
 
         /// <summary>
-        /// The name cache is filled only when empty and is shared by all later calls. The shopCode
-        /// given on the first load decides which configurations are cached, even for calls with
-        /// another shop.
+        /// The name cache is filled when empty or when another shopCode is asked for, and is shared
+        /// by later calls for the same shop.
         /// </summary>
         public IEnumerable<AssemblyConfigurationName> GetAssemblyConfigurationNames(string shopCode, short? machineNumber, string componentType, bool includeDisabled = false, List<ComponentConfigurationKey> requiredComponents = null)
         {
             using (var ent = Database.getEntities())
             {
-                if (ConfigurationNamesRepository == null || !ConfigurationNamesRepository.Any())
+                if (ConfigurationNamesRepository == null || !ConfigurationNamesRepository.Any() || ConfigurationNamesShopCode != shopCode)
                 {
                     try
                     {
@@ -487,6 +487,7 @@ namespace BRIRAVIK.Services
 
                         }).ToList();
                     }
+                    ConfigurationNamesShopCode = shopCode;
                 }
                 var configurationDataNames = ConfigurationNamesRepository
                         .Where(a => (includeDisabled || a.Enabled)

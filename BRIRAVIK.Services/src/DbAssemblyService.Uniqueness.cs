@@ -247,9 +247,8 @@ namespace BRIRAVIK.Services
                     return;
                 }
 
-                // Only the definition's type name is upper-cased here, so assemblyVm.ComponentType
-                // must already be upper case to match.
-                var asmblyDef = defn.AssemblyInspectionDefinition_ComponentInspections.FirstOrDefault(i => i.ComponentTypeName.ToUpperInvariant() == assemblyVm.ComponentType);
+                // Both type names are upper-cased, as for the subcomponents below.
+                var asmblyDef = defn.AssemblyInspectionDefinition_ComponentInspections.FirstOrDefault(i => i.ComponentTypeName.ToUpperInvariant() == assemblyVm.ComponentType.ToUpperInvariant());
                 // The assembly inspection is added only once, when none of its type exists yet.
                 if ((asmblyDef != null) && inspections.All(i => i.ComponentType != assemblyVm.ComponentType))
                 {

@@ -1577,7 +1577,7 @@ namespace BRIRAVIK.Services
                             if (item.Type == 2)
                             {
                                 DateTime curlocationDT = item.UpdateDateTime;
-                                DateTime distance = new DateTime(curlocationDT.Subtract(oldlocationDT).Ticks);
+                                DateTime distance = new DateTime(curlocationDT.Subtract(oldlocationDT).Duration().Ticks);
 
                                 // The seed here is DateTime.MinValue, so the first location row's
                                 // distance equals its own timestamp. The Year == 1 test keeps that

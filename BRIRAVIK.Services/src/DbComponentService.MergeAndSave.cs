@@ -197,17 +197,18 @@ namespace BRIRAVIK.Services
                 if ((componentToDeleteInDb.ComponentRegistration != null))
                 {
                     // A component has at most one registration. It is removed and re-created under
-                    // the kept component with the same values.
+                    // the kept component with the same values, unless the kept component has its own.
                     var componentRegistration = componentToDeleteInDb.ComponentRegistration;
                     db.ComponentRegistrations.Remove(componentRegistration);
-                    db.ComponentRegistrations.Add(new ComponentRegistration()
-                    {
-                        Component = componentToKeepInDb,
-                        CID = componentRegistration.CID,
-                        DateRegistered = componentRegistration.DateRegistered,
-                        Response = componentRegistration.Response,
-                        Status = componentRegistration.Status
-                    });
+                    if (componentToKeepInDb.ComponentRegistration == null)
+                        db.ComponentRegistrations.Add(new ComponentRegistration()
+                        {
+                            Component = componentToKeepInDb,
+                            CID = componentRegistration.CID,
+                            DateRegistered = componentRegistration.DateRegistered,
+                            Response = componentRegistration.Response,
+                            Status = componentRegistration.Status
+                        });
 
                 }
 

@@ -268,6 +268,14 @@ namespace BRIRAVIK.Services
                 var component = context.ComponentInspectionDefinitions
                     .Where(l => l.AARShopCode == originalShopCode && !l.AssemblyInspectionDefinition_ComponentInspections.Any())
                     .ToList();
+                List<ComponentInspectionDefinition_Elements> CopyElements(ComponentInspectionDefinition d) => d.ComponentInspectionDefinition_Elements.ToList().Select(c =>
+                    new ComponentInspectionDefinition_Elements
+                    {
+                        AARShopCode = newShopCode,
+                        ElementID = c.ElementID,
+                        EnforceRequirement = c.EnforceRequirement,
+                        LoadPreviousValue = c.LoadPreviousValue
+                    }).ToList();
                 // This projection and the ones below stay lazy until AddRange, which reads them
                 // while the context is still open.
                 var newComponent = component.Select(e => new ComponentInspectionDefinition
@@ -277,14 +285,7 @@ namespace BRIRAVIK.Services
                     Description = e.Description,
                     Id = e.Id,
                     Name = e.Name,
-                    ComponentInspectionDefinition_Elements = e.ComponentInspectionDefinition_Elements.ToList().Select(c =>
-                        new ComponentInspectionDefinition_Elements
-                        {
-                            AARShopCode = newShopCode,
-                            ElementID = c.ElementID,
-                            EnforceRequirement = c.EnforceRequirement,
-                            LoadPreviousValue = c.LoadPreviousValue
-                        }).ToList()
+                    ComponentInspectionDefinition_Elements = CopyElements(e)
                 });
 
                 var assembly = context.AssemblyInspectionDefinitions.Where(l => l.AARShopCode == originalShopCode)
@@ -306,9 +307,10 @@ namespace BRIRAVIK.Services
                                 ComponentInspectionDefinition = new ComponentInspectionDefinition
                                 {
                                     Description = a.ComponentInspectionDefinition.Description,
-                                    AARShopCode = a.ComponentInspectionDefinition.AARShopCode,
+                                    AARShopCode = newShopCode,
                                     ComponentTypeName = a.ComponentInspectionDefinition.ComponentTypeName,
-                                    Name = a.ComponentInspectionDefinition.Name
+                                    Name = a.ComponentInspectionDefinition.Name,
+                                    ComponentInspectionDefinition_Elements = CopyElements(a.ComponentInspectionDefinition)
                                 }
                             }).ToList()
                 });
@@ -1006,9 +1008,8 @@ namespace BRIRAVIK.Services
                     // Find the element that needs to be changed
                     var e = elements.FirstOrDefault(ed => ed.AARShopCode == s.AarShopCode && ed.ElementID == s.ElementId);
 
-                    // An unknown element stops the loop and skips the save, so earlier changes in
-                    // the list are discarded too.
-                    if (e == null) return;
+                    // An unknown element is skipped; the other settings in the list are still saved.
+                    if (e == null) continue;
 
                     // Deal with the requirement...
                     if (e.ElementRequirement != null)

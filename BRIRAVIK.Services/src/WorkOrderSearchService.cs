@@ -376,7 +376,7 @@ namespace BRIRAVIK.Services
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex);
-                return null;
+                throw;
             }
         }
     }

@@ -246,6 +246,9 @@ namespace BRIRAVIK.Services.Tests.Search
             var context = new AdvancedSearchContext(_workOrders);
             context.SearchConditions.Add(new PocoSearchCondition { Field = new FieldDefinition("x", "X", "X", "NoSuchMember", typeof(string)), Value = "x" });
             Assert.Throws<ParseException>(() => _workOrders.ParseSearch(Orders(), context).ToList());
+            // A row that can't be read fails the search too, rather than giving no list.
+            var noAccount = new[] { new WorkOrder { Description = "no account" } }.AsQueryable();
+            Assert.Throws<TargetInvocationException>(() => ViewModels.ViewModelTests.Invoke(_workOrders, "GetQueryResults", "", noAccount, 0, new FieldDefinitionList { _workOrders.GetField("customer") }, ""));
         }
     }
 }

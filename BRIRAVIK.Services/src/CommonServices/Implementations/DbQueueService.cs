@@ -593,6 +593,7 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				IQueryable<v_ComponentQueues> all = predicates
 					.Aggregate(db.v_ComponentQueues.AsQueryable(), (current, predicate) => current
 						.Where(predicate.Query, paramDictionary))
+					.Where(r => r.Component.AARShopCode == shopCode)
 					.OrderBy(q => q.QueueId)
 					.ThenBy(q => q.Level);
 
@@ -604,8 +605,6 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
 				if (count.HasValue)
 					all = all.Take(() => count.Value);
 
-				// The shop filter is applied after Skip and Take.
-				all = all.Where(r => r.Component.AARShopCode == shopCode);
 				if (vm != null && vm.SubComponentTypes.Any())
 				{
 					return GetQueryResults(componentType, all.Select(q => q.Component.Assembly), index ?? 0, selectedFields);
