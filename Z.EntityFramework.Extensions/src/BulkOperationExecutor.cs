@@ -870,8 +870,9 @@ internal class BulkOperationExecutor
             bool hasMore = true;
             while (hasMore)
             {
-                // Each slice's ordinals are written to the shared context before the callback
-                // runs. When a callback runs, the context holds the last slice's range.
+                // Each slice's ordinals are written to the shared context while its command is
+                // built. The callbacks run only after every slice is built, so each one writes its
+                // own slice's range back before it reads the result.
                 context.RowIndex = context.ColumnIndex;
                 int start = position;
                 int end = Math.Min(position + context.BatchSize, offset + context.RowIndex.Count) - 1;
@@ -888,7 +889,7 @@ internal class BulkOperationExecutor
                     // true. Only CollectAudit or a non-empty OutputMappings decides.
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => OnInsertResult(context, table);
+                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnInsertResult(context, table); };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Merge)
@@ -897,7 +898,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildMergeBody(context, command);
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => OnMergeResult(context, table);
+                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnMergeResult(context, table); };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Update)
@@ -906,7 +907,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildUpdateBody(context, command);
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => OnUpdateResult(context, table);
+                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnUpdateResult(context, table); };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -915,7 +916,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildDeleteBody(context, command);
                     if (operation.CollectAudit || operation.Config.CheckConcurrency)
                     {
-                        callback = table => OnDeleteResult(context, table);
+                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnDeleteResult(context, table); };
                     }
                 }
 

@@ -1245,9 +1245,9 @@ internal class BulkSqlBuilder4
             TemporaryColumnDefinitionsCache = string.Join(", ", context.Operation.Config.StagingColumns.Select(c =>
             {
                 if (c.IsRowIndex)
-                    return "1 AS " + c.DestinationName;
+                    return "1 AS " + c.StagingName;
                 if (c.Column != null && c.Column.IsNullable)
-                    return "CONVERT(INT, 1) AS " + c.DestinationName;
+                    return "CONVERT(INT, 1) AS " + c.StagingName;
                 return c.DestinationName + " AS " + c.StagingName;
             }));
         }

@@ -106,6 +106,23 @@ namespace Z.EntityFramework.Extensions.Tests
             }
         }
 
+        [Fact]
+        public void Bulk_update_with_a_repeated_key_writes_the_last_row_of_that_key()
+        {
+            // No declared key: the mapping gives it, and the server then hashes the staged rows.
+            using (var connection = Open("zc_repeated_shops", "(\"Id\" int NOT NULL, \"Name\" text NOT NULL, \"Rate\" numeric NOT NULL); INSERT INTO zc_repeated_shops VALUES (1, 'one', 1)"))
+            {
+                var operation = new BulkOperation<Shop> { Connection = connection, DestinationTableName = "zc_repeated_shops", AllowDuplicateKeys = true };
+                operation.ColumnMappings.Add(x => x.Id, true);
+                operation.ColumnMappings.Add(x => x.Name);
+                operation.ColumnMappings.Add(x => x.Rate);
+
+                RunRefused(operation, () => operation.BulkUpdate(new List<Shop> { new Shop { Id = 1, Name = "first", Rate = 10 }, new Shop { Id = 1, Name = "last", Rate = 20 } }));
+
+                Assert.Equal(new[] { "1 last 20" }, Rows(connection, "zc_repeated_shops"));
+            }
+        }
+
         public class Note
         {
             public int Id { get; set; }

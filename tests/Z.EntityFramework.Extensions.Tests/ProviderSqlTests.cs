@@ -67,6 +67,20 @@ namespace Z.EntityFramework.Extensions.Tests
         }
 
         [Fact]
+        public void SqlServer_update_with_encrypted_columns_copies_the_staging_table_under_the_staging_names()
+        {
+            var operation = Orders(BulkOperationActionType.Update, "[dbo].[Orders]", n => "[" + n + "]", SqlDbType.Int, SqlDbType.NVarChar, SqlDbType.Int);
+            operation.HasColumnEncrypted = true;
+            // An aliased key, as the update of saved entities stages its keys.
+            operation.Config.PrimaryKeys[0].StagingName = "ZZZPredicate_1";
+            var command = new SqlCommand();
+
+            new BulkSqlBuilder4().BuildTemporaryTable(new BulkOperationContext { Operation = operation, BaseTableName = "#ZZZ_Orders" }, command);
+
+            Assert.Equal("SELECT TOP 0 [Name] AS [Name], CONVERT(INT, 1) AS ZZZPredicate_1, 1 AS DRALAVEL_Index INTO #ZZZ_Orders FROM [dbo].[Orders];", command.CommandText);
+        }
+
+        [Fact]
         public void MySql_insert_if_not_exists_selects_one_parameter_row_per_source_row_whose_key_is_new_in_index_order()
         {
             var operation = Orders(BulkOperationActionType.Insert, "`Orders`", n => "`" + n + "`", 3, 253, 3);
