@@ -654,8 +654,8 @@ namespace NorraZo
                 }
 
                 // Prepare mail message
-                var mail = new MailMessage();
-                var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
+                using var mail = new MailMessage();
+                using var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
                 {
                     EnableSsl = UpdateSettings.SmtpEnableSsl,
                     Credentials = new NetworkCredential("techsupport@helpdesk.example", "<SMTP_PASSWORD>")
@@ -803,8 +803,8 @@ namespace NorraZo
                 }
 
                 // Prepare mail message
-                var mail = new MailMessage();
-                var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
+                using var mail = new MailMessage();
+                using var smtp = new SmtpClient(UpdateSettings.SmtpServer, UpdateSettings.SmtpPort)
                 {
                     UseDefaultCredentials = false,
                     Port = UpdateSettings.SmtpPort,
