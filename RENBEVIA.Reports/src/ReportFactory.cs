@@ -884,8 +884,12 @@ namespace RENBEVIA.Reports
 			}
 			catch (Exception)
 			{
-				//On exception Move file back.
-				System.IO.File.Move(TempFile, FullFileName);
+				//On exception Move file back, over what was written, if there was one.
+				if (System.IO.File.Exists(TempFile))
+				{
+					System.IO.File.Delete(FullFileName);
+					System.IO.File.Move(TempFile, FullFileName);
+				}
 				return false;
 			}
 		}

@@ -115,5 +115,27 @@ namespace RENBEVIA.Reports.Tests
 
             Assert.Null(ReportFactory.GetLocalFileVersion(rdl));
         }
+
+        [Fact]
+        public void A_failed_download_returns_false_and_leaves_the_local_report_as_it_was()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string report = Path.Combine(Directory.CreateDirectory(folder).FullName, "Shop.rdl");
+            ReportFactory.ConnectionString = "Server=127.0.0.1,1;Connect Timeout=1";
+            try
+            {
+                Assert.False(ReportFactory.DownloadFileAndSave(report));
+                Assert.False(File.Exists(report));
+
+                File.WriteAllText(report, Rdl);
+                Assert.False(ReportFactory.DownloadFileAndSave(report));
+                Assert.Equal(Rdl, File.ReadAllText(report));
+            }
+            finally
+            {
+                ReportFactory.ConnectionString = null;
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
