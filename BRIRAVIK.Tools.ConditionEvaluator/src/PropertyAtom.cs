@@ -277,21 +277,17 @@ namespace BRIRAVIK.Tools.ConditionEvaluator
                     }
                 }
 
-
-                foreach (INotifyPropertyChanged newContext in this.contexts)
-                {
-                    newContext.PropertyChanged += this.OnContextPropertyChanged;
-                }
             }
             catch (Exception)
             {
                 _context = null;
                 PropInfo = null;
                 IndexValues = null;
-                foreach (INotifyPropertyChanged newContext in this.contexts)
-                {
-                    newContext.PropertyChanged += this.OnContextPropertyChanged;
-                }
+            }
+
+            foreach (INotifyPropertyChanged newContext in this.contexts)
+            {
+                newContext.PropertyChanged += this.OnContextPropertyChanged;
             }
         }
 
