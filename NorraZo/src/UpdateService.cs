@@ -53,7 +53,7 @@ namespace NorraZo
             StopFileWatcher();
 
             // Loop through each folder within the service RootPath
-            foreach (KeyValuePair<string, string> app in GetAppList())
+            foreach (KeyValuePair<string, string> app in GetAppList() ?? new Dictionary<string, string>())
             {
                 try
                 {

@@ -93,7 +93,7 @@ namespace NorraZo.Tests
 
         private void Stop()
         {
-            _process.Kill();
+            if (!_process.HasExited) _process.Kill();
             _process.WaitForExit();
             for (var i = 0; i < 100 && Listening(_port); i++) Thread.Sleep(100);
         }

@@ -149,6 +149,22 @@ namespace NorraZo.Tests
         }
 
         [Fact]
+        public void StartsWhenTheRootFolderIsMissing()
+        {
+            Directory.Move(_host.RootDir, _host.RootDir + "-away");
+            try
+            {
+                _host.Restart();
+                Assert.Equal(_host.RootDir, _host.Channel<IUpdateServiceController>("Controller").GetSettings().RootDir);
+            }
+            finally
+            {
+                Directory.Move(_host.RootDir + "-away", _host.RootDir);
+                _host.Restart();
+            }
+        }
+
+        [Fact]
         public void MailsAHelpRequestWithTheStationsLogs()
         {
             var station = Station("1.0.0.0");
