@@ -18,10 +18,9 @@ namespace ALRATRA.Barcoding
     {
         SerialPort _port = new SerialPort();
         /// <summary>
-        /// Service class passed to the Bluetooth endpoint when connecting; Connect uses it instead
-        /// of the standard serial port service id.
+        /// Service class passed to the Bluetooth endpoint when connecting: the serial port profile's.
         /// </summary>
-        Guid _serviceClass = new Guid("{4d36e978-e325-11ce-bfc1-08002be10318}");
+        Guid _serviceClass = InTheHand.Net.Bluetooth.BluetoothService.SerialPort;
         [NonSerialized]
         private System.IO.Stream stream;
 
