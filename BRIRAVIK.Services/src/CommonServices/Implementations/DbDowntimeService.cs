@@ -309,9 +309,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                     }
                     catch(Exception ex)
                     {
-                        // Failures on the SQL path are logged and swallowed, so the caller gets no
-                        // signal that the save did not happen.
+                        // Failures on the SQL path are logged and thrown on, so the caller knows
+                        // the save did not happen.
                         Logger.LogException(ex);
+                        throw;
                     }
                    
                 }
@@ -385,8 +386,8 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 {
                     // Removal runs before the save so that, when old and new share the same start,
                     // the save inserts a fresh row rather than updating the one about to be
-                    // deleted. Both calls open their own contexts and handle their own failures,
-                    // so the outer context is not used and a failed remove does not stop the save.
+                    // deleted. Both calls open their own contexts, so the outer context is not
+                    // used, and a failed remove on the SQL path does not stop the save.
                     RemoveDowntime(oldDowntime);
                     SaveDowntime(newDowntime);
                 }
@@ -394,6 +395,10 @@ namespace BRIRAVIK.Services.CommonServices.Implementations
                 {
                     Logger.LogError("Error trying to Modify Downtme", "ModifyDowntime");
                     Logger.LogException(ex);
+                    // The old record is saved back, so a failed save loses nothing, and the
+                    // failure is thrown on to the caller.
+                    SaveDowntime(oldDowntime);
+                    throw;
                 }
 
             }
