@@ -889,7 +889,7 @@ internal class BulkOperationExecutor
                     // true. Only CollectAudit or a non-empty OutputMappings decides.
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnInsertResult(context, table); };
+                        callback = table => OnInsertResult(context, table);
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Merge)
@@ -898,7 +898,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildMergeBody(context, command);
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnMergeResult(context, table); };
+                        callback = table => OnMergeResult(context, table);
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Update)
@@ -907,7 +907,7 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildUpdateBody(context, command);
                     if (operation.CollectAudit || operation.Config.OutputColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
-                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnUpdateResult(context, table); };
+                        callback = table => OnUpdateResult(context, table);
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -916,8 +916,14 @@ internal class BulkOperationExecutor
                     operation.Executor.Dialect.BuildDeleteBody(context, command);
                     if (operation.CollectAudit || operation.Config.CheckConcurrency)
                     {
-                        callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; OnDeleteResult(context, table); };
+                        callback = table => OnDeleteResult(context, table);
                     }
+                }
+
+                if (callback != null)
+                {
+                    Action<DataTable> onResult = callback;
+                    callback = table => { context.EndOrdinal = start; context.StartOrdinal = end; onResult(table); };
                 }
 
                 commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, callback));
